@@ -1,0 +1,6 @@
+using UnityEngine;
+using ValheimMMO.World.Builds;
+
+namespace ValheimMMO.Quests
+{
+}
