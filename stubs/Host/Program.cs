@@ -1,8 +1,361 @@
-// The host program: stands in for the game's executable with BepInEx (loads the plug-in, runs frames).
+// The host program: stands in for the game's executable with BepInEx (loads the plug-in, creates the
+// game's objects in their usual order, runs frames, and takes console lines from standard input).
+// Usage: Host [-nographics] [-batchmode] [--game-folder DIR] [--plugin PATH] [--world NAME] [--frames N]
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Loader;
+using System.Threading;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using Jotunn.Managers;
+using UnityEngine;
+using Logger = BepInEx.Logging.Logger;
+using Object = UnityEngine.Object;
+
 namespace Host
 {
     public static class Program
     {
-        public static int Main(string[] args) => 0;
+        private const float FrameTime = 1f / 60f;
+        /// <summary>Frames run after the end of standard input before the program ends.</summary>
+        private const int FramesAfterInput = 10;
+
+        private static ManualLogSource _log;
+
+        public static int Main(string[] args)
+        {
+            Options options;
+            try
+            {
+                options = Options.Parse(args);
+            }
+            catch (System.ArgumentException e)
+            {
+                System.Console.Error.WriteLine(e.Message);
+                System.Console.Error.WriteLine("Usage: Host [-nographics] [-batchmode] [--game-folder DIR] [--plugin PATH] [--world NAME] [--frames N]");
+                return 2;
+            }
+
+            // Before anything else: the graphics device and the folders derive from these.
+            HostLoop.NoGraphics = options.NoGraphics;
+            HostLoop.GameFolder = Path.GetFullPath(options.GameFolder);
+            Directory.CreateDirectory(HostLoop.GameFolder);
+            Directory.CreateDirectory(Paths.ConfigPath);
+            Directory.CreateDirectory(Paths.PluginPath);
+
+            Logger.Listeners.Add(new DiskLogListener(Path.Combine(Paths.BepInExRootPath, "LogOutput.log")));
+            _log = Logger.CreateLogSource("Host");
+            bool dedicated = options.NoGraphics && options.BatchMode;
+            _log.LogMessage($"Game folder {HostLoop.GameFolder}; {(dedicated ? "dedicated server" : "client hosting its own world")}");
+
+            if (!File.Exists(options.PluginPath))
+            {
+                _log.LogFatal($"Plug-in not found: {options.PluginPath} (build it first, or give --plugin PATH)");
+                return 1;
+            }
+
+            // As BepInEx: load Jotunn (a plug-in itself) and the plug-in, Awake each.
+            var manager = new GameObject("BepInEx_Manager");
+            Object.DontDestroyOnLoad(manager);
+            LoadPlugins(typeof(Jotunn.Main).Assembly, manager);
+            Assembly plugin = LoadAssembly(options.PluginPath);
+            if (plugin == null) return 1;
+            if (LoadPlugins(plugin, manager) == 0)
+            {
+                _log.LogFatal("No plug-in class ([BepInPlugin], BaseUnityPlugin) in " + options.PluginPath);
+                return 1;
+            }
+            // The plug-ins' Start runs in the first frame, before the world loads.
+            RunFrame();
+
+            // As the game: its objects in their usual order.
+            if (!HostLoop.QuitRequested) CreateGame(dedicated, options.WorldName);
+
+            int frames = RunFrames(options.Frames);
+            Shutdown();
+            _log.LogMessage($"Ended after {frames} frames, exit code {HostLoop.ExitCode}");
+            System.Console.Out.Flush();
+            return HostLoop.ExitCode;
+        }
+
+        // ---- BepInEx's part -------------------------------------------------------------
+
+        private static Assembly LoadAssembly(string path)
+        {
+            string folder = Path.GetDirectoryName(Path.GetFullPath(path));
+            // The plug-in's own dependencies (beyond those of the host) are beside it, as in a plug-in folder.
+            AssemblyLoadContext.Default.Resolving += (context, name) =>
+            {
+                string candidate = Path.Combine(folder, name.Name + ".dll");
+                return File.Exists(candidate) ? context.LoadFromAssemblyPath(candidate) : null;
+            };
+            try
+            {
+                return Assembly.LoadFrom(Path.GetFullPath(path));
+            }
+            catch (System.Exception e)
+            {
+                _log.LogFatal($"Could not load {path}: {e.Message}");
+                return null;
+            }
+        }
+
+        /// <summary>Registers and creates every plug-in class of the assembly; returns how many were created.</summary>
+        private static int LoadPlugins(Assembly assembly, GameObject manager)
+        {
+            System.Type[] types;
+            try
+            {
+                types = assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                foreach (System.Exception le in e.LoaderExceptions.Where(x => x != null).Take(10)) _log.LogError(le.Message);
+                types = e.Types.Where(t => t != null).ToArray();
+            }
+            int created = 0;
+            foreach (System.Type type in types)
+            {
+                if (type.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(type)) continue;
+                var metadata = type.GetCustomAttribute<BepInPlugin>();
+                if (metadata == null) continue;
+                string missing = type.GetCustomAttributes<BepInDependency>()
+                    .Select(d => d.DependencyGUID).FirstOrDefault(guid => !Chainloader.PluginInfos.ContainsKey(guid));
+                if (missing != null)
+                {
+                    _log.LogError($"Could not load [{metadata.Name} {metadata.Version}] because it needs {missing}, which is not loaded");
+                    continue;
+                }
+                Chainloader.PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata, Location = Path.GetFullPath(assembly.Location) };
+                _log.LogInfo($"Loading [{metadata.Name} {metadata.Version}]");
+                try
+                {
+                    // The component's constructor takes its Info, Config and Logger; Awake runs here.
+                    if (manager.AddComponent(type) != null) created++;
+                }
+                catch (System.Exception e)
+                {
+                    _log.LogError($"Error loading [{metadata.Name}]: {e}");
+                }
+            }
+            return created;
+        }
+
+        // ---- the game's part ------------------------------------------------------------
+
+        private static void CreateGame(bool dedicated, string worldName)
+        {
+            Create<ObjectDB>("ObjectDB");
+            Create<ZNetScene>("ZNetScene");
+            // Jotunn: the vanilla prefabs exist; the plug-in's content goes in.
+            PrefabManager.RaiseVanillaPrefabsAvailable();
+            ItemManager.Instance.RegisterInObjectDB();
+            PieceManager.Instance.RegisterPieces();
+            PrefabManager.Instance.RegisterPrefabs();
+
+            ZNet.HostSetup(true, dedicated, worldName);
+            Create<ZNet>("ZNet");
+            Create<Game>("Game");
+            Create<global::Console>("Console");
+            if (!dedicated)
+            {
+                Create<Chat>("Chat");
+                Create<Hud>("Hud");
+                Create<Minimap>("Minimap");
+                Create<InventoryGui>("InventoryGui");
+                Create<MessageHud>("MessageHud");
+                GUIManager.CreateCustomGUI();
+            }
+            Terminal.InitTerminal();
+            if (!dedicated) CreateLocalPlayer();
+        }
+
+        private static T Create<T>(string name) where T : Component
+        {
+            var go = new GameObject(name);
+            try
+            {
+                return go.AddComponent<T>();
+            }
+            catch (System.Exception e)
+            {
+                _log.LogError($"{name}: {e}");
+                return go.GetComponent<T>();
+            }
+        }
+
+        /// <summary>The local player: an instance of the game's Player prefab, or a player object with its network view.</summary>
+        private static void CreateLocalPlayer()
+        {
+            try
+            {
+                GameObject prefab = PrefabManager.Cache.GetPrefab<GameObject>("Player");
+                Player player;
+                if (prefab != null && prefab.GetComponent<Player>() != null)
+                {
+                    player = Object.Instantiate(prefab, Vector3.zero, Quaternion.identity).GetComponent<Player>();
+                }
+                else
+                {
+                    var go = new GameObject("Player");
+                    go.SetActive(false);
+                    go.AddComponent<ZNetView>();
+                    player = go.AddComponent<Player>();
+                    go.SetActive(true);
+                }
+                if (Player.m_localPlayer == null) player.SetLocalPlayer();
+            }
+            catch (System.Exception e)
+            {
+                _log.LogError("Local player: " + e);
+            }
+        }
+
+        // ---- frames and standard input ---------------------------------------------------
+
+        private static int RunFrames(int? limit)
+        {
+            var lines = new ConcurrentQueue<string>();
+            bool inputEnded = false;
+            var reader = new Thread(() =>
+            {
+                try
+                {
+                    string line;
+                    while ((line = System.Console.In.ReadLine()) != null) lines.Enqueue(line);
+                }
+                catch (IOException) { }
+                Volatile.Write(ref inputEnded, true);
+            }) { IsBackground = true, Name = "stdin" };
+            reader.Start();
+
+            var clock = Stopwatch.StartNew();
+            int frames = 0;
+            int afterInput = -1;
+            while (!HostLoop.QuitRequested)
+            {
+                if (limit.HasValue && frames >= limit.Value) break;
+                while (lines.TryDequeue(out string line)) RunLine(line);
+                RunFrame();
+                frames++;
+                if (Volatile.Read(ref inputEnded) && lines.IsEmpty)
+                {
+                    if (afterInput < 0) afterInput = FramesAfterInput;
+                    if (--afterInput <= 0 && !limit.HasValue) break;
+                }
+                // Frames keep the game's pace.
+                long due = (long)(frames * FrameTime * 1000f);
+                long wait = due - clock.ElapsedMilliseconds;
+                if (wait > 0) Thread.Sleep((int)wait);
+            }
+            return frames;
+        }
+
+        private static void RunFrame()
+        {
+            try
+            {
+                HostLoop.Frame(FrameTime);
+            }
+            catch (System.Exception e)
+            {
+                _log.LogError("Frame: " + e);
+            }
+        }
+
+        /// <summary>One console line: chat commands ("/...") through the chat when there is one, the rest through the console.</summary>
+        private static void RunLine(string line)
+        {
+            if (string.IsNullOrWhiteSpace(line)) return;
+            try
+            {
+                Terminal terminal = line.TrimStart().StartsWith("/") && Chat.instance != null ? Chat.instance : global::Console.instance;
+                if (terminal == null)
+                {
+                    _log.LogWarning("No console to run: " + line);
+                    return;
+                }
+                terminal.TryRunCommand(line, false, false);
+            }
+            catch (System.Exception e)
+            {
+                _log.LogError($"{line}: {e}");
+            }
+        }
+
+        /// <summary>The end of the game: Application.quitting, then every object is destroyed (OnDestroy).</summary>
+        private static void Shutdown()
+        {
+            try
+            {
+                if (!HostLoop.QuitRequested) Application.Quit(0);
+                foreach (GameObject go in Object.FindObjectsOfType<GameObject>(true).Where(g => g.transform.parent == null).ToList())
+                    Object.DestroyImmediate(go);
+            }
+            catch (System.Exception e)
+            {
+                _log.LogError("Shutdown: " + e);
+            }
+        }
+
+        // ---- options ---------------------------------------------------------------------
+
+        private sealed class Options
+        {
+            public bool NoGraphics;
+            public bool BatchMode;
+            public string GameFolder = "game";
+            public string PluginPath;
+            public string WorldName = "Dedicated";
+            public int? Frames;
+
+            public static Options Parse(string[] args)
+            {
+                var o = new Options();
+                for (int i = 0; i < args.Length; i++)
+                {
+                    string a = args[i];
+                    string Next() => i + 1 < args.Length ? args[++i] : throw new System.ArgumentException(a + " needs a value");
+                    switch (a)
+                    {
+                        case "-nographics": o.NoGraphics = true; break;
+                        case "-batchmode": o.BatchMode = true; break;
+                        case "--game-folder": o.GameFolder = Next(); break;
+                        case "--plugin": o.PluginPath = Next(); break;
+                        case "--world": o.WorldName = Next(); break;
+                        case "--frames":
+                            if (!int.TryParse(Next(), out int n) || n < 0) throw new System.ArgumentException("--frames needs a number");
+                            o.Frames = n;
+                            break;
+                        default: throw new System.ArgumentException("Unknown option " + a);
+                    }
+                }
+                o.PluginPath = Path.GetFullPath(o.PluginPath ?? DefaultPluginPath());
+                return o;
+            }
+
+            /// <summary>Beside the host's own dll, else the plug-in's build output under the repository root
+            /// (the current folder or one above the host).</summary>
+            private static string DefaultPluginPath()
+            {
+                const string dll = "ValheimMMO.dll";
+                string beside = Path.Combine(System.AppContext.BaseDirectory, dll);
+                if (File.Exists(beside)) return beside;
+                string relative = Path.Combine("src", "bin", "Debug", "net10.0", dll);
+                var roots = new List<string> { Directory.GetCurrentDirectory() };
+                for (var d = new DirectoryInfo(System.AppContext.BaseDirectory); d != null; d = d.Parent) roots.Add(d.FullName);
+                foreach (string root in roots)
+                {
+                    string candidate = Path.Combine(root, relative);
+                    if (File.Exists(candidate)) return candidate;
+                }
+                return Path.Combine(Directory.GetCurrentDirectory(), relative);
+            }
+        }
     }
 }

@@ -1,0 +1,245 @@
+// Stand-in for BepInEx's ConfigFile (a plug-in's settings, kept in a .cfg file that is read at start
+// and written on Save).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using BepInEx.Logging;
+
+namespace BepInEx.Configuration
+{
+    public class ConfigFile : IDictionary<ConfigDefinition, ConfigEntryBase>
+    {
+        private static ManualLogSource _log;
+        internal static ManualLogSource Log => _log ??= BepInEx.Logging.Logger.CreateLogSource("BepInEx");
+
+        private readonly object _ioLock = new object();
+        private readonly BepInPlugin _ownerMetadata;
+        private bool _reloading;
+
+        /// <summary>Bound settings.</summary>
+        protected Dictionary<ConfigDefinition, ConfigEntryBase> Entries { get; } = new Dictionary<ConfigDefinition, ConfigEntryBase>();
+
+        /// <summary>Values in the file that nothing has bound yet: a later Bind takes them, Save keeps them.</summary>
+        protected Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
+
+        public string ConfigFilePath { get; }
+
+        /// <summary>Save the file whenever a setting is bound or changes.</summary>
+        public bool SaveOnConfigSet { get; set; } = true;
+
+        /// <summary>Raised after any bound setting changes.</summary>
+        public event EventHandler<SettingChangedEventArgs> SettingChanged;
+
+        /// <summary>Raised after Reload has read the file again.</summary>
+        public event EventHandler ConfigReloaded;
+
+        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
+
+        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
+        {
+            if (configPath == null) throw new ArgumentNullException(nameof(configPath));
+            ConfigFilePath = Path.GetFullPath(configPath);
+            _ownerMetadata = ownerMetadata;
+            if (File.Exists(ConfigFilePath)) Reload();
+            else if (saveOnInit) Save();
+        }
+
+        // ---- binding ------------------------------------------------------------
+
+        public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
+        {
+            if (!TomlTypeConverter.CanConvert(typeof(T)))
+                throw new ArgumentException($"Type {typeof(T)} is not supported by the config system");
+            lock (_ioLock)
+            {
+                if (Entries.TryGetValue(configDefinition, out ConfigEntryBase existing))
+                    return (ConfigEntry<T>)existing;
+                var entry = new ConfigEntry<T>(this, configDefinition, defaultValue, configDescription);
+                Entries[configDefinition] = entry;
+                if (OrphanedEntries.TryGetValue(configDefinition, out string stored))
+                {
+                    entry.SetSerializedValue(stored);
+                    OrphanedEntries.Remove(configDefinition);
+                }
+                if (SaveOnConfigSet) Save();
+                return entry;
+            }
+        }
+
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null) =>
+            Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
+
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
+            Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
+
+        public bool TryGetEntry<T>(ConfigDefinition configDefinition, out ConfigEntry<T> entry)
+        {
+            lock (_ioLock)
+            {
+                if (Entries.TryGetValue(configDefinition, out ConfigEntryBase found) && found is ConfigEntry<T> typed)
+                {
+                    entry = typed;
+                    return true;
+                }
+                entry = null;
+                return false;
+            }
+        }
+
+        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry) =>
+            TryGetEntry(new ConfigDefinition(section, key), out entry);
+
+        internal void OnSettingChanged(object sender, ConfigEntryBase changedEntry)
+        {
+            SettingChanged?.Invoke(sender, new SettingChangedEventArgs(changedEntry));
+            if (SaveOnConfigSet && !_reloading) Save();
+        }
+
+        // ---- the file -----------------------------------------------------------
+
+        /// <summary>Reads the file again: bound settings take its values, the rest is kept for later.</summary>
+        public void Reload()
+        {
+            lock (_ioLock)
+            {
+                OrphanedEntries.Clear();
+                string section = string.Empty;
+                _reloading = true;
+                try
+                {
+                    string[] lines = File.Exists(ConfigFilePath) ? File.ReadAllLines(ConfigFilePath) : new string[0];
+                    foreach (string raw in lines)
+                    {
+                        string line = raw.Trim();
+                        if (line.Length == 0 || line.StartsWith("#")) continue;
+                        if (line.StartsWith("[") && line.EndsWith("]"))
+                        {
+                            section = line.Substring(1, line.Length - 2);
+                            continue;
+                        }
+                        int eq = line.IndexOf('=');
+                        if (eq < 0) continue;
+                        var definition = new ConfigDefinition(section, line.Substring(0, eq).Trim());
+                        string value = line.Substring(eq + 1).Trim();
+                        if (Entries.TryGetValue(definition, out ConfigEntryBase entry)) entry.SetSerializedValue(value);
+                        else OrphanedEntries[definition] = value;
+                    }
+                }
+                finally
+                {
+                    _reloading = false;
+                }
+            }
+            ConfigReloaded?.Invoke(this, EventArgs.Empty);
+        }
+
+        /// <summary>Writes every setting (and the values nothing has bound) to the file.</summary>
+        public void Save()
+        {
+            lock (_ioLock)
+            {
+                string directory = Path.GetDirectoryName(ConfigFilePath);
+                if (!string.IsNullOrEmpty(directory)) Directory.CreateDirectory(directory);
+                var text = new StringBuilder();
+                if (_ownerMetadata != null)
+                {
+                    text.Append("## Settings file was created by plugin ").Append(_ownerMetadata.Name).Append(" v").Append(_ownerMetadata.Version).AppendLine();
+                    text.Append("## Plugin GUID: ").Append(_ownerMetadata.GUID).AppendLine();
+                    text.AppendLine();
+                }
+                var all = Entries.Select(kv => new { kv.Key, Entry = kv.Value, Value = (string)null })
+                    .Concat(OrphanedEntries.Select(kv => new { kv.Key, Entry = (ConfigEntryBase)null, kv.Value }));
+                foreach (var group in all.GroupBy(x => x.Key.Section).OrderBy(g => g.Key, StringComparer.Ordinal))
+                {
+                    text.Append('[').Append(group.Key).Append(']').AppendLine();
+                    foreach (var item in group.OrderBy(x => x.Key.Key, StringComparer.Ordinal))
+                    {
+                        text.AppendLine();
+                        if (item.Entry != null)
+                        {
+                            WriteDescription(text, item.Entry);
+                            text.Append(item.Key.Key).Append(" = ").Append(item.Entry.GetSerializedValue()).AppendLine();
+                        }
+                        else
+                        {
+                            text.Append(item.Key.Key).Append(" = ").Append(item.Value).AppendLine();
+                        }
+                    }
+                    text.AppendLine();
+                }
+                File.WriteAllText(ConfigFilePath, text.ToString());
+            }
+        }
+
+        private static void WriteDescription(StringBuilder text, ConfigEntryBase entry)
+        {
+            if (!string.IsNullOrEmpty(entry.Description.Description))
+            {
+                foreach (string line in entry.Description.Description.Replace("\r", "").Split('\n'))
+                    text.Append("## ").Append(line).AppendLine();
+            }
+            text.Append("# Setting type: ").Append(entry.SettingType.Name).AppendLine();
+            text.Append("# Default value: ").Append(TomlTypeConverter.ConvertToString(entry.DefaultValue, entry.SettingType)).AppendLine();
+            if (entry.Description.AcceptableValues != null)
+                text.Append(entry.Description.AcceptableValues.ToDescriptionString()).AppendLine();
+            else if (entry.SettingType.IsEnum)
+            {
+                text.Append("# Acceptable values: ").Append(string.Join(", ", Enum.GetNames(entry.SettingType))).AppendLine();
+                if (entry.SettingType.IsDefined(typeof(FlagsAttribute), false))
+                    text.Append("# Multiple values can be set at the same time by separating them with , (e.g. Debug, Warning)").AppendLine();
+            }
+        }
+
+        // ---- the dictionary of bound settings --------------------------------------
+
+        public ConfigEntryBase this[ConfigDefinition key]
+        {
+            get { lock (_ioLock) return Entries[key]; }
+            set => throw new InvalidOperationException("Settings are added with Bind");
+        }
+
+        public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
+
+        public ICollection<ConfigDefinition> Keys { get { lock (_ioLock) return Entries.Keys.ToList(); } }
+
+        public ICollection<ConfigEntryBase> Values { get { lock (_ioLock) return Entries.Values.ToList(); } }
+
+        public int Count { get { lock (_ioLock) return Entries.Count; } }
+
+        public bool IsReadOnly => false;
+
+        public bool ContainsKey(ConfigDefinition key) { lock (_ioLock) return Entries.ContainsKey(key); }
+
+        public bool TryGetValue(ConfigDefinition key, out ConfigEntryBase value) { lock (_ioLock) return Entries.TryGetValue(key, out value); }
+
+        public bool Contains(KeyValuePair<ConfigDefinition, ConfigEntryBase> item) { lock (_ioLock) return ((ICollection<KeyValuePair<ConfigDefinition, ConfigEntryBase>>)Entries).Contains(item); }
+
+        public void Add(ConfigDefinition key, ConfigEntryBase value) => throw new InvalidOperationException("Settings are added with Bind");
+
+        public void Add(KeyValuePair<ConfigDefinition, ConfigEntryBase> item) => Add(item.Key, item.Value);
+
+        public bool Remove(ConfigDefinition key) { lock (_ioLock) return Entries.Remove(key); }
+
+        public bool Remove(KeyValuePair<ConfigDefinition, ConfigEntryBase> item) { lock (_ioLock) return ((ICollection<KeyValuePair<ConfigDefinition, ConfigEntryBase>>)Entries).Remove(item); }
+
+        public void Clear() { lock (_ioLock) Entries.Clear(); }
+
+        public void CopyTo(KeyValuePair<ConfigDefinition, ConfigEntryBase>[] array, int arrayIndex)
+        {
+            lock (_ioLock) ((ICollection<KeyValuePair<ConfigDefinition, ConfigEntryBase>>)Entries).CopyTo(array, arrayIndex);
+        }
+
+        /// <summary>Enumerates a copy, so settings may be bound while it runs.</summary>
+        public IEnumerator<KeyValuePair<ConfigDefinition, ConfigEntryBase>> GetEnumerator()
+        {
+            List<KeyValuePair<ConfigDefinition, ConfigEntryBase>> copy;
+            lock (_ioLock) copy = Entries.ToList();
+            return copy.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+}
