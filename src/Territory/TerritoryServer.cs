@@ -805,7 +805,7 @@ namespace ValheimMMO.Territory {
             // ward's refusal does.
             if (refusal == null && !Allowed(builder, __instance.transform.position, WardPerm.Build, out var wardOwner) && wardOwner != null)
                 refusal = $"{wardOwner}'s ward doesn't let you build here.";
-            if (refusal == null && !gm && __instance.GetComponent<TerrainOp>() == null && ValheimMMO.Map.VehicleAccess.KindOf(zdo) == Territory.Inheritance.Kind.None && !ValheimMMO.World.Roads.PlayerRoads.IsStake(__instance.gameObject) && ValheimMMO.World.Roads.RoadNet.CorridorAt(__instance.transform.position) != null)
+            if (refusal == null && !gm && __instance.GetComponent<TerrainOp>() == null && ValheimMMO.Map.VehicleAccess.KindOf(zdo) == ValheimMMO.Map.VehicleKind.None && !ValheimMMO.World.Roads.PlayerRoads.IsStake(__instance.gameObject) && ValheimMMO.World.Roads.RoadNet.CorridorAt(__instance.transform.position) != null)
                 refusal = "You can't build on the road. Build beside it, or lay your own road to it.";
             if (refusal == null && !gm && ValheimMMO.World.Roads.PlayerRoads.IsStake(__instance.gameObject))
                 refusal = ValheimMMO.World.Roads.PlayerRoads.ServerProblem(creator?.Account, zdo.m_uid);
