@@ -1,0 +1,682 @@
+// Stand-in for UnityEngine's asset types (textures, sprites, materials, shaders, meshes, fonts, audio
+// clips, gradients, curves). Plain: they hold what is set; nothing is drawn.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum TextureFormat
+    {
+        Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12,
+        RGBA4444 = 13, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20,
+        R8 = 63, RG16 = 62, BC7 = 25
+    }
+    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, ARGB4444 = 5, ARGB1555 = 6, Default = 7, ARGB2101010 = 8, DefaultHDR = 9, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16 }
+    public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
+    public enum SpriteMeshType { FullRect = 0, Tight = 1 }
+    public enum SpritePackingRotation { None = 0, FlipHorizontal = 1, FlipVertical = 2, Rotate180 = 3, Any = 15 }
+    public enum SpritePackingMode { Tight = 0, Rectangle = 1 }
+    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+    public enum TextureDimension { Unknown = -1, None = 0, Any = 1, Tex2D = 2, Tex3D = 3, Cube = 4, Tex2DArray = 5, CubeArray = 6 }
+
+    public class Texture : Object
+    {
+        public static Texture2D whiteTexture => Texture2D.whiteTexture;
+        internal int m_width, m_height;
+        public virtual int width { get => m_width; set => m_width = value; }
+        public virtual int height { get => m_height; set => m_height = value; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public TextureWrapMode wrapMode { get; set; }
+        public TextureWrapMode wrapModeU { get; set; }
+        public TextureWrapMode wrapModeV { get; set; }
+        public int anisoLevel { get; set; } = 1;
+        public float mipMapBias { get; set; }
+        public int mipmapCount => 1;
+        public bool isReadable { get; set; } = true;
+        public Vector2 texelSize => new Vector2(width == 0 ? 0f : 1f / width, height == 0 ? 0f : 1f / height);
+        public TextureDimension dimension => TextureDimension.Tex2D;
+        public IntPtr GetNativeTexturePtr() => IntPtr.Zero;
+        public uint updateCount => 0;
+        public void IncrementUpdateCount() { }
+    }
+
+    public class Texture2D : Texture
+    {
+        Color[] m_pixels;
+        public TextureFormat format { get; private set; } = TextureFormat.RGBA32;
+        public bool alphaIsTransparency { get; set; }
+        public int requestedMipmapLevel { get; set; }
+
+        static Texture2D s_white, s_black, s_gray, s_red, s_normal;
+        static Texture2D Solid(Color c) { var t = new Texture2D(4, 4); t.m_pixels = Enumerable.Repeat(c, 16).ToArray(); t.hideFlags = HideFlags.DontUnloadUnusedAsset; return t; }
+        public static new Texture2D whiteTexture => s_white ??= Solid(Color.white);
+        public static Texture2D blackTexture => s_black ??= Solid(Color.black);
+        public static Texture2D grayTexture => s_gray ??= Solid(Color.gray);
+        public static Texture2D redTexture => s_red ??= Solid(Color.red);
+        public static Texture2D normalTexture => s_normal ??= Solid(new Color(0.5f, 0.5f, 1f, 0.5f));
+
+        public Texture2D(int width, int height) { m_width = width; m_height = height; m_pixels = new Color[Math.Max(0, width * height)]; }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height) { format = textureFormat; }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) : this(width, height) { format = textureFormat; }
+        public Texture2D(int width, int height, TextureFormat textureFormat, int mipCount, bool linear) : this(width, height) { format = textureFormat; }
+
+        public Color GetPixel(int x, int y)
+        {
+            if (m_width == 0 || m_height == 0) return Color.clear;
+            x = Wrap(x, m_width); y = Wrap(y, m_height);
+            return m_pixels[y * m_width + x];
+        }
+        int Wrap(int v, int size) => wrapMode == TextureWrapMode.Repeat ? ((v % size) + size) % size : Math.Max(0, Math.Min(size - 1, v));
+        public Color GetPixel(int x, int y, int mipLevel) => GetPixel(x, y);
+        public Color GetPixelBilinear(float u, float v) => GetPixel((int)(u * m_width), (int)(v * m_height));
+        public void SetPixel(int x, int y, Color color)
+        {
+            if (x < 0 || y < 0 || x >= m_width || y >= m_height) return;
+            m_pixels[y * m_width + x] = color;
+        }
+        public void SetPixel(int x, int y, Color color, int mipLevel) => SetPixel(x, y, color);
+        public Color[] GetPixels() => (Color[])m_pixels.Clone();
+        public Color[] GetPixels(int miplevel) => GetPixels();
+        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
+        {
+            var r = new Color[blockWidth * blockHeight];
+            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) r[j * blockWidth + i] = GetPixel(x + i, y + j);
+            return r;
+        }
+        public Color32[] GetPixels32() => m_pixels.Select(c => (Color32)c).ToArray();
+        public Color32[] GetPixels32(int miplevel) => GetPixels32();
+        public void SetPixels(Color[] colors) { if (colors != null) Array.Copy(colors, m_pixels, Math.Min(colors.Length, m_pixels.Length)); }
+        public void SetPixels(Color[] colors, int miplevel) => SetPixels(colors);
+        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
+        {
+            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) SetPixel(x + i, y + j, colors[j * blockWidth + i]);
+        }
+        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors, int miplevel) => SetPixels(x, y, blockWidth, blockHeight, colors);
+        public void SetPixels32(Color32[] colors) { if (colors != null) for (int i = 0; i < Math.Min(colors.Length, m_pixels.Length); i++) m_pixels[i] = colors[i]; }
+        public void SetPixels32(Color32[] colors, int miplevel) => SetPixels32(colors);
+        public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors)
+        {
+            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) SetPixel(x + i, y + j, colors[j * blockWidth + i]);
+        }
+        public byte[] GetRawTextureData() => GetPixels32().SelectMany(c => new[] { c.r, c.g, c.b, c.a }).ToArray();
+        public Unity.Collections.NativeArray<T> GetRawTextureData<T>() where T : struct => new Unity.Collections.NativeArray<T>(0, Unity.Collections.Allocator.None);
+        public void LoadRawTextureData(byte[] data)
+        {
+            if (data == null) return;
+            for (int i = 0; i + 3 < data.Length && i / 4 < m_pixels.Length; i += 4) m_pixels[i / 4] = new Color32(data[i], data[i + 1], data[i + 2], data[i + 3]);
+        }
+        public void Apply() { }
+        public void Apply(bool updateMipmaps) { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
+        public bool Reinitialize(int width, int height) { m_width = width; m_height = height; m_pixels = new Color[width * height]; return true; }
+        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap) { this.format = format; return Reinitialize(width, height); }
+        [Obsolete] public bool Resize(int width, int height) => Reinitialize(width, height);
+        public bool Resize(int width, int height, TextureFormat format, bool hasMipMap) => Reinitialize(width, height, format, hasMipMap);
+        public void ReadPixels(Rect source, int destX, int destY) { }
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps) { }
+        public void Compress(bool highQuality) { }
+        public Rect[] PackTextures(Texture2D[] textures, int padding) => new Rect[textures?.Length ?? 0];
+        public Rect[] PackTextures(Texture2D[] textures, int padding, int maximumAtlasSize) => new Rect[textures?.Length ?? 0];
+        public bool LoadImage(byte[] data) => LoadImage(data, false);
+        public bool LoadImage(byte[] data, bool markNonReadable) => ImageConversion.LoadImage(this, data, markNonReadable);
+        public byte[] EncodeToPNG() => ImageConversion.EncodeToPNG(this);
+        public byte[] EncodeToJPG() => ImageConversion.EncodeToJPG(this);
+        public byte[] EncodeToJPG(int quality) => ImageConversion.EncodeToJPG(this, quality);
+    }
+
+    public static class ImageConversion
+    {
+        public static byte[] EncodeToPNG(this Texture2D tex) => Array.Empty<byte>();
+        public static byte[] EncodeToJPG(this Texture2D tex) => Array.Empty<byte>();
+        public static byte[] EncodeToJPG(this Texture2D tex, int quality) => Array.Empty<byte>();
+        public static byte[] EncodeToTGA(this Texture2D tex) => Array.Empty<byte>();
+        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
+        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable) => data != null && data.Length > 0;
+    }
+
+    public enum RenderTextureMemoryless { None = 0 }
+
+    public class RenderTexture : Texture
+    {
+        bool m_created;
+        public static RenderTexture active { get; set; }
+        public RenderTextureFormat format { get; set; }
+        public int depth { get; set; }
+        public int antiAliasing { get; set; } = 1;
+        public bool useMipMap { get; set; }
+        public bool autoGenerateMips { get; set; } = true;
+        public bool enableRandomWrite { get; set; }
+        public int volumeDepth { get; set; }
+
+        public RenderTexture(int width, int height, int depth) { m_width = width; m_height = height; this.depth = depth; }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth) { this.format = format; }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) : this(width, height, depth, format) { }
+        public RenderTexture(RenderTexture textureToCopy) : this(textureToCopy.width, textureToCopy.height, textureToCopy.depth, textureToCopy.format) { }
+
+        public bool Create() { m_created = true; return true; }
+        public bool IsCreated() => m_created;
+        public void Release() { m_created = false; }
+        public void DiscardContents() { }
+        public void MarkRestoreExpected() { }
+
+        public static RenderTexture GetTemporary(int width, int height) => new RenderTexture(width, height, 0);
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => new RenderTexture(width, height, depthBuffer);
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => new RenderTexture(width, height, depthBuffer, format);
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite) => new RenderTexture(width, height, depthBuffer, format, readWrite);
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite, int antiAliasing) => new RenderTexture(width, height, depthBuffer, format, readWrite) { antiAliasing = antiAliasing };
+        public static void ReleaseTemporary(RenderTexture temp) { if (temp != null) temp.m_created = false; }
+    }
+
+    public class Cubemap : Texture { }
+
+    public class Sprite : Object
+    {
+        public Texture2D texture { get; internal set; }
+        public Rect rect { get; internal set; }
+        public Rect textureRect { get; internal set; }
+        public Vector2 textureRectOffset => Vector2.zero;
+        public Vector2 pivot { get; internal set; }
+        public float pixelsPerUnit { get; internal set; } = 100f;
+        public Vector4 border { get; internal set; }
+        public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
+        public bool packed => false;
+        public SpritePackingMode packingMode => SpritePackingMode.Rectangle;
+        public SpritePackingRotation packingRotation => SpritePackingRotation.None;
+        public Texture2D associatedAlphaSplitTexture => null;
+        public Vector2[] vertices => Array.Empty<Vector2>();
+        public ushort[] triangles => Array.Empty<ushort>();
+        public Vector2[] uv => Array.Empty<Vector2>();
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero, false);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero, false);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude) => Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero, false);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero, false);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, border, false);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border, bool generateFallbackPhysicsShape)
+        {
+            if (texture == null) return null;
+            return new Sprite { texture = texture, rect = rect, textureRect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, border = border };
+        }
+        public void OverrideGeometry(Vector2[] vertices, ushort[] triangles) { }
+    }
+
+    public class Shader : Object
+    {
+        static readonly Dictionary<string, Shader> s_shaders = new Dictionary<string, Shader>();
+        static readonly Dictionary<string, int> s_ids = new Dictionary<string, int>();
+        static readonly Dictionary<string, float> s_globalFloats = new Dictionary<string, float>();
+        internal readonly List<string> m_properties = new List<string>();
+
+        public bool isSupported => true;
+        public int renderQueue { get; set; } = 2000;
+        public int maximumLOD { get; set; }
+        public static int globalMaximumLOD { get; set; }
+
+        public static Shader Find(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return null;
+            lock (s_shaders)
+            {
+                if (!s_shaders.TryGetValue(name, out var s)) { s = new Shader { name = name }; s_shaders[name] = s; }
+                return s;
+            }
+        }
+        public static int PropertyToID(string name)
+        {
+            lock (s_ids)
+            {
+                if (!s_ids.TryGetValue(name ?? "", out var id)) { id = s_ids.Count + 1; s_ids[name ?? ""] = id; }
+                return id;
+            }
+        }
+        internal static string IdToName(int id) { lock (s_ids) return s_ids.FirstOrDefault(kv => kv.Value == id).Key; }
+        public int GetPropertyCount() => m_properties.Count;
+        public string GetPropertyName(int propertyIndex) => m_properties[propertyIndex];
+        public Rendering.ShaderPropertyType GetPropertyType(int propertyIndex) => Rendering.ShaderPropertyType.Float;
+        public int FindPropertyIndex(string propertyName) => m_properties.IndexOf(propertyName);
+        public static void EnableKeyword(string keyword) { }
+        public static void DisableKeyword(string keyword) { }
+        public static bool IsKeywordEnabled(string keyword) => false;
+        public static void SetGlobalFloat(string name, float value) { lock (s_globalFloats) s_globalFloats[name] = value; }
+        public static void SetGlobalFloat(int nameID, float value) => SetGlobalFloat(IdToName(nameID) ?? nameID.ToString(), value);
+        public static float GetGlobalFloat(string name) { lock (s_globalFloats) return s_globalFloats.TryGetValue(name, out var v) ? v : 0f; }
+        public static void SetGlobalColor(string name, Color value) { }
+        public static void SetGlobalColor(int nameID, Color value) { }
+        public static void SetGlobalVector(string name, Vector4 value) { }
+        public static void SetGlobalVector(int nameID, Vector4 value) { }
+        public static void SetGlobalTexture(string name, Texture value) { }
+        public static void SetGlobalTexture(int nameID, Texture value) { }
+        public static void SetGlobalInt(string name, int value) => SetGlobalFloat(name, value);
+        public static void WarmupAllShaders() { }
+    }
+
+    public class Material : Object
+    {
+        readonly Dictionary<string, object> m_props = new Dictionary<string, object>();
+        readonly HashSet<string> m_keywords = new HashSet<string>();
+        Shader m_shader;
+
+        public Material(Shader shader) { m_shader = shader; name = shader != null ? shader.name : ""; }
+        public Material(Material source)
+        {
+            m_shader = source.m_shader;
+            foreach (var kv in source.m_props) m_props[kv.Key] = kv.Value;
+            foreach (var k in source.m_keywords) m_keywords.Add(k);
+            renderQueue = source.renderQueue;
+            name = source.name;
+        }
+
+        public Shader shader { get => m_shader; set => m_shader = value; }
+        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
+        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
+        public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
+        public int renderQueue { get; set; } = -1;
+        public bool enableInstancing { get; set; }
+        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
+        public bool doubleSidedGI { get; set; }
+        public string[] shaderKeywords { get => m_keywords.ToArray(); set { m_keywords.Clear(); if (value != null) foreach (var k in value) m_keywords.Add(k); } }
+        public int passCount => 1;
+
+        static string N(int id) => Shader.IdToName(id) ?? ("#" + id);
+        T Get<T>(string n, T def) => m_props.TryGetValue(n, out var v) && v is T t ? t : def;
+
+        public bool HasProperty(string name) => m_props.ContainsKey(name);
+        public bool HasProperty(int nameID) => m_props.ContainsKey(N(nameID));
+        public bool HasFloat(string name) => m_props.TryGetValue(name, out var v) && v is float;
+        public bool HasColor(string name) => m_props.TryGetValue(name, out var v) && v is Color;
+        public bool HasTexture(string name) => m_props.TryGetValue(name, out var v) && (v is Texture || v == null);
+        public bool HasVector(string name) => m_props.TryGetValue(name, out var v) && v is Vector4;
+        public bool HasInt(string name) => m_props.TryGetValue(name, out var v) && v is int;
+
+        public void SetColor(string name, Color value) => m_props[name] = value;
+        public void SetColor(int nameID, Color value) => SetColor(N(nameID), value);
+        public Color GetColor(string name) => Get(name, Color.white);
+        public Color GetColor(int nameID) => GetColor(N(nameID));
+        public void SetFloat(string name, float value) => m_props[name] = value;
+        public void SetFloat(int nameID, float value) => SetFloat(N(nameID), value);
+        public float GetFloat(string name) => Get(name, 0f);
+        public float GetFloat(int nameID) => GetFloat(N(nameID));
+        public void SetInt(string name, int value) => m_props[name] = (float)value;
+        public void SetInt(int nameID, int value) => SetInt(N(nameID), value);
+        public int GetInt(string name) => (int)GetFloat(name);
+        public int GetInt(int nameID) => GetInt(N(nameID));
+        public void SetInteger(string name, int value) => m_props[name] = value;
+        public int GetInteger(string name) => Get(name, 0);
+        public void SetVector(string name, Vector4 value) => m_props[name] = value;
+        public void SetVector(int nameID, Vector4 value) => SetVector(N(nameID), value);
+        public Vector4 GetVector(string name) => Get(name, Vector4.zero);
+        public Vector4 GetVector(int nameID) => GetVector(N(nameID));
+        public void SetTexture(string name, Texture value) => m_props[name] = value;
+        public void SetTexture(int nameID, Texture value) => SetTexture(N(nameID), value);
+        public Texture GetTexture(string name) => m_props.TryGetValue(name, out var v) ? v as Texture : null;
+        public Texture GetTexture(int nameID) => GetTexture(N(nameID));
+        public void SetTextureOffset(string name, Vector2 value) => m_props[name + "_ST_offset"] = value;
+        public Vector2 GetTextureOffset(string name) => Get(name + "_ST_offset", Vector2.zero);
+        public void SetTextureScale(string name, Vector2 value) => m_props[name + "_ST_scale"] = value;
+        public Vector2 GetTextureScale(string name) => Get(name + "_ST_scale", Vector2.one);
+        public void SetFloatArray(string name, float[] values) => m_props[name] = values;
+        public void SetColorArray(string name, Color[] values) => m_props[name] = values;
+        public void SetVectorArray(string name, Vector4[] values) => m_props[name] = values;
+        public void SetMatrix(string name, Matrix4x4 value) => m_props[name] = value;
+        public Matrix4x4 GetMatrix(string name) => Get(name, Matrix4x4.identity);
+        public string[] GetTexturePropertyNames() => m_props.Where(kv => kv.Value is Texture).Select(kv => kv.Key).ToArray();
+        public int[] GetTexturePropertyNameIDs() => GetTexturePropertyNames().Select(Shader.PropertyToID).ToArray();
+        public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
+        public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
+        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
+        public void SetOverrideTag(string tag, string val) => m_props["tag:" + tag] = val;
+        public string GetTag(string tag, bool searchFallbacks) => Get<string>("tag:" + tag, "");
+        public string GetTag(string tag, bool searchFallbacks, string defaultValue) => Get("tag:" + tag, defaultValue);
+        public void CopyPropertiesFromMaterial(Material mat) { if (mat != null) foreach (var kv in mat.m_props) m_props[kv.Key] = kv.Value; }
+        public void SetShaderPassEnabled(string passName, bool enabled) { }
+        public bool SetPass(int pass) => true;
+    }
+
+    [Flags]
+    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
+
+    public sealed class MaterialPropertyBlock
+    {
+        readonly Dictionary<string, object> m_props = new Dictionary<string, object>();
+        static string N(int id) => Shader.IdToName(id) ?? ("#" + id);
+        public bool isEmpty => m_props.Count == 0;
+        public void Clear() => m_props.Clear();
+        public void SetColor(string name, Color value) => m_props[name] = value;
+        public void SetColor(int nameID, Color value) => SetColor(N(nameID), value);
+        public Color GetColor(string name) => m_props.TryGetValue(name, out var v) && v is Color c ? c : default;
+        public Color GetColor(int nameID) => GetColor(N(nameID));
+        public void SetFloat(string name, float value) => m_props[name] = value;
+        public void SetFloat(int nameID, float value) => SetFloat(N(nameID), value);
+        public float GetFloat(string name) => m_props.TryGetValue(name, out var v) && v is float f ? f : 0f;
+        public float GetFloat(int nameID) => GetFloat(N(nameID));
+        public void SetInt(string name, int value) => m_props[name] = (float)value;
+        public void SetVector(string name, Vector4 value) => m_props[name] = value;
+        public void SetVector(int nameID, Vector4 value) => SetVector(N(nameID), value);
+        public Vector4 GetVector(string name) => m_props.TryGetValue(name, out var v) && v is Vector4 x ? x : default;
+        public void SetTexture(string name, Texture value) => m_props[name] = value;
+        public void SetTexture(int nameID, Texture value) => SetTexture(N(nameID), value);
+        public Texture GetTexture(string name) => m_props.TryGetValue(name, out var v) ? v as Texture : null;
+        public void SetMatrix(string name, Matrix4x4 value) => m_props[name] = value;
+        public bool HasProperty(string name) => m_props.ContainsKey(name);
+        public bool HasColor(string name) => m_props.TryGetValue(name, out var v) && v is Color;
+        public bool HasFloat(string name) => m_props.TryGetValue(name, out var v) && v is float;
+    }
+
+    [Serializable]
+    public struct BoneWeight
+    {
+        public float weight0, weight1, weight2, weight3;
+        public int boneIndex0, boneIndex1, boneIndex2, boneIndex3;
+    }
+
+    public sealed class Mesh : Object
+    {
+        Vector3[] m_vertices = Array.Empty<Vector3>();
+        readonly List<int[]> m_submeshes = new List<int[]> { Array.Empty<int>() };
+
+        public Mesh() { }
+
+        public Vector3[] vertices { get => (Vector3[])m_vertices.Clone(); set => m_vertices = value ?? Array.Empty<Vector3>(); }
+        public Vector3[] normals { get; set; } = Array.Empty<Vector3>();
+        public Vector4[] tangents { get; set; } = Array.Empty<Vector4>();
+        public Vector2[] uv { get; set; } = Array.Empty<Vector2>();
+        public Vector2[] uv2 { get; set; } = Array.Empty<Vector2>();
+        public Vector2[] uv3 { get; set; } = Array.Empty<Vector2>();
+        public Vector2[] uv4 { get; set; } = Array.Empty<Vector2>();
+        public Color[] colors { get; set; } = Array.Empty<Color>();
+        public Color32[] colors32 { get; set; } = Array.Empty<Color32>();
+        public int[] triangles
+        {
+            get => m_submeshes.SelectMany(s => s).ToArray();
+            set { m_submeshes.Clear(); m_submeshes.Add(value ?? Array.Empty<int>()); }
+        }
+        public Matrix4x4[] bindposes { get; set; } = Array.Empty<Matrix4x4>();
+        public BoneWeight[] boneWeights { get; set; } = Array.Empty<BoneWeight>();
+        public Bounds bounds { get; set; }
+        public int vertexCount => m_vertices.Length;
+        public int subMeshCount
+        {
+            get => m_submeshes.Count;
+            set { while (m_submeshes.Count < value) m_submeshes.Add(Array.Empty<int>()); while (m_submeshes.Count > value && m_submeshes.Count > 0) m_submeshes.RemoveAt(m_submeshes.Count - 1); }
+        }
+        public bool isReadable => true;
+        public Rendering.IndexFormat indexFormat { get; set; }
+        public int blendShapeCount => 0;
+        public int vertexBufferCount => 1;
+
+        public void Clear() { Clear(true); }
+        public void Clear(bool keepVertexLayout) { m_vertices = Array.Empty<Vector3>(); normals = Array.Empty<Vector3>(); uv = Array.Empty<Vector2>(); colors = Array.Empty<Color>(); colors32 = Array.Empty<Color32>(); m_submeshes.Clear(); m_submeshes.Add(Array.Empty<int>()); }
+        public void SetVertices(List<Vector3> inVertices) => m_vertices = inVertices.ToArray();
+        public void SetVertices(Vector3[] inVertices) => m_vertices = (Vector3[])inVertices.Clone();
+        public void GetVertices(List<Vector3> vertices) { vertices.Clear(); vertices.AddRange(m_vertices); }
+        public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
+        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
+        public void GetNormals(List<Vector3> n) { n.Clear(); n.AddRange(normals); }
+        public void SetTangents(List<Vector4> inTangents) => tangents = inTangents.ToArray();
+        public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
+        public void SetColors(List<Color32> inColors) => colors32 = inColors.ToArray();
+        public void SetColors(Color[] inColors) => colors = inColors;
+        public void SetColors(Color32[] inColors) => colors32 = inColors;
+        public void SetUVs(int channel, List<Vector2> uvs) { var a = uvs.ToArray(); switch (channel) { case 0: uv = a; break; case 1: uv2 = a; break; case 2: uv3 = a; break; default: uv4 = a; break; } }
+        public void SetUVs(int channel, Vector2[] uvs) { switch (channel) { case 0: uv = uvs; break; case 1: uv2 = uvs; break; case 2: uv3 = uvs; break; default: uv4 = uvs; break; } }
+        public void GetUVs(int channel, List<Vector2> uvs) { uvs.Clear(); uvs.AddRange(channel switch { 0 => uv, 1 => uv2, 2 => uv3, _ => uv4 }); }
+        public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true, 0);
+        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds) => SetTriangles(triangles, submesh, calculateBounds, 0);
+        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds, int baseVertex)
+        {
+            while (m_submeshes.Count <= submesh) m_submeshes.Add(Array.Empty<int>());
+            m_submeshes[submesh] = triangles.Select(i => i + baseVertex).ToArray();
+            if (calculateBounds) RecalculateBounds();
+        }
+        public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh);
+        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) => SetTriangles(triangles.ToArray(), submesh, calculateBounds);
+        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds, int baseVertex) => SetTriangles(triangles.ToArray(), submesh, calculateBounds, baseVertex);
+        public int[] GetTriangles(int submesh) => submesh < m_submeshes.Count ? (int[])m_submeshes[submesh].Clone() : Array.Empty<int>();
+        public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(GetTriangles(submesh)); }
+        public int[] GetIndices(int submesh) => GetTriangles(submesh);
+        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetTriangles(indices, submesh);
+        public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds) => SetTriangles(indices, submesh, calculateBounds);
+        public uint GetIndexCount(int submesh) => (uint)(submesh < m_submeshes.Count ? m_submeshes[submesh].Length : 0);
+        public uint GetIndexStart(int submesh) => (uint)m_submeshes.Take(submesh).Sum(s => s.Length);
+        public MeshTopology GetTopology(int submesh) => MeshTopology.Triangles;
+        public void RecalculateBounds()
+        {
+            if (m_vertices.Length == 0) { bounds = default; return; }
+            var b = new Bounds(m_vertices[0], Vector3.zero);
+            foreach (var v in m_vertices) b.Encapsulate(v);
+            bounds = b;
+        }
+        public void RecalculateBounds(Rendering.MeshUpdateFlags flags) => RecalculateBounds();
+        public void RecalculateNormals() { normals = new Vector3[m_vertices.Length]; }
+        public void RecalculateTangents() { tangents = new Vector4[m_vertices.Length]; }
+        public void Optimize() { }
+        public void OptimizeIndexBuffers() { }
+        public void OptimizeReorderVertexBuffer() { }
+        public void MarkDynamic() { }
+        public void UploadMeshData(bool markNoLongerReadable) { }
+        public void CombineMeshes(CombineInstance[] combine) => CombineMeshes(combine, true, true);
+        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes) => CombineMeshes(combine, mergeSubMeshes, true);
+        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices)
+        {
+            var verts = new List<Vector3>(); var tris = new List<int>();
+            foreach (var ci in combine)
+            {
+                if (ci.mesh == null) continue;
+                int baseV = verts.Count;
+                verts.AddRange(useMatrices ? ci.mesh.m_vertices.Select(v => ci.transform.MultiplyPoint3x4(v)) : ci.mesh.m_vertices);
+                tris.AddRange(ci.mesh.GetTriangles(ci.subMeshIndex).Select(i => i + baseV));
+            }
+            m_vertices = verts.ToArray();
+            triangles = tris.ToArray();
+            RecalculateBounds();
+        }
+        public string GetBlendShapeName(int shapeIndex) => "";
+        public int GetBlendShapeIndex(string blendShapeName) => -1;
+    }
+
+    public struct CombineInstance
+    {
+        public Mesh mesh { get; set; }
+        public int subMeshIndex { get; set; }
+        public Matrix4x4 transform { get; set; }
+        public Vector4 lightmapScaleOffset { get; set; }
+    }
+
+    public sealed class Font : Object
+    {
+        public Font() { }
+        public Font(string name) { this.name = name; }
+        public Material material { get; set; }
+        public string[] fontNames { get; set; } = Array.Empty<string>();
+        public bool dynamic => true;
+        public int fontSize => 16;
+        public int lineHeight => 16;
+        public bool HasCharacter(char c) => true;
+        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname);
+        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new Font(fontnames != null && fontnames.Length > 0 ? fontnames[0] : "");
+        public static string[] GetOSInstalledFontNames() => Array.Empty<string>();
+        public static string[] GetPathsToOSFonts() => Array.Empty<string>();
+        public void RequestCharactersInTexture(string characters) { }
+        public void RequestCharactersInTexture(string characters, int size) { }
+        public void RequestCharactersInTexture(string characters, int size, FontStyle style) { }
+        public bool GetCharacterInfo(char ch, out CharacterInfo info) { info = default; return false; }
+        public bool GetCharacterInfo(char ch, out CharacterInfo info, int size) { info = default; return false; }
+        public bool GetCharacterInfo(char ch, out CharacterInfo info, int size, FontStyle style) { info = default; return false; }
+        public static event Action<Font> textureRebuilt;
+    }
+
+    public struct CharacterInfo
+    {
+        public int index;
+        public int advance { get; set; }
+        public int glyphWidth { get; set; }
+        public int glyphHeight { get; set; }
+    }
+
+    public enum AudioDataLoadState { Unloaded = 0, Loading = 1, Loaded = 2, Failed = 3 }
+    public enum AudioType { UNKNOWN = 0, ACC = 1, AIFF = 2, IT = 10, MOD = 12, MPEG = 13, OGGVORBIS = 14, S3M = 17, WAV = 20, XM = 21, XMA = 22, VAG = 23, AUDIOQUEUE = 24 }
+
+    public sealed class AudioClip : Object
+    {
+        float[] m_data = Array.Empty<float>();
+        public delegate void PCMReaderCallback(float[] data);
+        public delegate void PCMSetPositionCallback(int position);
+
+        public int samples { get; private set; }
+        public int channels { get; private set; } = 1;
+        public int frequency { get; private set; } = 44100;
+        public float length => frequency == 0 ? 0f : (float)samples / frequency;
+        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
+        public bool preloadAudioData => true;
+        public bool loadInBackground => false;
+
+        public bool GetData(float[] data, int offsetSamples)
+        {
+            if (data == null) return false;
+            int start = offsetSamples * channels;
+            for (int i = 0; i < data.Length; i++) data[i] = start + i < m_data.Length ? m_data[start + i] : 0f;
+            return true;
+        }
+        public bool SetData(float[] data, int offsetSamples)
+        {
+            if (data == null) return false;
+            int start = offsetSamples * channels;
+            for (int i = 0; i < data.Length && start + i < m_data.Length; i++) m_data[start + i] = data[i];
+            return true;
+        }
+        public bool LoadAudioData() => true;
+        public bool UnloadAudioData() => true;
+
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
+            => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, m_data = new float[Math.Max(0, lengthSamples * channels)] };
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback)
+            => Create(name, lengthSamples, channels, frequency, stream);
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback, PCMSetPositionCallback pcmsetpositioncallback)
+            => Create(name, lengthSamples, channels, frequency, stream);
+    }
+
+    public enum GradientMode { Blend = 0, Fixed = 1, PerceptualBlend = 2 }
+
+    [Serializable]
+    public struct GradientColorKey
+    {
+        public Color color;
+        public float time;
+        public GradientColorKey(Color col, float time) { color = col; this.time = time; }
+    }
+
+    [Serializable]
+    public struct GradientAlphaKey
+    {
+        public float alpha;
+        public float time;
+        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
+    }
+
+    [Serializable]
+    public class Gradient
+    {
+        GradientColorKey[] m_colorKeys = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
+        GradientAlphaKey[] m_alphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
+        public GradientMode mode { get; set; }
+        public GradientColorKey[] colorKeys { get => m_colorKeys; set => m_colorKeys = value ?? Array.Empty<GradientColorKey>(); }
+        public GradientAlphaKey[] alphaKeys { get => m_alphaKeys; set => m_alphaKeys = value ?? Array.Empty<GradientAlphaKey>(); }
+        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys; this.alphaKeys = alphaKeys; }
+        public Color Evaluate(float time)
+        {
+            Color c = Color.white;
+            if (m_colorKeys.Length > 0)
+            {
+                var ks = m_colorKeys.OrderBy(k => k.time).ToArray();
+                c = ks[0].color;
+                if (time >= ks[ks.Length - 1].time) c = ks[ks.Length - 1].color;
+                else for (int i = 0; i < ks.Length - 1; i++)
+                    if (time >= ks[i].time && time <= ks[i + 1].time)
+                    {
+                        float t = ks[i + 1].time == ks[i].time ? 0f : (time - ks[i].time) / (ks[i + 1].time - ks[i].time);
+                        c = mode == GradientMode.Fixed ? ks[i + 1].color : Color.Lerp(ks[i].color, ks[i + 1].color, t);
+                        break;
+                    }
+            }
+            float a = 1f;
+            if (m_alphaKeys.Length > 0)
+            {
+                var ks = m_alphaKeys.OrderBy(k => k.time).ToArray();
+                a = ks[0].alpha;
+                if (time >= ks[ks.Length - 1].time) a = ks[ks.Length - 1].alpha;
+                else for (int i = 0; i < ks.Length - 1; i++)
+                    if (time >= ks[i].time && time <= ks[i + 1].time)
+                    {
+                        float t = ks[i + 1].time == ks[i].time ? 0f : (time - ks[i].time) / (ks[i + 1].time - ks[i].time);
+                        a = mode == GradientMode.Fixed ? ks[i + 1].alpha : Mathf.Lerp(ks[i].alpha, ks[i + 1].alpha, t);
+                        break;
+                    }
+            }
+            c.a = a;
+            return c;
+        }
+    }
+
+    public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
+
+    [Serializable]
+    public struct Keyframe
+    {
+        public float time, value, inTangent, outTangent, inWeight, outWeight;
+        public Keyframe(float time, float value) { this.time = time; this.value = value; inTangent = outTangent = inWeight = outWeight = 0f; }
+        public Keyframe(float time, float value, float inTangent, float outTangent) : this(time, value) { this.inTangent = inTangent; this.outTangent = outTangent; }
+    }
+
+    [Serializable]
+    public class AnimationCurve
+    {
+        List<Keyframe> m_keys = new List<Keyframe>();
+        public AnimationCurve() { }
+        public AnimationCurve(params Keyframe[] keys) { if (keys != null) m_keys.AddRange(keys.OrderBy(k => k.time)); }
+        public Keyframe[] keys { get => m_keys.ToArray(); set { m_keys = (value ?? Array.Empty<Keyframe>()).OrderBy(k => k.time).ToList(); } }
+        public int length => m_keys.Count;
+        public Keyframe this[int index] => m_keys[index];
+        public WrapMode preWrapMode { get; set; }
+        public WrapMode postWrapMode { get; set; }
+        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
+        public int AddKey(Keyframe key)
+        {
+            if (m_keys.Any(k => k.time == key.time)) return -1;
+            m_keys.Add(key); m_keys = m_keys.OrderBy(k => k.time).ToList();
+            return m_keys.IndexOf(key);
+        }
+        public void RemoveKey(int index) => m_keys.RemoveAt(index);
+        public int MoveKey(int index, Keyframe key) { m_keys.RemoveAt(index); return AddKey(key); }
+        public void SmoothTangents(int index, float weight) { }
+        public float Evaluate(float time)
+        {
+            if (m_keys.Count == 0) return 0f;
+            if (time <= m_keys[0].time) return m_keys[0].value;
+            var last = m_keys[m_keys.Count - 1];
+            if (time >= last.time) return last.value;
+            for (int i = 0; i < m_keys.Count - 1; i++)
+            {
+                var a = m_keys[i]; var b = m_keys[i + 1];
+                if (time < a.time || time > b.time) continue;
+                float dt = b.time - a.time;
+                if (dt <= 0f) return b.value;
+                float t = (time - a.time) / dt;
+                float t2 = t * t, t3 = t2 * t;
+                float h00 = 2 * t3 - 3 * t2 + 1, h10 = t3 - 2 * t2 + t, h01 = -2 * t3 + 3 * t2, h11 = t3 - t2;
+                return h00 * a.value + h10 * dt * a.outTangent + h01 * b.value + h11 * dt * b.inTangent;
+            }
+            return last.value;
+        }
+        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
+        {
+            float tan = timeEnd == timeStart ? 0f : (valueEnd - valueStart) / (timeEnd - timeStart);
+            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, tan), new Keyframe(timeEnd, valueEnd, tan, 0f));
+        }
+        public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
+        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) => new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
+    }
+}

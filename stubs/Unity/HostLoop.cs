@@ -1,0 +1,34 @@
+// Glue the host program drives: not a Unity API. Stand-in for the engine's player loop
+// (frames, time, life cycle of MonoBehaviours, deferred destruction).
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public static class HostLoop
+    {
+        /// <summary>Set before anything: no graphics device (SystemInfo.graphicsDeviceType is Null, Application.isBatchMode true).</summary>
+        public static bool NoGraphics;
+        /// <summary>The game folder: Application.dataPath etc. derive from it.</summary>
+        public static string GameFolder = AppContext.BaseDirectory;
+        /// <summary>Set by Application.Quit.</summary>
+        public static bool QuitRequested;
+        public static int ExitCode;
+
+        /// <summary>Runs one frame: advances Time, then pending Start calls, FixedUpdate, Update,
+        /// coroutines and Invoke timers, LateUpdate, end-of-frame coroutines, then deferred Destroy.</summary>
+        public static void Frame(float deltaTime)
+        {
+            Time.Advance(deltaTime);
+            var list = MonoBehaviour.Snapshot();
+            foreach (var b in list) b.RunStartIfPending();
+            foreach (var b in list) if (b.Started && b.CanRun) b.CallMessage(MonoBehaviour.Msg.FixedUpdate);
+            foreach (var b in list) if (b.Started && b.CanRun) b.CallMessage(MonoBehaviour.Msg.Update);
+            foreach (var b in list) b.RunInvokes();
+            foreach (var b in list) b.StepCoroutines(false);
+            foreach (var b in list) if (b.Started && b.CanRun) b.CallMessage(MonoBehaviour.Msg.LateUpdate);
+            foreach (var b in list) b.StepCoroutines(true);
+            Object.RunDeferredDestroys();
+        }
+    }
+}
