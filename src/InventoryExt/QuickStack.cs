@@ -469,7 +469,7 @@ public static class QuickStack
     public static object State(Player p)
     {
         var inv = p.GetInventory();
-        int rows = PlayerPatches.UsableRows(p);
+        int rows = InventoryLayout.VisibleRows(p.GetInventory());
         var onBars = ValheimMMO.WowHud.ActionBar.ItemsOnBars(p);
         var quest = ValheimMMO.Quests.QuestManager.CollectItems(p);
         var dragged = InventoryGui.instance != null ? DragItem(InventoryGui.instance) : null;
