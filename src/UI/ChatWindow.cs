@@ -285,7 +285,7 @@ namespace ValheimMMO.UI
             {
                 HideTimer(chat) = 0f;
                 // Tab in the chat line: the next channel you can talk in.
-                if (ZInput.GetKeyDown(KeyCode.Tab)) { ChatClient.CycleInput(Input.GetKey(KeyCode.LeftShift) ? -1 : 1); ShowInputLabel(chat); }
+                if (ZInput.GetKeyDown(KeyCode.Tab, false)) { ChatClient.CycleInput(ZInput.GetKey(KeyCode.LeftShift, false) ? -1 : 1); ShowInputLabel(chat); }
                 if (UiKit.EscPressed()) _conversation = null;
             }
             ShowInputLabel(chat);
