@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
-using ValheimMMO.Combat;
 using UnityEngine;
 
 namespace ValheimMMO.Automation;
@@ -58,9 +57,9 @@ public static partial class TestCommands
                 // When none matches, found and locked are both false.
                 var character = Character.GetAllCharacters()
                     .Where(c => c != null
-                        && Vec.Flat(c.transform.position, at) < 4f
+                        && Utils.DistanceXZ(c.transform.position, at) < 4f
                         && Utils.GetPrefabName(c.gameObject) == prefab)
-                    .OrderBy(c => Vec.Flat(c.transform.position, at))
+                    .OrderBy(c => Utils.DistanceXZ(c.transform.position, at))
                     .FirstOrDefault();
                 result = new
                 {
@@ -104,7 +103,7 @@ public static partial class TestCommands
                 var victim = near
                     .Where(c => !c.IsPlayer() && !c.IsDead()
                         && Utils.GetPrefabName(c.gameObject) == prefab)
-                    .OrderBy(c => Vec.Flat(c.transform.position, p.transform.position))
+                    .OrderBy(c => Utils.DistanceXZ(c.transform.position, p.transform.position))
                     .FirstOrDefault()
                     ?? throw new InvalidOperationException(
                         "no living " + prefab + " within 40 m");
@@ -152,7 +151,7 @@ public static partial class TestCommands
                 // height.
                 int dropped = UnityEngine.Object.FindObjectsByType<ItemDrop>(
                     FindObjectsSortMode.None)
-                    .Count(d => Vec.Flat(d.transform.position,
+                    .Count(d => Utils.DistanceXZ(d.transform.position,
                         new Vector3(x, p.y, z)) < 30f);
                 result = new { lootCount, outcome, dropped };
                 return true;
@@ -169,7 +168,7 @@ public static partial class TestCommands
                 // Unlike closed_kill, this match has no player or death filter, so the nearest
                 // object with that prefab name is used even if it is dead.
                 var c = near.Where(x => Utils.GetPrefabName(x.gameObject) == prefab)
-                    .OrderBy(x => Vec.Flat(x.transform.position, p.transform.position))
+                    .OrderBy(x => Utils.DistanceXZ(x.transform.position, p.transform.position))
                     .FirstOrDefault()
                     ?? throw new InvalidOperationException("no " + prefab
                         + " within 40 m");
