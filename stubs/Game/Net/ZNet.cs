@@ -1,0 +1,485 @@
+// Stand-in for the game's ZNet (the network session: role, peers, world, time, saving and shutdown).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using UnityEngine;
+
+public class ZNet : MonoBehaviour
+{
+    public enum ConnectionStatus
+    {
+        None,
+        Connecting,
+        Connected,
+        ErrorVersion,
+        ErrorDisconnected,
+        ErrorConnectFailed,
+        ErrorPassword,
+        ErrorAlreadyConnected,
+        ErrorBanned,
+        ErrorFull,
+        ErrorPlatformExcluded,
+        ErrorCrossplayPrivilege,
+        ErrorKicked
+    }
+
+    public struct PlayerInfo
+    {
+        public string m_name;
+        public string m_host;
+        public ZDOID m_characterID;
+        public bool m_publicPosition;
+        public Vector3 m_position;
+    }
+
+    public const int c_worldVersion = 1;
+
+    public static ZNet instance;
+
+    // Set before the component is added (SetServer / HostSetup).
+    public static bool m_isServer = true;
+    public static bool m_isDedicated;
+    public static bool m_openServer;
+    public static bool m_publicServer;
+    public static string m_ServerName = "";
+    public static string m_serverPassword = "";
+    public static World m_world;
+    public static string m_serverHost = "";
+    public static int m_serverHostPort;
+    public static OnlineBackendType m_onlineBackend = OnlineBackendType.CustomSocket;
+    public static ConnectionStatus m_connectionStatus = ConnectionStatus.None;
+    private static long s_uid;
+
+    public ISocket m_hostSocket;
+    public List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    public List<PlayerInfo> m_players = new List<PlayerInfo>();
+    public SyncedList m_adminList;
+    public SyncedList m_bannedList;
+    public SyncedList m_permittedList;
+    public ZRoutedRpc m_routedRpc;
+    public ZDOMan m_zdoMan;
+    public Thread m_saveThread;
+    public double m_netTime = 2040.0;
+    public Vector3 m_referencePosition = Vector3.zero;
+    public bool m_publicReferencePosition;
+    public bool m_haveStoped;
+    public float m_saveStartTime;
+    public float SaveDoneTime;
+    public float m_playerListTimer;
+    public SimulationDistance m_syncedSimulationDistance = SimulationDistance.OriginalDistance;
+
+    /// <summary>Glue for the host program (not a game API): the role and world of this process, called before the component is added.</summary>
+    public static void HostSetup(bool isServer, bool isDedicated, string worldName)
+    {
+        m_isServer = isServer;
+        m_isDedicated = isServer && isDedicated;
+        m_world = isServer ? World.GetCreateWorld(string.IsNullOrEmpty(worldName) ? "Dedicated" : worldName, FileHelpers.FileSource.Local) : null;
+        m_connectionStatus = isServer ? ConnectionStatus.Connected : ConnectionStatus.None;
+    }
+
+    public static World World => m_world;
+
+    public static void SetServer(bool server, bool openServer, bool publicServer, string serverName, string password, World world)
+    {
+        m_isServer = server;
+        m_openServer = openServer;
+        m_publicServer = publicServer;
+        m_ServerName = serverName;
+        m_serverPassword = password;
+        m_world = world;
+    }
+
+    public static void SetServerHost(string host, int port, OnlineBackendType backend)
+    {
+        m_serverHost = host;
+        m_serverHostPort = port;
+        m_onlineBackend = backend;
+    }
+
+    public static void ResetServerHost()
+    {
+        m_serverHost = "";
+        m_serverHostPort = 0;
+    }
+
+    public static bool IsPasswordDialogShowing() => false;
+
+    public static ConnectionStatus GetConnectionStatus()
+    {
+        if (instance != null && instance.IsServer()) return ConnectionStatus.Connected;
+        return m_connectionStatus;
+    }
+
+    public static long GetUID()
+    {
+        if (s_uid == 0L) s_uid = Utils.GenerateUID();
+        return s_uid;
+    }
+
+    public void Awake()
+    {
+        instance = this;
+        string root = Application.persistentDataPath;
+        m_adminList = new SyncedList(new FileHelpers.FileLocation { m_fileSource = FileHelpers.FileSource.Local, m_path = Path.Combine(root, "adminlist.txt") }, "List admin players ID  ONE per line");
+        m_bannedList = new SyncedList(new FileHelpers.FileLocation { m_fileSource = FileHelpers.FileSource.Local, m_path = Path.Combine(root, "bannedlist.txt") }, "List banned players ID  ONE per line");
+        m_permittedList = new SyncedList(new FileHelpers.FileLocation { m_fileSource = FileHelpers.FileSource.Local, m_path = Path.Combine(root, "permittedlist.txt") }, "List permitted players ID ONE per line");
+        m_routedRpc = new ZRoutedRpc(m_isServer);
+        m_routedRpc.SetUID(GetUID());
+        m_zdoMan = new ZDOMan(ZDOMan.c_width);
+        if (m_isServer) LoadWorld();
+    }
+
+    public void Start()
+    {
+    }
+
+    public void OnDestroy()
+    {
+        if (instance != this) return;
+        m_zdoMan?.ShutDown();
+        if (ZRoutedRpc.instance == m_routedRpc) ZRoutedRpc.instance = null;
+        instance = null;
+    }
+
+    public void Update()
+    {
+        float dt = Time.deltaTime;
+        m_netTime += dt;
+        if (!m_isDedicated && Player.m_localPlayer != null) m_referencePosition = Player.m_localPlayer.transform.position;
+        foreach (ZNetPeer peer in m_peers.ToArray()) peer.m_rpc?.Update(dt);
+        m_zdoMan?.Update(dt);
+        m_playerListTimer += dt;
+        if (m_playerListTimer >= 1f)
+        {
+            m_playerListTimer = 0f;
+            if (IsServer()) UpdatePlayerList();
+        }
+    }
+
+    // ---- role and identity
+
+    public bool IsServer() => m_isServer;
+
+    public bool IsDedicated() => m_isDedicated;
+
+    public string GetWorldName() => m_world != null ? m_world.m_name : "";
+
+    public long GetWorldUID() => m_world != null ? m_world.m_uid : 0L;
+
+    public bool LocalPlayerIsAdminOrHost()
+    {
+        if (IsServer()) return true;
+        ZNetPeer server = GetServerPeer();
+        return server != null && ListContainsId(m_adminList, server.m_socket?.GetHostName());
+    }
+
+    public bool ListContainsId(SyncedList list, string id) => list != null && id != null && list.Contains(id);
+
+    public List<string> Banned => m_bannedList.GetList();
+
+    public void Ban(string user)
+    {
+        if (string.IsNullOrEmpty(user)) return;
+        m_bannedList.Add(user);
+        ZNetPeer peer = GetPeerByHostName(user) ?? GetPeerByPlayerName(user);
+        if (peer != null) InternalKick(peer);
+    }
+
+    public void Unban(string user) => m_bannedList.Remove(user);
+
+    // ---- time
+
+    public DateTime GetTime() => new DateTime((long)(m_netTime * 1000.0) * 10000L);
+
+    public double GetTimeSeconds() => m_netTime;
+
+    public void SetNetTime(double time) => m_netTime = time;
+
+    // ---- reference position and simulation distance
+
+    public Vector3 GetReferencePosition() => m_referencePosition;
+
+    public void SetReferencePosition(Vector3 pos) => m_referencePosition = pos;
+
+    public bool IsReferencePositionPublic() => m_publicReferencePosition;
+
+    public void SetPublicReferencePosition(bool pub) => m_publicReferencePosition = pub;
+
+    public SimulationDistance GetSyncedSimulationDistance() => m_syncedSimulationDistance;
+
+    // ---- peers
+
+    public List<ZNetPeer> GetPeers() => m_peers;
+
+    public ZNetPeer GetPeer(long uid)
+    {
+        foreach (ZNetPeer peer in m_peers) if (peer.m_uid == uid) return peer;
+        return null;
+    }
+
+    public ZNetPeer GetPeer(ZRpc rpc)
+    {
+        foreach (ZNetPeer peer in m_peers) if (peer.m_rpc == rpc) return peer;
+        return null;
+    }
+
+    public ZNetPeer GetPeerByPlayerName(string name)
+    {
+        foreach (ZNetPeer peer in m_peers) if (peer.IsReady() && peer.m_playerName == name) return peer;
+        return null;
+    }
+
+    public ZNetPeer GetPeerByHostName(string endpoint)
+    {
+        foreach (ZNetPeer peer in m_peers) if (peer.IsReady() && peer.m_socket != null && peer.m_socket.GetHostName() == endpoint) return peer;
+        return null;
+    }
+
+    public ZNetPeer GetServerPeer()
+    {
+        if (IsServer()) return null;
+        foreach (ZNetPeer peer in m_peers) if (peer.m_server) return peer;
+        return null;
+    }
+
+    public int GetPeerConnections()
+    {
+        int n = 0;
+        foreach (ZNetPeer peer in m_peers) if (peer.m_socket != null && peer.m_socket.IsConnected()) n++;
+        return n;
+    }
+
+    public int GetNrOfPlayers() => GetPlayerList().Count;
+
+    public List<PlayerInfo> GetPlayerList()
+    {
+        if (IsServer()) UpdatePlayerList();
+        return m_players;
+    }
+
+    private void UpdatePlayerList()
+    {
+        m_players.Clear();
+        if (!m_isDedicated && Player.m_localPlayer != null)
+        {
+            m_players.Add(new PlayerInfo
+            {
+                m_name = Player.m_localPlayer.GetPlayerName(),
+                m_host = "",
+                m_characterID = Player.m_localPlayer.GetZDOID(),
+                m_publicPosition = m_publicReferencePosition,
+                m_position = m_referencePosition
+            });
+        }
+        foreach (ZNetPeer peer in m_peers)
+        {
+            if (!peer.IsReady()) continue;
+            m_players.Add(new PlayerInfo
+            {
+                m_name = peer.m_playerName,
+                m_host = peer.m_socket?.GetHostName() ?? "",
+                m_characterID = peer.m_characterID,
+                m_publicPosition = peer.m_publicRefPos,
+                m_position = peer.m_refPos
+            });
+        }
+    }
+
+    public List<ZDO> GetAllCharacterZDOS()
+    {
+        var result = new List<ZDO>();
+        ZDO own = Player.m_localPlayer != null ? ZDOMan.instance?.GetZDO(Player.m_localPlayer.GetZDOID()) : null;
+        if (own != null) result.Add(own);
+        foreach (ZNetPeer peer in m_peers)
+        {
+            if (!peer.IsReady() || peer.m_characterID.IsNone()) continue;
+            ZDO zdo = ZDOMan.instance?.GetZDO(peer.m_characterID);
+            if (zdo != null) result.Add(zdo);
+        }
+        return result;
+    }
+
+    public void GetNetStats(out float localQuality, out float remoteQuality, out int ping, out float outByteSec, out float inByteSec)
+    {
+        localQuality = 0f;
+        remoteQuality = 0f;
+        ping = 0;
+        outByteSec = 0f;
+        inByteSec = 0f;
+        ZNetPeer server = GetServerPeer();
+        server?.m_socket?.GetConnectionQuality(out localQuality, out remoteQuality, out ping, out outByteSec, out inByteSec);
+    }
+
+    public bool HasBadConnection()
+    {
+        ZNetPeer server = GetServerPeer();
+        return server != null && (server.m_socket == null || !server.m_socket.IsConnected());
+    }
+
+    /// <summary>A new connection: its RPCs are registered; it is a peer once its PeerInfo arrives.</summary>
+    public void OnNewConnection(ZNetPeer peer)
+    {
+        m_peers.Add(peer);
+        peer.m_rpc.Register<ZPackage>("PeerInfo", RPC_PeerInfo);
+        peer.m_rpc.Register<ZPackage>("AdminList", RPC_AdminList);
+        peer.m_rpc.Register<ZPackage>("PlayerList", RPC_PlayerList);
+        peer.m_rpc.Register<ZPackage>("HistoricalPlayerList", RPC_HistoricalPlayerList);
+    }
+
+    /// <summary>The peer's introduction: uid, player name, reference position.</summary>
+    public void RPC_PeerInfo(ZRpc rpc, ZPackage pkg)
+    {
+        ZNetPeer peer = GetPeer(rpc);
+        if (peer == null) return;
+        long uid = pkg.ReadLong();
+        string playerName = pkg.ReadString();
+        Vector3 refPos = pkg.ReadVector3();
+        if (IsServer())
+        {
+            string host = peer.m_socket?.GetHostName() ?? "";
+            if (ListContainsId(m_bannedList, host)) { rpc.Invoke("Error", (int)ConnectionStatus.ErrorBanned); InternalKick(peer); return; }
+        }
+        peer.m_uid = uid;
+        peer.m_playerName = playerName;
+        peer.m_refPos = refPos;
+        m_routedRpc.AddPeer(peer);
+        m_zdoMan.AddPeer(peer);
+        if (!IsServer()) m_connectionStatus = ConnectionStatus.Connected;
+    }
+
+    public void RPC_AdminList(ZRpc rpc, ZPackage pkg)
+    {
+        if (IsServer()) return;
+        m_adminList.m_list.Clear();
+        int n = pkg.ReadInt();
+        for (int i = 0; i < n; i++) m_adminList.m_list.Add(pkg.ReadString());
+    }
+
+    public void RPC_PlayerList(ZRpc rpc, ZPackage pkg)
+    {
+        if (IsServer()) return;
+        m_players.Clear();
+        int n = pkg.ReadInt();
+        for (int i = 0; i < n; i++)
+        {
+            m_players.Add(new PlayerInfo
+            {
+                m_name = pkg.ReadString(),
+                m_host = pkg.ReadString(),
+                m_characterID = pkg.ReadZDOID(),
+                m_publicPosition = pkg.ReadBool(),
+                m_position = pkg.ReadVector3()
+            });
+        }
+    }
+
+    public void RPC_HistoricalPlayerList(ZRpc rpc, ZPackage pkg)
+    {
+    }
+
+    public void InternalKick(ZNetPeer peer)
+    {
+        if (peer == null || !IsServer()) return;
+        peer.m_rpc?.Invoke("Disconnect");
+        Disconnect(peer);
+    }
+
+    public void Disconnect(ZNetPeer peer)
+    {
+        if (!m_peers.Remove(peer)) return;
+        m_routedRpc.RemovePeer(peer);
+        m_zdoMan.RemovePeer(peer);
+        peer.Dispose();
+    }
+
+    // ---- saving
+
+    public bool IsSaving() => m_saveThread != null && m_saveThread.IsAlive;
+
+    public void Save(bool sync, bool saveOtherPlayerProfiles, bool waitForNextFrame)
+    {
+        if (!IsServer() || m_world == null) return;
+        SaveWorld(sync);
+    }
+
+    /// <summary>Takes the save copies now and writes them on a thread (or here when sync).</summary>
+    public void SaveWorld(bool sync)
+    {
+        if (m_world == null) return;
+        if (m_saveThread != null && m_saveThread.IsAlive) m_saveThread.Join();
+        m_saveStartTime = Time.realtimeSinceStartup;
+        m_zdoMan.PrepareSave();
+        if (sync)
+        {
+            SaveWorldThread();
+            return;
+        }
+        m_saveThread = new Thread(SaveWorldThread) { IsBackground = false, Name = "SaveWorld" };
+        m_saveThread.Start();
+    }
+
+    public void SaveWorldThread()
+    {
+        try
+        {
+            string path = m_world.GetDBPath();
+            string temp = path + ".new";
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using (var stream = File.Create(temp))
+            using (var writer = new BinaryWriter(stream))
+            {
+                writer.Write(c_worldVersion);
+                writer.Write(m_netTime);
+                m_zdoMan.SaveAsync(writer);
+            }
+            if (File.Exists(path)) File.Copy(path, path + ".old", true);
+            File.Copy(temp, path, true);
+            File.Delete(temp);
+            m_world.SaveWorldMetaData(DateTime.Now);
+            m_zdoMan.EndSave(true);
+        }
+        catch (Exception e)
+        {
+            ZLog.LogError("World save failed: " + e);
+            m_zdoMan.EndSave(false);
+        }
+        SaveDoneTime = Time.realtimeSinceStartup;
+    }
+
+    public void LoadWorld()
+    {
+        if (m_world == null) return;
+        string path = m_world.GetDBPath();
+        if (!File.Exists(path)) return;
+        try
+        {
+            using (var stream = File.OpenRead(path))
+            using (var reader = new BinaryReader(stream))
+            {
+                int version = reader.ReadInt32();
+                m_netTime = reader.ReadDouble();
+                m_zdoMan.Load(reader, version);
+            }
+            ZLog.Log("Loaded world " + m_world.m_name + ": " + m_zdoMan.NrOfObjects() + " objects");
+        }
+        catch (Exception e)
+        {
+            ZLog.LogError("Failed to load world " + path + ": " + e.Message);
+        }
+    }
+
+    /// <summary>Stops the session; a server saves its world first (and waits for it).</summary>
+    public void Shutdown(bool save = true)
+    {
+        if (m_haveStoped) return;
+        m_haveStoped = true;
+        if (save && IsServer() && m_world != null)
+        {
+            SaveWorld(true);
+        }
+        if (m_saveThread != null && m_saveThread.IsAlive) m_saveThread.Join();
+        foreach (ZNetPeer peer in m_peers.ToArray()) InternalKick(peer);
+        m_peers.Clear();
+    }
+}
