@@ -87,7 +87,7 @@ namespace ValheimMMO.Automation
                         distance = Mathf.Round(Vector3.Distance(c.transform.position, me.transform.position) * 10f) / 10f,
                         female = c.InFemaleState(),
                         boss = c.IsBoss(),
-                        leader = c.m_nview.GetZDO()?.GetBool(ValheimMMO.Combat.Forces.Leader.Key, false) ?? false,
+                        leader = ValheimMMO.Humans.HumanRoster.IsLeader(c.m_nview.GetPrefabName()),
                         visual = HumanIdentity.VisualVariant.State(c),
                         old,
                         standing = OldStanding(old),

@@ -92,3 +92,216 @@ namespace ValheimMMO.Automation
         public static bool IsPrisoner(ZDO z) => z != null && z.GetString(Quests.QuestCompanion.KeyBound, "").Length > 0;
     }
 }
+
+namespace ValheimMMO.Automation
+{
+    /// <summary>The humans' band and look, as their prefab and ZDO carry them.</summary>
+    public static class HumanIdentity
+    {
+        /// <summary>The band (faction) a human belongs to, or null for anything else.</summary>
+        public static string FactionId(GameObject go)
+        {
+            if (go == null) return null;
+            return Humans.HumanRoster.TryParse(Utils.GetPrefabName(go), out Humans.HumanRoster.Band band, out _) ? band.Id : null;
+        }
+
+        /// <summary>The variant a human was dressed from: its seed and, when fixed, its sex.</summary>
+        public static class VisualVariant
+        {
+            public static object State(Character c)
+            {
+                ZNetView nv = c != null ? c.GetComponent<ZNetView>() : null;
+                ZDO z = nv != null && nv.IsValid() ? nv.GetZDO() : null;
+                if (z == null) return null;
+                int female = z.GetInt(Humans.HumanEnemy.KeyFemale, -1);
+                return new { seed = z.GetInt(Humans.HumanEnemy.KeySeed, 0), female = female < 0 ? (bool?)null : female > 0 };
+            }
+        }
+    }
+
+    /// <summary>The bosses the progression keys know (a boss key guards their defeat).</summary>
+    public static class Bosses
+    {
+        public static HashSet<string> BossRegistry
+        {
+            get
+            {
+                var set = new HashSet<string>();
+                foreach (string boss in World.Zones.BossLevels.Keys)
+                {
+                    string key = Progression.ProgressionKeys.KeyOfName(boss);
+                    if (!string.IsNullOrEmpty(key) && Progression.ProgressionKeys.IsBossKey(key)) set.Add(boss);
+                }
+                return set;
+            }
+        }
+    }
+
+    /// <summary>Armor set bonus tuning the tests check against: a bonus under this share of a top item's stat budget is cheap.</summary>
+    public static class SetBonuses
+    {
+        public const float ValueFraction = 0.25f;
+    }
+
+    /// <summary>A hub reply as the tests store it: a status number, the currency and a note.</summary>
+    public class Reply
+    {
+        public enum Code { Ok = 200, BadGateway = 502, GatewayTimeout = 504 }
+
+        public class Content
+        {
+            public string Note = "";
+        }
+
+        public Code Status = Code.Ok;
+        public string Currency = "";
+        public Content Body = new Content();
+
+        /// <summary>A hub call that failed: 504 when it timed out, 502 otherwise, the reason as the note.</summary>
+        public static Reply FromHubFailure(string reason, bool timedOut)
+            => new Reply { Status = timedOut ? Code.GatewayTimeout : Code.BadGateway, Body = new Content { Note = reason ?? "" } };
+    }
+
+    /// <summary>How the camp bounty board words an entry.</summary>
+    public static class BountyBoard
+    {
+        public class Target
+        {
+            public string name;
+        }
+
+        public static string Verb(string kind)
+        {
+            switch (kind)
+            {
+                case "kill": return "Slay";
+                case "collect": return "Bring";
+                case "interact": return "Deal with";
+                case "dungeon": return "Clear";
+                default: return "Do";
+            }
+        }
+
+        /// <summary>"Slay 3-5 Greydwarf (level 12)": the verb, the count range, the target's name and the level.</summary>
+        public static string Line(Quests.BountyEntry e)
+        {
+            if (e == null) return "";
+            string count = e.max > e.min ? e.min + "-" + e.max : e.min.ToString();
+            string name = !string.IsNullOrEmpty(e.title) ? e.title : e.label ?? e.target;
+            return count + " " + name + (e.level > 0 ? " (level " + e.level + ")" : "");
+        }
+
+        /// <summary>The entry's target as the game names it (a creature, an item or a dungeon), or null when the game doesn't know it.</summary>
+        public static Target Known(string kind, Quests.BountyEntry e)
+        {
+            if (e == null || string.IsNullOrEmpty(e.target)) return null;
+            if (kind == "dungeon")
+            {
+                var d = Dungeons.DungeonData.Get(e.target);
+                return d != null ? new Target { name = d.name } : null;
+            }
+            GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(e.target) : null;
+            if (prefab == null && ObjectDB.instance != null) prefab = ObjectDB.instance.GetItemPrefab(e.target);
+            if (prefab == null) return null;
+            string token = prefab.GetComponent<Character>()?.m_name ?? prefab.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_name ?? prefab.name;
+            return new Target { name = Localization.instance != null ? Localization.instance.Localize(token) : token };
+        }
+    }
+}
+
+namespace ValheimMMO.Automation
+{
+    /// <summary>Why the recipe probes resolved an item as they did, newest last (500 lines).</summary>
+    public static class ResolverLog
+    {
+        public static readonly List<string> Lines = new List<string>();
+
+        public static int Count => Lines.Count;
+
+        public static IEnumerable<string> Skip(int n) => Lines.Skip(Math.Max(0, n));
+
+        public static void Add(string line)
+        {
+            Lines.Add(line);
+            if (Lines.Count > 500) Lines.RemoveAt(0);
+        }
+    }
+
+    /// <summary>The crafting probes' switch: they run quietly, without telling the player a recipe is refused.</summary>
+    public static class Recipe_Patch
+    {
+        public static bool Halt() => true;
+    }
+
+    /// <summary>What a craft of an item prefab would make, through its recipe.</summary>
+    public static class DoCraft
+    {
+        /// <summary>The crafted item's name (null when the game has no such item); the recipe it goes by is noted in ResolverLog.</summary>
+        public static string resolveItem(string prefab, Player player, int quality, int variant)
+        {
+            GameObject go = ObjectDB.instance != null && !string.IsNullOrEmpty(prefab) ? ObjectDB.instance.GetItemPrefab(prefab) : null;
+            ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null;
+            if (drop == null)
+            {
+                ResolverLog.Add(prefab + ": no such item");
+                return null;
+            }
+            Recipe recipe = ObjectDB.instance.GetRecipe(drop.m_itemData);
+            if (recipe == null) ResolverLog.Add(prefab + ": no recipe");
+            else
+                ResolverLog.Add(prefab + ": recipe " + recipe.name + " at "
+                    + (recipe.m_craftingStation != null ? recipe.m_craftingStation.m_name : "hand") + " " + recipe.m_minStationLevel
+                    + (quality > 1 ? ", quality " + quality : "") + (variant > 0 ? ", variant " + variant : ""));
+            return drop.m_itemData.m_shared.m_name;
+        }
+    }
+
+    /// <summary>The guild halls' side of crafting: a guild recipe needs the crafter's own hall and its upgrades.</summary>
+    public static class ProfessionGuilds
+    {
+        public static bool Craftable(string prefab, Player player, bool quiet)
+        {
+            var def = Guilds.GuildHalls.Defs.Items.FirstOrDefault(d => d.Prefab == prefab);
+            if (def == null) return true;
+            if (player == null) return false;
+            bool ok = Guilds.GuildHalls.GuildRecipeAllowed(player, player.transform.position, def.Requires, out string why);
+            if (!ok && !quiet) player.Message(MessageHud.MessageType.Center, why);
+            return ok;
+        }
+    }
+
+    /// <summary>Which profession owns an item and at what skill, and what its recipe asks.</summary>
+    public static class ItemMap
+    {
+        /// <summary>The professions an item prefab is gated on (a gate, or the gear recipe's profession), with the skill.</summary>
+        public static Dictionary<string, float> ItemProfession(string prefab)
+        {
+            var map = new Dictionary<string, float>();
+            string gate = Professions.Crafting.GateOf(prefab, out int gateSkill);
+            if (gate != null) map[gate] = gateSkill;
+            string gear = Professions.Crafting.ProfessionOfGear(prefab, out int gearSkill);
+            if (gear != null && !map.ContainsKey(gear)) map[gear] = gearSkill;
+            return map;
+        }
+
+        private static Recipe RecipeOf(string prefab, ObjectDB db)
+        {
+            GameObject go = db != null && !string.IsNullOrEmpty(prefab) ? db.GetItemPrefab(prefab) : null;
+            ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null;
+            return drop != null ? db.GetRecipe(drop.m_itemData) : null;
+        }
+
+        /// <summary>The crafting station level the item's recipe needs (0: no recipe).</summary>
+        public static int RecipeLevel(string prefab, ObjectDB db) => RecipeOf(prefab, db)?.m_minStationLevel ?? 0;
+
+        /// <summary>The profession skill the item's recipe costs, as the crafting gate reads it.</summary>
+        public static Dictionary<string, float> SkillRequirements(string prefab, ObjectDB db)
+        {
+            var map = new Dictionary<string, float>();
+            Recipe recipe = RecipeOf(prefab, db);
+            string prof = recipe != null ? Professions.Crafting.RecipeProfession(recipe, out float skill) : null;
+            if (prof != null) map[prof] = skill;
+            return map;
+        }
+    }
+}
