@@ -305,3 +305,83 @@ namespace ValheimMMO.Automation
         }
     }
 }
+
+namespace ValheimMMO.Automation
+{
+    /// <summary>The armor starter kit as the tests pick it: the first fitting piece, made like a starter piece.</summary>
+    public static class StarterKit
+    {
+        /// <summary>The piece the kit takes from the fitting candidates: the first, or null when none fits.</summary>
+        public static T Piece<T>(IEnumerable<T> candidates) where T : class => candidates?.FirstOrDefault();
+
+        /// <summary>A starter piece: bound on pickup, Common, at the piece's tier or the given one, whichever is lower.</summary>
+        public static ItemDrop.ItemData MakeFor(Loot.ArmorPieces.Def d, int tier)
+        {
+            ItemDrop.ItemData item = d != null ? Loot.ItemCodec.NewItem(d.Prefab, 1, 1) : null;
+            if (item == null) return null;
+            Loot.Binding.Set(item, Loot.BindType.Pickup);
+            Loot.LootRoller.ApplyRarity(item, Loot.Rarity.Common, Math.Min(d.Tier, tier), Loot.ItemRole.Any, null, true, true);
+            return item;
+        }
+
+        /// <summary>The jewelry kind worn in an armor piece's slot, when jewelry can go there.</summary>
+        public static Loot.JewelryKind? Jewelry(Loot.PieceSlot slot)
+            => Enum.TryParse(slot.ToString(), out Loot.JewelryKind kind) && kind != Loot.JewelryKind.None ? kind : (Loot.JewelryKind?)null;
+    }
+}
+
+namespace ValheimMMO.Automation
+{
+    /// <summary>Whether a built dungeon's door stands open: on the server from the copy's gates, on a client from its run track.</summary>
+    public static class DungeonDoors
+    {
+        public static bool Open(Dungeons.DungeonBuilt.Copy built, string door)
+            => built != null && built.Layout != null && !Raids.RaidGeometry.GateIsClosed(built.Layout.id, built.Index, door);
+
+        public static bool Open(Dungeons.DungeonSystemsClient.Track track, string door)
+            => track != null && door != null && track.DoorsOpen.Contains(door);
+    }
+
+    /// <summary>Prefab names of the object hashes a quest object records.</summary>
+    public static class DropController
+    {
+        public static string[] NamesOf(IEnumerable<int> hashes)
+        {
+            if (hashes == null) return new string[0];
+            return hashes.Select(h =>
+            {
+                GameObject go = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(h) : null;
+                return go != null ? go.name : h.ToString();
+            }).ToArray();
+        }
+    }
+
+    /// <summary>
+    /// A marker beside a camp NPC ("ValheimMMO_&lt;npc id&gt;") that looks at its surroundings once
+    /// placed: the nearest crafting station within reach (its work seat) and the names of every
+    /// station in reach (what the NPC has to work with).
+    /// </summary>
+    public class NpcEnvDebug : MonoBehaviour
+    {
+        public const float Reach = 8f;
+
+        public CraftingStation station;
+        public string[] Available = new string[0];
+
+        private void Start()
+        {
+            Look();
+        }
+
+        public void Look()
+        {
+            Vector3 at = transform.position;
+            var near = FindObjectsOfType<CraftingStation>()
+                .Where(s => s != null && Vector3.Distance(s.transform.position, at) <= Reach)
+                .OrderBy(s => Vector3.Distance(s.transform.position, at))
+                .ToList();
+            station = near.FirstOrDefault();
+            Available = near.Select(s => s.m_name).Distinct().ToArray();
+        }
+    }
+}
