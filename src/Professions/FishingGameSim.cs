@@ -46,9 +46,9 @@ namespace ValheimMMO.Professions
         }
 
         public const float StartMeter = 0.3f;
-        private const float Lift = 2.6f;
-        private const float Gravity = 2.2f;
-        private const float MaxBarSpeed = 1.4f;
+        private const float Lift = 2.0f;
+        private const float Gravity = 1.8f;
+        private const float MaxBarSpeed = 1.0f;
 
         /// <summary>A game in progress (or ended).</summary>
         public class State
@@ -132,14 +132,14 @@ namespace ValheimMMO.Professions
             {
                 Seed = seed,
                 Difficulty = d,
-                FishSpeed = 0.3f + 0.9f * d,
-                DartChance = 0.2f + 1.6f * d,
-                DartSize = 0.15f + 0.3f * d,
-                Drift = 0.3f + 1.2f * d,
+                FishSpeed = 0.2f + 0.5f * d,
+                DartChance = 0.1f + 0.8f * d,
+                DartSize = 0.1f + 0.25f * d,
+                Drift = 0.2f + 0.6f * d,
                 Retarget = 1.6f - 1.0f * d,
-                BarSize = Mathf.Clamp(0.24f + 0.10f * u + (profession ? 0.03f : 0f) - 0.10f * d, 0.1f, 0.45f),
+                BarSize = Mathf.Clamp(0.26f + 0.10f * u + (profession ? 0.03f : 0f) - 0.08f * d, 0.12f, 0.45f),
                 FillSeconds = (3f + 4f * d) * (lunker ? 1.5f : 1f),
-                DrainSeconds = 3f + 2f * u + (profession ? 0.5f : 0f),
+                DrainSeconds = 5f + 3f * u + (profession ? 1f : 0f),
                 MaxTicks = Mathf.RoundToInt((lunker ? 90f : 60f) / TickSeconds),
                 Lunker = lunker,
             };
