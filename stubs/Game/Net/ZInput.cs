@@ -1,0 +1,154 @@
+// Stand-in for the game's ZInput (named buttons and keys over the input system). No key or button is ever down here.
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.InputSystem;
+
+public enum InputLayout
+{
+    Default,
+    Alternative1,
+    Alternative2
+}
+
+public enum GamepadGlyphs
+{
+    Auto,
+    Xbox,
+    PlayStation
+}
+
+public class ZInput
+{
+    public enum InputSource
+    {
+        MouseKeyboard,
+        Gamepad
+    }
+
+    public class ButtonDef
+    {
+        public string Name;
+        public InputAction ButtonAction;
+        public InputSource Source;
+        public bool Rebindable = true;
+        public bool m_altKey;
+        public bool m_showHints = true;
+        public float m_repeatDelay;
+        public float m_repeatInterval;
+        public bool Pressed;
+        public bool Held;
+        public bool Released;
+        public float m_lastPressedTimer;
+
+        public ButtonDef(string name, InputAction action, InputSource source)
+        {
+            Name = name;
+            ButtonAction = action;
+            Source = source;
+        }
+
+        public string GetActionPath(bool effective = true)
+        {
+            if (ButtonAction == null || ButtonAction.bindings.Count == 0) return "";
+            return effective ? ButtonAction.bindings[0].effectivePath : ButtonAction.bindings[0].path;
+        }
+    }
+
+    public static ZInput instance;
+    public static InputSource m_inputSource = InputSource.MouseKeyboard;
+    public static InputLayout InputLayout = InputLayout.Default;
+    public static GamepadGlyphs CurrentGlyph = GamepadGlyphs.Auto;
+    public static bool ToggleRun;
+    public static bool SwapTriggers;
+    public static bool m_gamepadEnabled;
+
+    public Dictionary<string, ButtonDef> m_buttons = new Dictionary<string, ButtonDef>();
+    public float m_inputTimerGamepad;
+
+    public static void Initialize()
+    {
+        if (instance != null) return;
+        instance = new ZInput();
+        instance.Awake();
+    }
+
+    public void Awake()
+    {
+        instance = this;
+        Load();
+    }
+
+    public void Load()
+    {
+    }
+
+    public void Save()
+    {
+    }
+
+    public ButtonDef AddButton(string name, string path, bool altKey = false, bool showHints = true, bool rebindable = true, float repeatDelay = 0f, float repeatInterval = 0f)
+    {
+        var action = new InputAction(name, InputActionType.Button, path);
+        var def = new ButtonDef(name, action, path.StartsWith("<Gamepad>") ? InputSource.Gamepad : InputSource.MouseKeyboard)
+        {
+            Rebindable = rebindable,
+            m_altKey = altKey,
+            m_showHints = showHints,
+            m_repeatDelay = repeatDelay,
+            m_repeatInterval = repeatInterval
+        };
+        m_buttons[name] = def;
+        return def;
+    }
+
+    public void UpdateGamepadInputLayout()
+    {
+    }
+
+    public void ChangeInputLayout(InputLayout inputLayout)
+    {
+        InputLayout = inputLayout;
+        UpdateGamepadInputLayout();
+    }
+
+    public ButtonDef GetButtonDef(string name) => m_buttons.TryGetValue(name, out ButtonDef def) ? def : null;
+
+    public string GetBoundKeyString(string name, bool emptyStringOnMissing = false)
+    {
+        ButtonDef def = GetButtonDef(name);
+        if (def == null) return emptyStringOnMissing ? "" : name;
+        return def.GetActionPath();
+    }
+
+    public float GetLastInputTimerGamepad() => m_inputTimerGamepad;
+
+    public static string KeyCodeToPath(KeyCode keyCode, bool isGamepad = false)
+        => (isGamepad ? "<Gamepad>/" : "<Keyboard>/") + keyCode.ToString().ToLowerInvariant();
+
+    // ---- state (nothing is ever pressed)
+
+    public static bool GetButton(string name) => false;
+    public static bool GetButtonDown(string name) => false;
+    public static bool GetButtonUp(string name) => false;
+    public static float GetButtonLastPressedTimer(string name) => float.MaxValue;
+    public static void ResetButtonStatus(string name) { }
+
+    public static bool GetKey(KeyCode key, bool logWarning = true) => false;
+    public static bool GetKeyDown(KeyCode key, bool logWarning = true) => false;
+    public static bool GetKeyUp(KeyCode key, bool logWarning = true) => false;
+
+    public static bool GetMouseButton(int button) => false;
+    public static bool GetMouseButtonDown(int button) => false;
+    public static bool GetMouseButtonUp(int button) => false;
+
+    public static Vector3 pointerPosition => Vector3.zero;
+    public static Vector2 GetMouseDelta() => Vector2.zero;
+    public static float GetMouseScrollWheel() => 0f;
+    public static float GetJoyLeftStickY(bool smooth = true) => 0f;
+
+    public static bool IsGamepadEnabled() => m_gamepadEnabled;
+    public static bool IsGamepadActive() => m_inputSource == InputSource.Gamepad;
+    public static bool IsExclusiveGamepadActive() => IsGamepadActive();
+    public static bool IsMouseActive() => m_inputSource == InputSource.MouseKeyboard;
+    public static bool IsTouchActive() => false;
+}
