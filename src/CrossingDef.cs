@@ -1,4 +1,4 @@
-using ValheimMMO.Data; namespace ValheimMMO.World
+namespace ValheimMMO.World
 {
     // One configured ferry crossing.
     public class CrossingDef

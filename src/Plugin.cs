@@ -208,7 +208,7 @@ namespace ValheimMMO
             World.AreaAttackWalls.Bind(Config);
             Building.SeatClipGuard.Bind(Config);
             Building.CombatBuildGuard.Bind(Config);
-            Progression.ClosedZoneCreatures.Bind(Config);
+            World.ClosedZoneCreatures.Bind(Config);
             Classes.Spellbook.Bind(Config);
             Progression.Saga.Bind(Config);
             Progression.Achievements.Bind(Config);

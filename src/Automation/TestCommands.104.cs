@@ -231,7 +231,7 @@ namespace ValheimMMO.Automation
         {
             public HashSet<string> skip;
             public Player p;
-            internal bool IsKnown(AbilityDef a)
+            internal bool IsKnown(Classes.AbilityDef a)
             {
                 return !skip.Contains(a.Name) && Spellbook.Rank(p, a) > 0;
             }
@@ -243,12 +243,12 @@ namespace ValheimMMO.Automation
             public float t;
             public Character c;
             public int wandShots;
-            public AbilityDef pendingCast;
+            public Classes.AbilityDef pendingCast;
             public Dictionary<string, int> uses;
             public float attackUntil;
             public bool useAbilities;
             public float nextAbility;
-            public List<AbilityDef> rotation;
+            public List<Classes.AbilityDef> rotation;
             public ClassDef cls;
             public float unaffordableSeconds;
             public float step;
@@ -332,7 +332,7 @@ namespace ValheimMMO.Automation
                 // landed. Otherwise it is dropped uncounted. Either way the slot is cleared.
                 if (pendingCast != null)
                 {
-                    if (AbilityRunner.LastCast?.Ability == pendingCast && AbilityRunner.LastEnd == Spells.CastEnd.Landed)
+                    if (AbilityRunner.LastCast?.Ability == pendingCast && AbilityRunner.LastEnd == AbilityRunner.CastEnd.Completed)
                     {
                         int n;
                         uses[pendingCast.Name] = uses.TryGetValue(pendingCast.Name, out n) ? n + 1 : 1;
@@ -347,7 +347,7 @@ namespace ValheimMMO.Automation
                     bool starved = false;
                     // Rotation order is priority order. The first ability that passes every gate
                     // is used, and the return after a use means at most one ability per step.
-                    foreach (AbilityDef a in rotation)
+                    foreach (Classes.AbilityDef a in rotation)
                     {
                         if (AbilityRunner.Charges(a) <= 0)
                         {

@@ -9,11 +9,5 @@ namespace ValheimMMO.Automation
         /// The bool carries the outcome, and any output goes through result.
         /// </summary>
         private delegate bool Handler(string cmd, JObject args, out object result);
-
-        private struct FlyKey
-        {
-            public Vector3 Pos;
-            public float Yaw, Pitch, Fov;
-        }
     }
 }

@@ -9,7 +9,7 @@ using UnityEngine;
 using ValheimMMO.Humans;
 using ValheimMMO.World;
 using ValheimMMO.World.Builds;
-using ValheimMMO.World.Camps;
+using static ValheimMMO.World.Camps;
 
 namespace ValheimMMO.Automation
 {

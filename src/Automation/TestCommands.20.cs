@@ -6,12 +6,9 @@ using Newtonsoft.Json.Linq;
 using UnityEngine;
 using ValheimMMO.Core;
 using ValheimMMO.Currency;
-using ValheimMMO.DungeonLoot;
 using ValheimMMO.InventoryExt;
 using ValheimMMO.Progression;
 using ValheimMMO.Server;
-using ValheimMMO.Wisdom;
-using ValheimMMO.WorldHealth;
 
 namespace ValheimMMO.Automation
 {

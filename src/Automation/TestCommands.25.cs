@@ -11,7 +11,6 @@ using ValheimMMO.Currency;
 using ValheimMMO.Loot;
 using ValheimMMO.Professions;
 using ValheimMMO.Quests;
-using ValheimMMO.Vendors;
 using ValheimMMO.World;
 using static ValheimMMO.Automation.BalanceArena;
 

@@ -170,7 +170,7 @@ namespace ValheimMMO.Automation
                         // Each clone copies the final boss's prefab, level bonus and damage, but
                         // has half its health, keeps only its "announce" mechanics and drops one
                         // item.
-                        var bossClone = new BossDef
+                        var bossClone = new Dungeons.BossDef
                         {
                             id = "test_boss_" + (n + 1),
                             name = "Test Warden " + (n + 1),
@@ -184,7 +184,7 @@ namespace ValheimMMO.Automation
                             scale = 1.2f,
                             leash = 30f,
                             mechanics = final.mechanics.Where(m => m.kind == "announce").ToList(),
-                            loot = new LootDef { items = 1 }
+                            loot = new Dungeons.LootDef { items = 1 }
                         };
                         // Inserts before the current last entry, so the boss that was last stays
                         // last and the clones sit ahead of it in order.

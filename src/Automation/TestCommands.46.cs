@@ -6,18 +6,12 @@ using BepInEx;
 using HarmonyLib;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
-using ValheimMMO.Class;
-using ValheimMMO.Combat;
-using ValheimMMO.Config;
-using ValheimMMO.Consumables;
-using ValheimMMO.Gathering;
 using ValheimMMO.Humans;
 using ValheimMMO.Loot;
 using ValheimMMO.Progression;
 using ValheimMMO.Server;
 using ValheimMMO.Social;
 using ValheimMMO.Stats;
-using ValheimMMO.UI.Character;
 using ValheimMMO.World;
 
 namespace ValheimMMO.Automation

@@ -205,7 +205,7 @@ namespace ValheimMMO.Automation
                         bool craftable = ProfessionSkill.CraftableByRank(
                             pf, Player.m_localPlayer, Recipe_Patch.Halt());
                         bool guild = ProfessionGuilds.Craftable(pf, Player.m_localPlayer, Recipe_Patch.Halt());
-                        bool gate = RecipeGate.Allowed(pf, Player.m_localPlayer);
+                        bool gate = Reputation.RecipeGate.Allowed(pf, Player.m_localPlayer);
                         return new
                         {
                             prefab = pf,

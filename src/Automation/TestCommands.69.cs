@@ -65,24 +65,24 @@ public static partial class TestCommands
                 {
                     found = character != null,
                     locked = character != null
-                        && Progression.ClosedZoneCreatures.IsLocked(character),
+                        && World.ClosedZoneCreatures.IsLocked(character),
                 };
                 return true;
             }
             // tl# 75 probe: reset the "probe already asked this visit"
             // flag, as closing and reopening the game would.
             case "closed_forget":
-                Progression.ClosedZoneCreatures.TestForget();
+                World.ClosedZoneCreatures.TestForget();
                 result = new { ok = true };
                 return true;
             // tl#75 mass fix. The closed creatures the scan found this visit
             // and the open-land ones It left alone.
             case "closed_stats":
-                result = Progression.ClosedZoneCreatures.Stats();
+                result = World.ClosedZoneCreatures.Stats();
                 return true;
             case "closed_point":
             {
-                var p = Progression.ClosedZoneCreatures.TestClosedLandNear(
+                var p = World.ClosedZoneCreatures.TestClosedLandNear(
                     Me.transform.position);
                 // Throwing here, rather than returning a null point, means the command fails with
                 // a readable message.
@@ -110,7 +110,7 @@ public static partial class TestCommands
                 // These four values are captured before Damage runs, so lootCount and outcome are
                 // the baseline from before the kill; closed_kill_after reads the same two fields
                 // again, and the difference shows what the kill produced.
-                bool locked = Progression.ClosedZoneCreatures.IsLocked(victim);
+                bool locked = World.ClosedZoneCreatures.IsLocked(victim);
                 var where = victim.transform.position;
                 int lootCount = Loot.LootWindow.Entries.Count;
                 string outcome = Progression.KillCredit.LastOutcome;
@@ -174,7 +174,7 @@ public static partial class TestCommands
                         + " within 40 m");
                 // A null mark is turned into an exception, so the caller gets a message instead of
                 // a result with no coordinates.
-                var mark = Progression.ClosedZoneCreatures.TestMarkFromClosedZone(c);
+                var mark = World.ClosedZoneCreatures.TestMarkFromClosedZone(c);
                 if (mark == null)
                 {
                     throw new InvalidOperationException("no closed zone within 4 km");
@@ -182,7 +182,7 @@ public static partial class TestCommands
                 result = new
                 {
                     at = new[] { mark.Value.x, mark.Value.z },
-                    levels = Progression.ClosedZoneCreatures.Describe(c),
+                    levels = World.ClosedZoneCreatures.Describe(c),
                     // tl#63 #2: cross-level hostility, distinct from the
                     // level-range match measured above.
                     hostile = BaseAI.IsEnemy(c, p),
@@ -200,8 +200,8 @@ public static partial class TestCommands
                 Character.GetCharactersInRange(p.transform.position, radius, near);
                 result = new
                 {
-                    heldOpenHere = Progression.ClosedZoneCreatures.OpenAt(p.transform.position),
-                    despawned = Progression.ClosedZoneCreatures.Despawned,
+                    heldOpenHere = World.ClosedZoneCreatures.OpenAt(p.transform.position),
+                    despawned = World.ClosedZoneCreatures.Despawned,
                     creatures = near.Where(c => c != null && !c.IsPlayer()).Select(c =>
                     {
                         return new
@@ -210,7 +210,7 @@ public static partial class TestCommands
                             // tl#63 #2: Character.m_level doubles as the star index (system.md),
                             // so close reports it as named star, not as a level.
                             stars = c.GetLevel(),
-                            level = Progression.ClosedZoneCreatures.Describe(c),
+                            level = World.ClosedZoneCreatures.Describe(c),
                             hostile = BaseAI.IsEnemy(c, p),
                         };
                     }).ToArray(),

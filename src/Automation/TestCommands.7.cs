@@ -14,7 +14,6 @@ using UnityEngine.SceneManagement;
 using Valheim.SettingsGui;
 using ValheimMMO.Bank;
 using ValheimMMO.InventoryExt;
-using ValheimMMO.UI.Widgets;
 using ValheimMMO.UI;
 using ValheimMMO.Automation;
 namespace ValheimMMO.Automation

@@ -10,7 +10,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using ValheimMMO;
-using ValheimMMO.Combat;
 using ValheimMMO.Currency;
 using ValheimMMO.Progression;
 using ValheimMMO.Quests;

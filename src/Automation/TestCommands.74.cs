@@ -3,12 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
-using ValheimMMO.Mob;
-using ValheimMMO.Money;
-using ValheimMMO.Multiplayer;
-using ValheimMMO.Pet;
 using ValheimMMO.Quests;
-using ValheimMMO.Skill;
 
 namespace ValheimMMO.Automation
 {

@@ -14,26 +14,17 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
-using ValheimMMO.Buffs;
 using ValheimMMO.Classes;
-using ValheimMMO.Combat;
 using ValheimMMO.Core;
 using ValheimMMO.Cosmetics;
 using ValheimMMO.Dungeons;
-using ValheimMMO.Fishing;
-using ValheimMMO.Items;
 using ValheimMMO.Loot;
-using ValheimMMO.Minimap;
 using ValheimMMO.Professions;
 using ValheimMMO.QuickWins;
-using ValheimMMO.Ranged;
-using ValheimMMO.Sorting;
 using ValheimMMO.Stats;
-using ValheimMMO.Store;
 using ValheimMMO.UI;
 using ValheimMMO.WowHud;
 using ValheimMMO.World;
-using ValheimMMO.Bosses;
 
 namespace ValheimMMO.Automation
 {

@@ -8,7 +8,6 @@ using ValheimMMO.Bank;
 using ValheimMMO.Battlegrounds;
 using ValheimMMO.Building;
 using ValheimMMO.Classes;
-using ValheimMMO.Hotbar;
 using ValheimMMO.Loot;
 using ValheimMMO.Server;
 using ValheimMMO.Social;

@@ -5,14 +5,11 @@ using Jotunn.Managers;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using ValheimMMO.Classes;
-using ValheimMMO.Equipment;
 using ValheimMMO.Loot;
 using ValheimMMO.Server;
 using ValheimMMO.Server.Hub;
-using ValheimMMO.Skills;
 using ValheimMMO.Stats;
 using ValheimMMO.World;
-using ValheimMMO.Ipc;
 using ValheimMMO.Social;
 
 namespace ValheimMMO.Automation

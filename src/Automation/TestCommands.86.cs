@@ -13,7 +13,6 @@ using BepInEx.Bootstrap;
 using Newtonsoft.Json.Linq;
 using System;
 using BepInEx.Logging;
-using ValheimMMO.Util;
 
 namespace ValheimMMO.Automation
 {

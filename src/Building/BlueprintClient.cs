@@ -13,7 +13,6 @@ using ValheimMMO.Classes;
 using ValheimMMO.Core;
 using ValheimMMO.Loot;
 using ValheimMMO.Server;
-using ValheimMMO.Slots;
 using ValheimMMO.Social;
 using ValheimMMO.Territory;
 using ValheimMMO.UI;

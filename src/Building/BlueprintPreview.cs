@@ -7,7 +7,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using ValheimMMO.Core;
-using ValheimMMO.Tasks;
 using ValheimMMO.UI;
 using ValheimMMO.World;
 
@@ -46,7 +45,7 @@ namespace ValheimMMO.Building
             // The server is asked at most once per id every 20 seconds while no answer has come.
             if (AskedAt.TryGetValue(id, out var at) && Time.unscaledTime - at < 20f) return null;
             AskedAt[id] = Time.unscaledTime;
-            BlueprintClient.Request("preview", new cid<string>(id));
+            BlueprintClient.Request("preview", new { Id = id });
             return null;
         }
 

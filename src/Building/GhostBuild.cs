@@ -9,7 +9,7 @@ using ValheimMMO.Guilds;
 using ValheimMMO.Pvp;
 using ValheimMMO.Territory;
 using ValheimMMO.World;
-using ValheimMMO.WowHud.ActionBar;
+using static ValheimMMO.WowHud.ActionBar;
 
 namespace ValheimMMO.Building
 {

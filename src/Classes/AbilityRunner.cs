@@ -5,7 +5,6 @@ using ValheimMMO.Core;
 using ValheimMMO.Loot;
 using ValheimMMO.Progression;
 using ValheimMMO.Stats;
-using ValheimMMO.Supernatural;
 using ValheimMMO.UI;
 using ValheimMMO.WowHud;
 using ValheimMMO.World;
@@ -108,7 +107,7 @@ namespace ValheimMMO.Classes
         /// sight or resource gate at the end, or the effect failed). LastEnd / LastEndAt
         /// survive the End() call.
         /// </summary>
-        public enum CastEnd { Completed, Interrupted, Cancelled, Failed }
+        public enum CastEnd { Completed, Interrupted, Cancelled, Failed, None = Completed }
         public static CastState LastCast { get; private set; }
         public static CastEnd LastEnd { get; private set; }
         /// <summary>Progress 0-1 the cast reached when it ended (1 for a completed cast).</summary>

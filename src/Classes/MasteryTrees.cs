@@ -1,10 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ValheimMMO.Combat;
 using ValheimMMO.Core;
 using ValheimMMO.Stats;
-using UI;
+using ValheimMMO.UI;
 using UnityEngine;
 
 namespace ValheimMMO.Classes

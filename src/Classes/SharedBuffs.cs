@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Logging;
 using UnityEngine;
-using ValheimMMO.Effects;
 using ValheimMMO.Party;
 using ValheimMMO.Progression;
 using ValheimMMO.Pvp;

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using UnityEngine;
-using ValheimMMO.Combat;
-using ValheimMMO.Network;
 using ValheimMMO.Party;
 using ValheimMMO.Progression;
 

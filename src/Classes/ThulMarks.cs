@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using ValheimMMO.Hlidskjalf;
-using ValheimMMO.Network;
 
 namespace ValheimMMO.Classes
 {

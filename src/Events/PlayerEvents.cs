@@ -1,30 +1,5 @@
 using System.Collections.Generic;
 namespace ValheimMMO.Events {
-    // A player-run event as it is stored.
-    public class PlayerEvent {
-        public int Id;
-        public long Start;
-        public long End;
-        public long Created;
-        public bool Reminded;
-        public string Guild = "";
-        public string Booker = "";
-        public string BookerAccount = "";
-        public string Kind = "";
-        public string Title = "";
-        public string Text = "";
-        public string Camp = "";
-        /// <summary>
-        /// Lists start empty rather than null, so a stored event can be appended to without a
-        /// check; State starts as "open".
-        /// </summary>
-        public List<string> Interested = new List<string>();
-        public List<string> Reporters = new List<string>();
-        public string State = "open";
-        public string HiddenBy = "";
-        public string CancelledBy = "";
-        public string DiscordId = "";
-    }
     // What a player asks for.
     public class BookRequest {
         public long Start;

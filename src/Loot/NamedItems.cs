@@ -8,7 +8,7 @@ using HarmonyLib;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using ValheimMMO.Classes;
-using ValheimMMO.Classes.Combat;
+using static ValheimMMO.Classes.Combat;
 using ValheimMMO.Core;
 using ValheimMMO.Party;
 using ValheimMMO.Progression;

@@ -7,7 +7,7 @@ using Jotunn.Managers;
 using UnityEngine;
 using HarmonyLib;
 using ValheimMMO.Classes;
-using ValheimMMO.Classes.MasteryTrees;
+using static ValheimMMO.Classes.MasteryTrees;
 using ValheimMMO.Core;
 using ValheimMMO.Stats;
 using ValheimMMO.World;

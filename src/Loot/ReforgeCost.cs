@@ -3,7 +3,6 @@ using System.Linq;
 using BepInEx.Configuration;
 using HarmonyLib;
 using ValheimMMO.Currency;
-using ValheimMMO.Items;
 using Jotunn.GUI;
 using Jotunn.Managers;
 using Newtonsoft.Json;

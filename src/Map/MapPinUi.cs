@@ -302,7 +302,7 @@ namespace ValheimMMO.Map
             Beside(_dlg, at, DialogW, DialogH);
             // Registers the dialog with the window stack, giving it a close callback and a check
             // for whether it is still open.
-            Pad.MmoWindowStack.PushFrame("pindialog", CloseDialog, () => DialogOpen);
+            UI.Pad.MmoWindowStack.PushFrame("pindialog", CloseDialog, () => DialogOpen);
             RefreshDialog();
             _name.Select();
             _name.ActivateInputField();
@@ -400,7 +400,7 @@ namespace ValheimMMO.Map
             _menuCompass.text = MapPins.MetaOf(pin).Compass ? "Hide from the compass" : "Show on the compass";
             _menu.gameObject.SetActive(true);
             _menu.SetAsLastSibling();
-            Pad.MmoWindowStack.PushFrame("pinmenu", CloseMenu, () => MenuOpen);
+            UI.Pad.MmoWindowStack.PushFrame("pinmenu", CloseMenu, () => MenuOpen);
             Beside(_menu, at, MenuW, _menu.sizeDelta.y);
         }
 

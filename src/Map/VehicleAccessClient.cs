@@ -4,7 +4,7 @@ using HarmonyLib;
 using UnityEngine;
 using BepInEx.Configuration;
 using ValheimMMO.WowHud;
-using ValheimMMO.WowHud.ActionBar;
+using static ValheimMMO.WowHud.ActionBar;
 using ValheimMMO.UI;
 using ValheimMMO.Classes;
 using ValheimMMO.Server;

@@ -5,7 +5,7 @@ using UnityEngine;
 using ValheimMMO.Core;
 using ValheimMMO.World;
 using ValheimMMO.World.Builds;
-using ValheimMMO.World.Camps;
+using static ValheimMMO.World.Camps;
 
 namespace ValheimMMO.MiniGames
 {

@@ -255,7 +255,7 @@ namespace ValheimMMO.Npcs
         /// error propagates; the caller falls back to the legacy copy.
         /// </summary>
         /// <param name="vis">The body's VisEquipment, out; null when the build failed.</param>
-        public static GameObject Build(NpcDef def, NpcAppearance look, Transform root, out VisEquipment vis, out Animator animator)
+        public static GameObject Build(Quests.NpcDef def, NpcAppearance look, Transform root, out VisEquipment vis, out Animator animator)
         {
             vis = null;
             animator = null;
@@ -320,7 +320,7 @@ namespace ValheimMMO.Npcs
             }
         }
 
-        private static GameObject Dress(GameObject go, NpcDef def, NpcAppearance look, out VisEquipment vis, out Animator animator)
+        private static GameObject Dress(GameObject go, Quests.NpcDef def, NpcAppearance look, out VisEquipment vis, out Animator animator)
         {
             animator = null;
             go.transform.localPosition = Vector3.zero; // the body sits exactly on the NPC's anchor

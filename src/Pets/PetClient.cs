@@ -275,7 +275,7 @@ namespace ValheimMMO.Pets
             if (c == null || c.IsPlayer() || c.IsTamed() || c.IsDead() || PetServer.Enabled == null || !PetServer.Enabled.Value) return null;
             PetDef def = PetCatalog.ForCharacter(c);
             // Bosses and creatures above normal rank never get a taming hint.
-            if (def == null || c.IsBoss() || MobLevels.GetRank(c) != MobLevelInfo.Rank.Normal) return null;
+            if (def == null || c.IsBoss() || MobLevels.GetRank(c) != MobRank.Normal) return null;
             if (PetServer.InInstance(c.transform.position)) return null;
             ZNetView nv = c.GetComponent<ZNetView>();
             ZDO zdo = nv != null && nv.IsValid() ? nv.GetZDO() : null;

@@ -1,18 +1,11 @@
 using System; using System.Collections.Generic; using System.Linq; using System.Reflection;
 using HarmonyLib; using UnityEngine;
-using Config = ValheimMMO.Core.Config;
-using Chat = ValheimMMO.Core.Chat;
-using Progress = ValheimMMO.Core.Progress;
-using PlayerLevel = ValheimMMO.Progression.PlayerLevel;
 using LevelSync = ValheimMMO.Progression.LevelSync;
 using Combat = ValheimMMO.Classes.Combat;
 using Buffs = ValheimMMO.Classes.Buffs;
-using Icons = ValheimMMO.Ui.Icons;
-using Ui = ValheimMMO.Ui.Ui;
 using Jotunn.Configs; using Jotunn.Entities; using Jotunn.Managers;
 using Dmg = ValheimMMO.Classes.Combat.Dmg;
 using FxLifetime = ValheimMMO.Classes.FxLifetime;
-using InventoryOps = ValheimMMO.Core.InventoryOps;
 
 namespace ValheimMMO.Professions
 {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using BepInEx.Configuration;
 using UnityEngine;
 using ValheimMMO.Core;
-using ValheimMMO.Pve;
 using ValheimMMO.Raids;
 
 namespace ValheimMMO.Progression

@@ -11,7 +11,6 @@ using ValheimMMO.Core;
 using ValheimMMO.Server;
 using ValheimMMO.UI;
 using ValheimMMO.Social;
-using ValheimMMO.Vendors;
 using ValheimMMO.World;
 using ValheimMMO.World.Builds;
 

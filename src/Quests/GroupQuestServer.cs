@@ -533,7 +533,7 @@ namespace ValheimMMO.Quests
         // GM characters don't count toward the quests.
         private static bool Excluded(string name)
         {
-            CharacterRecord r = CharacterServer.ByName(name);
+            CharacterServer.Record r = CharacterServer.ByName(name);
             // A name with no character record is not treated as a GM.
             return r != null && r.Gm;
         }

@@ -5,7 +5,6 @@ using UnityEngine;
 using ValheimMMO.Currency;
 using ValheimMMO.Core;
 using ValheimMMO.Server.Visit;
-using ValheimMMO.Shared;
 using ValheimMMO.Social;
 
 namespace ValheimMMO.Server

@@ -5,7 +5,6 @@ using UnityEngine;
 using BepInEx.Configuration;
 using HarmonyLib;
 using ValheimMMO.Core;
-using ValheimMMO.Shared;
 using ValheimMMO.Server;
 using ValheimMMO.Server.Visit;
 using ValheimMMO.Currency;

@@ -4,7 +4,6 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using ValheimMMO.Core;
-using ValheimMMO.Shared;
 using Splatform;
 
 namespace ValheimMMO.Server

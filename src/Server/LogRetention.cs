@@ -81,9 +81,9 @@ namespace ValheimMMO.Server
             // The anti-cheat timeline and the item audit are kept at most 90 days.
             DateTime tlCutoff = DateTime.UtcNow.AddDays(-90);
             // Uses the later of the two cutoffs, so with Days at 365 the 90-day cutoff applies.
-            gone += ValheimMMO.Core.AntiCheatTimeline.PruneOlderThan(cutoffUtc > tlCutoff ? cutoffUtc : tlCutoff);
+            gone += ValheimMMO.Server.AntiCheatTimeline.PruneOlderThan(cutoffUtc > tlCutoff ? cutoffUtc : tlCutoff);
             DateTime iaCutoff = DateTime.UtcNow.AddDays(-90);
-            gone += ValheimMMO.Core.ItemAudit.PruneOlderThan(cutoffUtc > iaCutoff ? cutoffUtc : iaCutoff);
+            gone += ValheimMMO.Server.ItemAudit.PruneOlderThan(cutoffUtc > iaCutoff ? cutoffUtc : iaCutoff);
 
             // Incidents follow the full cutoff, not the 90-day one.
             gone += AntiCheatIncidents.PruneOlderThan(cutoffUtc);

@@ -18,7 +18,7 @@ namespace ValheimMMO.Server
                 "Dedicated server: the seed a NEW world is made with (another realm's seed, for the same map). Empty: a random one, as in Valheim. An existing world is never changed");
         }
 
-        [HarmonyPatch(typeof(World), "GenerateSeed")]
+        [HarmonyPatch(typeof(global::World), "GenerateSeed")]
         [HarmonyPrefix]
         private static bool World_GenerateSeed(ref string __result)
         {

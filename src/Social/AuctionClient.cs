@@ -5,7 +5,6 @@ using Jotunn.Extensions;
 using Jotunn.Managers;
 using Jotunn.Utils;
 using UnityEngine;
-using ValheimMMO.Actions;
 using ValheimMMO.Currency;
 using ValheimMMO.Server;
 

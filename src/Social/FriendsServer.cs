@@ -93,7 +93,7 @@ namespace ValheimMMO.Social
             }
 
             // Expiry above still runs while the friends switch is off; only presence updates stop.
-            if (!ValheimMMO.FeatureSwitches.Friends || Time.time < _nextPresence) return;
+            if (!ValheimMMO.Social.FeatureSwitches.Friends || Time.time < _nextPresence) return;
             _nextPresence = Time.time + 3f;
             UpdatePresence();
         }
@@ -350,11 +350,11 @@ namespace ValheimMMO.Social
         {
             if (_store == null) return;
             string me = ServerPlayers.NameOf(sender); if (string.IsNullOrEmpty(me)) return;
-            if (!ValheimMMO.FeatureSwitches.Friends)
+            if (!ValheimMMO.Social.FeatureSwitches.Friends)
             {
                 // A "list" request gets no reply while the feature is off; every other command
                 // gets a notice.
-                if (op != "list") Tell(me, ValheimMMO.FeatureSwitches.Off("The friends list"));
+                if (op != "list") Tell(me, ValheimMMO.Social.FeatureSwitches.Off("The friends list"));
                 return;
             }
             // Visitors are handed off before Handle, so the local rate limits never count them.

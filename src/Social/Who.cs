@@ -179,7 +179,7 @@ namespace ValheimMMO.Social
                     continue;
                 }
 
-                string realm = Visit.VisitMail.RealmNameOf(rid);
+                string realm = Server.Visit.VisitMail.RealmNameOf(rid);
                 // At most 500 entries are read per realm. Names are cleaned and capped at 16
                 // characters, the level is clamped to 0..999, and empty names are dropped.
                 foreach (Newtonsoft.Json.Linq.JObject e in System.Linq.Enumerable.Take(
@@ -266,8 +266,8 @@ namespace ValheimMMO.Social
                 head += " (" + string.Join(", ", System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(
                     System.Linq.Enumerable.ThenBy(
                         System.Linq.Enumerable.OrderBy(
-                            System.Linq.Enumerable.GroupBy(all, r => r.Realm ?? Visit.Visits.RealmName),
-                            g => g.Key == Visit.Visits.RealmName ? 0 : 1),
+                            System.Linq.Enumerable.GroupBy(all, r => r.Realm ?? Server.Visit.Visits.RealmName),
+                            g => g.Key == Server.Visit.Visits.RealmName ? 0 : 1),
                         g => g.Key),
                     g => $"{g.Key} {System.Linq.Enumerable.Count(g)}"))) + ")";
             }

@@ -8,7 +8,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using ValheimMMO.Core;
 using ValheimMMO.Server;
-using ValheimMMO.WowHud.ActionBar;
+using static ValheimMMO.WowHud.ActionBar;
 
 namespace ValheimMMO.UI
 {

@@ -9,7 +9,7 @@ using ValheimMMO.Classes;
 using ValheimMMO.Events;
 using ValheimMMO.Progression;
 using ValheimMMO.WowHud;
-using ValheimMMO.WowHud.ActionBar;
+using static ValheimMMO.WowHud.ActionBar;
 
 namespace ValheimMMO.UI
 {

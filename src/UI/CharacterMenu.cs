@@ -77,7 +77,7 @@ namespace ValheimMMO.UI
         {
             // The Mana check comes first, so a Mana class gets the Wand and never the Quiver, even
             // when quivers are enabled and it could use one.
-            ClassDefinition cls = ClassRegistry.Of(p);
+            ClassDef cls = ClassRegistry.Of(p);
             if (cls != null && cls.Resource == ResourceType.Mana) return BottomExtrasCaster;
             if (Quivers.Enabled && Quivers.CanUse(cls)) return BottomExtrasRanger;
             return BottomExtras;

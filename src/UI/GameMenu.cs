@@ -5,7 +5,6 @@ using HarmonyLib;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using ValheimMMO.Directory;
 
 namespace ValheimMMO.UI
 {

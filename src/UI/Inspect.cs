@@ -11,10 +11,10 @@ using ValheimMMO.Cosmetics;
 using ValheimMMO.Guilds;
 using ValheimMMO.Loot;
 using ValheimMMO.Party;
-using ValheimMMO.Social;
+using ValheimMMO.UI;
 using ValheimMMO.WowHud;
 
-namespace ValheimMMO.UI {
+namespace ValheimMMO.Social {
   // Look at another player and see their gear, level, class and guild.
   //
   // The request is routed to the machine that owns the inspected player's ZDO; that machine

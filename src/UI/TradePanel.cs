@@ -216,7 +216,7 @@ namespace ValheimMMO.UI
                     ItemTooltip.Attach(slot.Root.gameObject, () =>
                     {
                         if (TradeClient.View == null || index >= TradeClient.View.Theirs.Items.Count) return null;
-                        TradeStack s = TradeClient.View.Theirs.Items[index];
+                        StoredItem s = TradeClient.View.Theirs.Items[index];
                         return TradeUi.ItemOf(s);
                     });
                 }
@@ -359,13 +359,13 @@ namespace ValheimMMO.UI
                 // it.
                 ItemDrop.ItemData item = i < TradeClient.Offered.Count ? TradeClient.Offered[i].Item : null;
                 Paint(_mine.Slots[i], item, item != null ? TradeClient.Offered[i].Amount : 0);
-                TradeStack s = i < v.Theirs.Items.Count ? v.Theirs.Items[i] : null;
+                StoredItem s = i < v.Theirs.Items.Count ? v.Theirs.Items[i] : null;
                 Paint(_theirs.Slots[i], s != null ? TradeUi.ItemOf(s) : null, s != null ? s.Stack : 0);
             }
 
             // An amount of 0 keeps the service slot from showing a count.
             Paint(_mine.Service, TradeClient.ServiceItem, 0);
-            TradeStack theirService = v.Theirs.Service;
+            StoredItem theirService = v.Theirs.Service;
             Paint(_theirs.Service, theirService != null ? TradeUi.ItemOf(theirService) : null, 0);
 
             // The line under the service boxes, spelled per side: the item is worked on, not handed over.

@@ -5,7 +5,6 @@ using HarmonyLib;
 using UnityEngine;
 using ValheimMMO.Dungeons;
 using ValheimMMO.Humans;
-using ValheimMMO.Qol;
 
 namespace ValheimMMO.World
 {

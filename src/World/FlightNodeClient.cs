@@ -592,7 +592,7 @@ public static class FlightNodeClient
     private static void Tell(string text, bool good)
     {
         LastMessage = text;
-        Toast.Show(text, good ? Theme.Good : Theme.Bad, 3f);
+        Toast.Show(text, good ? UI.Theme.Good : UI.Theme.Bad, 3f);
     }
 
     // ------- whisper ------------------------------------------------

@@ -7,7 +7,7 @@ using UnityEngine;
 using ValheimMMO.Core;
 using ValheimMMO.Quests;
 using ValheimMMO.World;
-using ValheimMMO.World.Zones;
+using static ValheimMMO.World.Zones;
 
 namespace ValheimMMO.Npcs.Traders
 {

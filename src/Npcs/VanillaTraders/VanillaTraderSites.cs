@@ -5,7 +5,7 @@ using Newtonsoft.Json;
 using UnityEngine;
 using ValheimMMO.Humans;
 using ValheimMMO.World.Builds;
-using ValheimMMO.World.Camps;
+using static ValheimMMO.World.Camps;
 
 namespace ValheimMMO.Npcs.VanillaTraders
 {

@@ -4,7 +4,6 @@ using System.Linq;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using ValheimMMO.Social;
-using ValheimMMO.Status;
 
 namespace ValheimMMO.Server.Visit
 {

@@ -1,6 +1,5 @@
 using UnityEngine;
 
-using ValheimMMO.Compat;
 
 namespace ValheimMMO.UI.Pad
 {

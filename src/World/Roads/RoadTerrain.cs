@@ -4,7 +4,6 @@ using System.Linq;
 using BepInEx;
 using HarmonyLib;
 using UnityEngine;
-using ValheimMMO.Camps;
 using ValheimMMO.World.Builds;
 using Object = UnityEngine.Object;
 
