@@ -38,7 +38,7 @@ public class ZInput
         public bool Pressed;
         public bool Held;
         public bool Released;
-        public float m_lastPressedTimer;
+        public float m_lastPressedTime;
 
         public ButtonDef(string name, InputAction action, InputSource source)
         {
@@ -47,10 +47,38 @@ public class ZInput
             Source = source;
         }
 
+        public int m_pressedFrame = -1;
+        public int m_releasedFrame = -1;
+
         public string GetActionPath(bool effective = true)
         {
             if (ButtonAction == null || ButtonAction.bindings.Count == 0) return "";
             return effective ? ButtonAction.bindings[0].effectivePath : ButtonAction.bindings[0].path;
+        }
+
+        /// <summary>Binds the button to another control path.</summary>
+        public void Rebind(string newPath)
+        {
+            if (ButtonAction == null || !Rebindable) return;
+            InputActionRebindingExtensions.ApplyBindingOverride(ButtonAction, 0, newPath);
+        }
+
+        /// <summary>Presses the button from code: down this frame, held until Release.</summary>
+        public void Press()
+        {
+            Pressed = true;
+            Held = true;
+            Released = false;
+            m_pressedFrame = Time.frameCount;
+            m_lastPressedTime = Time.time;
+        }
+
+        public void Release()
+        {
+            Pressed = false;
+            Held = false;
+            Released = true;
+            m_releasedFrame = Time.frameCount;
         }
     }
 
@@ -127,11 +155,20 @@ public class ZInput
 
     // ---- state (nothing is ever pressed)
 
-    public static bool GetButton(string name) => false;
-    public static bool GetButtonDown(string name) => false;
-    public static bool GetButtonUp(string name) => false;
-    public static float GetButtonLastPressedTimer(string name) => float.MaxValue;
-    public static void ResetButtonStatus(string name) { }
+    // Buttons are down only when code pressed them (ButtonDef.Press); no device input exists here.
+    private static ButtonDef Def(string name) => instance != null ? instance.GetButtonDef(name) : null;
+    public static bool GetButton(string name) => Def(name)?.Held ?? false;
+    public static bool GetButtonDown(string name) { ButtonDef d = Def(name); return d != null && d.Pressed && d.m_pressedFrame == Time.frameCount; }
+    public static bool GetButtonUp(string name) { ButtonDef d = Def(name); return d != null && d.Released && d.m_releasedFrame == Time.frameCount; }
+    public static float GetButtonLastPressedTimer(string name) { ButtonDef d = Def(name); return d != null && d.m_pressedFrame >= 0 ? Time.time - d.m_lastPressedTime : float.MaxValue; }
+    public static void ResetButtonStatus(string name)
+    {
+        ButtonDef d = Def(name);
+        if (d == null) return;
+        d.Pressed = false;
+        d.Held = false;
+        d.Released = false;
+    }
 
     public static bool GetKey(KeyCode key, bool logWarning = true) => false;
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => false;
