@@ -134,6 +134,12 @@ public class ZNet : MonoBehaviour
     {
     }
 
+    /// <summary>The game ends: the session shuts down (a server saves its world).</summary>
+    public void OnApplicationQuit()
+    {
+        Shutdown();
+    }
+
     public void OnDestroy()
     {
         if (instance != this) return;
