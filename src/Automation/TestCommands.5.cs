@@ -366,7 +366,7 @@ namespace ValheimMMO.Automation
                             cases++;
                             // namedGear counts runs where no choice was rolled gear; byGear counts
                             // individual choices carrying ArmorPct.
-                            if (!rewards.Any(LootRoller.IsGear)) namedGear++;
+                            if (!rewards.Any(Reforge.IsGear)) namedGear++;
                             byGear += rewards.Count(it => LootRoller.GetItemStat(it, StatType.ArmorPct) > 0);
                         }
                     }
@@ -493,7 +493,7 @@ namespace ValheimMMO.Automation
                             return (object)new
                             {
                                 prefab = it?.m_dropPrefab?.name, armor = it?.m_shared.m_armor.ToString(),
-                                gear = it != null && LootRoller.IsGear(it), hasJewelry = StarterKit.Jewelry(s) != null,
+                                gear = it != null && Reforge.IsGear(it), hasJewelry = StarterKit.Jewelry(s) != null,
                                 requiredLevel = it?.m_shared.m_equipDuration,
                                 slot = it == null ? null : ArmorPieces.SlotName(ArmorPieces.Resolve(it).Slot),
                             };

@@ -277,7 +277,7 @@ public static class DungeonClient
             .ToList();
         foreach (var item in items)
         {
-            bool good = LootRoller.GetRarity(item) >= LootRoller.Rarity.Rare;
+            bool good = LootRoller.GetRarity(item) >= Rarity.Rare;
             var path = PathFor(PartyManager.InParty, among.Count, PartyManager.Mode, PartyManager.IsLeader, good);
             paths.Add(path);
             switch (path)

@@ -14,6 +14,7 @@ namespace ValheimMMO.Finder
         public const int Tank = 1;
         public const int Healer = 2;
         public const int Dps = 4;
+        public const int Damage = Dps;
         public const int All = Tank | Healer | Dps;
 
         public static int Mask(PartyRole r)

@@ -5,7 +5,7 @@ namespace ValheimMMO.Pets
     /// <summary>
     /// One way to get a pet.
     /// </summary>
-    public enum PetSource { Gear, Boss, Dungeon, Sanctum, Charity, MiniMe, Endgame, TrophyThunder, TrophyYagluth, Dvergr }
+    public enum PetSource { Gear, Boss, Dungeon, Sanctum, Charity, MiniMe, Endgame, TrophyThunder, TrophyYagluth, Dvergr, Wild, Crypt }
 
     public class PetDef
     {

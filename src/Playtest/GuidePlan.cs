@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace ValheimMMO.Playtest
 {
-    public enum GuideKind { Train, Quest, Level, World }
+    public enum GuideKind { Train, Quest, Level, World, Util }
 
     // One solo step of the playtest guide.
     public sealed class GuideStep

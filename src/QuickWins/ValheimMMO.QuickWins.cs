@@ -483,7 +483,7 @@ namespace ValheimMMO.QuickWins
             if (ValuableMarket.IsValuable(i)) return false;
 
             // Any rarity above Common keeps its place: it belongs in the bags on purpose.
-            if (!LootRoller.HasRarity(i) || LootRoller.GetRarity(i) != LootRoller.Rarity.Common) return false;
+            if (!LootRoller.HasRarity(i) || LootRoller.GetRarity(i) != Rarity.Common) return false;
 
             // Crafted pieces and locked slots.
             if (i.m_crafterID != 0L) return false;      // crafting-station products carry their maker's id

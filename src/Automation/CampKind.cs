@@ -1,0 +1,10 @@
+namespace ValheimMMO.Automation
+{
+    /// <summary>
+    /// Camp kinds the build coverage checks name.
+    /// </summary>
+    public enum CampKind
+    {
+        Ruin, Bandit
+    }
+}

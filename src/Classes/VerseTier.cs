@@ -1,0 +1,10 @@
+namespace ValheimMMO.Classes
+{
+    /// <summary>
+    /// How fully a Thul verse was spoken.
+    /// </summary>
+    public enum VerseTier
+    {
+        Plain, Half, Full
+    }
+}

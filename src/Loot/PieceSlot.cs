@@ -1,0 +1,10 @@
+namespace ValheimMMO.Loot
+{
+    /// <summary>
+    /// Armour pieces worn beside Valheim's own armour. Only names are used.
+    /// </summary>
+    public enum PieceSlot
+    {
+        Shoulders, Hands, Wrists, Feet
+    }
+}
