@@ -513,7 +513,7 @@ namespace ValheimMMO
                                 || CanOverhang(zdo.GetPrefab()) && ToPlatforms(p, pos) <= CrownReach * ScaleOf(zdo)))
                         { ValheimMMO.World.Builds.VegetationClearing.Remove(zdo); Cleared++; }
                     }
-                    else if (r <= p.Radius && PieceZdo(zdo) && ValheimMMO.Map.VehicleAccess.KindOf(zdo) == ValheimMMO.Map.VehicleAccess.Kind.None)
+                    else if (r <= p.Radius && PieceZdo(zdo) && ValheimMMO.Map.VehicleAccess.KindOf(zdo) == ValheimMMO.Map.VehicleKind.None)
                     {
                         // Ownership is taken first so that this server carries out the destroy.
                         zdo.SetOwner(ZDOMan.GetSessionID());

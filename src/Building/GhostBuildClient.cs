@@ -303,7 +303,7 @@ public static class GhostBuildClient
         if (_confirming == z.m_uid && Time.time - _confirmAt < 10f) return "That is being built.";
         Piece piece = g.PieceDef;
         // A plan never checked is checked now, so the tests below see a real result.
-        if (g.Support == GhostPiece.Hold.Unchecked) g.CheckSupport();
+        if (g.Support == GhostPiece.Hold.Unknown) g.CheckSupport();
         if (g.Support == GhostPiece.Hold.Nothing) return "Nothing would hold this up: build what it stands on first.";
         if (g.Support == GhostPiece.Hold.Ghosts) return "Build the planned pieces under it first.";
         // A station in range of either the player or the plan is enough, and the NoWorkbench

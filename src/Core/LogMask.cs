@@ -359,7 +359,7 @@ public static class LogMask
             {
                 // Reward pets are always masked. A creature-sourced pet that is not a reward is
                 // never masked.
-                if (pet.Source != PetSource.Creature || pet.Reward)
+                if (pet.Source != PetSource.Wild || pet.Reward)
                 {
                     Add(found, pet.Display, "pet", isId: false);
                     Add(found, pet.DungeonName, "dungeon", isId: false);

@@ -25,7 +25,7 @@ namespace ValheimMMO.Loot
                 case ItemDrop.ItemData.ItemType.Helmet: break;
                 default: return null;
             }
-            if (ArmorWeights.OfPrefab(prefab, type) == ArmorWeights.Weight.None) { return null; }
+            if (ArmorWeights.OfPrefab(prefab, type) == ArmorWeight.None) { return null; }
             return SlotShares.Of(type);
         }
 

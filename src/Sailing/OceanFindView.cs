@@ -157,7 +157,7 @@ public class OceanFindView : MonoBehaviour
         = new List<KeyValuePair<Transform, float>>();
     private bool Rides
     {
-        get { return Kind == OceanFinds.Kind.Hut || Kind == OceanFinds.Kind.Wreck; }
+        get { return Kind == OceanFinds.Kind.Outpost || Kind == OceanFinds.Kind.Wreck; }
     }
 
     private void TryBuild()

@@ -146,7 +146,7 @@ namespace ValheimMMO.UI
                 if (_allWithSeneal)
                     _all.Add(Of("UseSenealUi", "Interface", "Use SeneaL UI where it overlaps",
                         "Minimap, map filters, game menu, nameplates, bag layout and crafting extras come from SeneaL UI instead of ValheimMMO ([UI] Mode). Action bar, unit frames, quests, loot and the other windows stay ValheimMMO's. Applies after a restart.",
-                        () => UI.UiMode.Chosen == UI.UiMode.Kind.SeneaL, v => UI.UiMode.SetChosen(v ? UI.UiMode.Kind.SeneaL : UI.UiMode.Kind.ValheimMMO)));
+                        () => UI.UiMode.Chosen == UI.UiMode.Kind.SeneaL, v => UI.UiMode.SetChosen(v ? UI.UiMode.Kind.SeneaL : UI.UiMode.Kind.MMO)));
                 _all.Add(Entry("InventoryMouse", "Interface", "Inventory mouse tweaks",
                     "Right-click puts one item down, Shift + right-click takes half a stack, double-click gathers matching items into the stack you hold, Ctrl + drag moves items to the open chest.",
                     InventoryExt.InventoryMouse.On));

@@ -585,7 +585,7 @@ namespace ValheimMMO.World
             if (now - t.LastLanded < limit || !hurt && now - t.LastLanded < limit * 2f) return;
             // Elites and Champions get up to 2 leaps, at least 8 s apart. A leap with no ledge to
             // land on uses up both, so it evades instead.
-            if (MobLevels.GetRank(c) != MobLevels.Rank.Normal && t.Leaps < 2)
+            if (MobLevels.GetRank(c) != MobRank.Normal && t.Leaps < 2)
             {
                 if (now < t.NextLeap) return;
                 if (Leap(c, t, target)) return;
