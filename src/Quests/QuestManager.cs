@@ -702,7 +702,7 @@ namespace ValheimMMO.Quests
         {
             ValheimMMO.Classes.ClassDef def = ValheimMMO.Classes.ClassRegistry.Get(classId);
             return item != null && (def == null
-                || (ValheimMMO.Classes.Proficiency.Check(def, item) == ValheimMMO.Classes.ProficiencyVerdict.Ok
+                || (ValheimMMO.Classes.Proficiency.Check(def, item) == ValheimMMO.Classes.Proficiency.Use.Yes
                     && !ValheimMMO.Classes.ArmorWeights.BlocksType(def, item)));
         }
 

@@ -667,7 +667,7 @@ namespace ValheimMMO.UI
         /// </summary>
         private static void PunchSection(Flow d, Player p, ItemDrop.ItemData item, bool partner)
         {
-            if (SocketPunch.SlotOf(item) == GearSlot.None || !Gems.Active) return;
+            if (SocketPunch.SlotOf(item) == JewelryKind.None || !Gems.Active) return;
             bool jeweler = Specializations.CurrentOf(p.m_customData, "Gemcutting") == SocketPunch.Spec;
             // Each piece gets one added prismatic socket. Once it is present, nothing more is
             // offered.
