@@ -328,7 +328,13 @@ public class ZDO : IEquatable<ZDO>
         pkg.Write(m_ownerRevision);
         pkg.Write(m_owner);
         pkg.Write(m_created);
-        Serialize(pkg);
+        pkg.Write(m_prefab);
+        pkg.Write(m_position);
+        pkg.Write(m_rotation);
+        pkg.Write((byte)m_type);
+        pkg.Write(m_persistent);
+        pkg.Write(m_distant);
+        WriteValues(pkg, m_uid, true);
     }
 
     /// <summary>Reads what Save wrote.</summary>
@@ -352,14 +358,16 @@ public class ZDO : IEquatable<ZDO>
 
     private static void WriteValues(ZPackage pkg, ZDOID uid, bool fromSave)
     {
-        WriteTable(pkg, ZDOExtraData.GetFloats(uid), (p, v) => p.Write(v));
-        WriteTable(pkg, ZDOExtraData.GetVec3s(uid), (p, v) => p.Write(v));
-        WriteTable(pkg, ZDOExtraData.GetQuaternions(uid), (p, v) => p.Write(v));
-        WriteTable(pkg, ZDOExtraData.GetInts(uid), (p, v) => p.Write(v));
-        WriteTable(pkg, ZDOExtraData.GetLongs(uid), (p, v) => p.Write(v));
-        WriteTable(pkg, ZDOExtraData.GetStrings(uid), (p, v) => p.Write(v));
-        WriteTable(pkg, ZDOExtraData.GetByteArrays(uid), (p, v) => p.Write(v));
-        ZDOConnection c = ZDOExtraData.GetConnection(uid);
+        WriteTable(pkg, fromSave ? ZDOExtraData.GetSaveFloats(uid) : ZDOExtraData.GetFloats(uid), (p, v) => p.Write(v));
+        WriteTable(pkg, fromSave ? ZDOExtraData.GetSaveVec3s(uid) : ZDOExtraData.GetVec3s(uid), (p, v) => p.Write(v));
+        WriteTable(pkg, fromSave ? ZDOExtraData.GetSaveQuaternions(uid) : ZDOExtraData.GetQuaternions(uid), (p, v) => p.Write(v));
+        WriteTable(pkg, fromSave ? ZDOExtraData.GetSaveInts(uid) : ZDOExtraData.GetInts(uid), (p, v) => p.Write(v));
+        WriteTable(pkg, fromSave ? ZDOExtraData.GetSaveLongs(uid) : ZDOExtraData.GetLongs(uid), (p, v) => p.Write(v));
+        WriteTable(pkg, fromSave ? ZDOExtraData.GetSaveStrings(uid) : ZDOExtraData.GetStrings(uid), (p, v) => p.Write(v));
+        WriteTable(pkg, fromSave ? ZDOExtraData.GetSaveByteArrays(uid) : ZDOExtraData.GetByteArrays(uid), (p, v) => p.Write(v));
+        ZDOConnection c = null;
+        if (fromSave) ZDOExtraData.s_saveLinks.TryGetValue(uid, out c);
+        else c = ZDOExtraData.GetConnection(uid);
         pkg.Write((byte)(c?.m_type ?? ZDOExtraData.ConnectionType.None));
         pkg.Write(c?.m_target ?? ZDOID.None);
     }

@@ -35,6 +35,7 @@ public static class ZDOExtraData
     public static Dictionary<ZDOID, ZDOConnectionHashData> s_saveConnections = new Dictionary<ZDOID, ZDOConnectionHashData>();
     public static Dictionary<ZDOID, ZDOConnectionHashData> s_connectionsHashData = new Dictionary<ZDOID, ZDOConnectionHashData>();
     public static int s_uniqueHashes;
+    public static Dictionary<ZDOID, ZDOConnection> s_saveLinks = new Dictionary<ZDOID, ZDOConnection>();
 
     public static void Init()
     {
@@ -100,6 +101,15 @@ public static class ZDOExtraData
     public static List<KeyValuePair<int, string>> GetStrings(ZDOID zid) => List(s_strings, zid);
     public static List<KeyValuePair<int, byte[]>> GetByteArrays(ZDOID zid) => List(s_byteArrays, zid);
 
+    // The copies a world save writes (taken by PrepareSave).
+    public static List<KeyValuePair<int, float>> GetSaveFloats(ZDOID zid) => List(s_saveFloats, zid);
+    public static List<KeyValuePair<int, Vector3>> GetSaveVec3s(ZDOID zid) => List(s_saveVec3s, zid);
+    public static List<KeyValuePair<int, Quaternion>> GetSaveQuaternions(ZDOID zid) => List(s_saveQuats, zid);
+    public static List<KeyValuePair<int, int>> GetSaveInts(ZDOID zid) => List(s_saveInts, zid);
+    public static List<KeyValuePair<int, long>> GetSaveLongs(ZDOID zid) => List(s_saveLongs, zid);
+    public static List<KeyValuePair<int, string>> GetSaveStrings(ZDOID zid) => List(s_saveStrings, zid);
+    public static List<KeyValuePair<int, byte[]>> GetSaveByteArrays(ZDOID zid) => List(s_saveByteArrays, zid);
+
     private static List<KeyValuePair<int, T>> List<T>(Dictionary<ZDOID, BinarySearchDictionary<int, T>> table, ZDOID zid)
         => table.TryGetValue(zid, out var d) ? new List<KeyValuePair<int, T>>(d) : new List<KeyValuePair<int, T>>();
 
@@ -162,6 +172,8 @@ public static class ZDOExtraData
         s_saveByteArrays = CloneTable(s_byteArrays);
         RegenerateConnectionHashData();
         s_saveConnections = new Dictionary<ZDOID, ZDOConnectionHashData>(s_connectionsHashData);
+        s_saveLinks = new Dictionary<ZDOID, ZDOConnection>();
+        foreach (var kv in s_connections) s_saveLinks[kv.Key] = new ZDOConnection(kv.Value.m_type, kv.Value.m_target);
     }
 
     public static void ClearSave()
