@@ -263,7 +263,7 @@ namespace ValheimMMO.Automation
                     ItemDrop.ItemData d = ObjectDB.instance.GetItemPrefab(prefab)?.GetComponent<ItemDrop>()?.m_itemData;
                     // Shields count as weapons here, so they are dropped explicitly.
                     if (d == null || !d.IsWeapon() || d.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield) continue;
-                    if (ValheimMMO.Classes.Proficiency.Check(cls, d, true) != ValheimMMO.Classes.Proficiency.Outcome.Ok) continue;
+                    if (ValheimMMO.Classes.Proficiency.Check(cls, d, true) != ValheimMMO.Classes.Proficiency.Use.Yes) continue;
                     Skills.SkillType st = d.m_shared.m_skillType;
                     if (st == Skills.SkillType.Pickaxes || st == Skills.SkillType.Unarmed || st == Skills.SkillType.Crossbows) continue;
                     // One-handers share a skill with their two-handed forms.

@@ -34,8 +34,8 @@ namespace ValheimMMO.Automation
                     result = new
                     {
                         marker = QuestManager.MarkerFor(Me, npc).ToString(),
-                        offer = defs.Where(q => QuestManager.Status(Me, q) == QuestStatus.Offer).Select(q => q.id).ToArray(),
-                        turn_in = defs.Where(q => QuestManager.Status(Me, q) == QuestStatus.Complete).Select(q => new { q = q.id, ready = true }).ToArray(),
+                        offer = defs.Where(q => QuestManager.StatusOf(Me, q) == QuestStatus.Offer).Select(q => q.id).ToArray(),
+                        turn_in = defs.Where(q => QuestManager.StatusOf(Me, q) == QuestStatus.Complete).Select(q => new { q = q.id, ready = true }).ToArray(),
                         shown = ValheimMMO.UI.QuestDialog.ListedIds(),
                         open = ValheimMMO.UI.QuestDialog.IsOpen,
                     };

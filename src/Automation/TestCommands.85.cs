@@ -74,7 +74,7 @@ public static partial class TestCommands
         {
             // An explicit `weapon` that fails proficiency still throws — that probe is meant to loud-fail
             weapon = Make(name) ?? throw new ArgumentException("no weapon " + name);
-            if (Proficiency.Check(g, weapon, true) != Proficiency.Result.Ok)
+            if (Proficiency.Check(g, weapon, true) != Proficiency.Use.Yes)
                 throw new ArgumentException(g.Name + " can't use " + name);
             weaponPrefab = name;
         }
@@ -92,7 +92,7 @@ public static partial class TestCommands
                 {
                     var w = Make(pfb);
                     if (w == null || !w.IsWeapon() || w.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield) continue;
-                    if (Proficiency.Check(g, w, true) != Proficiency.Result.Ok) continue;
+                    if (Proficiency.Check(g, w, true) != Proficiency.Use.Yes) continue;
                     if (w.m_shared.m_skillType is Skills.SkillType.Pickaxes or Skills.SkillType.Unarmed) continue;
                     if (named && !wantWeapon.Contains(w.m_shared.m_skillType)) continue;
                     if (weapon == null || Power(w) > Power(weapon)) { weapon = w; weaponPrefab = pfb; }
