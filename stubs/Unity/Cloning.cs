@@ -97,7 +97,7 @@ namespace UnityEngine
                     {
                         if (f.IsInitOnly && !stub) continue;
                         if (typeof(Delegate).IsAssignableFrom(f.FieldType)) continue;
-                        if (((f.Attributes & (FieldAttributes)0x80) != 0) && !stub) continue;
+                        if ((f.Attributes & (FieldAttributes)0x80) != 0) continue;
                         bool serialized = stub || (f.IsPublic && !((f.Attributes & (FieldAttributes)0x80) != 0)) || f.IsDefined(typeof(SerializeField), false) || f.IsDefined(typeof(SerializeReference), false);
                         if (serialized) list.Add(f);
                     }

@@ -22,11 +22,15 @@ namespace UnityEngine
             Time.Advance(deltaTime);
             var list = MonoBehaviour.Snapshot();
             foreach (var b in list) b.RunStartIfPending();
+            LowLevel.PlayerLoop.RunPhase(typeof(PlayerLoop.FixedUpdate));
             foreach (var b in list) if (b.Started && b.CanRun) b.CallMessage(MonoBehaviour.Msg.FixedUpdate);
+            LowLevel.PlayerLoop.RunPhase(typeof(PlayerLoop.Update));
             foreach (var b in list) if (b.Started && b.CanRun) b.CallMessage(MonoBehaviour.Msg.Update);
             foreach (var b in list) b.RunInvokes();
             foreach (var b in list) b.StepCoroutines(false);
+            LowLevel.PlayerLoop.RunPhase(typeof(PlayerLoop.PreLateUpdate));
             foreach (var b in list) if (b.Started && b.CanRun) b.CallMessage(MonoBehaviour.Msg.LateUpdate);
+            LowLevel.PlayerLoop.RunPhase(typeof(PlayerLoop.PostLateUpdate));
             foreach (var b in list) b.StepCoroutines(true);
             Object.RunDeferredDestroys();
         }

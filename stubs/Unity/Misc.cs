@@ -1,0 +1,303 @@
+// Stand-in for the smaller UnityEngine services the plug-in names: the player loop (UnityEngine.LowLevel,
+// UnityEngine.PlayerLoop; its update delegates are run by HostLoop.Frame), Profiler, GarbageCollector,
+// Graphics, ScreenCapture, UnityWebRequest (no network: every request ends with a connection error),
+// JsonUtility.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine.PlayerLoop
+{
+    public struct Initialization { }
+    public struct EarlyUpdate { }
+    public struct FixedUpdate { }
+    public struct PreUpdate { }
+    public struct Update { }
+    public struct PreLateUpdate { }
+    public struct PostLateUpdate { }
+    public struct TimeUpdate { }
+}
+
+namespace UnityEngine.LowLevel
+{
+    public struct PlayerLoopSystem
+    {
+        public delegate void UpdateFunction();
+        public Type type;
+        public PlayerLoopSystem[] subSystemList;
+        public UpdateFunction updateDelegate;
+        public IntPtr updateFunction;
+        public IntPtr loopConditionFunction;
+        public override string ToString() => type?.Name ?? "";
+    }
+
+    public class PlayerLoop
+    {
+        static PlayerLoopSystem s_current = DefaultLoop();
+
+        static PlayerLoopSystem DefaultLoop() => new PlayerLoopSystem
+        {
+            subSystemList = new[]
+            {
+                new PlayerLoopSystem { type = typeof(UnityEngine.PlayerLoop.TimeUpdate), subSystemList = new PlayerLoopSystem[0] },
+                new PlayerLoopSystem { type = typeof(UnityEngine.PlayerLoop.Initialization), subSystemList = new PlayerLoopSystem[0] },
+                new PlayerLoopSystem { type = typeof(UnityEngine.PlayerLoop.EarlyUpdate), subSystemList = new PlayerLoopSystem[0] },
+                new PlayerLoopSystem { type = typeof(UnityEngine.PlayerLoop.FixedUpdate), subSystemList = new PlayerLoopSystem[0] },
+                new PlayerLoopSystem { type = typeof(UnityEngine.PlayerLoop.PreUpdate), subSystemList = new PlayerLoopSystem[0] },
+                new PlayerLoopSystem { type = typeof(UnityEngine.PlayerLoop.Update), subSystemList = new PlayerLoopSystem[0] },
+                new PlayerLoopSystem { type = typeof(UnityEngine.PlayerLoop.PreLateUpdate), subSystemList = new PlayerLoopSystem[0] },
+                new PlayerLoopSystem { type = typeof(UnityEngine.PlayerLoop.PostLateUpdate), subSystemList = new PlayerLoopSystem[0] },
+            }
+        };
+
+        public static PlayerLoopSystem GetDefaultPlayerLoop() => DefaultLoop();
+        public static PlayerLoopSystem GetCurrentPlayerLoop() => s_current;
+        public static void SetPlayerLoop(PlayerLoopSystem loop) => s_current = loop;
+
+        /// <summary>Runs the update delegates found under the top-level phase of the given type.</summary>
+        internal static void RunPhase(Type phase)
+        {
+            var top = s_current.subSystemList;
+            if (top == null) return;
+            foreach (var s in top)
+                if (s.type == phase) Run(s);
+        }
+        static void Run(PlayerLoopSystem s)
+        {
+            if (s.subSystemList != null)
+                foreach (var c in s.subSystemList)
+                {
+                    if (c.updateDelegate != null)
+                    {
+                        try { c.updateDelegate(); } catch (Exception e) { Debug.LogException(e); }
+                    }
+                    Run(c);
+                }
+        }
+    }
+}
+
+namespace UnityEngine.Profiling
+{
+    public sealed class Profiler
+    {
+        public static bool enabled { get; set; }
+        public static bool supported => false;
+        public static void BeginSample(string name) { }
+        public static void BeginSample(string name, Object targetObject) { }
+        public static void EndSample() { }
+        public static long GetMonoHeapSizeLong() => GC.GetGCMemoryInfo().HeapSizeBytes;
+        public static long GetMonoUsedSizeLong() => GC.GetTotalMemory(false);
+        public static long GetRuntimeMemorySizeLong(Object o) => 0;
+        public static long GetTotalAllocatedMemoryLong() => GC.GetTotalMemory(false);
+        public static long GetTotalReservedMemoryLong() => GC.GetGCMemoryInfo().HeapSizeBytes;
+        public static long GetTotalUnusedReservedMemoryLong() => Math.Max(0, GC.GetGCMemoryInfo().HeapSizeBytes - GC.GetTotalMemory(false));
+        public static long GetAllocatedMemoryForGraphicsDriver() => 0;
+    }
+    public sealed class CustomSampler
+    {
+        public static CustomSampler Create(string name, bool collectGpuData = false) => new CustomSampler();
+        public void Begin() { }
+        public void Begin(Object targetObject) { }
+        public void End() { }
+    }
+}
+
+namespace UnityEngine.Scripting
+{
+    public static class GarbageCollector
+    {
+        public enum Mode { Disabled = 0, Enabled = 1, Manual = 2 }
+        public static event Action<Mode> GCModeChanged;
+        static Mode s_mode = Mode.Enabled;
+        public static Mode GCMode { get => s_mode; set { if (s_mode == value) return; s_mode = value; GCModeChanged?.Invoke(value); } }
+        public static bool isIncremental => false;
+        public static ulong incrementalTimeSliceNanoseconds { get; set; } = 3000000;
+        public static bool CollectIncremental(ulong nanoseconds = 0) { GC.Collect(); return true; }
+    }
+}
+
+namespace UnityEngine
+{
+    public class Graphics
+    {
+        public static RenderTexture activeColorBuffer => null;
+        public static void Blit(Texture source, RenderTexture dest) { }
+        public static void Blit(Texture source, RenderTexture dest, Material mat) { }
+        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) { }
+        public static void Blit(Texture source, Material mat) { }
+        public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset) { }
+        public static void CopyTexture(Texture src, Texture dst) { }
+        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
+        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) { }
+        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices) { }
+        public static void DrawTexture(Rect screenRect, Texture texture) { }
+        public static void SetRenderTarget(RenderTexture rt) { }
+    }
+
+    public static class ScreenCapture
+    {
+        public enum StereoScreenCaptureMode { LeftEye = 1, RightEye = 2, BothEyes = 3 }
+        public static void CaptureScreenshot(string filename) { }
+        public static void CaptureScreenshot(string filename, int superSize) { }
+        public static Texture2D CaptureScreenshotAsTexture() => new Texture2D(Screen.width, Screen.height);
+        public static Texture2D CaptureScreenshotAsTexture(int superSize) => new Texture2D(Screen.width * superSize, Screen.height * superSize);
+        public static void CaptureScreenshotIntoRenderTexture(RenderTexture renderTexture) { }
+    }
+
+    public static class JsonUtility
+    {
+        public static string ToJson(object obj) => ToJson(obj, false);
+        public static string ToJson(object obj, bool prettyPrint) => System.Text.Json.JsonSerializer.Serialize(obj, obj?.GetType() ?? typeof(object), new System.Text.Json.JsonSerializerOptions { IncludeFields = true, WriteIndented = prettyPrint });
+        public static T FromJson<T>(string json) => System.Text.Json.JsonSerializer.Deserialize<T>(json, new System.Text.Json.JsonSerializerOptions { IncludeFields = true });
+        public static object FromJson(string json, Type type) => System.Text.Json.JsonSerializer.Deserialize(json, type, new System.Text.Json.JsonSerializerOptions { IncludeFields = true });
+        public static void FromJsonOverwrite(string json, object objectToOverwrite) { }
+    }
+
+}
+
+namespace UnityEngine.Networking
+{
+    public class DownloadHandler : IDisposable
+    {
+        public bool isDone => true;
+        public byte[] data => GetData() ?? Array.Empty<byte>();
+        public string text => GetText() ?? "";
+        public string error => null;
+        protected virtual byte[] GetData() => null;
+        protected virtual string GetText() => data.Length == 0 ? "" : System.Text.Encoding.UTF8.GetString(data);
+        public virtual void Dispose() { }
+    }
+    public sealed class DownloadHandlerBuffer : DownloadHandler { public static string GetContent(UnityWebRequest www) => www?.downloadHandler?.text ?? ""; }
+    public sealed class DownloadHandlerFile : DownloadHandler { public DownloadHandlerFile(string path) { } public bool removeFileOnAbort { get; set; } }
+    public sealed class DownloadHandlerTexture : DownloadHandler
+    {
+        public DownloadHandlerTexture() { }
+        public DownloadHandlerTexture(bool readable) { }
+        public Texture2D texture => null;
+        public static Texture2D GetContent(UnityWebRequest www) => null;
+    }
+    public sealed class DownloadHandlerAudioClip : DownloadHandler
+    {
+        public DownloadHandlerAudioClip(string url, AudioType audioType) { }
+        public DownloadHandlerAudioClip(Uri uri, AudioType audioType) { }
+        public AudioClip audioClip => null;
+        public bool streamAudio { get; set; }
+        public bool compressed { get; set; }
+        public static AudioClip GetContent(UnityWebRequest www) => null;
+    }
+    public class UploadHandler : IDisposable
+    {
+        public byte[] data { get; protected set; }
+        public string contentType { get; set; }
+        public virtual void Dispose() { }
+    }
+    public sealed class UploadHandlerRaw : UploadHandler { public UploadHandlerRaw(byte[] data) { this.data = data; } }
+
+    public class UnityWebRequestAsyncOperation : AsyncOperation
+    {
+        public UnityWebRequest webRequest { get; internal set; }
+    }
+
+    public class UnityWebRequest : IDisposable
+    {
+        public enum Result { InProgress = 0, Success = 1, ConnectionError = 2, ProtocolError = 3, DataProcessingError = 4 }
+        public const string kHttpVerbGET = "GET", kHttpVerbHEAD = "HEAD", kHttpVerbPOST = "POST", kHttpVerbPUT = "PUT", kHttpVerbCREATE = "CREATE", kHttpVerbDELETE = "DELETE";
+
+        readonly Dictionary<string, string> m_headers = new Dictionary<string, string>();
+        public UnityWebRequest() { }
+        public UnityWebRequest(string url) { this.url = url; }
+        public UnityWebRequest(Uri uri) { url = uri?.ToString(); }
+        public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
+        public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler) { this.url = url; this.method = method; this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler; }
+
+        public string url { get; set; }
+        public Uri uri { get => url == null ? null : new Uri(url); set => url = value?.ToString(); }
+        public string method { get; set; } = kHttpVerbGET;
+        public int timeout { get; set; }
+        public int redirectLimit { get; set; } = 32;
+        public bool chunkedTransfer { get; set; }
+        public bool useHttpContinue { get; set; } = true;
+        public bool disposeDownloadHandlerOnDispose { get; set; } = true;
+        public bool disposeUploadHandlerOnDispose { get; set; } = true;
+        public DownloadHandler downloadHandler { get; set; }
+        public UploadHandler uploadHandler { get; set; }
+        public CertificateHandler certificateHandler { get; set; }
+        public long responseCode { get; private set; }
+        public Result result { get; private set; } = Result.InProgress;
+        public string error { get; private set; }
+        public bool isDone { get; private set; }
+        [Obsolete] public bool isNetworkError => result == Result.ConnectionError;
+        [Obsolete] public bool isHttpError => result == Result.ProtocolError;
+        public float downloadProgress => isDone ? 1f : 0f;
+        public float uploadProgress => isDone ? 1f : 0f;
+        public ulong downloadedBytes => 0;
+        public ulong uploadedBytes => 0;
+        public bool isModifiable => !isDone;
+
+        public void SetRequestHeader(string name, string value) => m_headers[name] = value;
+        public string GetRequestHeader(string name) => m_headers.TryGetValue(name, out var v) ? v : null;
+        public string GetResponseHeader(string name) => null;
+        public Dictionary<string, string> GetResponseHeaders() => new Dictionary<string, string>();
+
+        public UnityWebRequestAsyncOperation SendWebRequest()
+        {
+            isDone = true;
+            result = Result.ConnectionError;
+            error = "Cannot connect to destination host";
+            downloadHandler ??= new DownloadHandlerBuffer();
+            return new UnityWebRequestAsyncOperation { webRequest = this };
+        }
+        public void Abort() { isDone = true; result = Result.ConnectionError; error = "Request aborted"; }
+        public void Dispose()
+        {
+            if (disposeDownloadHandlerOnDispose) downloadHandler?.Dispose();
+            if (disposeUploadHandlerOnDispose) uploadHandler?.Dispose();
+        }
+
+        public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
+        public static UnityWebRequest Get(Uri uri) => Get(uri?.ToString());
+        public static UnityWebRequest Delete(string uri) => new UnityWebRequest(uri, kHttpVerbDELETE);
+        public static UnityWebRequest Head(string uri) => new UnityWebRequest(uri, kHttpVerbHEAD);
+        public static UnityWebRequest Put(string uri, byte[] bodyData) => new UnityWebRequest(uri, kHttpVerbPUT, new DownloadHandlerBuffer(), new UploadHandlerRaw(bodyData));
+        public static UnityWebRequest Put(string uri, string bodyData) => Put(uri, System.Text.Encoding.UTF8.GetBytes(bodyData ?? ""));
+        public static UnityWebRequest Post(string uri, string postData) => new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), new UploadHandlerRaw(System.Text.Encoding.UTF8.GetBytes(postData ?? "")));
+        public static UnityWebRequest Post(string uri, string postData, string contentType) => Post(uri, postData);
+        public static UnityWebRequest Post(string uri, WWWForm formData) => new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), new UploadHandlerRaw(formData?.data ?? Array.Empty<byte>()));
+        public static UnityWebRequest PostWwwForm(string uri, string form) => Post(uri, form);
+        public static string EscapeURL(string s) => Uri.EscapeDataString(s ?? "");
+        public static string UnEscapeURL(string s) => Uri.UnescapeDataString(s ?? "");
+    }
+
+    public abstract class CertificateHandler : IDisposable
+    {
+        protected virtual bool ValidateCertificate(byte[] certificateData) => false;
+        public void Dispose() { }
+    }
+
+    public static class UnityWebRequestTexture
+    {
+        public static UnityWebRequest GetTexture(string uri) => new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerTexture(), null);
+        public static UnityWebRequest GetTexture(string uri, bool nonReadable) => GetTexture(uri);
+    }
+
+    public static class UnityWebRequestMultimedia
+    {
+        public static UnityWebRequest GetAudioClip(string uri, AudioType audioType) => new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerAudioClip(uri, audioType), null);
+        public static UnityWebRequest GetAudioClip(Uri uri, AudioType audioType) => GetAudioClip(uri?.ToString(), audioType);
+    }
+}
+
+namespace UnityEngine
+{
+    public class WWWForm
+    {
+        readonly List<KeyValuePair<string, string>> m_fields = new List<KeyValuePair<string, string>>();
+        public void AddField(string fieldName, string value) => m_fields.Add(new KeyValuePair<string, string>(fieldName, value ?? ""));
+        public void AddField(string fieldName, int i) => AddField(fieldName, i.ToString());
+        public void AddBinaryData(string fieldName, byte[] contents) { }
+        public void AddBinaryData(string fieldName, byte[] contents, string fileName, string mimeType) { }
+        public Dictionary<string, string> headers => new Dictionary<string, string> { ["Content-Type"] = "application/x-www-form-urlencoded" };
+        public byte[] data => System.Text.Encoding.UTF8.GetBytes(string.Join("&", m_fields.Select(kv => Uri.EscapeDataString(kv.Key) + "=" + Uri.EscapeDataString(kv.Value))));
+    }
+}
