@@ -134,7 +134,7 @@ namespace ValheimMMO.UI
             }
 
             // This week's realm quest: the materials that build the next stage
-            GroupQuestClient.P quest = view.Quest;
+            CapitalView.Qv quest = view.Quest;
             f.Header("This week", quest != null ? GroupQuestClient.EndsText() : null);
             if (quest == null)
             {
