@@ -50,6 +50,7 @@ namespace ValheimMMO.Automation
             if (db == null) throw new InvalidOperationException("no ObjectDB");
 
             var inv = new Inventory("old", null, 8, 40);
+            ItemDrop.ItemData Known(string prefab, int stack, int x, int y, bool equipped = false) { var a = new WornItemScope { inv = inv }; return AddWornItem(prefab, stack, x, y, equipped, ref a); }
             const int worn17 = 17;
             const int width = 8;
             Known("SwordBronze", 1, 0, 0);
@@ -173,6 +174,7 @@ namespace ValheimMMO.Automation
             if (db == null) throw new InvalidOperationException("no ObjectDB");
 
             var inv = new Inventory("old", null, 8, 40);
+            ItemDrop.ItemData Known(string prefab, int stack, int x, int y, bool equipped = false) { var a = new WornItemScope { inv = inv }; return AddWornItem(prefab, stack, x, y, equipped, ref a); }
             const int worn17 = 17;
             Known("SwordBronze", 1, 0, 0);
             if (full)
