@@ -35,5 +35,30 @@ namespace ValheimMMO.Automation
             Check(name, ok, detail, ref a);
             failed = a.failed;
         }
+
+        /// <summary>What the realm proof must match in the lobby (Expect with the caller's nonce).</summary>
+        private static ValheimMMO.Server.Identity.ProofExpectation Lobby(string nonce, bool devMode = false)
+        {
+            var a = new LicenseScope { nonce = nonce };
+            return Expect(nonce, devMode, "lobby", "", ref a);
+        }
+
+        /// <summary>A licence signed by signer for machine me on day today (SignedLicense).</summary>
+        private static string Seal(string machine, System.DateTime? expires, int grace, string id, Newtonsoft.Json.Linq.JArray ports,
+            System.Func<byte[], byte[]> mangle, ValheimMMO.Server.Identity.RealmSigner signer,
+            ValheimMMO.Server.Identity.MachineFingerprint me, System.DateTime today)
+        {
+            var a = new SignerScope { other = signer };
+            var b = new LicenseScope { me = me, today = today };
+            return SignedLicense(machine, expires, grace, id, ports, mangle, ref a, ref b);
+        }
+
+        /// <summary>The verdict on a licence text against one trusted key (EvaluateLicense).</summary>
+        private static ValheimMMO.Server.Identity.LicenseVerdict Judge(string text, int port, string[] revoked,
+            ValheimMMO.Server.Identity.TrustedKey key, ValheimMMO.Server.Identity.MachineFingerprint me, System.DateTime today)
+        {
+            var a = new LicenseScope { licKey = key, me = me, today = today };
+            return EvaluateLicense(text, port, revoked, ref a);
+        }
     }
 }
