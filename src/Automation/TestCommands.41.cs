@@ -530,7 +530,7 @@ namespace ValheimMMO.Automation
                     rarity = LootRoller.HasRarity(i) ? (int)LootRoller.GetRarity(i) : 0,
                     stuck = Reforge.BudgetProblem(i, false),
                 }).ToArray(),
-                slots = p == null ? null : Enum.GetValues(typeof(GearSlot)).Cast<GearSlot>()
+                slots = p == null ? null : Enum.GetValues(typeof(GearSlot)).Cast<GearSlot>().Distinct()
                     .Where(sl => (int)sl < 14)
                     .Select(sl =>
                     {

@@ -240,7 +240,7 @@ namespace ValheimMMO.Automation
                     result = new
                     {
                         level, rank = rank.ToString(), boss, n,
-                        chances = Enum.GetNames(typeof(Rarity)).Select((name, k) => new { s = name, v = (float)counts[k] / n })
+                        chances = Enumerable.Range(0, counts.Length).Select(k => new { s = ((Rarity)k).ToString(), v = (float)counts[k] / n })
                             .ToDictionary(x => x.s, x => x.v)
                     };
                     return true;

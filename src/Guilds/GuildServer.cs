@@ -924,7 +924,7 @@ namespace ValheimMMO.Guilds
                     string[] parts = arg.Split(new[] { '|' }, 2);
                     GuildMember target = guild.Find(parts[0].Trim());
                     if (target == null) return parts[0].Trim() + " is not in your guild.";
-                    if (!Can(guild, self, officer ? GuildPerm.EditOfficerNotes : GuildPerm.EditPublicNotes))
+                    if (!Can(guild, self, officer ? GuildPerm.EditOfficerNote : GuildPerm.EditPublicNote))
                         return officer ? "Your rank can't edit officer notes." : "Your rank can't edit public notes.";
                     string note = GuildRanks.CleanNote(parts.Length > 1 ? parts[1] : "");
                     if (officer) target.OfficerNote = note;

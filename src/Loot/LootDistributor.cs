@@ -33,7 +33,7 @@ namespace ValheimMMO.Loot
                     LootWindow.Add(item, position);
                 else if (reservers != null && reservers.Count > 0)
                     LootRolls.Start(item, position, reservers);
-                else if (PartyManager.Mode == LootMode.GroupLoot && LootRoller.GetRarity(item) >= LootRarity.Rare)
+                else if (PartyManager.Mode == LootMode.NeedGreed && LootRoller.GetRarity(item) >= LootRarity.Rare)
                     LootRolls.Start(item, position);
                 else if (PartyManager.Mode == LootMode.MasterLooter && LootRoller.GetRarity(item) >= LootRarity.Rare)
                     MasterLoot.Add(item);

@@ -1,11 +1,10 @@
 namespace ValheimMMO.Party
 {
     /// <summary>
-    /// Party loot modes: four, sent as 0-3 and cycled with (mode + 1) % 4. NeedBeforeGreed and GroupLoot are
-    /// other names for NeedGreed.
+    /// Party loot modes: four, sent as 0-3 and cycled with (mode + 1) % 4 (PartyPanel, ServerLoot).
     /// </summary>
     public enum LootMode
     {
-        FreeForAll, RoundRobin, NeedGreed, MasterLooter, NeedBeforeGreed = NeedGreed, GroupLoot = NeedGreed
+        FreeForAll, RoundRobin, NeedGreed, MasterLooter
     }
 }

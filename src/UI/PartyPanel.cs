@@ -85,7 +85,7 @@ namespace ValheimMMO.UI
 
         private static string ModeName => PartyManager.Mode switch
         {
-            LootMode.NeedBeforeGreed => "Need before Greed",
+            LootMode.NeedGreed => "Need before Greed",
             LootMode.RoundRobin => "Round robin",
             LootMode.MasterLooter => "Master looter",
             _ => "Free for all",
