@@ -72,7 +72,7 @@ namespace ValheimMMO.Automation
         {
             Player me = Me;
             return Character.GetAllCharacters()
-                .Where(c => c != null && c.m_nview != null && c.m_nview.IsValid() && HumanPrefabs.IsHuman(c.m_nview.GetPrefabName()) && Vector3.Distance(c.transform.position, me.transform.position) <= r)
+                .Where(c => c != null && c.m_nview != null && c.m_nview.IsValid() && HumanRoster.IsHuman(c.m_nview.GetPrefabName()) && Vector3.Distance(c.transform.position, me.transform.position) <= r)
                 .OrderBy(c => Vector3.Distance(c.transform.position, me.transform.position))
                 .Select(c =>
                 {
