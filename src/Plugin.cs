@@ -443,7 +443,7 @@ namespace ValheimMMO
             // The two marks around the Harmony setup let Loaded report how long patching took. For
             // example, marks of 800 and 950 ms mean 150 ms.
             long beforeHarmony = loadClock.ElapsedMilliseconds;
-            // Patches are owned under the plugin Guid, and UnpatchSelf in OnDestroy removes
+            // Patches are owned under the plugin Guid, and UnpatchAll(Guid) in OnDestroy removes
             // exactly these.
             _harmony = new Harmony(Guid);
             // LogMask is bound and patched before the assembly-wide patching that follows.
@@ -1188,7 +1188,7 @@ namespace ValheimMMO
             Automation.TestBridge.Stop();
             // Null-conditional because Awake may have stopped before the Harmony instance was
             // created.
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(Guid);
         }
     }
 }
