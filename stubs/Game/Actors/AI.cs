@@ -253,6 +253,14 @@ public class BaseAI : MonoBehaviour
 
     public bool MoveAndAvoid(float dt, Vector3 point, float dist, bool run) => MoveTo(dt, point, dist, run);
 
+    public void MoveTowards(Vector3 dir, bool run)
+    {
+        dir.y = 0f;
+        m_character?.SetMoveDir(dir.sqrMagnitude > 0f ? dir.normalized : Vector3.zero);
+        m_character?.SetRun(run);
+        m_stopped = dir.sqrMagnitude <= 0f;
+    }
+
     public void StopMoving()
     {
         m_stopped = true;
@@ -400,6 +408,7 @@ public class MonsterAI : BaseAI
 
     public override Character GetTargetCreature() => m_targetCreature;
     public override StaticTarget GetTargetStatic() => m_targetStatic;
+    public StaticTarget GetStaticTarget() => m_targetStatic;
     public void SetTarget(Character attacker) { m_targetCreature = attacker; }
     public GameObject GetFollowTarget() => m_follow;
     public void SetFollowTarget(GameObject go) { m_follow = go; }

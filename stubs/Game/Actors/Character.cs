@@ -338,7 +338,7 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
         Message(MessageHud.MessageType.TopLeft, "$msg_added " + item.m_shared.m_name, amount, item.GetIcon());
     }
 
-    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
+    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool silent = false) { }
 
     // ---- movement and senses (plain) ----
     public Vector3 GetCenterPoint() => m_collider != null ? m_collider.bounds.center : transform.position + Vector3.up * 0.9f;
@@ -358,7 +358,8 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     public virtual bool IsAttached() => false;
     public virtual bool IsRiding() => false;
     public virtual bool IsSitting() => false;
-    public virtual bool InInterior(float heightOffset = 0f) => transform.position.y > 3000f;
+    public bool InInterior() => InInterior(transform.position);
+    public static bool InInterior(Vector3 position) => position.y > 3000f;
     public bool IsSwimming() => false;
     public bool IsOnGround() => true;
     public bool IsFlying() => m_flying;

@@ -22,6 +22,9 @@ public class Attack
     public bool m_hitTerrain = true;
     public bool m_hitFriendly;
     public bool m_isHomeItem;
+    public bool m_harvest;
+    public float m_harvestRadius;
+    public float m_harvestRadiusMaxLevel;
     public float m_attackStamina = 20f;
     public float m_attackEitr;
     public float m_attackHealth;
@@ -168,7 +171,8 @@ public class Attack
     public bool CanMove() => false;
 
     public float GetAttackStamina() => m_attackStamina;
-    public float GetAttackEitr() => m_attackEitr;
+    public float GetAttackEitr(Character character, ItemDrop.ItemData weapon) => m_attackEitr;
+    public ItemDrop.ItemData GetWeapon() => m_weapon;
     public float GetAttackHealth() => m_attackHealth;
     public float GetLevelDamageFactor() => 1f;
 

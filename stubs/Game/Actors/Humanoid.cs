@@ -298,7 +298,7 @@ public class Humanoid : Character
         }
     }
 
-    public bool IsTeleportable() => m_inventory.IsTeleportable();
+    public bool IsTeleportable(bool checkAll = false) => m_inventory.IsTeleportable(checkAll);
 
     public ItemDrop.ItemData GetHairItem() => null;
     public string GetBeard() => m_beardItem;

@@ -344,12 +344,12 @@ public class Inventory
         return AddStacks(item, stack, position);
     }
 
-    public ItemDrop.ItemData AddItem(GameObject prefab, int amount)
+    public bool AddItem(GameObject prefab, int amount)
     {
         ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-        if (drop == null) return null;
+        if (drop == null) return false;
         ItemDrop.ItemData item = NewItemFromPrefab(prefab, drop.m_itemData.m_quality, drop.m_itemData.m_variant, 0L, "");
-        return AddStacks(item, amount, null);
+        return AddStacks(item, amount, null) != null;
     }
 
     // ---- removing ----

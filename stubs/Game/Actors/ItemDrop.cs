@@ -199,7 +199,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public bool IsSameType(ItemData other) => other != null && m_shared.m_name == other.m_shared.m_name &&
                                                   (m_variant == other.m_variant || m_shared.m_variants <= 1);
 
-        public bool Owns(Player player) => player != null && (m_crafterID == 0L || m_crafterID == player.GetPlayerID());
+        public bool Owns(string prefabName) => m_dropPrefab != null && m_dropPrefab.name == prefabName;
 
         public Sprite GetIcon()
         {

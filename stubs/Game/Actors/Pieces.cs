@@ -134,8 +134,6 @@ public class Piece : StaticTarget
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(s_creatorKey, uid);
     }
 
-    public void SetCreator(long uid) => SetCreator(uid, PlatformUserID.None);
-
     public long GetCreator()
     {
         if (m_nview != null && m_nview.IsValid()) return m_nview.GetZDO().GetLong(s_creatorKey, m_creator);
@@ -150,6 +148,7 @@ public class Piece : StaticTarget
 
     public bool IsPlacedByPlayer() => GetCreator() != 0L;
     public bool CanBeRemoved() => m_canBeRemoved;
+    public string FreeBuildKey() => "NoBuildCost";
     public void SetInvalidPlacementHeightlight(bool enabled) { }
     public string GetHoverName() => m_name;
     public bool IsUpgrade() => m_isUpgrade;

@@ -248,12 +248,12 @@ public class Player : Humanoid
             if (Vector3.Distance(p.transform.position, point) < range) players.Add(p);
     }
 
-    public static List<Player> GetPlayersInRangeXZ(Vector3 point, float range)
+    public static int GetPlayersInRangeXZ(Vector3 point, float range)
     {
-        var list = new List<Player>();
+        int n = 0;
         foreach (Player p in GetAllPlayers())
-            if (Utils.DistanceXZ(p.transform.position, point) < range) list.Add(p);
-        return list;
+            if (Utils.DistanceXZ(p.transform.position, point) < range) n++;
+        return n;
     }
 
     public static bool IsPlayerInRange(Vector3 point, float range)
@@ -331,7 +331,7 @@ public class Player : Humanoid
     public override string GetHoverName() => GetPlayerName();
     public override string GetHoverText() => "";
 
-    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool silent = false)
     {
         if (ReferenceEquals(this, m_localPlayer) && MessageHud.instance != null)
             MessageHud.instance.ShowMessage(type, msg, amount, icon);
@@ -535,7 +535,12 @@ public class Player : Humanoid
     public void OnJump() { }
     public void Dodge(Vector3 dodgeDir) { }
     public bool AlwaysRotateCamera() => false;
-    public void StartEmote(string emote, bool oneshot = true) { m_emoteState = emote ?? ""; }
+    public bool StartEmote(string emote, bool oneshot = true)
+    {
+        if (IsDead() || InAttack() || string.IsNullOrEmpty(emote)) return false;
+        m_emoteState = emote;
+        return true;
+    }
     public void StopEmote() { m_emoteState = ""; }
     public void SetPlayerModel(int index) { m_modelIndex = index; }
     public int GetPlayerModel() => m_modelIndex;
@@ -725,14 +730,20 @@ public class Player : Humanoid
 
     public List<Piece> GetBuildPieces() => m_buildPieces != null ? m_buildPieces.m_pieces.ConvertAll(g => g != null ? g.GetComponent<Piece>() : null) : new List<Piece>();
     public Piece GetSelectedPiece() => m_buildPieces != null ? m_buildPieces.GetSelectedPiece() : null;
-    public void SetSelectedPiece(Vector2Int p) { if (m_buildPieces != null) m_buildPieces.SetSelected(p); }
+    public bool SetSelectedPiece(Piece p)
+    {
+        if (m_buildPieces == null || !m_buildPieces.GetPieceIndex(p, out Vector2Int index, out int category)) return false;
+        m_buildPieces.SetCategory(category);
+        m_buildPieces.SetSelected(index);
+        return true;
+    }
     public bool TryPlacePiece(Piece piece) => piece != null && m_placementStatus == PlacementStatus.Valid && PlacePiece(piece, m_placementGhost != null ? m_placementGhost.transform.position : transform.position, m_placementGhost != null ? m_placementGhost.transform.rotation : transform.rotation, true);
     public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack)
     {
         if (piece == null) return false;
         GameObject go = UnityEngine.Object.Instantiate(piece.gameObject, pos, rot);
         Piece placed = go.GetComponent<Piece>();
-        if (placed != null) placed.SetCreator(GetPlayerID());
+        if (placed != null) placed.SetCreator(GetPlayerID(), Splatform.PlatformUserID.None);
         return true;
     }
     public bool RemovePiece() => false;

@@ -306,7 +306,7 @@ public class SEMan
         return AddStatusEffect(proto, false, itemLevel, skillLevel);
     }
 
-    public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
+    public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, int worldLevel = -1)
     {
         if (statusEffect == null) return null;
         StatusEffect existing = GetStatusEffect(statusEffect.NameHash());
@@ -366,6 +366,11 @@ public class SEMan
     public void ModifyEitrRegen(ref float eitrMultiplier) { foreach (var se in m_statusEffects) se.ModifyEitrRegen(ref eitrMultiplier); }
     public void ModifyMaxCarryWeight(float baseLimit, ref float limit) { foreach (var se in m_statusEffects) se.ModifyMaxCarryWeight(baseLimit, ref limit); }
     public void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { foreach (var se in m_statusEffects) se.ModifySpeed(baseSpeed, ref speed, character, dir); }
+    public void ApplyStatusEffectSpeedMods(ref float speed, Vector3 dir)
+    {
+        float baseSpeed = speed;
+        foreach (var se in m_statusEffects) se.ModifySpeed(baseSpeed, ref speed, m_character, dir);
+    }
     public void ModifyRunStaminaDrain(float baseDrain, ref float drain, Vector3 dir) { foreach (var se in m_statusEffects) se.ModifyRunStaminaDrain(baseDrain, ref drain, dir); }
     public void ModifyAttackStaminaUsage(float baseStaminaUse, ref float staminaUse, bool minZero = true)
     {

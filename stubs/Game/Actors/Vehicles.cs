@@ -190,8 +190,10 @@ public class PlayerCustomizaton : MonoBehaviour
     public static bool BarberBlocksLook() => false;
 }
 
-public class Ship : MonoBehaviour, IDoodadController
+public class Ship : MonoBehaviour, IDoodadController, IMonoUpdater
 {
+    public static List<IMonoUpdater> Instances = new List<IMonoUpdater>();
+
     public enum Speed { Stop, Back, Slow, Half, Full }
 
     public static List<Ship> s_currentShips = new List<Ship>();
@@ -241,10 +243,11 @@ public class Ship : MonoBehaviour, IDoodadController
         m_nview = GetComponent<ZNetView>();
         m_body = GetComponent<Rigidbody>();
         if (!s_currentShips.Contains(this)) s_currentShips.Add(this);
+        if (!Instances.Contains(this)) Instances.Add(this);
     }
 
     public void Start() { }
-    public void OnDestroy() { s_currentShips.Remove(this); }
+    public void OnDestroy() { s_currentShips.Remove(this); Instances.Remove(this); }
     public void FixedUpdate() => CustomFixedUpdate(Time.fixedDeltaTime);
     public void CustomFixedUpdate(float fixedDeltaTime) { }
     public void UpdateSailSize(float dt) { }
@@ -453,7 +456,7 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
     public bool HaveValidUser() => m_userID != 0L;
     public float GetStamina() => m_maxStamina;
     public float GetMaxStamina() => m_maxStamina;
-    public void UpdateRiding(float dt) { }
+    public bool UpdateRiding(float dt) => m_character != null && !m_character.IsDead() && HaveValidUser();
 
     public void OnUseStop(Player player) { if (player != null) RPC_ReleaseControl(0L, player.GetPlayerID()); }
     public void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block) { }

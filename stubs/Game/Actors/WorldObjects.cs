@@ -251,6 +251,7 @@ public class ItemStand : MonoBehaviour, Hoverable, Interactable
     public string GetAttachedItem() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString(s_itemKey, "") : "";
     public int GetAttachedItemVariant() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt(s_variantKey, 0) : 0;
     public bool HaveAttachment() => !string.IsNullOrEmpty(GetAttachedItem());
+    public bool HaveSupport() => true;
     public string GetHoverText() => m_name;
     public string GetHoverName() => m_name;
 
@@ -1661,7 +1662,7 @@ public class FishingFloat : MonoBehaviour, IProjectile
 
     public void FixedUpdate() { }
     public Character GetOwner() => m_owner;
-    public ItemDrop.ItemData GetBait() => m_bait;
+    public string GetBait() => m_bait != null && m_bait.m_dropPrefab != null ? m_bait.m_dropPrefab.name : (m_bait != null ? m_bait.m_shared.m_name : "");
     public Fish GetCatch() => m_catch;
     public bool IsInWater() => false;
     public void SetCatch(Fish fish) { m_catch = fish; fish?.OnHooked(this); }
@@ -1669,10 +1670,11 @@ public class FishingFloat : MonoBehaviour, IProjectile
     public bool TryToHook() => m_nibbler != null;
     public void Nibble(Fish fish, bool correctBait) { m_nibbler = fish; m_nibbleTime = 0f; }
 
-    public static void Catch(Fish fish, Character owner)
+    public static string Catch(Fish fish, Character owner)
     {
-        if (fish == null || owner == null) return;
-        if (owner is Humanoid h && fish.m_pickupItem != null) h.Pickup(fish.gameObject, false, false);
+        if (fish == null || owner == null) return "";
+        if (owner is Humanoid h && h.Pickup(fish.gameObject, false, false)) return "$msg_fishing_catched " + fish.GetHoverName();
+        return "";
     }
 
     public static FishingFloat FindFloat(Character owner) => m_allInstances.Find(f => f != null && f.m_owner == owner);
