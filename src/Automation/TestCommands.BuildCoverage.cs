@@ -259,7 +259,7 @@ namespace ValheimMMO.Automation
                 + beside * beside), 1),
               sees = (float?)p["sight"] == null ? null
                 : Camps.Answering(new Vector3(x,
-                    state.Build.Shaper.HeightAt(x, z), z),
+                    state.Build.Shaper.Height(x, z), z),
                   p["sight"].ToObject<CampKind?>())?.Flavour.What,
             };
           }).ToArray();

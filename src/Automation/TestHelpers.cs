@@ -299,7 +299,8 @@ namespace ValheimMMO.Automation
         {
             var map = new Dictionary<string, float>();
             Recipe recipe = RecipeOf(prefab, db);
-            string prof = recipe != null ? Professions.Crafting.RecipeProfession(recipe, out float skill) : null;
+            if (recipe == null) return map;
+            string prof = Professions.Crafting.RecipeProfession(recipe, out float skill);
             if (prof != null) map[prof] = skill;
             return map;
         }
