@@ -313,7 +313,7 @@ namespace ValheimMMO.Automation
     public static class StarterKit
     {
         /// <summary>The piece the kit takes from the fitting candidates: the first, or null when none fits.</summary>
-        public static T Piece<T>(IEnumerable<T> candidates) where T : class => candidates?.FirstOrDefault();
+        public static Loot.ArmorPieces.Def Piece(IEnumerable<Loot.ArmorPieces.Def> candidates) => candidates?.FirstOrDefault();
 
         /// <summary>A starter piece: bound on pickup, Common, at the piece's tier or the given one, whichever is lower.</summary>
         public static ItemDrop.ItemData MakeFor(Loot.ArmorPieces.Def d, int tier)
