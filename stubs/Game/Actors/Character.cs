@@ -108,6 +108,12 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
         m_animator = GetComponentInChildren<Animator>();
         m_seman = new SEMan(this, m_nview);
         if (m_eye == null) m_eye = transform;
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
+            m_nview.Register<float, bool>("RPC_Heal", RPC_Heal);
+            m_nview.Register<Vector3>("RPC_Stagger", RPC_Stagger);
+        }
     }
 
     public virtual void Start() { }

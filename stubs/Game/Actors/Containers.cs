@@ -51,6 +51,14 @@ public class Container : MonoBehaviour, Hoverable, Interactable
                 m_nview.GetZDO().Set(s_addedDefaultItemsKey, true);
             }
             Load();
+            m_nview.Register<long>("RequestOpen", RPC_RequestOpen);
+            m_nview.Register<long>("RPC_RequestOpen", RPC_RequestOpen);
+            m_nview.Register<bool>("OpenRespons", RPC_OpenRespons);
+            m_nview.Register<long>("RequestStack", RPC_RequestStack);
+            m_nview.Register<long>("RPC_RequestStack", RPC_RequestStack);
+            m_nview.Register<bool>("StackResponse", RPC_StackResponse);
+            m_nview.Register<long>("RequestTakeAll", RPC_RequestTakeAll);
+            m_nview.Register<bool>("TakeAllRespons", RPC_TakeAllResponse);
         }
     }
 

@@ -266,6 +266,9 @@ public class HitData
     public bool CheckToolTier(int minToolTier, bool alwaysAllowTierZero = false) =>
         m_toolTier >= minToolTier || alwaysAllowTierZero && m_toolTier == 0;
 
+    public void Serialize(ZPackage pkg) => Serialize(ref pkg);
+    public void Deserialize(ZPackage pkg) => Deserialize(ref pkg);
+
     public void Serialize(ref ZPackage pkg)
     {
         pkg.Write(m_damage.m_damage); pkg.Write(m_damage.m_blunt); pkg.Write(m_damage.m_slash); pkg.Write(m_damage.m_pierce);

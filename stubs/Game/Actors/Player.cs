@@ -188,6 +188,7 @@ public class Player : Humanoid
         m_skills = GetComponent<Skills>() ?? gameObject.AddComponent<Skills>();
         m_skills.m_player = this;
         if (m_localPlayer == null) SetLocalPlayer();
+        if (m_nview != null && m_nview.IsValid()) m_nview.Register<float>("UseStamina", RPC_UseStamina);
         m_maxStamina = m_baseStamina;
         m_stamina = m_baseStamina;
         m_health = m_baseHP;
@@ -430,6 +431,7 @@ public class Player : Humanoid
     public void SetMaxStamina(float stamina, bool flashBar) { m_maxStamina = stamina; m_stamina = Mathf.Min(m_stamina, stamina); }
     public void AddStamina(float v) { m_stamina = Mathf.Clamp(m_stamina + v, 0f, m_maxStamina); }
     public void UseStamina(float v) { if (v <= 0f) return; m_stamina = Mathf.Max(0f, m_stamina - v); m_staminaRegenTimer = m_staminaRegenDelay; }
+    public void RPC_UseStamina(long sender, float v) => UseStamina(v);
     public bool HaveStamina(float amount = 0f) => m_stamina > amount;
     public float GetEitr() => m_eitr;
     public float GetMaxEitr() => m_maxEitr;

@@ -244,6 +244,13 @@ public class Ship : MonoBehaviour, IDoodadController, IMonoUpdater
         m_body = GetComponent<Rigidbody>();
         if (!s_currentShips.Contains(this)) s_currentShips.Add(this);
         if (!Instances.Contains(this)) Instances.Add(this);
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_nview.Register("Forward", RPC_Forward);
+            m_nview.Register("Backward", RPC_Backward);
+            m_nview.Register("Stop", RPC_Stop);
+            m_nview.Register<float>("Rudder", RPC_Rudder);
+        }
     }
 
     public void Start() { }
@@ -300,6 +307,11 @@ public class ShipControlls : MonoBehaviour, Interactable, Hoverable, IDoodadCont
     {
         m_nview = m_ship != null ? m_ship.GetComponent<ZNetView>() : GetComponentInParent<ZNetView>();
         if (m_ship == null) m_ship = GetComponentInParent<Ship>();
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_nview.Register<long>("RequestControl", RPC_RequestControl);
+            m_nview.Register<long>("ReleaseControl", RPC_ReleaseControl);
+        }
     }
 
     public bool Interact(Humanoid character, bool repeat, bool alt)
@@ -381,6 +393,11 @@ public class Vagon : MonoBehaviour, Hoverable, Interactable
         m_nview = GetComponent<ZNetView>();
         m_body = GetComponent<Rigidbody>();
         if (!m_instances.Contains(this)) m_instances.Add(this);
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_nview.Register("RequestOwn", RPC_RequestOwn);
+            m_nview.Register("RPC_RequestOwn", RPC_RequestOwn);
+        }
     }
 
     public void OnDestroy() { m_instances.Remove(this); }
@@ -435,6 +452,11 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
         m_nview = GetComponentInParent<ZNetView>();
         m_tambable = GetComponentInParent<Tameable>();
         m_monsterAI = GetComponentInParent<MonsterAI>();
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_nview.Register<long>("RequestControl", RPC_RequestControl);
+            m_nview.Register<long>("ReleaseControl", RPC_ReleaseControl);
+        }
     }
 
     public bool Interact(Humanoid character, bool repeat, bool alt)

@@ -146,7 +146,11 @@ public class Door : MonoBehaviour, Hoverable, Interactable
     public EffectList m_lockedEffects = new EffectList();
     public ZNetView m_nview;
 
-    public void Awake() { m_nview = GetComponent<ZNetView>(); }
+    public void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview != null && m_nview.IsValid()) m_nview.Register<bool>("UseDoor", RPC_UseDoor);
+    }
 
     public int GetState() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt(s_stateKey, 0) : 0;
     public string GetHoverText() => m_name;
@@ -179,7 +183,13 @@ public class Bed : MonoBehaviour, Hoverable, Interactable
     public float m_monsterCheckRadius = 20f;
     public ZNetView m_nview;
 
-    public void Awake() { m_nview = GetComponent<ZNetView>(); }
+    public void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview != null && m_nview.IsValid()) m_nview.Register<long, string>("SetOwner", RPC_SetOwner);
+    }
+
+    public void RPC_SetOwner(long sender, long uid, string name) => SetOwner(uid, name);
 
     public long GetOwner() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(s_ownerKey, 0L) : 0L;
     public string GetOwnerName() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString(s_ownerNameKey, "") : "";
@@ -367,7 +377,23 @@ public class CookingStation : MonoBehaviour, Interactable, Hoverable
     public int m_secPerFuel = 5000;
     public ZNetView m_nview;
 
-    public void Awake() { m_nview = GetComponent<ZNetView>(); }
+    public void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview != null && m_nview.IsValid()) m_nview.Register<string, bool>("RPC_AddItem", RPC_AddItem);
+    }
+
+    public void RPC_AddItem(long sender, string itemName, bool spawnEffect)
+    {
+        if (m_nview == null || !m_nview.IsValid() || GetItemConversion(itemName) == null) return;
+        for (int i = 0; i < m_slots.Length; i++)
+        {
+            GetSlot(i, out string name, out float t, out Status st);
+            if (!string.IsNullOrEmpty(name)) continue;
+            m_nview.GetZDO().Set(("slot" + i).GetStableHashCode(), itemName);
+            return;
+        }
+    }
 
     public void GetSlot(int slot, out string itemName, out float cookedTime, out Status status)
     {
@@ -683,8 +709,17 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
     public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        if (m_nview != null && m_nview.IsValid()) m_picked = m_nview.GetZDO().GetBool(s_pickedKey, m_defaultPicked);
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_picked = m_nview.GetZDO().GetBool(s_pickedKey, m_defaultPicked);
+            m_nview.Register<int>("Pick", RPC_Pick);
+            m_nview.Register<int>("RPC_Pick", RPC_Pick);
+            m_nview.Register<bool>("SetPicked", RPC_SetPicked);
+            m_nview.Register<bool>("RPC_SetPicked", RPC_SetPicked);
+        }
     }
+
+    public void RPC_SetPicked(long sender, bool picked) => SetPicked(picked);
 
     public bool GetPicked() => m_picked;
     public string GetHoverText() => GetHoverName();
