@@ -1,4 +1,8 @@
-// Stand-in for Jotunn's SkillManager (skills added by plug-ins). The plug-in adds none through it.
+// Stand-in for Jotunn's SkillManager (skills added by plug-ins: the Quarterstaff skill).
+using System;
+using System.Collections.Generic;
+using Jotunn.Configs;
+
 namespace Jotunn.Managers
 {
     public class SkillManager
@@ -6,7 +10,23 @@ namespace Jotunn.Managers
         private static SkillManager _instance;
         public static SkillManager Instance => _instance ??= new SkillManager();
 
-        /// <summary>The skill added under that type; null, as none are added.</summary>
-        public Skills.SkillDef GetSkill(Skills.SkillType skillType) => null;
+        private readonly Dictionary<Skills.SkillType, Skills.SkillDef> _skills = new Dictionary<Skills.SkillType, Skills.SkillDef>();
+
+        /// <summary>Adds a skill under the type its identifier hashes to (the absolute stable hash), and returns that type.</summary>
+        public Skills.SkillType AddSkill(SkillConfig config)
+        {
+            var type = (Skills.SkillType)Math.Abs((config.Identifier ?? "").GetStableHashCode());
+            _skills[type] = new Skills.SkillDef
+            {
+                m_skill = type,
+                m_icon = config.Icon,
+                m_description = config.Description ?? "",
+                m_increseStep = config.IncreaseStep,
+            };
+            return type;
+        }
+
+        /// <summary>The skill added under that type, or null.</summary>
+        public Skills.SkillDef GetSkill(Skills.SkillType skillType) => _skills.TryGetValue(skillType, out var def) ? def : null;
     }
 }
