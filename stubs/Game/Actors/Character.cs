@@ -305,9 +305,14 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
 
     public virtual void OnDamaged(HitData hit) { }
 
-    public void AddStaggerDamage(float damage, Vector3 forceDirection, HitData hit = null)
+    public bool AddStaggerDamage(float damage, Vector3 forceDirection, HitData hit = null)
     {
         m_staggerDamage += damage;
+        float limit = GetMaxHealth() * m_staggerDamageFactor;
+        if (m_staggerDamageFactor <= 0f || m_staggerDamage < limit) return false;
+        m_staggerDamage = 0f;
+        Stagger(forceDirection);
+        return true;
     }
 
     public void CheckDeath()

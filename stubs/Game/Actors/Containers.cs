@@ -89,16 +89,17 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         m_lastDataString = data;
     }
 
-    public void Load()
+    public bool Load()
     {
-        if (m_nview == null || !m_nview.IsValid()) return;
+        if (m_nview == null || !m_nview.IsValid()) return false;
+        m_lastRevision = m_nview.GetZDO().DataRevision;
         string data = m_nview.GetZDO().GetString(s_itemsKey, "");
-        if (string.IsNullOrEmpty(data) || data == m_lastDataString) return;
+        if (string.IsNullOrEmpty(data) || data == m_lastDataString) return false;
         m_loading = true;
         try { m_inventory.Load(new ZPackage(data)); }
         finally { m_loading = false; }
         m_lastDataString = data;
-        m_lastRevision = m_nview.GetZDO().DataRevision;
+        return true;
     }
 
     public void Update()
