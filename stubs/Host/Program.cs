@@ -240,7 +240,8 @@ namespace Host
             while (!HostLoop.QuitRequested)
             {
                 if (limit.HasValue && frames >= limit.Value) break;
-                while (lines.TryDequeue(out string line)) RunLine(line);
+                while (!HostLoop.QuitRequested && lines.TryDequeue(out string line)) RunLine(line);
+                if (HostLoop.QuitRequested) break;
                 RunFrame();
                 frames++;
                 if (Volatile.Read(ref inputEnded) && lines.IsEmpty)

@@ -36,7 +36,11 @@ namespace Jotunn.Managers
             _items.Add(customItem);
             // An item is a network prefab too.
             PrefabManager.Instance.AddPrefab(new CustomPrefab(customItem.ItemPrefab, customItem.FixReference));
-            if (_registered) Register(customItem);
+            if (_registered && ObjectDB.instance != null)
+            {
+                Register(customItem);
+                ObjectDB.instance.UpdateRegisters();
+            }
             return true;
         }
 
@@ -73,7 +77,11 @@ namespace Jotunn.Managers
                 return false;
             }
             _statusEffects.Add(customStatusEffect);
-            if (_registered) Register(customStatusEffect);
+            if (_registered && ObjectDB.instance != null)
+            {
+                Register(customStatusEffect);
+                ObjectDB.instance.UpdateRegisters();
+            }
             return true;
         }
 
@@ -87,6 +95,7 @@ namespace Jotunn.Managers
             foreach (CustomStatusEffect effect in _statusEffects.ToList()) Register(effect);
             foreach (CustomItem item in _items.ToList()) Register(item);
             foreach (CustomRecipe recipe in _recipes.ToList()) Register(recipe);
+            ObjectDB.instance.UpdateRegisters();
             PrefabManager.Raise(OnItemsRegistered, nameof(OnItemsRegistered));
         }
 
@@ -96,7 +105,6 @@ namespace Jotunn.Managers
             if (db == null) return;
             GameObject prefab = item.ItemPrefab;
             if (!db.m_items.Contains(prefab)) db.m_items.Add(prefab);
-            db.m_itemByHash[prefab.name.GetStableHashCode()] = prefab;
         }
 
         private static void Register(CustomRecipe recipe)
