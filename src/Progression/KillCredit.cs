@@ -294,7 +294,7 @@ namespace ValheimMMO.Progression
             }
         }
 
-        private static void OnKillCredit(KillInfo info)
+        internal static void OnKillCredit(KillInfo info)
         {
             var me = Player.m_localPlayer;
             if (me == null) return;
@@ -344,7 +344,7 @@ namespace ValheimMMO.Progression
             }
         }
 
-        private static void OnPartyShare(KillInfo info, int groupSize, int highest)
+        internal static void OnPartyShare(KillInfo info, int groupSize, int highest)
         {
             var me = Player.m_localPlayer;
             if (me == null || me.IsDead() || Vector3.Distance(me.transform.position, info.Position) > PartyRange)

@@ -333,7 +333,7 @@ namespace ValheimMMO.World
             return ids;
         }
 
-        private static void Discover(Player p, Camp camp)
+        internal static void Discover(Player p, Camp camp)
         {
             HashSet<string> ids = Discovered(p);
             // Add fails for a known camp, including the always-present starter, so nothing is
