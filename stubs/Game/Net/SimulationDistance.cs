@@ -4,17 +4,17 @@ public struct SimulationDistance
     public static readonly SimulationDistance OriginalDistance = new SimulationDistance(2, 0, false);
 
     public int NearSimulationDistance;
-    public int DistantSimulationDistance;
+    public int FarSimulationDistance;
     public bool IsClassic;
 
-    public SimulationDistance(int nearSimulationDistance, int distantSimulationDistance = 0, bool isClassic = false)
+    public SimulationDistance(int nearSimulationDistance, int farSimulationDistance = 0, bool isClassic = false)
     {
         NearSimulationDistance = nearSimulationDistance;
-        DistantSimulationDistance = distantSimulationDistance;
+        FarSimulationDistance = farSimulationDistance;
         IsClassic = isClassic;
     }
 
-    public int TotalSimulationDistance => NearSimulationDistance + DistantSimulationDistance;
+    public int TotalSimulationDistance => NearSimulationDistance + FarSimulationDistance;
 
-    public override string ToString() => NearSimulationDistance + "+" + DistantSimulationDistance;
+    public override string ToString() => NearSimulationDistance + "+" + FarSimulationDistance;
 }

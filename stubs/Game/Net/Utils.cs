@@ -19,7 +19,7 @@ public static class Utils
         => Mathf.Max(Mathf.Max(Mathf.Abs(a.x - b.x), Mathf.Abs(a.y - b.y)), Mathf.Abs(a.z - b.z));
 
     /// <summary>The prefab name of an instance: the name up to the first '(' or ' ' ("Boar(Clone)" gives "Boar").</summary>
-    public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject.name);
+    public static string GetPrefabName(this GameObject gameObject) => GetPrefabName(gameObject.name);
 
     public static string GetPrefabName(string name)
     {

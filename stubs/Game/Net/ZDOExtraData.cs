@@ -195,3 +195,9 @@ public static class ZDOExtraData
         return r;
     }
 }
+
+/// <summary>Fast enum-to-text helpers the game generates for its enums.</summary>
+public static class ZDOExtraDataEnumExtensions
+{
+    public static string ToStringFast(this ZDOExtraData.ConnectionType value) => value.ToString();
+}

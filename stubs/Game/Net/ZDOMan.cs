@@ -281,6 +281,9 @@ public class ZDOMan
         }
     }
 
+    public void FindSectorObjects(Vector2i sector, SimulationDistance distance, List<ZDO> sectorObjects, List<ZDO> distantSectorObjects = null)
+        => FindSectorObjects(new Vector2s(sector), distance, sectorObjects, distantSectorObjects);
+
     private List<ZDO> SectorList(Vector2s sector)
     {
         int num = SectorToIndex(sector);

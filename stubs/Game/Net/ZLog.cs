@@ -3,8 +3,8 @@ using System;
 
 public class ZLog
 {
-    public static void Log(object o) => Console.WriteLine(o);
-    public static void DevLog(object o) => Console.WriteLine(o);
-    public static void LogWarning(object o) => Console.WriteLine("Warning: " + o);
-    public static void LogError(object o) => Console.Error.WriteLine("Error: " + o);
+    public static void Log(object o) => System.Console.WriteLine(o);
+    public static void DevLog(object o) => System.Console.WriteLine(o);
+    public static void LogWarning(object o) => System.Console.WriteLine("Warning: " + o);
+    public static void LogError(object o) => System.Console.Error.WriteLine("Error: " + o);
 }

@@ -67,6 +67,7 @@ public class ZNet : MonoBehaviour
     public float m_saveStartTime;
     public float SaveDoneTime;
     public float m_playerListTimer;
+    public SimulationDistance m_simulationDistance = SimulationDistance.OriginalDistance;
     public SimulationDistance m_syncedSimulationDistance = SimulationDistance.OriginalDistance;
 
     /// <summary>Glue for the host program (not a game API): the role and world of this process, called before the component is added.</summary>
@@ -213,6 +214,19 @@ public class ZNet : MonoBehaviour
     public void SetPublicReferencePosition(bool pub) => m_publicReferencePosition = pub;
 
     public SimulationDistance GetSyncedSimulationDistance() => m_syncedSimulationDistance;
+
+    /// <summary>Takes a simulation distance as this process's own; the server's is the one everybody syncs to.</summary>
+    public void ApplySimulationDistance(SimulationDistance simulationDistance)
+    {
+        m_simulationDistance = simulationDistance;
+        if (IsServer()) m_syncedSimulationDistance = simulationDistance;
+    }
+
+    /// <summary>A client tells its server the distance it simulates.</summary>
+    public void SimulationDistanceServerHandshake()
+    {
+        GetServerPeer()?.m_rpc?.Invoke("SimulationDistance", m_simulationDistance.NearSimulationDistance, m_simulationDistance.FarSimulationDistance, m_simulationDistance.IsClassic);
+    }
 
     // ---- peers
 

@@ -200,6 +200,9 @@ public class ZPackage
 
     public byte[] GetCompressed() => Utils.Compress(GetArray());
 
+    /// <summary>Replaces the contents with their decompressed bytes (read position at the start).</summary>
+    public void Decompress() => Load(Utils.Decompress(GetArray()));
+
     public void SetReader(BinaryReader reader) => m_reader = reader;
 
     public void SetWriter(BinaryWriter writer) => m_writer = writer;
