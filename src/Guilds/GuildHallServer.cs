@@ -67,6 +67,7 @@ namespace ValheimMMO.Guilds
             Halls.Clear();
             int lapsed = 0;
             int active = 0;
+            int swept = 0;
             foreach (Guild g in GuildServer.All)
             {
                 GuildHallData h = g.Hall;
@@ -86,12 +87,13 @@ namespace ValheimMMO.Guilds
                 if (info.Active)
                 {
                     active++;
+                    swept += SweepCoffers(g, info);
                 }
                 Halls.Add(info);
                 WriteStone(stone, info);
             }
-            LastReconcile = string.Format(CultureInfo.InvariantCulture, "{0:u}: {1} halls, {2} active, {3} lapsed",
-                DateTime.UtcNow, Halls.Count, active, lapsed);
+            LastReconcile = string.Format(CultureInfo.InvariantCulture, "{0:u}: {1} halls, {2} active, {3} lapsed, {4} items from coffers",
+                DateTime.UtcNow, Halls.Count, active, lapsed, swept);
         }
 
         private static HallInfo InfoOf(Guild g, ZDO stone)
@@ -108,6 +110,57 @@ namespace ValheimMMO.Guilds
                 Ward = ward != null ? ward.m_uid : ZDOID.None,
                 Levels = new Dictionary<string, int>(h.Levels, StringComparer.OrdinalIgnoreCase),
             };
+        }
+
+        private static readonly System.Reflection.MethodInfo ContainerLoad = HarmonyLib.AccessTools.Method(typeof(Container), "Load");
+
+        /// <summary>
+        /// Materials put in a coffer inside an active hall go to the guild's treasury: every coffer
+        /// the server may write (nobody else's game holds it) is emptied into Hall.Coffer, counted
+        /// by prefab. A coffer someone holds open is left for a later round.
+        /// </summary>
+        private static int SweepCoffers(Guild g, HallInfo hall)
+        {
+            int moved = 0;
+            long me = ZDOMan.GetSessionID();
+            foreach (ZDO z in Near(hall.Position).ToList())
+            {
+                if (z.GetPrefab() != GuildHalls.CofferHash || !hall.Contains(z.GetPosition())) continue;
+                long owner = z.GetOwner();
+                if (owner != 0 && owner != me) continue;
+                byte[] data = z.GetByteArray(ZDOVars.s_items, null);
+                if (data == null || data.Length == 0) continue;
+                GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(z.GetPrefab()) : null;
+                Container def = prefab != null ? prefab.GetComponentInChildren<Container>(true) : null;
+                if (def == null) continue;
+                var inv = new Inventory(def.m_name, null, def.m_width, def.m_height);
+                inv.Load(new ZPackage(data));
+                var items = inv.GetAllItems().Where(i => i.m_dropPrefab != null).ToList();
+                if (items.Count == 0) continue;
+                var names = new List<string>();
+                foreach (ItemDrop.ItemData item in items)
+                {
+                    string key = item.m_dropPrefab.name;
+                    g.Hall.Coffer[key] = (g.Hall.Coffer.TryGetValue(key, out int had) ? had : 0) + item.m_stack;
+                    names.Add(item.m_stack + " " + key);
+                    moved += item.m_stack;
+                    inv.RemoveItem(item);
+                }
+                if (owner == 0) z.SetOwner(me);
+                var pkg = new ZPackage();
+                inv.Save(pkg);
+                z.Set(ZDOVars.s_items, pkg.GetArray());
+                ZNetView live = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(z) : null;
+                Container c = live != null ? live.GetComponentInChildren<Container>() : null;
+                if (c != null && ContainerLoad != null) ContainerLoad.Invoke(c, null);
+                Note(g.Hall, "", "the coffer gave " + string.Join(", ", names.ToArray()));
+            }
+            if (moved > 0)
+            {
+                GuildServer.Save();
+                PushState(g);
+            }
+            return moved;
         }
 
         private static ZDO WardOf(GuildHallData h)
