@@ -216,6 +216,7 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
 
     public virtual void SetMaxHealth(float health)
     {
+        if (m_localMaxHealth == health && GetMaxHealth() == health) return;
         m_localMaxHealth = health;
         ZDO zdo = GetZDO();
         if (zdo != null) zdo.Set(s_maxHealthKey, health);
