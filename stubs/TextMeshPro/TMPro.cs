@@ -354,7 +354,7 @@ namespace TMPro
     {
         public int sortingLayerID { get; set; }
         public int sortingOrder { get; set; }
-        public new Renderer renderer => GetComponent<Renderer>();
+        public Renderer renderer => GetComponent<Renderer>();
         public MeshFilter meshFilter => GetComponent<MeshFilter>();
         public void SetMask(int type, Vector4 maskCoords) { }
     }

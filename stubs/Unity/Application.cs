@@ -14,7 +14,6 @@ namespace UnityEngine
 
     public enum SystemLanguage { English = 10, Unknown = 43 }
     public enum NetworkReachability { NotReachable = 0, ReachableViaCarrierDataNetwork = 1, ReachableViaLocalAreaNetwork = 2 }
-    public enum ThreadPriority { Low = 0, BelowNormal = 1, Normal = 2, High = 4 }
 
     public class Application
     {
@@ -31,7 +30,6 @@ namespace UnityEngine
 
         public static int targetFrameRate = -1;
         public static bool runInBackground = true;
-        public static ThreadPriority backgroundLoadingPriority = ThreadPriority.Normal;
 
         static bool s_quitting;
 

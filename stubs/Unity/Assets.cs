@@ -101,6 +101,11 @@ namespace UnityEngine
         {
             for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) SetPixel(x + i, y + j, colors[j * blockWidth + i]);
         }
+        public Unity.Collections.NativeArray<T> GetPixelData<T>(int mipLevel) where T : struct
+        {
+            var bytes = GetRawTextureData();
+            return new Unity.Collections.NativeArray<T>(System.Runtime.InteropServices.MemoryMarshal.Cast<byte, T>(bytes).ToArray(), Unity.Collections.Allocator.None);
+        }
         public byte[] GetRawTextureData() => GetPixels32().SelectMany(c => new[] { c.r, c.g, c.b, c.a }).ToArray();
         public Unity.Collections.NativeArray<T> GetRawTextureData<T>() where T : struct => new Unity.Collections.NativeArray<T>(0, Unity.Collections.Allocator.None);
         public void LoadRawTextureData(byte[] data)
@@ -475,6 +480,33 @@ namespace UnityEngine
             RecalculateBounds();
         }
         public string GetBlendShapeName(int shapeIndex) => "";
+
+        // Vertex/index buffer access: there is no GPU, so no buffers exist; the layout and sub-meshes are held.
+        Rendering.VertexAttributeDescriptor[] m_attributes = { new Rendering.VertexAttributeDescriptor(Rendering.VertexAttribute.Position, Rendering.VertexAttributeFormat.Float32, 3, 0) };
+        public Rendering.VertexAttributeDescriptor[] GetVertexAttributes() => (Rendering.VertexAttributeDescriptor[])m_attributes.Clone();
+        public int GetVertexAttributes(Rendering.VertexAttributeDescriptor[] attributes) { int n = Math.Min(attributes.Length, m_attributes.Length); Array.Copy(m_attributes, attributes, n); return n; }
+        public int vertexAttributeCount => m_attributes.Length;
+        public bool HasVertexAttribute(Rendering.VertexAttribute attr) => m_attributes.Any(a => a.attribute == attr);
+        public void SetVertexBufferParams(int vertexCount, params Rendering.VertexAttributeDescriptor[] attributes)
+        {
+            m_attributes = attributes != null ? (Rendering.VertexAttributeDescriptor[])attributes.Clone() : Array.Empty<Rendering.VertexAttributeDescriptor>();
+            Array.Resize(ref m_vertices, Math.Max(0, vertexCount));
+        }
+        public void SetVertexBufferData<T>(T[] data, int dataStart, int meshBufferStart, int count, int stream = 0, Rendering.MeshUpdateFlags flags = Rendering.MeshUpdateFlags.Default) where T : struct { }
+        public void SetVertexBufferData<T>(List<T> data, int dataStart, int meshBufferStart, int count, int stream = 0, Rendering.MeshUpdateFlags flags = Rendering.MeshUpdateFlags.Default) where T : struct { }
+        public void SetVertexBufferData<T>(Unity.Collections.NativeArray<T> data, int dataStart, int meshBufferStart, int count, int stream = 0, Rendering.MeshUpdateFlags flags = Rendering.MeshUpdateFlags.Default) where T : struct { }
+        public void SetIndexBufferParams(int indexCount, Rendering.IndexFormat format) => indexFormat = format;
+        public void SetIndexBufferData<T>(T[] data, int dataStart, int meshBufferStart, int count, Rendering.MeshUpdateFlags flags = Rendering.MeshUpdateFlags.Default) where T : struct { }
+        public GraphicsBuffer GetVertexBuffer(int index) => null;
+        public GraphicsBuffer GetIndexBuffer() => null;
+        public GraphicsBuffer.Target vertexBufferTarget { get; set; } = GraphicsBuffer.Target.Vertex;
+        public GraphicsBuffer.Target indexBufferTarget { get; set; } = GraphicsBuffer.Target.Index;
+        public Rendering.SubMeshDescriptor GetSubMesh(int index)
+        {
+            var tris = GetTriangles(index);
+            return new Rendering.SubMeshDescriptor((int)GetIndexStart(index), tris.Length) { vertexCount = m_vertices.Length };
+        }
+        public void SetSubMesh(int index, Rendering.SubMeshDescriptor desc, Rendering.MeshUpdateFlags flags = Rendering.MeshUpdateFlags.Default) { }
         public int GetBlendShapeIndex(string blendShapeName) => -1;
     }
 

@@ -440,7 +440,7 @@ namespace UnityEngine
         public bool IsName(string name) => Animator.StringToHash(name) == nameHash;
     }
 
-    public class Motion : Object { public bool isLooping => false; public float averageDuration => 0f; }
+    public class Motion : Object { public bool isLooping => false; public float averageDuration => 0f; public float averageAngularSpeed => 0f; public Vector3 averageSpeed => Vector3.zero; public float apparentSpeed => 0f; }
 
     public class AnimationClip : Motion
     {
@@ -515,6 +515,7 @@ namespace UnityEngine
         public AnimatorUpdateMode updateMode { get; set; }
         public Avatar avatar { get; set; }
         public bool isHuman => avatar != null;
+        public float humanScale => 1f;
         public bool isInitialized => true;
         public bool hasBoundPlayables => false;
         public bool keepAnimatorStateOnDisable { get; set; }

@@ -119,6 +119,22 @@ namespace UnityEngine.Scripting
 
 namespace UnityEngine
 {
+    public sealed class GraphicsBuffer : IDisposable
+    {
+        [Flags] public enum Target { Vertex = 1, Index = 2, CopySource = 4, CopyDestination = 8, Structured = 16, Raw = 32, Append = 64, Counter = 128, IndirectArguments = 256, Constant = 512 }
+        public GraphicsBuffer(Target target, int count, int stride) { this.target = target; this.count = count; this.stride = stride; m_data = new byte[Math.Max(0, count * stride)]; }
+        readonly byte[] m_data;
+        public Target target { get; }
+        public int count { get; }
+        public int stride { get; }
+        public string name { get; set; }
+        public bool IsValid() => true;
+        public void GetData(Array data) => Buffer.BlockCopy(m_data, 0, data, 0, Math.Min(m_data.Length, Buffer.ByteLength(data)));
+        public void SetData(Array data) => Buffer.BlockCopy(data, 0, m_data, 0, Math.Min(m_data.Length, Buffer.ByteLength(data)));
+        public void Release() { }
+        public void Dispose() { }
+    }
+
     public class Graphics
     {
         public static RenderTexture activeColorBuffer => null;
@@ -299,5 +315,45 @@ namespace UnityEngine
         public void AddBinaryData(string fieldName, byte[] contents, string fileName, string mimeType) { }
         public Dictionary<string, string> headers => new Dictionary<string, string> { ["Content-Type"] = "application/x-www-form-urlencoded" };
         public byte[] data => System.Text.Encoding.UTF8.GetBytes(string.Join("&", m_fields.Select(kv => Uri.EscapeDataString(kv.Key) + "=" + Uri.EscapeDataString(kv.Value))));
+    }
+}
+
+namespace Unity.Profiling
+{
+    public readonly struct ProfilerCategory
+    {
+        readonly string m_name;
+        public ProfilerCategory(string categoryName) { m_name = categoryName; }
+        public string Name => m_name ?? "";
+        public static ProfilerCategory Render => new ProfilerCategory("Render");
+        public static ProfilerCategory Scripts => new ProfilerCategory("Scripts");
+        public static ProfilerCategory Memory => new ProfilerCategory("Memory");
+        public static ProfilerCategory Internal => new ProfilerCategory("Internal");
+    }
+
+    public struct ProfilerMarker
+    {
+        public ProfilerMarker(string name) { }
+        public ProfilerMarker(ProfilerCategory category, string name) { }
+        public void Begin() { }
+        public void Begin(UnityEngine.Object contextUnityObject) { }
+        public void End() { }
+        public AutoScope Auto() => default;
+        public struct AutoScope : IDisposable { public void Dispose() { } }
+    }
+
+    public struct ProfilerRecorder : IDisposable
+    {
+        public ProfilerRecorder(ProfilerCategory category, string statName, int capacity = 1) { }
+        public static ProfilerRecorder StartNew(ProfilerCategory category, string statName, int capacity = 1) => new ProfilerRecorder(category, statName, capacity);
+        public bool Valid => false;
+        public long CurrentValue => 0;
+        public double CurrentValueAsDouble => 0;
+        public long LastValue => 0;
+        public int Count => 0;
+        public void Start() { }
+        public void Stop() { }
+        public void Reset() { }
+        public void Dispose() { }
     }
 }

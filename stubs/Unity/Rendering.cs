@@ -33,6 +33,33 @@ namespace UnityEngine.Rendering
     public enum CullMode { Off = 0, Front = 1, Back = 2 }
     public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
 
+    public enum VertexAttribute { Position = 0, Normal = 1, Tangent = 2, Color = 3, TexCoord0 = 4, TexCoord1 = 5, TexCoord2 = 6, TexCoord3 = 7, TexCoord4 = 8, TexCoord5 = 9, TexCoord6 = 10, TexCoord7 = 11, BlendWeight = 12, BlendIndices = 13 }
+    public enum VertexAttributeFormat { Float32 = 0, Float16 = 1, UNorm8 = 2, SNorm8 = 3, UNorm16 = 4, SNorm16 = 5, UInt8 = 6, SInt8 = 7, UInt16 = 8, SInt16 = 9, UInt32 = 10, SInt32 = 11 }
+
+    public struct VertexAttributeDescriptor
+    {
+        public VertexAttributeDescriptor(VertexAttribute attribute = VertexAttribute.Position, VertexAttributeFormat format = VertexAttributeFormat.Float32, int dimension = 3, int stream = 0)
+        { this.attribute = attribute; this.format = format; this.dimension = dimension; this.stream = stream; }
+        public VertexAttribute attribute { get; set; }
+        public VertexAttributeFormat format { get; set; }
+        public int dimension { get; set; }
+        public int stream { get; set; }
+        public override string ToString() => "(attr=" + attribute + " fmt=" + format + " dim=" + dimension + " stream=" + stream + ")";
+    }
+
+    public struct SubMeshDescriptor
+    {
+        public SubMeshDescriptor(int indexStart, int indexCount, MeshTopology topology = MeshTopology.Triangles)
+        { this.indexStart = indexStart; this.indexCount = indexCount; this.topology = topology; baseVertex = 0; firstVertex = 0; vertexCount = 0; bounds = default; }
+        public Bounds bounds { get; set; }
+        public MeshTopology topology { get; set; }
+        public int indexStart { get; set; }
+        public int indexCount { get; set; }
+        public int baseVertex { get; set; }
+        public int firstVertex { get; set; }
+        public int vertexCount { get; set; }
+    }
+
     public class CommandBuffer : IDisposable
     {
         public string name { get; set; } = "";

@@ -9,6 +9,7 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         public string name => "main";
+        public int handle => 1;
         public string path => "";
         public int buildIndex => 0;
         public bool isLoaded => true;
