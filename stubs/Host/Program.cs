@@ -50,6 +50,10 @@ namespace Host
 
             Logger.Listeners.Add(new DiskLogListener(Path.Combine(Paths.BepInExRootPath, "LogOutput.log")));
             _log = Logger.CreateLogSource("Host");
+            // The engine's log joins BepInEx's (listeners, LogOutput.log); the engine prints it itself.
+            ManualLogSource unityLog = Logger.CreateLogSource("Unity Log");
+            ConsoleLogListener.SkippedSources.Add(unityLog.SourceName);
+            Application.logMessageReceived += (text, stack, type) => unityLog.Log(UnityLevel(type), text);
             bool dedicated = options.NoGraphics && options.BatchMode;
             _log.LogMessage($"Game folder {HostLoop.GameFolder}; {(dedicated ? "dedicated server" : "client hosting its own world")}");
 
@@ -84,6 +88,18 @@ namespace Host
         }
 
         // ---- BepInEx's part -------------------------------------------------------------
+
+        private static LogLevel UnityLevel(LogType type)
+        {
+            switch (type)
+            {
+                case LogType.Error:
+                case LogType.Assert:
+                case LogType.Exception: return LogLevel.Error;
+                case LogType.Warning: return LogLevel.Warning;
+                default: return LogLevel.Info;
+            }
+        }
 
         private static Assembly LoadAssembly(string path)
         {

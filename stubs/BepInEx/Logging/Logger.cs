@@ -75,8 +75,12 @@ namespace BepInEx.Logging
     /// <summary>Writes each log line to standard output as "[Level  :Source] text".</summary>
     public class ConsoleLogListener : ILogListener
     {
+        /// <summary>Sources whose lines are already on standard output (the engine's own log).</summary>
+        public static ICollection<string> SkippedSources { get; } = new HashSet<string>();
+
         public void LogEvent(object sender, LogEventArgs eventArgs)
         {
+            if (eventArgs.Source != null && SkippedSources.Contains(eventArgs.Source.SourceName)) return;
             Console.Out.WriteLine(eventArgs.ToString());
         }
 
