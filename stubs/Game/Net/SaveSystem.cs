@@ -1,10 +1,12 @@
 // Stand-in for the game's SaveSystem (lists the saved player profiles).
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public static class SaveSystem
 {
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static List<PlayerProfile> GetAllPlayerProfiles()
     {
         var result = new List<PlayerProfile>();

@@ -2,6 +2,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public static class Utils
@@ -15,6 +16,7 @@ public static class Utils
         return Mathf.Sqrt(dx * dx + dz * dz);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static float ChebyshevDistance(Vector3 a, Vector3 b)
         => Mathf.Max(Mathf.Max(Mathf.Abs(a.x - b.x), Mathf.Abs(a.y - b.y)), Mathf.Abs(a.z - b.z));
 

@@ -1,6 +1,7 @@
 // Stand-in for the game's World (the record of one world: name, seed, uid and where its files are).
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class World
@@ -34,6 +35,7 @@ public class World
     public string GetMetaPath() => GetRootPath(m_fileSource) + ".fwl";
 
     /// <summary>A random seed text for a new world.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static string GenerateSeed()
     {
         const string letters = "abcdefghijklmnpqrstuvwxyzABCDEFGHIJKLMNPQRSTUVWXYZ023456789";

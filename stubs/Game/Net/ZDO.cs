@@ -1,6 +1,7 @@
 // Stand-in for the game's ZDO (a networked object's record: id, prefab, owner, place and typed values).
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class ZDO : IEquatable<ZDO>
@@ -79,6 +80,7 @@ public class ZDO : IEquatable<ZDO>
         return c;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void IncreaseDataRevision()
     {
         m_dataRevision++;
@@ -102,6 +104,7 @@ public class ZDO : IEquatable<ZDO>
 
     public void SetPosition(Vector3 pos) => InternalSetPosition(pos);
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void InternalSetPosition(Vector3 pos)
     {
         if (m_position == pos) return;
@@ -307,6 +310,7 @@ public class ZDO : IEquatable<ZDO>
     }
 
     /// <summary>Reads what Serialize wrote.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Deserialize(ZPackage pkg)
     {
         m_prefab = pkg.ReadInt();

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class ZDOMan
@@ -145,6 +146,7 @@ public class ZDOMan
 
     // ---- create, find, destroy
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
     {
         long sessionID = GetSessionID();
@@ -153,6 +155,7 @@ public class ZDOMan
         return CreateNewZDO(id, position, prefabHash);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public ZDO CreateNewZDO(ZDOID uid, Vector3 position, int prefabHash = 0)
     {
         ZDO zdo = new ZDO(uid, position);
@@ -171,6 +174,7 @@ public class ZDOMan
 
     public int NrOfObjects() => m_objectsByID.Count;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddToSector(ZDO zdo, Vector2s sector)
     {
         int num = SectorToIndex(sector);
@@ -187,8 +191,10 @@ public class ZDOMan
         if (!list.Contains(zdo)) list.Add(zdo);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void InitialAddToSector(ZDO zdo) => AddToSector(zdo, zdo.GetSector());
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RemoveFromSector(ZDO zdo, Vector2s sector)
     {
         int num = SectorToIndex(sector);
@@ -225,12 +231,14 @@ public class ZDOMan
         ZRoutedRpc.instance?.InvokeRoutedRPC(ZRoutedRpc.Everybody, "DestroyZDO", pkg);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_DestroyZDO(long sender, ZPackage pkg)
     {
         int num = pkg.ReadInt();
         for (int i = 0; i < num; i++) HandleDestroyedZDO(pkg.ReadZDOID());
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void HandleDestroyedZDO(ZDOID uid)
     {
         if (uid.UserID == GetSessionID() && uid.ID >= m_nextUid) m_nextUid = uid.ID + 1u;
@@ -344,12 +352,14 @@ public class ZDOMan
 
     // ---- peers and sending (no remote sockets in this process: the lists are kept, nothing is sent)
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddPeer(ZNetPeer netPeer)
     {
         m_peers.Add(new ZDOPeer { m_peer = netPeer });
         netPeer.m_rpc?.Register<ZPackage>("ZDOData", RPC_ZDOData);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RemovePeer(ZNetPeer netPeer)
     {
         ZDOPeer peer = FindPeer(netPeer);
@@ -394,6 +404,7 @@ public class ZDOMan
 
     public void SetDirtySector(ZDO zdo) { }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update(float dt)
     {
         if (ZNet.instance != null && ZNet.instance.IsServer()) ReleaseZDOS(dt);
@@ -410,6 +421,7 @@ public class ZDOMan
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SendZDOToPeers2(float dt)
     {
         m_sendTimer += dt;
@@ -426,6 +438,7 @@ public class ZDOMan
     }
 
     /// <summary>Builds the peer's list of objects to send and sends them over its ZRpc.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool SendZDOs(ZDOPeer peer, bool flush)
     {
         if (peer?.m_peer?.m_rpc == null) return false;
@@ -454,6 +467,7 @@ public class ZDOMan
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void CreateSyncList(ZDOPeer peer, List<ZDO> toSync)
     {
         Vector3 refPos = peer.m_peer.GetRefPos();
@@ -465,12 +479,14 @@ public class ZDOMan
         ServerSortSendZDOS(toSync, refPos, peer);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ServerSortSendZDOS(List<ZDO> objects, Vector3 refPos, ZDOPeer peer)
     {
         objects.Sort((a, b) => Vector3.Distance(a.GetPosition(), refPos).CompareTo(Vector3.Distance(b.GetPosition(), refPos)));
     }
 
     /// <summary>Applies objects another peer sent (the format SendZDOs writes).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_ZDOData(ZRpc rpc, ZPackage pkg)
     {
         pkg.ReadInt();
@@ -496,6 +512,7 @@ public class ZDOMan
 
     // ---- ownership hand-over (server)
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ReleaseZDOS(float dt)
     {
         m_releaseZDOTimer += dt;
@@ -507,6 +524,7 @@ public class ZDOMan
     }
 
     /// <summary>Objects near a peer with no live owner go to that peer; objects it owns outside its area are let go.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ReleaseNearbyZDOS(Vector3 refPosition, long uid)
     {
         Vector2s zone = GetZone(refPosition);
@@ -537,6 +555,7 @@ public class ZDOMan
     // ---- save and load
 
     /// <summary>Copies the objects (and, through ZDOExtraData, their values) for the save thread.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void PrepareSave()
     {
         var save = new SaveData { m_sessionID = GetSessionID(), m_nextUid = m_nextUid };
@@ -558,6 +577,7 @@ public class ZDOMan
     private static List<Tuple<ZoneSystem.ChunkIndex, List<ZDO>>> OneChunk(List<ZDO> zdos)
         => new List<Tuple<ZoneSystem.ChunkIndex, List<ZDO>>> { new Tuple<ZoneSystem.ChunkIndex, List<ZDO>>(default, zdos) };
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void BeginSave()
     {
         m_currentSaveState = SaveState.Saving;
@@ -588,10 +608,13 @@ public class ZDOMan
         foreach (ZDOID id in save.m_deadZDOs) { writer.Write(id.UserID); writer.Write(id.ID); }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool SaveChunks() => m_saveData != null;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void DeleteOldChunks() { }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void DeleteCurrentChunksAndRevert() { }
 
     public void EndSave(bool success)

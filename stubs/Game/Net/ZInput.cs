@@ -1,5 +1,6 @@
 // Stand-in for the game's ZInput (named buttons and keys over the input system). No key or button is ever down here.
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
@@ -106,10 +107,12 @@ public class ZInput
         Load();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Load()
     {
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Save()
     {
     }
@@ -157,8 +160,11 @@ public class ZInput
 
     // Buttons are down only when code pressed them (ButtonDef.Press); no device input exists here.
     private static ButtonDef Def(string name) => instance != null ? instance.GetButtonDef(name) : null;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool GetButton(string name) => Def(name)?.Held ?? false;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool GetButtonDown(string name) { ButtonDef d = Def(name); return d != null && d.Pressed && d.m_pressedFrame == Time.frameCount; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool GetButtonUp(string name) { ButtonDef d = Def(name); return d != null && d.Released && d.m_releasedFrame == Time.frameCount; }
     public static float GetButtonLastPressedTimer(string name) { ButtonDef d = Def(name); return d != null && d.m_pressedFrame >= 0 ? Time.time - d.m_lastPressedTime : float.MaxValue; }
     public static void ResetButtonStatus(string name)
@@ -170,8 +176,11 @@ public class ZInput
         d.Released = false;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool GetKey(KeyCode key, bool logWarning = true) => false;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => false;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool GetKeyUp(KeyCode key, bool logWarning = true) => false;
 
     public static bool GetMouseButton(int button) => false;

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using UnityEngine;
 
@@ -131,6 +132,7 @@ public class ZNet : MonoBehaviour
         if (m_isServer) LoadWorld();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start()
     {
     }
@@ -141,6 +143,7 @@ public class ZNet : MonoBehaviour
         Shutdown();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDestroy()
     {
         if (instance != this) return;
@@ -149,6 +152,7 @@ public class ZNet : MonoBehaviour
         instance = null;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
         float dt = Time.deltaTime;
@@ -338,6 +342,7 @@ public class ZNet : MonoBehaviour
     }
 
     /// <summary>A new connection: its RPCs are registered; it is a peer once its PeerInfo arrives.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnNewConnection(ZNetPeer peer)
     {
         m_peers.Add(peer);
@@ -348,6 +353,7 @@ public class ZNet : MonoBehaviour
     }
 
     /// <summary>The peer's introduction: uid, player name, reference position.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_PeerInfo(ZRpc rpc, ZPackage pkg)
     {
         ZNetPeer peer = GetPeer(rpc);
@@ -368,6 +374,7 @@ public class ZNet : MonoBehaviour
         if (!IsServer()) m_connectionStatus = ConnectionStatus.Connected;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_AdminList(ZRpc rpc, ZPackage pkg)
     {
         if (IsServer()) return;
@@ -376,6 +383,7 @@ public class ZNet : MonoBehaviour
         for (int i = 0; i < n; i++) m_adminList.m_list.Add(pkg.ReadString());
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_PlayerList(ZRpc rpc, ZPackage pkg)
     {
         if (IsServer()) return;
@@ -394,6 +402,7 @@ public class ZNet : MonoBehaviour
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_HistoricalPlayerList(ZRpc rpc, ZPackage pkg)
     {
     }
@@ -424,6 +433,7 @@ public class ZNet : MonoBehaviour
     }
 
     /// <summary>Takes the save copies now and writes them on a thread (or here when sync).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SaveWorld(bool sync)
     {
         if (m_world == null) return;
@@ -439,6 +449,7 @@ public class ZNet : MonoBehaviour
         m_saveThread.Start();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SaveWorldThread()
     {
         try
@@ -490,6 +501,7 @@ public class ZNet : MonoBehaviour
     }
 
     /// <summary>Stops the session; a server saves its world first (and waits for it).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Shutdown(bool save = true)
     {
         if (m_haveStoped) return;

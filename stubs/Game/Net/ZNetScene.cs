@@ -1,5 +1,6 @@
 // Stand-in for the game's ZNetScene (the networked prefabs by name and hash; instances of the ZDOs around the player).
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class ZNetScene : MonoBehaviour
@@ -16,6 +17,7 @@ public class ZNetScene : MonoBehaviour
     public HashSet<ZDO> m_tempKeep = new HashSet<ZDO>();
     public float m_createDestroyTimer;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
     {
         instance = this;
@@ -28,6 +30,7 @@ public class ZNetScene : MonoBehaviour
         if (instance == this) instance = null;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
         m_createDestroyTimer += Time.deltaTime;
@@ -81,6 +84,7 @@ public class ZNetScene : MonoBehaviour
     public bool IsPrefabZDOValid(ZDO zdo) => zdo != null && zdo.IsValid() && GetPrefab(zdo.GetPrefab()) != null;
 
     /// <summary>Instantiates the object of a ZDO (its ZNetView takes that ZDO).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public GameObject CreateObject(ZDO zdo)
     {
         GameObject prefab = GetPrefab(zdo.GetPrefab());
@@ -108,6 +112,7 @@ public class ZNetScene : MonoBehaviour
 
     // ---- the active area
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void CreateDestroyObjects()
     {
         if (ZNet.instance == null || ZDOMan.instance == null) return;
@@ -154,6 +159,7 @@ public class ZNetScene : MonoBehaviour
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsAreaReady(Vector3 point)
     {
         if (ZDOMan.instance == null || ZNet.instance == null) return true;

@@ -1,6 +1,7 @@
 // Stand-in for the game's ZNetView (ties a GameObject to its ZDO; per-object RPCs).
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class ZNetView : MonoBehaviour
@@ -18,6 +19,7 @@ public class ZNetView : MonoBehaviour
     public Dictionary<int, ZRoutedRpc.RoutedMethodBase> m_functions = new Dictionary<int, ZRoutedRpc.RoutedMethodBase>();
     public bool m_ghost;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
     {
         if (m_forceDisableInit || ZDOMan.instance == null) return;

@@ -2,6 +2,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class ZPackage
@@ -45,6 +46,7 @@ public class ZPackage
         m_stream.Position = 0;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Write(ZPackage pkg)
     {
         byte[] array = pkg.GetArray();
@@ -59,6 +61,7 @@ public class ZPackage
         m_writer.Write(array);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Write(byte[] array)
     {
         if (array == null) array = Array.Empty<byte>();
@@ -66,26 +69,41 @@ public class ZPackage
         m_writer.Write(array);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Write(byte data) => m_writer.Write(data);
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Write(sbyte data) => m_writer.Write(data);
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Write(char data) => m_writer.Write(data);
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Write(bool data) => m_writer.Write(data);
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Write(int data) => m_writer.Write(data);
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Write(uint data) => m_writer.Write(data);
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Write(short data) => m_writer.Write(data);
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Write(ushort data) => m_writer.Write(data);
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Write(long data) => m_writer.Write(data);
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Write(ulong data) => m_writer.Write(data);
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Write(float data) => m_writer.Write(data);
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Write(double data) => m_writer.Write(data);
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Write(string data) => m_writer.Write(data ?? "");
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Write(ZDOID id)
     {
         m_writer.Write(id.UserID);
         m_writer.Write(id.ID);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Write(Vector3 v3)
     {
         m_writer.Write(v3.x);
@@ -93,18 +111,21 @@ public class ZPackage
         m_writer.Write(v3.z);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Write(Vector2i v2)
     {
         m_writer.Write(v2.x);
         m_writer.Write(v2.y);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Write(Vector2s v2)
     {
         m_writer.Write(v2.x);
         m_writer.Write(v2.y);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Write(Quaternion q)
     {
         m_writer.Write(q.x);

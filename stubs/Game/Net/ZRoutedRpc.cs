@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 
 public class ZRoutedRpc
 {
@@ -164,6 +165,7 @@ public class ZRoutedRpc
     }
 
     /// <summary>Passes a call on to the connected peers it is for (the server relays).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RouteRPC(RoutedRPCData rpcData)
     {
         ZPackage pkg = null;
@@ -177,6 +179,7 @@ public class ZRoutedRpc
     }
 
     /// <summary>A routed call that arrived from a peer connection.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_RoutedRPC(ZRpc rpc, ZPackage pkg)
     {
         RoutedRPCData data = new RoutedRPCData();

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class ZRpc : IDisposable
@@ -16,6 +17,7 @@ public class ZRpc : IDisposable
         public delegate void Method(ZRpc RPC);
         private readonly Method m_action;
         public RpcMethod(Method action) { m_action = action; }
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Invoke(ZRpc rpc, ZPackage pkg) => m_action(rpc);
     }
 
@@ -23,6 +25,7 @@ public class ZRpc : IDisposable
     {
         private readonly Action<ZRpc, T> m_action;
         public RpcMethod(Action<ZRpc, T> action) { m_action = action; }
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Invoke(ZRpc rpc, ZPackage pkg) => m_action(rpc, (T)ReadParameter(typeof(T), pkg));
     }
 
@@ -30,6 +33,7 @@ public class ZRpc : IDisposable
     {
         private readonly Action<ZRpc, T, U> m_action;
         public RpcMethod(Action<ZRpc, T, U> action) { m_action = action; }
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Invoke(ZRpc rpc, ZPackage pkg)
         {
             T a = (T)ReadParameter(typeof(T), pkg);
@@ -70,6 +74,7 @@ public class ZRpc : IDisposable
     public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     /// <summary>Sends a call: the method hash, then the arguments, as one package on the socket.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Invoke(string method, params object[] parameters)
     {
         if (!IsConnected()) return;
