@@ -79,13 +79,13 @@ namespace UnityEngine
             bool was = activeInHierarchy;
             m_activeSelf = value;
             bool now = activeInHierarchy;
-            if (was != now) PropagateActive(now);
+            if (was != now) PropagateActive(now, true);
         }
 
-        internal void PropagateActive(bool now)
+        internal void PropagateActive(bool now, bool root = true)
         {
-            // Only objects whose own state allows them to follow the change.
-            if (!m_activeSelf) return;
+            // Below the object whose state changed, only objects that are themselves active follow the change.
+            if (!root && !m_activeSelf) return;
             if (now)
             {
                 foreach (var c in ComponentsSnapshot()) if (!c.m_destroyed && !m_destroyed && activeInHierarchy) c.OnGameObjectActivated();
@@ -95,7 +95,7 @@ namespace UnityEngine
                 foreach (var c in ComponentsSnapshot()) if (!c.m_destroyed) c.OnGameObjectDeactivated();
             }
             foreach (var child in m_transform.m_children.ToArray())
-                if (!child.m_destroyed) child.gameObject.PropagateActive(now);
+                if (!child.m_destroyed) child.gameObject.PropagateActive(now, false);
         }
 
         // ---- components ----
