@@ -18,6 +18,8 @@ namespace BepInEx.Configuration
         private readonly object _ioLock = new object();
         private readonly BepInPlugin _ownerMetadata;
         private bool _reloading;
+        /// <summary>The comment block written above each setting (it never changes).</summary>
+        private readonly Dictionary<ConfigEntryBase, string> _descriptions = new Dictionary<ConfigEntryBase, string>();
 
         /// <summary>Bound settings.</summary>
         protected Dictionary<ConfigDefinition, ConfigEntryBase> Entries { get; } = new Dictionary<ConfigDefinition, ConfigEntryBase>();
@@ -160,7 +162,13 @@ namespace BepInEx.Configuration
                         text.AppendLine();
                         if (item.Entry != null)
                         {
-                            WriteDescription(text, item.Entry);
+                            if (!_descriptions.TryGetValue(item.Entry, out string description))
+                            {
+                                var block = new StringBuilder();
+                                WriteDescription(block, item.Entry);
+                                _descriptions[item.Entry] = description = block.ToString();
+                            }
+                            text.Append(description);
                             text.Append(item.Key.Key).Append(" = ").Append(item.Entry.GetSerializedValue()).AppendLine();
                         }
                         else
