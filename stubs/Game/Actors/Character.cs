@@ -89,6 +89,9 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     public Vector3 m_currentVel;
     public float m_backstabTime = -99999f;
     public float m_staggerDamage;
+    public bool m_blocking;
+    public bool m_run;
+    public bool m_walk;
 
     // Local state when the object has no ZDO.
     float m_localHealth = -1f;
@@ -363,9 +366,9 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     public Vector3 GetMoveDir() => m_moveDir;
     public void SetLookDir(Vector3 dir, float transitionTime = 0f) { if (dir.sqrMagnitude > 0f) m_lookDir = dir.normalized; }
     public void SetMoveDir(Vector3 dir) { m_moveDir = dir; }
-    public void SetRun(bool run) { }
-    public void SetWalk(bool walk) { }
-    public bool GetWalk() => false;
+    public void SetRun(bool run) { m_run = run; }
+    public void SetWalk(bool walk) { m_walk = walk; }
+    public bool GetWalk() => m_walk;
     public virtual bool InAttack() => false;
     public virtual bool IsAttached() => false;
     public virtual bool IsRiding() => false;
@@ -391,7 +394,7 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     }
     public virtual void OnSwimming(Vector3 targetVel, float dt) { }
     public void Jump(bool force = false) { }
-    public virtual bool IsBlocking() => false;
+    public virtual bool IsBlocking() => m_blocking;
     public float GetStaggerPercentage() => 0f;
 }
 

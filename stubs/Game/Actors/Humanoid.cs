@@ -382,7 +382,7 @@ public class Humanoid : Character
     public override bool InAttack() => m_currentAttack != null && !m_currentAttack.IsDone();
     public float GetTimeSinceLastAttack() => m_lastCombatTimer;
     public bool BlockAttack(HitData hit, Character attacker) => false;
-    public override bool IsBlocking() => false;
+    public override bool IsBlocking() => m_blocking && GetCurrentBlocker() != null;
     public Vector3 GetAimDir(Vector3 fromPoint) => GetLookDir();
     public void DoInteractAnimation(GameObject target) { }
     public GameObject GetHoverObject() => null;

@@ -111,7 +111,8 @@ public class Player : Humanoid
     public PieceTable m_buildPieces;
     public bool m_noPlacementCost;
     public bool m_hideUnavailable;
-    public bool m_enableAutoPickup = true;
+    public static bool m_enableAutoPickup = true;
+    public bool m_underRoof = true;
     public bool m_pvp;
     public bool m_godMode;
     public bool m_ghostMode;
@@ -751,6 +752,7 @@ public class Player : Humanoid
     public bool RemovePiece() => false;
     public void UpdatePlacement(bool takeInput, float dt) { }
     public void UpdatePlacementGhost(bool flashGuardStone) { }
+    public void SetupPlacementGhost() { }
     public void SetPlacementGhostValid(bool valid) { }
     public bool PieceRayTest(out Vector3 point, out Vector3 normal, out Piece piece, out Heightmap heightmap, out Collider waterSurface, bool water)
     {
