@@ -117,10 +117,15 @@ public class ZRoutedRpc
     public void Register<T, U, V, B, K>(string name, Action<long, T, U, V, B, K> f) => Add(name, f);
     public void Register<T, U, V, B, K, M>(string name, Action<long, T, U, V, B, K, M> f) => Add(name, f);
 
+    private readonly Dictionary<int, string> m_names = new Dictionary<int, string>();
+
     private void Add(string name, Delegate f)
     {
         m_functions[name.GetStableHashCode()] = new RoutedMethod(f);
+        m_names[name.GetStableHashCode()] = name;
     }
+
+    private string NameOf(int hash) => m_names.TryGetValue(hash, out string name) ? name : hash.ToString();
 
     public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
@@ -193,12 +198,19 @@ public class ZRoutedRpc
         data.m_parameters.SetPos(0);
         if (data.m_targetZDO.IsNone())
         {
-            if (m_functions.TryGetValue(data.m_methodHash, out RoutedMethodBase m)) m.Invoke(data.m_senderPeerID, data.m_parameters);
+            if (m_functions.TryGetValue(data.m_methodHash, out RoutedMethodBase m))
+            {
+                // A handler's failure stays with the receiver, as over a real connection.
+                try { m.Invoke(data.m_senderPeerID, data.m_parameters); }
+                catch (Exception e) { ZLog.LogError("Routed RPC " + NameOf(data.m_methodHash) + " failed: " + e); }
+            }
             return;
         }
         ZDO zdo = ZDOMan.instance?.GetZDO(data.m_targetZDO);
         if (zdo == null) return;
         ZNetView view = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(zdo) : null;
-        if (view != null) view.HandleRoutedRPC(data);
+        if (view == null) return;
+        try { view.HandleRoutedRPC(data); }
+        catch (Exception e) { ZLog.LogError("Routed RPC " + data.m_methodHash + " on " + data.m_targetZDO + " failed: " + e); }
     }
 }
