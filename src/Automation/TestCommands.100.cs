@@ -180,14 +180,14 @@ namespace ValheimMMO.Automation
                             if (!creaturePrefabs.Contains(t) && !creatureTokens.Contains(t))
                                 badKills.Add(q.id + ": " + t);
                     }
-                    else if (o.type == "collect" && !IsKnownItem(o.target))
+                    else if (o.type == "collect" && !HasItemPrefab(o.target))
                         badTargets.Add(q.id + ": " + o.target);
                     else if (o.type == "explore"
                         && Array.IndexOf(Enum.GetNames(typeof(Heightmap.Biome)), o.target) < 0)
                         badTargets.Add(q.id + ": biome " + o.target);
                 }
                 badTargets.AddRange(q.rewardItems
-                    .Where(r => !IsKnownItem(r.prefab))
+                    .Where(r => !HasItemPrefab(r.prefab))
                     .Select(r => q.id + ": reward " + r.prefab));
                 // npc must resolve to a camp roster (defs) or a trader/vendor
                 bool quester = quests.npcs.Any(n => n.id == q.npc);
@@ -196,7 +196,7 @@ namespace ValheimMMO.Automation
                     badTargets.Add(q.id + ": npc " + q.npc);
             }
             var vendors = quests.vendorStock
-                .Where(v => !IsKnownItem(v.prefab))
+                .Where(v => !HasItemPrefab(v.prefab))
                 .Select(v => v.prefab)
                 .ToArray();
             // All() is true on an empty list, so an NPC def with no prefabs listed is reported

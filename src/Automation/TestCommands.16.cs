@@ -84,10 +84,10 @@ namespace ValheimMMO.Automation
                 wardRadius = Camps.WardRadiusOf(cap), starterWardRadius = starter == null ? 0f : Camps.WardRadiusOf(starter),
                 guards = GuardServer.GuardsOf(cap), starterGuards = starter == null ? 0 : GuardServer.GuardsOf(starter),
                 prefabRegistered = CampGuardPrefabs.Registered.Contains(CampGuardPrefabs.PrefabName("capital")),
-                capitalBottom = DialogBottomThreads("capital"),
+                capitalBottom = CampRoles("capital"),
                 capitalOpenings = Quests.QuestManager.Db.npcs.Where(n => CampIdOf(n) == "capital" && !string.IsNullOrEmpty(n.key)).Select(n => n.id).ToArray(),
-                starterBottom = DialogBottomThreads("starter"),
-                campBottoms = Camps.All.Where(c => c.Id != "starter" && c.Id != "capital").ToDictionary(c => c.Id, c => DialogBottomThreads(c.Id).Keys.OrderBy(k => k).ToArray()),
+                starterBottom = CampRoles("starter"),
+                campBottoms = Camps.All.Where(c => c.Id != "starter" && c.Id != "capital").ToDictionary(c => c.Id, c => CampRoles(c.Id).Keys.OrderBy(k => k).ToArray()),
                 unstood = Quests.QuestManager.Db.npcs.Where(n => CampIdOf(n) == "capital"
                     && ValheimMMO.World.Builds.CampBuilder.TrySpot(n, out _, out _) == false).Select(n => n.id).ToArray(),
                 rank = ValheimMMO.Progression.Reputation.Get("capital")?.Id,

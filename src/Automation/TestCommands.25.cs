@@ -160,14 +160,14 @@ public static partial class TestCommands
             zoneLoaded = ZoneSystem.instance.IsZoneLoaded(z),
             areaReady = ZNetScene.instance.IsAreaReady(pos + Vector3.up * 2f),
             zdoCount = zdos.Count, creatures,
-            teleporting = tp?.Field<bool>("m_teleporting").GetValue(),
+            teleporting = tp?.Field<bool>("m_teleporting").Value,
             teleportTarget = tp != null ? new[]
             {
-                tp.Field<Vector3>("m_teleportTargetPos").GetValue().x,
-                tp.Field<Vector3>("m_teleportTargetPos").GetValue().z,
+                tp.Field<Vector3>("m_teleportTargetPos").Value.x,
+                tp.Field<Vector3>("m_teleportTargetPos").Value.z,
             } : null,
-            teleportTimer = tp?.Field<float>("m_teleportTimer").GetValue(),
-            distantTeleport = tp?.Field<bool>("m_distantTeleport").GetValue(),
+            teleportTimer = tp?.Field<float>("m_teleportTimer").Value,
+            distantTeleport = tp?.Field<bool>("m_distantTeleport").Value,
         };
     }
 
@@ -229,7 +229,7 @@ public static partial class TestCommands
         var pos = p.transform.position + fwd * distance;
         // Without a ZoneSystem the spawn keeps the player's height instead of the ground height
         // plus 0.2 m.
-        if (ZoneSystem.instance) pos.y = Ground(pos) + 0.2f;
+        if (ZoneSystem.instance) pos.y = BalanceArena.Ground(pos) + 0.2f;
         // Rotated along -fwd so the creature faces the player it was spawned in front of.
         var go = UnityEngine.Object.Instantiate(prefab, pos, Quaternion.LookRotation(-fwd));
         var c = go.GetComponent<Character>() ?? throw new ArgumentException($"'{prefabName}' is not a creature");

@@ -164,7 +164,7 @@ namespace ValheimMMO.Automation
                         // "which statuses move?" without a list the caller
                         // has to keep in step
                         total = Enumerable.Range(0, StatSheet.Count)
-                            .ToDictionary(i => ((StatType)i).ToString(), i => total[i]),
+                            .ToDictionary(i => ((StatType)i).ToString(), i => total[(StatType)i]),
                         problem = off != null ? Reforge.BudgetProblem(off, false) : null,
                         budget = off != null ? LootRoller.Budget(LootRoller.ItemLevel(off), off) : 0f,
                         levelSync = LevelSync.Active(me),

@@ -238,7 +238,7 @@ namespace ValheimMMO.Automation
                     var tint = Loot.Gems.WornColours(Me, out int clean);
                     result = new {
                         stats   = Enum.GetValues(typeof(Stats.StatType)).Cast<Stats.StatType>()
-                                      .ToDictionary(t => t.ToString(), t => s.Get(t)),
+                                      .ToDictionary(t => t.ToString(), t => s[t]),
                         tint, clean, status = Loot.Gems.WornSummary(Me) };
                     return true;
                 }

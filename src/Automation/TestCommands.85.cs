@@ -70,6 +70,23 @@ public static partial class TestCommands
             : new Skills.SkillType[0];
         ItemDrop.ItemData weapon = null;
         string weaponPrefab = null;
+        // Makes one item of the prefab with the asked rarity roll and puts it in the bag; made keeps
+        // it for the equip pass below.
+        ItemDrop.ItemData Rolled(string prefab)
+        {
+            var item = ItemCodec.NewItem(prefab, 1, 1);
+            if (item == null) { missing.Add(prefab); return null; }
+            var focus = Enum.TryParse<StatFocus>(focusName ?? "", true, out var f) ? f : StatFocus.Defense;
+            if (average) AverageRarity(item, rarity, tier, role, focus);
+            else LootRoller.ApplyRarity(item, rarity, tier, role, focus, true, true);
+            if (!inv.AddItem(item)) { missing.Add(prefab + " (bags)"); return null; }
+            return item;
+        }
+        void AddRolled(string prefab)
+        {
+            var item = Rolled(prefab);
+            if (item != null) { made.Add(new KeyValuePair<string, ItemDrop.ItemData>(prefab, item)); equipped.Add(prefab); }
+        }
         if (!string.IsNullOrEmpty(name))
         {
             // An explicit `weapon` that fails proficiency still throws — that probe is meant to loud-fail
@@ -196,6 +213,17 @@ public static partial class TestCommands
         }
 
         var worn = new List<string>();
+        // Puts the prefab in a gear slot of the character menu: rolled, or plain carrying the asked
+        // on-use effect.
+        void Wear(string prefab, string slot, bool rolled)
+        {
+            var item = rolled ? Rolled(prefab) : ItemCodec.NewItem(prefab, 1, 1);
+            if (item == null) { if (!rolled) missing.Add(prefab); return; }
+            if (!rolled && onUse != null) item.m_customData[Specials.KeyOnUse] = onUse;
+            if (!rolled && !inv.AddItem(item)) { missing.Add(prefab + " (bags)"); return; }
+            CharacterMenu.Equip(p, (GearSlot)Enum.Parse(typeof(GearSlot), slot), item);
+            worn.Add(slot + ":" + prefab);
+        }
         if (wantJewelry)
         {
             Wear("MMO_Necklace", "Neck", true);
@@ -244,7 +272,7 @@ public static partial class TestCommands
             equipped, worn, weapon = weaponPrefab, offhand, wand2, proc, onUse, missing, guard = p.InAttack(),
             average, dmg = weapon != null ? Math.Round((double)weapon.GetDamage(1, 0).GetTotalDamage()) : 0,
             stats = Enum.GetValues(typeof(StatType)).Cast<StatType>()
-                .ToDictionary(t => t.ToString(), t => Math.Round(s.Get(t), 1)),
+                .ToDictionary(t => t.ToString(), t => Math.Round(s[t], 1)),
             maxhp = Math.Round(p.GetMaxHealth()), armor = Math.Round(p.GetBodyArmor())
         };
     }

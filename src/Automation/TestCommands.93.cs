@@ -53,7 +53,7 @@ namespace ValheimMMO.Automation
                         poolCount   = t.pool.Count,
                         items       = t.pool.Select(r => r.prefab)
                                           .Concat(t.offerings.Select(o => o.prefab))
-                                          .Where(UnknownItem)
+                                          .Where(NoItemPrefab)
                                           .ToArray(),
                         namedMissing = t.named.Where(n => NamedItems.Get(n.id) == null)
                                               .Select(n => n.id)
@@ -74,7 +74,7 @@ namespace ValheimMMO.Automation
                     goodsProblems = d.professionGoods
                         .SelectMany(kv => kv.Value)
                         .Select(g => g.prefab)
-                        .Where(UnknownItem).Distinct().ToArray(),
+                        .Where(NoItemPrefab).Distinct().ToArray(),
                     keeper        = d.keeper,
                     keeperHasErrand = QuestManager.Npc(d.keeper) != null
                 };

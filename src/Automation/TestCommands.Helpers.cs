@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 
 namespace ValheimMMO.Automation
@@ -59,6 +62,137 @@ namespace ValheimMMO.Automation
         {
             var a = new LicenseScope { licKey = key, me = me, today = today };
             return EvaluateLicense(text, port, revoked, ref a);
+        }
+
+        /// <summary>One named check as the crafting-service run lists it (a bool "ok" its count reads).</summary>
+        private static object Check(string name, bool ok, string detail = null)
+        {
+            return new { name, ok, detail };
+        }
+
+        /// <summary>Within tol of want, either side (the piece-size checks).</summary>
+        private static bool Approx(this float v, float want, float tol)
+        {
+            return Mathf.Abs(v - want) <= tol;
+        }
+
+        // ---- map verbs (TestCommands.54) ----
+
+        /// <summary>The client's map snapshot: minimap_state and map_click return it.</summary>
+        private static object MapStateInfo()
+        {
+            var mm = Minimap.instance;
+            return new
+            {
+                mode = (UnityEngine.Object)mm != null ? mm.m_mode.ToString() : null,
+                round = Map.RoundMinimap.State(),
+                big = Map.MapBig.State(),
+                interior = Map.InteriorMap.State(),
+                pinUi = Map.MapPinUi.State(),
+                zoneNav = Map.MapZoneNav.State(),
+                beasts = Map.MapBeasts.State(),
+                road = Map.RoadMap.State(),
+                pvpNoMap = PvpNoMapInfo(),
+                stored = Map.MapPins.StoredCount
+            };
+        }
+
+        /// <summary>args "force": true or false pins a map rule, null (or "auto") hands it back
+        /// to the game; an absent "force" leaves it as it is.</summary>
+        private static void ForceArg(JObject args, Action<bool?> set)
+        {
+            if (!args.TryGetValue("force", out JToken t)) return;
+            if (t.Type == JTokenType.Boolean) set((bool)t);
+            else if (t.Type == JTokenType.Null || (string)t == "auto") set(null);
+            else throw new ArgumentException("force: true, false, null or \"auto\"");
+        }
+
+        /// <summary>The NoMap debuff as the player meets it.</summary>
+        private static object PvpNoMapInfo()
+        {
+            var mm = Minimap.instance;
+            return new
+            {
+                blocked = Map.PvpNoMap.Blocked,
+                force = Map.PvpNoMap.Force,
+                rule = Map.PvpNoMap.Rule?.Value,
+                refused = Map.PvpNoMap.Refused,
+                mode = (UnityEngine.Object)mm != null ? mm.m_mode.ToString() : null
+            };
+        }
+
+        /// <summary>A pin kind by name (any case) or number.</summary>
+        private static Map.PinKind KindArg(JToken t)
+        {
+            if (t == null || t.Type == JTokenType.Null) return Map.PinKind.Generic;
+            if (t.Type == JTokenType.Integer) return (Map.PinKind)(int)t;
+            if (Enum.TryParse((string)t, true, out Map.PinKind k)) return k;
+            throw new ArgumentException("unknown pin kind " + t);
+        }
+
+        /// <summary>A map filter category by name (any case).</summary>
+        private static Map.MapCat CatOf(string name)
+        {
+            if (Enum.TryParse(name, true, out Map.MapCat c)) return c;
+            throw new ArgumentException("unknown map category " + name);
+        }
+
+        /// <summary>The user pin the verb names: by "name", else the nearest to "x"/"z" within
+        /// "reach" metres (default 10).</summary>
+        private static Minimap.PinData FindPin(JObject args)
+        {
+            var mm = Minimap.instance ?? throw new InvalidOperationException("no minimap");
+            var name = (string)args["name"];
+            Minimap.PinData pin = name != null
+                ? Map.MapFilter.Pins(mm)?.FirstOrDefault(p => Map.MapPins.IsUser(p) && p.m_name == name)
+                : Map.MapPins.Near(new Vector3((float)args["x"], 0f, (float)args["z"]), (float?)args["reach"] ?? 10f, false);
+            return pin ?? throw new ArgumentException("no pin there");
+        }
+
+        /// <summary>The player's own pins (user pins nobody shared), optionally those whose name
+        /// holds search (any case), each as MapPins describes it.</summary>
+        private static object[] OwnPins(string search)
+        {
+            var pins = Map.MapFilter.Pins(Minimap.instance);
+            if (pins == null) return new object[0];
+            Vector3 from = (UnityEngine.Object)Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
+            return pins.Where(p => Map.MapPins.IsUser(p) && !Map.MapPins.IsShared(p)
+                    && (string.IsNullOrEmpty(search) || (p.m_name ?? "").IndexOf(search, StringComparison.OrdinalIgnoreCase) >= 0))
+                .Select(p => Map.MapPins.Describe(p, from)).ToArray();
+        }
+
+        // ---- movement and pickup probes (TestCommands.39) ----
+
+        /// <summary>The player's level in one skill.</summary>
+        private static float SkillLevel(Player p, Skills.SkillType skill)
+        {
+            return p.GetSkills().GetSkillLevel(skill);
+        }
+
+        /// <summary>Seconds left of the hex-slow lockout stored on the creature's ZDO (0 when a
+        /// new slow may land).</summary>
+        private static double Tier(ZNetView nv)
+        {
+            if (nv == null || !nv.IsValid() || ZNet.instance == null) return 0;
+            long left = nv.GetZDO().GetLong(Classes.Combat.HexFreeKey, 0) - ZNet.instance.GetTime().Ticks;
+            return left <= 0 ? 0 : Math.Round(left / 10000000.0, 2);
+        }
+
+        /// <summary>Why a pickup of this drop counts toward a collect quest or not.</summary>
+        private static string Why(GameObject go)
+        {
+            var drop = (UnityEngine.Object)go != null ? go.GetComponent<ItemDrop>() : null;
+            if ((UnityEngine.Object)drop == null) return "not an item drop";
+            if (Quests.QuestDropGuard.IsPlayerDropped(drop)) return "thrown by the player: the pickup is discounted";
+            return "a loose drop: the pickup counts";
+        }
+
+        // ---- quest geography (TestCommands.74) ----
+
+        /// <summary>A world point rounded to a decimetre.</summary>
+        private static double[] Pt(Vector3 v)
+        {
+            return new[] { Math.Round(v.x, 1), Math.Round(v.y, 1), Math.Round(v.z, 1) };
         }
     }
 }
