@@ -11,11 +11,11 @@ public class BaseAI : MonoBehaviour
     public static List<BaseAI> m_instances = new List<BaseAI>();
     public static List<BaseAI> BaseAIInstances => m_instances;
 
-    static readonly int s_alertKey = "alert".GetStableHashCode();
+    static readonly int s_alertKey = ZDOVars.s_alert;
     static readonly int s_aggravatedKey = "aggravated".GetStableHashCode();
     static readonly int s_huntPlayerKey = "huntplayer".GetStableHashCode();
-    static readonly int s_patrolKey = "patrol".GetStableHashCode();
-    static readonly int s_patrolPointKey = "patrolPoint".GetStableHashCode();
+    static readonly int s_patrolKey = ZDOVars.s_patrol;
+    static readonly int s_patrolPointKey = ZDOVars.s_patrolPoint;
 
     public float m_viewRange = 50f;
     public float m_viewAngle = 90f;

@@ -18,10 +18,10 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     public static float m_debugFlySpeed = 20f;
     public static int s_dpsDebugEnabled;
 
-    static readonly int s_healthKey = "health".GetStableHashCode();
-    static readonly int s_maxHealthKey = "max_health".GetStableHashCode();
-    static readonly int s_levelKey = "level".GetStableHashCode();
-    static readonly int s_tamedKey = "tamed".GetStableHashCode();
+    static readonly int s_healthKey = ZDOVars.s_health;
+    static readonly int s_maxHealthKey = ZDOVars.s_maxHealth;
+    static readonly int s_levelKey = ZDOVars.s_level;
+    static readonly int s_tamedKey = ZDOVars.s_tamed;
 
     public string m_name = "";
     public string m_group = "";

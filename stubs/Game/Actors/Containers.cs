@@ -8,9 +8,9 @@ public class Container : MonoBehaviour, Hoverable, Interactable
 {
     public enum PrivacySetting { Private, Group, Public }
 
-    static readonly int s_itemsKey = "items".GetStableHashCode();
-    static readonly int s_inUseKey = "InUse".GetStableHashCode();
-    static readonly int s_addedDefaultItemsKey = "addedDefaultItems".GetStableHashCode();
+    static readonly int s_itemsKey = ZDOVars.s_items;
+    static readonly int s_inUseKey = ZDOVars.s_inUse;
+    static readonly int s_addedDefaultItemsKey = ZDOVars.s_addedDefaultItems;
 
     public float m_autoDestroyEmpty;
     public string m_name = "Container";
@@ -208,13 +208,13 @@ public class TombStone : MonoBehaviour, Hoverable, Interactable
         m_container = GetComponent<Container>();
     }
 
-    public string GetOwnerName() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString("ownerName".GetStableHashCode(), "") : "";
-    public long GetOwner() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong("owner".GetStableHashCode(), 0L) : 0L;
+    public string GetOwnerName() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString(ZDOVars.s_ownerName, "") : "";
+    public long GetOwner() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_owner, 0L) : 0L;
     public void Setup(string ownerName, long ownerUID)
     {
         if (m_nview == null || !m_nview.IsValid()) return;
-        m_nview.GetZDO().Set("ownerName".GetStableHashCode(), ownerName ?? "");
-        m_nview.GetZDO().Set("owner".GetStableHashCode(), ownerUID);
+        m_nview.GetZDO().Set(ZDOVars.s_ownerName, ownerName ?? "");
+        m_nview.GetZDO().Set(ZDOVars.s_owner, ownerUID);
     }
 
     public string GetHoverText() => GetHoverName();

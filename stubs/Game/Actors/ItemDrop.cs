@@ -318,8 +318,8 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 
     public static List<ItemDrop> s_instances = new List<ItemDrop>();
 
-    static readonly int s_stackKey = "stack".GetStableHashCode();
-    static readonly int s_qualityKey = "quality".GetStableHashCode();
+    static readonly int s_stackKey = ZDOVars.s_stack;
+    static readonly int s_qualityKey = ZDOVars.s_quality;
     static readonly int s_variantKey = "variant".GetStableHashCode();
     static readonly int s_durabilityKey = "durability".GetStableHashCode();
 
@@ -403,7 +403,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         zdo.Set(s_qualityKey, item.m_quality);
         zdo.Set(s_variantKey, item.m_variant);
         zdo.Set(s_durabilityKey, item.m_durability);
-        zdo.Set("crafterID".GetStableHashCode(), item.m_crafterID);
+        zdo.Set(ZDOVars.s_crafterID, item.m_crafterID);
         zdo.Set("crafterName".GetStableHashCode(), item.m_crafterName ?? "");
         zdo.Set("dataCount".GetStableHashCode(), item.m_customData.Count);
         int i = 0;
@@ -414,7 +414,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             i++;
         }
         zdo.Set("worldLevel".GetStableHashCode(), item.m_worldLevel);
-        zdo.Set("pickedUp".GetStableHashCode(), item.m_pickedUp);
+        zdo.Set(ZDOVars.s_pickedUp, item.m_pickedUp);
     }
 
     public static void LoadFromZDO(ItemData item, ZDO zdo)
@@ -423,7 +423,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         item.m_quality = zdo.GetInt(s_qualityKey, item.m_quality);
         item.m_variant = zdo.GetInt(s_variantKey, item.m_variant);
         item.m_durability = zdo.GetFloat(s_durabilityKey, item.m_durability);
-        item.m_crafterID = zdo.GetLong("crafterID".GetStableHashCode(), item.m_crafterID);
+        item.m_crafterID = zdo.GetLong(ZDOVars.s_crafterID, item.m_crafterID);
         item.m_crafterName = zdo.GetString("crafterName".GetStableHashCode(), item.m_crafterName);
         int n = zdo.GetInt("dataCount".GetStableHashCode(), 0);
         if (n > 0)
@@ -433,7 +433,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
                 item.m_customData[zdo.GetString(("data_" + i).GetStableHashCode(), "")] = zdo.GetString(("data__" + i).GetStableHashCode(), "");
         }
         item.m_worldLevel = zdo.GetInt("worldLevel".GetStableHashCode(), item.m_worldLevel);
-        item.m_pickedUp = zdo.GetBool("pickedUp".GetStableHashCode(), item.m_pickedUp);
+        item.m_pickedUp = zdo.GetBool(ZDOVars.s_pickedUp, item.m_pickedUp);
     }
 
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)

@@ -32,7 +32,7 @@ public class Piece : StaticTarget
     public static int s_ghostLayer;
     public static int s_pieceRayMask;
 
-    static readonly int s_creatorKey = "creator".GetStableHashCode();
+    static readonly int s_creatorKey = ZDOVars.s_creator;
 
     public bool m_targetNonPlayerBuilt = true;
     public Sprite m_icon;

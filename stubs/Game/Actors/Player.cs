@@ -47,11 +47,11 @@ public class Player : Humanoid
     public static List<string> m_addUniqueKeyQueue = new List<string>();
     public static bool m_debugMode;
 
-    static readonly int s_playerIdKey = "playerID".GetStableHashCode();
-    static readonly int s_playerNameKey = "playerName".GetStableHashCode();
-    static readonly int s_staminaKey = "stamina".GetStableHashCode();
+    static readonly int s_playerIdKey = ZDOVars.s_playerID;
+    static readonly int s_playerNameKey = ZDOVars.s_playerName;
+    static readonly int s_staminaKey = ZDOVars.s_stamina;
     static readonly int s_eitrKey = "eitr".GetStableHashCode();
-    static readonly int s_pvpKey = "pvp".GetStableHashCode();
+    static readonly int s_pvpKey = ZDOVars.s_pvp;
 
     public float m_maxPlaceDistance = 5f;
     public float m_maxInteractDistance = 5f;
@@ -205,6 +205,8 @@ public class Player : Humanoid
     public void SetLocalPlayer()
     {
         m_localPlayer = this;
+        PlayerProfile profile = Game.instance != null ? Game.instance.GetPlayerProfile() : null;
+        if (profile != null && GetPlayerID() == 0L) SetPlayerID(profile.GetPlayerID(), profile.GetName());
     }
 
     public virtual void Update()

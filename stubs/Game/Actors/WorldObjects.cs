@@ -15,7 +15,7 @@ public class WearNTear : MonoBehaviour, IDestructible
     public enum MaterialType { Wood, Stone, Iron, HardWood, Marble, Ashstone, Ancient }
 
     public static List<WearNTear> s_allInstances = new List<WearNTear>();
-    static readonly int s_healthKey = "health".GetStableHashCode();
+    static readonly int s_healthKey = ZDOVars.s_health;
 
     public GameObject m_new;
     public GameObject m_worn;
@@ -133,7 +133,7 @@ public class WearNTearUpdater : MonoBehaviour
 
 public class Door : MonoBehaviour, Hoverable, Interactable
 {
-    static readonly int s_stateKey = "state".GetStableHashCode();
+    static readonly int s_stateKey = ZDOVars.s_state;
 
     public string m_name = "door";
     public ItemDrop m_keyItem;
@@ -176,8 +176,8 @@ public class Door : MonoBehaviour, Hoverable, Interactable
 
 public class Bed : MonoBehaviour, Hoverable, Interactable
 {
-    static readonly int s_ownerKey = "owner".GetStableHashCode();
-    static readonly int s_ownerNameKey = "ownerName".GetStableHashCode();
+    static readonly int s_ownerKey = ZDOVars.s_owner;
+    static readonly int s_ownerNameKey = ZDOVars.s_ownerName;
 
     public Transform m_spawnPoint;
     public float m_monsterCheckRadius = 20f;
@@ -233,7 +233,7 @@ public class ItemStand : MonoBehaviour, Hoverable, Interactable
 
     static readonly int s_itemKey = "item".GetStableHashCode();
     static readonly int s_variantKey = "variant".GetStableHashCode();
-    static readonly int s_qualityKey = "quality".GetStableHashCode();
+    static readonly int s_qualityKey = ZDOVars.s_quality;
 
     public ZNetView m_netViewOverride;
     public string m_name = "";
@@ -336,7 +336,7 @@ public class Beehive : MonoBehaviour, Hoverable, Interactable
     public ZNetView m_nview;
 
     public void Awake() { m_nview = GetComponent<ZNetView>(); }
-    public int GetHoneyLevel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt("level".GetStableHashCode(), 0) : 0;
+    public int GetHoneyLevel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_level, 0) : 0;
     public string GetHoverText() => m_name;
     public string GetHoverName() => m_name;
     public bool Interact(Humanoid character, bool repeat, bool alt) => false;
@@ -454,7 +454,7 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
 
 public class Fireplace : MonoBehaviour, Hoverable, Interactable
 {
-    static readonly int s_fuelKey = "fuel".GetStableHashCode();
+    static readonly int s_fuelKey = ZDOVars.s_fuel;
 
     public string m_name = "Fire";
     public float m_startFuel = 3f;
@@ -681,8 +681,8 @@ public class SlowUpdate : MonoBehaviour
 
 public class Pickable : MonoBehaviour, Hoverable, Interactable
 {
-    static readonly int s_pickedKey = "picked".GetStableHashCode();
-    static readonly int s_pickedTimeKey = "picked_time".GetStableHashCode();
+    static readonly int s_pickedKey = ZDOVars.s_picked;
+    static readonly int s_pickedTimeKey = ZDOVars.s_pickedTime;
 
     public GameObject m_hideWhenPicked;
     public GameObject m_itemPrefab;
@@ -795,7 +795,7 @@ public class PickableItem : MonoBehaviour, Hoverable, Interactable
 
 public class Destructible : MonoBehaviour, IDestructible
 {
-    static readonly int s_healthKey = "health".GetStableHashCode();
+    static readonly int s_healthKey = ZDOVars.s_health;
 
     public DestructibleType m_destructibleType = DestructibleType.Default;
     public float m_health = 1f;
@@ -926,7 +926,7 @@ public class TreeLog : MonoBehaviour, IDestructible
 
 public class Sign : MonoBehaviour, Hoverable, Interactable, TextReceiver
 {
-    static readonly int s_textKey = "text".GetStableHashCode();
+    static readonly int s_textKey = ZDOVars.s_text;
 
     public TextMeshProUGUI m_textWidget;
     public string m_name = "Sign";
@@ -1008,7 +1008,7 @@ public class Teleport : MonoBehaviour, Hoverable, Interactable
 
 public class TeleportWorld : MonoBehaviour, Hoverable, Interactable, TextReceiver
 {
-    static readonly int s_tagKey = "tag".GetStableHashCode();
+    static readonly int s_tagKey = ZDOVars.s_tag;
 
     public float m_activationRange = 5f;
     public float m_exitDistance = 1f;
@@ -1200,7 +1200,7 @@ public class TerrainComp : MonoBehaviour
 public class PrivateArea : MonoBehaviour, Hoverable, Interactable
 {
     public static List<PrivateArea> m_allAreas = new List<PrivateArea>();
-    static readonly int s_enabledKey = "enabled".GetStableHashCode();
+    static readonly int s_enabledKey = ZDOVars.s_enabled;
 
     public string m_name = "Guard stone";
     public float m_radius = 10f;
@@ -1232,7 +1232,7 @@ public class PrivateArea : MonoBehaviour, Hoverable, Interactable
 
     public void Setup(string name)
     {
-        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("creatorName".GetStableHashCode(), name ?? "");
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_creatorName, name ?? "");
     }
 
     public bool IsEnabled() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetBool(s_enabledKey, m_enabledByDefault) : m_enabledByDefault;
