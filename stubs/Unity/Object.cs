@@ -150,7 +150,9 @@ namespace UnityEngine
         }
 
         // ---- Finds ----
-        internal static IEnumerable<Object> AllLiveObjects(bool includeInactive)
+        // Scene objects (GameObjects, their components) and runtime ScriptableObjects; with assets,
+        // also textures, materials, meshes and the other non-scene objects (Resources.FindObjectsOfTypeAll).
+        internal static IEnumerable<Object> AllLiveObjects(bool includeInactive, bool includeAssets)
         {
             foreach (var go in GameObject.AllLive())
             {
@@ -158,15 +160,15 @@ namespace UnityEngine
                 yield return go;
                 foreach (var c in go.ComponentsSnapshot()) if (!c.m_destroyed) yield return c;
             }
-            foreach (var kv in s_assets.ToList()) if (!kv.Key.m_destroyed) yield return kv.Key;
+            foreach (var kv in s_assets.ToList())
+                if (!kv.Key.m_destroyed && (includeAssets || kv.Key is ScriptableObject)) yield return kv.Key;
         }
 
-        static IEnumerable<Object> Live(Type type, bool includeInactive)
+        static IEnumerable<Object> Live(Type type, bool includeInactive, bool includeAssets = false)
         {
-            foreach (var o in AllLiveObjects(includeInactive))
+            foreach (var o in AllLiveObjects(includeInactive, includeAssets))
             {
                 if (!type.IsInstanceOfType(o)) continue;
-                if (!includeInactive && o is Behaviour b && !b.enabled) continue;
                 yield return o;
             }
         }
@@ -193,8 +195,8 @@ namespace UnityEngine
         static T[] Sort<T>(IEnumerable<T> items, FindObjectsSortMode mode) where T : Object
             => mode == FindObjectsSortMode.InstanceID ? items.OrderBy(o => o.GetInstanceID()).ToArray() : items.ToArray();
 
-        internal static T[] FindAllIncludingAssets<T>() where T : Object => Live(typeof(T), true).Cast<T>().ToArray();
-        internal static Object[] FindAllIncludingAssets(Type t) => Live(t, true).ToArray();
+        internal static T[] FindAllIncludingAssets<T>() where T : Object => Live(typeof(T), true, true).Cast<T>().ToArray();
+        internal static Object[] FindAllIncludingAssets(Type t) => Live(t, true, true).ToArray();
     }
 
     public class ScriptableObject : Object
