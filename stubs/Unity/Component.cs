@@ -102,8 +102,19 @@ namespace UnityEngine
             lock (s_all)
             {
                 if (s_dead > 64 && s_dead > s_all.Count / 4) { s_all.RemoveAll(b => b.m_destroyed); s_dead = 0; }
-                return s_all.Where(b => !b.m_destroyed).ToList();
+                return s_all.Where(b => !b.m_destroyed).OrderBy(b => ExecutionOrder(b.GetType())).ToList();
             }
+        }
+
+        static readonly Dictionary<Type, int> s_order = new Dictionary<Type, int>();
+        // [DefaultExecutionOrder] sorts the behaviours a frame runs (stable: equal orders keep their creation order).
+        static int ExecutionOrder(Type type)
+        {
+            if (s_order.TryGetValue(type, out int o)) return o;
+            var a = (DefaultExecutionOrder)Attribute.GetCustomAttribute(type, typeof(DefaultExecutionOrder), true);
+            o = a?.order ?? 0;
+            s_order[type] = o;
+            return o;
         }
 
         static MethodInfo[] MessagesOf(Type type)
