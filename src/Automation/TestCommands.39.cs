@@ -37,13 +37,13 @@ namespace ValheimMMO.Automation
                         done = p == null ? -1 : Freight.DoneToday(p),
                         pairs = FlightNetwork.Graph.Keys.OrderBy(c => c, StringComparer.Ordinal)
                             .Where(c => only == null || only == "all" || c == only)
-                            .Select(from => new
+                            .SelectMany(from => FlightNetwork.Graph[from].OrderBy(t => t, StringComparer.Ordinal), (from, to) => new
                             {
-                                id = Freight.Id(from, Freight.DestinationFor(from, day), day),
+                                id = Freight.Id(from, to, day),
                                 from,
-                                to = Freight.DestinationFor(from, day),
-                                road = Math.Round(Freight.RoadLength(from, Freight.DestinationFor(from, day)), 1),
-                                offered = Freight.Offered(from, Freight.DestinationFor(from, day)),
+                                to,
+                                road = Math.Round(Freight.RoadLength(from, to), 1),
+                                offered = Freight.Offered(from, to),
                             })
                             .ToArray()
                     };
@@ -93,7 +93,7 @@ namespace ValheimMMO.Automation
                     // reflects them.
                     foreach (string camp in args["arrived"]?.Select(j => (string)j) ?? new string[0]) Freight.TestArrive(who, camp);
                     // Ids keep their given order; ids that do not count are left out.
-                    result = new { cap = Freight.DailyCap, counted = ids.Where(Freight.IsCounted).ToArray() };
+                    result = new { cap = Freight.DailyCap, counted = ids.Where(id => Freight.Credits(id, ids, who)).ToArray() };
                     return true;
                 }
 
@@ -195,7 +195,7 @@ namespace ValheimMMO.Automation
                     {
                         active = Social.FriendsServer.Active,
                         online = Social.FriendsServer.Active ? Social.ServerPlayers.OnlineNames().ToArray() : new string[0],
-                        lists = Social.FriendsServer.All.Where(l => who == null || l.Id.Equals(who, StringComparison.OrdinalIgnoreCase)).ToArray(),
+                        lists = Social.FriendsServer.All.Where(l => who == null || l.Owner.Equals(who, StringComparison.OrdinalIgnoreCase)).ToArray(),
                         pending = Social.FriendsServer.Pending.Where(r => who == null || r.From.Equals(who, StringComparison.OrdinalIgnoreCase) || r.To.Equals(who, StringComparison.OrdinalIgnoreCase)).ToArray(),
                     };
                     return true;
@@ -243,7 +243,7 @@ namespace ValheimMMO.Automation
                         castStamina = 4f,
                         tiredFraction = 0.05f,
                         facingArc = 90f,
-                        abilityText = ValheimMMO.Classes.ClassRegistry.Get("volva")?.Abilities.FirstOrDefault(a => a.Id == "hex")?.TextFor(1),
+                        abilityText = ValheimMMO.Classes.ClassRegistry.Get("volva")?.Abilities.FirstOrDefault(a => a.Name == "Hex Bolt")?.TextFor(1),
                     };
                     return true;
                 }

@@ -120,8 +120,8 @@ namespace ValheimMMO.Automation
                 {
                     incamp = Map.RoundMinimap.InCamp, campid = Map.RoundMinimap.ZoomCampId,
                     zoom = (UnityEngine.Object)Minimap.instance != null ? Minimap.instance.SmallZoom : -1f,
-                    all = ValheimMMO.World.Camps.All.Select(c => new { id = c.Id, name = c.DisplayName,
-                        x = c.X, z = c.Z, size = c.InteriorSize, campRadius = c.CampRadius }).ToList()
+                    all = ValheimMMO.World.Camps.All.Select(c => new { id = c.Id, name = c.Name,
+                        x = c.Position.x, z = c.Position.z, size = ValheimMMO.World.Camps.WardRadiusOf(c), campRadius = ValheimMMO.World.ResourceRefresh.CampRadius(c) }).ToList()
                 };
                 return true;
             }

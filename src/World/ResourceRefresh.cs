@@ -953,7 +953,7 @@ namespace ValheimMMO.World
             }
         }
 
-        static float CampRadius(Camps.Camp camp)
+        internal static float CampRadius(Camps.Camp camp)
         {
             // a built camp's clear radius, else the ward radius of a town or the default one
             foreach (var b in CampBuilder.All)
