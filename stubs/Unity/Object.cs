@@ -98,6 +98,10 @@ namespace UnityEngine
             var clone = Cloning.CloneHierarchy(srcGo, map);
             clone.name = srcGo.name + "(Clone)";
             var t = clone.transform;
+            // A clone starts unparented where the original is in the world; Instantiate(original, parent)
+            // keeps the original's local values under the new parent instead.
+            bool srcParented = srcGo.transform.parent != null;
+            if (srcParented && (parent == null || worldStays)) { t.position = srcGo.transform.position; t.rotation = srcGo.transform.rotation; }
             if (position.HasValue)
             {
                 if (parent != null) t.SetParent(parent, false);
