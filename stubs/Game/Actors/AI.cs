@@ -1,6 +1,7 @@
 // Stand-in for the game's creature AI: BaseAI (senses, alert state, movement), MonsterAI,
 // AnimalAI, Pathfinding, and taming/breeding (Tameable, Procreation, EggGrow).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -146,6 +147,7 @@ public class BaseAI : MonoBehaviour
     public void SetTargetInfo(ZDOID targetID) { m_targetInfo = targetID; }
 
     // ---- senses ----
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool IsEnemy(Character a, Character b)
     {
         if (a == null || b == null || a == b) return false;
@@ -166,14 +168,17 @@ public class BaseAI : MonoBehaviour
         return fa != fb;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsEnemy(Character other) => IsEnemy(m_character, other);
 
     public virtual Character GetTargetCreature() => null;
     public virtual StaticTarget GetTargetStatic() => null;
     public virtual bool HaveTarget() => GetTargetCreature() != null;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanSenseTarget(Character target) => CanSenseTarget(transform, m_character != null ? m_character.GetEyePoint() : transform.position, m_hearRange, m_viewRange, m_viewAngle, IsAlerted(), m_mistVision, target);
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool CanSenseTarget(Transform me, Vector3 eyePoint, float hearRange, float viewRange, float viewAngle, bool alerted, bool mistVision, Character target)
     {
         if (target == null) return false;
@@ -190,8 +195,10 @@ public class BaseAI : MonoBehaviour
         return Vector3.Distance(target.transform.position, me.position) < range;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanSeeTarget(Character target) => CanSeeTarget(transform, m_character != null ? m_character.GetEyePoint() : transform.position, m_viewRange, m_viewAngle, IsAlerted(), m_mistVision, target);
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool CanSeeTarget(Transform me, Vector3 eyePoint, float viewRange, float viewAngle, bool alerted, bool mistVision, Character target)
     {
         if (target == null) return false;
@@ -276,6 +283,7 @@ public class BaseAI : MonoBehaviour
 
     public void LookTowards(Vector3 dir) { m_character?.SetLookDir(dir); }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool FindPath(Vector3 target)
     {
         m_lastFindPathTarget = target;
@@ -298,6 +306,7 @@ public class BaseAI : MonoBehaviour
     }
 
     public void RandomMovement(float dt, Vector3 centerPoint, bool snapToGround = false) { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void IdleMovement(float dt) { }
     public void Follow(GameObject go, float dt) { if (go != null) MoveTo(dt, go.transform.position, 3f, false); }
     public virtual bool IsSleeping() => false;
@@ -358,11 +367,13 @@ public class MonsterAI : BaseAI
     public GameObject m_follow;
     public ItemDrop m_consumeTarget;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Awake()
     {
         base.Awake();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override bool UpdateAI(float dt)
     {
         if (!base.UpdateAI(dt)) return false;
@@ -376,6 +387,7 @@ public class MonsterAI : BaseAI
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateTarget(Humanoid humanoid, float dt, out bool canHearTarget, out bool canSeeTarget)
     {
         canHearTarget = false;
@@ -412,6 +424,7 @@ public class MonsterAI : BaseAI
     public void SetTarget(Character attacker) { m_targetCreature = attacker; }
     public GameObject GetFollowTarget() => m_follow;
     public void SetFollowTarget(GameObject go) { m_follow = go; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void MakeTame()
     {
         m_character?.SetTamed(true);
@@ -434,6 +447,7 @@ public class AnimalAI : BaseAI
     public float m_inDangerTimer;
     public float m_updateTargetTimer;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override bool UpdateAI(float dt)
     {
         return base.UpdateAI(dt);
@@ -521,7 +535,9 @@ public class Tameable : MonoBehaviour, Interactable, TextReceiver
         if (m_startsTamed && m_character != null) m_character.SetTamed(true);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => GetHoverName();
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverName() => m_character != null ? m_character.GetHoverName() : "";
     public string GetName() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString("TamedName".GetStableHashCode(), "") : "";
     public string GetText() => GetName();
@@ -530,6 +546,7 @@ public class Tameable : MonoBehaviour, Interactable, TextReceiver
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("TamedName".GetStableHashCode(), text ?? "");
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (m_character == null || !m_character.IsTamed()) return false;
@@ -537,9 +554,12 @@ public class Tameable : MonoBehaviour, Interactable, TextReceiver
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public bool IsHungry() => false;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void TamingUpdate() { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Tame()
     {
         if (m_character == null || m_character.IsTamed()) return;
@@ -547,6 +567,7 @@ public class Tameable : MonoBehaviour, Interactable, TextReceiver
         m_character.SetTamed(true);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void TameAllInArea(Vector3 point, float radius)
     {
         foreach (Character c in Character.GetAllCharacters())
@@ -580,6 +601,7 @@ public class Procreation : MonoBehaviour
     public EffectList m_birthEffects = new EffectList();
     public EffectList m_loveEffects = new EffectList();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Procreate() { }
     public bool IsPregnant() => false;
     public bool ReadyForProcreation() => false;
@@ -598,6 +620,7 @@ public class EggGrow : MonoBehaviour, Hoverable
     public GameObject m_growingObject;
     public GameObject m_notGrowingObject;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void GrowUpdate() { }
     public string GetHoverText() => "";
     public string GetHoverName() => "";

@@ -1,6 +1,7 @@
 // Stand-in for the game's Character (base of every creature and player: health, level, faction,
 // damage, its ZNetView, the list of live characters).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -100,6 +101,7 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     bool m_localTamed;
     internal bool m_dead;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Awake()
     {
         if (!s_characters.Contains(this)) s_characters.Add(this);
@@ -136,14 +138,19 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void CustomFixedUpdate(float fixedDeltaTime)
     {
         UpdateMotion(fixedDeltaTime);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void UpdateMotion(float dt) { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void UpdateSwimming(float dt) { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void UpdateRotation(float turnSpeed, float dt) { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void ApplyRootMotion(ref Vector3 vel) { }
     public virtual void SyncVelocity() { }
 
@@ -173,7 +180,9 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     public DestructibleType GetDestructibleType() => DestructibleType.Character;
     public virtual bool IsPlayer() => false;
     public bool IsBoss() => m_boss;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual string GetHoverName() => Localization.instance != null ? Localization.instance.Localize(m_name) : m_name;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual string GetHoverText() => "";
     public Faction GetFaction() => m_faction;
     public string GetGroup() => m_group;
@@ -198,6 +207,7 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
         return m_localHealth < 0f ? GetMaxHealth() : m_localHealth;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void SetHealth(float health)
     {
         ZDO zdo = GetZDO();
@@ -215,6 +225,7 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
         return m_localMaxHealth >= 0f ? m_localMaxHealth : GetMaxHealthBase();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual float GetMaxHealthBase() => m_health * Mathf.Max(1, GetLevel());
 
     public virtual void SetMaxHealth(float health)
@@ -232,12 +243,14 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
         return max > 0f ? GetHealth() / max : 0f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Heal(float hp, bool showText = true)
     {
         if (hp <= 0f) return;
         RPC_Heal(0L, hp, showText);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Heal(long sender, float hp, bool showText)
     {
         if (IsDead()) return;
@@ -280,12 +293,14 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     }
 
     // ---- damage ----
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
         if (hit == null) return;
         RPC_Damage(0L, hit);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void RPC_Damage(long sender, HitData hit)
     {
         if (hit == null || IsDead() || GetHealth() <= 0f) return;
@@ -296,6 +311,7 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
         ApplyDamage(hit, true, true, mod);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
     {
         if (IsDead()) return;
@@ -307,8 +323,10 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
         CheckDeath();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void OnDamaged(HitData hit) { }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool AddStaggerDamage(float damage, Vector3 forceDirection, HitData hit = null)
     {
         m_staggerDamage += damage;
@@ -319,11 +337,13 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void CheckDeath()
     {
         if (!IsDead() && GetHealth() <= 0f) OnDeath();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void OnDeath()
     {
         m_dead = true;
@@ -335,6 +355,7 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual HitData.DamageModifiers GetDamageModifiers(WeakSpot weakspot = null)
     {
         HitData.DamageModifiers mods = m_damageModifiers.Clone();
@@ -342,12 +363,16 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
         return mods;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual float GetBodyArmor() => 0f;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Stagger(Vector3 forceDirection) => RPC_Stagger(0L, forceDirection);
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Stagger(long sender, Vector3 forceDirection) { m_staggerDamage = 0f; }
     public bool IsStaggering() => false;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShowPickupMessage(ItemDrop.ItemData item, int amount)
     {
         Message(MessageHud.MessageType.TopLeft, "$msg_added " + item.m_shared.m_name, amount, item.GetIcon());
@@ -365,6 +390,7 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     public Vector3 GetLookDir() => m_lookDir;
     public Vector3 GetMoveDir() => m_moveDir;
     public void SetLookDir(Vector3 dir, float transitionTime = 0f) { if (dir.sqrMagnitude > 0f) m_lookDir = dir.normalized; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetMoveDir(Vector3 dir) { m_moveDir = dir; }
     public void SetRun(bool run) { m_run = run; }
     public void SetWalk(bool walk) { m_walk = walk; }
@@ -381,7 +407,9 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     public bool InWater() => false;
     public virtual bool InFemaleState() => false;
     public bool IsDebugFlying() => false;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual float GetJogSpeedFactor() => 1f;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual float GetRunSpeedFactor() => 1f;
     public float GetLiquidLevel() => -10000f;
     public float GetWaterLevel() => -10000f;

@@ -1,6 +1,7 @@
 // Stand-in for the game's attack types: Attack (a weapon's attack definition and its running
 // state), Projectile, Aoe.
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -121,6 +122,7 @@ public class Attack
 
     public Attack Clone() => (Attack)MemberwiseClone();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Start(Humanoid character, Rigidbody body, ZSyncAnimation zanim, CharacterAnimEvent animEvent, VisEquipment visEquipment, ItemDrop.ItemData weapon, Attack previousAttack, float timeSinceLastAttack, float attackDrawPercentage)
     {
         m_character = character;
@@ -178,12 +180,14 @@ public class Attack
 
     public Transform GetAttackOrigin() => m_character != null ? m_character.transform : null;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetMeleeAttackDir(out Transform originJoint, out Vector3 attackDir)
     {
         originJoint = GetAttackOrigin();
         attackDir = m_character != null ? m_character.GetLookDir() : Vector3.forward;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoMeleeAttack()
     {
         if (m_character == null || m_weapon == null) return;
@@ -201,6 +205,7 @@ public class Attack
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoAreaAttack()
     {
         if (m_character == null || m_weapon == null) return;
@@ -214,6 +219,7 @@ public class Attack
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ProjectileAttackTriggered()
     {
         if (m_character == null || m_weapon == null) return;
@@ -388,6 +394,7 @@ public class Projectile : MonoBehaviour, IProjectile
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnHit(Collider collider, Vector3 hitPoint, bool water, Vector3 normal)
     {
         if (m_didHit) return;
@@ -408,6 +415,7 @@ public class Projectile : MonoBehaviour, IProjectile
         SpawnOnHit(go, collider, normal);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SpawnOnHit(GameObject go, Collider collider, Vector3 normal) { }
 
     public static GameObject FindHitObject(Collider collider)

@@ -1,6 +1,7 @@
 // Stand-in for the game's item holders and drops: Container (an inventory kept in its ZDO),
 // TombStone, CharacterDrop, DropTable, DropOnDestroyed.
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -37,6 +38,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public bool m_loading;
     public bool m_inUse;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
     {
         m_nview = m_rootObjectOverride != null ? m_rootObjectOverride.GetComponent<ZNetView>() : GetComponent<ZNetView>();
@@ -62,10 +64,12 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDestroyed() { }
 
     public Inventory GetInventory() => m_inventory;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddDefaultItems()
     {
         if (m_defaultItems == null) return;
@@ -89,6 +93,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         m_lastDataString = data;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Load()
     {
         if (m_nview == null || !m_nview.IsValid()) return false;
@@ -110,12 +115,14 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public bool IsOwner() => m_nview != null && m_nview.IsValid() && m_nview.IsOwner();
     public bool IsInUse() => m_inUse || m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetInt(s_inUseKey, 0) == 1;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetInUse(bool inUse)
     {
         m_inUse = inUse;
         if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().Set(s_inUseKey, inUse ? 1 : 0);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CheckAccess(long playerID)
     {
         switch (m_privacy)
@@ -128,9 +135,12 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => GetHoverName();
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverName() => m_name;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold) return false;
@@ -142,6 +152,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_RequestOpen(long uid, long playerID)
     {
         if (!CheckAccess(playerID)) return;
@@ -150,12 +161,14 @@ public class Container : MonoBehaviour, Hoverable, Interactable
 
     public void RPC_OpenRespons(long uid, bool granted) { }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void StackAll()
     {
         if (Player.m_localPlayer == null) return;
         RPC_RequestStack(0L, Player.m_localPlayer.GetPlayerID());
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_RequestStack(long uid, long playerID)
     {
         bool granted = CheckAccess(playerID);
@@ -164,6 +177,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         RPC_StackResponse(uid, granted);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_StackResponse(long uid, bool granted) { }
 
     public bool TakeAll(Humanoid character)
@@ -173,6 +187,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_RequestTakeAll(long uid, long playerID)
     {
         bool granted = CheckAccess(playerID);
@@ -180,6 +195,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         RPC_TakeAllResponse(uid, granted);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_TakeAllResponse(long uid, bool granted) { }
 
     public void DropAllItems() => DropAllItems(m_destroyedLootPrefab);
@@ -229,6 +245,7 @@ public class TombStone : MonoBehaviour, Hoverable, Interactable
     }
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnTakeAllSuccess() { }
 }
 
@@ -259,6 +276,7 @@ public class CharacterDrop : MonoBehaviour
 
     public void SetDropsEnabled(bool enabled) { m_dropsEnabled = enabled; }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDeath()
     {
         if (!m_dropsEnabled) return;
@@ -266,6 +284,7 @@ public class CharacterDrop : MonoBehaviour
         DropItems(drops, transform.position + m_spawnOffset, 0.5f);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public List<KeyValuePair<GameObject, int>> GenerateDropList()
     {
         var list = new List<KeyValuePair<GameObject, int>>();
@@ -339,8 +358,10 @@ public class DropTable
 
     public bool IsEmpty() => m_drops.Count == 0;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public List<GameObject> GetDropList() => GetDropList(UnityEngine.Random.Range(m_dropMin, m_dropMax + 1));
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public List<GameObject> GetDropList(int amount)
     {
         var list = new List<GameObject>();
@@ -356,6 +377,7 @@ public class DropTable
         return list;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public List<ItemDrop.ItemData> GetDropListItems()
     {
         var list = new List<ItemDrop.ItemData>();

@@ -3,6 +3,7 @@
 // mist (ParticleMist, Demister, Mister), Cover, EffectArea, SnapToGround, StaticPhysics, Floating,
 // RandomFlyingBird, Valkyrie, Raven. Rendering, audio and physics are not rebuilt.
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -27,6 +28,7 @@ public class EffectList
 
     public EffectData[] m_effectPrefabs = new EffectData[0];
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1, ZDOID? owner = null)
     {
         var created = new List<GameObject>();
@@ -64,6 +66,7 @@ public class CharacterAnimEvent : MonoBehaviour
         m_animator = GetComponent<Animator>();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void CustomFixedUpdate(float fixedDeltaTime) { }
     public void Speed(float speedScale) { }
     public void Chain() { }
@@ -80,8 +83,10 @@ public class Ragdoll : MonoBehaviour
     public GameObject m_lootSpawnJoint;
     public ZNetView m_nview;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake() { m_nview = GetComponent<ZNetView>(); }
     public void Setup(Vector3 velocity, float hue, float saturation, float value, CharacterDrop characterDrop) { if (characterDrop != null) SaveLootList(characterDrop); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SaveLootList(CharacterDrop characterDrop) { }
     public void DestroyNow()
     {
@@ -197,6 +202,7 @@ public class DamageText : MonoBehaviour
     public void ShowText(HitData.DamageModifier type, Vector3 pos, float dmg, bool player = false) { }
     public void ShowText(TextType type, Vector3 pos, float dmg, bool player = false) { }
     public void ShowText(TextType type, Vector3 pos, string text, bool player = false) { AddInworldText(type, pos, 0f, text, player); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddInworldText(TextType type, Vector3 pos, float distance, string text, bool mySelf) { }
 }
 
@@ -230,6 +236,7 @@ public class CircleProjector : MonoBehaviour
     public LayerMask m_mask;
     public List<GameObject> m_segments = new List<GameObject>();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update() { }
     public void CreateSegments() { }
 }
@@ -250,9 +257,12 @@ public class ParticleMist : MonoBehaviour
     public float m_distantEmission = 10f;
 
     public void Awake() { m_instance = this; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update() { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetAllForcefields(List<Demister> fields) { fields.AddRange(Demister.GetDemisters()); }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool IsInsideOtherDemister(List<Demister> fields, Vector3 p, float radius, Demister ignore)
     {
         foreach (Demister d in fields)
@@ -299,12 +309,14 @@ public class Mister : MonoBehaviour
         return list;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool InsideMister(Vector3 p, float radius = 0f)
     {
         foreach (Mister m in m_instances) if (m != null && m.Inside(p, radius)) return true;
         return false;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool IsInsideOtherMister(Vector3 p, Mister ignore)
     {
         foreach (Mister m in m_instances) if (m != null && m != ignore && m.Inside(p, 0f)) return true;
@@ -501,6 +513,7 @@ public class Raven : MonoBehaviour, Hoverable, Interactable, IDestructible
     public EffectList m_idleEffect = new EffectList();
     public EffectList m_despawnEffect = new EffectList();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Spawn(RavenText text, bool forceTeleport) { }
     public string GetHoverText() => "";
     public string GetHoverName() => m_name;

@@ -1,6 +1,7 @@
 // Stand-in for the game's HitData (one hit: damage by type, attacker, point, direction, push,
 // skill) with DamageTypes arithmetic and damage modifiers.
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -223,6 +224,7 @@ public class HitData
     public float GetTotalBlockableDamage() => m_damage.GetTotalBlockableDamage();
     public bool HaveAttacker() => !m_attacker.IsNone();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ApplyArmor(float ac) => m_damage.ApplyArmor(ac);
 
     public void ApplyModifier(float multiplier) => m_damage.Modify(multiplier);

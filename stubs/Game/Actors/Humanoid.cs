@@ -1,6 +1,7 @@
 // Stand-in for the game's Humanoid (a character with an inventory and equipment: equip/unequip,
 // use, drop, pick up, attacks).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -78,6 +79,7 @@ public class Humanoid : Character
 
     public virtual void OnInventoryChanged() { }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override void CustomFixedUpdate(float fixedDeltaTime)
     {
         base.CustomFixedUpdate(fixedDeltaTime);
@@ -120,6 +122,7 @@ public class Humanoid : Character
                m_trinketItem == item || m_hiddenRightItem == item || m_hiddenLeftItem == item;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null || IsItemEquiped(item) || !m_inventory.ContainsItem(item)) return false;
@@ -188,6 +191,7 @@ public class Humanoid : Character
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null) return;
@@ -227,6 +231,7 @@ public class Humanoid : Character
         SetupAnimationState();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetupVisEquipment(VisEquipment visEq, bool isRagdoll)
     {
         if (visEq == null) return;
@@ -244,11 +249,13 @@ public class Humanoid : Character
 
     static int HashOf(ItemDrop.ItemData item) => item != null && item.m_dropPrefab != null ? item.m_dropPrefab.name.GetStableHashCode() : 0;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetupAnimationState() { SetAnimationState(ItemDrop.ItemData.AnimationState.Unarmed); }
     public void SetAnimationState(ItemDrop.ItemData.AnimationState state) { }
 
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
     public ItemDrop.ItemData GetLeftItem() => m_leftItem;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
 
     public ItemDrop.ItemData GetCurrentWeapon()
@@ -258,6 +265,7 @@ public class Humanoid : Character
         return m_unarmedWeapon != null ? m_unarmedWeapon.m_itemData : null;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public ItemDrop.ItemData GetCurrentBlocker()
     {
         if (m_leftItem != null) return m_leftItem;
@@ -286,6 +294,7 @@ public class Humanoid : Character
         if (!onlyRightHand && m_leftItem != null) { var l = m_leftItem; UnequipItem(m_leftItem, false); m_hiddenLeftItem = l; }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShowHandItems(bool onlyRightHand = false, bool animation = true)
     {
         ItemDrop.ItemData r = m_hiddenRightItem, l = m_hiddenLeftItem;
@@ -307,6 +316,7 @@ public class Humanoid : Character
     public void SetHair(string name) { m_hairItem = name ?? ""; }
 
     // ---- use / drop / pickup ----
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
     {
         if (inventory == null) inventory = m_inventory;
@@ -322,6 +332,7 @@ public class Humanoid : Character
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual bool ConsumeItem(Inventory inventory, ItemDrop.ItemData item, bool checkWorldLevel = false)
     {
         if (inventory == null || item == null) return false;
@@ -331,6 +342,7 @@ public class Humanoid : Character
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool DropItem(Inventory inventory, ItemDrop.ItemData item, int amount)
     {
         if (inventory == null || item == null || amount <= 0) return false;
@@ -344,6 +356,7 @@ public class Humanoid : Character
 
     public void DropInvalidItems() { }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
     {
         if (go == null) return false;
@@ -364,6 +377,7 @@ public class Humanoid : Character
     }
 
     // ---- combat ----
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual bool StartAttack(Character target, bool secondaryAttack)
     {
         if (InAttack()) return false;
@@ -381,8 +395,11 @@ public class Humanoid : Character
 
     public override bool InAttack() => m_currentAttack != null && !m_currentAttack.IsDone();
     public float GetTimeSinceLastAttack() => m_lastCombatTimer;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool BlockAttack(HitData hit, Character attacker) => false;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override bool IsBlocking() => m_blocking && GetCurrentBlocker() != null;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public Vector3 GetAimDir(Vector3 fromPoint) => GetLookDir();
     public void DoInteractAnimation(GameObject target) { }
     public GameObject GetHoverObject() => null;

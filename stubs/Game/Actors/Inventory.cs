@@ -1,6 +1,7 @@
 // Stand-in for the game's Inventory (a grid of items: add with stacking, remove, count, find,
 // move, weight, save/load through ZPackage, change notification).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -40,6 +41,7 @@ public class Inventory
         return w;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Changed()
     {
         GetTotalWeight();
@@ -76,6 +78,7 @@ public class Inventory
 
     public ItemDrop.ItemData GetItem(int index) => index >= 0 && index < m_inventory.Count ? m_inventory[index] : null;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public ItemDrop.ItemData GetAmmoItem(string ammoName, string matchPrefabName = null)
     {
         ItemDrop.ItemData best = null;
@@ -124,6 +127,7 @@ public class Inventory
     // ---- free space ----
     public bool InBounds(int x, int y) => x >= 0 && y >= 0 && x < m_width && y < m_height;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public Vector2i FindEmptySlot(bool topFirst)
     {
         if (topFirst)
@@ -143,6 +147,7 @@ public class Inventory
         return new Vector2i(-1, -1);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public int GetEmptySlots()
     {
         int used = 0;
@@ -150,8 +155,10 @@ public class Inventory
         return Mathf.Max(0, m_width * m_height - used);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool HaveEmptySlot() => GetEmptySlots() > 0;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public ItemDrop.ItemData FindFreeStackItem(string name, int quality, float worldLevel)
     {
         foreach (ItemDrop.ItemData it in m_inventory)
@@ -176,6 +183,7 @@ public class Inventory
         return n;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
     {
         if (item == null) return false;
@@ -186,6 +194,7 @@ public class Inventory
         return space >= stack;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanAddItem(GameObject prefab, int stack = -1)
     {
         ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
@@ -201,6 +210,7 @@ public class Inventory
     }
 
     // ---- adding ----
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool AddItem(ItemDrop.ItemData item)
     {
         if (item == null || !CanAddItem(item)) return false;
@@ -241,14 +251,17 @@ public class Inventory
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool AddItem(ItemDrop.ItemData item, Vector2i pos)
     {
         if (item == null) return false;
         return AddItem(item, item.m_stack, pos.x, pos.y);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool AddItem(ItemDrop.ItemData item, int x, int y) => item != null && AddItem(item, item.m_stack, x, y);
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y, bool skipValidPositionCheck = false)
     {
         if (item == null || amount <= 0) return false;
@@ -324,6 +337,7 @@ public class Inventory
         return first;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, bool pickedUp = false, bool cheated = false)
     {
         GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
@@ -334,6 +348,7 @@ public class Inventory
         return AddStacks(item, stack, null);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, Vector2i position, bool pickedUp = false, bool cheated = false, bool skipValidPositionCheck = false)
     {
         GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
@@ -344,6 +359,7 @@ public class Inventory
         return AddStacks(item, stack, position);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool AddItem(GameObject prefab, int amount)
     {
         ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
@@ -353,6 +369,7 @@ public class Inventory
     }
 
     // ---- removing ----
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool RemoveItem(ItemDrop.ItemData item)
     {
         if (item == null || !m_inventory.Remove(item)) return false;
@@ -360,6 +377,7 @@ public class Inventory
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool RemoveItem(ItemDrop.ItemData item, int amount)
     {
         if (item == null || !m_inventory.Contains(item)) return false;
@@ -369,8 +387,10 @@ public class Inventory
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool RemoveOneItem(ItemDrop.ItemData item) => RemoveItem(item, 1);
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RemoveItem(int index)
     {
         if (index < 0 || index >= m_inventory.Count) return;
@@ -378,6 +398,7 @@ public class Inventory
         Changed();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RemoveItem(string name, int amount, int itemQuality = -1, bool worldLevelBased = true)
     {
         if (amount <= 0) return;
@@ -394,12 +415,14 @@ public class Inventory
         Changed();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RemoveAll()
     {
         m_inventory.Clear();
         Changed();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RemoveUnequipped()
     {
         m_inventory.RemoveAll(it => !it.m_equipped);
@@ -407,6 +430,7 @@ public class Inventory
     }
 
     // ---- moving ----
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item)
     {
         if (fromInventory == null || item == null || !CanAddItem(item)) return false;
@@ -417,6 +441,7 @@ public class Inventory
         return ok;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
     {
         if (fromInventory == null || item == null || amount <= 0) return false;
@@ -440,6 +465,7 @@ public class Inventory
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void MoveAll(Inventory fromInventory)
     {
         if (fromInventory == null || fromInventory == this) return;
@@ -454,6 +480,7 @@ public class Inventory
         Changed();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public int StackAll(Inventory fromInventory, bool message = false)
     {
         if (fromInventory == null || fromInventory == this) return 0;

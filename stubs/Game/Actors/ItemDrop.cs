@@ -1,6 +1,7 @@
 // Stand-in for the game's ItemDrop (an item lying in the world) and ItemDrop.ItemData (an item:
 // stack, quality, durability, custom data, shared definition), with its SharedData.
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -220,7 +221,9 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             return max <= 0f ? 1f : Mathf.Clamp01(m_durability / max);
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public HitData.DamageTypes GetDamage() => GetDamage(m_quality, m_worldLevel);
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public HitData.DamageTypes GetDamage(int quality, float worldLevel)
         {
             HitData.DamageTypes d = m_shared.m_damages.Clone();
@@ -228,12 +231,16 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             return d;
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public float GetArmor() => GetArmor(m_quality, m_worldLevel);
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public float GetArmor(int quality, float worldLevel) => m_shared.m_armor + Mathf.Max(0, quality - 1) * m_shared.m_armorPerLevel;
 
         public float GetBaseBlockPower() => GetBaseBlockPower(m_quality);
         public float GetBaseBlockPower(int quality) => m_shared.m_blockPower + Mathf.Max(0, quality - 1) * m_shared.m_blockPowerPerLevel;
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public float GetBlockPower(float skillFactor) => GetBlockPower(m_quality, skillFactor);
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public float GetBlockPower(int quality, float skillFactor)
         {
             float b = GetBaseBlockPower(quality);
@@ -243,8 +250,10 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public float GetDeflectionForce() => GetDeflectionForce(m_quality);
         public float GetDeflectionForce(int quality) => m_shared.m_deflectionForce + Mathf.Max(0, quality - 1) * m_shared.m_deflectionForcePerLevel;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public string GetTooltip(int stackOverride = -1) => GetTooltip(this, m_quality, false, m_worldLevel, stackOverride, false);
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1, bool overrideName = false)
         {
             if (item == null) return "";
@@ -347,7 +356,9 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 
     public static List<ItemDrop> GetInstances() => s_instances;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => GetHoverName() + (m_itemData.m_stack > 1 ? " x" + m_itemData.m_stack : "");
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverName() => m_itemData.m_shared.m_name;
     public bool Interact(Humanoid character, bool repeat, bool alt) => character != null && character.Pickup(gameObject);
     public bool UseItem(Humanoid user, ItemData item) => false;
@@ -436,6 +447,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         item.m_pickedUp = zdo.GetBool(ZDOVars.s_pickedUp, item.m_pickedUp);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
     {
         if (item == null) return null;

@@ -1,6 +1,7 @@
 // Stand-in for the game's ObjectDB (the database of item prefabs, recipes and status effects,
 // found by name and by name hash).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -15,6 +16,7 @@ public class ObjectDB : MonoBehaviour
     public Dictionary<int, GameObject> m_itemByHash = new Dictionary<int, GameObject>();
     public Dictionary<int, StatusEffect> m_statusEffectByHash = new Dictionary<int, StatusEffect>();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
     {
         m_instance = this;
@@ -26,6 +28,7 @@ public class ObjectDB : MonoBehaviour
         if (ReferenceEquals(m_instance, this)) m_instance = null;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void CopyOtherDB(ObjectDB other)
     {
         if (other == null) return;

@@ -1,6 +1,7 @@
 // Stand-in for the game's building and crafting types: Piece (a buildable object and its
 // requirements), PieceTable (a tool's build list), CraftingStation and StationExtension, Recipe.
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using Splatform;
 using UnityEngine;
@@ -85,6 +86,7 @@ public class Piece : StaticTarget
     public int m_myListIndex = -1;
     public static List<Piece> s_allComfortPieces = new List<Piece>();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Awake()
     {
         if (!s_allPieces.Contains(this)) s_allPieces.Add(this);
@@ -117,6 +119,7 @@ public class Piece : StaticTarget
             if (piece.m_comfort > 0 && Vector3.Distance(p, piece.transform.position) < radius) pieces.Add(piece);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void GetSnapPoints(Vector3 point, float radius, List<Transform> points, List<Piece> pieces)
     {
         foreach (Piece piece in GetAllPieces())
@@ -126,8 +129,10 @@ public class Piece : StaticTarget
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetSnapPoints(List<Transform> points) { }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetCreator(long uid, PlatformUserID platformUserID)
     {
         m_creator = uid;
@@ -147,6 +152,7 @@ public class Piece : StaticTarget
     }
 
     public bool IsPlacedByPlayer() => GetCreator() != 0L;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanBeRemoved() => m_canBeRemoved;
     public string FreeBuildKey() => "NoBuildCost";
     public void SetInvalidPlacementHeightlight(bool enabled) { }
@@ -290,10 +296,13 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
         return null;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetStationBuildRange() => m_rangeBuild + (GetLevel() - 1) * m_extraRangePerLevel;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public int GetLevel(bool checkExtensions = true) => 1 + (checkExtensions ? GetExtensions().Count : 0);
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public List<StationExtension> GetExtensions()
     {
         m_attachedExtensions.Clear();
@@ -304,9 +313,12 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
         return m_attachedExtensions;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CheckUsable(Player player, bool showMessage) => true;
     public bool InUseDistance(Humanoid human) => human != null && Vector3.Distance(human.transform.position, transform.position) < m_useDistance;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShowAreaMarker() { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void TriggerExtensionEffects() { }
     public void PokeInUse() { }
     public string GetHoverText() => m_name;

@@ -1,6 +1,7 @@
 // Stand-in for the game's Player (the player character: the local player, the list of players,
 // stamina/eitr, food, building placement, known recipes, teleport, custom data).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -181,6 +182,7 @@ public class Player : Humanoid
     string m_localPlayerName = "";
     long m_localPlayerID;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Awake()
     {
         base.Awake();
@@ -209,12 +211,14 @@ public class Player : Humanoid
         if (profile != null && GetPlayerID() == 0L) SetPlayerID(profile.GetPlayerID(), profile.GetName());
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Update()
     {
         if (ReferenceEquals(m_localPlayer, this) && TakeInput()) { }
         UpdateTeleport(Time.deltaTime);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void LateUpdate() { }
 
     public override void FixedUpdate()
@@ -225,12 +229,14 @@ public class Player : Humanoid
         if (m_timeSinceDeath < 999999f) m_timeSinceDeath += dt;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSpawned(bool spawnValkyrie)
     {
         m_dead = false;
         m_timeSinceDeath = 999999f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TakeInput() => !InCutscene();
 
     // ---- players ----
@@ -333,6 +339,7 @@ public class Player : Humanoid
     }
 
     public override string GetHoverName() => GetPlayerName();
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override string GetHoverText() => "";
 
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool silent = false)
@@ -362,6 +369,7 @@ public class Player : Humanoid
         SetMaxEitr(eitr, false);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetTotalFoodValue(out float hp, out float stamina, out float eitr)
     {
         hp = m_baseHP;
@@ -386,6 +394,7 @@ public class Player : Humanoid
         return m_foods.Count < 3;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool EatFood(ItemDrop.ItemData item)
     {
         if (!CanEat(item, false)) return false;
@@ -410,6 +419,7 @@ public class Player : Humanoid
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanConsumeItem(ItemDrop.ItemData item, bool checkWorldLevel = false)
     {
         if (item.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Consumable) return false;
@@ -417,6 +427,7 @@ public class Player : Humanoid
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override bool ConsumeItem(Inventory inventory, ItemDrop.ItemData item, bool checkWorldLevel = false)
     {
         if (inventory == null || item == null || !CanConsumeItem(item, checkWorldLevel)) return false;
@@ -433,6 +444,7 @@ public class Player : Humanoid
     public float GetStaminaPercentage() => m_maxStamina > 0f ? m_stamina / m_maxStamina : 0f;
     public void SetMaxStamina(float stamina, bool flashBar) { m_maxStamina = stamina; m_stamina = Mathf.Min(m_stamina, stamina); }
     public void AddStamina(float v) { m_stamina = Mathf.Clamp(m_stamina + v, 0f, m_maxStamina); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UseStamina(float v) { if (v <= 0f) return; m_stamina = Mathf.Max(0f, m_stamina - v); m_staminaRegenTimer = m_staminaRegenDelay; }
     public void RPC_UseStamina(long sender, float v) => UseStamina(v);
     public bool HaveStamina(float amount = 0f) => m_stamina > amount;
@@ -441,23 +453,31 @@ public class Player : Humanoid
     public float GetEitrPercentage() => m_maxEitr > 0f ? m_eitr / m_maxEitr : 0f;
     public void SetMaxEitr(float eitr, bool flashBar) { m_maxEitr = eitr; m_eitr = Mathf.Min(m_eitr, eitr); }
     public void AddEitr(float v) { m_eitr = Mathf.Clamp(m_eitr + v, 0f, m_maxEitr); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UseEitr(float v) { if (v <= 0f) return; m_eitr = Mathf.Max(0f, m_eitr - v); m_eitrRegenTimer = m_eitrRegenDelay; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool HaveEitr(float amount = 0f) => m_eitr > amount;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetMaxCarryWeight() => m_maxCarryWeight;
     public bool IsEncumbered() => m_inventory.GetTotalWeight() > GetMaxCarryWeight();
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override float GetBodyArmor() => base.GetBodyArmor();
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override float GetJogSpeedFactor() => 1f;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override float GetRunSpeedFactor() => 1f;
     public float GetEquipmentAttackStaminaModifier() => 0f;
     public float GetEquipmentEitrRegenModifier() => 0f;
     public float GetEquipmentHomeItemModifier() => 0f;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public int GetComfortLevel() => m_comfortLevel;
     public float GetStealthFactor() => m_stealthFactor;
     public float GetNoiseRange() => m_noise;
     public void AddNoise(float range) { m_noise = Mathf.Max(m_noise, range); }
     public Heightmap.Biome GetCurrentBiome() => Heightmap.Biome.Meadows;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void DamageArmorDurability(HitData hit)
     {
         var armor = new List<ItemDrop.ItemData>();
@@ -475,10 +495,12 @@ public class Player : Humanoid
     public float GetSkillFactor(Skills.SkillType skill) => m_skills != null ? m_skills.GetSkillFactor(skill) : 0f;
     public float GetSkillLevel(Skills.SkillType skill) => m_skills != null ? m_skills.GetSkillLevel(skill) : 0f;
     public float GetRandomSkillFactor(Skills.SkillType skill) => m_skills != null ? m_skills.GetRandomSkillFactor(skill) : 0f;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RaiseSkill(Skills.SkillType skill, float value = 1f) { if (m_skills != null) m_skills.RaiseSkill(skill, value); }
     public void OnSkillLevelup(Skills.SkillType skill, float level) { }
 
     // ---- death / spawn ----
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override void OnDeath()
     {
         m_dead = true;
@@ -488,26 +510,32 @@ public class Player : Humanoid
         m_foods.Clear();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void CreateTombStone() { }
     public override bool IsDead() => m_dead;
 
     // ---- pvp / modes ----
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsPVPEnabled()
     {
         if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) return m_nview.GetZDO().GetBool(s_pvpKey, false);
         return m_pvp;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetPVP(bool enabled)
     {
         m_pvp = enabled;
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(s_pvpKey, enabled);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanSwitchPVP() => true;
     public void SetGodMode(bool godMode) { m_godMode = godMode; }
     public bool InGodMode() => m_godMode;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetGhostMode(bool ghostmode) { m_ghostMode = ghostmode; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool InGhostMode() => m_ghostMode;
     public bool NoCostCheat() => m_noPlacementCost;
     public void ToggleNoPlacementCost() { m_noPlacementCost = !m_noPlacementCost; }
@@ -524,21 +552,27 @@ public class Player : Humanoid
     public bool IsCrouching() => false;
     public bool IsDrawingBow() => false;
     public bool IsSleeping() => m_sleeping;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetSleeping(bool sleep) { m_sleeping = sleep; }
     public bool InBed() => m_sleeping;
     public bool InShelter() => false;
     public bool IsTargeted() => m_timeSinceTargeted < 1f;
     public bool IsSensed() => m_timeSinceSensed < 1f;
     public void OnTargeted(bool sensed, bool alerted) { m_timeSinceTargeted = 0f; if (sensed) m_timeSinceSensed = 0f; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetMouseLook(Vector2 mouseLook) { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
     {
         m_moveDir = movedir;
         m_autoRun = autoRun;
     }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void CheckRun(Vector3 moveDir, float dt) { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnJump() { }
     public void Dodge(Vector3 dodgeDir) { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool AlwaysRotateCamera() => false;
     public bool StartEmote(string emote, bool oneshot = true)
     {
@@ -553,10 +587,12 @@ public class Player : Humanoid
     public void SetHairColor(Vector3 color) { m_hairColor = color; }
     public float GetLookYaw() => m_lookYaw.eulerAngles.y;
     public void ApplyPushback(Vector3 dir, float pushForce) { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetInventorySize(int width, int height) { }
     public Vector3 GetLookDirection() => m_lookDir;
 
     // ---- teleport ----
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
         if (IsTeleporting()) return false;
@@ -574,6 +610,7 @@ public class Player : Humanoid
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateTeleport(float dt)
     {
         m_teleportCooldown += dt;
@@ -585,6 +622,7 @@ public class Player : Humanoid
     public bool IsTeleporting() => m_teleporting;
 
     // ---- attach / ship / doodad ----
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip, string attachAnimation, Vector3 detachOffset, Transform cameraPos = null)
     {
         m_attached = true;
@@ -611,11 +649,13 @@ public class Player : Humanoid
     public Ship GetStandingOnShip() => null;
     public Ship GetControlledShip() => m_doodadController is ShipControlls sc ? sc.m_ship : null;
     public IDoodadController GetDoodadController() => m_doodadController;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void StartDoodadControl(IDoodadController shipControl) { m_doodadController = shipControl; }
     public void StopDoodadControl() { m_doodadController = null; }
     public void StartShipControl(ShipControlls shipControl) { m_doodadController = shipControl; }
 
     // ---- guardian power ----
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetGuardianPower(string name)
     {
         m_guardianPower = name ?? "";
@@ -631,12 +671,14 @@ public class Player : Humanoid
         cooldown = m_guardianPowerCooldown;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool StartGuardianPower()
     {
         if (m_guardianSE == null || m_guardianPowerCooldown > 0f) return false;
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool ActivateGuardianPower()
     {
         if (m_guardianSE == null) return false;
@@ -653,12 +695,14 @@ public class Player : Humanoid
     public List<KeyValuePair<string, string>> GetKnownTexts() => new List<KeyValuePair<string, string>>(m_knownTexts);
 
     // ---- unique keys ----
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddUniqueKey(string name) { if (!string.IsNullOrEmpty(name)) m_uniques.Add(name); }
     public bool HaveUniqueKey(string name) => m_uniques.Contains(name);
     public bool RemoveUniqueKey(string name) => m_uniques.Remove(name);
     public List<string> GetUniqueKeys() => new List<string>(m_uniques);
 
     // ---- interaction / hover ----
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(GameObject go, bool hold, bool alt)
     {
         if (go == null) return false;
@@ -669,7 +713,9 @@ public class Player : Humanoid
     public GameObject GetHoverObject() => m_hovering;
     public Character GetHoverCreature() => m_hoveringCreature;
     public Piece GetHoveringPiece() => m_hoveringPiece;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void AutoPickup(float dt) { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UseHotbarItem(int index)
     {
         ItemDrop.ItemData item = m_inventory.GetItemAt(index - 1, 0);
@@ -678,10 +724,12 @@ public class Player : Humanoid
 
     public override bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true) => base.Pickup(go, autoequip, autoPickupDelay);
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override void OnInventoryChanged() { }
 
     public void RemoveEquipAction(ItemDrop.ItemData item) { }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override bool InAttack() => base.InAttack();
 
     // ---- crafting / building ----
@@ -693,6 +741,7 @@ public class Player : Humanoid
     public bool IsMaterialKnown(string name) => m_knownMaterial.Contains(name);
     public void AddKnownItem(ItemDrop.ItemData item) { if (item != null) m_knownMaterial.Add(item.m_shared.m_name); }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool HaveRequirements(Piece piece, RequirementMode mode)
     {
         if (piece == null) return false;
@@ -706,12 +755,14 @@ public class Player : Humanoid
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel, int amount = 1)
     {
         if (recipe == null) return false;
         return m_noPlacementCost || HaveRequirementItems(recipe, discover, qualityLevel, amount);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool HaveRequirementItems(Recipe piece, bool discover, int qualityLevel, int amount = 1)
     {
         foreach (Piece.Requirement req in piece.m_resources)
@@ -723,6 +774,7 @@ public class Player : Humanoid
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality = -1, int multiplier = 1)
     {
         foreach (Piece.Requirement req in requirements)
@@ -742,7 +794,9 @@ public class Player : Humanoid
         m_buildPieces.SetSelected(index);
         return true;
     }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TryPlacePiece(Piece piece) => piece != null && m_placementStatus == PlacementStatus.Valid && PlacePiece(piece, m_placementGhost != null ? m_placementGhost.transform.position : transform.position, m_placementGhost != null ? m_placementGhost.transform.rotation : transform.rotation, true);
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack)
     {
         if (piece == null) return false;
@@ -751,20 +805,26 @@ public class Player : Humanoid
         if (placed != null) placed.SetCreator(GetPlayerID(), Splatform.PlatformUserID.None);
         return true;
     }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool RemovePiece() => false;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdatePlacement(bool takeInput, float dt) { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdatePlacementGhost(bool flashGuardStone) { }
     public void SetupPlacementGhost() { }
     public void SetPlacementGhostValid(bool valid) { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool PieceRayTest(out Vector3 point, out Vector3 normal, out Piece piece, out Heightmap heightmap, out Collider waterSurface, bool water)
     {
         point = Vector3.zero; normal = Vector3.up; piece = null; heightmap = null; waterSurface = null;
         return false;
     }
     public static bool IsPlacementGhost(GameObject obj) => false;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Repair(ItemDrop.ItemData toolItem, Piece repairPiece) { }
     public float GetBuildStamina() => 0f;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Save(ZPackage pkg)
     {
         pkg.Write(m_customData.Count);
@@ -779,6 +839,7 @@ public class Player : Humanoid
         pkg.Write(skills);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Load(ZPackage pkg)
     {
         m_customData.Clear();

@@ -1,6 +1,7 @@
 // Stand-in for the game's Skills (a player's skill levels: level, raise, factor, death penalty,
 // save/load).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -94,12 +95,14 @@ public class Skills : MonoBehaviour
         return level;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetSkillFactor(SkillType skillType)
     {
         if (skillType == SkillType.None) return 0f;
         return Mathf.Clamp01(GetSkillLevel(skillType) / 100f);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void GetRandomSkillRange(out float min, out float max, SkillType skillType)
     {
         float f = GetSkillFactor(skillType);
@@ -109,6 +112,7 @@ public class Skills : MonoBehaviour
         max = Mathf.Clamp01(max);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetRandomSkillFactor(SkillType skillType)
     {
         GetRandomSkillRange(out float min, out float max, skillType);
@@ -143,6 +147,7 @@ public class Skills : MonoBehaviour
 
     public void ResetSkill(SkillType skillType) { m_skillData.Remove(skillType); }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDeath() => LowerAllSkills(m_DeathLowerFactor);
 
     public void LowerAllSkills(float factor)

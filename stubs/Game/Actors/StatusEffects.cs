@@ -1,6 +1,7 @@
 // Stand-in for the game's status effects: StatusEffect (a timed effect on a character), the SE_*
 // kinds the plug-in uses, and SEMan (a character's list of status effects: add, remove, find).
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -361,8 +362,11 @@ public class SEMan
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
     public void GetHUDStatusEffects(List<StatusEffect> effects) { effects.AddRange(m_statusEffects); }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ModifyHealthRegen(ref float regenMultiplier) { foreach (var se in m_statusEffects) se.ModifyHealthRegen(ref regenMultiplier); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ModifyStaminaRegen(ref float staminaMultiplier) { foreach (var se in m_statusEffects) se.ModifyStaminaRegen(ref staminaMultiplier); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ModifyEitrRegen(ref float eitrMultiplier) { foreach (var se in m_statusEffects) se.ModifyEitrRegen(ref eitrMultiplier); }
     public void ModifyMaxCarryWeight(float baseLimit, ref float limit) { foreach (var se in m_statusEffects) se.ModifyMaxCarryWeight(baseLimit, ref limit); }
     public void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { foreach (var se in m_statusEffects) se.ModifySpeed(baseSpeed, ref speed, character, dir); }

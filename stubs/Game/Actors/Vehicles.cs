@@ -1,6 +1,7 @@
 // Stand-in for the game's equipment visuals and ridden/controlled things: VisEquipment,
 // PlayerController, PlayerCustomizaton, Ship, ShipControlls, ShipEffects, Vagon, Sadle, Chair.
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -95,6 +96,7 @@ public class VisEquipment : MonoBehaviour
         UpdateEquipmentVisuals();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateEquipmentVisuals()
     {
         m_currentLeftItemHash = m_leftItem;
@@ -112,6 +114,7 @@ public class VisEquipment : MonoBehaviour
         m_currentModelIndex = m_modelIndex;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public GameObject AttachItem(int itemHash, int variant, Transform joint, bool enableEquipEffects = true, bool backAttach = false)
     {
         GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(itemHash) : null;
@@ -121,14 +124,23 @@ public class VisEquipment : MonoBehaviour
         return go;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetLeftItem(int itemHash, int variant, int quality = 1) { m_leftItem = itemHash; m_leftItemVariant = variant; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetRightItem(int itemHash, int quality = 1) { m_rightItem = itemHash; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetLeftBackItem(int itemHash, int variant, int quality = 1) { m_leftBackItem = itemHash; m_leftBackItemVariant = variant; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetRightBackItem(int itemHash, int quality = 1) { m_rightBackItem = itemHash; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetChestItem(int itemHash) { m_chestItem = itemHash; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetLegItem(int itemHash) { m_legItem = itemHash; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetHelmetItem(int itemHash) { m_helmetItem = itemHash; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetShoulderItem(int itemHash, int variant, int quality = 1) { m_shoulderItem = itemHash; m_shoulderItemVariant = variant; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetUtilityItem(int itemHash) { m_utilityItem = itemHash; }
     public void SetTrinketItem(string name) { m_trinketItem = name ?? ""; }
     public void SetBeardItem(int itemHash) { m_beardItem = itemHash; }
@@ -174,6 +186,7 @@ public class PlayerController : MonoBehaviour
         TakeInput(false);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TakeInput(bool look) => m_character != null && m_character.TakeInput();
     public bool InInventoryEtc() => false;
 }
@@ -253,10 +266,13 @@ public class Ship : MonoBehaviour, IDoodadController, IMonoUpdater
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start() { }
     public void OnDestroy() { s_currentShips.Remove(this); Instances.Remove(this); }
     public void FixedUpdate() => CustomFixedUpdate(Time.fixedDeltaTime);
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void CustomFixedUpdate(float fixedDeltaTime) { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateSailSize(float dt) { }
 
     public static Ship GetLocalShip()
@@ -271,13 +287,17 @@ public class Ship : MonoBehaviour, IDoodadController, IMonoUpdater
     public void Backward() => RPC_Backward(0L);
     public void Rudder(float rudder) => RPC_Rudder(0L, rudder);
     public void Stop() => RPC_Stop(0L);
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Forward(long sender) { if (m_speed < Speed.Full) m_speed++; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Backward(long sender) { if (m_speed > Speed.Back) m_speed--; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Rudder(long sender, float value) { m_rudderValue = value; }
     public void RPC_Stop(long sender) { m_speed = Speed.Stop; }
     public float GetSpeed() => m_body != null ? Vector3.Dot(m_body.linearVelocity, transform.forward) : 0f;
     public Speed GetSpeedSetting() => m_speed;
     public float GetWindAngle() => 0f;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetWindAngleFactor() => 1f;
     public bool IsPlayerInBoat(ZDOID zdoid) => m_players.Exists(p => p != null && p.GetZDOID() == zdoid);
     public bool IsPlayerInBoat(Player player) => m_players.Contains(player);
@@ -314,6 +334,7 @@ public class ShipControlls : MonoBehaviour, Interactable, Hoverable, IDoodadCont
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {
         if (repeat || !(character is Player p)) return false;
@@ -322,6 +343,7 @@ public class ShipControlls : MonoBehaviour, Interactable, Hoverable, IDoodadCont
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_RequestControl(long sender, long playerID)
     {
         if (m_userID == 0L || m_userID == playerID) m_userID = playerID;
@@ -329,6 +351,7 @@ public class ShipControlls : MonoBehaviour, Interactable, Hoverable, IDoodadCont
 
     public void RPC_ReleaseControl(long sender, long playerID) { if (m_userID == playerID) m_userID = 0L; }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => m_hoverText;
     public string GetHoverName() => m_hoverText;
     public long GetUser() => m_userID;
@@ -355,6 +378,7 @@ public class ShipEffects : MonoBehaviour
     public float m_sailFadeDuration = 1f;
     public GameObject m_splashEffects;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetWake(bool enabled, float dt) { }
 }
 
@@ -401,9 +425,11 @@ public class Vagon : MonoBehaviour, Hoverable, Interactable
     }
 
     public void OnDestroy() { m_instances.Remove(this); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => m_name;
     public string GetHoverName() => m_name;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold || character == null) return false;
@@ -413,11 +439,13 @@ public class Vagon : MonoBehaviour, Hoverable, Interactable
     }
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_RequestOwn(long sender) { }
     public void Detach() { m_attachedObject = null; }
     public bool IsAttached(Character character) => character != null && m_attachedObject == character.gameObject;
     public bool IsAttached() => m_attachedObject != null;
     public bool InUse() => IsAttached();
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateMass()
     {
         if (m_body == null) return;
@@ -459,6 +487,7 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {
         if (repeat || !(character is Player p)) return false;
@@ -467,9 +496,11 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_RequestControl(long sender, long playerID) { if (m_userID == 0L || m_userID == playerID) m_userID = playerID; }
     public void RPC_ReleaseControl(long sender, long playerID) { if (m_userID == playerID) m_userID = 0L; }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => m_hoverText;
     public string GetHoverName() => m_hoverText;
     public Character GetCharacter() => m_character;
@@ -499,6 +530,7 @@ public class Chair : MonoBehaviour, Hoverable, Interactable
     public string GetHoverText() => m_name;
     public string GetHoverName() => m_name;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid human, bool hold, bool alt)
     {
         if (hold || !(human is Player p)) return false;

@@ -6,6 +6,7 @@
 // stones (OfferingBowl, RuneStone, Vegvisir, BossStone), spawners (CreatureSpawner, SpawnArea,
 // RandomSpawn), fishing (Fish, FishingFloat). Plain state; health and damage where patched.
 using System;
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
@@ -64,6 +65,7 @@ public class WearNTear : MonoBehaviour, IDestructible
     public float GetSupport() => m_support;
     public float GetMaxSupport() => 1f;
     public float GetMinSupport() => 0f;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool HaveRoof() => false;
     public bool HaveSupport() => true;
     public bool IsUnderWater() => false;
@@ -72,6 +74,7 @@ public class WearNTear : MonoBehaviour, IDestructible
 
     public void Damage(HitData hit) => RPC_Damage(0L, hit);
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Damage(long sender, HitData hit)
     {
         if (hit == null || GetHealth() <= 0f) return;
@@ -79,6 +82,7 @@ public class WearNTear : MonoBehaviour, IDestructible
         ApplyDamage(hit.GetTotalDamage(), hit);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool ApplyDamage(float damage, HitData hitData = null)
     {
         float health = GetHealth();
@@ -97,10 +101,13 @@ public class WearNTear : MonoBehaviour, IDestructible
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Repair(long sender) { SetHealth(m_health); }
     public void Remove(bool blockDrop = false) => RPC_Remove(0L);
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Remove(long sender) { Destroy(null, true); }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Destroy(HitData hitData = null, bool blockDrop = false)
     {
         m_onDestroyed?.Invoke();
@@ -108,6 +115,7 @@ public class WearNTear : MonoBehaviour, IDestructible
         else UnityEngine.Object.Destroy(gameObject);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateWear(float time) { }
     public void UpdateSupport() { }
 }
@@ -120,6 +128,7 @@ public class WearNTearUpdater : MonoBehaviour
 
     public void Update() => UpdateWearNTear(Time.deltaTime);
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateWearNTear(float deltaTime)
     {
         m_updateTimer += deltaTime;
@@ -153,6 +162,7 @@ public class Door : MonoBehaviour, Hoverable, Interactable
     }
 
     public int GetState() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt(s_stateKey, 0) : 0;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => m_name;
     public string GetHoverName() => m_name;
 
@@ -166,6 +176,7 @@ public class Door : MonoBehaviour, Hoverable, Interactable
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_UseDoor(long uid, bool forward)
     {
         if (m_nview == null || !m_nview.IsValid()) return;
@@ -203,9 +214,11 @@ public class Bed : MonoBehaviour, Hoverable, Interactable
         m_nview.GetZDO().Set(s_ownerNameKey, name ?? "");
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => GetOwnerName();
     public string GetHoverName() => "$piece_bed";
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid human, bool repeat, bool alt)
     {
         if (repeat || !(human is Player p)) return false;
@@ -224,6 +237,7 @@ public class ArmorStand : MonoBehaviour, Hoverable, Interactable
     public string GetHoverText() => m_name;
     public string GetHoverName() => m_name;
     public bool Interact(Humanoid user, bool hold, bool alt) => false;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
@@ -262,9 +276,11 @@ public class ItemStand : MonoBehaviour, Hoverable, Interactable
     public int GetAttachedItemVariant() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt(s_variantKey, 0) : 0;
     public bool HaveAttachment() => !string.IsNullOrEmpty(GetAttachedItem());
     public bool HaveSupport() => true;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => m_name;
     public string GetHoverName() => m_name;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (hold || !HaveAttachment() || !m_canBeRemoved) return false;
@@ -272,6 +288,7 @@ public class ItemStand : MonoBehaviour, Hoverable, Interactable
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
     {
         if (item == null || HaveAttachment() || !CanAttach(item)) return false;
@@ -286,6 +303,7 @@ public class ItemStand : MonoBehaviour, Hoverable, Interactable
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanAttach(ItemDrop.ItemData item)
     {
         if (item == null) return false;
@@ -294,10 +312,12 @@ public class ItemStand : MonoBehaviour, Hoverable, Interactable
         return m_supportedTypes.Count == 0 || m_supportedTypes.Contains(item.m_shared.m_itemType);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public GameObject GetAttachPrefab(GameObject item) => item;
     public bool IsUnsupported(ItemDrop.ItemData item) => !CanAttach(item);
     public bool IsSupported(ItemDrop.ItemData item) => CanAttach(item);
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetVisualItem(string itemName, int variant, int quality)
     {
         m_visualName = itemName ?? "";
@@ -337,6 +357,7 @@ public class Beehive : MonoBehaviour, Hoverable, Interactable
 
     public void Awake() { m_nview = GetComponent<ZNetView>(); }
     public int GetHoneyLevel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_level, 0) : 0;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => m_name;
     public string GetHoverName() => m_name;
     public bool Interact(Humanoid character, bool repeat, bool alt) => false;
@@ -406,10 +427,13 @@ public class CookingStation : MonoBehaviour, Interactable, Hoverable
         status = (Status)m_nview.GetZDO().GetInt(("slotstatus" + slot).GetStableHashCode(), 0);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsFireLit() => !m_requireFire;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => m_name;
     public string GetHoverName() => m_name;
     public bool Interact(Humanoid user, bool hold, bool alt) => !hold && OnInteract(user);
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool OnInteract(Humanoid user) => false;
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public ItemConversion GetItemConversion(string itemName) => m_conversion.Find(c => c.m_from != null && c.m_from.gameObject.name == itemName);
@@ -446,6 +470,7 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
     public void Awake() { m_nview = GetComponent<ZNetView>(); }
     public double GetFermentationTime() => -1.0;
     public Status GetStatus() => Status.Empty;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => m_name;
     public string GetHoverName() => m_name;
     public bool Interact(Humanoid man, bool repeat, bool alt) => false;
@@ -490,6 +515,7 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
         public EffectList m_fireworksEffects = new EffectList();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
@@ -500,9 +526,12 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
     public float GetFuel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(s_fuelKey, m_startFuel) : m_startFuel;
     public void SetFuel(float fuel) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(s_fuelKey, Mathf.Clamp(fuel, 0f, m_maxFuel)); }
     public bool IsBurning() => m_infiniteFuel || GetFuel() > 0f;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => m_name;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverName() => m_name;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (hold && m_holdRepeatInterval <= 0f) return false;
@@ -515,6 +544,7 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
@@ -562,8 +592,10 @@ public class Smelter : MonoBehaviour
 
     public void Awake() { m_nview = GetComponent<ZNetView>(); }
     public void Update() => UpdateSmelter();
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateSmelter() { }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public ItemDrop.ItemData FindCookableItem(Inventory inventory)
     {
         foreach (ItemConversion c in m_conversion)
@@ -662,6 +694,7 @@ public class Plant : SlowUpdate, Hoverable
         m_nview = GetComponent<ZNetView>();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => m_name;
     public string GetHoverName() => m_name;
     public Status GetStatus() => m_status;
@@ -706,6 +739,7 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
     public ZNetView m_nview;
     public bool m_picked;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
@@ -736,6 +770,7 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public bool CanBePicked() => !m_picked;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Pick(long sender, int bonus)
     {
         if (m_picked) return;
@@ -821,6 +856,7 @@ public class Destructible : MonoBehaviour, IDestructible
 
     public void Damage(HitData hit) => RPC_Damage(0L, hit);
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Damage(long sender, HitData hit)
     {
         if (m_destroyed || hit == null || hit.m_toolTier < m_minToolTier) return;
@@ -862,6 +898,7 @@ public class MineRock : MonoBehaviour, IDestructible, Hoverable
     public DestructibleType GetDestructibleType() => DestructibleType.Default;
     public string GetHoverText() => m_name;
     public string GetHoverName() => m_name;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit) { if (hit != null && hit.m_toolTier >= m_minToolTier) m_health -= hit.GetTotalDamage(); }
 }
 
@@ -881,6 +918,7 @@ public class MineRock5 : MonoBehaviour, IDestructible, Hoverable
     public DestructibleType GetDestructibleType() => DestructibleType.Default;
     public string GetHoverText() => m_name;
     public string GetHoverName() => m_name;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit) { if (hit != null && hit.m_toolTier >= m_minToolTier) m_health -= hit.GetTotalDamage(); }
 }
 
@@ -903,6 +941,7 @@ public class TreeBase : MonoBehaviour, IDestructible
 
     public void Awake() { m_nview = GetComponent<ZNetView>(); }
     public DestructibleType GetDestructibleType() => DestructibleType.Tree;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit) { if (hit != null && hit.m_toolTier >= m_minToolTier) m_health -= hit.GetTotalDamage(); }
 }
 
@@ -921,6 +960,7 @@ public class TreeLog : MonoBehaviour, IDestructible
 
     public void Awake() { m_nview = GetComponent<ZNetView>(); }
     public DestructibleType GetDestructibleType() => DestructibleType.Tree;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit) { if (hit != null && hit.m_toolTier >= m_minToolTier) m_health -= hit.GetTotalDamage(); }
 }
 
@@ -942,8 +982,10 @@ public class Sign : MonoBehaviour, Hoverable, Interactable, TextReceiver
         UpdateText();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => GetText();
     public string GetHoverName() => m_name;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool hold, bool alt) => !hold;
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public string GetText() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString(s_textKey, m_defaultText) : m_currentText;
@@ -955,6 +997,7 @@ public class Sign : MonoBehaviour, Hoverable, Interactable, TextReceiver
         UpdateText();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateText()
     {
         string t = GetText();
@@ -974,6 +1017,7 @@ public class Switch : MonoBehaviour, Interactable, Hoverable
     public float m_holdRepeatInterval = -1f;
     public float m_lastUseTime;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold && m_holdRepeatInterval <= 0f) return false;
@@ -982,6 +1026,7 @@ public class Switch : MonoBehaviour, Interactable, Hoverable
     }
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => m_onUse != null && m_onUse(this, user, item);
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => m_onHover != null ? m_onHover() : m_hoverText;
     public string GetHoverName() => m_name;
 }
@@ -995,6 +1040,7 @@ public class Teleport : MonoBehaviour, Hoverable, Interactable
     public string GetHoverText() => m_hoverText;
     public string GetHoverName() => "";
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold || m_targetPoint == null || !(character is Player p)) return false;
@@ -1022,10 +1068,13 @@ public class TeleportWorld : MonoBehaviour, Hoverable, Interactable, TextReceive
     public ZNetView m_nview;
     public string m_localText = "";
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake() { m_nview = GetComponent<ZNetView>(); }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => GetText();
     public string GetHoverName() => "Teleport";
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid human, bool hold, bool alt) => !hold;
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public string GetText() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString(s_tagKey, "") : m_localText;
@@ -1049,6 +1098,7 @@ public class TeleportWorld : MonoBehaviour, Hoverable, Interactable, TextReceive
 
     public bool TargetFound() => HaveTarget();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Teleport(Player player)
     {
         TeleportWorld target = TargetPortal();
@@ -1185,6 +1235,7 @@ public class TerrainComp : MonoBehaviour
         return null;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void TryCleanInvalidTCs() { s_duplicateInstances.Clear(); }
 
     public void DoOperation(Vector3 pos, Vector3 rot, TerrainOp.Settings modifier)
@@ -1240,8 +1291,10 @@ public class PrivateArea : MonoBehaviour, Hoverable, Interactable
     public long GetCreator() => m_piece != null ? m_piece.GetCreator() : 0L;
     public bool IsPermitted(long playerID) => m_permitted.Contains(playerID) || GetCreator() == playerID;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsInside(Vector3 point, float radius) => Utils.DistanceXZ(transform.position, point) < m_radius + radius;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false)
     {
         long id = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
@@ -1259,9 +1312,11 @@ public class PrivateArea : MonoBehaviour, Hoverable, Interactable
         return false;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => m_name;
     public string GetHoverName() => m_name;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid human, bool hold, bool alt)
     {
         if (hold || !(human is Player p)) return false;
@@ -1272,12 +1327,14 @@ public class PrivateArea : MonoBehaviour, Hoverable, Interactable
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_ToggleEnabled(long uid, long playerID)
     {
         if (GetCreator() != playerID && GetCreator() != 0L) return;
         SetEnabled(!IsEnabled());
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_TogglePermitted(long uid, long playerID)
     {
         if (IsEnabled()) return;
@@ -1322,9 +1379,11 @@ public class OfferingBowl : MonoBehaviour, Hoverable, Interactable
 
     public void Awake() { m_nview = GetComponentInParent<ZNetView>(); }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => m_name;
     public string GetHoverName() => m_name;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (hold || IsBossSpawnQueued()) return false;
@@ -1336,6 +1395,7 @@ public class OfferingBowl : MonoBehaviour, Hoverable, Interactable
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
     {
         if (m_useItemStands || m_bossItem == null || item == null || user == null) return false;
@@ -1356,6 +1416,7 @@ public class OfferingBowl : MonoBehaviour, Hoverable, Interactable
 
     public bool IsBossSpawnQueued() => IsInvoking(nameof(DelayedSpawnBoss));
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_SpawnBoss(long senderId, Vector3 point, bool removeItemsFromItemStands)
     {
         if (IsBossSpawnQueued()) return;
@@ -1363,6 +1424,7 @@ public class OfferingBowl : MonoBehaviour, Hoverable, Interactable
         Invoke(nameof(DelayedSpawnBoss), m_spawnBossDelay);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void DelayedSpawnBoss()
     {
         if (m_bossPrefab == null) return;
@@ -1394,6 +1456,7 @@ public class RuneStone : MonoBehaviour, Hoverable, Interactable
     public string GetHoverText() => m_name;
     public string GetHoverName() => m_name;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold || !(character is Player p)) return false;
@@ -1429,6 +1492,7 @@ public class Vegvisir : MonoBehaviour, Hoverable, Interactable
     public string GetHoverText() => m_name;
     public string GetHoverName() => m_hoverName;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold) return false;
@@ -1454,6 +1518,7 @@ public class BossStone : MonoBehaviour
     public bool m_setsWorldKey;
     public bool m_active;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetActivated(bool active, bool triggerEffect)
     {
         m_active = active;
@@ -1486,6 +1551,7 @@ public class CreatureSpawner : MonoBehaviour
 
     public void Awake() { m_nview = GetComponent<ZNetView>(); }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CheckGlobalKeys()
     {
         if (ZoneSystem.instance == null) return true;
@@ -1494,6 +1560,7 @@ public class CreatureSpawner : MonoBehaviour
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public ZNetView Spawn()
     {
         if (m_creaturePrefab == null || !CheckGlobalKeys()) return null;
@@ -1533,6 +1600,7 @@ public class SpawnArea : MonoBehaviour
 
     public void Awake() { m_nview = GetComponent<ZNetView>(); }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool SpawnOne()
     {
         if (m_prefabs.Count == 0) return false;
@@ -1687,6 +1755,7 @@ public class FishingFloat : MonoBehaviour, IProjectile
 
     public void OnDestroy() { m_allInstances.Remove(this); }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
     {
         m_owner = owner;
@@ -1695,16 +1764,21 @@ public class FishingFloat : MonoBehaviour, IProjectile
 
     public string GetTooltipString(int itemQuality) => "";
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void FixedUpdate() { }
     public Character GetOwner() => m_owner;
     public string GetBait() => m_bait != null && m_bait.m_dropPrefab != null ? m_bait.m_dropPrefab.name : (m_bait != null ? m_bait.m_shared.m_name : "");
     public Fish GetCatch() => m_catch;
     public bool IsInWater() => false;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetCatch(Fish fish) { m_catch = fish; fish?.OnHooked(this); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Nibble(long sender, ZDOID fishID, bool correctBait) { m_nibbleTime = 0f; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TryToHook() => m_nibbler != null;
     public void Nibble(Fish fish, bool correctBait) { m_nibbler = fish; m_nibbleTime = 0f; }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static string Catch(Fish fish, Character owner)
     {
         if (fish == null || owner == null) return "";
