@@ -249,8 +249,8 @@ namespace ValheimMMO.Automation
             var z = (float)p["z"];
             // Forward and abeam are in the camp origin's frame; distance is their hypotenuse, so 3
             // and 4 give 5.
-            var frontage = o.Shaper.SignedFrontage(x, z);
-            var beside = o.Shaper.SignedOffset(x, z);
+            var frontage = state.Build.Shaper.SignedFrontage(x, z);
+            var beside = state.Build.Shaper.SignedOffset(x, z);
             return new
             {
               forward = System.Math.Round(frontage, 1),

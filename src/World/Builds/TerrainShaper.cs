@@ -151,6 +151,12 @@ namespace ValheimMMO.World.Builds
             return w > 0f ? Mathf.Lerp(ground, target, w) : ground;
         }
 
+        /// <summary>How far a point lies ahead of the camp's origin (north, +z, in the origin's frame), signed.</summary>
+        public float SignedFrontage(float x, float z) => z - Origin.z;
+
+        /// <summary>How far a point lies beside the camp's origin (east, +x, in the origin's frame), signed.</summary>
+        public float SignedOffset(float x, float z) => x - Origin.x;
+
         /// <summary>True when the shaping changes the ground at a point.</summary>
         public bool Moved(float x, float z)
         {
