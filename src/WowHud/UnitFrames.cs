@@ -2,6 +2,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using ValheimMMO.Classes;
+using ValheimMMO.Core;
 using ValheimMMO.Party;
 using ValheimMMO.Progression;
 using ValheimMMO.Server.Visit;
