@@ -139,7 +139,44 @@ namespace UnityEngine
         public static byte[] EncodeToJPG(this Texture2D tex, int quality) => Array.Empty<byte>();
         public static byte[] EncodeToTGA(this Texture2D tex) => Array.Empty<byte>();
         public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
-        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable) => data != null && data.Length > 0;
+        // No image decoder: a PNG or JPEG is recognised and the texture takes its size; its pixels stay blank.
+        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
+        {
+            if (tex == null || data == null || !TryReadSize(data, out int w, out int h)) return false;
+            tex.Reinitialize(w, h);
+            if (markNonReadable) tex.isReadable = false;
+            return true;
+        }
+
+        static bool TryReadSize(byte[] d, out int w, out int h)
+        {
+            w = h = 0;
+            if (d.Length >= 24 && d[0] == 0x89 && d[1] == 'P' && d[2] == 'N' && d[3] == 'G')
+            {
+                w = (d[16] << 24) | (d[17] << 16) | (d[18] << 8) | d[19];
+                h = (d[20] << 24) | (d[21] << 16) | (d[22] << 8) | d[23];
+                return w > 0 && h > 0;
+            }
+            if (d.Length >= 4 && d[0] == 0xFF && d[1] == 0xD8)
+            {
+                int i = 2;
+                while (i + 9 < d.Length)
+                {
+                    if (d[i] != 0xFF) { i++; continue; }
+                    byte marker = d[i + 1];
+                    if (marker == 0xD8 || marker == 0x01 || (marker >= 0xD0 && marker <= 0xD7)) { i += 2; continue; }
+                    int len = (d[i + 2] << 8) | d[i + 3];
+                    if (marker >= 0xC0 && marker <= 0xCF && marker != 0xC4 && marker != 0xC8 && marker != 0xCC)
+                    {
+                        h = (d[i + 5] << 8) | d[i + 6];
+                        w = (d[i + 7] << 8) | d[i + 8];
+                        return w > 0 && h > 0;
+                    }
+                    i += 2 + len;
+                }
+            }
+            return false;
+        }
     }
 
     public enum RenderTextureMemoryless { None = 0 }
