@@ -182,7 +182,7 @@ public static partial class TestCommands
                     result = new
                     {
                         ok = ProgressionGuard.CheckSave(new SaveSummary(), summary),
-                        budget = Reforge.BudgetProblem(item, replacing: false),
+                        budget = Reforge.BudgetProblem(item),
                         required = ProgressionGuard.RequiredLevel(item),
                     };
                     return true;

@@ -266,7 +266,7 @@ namespace ValheimMMO.Automation
                         ? new Vector3((float)args["x"], 0, (float)args["z"]) : (Vector3?)null;
                     // Only one boss awake at a time: the others go back to sleep.
                     foreach (var other in WorldEventServer.Bosses.Values.Where(x => x.Def != b).ToList())
-                        WorldEventServer.Slumber(other);
+                        WorldEventServer.Slumber(other, null);
                     string err = WorldEventServer.Awaken(b, spot);
                     result = new
                     {
@@ -285,7 +285,7 @@ namespace ValheimMMO.Automation
                         ?? throw new ArgumentException("no such boss");
                     // When the boss is not awake, nothing is done and ok is false.
                     bool was = WorldEventServer.Bosses.TryGetValue(b.id, out var r);
-                    if (was) WorldEventServer.Slumber(r);
+                    if (was) WorldEventServer.Slumber(r, null);
                     result = new { ok = was };
                     return true;
                 }
@@ -510,7 +510,7 @@ namespace ValheimMMO.Automation
                     if (ZDOMan.instance == null) { result = new { error = "no world" }; return true; }
                     // verify is on only when it is explicitly true; ids defaults to 0.
                     result = Server.WorldIndex.Describe(verify: (bool?)args["verify"] == true,
-                                                        set: (string)args["set"], ids: (int?)args["ids"] ?? 0);
+                                                        only: (string)args["set"], ids: (int?)args["ids"] ?? 0);
                     return true;
 
                 // Track an extra prefab as a named set of the caller's choosing.

@@ -362,12 +362,12 @@ namespace ValheimMMO.Automation
                         gapMissDelta = Math.Round((double)Mathf.Max(0f, 5f + (skD - skA) * 0.2f), 3),
                         coefficients = new
                         {
-                            dpsDirect = Math.Round((double)CombatTable.Coefficient(new AbilityDef { CastTime = 0f }), 4),
-                            dpsInstant = Math.Round((double)CombatTable.Coefficient(new AbilityDef { CastTime = 2.5f }), 4),
-                            dpsSlow = Math.Round((double)CombatTable.Coefficient(new AbilityDef { CastTime = 3.5f }), 4),
-                            dpsInstantSpell = Math.Round((double)CombatTable.Coefficient(new AbilityDef { CastTime = 2.5f }, true), 4),
-                            dotFast = Math.Round((double)CombatTable.DotCoefficient(12f), 4),
-                            dotSlow = Math.Round((double)CombatTable.DotCoefficient(15f), 4),
+                            dpsDirect = Math.Round((double)CombatTable.Coefficient(new AbilityDef { CastTime = 0f }, false, false), 4),
+                            dpsInstant = Math.Round((double)CombatTable.Coefficient(new AbilityDef { CastTime = 2.5f }, false, false), 4),
+                            dpsSlow = Math.Round((double)CombatTable.Coefficient(new AbilityDef { CastTime = 3.5f }, false, false), 4),
+                            dpsInstantSpell = Math.Round((double)CombatTable.Coefficient(new AbilityDef { CastTime = 2.5f, Spell = true }, false, false), 4),
+                            dotFast = Math.Round((double)CombatTable.DotCoefficient(12f, false), 4),
+                            dotSlow = Math.Round((double)CombatTable.DotCoefficient(15f, false), 4),
                         },
                         partialResist = new { mean = resist, observedMean = Math.Round(resSum / 4000f, 2), histogram = hist },
                         outcomeSplit = outcomes,

@@ -44,14 +44,14 @@ namespace ValheimMMO.Automation
                 case "dungeon_sys_pull":
                     // First touch of a named pack — the real entry point, scriptable end to end.
                     var pullRun = Dungeon5Host(args).Run ?? throw new InvalidOperationException("no run there");
-                    var pullPack = DungeonPulls.Of(pullRun).FirstOrDefault(p => p.Id == (string)args["pack"]) ?? throw new ArgumentException("no such pack");
+                    var pullPack = DungeonPulls.Of(pullRun).FirstOrDefault(p => p.Id.ToString() == (string)args["pack"]) ?? throw new ArgumentException("no such pack");
                     Player pullBody = SysBody((string)args["by"]);
                     DungeonPulls.Pull(pullPack, pullBody, "test", null);
                     result = DungeonSystems.Describe(pullRun);
                     return true;
                 case "dungeon_sys_cast":
                     var castRun = Dungeon5Host(args).Run ?? throw new InvalidOperationException("no run there");
-                    var castPack = DungeonPulls.Of(castRun).FirstOrDefault(p => p.Id == (string)args["pack"]) ?? throw new ArgumentException("no such pack");
+                    var castPack = DungeonPulls.Of(castRun).FirstOrDefault(p => p.Id.ToString() == (string)args["pack"]) ?? throw new ArgumentException("no such pack");
                     var caster = DungeonCasts.OfRun(castRun).FirstOrDefault(c => c.Pack == castPack) ?? throw new ArgumentException("that pack has no caster");
                     Player onWho = args["on"] != null ? SysBody((string)args["on"]) : null;
                     // Spell index defaults to 0, and no target is passed when "on" is absent.

@@ -189,7 +189,7 @@ namespace ValheimMMO.Automation
                 {
                     // The rarity name is parsed case-insensitively. An unknown name throws.
                     var rarity = (Rarity)System.Enum.Parse(typeof(Rarity), (string)args["rarity"] ?? "Rare", true);
-                    var piece = LootRoller.CreateGear((int?)args["tier"] ?? 2, rarity) ?? throw new System.InvalidOperationException("no gear for that tier");
+                    var piece = LootRoller.CreateGear((int?)args["tier"] ?? 2, rarity, ItemRole.Any) ?? throw new System.InvalidOperationException("no gear for that tier");
                     // Missing is clamped to 0..1, and durability becomes max × (1 − missing). For
                     // example, 0.25 missing of 200 leaves 150.
                     float missing = Mathf.Clamp01((float?)args["missing"] ?? 0.5f);
@@ -236,7 +236,7 @@ namespace ValheimMMO.Automation
             if (op == "make")
             {
                 var rarity = (Rarity)System.Enum.Parse(typeof(Rarity), (string)args["rarity"] ?? "Rare", true);
-                var piece = LootRoller.CreateGear((int?)args["tier"] ?? 1, rarity) ?? throw new System.InvalidOperationException("no gear for that tier");
+                var piece = LootRoller.CreateGear((int?)args["tier"] ?? 1, rarity, ItemRole.Any) ?? throw new System.InvalidOperationException("no gear for that tier");
                 // Tag it before it leaves the test's hands, so a later "is this the item I stored"
                 // check cannot pick the wrong one when two pieces are otherwise alike.
                 string tagValue = Guid.NewGuid().ToString("N").Substring(0, 10);
@@ -292,7 +292,7 @@ namespace ValheimMMO.Automation
         {
             ItemDrop.ItemData Gear(Rarity r)
             {
-                var p = LootRoller.CreateGear(1, r);
+                var p = LootRoller.CreateGear(1, r, ItemRole.Any);
                 // Each test piece starts unbound, so a case sees only the binding it applies
                 // itself.
                 if (p != null) Binding.Set(p, BindType.None);

@@ -151,7 +151,7 @@ namespace ValheimMMO.Automation
                         var samples = new List<object>();
                         for (int i = 0; i < n; i++) {
                             ItemDrop.ItemData it = Loot.LootRoller.CreateGear(
-                                (int?)args["tier"] ?? 1, (Loot.Rarity)((int?)args["rarity"] ?? 3));
+                                (int?)args["tier"] ?? 1, (Loot.Rarity)((int?)args["rarity"] ?? 3), Loot.ItemRole.Any);
                             // Failed rolls are skipped. They count in neither the sockets tally
                             // nor bad, so those totals can add up to less than n.
                             if (it == null) continue;

@@ -94,11 +94,11 @@ namespace ValheimMMO.Automation
                     Lobby(nonce), trusted, now + 3600) != null, null, results, ref failed);
 
                 Ck("a lobby proof doesn't pass as a game proof", Identity.RealmProofCheck.Check(p,
-                    Game("game", nonce, "76561190000000001"), trusted, now) != null, null, results, ref failed);
+                    GameProof("game", nonce, "76561190000000001"), trusted, now) != null, null, results, ref failed);
                 Identity.RealmProof pg = Identity.RealmProof.Make(me, "game", "live", "valheim.example.org", 2456, nonce, "76561190000000001", now);
                 Ck("a game proof for this account is accepted", Identity.RealmProofCheck.Check(pg,
-                    Game("game", nonce, "76561190000000001"), trusted, now) == null, null, results, ref failed);
-                Ck("a game proof for another account is refused", Identity.RealmProofCheck.Check(pg, Game("game", nonce,
+                    GameProof("game", nonce, "76561190000000001"), trusted, now) == null, null, results, ref failed);
+                Ck("a game proof for another account is refused", Identity.RealmProofCheck.Check(pg, GameProof("game", nonce,
                     "76561190000000002"), trusted, now) != null, null, results, ref failed);
 
                 // Proofs made here go out under the 'selftest-dev' id with key material that

@@ -92,10 +92,10 @@ namespace ValheimMMO.Automation
                         prefab,
                         weight = ArmorWeights.Of(it).ToString(),
                         tableLook = ArmorWeights.Lookup(prefab)?.ToString(),
-                        allows = ArmorClasses.ToDictionary(c => c, c => ArmorWeights.Allows(ClassRegistry.Get(c), it)),
-                        assignable = ArmorClasses.ToDictionary(c => c, c => ArmorWeights.Assignable(ClassRegistry.Get(c), it)),
+                        allows = ArmorClasses.ToDictionary(c => c, c => ArmorWeights.Allows(ClassRegistry.Get(c), ArmorWeights.Of(it))),
+                        assignable = ArmorClasses.ToDictionary(c => c, c => !ArmorWeights.BlocksType(ClassRegistry.Get(c), it)),
                         roles = new[] { ItemRole.Melee, ItemRole.Ranged, ItemRole.Caster }
-                            .ToDictionary(r => r.ToString(), r => ArmorWeights.RoleCanWear(r, it)),
+                            .ToDictionary(r => r.ToString(), r => ArmorWeights.RoleCanWear(r, ArmorWeights.Of(it))),
                         tooltip = Regex.IsMatch(it.GetTooltip(), "(Plate|Mail|Leather|Cloth) armor</color>"),
                     };
                     return true;
@@ -409,7 +409,7 @@ namespace ValheimMMO.Automation
                     // go out again to a player who already had one.
                     StarterKitNet.Forget(peer); StarterKitNet.ForgetAnswer(name); server.StarterKit = false;
                     result = new { sent = StarterKitNet.Send(peer, name, server.PlayerId, server.ClassId,
-                        (int?)args["level"] ?? server.Level), cls = server.ClassId, level = (int?)args["level"] ?? server.Level };
+                        (int?)args["level"] ?? server.Level, CharacterServer.LastGoodOf(peer)?.Equipped), cls = server.ClassId, level = (int?)args["level"] ?? server.Level };
                     return true;
                 }
                 case "starter_kit_answer":

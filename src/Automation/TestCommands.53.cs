@@ -134,7 +134,7 @@ namespace ValheimMMO.Automation
                     var rarity = (string)args["rarity"] ?? "Epic";
                     var focusIn = (string)args["focus"];
                     var res = GearSet(robeTier, rarity, focusIn,
-                        (int?)args["seed"], cursed: false, slots: null);
+                        (int?)args["seed"]);
                     bool rep = (string)args["mode"] == "representative";
                     if ((bool?)args["average"] == true || rep)
                     {
@@ -611,7 +611,7 @@ namespace ValheimMMO.Automation
                     var asOf = System.DateTime.UtcNow;
                     result = new {
                         unlinked = ValheimMMO.Server.LogRetention.Run(
-                            asOf.AddDays(-((int?)args["days"] ?? 365)), force: true)
+                            asOf.AddDays(-((int?)args["days"] ?? 365)), files: true)
                     };
                     return true;
                 }

@@ -34,7 +34,7 @@ public static partial class TestCommands
                 {
                     problems = BossMechanics.Problems.ToArray(),
                     look = Player.m_localPlayer != null
-                        ? BossMechanics.LookOf(Player.m_localPlayer.GetComponent<ZNetView>().GetZDO())
+                        ? BossMechanics.LookOf(Player.m_localPlayer.GetComponent<ZNetView>().GetZDO(), null)
                         : null,
                     enabled = BossMechanics.Enabled,
                     damageScale = BossMechanics.DamageScale,

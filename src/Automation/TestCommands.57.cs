@@ -350,7 +350,7 @@ namespace ValheimMMO.Automation
                 // A named item and a plain drop of the same piece at the same tier,
                 // valued on the same price table.
                 sameTierValue = Math.Round(twinValue, 1),
-                runsDry = Reforge.BudgetProblem(item, rolledNow: false),
+                runsDry = Reforge.BudgetProblem(item),
                 jewelrySlot = Jewelry.KindOf(item).ToString(),
                 // Claimed-ness is a property of this one item, not its id.
                 bound = Binding.Get(item).ToString(),
@@ -392,11 +392,11 @@ namespace ValheimMMO.Automation
                 proc = i.m_customData.TryGetValue("ValheimMMO.Proc", out var pr) ? pr : null,
                 onUse = i.m_customData.TryGetValue("ValheimMMO.OnUse", out var ou) ? ou : null,
                 bound = Binding.Get(i).ToString(), boundTo = Binding.BoundTo(i),
-                rerollus = Reforge.BudgetProblem(i, rolledNow: false),
+                rerollus = Reforge.BudgetProblem(i),
                 jewelrySlot = Jewelry.KindOf(i).ToString(),
-                canReroll = Player.m_localPlayer != null ? Reforge.CanReroll(Player.m_localPlayer, i, stat, rolledNow: false) : null,
+                canReroll = Player.m_localPlayer != null ? Reforge.CanReroll(Player.m_localPlayer, i, stat) : null,
                 // Whether this piece can be raised a level.
-                canRaise = Player.m_localPlayer != null ? Reforge.CanRaise(Player.m_localPlayer, i, rolledNow: false) : null,
+                canRaise = Player.m_localPlayer != null ? Reforge.CanRaise(Player.m_localPlayer, i) : null,
                 tooltip = tip
             };
         }

@@ -114,7 +114,7 @@ namespace ValheimMMO.Automation
                         log = Tail(NoticeBoardClient.Log, args),
                         gold = Gold.Get(Me),
                         panelOpen = NoticeBoardPanel.IsOpen,
-                        escrow = EscrowClient.TestLog()
+                        escrow = EscrowClient.TestLog((int?)args["count"] ?? 20)
                     };
                     return true;
 

@@ -198,7 +198,7 @@ public static partial class TestCommands
                     Me.SetGuardianPower((string)args["power"]);
                 // StartGuardianPower runs only when use is true.
                 bool used = ((bool?)args["use"] ?? false) && Me.StartGuardianPower();
-                Me.GetGuardianPowerHUD(out StatusEffect power, out float cooldown);
+                Me.GetGuardianPowerHUD(out global::StatusEffect power, out float cooldown);
                 result = new
                 {
                     power = power != null ? power.name : null,

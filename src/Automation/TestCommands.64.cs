@@ -475,7 +475,7 @@ public static partial class TestCommands
             ilvl = ValheimMMO.Loot.LootRoller.ItemLevel(i),
             role = ValheimMMO.Loot.ItemRoles.RoleOf(i).ToString(),
             jkind = ValheimMMO.Loot.Jewelry.KindOf(i).ToString(),
-            reforgeable = ValheimMMO.Loot.Reforge.BudgetProblem(i, forOpening: false),
+            reforgeable = ValheimMMO.Loot.Reforge.BudgetProblem(i),
             stats = System.Linq.Enumerable.Where(System.Enum.GetValues(typeof(ValheimMMO.Stats.StatType)).Cast<ValheimMMO.Stats.StatType>(), st => ValheimMMO.Loot.LootRoller.GetItemStat(i, st) > 0f)
                        .ToDictionary(st => st.ToString(), st => ValheimMMO.Loot.LootRoller.GetItemStat(i, st)),
         };

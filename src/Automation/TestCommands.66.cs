@@ -126,7 +126,7 @@ namespace ValheimMMO.Automation
                     result = PlayerEvents.TestSet(args);
                     return true;
                 case "pe_server":
-                    result = PlayerEvents.ListForAdmin(true);
+                    result = PlayerEvents.ListForAdmin(true, (int?)args["limit"] ?? 100);
                     return true;
                 case "pe_state":
                     result = new

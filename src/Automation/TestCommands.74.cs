@@ -414,7 +414,7 @@ namespace ValheimMMO.Automation
                     int idx = (int?)args["objective"] ?? 0;
                     // Only companions bound to this quest and this objective count, and the
                     // nearest one is picked.
-                    QuestCompanion c = QuestCompanion.All.Where(x => x.Def == q && x.Index == idx)
+                    QuestCompanion c = QuestCompanion.All.Where(x => x.Quest == q && x.Index == idx)
                         .OrderBy(x => Vector3.Distance(x.transform.position, Me.transform.position))
                         .FirstOrDefault() ?? throw new InvalidOperationException("no bound captive of that quest here");
                     // Stand next to it the way the player would.
@@ -442,9 +442,8 @@ namespace ValheimMMO.Automation
                     // then find it, but nothing is captured in that call.
                     if (spawn != null) Spawn(spawn, 3f, 1);
                     Character c = Character.GetAllCharacters()
-                        .Where(x => x.name == obj.capture && !x.IsDead() &&
-                            MonsterIdentity.StripInstanceId(Utils.GetPrefabName(x.gameObject))
-                                == obj.capture)
+                        .Where(x => !x.IsDead() && QuestManager.KillMatches(obj.target ?? "",
+                            MonsterIdentity.StripInstanceId(Utils.GetPrefabName(x.gameObject)), x.m_name))
                         .OrderBy(x => Vector3.Distance(x.transform.position, Me.transform.position))
                         .FirstOrDefault() ?? throw new InvalidOperationException("no such creature near");
                     // The default of -1 leaves health alone. A share of 0.25 sets health to a

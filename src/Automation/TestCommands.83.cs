@@ -62,7 +62,7 @@ namespace ValheimMMO.Automation
                     if ((bool?)args["pretendClear"] == true) { Progression.Seen.TestUnseen.Clear(); act = true; }
                     // |= never short-circuits on bool, so every Forget and Mark below still runs
                     // after act is already true.
-                    if ((bool?)args["clear"] == true) act |= Progression.Seen.Forget(p);
+                    if ((bool?)args["clear"] == true) act |= Progression.Seen.Forget(p, null);
                     foreach (string c in Values(args["pretend"]))
                         { string tok = Token(c); Progression.Seen.TestUnseen.Add(tok); Progression.Seen.Forget(p, tok); act = true; }
                     foreach (string c in Values(args["forget"])) act |= Progression.Seen.Forget(p, Token(c));

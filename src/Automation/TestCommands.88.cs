@@ -113,7 +113,7 @@ namespace ValheimMMO.Automation
                     // A selection that is the player itself or is dead is ignored, as if nothing
                     // were selected.
                     if (target == null || target == me || target.IsDead())
-                        target = Classes.Combat.FrontTarget(me);
+                        target = Classes.Combat.FrontTarget(me, ability.Range > 0f ? ability.Range : 30f);
                     // With no target, the aim point is 6 units along the facing. Standing at
                     // (0,0,0) facing +z gives (0,0,6).
                     var point = target != null
@@ -297,7 +297,7 @@ namespace ValheimMMO.Automation
                 {
                     var me = Player.m_localPlayer;
                     if (me == null) throw new InvalidOperationException("no player");
-                    result = new { ran = PoseGuard.Reset(me, "pose_reset"), state = PoseGuard.State(me) };
+                    result = new { ran = PoseGuard.Reset(me, "pose_reset", (bool?)args["hard"] ?? false), state = PoseGuard.State(me) };
                     return true;
                 }
 

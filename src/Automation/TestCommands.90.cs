@@ -417,7 +417,7 @@ namespace ValheimMMO.Automation
                     result = Server.Balance.Query(
                         days:   (int?)args["days"]   ?? 7,
                         band:   (string)args["band"],
-                        @class: (string)args["class"],
+                        classId: (string)args["class"],
                         group:  (string)args["group"],
                         level:  (int?)args["level"]  ?? 0,
                         detail: (string)args["detail"]);

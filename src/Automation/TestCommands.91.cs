@@ -39,7 +39,7 @@ public static partial class TestCommands
                 if ((bool?)args["refresh"] == true)
                 {
                     TerritoryClient.Request("counts");
-                    ValheimMMO.Server.CharacterClient.Request("list");
+                    ValheimMMO.Server.CharacterClient.Request("list", null);
                 }
                 result = new
                 {

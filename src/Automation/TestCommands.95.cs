@@ -198,7 +198,7 @@ namespace ValheimMMO.Automation
                     const string subject = "Transfer test";
                     const string note = "";
                     var gold = (long?)args["gold"] ?? 100;
-                    var letter = MailServer.Deliver(to, from, subject, note, gold, new List<StoredItem>());
+                    var letter = MailServer.Deliver(to, from, subject, note, gold, new List<StoredItem>(), 0, false);
                     // Id 0 means Deliver returned no letter.
                     result = new { id = letter?.Id ?? 0 };
                     return true;

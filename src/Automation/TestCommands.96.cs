@@ -359,7 +359,7 @@ namespace ValheimMMO.Automation
                         Npcs.VanillaTraders.VanillaTraderKinds.Get((string)args["id"])
                         ?? throw new System.ArgumentException("id: haldor, hildir or bogwitch");
                     Npcs.VanillaTraders.VanillaTraderBody body = Npcs.VanillaTraders.VanillaTraderBody.All
-                            .Where(x => x.Trader == want.Id)
+                            .Where(x => x.Kind?.Id == want.Id)
                             .OrderBy(x => Utils.DistanceXZ(x.transform.position,
                                 Me.transform.position)).FirstOrDefault();
                     // DistanceXZ ignores height. The 12 m here must match the figure in the reason

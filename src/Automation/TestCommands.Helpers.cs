@@ -46,6 +46,15 @@ namespace ValheimMMO.Automation
             return Expect(nonce, devMode, "lobby", "", ref a);
         }
 
+        /// <summary>What a realm proof must match in a game session for one account (Expect with
+        /// the caller's context, nonce and account). Named GameProof: a method called Game would
+        /// hide the game's Game class from every piece.</summary>
+        private static ValheimMMO.Server.Identity.ProofExpectation GameProof(string context, string nonce, string account)
+        {
+            var a = new LicenseScope { nonce = nonce };
+            return Expect(nonce, false, context, account, ref a);
+        }
+
         /// <summary>A licence signed by signer for machine me on day today (SignedLicense).</summary>
         private static string Seal(string machine, System.DateTime? expires, int grace, string id, Newtonsoft.Json.Linq.JArray ports,
             System.Func<byte[], byte[]> mangle, ValheimMMO.Server.Identity.RealmSigner signer,

@@ -119,7 +119,7 @@ public static partial class TestCommands
 
             case "mount_dismiss":
                 // A missing reason is sent as an empty string.
-                MountClient.Dismount(reason: (string)args["why"] ?? "");
+                MountClient.Dismount(why: (string)args["why"] ?? "");
                 result = new { riding = MountClient.Riding };
                 return true;
 

@@ -184,7 +184,7 @@ namespace ValheimMMO.Automation
                     if (d == null && (bool?)args["spawn"] == true)
                     {
                         var at = me.transform.position + me.transform.forward * 3f;
-                        var go = World.LocalPrefab.Spawn("piece_TrainingDummy", at);
+                        var go = World.LocalPrefab.Spawn("piece_TrainingDummy", at, Quaternion.LookRotation(-me.transform.forward));
                         // A failed spawn, or one without the target component, leaves d null and
                         // the reply null.
                         d      = go != null ? go.GetComponent<QuickUi.TrainingDummyTarget>() : null;
