@@ -350,6 +350,9 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
         s_characters.Remove(this);
         if (!IsPlayer())
         {
+            CharacterDrop drops = GetComponent<CharacterDrop>();
+            if (drops != null) drops.OnDeath();
+            if (m_baseAI != null) m_baseAI.OnDeath();
             if (ZNetScene.instance != null && m_nview != null && m_nview.IsValid()) ZNetScene.instance.Destroy(gameObject);
             else Destroy(gameObject);
         }
