@@ -182,7 +182,7 @@ namespace ValheimMMO.Automation
                             size    = set.Count,
                             known   = set.OrderBy(x => x).ToArray(),
                             check   = ((JArray)args["check"])?.Select(t => (string)t)
-                                .Where(p => DiscoveryServer.TheyKnow(who, p)).ToArray(),
+                                .Where(set.Contains).ToArray(),
                             log     = DiscoveryServer.Log.Skip(
                                 Math.Max(0, DiscoveryServer.Log.Count - 10)).ToArray()
                         };

@@ -185,7 +185,7 @@ namespace ValheimMMO.Automation
                     // The index is -1 when the class has no tree or no branch has that passive;
                     // `buy` is then null.
                     int at = branch == null ? -1
-                        : Array.FindIndex(branch, b => b.passive == name);
+                        : Array.FindIndex(branch, b => b.Name == name);
                     object buy = at >= 0 ? (object)MasteryAuto(at) : null;
                     StatCalculator.Invalidate();
                     // The counter is taken after the mastery spend, so `messages` covers only the

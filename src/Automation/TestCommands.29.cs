@@ -217,7 +217,7 @@ namespace ValheimMMO.Automation
                     // asks. The fight's end is whatever DungeonEncounters decides.
                     var host = Dungeon5Host(args);
                     var run = host.Run ?? throw new InvalidOperationException("no run there");
-                    var b = run.Bosses.FirstOrDefault(x => x.Id == (string)args["boss"])
+                    var b = run.Bosses.FirstOrDefault(x => x.Def?.id == (string)args["boss"])
                         ?? throw new ArgumentException("no such boss");
                     result = new { killed = KillBoss(run, b, (string)args["by"]) };
                     return true;

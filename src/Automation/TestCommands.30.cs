@@ -90,11 +90,11 @@ namespace ValheimMMO.Automation {
                     result = DungeonServer.InteriorZdos(host).Where(z => z.GetInt("ValheimMMO.D5.Run", 0) > 0)
                         .Select(z => new {
                             role    = DungeonSystemsServer.RoleOf(z),
-                            prefab  = DungeonServer.PrefabOf(z),
+                            prefab  = Territory.CampNoBuild.PrefabName(z),
                             team    = z.GetInt("ValheimMMO.Team", 0),
                             room    = DungeonSystemsServer.RoomAt(bd.layout, z, copy),
                             pos     = V(z.GetPosition()),
-                            boss    = DungeonServer.IsBossZdo(z),
+                            boss    = z.GetString("ValheimMMO.D5.Boss", "").Length > 0,
                             quest   = DungeonSystemsServer.IsPrisoner(z)
                         }).ToArray();
                     return true;
@@ -291,7 +291,7 @@ namespace ValheimMMO.Automation {
                         chestsHere = DungeonChests.ChestsHere,
                         run = d?.id, copy,
                         pos = V(pl.transform.position),
-                        chests = d == null ? null : (d.chests ?? new List<DungeonChestDef>()).ToDictionary(c => c.id, c => V(c.Position())),
+                        chests = d == null ? null : (d.chests ?? new List<DungeonChestDef>()).ToDictionary(c => c.id, c => V(new Vector3(c.x, 0f, c.z))),
                         tracked = t?.ChestIds.ToArray(),
                         chestsOpened = t?.ChestsOpened.ToArray(),
                         chestsSaved = t?.ChestsSaved.ToArray(),

@@ -110,7 +110,7 @@ namespace ValheimMMO.Automation
                     // At least one sample keeps Min, Max and Average from throwing on an empty
                     // array.
                     var n = Mathf.Clamp((int?)args["n"] ?? 200, 1, 5000);
-                    var got = Enumerable.Range(0, n).Select(_ => s.Roll(quality)).ToArray();
+                    var got = Enumerable.Range(0, n).Select(_ => Professions.FishingContest.RollWeight(s, quality)).ToArray();
                     result = new { prefab = s.prefab, quality, min = got.Min(), max = got.Max(), avg = got.Average(), @base = s.weight };
                     return true; }
                 case "fishgame_params": {

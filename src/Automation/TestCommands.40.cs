@@ -194,7 +194,7 @@ namespace ValheimMMO.Automation
                         limit    = Loot.Gems.MaxFor(item),
                         options  = Loot.Gems.StatOptions(item).Select(s => s.ToString()).ToArray(),
                         tooltip  = Loot.Gems.Tooltip(item),
-                        gemStats = Loot.Gems.GemsOn(item).SelectMany(g => g.Stats)
+                        gemStats = Loot.Gems.GemsOn(item).SelectMany(g => Loot.Gems.StatsOf(g, item))
                                             .GroupBy(k => k.Key)
                                             .ToDictionary(g => g.Key.ToString(), g => g.Sum(k => k.Value)),
                         // the gems in the bags that fit this item

@@ -263,7 +263,7 @@ namespace ValheimMMO.Automation
                 // Harmony's Traverse.
                 List<ZDO> ghosts = Traverse.Create(ZDOMan.instance).Field("m_objectsByID")
                     .GetValue<Dictionary<ZDOID, ZDO>>().Values
-                    .Where(zdo => IsGhostZdo(zdo, hash)).ToList();
+                    .Where(zdo => zdo.GetPrefab() == hash).ToList();
                 // ghosts and genuine count every ghost ZDO, while pieces lists at most 50 of them.
                 // Only the last 20 log entries are returned.
                 result = new

@@ -128,7 +128,7 @@ namespace ValheimMMO.Automation
                         xpPct = GroupQuestClient.BuffPct("xp"),
                         gatherPct = GroupQuestClient.BuffPct("gather"),
                         activeBuffs = p == null ? null : new[] { "xp", "gather" }
-                            .Where(k => p.m_customData.ContainsKey(GroupQuestClient.BuffNoteKey(k)))
+                            .Where(k => GroupQuestClient.BuffLeft(k) > 0)
                             .ToArray(),
                         title = GroupQuestClient.TitleOf(nm),
                         titledName = nm != null ? Honor.TitledName(nm) : null,
@@ -147,7 +147,7 @@ namespace ValheimMMO.Automation
                             realmQuests = Achievements.Counter(p, "realmquests"),
                             top = Achievements.Counter(p, "realmtop"),
                             titles = new[] { "grq_guild_1", "grq_guild_10", "grq_realm_1", "grq_realm_top" }
-                                .Where(id => Achievements.Unlocked(p).Contains(id))
+                                .Where(id => Achievements.IsEarned(p, id))
                                 .ToArray()
                         },
                         gold = p != null ? Gold.Get(p) : 0L

@@ -488,7 +488,7 @@ namespace ValheimMMO.Automation
                         {
                             // With no candidate for a slot, every field of that slot comes back
                             // null.
-                            var n7 = StarterKit.Piece(ArmorPieces.Candidates(cls, s));
+                            var n7 = StarterKit.Piece(new[] { ArmorPieces.StarterDef(cls, s, LootRoller.MaxOpenTier) }.Where(d => d != null));
                             var it = n7 == null ? null : StarterKit.MakeFor(n7, LootRoller.MaxOpenTier);
                             return (object)new
                             {

@@ -88,7 +88,7 @@ namespace ValheimMMO.Automation
                         notice = "This is a Legacy character from before 0.36.0. Play it as much as you like and it keeps everything it has, but it no longer earns achievements or new collection unlocks, and it doesn't use a character slot.",
                         achievements = Player.m_localPlayer == null
                             ? new string[0]
-                            : Achievements.All.Where(d => Achievements.IsEarned(Me, d.Id)).Select(d => d.Name).Take(5).ToArray(),
+                            : Achievements.All.Where(d => Achievements.IsEarned(Me, d.id)).Select(d => d.name).Take(5).ToArray(),
                         characters = CharacterClient.List.Select(s => new { name = s.Name, legacy = s.Legacy, told = s.LegacyTold }).ToArray()
                     };
                     return true;

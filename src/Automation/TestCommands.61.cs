@@ -232,7 +232,7 @@ namespace ValheimMMO.Automation
                     var cls = ClassRegistry.Of(pl);
                     // A player with no class yields an empty array.
                     result = cls == null ? new string[0]
-                        : cls.Abilities.Where(a => cls.CanLearn(pl, a)).Select(a => a.Name).ToArray();
+                        : cls.Abilities.Where(a => a.UnlockLevel <= Core.ProgressionData.Get(pl).Level).Select(a => a.Name).ToArray();
                     return true;
                 }
 

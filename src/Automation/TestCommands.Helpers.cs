@@ -203,5 +203,85 @@ namespace ValheimMMO.Automation
         {
             return new[] { Math.Round(v.x, 1), Math.Round(v.y, 1), Math.Round(v.z, 1) };
         }
+
+        // ---- targeting scan (TestCommands.23) ----
+
+        /// <summary>A character the scan lists: alive and not the scanning player.</summary>
+        private static bool ScanIncludes(Player me, Character c)
+        {
+            return (UnityEngine.Object)c != null && c != me && !c.IsDead();
+        }
+
+        /// <summary>One scanned character: distance, whether it is hostile to the player and
+        /// whether it counts as in front.</summary>
+        private static object ScanRow(Player me, List<Character> inFront, Character c)
+        {
+            return new
+            {
+                name = c.m_name,
+                prefab = Utils.GetPrefabName(c.gameObject),
+                dist = Math.Round(Vector3.Distance(me.transform.position, c.transform.position), 1),
+                player = c is Player,
+                hostile = Classes.Combat.Hostile(me, c),
+                front = inFront.Contains(c),
+                hp = Math.Round(c.GetHealth())
+            };
+        }
+
+        // ---- ghost transport and identity probe (TestCommands.41, .47) ----
+
+        /// <summary>The body of a raw ghost request after its op: the ghost's zdo id, then the
+        /// escrow the client opened for it (read by confirm; the other ops read the id only).</summary>
+        private static void WriteGhostRaw(ZPackage p, string op, ZDOID id, long escrow)
+        {
+            p.Write(id);
+            p.Write(escrow);
+        }
+
+        /// <summary>Lobby-checks a realm off the main thread and logs the verdict: null from
+        /// VerifyLobby means the realm proved itself.</summary>
+        private static void RunIdentityProbe(string host, string expectedHost, string realm, int port, int lobby)
+        {
+            string why;
+            try { why = Server.Identity.RealmIdentityClient.VerifyLobby(host, lobby, expectedHost, port, realm); }
+            catch (Exception e) { why = "probe failed: " + e.Message; }
+            Plugin.Log.LogInfo("[identity_probe] " + host + ":" + lobby + " as " + expectedHost + ":" + port
+                + " -> " + (why ?? "proved"));
+        }
+
+        // ---- model rig and retired staves (TestCommands.66, .89) ----
+
+        /// <summary>One rigid part of a worn model: where it hangs and whether it shows.</summary>
+        private static object RigidRow(GameObject g)
+        {
+            var r = g.GetComponent<Renderer>();
+            return new
+            {
+                name = g.name,
+                parent = (UnityEngine.Object)g.transform.parent != null ? g.transform.parent.name : null,
+                active = g.activeInHierarchy,
+                rendering = (UnityEngine.Object)r != null && r.enabled
+            };
+        }
+
+        /// <summary>One retired staff: whether its prefab still exists, whether any loot tier still
+        /// holds it, the trinket it turns into and whether that trinket is made, and each class's
+        /// proficiency check on it.</summary>
+        private static object StaffRow(KeyValuePair<string, string> kv, string[] classes)
+        {
+            ItemDrop.ItemData src = ObjectDB.instance?.GetItemPrefab(kv.Key)?.GetComponent<ItemDrop>()?.m_itemData;
+            var trinket = Loot.StaffMigration.TrinketFor(kv.Key);
+            return new
+            {
+                staff = kv.Key,
+                becomes = kv.Value,
+                present = src != null,
+                tiers = Enumerable.Range(0, 8).Where(t => Loot.LootRoller.TierPrefabs(t).Contains(kv.Key)).ToArray(),
+                trinket = trinket?.Id,
+                trinketPresent = trinket != null && ObjectDB.instance?.GetItemPrefab(Loot.QuestRewards.PrefabName(trinket)) != null,
+                classCells = src == null ? null : classes.ToDictionary(c => c,
+                    c => Classes.Proficiency.Check(Classes.ClassRegistry.Get(c), src, true).ToString())
+            };
+        }
     }
 }
