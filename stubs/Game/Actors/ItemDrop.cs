@@ -308,7 +308,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             for (int i = 0; i < n; i++) { string k = pkg.ReadString(); item.m_customData[k] = pkg.ReadString(); }
             item.m_worldLevel = pkg.ReadInt();
             item.m_pickedUp = pkg.ReadBool();
-            GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(hash) : null;
+            GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(hash) ?? ObjectDB.instance.GetItemPrefab(prefabName) : null;
             if (prefab != null)
             {
                 item.m_dropPrefab = prefab;
@@ -363,7 +363,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     public bool Interact(Humanoid character, bool repeat, bool alt) => character != null && character.Pickup(gameObject);
     public bool UseItem(Humanoid user, ItemData item) => false;
 
-    public bool CanPickup(bool autoPickupDelay = true) => !autoPickupDelay || Time.time - m_spawnTime > 0.5f || !m_autoPickup || true;
+    public bool CanPickup(bool autoPickupDelay = true) => m_itemData != null && m_itemData.m_stack > 0;
     public bool IsPiece() => GetComponent<Piece>() != null;
     public bool InTar() => false;
     public bool RemoveOne()

@@ -214,7 +214,7 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Update()
     {
-        if (ReferenceEquals(m_localPlayer, this) && TakeInput()) { }
+        if (ReferenceEquals(m_localPlayer, this)) TakeInput();
         UpdateTeleport(Time.deltaTime);
     }
 
@@ -596,7 +596,6 @@ public class Player : Humanoid
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
         if (IsTeleporting()) return false;
-        if (m_teleportCooldown < 2f) { }
         m_teleporting = true;
         m_distantTeleport = distantTeleport;
         m_teleportTimer = 0f;

@@ -123,7 +123,6 @@ public class Skills : MonoBehaviour
     {
         if (skillType == SkillType.None) return;
         Skill s = GetSkill(skillType);
-        float before = s.m_level;
         if (m_player != null) m_player.GetSEMan()?.ModifyRaiseSkill(skillType, ref factor);
         if (s.Raise(factor) && m_player != null) m_player.OnSkillLevelup(skillType, s.m_level);
     }
