@@ -1,0 +1,104 @@
+// Stand-in for the game's Chat (the chat window, a Terminal). '/command' lines run as console
+// commands; chat text goes to the output buffer and to standard output.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class Chat : Terminal
+{
+    public static Chat instance;
+
+    public float m_hideDelay = 10f;
+    public float m_hideTimer = 9999f;
+    public bool m_wasFocused;
+    public GameObject m_npcTextBase;
+    public GameObject m_npcTextBaseLarge;
+    public List<NpcText> m_npcTexts = new List<NpcText>();
+    public List<WorldTextInstance> m_worldTexts = new List<WorldTextInstance>();
+
+    public override void Awake()
+    {
+        instance = this;
+        base.Awake();
+    }
+
+    public virtual void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    protected override string LogPrefix() => "[Chat] ";
+
+    public bool HasFocus() => m_input != null && m_input.isFocused;
+
+    public bool IsChatDialogWindowVisible() => m_chatWindow != null && m_chatWindow.gameObject.activeSelf;
+
+    /// <summary>Runs what is in the input field as if Enter was pressed.</summary>
+    public void SendInput()
+    {
+        if (m_input == null) return;
+        string text = m_input.text;
+        m_input.text = "";
+        if (!string.IsNullOrEmpty(text)) InputText(text);
+    }
+
+    /// <summary>A typed line: '/command' runs a command, anything else is said.</summary>
+    public void InputText(string text = null)
+    {
+        if (text == null) text = m_input != null ? m_input.text : "";
+        if (string.IsNullOrWhiteSpace(text)) return;
+        if (text.StartsWith("/")) TryRunCommand(text.Substring(1));
+        else SendText(Talker.Type.Normal, text);
+    }
+
+    /// <summary>Says a line: shown in the local chat log under the local player's name.</summary>
+    public void SendText(Talker.Type type, string text)
+    {
+        string user = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerName() : "";
+        AddString(user, text, type);
+    }
+
+    public void AddString(string user, string text, Talker.Type type, bool timestamp = false)
+    {
+        string prefix = type == Talker.Type.Shout ? "(shout) " : type == Talker.Type.Whisper ? "(whisper) " : "";
+        AddString(prefix + (string.IsNullOrEmpty(user) ? "" : user + ": ") + text);
+        m_hideTimer = 0f;
+    }
+
+    public void AddInworldText(GameObject go, long senderID, Vector3 position, Talker.Type type, string user, string text)
+    {
+        m_worldTexts.Add(new WorldTextInstance { m_talkerID = senderID, m_go = go, m_position = position, m_type = type, m_name = user, m_text = text });
+        AddString(user, text, type);
+    }
+
+    public void SetNpcText(GameObject talker, Vector3 offset, float cullDistance, float ttl, string topic, string text, bool large)
+    {
+        m_npcTexts.RemoveAll(t => t.m_go == talker);
+        m_npcTexts.Add(new NpcText { m_go = talker, m_offset = offset, m_cullDistance = cullDistance, m_ttl = ttl, m_topic = topic, m_text = text, m_large = large });
+        AddString((string.IsNullOrEmpty(topic) ? "" : topic + ": ") + text);
+    }
+
+    public void ClearNpcText(GameObject talker) => m_npcTexts.RemoveAll(t => t.m_go == talker);
+
+    public class NpcText
+    {
+        public string m_topic;
+        public string m_text;
+        public GameObject m_go;
+        public Vector3 m_offset;
+        public float m_cullDistance;
+        public float m_ttl;
+        public float m_time;
+        public bool m_large;
+    }
+
+    public class WorldTextInstance
+    {
+        public long m_talkerID;
+        public GameObject m_go;
+        public Vector3 m_position;
+        public float m_timer;
+        public Talker.Type m_type;
+        public string m_name = "";
+        public string m_text = "";
+    }
+}

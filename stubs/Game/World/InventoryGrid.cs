@@ -1,0 +1,87 @@
+// Stand-in for the game's InventoryGrid (the slot grid that shows one Inventory).
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.UI;
+
+public class InventoryGrid : MonoBehaviour
+{
+    public enum Modifier
+    {
+        Select,
+        Split,
+        Move,
+        Drop
+    }
+
+    public class Element
+    {
+        public Vector2i m_pos;
+        public GameObject m_go;
+        public Image m_icon;
+        public UITooltip m_tooltip;
+        public bool m_used;
+
+        public Transform transform => m_go != null ? m_go.transform : null;
+
+        public GameObject gameObject => m_go;
+    }
+
+    public GameObject m_elementPrefab;
+    public RectTransform m_gridRoot;
+    public Scrollbar m_scrollbar;
+    public RectTransform m_tooltipAnchor;
+    public UIGroupHandler m_uiGroup;
+    public float m_elementSpace = 10f;
+    public int m_width = 4;
+    public int m_height = 4;
+    public Vector2i m_selected = new Vector2i(0, 0);
+    public Inventory m_inventory;
+    public List<InventoryElement> m_elements = new List<InventoryElement>();
+
+    public Inventory GetInventory() => m_inventory;
+
+    public void UpdateInventory(Inventory inventory, Player player, ItemDrop.ItemData dragItem)
+    {
+        m_inventory = inventory;
+        if (inventory != null)
+        {
+            m_width = inventory.GetWidth();
+            m_height = inventory.GetHeight();
+        }
+        UpdateGui(player, dragItem);
+    }
+
+    public void UpdateGui(Player player, ItemDrop.ItemData dragItem)
+    {
+    }
+
+    public void ResetView()
+    {
+    }
+
+    public bool DropItem(Inventory fromInventory, ItemDrop.ItemData item, int amount, Vector2i pos)
+    {
+        if (m_inventory == null || fromInventory == null || item == null) return false;
+        return m_inventory.MoveItemToThis(fromInventory, item, amount, pos.x, pos.y);
+    }
+
+    /// <summary>The item in the slot under the given grid position (screen position in the game; plain here).</summary>
+    public ItemDrop.ItemData GetItem(Vector2i cursorPosition) => null;
+
+    public ItemDrop.ItemData GetGamepadSelectedItem()
+    {
+        if (m_inventory == null) return null;
+        return m_inventory.GetItemAt(m_selected.x, m_selected.y);
+    }
+
+    public InventoryElement GetElement(int x, int y, int width)
+    {
+        int index = y * width + x;
+        return index >= 0 && index < m_elements.Count ? m_elements[index] : null;
+    }
+
+    public void CreateItemTooltip(ItemDrop.ItemData item, UITooltip tooltip)
+    {
+        if (tooltip != null && item != null) tooltip.Set(item.m_shared.m_name, item.GetTooltip(), null);
+    }
+}

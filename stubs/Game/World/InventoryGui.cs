@@ -1,0 +1,295 @@
+// Stand-in for the game's InventoryGui (the inventory, container and crafting window). Awake sets
+// instance; the window state (shown, open container, selected recipe, dragged item) is kept,
+// nothing is drawn.
+using System.Collections.Generic;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+public class InventoryGui : MonoBehaviour
+{
+    public static InventoryGui instance;
+
+    public struct RecipeDataPair
+    {
+        public Recipe Recipe { get; set; }
+        public ItemDrop.ItemData ItemData { get; set; }
+        public GameObject InterfaceElement { get; set; }
+        public bool CanCraft { get; set; }
+
+        public RecipeDataPair(Recipe recipe, ItemDrop.ItemData data, GameObject element, bool canCraft)
+        {
+            Recipe = recipe;
+            ItemData = data;
+            InterfaceElement = element;
+            CanCraft = canCraft;
+        }
+    }
+
+    public RectTransform m_inventoryRoot;
+    public RectTransform m_player;
+    public RectTransform m_container;
+    public RectTransform m_crafting;
+    public RectTransform m_info;
+    public RectTransform m_recipeListRoot;
+    public RectTransform m_splitDialog;
+    public Scrollbar m_recipeListScroll;
+    public TMP_Text m_containerName;
+    public TMP_Text m_weight;
+    public TMP_Text m_armor;
+    public TMP_Text m_itemCraftType;
+    public TMP_Text m_recipeName;
+    public TMP_Text m_recipeDecription;
+    public Image m_recipeIcon;
+    public Button m_takeAllButton;
+    public Button m_stackAllButton;
+    public Button m_craftButton;
+    public Button m_craftCancelButton;
+    public Button m_repairButton;
+    public Image m_repairButtonGlow;
+    public Button m_tabCraft;
+    public Button m_tabUpgrade;
+    public Button m_qualityLevelUp;
+    public Button m_qualityLevelDown;
+    public Toggle m_pvp;
+    public InventoryGrid m_playerGrid;
+    public InventoryGrid m_containerGrid;
+    public TextsDialog m_textsDialog;
+    public SkillsDialog m_skillsDialog;
+    public GameObject m_recipeElementPrefab;
+    public GameObject m_achievementsElementPrefab;
+    public GameObject m_trophieElementPrefab;
+    public EffectList m_moveItemEffects = new EffectList();
+    public EffectList m_craftItemEffects = new EffectList();
+    public Animator m_animator;
+    public UIGroupHandler[] m_uiGroups = new UIGroupHandler[0];
+    public float m_autoCloseDistance = 4f;
+    public float m_craftDuration = 2f;
+
+    public bool m_visible;
+    public Container m_currentContainer;
+    public bool m_firstContainerUpdate = true;
+    public bool m_waitForContainerStack;
+    public List<RecipeDataPair> m_availableRecipes = new List<RecipeDataPair>();
+    public RecipeDataPair m_selectedRecipe;
+    public int m_selectedVariant;
+    public Recipe m_craftRecipe;
+    public ItemDrop.ItemData m_craftUpgradeItem;
+    public int m_craftVariant;
+    public float m_craftTimer = -1f;
+    public GameObject m_dragGo;
+    public ItemDrop.ItemData m_dragItem;
+    public Inventory m_dragInventory;
+    public int m_dragAmount = 1;
+    public int m_activeGroup;
+
+    public InventoryGrid ContainerGrid => m_containerGrid;
+
+    public virtual void Awake()
+    {
+        instance = this;
+    }
+
+    public virtual void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public virtual void Update()
+    {
+        Player player = Player.m_localPlayer;
+        if (!m_visible || player == null) return;
+        UpdateContainer(player);
+        UpdateCharacterStats(player);
+        UpdateRecipe(player, Time.deltaTime);
+        UpdateRepair();
+    }
+
+    public static bool IsVisible() => instance != null && instance.m_visible;
+
+    public void Show(Container container, int activeGroup = 1)
+    {
+        m_visible = true;
+        m_currentContainer = container;
+        m_firstContainerUpdate = true;
+        m_activeGroup = activeGroup;
+    }
+
+    public void Hide()
+    {
+        if (!m_visible) return;
+        m_visible = false;
+        CloseContainer();
+        SetupDragItem(null, null, 1);
+    }
+
+    public void CloseContainer()
+    {
+        m_currentContainer = null;
+    }
+
+    public void SetActiveGroup(int index, bool playSound)
+    {
+        m_activeGroup = index;
+    }
+
+    public void UpdateContainer(Player player)
+    {
+        if (m_currentContainer == null || m_containerGrid == null) return;
+        m_containerGrid.UpdateInventory(m_currentContainer.GetInventory(), null, m_dragItem);
+        if (m_firstContainerUpdate)
+        {
+            m_containerGrid.ResetView();
+            m_firstContainerUpdate = false;
+        }
+    }
+
+    public void UpdateCharacterStats(Player player)
+    {
+    }
+
+    public void UpdateInventory(Player player)
+    {
+        m_playerGrid?.UpdateInventory(player.GetInventory(), player, m_dragItem);
+    }
+
+    public void UpdateRecipeList(List<Recipe> recipes)
+    {
+        m_availableRecipes.Clear();
+        foreach (Recipe recipe in recipes) AddRecipeToList(Player.m_localPlayer, recipe, null, true);
+    }
+
+    public void AddRecipeToList(Player player, Recipe recipe, ItemDrop.ItemData item, bool canCraft)
+    {
+        m_availableRecipes.Add(new RecipeDataPair(recipe, item, null, canCraft));
+    }
+
+    public void SetRecipe(int index, bool center)
+    {
+        if (index < 0 || index >= m_availableRecipes.Count)
+        {
+            m_selectedRecipe = default;
+            return;
+        }
+        m_selectedRecipe = m_availableRecipes[index];
+    }
+
+    public void UpdateRecipe(Player player, float dt)
+    {
+        if (m_craftTimer < 0f || m_craftRecipe == null) return;
+        m_craftTimer += dt;
+        if (m_craftTimer >= m_craftDuration)
+        {
+            DoCrafting(player);
+            m_craftTimer = -1f;
+        }
+    }
+
+    public void UpdateCraftingPanel(bool focusView = false)
+    {
+    }
+
+    public void OnCraftPressed()
+    {
+        if (m_selectedRecipe.Recipe == null) return;
+        m_craftRecipe = m_selectedRecipe.Recipe;
+        m_craftUpgradeItem = m_selectedRecipe.ItemData;
+        m_craftTimer = 0f;
+    }
+
+    public void OnCraftCancelPressed()
+    {
+        m_craftTimer = -1f;
+    }
+
+    public void DoCrafting(Player player)
+    {
+        if (m_craftRecipe == null || player == null) return;
+        if (m_craftUpgradeItem != null)
+        {
+            m_craftUpgradeItem.m_quality++;
+            m_craftUpgradeItem.m_durability = m_craftUpgradeItem.GetMaxDurability();
+        }
+        else if (m_craftRecipe.m_item != null)
+        {
+            player.GetInventory().AddItem(m_craftRecipe.m_item.gameObject.name, m_craftRecipe.m_amount, 1, 0, player.GetPlayerID(), player.GetPlayerName());
+        }
+        m_craftUpgradeItem = null;
+    }
+
+    public void SetupRequirement(Transform elementRoot, Piece.Requirement req, Player player, bool craft, int quality, int craftMultiplier = 1)
+    {
+    }
+
+    public bool CanRepair(ItemDrop.ItemData item) => item != null && item.m_shared.m_canBeReparied;
+
+    public void UpdateRepair()
+    {
+    }
+
+    public void RepairOneItem()
+    {
+    }
+
+    public void OnSelectedItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos, InventoryGrid.Modifier mod)
+    {
+    }
+
+    public void OnRightClickItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos)
+    {
+        if (item != null && Player.m_localPlayer != null) Player.m_localPlayer.UseItem(grid.GetInventory(), item, true);
+    }
+
+    public void OnDropOutside()
+    {
+        SetupDragItem(null, null, 1);
+    }
+
+    public void OnTakeAll()
+    {
+        if (m_currentContainer == null || Player.m_localPlayer == null) return;
+        Player.m_localPlayer.GetInventory().MoveAll(m_currentContainer.GetInventory());
+    }
+
+    public void OnStackAll()
+    {
+    }
+
+    public void OnOpenSkills()
+    {
+    }
+
+    public void OnOpenTexts()
+    {
+    }
+
+    public void OnOpenTrophies()
+    {
+    }
+
+    public void SetupDragItem(ItemDrop.ItemData item, Inventory inventory, int amount)
+    {
+        m_dragItem = item;
+        m_dragInventory = inventory;
+        m_dragAmount = amount;
+    }
+
+    public void SetInventorySize(int height)
+    {
+    }
+}
+
+/// <summary>Stand-in for the game's TextsDialog (the lore texts page of the inventory).</summary>
+public class TextsDialog : MonoBehaviour
+{
+    public GameObject m_elementPrefab;
+    public TMP_Text m_textAreaTopic;
+    public TMP_Text m_textArea;
+}
+
+/// <summary>Stand-in for the game's SkillsDialog (the skills page of the inventory).</summary>
+public class SkillsDialog : MonoBehaviour
+{
+    public GameObject m_elementPrefab;
+    public RectTransform m_listRoot;
+}

@@ -1,0 +1,164 @@
+// Stand-ins for the game's settings window: Settings (the window with its tab handler),
+// PlatformPrefs (stored preferences, kept in memory), and the Valheim.SettingsGui types
+// (ISettingsTab pages, KeyboardMouseSettings with its KeySetting rows, GraphicsSettingsManager).
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.UI;
+
+public class Settings : MonoBehaviour
+{
+    public static Settings instance;
+
+    public GameObject[] m_tabKeyHints = new GameObject[0];
+    public TabHandler m_tabHandler;
+    public Button m_backButton;
+    public Button m_okButton;
+
+    public virtual void Awake()
+    {
+        instance = this;
+    }
+
+    public virtual void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public virtual void Update()
+    {
+    }
+
+    public void OnBack()
+    {
+        Object.Destroy(gameObject);
+    }
+
+    public void OnOk()
+    {
+        Object.Destroy(gameObject);
+    }
+
+    public static bool IsSteamRunningOnSteamDeck() => false;
+}
+
+public class GraphicsSettingsManager : MonoBehaviour
+{
+    public static GraphicsSettingsManager Instance;
+
+    public SimulationDistance m_simulationDistance = SimulationDistance.OriginalDistance;
+
+    public virtual void Awake()
+    {
+        Instance = this;
+    }
+
+    public virtual void OnDestroy()
+    {
+        if (Instance == this) Instance = null;
+    }
+
+    public SimulationDistance GetSimulationDistance() => m_simulationDistance;
+
+    public void ApplyGraphicsSettingsToCurrentSession()
+    {
+        ApplyQualitySettings();
+        ApplyTargetResolutionSetting();
+    }
+
+    public void ApplyQualitySettings()
+    {
+    }
+
+    public void ApplyTargetResolutionSetting()
+    {
+    }
+}
+
+public static class PlatformPrefs
+{
+    private static readonly Dictionary<string, object> s_values = new Dictionary<string, object>();
+
+    public static bool HasKey(string key) => s_values.ContainsKey(key);
+
+    public static string GetString(string key, string defaultValue = "") => s_values.TryGetValue(key, out object v) && v is string s ? s : defaultValue;
+
+    public static void SetString(string key, string value) => s_values[key] = value;
+
+    public static int GetInt(string key, int defaultValue = 0) => s_values.TryGetValue(key, out object v) && v is int i ? i : defaultValue;
+
+    public static void SetInt(string key, int value) => s_values[key] = value;
+
+    public static float GetFloat(string key, float defaultValue = 0f) => s_values.TryGetValue(key, out object v) && v is float f ? f : defaultValue;
+
+    public static void SetFloat(string key, float value) => s_values[key] = value;
+
+    public static void DeleteKey(string key) => s_values.Remove(key);
+}
+
+namespace Valheim.SettingsGui
+{
+    public delegate void OkActionCompletedHandler();
+
+    public interface ISettingsTab
+    {
+        event System.Action<string, int> SharedSettingChanged;
+
+        void Initialize();
+
+        void Terminate();
+
+        void OnTabOpen(Button backButton, Button okButton);
+
+        void OnOkAsync(OkActionCompletedHandler done);
+
+        void OnBack();
+
+        void OnSharedSettingChanged(string setting, int value);
+    }
+
+    public class KeySetting : MonoBehaviour
+    {
+        public string m_keyName = "";
+        public RectTransform m_keyTransform;
+    }
+
+    public class KeyboardMouseSettings : MonoBehaviour, ISettingsTab
+    {
+        public List<KeySetting> m_keys = new List<KeySetting>();
+
+        public event System.Action<string, int> SharedSettingChanged;
+
+        public void Initialize()
+        {
+        }
+
+        public void Terminate()
+        {
+        }
+
+        public void OnTabOpen(Button backButton, Button okButton)
+        {
+        }
+
+        public void OnOkAsync(OkActionCompletedHandler done)
+        {
+            done?.Invoke();
+        }
+
+        public void OnBack()
+        {
+        }
+
+        public void OnSharedSettingChanged(string setting, int value)
+        {
+        }
+
+        public void OpenBindDialog(string keyName)
+        {
+        }
+
+        public void ResetBindings()
+        {
+        }
+    }
+}

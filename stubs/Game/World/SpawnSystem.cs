@@ -1,0 +1,88 @@
+// Stand-ins for the game's SpawnSystem (a zone's creature spawner with its spawn lists) and
+// SpawnSystemList (a list of spawn rules). No creatures are spawned here.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public class SpawnSystem : MonoBehaviour
+{
+    [Serializable]
+    public class SpawnData
+    {
+        public string m_name = "";
+        public bool m_enabled = true;
+        public bool m_devDisabled;
+        public GameObject m_prefab;
+        public Heightmap.Biome m_biome;
+        public Heightmap.BiomeArea m_biomeArea = Heightmap.BiomeArea.Everything;
+        public int m_maxSpawned = 1;
+        public float m_spawnInterval = 4f;
+        public float m_spawnChance = 100f;
+        public float m_spawnDistance = 10f;
+        public float m_spawnRadiusMin;
+        public float m_spawnRadiusMax;
+        public string m_requiredGlobalKey = "";
+        public List<string> m_requiredEnvironments = new List<string>();
+        public int m_groupSizeMin = 1;
+        public int m_groupSizeMax = 1;
+        public float m_groupRadius = 3f;
+        public bool m_spawnAtNight = true;
+        public bool m_spawnAtDay = true;
+        public float m_minAltitude = -1000f;
+        public float m_maxAltitude = 1000f;
+        public float m_minTilt;
+        public float m_maxTilt = 35f;
+        public bool m_inForest = true;
+        public bool m_outsideForest = true;
+        public bool m_inLava;
+        public bool m_outsideLava = true;
+        public bool m_canSpawnCloseToPlayer;
+        public bool m_insidePlayerBase;
+        public float m_minOceanDepth;
+        public float m_maxOceanDepth;
+        public bool m_huntPlayer;
+        public float m_groundOffset = 0.5f;
+        public int m_maxLevel = 1;
+        public int m_minLevel = 1;
+        public float m_levelUpMinCenterDistance;
+        public float m_overrideLevelupChance = -1f;
+        public bool m_foldout;
+
+        public SpawnData Clone()
+        {
+            var copy = (SpawnData)MemberwiseClone();
+            copy.m_requiredEnvironments = new List<string>(m_requiredEnvironments);
+            return copy;
+        }
+    }
+
+    public static List<SpawnSystem> m_instances = new List<SpawnSystem>();
+
+    public List<SpawnSystemList> m_spawnLists = new List<SpawnSystemList>();
+    public ZNetView m_nview;
+    public Heightmap m_heightmap;
+
+    public virtual void Awake()
+    {
+        m_instances.Add(this);
+        m_nview = GetComponentInParent<ZNetView>();
+    }
+
+    public virtual void OnDestroy()
+    {
+        m_instances.Remove(this);
+    }
+
+    public void UpdateSpawning()
+    {
+    }
+
+    public void Spawn(SpawnData critter, Vector3 spawnPoint, bool eventSpawner)
+    {
+    }
+}
+
+public class SpawnSystemList : MonoBehaviour
+{
+    public List<SpawnSystem.SpawnData> m_spawners = new List<SpawnSystem.SpawnData>();
+}
