@@ -88,16 +88,16 @@ namespace ValheimMMO.Automation
                     };
                     // Range(-12, 20) covers level differences -12 through 7, which is 20 entries
                     // keyed by their string form.
-                    var greys = Enumerable.Range(-12, 20).ToDictionary(d => d.ToString(), d => ValheimMMO.Progression.Leveling.GreyPct(d));
+                    var greys = Enumerable.Range(-12, 20).ToDictionary(d => d.ToString(), d => ValheimMMO.Progression.Leveling.XpFactor(d));
                     int grey = ValheimMMO.Progression.Leveling.GreyDiff;
-                    var curves = Enumerable.Range(-12, 20).ToDictionary(d => d.ToString(), d => ValheimMMO.Progression.Leveling.GreyCurveFor(d).ToString());
+                    var curves = Enumerable.Range(-12, 20).ToDictionary(d => d.ToString(), d => ValheimMMO.Progression.Leveling.BandFor(d).Name);
                     // ceilings lists XpToNext for levels 1 to 60, built from a fresh
                     // ProgressionData that sets only Level.
                     result = new
                     {
                         source = bandSource,
                         on, greys, grey, curves, classes,
-                        ceilings = Enumerable.Range(1, 60).Select(l => ValheimMMO.Progression.Leveling.XpToNext(new ValheimMMO.Core.ProgressionData { Level = l })).ToArray(),
+                        ceilings = Enumerable.Range(1, 60).Select(l => ValheimMMO.Progression.XpSystem.XpToNext(l)).ToArray(),
                         skillPerLevel = ValheimMMO.Progression.Leveling.SkillPerLevel,
                         aggroPerLevel = ValheimMMO.Progression.Leveling.AggroPerLevel,
                         aggroCeiling = ValheimMMO.Progression.Leveling.AggroCeiling,

@@ -115,7 +115,7 @@ namespace ValheimMMO.Automation
                         else if (act == "abandon") QuestManager.Abandon(Me, def);
                         // Complete is checked only while the quest is active and reads false
                         // otherwise.
-                        result = new { active = qs.Active.ContainsKey(did), localCount = def.objectives.Select((_, i) => qs.LocalCount(i)).ToArray(), complete = qs.Active.ContainsKey(did) && QuestManager.IsComplete(Me, def), carried = QuestItems.Has(Me, did) };
+                        result = new { active = qs.Active.ContainsKey(did), localCount = def.objectives.Select((_, i) => QuestManager.Progress(Me, def, i)).ToArray(), complete = qs.Active.ContainsKey(did) && QuestManager.IsComplete(Me, def), carried = QuestItems.Has(Me, did) };
                     }
                     return true;
                 // Loot window: the parked drop list (name, stack), ordered as laid out —

@@ -523,10 +523,7 @@ namespace ValheimMMO.Automation
                 case "bg_report":
                 {
                     string who = (string)args["name"];
-                    BgClient.Request("report", r =>
-                    {
-                        if (r.ackKind == who) { }   // reports answer with ok/reason too
-                    });
+                    BgClient.Request("report", r => r.name = who);   // reports answer with ok/reason too
                     result = new { sent = true };
                     return true;
                 }

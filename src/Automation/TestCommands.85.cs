@@ -197,7 +197,7 @@ public static partial class TestCommands
             && (offhandArg.Type != JTokenType.Boolean || (bool)offhandArg))
         {
             var want = offhandArg.Type == JTokenType.String ? (string)offhandArg : "book";
-            var ranked = CasterOffhands.All.Where(o => !CasterOffhands.ExcludedBelow(o, tier))
+            var ranked = CasterOffhands.All.Where(o => o.Tier <= tier)
                 .OrderByDescending(o => o.Tier).ToList();
             // An unknown prefab name falls back to the highest-tier offhand of either kind.
             var d = want == "book" ? ranked.FirstOrDefault(o => o.Book)

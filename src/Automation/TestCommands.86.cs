@@ -261,7 +261,7 @@ namespace ValheimMMO.Automation
                 {
                     // A pending cast is checked once. It is counted only if the last cast was this
                     // ability and ended as Result.Started; pending is cleared either way.
-                    if (Classes.AbilityRunner.LastCast?.Ability == _sim.PendingCast && Classes.AbilityRunner.LastEnd == Classes.AbilityRunner.Result.Started)
+                    if (Classes.AbilityRunner.LastCast?.Ability == _sim.PendingCast && Classes.AbilityRunner.LastEnd == Classes.AbilityRunner.CastEnd.Completed)
                         _sim.Uses[_sim.PendingCast.Name] = _sim.Uses.TryGetValue(_sim.PendingCast.Name, out int u) ? u + 1 : 1;
                     _sim.PendingCast = null;
                 }

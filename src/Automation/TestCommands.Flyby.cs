@@ -331,7 +331,7 @@ namespace ValheimMMO.Automation
                     // new rank.
                     if (set != null)
                     {
-                        var ab = def.Abilities.FirstOrDefault(a => a.Matches((string)set["ability"]))
+                        var ab = def.Abilities.FirstOrDefault(a => string.Equals(a.Name, (string)set["ability"], System.StringComparison.OrdinalIgnoreCase))
                                  ?? throw new ArgumentException("ability");
                         Spellbook.TestSetRank(Me, ab, (int)set["rank"]);
                     }

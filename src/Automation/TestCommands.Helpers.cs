@@ -85,6 +85,12 @@ namespace ValheimMMO.Automation
             return Mathf.Abs(v - want) <= tol;
         }
 
+        /// <summary>Distance on the ground plane (height ignored).</summary>
+        private static float FlatDistanceTo(this Vector3 a, Vector3 b)
+        {
+            return Utils.DistanceXZ(a, b);
+        }
+
         // ---- map verbs (TestCommands.54) ----
 
         /// <summary>The client's map snapshot: minimap_state and map_click return it.</summary>

@@ -266,7 +266,7 @@ namespace ValheimMMO.Automation
                         // Picks the closest rune stone within LoreRewards.MaxRange; Interact then
                         // runs the real read path.
                         var stone = UnityEngine.Object.FindObjectsByType<RuneStone>(FindObjectsSortMode.None)
-                            .Where(s => (s.transform.position - Me.transform.position).magnitude <= LoreRewards.MaxRange)
+                            .Where(s => (s.transform.position - Me.transform.position).magnitude <= LoreRewards.ClaimRadius)
                             .OrderBy(s => (s.transform.position - Me.transform.position).sqrMagnitude)
                             .FirstOrDefault();
                         if (stone == null) throw new InvalidOperationException("no rune stone within 10 m");

@@ -27,6 +27,18 @@ namespace ValheimMMO.Quests
             /// Set when some point could not be moved onto dry ground.
             /// </summary>
             public bool Relaxed;
+            /// <summary>How far a point lies along the bearing from Start, and to its right
+            /// (negative: left), in metres: the inverse of QuestRoutes.Along.</summary>
+            public float Along(Vector3 p)
+            {
+                float ph = Bearing * Mathf.Deg2Rad;
+                return (p.x - Start.x) * Mathf.Sin(ph) + (p.z - Start.z) * Mathf.Cos(ph);
+            }
+            public float Side(Vector3 p)
+            {
+                float ph = Bearing * Mathf.Deg2Rad;
+                return (p.x - Start.x) * Mathf.Cos(ph) - (p.z - Start.z) * Mathf.Sin(ph);
+            }
         }
         // A marker every 20 m along the route.
         public const float Step = 20f;
