@@ -22,7 +22,7 @@ namespace ValheimMMO.Automation
                         d.id,
                         d.rooms,
                         d.trash.Count,
-                        prefabs = d.trash.Select(p => p.prefab)
+                        prefabs = d.trash.SelectMany(p => p.mobs).Select(m => m.prefab)
                             .Concat(d.bosses.Select(b => b.prefab)).Distinct().ToArray(),
                         rooms2 = d.layout != null ? d.layout.rooms.Count : 0
                     }).ToArray();
@@ -52,7 +52,7 @@ namespace ValheimMMO.Automation
                 case "dungeon_sys_cast":
                     var castRun = Dungeon5Host(args).Run ?? throw new InvalidOperationException("no run there");
                     var castPack = DungeonPulls.Of(castRun).FirstOrDefault(p => p.Id.ToString() == (string)args["pack"]) ?? throw new ArgumentException("no such pack");
-                    var caster = DungeonCasts.OfRun(castRun).FirstOrDefault(c => c.Pack == castPack) ?? throw new ArgumentException("that pack has no caster");
+                    var caster = DungeonCasts.OfRun(castRun).FirstOrDefault(c => c.Pack == castPack.Id) ?? throw new ArgumentException("that pack has no caster");
                     Player onWho = args["on"] != null ? SysBody((string)args["on"]) : null;
                     // Spell index defaults to 0, and no target is passed when "on" is absent.
                     result = new { land = DungeonCasts.ForceCast(caster, (int?)args["spell"] ?? 0, onWho), after = DungeonCasts.Describe(caster) };
@@ -98,7 +98,7 @@ namespace ValheimMMO.Automation
                 case "dungeon_sys_cleave":
                     // The boss's real cleave member, toward a named direction: who the cone CHOOSES, who it catches, who misses.
                     var cleaveRun = Dungeon5Host(args).Run ?? throw new InvalidOperationException("no run there");
-                    var cleaveBoss = cleaveRun.Bosses.FirstOrDefault(b => b.Id == (string)args["boss"]) ?? throw new ArgumentException("no such boss");
+                    var cleaveBoss = cleaveRun.Bosses.FirstOrDefault(b => b.Def?.id == (string)args["boss"]) ?? throw new ArgumentException("no such boss");
                     Character cleaver = DungeonEncounters.Instance(cleaveBoss) ?? throw new InvalidOperationException("the boss isn't loaded on the server");
                     Vector3 towards = V(args["dir"]);
                     if (args["toward"] != null)

@@ -536,19 +536,19 @@ public static partial class TestCommands
                 var tiers = Dungeons.DungeonData.Enabled
                     .Select(d => new
                     {
-                        name = d.Name,
-                        key = Progression.ProgressionGates.KeyForTier(d.Tier),
-                        level = d.MinLevel,
-                        granted = Progression.ProgressionKeys.HasOnServer(name,
-                            Progression.ProgressionGates.KeyForTier(d.Tier)),
+                        name = d.name,
+                        key = Progression.ProgressionGates.DungeonKey(d),
+                        level = d.minLevel,
+                        granted = Progression.ProgressionGates.ServerHasKey(name,
+                            Progression.ProgressionGates.DungeonKey(d)),
                     }).ToArray();
                 var bosses = Raids.RaidDefs.All.Select(r => new
                 {
-                    raid = r.Name,
-                    level = r.Level,
-                    key = Progression.ProgressionGates.KeyForBoss(r.BossPrefab),
-                    granted = Progression.ProgressionKeys.HasOnServer(name,
-                        Progression.ProgressionGates.KeyForBoss(r.BossPrefab)),
+                    raid = r.name,
+                    level = r.minLevel,
+                    key = Progression.ProgressionGates.RaidKey(r),
+                    granted = Progression.ProgressionGates.ServerHasKey(name,
+                        Progression.ProgressionGates.RaidKey(r)),
                 }).ToArray();
                 var seed = (args["prefabs"] as JArray)
                     ?.Select(x => (string)x).ToList() ?? new List<string>();
