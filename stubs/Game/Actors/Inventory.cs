@@ -42,7 +42,7 @@ public class Inventory
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Changed()
+    public void Changed(bool synced = false, bool sendChanges = true)
     {
         GetTotalWeight();
         m_onChanged?.Invoke();

@@ -409,18 +409,19 @@ public class CookingStation : MonoBehaviour, Interactable, Hoverable
         if (m_nview == null || !m_nview.IsValid() || GetItemConversion(itemName) == null) return;
         for (int i = 0; i < m_slots.Length; i++)
         {
-            GetSlot(i, out string name, out float t, out Status st);
+            GetSlot(i, out string name, out float t, out Status st, out bool fp);
             if (!string.IsNullOrEmpty(name)) continue;
             m_nview.GetZDO().Set(("slot" + i).GetStableHashCode(), itemName);
             return;
         }
     }
 
-    public void GetSlot(int slot, out string itemName, out float cookedTime, out Status status)
+    public void GetSlot(int slot, out string itemName, out float cookedTime, out Status status, out bool fromPlayer)
     {
         itemName = "";
         cookedTime = 0f;
         status = Status.NotDone;
+        fromPlayer = false;
         if (m_nview == null || !m_nview.IsValid()) return;
         itemName = m_nview.GetZDO().GetString(("slot" + slot).GetStableHashCode(), "");
         cookedTime = m_nview.GetZDO().GetFloat(("slot" + slot).GetStableHashCode(), 0f);
@@ -611,7 +612,7 @@ public class Smelter : MonoBehaviour
     public float GetBakeTimer() => m_bakeTimer;
     public float GetFuel() => m_fuel;
     public int GetQueueSize() => m_queue.Count;
-    public void QueueOre(string name) { m_queue.Add(name); }
+    public void QueueOre(string name, bool fromPlayer = true) { m_queue.Add(name); }
 
     public bool OnAddFuel(Switch sw, Humanoid user, ItemDrop.ItemData item)
     {
@@ -790,12 +791,12 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
         }
     }
 
-    public Vector3 GetSpawnOffset(int offset) => Vector3.up * m_spawnOffset * (offset + 1);
+    public Vector3 GetSpawnOffset() => Vector3.up * m_spawnOffset;
 
     public void Drop(GameObject prefab, int offset, int stack)
     {
         if (prefab == null) return;
-        GameObject go = UnityEngine.Object.Instantiate(prefab, transform.position + GetSpawnOffset(offset), Quaternion.identity);
+        GameObject go = UnityEngine.Object.Instantiate(prefab, transform.position + GetSpawnOffset() + Vector3.up * 0.2f * offset, Quaternion.identity);
         ItemDrop drop = go.GetComponent<ItemDrop>();
         if (drop != null)
         {
