@@ -183,7 +183,7 @@ namespace ValheimMMO.Automation
                             damage = final.damage,
                             scale = 1.2f,
                             leash = 30f,
-                            mechanics = final.mechanics.Where(m => m.kind == "announce").ToList(),
+                            mechanics = final.mechanics.Where(m => m.type == "announce").ToList(),
                             loot = new Dungeons.LootDef { items = 1 }
                         };
                         // Inserts before the current last entry, so the boss that was last stays
@@ -298,15 +298,15 @@ namespace ValheimMMO.Automation
                                 saved = track.Saved,
                                 quests = track.Quests.Select(q => new
                                 {
-                                    q.Label, done = q.IsDone,
-                                    bars = q.Bars.Select(b => new { b.Key, b.Done, b.Need }).ToArray()
+                                    Label = q.Name, done = q.Done,
+                                    bars = q.Objectives.Select(b => new { Key = b.Text, Done = b.Have, b.Need }).ToArray()
                                 })
                                 .ToArray(),
                                 ageS = Math.Round(Time.time - track.At, 1)
                             }
                             : null,
                         bars = DungeonSystemsClient.BarsShown.ToArray(),
-                        afflictions = DungeonAfflictions.Known.Select(f => new { f.Key, f.Name, f.Kind, secondsLeft = Math.Round(f.Left, 1) }).ToArray(),
+                        afflictions = DungeonAfflictions.Known.Select(f => new { Key = f.Id, f.Name, f.Kind, secondsLeft = Math.Round(f.Left, 1) }).ToArray(),
                         slowed = Player.m_localPlayer != null
                             && ((Character)Player.m_localPlayer).GetSEMan().GetStatusEffect("MMO_D5Slow".GetStableHashCode()) != null
                     };

@@ -326,7 +326,7 @@ public static partial class TestCommands
                         palette = GuildPerks.Palette.Select(s => new { name = s.Name, hex = s.Hex, effN = s.Eff }).ToArray(),
                         allies = MapOverlayClient.Allies.Select(a => new { name = a.Name, mode = a.Mode, plot = a.PlotZ, at = a.HomeZ }).ToArray(),
                         clickedIsMate = args["player"] != null && GuildClient.IsGuildmate((string)args["player"]),
-                        pings = MapWaypoint.Pings.Select(p => new { name = p.Name, guild = p.Guild, x = p.Pos.x, z = p.Pos.z }).ToArray(),
+                        pings = MapWaypoint.Pings.Select(p => new { name = p.From, guild = p.Guild, x = p.Pos.x, z = p.Pos.z }).ToArray(),
                         pingsGot = MapWaypoint.PingsReceived,
                     };
                 }

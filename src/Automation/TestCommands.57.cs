@@ -89,7 +89,7 @@ namespace ValheimMMO.Automation
                     // Matches on the definition id first. If the definition does not resolve, it
                     // falls back to the raw id stored on the item, so such items still show up.
                     result = Me.GetInventory().GetAllItems()
-                        .Where(i => (NamedItems.DefOf(i)?.Id ?? i.m_customData.ValueOrDefault(NamedItems.IdKey)) == id)
+                        .Where(i => (NamedItems.DefOf(i)?.Id ?? i.m_customData.GetValueOrDefault(NamedItems.KeyNamed)) == id)
                         .Select(DescribeNamed).ToArray();
                     return true;
                 }
@@ -181,7 +181,7 @@ namespace ValheimMMO.Automation
                     var exp = NamedItems.All.Where(d => d.Tier <= LootRoller.MaxOpenTier).Select(d =>
                     {
                         float w = 0; foreach (var s in d.Sources) if (s.Type == type && s.Id == id) w = Math.Max(w, s.Chance);
-                        return new { d.Id, chance = ScaledChance(d, type) };
+                        return new { d.Id, chance = NamedItems.ChanceOf(d, type, id) };
                     }).Where(x => x.chance > 0).ToDictionary(x => x.Id, x => x.chance);
                     result = new
                     {

@@ -269,8 +269,8 @@ namespace ValheimMMO.Automation
                     var name = (string)args["name"];
                     result = new
                     {
-                        mails = MailServer.Store?.Mails.Where(m => string.Equals(m.Recipient, name, StringComparison.OrdinalIgnoreCase)).Select(m => new { m.Id, m.Recipient, m.Subject, m.Gold, items = m.Items.Count }).ToArray(),
-                        outbox = MailServer.Outbox?.Select(m => new { m.Id, m.Origin, m.Addressee, m.Recipient, m.Gold }).ToArray(),
+                        mails = MailServer.Store?.Mails.Where(m => string.Equals(m.To, name, StringComparison.OrdinalIgnoreCase)).Select(m => new { m.Id, Recipient = m.To, m.Subject, m.Gold, items = m.Items.Count }).ToArray(),
+                        outbox = MailServer.Outbox?.Select(m => new { m.Id, Origin = m.FromRealm, Addressee = m.Realm, Recipient = m.To, m.Gold }).ToArray(),
                     };
                 }
                     return true;
@@ -572,7 +572,7 @@ namespace ValheimMMO.Automation
                     result = new
                     {
                         pool = true, space, away = away0,
-                        members = wheres.Select(m => new { name = m.Name, ok = m.Where == null, why = m.Why }).ToArray(),
+                        members = wheres.Select(m => new { name = m.Name, ok = m.Why == null, why = m.Why }).ToArray(),
                         ok = verdict.Ok, away1 = verdict.Away, blocked = verdict.Blocked,
                     };
                 }
