@@ -161,7 +161,7 @@ namespace ValheimMMO.Classes
 
         /// <summary>Set the kind's stave and bank (or spend, against something) renown.
         /// Own deeds dedupe per why; PvP gains are subject to the windowed cap.</summary>
-        public static bool Deed(Stave kind, float renown, string why, Character against = null, bool pvp = false)
+        public static bool Deed(Stave kind, float renown, string why = null, Character against = null, bool pvp = false)
         {
             if (!Active) return false;
             float now = Time.time;

@@ -14,7 +14,7 @@ namespace ValheimMMO.Core
         public static HealthMark Of(Character c) { return new HealthMark { Health = c.GetHealth(), Max = c.GetMaxHealth() }; }
 
         /// <summary>True when the target lost more health than the drop in its maximum can explain.</summary>
-        public bool Hurt(Character c, float tolerance) { return Health - c.GetHealth() > Mathf.Max(0f, Max - c.GetMaxHealth()) + tolerance; }
+        public bool Hurt(Character c, float tolerance = 0f) { return Health - c.GetHealth() > Mathf.Max(0f, Max - c.GetMaxHealth()) + tolerance; }
 
         /// <summary>This mark with the drop in the target's maximum written into it.</summary>
         public HealthMark Raised(Character c)

@@ -161,7 +161,7 @@ namespace ValheimMMO.Currency
         private static bool Inventory_AddItem(Inventory __instance, ItemDrop.ItemData item, ref bool __result)
         {
             if (!IsCoin(item) || !Mine(__instance)) return true;
-            Gold.Add(Player.m_localPlayer, PileGold(item.m_stack), silent: true);
+            Gold.Add(Player.m_localPlayer, PileGold(item.m_stack), announce: false);
             // Reporting success makes the caller treat the coin as taken, so it doesn't stay on
             // the ground or in the source container.
             __result = true;
@@ -176,7 +176,7 @@ namespace ValheimMMO.Currency
             if (name != Prefab || !Mine(__instance)) return true;
             // During a sale the pet bonus rides on the coins granted, and the sale counts toward the daily cap.
             long bonus = _inSell ? (long)Math.Round(stack * (PetBonus.SellFactor(Player.m_localPlayer) - 1f)) : 0;
-            Gold.Add(Player.m_localPlayer, stack + bonus, silent: true);
+            Gold.Add(Player.m_localPlayer, stack + bonus, announce: false);
             if (_inSell) AddSold(Player.m_localPlayer, stack);
             // Callers get null instead of an item, since no coin item exists.
             __result = null;
@@ -194,7 +194,7 @@ namespace ValheimMMO.Currency
             int c = inv.CountItems(Name);
             if (c <= 0) return;
             inv.RemoveItem(Name, c);
-            Gold.Add(p, PileGold(c), silent: true);
+            Gold.Add(p, PileGold(c), announce: false);
         }
 
         // ---- Traders: their prices are Valheim's times the copper rate, and the expensive goods carry the premium.
@@ -238,7 +238,7 @@ namespace ValheimMMO.Currency
             string name = Localization.instance.Localize(item.m_shared.m_name);
             int sold = item.m_stack;
             p.GetInventory().RemoveItem(item);
-            Gold.Add(p, pay, silent: true);
+            Gold.Add(p, pay, announce: false);
             ItemAudit.NoteSold(prefab, sold, pay);
             p.Message(MessageHud.MessageType.TopLeft, "Sold " + (sold > 1 ? sold + "x " : "") + name + " for " + Economy.Format(pay, false));
             StoreSold(__instance);

@@ -74,18 +74,14 @@ namespace ValheimMMO.Currency
                 + "were sold lately and recovers with time, at Valheim's traders and camp vendors. "
                 + "Off: a flat price, counted against the daily trader cap");
             HalfLifeCfg = ServerConfig.Bind(config, "Economy", "ValuableHalfLifeHours", 24f,
-                new ConfigDescription("Hours for the 'sold lately' count of a valuable to halve (the price recovers as it falls)",
-                    new AcceptableValueRange<float>(0.5f, 720f)));
+                "Hours for the 'sold lately' count of a valuable to halve (the price recovers as it falls)", new AcceptableValueRange<float>(0.5f, 720f));
             MinCfg = ServerConfig.Bind(config, "Economy", "ValuableMinMult", 0.25f,
-                new ConfigDescription("Lowest price of a valuable, as a share of its base price (ValuableCopper x Valheim's value)",
-                    new AcceptableValueRange<float>(0.01f, 1f)));
+                "Lowest price of a valuable, as a share of its base price (ValuableCopper x Valheim's value)", new AcceptableValueRange<float>(0.01f, 1f));
             MaxCfg = ServerConfig.Bind(config, "Economy", "ValuableMaxMult", 1.2f,
-                new ConfigDescription("Highest price of a valuable (when none were sold for a while), as a share of its base price",
-                    new AcceptableValueRange<float>(1f, 3f)));
+                "Highest price of a valuable (when none were sold for a while), as a share of its base price", new AcceptableValueRange<float>(1f, 3f));
             DepthCfg = ServerConfig.Bind(config, "Economy", "ValuableDepthCopper", 200000f,
-                new ConfigDescription("How deep the market is, in copper: the price has fallen to half of its top after about this much was "
-                    + "sold at base price (rarer valuables have a shallower market)",
-                    new AcceptableValueRange<float>(100f, 5000000f)));
+                "How deep the market is, in copper: the price has fallen to half of its top after about this much was "
+                    + "sold at base price (rarer valuables have a shallower market)", new AcceptableValueRange<float>(100f, 5000000f));
         }
 
         /// <summary>What one unit of a valuable is worth at base price, in copper (0 if it is not one).</summary>

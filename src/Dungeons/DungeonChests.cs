@@ -70,7 +70,7 @@ public static class DungeonChests
     {
         if (h?.Built == null) return;
         foreach (var d in h.Def.doors ?? new List<DungeonDoorDef>())
-            RaidGeometry.SetGate(h.Built.Layout.id, h.Index, d.id, close: true);
+            RaidGeometry.SetGate(h.Built.Layout.id, h.Index, d.id, closed: true);
     }
 
     /// <summary>
@@ -354,7 +354,7 @@ public static class DungeonChests
             {
                 bool open = state != null && DungeonChestRules.DoorOpen(door, run.Killed, state.Keys, state.Cleared);
                 bool wasClosed = RaidGeometry.GateIsClosed(host.Built.Layout.id, host.Index, door.id);
-                RaidGeometry.SetGate(host.Built.Layout.id, host.Index, door.id, close: !open);
+                RaidGeometry.SetGate(host.Built.Layout.id, host.Index, door.id, closed: !open);
                 // Door ids go into Opened with a "door:" prefix so they cannot collide with a
                 // chest id. Add returns false after the first time, so each door is announced once
                 // per run. wasClosed is read before SetGate changes it.
@@ -459,7 +459,7 @@ public static class DungeonChests
                 // The server sets its own gates in ServerTick.
                 if (!server)
                     foreach (var d in def.doors ?? new List<DungeonDoorDef>())
-                        RaidGeometry.SetGate(l.id, copy, d.id, close: !mine || !track.DoorsOpen.Contains(d.id));
+                        RaidGeometry.SetGate(l.id, copy, d.id, closed: !mine || !track.DoorsOpen.Contains(d.id));
 
                 foreach (var chest in def.chests ?? new List<DungeonChestDef>())
                 {

@@ -325,7 +325,7 @@ public static class DungeonClient
         Quests.QuestManager.OnDungeonCleared(p, id);
         Show($"{id}{(tier > 0 ? " (" + Mythic.TierName(tier) + ")" : "")} cleared: +{xp} XP, +{Currency.Economy.Format(gold, false)}", MessageHud.MessageType.Center);
         // Then the lockouts as they stand now.
-        Mythic.AskInfo(report: true);
+        Mythic.AskInfo(force: true);
     }
 
     // --- lockouts ---

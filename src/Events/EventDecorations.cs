@@ -43,8 +43,8 @@ public static class EventDecorations
                 NpcSpot npc = d.npc == null ? null : cb.Spots.FirstOrDefault(s => s.Id == d.npc) ?? cb.Spots.FirstOrDefault(s => s.Id == null && s.Role == d.npc);
                 // A building wins over an NPC spot. The offset is taken in the footprint's frame,
                 // with y measured from its floor.
-                if (f != null) { k.Push(f.Center, f.Yaw); k.Prop(d.p, new Vector3(d.x, f.Floor + d.y, d.z), d.yaw, networked: false); k.Pop(); }
-                else if (npc != null && npc.Building != null) { k.Push(npc.Pos, npc.Facing); k.Prop(d.p, new Vector3(d.x, d.y, d.z), d.yaw, networked: false); k.Pop(); }
+                if (f != null) { k.Push(f.Center, f.Yaw); k.Prop(d.p, new Vector3(d.x, f.Floor + d.y, d.z), d.yaw); k.Pop(); }
+                else if (npc != null && npc.Building != null) { k.Push(npc.Pos, npc.Facing); k.Prop(d.p, new Vector3(d.x, d.y, d.z), d.yaw); k.Pop(); }
                 else if (npc != null)
                 {
                     // For a spot outside any building, the x/z offset is turned by the spot's
@@ -52,7 +52,7 @@ public static class EventDecorations
                     // used when there is a shaper.
                     Vector3 world = npc.Pos + Quaternion.Euler(0f, npc.Facing, 0f) * new Vector3(d.x, 0f, d.z);
                     float g = cb.Shaper != null ? cb.Shaper.Height(world.x, world.z) : world.y;
-                    k.GroundProp(d.p, new Vector3(world.x, g + d.y, world.z), g, d.yaw + npc.Facing, networked: false);
+                    k.GroundProp(d.p, new Vector3(world.x, g + d.y, world.z), g, d.yaw + npc.Facing);
                 }
                 else
                 {
@@ -62,7 +62,7 @@ public static class EventDecorations
                     // The offset from the origin is not rotated.
                     Vector3 world = cb.Origin + new Vector3(d.x, 0f, d.z);
                     float g = cb.Shaper != null ? cb.Shaper.Height(world.x, world.z) : TerrainShaper.BaseHeight(world.x, world.z);
-                    k.GroundProp(d.p, new Vector3(world.x, g + d.y, world.z), g, d.yaw, networked: false);
+                    k.GroundProp(d.p, new Vector3(world.x, g + d.y, world.z), g, d.yaw);
                 }
             }
             // Pieces that were placed are kept even when some prefabs are missing.

@@ -387,7 +387,7 @@ namespace ValheimMMO.InventoryExt
             // The item is recorded in escrow before it is sent to the server.
             EscrowClient.Before();
             p.GetInventory().RemoveItem(item);
-            long claim = EscrowClient.Record(0L, item);
+            long claim = EscrowClient.Record(0L, new[] { item });
             ZRoutedRpc.instance.InvokeRoutedRPC(ExchangeRpc,
                 claim, StoredItem.Pack(item));
             EscrowClient.After();
@@ -430,8 +430,8 @@ namespace ValheimMMO.InventoryExt
             // The new bag and the refund travel by mail, so a closed mailbox refuses the exchange
             // up front.
             EscrowPurchase.Run(sender, name, "bag exchange", claim, escrowId,
-                quote: () => !MailServer.Active ? "The realm can't exchange bags right now. Try again later." : null,
-                build: () =>
+                check: () => !MailServer.Active ? "The realm can't exchange bags right now. Try again later." : null,
+                apply: () =>
                 {
                     var nb = ItemCodec.NewItem(def.Exchange, 1, 1);
                     if (nb == null) return "That bag can't be exchanged.";
@@ -440,7 +440,7 @@ namespace ValheimMMO.InventoryExt
                     Note($"{name}: exchanged {def.Prefab} for {def.Exchange}, refund {def.Refund}c");
                     return null;
                 },
-                onFail: (ok, why) =>
+                done: (ok, why) =>
                 {
                     // The player is told only on failure, and only when there is a reason.
                     if (!ok && !string.IsNullOrEmpty(why))

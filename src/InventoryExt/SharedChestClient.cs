@@ -610,7 +610,7 @@ namespace ValheimMMO.InventoryExt
                 else bags.RemoveItem(l.Item, amount);
                 // Each line carries its escrow id ahead of the packed item. The order on the wire
                 // is id, item, X, Y.
-                long esc = ValheimMMO.Server.EscrowClient.Record(0L, one);
+                long esc = ValheimMMO.Server.EscrowClient.Record(0L, new[] { one });
                 escrows?.Add(new KeyValuePair<long, int>(esc, amount));
                 list.Add(new KeyValuePair<long, KeyValuePair<byte[], PutLine>>(esc, new KeyValuePair<byte[], PutLine>(SharedChest.Pack(one), l)));
                 done += amount;

@@ -4,7 +4,6 @@ using System.Linq;
 using HarmonyLib;
 using Jotunn.Configs;
 using Jotunn.Managers;
-using Skills = global::Skills;
 using UnityEngine;
 using ValheimMMO.Core;
 

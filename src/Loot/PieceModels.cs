@@ -394,7 +394,7 @@ namespace ValheimMMO.Loot
         /// The ground drop: the set's left and right meshes, or a stand-in
         /// box per side, fitted to their bounds. Returns false headless or
         /// without a material.
-        public static bool DressGround(GameObject itemPrefab, ArmorPieces.Def d, Color? tint)
+        public static bool DressGround(GameObject itemPrefab, ArmorPieces.Def d, Color? tint = null)
         {
             if (Headless.Is || itemPrefab == null || d == null) return false;
             Material source = null;

@@ -165,7 +165,7 @@ namespace ValheimMMO.Loot
                 // the number of pages.
                 if (ValheimMMO.Social.MailServer.Deliver(name, "Postmaster", KitSubject,
                         "Armor has four new slots: shoulders, feet, hands and wrists. Every adventurer gets a piece for each empty one. Your bags were full, so here they are: wear them in the character menu (K).",
-                        0, slice, 0, apply: true, key: $"starterkit:{account}:{page}") != null) sent++;
+                        0, slice, 0, system: true, once: $"starterkit:{account}:{page}") != null) sent++;
             }
             return sent;
         }

@@ -221,7 +221,7 @@ namespace ValheimMMO.Loot
 
             ItemManager.Instance.AddItem(item);
             LootRoller.SetPrefabTier(d.Prefab, Tier);
-            CasterWeapons.AddRecipe(d.Prefab, CraftingStations.Forge, minStationLevel: 2, d.Cost);
+            CasterWeapons.AddRecipe(d.Prefab, CraftingStations.Forge, 2, d.Cost);
             return true;
         }
 

@@ -623,7 +623,7 @@ namespace ValheimMMO.Map
         {
             _chip = UiKit.Rect("ValheimMMO_ZoneCrumb", UiKit.Canvas, Vector2.zero, Vector2.zero,
                                new Vector2(200f, 30f), Vector2.zero);
-            UiKit.Plate(_chip, 0.93f, rune: true);
+            UiKit.Plate(_chip, 0.93f);
 
             // Segments are sized to their own text in UpdateChip.
             _segWorld = Segment("World", () => { var mm = Minimap.instance; if (mm != null && Current != Level.World) { GoWorld(mm); } }, out _worldText);

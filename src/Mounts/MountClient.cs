@@ -401,7 +401,7 @@ namespace ValheimMMO.Mounts
             if (dismount != null) Dismount(dismount);
         }
 
-        public static void Dismount(string why)
+        public static void Dismount(string why = null)
         {
             Player p = Player.m_localPlayer;
             // Gone runs even when not seated, so "dismiss" is sent to the server in every case.

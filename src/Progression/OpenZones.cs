@@ -232,7 +232,7 @@ namespace ValheimMMO.Progression
                 if (away >= ServerKickAfter)
                 {
                     AntiCheat.Report(peer.m_socket?.GetHostName(), peer.m_playerName,
-                        "stayed in the closed " + zone.Name + " for " + away.ToString("0") + " s", kick: true);
+                        "stayed in the closed " + zone.Name + " for " + away.ToString("0") + " s", timeline: true);
                     CharacterServer.Kick(peer.m_uid, "in the closed " + zone.Name);
                     continue;
                 }

@@ -447,13 +447,13 @@ namespace ValheimMMO.Progression
                 ZDO zdo = ZDOMan.instance?.GetZDO(down.Zdo);
                 if (zdo == null || zdo.GetOwner() != sender)
                 {
-                    AntiCheat.Report(CharacterServer.AccountOf(sender), ServerPlayers.NameOf(sender), $"reported the death of {down.Boss} it doesn't run", deep: true);
+                    AntiCheat.Report(CharacterServer.AccountOf(sender), ServerPlayers.NameOf(sender), $"reported the death of {down.Boss} it doesn't run", timeline: true);
                     return credits;
                 }
                 Vector3 pos = PositionOf(sender);
                 if (pos != Vector3.zero && Utils.DistanceXZ(pos, down.Position) > 300f)
                 {
-                    AntiCheat.Report(CharacterServer.AccountOf(sender), ServerPlayers.NameOf(sender), $"reported the death of {down.Boss} {Utils.DistanceXZ(pos, down.Position):0} m away", deep: true);
+                    AntiCheat.Report(CharacterServer.AccountOf(sender), ServerPlayers.NameOf(sender), $"reported the death of {down.Boss} {Utils.DistanceXZ(pos, down.Position):0} m away", timeline: true);
                     return credits;
                 }
             }

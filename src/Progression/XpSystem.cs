@@ -84,7 +84,7 @@ namespace ValheimMMO.Progression
                 long gold = source == XpSource.Quest ? Currency.EconomyLevers.QuestXpGold(amount, data.Level) : 0;
                 if (gold > 0)
                 {
-                    Currency.Gold.Add(player, gold, rested: true);
+                    Currency.Gold.Add(player, gold, announce: false);
                     Currency.EconomyTelemetry.Count("xpGold", gold);
                     if (player == Player.m_localPlayer)
                         player.Message(MessageHud.MessageType.TopLeft,

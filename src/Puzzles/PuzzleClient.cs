@@ -299,11 +299,11 @@ namespace ValheimMMO.Puzzles
                 // Climbs the server already has for this player are marked done and claimed, so
                 // finishing them again pays nothing. Empty and unknown ids are skipped. The time
                 // stored is when this reply arrived.
-                foreach (var id in pkg.ReadString().Split(','))
-                    if (id.Length > 0 && PuzzleCatalog.Get(id) != null && !Of(me).Done.ContainsKey(id))
+                foreach (var climb in pkg.ReadString().Split(','))
+                    if (climb.Length > 0 && PuzzleCatalog.Get(climb) != null && !Of(me).Done.ContainsKey(climb))
                     {
-                        Of(me).Done[id] = System.DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-                        if (!Of(me).Claimed.Contains(id)) Of(me).Claimed.Add(id);
+                        Of(me).Done[climb] = System.DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                        if (!Of(me).Claimed.Contains(climb)) Of(me).Claimed.Add(climb);
                     }
                 Save(me);
                 return;

@@ -173,7 +173,7 @@ public static class PvpServer
     }
     public static void MarkDirty() => _dirty = true;
 
-    public static CharRec Rec(string name, bool create)
+    public static CharRec Rec(string name, bool create = false)
     {
         // Returns null with no loaded ledger or no name. Callers treat null as "no record".
         if (_store == null || string.IsNullOrEmpty(name)) return null;

@@ -364,13 +364,13 @@ public static class RaidGeometry
             if (pd.height > 0f)
                 RaidDecor.SpawnSized(b, b.Root.transform, pd.prefab, p, pd.yaw, pd.height);
             else
-                RaidDecor.Spawn(b, b.Root.transform, pd.prefab, p, Quaternion.Euler(0f, pd.yaw, 0f), Vector3.one, buildOnly: true);
+                RaidDecor.Spawn(b, b.Root.transform, pd.prefab, p, Quaternion.Euler(0f, pd.yaw, 0f), Vector3.one, true, false);
         }
         return b;
     }
 
     private static void Piece(Built b, Transform parent, string prefab, Vector3 local, float yaw) =>
-        RaidDecor.Spawn(b, parent, prefab, local, Quaternion.Euler(0f, yaw, 0f), Vector3.one, buildOnly: true);
+        RaidDecor.Spawn(b, parent, prefab, local, Quaternion.Euler(0f, yaw, 0f), Vector3.one, true, false);
 
     /// <summary>
     /// Resolves a piece chain to a prefab name. A chain that does not resolve

@@ -275,7 +275,7 @@ namespace ValheimMMO.Server
                     // An incident recorded without a peer is reported but kicks no one.
                     if (peerUid != 0)
                     {
-                        CharacterServer.Kick(peerUid, KickMessage, announce: true);
+                        CharacterServer.Kick(peerUid, KickMessage, timeline: true);
                     }
 
                     break;
@@ -288,7 +288,7 @@ namespace ValheimMMO.Server
                     // account are kicked.
                     foreach (ZNetPeer p in ZNet.instance.GetPeers().Where(p => p.m_socket?.GetHostName() == inc.Account).ToList())
                     {
-                        CharacterServer.Kick(p.m_uid, $"temporarily banned for {hours:0} hours by the anti-cheat; appeal on the Discord ticket channel", announce: true);
+                        CharacterServer.Kick(p.m_uid, $"temporarily banned for {hours:0} hours by the anti-cheat; appeal on the Discord ticket channel", timeline: true);
                     }
 
                     break;

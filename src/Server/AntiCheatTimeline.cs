@@ -601,7 +601,7 @@ namespace ValheimMMO.Server
 
         // One character's (or, without a name, one account's) lines, newest
         // first, with a score over the last window days.
-        public static object AdminTimeline(string name, string account, int limit, int days, int window)
+        public static object AdminTimeline(string name, string account, int limit = 300, int days = 90, int window = 7)
         {
             string dir = WorldDir() ?? throw new InvalidOperationException("no world running");
             FlushAll();

@@ -150,7 +150,7 @@ public static class BugReports
     /// Packs the report into chunks and queues them; <see cref="Pump"/> paces
     /// them out. Null on success, otherwise the reason nothing was queued.
     /// </summary>
-    public static string Send(Header header, string log, byte[] shot)
+    public static string Send(Header header, string log, byte[] shot = null)
     {
         if (ZRoutedRpc.instance == null || ZNet.instance == null) return "Not connected to a realm";
         if (!On) return "Bug reports are closed on this realm";

@@ -182,7 +182,7 @@ namespace ValheimMMO.Server
 
         // ---- Requests ---------------------------------------------------
 
-        public static void Request(string op, Action<ZPackage> body)
+        public static void Request(string op, Action<ZPackage> body = null)
         {
             // With no routed RPC the request is dropped silently, and no reply or error follows.
             if (ZRoutedRpc.instance == null)

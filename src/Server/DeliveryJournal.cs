@@ -96,7 +96,7 @@ namespace ValheimMMO.Server
             foreach (var d in items)
             {
                 string err;
-                var s = StoredItem.Describe(d, out err, requireCrypto: true);
+                var s = StoredItem.Describe(d, out err, allowBound: true);
                 if (s == null) continue;
                 // Rarity 2 counts as rare and 3 as epic. Items that fail to describe count as
                 // neither.
@@ -328,7 +328,7 @@ namespace ValheimMMO.Server
                 var bags = e.Items.Select(d =>
                 {
                     string err;
-                    var s = StoredItem.Describe(d, out err, requireCrypto: true) ?? new StoredItem
+                    var s = StoredItem.Describe(d, out err, allowBound: true) ?? new StoredItem
                     {
                         Data = d, Prefab = "?", Name = "Item", Stack = 1, Quality = 1
                     };

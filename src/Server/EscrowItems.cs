@@ -17,7 +17,7 @@ public static class EscrowItems
     /// </summary>
     public static bool IsSlotKey(string key) => System.Array.IndexOf(SlotKeys, key) >= 0;
 
-    public static string Key(string prefab, int quality, IDictionary<string, string> custom)
+    public static string Key(string prefab, int quality, IDictionary<string, string> custom = null)
     {
         // Sorted, so the same custom data in any order gives the same key.
         IEnumerable<string> meta = (custom ?? new Dictionary<string, string>())

@@ -85,7 +85,7 @@ public static class EscrowLedger
 
     /// <summary>Tells the client whether its take with this id is granted or has to be
     /// restored. An id of 0 is never sent.</summary>
-    public static void End(long peer, long clientId, bool restore, string why)
+    public static void End(long peer, long clientId, bool restore, string why = null)
     {
         // Nothing is sent for an id of 0, for peer 0, or while there is no routed RPC.
         if (clientId == 0 || ZRoutedRpc.instance == null || peer == 0) return;

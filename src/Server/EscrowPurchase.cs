@@ -145,7 +145,7 @@ public static class EscrowClient
         CharacterClient.QuickSave();
     }
 
-    public static long Record(long gold, IEnumerable<ItemDrop.ItemData> items)
+    public static long Record(long gold, IEnumerable<ItemDrop.ItemData> items = null)
     {
         long id = ++_nextId;
         Open[id] = new Taken
@@ -189,7 +189,7 @@ public static class EscrowClient
         var p = Player.m_localPlayer;
         // Without a local player, the take is already closed and nothing comes back.
         if (p == null) return;
-        if (t.Gold > 0) ValheimMMO.Currency.Gold.Add(p, t.Gold, report: false);
+        if (t.Gold > 0) ValheimMMO.Currency.Gold.Add(p, t.Gold, announce: false);
         foreach (var it in t.Items)
         {
             if (it == null) continue;

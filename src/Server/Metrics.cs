@@ -242,7 +242,7 @@ namespace ValheimMMO.Server {
         }
         row.pos = new[] { Mathf.Round(pos.x), Mathf.Round(pos.y), Mathf.Round(pos.z) };
         Vector2s z = ZoneSystem.GetZone(pos);
-        row.zoneId = new[] { z.x, z.y };
+        row.zoneId = new int[] { z.x, z.y };
         if (WorldGenerator.instance != null) {
           Heightmap.Biome b = WorldGenerator.instance.GetBiome(pos.x, pos.z, 0.02f, false);
           // The mod's own zone name when one exists, Valheim's biome name otherwise.

@@ -546,7 +546,7 @@ namespace ValheimMMO.Server
                     if (idle >= minutes)
                     {
                         Plugin.Log.LogInfo($"AFK: {peer.m_playerName} idle for {idle:0} min");
-                        CharacterServer.Kick(peer.m_uid, $"idle for {idle:0} minutes", save: false);
+                        CharacterServer.Kick(peer.m_uid, $"idle for {idle:0} minutes", timeline: false);
                     }
                     else if (idle >= minutes - 5 && Warned.Add(peer.m_uid))
                         Notice(peer.m_uid, "You've been away a while. Move or you'll be logged out in 5 minutes.");
@@ -559,7 +559,7 @@ namespace ValheimMMO.Server
                 // The loop runs over a copy, so it doesn't depend on whether Kick changes the peer
                 // list.
                 foreach (var peer in peers.ToList())
-                    if (!IsAdmin(peer.m_socket?.GetHostName())) CharacterServer.Kick(peer.m_uid, "maintenance", save: false);
+                    if (!IsAdmin(peer.m_socket?.GetHostName())) CharacterServer.Kick(peer.m_uid, "maintenance", timeline: false);
                 Maintenance.KickAt = 0; // the kick happens once, staff stay on
                 SaveMaintenance();
             }

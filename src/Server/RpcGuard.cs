@@ -564,7 +564,7 @@ namespace ValheimMMO.Server
         /// <paramref name="range"/>, and with <paramref name="lineCheck"/> no terrain may lie between them.
         /// <paramref name="allowHandOff"/> also admits a sender who doesn't own the source when the target isn't a player,
         /// the source is within range of it, and the sender's own position is within range of it too.</summary>
-        public static bool OwnerRouted(string rpc, long sender, ZDOID source, ZDOID target, float range, bool lineCheck, bool allowHandOff)
+        public static bool OwnerRouted(string rpc, long sender, ZDOID source, ZDOID target, float range, bool lineCheck = false, bool allowHandOff = true)
         {
             // The server, or ourselves, skips every check here.
             if (FromServer(sender)) return true;

@@ -143,7 +143,7 @@ namespace ValheimMMO.Social
         }
 
         // The text of a chat line, on one line; `allowLinks` keeps links in.
-        public static string Clean(string text, bool allowLinks, int max = ChatChannels.MaxLength)
+        public static string Clean(string text, bool allowLinks = false, int max = ChatChannels.MaxLength)
         {
             if (string.IsNullOrEmpty(text))
             {

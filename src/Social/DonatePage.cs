@@ -1,4 +1,3 @@
-using Terminal = global::Terminal;
 using UnityEngine;
 using ValheimMMO.Core;
 

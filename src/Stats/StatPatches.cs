@@ -162,7 +162,7 @@ namespace ValheimMMO.Stats
                 {
                     int level = Progression.LevelSync.CombatLevel(local);
                     var o = CombatTable.Roll(CombatTable.Outgoing(local, __instance, stats, hit, spell,
-                        IsMelee(hit.m_skill), critChance, out float glancing), tag: capture ? "table:" + DamageCapture.Source : null);
+                        IsMelee(hit.m_skill), critChance, out float glancing), captureKey: capture ? "table:" + DamageCapture.Source : null);
                     CombatTable.LastOutgoing = o;
                     if (!capture) CombatTable.Count("out", o);
                     // Miss, dodge and parry return false, so the hit never reaches the game.

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using BepInEx.Configuration;
 using HarmonyLib;
-using Terminal = global::Terminal;
 using UnityEngine;
 using UnityEngine.UI;
 using ValheimMMO.Classes;

@@ -31,7 +31,7 @@ namespace ValheimMMO.UI
             if (Player.m_localPlayer == null) return;
             // The window is built again if it was destroyed, not just hidden.
             if (_win == null || !_win.Alive)
-                _win = UiWindow.Create("BattlegroundPanel", Width, Height, Close, topRight: true);
+                _win = UiWindow.Create("BattlegroundPanel", Width, Height, Close, anchor: new Vector2(1f, 1f), pos: new Vector2(-24f, -24f), pivot: new Vector2(1f, 1f));
             // Tab 1 is the scoreboard. It is chosen whenever a match has been entered, whatever
             // the caller asked for.
             _tab = scoreboard || BgClient.Entered != null ? 1 : 0;
@@ -42,7 +42,7 @@ namespace ValheimMMO.UI
             _nextInfo = 0;
         }
 
-        public static void Close() { if (IsOpen) _win.Close(save: true); }
+        public static void Close() { if (IsOpen) _win.Close(); }
 
         /// Hotkey toggle & live refresh.
         public static void Tick()
@@ -169,10 +169,10 @@ namespace ValheimMMO.UI
             // With a description, the three lines sit at 20, -1 and -21 from the top. Without one,
             // the two lines sit at 9 and -12.
             float first = string.IsNullOrEmpty(description) ? 9f : 20f;   // leave the description room below the first lines
-            UiKit.RowText(row, name, TextStyle.BodyBold, 18f, 520f, sel ? Theme.GoldBright : Theme.Text, height: 24f, yFromTop: first);
-            UiKit.RowText(row, line, TextStyle.Caption, 18f, 620f, Theme.TextDim, height: 20f, yFromTop: first - 21f);
+            UiKit.RowText(row, name, TextStyle.BodyBold, 18f, 520f, sel ? Theme.GoldBright : Theme.Text, height: 24f, y: first);
+            UiKit.RowText(row, line, TextStyle.Caption, 18f, 620f, Theme.TextDim, height: 20f, y: first - 21f);
             if (!string.IsNullOrEmpty(description))
-                UiKit.RowText(row, description, TextStyle.Caption, 18f, 700f, Theme.TextMuted, height: 20f, yFromTop: first - 41f);
+                UiKit.RowText(row, description, TextStyle.Caption, 18f, 700f, Theme.TextMuted, height: 20f, y: first - 41f);
             UiKit.RowText(row, right, TextStyle.Small, 16f, 160f, Theme.TextDim, true, 24f, first);
         }
 

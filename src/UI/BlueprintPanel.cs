@@ -328,7 +328,7 @@ namespace ValheimMMO.UI
                 _open = UiKit.Button(UiKit.Canvas!, "Blueprints", ButtonKind.Secondary, Vector2.zero, Vector2.zero, 180f, () =>
                 {
                     if (IsOpen) Close(); else Open();
-                }, paint: true, animate: false);
+                });
                 _open!.name = "ValheimMMO_BlueprintButton";
                 ((RectTransform)_open!.transform).pivot = new Vector2(1f, 0f);
             }

@@ -158,16 +158,16 @@ namespace ValheimMMO.UI
                     : (Action)(() => { _creating = true; _built = -1; }), 8f, tint);
                 if (ch != null)
                 {
-                    var nameTxt = UiKit.RowText(row, ch.Name, TextStyle.BodyBold, 20f, 480f, Theme.Text, rowH: 24f, rowY: 11f);
+                    var nameTxt = UiKit.RowText(row, ch.Name, TextStyle.BodyBold, 20f, 480f, Theme.Text, height: 24f, y: 11f);
                     // Names are shown literally; only the class line below uses rich text, for its
                     // colour.
                     nameTxt.supportRichText = false;
                     if (ch.Gm) UiKit.RowText(row, "GM", TextStyle.BodyBold, 560f, 60f,
-                            new Color(1f, 0.25f, 0.2f), rowH: 24f, rowY: 11f).supportRichText = false;
+                            new Color(1f, 0.25f, 0.2f), height: 24f, y: 11f).supportRichText = false;
                     else if (ch.Legacy) UiKit.RowText(row, "Legacy", TextStyle.BodyBold, 540f, 80f,
-                            RealmPanel.LegacyColor, rowH: 24f, rowY: 11f).supportRichText = false;
+                            RealmPanel.LegacyColor, height: 24f, y: 11f).supportRichText = false;
                     var sub = UiKit.RowText(row, $"Level {ch.Level}  <color={def?.ColorHex ?? "#ede3cf"}>{def?.Name ?? "No class"}</color>",
-                        TextStyle.Caption, 20f, 480f, Theme.TextDim, rowH: 20f, rowY: -12f);
+                        TextStyle.Caption, 20f, 480f, Theme.TextDim, height: 20f, y: -12f);
                 }
                 else
                 {
@@ -269,7 +269,7 @@ namespace ValheimMMO.UI
             y += 52f;
 
             UiKit.Note(root, y, "Your class can't be changed later. Names are unique on this server.", 24f,
-                TextAnchor.MiddleLeft, x: PickerX);
+                TextAnchor.MiddleLeft, left: PickerX);
 
             ShowMessage(root, y + 30f);
             _win.FooterButtonLeft("Back", ButtonKind.Secondary,

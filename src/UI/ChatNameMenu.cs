@@ -89,7 +89,7 @@ namespace ValheimMMO.UI
             float h = 96f + items.Count * ItemH + 24f + 8f;
             // A live window is reused and resized to the new item count rather than created again.
             if (_win == null || !_win.Alive)
-                _win = UiWindow.Create("ChatNameMenu", Width, h, Close, footer: true, resizable: true);
+                _win = UiWindow.Create("ChatNameMenu", Width, h, Close);
             else
                 _win.Resize(Width, h);
             _win.SetTitle(name);

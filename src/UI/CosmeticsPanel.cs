@@ -223,7 +223,7 @@ namespace ValheimMMO.UI
             // 92.
             float rowNeed = Mathf.Max(RowMin, DescY + descH + 8f);
 
-            var row = flow.Row(rowNeed, highlight: worn || trying, pad: 6f,
+            var row = flow.Row(rowNeed, selected: worn || trying, gap: 6f,
                 accent: worn ? Theme.Good : (trying ? Theme.Info : (Color?)null));
             // Falls back to a stock icon when the definition's icon cannot be resolved.
             var slot = UiKit.Slot(row, 48f, UiKit.ItemIcon(def.Icon) ?? UiKit.ItemIcon("Feathers"));

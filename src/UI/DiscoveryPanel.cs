@@ -174,7 +174,7 @@ namespace ValheimMMO.UI
             // Adding one Gap counts the last slot without a trailing gap. With avail 500, (500 +
             // 6) / 52 = 9.7, which gives 9 per row. The result is never below 1.
             int perRow = Mathf.Max(1, Mathf.FloorToInt((avail + Gap) / (46f + 6f)));
-            var col = new Flow(s, y: 0, gap: 8f);
+            var col = new Flow(s, y: 0);
             foreach (var n in zones)
             {
                 if (pick.Length > 0 && n.key != pick) continue;
@@ -361,7 +361,7 @@ namespace ValheimMMO.UI
                 // UnlockSpec2 supplies the message for both success and refusal.
                 if (Classes.MasteryTrees.UnlockSpec2(q, def, out string msg)) Toast.Show(msg, Theme.Good);
                 else Toast.Show(msg, Theme.Bad);
-            }, cancelText: "Cancel");
+            }, cancelLabel: "Cancel");
         }
     }
 }

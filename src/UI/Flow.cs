@@ -23,7 +23,7 @@ namespace ValheimMMO.UI
             Right = right;
         }
 
-        public void Space(float h) { Y += h; }
+        public void Space(float h = 8f) { Y += h; }
 
         /** Any raw topRow at the flow's Y and side margins. */
         public RectTransform Strip(float height, float gap = 8f)
@@ -66,7 +66,7 @@ namespace ValheimMMO.UI
         public Text Intro(string line, string full = null, float gap = 8f)
         {
             var strip = UiKit.TopRow("Intro", Root, Y, 22f, Left, Right);
-            var t = UiKit.OneLine(UiKit.Fill(strip, line, TextStyle.Small, Theme.TextDim, TextAnchor.MiddleLeft), keepWords: 2);
+            var t = UiKit.OneLine(UiKit.Fill(strip, line, TextStyle.Small, Theme.TextDim, TextAnchor.MiddleLeft), shrink: 2);
             // Only with a full text does the strip get a hover target.
             if (!string.IsNullOrEmpty(full))
             {

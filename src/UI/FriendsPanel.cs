@@ -189,7 +189,7 @@ namespace ValheimMMO.UI
             }
 
             RectTransform scroll = UiKit.ScrollView(
-                UiKit.Stretch("Friends", content, 0f, flow.Y), out ScrollRect sr);
+                UiKit.Stretch("Friends", content, 0f, flow.Y, 0f, 0f), out ScrollRect sr);
             Flow lf = new Flow(scroll, 0f, 0f, 0f);
             FriendsView.Pending[] incoming = v != null ? v.Incoming : null;
             if (incoming == null) incoming = new FriendsView.Pending[0];
@@ -225,7 +225,7 @@ namespace ValheimMMO.UI
             // The count is left off until a list has arrived.
             flow.Header("Found on Discord", found == null ? null : found.Count.ToString());
             RectTransform scroll = UiKit.ScrollView(
-                UiKit.Stretch("Find", root, 0f, flow.Y), out ScrollRect sr);
+                UiKit.Stretch("Find", root, 0f, flow.Y, 0f, 0f), out ScrollRect sr);
             Flow lf = new Flow(scroll, 0f, 0f, 0f);
 
             if (found == null) lf.Note("Asking the realm...", 32f, TextAnchor.MiddleCenter);
@@ -233,7 +233,7 @@ namespace ValheimMMO.UI
             else foreach (DiscordFindEntry e in found)
             {
                 Classes.ClassDef def = Classes.ClassRegistry.Get(e.ClassId);
-                RectTransform row = lf.Row(RowH, presence: e.Online ? Theme.Good : (Color?)null);
+                RectTransform row = lf.Row(RowH, accent: e.Online ? Theme.Good : (Color?)null);
                 string who = e.Name;
                 bool friend = FriendsClient.IsFriend(who);
                 bool asked = FriendsClient.Asked(who);
@@ -269,7 +269,7 @@ namespace ValheimMMO.UI
 
         static void RequestRow(Flow flow, FriendsView.Pending r, bool toMe)
         {
-            RectTransform row = flow.Row(RowH, presence: toMe ? Theme.GoldBright : (Color?)null);
+            RectTransform row = flow.Row(RowH, accent: toMe ? Theme.GoldBright : (Color?)null);
             string who = r.Name;
             float right = 8f;
             if (toMe)
@@ -318,7 +318,7 @@ namespace ValheimMMO.UI
         {
             // The class is looked up only for online friends. Offline friends are drawn in grey.
             Classes.ClassDef def = f.Online ? Classes.ClassRegistry.Get(f.ClassId) : null;
-            RectTransform row = flow.Row(RowH, presence: f.Online ? Theme.Good : (Color?)null);
+            RectTransform row = flow.Row(RowH, accent: f.Online ? Theme.Good : (Color?)null);
 
             // Anchored from the right, with the text's width worked out to match.
             string who = f.Name;

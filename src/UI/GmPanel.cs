@@ -172,7 +172,7 @@ public static class GmPanel
         var input = UiKit.Input(strip, placeholder,
             Fields.TryGetValue(key, out var cur) ? cur : "", new Vector2(0f, 0.5f), Vector2.zero, w,
             InputField.ContentType.Standard, limit);
-        UiKit.PlaceInRow((RectTransform)input.transform, x, w);
+        UiKit.PlaceInRow((RectTransform)input.transform, x, w, 36f);
         Inputs[key] = input;
     }
 
@@ -488,12 +488,12 @@ public static class GmPanel
                 var id = (int)tk["id"];
                 var row = flow.Row(52f);
                 var title = UiKit.RowText(row, $"#{id} [{tk["category"]}] {tk["title"]}", TextStyle.BodyBold, 8f, 520f, Theme.Text,
-                    wrap: false, preferredHeight: 24f, anchorY: 10f);
+                    height: 24f, y: 10f);
                 // Ticket text comes from players. Rich text is off so markup tags show as literal
                 // text.
                 title.supportRichText = false;
                 var sub = UiKit.RowText(row, $"{tk["reporter"]}   {tk["biome"]}   at {tk["x"]}, {tk["z"]}", TextStyle.Caption, 8f, 520f, Theme.TextDim,
-                    wrap: false, preferredHeight: 20f, anchorY: -12f);
+                    height: 20f, y: -12f);
                 sub.supportRichText = false;
                 LeftButton(row, "Go there", 600f, 130f, () => GmClient.Request("tp_report", Args("id", id)));
             }

@@ -177,13 +177,13 @@ namespace ValheimMMO.UI
             foreach (GuildHallView.UpgradeView u in v.Upgrades)
             {
                 // Bought upgrades get a gold tint.
-                RectTransform row = flow.Row(UpgradeRowH, tint: u.Level > 0 ? (Color?)Theme.Gold : null);
+                RectTransform row = flow.Row(UpgradeRowH, accent: u.Level > 0 ? (Color?)Theme.Gold : null);
 
                 string name = u.Name + "  " + Theme.Tint(u.Level + "/" + u.Max, "#ffd47a");
                 // The text is 160 px narrower than the content to leave room for the Buy button.
-                RowText(row, name, TextStyle.BodyBold, 16f, width - 160f, anchorToTop: 22f, anchorToBottom: 18f);
+                RowText(row, name, TextStyle.BodyBold, 16f, width - 160f, height: 22f, y: 18f);
                 string status = u.Level > 0 ? Theme.Tint("Now: " + u.Current, "#73d161") : Theme.Tint(u.Description, "#ada18c");
-                RowText(row, status, TextStyle.Caption, 16f, width - 160f, anchorToTop: 18f);
+                RowText(row, status, TextStyle.Caption, 16f, width - 160f, height: 18f);
 
                 string cost;
                 // No next level means the upgrade is at its maximum.
@@ -198,7 +198,7 @@ namespace ValheimMMO.UI
                     cost = Theme.Tint("Next: " + u.Next, "#ede3cf") + Theme.Tint("  ·  " + string.Join(", ", parts.ToArray()),
                         u.Missing == null ? "#73d161" : "#ada18c");
                 }
-                RowText(row, cost, TextStyle.Caption, 16f, width - 160f, anchorToTop: 18f, anchorToBottom: -20f);
+                RowText(row, cost, TextStyle.Caption, 16f, width - 160f, height: 18f, y: -20f);
 
                 if (u.Next != null && v.CanManage)
                 {
@@ -254,7 +254,7 @@ namespace ValheimMMO.UI
             }).transform as RectTransform, 222f, 150f, 40f);
 
             RowText(row, Theme.Tint("Your purse: ", "#ada18c") + Theme.GoldText(Currency.Gold.Get(Player.m_localPlayer)),
-                TextStyle.Caption, 0f, 200f, right: true);
+                TextStyle.Caption, 0f, 200f, fromRight: true);
 
             if (v.Top.Count > 0)
             {

@@ -30,7 +30,7 @@ namespace ValheimMMO.UI
             // The banner row appears from guild level 3.
             if (g.Level >= 3)
             {
-                RectTransform tagRow = flow.Row(40f, tint: GuildPerks.ColorOf(g.Colour));
+                RectTransform tagRow = flow.Row(40f, accent: GuildPerks.ColorOf(g.Colour));
                 OneLine(Fill(Box("Banner", tagRow, 14f, 8f, width - 28f, 26f), Theme.Tint(g.Name, hex), TextStyle.BodyBold,
                     Theme.Text, TextAnchor.MiddleCenter), 4);
             }
@@ -82,7 +82,7 @@ namespace ValheimMMO.UI
             // A null list shows no achievements.
             foreach (GuildAchievements.Row a in g.Achs ?? new GuildAchievements.Row[0])
             {
-                RectTransform row = flow.Row(RowH, tint: a.Done ? (Color?)Theme.Good : null);
+                RectTransform row = flow.Row(RowH, accent: a.Done ? (Color?)Theme.Good : null);
                 float w = width - 28f;
                 OneLine(Fill(Box("Title", row, 14f, 4f, w - 150f, 22f), a.Title, TextStyle.BodyBold, a.Done ? Theme.Good : Theme.GoldBright,
                     TextAnchor.MiddleLeft), 4);

@@ -297,7 +297,7 @@ namespace ValheimMMO.UI
             // Alts join at the lowest rank, the last entry in Ranks.
             UiKit.RowButton(row, "Add my characters", 8, 190, () => ConfirmDialog.Show("Add my characters",
                 $"Add {who} to <{g.Name}> as {g.Ranks[g.Ranks.Length - 1]}? They need no invite.", "Add",
-                () => GuildClient.Request("addalts", ""), confirm: false), true, ButtonKind.Primary);
+                () => GuildClient.Request("addalts", ""), danger: false), true, ButtonKind.Primary);
             UiKit.RowText(row, $"{addable.Count} of your other characters can join", TextStyle.Caption, 16, _win.ContentWidth - 240, Theme.TextDim).supportRichText = false;
         }
 

@@ -176,7 +176,7 @@ namespace ValheimMMO.UI
                 RectTransform row = flow.Row(96f, false, null, 8f, Theme.Good);
                 RectTransform text = UiKit.Stretch("Text", row, 16f, 8f, 200f, 8f);
                 UiKit.Fill(text, Theme.Tint(mine.CourseName, "#ffd47a") + Theme.Tint("  " + states[Mathf.Clamp(mine.State, 0, 3)], "#7fccff"),
-                    TextStyle.BodyBold, Theme.Text, TextAnchor.UpperLeft, height: 70f);
+                    TextStyle.BodyBold, Theme.Text, TextAnchor.UpperLeft);
                 string crew = string.Join(", ", mine.Racers.Select(delegate (SailRaceClient.RacerView r) { return r.Name; }).ToArray());
                 UiKit.Fill(text, StakeText(mine.Stake) + ", pot " + Economy.Format(mine.Pot) + ". Racers: " + crew,
                     TextStyle.Caption, Theme.TextDim, TextAnchor.UpperLeft, 0f, 26f, 0f, 0f).verticalOverflow = VerticalWrapMode.Truncate;
@@ -221,7 +221,7 @@ namespace ValheimMMO.UI
                     RectTransform text = UiKit.Stretch("Text", row, 16f, 8f, 140f, 8f);
                     UiKit.Fill(text, Theme.Tint((c != null ? c.Name : null) ?? lobby.Course, "#ffd47a")
                         + Theme.Tint("  " + StakeText(lobby.Stake), lobby.Stake > 0L ? "#ff9e40" : "#7fccff"),
-                        TextStyle.BodyBold, Theme.Text, TextAnchor.UpperLeft, height: 30f);
+                        TextStyle.BodyBold, Theme.Text, TextAnchor.UpperLeft);
                     UiKit.Fill(text, string.Format("Opened by {0}: {1} racer{2}", lobby.Opener, lobby.Racers, lobby.Racers == 1 ? "" : "s"),
                         TextStyle.Caption, Theme.TextDim, TextAnchor.UpperLeft, 0f, 28f, 0f, 0f);
 
@@ -248,7 +248,7 @@ namespace ValheimMMO.UI
                 RectTransform text = UiKit.Stretch("Text", row, 16f, 8f, 200f, 8f);
                 UiKit.Fill(text, Theme.Tint(c.Name, "#ffd47a")
                     + Theme.Tint(string.Format("  {0}, {1} buoys, {2:0.0} km", c.Zone, c.Buoys, c.Length / 1000f), "#7fccff"),
-                    TextStyle.BodyBold, Theme.Text, TextAnchor.UpperLeft, height: 90f);
+                    TextStyle.BodyBold, Theme.Text, TextAnchor.UpperLeft);
                 string record = !c.Ready
                     ? Theme.Tint("Not sailable in this world: " + c.Problem, "#e65242")
                     : c.Best.Count == 0
@@ -290,7 +290,7 @@ namespace ValheimMMO.UI
 
             string rest = Theme.Tint(string.Format("  Level {0}, captain a {1}", t.Level, t.Ship), "#7fccff");
             UiKit.Fill(text, Theme.Tint(t.Name, known ? "#ffd47a" : "#ede3cf") + rest,
-                TextStyle.BodyBold, Theme.Text, TextAnchor.UpperLeft, height: 46f);
+                TextStyle.BodyBold, Theme.Text, TextAnchor.UpperLeft);
             Text caption = UiKit.Fill(text, string.Format("Sailing can grow to {0}. The {1} is the ship for the {2} and beyond.",
                     t.SkillCap, t.Ship, t.ForZone),
                 TextStyle.Caption, Theme.TextDim, TextAnchor.UpperLeft, 0f, 26f, 0f, 0f);

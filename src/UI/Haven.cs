@@ -337,7 +337,7 @@ namespace ValheimMMO.UI
         private const float Gap = 6f, Width = 720f, MinHeight = 46f;
         private static RectTransform _root;
 
-        public static void Show(string message, Color? color = null, float seconds = 3f)
+        public static void Show(string message, Color? color = null, float duration = 3f)
         {
             if (string.IsNullOrEmpty(message) || UiKit.Canvas == null) return;
             // A null root means the canvas it lived on was destroyed, and the old items went with
@@ -365,7 +365,7 @@ namespace ValheimMMO.UI
             item.Text.color = color ?? Theme.Text;
             // Unscaled time, so notices keep fading while the game is paused.
             item.Start = Time.unscaledTime;
-            item.Hold = seconds;
+            item.Hold = duration;
 
             // Height follows the wrapped text but never drops under 46; width is the text width
             // plus 64, held between 280 and 720.

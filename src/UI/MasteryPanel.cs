@@ -357,7 +357,7 @@ namespace ValheimMMO.UI
                     },
                     s != active || locked, true, 0f);
                 RectTransform bt = (RectTransform)b.transform;
-                UiKit.PlaceInRow(bt, x, bt.sizeDelta.x, bt.sizeDelta.y, outside: true);
+                UiKit.PlaceInRow(bt, x, bt.sizeDelta.x, bt.sizeDelta.y, fromRight: true);
                 x += bt.sizeDelta.x + 8f;
             }
         }

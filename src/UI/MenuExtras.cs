@@ -480,7 +480,7 @@ namespace ValheimMMO.UI
         /// <summary>Most recent first, at most <paramref name="count"/>.</summary>
         public static string PatchNotes(int count)
         {
-            var versions = new List<KeyValuePair<Version, string>>();
+            var versions = new List<KeyValuePair<System.Version, string>>();
             foreach (string name in typeof(MenuExtras).Assembly.GetManifestResourceNames())
             {
                 if (!name.StartsWith("ValheimMMO.patchnotes/") || !name.EndsWith(".md")) continue;
@@ -489,12 +489,12 @@ namespace ValheimMMO.UI
                 string v = name.Substring("ValheimMMO.patchnotes/".Length, name.Length - "ValheimMMO.patchnotes/".Length - 3);
                 // Version.TryParse needs at least major.minor, so a name like "latest.md" is
                 // skipped.
-                if (!Version.TryParse(v, out Version parsed)) continue;
+                if (!System.Version.TryParse(v, out System.Version parsed)) continue;
 
                 // Versions above 0.39.9 are left out.
                 if (parsed > System.Version.Parse("0.39.9")) continue;
                 byte[] bytes = DataFiles.Bytes("patchnotes/" + v + ".md");
-                if (bytes != null) versions.Add(new KeyValuePair<Version, string>(parsed, Encoding.UTF8.GetString(bytes)));
+                if (bytes != null) versions.Add(new KeyValuePair<System.Version, string>(parsed, Encoding.UTF8.GetString(bytes)));
             }
             // This counts every version that was read, not just the ones shown.
             NotesVersions = versions.Count;

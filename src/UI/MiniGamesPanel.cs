@@ -345,7 +345,7 @@ namespace ValheimMMO.UI
             ScrollRect scroll;
             // The scroll area starts at flow.Y, just below everything flowed so far. It must be
             // created after the fixed part of the lobby.
-            var lobby = UiKit.ScrollView(UiKit.Stretch("Lobby", root.transform, 0f, flow.Y, 0f), out scroll);
+            var lobby = UiKit.ScrollView(UiKit.Stretch("Lobby", root.transform, 0f, flow.Y, 0f, 0f), out scroll);
             var svf = new Flow(lobby);
             // Companions to challenge: anyone standing near, so no one needs to
             // know the other's name in advance.

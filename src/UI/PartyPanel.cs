@@ -204,7 +204,7 @@ namespace ValheimMMO.UI
             flow.Header("Players online", online.Count > 0 ? online.Count.ToString() : null);
 
             var invRow = flow.Strip(40f, 8f);
-            _inviteInput = UiKit.Input(invRow, "Name, or Name@Realm", _inviteText, new Vector2(0f, 0.5f), width: 220f);
+            _inviteInput = UiKit.Input(invRow, "Name, or Name@Realm", _inviteText, new Vector2(0f, 0.5f), Vector2.zero, 220f);
             UiKit.PlaceInRow((RectTransform)_inviteInput.transform, 0f, 220f, 36f);
             UiKit.PlaceInRow((RectTransform)UiKit.Button(invRow, "Invite", ButtonKind.Primary, () => {
                 string name = _inviteInput.text.Trim();
@@ -216,7 +216,7 @@ namespace ValheimMMO.UI
             flow.Note("A friend on another realm? Invite them as Name@Midgard or Name@Vanaheim. They join from where they are and choose whether to travel to you.", 40f);
 
             // --- online players to invite ---
-            var listBox = UiKit.ScrollView(UiKit.Stretch("Online", content, 0f, flow.Y), out _);
+            var listBox = UiKit.ScrollView(UiKit.Stretch("Online", content, 0f, flow.Y, 0f, 0f), out _);
             var olf = new Flow(listBox);
             if (online.Count == 0) olf.Note("No other players on this server.", 32f, TextAnchor.MiddleCenter);
             foreach (var x in online)
@@ -255,17 +255,17 @@ namespace ValheimMMO.UI
             if (PartyManager.Self(m)) level = "  " + Theme.Tint(ProgressionData.Get(p).Level.ToString(), "#ffd47a");
 
             var row = flow.Row(MemberRowH, PartyManager.Self(m), () => Say(WowHud.TargetTracker.TargetMember(m)),
-                highlight: isLeader ? Theme.GoldBright : (Color?)null);
+                accent: isLeader ? Theme.GoldBright : (Color?)null);
 
             UiKit.RowText(row, "<color=" + (c?.ColorHex ?? "#ede3cf") + ">" + m.Name + "</color>" + level,
-                TextStyle.BodyBold, 16f, RaidListH, x: 24f, y: 10f);
+                TextStyle.BodyBold, 16f, RaidListH, height: 24f, y: 10f);
             var sub = Theme.Tint(c?.Name ?? "No class", "#ada18c")
                       + (m.Role != PartyRole.None ? "  ·  " + Theme.Tint(PartyRoles.Name(m.Role), PartyRoles.Color(m.Role)) : "")
                       + (isLeader ? "  ·  " + Theme.Tint("Leader", "#ffd47a") : "")
                       + (PartyManager.Self(m) ? "  ·  " + Theme.Tint("you", "#ada18c") : "");
             if (Loot.SoftReserve.Reserves.TryGetValue(m.Key, out var sr) && sr.Count > 0)
                 sub += "  ·  " + Theme.Tint("SR: " + string.Join(", ", sr.ToArray()), "#ffd47a");
-            UiKit.RowText(row, sub, TextStyle.Caption, 16f, RaidListH, x: 20f, y: -11f);
+            UiKit.RowText(row, sub, TextStyle.Caption, 16f, RaidListH, height: 20f, y: -11f);
             UiKit.RowButton(row, "...", 8f, 56f, () => MemberMenu.Show(m), true, ButtonKind.Secondary);
         }
 

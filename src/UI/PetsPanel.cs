@@ -82,8 +82,8 @@ namespace ValheimMMO.UI {
             // Active may name a pet that isn't owned; it only shows as summoned once owned.
             var active = PetClient.Owns(PetClient.Active) ? PetCatalog.Get(PetClient.Active) : null;
             string how = "Tame a creature by feeding it from your hand: walk up to it calmly, unseen, and press Use with its food in your bags. Keep feeding it while it is calm and it joins your collection as a miniature pet (the creature itself is gone: no loot, no XP). Click a pet to summon it; only the pet that is out gives its small bonus.";
-            if (!PetClient.Ready) flow.Intro(Theme.Tint("Loading your pets...", "#ada18c"), size: 6f);
-            else flow.Intro("Tame creatures by hand-feeding them; click a pet to summon it.", hover: how, size: 6f);
+            if (!PetClient.Ready) flow.Intro(Theme.Tint("Loading your pets...", "#ada18c"), gap: 6f);
+            else flow.Intro("Tame creatures by hand-feeding them; click a pet to summon it.", full: how, gap: 6f);
 
             var bar = flow.Strip(40f, Gap);
             string label = active != null

@@ -202,7 +202,7 @@ public static class PortalPanel
     Flow flow = new(_win.NewContent());
     flow.Header("Name");
     _nameInput = UiKit.Input(flow.Strip(36f), "Name shown to travellers and on the map",
-      portal.GetString(ZDOVars.s_tag, ""));
+      portal.GetString(ZDOVars.s_tag, ""), new Vector2(0.5f, 0.5f), Vector2.zero, Width - 80f);
 
     flow.Space(16f);
     flow.Header("Who may use it");

@@ -70,7 +70,7 @@ namespace ValheimMMO.UI
                 _fillImg.color = c;
         }
 
-        public void Set(float fraction, string text)
+        public void Set(float fraction, string text = null)
         {
             Animate(fraction);
             if (text == null)

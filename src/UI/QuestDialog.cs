@@ -173,7 +173,7 @@ namespace ValheimMMO.UI
 
             UiKit.SectionHeader(C, 84f, "Quests", mine.Count > 0 ? string.Format("{0} for you", mine.Count) : null);
             ScrollRect scroll;
-            RectTransform list = UiKit.ScrollView(UiKit.Stretch("List", C, 0f, 120f), out scroll);
+            RectTransform list = UiKit.ScrollView(UiKit.Stretch("List", C, 0f, 120f, 0f, 0f), out scroll);
             Flow flow = new Flow(list);
             foreach (QuestDef q in mine) AddRow(flow, player, q);
             if (mine.Count == 0)

@@ -370,7 +370,7 @@ namespace ValheimMMO.UI
                 // The loop variable is copied so each row's click captures its own index rather
                 // than the final value of i.
                 int index = i;
-                RectTransform row = rows.Row(RowH, i == _realm, () => SelectRealm(index), gap: 8f, hover: StatusColor(r));
+                RectTransform row = rows.Row(RowH, i == _realm, () => SelectRealm(index), gap: 8f, accent: StatusColor(r));
                 var name = UiKit.RowText(row, r.DisplayName, TextStyle.BodyBold, 18f, SideWidth - 90f, Theme.Text, false, 24f, 11f);
                 name.supportRichText = false;                              // server-provided: no markup
                 if (r.IsTest) TestBadge(row);
@@ -388,7 +388,7 @@ namespace ValheimMMO.UI
                 // Said once, under the list: the EU is where the realms are, not where the people are.
                 rows.Space(8f);
                 rows.Note("Our realms are in the EU. Players from every region are welcome!", height: 40f,
-                    anchor: TextAnchor.MiddleCenter);
+                    align: TextAnchor.MiddleCenter);
             }
 
             // Only builds that allow custom realms can add or remove them.
@@ -536,7 +536,7 @@ namespace ValheimMMO.UI
             win.NewFooter();
 
             Flow flow = new Flow(content);
-            if (realm == null) { flow.Note("Choose a realm on the left to begin.", height: 40f, anchor: TextAnchor.MiddleCenter); win.NoFooter(); return; }
+            if (realm == null) { flow.Note("Choose a realm on the left to begin.", height: 40f, align: TextAnchor.MiddleCenter); win.NoFooter(); return; }
             if (!string.IsNullOrEmpty(realm.Note))
                 flow.Text(realm.Note, TextStyle.Caption, Theme.TextDim, TextAnchor.MiddleLeft, height: 40f, gap: 8f);
 
@@ -576,7 +576,7 @@ namespace ValheimMMO.UI
                 RectTransform row = flow.Row(RowH, has && name == _character, has ? (Action)(() =>
                 {
                     _character = name; _deleting = null; Dirty();
-                }) : StartCreate, gap: 8f, hover: hex);
+                }) : StartCreate, gap: 8f, accent: hex);
 
                 if (has)
                 {

@@ -71,7 +71,7 @@ namespace ValheimMMO.UI
             }
             // A window that is no longer Alive is created anew; a living one is reused.
             if (_win == null || !_win.Alive)
-                _win = UiWindow.Create("ReforgePanel", Width, Height, Close, wheel: true);
+                _win = UiWindow.Create("ReforgePanel", Width, Height, Close);
             // This is cleared so the first Tick does not skip the check, even when Rebuild below
             // returns early for lack of a player.
             _built = null;
@@ -315,7 +315,7 @@ namespace ValheimMMO.UI
                 UiKit.SetScrollHeight(cdet, d.Y + 10f);
             }
 
-            _win.FooterButton("Close", ButtonKind.Secondary, Close, right: true);
+            _win.FooterButton("Close", ButtonKind.Secondary, Close);
             var reagents = Reforge.Essences.Values.OrderBy(e => (int)e.Rarity)
                 .Select(e => $"<color={e.Color}>{Count(p, e.Prefab)} {e.Name}</color>")
                 .Concat(Reforge.Dust != null
@@ -335,7 +335,7 @@ namespace ValheimMMO.UI
             UiKit.SetRarity(slot, Theme.Rarity(rarity), (int)rarity);
 
             UiKit.RowText(row, ItemCodec.DisplayName(item), TextStyle.Small,
-                texRight: 54f, width: 270f, height: 18f, yOffset: 9f);
+                x: 54f, width: 270f, height: 18f, y: 9f);
             string sub = (IsPartner(item)
                           ? Theme.Tint(Social.TradeClient.View?.Partner + "'s, in the trade", "#7fccff")
                           + "   "
@@ -345,8 +345,8 @@ namespace ValheimMMO.UI
                          (Binding.IsSoulbound(item) ? "   soulbound" : "") +
                          (Enchants.TryGet(item, out var es, out var ev)
                              ? "   " + Theme.Tint(Enchants.Text(es, ev), "#c8a2ff") : "");
-            UiKit.RowText(row, sub, TextStyle.Caption, texRight: 54f, width: 270f,
-                color: Theme.TextDim, height: 16f, yOffset: -10f);
+            UiKit.RowText(row, sub, TextStyle.Caption, x: 54f, width: 270f,
+                color: Theme.TextDim, height: 16f, y: -10f);
         }
 
         /// <summary>
@@ -383,7 +383,7 @@ namespace ValheimMMO.UI
                 var row = d.Row(34f, _stat == s,
                     leg || s == keep ? (Action)null : delegate { _stat = stat; _built = null; });
                 UiKit.RowText(row, StatText(s, LootRoller.GetItemStat(item, s)),
-                    TextStyle.Body, texRight: 12f, width: 300f,
+                    TextStyle.Body, x: 12f, width: 300f,
                     color: new Color(0.5f, 0.83f, 1f));
                 if (leg)
                     UiKit.RowText(row, "fixed", TextStyle.Caption, 12f, 160f, Theme.TextMuted, true);
@@ -407,11 +407,11 @@ namespace ValheimMMO.UI
                 d.Text(StatText(chosen, LootRoller.GetItemStat(item, chosen)) +
                     " becomes one of: <color=#7fd4ff>" + list +
                     "</color>  (random, same budget)",
-                    TextStyle.Small, color: Theme.Text, height: 42f, yOffset: 6f);
+                    TextStyle.Small, color: Theme.Text, height: 42f, gap: 6f);
                 string why = Reforge.CanReroll(p, item, chosen, CheckStation);
                 var go = d.Strip(40f, 10f);
                 var b = UiKit.Button(go, "Reroll " + StatSheet.Label(chosen),
-                    ButtonKind.Primary, () => DoReroll(p, item, chosen), interactable: why == null, width: 260f);
+                    ButtonKind.Primary, () => DoReroll(p, item, chosen), enabled: why == null, width: 260f);
                 UiKit.Place((RectTransform)b.transform, new Vector2(0f, 0.5f), Vector2.zero, b.transform.GetComponent<RectTransform>().sizeDelta, new Vector2(0f, 0.5f));
                 if (why != null) UiKit.Fill(UiKit.Stretch("Why", go, 272f, 0f, 0f, 0f), Reason(why), TextStyle.Small);
             }
@@ -429,11 +429,11 @@ namespace ValheimMMO.UI
                     d.Text(string.Format("Item level {0} -> {1}, the Rare budget and a third stat, one of: <color=#7fd4ff>{2}</color>",
                         LootRoller.ItemLevel(item), LootRoller.ItemLevel(item) + 2,
                         string.Join(", ", to.Select(StatSheet.Label).ToArray())),
-                        TextStyle.Small, color: Theme.Text, height: 42f, yOffset: 6f);
+                        TextStyle.Small, color: Theme.Text, height: 42f, gap: 6f);
                     string why = Reforge.CanRaise(p, item, CheckStation);
                     var go = d.Strip(40f, 10f);
                     var b = UiKit.Button(go, "Raise to Rare", ButtonKind.Primary,
-                        () => DoRaise(p, item), interactable: why == null, width: 260f);
+                        () => DoRaise(p, item), enabled: why == null, width: 260f);
                     UiKit.Place((RectTransform)b.transform, new Vector2(0f, 0.5f), Vector2.zero, b.transform.GetComponent<RectTransform>().sizeDelta, new Vector2(0f, 0.5f));
                     if (why != null) UiKit.Fill(UiKit.Stretch("Why", go, 272f, 0f, 0f, 0f), Reason(why), TextStyle.Small);
                 }
@@ -456,11 +456,11 @@ namespace ValheimMMO.UI
                     (it.Count == 0 ? "nothing" : string.Join(", ",
                         it.Select(g => $"{g.Value} {Reforge.ItemName(g.Key)}").ToArray())) + "</color>" +
                     extra,
-                    TextStyle.Small, color: Theme.Text, height: 42f, yOffset: 6f);
+                    TextStyle.Small, color: Theme.Text, height: 42f, gap: 6f);
                 string why = Reforge.CanSalvage(p, item, CheckStation);
                 var go = d.Strip(40f, 10f);
                 var b = UiKit.Button(go, "Salvage", ButtonKind.Danger,
-                    () => AskSalvage(p, item), interactable: why == null, width: 200f);
+                    () => AskSalvage(p, item), enabled: why == null, width: 200f);
                 UiKit.Place((RectTransform)b.transform, new Vector2(0f, 0.5f), Vector2.zero, b.transform.GetComponent<RectTransform>().sizeDelta, new Vector2(0f, 0.5f));
                 if (why != null) UiKit.Fill(UiKit.Stretch("Why", go, 212f, 0f, 0f, 0f), Reason(why), TextStyle.Small);
             }
@@ -497,7 +497,7 @@ namespace ValheimMMO.UI
             {
                 var stat = s; int value = Enchants.ValueFor(item, s);
                 var row = d.Row(34f, _enchantStat == s, () => { _enchantStat = stat; _built = null; });
-                UiKit.RowText(row, Enchants.Text(s, value), TextStyle.Body, texRight: 12f,
+                UiKit.RowText(row, Enchants.Text(s, value), TextStyle.Body, x: 12f,
                     width: 300f, color: new Color(0.78f, 0.64f, 1f));
                 UiKit.RowButton(row, "Choose", 6f, 96f,
                     () => { _enchantStat = stat; _built = null; },
@@ -512,7 +512,7 @@ namespace ValheimMMO.UI
                 int value = Enchants.ValueFor(item, stat);
                 d.Text(string.Format("Worth about {0:0}% of the item's stat budget (never less than 1). ", Enchants.BudgetShare * 100f) +
                        (has ? "Replaces " + Enchants.Text(es, ev) + "." : ""),
-                    TextStyle.Small, color: Theme.Text, height: 42f, yOffset: 6f);
+                    TextStyle.Small, color: Theme.Text, height: 42f, gap: 6f);
                 string why = Enchants.CanEnchant(p, item, stat, CheckStation);
                 var go = d.Strip(40f, 10f);
                 var b = UiKit.Button(go, "Enchant: " + Enchants.Text(stat, value),
@@ -577,20 +577,20 @@ namespace ValheimMMO.UI
                 if (gem == null)
                 {
                     UiKit.RowText(row, "Empty socket", TextStyle.Body,
-                        texRight: 12f, width: 300f, color: Theme.TextMuted);
+                        x: 12f, width: 300f, color: Theme.TextMuted);
                     UiKit.RowButton(row, "Choose", 6f, 96f,
                         () => { _socket = slot; _built = null; },
                         kind: _socket == i ? ButtonKind.Secondary : ButtonKind.Ghost);
                     continue;
                 }
-                UiKit.RowText(row, gem.Name, TextStyle.Body, texRight: 12f, width: 330f,
-                    color: ColorOf(Gems.ColourHex(gem.Colour)), height: 18f, yOffset: 8f);
-                UiKit.RowText(row, GemText(gem, item), TextStyle.Caption, texRight: 12f, width: 330f,
-                    color: Theme.TextDim, height: 16f, yOffset: -9f);
+                UiKit.RowText(row, gem.Name, TextStyle.Body, x: 12f, width: 330f,
+                    color: ColorOf(Gems.ColourHex(gem.Colour)), height: 18f, y: 8f);
+                UiKit.RowText(row, GemText(gem, item), TextStyle.Caption, x: 12f, width: 330f,
+                    color: Theme.TextDim, height: 16f, y: -9f);
                 string out_ = Gems.CheckExtract(p, item, slot, CheckStation);
                 if (out_ != null) note = out_;
                 UiKit.RowButton(row, "Extract", 6f, 96f,
-                    () => DoExtract(p, item, slot), interactable: out_ == null, kind: ButtonKind.Danger);
+                    () => DoExtract(p, item, slot), enabled: out_ == null, kind: ButtonKind.Danger);
                 UiKit.RowText(row, Economy.Format(Gems.ExtractFee(gem, p)), TextStyle.Caption,
                     110f, 150f, Theme.TextDim, true);
                 UiKit.RowButton(row, "Replace", 220f, 96f,
@@ -613,11 +613,11 @@ namespace ValheimMMO.UI
                 {
                     var g = kv.Key;
                     var row = d.Row(40f, false);
-                    UiKit.RowText(row, $"{g.Name}  x{kv.Value}", TextStyle.Body, texRight: 12f,
+                    UiKit.RowText(row, $"{g.Name}  x{kv.Value}", TextStyle.Body, x: 12f,
                         width: 330f, color: ColorOf(Gems.ColourHex(g.Colour)),
-                        height: 18f, yOffset: 8f);
-                    UiKit.RowText(row, GemText(g, item), TextStyle.Caption, texRight: 12f, width: 330f,
-                        color: Theme.TextDim, height: 16f, yOffset: -9f);
+                        height: 18f, y: 8f);
+                    UiKit.RowText(row, GemText(g, item), TextStyle.Caption, x: 12f, width: 330f,
+                        color: Theme.TextDim, height: 16f, y: -9f);
                     UiKit.RowButton(row, current != null ? "Replace" : "Set", 6f, 96f,
                         () => AskSocket(p, item, _socket, g.Id), kind: ButtonKind.Primary);
                 }
@@ -625,7 +625,7 @@ namespace ValheimMMO.UI
             else d.Note("Choose a socket to see the gems that fit.", 26f);
 
             var worn = Gems.WornSummary(p);
-            if (worn != null) d.Text(worn, TextStyle.Small, color: Theme.TextDim, height: 44f, yOffset: 6f);
+            if (worn != null) d.Text(worn, TextStyle.Small, color: Theme.TextDim, height: 44f, gap: 6f);
         }
 
         private static void AskSocket(Player p, ItemDrop.ItemData item, int slot, string gemId)
@@ -703,11 +703,11 @@ namespace ValheimMMO.UI
             foreach (var punch in punches)
             {
                 var row = d.Row(40f, false);
-                UiKit.RowText(row, punch.Name, TextStyle.Body, texRight: 12f, width: 330f,
-                    color: ColorOf("#e9d8ff"), height: 18f, yOffset: 8f);
+                UiKit.RowText(row, punch.Name, TextStyle.Body, x: 12f, width: 330f,
+                    color: ColorOf("#e9d8ff"), height: 18f, y: 8f);
                 UiKit.RowText(row, $"Up to {punch.Tier.Zone} gear   Gemcutting {punch.Tier.Skill}",
-                    TextStyle.Caption, texRight: 12f, width: 330f,
-                    color: Theme.TextDim, height: 16f, yOffset: -9f);
+                    TextStyle.Caption, x: 12f, width: 330f,
+                    color: Theme.TextDim, height: 16f, y: -9f);
                 if (partner)
                 {
                     // The plan check decides whether Propose is enabled. The same request is built
@@ -718,14 +718,14 @@ namespace ValheimMMO.UI
                     UiKit.RowButton(row, "Propose", 6f, 110f,
                         () => Propose(new Social.TradeServices.Request
                             { Kind = "ADD_SOCKET", PunchId = punch.Prefab }),
-                        interactable: why == null, kind: ButtonKind.Primary);
+                        enabled: why == null, kind: ButtonKind.Primary);
                     if (why != null) d.Note(why, 24f);
                 }
                 else
                 {
                     string why = SocketPunch.CanPunch(p, item, punch, CheckStation);
                     UiKit.RowButton(row, "Punch", 6f, 110f, () => DoPunch(p, item, punch),
-                                       interactable: why == null, kind: ButtonKind.Primary);
+                                       enabled: why == null, kind: ButtonKind.Primary);
                     if (why != null) d.Note(why, 24f);
                 }
             }
@@ -775,7 +775,7 @@ namespace ValheimMMO.UI
                    (Binding.IsSoulbound(item) ? "   Soulbound" : ""),
                 TextStyle.Small, Theme.TextDim, TextAnchor.MiddleLeft, 22f, 6f);
             d.Text("You pay the materials from your bags when you both press Trade; the item never leaves its owner. Any change resets both Trade buttons.",
-                TextStyle.Caption, Theme.TextMuted, height: 34f, yOffset: 6f);
+                TextStyle.Caption, Theme.TextMuted, height: 34f, gap: 6f);
             PendingLine(d);
         }
 
@@ -800,11 +800,11 @@ namespace ValheimMMO.UI
                     { Kind = "ENCHANT", Stat = s.ToString() }, out _);
                 var row = d.Row(34f, false);
                 UiKit.RowText(row, Enchants.Text(s, Enchants.ValueFor(item, s)), TextStyle.Body,
-                    texRight: 12f, width: 300f, color: new Color(0.78f, 0.64f, 1f));
+                    x: 12f, width: 300f, color: new Color(0.78f, 0.64f, 1f));
                 UiKit.RowButton(row, "Propose", 6f, 110f,
                     () => Propose(new Social.TradeServices.Request
                         { Kind = "ENCHANT", Stat = stat.ToString() }),
-                    interactable: why == null, kind: ButtonKind.Primary);
+                    enabled: why == null, kind: ButtonKind.Primary);
             }
             // A single probe with the first option shows a refusal once, under the list. With no
             // options the request carries a null stat.
@@ -840,7 +840,7 @@ namespace ValheimMMO.UI
                 if (gem == null)
                 {
                     UiKit.RowText(row, barren ? "Empty prismatic socket" : "Empty socket",
-                        TextStyle.Body, texRight: 12f, width: 300f,
+                        TextStyle.Body, x: 12f, width: 300f,
                         color: barren ? ColorOf("#e9d8ff") : Theme.TextMuted);
                     UiKit.RowButton(row, "Choose", 6f, 96f,
                         () => { _socket = slot; _built = null; },
@@ -850,12 +850,12 @@ namespace ValheimMMO.UI
                 var pr = new Social.TradeServices.Request
                     { Kind = "EXTRACT_GEM", Slot = slot };
                 string why = Social.TradeServices.ClientPlan(pr, out _);
-                UiKit.RowText(row, gem.Name, TextStyle.Body, texRight: 12f, width: 330f,
-                    color: ColorOf(Gems.ColourHex(gem.Colour)), height: 18f, yOffset: 8f);
+                UiKit.RowText(row, gem.Name, TextStyle.Body, x: 12f, width: 330f,
+                    color: ColorOf(Gems.ColourHex(gem.Colour)), height: 18f, y: 8f);
                 UiKit.RowText(row, GemText(gem, item) + $"   fee {Economy.Format(Gems.ExtractFee(gem, null))} (you pay; the gem goes to its owner)", TextStyle.Caption,
-                    texRight: 12f, width: 520f, color: Theme.TextDim, height: 16f, yOffset: -9f);
+                    x: 12f, width: 520f, color: Theme.TextDim, height: 16f, y: -9f);
                 UiKit.RowButton(row, "Extract", 6f, 110f, () => Propose(pr),
-                    interactable: why == null, kind: ButtonKind.Danger);
+                    enabled: why == null, kind: ButtonKind.Danger);
                 if (why != null) d.Note(why, 24f);
             }
             // On a partner's piece a gem is offered only for a chosen socket that is empty. The
@@ -877,13 +877,13 @@ namespace ValheimMMO.UI
                     { Kind = "SET_GEM", GemId = g.Id, Slot = _socket };
                 string why = Social.TradeServices.ClientPlan(pr, out _);
                 var row = d.Row(40f, false);
-                UiKit.RowText(row, $"{g.Name}  x{kv.Value}", TextStyle.Body, texRight: 12f,
+                UiKit.RowText(row, $"{g.Name}  x{kv.Value}", TextStyle.Body, x: 12f,
                     width: 330f, color: ColorOf(Gems.ColourHex(g.Colour)),
-                    height: 18f, yOffset: 8f);
-                UiKit.RowText(row, GemText(g, item), TextStyle.Caption, texRight: 12f, width: 330f,
-                    color: Theme.TextDim, height: 16f, yOffset: -9f);
+                    height: 18f, y: 8f);
+                UiKit.RowText(row, GemText(g, item), TextStyle.Caption, x: 12f, width: 330f,
+                    color: Theme.TextDim, height: 16f, y: -9f);
                 UiKit.RowButton(row, "Propose", 6f, 110f, () => Propose(pr),
-                    interactable: why == null, kind: ButtonKind.Primary);
+                    enabled: why == null, kind: ButtonKind.Primary);
                 if (why != null) d.Note(why, 24f);
             }
         }
@@ -907,10 +907,10 @@ namespace ValheimMMO.UI
             {
                 int idx = i; var f = Gems.Families[i];
                 var row = fl.Row(46f, i == _family, delegate { _family = idx; _built = null; });
-                UiKit.RowText(row, f.Stone, TextStyle.Body, texRight: 14f, width: 270f,
-                    color: ColorOf(Gems.ColourHex(f.Colour)), height: 18f, yOffset: 8f);
+                UiKit.RowText(row, f.Stone, TextStyle.Body, x: 14f, width: 270f,
+                    color: ColorOf(Gems.ColourHex(f.Colour)), height: 18f, y: 8f);
                 UiKit.RowText(row, StatSheet.Label(f.Stat) + "   " + f.Colour, TextStyle.Caption,
-                    texRight: 14f, width: 270f, color: Theme.TextDim, height: 16f, yOffset: -9f);
+                    x: 14f, width: 270f, color: Theme.TextDim, height: 16f, y: -9f);
             }
             UiKit.SetScrollHeight(cleft, fl.Y);
 
@@ -957,29 +957,29 @@ namespace ValheimMMO.UI
             var why = Gems.CanCraft(p, r, CheckStation);
             var cost = Gems.CostOf(p, r);
             var row = d.Row(56f, false);
-            UiKit.RowText(row, r.Name, TextStyle.Body, texRight: 12f, width: 360f,
-                color: ColorOf(Gems.ColourHex(r.Result.Colour)), height: 18f, yOffset: 9f);
+            UiKit.RowText(row, r.Name, TextStyle.Body, x: 12f, width: 360f,
+                color: ColorOf(Gems.ColourHex(r.Result.Colour)), height: 18f, y: 9f);
             string skill = ProfessionData.SkillUpLine(p, "Gemcutting", r.Skill)
                 ?? $"Requires Gemcutting {r.Skill}";
             UiKit.RowText(row, skill + "   " + cost.Text(), TextStyle.Caption,
-                texRight: 12f, width: 520f, color: Theme.TextDim,
-                height: 16f, yOffset: -10f);
+                x: 12f, width: 520f, color: Theme.TextDim,
+                height: 16f, y: -10f);
             // Recipes of kind "combine" say Combine; every other kind says Cut.
             UiKit.RowButton(row, r.Kind == "combine" ? "Combine" : "Cut", 6f, 110f,
-                () => DoCraft(p, r), interactable: why == null, kind: ButtonKind.Primary);
+                () => DoCraft(p, r), enabled: why == null, kind: ButtonKind.Primary);
         }
 
         private static void PunchRecipeRow(Flow d, Player p, SocketPunch.PunchItem punch)
         {
             var why = SocketPunch.CanCraft(p, punch, CheckStation);
             var row = d.Row(56f, false);
-            UiKit.RowText(row, punch.Name, TextStyle.Body, texRight: 12f, width: 360f,
-                color: ColorOf("#e9d8ff"), height: 18f, yOffset: 9f);
+            UiKit.RowText(row, punch.Name, TextStyle.Body, x: 12f, width: 360f,
+                color: ColorOf("#e9d8ff"), height: 18f, y: 9f);
             string skill = ProfessionData.SkillUpLine(p, "Gemcutting", punch.Tier.Skill)
                            ?? $"Requires Gemcutting {punch.Tier.Skill}";
             UiKit.RowText(row, skill + $"   up to {punch.Tier.Zone} gear   " + punch.Cost.Text(),
-                TextStyle.Caption, texRight: 12f, width: 520f, color: Theme.TextDim,
-                height: 16f, yOffset: -10f);
+                TextStyle.Caption, x: 12f, width: 520f, color: Theme.TextDim,
+                height: 16f, y: -10f);
             UiKit.RowButton(row, "Make", 6f, 110f, delegate
             {
                 // The craft checks again when pressed, because the bags may have changed since the
@@ -988,7 +988,7 @@ namespace ValheimMMO.UI
                 if (probe != null) { Toast.Show(probe, Theme.Bad); return; }
                 _built = null;
                 Toast.Show(punch.Name + " made", Theme.Good);
-            }, interactable: why == null, kind: ButtonKind.Primary);
+            }, enabled: why == null, kind: ButtonKind.Primary);
         }
 
         /// <summary>One craft from the Gemcutting tab, reported as a toast.</summary>

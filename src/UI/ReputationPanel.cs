@@ -97,7 +97,7 @@ namespace ValheimMMO.UI
             if (rows.Count == 0 && ReputationClient.State != null)
             {
                 f.Text("No reputation yet. Help the people of the camps to earn their trust.",
-                    TextStyle.Small, Theme.TextMuted, TextAnchor.UpperLeft, h: 32f);
+                    TextStyle.Small, Theme.TextMuted, TextAnchor.UpperLeft, height: 32f);
             }
             foreach (Reputation.Faction fc in rows)
             {

@@ -137,7 +137,7 @@ namespace ValheimMMO.UI
             // known.
             bool known = MountClient.Tier >= t.Tier;
             var row = flow.Row(RowH,
-                fill: known ? (Color?)Theme.Good : null, inset: 8f);
+                accent: known ? (Color?)Theme.Good : null, gap: 8f);
             var text = UiKit.Stretch("Text", row, 16f, 8f, 200f, 8f);
             string meta = Theme.Tint(
                 $"  Level {t.Level}, mounts +{Mathf.RoundToInt(t.SpeedBonus * 100f)}% speed",
@@ -188,7 +188,7 @@ namespace ValheimMMO.UI
         {
             bool owned = MountClient.Owns(d.Id);
             var row = flow.Row(RowH,
-                fill: owned ? (Color?)Theme.Good : null, inset: 8f);
+                accent: owned ? (Color?)Theme.Good : null, gap: 8f);
             var icon = UiKit.Slot(row, 56f, MountCatalog.Icon(d));
             UiKit.Place(icon.Root, new Vector2(0f, .5f),
                 new Vector2(42f, 0f), new Vector2(56f, 56f));

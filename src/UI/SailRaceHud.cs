@@ -175,7 +175,7 @@ public static class SailRaceHud
     static void Build()
     {
         _root = UiKit.Rect("ValheimMMO_SailRaceHud", UiKit.Canvas,
-            anchorMin: new Vector2(0.5f, 1f), anchoredPos: new Vector2(0f, -96f),
+            anchor: new Vector2(0.5f, 1f), pos: new Vector2(0f, -96f),
             size: new Vector2(Width, Height), pivot: new Vector2(0.5f, 1f));
         UiKit.Img(UiKit.Stretch("Backdrop", _root, -6), KitSprites.Shadow, new Color(0, 0, 0, 0.40f), true);
         _root.gameObject.AddComponent<CanvasGroup>().blocksRaycasts = false;   // never eats a click on the world
@@ -191,7 +191,7 @@ public static class SailRaceHud
         // Theme.Tint writes colour markup into the lines, which only renders with rich text on.
         foreach (var t in new[] { _title, _big, _line1, _line2 }) t.supportRichText = true;
 
-        _arrow = UiKit.Rect("Arrow", _root, anchorMin: new Vector2(1f, 1f), anchoredPos: new Vector2(-42f, -44f),
+        _arrow = UiKit.Rect("Arrow", _root, anchor: new Vector2(1f, 1f), pos: new Vector2(-42f, -44f),
             size: new Vector2(44, 44), pivot: new Vector2(0.5f, 0.5f));
         UiKit.Img(_arrow, KitSprites.Chevron, Theme.GoldBright, false);
         // Built hidden; Tick shows it in the same frame.

@@ -746,8 +746,8 @@ namespace ValheimMMO.UI
                 return;
             }
             // Any other id is treated as a "cfg:" row. An unknown key changes nothing.
-            var entry = KeyEntries().FirstOrDefault(x => "cfg:" + x.Definition.Key == id);
-            if (entry != null) entry.Value = bind.Key;
+            var found = KeyEntries().FirstOrDefault(x => "cfg:" + x.Definition.Key == id);
+            if (found != null) found.Value = bind.Key;
         }
 
         private static string BarName(int bar)

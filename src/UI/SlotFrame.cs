@@ -10,7 +10,7 @@ namespace ValheimMMO.UI
     {
         public const string Name = "ValheimMMO_SlotFrame";
 
-        public static GameObject Apply(GameObject slot, Color color, int rarityLevel, bool withBackground = true)
+        public static GameObject Apply(GameObject slot, Color color, int rarityLevel = 0, bool withBackground = true)
         {
             // An existing frame is reused, so Apply can be called again whenever the rarity
             // changes.

@@ -68,7 +68,7 @@ public static class StandPicker
     public static void Open(ItemStand stand)
     {
         if (_win == null || !_win.Alive)
-            _win = UiWindow.Create("StandPicker", Width, 300f, Close, draggable: true);
+            _win = UiWindow.Create("StandPicker", Width, 300f, Close);
         _stand = stand;
         _built = null;
         _win.Open();

@@ -155,8 +155,8 @@ namespace ValheimMMO.UI
             hint.horizontalOverflow = HorizontalWrapMode.Wrap;
 
             _win.NewFooter();
-            _win.FooterButtonLeft("Cancel", ButtonKind.Secondary, () => TradeClient.Cancel("cancelled"), maxWidth: 0f);
-            _trade = _win.FooterButton("Trade", ButtonKind.Primary, Press, false, maxWidth: 150f);
+            _win.FooterButtonLeft("Cancel", ButtonKind.Secondary, () => TradeClient.Cancel("cancelled"), width: 0f);
+            _trade = _win.FooterButton("Trade", ButtonKind.Primary, Press, false, width: 150f);
             _status = _win.FooterText("");
         }
 

@@ -41,7 +41,7 @@ public static class TransferDialog
     _typedNew = _typedConfirm = "";
     if (_win == null || !_win.Alive)
       _win = UiWindow.Create("TransferDialog", W, H, Close,
-          trackPosition: true, backdrop: true);
+          modal: true);
     _win.BlocksInput = false;
     _win.Open();
     _win.Raise();

@@ -189,7 +189,7 @@ namespace ValheimMMO.UI
                 UiKit.PlaceBox(box, g.CenterX(col) - span, g.NodeBottom(row) + 2,
                                room, g.CaptionH - 2);
             }
-            UiKit.OneLine(t, keepWords: 2);
+            UiKit.OneLine(t, shrink: 2);
             t.raycastTarget = false;
             if (node != null) Mark(node).Parts.Add(box);
             return t;
@@ -206,7 +206,7 @@ namespace ValheimMMO.UI
             var t = UiKit.Fill(b, need + " pts", TextStyle.Caption,
                                met ? Theme.GoldBright : new Color(1, 1, 1, 0.32f), TextAnchor.MiddleCenter);
             t.fontSize = 14;
-            UiKit.OneLine(t, keepWords: 0);
+            UiKit.OneLine(t, shrink: 0);
             t.raycastTarget = false;
             // The near-transparent image lets the strip catch hovers for the tip.
             UiKit.Img(b, KitSprites.Rounded, new Color(0, 0, 0, 0.01f), true).raycastTarget = true;

@@ -63,7 +63,7 @@ namespace ValheimMMO.UI
         private static readonly Vector3[] C = new Vector3[4];
         private static readonly List<Graphic> Graphics = new List<Graphic>();
 
-        public static Box ScreenBox(RectTransform rt, Camera cam)
+        public static Box ScreenBox(RectTransform rt, Camera cam = null)
         {
             rt.GetWorldCorners(C);
             // Start from inverted extremes so the first corner sets all four edges.

@@ -140,6 +140,10 @@ namespace ValheimMMO.UI
         public static RectTransform PlaceBox(RectTransform rt, float x, float y, float width, float height)
             => Place(rt, new Vector2(0f, 1f), new Vector2(x, -y), new Vector2(width, height), new Vector2(0f, 1f));
 
+        /// <summary>For a UI object's transform (a control's .transform is its RectTransform).</summary>
+        public static RectTransform PlaceBox(Transform t, float x, float y, float width, float height)
+            => PlaceBox((RectTransform)t, x, y, width, height);
+
         /// <summary>A horizontal strip pinned to the top edge of the parent.</summary>
         public static RectTransform TopRow(string name, Transform parent, float y, float height, float left = 0f, float right = 0f)
         {
@@ -172,6 +176,12 @@ namespace ValheimMMO.UI
             return rt;
         }
 
+        public static RectTransform PlaceInRow(Transform t, float x, float width, float height, bool fromRight = false)
+            => PlaceInRow((RectTransform)t, x, width, height, fromRight);
+
+        public static RectTransform Place(Transform t, Vector2 anchor, Vector2 pos, Vector2 size, Vector2? pivot = null)
+            => Place((RectTransform)t, anchor, pos, size, pivot);
+
         /// <summary>Same anchor convention as <see cref="Rect"/>, for an existing rect.</summary>
         public static RectTransform Place(RectTransform rt, Vector2 anchor, Vector2 pos, Vector2 size, Vector2? pivot = null)
         {
@@ -182,7 +192,7 @@ namespace ValheimMMO.UI
             return rt;
         }
 
-        public static Image Img(RectTransform rt, Sprite sprite, Color color, bool sliced = true)
+        public static Image Img(RectTransform rt, Sprite sprite, Color color, bool sliced = true, bool raycast = false)
         {
             Image img = rt.gameObject.AddComponent<Image>();
             img.sprite = sprite;
@@ -192,7 +202,7 @@ namespace ValheimMMO.UI
             img.color = color;
             // Images never take pointer hits by default. Callers opt in for the ones that should
             // block or catch clicks.
-            img.raycastTarget = false;
+            img.raycastTarget = raycast;
             FixDensity(img);
             return img;
         }
@@ -953,7 +963,7 @@ namespace ValheimMMO.UI
         }
 
         /// <summary>A framed card; clickable only when onClick is given.</summary>
-        public static RectTransform Card(Transform parent, float y, float height, bool lit,
+        public static RectTransform Card(Transform parent, float y, float height, bool lit = false,
             System.Action onClick = null, float left = 0f, float right = 0f)
         {
             RectTransform row = TopRow("Row", parent, y, height, left, right);
@@ -1082,7 +1092,7 @@ namespace ValheimMMO.UI
             return view;
         }
 
-        public static void SetRarity(SlotView s, Color color, int level)
+        public static void SetRarity(SlotView s, Color color, int level = 1)
         {
             // A level of 0 or below hides both the outline and the glow.
             s.Rarity.color = level > 0

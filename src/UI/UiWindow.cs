@@ -40,7 +40,7 @@ namespace ValheimMMO.UI
         public float Height { get; private set; }
         public string Name { get; private set; }
 
-        public static UiWindow Create(string name, float width, float height, Action onClose,
+        public static UiWindow Create(string name, float width, float height, Action onClose = null,
                                       bool closeButton = true, bool modal = false, Transform parent = null,
                                       Vector2? anchor = null, Vector2? pos = null, Vector2? pivot = null)
         {
@@ -79,8 +79,8 @@ namespace ValheimMMO.UI
 
             // Header
             var header = UiKit.Stretch("Header", Root, 0f);
-            _title = UiKit.Label(header, "", TextStyle.Title, anchor: TextAnchor.MiddleCenter,
-                pivot: new Vector2(0.5f, 1f), pos: new Vector2(0f, -38f),
+            _title = UiKit.Label(header, "", TextStyle.Title, color: null, align: TextAnchor.MiddleCenter,
+                anchor: new Vector2(0.5f, 1f), pos: new Vector2(0f, -38f),
                 size: new Vector2(width - 140f, 44f));
             _subtitle = UiKit.Label(header, "", TextStyle.Small, Theme.TextDim,
                 TextAnchor.MiddleCenter, new Vector2(0.5f, 1f), new Vector2(0f, -66f),
@@ -163,7 +163,7 @@ namespace ValheimMMO.UI
         }
 
         /// Replaces the tab strip. null/empty removes it.
-        public void SetTabs(string[] labels, int active, Action<int> onSelect)
+        public void SetTabs(string[] labels, int active = 0, Action<int> onSelect = null)
         {
             // Destroy is deferred to the end of the frame, so destroying children while iterating
             // them is allowed. The old tabs stay present, beside the new bar, until that frame

@@ -118,14 +118,14 @@ public static class VehiclePanel
         flow.Text(VehicleAccess.KindOf(_zdo) == VehicleKind.Ship
             ? "Decides who may take the helm and open the hold. You can always do both."
             : "Decides who may pull the cart and open its box. You can always do both.",
-            TextStyle.Small, Theme.TextDim, TextAnchor.UpperCenter, h: 30f, space: 6f);
+            TextStyle.Small, Theme.TextDim, TextAnchor.UpperCenter, height: 30f, gap: 6f);
 
         flow.Header("Who may use it");
         for (int i = 0; i < Modes.Length; i++)
         {
             var m = Modes[i];
             bool picked = _mode == m;
-            var row = flow.Row(h: 54f, space: 6f);
+            var row = flow.Row(54f, gap: 6f);
             UiKit.RowText(row, VehicleAccess.Label(m), TextStyle.BodyBold, 16f, 300f, Theme.Text, false, 24f, 9f);
             UiKit.RowText(row, Help[i], TextStyle.Caption, 16f, 360f, Theme.TextMuted, false, 20f, -10f);
             var pick = UiKit.Button(row, picked ? "Selected" : "Choose",
@@ -138,7 +138,7 @@ public static class VehiclePanel
         // 20 must match the limit in AddName.
         flow.Header("Also these players", $"{_names.Count} / {20}");
         flow.Text("Added by character name; they may use it whichever choice is above.",
-            TextStyle.Caption, Theme.TextMuted, h: 22f, space: 6f);
+            TextStyle.Caption, Theme.TextMuted, height: 22f, gap: 6f);
         var row2 = flow.Strip(40f, 10f);
         _nameInput = UiKit.Input(row2, "Character name", _nameText, new Vector2(0f, .5f),
             Vector2.zero, 260f, InputField.ContentType.Standard, 24, 36f);
@@ -156,7 +156,7 @@ public static class VehiclePanel
         var suggestions = Suggestions().Take(6).ToArray();
         if (suggestions.Length != 0)
         {
-            flow.Text("Suggestions", TextStyle.Caption, Theme.TextMuted, h: 20f, space: 2f);
+            flow.Text("Suggestions", TextStyle.Caption, Theme.TextMuted, height: 20f, gap: 2f);
             var chips = flow.Strip(40f, 8f);
             float cx = 16f;
             foreach (var who in suggestions)
@@ -175,11 +175,11 @@ public static class VehiclePanel
         }
 
         if (_names.Count == 0)
-            flow.Text("Nobody added yet.", TextStyle.Small, Theme.TextMuted, h: 24f, space: 6f);
+            flow.Text("Nobody added yet.", TextStyle.Small, Theme.TextMuted, height: 24f, gap: 6f);
         // A copy is iterated because Remove changes _names.
         foreach (var who in _names.ToArray())
         {
-            var row = flow.Row(h: 44f, space: 6f);
+            var row = flow.Row(44f, gap: 6f);
             UiKit.RowText(row, who, TextStyle.BodyBold, 16f, 340f, Theme.Text, false, 0f, 0f);
             var keep2 = who;
             UiKit.RowButton(row, "Remove", 4f, 120f, () =>

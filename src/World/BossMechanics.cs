@@ -534,7 +534,7 @@ namespace ValheimMMO.World
         public static Vector3 Ground(Vector3 p, Vector3 reference)
         {
             if (Character.InInterior(reference)) return new Vector3(p.x, reference.y, p.z);
-            float ground; bool ok = ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(p, out ground);
+            float ground = 0f; bool ok = ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(p, out ground);
             return new Vector3(p.x, ok ? ground : reference.y, p.z);
         }
 

@@ -282,7 +282,7 @@ namespace ValheimMMO.World
         // Whether a position lies within a camp's ward plus the given margin.
         public static bool InZoomArea(Vector3 pos, float margin) => ZoomAreaCamp(pos, margin) != null;
 
-        public static Camp ZoomAreaCamp(Vector3 pos, float margin)
+        public static Camp ZoomAreaCamp(Vector3 pos, float margin = 0f)
         {
             // Reads the cache directly, so this never triggers the world scan and answers null
             // until camps are built.

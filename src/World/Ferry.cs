@@ -21,7 +21,7 @@ public class Crossing
 {
     public CrossingDef Def;
     public Vector3 LandA, LandB, WaterA, WaterB;
-    public readonly List<Vector3> Route = new List<Vector3>();
+    public List<Vector3> Route = new List<Vector3>();
     public string Problem;     // why it isn't fit to cross, when it isn't
 
     /// When true, the far camp need not be discovered before crossing.

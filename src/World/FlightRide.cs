@@ -362,7 +362,7 @@ namespace ValheimMMO.World
             }
         }
 
-        public static void Announce(IList<string> campIds, Vector3? hall, float pace)
+        public static void Announce(IList<string> campIds, Vector3? hall = null, float pace = 1f)
         {
             if (ZRoutedRpc.instance == null || ZNet.instance == null || ZNet.instance.IsServer())
             {

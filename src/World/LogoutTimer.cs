@@ -201,7 +201,7 @@ namespace ValheimMMO.World
             if (_win == null || !_win.Alive)
             {
                 _win = UiWindow.Create("LogoutTimer", 520f, 270f, Cancel, false, false, null, new Vector2(0.5f, 0.5f), new Vector2(0f, 120f));
-                _text = _win.NewContent().Fill("", TextStyle.Body, Theme.Text, TextAnchor.MiddleCenter, 8f, 0f, 8f, 0f);
+                _text = UiKit.Fill(_win.NewContent(), "", TextStyle.Body, Theme.Text, TextAnchor.MiddleCenter, 8f, 0f, 8f, 0f);
                 _text.horizontalOverflow = HorizontalWrapMode.Wrap;
                 _win.NewFooter();
                 _win.FooterButton("Cancel", ButtonKind.Secondary, Cancel);

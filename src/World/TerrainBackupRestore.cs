@@ -187,10 +187,10 @@ namespace ValheimMMO.World
             return $"{prefab}:{Mathf.RoundToInt(x * 3.33f)}:{Mathf.RoundToInt(y * 3.33f)}:{Mathf.RoundToInt(z * 3.33f)}";
         }
 
-        private static HashSet<string> PiecesNear(float x, float z, float radius)
+        private static HashSet<string> PiecesNear(float x, float zPos, float radius)
         {
             var found = new HashSet<string>();
-            var zone = ZoneSystem.GetZone(new Vector3(x, 0f, z));
+            var zone = ZoneSystem.GetZone(new Vector3(x, 0f, zPos));
             var list = new List<ZDO>();
             // Radius 96 gives ceil(1.5) + 1 = 3, a 7 by 7 block of zones around the centre zone.
             int reach = Mathf.CeilToInt(radius / 64f) + 1;

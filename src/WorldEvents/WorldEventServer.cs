@@ -1546,7 +1546,7 @@ namespace ValheimMMO.WorldEvents
         }
 
         /// Wake a world boss at `at` or its lair. Returns why not, or null.
-        public static string Awaken(WorldBossDef def, Vector3? at)
+        public static string Awaken(WorldBossDef def, Vector3? at = null)
         {
             Zone zone = WorldEventDefs.ZoneOf(def.zone);
             if (zone == null) return "no such zone " + def.zone;
@@ -2086,7 +2086,7 @@ namespace ValheimMMO.WorldEvents
         }
 
         /// The boss goes back to sleep (unbeaten); the next is scheduled.
-        public static void Slumber(BossRun b, string text)
+        public static void Slumber(BossRun b, string text = null)
         {
             foreach (ZDOID id in b.Adds) DestroyZdo(id);
             if (!b.Zdo.IsNone())

@@ -55,7 +55,7 @@ namespace ValheimMMO.WowHud
             _time = UiKit.Label(_bar.Root, "", TextStyle.HudSmall, Theme.Text,
                 TextAnchor.MiddleRight, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(barW - 16, BarH));
 
-            _flash = UiKit.Img(UiKit.Stretch("Flash", _root, -6), KitSprites.Glow, new Color(1, 1, 1, 0), allowModal: true);
+            _flash = UiKit.Img(UiKit.Stretch("Flash", _root, -6), KitSprites.Glow, new Color(1, 1, 1, 0));
             _flash.raycastTarget = false;
 
             _root.gameObject.SetActive(false);

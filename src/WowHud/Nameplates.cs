@@ -185,8 +185,8 @@ namespace ValheimMMO.WowHud
             p.Hp = UiKit.Fill(p.Root, "", TextStyle.HudSmall);
             p.Hp.horizontalOverflow = HorizontalWrapMode.Overflow;
             p.Hp.verticalOverflow = VerticalWrapMode.Overflow;
-            p.Name = UiKit.Label(p.Root, "", TextStyle.HudSmall, anchor: TextAnchor.LowerCenter,
-                pivot: new Vector2(0.5f, 1f), pos: new Vector2(0f, 14f), size: new Vector2(320f, 22f));
+            p.Name = UiKit.Label(p.Root, "", TextStyle.HudSmall, color: null, align: TextAnchor.LowerCenter,
+                anchor: new Vector2(0.5f, 1f), pos: new Vector2(0f, 14f), size: new Vector2(320f, 22f));
             p.Name.supportRichText = true;
             p.Name.horizontalOverflow = HorizontalWrapMode.Overflow;
             p.Name.verticalOverflow = VerticalWrapMode.Overflow;

@@ -142,7 +142,7 @@ namespace ValheimMMO.Server.Transfer
             {
                 string why;
                 JObject dir = HubClient.CallBlocking("realms",
-                    new JObject { ["account"] = account }, out why, out _, 12000);
+                    new JObject { ["account"] = account }, out why, out bool _, 12000);
                 // A preview still answers, with no targets and the hub's reason, so the dialogue
                 // can say why. A start refuses outright.
                 if (dir == null)
@@ -195,7 +195,7 @@ namespace ValheimMMO.Server.Transfer
                         ["type"] = "transfer_check", ["to"] = chosen.Id,
                         ["payload"] = ask.ToString(Formatting.None),
                         ["timeout"] = 7
-                    }, out why, out _, 15000);
+                    }, out why, out bool _, 15000);
                     JObject verdict = null;
                     // A result that isn't a JSON object is treated like no answer at all.
                     try

@@ -87,7 +87,7 @@ namespace ValheimMMO.Server.Visit
             return null;
         }
 
-        public static void GuildOut(Guild g, string from, string text, string exceptRealm)
+        public static void GuildOut(Guild g, string from, string text, string exceptRealm = null)
         {
             foreach (GuildMember m in g.Members)
             {

@@ -28,13 +28,13 @@ namespace ValheimMMO.UI.Pad
                 {
                     _win.Close(false);
                 }
-                _win = UiWindow.Create("Adventurer", 520f, height, Close, footer: false);
+                _win = UiWindow.Create("Adventurer", 520f, height, Close);
             }
 
             _win.SetTitle("Adventurer", "Your character, your party and the world");
             RectTransform content = _win.NewContent();
             RectTransform scroll = UiKit.ScrollView(
-                UiKit.Stretch("Inner", content, top: 0f, bottom: 0f), out _);
+                UiKit.Stretch("Inner", content, 0f, 0f, 0f, 0f), out _);
             UiKit.SetScrollHeight(scroll, contentH);
 
             float top = 4f;
@@ -42,7 +42,7 @@ namespace ValheimMMO.UI.Pad
             {
                 PadRadial.Item picked = item;
                 // This panel closes first, then the named window opens.
-                RectTransform row = UiKit.Row(scroll, top, 46f, click: () => { Close(); picked.Use?.Invoke(); });
+                RectTransform row = UiKit.Row(scroll, top, 46f, onClick: () => { Close(); picked.Use?.Invoke(); });
 
                 UiKit.Fill(UiKit.Rect("Name", row, new Vector2(0f, 0.5f), new Vector2(16f, 7f),
                     new Vector2(440f, 24f), new Vector2(0f, 0.5f)), item.Name, TextStyle.BodyBold,

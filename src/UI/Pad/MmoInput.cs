@@ -197,7 +197,7 @@ public static class MmoInput {
         foreach (var b in buttons.Values.ToList()) {
             // Only buttons with Source 180 are reset, the same filter RebuildShadows uses. A stock
             // button is consumed when any of its bindings shares a path with the chosen button.
-            if (b.Source != 180 || !b.ButtonAction.bindings.Any(x => paths.Contains(x.effectivePath))) continue;
+            if (b.Source != ZInput.InputSource.Gamepad || !b.ButtonAction.bindings.Any(x => paths.Contains(x.effectivePath))) continue;
             ZInput.ResetButtonStatus(b.Name);
             ConsumedNames.Add(b.Name);
         }
@@ -237,7 +237,7 @@ public static class MmoInput {
         LayerShadow.Clear();
         var layerPaths = new HashSet<string>(LayerPaths);
         foreach (var b in buttons.Values) {
-            if (!b.Name.StartsWith("Joy") || b.Source != 180) continue; /// Stock gamepad buttons only.
+            if (!b.Name.StartsWith("Joy") || b.Source != ZInput.InputSource.Gamepad) continue; /// Stock gamepad buttons only.
             if (b.ButtonAction.bindings.Any(bind => layerPaths.Contains(bind.effectivePath))) LayerShadow.Add(b.Name);
         }
         /// The slot lock's chord: stock buttons on its body button are shadowed while its modifier is held.
@@ -248,7 +248,7 @@ public static class MmoInput {
         if (lockPlus > 0) {
             string button = lockPath.Substring(lockPlus + 1);
             foreach (var b in buttons.Values) {
-                if (!b.Name.StartsWith("Joy") || b.Source != 180) continue;
+                if (!b.Name.StartsWith("Joy") || b.Source != ZInput.InputSource.Gamepad) continue;
                 if (b.ButtonAction.bindings.Any(bind => bind.effectivePath == button)) LockShadow.Add(b.Name);
             }
         }
@@ -258,7 +258,7 @@ public static class MmoInput {
         // A chorded ping leaves MapShadow empty.
         if (ping.Length > 0 && !ping.Contains("+"))
             foreach (var b in buttons.Values) {
-                if (!b.Name.StartsWith("Joy") || b.Source != 180) continue;
+                if (!b.Name.StartsWith("Joy") || b.Source != ZInput.InputSource.Gamepad) continue;
                 if (b.ButtonAction.bindings.Any(bind => bind.effectivePath == ping)) MapShadow.Add(b.Name);
             }
     }

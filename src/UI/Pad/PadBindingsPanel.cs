@@ -53,7 +53,7 @@ namespace ValheimMMO.UI.Pad
             // show "press a button...".
             PadCapture.Cancel();
             _waiting = null;
-            if (_win != null && _win.IsOpen) _win.Close(sound: true);
+            if (_win != null && _win.IsOpen) _win.Close();
         }
 
         // ---------------------------------------------------------------- list
@@ -108,7 +108,7 @@ namespace ValheimMMO.UI.Pad
             float y = 6f;
             foreach (var group in rows.GroupBy(r => r.Group))
             {
-                UiKit.Note(scroll, y, group.Key, 26f, TextAnchor.MiddleLeft, Theme.GoldBright, pad: 4f);
+                UiKit.Note(scroll, y, group.Key, 26f, TextAnchor.MiddleLeft, Theme.GoldBright, left: 4f);
                 y += 30f;
                 foreach (var r in group)
                 {
@@ -141,12 +141,12 @@ namespace ValheimMMO.UI.Pad
                     // only one capture runs at a time.
                     UiKit.Place(UiKit.Button(line, "Change", ButtonKind.Secondary,
                         new Vector2(1f, 0.5f), Vector2.zero, 100f, () => Change(row),
-                        interactable: _waiting == null).transform,
+                        enabled: _waiting == null).transform,
                         new Vector2(1f, 0.5f), new Vector2(-116f, 0f), new Vector2(100f, 32f), new Vector2(1f, 0.5f));
                     // Default is also disabled when the row already has its built-in path.
                     UiKit.Place(UiKit.Button(line, "Default", ButtonKind.Secondary,
                         new Vector2(1f, 0.5f), Vector2.zero, 100f, () => Reset(row),
-                        interactable: _waiting == null && r.Path != r.Default).transform,
+                        enabled: _waiting == null && r.Path != r.Default).transform,
                         new Vector2(1f, 0.5f), new Vector2(-8f, 0f), new Vector2(100f, 32f), new Vector2(1f, 0.5f));
                     y += RowH;
                 }
@@ -155,7 +155,7 @@ namespace ValheimMMO.UI.Pad
             UiKit.SetScrollHeight(scroll, y + 8f);
 
             if (_note != null)
-                UiKit.Note(content, -26f, _note, 22f, TextAnchor.MiddleLeft, Theme.Info, pad: 4f);
+                UiKit.Note(content, -26f, _note, 22f, TextAnchor.MiddleLeft, Theme.Info, left: 4f);
 
             _win.FooterButtonLeft("Reset all", ButtonKind.Secondary, ResetAll);
             _win.FooterButton("Close", ButtonKind.Primary, Close);

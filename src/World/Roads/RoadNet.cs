@@ -194,7 +194,7 @@ namespace ValheimMMO.World.Roads
                     // under any other key is dropped and the network is planned fresh.
                     _key = KeyOf(_sites);
                     _cached = AtomicFile.Load<CacheFile>(CachePath(WorldGenerator.instance.GetSeed()),
-                        source: "Roads", parse: s => JsonConvert.DeserializeObject<CacheFile>(s));
+                        what: "Roads", parse: s => JsonConvert.DeserializeObject<CacheFile>(s));
                     // A cached graph is prepared before the territory scan reads it.
                     if (_cached?.Graph != null && _cached.Key == _key) _cached.Graph.Prepare(); else _cached = null;
                     // Read where player territory is now; a cached network is then checked against it and

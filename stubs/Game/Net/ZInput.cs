@@ -92,7 +92,7 @@ public class ZInput
     public static bool m_gamepadEnabled;
 
     public Dictionary<string, ButtonDef> m_buttons = new Dictionary<string, ButtonDef>();
-    public float m_inputTimerGamepad;
+    public System.DateTime m_inputTimerGamepad;
 
     public static void Initialize()
     {
@@ -151,7 +151,7 @@ public class ZInput
         return def.GetActionPath();
     }
 
-    public float GetLastInputTimerGamepad() => m_inputTimerGamepad;
+    public System.DateTime GetLastInputTimerGamepad() => m_inputTimerGamepad;
 
     public static string KeyCodeToPath(KeyCode keyCode, bool isGamepad = false)
         => (isGamepad ? "<Gamepad>/" : "<Keyboard>/") + keyCode.ToString().ToLowerInvariant();
