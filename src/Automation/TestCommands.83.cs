@@ -145,7 +145,7 @@ namespace ValheimMMO.Automation
                     Player p = Me;
                     // Achievements whose visibility is exactly "hidden" are left out here, though
                     // seen_achievement still returns them by id.
-                    result = Progression.Achievements.All.Where(d => d.visibility != "hidden").Select(d => (object)new
+                    result = Progression.Achievements.All.Where(d => Progression.Achievements.VisibilityOf(d) != "hidden").Select(d => (object)new
                     {
                         id = d.id,
                         shown = Progression.Achievements.ShownName(p, d),
@@ -182,12 +182,12 @@ namespace ValheimMMO.Automation
                     // the real display name only when PetShowsReal allows it.
                     result = Pets.PetCatalog.Available.Concat(specials ? Pets.PetCatalog.AvailableSpecials : new List<Pets.PetDef>()).Select(d => (object)new
                     {
-                        id = d.id,
-                        shown = DiscoveryPanel.PetShowsReal(d) ? Loot.Discovery.DisplayName(d.prefab) : DiscoveryPanel.PetAlias(d),
-                        realName = d.name,
+                        id = d.Id,
+                        shown = DiscoveryPanel.PetShowsReal(d) ? Loot.Discovery.DisplayName(d.Prefab) : DiscoveryPanel.PetAlias(d),
+                        realName = d.Display,
                         real = DiscoveryPanel.PetShowsReal(d),
                         hint = DiscoveryPanel.PetAtLeast(d, Progression.Seen.Level.Hints),
-                        prefab = d.prefab
+                        prefab = d.Prefab
                     }).ToArray();
                     return true;
                 }
