@@ -222,7 +222,7 @@ namespace ValheimMMO.Automation
                     result = new
                     {
                         level = rlv,
-                        points = Enumerable.Range(0, 14).Select(i => EconomyRules.RespecCost(i, rlv)).ToArray(),
+                        points = Enumerable.Range(0, 14).Select(i => EconomyRules.RespecFee(rlv, i)).ToArray(),
                         decayHours = EconomyRules.RespecDecayHours,
                         scaleByLevel = EconomyRules.RespecScaleByLevel,
                         within1h  = EconomyRules.RespecCounted(5, EconomyRules.RespecDecayHours),
@@ -251,14 +251,14 @@ namespace ValheimMMO.Automation
                             tier = t.Tier,
                             name = t.Name,
                             level = t.Level,
-                            cost = t.Copper
+                            cost = t.Price
                         }).ToArray(),
                         mounts = MountCatalog.All.Select(m => new
                         {
                             m.Id,
-                            m.Level,
-                            price = m.Copper,
-                            free  = m.Free
+                            Level = MountCatalog.Tier(m.MinTier)?.Level,
+                            price = m.Price,
+                            free  = m.Reward
                         }).ToArray(),
                         rule = EconomyLevers.MountPrices
                     };
