@@ -467,7 +467,7 @@ public class Pathfinding : MonoBehaviour
     public static Pathfinding m_instance;
     public static Pathfinding instance => m_instance;
 
-    public List<string> m_layers = new List<string>();
+    public LayerMask m_layers;
     public List<string> m_waterLayers = new List<string>();
     public float m_tileSize = 64f;
     public float m_defaultCost = 1f;

@@ -86,7 +86,7 @@ public class Attack
     public float m_burstInterval;
     public bool m_destroyPreviousProjectile;
     public bool m_perBurstResourceUsage;
-    public float m_randomVelocity;
+    public bool m_randomVelocity;
     public bool m_bowDraw;
     public float m_drawDurationMin;
     public float m_drawStaminaDrain;

@@ -13,14 +13,13 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     static readonly int s_inUseKey = ZDOVars.s_inUse;
     static readonly int s_addedDefaultItemsKey = ZDOVars.s_addedDefaultItems;
 
-    public float m_autoDestroyEmpty;
+    public bool m_autoDestroyEmpty;
     public string m_name = "Container";
     public Sprite m_bkg;
     public int m_width = 3;
     public int m_height = 2;
     public PrivacySetting m_privacy = PrivacySetting.Public;
     public bool m_checkGuardStone;
-    public bool m_autoDestroyEmptyFlag;
     public DropTable m_defaultItems = new DropTable();
     public GameObject m_open;
     public GameObject m_closed;

@@ -38,9 +38,9 @@ public class Humanoid : Character
     public EffectList m_equipEffects = new EffectList();
     public EffectList m_perfectBlockEffect = new EffectList();
     public bool m_aiCannotTargetOthers;
-    public bool m_dreamCinematic;
+    public string m_dreamCinematic = "";
     public bool m_hideHud;
-    public string m_deathAnimation = "";
+    public bool m_deathAnimation;
 
     public Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
     public ItemDrop.ItemData m_rightItem;

@@ -1516,7 +1516,7 @@ public class BossStone : MonoBehaviour
     public MeshRenderer m_mesh;
     public int m_emissiveMaterialIndex;
     public Color m_activeEmissiveColor = Color.white;
-    public bool m_setsWorldKey;
+    public string m_setsWorldKey = "";
     public bool m_active;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
