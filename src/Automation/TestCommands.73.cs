@@ -63,7 +63,7 @@ namespace ValheimMMO.Automation
                     // giver and a bounty giver
                     var host = ValheimMMO.Quests.RepeatableNpcs.RepeatablesNpc()?.id
                         ?? QuestManager.Db.npcs.FirstOrDefault(n =>
-                            QuestManager.ForNpc(n.id).Any() && ValheimMMO.Quests.Bounties.Data.pools.Any(p => p.giver == n.id))?.id;
+                            QuestManager.ForNpc(n.id).Any() && ValheimMMO.Quests.Bounties.Data.pools.Any(p => ValheimMMO.Quests.Bounties.NpcOf(p) == n.id))?.id;
                     result = new
                     {
                         enabled = ValheimMMO.Quests.RepeatableNpcs.Enabled,
@@ -72,7 +72,7 @@ namespace ValheimMMO.Automation
                         group_views = ValheimMMO.Quests.GroupQuestClient.All.Count(),
                         offers = ValheimMMO.UI.AdventureGuidePanel.Offers(Me).Select(q => q.id).Where(id => !id.StartsWith("bounty_")).ToArray(),
                         bounty_pools = ValheimMMO.Quests.Bounties.Data.pools
-                            .Select(p => new { id = p.id, giver = p.giver, name = p.name, giver_view = npcView(p.giver) }).ToArray(),
+                            .Select(p => new { id = p.camp, giver = ValheimMMO.Quests.Bounties.NpcOf(p), name = ValheimMMO.World.Camps.Get(p.camp)?.Name, giver_view = npcView(ValheimMMO.Quests.Bounties.NpcOf(p)) }).ToArray(),
                         host_view = npcView(host),
                         town_view = npcView(town?.id),
                         road_sign = town == null ? null : new
@@ -83,10 +83,10 @@ namespace ValheimMMO.Automation
                             role = town.role,
                             camp = town.camp,
                         },
-                        bounty_givers = ValheimMMO.Quests.Bounties.Data.pools.Select(p => p.giver).Distinct().ToArray(),
+                        bounty_givers = ValheimMMO.Quests.Bounties.Data.pools.Select(ValheimMMO.Quests.Bounties.NpcOf).Distinct().ToArray(),
                         repeatables_hosts = QuestManager.Db.npcs
-                            .Where(n => n.repeatables)
-                            .Select(n => new { id = n.id, name = n.name, title = n.title, role = n.role, camp = n.camp, repeatables = n.repeatables }).ToArray(),
+                            .Where(n => n.role == ValheimMMO.Quests.RepeatableNpcs.RepeatablesRole)
+                            .Select(n => new { id = n.id, name = n.name, title = n.title, role = n.role, camp = n.camp, repeatables = n.role == ValheimMMO.Quests.RepeatableNpcs.RepeatablesRole }).ToArray(),
                     };
                     return true;
                 }
@@ -100,7 +100,7 @@ namespace ValheimMMO.Automation
                         var npcId = (string)args["npc"] ?? throw new ArgumentException("npc");
                         // Only NPCs present in the loaded scene are found, so an NPC in an
                         // unloaded camp ends in the error below.
-                        var vendor = UnityEngine.Object.FindObjectsOfType<ValheimMMO.Npcs.QuestNpc>().FirstOrDefault(v => v.Id == npcId)
+                        var vendor = UnityEngine.Object.FindObjectsOfType<ValheimMMO.Npcs.QuestNpc>().FirstOrDefault(v => v.Def?.id == npcId)
                             ?? throw new ArgumentException("that NPC isn't spawned here (go to its camp first)");
                         // put the player right in front of the vendor so the dialog's range
                         // check passes
@@ -140,7 +140,7 @@ namespace ValheimMMO.Automation
                     if (args["npc"] != null)
                     {
                         var vid = (string)args["npc"];
-                        var npc = UnityEngine.Object.FindObjectsOfType<ValheimMMO.Npcs.QuestNpc>().FirstOrDefault(v => v.Id == vid)
+                        var npc = UnityEngine.Object.FindObjectsOfType<ValheimMMO.Npcs.QuestNpc>().FirstOrDefault(v => v.Def?.id == vid)
                             ?? throw new ArgumentException("that NPC isn't spawned here (go to its camp first)");
                         VendorDialog.TestUse(npc);
                     }
@@ -176,7 +176,7 @@ namespace ValheimMMO.Automation
                     if (name == "open")
                     {
                         var npcId = (string)args["npc"] ?? throw new ArgumentException("npc");
-                        var npc = UnityEngine.Object.FindObjectsOfType<ValheimMMO.Npcs.QuestNpc>().FirstOrDefault(v => v.Id == npcId)
+                        var npc = UnityEngine.Object.FindObjectsOfType<ValheimMMO.Npcs.QuestNpc>().FirstOrDefault(v => v.Def?.id == npcId)
                             ?? throw new ArgumentException("that NPC isn't spawned here (go to its camp first)");
                         // Same placement as vendor_quests: only beyond 4 m, and then 1 m in front
                         // and 0.2 m up.
