@@ -148,7 +148,7 @@ public static partial class TestCommands
                     log = CapitalProjectClient.Log.Skip(Math.Max(0, CapitalProjectClient.Log.Count - 20)).ToArray(),
                     escrowOpen = EscrowClient.OpenCount,
                     escrowMine = p == null || v?.Quest == null ? null : ((Humanoid)p).GetInventory().GetAllItems()
-                        .Where(i => v.Quest.WantedSet.Contains(i.m_dropPrefab?.name)).Select(i => new
+                        .Where(i => v.Quest.Wanted.Contains(i.m_dropPrefab?.name)).Select(i => new
                         {
                             prefab = i.m_dropPrefab.name, stack = i.m_stack, maxStack = i.m_shared.m_maxStackSize,
                             gridX = i.m_gridPos.x, gridY = i.m_gridPos.y,

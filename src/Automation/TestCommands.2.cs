@@ -478,7 +478,7 @@ public static partial class TestCommands
                 name = name,
                 favourite = Mythic.PickOf(name),
                 bonus = DungeonData.Db.dungeons.ToDictionary(d => d.id, d => Mythic.BonusUntil(name, d.id)),
-                best = DungeonData.Db.dungeons.ToDictionary(d => d.id, d => Mythic.BestOf(name, d.id)),
+                best = DungeonData.Db.dungeons.ToDictionary(d => d.id, d => DungeonServer.Lockouts.MythicBest(name, d.id)),
                 dungeonBest = DungeonData.Db.dungeons.ToDictionary(d => d.id, d => Mythic.DungeonBestOf(name, d.id)),
             };
             return true;
