@@ -7,11 +7,7 @@ public class Chat : Terminal
 {
     public static Chat instance;
 
-    public float m_hideDelay = 10f;
     public float m_hideTimer = 9999f;
-    public bool m_wasFocused;
-    public GameObject m_npcTextBase;
-    public GameObject m_npcTextBaseLarge;
     public List<NpcText> m_npcTexts = new List<NpcText>();
     public List<WorldTextInstance> m_worldTexts = new List<WorldTextInstance>();
 
@@ -29,8 +25,6 @@ public class Chat : Terminal
     protected override string LogPrefix() => "[Chat] ";
 
     public bool HasFocus() => m_input != null && m_input.isFocused;
-
-    public bool IsChatDialogWindowVisible() => m_chatWindow != null && m_chatWindow.gameObject.activeSelf;
 
     /// <summary>Runs what is in the input field as if Enter was pressed.</summary>
     public void SendInput()
@@ -77,8 +71,6 @@ public class Chat : Terminal
         AddString((string.IsNullOrEmpty(topic) ? "" : topic + ": ") + text);
     }
 
-    public void ClearNpcText(GameObject talker) => m_npcTexts.RemoveAll(t => t.m_go == talker);
-
     public class NpcText
     {
         public string m_topic;
@@ -96,7 +88,6 @@ public class Chat : Terminal
         public long m_talkerID;
         public GameObject m_go;
         public Vector3 m_position;
-        public float m_timer;
         public Talker.Type m_type;
         public string m_name = "";
         public string m_text = "";

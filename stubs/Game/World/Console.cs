@@ -21,9 +21,4 @@ public class Console : Terminal
 
     public static bool IsVisible() => instance != null && instance.m_consoleVisible;
 
-    public override bool IsVisibleTerminal() => m_consoleVisible;
-
-    public void Print(string text) => AddString(text);
-
-    public void SetCheats(bool on) => m_cheat = on;
 }

@@ -6,21 +6,6 @@ using UnityEngine;
 
 public class DungeonGenerator : MonoBehaviour
 {
-    public enum Algorithm
-    {
-        Dungeon,
-        CampGrid,
-        CampRadial
-    }
-
-    [Serializable]
-    public class DoorDef
-    {
-        public GameObject m_prefab;
-        public string m_connectionType = "";
-        public float m_chance;
-    }
-
     public class RoomPlacementData
     {
         public DungeonDB.RoomData m_roomData;
@@ -35,18 +20,9 @@ public class DungeonGenerator : MonoBehaviour
         }
     }
 
-    public Algorithm m_algorithm;
-    public int m_maxRooms = 3;
-    public int m_minRooms = 20;
-    public int m_minRequiredRooms;
-    public List<string> m_requiredRooms = new List<string>();
-    public Room.Theme m_themes = Room.Theme.Crypt;
-    public List<DoorDef> m_doorTypes = new List<DoorDef>();
-    public Vector3 m_zoneCenter = new Vector3(0f, 0f, 0f);
     public Vector3 m_zoneSize = new Vector3(64f, 64f, 64f);
     public bool m_useCustomInteriorTransform;
     public Vector3 m_originalPosition;
-    public int m_generatedSeed;
     public ZNetView m_nview;
     public RoomPlacementData[] m_loadedRooms = new RoomPlacementData[0];
     public List<DungeonDB.RoomData> m_placedRooms = new List<DungeonDB.RoomData>();
@@ -119,7 +95,6 @@ public class DungeonDB : MonoBehaviour
 
     public static List<RoomData> GetRooms() => m_instance != null ? m_instance.m_rooms : new List<RoomData>();
 
-    public RoomData GetRoom(int hash) => m_rooms.Find(r => r.Hash == hash);
 }
 
 public class Room : MonoBehaviour
@@ -150,11 +125,7 @@ public class Room : MonoBehaviour
     public bool m_entrance;
     public bool m_endCap;
     public bool m_divider;
-    public int m_endCapPrio;
-    public int m_minPlaceOrder;
     public float m_weight = 1f;
-    public bool m_faceCenter;
-    public bool m_perimeter;
     public RoomConnection[] m_roomConnections;
 
     public int Id;
@@ -179,7 +150,4 @@ public class RoomConnection : MonoBehaviour
 {
     public string m_type = "";
     public bool m_entrance;
-    public bool m_allowDoor = true;
-    public bool m_doorOnlyIfOtherAlsoAllowsDoor;
-    public int m_placeOrder;
 }

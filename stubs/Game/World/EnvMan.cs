@@ -40,8 +40,6 @@ public class EnvMan : MonoBehaviour
         return (float)(time % m_dayLengthSec / m_dayLengthSec);
     }
 
-    public static bool IsDay() => !IsNight();
-
     public static bool IsNight()
     {
         if (instance == null) return false;
@@ -50,10 +48,6 @@ public class EnvMan : MonoBehaviour
     }
 
     public static bool IsWet() => instance?.m_currentEnv != null && instance.m_currentEnv.m_isWet;
-
-    public static bool IsCold() => instance?.m_currentEnv != null && instance.m_currentEnv.m_isCold;
-
-    public static bool IsFreezing() => instance?.m_currentEnv != null && instance.m_currentEnv.m_isFreezing;
 
     public EnvSetup GetCurrentEnvironment() => m_currentEnv;
 
@@ -84,26 +78,11 @@ public class EnvMan : MonoBehaviour
 public class EnvSetup
 {
     public string m_name = "";
-    public bool m_default;
     public bool m_isWet;
-    public bool m_isFreezing;
-    public bool m_isFreezingAtNight;
-    public bool m_isCold;
-    public bool m_isColdAtNight = true;
-    public bool m_alwaysDark;
-    public Color m_fogColorDay = Color.white;
     public float m_fogDensityDay = 0.001f;
     public float m_fogDensityMorning = 0.001f;
     public float m_fogDensityEvening = 0.001f;
     public float m_sunAngle = 60f;
-    public Color m_fogColorNight = Color.white;
-    public float m_fogDensityNight = 0.001f;
-    public float m_windMin;
-    public float m_windMax = 1f;
-    public GameObject m_envObject;
-    public GameObject[] m_psystems;
-    public float m_lightIntensityDay = 1.2f;
-    public float m_lightIntensityNight;
 
     public EnvSetup Clone() => (EnvSetup)MemberwiseClone();
 }
@@ -115,10 +94,6 @@ public class BiomeEnvSetup
     public string m_name = "";
     public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
     public List<EnvEntry> m_environments = new List<EnvEntry>();
-    public string m_musicMorning = "morning";
-    public string m_musicEvening = "evening";
-    public string m_musicDay = "";
-    public string m_musicNight = "";
 }
 
 /// <summary>Stand-in for the game's EnvEntry (an environment with its weight).</summary>
@@ -127,5 +102,4 @@ public class EnvEntry
 {
     public string m_environment = "";
     public float m_weight = 1f;
-    public EnvSetup m_env;
 }

@@ -19,7 +19,6 @@ public class FejdStartup : MonoBehaviour
     public TMP_InputField m_csNewCharacterName;
     public GameObject m_playerPrefab;
     public GameObject m_playerInstance;
-    public Transform m_characterPreviewPoint;
     public List<PlayerProfile> m_profiles = new List<PlayerProfile>();
     public int m_profileIndex;
     public ServerJoinData m_joinServer;
@@ -132,7 +131,4 @@ public class FejdStartup : MonoBehaviour
         m_playerInstance = null;
     }
 
-    public void LoadMainScene()
-    {
-    }
 }

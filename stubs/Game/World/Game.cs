@@ -16,14 +16,9 @@ public class Game : MonoBehaviour
     public static float m_enemyLevelUpRate = 1f;
     public static float m_staminaRate = 1f;
     public static float m_staminaRegenRate = 1f;
-    public static float m_eventRate = 1f;
-    public static float m_skillGainRate = 1f;
-    public static float m_skillReductionRate = 1f;
     public static PlayerProfile m_profile;
 
     public GameObject m_playerPrefab;
-    public GameObject m_portalPrefab;
-    public GameObject m_consolePrefab;
     public string m_StartLocation = "StartTemple";
     public int m_worldLevelEnemyBaseAC = 100;
     public float m_worldLevelMineHPMultiplier = 2f;
@@ -35,7 +30,6 @@ public class Game : MonoBehaviour
     public PlayerProfile m_playerProfile;
     public bool m_requestRespawn;
     public float m_respawnWait;
-    public bool m_haveSpawned;
     public bool m_firstSpawn = true;
     public bool m_queuedIntro;
     public bool m_sleeping;
@@ -89,11 +83,6 @@ public class Game : MonoBehaviour
     public void SleepStart()
     {
         m_sleeping = true;
-    }
-
-    public static void SetProfile(string filename, FileHelpers.FileSource fileSource)
-    {
-        m_profile = new PlayerProfile(filename, fileSource);
     }
 
     public PlayerProfile GetPlayerProfile() => m_playerProfile;

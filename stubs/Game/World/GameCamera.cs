@@ -11,13 +11,11 @@ public class GameCamera : MonoBehaviour
     public float m_distance = 4f;
     public float m_minDistance = 1f;
     public float m_maxDistance = 6f;
-    public float m_zoomSens = 10f;
     public bool m_mouseCapture;
     public bool m_freeFly;
     public Vector3 m_smoothedCameraUp = Vector3.up;
     public Vector3 m_smoothedCameraUpVel;
     public float m_shakeIntensity;
-    public float m_shakeTimer;
 
     public virtual void Awake()
     {

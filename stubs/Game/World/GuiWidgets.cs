@@ -12,7 +12,6 @@ public class UITooltip : MonoBehaviour
     public static UITooltip m_current;
     public static GameObject m_tooltip;
 
-    public GameObject m_tooltipPrefab;
     public RectTransform m_anchor;
     public string m_text = "";
     public string m_topic = "";
@@ -28,17 +27,11 @@ public class UITooltip : MonoBehaviour
     {
     }
 
-    public static void HideTooltip()
-    {
-        m_current = null;
-        if (m_tooltip != null) m_tooltip.SetActive(false);
-    }
 }
 
 public class UIGroupHandler : MonoBehaviour
 {
     public GameObject m_defaultElement;
-    public GameObject m_enableWhenActiveAndGamepad;
     public int m_groupPriority;
     public bool m_userActive;
     public bool m_active;
@@ -54,8 +47,6 @@ public class UIGroupHandler : MonoBehaviour
 
 public class GuiBar : MonoBehaviour
 {
-    public RectTransform m_bar;
-    public float m_maxValue = 1f;
     public float m_value = 1f;
     public float m_width;
     public Color m_color = Color.white;
@@ -63,10 +54,6 @@ public class GuiBar : MonoBehaviour
     public void SetValue(float value) => m_value = value;
 
     public float GetValue() => m_value;
-
-    public void SetMaxValue(float value) => m_maxValue = value;
-
-    public void SetWidth(float width) => m_width = width;
 
     public void SetColor(Color color) => m_color = color;
 }
@@ -76,9 +63,7 @@ public class GuiScaler : MonoBehaviour
     /// <summary>Read by the plug-in through reflection as a non-public static field.</summary>
     private static float m_largeGuiScale = 1f;
 
-    public static float LargeGuiScale => m_largeGuiScale;
 
-    public static void SetScale(float scale) => m_largeGuiScale = scale;
 }
 
 public class TabHandler : MonoBehaviour
@@ -88,19 +73,15 @@ public class TabHandler : MonoBehaviour
     {
         public Button m_button;
         public RectTransform m_page;
-        public bool m_default;
         public UnityEngine.Events.UnityEvent m_onClick;
     }
 
-    public bool m_gamepadInput = true;
     public List<Tab> m_tabs = new List<Tab>();
     public int m_selected;
 
     public virtual void Update()
     {
     }
-
-    public int GetActiveTab() => m_selected;
 
     public void SetActiveTab(int index, bool forceSelect = false, bool invokeOnClick = true)
     {
@@ -121,8 +102,6 @@ public class KeyHints : MonoBehaviour
     public GameObject m_inventoryHints;
     public GameObject m_inventoryWithContainerHints;
     public GameObject m_fishingHints;
-    public GameObject m_barberHints;
-    public GameObject m_radialHints;
 
     public virtual void Awake()
     {
@@ -149,22 +128,13 @@ public class EnemyHud : MonoBehaviour
     public class HudData
     {
         public Character m_character;
-        public BaseAI m_ai;
         public GameObject m_gui;
-        public GameObject m_healthRoot;
-        public GuiBar m_healthFast;
-        public GuiBar m_healthSlow;
         public TextMeshProUGUI m_name;
-        public float m_hoverTimer = 99999f;
     }
 
     public static EnemyHud instance;
 
     public GameObject m_hudRoot;
-    public GameObject m_baseHud;
-    public GameObject m_baseHudBoss;
-    public GameObject m_baseHudPlayer;
-    public float m_maxShowDistance = 10f;
     public Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
 
     public virtual void Awake()
@@ -212,8 +182,6 @@ public class ConnectPanel : MonoBehaviour
 
     public Transform m_root;
     public Transform m_connectRoot;
-    public TMP_Text m_serverField;
-    public TMP_Text m_worldField;
 
     public static ConnectPanel instance => m_instance;
 
@@ -236,7 +204,6 @@ public class ConnectPanel : MonoBehaviour
 
 public class ChangeLog : MonoBehaviour
 {
-    public TMP_Text m_textField;
 
     public virtual void Start()
     {

@@ -42,7 +42,6 @@ public class Heightmap : MonoBehaviour
     public float m_scale = 1f;
     public Material m_material;
     public bool m_isDistantLod;
-    public bool m_distantLodEditorHax;
     public List<float> m_heights = new List<float>();
     public Mesh m_collisionMesh;
     public MeshCollider m_collider;
@@ -148,8 +147,6 @@ public class HeightmapBuilder
         public Vector3 m_center;
         public int m_width;
         public float m_scale;
-        public bool m_distantLod;
-        public List<float> m_baseHeights = new List<float>();
         public bool m_done;
     }
 

@@ -18,11 +18,10 @@ public class Hud : MonoBehaviour
     public TMP_Text m_loadingTip;
     public List<string> m_loadingTips = new List<string>();
     public GameObject m_buildHud;
-    public GameObject m_buildSelection;
+    public TMP_Text m_buildSelection;
     public GameObject m_pieceSelectionWindow;
-    public GameObject m_eitrBarRoot;
+    public RectTransform m_eitrBarRoot;
     public RectTransform m_healthPanel;
-    public RectTransform m_healthBarRoot;
     public RectTransform m_staminaBar2Root;
     public RectTransform m_gpRoot;
     public RectTransform m_pieceHealthRoot;
@@ -38,22 +37,14 @@ public class Hud : MonoBehaviour
     public GameObject m_sleepingProgress;
     public GameObject m_teleportingProgress;
     public GameObject m_eventBar;
-    public TMP_Text m_eventName;
     public RectTransform m_foodBarRoot;
-    public Image m_foodIcon;
-    public Image[] m_foodIcons = new Image[0];
-    public TMP_Text[] m_foodTime = new TMP_Text[0];
-    public RectTransform m_requirementRoot;
     public GameObject[] m_requirementItems = new GameObject[0];
     public RectTransform m_statusEffectListRoot;
-    public RectTransform m_statusEffectTemplate;
     public List<RectTransform> m_statusEffects = new List<RectTransform>();
     public float m_statusEffectSpacing = 55f;
     public RadialBase m_radialMenu;
     public IRadialConfig m_config;
-    public TMP_Text m_buildSelectionText;
     public TMP_Text m_pieceDescription;
-    public Image m_pieceIcon;
     public List<PieceIconData> m_pieceIcons = new List<PieceIconData>();
     public bool m_pieceSelectionVisible;
     public bool m_radialVisible;
@@ -63,8 +54,6 @@ public class Hud : MonoBehaviour
     {
         public GameObject m_go;
         public Image m_icon;
-        public GameObject m_marker;
-        public GameObject m_upgrade;
         public UITooltip m_tooltip;
     }
 
@@ -122,11 +111,6 @@ public class Hud : MonoBehaviour
     public void TogglePieceSelection()
     {
         m_pieceSelectionVisible = !m_pieceSelectionVisible;
-    }
-
-    public void HidePieceSelection()
-    {
-        m_pieceSelectionVisible = false;
     }
 
     public void StaminaBarEmptyFlash()

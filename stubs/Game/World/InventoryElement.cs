@@ -11,9 +11,7 @@ public class InventoryElement : MonoBehaviour
     public TMP_Text m_quality;
     public Image m_durability;
     public Image m_equiped;
-    public Image m_queued;
     public GameObject m_selected;
-    public GameObject m_noteleport;
     public UITooltip m_tooltip;
     public bool m_used;
 }

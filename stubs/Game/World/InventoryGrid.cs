@@ -74,12 +74,6 @@ public class InventoryGrid : MonoBehaviour
         return m_inventory.GetItemAt(m_selected.x, m_selected.y);
     }
 
-    public InventoryElement GetElement(int x, int y, int width)
-    {
-        int index = y * width + x;
-        return index >= 0 && index < m_elements.Count ? m_elements[index] : null;
-    }
-
     public void CreateItemTooltip(ItemDrop.ItemData item, UITooltip tooltip)
     {
         if (tooltip != null && item != null) tooltip.Set(item.m_shared.m_name, item.GetTooltip(), null);

@@ -38,19 +38,12 @@ public class InventoryGui : MonoBehaviour
     public TMP_Text m_weight;
     public TMP_Text m_armor;
     public TMP_Text m_itemCraftType;
-    public TMP_Text m_recipeName;
     public TMP_Text m_recipeDecription;
-    public Image m_recipeIcon;
     public Button m_takeAllButton;
     public Button m_stackAllButton;
     public Button m_craftButton;
-    public Button m_craftCancelButton;
     public Button m_repairButton;
     public Image m_repairButtonGlow;
-    public Button m_tabCraft;
-    public Button m_tabUpgrade;
-    public Button m_qualityLevelUp;
-    public Button m_qualityLevelDown;
     public Toggle m_pvp;
     public InventoryGrid m_playerGrid;
     public InventoryGrid m_containerGrid;
@@ -60,7 +53,6 @@ public class InventoryGui : MonoBehaviour
     public GameObject m_achievementsElementPrefab;
     public GameObject m_trophieElementPrefab;
     public EffectList m_moveItemEffects = new EffectList();
-    public EffectList m_craftItemEffects = new EffectList();
     public Animator m_animator;
     public UIGroupHandler[] m_uiGroups = new UIGroupHandler[0];
     public float m_autoCloseDistance = 4f;
@@ -72,10 +64,8 @@ public class InventoryGui : MonoBehaviour
     public bool m_waitForContainerStack;
     public List<RecipeDataPair> m_availableRecipes = new List<RecipeDataPair>();
     public RecipeDataPair m_selectedRecipe;
-    public int m_selectedVariant;
     public Recipe m_craftRecipe;
     public ItemDrop.ItemData m_craftUpgradeItem;
-    public int m_craftVariant;
     public float m_craftTimer = -1f;
     public GameObject m_dragGo;
     public ItemDrop.ItemData m_dragItem;
@@ -283,8 +273,6 @@ public class InventoryGui : MonoBehaviour
 public class TextsDialog : MonoBehaviour
 {
     public GameObject m_elementPrefab;
-    public TMP_Text m_textAreaTopic;
-    public TMP_Text m_textArea;
 }
 
 /// <summary>Stand-in for the game's SkillsDialog (the skills page of the inventory).</summary>

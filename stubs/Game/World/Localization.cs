@@ -51,18 +51,9 @@ public class Localization
         return text;
     }
 
-    public bool TryTranslate(string word, out string translated)
-    {
-        if (word != null && m_translations.TryGetValue(word.TrimStart('$'), out translated)) return true;
-        translated = word;
-        return false;
-    }
 }
 
 /// <summary>Stand-in for the game's Localize component (localizes a text widget's contents).</summary>
 public class Localize : MonoBehaviour
 {
-    public void RefreshLocalization()
-    {
-    }
 }

@@ -7,17 +7,14 @@ public class Location : MonoBehaviour
 {
     public static List<Location> m_allLocations = new List<Location>();
 
-    public bool m_clearArea = true;
     public float m_exteriorRadius = 20f;
     public bool m_noBuild = true;
     public float m_noBuildRadiusOverride;
     public bool m_hasInterior;
     public float m_interiorRadius = 20f;
-    public string m_interiorEnvironment = "";
     public Transform m_interiorTransform;
     public bool m_useCustomInteriorTransform;
     public DungeonGenerator m_generator;
-    public GameObject m_interiorPrefab;
     public ZNetView m_nview;
 
     public virtual void Awake()
@@ -57,13 +54,6 @@ public class Location : MonoBehaviour
         foreach (Location location in m_allLocations)
             if (location != null && ZoneSystem.GetZone(location.transform.position) == zone) return location;
         return null;
-    }
-
-    public static bool IsInsideLocation(Vector3 point, float distance)
-    {
-        foreach (Location location in m_allLocations)
-            if (location != null && location.IsInside(point, distance)) return true;
-        return false;
     }
 
     public static bool IsInsideNoBuildLocation(Vector3 point)

@@ -9,7 +9,6 @@ public class Menu : MonoBehaviour
     public GameObject m_menuDialog;
     public GameObject m_quitDialog;
     public GameObject m_logoutDialog;
-    public GameObject m_settingsPrefab;
     public Transform menuEntriesParent;
     public bool m_visible;
 

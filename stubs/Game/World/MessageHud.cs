@@ -16,10 +16,6 @@ public class MessageHud : MonoBehaviour
 
     public TMP_Text m_messageText;
     public TMP_Text m_messageCenterText;
-    public GameObject m_unlockMsgPrefab;
-    public int m_maxUnlockMsgSpace = 110;
-    public int m_maxUnlockMessages = 4;
-    public float m_maxMessageTime = 4f;
     public List<string> m_messageLog = new List<string>();
     public Queue<UnlockMsg> m_unlockMsgQueue = new Queue<UnlockMsg>();
 
@@ -59,8 +55,4 @@ public class MessageHud : MonoBehaviour
         System.Console.Out.Flush();
     }
 
-    public void ShowBiomeFoundMsg(string text, bool playStinger)
-    {
-        ShowMessage(MessageType.Center, text);
-    }
 }

@@ -45,13 +45,11 @@ public class Minimap : MonoBehaviour
         public bool m_save;
         public long m_ownerID;
         public PlatformUserID m_author;
-        public bool m_shouldDelete;
         public bool m_checked;
         public bool m_doubleSize;
         public bool m_animate;
         public float m_worldSize;
         public RectTransform m_uiElement;
-        public GameObject m_checkedElement;
         public Image m_iconElement;
         public PinNameData m_NamePinData;
     }
@@ -60,7 +58,6 @@ public class Minimap : MonoBehaviour
     {
         public GameObject PinNameGameObject;
         public TMP_Text PinNameText;
-        public RectTransform PinNameRectTransform;
 
         public PinNameData(PinData pin)
         {
@@ -93,20 +90,15 @@ public class Minimap : MonoBehaviour
     public RectTransform m_pinNameRootLarge;
     public RectTransform m_smallMarker;
     public RectTransform m_largeMarker;
-    public RectTransform m_smallShipMarker;
     public RectTransform m_largeShipMarker;
     public RectTransform m_windMarker;
     public RectTransform m_gamepadCrosshair;
     public GameObject m_publicPosition;
     public GameObject m_sharedMapHint;
     public List<GameObject> m_hints = new List<GameObject>();
-    public TMP_Text m_biomeNameSmall;
     public TMP_Text m_biomeNameLarge;
     public TMP_InputField m_nameInput;
     public Texture2D m_mapTexture;
-    public Texture2D m_forestMaskTexture;
-    public Texture2D m_heightTexture;
-    public Texture2D m_fogTexture;
     public Sprite m_pingIcon;
     public Image m_selectedIcon0;
     public Image m_selectedIcon1;
@@ -123,7 +115,6 @@ public class Minimap : MonoBehaviour
     public float m_largeZoom = 0.1f;
     public float m_minZoom = 0.01f;
     public float m_maxZoom = 1f;
-    public float m_pinSizeSmall = 32f;
     public float m_pinSizeLarge = 48f;
     public float m_clickDuration = 0.25f;
     public float m_removeRadius = 128f;
@@ -138,7 +129,6 @@ public class Minimap : MonoBehaviour
     public Dictionary<Vector3, PinData> m_locationPins = new Dictionary<Vector3, PinData>();
     public bool[] m_explored;
     public bool[] m_exploredOthers;
-    public bool m_hasGenerated;
 
     public float SmallZoom
     {
@@ -220,22 +210,6 @@ public class Minimap : MonoBehaviour
         if (pin == null) return;
         m_pins.Remove(pin);
         m_pinUpdateRequired = true;
-    }
-
-    public PinData GetClosestPin(Vector3 pos, float radius, bool mustBeVisible = true)
-    {
-        PinData best = null;
-        float bestDist = float.MaxValue;
-        foreach (PinData pin in m_pins)
-        {
-            float d = Utils.DistanceXZ(pos, pin.m_pos);
-            if (d < radius && d < bestDist)
-            {
-                best = pin;
-                bestDist = d;
-            }
-        }
-        return best;
     }
 
     public PinData GetClosestPinToCursor() => null;

@@ -55,8 +55,6 @@ public class PlayerProfile
 
     public string GetFilename() => m_filename;
 
-    public FileHelpers.FileSource GetFileSource() => m_fileSource;
-
     public byte[] GetMapData() => m_mapData;
 
     public void SetMapData(byte[] data) => m_mapData = data;
@@ -92,8 +90,6 @@ public class PlayerProfile
         m_haveCustomSpawnPoint = true;
         m_customSpawnPoint = point;
     }
-
-    public void ClearCustomSpawnPoint() => m_haveCustomSpawnPoint = false;
 
     public Vector3 GetHomePoint() => m_homePoint;
 

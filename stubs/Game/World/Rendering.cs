@@ -57,8 +57,6 @@ public class CameraEffects : MonoBehaviour
 {
     public static CameraEffects instance;
 
-    public bool m_forceDof;
-    public bool m_dofRayMask;
     public AmplifyOcclusionEffect m_amplifyOcclusion;
     public MonoBehaviour m_postProcessing;
 
@@ -114,9 +112,6 @@ public class MusicMan : MonoBehaviour
     {
         public string m_name = "";
         public AudioClip[] m_clips = new AudioClip[0];
-        public float m_volume = 1f;
-        public bool m_loop;
-        public bool m_ambientMusic;
     }
 
     public static MusicMan instance;

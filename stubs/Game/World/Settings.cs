@@ -11,8 +11,6 @@ public class Settings : MonoBehaviour
 
     public GameObject[] m_tabKeyHints = new GameObject[0];
     public TabHandler m_tabHandler;
-    public Button m_backButton;
-    public Button m_okButton;
 
     public virtual void Awake()
     {
@@ -29,11 +27,6 @@ public class Settings : MonoBehaviour
     }
 
     public void OnBack()
-    {
-        Object.Destroy(gameObject);
-    }
-
-    public void OnOk()
     {
         Object.Destroy(gameObject);
     }
@@ -84,15 +77,6 @@ public static class PlatformPrefs
 
     public static void SetString(string key, string value) => s_values[key] = value;
 
-    public static int GetInt(string key, int defaultValue = 0) => s_values.TryGetValue(key, out object v) && v is int i ? i : defaultValue;
-
-    public static void SetInt(string key, int value) => s_values[key] = value;
-
-    public static float GetFloat(string key, float defaultValue = 0f) => s_values.TryGetValue(key, out object v) && v is float f ? f : defaultValue;
-
-    public static void SetFloat(string key, float value) => s_values[key] = value;
-
-    public static void DeleteKey(string key) => s_values.Remove(key);
 }
 
 namespace Valheim.SettingsGui
@@ -118,7 +102,6 @@ namespace Valheim.SettingsGui
 
     public class KeySetting : MonoBehaviour
     {
-        public string m_keyName = "";
         public RectTransform m_keyTransform;
     }
 

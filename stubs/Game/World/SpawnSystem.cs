@@ -17,36 +17,10 @@ public class SpawnSystem : MonoBehaviour
         public Heightmap.BiomeArea m_biomeArea = Heightmap.BiomeArea.Everything;
         public int m_maxSpawned = 1;
         public float m_spawnInterval = 4f;
-        public float m_spawnChance = 100f;
-        public float m_spawnDistance = 10f;
-        public float m_spawnRadiusMin;
-        public float m_spawnRadiusMax;
         public string m_requiredGlobalKey = "";
         public List<string> m_requiredEnvironments = new List<string>();
-        public int m_groupSizeMin = 1;
-        public int m_groupSizeMax = 1;
-        public float m_groupRadius = 3f;
-        public bool m_spawnAtNight = true;
-        public bool m_spawnAtDay = true;
         public float m_minAltitude = -1000f;
         public float m_maxAltitude = 1000f;
-        public float m_minTilt;
-        public float m_maxTilt = 35f;
-        public bool m_inForest = true;
-        public bool m_outsideForest = true;
-        public bool m_inLava;
-        public bool m_outsideLava = true;
-        public bool m_canSpawnCloseToPlayer;
-        public bool m_insidePlayerBase;
-        public float m_minOceanDepth;
-        public float m_maxOceanDepth;
-        public bool m_huntPlayer;
-        public float m_groundOffset = 0.5f;
-        public int m_maxLevel = 1;
-        public int m_minLevel = 1;
-        public float m_levelUpMinCenterDistance;
-        public float m_overrideLevelupChance = -1f;
-        public bool m_foldout;
 
         public SpawnData Clone()
         {
@@ -60,7 +34,6 @@ public class SpawnSystem : MonoBehaviour
 
     public List<SpawnSystemList> m_spawnLists = new List<SpawnSystemList>();
     public ZNetView m_nview;
-    public Heightmap m_heightmap;
 
     public virtual void Awake()
     {

@@ -21,17 +21,13 @@ public class Terminal : MonoBehaviour
 
     public static bool m_terminalInitialized;
     public static bool m_cheat;
-    public static bool m_showTests;
 
     public RectTransform m_chatWindow;
     public TMP_Text m_output;
     public TMP_InputField m_input;
-    public GameObject m_search;
     public int m_maxVisibleBufferLength = 30;
     public int m_maxBufferLength = 300;
     public List<string> m_chatBuffer = new List<string>();
-    public string m_lastSearchString = "";
-    public List<string> m_history = new List<string>();
 
     private static readonly object s_printLock = new object();
 
@@ -54,8 +50,6 @@ public class Terminal : MonoBehaviour
             }
         });
     }
-
-    public static bool IsCheatsEnabled() => m_cheat;
 
     /// <summary>Runs one typed line: the first word names the command, the rest are its arguments.</summary>
     public void TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false)
@@ -90,15 +84,6 @@ public class Terminal : MonoBehaviour
         }
     }
 
-    /// <summary>Tab-completion list of the commands matching the typed word.</summary>
-    public List<string> GetCommandOptions(string word)
-    {
-        word = (word ?? "").ToLower(CultureInfo.InvariantCulture);
-        return commands.Keys.Where(k => k.StartsWith(word, StringComparison.Ordinal)).OrderBy(k => k, StringComparer.Ordinal).ToList();
-    }
-
-    public virtual bool IsVisibleTerminal() => false;
-
     /// <summary>Appends a line to the output buffer and prints it.</summary>
     public void AddString(string text)
     {
@@ -122,12 +107,6 @@ public class Terminal : MonoBehaviour
         m_output.text = string.Join("\n", m_chatBuffer.Skip(start));
     }
 
-    public void ClearBuffer()
-    {
-        m_chatBuffer.Clear();
-        UpdateChat();
-    }
-
     /// <summary>A registered console command.</summary>
     public class ConsoleCommand
     {
@@ -146,7 +125,6 @@ public class Terminal : MonoBehaviour
         public ConsoleEvent action;
         public ConsoleEventFailable actionFailable;
         public ConsoleOptionsFetcher m_tabOptionsFetcher;
-        public List<string> m_tabOptions;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false, bool isNetwork = false, bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false, bool clientOnly = false, ConsoleOptionsFetcher optionsFetcher = null, bool alwaysRefreshTabOptions = false, bool remoteCommand = false, bool onlyAdmin = false)
         {
@@ -193,15 +171,6 @@ public class Terminal : MonoBehaviour
             return true;
         }
 
-        public bool ShowCommand(Terminal context) => !IsSecret && IsAllowed(context);
-
-        public List<string> GetTabOptions()
-        {
-            if (m_tabOptionsFetcher != null && (m_tabOptions == null || AlwaysRefreshTabOptions)) m_tabOptions = m_tabOptionsFetcher();
-            return m_tabOptions;
-        }
-
-        public void ResetTabOptions() => m_tabOptions = null;
     }
 
     /// <summary>The arguments a command's action gets: the words of the line (Args[0] is the command).</summary>
@@ -232,46 +201,6 @@ public class Terminal : MonoBehaviour
                 int space = FullLine.IndexOf(' ');
                 return space < 0 ? "" : FullLine.Substring(space + 1);
             }
-        }
-
-        public bool HasArgumentAnywhere(string value, int firstIndexToCheck = 0, bool toLower = true)
-        {
-            for (int i = firstIndexToCheck; i < Args.Length; i++)
-                if ((toLower ? Args[i].ToLowerInvariant() : Args[i]) == value) return true;
-            return false;
-        }
-
-        public bool TryParameterInt(int parameterIndex, out int value, int defaultValue = 0)
-        {
-            if (parameterIndex < Args.Length && int.TryParse(Args[parameterIndex], NumberStyles.Integer, CultureInfo.InvariantCulture, out value)) return true;
-            value = defaultValue;
-            return false;
-        }
-
-        public int TryParameterInt(int parameterIndex, int defaultValue = 0)
-        {
-            TryParameterInt(parameterIndex, out int value, defaultValue);
-            return value;
-        }
-
-        public bool TryParameterLong(int parameterIndex, out long value, long defaultValue = 0)
-        {
-            if (parameterIndex < Args.Length && long.TryParse(Args[parameterIndex], NumberStyles.Integer, CultureInfo.InvariantCulture, out value)) return true;
-            value = defaultValue;
-            return false;
-        }
-
-        public bool TryParameterFloat(int parameterIndex, out float value, float defaultValue = 0f)
-        {
-            if (parameterIndex < Args.Length && float.TryParse(Args[parameterIndex].Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out value)) return true;
-            value = defaultValue;
-            return false;
-        }
-
-        public float TryParameterFloat(int parameterIndex, float defaultValue = 0f)
-        {
-            TryParameterFloat(parameterIndex, out float value, defaultValue);
-            return value;
         }
 
         public override string ToString() => FullLine;

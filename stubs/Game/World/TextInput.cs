@@ -7,7 +7,6 @@ public class TextInput : MonoBehaviour
 {
     public static TextInput instance;
 
-    public GameObject m_panel;
     public TMP_InputField m_inputField;
     public TMP_Text m_topic;
     public TextReceiver m_queuedSign;
@@ -30,11 +29,6 @@ public class TextInput : MonoBehaviour
         m_queuedSign = sign;
         if (m_topic != null) m_topic.text = topic;
         m_visibleFrame = true;
-    }
-
-    public void setText(string text)
-    {
-        if (m_inputField != null) m_inputField.text = text;
     }
 
     public void OnEnter()

@@ -23,24 +23,12 @@ public class Trader : MonoBehaviour, Hoverable, Interactable
     {
         public ItemDrop m_prefab;
         public string m_setsGlobalKey = "";
-        public string m_dialog = "";
         public bool m_removesItem;
     }
 
     public string m_name = "Haldor";
-    public float m_standRange = 15f;
-    public float m_greetRange = 5f;
-    public float m_byeRange = 5f;
     public List<TradeItem> m_items = new List<TradeItem>();
     public List<TraderUseItem> m_useItems = new List<TraderUseItem>();
-    public List<string> m_randomTalk = new List<string>();
-    public List<string> m_randomGreets = new List<string>();
-    public List<string> m_randomGoodbye = new List<string>();
-    public List<string> m_randomStartTrade = new List<string>();
-    public List<string> m_randomBuy = new List<string>();
-    public List<string> m_randomSell = new List<string>();
-    public List<string> m_randomGiveItemNo = new List<string>();
-    public List<string> m_randomUseItemAlreadyRecieved = new List<string>();
 
     public virtual void Start()
     {
@@ -92,16 +80,11 @@ public class StoreGui : MonoBehaviour
     public static StoreGui instance;
 
     public GameObject m_rootPanel;
-    public Button m_buyButton;
     public Button m_sellButton;
     public RectTransform m_listRoot;
-    public GameObject m_listElement;
-    public Scrollbar m_listScroll;
     public TMP_Text m_coinText;
     public ItemDrop m_coinPrefab;
-    public EffectList m_buyEffects = new EffectList();
     public EffectList m_sellEffects = new EffectList();
-    public float m_hideDistance = 5f;
     public Trader m_trader;
     public List<GameObject> m_itemList = new List<GameObject>();
     public Trader.TradeItem m_selectedItem;

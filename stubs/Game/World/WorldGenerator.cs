@@ -4,8 +4,6 @@ using UnityEngine;
 
 public class WorldGenerator
 {
-    public const float worldSize = 10000f;
-    public const float waterEdge = 10500f;
     /// <summary>The height of the flat ground (the water level is 30).</summary>
     public const float c_FlatHeight = 40f;
 
@@ -27,11 +25,6 @@ public class WorldGenerator
         m_instance = new WorldGenerator(world);
     }
 
-    public static void Deitialize()
-    {
-        m_instance = null;
-    }
-
     public int GetSeed() => m_seed;
 
     public float GetHeight(float wx, float wy) => c_FlatHeight;
@@ -45,8 +38,6 @@ public class WorldGenerator
     public Heightmap.Biome GetBiome(Vector3 point) => GetBiome(point.x, point.z);
 
     public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) => Heightmap.Biome.Meadows;
-
-    public Heightmap.BiomeArea GetBiomeArea(Vector3 point) => Heightmap.BiomeArea.Median;
 
     public static float GetForestFactor(Vector3 pos) => 1f;
 }

@@ -65,17 +65,10 @@ public class ZoneSystem : MonoBehaviour
         public SoftReference<GameObject> m_prefab;
         public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
         public Heightmap.BiomeArea m_biomeArea = Heightmap.BiomeArea.Everything;
-        public int m_quantity;
-        public bool m_prioritized;
-        public bool m_centerFirst;
         public bool m_unique;
         public string m_group = "";
-        public float m_minDistanceFromSimilar;
         public bool m_iconAlways;
         public bool m_iconPlaced;
-        public bool m_randomRotation = true;
-        public bool m_slopeRotation;
-        public bool m_snapToWater;
         public float m_interiorRadius;
         public float m_exteriorRadius;
         public float m_minAltitude = -1000f;
@@ -112,12 +105,9 @@ public class ZoneSystem : MonoBehaviour
 
     public float m_zoneSize = c_ZoneSize;
     public int m_activeArea = 2;
-    public int m_activeDistantArea = 1;
     public float m_waterLevel = 30f;
     public GameObject m_zonePrefab;
     public GameObject m_zoneCtrlPrefab;
-    public GameObject m_locationProxyPrefab;
-    public List<ZoneVegetation> m_vegetation = new List<ZoneVegetation>();
     public List<ZoneLocation> m_locations = new List<ZoneLocation>();
     public Dictionary<Vector2s, LocationInstance> m_locationInstances = new Dictionary<Vector2s, LocationInstance>();
     public Dictionary<Vector3, string> m_locationIcons = new Dictionary<Vector3, string>();
@@ -125,9 +115,7 @@ public class ZoneSystem : MonoBehaviour
     public HashSet<Vector2s> m_generatedZones = new HashSet<Vector2s>();
     public Dictionary<Vector2s, List<ZDO>> m_loadingObjectsInZones = new Dictionary<Vector2s, List<ZDO>>();
     public HashSet<string> m_globalKeys = new HashSet<string>();
-    public Dictionary<GlobalKeys, string> m_globalKeysValues = new Dictionary<GlobalKeys, string>();
     public bool m_locationsGenerated;
-    public bool m_didZoneTest;
 
     public bool LocationsGenerated => m_locationsGenerated;
 
@@ -252,8 +240,6 @@ public class ZoneSystem : MonoBehaviour
 
     public bool IsZoneLoaded(Vector2s zoneID) => m_zones.ContainsKey(zoneID);
 
-    public bool IsZoneReadyForType(Vector2s zoneID, ZDO.ObjectType objectType) => IsZoneLoaded(zoneID);
-
     public bool IsActiveAreaLoaded()
     {
         if (ZNet.instance == null) return false;
@@ -358,21 +344,6 @@ public class ZoneSystem : MonoBehaviour
             }
         }
         return found;
-    }
-
-    public bool FindLocations(string name, ref List<LocationInstance> locations)
-    {
-        if (locations == null) locations = new List<LocationInstance>();
-        locations.Clear();
-        foreach (LocationInstance li in m_locationInstances.Values)
-            if (li.m_location != null && li.m_location.m_prefabName == name) locations.Add(li);
-        return locations.Count > 0;
-    }
-
-    public void RegisterLocation(ZoneLocation location, Vector3 pos, bool generated)
-    {
-        var li = new LocationInstance { m_location = location, m_position = pos, m_placed = generated };
-        m_locationInstances[GetZone(pos)] = li;
     }
 
     public GameObject SpawnLocation(ZoneLocation location, int seed, Vector3 pos, Quaternion rot, SpawnMode mode, List<GameObject> spawnedGhostObjects, bool setDistant = false)
@@ -489,12 +460,6 @@ public class ZoneSystem : MonoBehaviour
 
     public void RemoveGlobalKey(GlobalKeys key) => RemoveGlobalKey(key.ToString());
 
-    public void ResetGlobalKeys()
-    {
-        m_globalKeys.Clear();
-        SendGlobalKeys(ZRoutedRpc.Everybody);
-    }
-
     public void RPC_SetGlobalKey(long sender, string name)
     {
         if (ZNet.instance != null && !ZNet.instance.IsServer()) return;
@@ -530,19 +495,6 @@ public class ZoneSystem : MonoBehaviour
     }
 }
 
-/// <summary>Stand-in for the game's ZoneVegetation (a vegetation spawn rule).</summary>
-[Serializable]
-public class ZoneVegetation
-{
-    public string m_name = "veg";
-    public GameObject m_prefab;
-    public bool m_enable = true;
-    public float m_min;
-    public float m_max = 10f;
-    public Heightmap.Biome m_biome;
-    public Heightmap.BiomeArea m_biomeArea = Heightmap.BiomeArea.Everything;
-}
-
 /// <summary>Stand-in for the game's soft asset reference (a prefab loaded on demand).</summary>
 public struct SoftReference<T> where T : UnityEngine.Object
 {
@@ -557,7 +509,6 @@ public struct SoftReference<T> where T : UnityEngine.Object
 
     public bool IsValid => m_asset != null;
 
-    public bool IsLoaded => m_asset != null;
 
     public T Asset => m_asset;
 
