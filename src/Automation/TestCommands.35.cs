@@ -108,7 +108,7 @@ namespace ValheimMMO.Automation
                         {
                             now = SeasonalEvents.Describe(SeasonalEvents.Current),
                             missing = EventDecorations.Missing,
-                            tells = CampBuilder.All.Where(s => string.IsNullOrEmpty(only) || s.camp == only)
+                            tells = CampBuilder.All.Where(s => string.IsNullOrEmpty(only) || s.Camp?.Id == only)
                                 .Select((Func<CampBuilder.State, object>)EventDecorations.Describe).ToArray()
                         };
                         return true;
@@ -125,20 +125,20 @@ namespace ValheimMMO.Automation
                             catalog = r == null ? Array.Empty<object>()
                                 : r.Def.quests.Select(d => (object)new
                                 {
-                                    id = d.id, title = d.title, summary = d.summary, giver = d.npc, finish = d.finishAt,
-                                    requires = d.requires, related = d.related, optional = d.optional, repeatable = d.repeatable,
-                                    available = me != null && QuestManager.Available(me, d),
-                                    objectives = d.objectives.Select(o => (object)new
+                                    id = d.id, title = d.title, summary = d.text, giver = d.npc, finish = d.turnIn ?? d.npc,
+                                    requires = d.requires, related = d.related, optional = d.optional, repeatable = QuestManager.IsRepeatable(d),
+                                    available = me != null && QuestManager.StatusOf(me, d) == QuestStatus.Available,
+                                    objectives = d.objectives.Select((o, oi) => (object)new
                                     {
                                         type = o.type, target = o.target, count = o.count, label = o.label,
-                                        current = QuestState.Get(me).Active.TryGetValue(d.id, out Dictionary<string, int> counts)
-                                            ? (counts.TryGetValue(o.target, out int c) ? c : 0) : (int?)null
+                                        current = QuestState.Get(me).Active.TryGetValue(d.id, out int[] counts)
+                                            ? (oi < counts.Length ? counts[oi] : 0) : (int?)null
                                     }).ToArray()
                                 }).ToArray(),
                             active = q.Active.Keys.Where(SeasonalEvents.IsEventQuest).OrderBy(x => x).ToArray(),
                             done = q.Done.Where(SeasonalEvents.IsEventQuest).OrderBy(x => x).ToArray(),
                             awarded = SeasonalEvents.Data.events.Where(e => e.achievement != null)
-                                .ToDictionary(e => e.achievement, e => Achievements.Progress(me).Done.Contains(e.achievement))
+                                .ToDictionary(e => e.achievement, e => Achievements.IsEarned(me, e.achievement))
                         };
                         return true;
                     }
@@ -214,7 +214,7 @@ namespace ValheimMMO.Automation
                         string giver = r.Def.npc;
                         // Of several spawned copies of the giver, the nearest to the player is
                         // used.
-                        QuestNpc closest = UnityEngine.Object.FindObjectsOfType<QuestNpc>().Where(x => x.NpcId == giver)
+                        QuestNpc closest = UnityEngine.Object.FindObjectsOfType<QuestNpc>().Where(x => x.Def?.id == giver)
                             .OrderBy(x => Vector3.Distance(x.transform.position, Me.transform.position)).FirstOrDefault();
                         if (closest == null)
                         {
