@@ -1,6 +1,7 @@
 // Stand-in for the game's Localization. Localize returns the text unchanged (never null); words
 // added with AddWord replace their $token.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 public class Localization
@@ -36,7 +37,8 @@ public class Localization
     {
         if (text == null) return "";
         if (text.IndexOf('$') < 0 || m_translations.Count == 0) return text;
-        foreach (var pair in m_translations)
+        // Longer keys first, so that "$a_b" is not cut by an "$a" key.
+        foreach (var pair in m_translations.OrderByDescending(p => p.Key.Length))
         {
             string token = "$" + pair.Key;
             if (text.Contains(token)) text = text.Replace(token, pair.Value);
