@@ -18,7 +18,6 @@ namespace UnityEngine
     public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
     public enum SpriteMeshType { FullRect = 0, Tight = 1 }
     public enum SpritePackingRotation { None = 0, FlipHorizontal = 1, FlipVertical = 2, Rotate180 = 3, Any = 15 }
-    public enum SpritePackingMode { Tight = 0, Rectangle = 1 }
     public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
     public enum TextureDimension { Unknown = -1, None = 0, Any = 1, Tex2D = 2, Tex3D = 3, Cube = 4, Tex2DArray = 5, CubeArray = 6 }
 
@@ -30,33 +29,19 @@ namespace UnityEngine
         public virtual int height { get => m_height; set => m_height = value; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
-        public TextureWrapMode wrapModeU { get; set; }
-        public TextureWrapMode wrapModeV { get; set; }
         public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
-        public int mipmapCount => 1;
         public bool isReadable { get; set; } = true;
-        public Vector2 texelSize => new Vector2(width == 0 ? 0f : 1f / width, height == 0 ? 0f : 1f / height);
         public TextureDimension dimension => TextureDimension.Tex2D;
-        public IntPtr GetNativeTexturePtr() => IntPtr.Zero;
-        public uint updateCount => 0;
-        public void IncrementUpdateCount() { }
     }
 
     public class Texture2D : Texture
     {
         Color[] m_pixels;
         public TextureFormat format { get; private set; } = TextureFormat.RGBA32;
-        public bool alphaIsTransparency { get; set; }
-        public int requestedMipmapLevel { get; set; }
 
         static Texture2D s_white, s_black, s_gray, s_red, s_normal;
         static Texture2D Solid(Color c) { var t = new Texture2D(4, 4); t.m_pixels = Enumerable.Repeat(c, 16).ToArray(); t.hideFlags = HideFlags.DontUnloadUnusedAsset; return t; }
         public static new Texture2D whiteTexture => s_white ??= Solid(Color.white);
-        public static Texture2D blackTexture => s_black ??= Solid(Color.black);
-        public static Texture2D grayTexture => s_gray ??= Solid(Color.gray);
-        public static Texture2D redTexture => s_red ??= Solid(Color.red);
-        public static Texture2D normalTexture => s_normal ??= Solid(new Color(0.5f, 0.5f, 1f, 0.5f));
 
         public Texture2D(int width, int height) { m_width = width; m_height = height; m_pixels = new Color[Math.Max(0, width * height)]; }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height) { format = textureFormat; }
@@ -108,11 +93,6 @@ namespace UnityEngine
         }
         public byte[] GetRawTextureData() => GetPixels32().SelectMany(c => new[] { c.r, c.g, c.b, c.a }).ToArray();
         public Unity.Collections.NativeArray<T> GetRawTextureData<T>() where T : struct => new Unity.Collections.NativeArray<T>(0, Unity.Collections.Allocator.None);
-        public void LoadRawTextureData(byte[] data)
-        {
-            if (data == null) return;
-            for (int i = 0; i + 3 < data.Length && i / 4 < m_pixels.Length; i += 4) m_pixels[i / 4] = new Color32(data[i], data[i + 1], data[i + 2], data[i + 3]);
-        }
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
@@ -123,8 +103,6 @@ namespace UnityEngine
         public void ReadPixels(Rect source, int destX, int destY) { }
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps) { }
         public void Compress(bool highQuality) { }
-        public Rect[] PackTextures(Texture2D[] textures, int padding) => new Rect[textures?.Length ?? 0];
-        public Rect[] PackTextures(Texture2D[] textures, int padding, int maximumAtlasSize) => new Rect[textures?.Length ?? 0];
         public bool LoadImage(byte[] data) => LoadImage(data, false);
         public bool LoadImage(byte[] data, bool markNonReadable) => ImageConversion.LoadImage(this, data, markNonReadable);
         public byte[] EncodeToPNG() => ImageConversion.EncodeToPNG(this);
@@ -137,7 +115,6 @@ namespace UnityEngine
         public static byte[] EncodeToPNG(this Texture2D tex) => Array.Empty<byte>();
         public static byte[] EncodeToJPG(this Texture2D tex) => Array.Empty<byte>();
         public static byte[] EncodeToJPG(this Texture2D tex, int quality) => Array.Empty<byte>();
-        public static byte[] EncodeToTGA(this Texture2D tex) => Array.Empty<byte>();
         public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
         // No image decoder: a PNG or JPEG is recognised and the texture takes its size; its pixels stay blank.
         public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
@@ -179,8 +156,6 @@ namespace UnityEngine
         }
     }
 
-    public enum RenderTextureMemoryless { None = 0 }
-
     public class RenderTexture : Texture
     {
         bool m_created;
@@ -189,9 +164,6 @@ namespace UnityEngine
         public int depth { get; set; }
         public int antiAliasing { get; set; } = 1;
         public bool useMipMap { get; set; }
-        public bool autoGenerateMips { get; set; } = true;
-        public bool enableRandomWrite { get; set; }
-        public int volumeDepth { get; set; }
 
         public RenderTexture(int width, int height, int depth) { m_width = width; m_height = height; this.depth = depth; }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth) { this.format = format; }
@@ -201,8 +173,6 @@ namespace UnityEngine
         public bool Create() { m_created = true; return true; }
         public bool IsCreated() => m_created;
         public void Release() { m_created = false; }
-        public void DiscardContents() { }
-        public void MarkRestoreExpected() { }
 
         public static RenderTexture GetTemporary(int width, int height) => new RenderTexture(width, height, 0);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => new RenderTexture(width, height, depthBuffer);
@@ -212,22 +182,17 @@ namespace UnityEngine
         public static void ReleaseTemporary(RenderTexture temp) { if (temp != null) temp.m_created = false; }
     }
 
-    public class Cubemap : Texture { }
-
     public class Sprite : Object
     {
         public Texture2D texture { get; internal set; }
         public Rect rect { get; internal set; }
         public Rect textureRect { get; internal set; }
-        public Vector2 textureRectOffset => Vector2.zero;
         public Vector2 pivot { get; internal set; }
         public float pixelsPerUnit { get; internal set; } = 100f;
         public Vector4 border { get; internal set; }
         public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
         public bool packed => false;
-        public SpritePackingMode packingMode => SpritePackingMode.Rectangle;
         public SpritePackingRotation packingRotation => SpritePackingRotation.None;
-        public Texture2D associatedAlphaSplitTexture => null;
         public Vector2[] vertices => Array.Empty<Vector2>();
         public ushort[] triangles => Array.Empty<ushort>();
         public Vector2[] uv => Array.Empty<Vector2>();
@@ -242,20 +207,16 @@ namespace UnityEngine
             if (texture == null) return null;
             return new Sprite { texture = texture, rect = rect, textureRect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, border = border };
         }
-        public void OverrideGeometry(Vector2[] vertices, ushort[] triangles) { }
     }
 
     public class Shader : Object
     {
         static readonly Dictionary<string, Shader> s_shaders = new Dictionary<string, Shader>();
         static readonly Dictionary<string, int> s_ids = new Dictionary<string, int>();
-        static readonly Dictionary<string, float> s_globalFloats = new Dictionary<string, float>();
         internal readonly List<string> m_properties = new List<string>();
 
         public bool isSupported => true;
         public int renderQueue { get; set; } = 2000;
-        public int maximumLOD { get; set; }
-        public static int globalMaximumLOD { get; set; }
 
         public static Shader Find(string name)
         {
@@ -278,21 +239,9 @@ namespace UnityEngine
         public int GetPropertyCount() => m_properties.Count;
         public string GetPropertyName(int propertyIndex) => m_properties[propertyIndex];
         public Rendering.ShaderPropertyType GetPropertyType(int propertyIndex) => Rendering.ShaderPropertyType.Float;
-        public int FindPropertyIndex(string propertyName) => m_properties.IndexOf(propertyName);
         public static void EnableKeyword(string keyword) { }
         public static void DisableKeyword(string keyword) { }
         public static bool IsKeywordEnabled(string keyword) => false;
-        public static void SetGlobalFloat(string name, float value) { lock (s_globalFloats) s_globalFloats[name] = value; }
-        public static void SetGlobalFloat(int nameID, float value) => SetGlobalFloat(IdToName(nameID) ?? nameID.ToString(), value);
-        public static float GetGlobalFloat(string name) { lock (s_globalFloats) return s_globalFloats.TryGetValue(name, out var v) ? v : 0f; }
-        public static void SetGlobalColor(string name, Color value) { }
-        public static void SetGlobalColor(int nameID, Color value) { }
-        public static void SetGlobalVector(string name, Vector4 value) { }
-        public static void SetGlobalVector(int nameID, Vector4 value) { }
-        public static void SetGlobalTexture(string name, Texture value) { }
-        public static void SetGlobalTexture(int nameID, Texture value) { }
-        public static void SetGlobalInt(string name, int value) => SetGlobalFloat(name, value);
-        public static void WarmupAllShaders() { }
     }
 
     public class Material : Object
@@ -314,25 +263,15 @@ namespace UnityEngine
         public Shader shader { get => m_shader; set => m_shader = value; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
         public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
         public int renderQueue { get; set; } = -1;
-        public bool enableInstancing { get; set; }
-        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
-        public bool doubleSidedGI { get; set; }
         public string[] shaderKeywords { get => m_keywords.ToArray(); set { m_keywords.Clear(); if (value != null) foreach (var k in value) m_keywords.Add(k); } }
-        public int passCount => 1;
 
         static string N(int id) => Shader.IdToName(id) ?? ("#" + id);
         T Get<T>(string n, T def) => m_props.TryGetValue(n, out var v) && v is T t ? t : def;
 
         public bool HasProperty(string name) => m_props.ContainsKey(name);
         public bool HasProperty(int nameID) => m_props.ContainsKey(N(nameID));
-        public bool HasFloat(string name) => m_props.TryGetValue(name, out var v) && v is float;
-        public bool HasColor(string name) => m_props.TryGetValue(name, out var v) && v is Color;
-        public bool HasTexture(string name) => m_props.TryGetValue(name, out var v) && (v is Texture || v == null);
-        public bool HasVector(string name) => m_props.TryGetValue(name, out var v) && v is Vector4;
-        public bool HasInt(string name) => m_props.TryGetValue(name, out var v) && v is int;
 
         public void SetColor(string name, Color value) => m_props[name] = value;
         public void SetColor(int nameID, Color value) => SetColor(N(nameID), value);
@@ -348,44 +287,23 @@ namespace UnityEngine
         public int GetInt(int nameID) => GetInt(N(nameID));
         public void SetInteger(string name, int value) => m_props[name] = value;
         public int GetInteger(string name) => Get(name, 0);
-        public void SetVector(string name, Vector4 value) => m_props[name] = value;
-        public void SetVector(int nameID, Vector4 value) => SetVector(N(nameID), value);
-        public Vector4 GetVector(string name) => Get(name, Vector4.zero);
-        public Vector4 GetVector(int nameID) => GetVector(N(nameID));
         public void SetTexture(string name, Texture value) => m_props[name] = value;
         public void SetTexture(int nameID, Texture value) => SetTexture(N(nameID), value);
         public Texture GetTexture(string name) => m_props.TryGetValue(name, out var v) ? v as Texture : null;
         public Texture GetTexture(int nameID) => GetTexture(N(nameID));
-        public void SetTextureOffset(string name, Vector2 value) => m_props[name + "_ST_offset"] = value;
-        public Vector2 GetTextureOffset(string name) => Get(name + "_ST_offset", Vector2.zero);
         public void SetTextureScale(string name, Vector2 value) => m_props[name + "_ST_scale"] = value;
         public Vector2 GetTextureScale(string name) => Get(name + "_ST_scale", Vector2.one);
         public void SetFloatArray(string name, float[] values) => m_props[name] = values;
-        public void SetColorArray(string name, Color[] values) => m_props[name] = values;
-        public void SetVectorArray(string name, Vector4[] values) => m_props[name] = values;
-        public void SetMatrix(string name, Matrix4x4 value) => m_props[name] = value;
-        public Matrix4x4 GetMatrix(string name) => Get(name, Matrix4x4.identity);
         public string[] GetTexturePropertyNames() => m_props.Where(kv => kv.Value is Texture).Select(kv => kv.Key).ToArray();
-        public int[] GetTexturePropertyNameIDs() => GetTexturePropertyNames().Select(Shader.PropertyToID).ToArray();
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
-        public void SetOverrideTag(string tag, string val) => m_props["tag:" + tag] = val;
-        public string GetTag(string tag, bool searchFallbacks) => Get<string>("tag:" + tag, "");
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue) => Get("tag:" + tag, defaultValue);
-        public void CopyPropertiesFromMaterial(Material mat) { if (mat != null) foreach (var kv in mat.m_props) m_props[kv.Key] = kv.Value; }
-        public void SetShaderPassEnabled(string passName, bool enabled) { }
-        public bool SetPass(int pass) => true;
     }
-
-    [Flags]
-    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
 
     public sealed class MaterialPropertyBlock
     {
         readonly Dictionary<string, object> m_props = new Dictionary<string, object>();
         static string N(int id) => Shader.IdToName(id) ?? ("#" + id);
-        public bool isEmpty => m_props.Count == 0;
         public void Clear() => m_props.Clear();
         public void SetColor(string name, Color value) => m_props[name] = value;
         public void SetColor(int nameID, Color value) => SetColor(N(nameID), value);
@@ -396,16 +314,10 @@ namespace UnityEngine
         public float GetFloat(string name) => m_props.TryGetValue(name, out var v) && v is float f ? f : 0f;
         public float GetFloat(int nameID) => GetFloat(N(nameID));
         public void SetInt(string name, int value) => m_props[name] = (float)value;
-        public void SetVector(string name, Vector4 value) => m_props[name] = value;
-        public void SetVector(int nameID, Vector4 value) => SetVector(N(nameID), value);
-        public Vector4 GetVector(string name) => m_props.TryGetValue(name, out var v) && v is Vector4 x ? x : default;
         public void SetTexture(string name, Texture value) => m_props[name] = value;
         public void SetTexture(int nameID, Texture value) => SetTexture(N(nameID), value);
         public Texture GetTexture(string name) => m_props.TryGetValue(name, out var v) ? v as Texture : null;
-        public void SetMatrix(string name, Matrix4x4 value) => m_props[name] = value;
         public bool HasProperty(string name) => m_props.ContainsKey(name);
-        public bool HasColor(string name) => m_props.TryGetValue(name, out var v) && v is Color;
-        public bool HasFloat(string name) => m_props.TryGetValue(name, out var v) && v is float;
     }
 
     [Serializable]
@@ -447,25 +359,20 @@ namespace UnityEngine
         }
         public bool isReadable => true;
         public Rendering.IndexFormat indexFormat { get; set; }
-        public int blendShapeCount => 0;
         public int vertexBufferCount => 1;
 
         public void Clear() { Clear(true); }
         public void Clear(bool keepVertexLayout) { m_vertices = Array.Empty<Vector3>(); normals = Array.Empty<Vector3>(); uv = Array.Empty<Vector2>(); colors = Array.Empty<Color>(); colors32 = Array.Empty<Color32>(); m_submeshes.Clear(); m_submeshes.Add(Array.Empty<int>()); }
         public void SetVertices(List<Vector3> inVertices) => m_vertices = inVertices.ToArray();
         public void SetVertices(Vector3[] inVertices) => m_vertices = (Vector3[])inVertices.Clone();
-        public void GetVertices(List<Vector3> vertices) { vertices.Clear(); vertices.AddRange(m_vertices); }
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
         public void SetNormals(Vector3[] inNormals) => normals = inNormals;
-        public void GetNormals(List<Vector3> n) { n.Clear(); n.AddRange(normals); }
-        public void SetTangents(List<Vector4> inTangents) => tangents = inTangents.ToArray();
         public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
         public void SetColors(List<Color32> inColors) => colors32 = inColors.ToArray();
         public void SetColors(Color[] inColors) => colors = inColors;
         public void SetColors(Color32[] inColors) => colors32 = inColors;
         public void SetUVs(int channel, List<Vector2> uvs) { var a = uvs.ToArray(); switch (channel) { case 0: uv = a; break; case 1: uv2 = a; break; case 2: uv3 = a; break; default: uv4 = a; break; } }
         public void SetUVs(int channel, Vector2[] uvs) { switch (channel) { case 0: uv = uvs; break; case 1: uv2 = uvs; break; case 2: uv3 = uvs; break; default: uv4 = uvs; break; } }
-        public void GetUVs(int channel, List<Vector2> uvs) { uvs.Clear(); uvs.AddRange(channel switch { 0 => uv, 1 => uv2, 2 => uv3, _ => uv4 }); }
         public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true, 0);
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds) => SetTriangles(triangles, submesh, calculateBounds, 0);
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds, int baseVertex)
@@ -479,12 +386,8 @@ namespace UnityEngine
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds, int baseVertex) => SetTriangles(triangles.ToArray(), submesh, calculateBounds, baseVertex);
         public int[] GetTriangles(int submesh) => submesh < m_submeshes.Count ? (int[])m_submeshes[submesh].Clone() : Array.Empty<int>();
         public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(GetTriangles(submesh)); }
-        public int[] GetIndices(int submesh) => GetTriangles(submesh);
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetTriangles(indices, submesh);
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds) => SetTriangles(indices, submesh, calculateBounds);
         public uint GetIndexCount(int submesh) => (uint)(submesh < m_submeshes.Count ? m_submeshes[submesh].Length : 0);
         public uint GetIndexStart(int submesh) => (uint)m_submeshes.Take(submesh).Sum(s => s.Length);
-        public MeshTopology GetTopology(int submesh) => MeshTopology.Triangles;
         public void RecalculateBounds()
         {
             if (m_vertices.Length == 0) { bounds = default; return; }
@@ -495,35 +398,12 @@ namespace UnityEngine
         public void RecalculateBounds(Rendering.MeshUpdateFlags flags) => RecalculateBounds();
         public void RecalculateNormals() { normals = new Vector3[m_vertices.Length]; }
         public void RecalculateTangents() { tangents = new Vector4[m_vertices.Length]; }
-        public void Optimize() { }
-        public void OptimizeIndexBuffers() { }
-        public void OptimizeReorderVertexBuffer() { }
         public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
-        public void CombineMeshes(CombineInstance[] combine) => CombineMeshes(combine, true, true);
-        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes) => CombineMeshes(combine, mergeSubMeshes, true);
-        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices)
-        {
-            var verts = new List<Vector3>(); var tris = new List<int>();
-            foreach (var ci in combine)
-            {
-                if (ci.mesh == null) continue;
-                int baseV = verts.Count;
-                verts.AddRange(useMatrices ? ci.mesh.m_vertices.Select(v => ci.transform.MultiplyPoint3x4(v)) : ci.mesh.m_vertices);
-                tris.AddRange(ci.mesh.GetTriangles(ci.subMeshIndex).Select(i => i + baseV));
-            }
-            m_vertices = verts.ToArray();
-            triangles = tris.ToArray();
-            RecalculateBounds();
-        }
-        public string GetBlendShapeName(int shapeIndex) => "";
 
         // Vertex/index buffer access: there is no GPU, so no buffers exist; the layout and sub-meshes are held.
         Rendering.VertexAttributeDescriptor[] m_attributes = { new Rendering.VertexAttributeDescriptor(Rendering.VertexAttribute.Position, Rendering.VertexAttributeFormat.Float32, 3, 0) };
         public Rendering.VertexAttributeDescriptor[] GetVertexAttributes() => (Rendering.VertexAttributeDescriptor[])m_attributes.Clone();
         public int GetVertexAttributes(Rendering.VertexAttributeDescriptor[] attributes) { int n = Math.Min(attributes.Length, m_attributes.Length); Array.Copy(m_attributes, attributes, n); return n; }
-        public int vertexAttributeCount => m_attributes.Length;
-        public bool HasVertexAttribute(Rendering.VertexAttribute attr) => m_attributes.Any(a => a.attribute == attr);
         public void SetVertexBufferParams(int vertexCount, params Rendering.VertexAttributeDescriptor[] attributes)
         {
             m_attributes = attributes != null ? (Rendering.VertexAttributeDescriptor[])attributes.Clone() : Array.Empty<Rendering.VertexAttributeDescriptor>();
@@ -532,27 +412,13 @@ namespace UnityEngine
         public void SetVertexBufferData<T>(T[] data, int dataStart, int meshBufferStart, int count, int stream = 0, Rendering.MeshUpdateFlags flags = Rendering.MeshUpdateFlags.Default) where T : struct { }
         public void SetVertexBufferData<T>(List<T> data, int dataStart, int meshBufferStart, int count, int stream = 0, Rendering.MeshUpdateFlags flags = Rendering.MeshUpdateFlags.Default) where T : struct { }
         public void SetVertexBufferData<T>(Unity.Collections.NativeArray<T> data, int dataStart, int meshBufferStart, int count, int stream = 0, Rendering.MeshUpdateFlags flags = Rendering.MeshUpdateFlags.Default) where T : struct { }
-        public void SetIndexBufferParams(int indexCount, Rendering.IndexFormat format) => indexFormat = format;
-        public void SetIndexBufferData<T>(T[] data, int dataStart, int meshBufferStart, int count, Rendering.MeshUpdateFlags flags = Rendering.MeshUpdateFlags.Default) where T : struct { }
         public GraphicsBuffer GetVertexBuffer(int index) => null;
         public GraphicsBuffer GetIndexBuffer() => null;
-        public GraphicsBuffer.Target vertexBufferTarget { get; set; } = GraphicsBuffer.Target.Vertex;
-        public GraphicsBuffer.Target indexBufferTarget { get; set; } = GraphicsBuffer.Target.Index;
         public Rendering.SubMeshDescriptor GetSubMesh(int index)
         {
             var tris = GetTriangles(index);
             return new Rendering.SubMeshDescriptor((int)GetIndexStart(index), tris.Length) { vertexCount = m_vertices.Length };
         }
-        public void SetSubMesh(int index, Rendering.SubMeshDescriptor desc, Rendering.MeshUpdateFlags flags = Rendering.MeshUpdateFlags.Default) { }
-        public int GetBlendShapeIndex(string blendShapeName) => -1;
-    }
-
-    public struct CombineInstance
-    {
-        public Mesh mesh { get; set; }
-        public int subMeshIndex { get; set; }
-        public Matrix4x4 transform { get; set; }
-        public Vector4 lightmapScaleOffset { get; set; }
     }
 
     public sealed class Font : Object
@@ -560,33 +426,13 @@ namespace UnityEngine
         public Font() { }
         public Font(string name) { this.name = name; }
         public Material material { get; set; }
-        public string[] fontNames { get; set; } = Array.Empty<string>();
         public bool dynamic => true;
         public int fontSize => 16;
         public int lineHeight => 16;
         public bool HasCharacter(char c) => true;
         public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname);
         public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new Font(fontnames != null && fontnames.Length > 0 ? fontnames[0] : "");
-        public static string[] GetOSInstalledFontNames() => Array.Empty<string>();
-        public static string[] GetPathsToOSFonts() => Array.Empty<string>();
-        public void RequestCharactersInTexture(string characters) { }
-        public void RequestCharactersInTexture(string characters, int size) { }
-        public void RequestCharactersInTexture(string characters, int size, FontStyle style) { }
-        public bool GetCharacterInfo(char ch, out CharacterInfo info) { info = default; return false; }
-        public bool GetCharacterInfo(char ch, out CharacterInfo info, int size) { info = default; return false; }
-        public bool GetCharacterInfo(char ch, out CharacterInfo info, int size, FontStyle style) { info = default; return false; }
-        public static event Action<Font> textureRebuilt;
     }
-
-    public struct CharacterInfo
-    {
-        public int index;
-        public int advance { get; set; }
-        public int glyphWidth { get; set; }
-        public int glyphHeight { get; set; }
-    }
-
-    public enum AudioDataLoadState { Unloaded = 0, Loading = 1, Loaded = 2, Failed = 3 }
     public enum AudioType { UNKNOWN = 0, ACC = 1, AIFF = 2, IT = 10, MOD = 12, MPEG = 13, OGGVORBIS = 14, S3M = 17, WAV = 20, XM = 21, XMA = 22, VAG = 23, AUDIOQUEUE = 24 }
 
     public sealed class AudioClip : Object
@@ -599,9 +445,6 @@ namespace UnityEngine
         public int channels { get; private set; } = 1;
         public int frequency { get; private set; } = 44100;
         public float length => frequency == 0 ? 0f : (float)samples / frequency;
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
-        public bool preloadAudioData => true;
-        public bool loadInBackground => false;
 
         public bool GetData(float[] data, int offsetSamples)
         {
@@ -610,15 +453,6 @@ namespace UnityEngine
             for (int i = 0; i < data.Length; i++) data[i] = start + i < m_data.Length ? m_data[start + i] : 0f;
             return true;
         }
-        public bool SetData(float[] data, int offsetSamples)
-        {
-            if (data == null) return false;
-            int start = offsetSamples * channels;
-            for (int i = 0; i < data.Length && start + i < m_data.Length; i++) m_data[start + i] = data[i];
-            return true;
-        }
-        public bool LoadAudioData() => true;
-        public bool UnloadAudioData() => true;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
             => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, m_data = new float[Math.Max(0, lengthSamples * channels)] };
@@ -709,18 +543,6 @@ namespace UnityEngine
         public Keyframe[] keys { get => m_keys.ToArray(); set { m_keys = (value ?? Array.Empty<Keyframe>()).OrderBy(k => k.time).ToList(); } }
         public int length => m_keys.Count;
         public Keyframe this[int index] => m_keys[index];
-        public WrapMode preWrapMode { get; set; }
-        public WrapMode postWrapMode { get; set; }
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-        public int AddKey(Keyframe key)
-        {
-            if (m_keys.Any(k => k.time == key.time)) return -1;
-            m_keys.Add(key); m_keys = m_keys.OrderBy(k => k.time).ToList();
-            return m_keys.IndexOf(key);
-        }
-        public void RemoveKey(int index) => m_keys.RemoveAt(index);
-        public int MoveKey(int index, Keyframe key) { m_keys.RemoveAt(index); return AddKey(key); }
-        public void SmoothTangents(int index, float weight) { }
         public float Evaluate(float time)
         {
             if (m_keys.Count == 0) return 0f;
@@ -746,6 +568,5 @@ namespace UnityEngine
             return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, tan), new Keyframe(timeEnd, valueEnd, tan, 0f));
         }
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value) => new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) => new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
     }
 }

@@ -50,48 +50,6 @@ namespace UnityEngine
         public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
         public static implicit operator Color(Vector4 v) => new Color(v.x, v.y, v.z, v.w);
 
-        public static void RGBToHSV(Color rgbColor, out float H, out float S, out float V)
-        {
-            float max = rgbColor.maxColorComponent, min = Math.Min(Math.Min(rgbColor.r, rgbColor.g), rgbColor.b);
-            V = max;
-            float d = max - min;
-            if (max <= 0f) { H = 0f; S = 0f; return; }
-            S = d / max;
-            if (d == 0f) { H = 0f; return; }
-            float h;
-            if (rgbColor.r == max) h = (rgbColor.g - rgbColor.b) / d;
-            else if (rgbColor.g == max) h = 2f + (rgbColor.b - rgbColor.r) / d;
-            else h = 4f + (rgbColor.r - rgbColor.g) / d;
-            h /= 6f;
-            if (h < 0f) h += 1f;
-            H = h;
-        }
-        public static Color HSVToRGB(float H, float S, float V) => HSVToRGB(H, S, V, true);
-        public static Color HSVToRGB(float H, float S, float V, bool hdr)
-        {
-            var c = white;
-            if (S == 0f) { c.r = c.g = c.b = V; }
-            else if (V == 0f) { c.r = c.g = c.b = 0f; }
-            else
-            {
-                float h = H * 6f;
-                int i = (int)Math.Floor(h);
-                float f = h - i;
-                float p = V * (1f - S), q = V * (1f - S * f), t = V * (1f - S * (1f - f));
-                switch (((i % 6) + 6) % 6)
-                {
-                    case 0: c.r = V; c.g = t; c.b = p; break;
-                    case 1: c.r = q; c.g = V; c.b = p; break;
-                    case 2: c.r = p; c.g = V; c.b = t; break;
-                    case 3: c.r = p; c.g = q; c.b = V; break;
-                    case 4: c.r = t; c.g = p; c.b = V; break;
-                    default: c.r = V; c.g = p; c.b = q; break;
-                }
-                if (!hdr) { c.r = Mathf.Clamp01(c.r); c.g = Mathf.Clamp01(c.g); c.b = Mathf.Clamp01(c.b); }
-            }
-            return c;
-        }
-
         public override bool Equals(object other) => other is Color c && Equals(c);
         public bool Equals(Color o) => r.Equals(o.r) && g.Equals(o.g) && b.Equals(o.b) && a.Equals(o.a);
         public override int GetHashCode() => ((Vector4)this).GetHashCode();

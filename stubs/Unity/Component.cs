@@ -59,7 +59,6 @@ namespace UnityEngine
         public void SendMessage(string methodName) => m_gameObject.SendMessage(methodName);
         public void SendMessage(string methodName, object value) => m_gameObject.SendMessage(methodName, value);
         public void SendMessage(string methodName, object value, SendMessageOptions options) => m_gameObject.SendMessage(methodName, value, options);
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => m_gameObject.BroadcastMessage(methodName, parameter, options);
     }
 
     public class Behaviour : Component
@@ -92,9 +91,6 @@ namespace UnityEngine
         bool m_awoken, m_started, m_enabledState;
         internal bool Started => m_started;
         internal bool CanRun => !m_destroyed && m_enabledState;
-
-        public bool useGUILayout = true;
-        public bool runInEditMode;
 
         internal static void Register(MonoBehaviour mb) { lock (s_all) s_all.Add(mb); }
         internal static List<MonoBehaviour> Snapshot()
@@ -245,7 +241,6 @@ namespace UnityEngine
         readonly List<InvokeTimer> m_invokes = new List<InvokeTimer>();
 
         public void Invoke(string methodName, float time) => m_invokes.Add(new InvokeTimer { name = methodName, due = Time.time + time, repeat = -1f });
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => m_invokes.Add(new InvokeTimer { name = methodName, due = Time.time + time, repeat = repeatRate });
         public void CancelInvoke() => m_invokes.Clear();
         public void CancelInvoke(string methodName) => m_invokes.RemoveAll(i => i.name == methodName);
         public bool IsInvoking() => m_invokes.Count > 0;
@@ -288,15 +283,6 @@ namespace UnityEngine
             var e = m.Invoke(this, m.GetParameters().Length == 0 ? null : new[] { value }) as IEnumerator;
             return e == null ? null : StartCoroutine(e);
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) { routine.Stop(); m_coroutines.Remove(routine); } }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var c in m_coroutines.Where(c => c.Routine == routine).ToArray()) { c.Stop(); m_coroutines.Remove(c); }
-        }
-        public void StopCoroutine(string methodName)
-        {
-            foreach (var c in m_coroutines.Where(c => c.Routine.GetType().Name.Contains("<" + methodName + ">")).ToArray()) { c.Stop(); m_coroutines.Remove(c); }
-        }
         public void StopAllCoroutines()
         {
             foreach (var c in m_coroutines) c.Stop();
@@ -327,7 +313,6 @@ namespace UnityEngine
         readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
         object m_wait;
         float m_waitUntil;
-        bool m_realtime;
         int m_frameStarted;
         internal bool Done;
 
@@ -396,7 +381,6 @@ namespace UnityEngine
     }
 
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
@@ -430,18 +414,10 @@ namespace UnityEngine
         public override bool keepWaiting => !m_predicate();
     }
 
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_predicate;
-        public WaitWhile(Func<bool> predicate) { m_predicate = predicate; }
-        public override bool keepWaiting => m_predicate();
-    }
-
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; } = true;
         public float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
         public int priority { get; set; }
         public event Action<AsyncOperation> completed;
     }

@@ -12,9 +12,6 @@ namespace UnityEngine.Events
     public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
     public delegate void UnityAction<T0, T1, T2, T3>(T0 arg0, T1 arg1, T2 arg2, T3 arg3);
 
-    public enum PersistentListenerMode { EventDefined = 0, Void = 1, Object = 2, Int = 3, Float = 4, String = 5, Bool = 6 }
-    public enum UnityEventCallState { Off = 0, EditorAndRuntime = 1, RuntimeOnly = 2 }
-
     [Serializable]
     public abstract class UnityEventBase
     {
@@ -23,19 +20,10 @@ namespace UnityEngine.Events
 
         public int GetPersistentEventCount() => m_persistent.Count;
         public string GetPersistentMethodName(int index) => index >= 0 && index < m_persistent.Count ? m_persistent[index].method : "";
-        public Object GetPersistentTarget(int index) => index >= 0 && index < m_persistent.Count ? m_persistent[index].target : null;
-        public void SetPersistentListenerState(int index, UnityEventCallState state) { }
-        public UnityEventCallState GetPersistentListenerState(int index) => UnityEventCallState.RuntimeOnly;
         public void RemoveAllListeners() => Calls.Clear();
         internal List<Delegate> Calls => m_calls ??= new List<Delegate>();
         protected void AddCall(Delegate d) { if (d != null) Calls.Add(d); }
-        protected void RemoveCall(Delegate d)
-        {
-            int i = Calls.FindLastIndex(x => x.Equals(d));
-            if (i >= 0) Calls.RemoveAt(i);
-        }
         protected Delegate[] Snapshot() => Calls.ToArray();
-        public static MethodInfo GetValidMethodInfo(object obj, string functionName, Type[] argumentTypes) => obj?.GetType().GetMethod(functionName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, argumentTypes, null);
         public override string ToString() => base.ToString() + " " + GetType().FullName;
     }
 
@@ -44,7 +32,6 @@ namespace UnityEngine.Events
     {
         public UnityEvent() { }
         public void AddListener(UnityAction call) => AddCall(call);
-        public void RemoveListener(UnityAction call) => RemoveCall(call);
         public void Invoke() { foreach (UnityAction d in Snapshot()) d(); }
     }
 
@@ -53,7 +40,6 @@ namespace UnityEngine.Events
     {
         public UnityEvent() { }
         public void AddListener(UnityAction<T0> call) => AddCall(call);
-        public void RemoveListener(UnityAction<T0> call) => RemoveCall(call);
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> d in Snapshot()) d(arg0); }
     }
 
@@ -62,7 +48,6 @@ namespace UnityEngine.Events
     {
         public UnityEvent() { }
         public void AddListener(UnityAction<T0, T1> call) => AddCall(call);
-        public void RemoveListener(UnityAction<T0, T1> call) => RemoveCall(call);
         public void Invoke(T0 arg0, T1 arg1) { foreach (UnityAction<T0, T1> d in Snapshot()) d(arg0, arg1); }
     }
 
@@ -71,7 +56,6 @@ namespace UnityEngine.Events
     {
         public UnityEvent() { }
         public void AddListener(UnityAction<T0, T1, T2> call) => AddCall(call);
-        public void RemoveListener(UnityAction<T0, T1, T2> call) => RemoveCall(call);
         public void Invoke(T0 arg0, T1 arg1, T2 arg2) { foreach (UnityAction<T0, T1, T2> d in Snapshot()) d(arg0, arg1, arg2); }
     }
 
@@ -80,7 +64,6 @@ namespace UnityEngine.Events
     {
         public UnityEvent() { }
         public void AddListener(UnityAction<T0, T1, T2, T3> call) => AddCall(call);
-        public void RemoveListener(UnityAction<T0, T1, T2, T3> call) => RemoveCall(call);
         public void Invoke(T0 arg0, T1 arg1, T2 arg2, T3 arg3) { foreach (UnityAction<T0, T1, T2, T3> d in Snapshot()) d(arg0, arg1, arg2, arg3); }
     }
 }

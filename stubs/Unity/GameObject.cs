@@ -255,10 +255,6 @@ namespace UnityEngine
             foreach (var c in ComponentsSnapshot().OfType<MonoBehaviour>()) c.CallByName(methodName, value);
         }
         public void SendMessage(string methodName, SendMessageOptions options) => SendMessage(methodName, null, options);
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (var g in Subtree(false)) g.SendMessage(methodName, parameter, options);
-        }
 
         // ---- statics ----
         public static GameObject Find(string name)
@@ -281,9 +277,6 @@ namespace UnityEngine
             foreach (var g in AllLive()) if (g.name == name && g.activeInHierarchy) return g;
             return null;
         }
-        public static GameObject FindWithTag(string tag) => AllLive().FirstOrDefault(g => g.tag == tag && g.activeInHierarchy);
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => AllLive().Where(g => g.tag == tag && g.activeInHierarchy).ToArray();
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {

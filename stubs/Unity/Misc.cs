@@ -26,8 +26,6 @@ namespace UnityEngine.LowLevel
         public Type type;
         public PlayerLoopSystem[] subSystemList;
         public UpdateFunction updateDelegate;
-        public IntPtr updateFunction;
-        public IntPtr loopConditionFunction;
         public override string ToString() => type?.Name ?? "";
     }
 
@@ -49,8 +47,6 @@ namespace UnityEngine.LowLevel
                 new PlayerLoopSystem { type = typeof(UnityEngine.PlayerLoop.PostLateUpdate), subSystemList = new PlayerLoopSystem[0] },
             }
         };
-
-        public static PlayerLoopSystem GetDefaultPlayerLoop() => DefaultLoop();
         public static PlayerLoopSystem GetCurrentPlayerLoop() => s_current;
         public static void SetPlayerLoop(PlayerLoopSystem loop) => s_current = loop;
 
@@ -83,23 +79,11 @@ namespace UnityEngine.Profiling
     {
         public static bool enabled { get; set; }
         public static bool supported => false;
-        public static void BeginSample(string name) { }
-        public static void BeginSample(string name, Object targetObject) { }
-        public static void EndSample() { }
         public static long GetMonoHeapSizeLong() => GC.GetGCMemoryInfo().HeapSizeBytes;
         public static long GetMonoUsedSizeLong() => GC.GetTotalMemory(false);
         public static long GetRuntimeMemorySizeLong(Object o) => 0;
         public static long GetTotalAllocatedMemoryLong() => GC.GetTotalMemory(false);
         public static long GetTotalReservedMemoryLong() => GC.GetGCMemoryInfo().HeapSizeBytes;
-        public static long GetTotalUnusedReservedMemoryLong() => Math.Max(0, GC.GetGCMemoryInfo().HeapSizeBytes - GC.GetTotalMemory(false));
-        public static long GetAllocatedMemoryForGraphicsDriver() => 0;
-    }
-    public sealed class CustomSampler
-    {
-        public static CustomSampler Create(string name, bool collectGpuData = false) => new CustomSampler();
-        public void Begin() { }
-        public void Begin(Object targetObject) { }
-        public void End() { }
     }
 }
 
@@ -130,44 +114,26 @@ namespace UnityEngine
         public string name { get; set; }
         public bool IsValid() => true;
         public void GetData(Array data) => Buffer.BlockCopy(m_data, 0, data, 0, Math.Min(m_data.Length, Buffer.ByteLength(data)));
-        public void SetData(Array data) => Buffer.BlockCopy(data, 0, m_data, 0, Math.Min(m_data.Length, Buffer.ByteLength(data)));
         public void Release() { }
         public void Dispose() { }
     }
 
     public class Graphics
     {
-        public static RenderTexture activeColorBuffer => null;
         public static void Blit(Texture source, RenderTexture dest) { }
         public static void Blit(Texture source, RenderTexture dest, Material mat) { }
         public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) { }
         public static void Blit(Texture source, Material mat) { }
         public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset) { }
-        public static void CopyTexture(Texture src, Texture dst) { }
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
-        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) { }
-        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices) { }
         public static void DrawTexture(Rect screenRect, Texture texture) { }
-        public static void SetRenderTarget(RenderTexture rt) { }
     }
 
     public static class ScreenCapture
     {
-        public enum StereoScreenCaptureMode { LeftEye = 1, RightEye = 2, BothEyes = 3 }
         public static void CaptureScreenshot(string filename) { }
         public static void CaptureScreenshot(string filename, int superSize) { }
         public static Texture2D CaptureScreenshotAsTexture() => new Texture2D(Screen.width, Screen.height);
         public static Texture2D CaptureScreenshotAsTexture(int superSize) => new Texture2D(Screen.width * superSize, Screen.height * superSize);
-        public static void CaptureScreenshotIntoRenderTexture(RenderTexture renderTexture) { }
-    }
-
-    public static class JsonUtility
-    {
-        public static string ToJson(object obj) => ToJson(obj, false);
-        public static string ToJson(object obj, bool prettyPrint) => System.Text.Json.JsonSerializer.Serialize(obj, obj?.GetType() ?? typeof(object), new System.Text.Json.JsonSerializerOptions { IncludeFields = true, WriteIndented = prettyPrint });
-        public static T FromJson<T>(string json) => System.Text.Json.JsonSerializer.Deserialize<T>(json, new System.Text.Json.JsonSerializerOptions { IncludeFields = true });
-        public static object FromJson(string json, Type type) => System.Text.Json.JsonSerializer.Deserialize(json, type, new System.Text.Json.JsonSerializerOptions { IncludeFields = true });
-        public static void FromJsonOverwrite(string json, object objectToOverwrite) { }
     }
 
 }
@@ -185,20 +151,10 @@ namespace UnityEngine.Networking
         public virtual void Dispose() { }
     }
     public sealed class DownloadHandlerBuffer : DownloadHandler { public static string GetContent(UnityWebRequest www) => www?.downloadHandler?.text ?? ""; }
-    public sealed class DownloadHandlerFile : DownloadHandler { public DownloadHandlerFile(string path) { } public bool removeFileOnAbort { get; set; } }
-    public sealed class DownloadHandlerTexture : DownloadHandler
-    {
-        public DownloadHandlerTexture() { }
-        public DownloadHandlerTexture(bool readable) { }
-        public Texture2D texture => null;
-        public static Texture2D GetContent(UnityWebRequest www) => null;
-    }
     public sealed class DownloadHandlerAudioClip : DownloadHandler
     {
         public DownloadHandlerAudioClip(string url, AudioType audioType) { }
         public DownloadHandlerAudioClip(Uri uri, AudioType audioType) { }
-        public AudioClip audioClip => null;
-        public bool streamAudio { get; set; }
         public bool compressed { get; set; }
         public static AudioClip GetContent(UnityWebRequest www) => null;
     }
@@ -219,8 +175,6 @@ namespace UnityEngine.Networking
     {
         public enum Result { InProgress = 0, Success = 1, ConnectionError = 2, ProtocolError = 3, DataProcessingError = 4 }
         public const string kHttpVerbGET = "GET", kHttpVerbHEAD = "HEAD", kHttpVerbPOST = "POST", kHttpVerbPUT = "PUT", kHttpVerbCREATE = "CREATE", kHttpVerbDELETE = "DELETE";
-
-        readonly Dictionary<string, string> m_headers = new Dictionary<string, string>();
         public UnityWebRequest() { }
         public UnityWebRequest(string url) { this.url = url; }
         public UnityWebRequest(Uri uri) { url = uri?.ToString(); }
@@ -231,30 +185,13 @@ namespace UnityEngine.Networking
         public Uri uri { get => url == null ? null : new Uri(url); set => url = value?.ToString(); }
         public string method { get; set; } = kHttpVerbGET;
         public int timeout { get; set; }
-        public int redirectLimit { get; set; } = 32;
-        public bool chunkedTransfer { get; set; }
-        public bool useHttpContinue { get; set; } = true;
         public bool disposeDownloadHandlerOnDispose { get; set; } = true;
         public bool disposeUploadHandlerOnDispose { get; set; } = true;
         public DownloadHandler downloadHandler { get; set; }
         public UploadHandler uploadHandler { get; set; }
-        public CertificateHandler certificateHandler { get; set; }
-        public long responseCode { get; private set; }
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
         public bool isDone { get; private set; }
-        [Obsolete] public bool isNetworkError => result == Result.ConnectionError;
-        [Obsolete] public bool isHttpError => result == Result.ProtocolError;
-        public float downloadProgress => isDone ? 1f : 0f;
-        public float uploadProgress => isDone ? 1f : 0f;
-        public ulong downloadedBytes => 0;
-        public ulong uploadedBytes => 0;
-        public bool isModifiable => !isDone;
-
-        public void SetRequestHeader(string name, string value) => m_headers[name] = value;
-        public string GetRequestHeader(string name) => m_headers.TryGetValue(name, out var v) ? v : null;
-        public string GetResponseHeader(string name) => null;
-        public Dictionary<string, string> GetResponseHeaders() => new Dictionary<string, string>();
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
@@ -280,21 +217,6 @@ namespace UnityEngine.Networking
         public static UnityWebRequest Post(string uri, string postData) => new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), new UploadHandlerRaw(System.Text.Encoding.UTF8.GetBytes(postData ?? "")));
         public static UnityWebRequest Post(string uri, string postData, string contentType) => Post(uri, postData);
         public static UnityWebRequest Post(string uri, WWWForm formData) => new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), new UploadHandlerRaw(formData?.data ?? Array.Empty<byte>()));
-        public static UnityWebRequest PostWwwForm(string uri, string form) => Post(uri, form);
-        public static string EscapeURL(string s) => Uri.EscapeDataString(s ?? "");
-        public static string UnEscapeURL(string s) => Uri.UnescapeDataString(s ?? "");
-    }
-
-    public abstract class CertificateHandler : IDisposable
-    {
-        protected virtual bool ValidateCertificate(byte[] certificateData) => false;
-        public void Dispose() { }
-    }
-
-    public static class UnityWebRequestTexture
-    {
-        public static UnityWebRequest GetTexture(string uri) => new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET, new DownloadHandlerTexture(), null);
-        public static UnityWebRequest GetTexture(string uri, bool nonReadable) => GetTexture(uri);
     }
 
     public static class UnityWebRequestMultimedia
@@ -309,10 +231,6 @@ namespace UnityEngine
     public class WWWForm
     {
         readonly List<KeyValuePair<string, string>> m_fields = new List<KeyValuePair<string, string>>();
-        public void AddField(string fieldName, string value) => m_fields.Add(new KeyValuePair<string, string>(fieldName, value ?? ""));
-        public void AddField(string fieldName, int i) => AddField(fieldName, i.ToString());
-        public void AddBinaryData(string fieldName, byte[] contents) { }
-        public void AddBinaryData(string fieldName, byte[] contents, string fileName, string mimeType) { }
         public Dictionary<string, string> headers => new Dictionary<string, string> { ["Content-Type"] = "application/x-www-form-urlencoded" };
         public byte[] data => System.Text.Encoding.UTF8.GetBytes(string.Join("&", m_fields.Select(kv => Uri.EscapeDataString(kv.Key) + "=" + Uri.EscapeDataString(kv.Value))));
     }
@@ -326,7 +244,6 @@ namespace Unity.Profiling
         public ProfilerCategory(string categoryName) { m_name = categoryName; }
         public string Name => m_name ?? "";
         public static ProfilerCategory Render => new ProfilerCategory("Render");
-        public static ProfilerCategory Scripts => new ProfilerCategory("Scripts");
         public static ProfilerCategory Memory => new ProfilerCategory("Memory");
         public static ProfilerCategory Internal => new ProfilerCategory("Internal");
     }
@@ -340,20 +257,5 @@ namespace Unity.Profiling
         public void End() { }
         public AutoScope Auto() => default;
         public struct AutoScope : IDisposable { public void Dispose() { } }
-    }
-
-    public struct ProfilerRecorder : IDisposable
-    {
-        public ProfilerRecorder(ProfilerCategory category, string statName, int capacity = 1) { }
-        public static ProfilerRecorder StartNew(ProfilerCategory category, string statName, int capacity = 1) => new ProfilerRecorder(category, statName, capacity);
-        public bool Valid => false;
-        public long CurrentValue => 0;
-        public double CurrentValueAsDouble => 0;
-        public long LastValue => 0;
-        public int Count => 0;
-        public void Start() { }
-        public void Stop() { }
-        public void Reset() { }
-        public void Dispose() { }
     }
 }

@@ -176,11 +176,6 @@ namespace UnityEngine
                 yield return o;
             }
         }
-
-        public static T FindObjectOfType<T>() where T : Object => (T)Live(typeof(T), false).FirstOrDefault();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)Live(typeof(T), includeInactive).FirstOrDefault();
-        public static Object FindObjectOfType(Type type) => Live(type, false).FirstOrDefault();
-        public static Object FindObjectOfType(Type type, bool includeInactive) => Live(type, includeInactive).FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => Live(typeof(T), false).Cast<T>().ToArray();
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Live(typeof(T), includeInactive).Cast<T>().ToArray();
         public static Object[] FindObjectsOfType(Type type) => Live(type, false).ToArray();
@@ -193,8 +188,6 @@ namespace UnityEngine
             => Sort(Live(type, findObjectsInactive == FindObjectsInactive.Include), sortMode);
         public static T FindFirstObjectByType<T>() where T : Object => (T)Live(typeof(T), false).FirstOrDefault();
         public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => (T)Live(typeof(T), findObjectsInactive == FindObjectsInactive.Include).FirstOrDefault();
-        public static T FindAnyObjectByType<T>() where T : Object => (T)Live(typeof(T), false).FirstOrDefault();
-        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => (T)Live(typeof(T), findObjectsInactive == FindObjectsInactive.Include).FirstOrDefault();
 
         static T[] Sort<T>(IEnumerable<T> items, FindObjectsSortMode mode) where T : Object
             => mode == FindObjectsSortMode.InstanceID ? items.OrderBy(o => o.GetInstanceID()).ToArray() : items.ToArray();

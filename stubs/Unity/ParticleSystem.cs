@@ -14,26 +14,16 @@ namespace UnityEngine
     public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
     public enum ParticleSystemRenderSpace { View = 0, World = 1, Local = 2, Facing = 3, Velocity = 4 }
     public enum ParticleSystemSortMode { None = 0, Distance = 1, OldestInFront = 2, YoungestInFront = 3 }
-    public enum ParticleSystemEmitterVelocityMode { Transform = 0, Rigidbody = 1, Custom = 2 }
-    public enum ParticleSystemStopAction { None = 0, Disable = 1, Destroy = 2, Callback = 3 }
     public enum ParticleSystemCullingMode { Automatic = 0, PauseAndCatchup = 1, Pause = 2, AlwaysSimulate = 3 }
-    public enum ParticleSystemRingBufferMode { Disabled = 0, PauseUntilReplaced = 1, LoopUntilReplaced = 2 }
     public enum ParticleSystemNoiseQuality { Low = 0, Medium = 1, High = 2 }
     public enum ParticleSystemCollisionType { Planes = 0, World = 1 }
-    public enum ParticleSystemSubEmitterType { Birth = 0, Collision = 1, Death = 2, Trigger = 3, Manual = 4 }
-    [Flags] public enum ParticleSystemSubEmitterProperties { InheritNothing = 0, InheritEverything = 31, InheritColor = 1, InheritSize = 2, InheritRotation = 4, InheritLifetime = 8, InheritDuration = 16 }
 
     public sealed class ParticleSystemForceField : Behaviour
     {
         public float endRange { get; set; } = 1f;
-        public float startRange { get; set; }
         public float length { get; set; }
         public ParticleSystem.MinMaxCurve gravity { get; set; }
         public ParticleSystem.MinMaxCurve drag { get; set; }
-        public ParticleSystem.MinMaxCurve rotationSpeed { get; set; }
-        public ParticleSystem.MinMaxCurve directionX { get; set; }
-        public ParticleSystem.MinMaxCurve directionY { get; set; }
-        public ParticleSystem.MinMaxCurve directionZ { get; set; }
     }
 
     public sealed class ParticleSystemRenderer : Renderer
@@ -43,19 +33,10 @@ namespace UnityEngine
         public ParticleSystemSortMode sortMode { get; set; }
         public float lengthScale { get; set; } = 2f;
         public float velocityScale { get; set; }
-        public float cameraVelocityScale { get; set; }
-        public float normalDirection { get; set; } = 1f;
-        public float sortingFudge { get; set; }
-        public float minParticleSize { get; set; }
         public float maxParticleSize { get; set; } = 0.5f;
         public Vector3 pivot { get; set; }
         public Vector3 flip { get; set; }
         public Mesh mesh { get; set; }
-        public int meshCount => mesh != null ? 1 : 0;
-        public Material trailMaterial { get; set; }
-        public bool enableGPUInstancing { get; set; }
-        public bool allowRoll { get; set; } = true;
-        public void SetMeshes(Mesh[] meshes) => mesh = meshes != null && meshes.Length > 0 ? meshes[0] : null;
     }
 
     public sealed class ParticleSystem : Component
@@ -69,23 +50,13 @@ namespace UnityEngine
         public ParticleSystem(ParticleSystem other) { foreach (var kv in other.m_store) m_store[kv.Key] = kv.Value; }
 
         public bool isPlaying => m_playing;
-        public bool isEmitting => m_emitting;
-        public bool isStopped => !m_playing && !m_paused;
-        public bool isPaused => m_paused;
         public int particleCount => 0;
         public float time { get; set; }
-        public float totalTime => time;
-        public uint randomSeed { get; set; }
-        public bool useAutoRandomSeed { get; set; } = true;
-        public bool proceduralSimulationSupported => true;
-        public bool has3DParticleRotations => false;
-        public bool hasRotation => false;
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
         public ShapeModule shape => new ShapeModule(this);
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
-        public ColorBySpeedModule colorBySpeed => new ColorBySpeedModule(this);
         public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
         public RotationOverLifetimeModule rotationOverLifetime => new RotationOverLifetimeModule(this);
         public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(this);
@@ -93,14 +64,7 @@ namespace UnityEngine
         public LightsModule lights => new LightsModule(this);
         public TrailModule trails => new TrailModule(this);
         public SubEmittersModule subEmitters => new SubEmittersModule(this);
-        public ForceOverLifetimeModule forceOverLifetime => new ForceOverLifetimeModule(this);
-        public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => new LimitVelocityOverLifetimeModule(this);
-        public InheritVelocityModule inheritVelocity => new InheritVelocityModule(this);
-        public TextureSheetAnimationModule textureSheetAnimation => new TextureSheetAnimationModule(this);
         public CollisionModule collision => new CollisionModule(this);
-        public ExternalForcesModule externalForces => new ExternalForcesModule(this);
-        public SizeBySpeedModule sizeBySpeed => new SizeBySpeedModule(this);
-        public RotationBySpeedModule rotationBySpeed => new RotationBySpeedModule(this);
         public TriggerModule trigger => new TriggerModule(this);
         public CustomDataModule customData => new CustomDataModule(this);
 
@@ -122,22 +86,15 @@ namespace UnityEngine
         public void Simulate(float t, bool withChildren) { time += t; }
         public void Simulate(float t, bool withChildren, bool restart) { time = restart ? t : time + t; }
         public void Simulate(float t, bool withChildren, bool restart, bool fixedTimeStep) { Simulate(t, withChildren, restart); }
-        public int GetParticles(Particle[] particles) => 0;
-        public int GetParticles(Particle[] particles, int size) => 0;
-        public void SetParticles(Particle[] particles) { }
-        public void SetParticles(Particle[] particles, int size) { }
-        public void TriggerSubEmitter(int subEmitterIndex) { }
 
         public struct Particle
         {
             public Vector3 position { get; set; }
             public Vector3 velocity { get; set; }
-            public float remainingLifetime { get; set; }
             public float startLifetime { get; set; }
             public Color32 startColor { get; set; }
             public float startSize { get; set; }
             public float rotation { get; set; }
-            public uint randomSeed { get; set; }
         }
 
         public struct EmitParams
@@ -147,9 +104,6 @@ namespace UnityEngine
             public float startLifetime { get; set; }
             public float startSize { get; set; }
             public Color32 startColor { get; set; }
-            public bool applyShapeToPosition { get; set; }
-            public void ResetPosition() { position = Vector3.zero; }
-            public void ResetVelocity() { velocity = Vector3.zero; }
         }
 
         [Serializable]
@@ -157,8 +111,6 @@ namespace UnityEngine
         {
             public float time { get; set; }
             public MinMaxCurve count { get; set; }
-            public short minCount { get => (short)count.constantMin; set { } }
-            public short maxCount { get => (short)count.constantMax; set { } }
             public int cycleCount { get; set; }
             public float repeatInterval { get; set; }
             public float probability { get; set; }
@@ -228,36 +180,18 @@ namespace UnityEngine
             public float duration { get => m_ps.Get<float>("MainModule.duration", 5f); set => m_ps.Set("MainModule.duration", value); }
             public bool loop { get => m_ps.Get<bool>("MainModule.loop", true); set => m_ps.Set("MainModule.loop", value); }
             public bool prewarm { get => m_ps.Get<bool>("MainModule.prewarm", default); set => m_ps.Set("MainModule.prewarm", value); }
-            public MinMaxCurve startDelay { get => m_ps.Get<MinMaxCurve>("MainModule.startDelay", default); set => m_ps.Set("MainModule.startDelay", value); }
-            public float startDelayMultiplier { get => m_ps.Get<float>("MainModule.startDelayMultiplier", default); set => m_ps.Set("MainModule.startDelayMultiplier", value); }
             public MinMaxCurve startLifetime { get => m_ps.Get<MinMaxCurve>("MainModule.startLifetime", 5f); set => m_ps.Set("MainModule.startLifetime", value); }
-            public float startLifetimeMultiplier { get => m_ps.Get<float>("MainModule.startLifetimeMultiplier", 5f); set => m_ps.Set("MainModule.startLifetimeMultiplier", value); }
             public MinMaxCurve startSpeed { get => m_ps.Get<MinMaxCurve>("MainModule.startSpeed", 5f); set => m_ps.Set("MainModule.startSpeed", value); }
-            public float startSpeedMultiplier { get => m_ps.Get<float>("MainModule.startSpeedMultiplier", 5f); set => m_ps.Set("MainModule.startSpeedMultiplier", value); }
             public MinMaxCurve startSize { get => m_ps.Get<MinMaxCurve>("MainModule.startSize", 1f); set => m_ps.Set("MainModule.startSize", value); }
             public float startSizeMultiplier { get => m_ps.Get<float>("MainModule.startSizeMultiplier", 1f); set => m_ps.Set("MainModule.startSizeMultiplier", value); }
-            public bool startSize3D { get => m_ps.Get<bool>("MainModule.startSize3D", default); set => m_ps.Set("MainModule.startSize3D", value); }
-            public MinMaxCurve startSizeX { get => m_ps.Get<MinMaxCurve>("MainModule.startSizeX", 1f); set => m_ps.Set("MainModule.startSizeX", value); }
-            public MinMaxCurve startSizeY { get => m_ps.Get<MinMaxCurve>("MainModule.startSizeY", 1f); set => m_ps.Set("MainModule.startSizeY", value); }
-            public MinMaxCurve startSizeZ { get => m_ps.Get<MinMaxCurve>("MainModule.startSizeZ", 1f); set => m_ps.Set("MainModule.startSizeZ", value); }
             public MinMaxCurve startRotation { get => m_ps.Get<MinMaxCurve>("MainModule.startRotation", default); set => m_ps.Set("MainModule.startRotation", value); }
-            public float startRotationMultiplier { get => m_ps.Get<float>("MainModule.startRotationMultiplier", default); set => m_ps.Set("MainModule.startRotationMultiplier", value); }
-            public bool startRotation3D { get => m_ps.Get<bool>("MainModule.startRotation3D", default); set => m_ps.Set("MainModule.startRotation3D", value); }
             public MinMaxGradient startColor { get => m_ps.Get<MinMaxGradient>("MainModule.startColor", Color.white); set => m_ps.Set("MainModule.startColor", value); }
             public MinMaxCurve gravityModifier { get => m_ps.Get<MinMaxCurve>("MainModule.gravityModifier", default); set => m_ps.Set("MainModule.gravityModifier", value); }
-            public float gravityModifierMultiplier { get => m_ps.Get<float>("MainModule.gravityModifierMultiplier", default); set => m_ps.Set("MainModule.gravityModifierMultiplier", value); }
             public ParticleSystemSimulationSpace simulationSpace { get => m_ps.Get<ParticleSystemSimulationSpace>("MainModule.simulationSpace", default); set => m_ps.Set("MainModule.simulationSpace", value); }
-            public Transform customSimulationSpace { get => m_ps.Get<Transform>("MainModule.customSimulationSpace", default); set => m_ps.Set("MainModule.customSimulationSpace", value); }
-            public float simulationSpeed { get => m_ps.Get<float>("MainModule.simulationSpeed", 1f); set => m_ps.Set("MainModule.simulationSpeed", value); }
-            public bool useUnscaledTime { get => m_ps.Get<bool>("MainModule.useUnscaledTime", default); set => m_ps.Set("MainModule.useUnscaledTime", value); }
             public ParticleSystemScalingMode scalingMode { get => m_ps.Get<ParticleSystemScalingMode>("MainModule.scalingMode", ParticleSystemScalingMode.Local); set => m_ps.Set("MainModule.scalingMode", value); }
             public bool playOnAwake { get => m_ps.Get<bool>("MainModule.playOnAwake", true); set => m_ps.Set("MainModule.playOnAwake", value); }
             public int maxParticles { get => m_ps.Get<int>("MainModule.maxParticles", 1000); set => m_ps.Set("MainModule.maxParticles", value); }
-            public ParticleSystemEmitterVelocityMode emitterVelocityMode { get => m_ps.Get<ParticleSystemEmitterVelocityMode>("MainModule.emitterVelocityMode", default); set => m_ps.Set("MainModule.emitterVelocityMode", value); }
-            public ParticleSystemStopAction stopAction { get => m_ps.Get<ParticleSystemStopAction>("MainModule.stopAction", default); set => m_ps.Set("MainModule.stopAction", value); }
             public ParticleSystemCullingMode cullingMode { get => m_ps.Get<ParticleSystemCullingMode>("MainModule.cullingMode", default); set => m_ps.Set("MainModule.cullingMode", value); }
-            public ParticleSystemRingBufferMode ringBufferMode { get => m_ps.Get<ParticleSystemRingBufferMode>("MainModule.ringBufferMode", default); set => m_ps.Set("MainModule.ringBufferMode", value); }
-            public float flipRotation { get => m_ps.Get<float>("MainModule.flipRotation", default); set => m_ps.Set("MainModule.flipRotation", value); }
         }
 
         public struct EmissionModule
@@ -268,13 +202,9 @@ namespace UnityEngine
             public MinMaxCurve rateOverTime { get => m_ps.Get<MinMaxCurve>("EmissionModule.rateOverTime", 10f); set => m_ps.Set("EmissionModule.rateOverTime", value); }
             public float rateOverTimeMultiplier { get => m_ps.Get<float>("EmissionModule.rateOverTimeMultiplier", 10f); set => m_ps.Set("EmissionModule.rateOverTimeMultiplier", value); }
             public MinMaxCurve rateOverDistance { get => m_ps.Get<MinMaxCurve>("EmissionModule.rateOverDistance", default); set => m_ps.Set("EmissionModule.rateOverDistance", value); }
-            public float rateOverDistanceMultiplier { get => m_ps.Get<float>("EmissionModule.rateOverDistanceMultiplier", default); set => m_ps.Set("EmissionModule.rateOverDistanceMultiplier", value); }
             public int burstCount { get => m_ps.Get<int>("EmissionModule.burstCount", default); set => m_ps.Set("EmissionModule.burstCount", value); }
             public void SetBursts(Burst[] bursts) { m_ps.Set("EmissionModule.bursts", bursts); burstCount = bursts?.Length ?? 0; }
             public void SetBursts(Burst[] bursts, int size) => SetBursts(bursts);
-            public int GetBursts(Burst[] bursts) { var b = m_ps.Get<Burst[]>("EmissionModule.bursts", System.Array.Empty<Burst>()); System.Array.Copy(b, bursts, System.Math.Min(b.Length, bursts.Length)); return b.Length; }
-            public void SetBurst(int index, Burst burst) { var b = m_ps.Get<Burst[]>("EmissionModule.bursts", System.Array.Empty<Burst>()); if (index < b.Length) b[index] = burst; }
-            public Burst GetBurst(int index) { var b = m_ps.Get<Burst[]>("EmissionModule.bursts", System.Array.Empty<Burst>()); return index < b.Length ? b[index] : default; }
         }
 
         public struct ShapeModule
@@ -291,16 +221,8 @@ namespace UnityEngine
             public Vector3 position { get => m_ps.Get<Vector3>("ShapeModule.position", default); set => m_ps.Set("ShapeModule.position", value); }
             public Vector3 rotation { get => m_ps.Get<Vector3>("ShapeModule.rotation", default); set => m_ps.Set("ShapeModule.rotation", value); }
             public Vector3 scale { get => m_ps.Get<Vector3>("ShapeModule.scale", Vector3.one); set => m_ps.Set("ShapeModule.scale", value); }
-            public Vector3 boxThickness { get => m_ps.Get<Vector3>("ShapeModule.boxThickness", default); set => m_ps.Set("ShapeModule.boxThickness", value); }
             public Mesh mesh { get => m_ps.Get<Mesh>("ShapeModule.mesh", default); set => m_ps.Set("ShapeModule.mesh", value); }
-            public MeshRenderer meshRenderer { get => m_ps.Get<MeshRenderer>("ShapeModule.meshRenderer", default); set => m_ps.Set("ShapeModule.meshRenderer", value); }
-            public SkinnedMeshRenderer skinnedMeshRenderer { get => m_ps.Get<SkinnedMeshRenderer>("ShapeModule.skinnedMeshRenderer", default); set => m_ps.Set("ShapeModule.skinnedMeshRenderer", value); }
             public Sprite sprite { get => m_ps.Get<Sprite>("ShapeModule.sprite", default); set => m_ps.Set("ShapeModule.sprite", value); }
-            public SpriteRenderer spriteRenderer { get => m_ps.Get<SpriteRenderer>("ShapeModule.spriteRenderer", default); set => m_ps.Set("ShapeModule.spriteRenderer", value); }
-            public float randomDirectionAmount { get => m_ps.Get<float>("ShapeModule.randomDirectionAmount", default); set => m_ps.Set("ShapeModule.randomDirectionAmount", value); }
-            public float sphericalDirectionAmount { get => m_ps.Get<float>("ShapeModule.sphericalDirectionAmount", default); set => m_ps.Set("ShapeModule.sphericalDirectionAmount", value); }
-            public bool alignToDirection { get => m_ps.Get<bool>("ShapeModule.alignToDirection", default); set => m_ps.Set("ShapeModule.alignToDirection", value); }
-            public float donutRadius { get => m_ps.Get<float>("ShapeModule.donutRadius", 0.2f); set => m_ps.Set("ShapeModule.donutRadius", value); }
         }
 
         public struct ColorOverLifetimeModule
@@ -311,23 +233,12 @@ namespace UnityEngine
             public MinMaxGradient color { get => m_ps.Get<MinMaxGradient>("ColorOverLifetimeModule.color", Color.white); set => m_ps.Set("ColorOverLifetimeModule.color", value); }
         }
 
-        public struct ColorBySpeedModule
-        {
-            internal ParticleSystem m_ps;
-            internal ColorBySpeedModule(ParticleSystem ps) { m_ps = ps; }
-            public bool enabled { get => m_ps.Get<bool>("ColorBySpeedModule.enabled", default); set => m_ps.Set("ColorBySpeedModule.enabled", value); }
-            public MinMaxGradient color { get => m_ps.Get<MinMaxGradient>("ColorBySpeedModule.color", Color.white); set => m_ps.Set("ColorBySpeedModule.color", value); }
-            public Vector2 range { get => m_ps.Get<Vector2>("ColorBySpeedModule.range", default); set => m_ps.Set("ColorBySpeedModule.range", value); }
-        }
-
         public struct SizeOverLifetimeModule
         {
             internal ParticleSystem m_ps;
             internal SizeOverLifetimeModule(ParticleSystem ps) { m_ps = ps; }
             public bool enabled { get => m_ps.Get<bool>("SizeOverLifetimeModule.enabled", default); set => m_ps.Set("SizeOverLifetimeModule.enabled", value); }
             public MinMaxCurve size { get => m_ps.Get<MinMaxCurve>("SizeOverLifetimeModule.size", 1f); set => m_ps.Set("SizeOverLifetimeModule.size", value); }
-            public float sizeMultiplier { get => m_ps.Get<float>("SizeOverLifetimeModule.sizeMultiplier", 1f); set => m_ps.Set("SizeOverLifetimeModule.sizeMultiplier", value); }
-            public bool separateAxes { get => m_ps.Get<bool>("SizeOverLifetimeModule.separateAxes", default); set => m_ps.Set("SizeOverLifetimeModule.separateAxes", value); }
             public MinMaxCurve x { get => m_ps.Get<MinMaxCurve>("SizeOverLifetimeModule.x", 1f); set => m_ps.Set("SizeOverLifetimeModule.x", value); }
             public MinMaxCurve y { get => m_ps.Get<MinMaxCurve>("SizeOverLifetimeModule.y", 1f); set => m_ps.Set("SizeOverLifetimeModule.y", value); }
             public MinMaxCurve z { get => m_ps.Get<MinMaxCurve>("SizeOverLifetimeModule.z", 1f); set => m_ps.Set("SizeOverLifetimeModule.z", value); }
@@ -341,8 +252,6 @@ namespace UnityEngine
             public MinMaxCurve x { get => m_ps.Get<MinMaxCurve>("RotationOverLifetimeModule.x", default); set => m_ps.Set("RotationOverLifetimeModule.x", value); }
             public MinMaxCurve y { get => m_ps.Get<MinMaxCurve>("RotationOverLifetimeModule.y", default); set => m_ps.Set("RotationOverLifetimeModule.y", value); }
             public MinMaxCurve z { get => m_ps.Get<MinMaxCurve>("RotationOverLifetimeModule.z", default); set => m_ps.Set("RotationOverLifetimeModule.z", value); }
-            public bool separateAxes { get => m_ps.Get<bool>("RotationOverLifetimeModule.separateAxes", default); set => m_ps.Set("RotationOverLifetimeModule.separateAxes", value); }
-            public float zMultiplier { get => m_ps.Get<float>("RotationOverLifetimeModule.zMultiplier", default); set => m_ps.Set("RotationOverLifetimeModule.zMultiplier", value); }
         }
 
         public struct VelocityOverLifetimeModule
@@ -354,14 +263,10 @@ namespace UnityEngine
             public MinMaxCurve x { get => m_ps.Get<MinMaxCurve>("VelocityOverLifetimeModule.x", default); set => m_ps.Set("VelocityOverLifetimeModule.x", value); }
             public MinMaxCurve y { get => m_ps.Get<MinMaxCurve>("VelocityOverLifetimeModule.y", default); set => m_ps.Set("VelocityOverLifetimeModule.y", value); }
             public MinMaxCurve z { get => m_ps.Get<MinMaxCurve>("VelocityOverLifetimeModule.z", default); set => m_ps.Set("VelocityOverLifetimeModule.z", value); }
-            public float xMultiplier { get => m_ps.Get<float>("VelocityOverLifetimeModule.xMultiplier", default); set => m_ps.Set("VelocityOverLifetimeModule.xMultiplier", value); }
-            public float yMultiplier { get => m_ps.Get<float>("VelocityOverLifetimeModule.yMultiplier", default); set => m_ps.Set("VelocityOverLifetimeModule.yMultiplier", value); }
-            public float zMultiplier { get => m_ps.Get<float>("VelocityOverLifetimeModule.zMultiplier", default); set => m_ps.Set("VelocityOverLifetimeModule.zMultiplier", value); }
             public MinMaxCurve orbitalX { get => m_ps.Get<MinMaxCurve>("VelocityOverLifetimeModule.orbitalX", default); set => m_ps.Set("VelocityOverLifetimeModule.orbitalX", value); }
             public MinMaxCurve orbitalY { get => m_ps.Get<MinMaxCurve>("VelocityOverLifetimeModule.orbitalY", default); set => m_ps.Set("VelocityOverLifetimeModule.orbitalY", value); }
             public MinMaxCurve orbitalZ { get => m_ps.Get<MinMaxCurve>("VelocityOverLifetimeModule.orbitalZ", default); set => m_ps.Set("VelocityOverLifetimeModule.orbitalZ", value); }
             public MinMaxCurve radial { get => m_ps.Get<MinMaxCurve>("VelocityOverLifetimeModule.radial", default); set => m_ps.Set("VelocityOverLifetimeModule.radial", value); }
-            public MinMaxCurve speedModifier { get => m_ps.Get<MinMaxCurve>("VelocityOverLifetimeModule.speedModifier", 1f); set => m_ps.Set("VelocityOverLifetimeModule.speedModifier", value); }
         }
 
         public struct NoiseModule
@@ -370,14 +275,9 @@ namespace UnityEngine
             internal NoiseModule(ParticleSystem ps) { m_ps = ps; }
             public bool enabled { get => m_ps.Get<bool>("NoiseModule.enabled", default); set => m_ps.Set("NoiseModule.enabled", value); }
             public MinMaxCurve strength { get => m_ps.Get<MinMaxCurve>("NoiseModule.strength", 1f); set => m_ps.Set("NoiseModule.strength", value); }
-            public float strengthMultiplier { get => m_ps.Get<float>("NoiseModule.strengthMultiplier", 1f); set => m_ps.Set("NoiseModule.strengthMultiplier", value); }
             public float frequency { get => m_ps.Get<float>("NoiseModule.frequency", 0.5f); set => m_ps.Set("NoiseModule.frequency", value); }
-            public MinMaxCurve scrollSpeed { get => m_ps.Get<MinMaxCurve>("NoiseModule.scrollSpeed", default); set => m_ps.Set("NoiseModule.scrollSpeed", value); }
             public bool damping { get => m_ps.Get<bool>("NoiseModule.damping", true); set => m_ps.Set("NoiseModule.damping", value); }
-            public int octaveCount { get => m_ps.Get<int>("NoiseModule.octaveCount", 1); set => m_ps.Set("NoiseModule.octaveCount", value); }
             public ParticleSystemNoiseQuality quality { get => m_ps.Get<ParticleSystemNoiseQuality>("NoiseModule.quality", default); set => m_ps.Set("NoiseModule.quality", value); }
-            public bool separateAxes { get => m_ps.Get<bool>("NoiseModule.separateAxes", default); set => m_ps.Set("NoiseModule.separateAxes", value); }
-            public MinMaxCurve positionAmount { get => m_ps.Get<MinMaxCurve>("NoiseModule.positionAmount", 1f); set => m_ps.Set("NoiseModule.positionAmount", value); }
         }
 
         public struct LightsModule
@@ -387,15 +287,9 @@ namespace UnityEngine
             public bool enabled { get => m_ps.Get<bool>("LightsModule.enabled", default); set => m_ps.Set("LightsModule.enabled", value); }
             public Light light { get => m_ps.Get<Light>("LightsModule.light", default); set => m_ps.Set("LightsModule.light", value); }
             public float ratio { get => m_ps.Get<float>("LightsModule.ratio", default); set => m_ps.Set("LightsModule.ratio", value); }
-            public bool useRandomDistribution { get => m_ps.Get<bool>("LightsModule.useRandomDistribution", true); set => m_ps.Set("LightsModule.useRandomDistribution", value); }
-            public bool useParticleColor { get => m_ps.Get<bool>("LightsModule.useParticleColor", true); set => m_ps.Set("LightsModule.useParticleColor", value); }
-            public bool sizeAffectsRange { get => m_ps.Get<bool>("LightsModule.sizeAffectsRange", true); set => m_ps.Set("LightsModule.sizeAffectsRange", value); }
-            public bool alphaAffectsIntensity { get => m_ps.Get<bool>("LightsModule.alphaAffectsIntensity", true); set => m_ps.Set("LightsModule.alphaAffectsIntensity", value); }
             public MinMaxCurve range { get => m_ps.Get<MinMaxCurve>("LightsModule.range", 1f); set => m_ps.Set("LightsModule.range", value); }
-            public float rangeMultiplier { get => m_ps.Get<float>("LightsModule.rangeMultiplier", 1f); set => m_ps.Set("LightsModule.rangeMultiplier", value); }
             public MinMaxCurve intensity { get => m_ps.Get<MinMaxCurve>("LightsModule.intensity", 1f); set => m_ps.Set("LightsModule.intensity", value); }
             public float intensityMultiplier { get => m_ps.Get<float>("LightsModule.intensityMultiplier", 1f); set => m_ps.Set("LightsModule.intensityMultiplier", value); }
-            public int maxLights { get => m_ps.Get<int>("LightsModule.maxLights", 20); set => m_ps.Set("LightsModule.maxLights", value); }
         }
 
         public struct TrailModule
@@ -405,15 +299,7 @@ namespace UnityEngine
             public bool enabled { get => m_ps.Get<bool>("TrailModule.enabled", default); set => m_ps.Set("TrailModule.enabled", value); }
             public float ratio { get => m_ps.Get<float>("TrailModule.ratio", 1f); set => m_ps.Set("TrailModule.ratio", value); }
             public MinMaxCurve lifetime { get => m_ps.Get<MinMaxCurve>("TrailModule.lifetime", 1f); set => m_ps.Set("TrailModule.lifetime", value); }
-            public float lifetimeMultiplier { get => m_ps.Get<float>("TrailModule.lifetimeMultiplier", 1f); set => m_ps.Set("TrailModule.lifetimeMultiplier", value); }
-            public float minVertexDistance { get => m_ps.Get<float>("TrailModule.minVertexDistance", 0.2f); set => m_ps.Set("TrailModule.minVertexDistance", value); }
-            public bool worldSpace { get => m_ps.Get<bool>("TrailModule.worldSpace", default); set => m_ps.Set("TrailModule.worldSpace", value); }
-            public bool dieWithParticles { get => m_ps.Get<bool>("TrailModule.dieWithParticles", true); set => m_ps.Set("TrailModule.dieWithParticles", value); }
-            public MinMaxCurve widthOverTrail { get => m_ps.Get<MinMaxCurve>("TrailModule.widthOverTrail", 1f); set => m_ps.Set("TrailModule.widthOverTrail", value); }
-            public float widthOverTrailMultiplier { get => m_ps.Get<float>("TrailModule.widthOverTrailMultiplier", 1f); set => m_ps.Set("TrailModule.widthOverTrailMultiplier", value); }
             public MinMaxGradient colorOverLifetime { get => m_ps.Get<MinMaxGradient>("TrailModule.colorOverLifetime", Color.white); set => m_ps.Set("TrailModule.colorOverLifetime", value); }
-            public MinMaxGradient colorOverTrail { get => m_ps.Get<MinMaxGradient>("TrailModule.colorOverTrail", Color.white); set => m_ps.Set("TrailModule.colorOverTrail", value); }
-            public bool inheritParticleColor { get => m_ps.Get<bool>("TrailModule.inheritParticleColor", true); set => m_ps.Set("TrailModule.inheritParticleColor", value); }
         }
 
         public struct SubEmittersModule
@@ -421,50 +307,6 @@ namespace UnityEngine
             internal ParticleSystem m_ps;
             internal SubEmittersModule(ParticleSystem ps) { m_ps = ps; }
             public bool enabled { get => m_ps.Get<bool>("SubEmittersModule.enabled", default); set => m_ps.Set("SubEmittersModule.enabled", value); }
-            public int subEmittersCount { get => m_ps.Get<int>("SubEmittersModule.subEmittersCount", default); set => m_ps.Set("SubEmittersModule.subEmittersCount", value); }
-            public void AddSubEmitter(ParticleSystem subEmitter, ParticleSystemSubEmitterType type, ParticleSystemSubEmitterProperties properties) => subEmittersCount++;
-            public void RemoveSubEmitter(int index) { if (subEmittersCount > 0) subEmittersCount--; }
-        }
-
-        public struct ForceOverLifetimeModule
-        {
-            internal ParticleSystem m_ps;
-            internal ForceOverLifetimeModule(ParticleSystem ps) { m_ps = ps; }
-            public bool enabled { get => m_ps.Get<bool>("ForceOverLifetimeModule.enabled", default); set => m_ps.Set("ForceOverLifetimeModule.enabled", value); }
-            public MinMaxCurve x { get => m_ps.Get<MinMaxCurve>("ForceOverLifetimeModule.x", default); set => m_ps.Set("ForceOverLifetimeModule.x", value); }
-            public MinMaxCurve y { get => m_ps.Get<MinMaxCurve>("ForceOverLifetimeModule.y", default); set => m_ps.Set("ForceOverLifetimeModule.y", value); }
-            public MinMaxCurve z { get => m_ps.Get<MinMaxCurve>("ForceOverLifetimeModule.z", default); set => m_ps.Set("ForceOverLifetimeModule.z", value); }
-            public ParticleSystemSimulationSpace space { get => m_ps.Get<ParticleSystemSimulationSpace>("ForceOverLifetimeModule.space", default); set => m_ps.Set("ForceOverLifetimeModule.space", value); }
-            public bool randomized { get => m_ps.Get<bool>("ForceOverLifetimeModule.randomized", default); set => m_ps.Set("ForceOverLifetimeModule.randomized", value); }
-        }
-
-        public struct LimitVelocityOverLifetimeModule
-        {
-            internal ParticleSystem m_ps;
-            internal LimitVelocityOverLifetimeModule(ParticleSystem ps) { m_ps = ps; }
-            public bool enabled { get => m_ps.Get<bool>("LimitVelocityOverLifetimeModule.enabled", default); set => m_ps.Set("LimitVelocityOverLifetimeModule.enabled", value); }
-            public MinMaxCurve limit { get => m_ps.Get<MinMaxCurve>("LimitVelocityOverLifetimeModule.limit", 1f); set => m_ps.Set("LimitVelocityOverLifetimeModule.limit", value); }
-            public float dampen { get => m_ps.Get<float>("LimitVelocityOverLifetimeModule.dampen", 1f); set => m_ps.Set("LimitVelocityOverLifetimeModule.dampen", value); }
-            public MinMaxCurve drag { get => m_ps.Get<MinMaxCurve>("LimitVelocityOverLifetimeModule.drag", default); set => m_ps.Set("LimitVelocityOverLifetimeModule.drag", value); }
-        }
-
-        public struct InheritVelocityModule
-        {
-            internal ParticleSystem m_ps;
-            internal InheritVelocityModule(ParticleSystem ps) { m_ps = ps; }
-            public bool enabled { get => m_ps.Get<bool>("InheritVelocityModule.enabled", default); set => m_ps.Set("InheritVelocityModule.enabled", value); }
-            public MinMaxCurve curve { get => m_ps.Get<MinMaxCurve>("InheritVelocityModule.curve", default); set => m_ps.Set("InheritVelocityModule.curve", value); }
-        }
-
-        public struct TextureSheetAnimationModule
-        {
-            internal ParticleSystem m_ps;
-            internal TextureSheetAnimationModule(ParticleSystem ps) { m_ps = ps; }
-            public bool enabled { get => m_ps.Get<bool>("TextureSheetAnimationModule.enabled", default); set => m_ps.Set("TextureSheetAnimationModule.enabled", value); }
-            public int numTilesX { get => m_ps.Get<int>("TextureSheetAnimationModule.numTilesX", 1); set => m_ps.Set("TextureSheetAnimationModule.numTilesX", value); }
-            public int numTilesY { get => m_ps.Get<int>("TextureSheetAnimationModule.numTilesY", 1); set => m_ps.Set("TextureSheetAnimationModule.numTilesY", value); }
-            public MinMaxCurve frameOverTime { get => m_ps.Get<MinMaxCurve>("TextureSheetAnimationModule.frameOverTime", default); set => m_ps.Set("TextureSheetAnimationModule.frameOverTime", value); }
-            public int cycleCount { get => m_ps.Get<int>("TextureSheetAnimationModule.cycleCount", 1); set => m_ps.Set("TextureSheetAnimationModule.cycleCount", value); }
         }
 
         public struct CollisionModule
@@ -474,36 +316,6 @@ namespace UnityEngine
             public bool enabled { get => m_ps.Get<bool>("CollisionModule.enabled", default); set => m_ps.Set("CollisionModule.enabled", value); }
             public ParticleSystemCollisionType type { get => m_ps.Get<ParticleSystemCollisionType>("CollisionModule.type", default); set => m_ps.Set("CollisionModule.type", value); }
             public MinMaxCurve bounce { get => m_ps.Get<MinMaxCurve>("CollisionModule.bounce", default); set => m_ps.Set("CollisionModule.bounce", value); }
-            public MinMaxCurve dampen { get => m_ps.Get<MinMaxCurve>("CollisionModule.dampen", default); set => m_ps.Set("CollisionModule.dampen", value); }
-            public MinMaxCurve lifetimeLoss { get => m_ps.Get<MinMaxCurve>("CollisionModule.lifetimeLoss", default); set => m_ps.Set("CollisionModule.lifetimeLoss", value); }
-            public LayerMask collidesWith { get => m_ps.Get<LayerMask>("CollisionModule.collidesWith", default); set => m_ps.Set("CollisionModule.collidesWith", value); }
-            public bool sendCollisionMessages { get => m_ps.Get<bool>("CollisionModule.sendCollisionMessages", default); set => m_ps.Set("CollisionModule.sendCollisionMessages", value); }
-        }
-
-        public struct ExternalForcesModule
-        {
-            internal ParticleSystem m_ps;
-            internal ExternalForcesModule(ParticleSystem ps) { m_ps = ps; }
-            public bool enabled { get => m_ps.Get<bool>("ExternalForcesModule.enabled", default); set => m_ps.Set("ExternalForcesModule.enabled", value); }
-            public float multiplier { get => m_ps.Get<float>("ExternalForcesModule.multiplier", 1f); set => m_ps.Set("ExternalForcesModule.multiplier", value); }
-        }
-
-        public struct SizeBySpeedModule
-        {
-            internal ParticleSystem m_ps;
-            internal SizeBySpeedModule(ParticleSystem ps) { m_ps = ps; }
-            public bool enabled { get => m_ps.Get<bool>("SizeBySpeedModule.enabled", default); set => m_ps.Set("SizeBySpeedModule.enabled", value); }
-            public MinMaxCurve size { get => m_ps.Get<MinMaxCurve>("SizeBySpeedModule.size", 1f); set => m_ps.Set("SizeBySpeedModule.size", value); }
-            public Vector2 range { get => m_ps.Get<Vector2>("SizeBySpeedModule.range", default); set => m_ps.Set("SizeBySpeedModule.range", value); }
-        }
-
-        public struct RotationBySpeedModule
-        {
-            internal ParticleSystem m_ps;
-            internal RotationBySpeedModule(ParticleSystem ps) { m_ps = ps; }
-            public bool enabled { get => m_ps.Get<bool>("RotationBySpeedModule.enabled", default); set => m_ps.Set("RotationBySpeedModule.enabled", value); }
-            public MinMaxCurve z { get => m_ps.Get<MinMaxCurve>("RotationBySpeedModule.z", default); set => m_ps.Set("RotationBySpeedModule.z", value); }
-            public Vector2 range { get => m_ps.Get<Vector2>("RotationBySpeedModule.range", default); set => m_ps.Set("RotationBySpeedModule.range", value); }
         }
 
         public struct TriggerModule

@@ -15,28 +15,17 @@ namespace UnityEngine
         public static float timeScale = 1f;
         public static float fixedDeltaTime = 0.02f;
         public static float maximumDeltaTime = 0.3333333f;
-        public static float maximumParticleDeltaTime = 0.03f;
         public static int captureFramerate;
-        public static float captureDeltaTime;
 
         public static float time => (float)s_time;
         public static double timeAsDouble => s_time;
         public static float unscaledTime => (float)s_unscaledTime;
-        public static double unscaledTimeAsDouble => s_unscaledTime;
-        public static float timeSinceLevelLoad => (float)s_time;
-        public static double timeSinceLevelLoadAsDouble => s_time;
-        public static float fixedTime => (float)s_fixedTime;
-        public static double fixedTimeAsDouble => s_fixedTime;
-        public static float fixedUnscaledTime => (float)s_unscaledTime;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float deltaTime => s_deltaTime;
         public static float unscaledDeltaTime => s_unscaledDeltaTime;
         public static float smoothDeltaTime => s_smoothDeltaTime;
         public static int frameCount => s_frameCount;
-        public static int renderedFrameCount => s_frameCount;
         public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
         public static double realtimeSinceStartupAsDouble => s_clock.Elapsed.TotalSeconds;
-        public static bool inFixedTimeStep => false;
 
         internal static void Advance(float dt)
         {
@@ -141,22 +130,9 @@ namespace UnityEngine
                 return new Quaternion(a * Mathf.Sin(u2), a * Mathf.Cos(u2), b * Mathf.Sin(u3), b * Mathf.Cos(u3));
             }
         }
-        public static Quaternion rotationUniform => rotation;
-
-        public static Color ColorHSV() => ColorHSV(0f, 1f, 0f, 1f, 0f, 1f, 1f, 1f);
-        public static Color ColorHSV(float hueMin, float hueMax) => ColorHSV(hueMin, hueMax, 0f, 1f, 0f, 1f, 1f, 1f);
-        public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax) => ColorHSV(hueMin, hueMax, saturationMin, saturationMax, 0f, 1f, 1f, 1f);
-        public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax, float valueMin, float valueMax) => ColorHSV(hueMin, hueMax, saturationMin, saturationMax, valueMin, valueMax, 1f, 1f);
-        public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax, float valueMin, float valueMax, float alphaMin, float alphaMax)
-        {
-            var c = Color.HSVToRGB(Mathf.Lerp(hueMin, hueMax, value), Mathf.Lerp(saturationMin, saturationMax, value), Mathf.Lerp(valueMin, valueMax, value), true);
-            c.a = Mathf.Lerp(alphaMin, alphaMax, value);
-            return c;
-        }
     }
 
     public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
-    public enum LogOption { None = 0, NoStacktrace = 1 }
 
     public interface ILogHandler
     {
@@ -211,10 +187,7 @@ namespace UnityEngine
     {
         static readonly ILogger s_logger = new Logger(new ConsoleLogHandler());
         static readonly object s_out = new object();
-        public static ILogger unityLogger => s_logger;
         public static ILogger logger => s_logger;
-        public static bool isDebugBuild => false;
-        public static bool developerConsoleVisible { get; set; }
 
         internal static void Emit(LogType type, string message, string stack)
         {
@@ -236,26 +209,13 @@ namespace UnityEngine
         public static void LogFormat(Object context, string format, params object[] args) => s_logger.LogFormat(LogType.Log, format, args);
         public static void LogWarning(object message) => s_logger.Log(LogType.Warning, message);
         public static void LogWarning(object message, Object context) => s_logger.Log(LogType.Warning, message);
-        public static void LogWarningFormat(string format, params object[] args) => s_logger.LogFormat(LogType.Warning, format, args);
-        public static void LogWarningFormat(Object context, string format, params object[] args) => s_logger.LogFormat(LogType.Warning, format, args);
         public static void LogError(object message) => s_logger.Log(LogType.Error, message);
         public static void LogError(object message, Object context) => s_logger.Log(LogType.Error, message);
-        public static void LogErrorFormat(string format, params object[] args) => s_logger.LogFormat(LogType.Error, format, args);
-        public static void LogErrorFormat(Object context, string format, params object[] args) => s_logger.LogFormat(LogType.Error, format, args);
         public static void LogException(Exception exception) => s_logger.LogException(exception);
         public static void LogException(Exception exception, Object context) => s_logger.LogException(exception);
-        public static void LogAssertion(object message) => s_logger.Log(LogType.Assert, message);
         public static void Assert(bool condition) { if (!condition) s_logger.Log(LogType.Assert, "Assertion failed"); }
         public static void Assert(bool condition, object message) { if (!condition) s_logger.Log(LogType.Assert, message); }
         public static void Assert(bool condition, string message) { if (!condition) s_logger.Log(LogType.Assert, message); }
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration, bool depthTest) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration) { }
         public static void Break() { }
-        public static void ClearDeveloperConsole() { }
     }
 }

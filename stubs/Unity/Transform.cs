@@ -16,9 +16,6 @@ namespace UnityEngine
         internal Vector3 m_localScale = Vector3.one;
 
         public bool hasChanged { get; set; }
-        public int hierarchyCapacity { get; set; }
-        public int hierarchyCount => 1 + CountDescendants(this);
-        static int CountDescendants(Transform t) { int n = 0; foreach (var c in t.m_children) n += 1 + CountDescendants(c); return n; }
 
         internal virtual void CopyLocalFrom(Transform other)
         {
@@ -67,8 +64,6 @@ namespace UnityEngine
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { this.localPosition = localPosition; this.localRotation = localRotation; }
-        public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation) { position = this.position; rotation = this.rotation; }
 
         public Vector3 TransformPoint(Vector3 position)
         {
@@ -99,17 +94,6 @@ namespace UnityEngine
             v = Quaternion.Inverse(m_localRotation) * v;
             return new Vector3(Div(v.x, m_localScale.x), Div(v.y, m_localScale.y), Div(v.z, m_localScale.z));
         }
-
-        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
-        public void Translate(Vector3 translation, Space relativeTo)
-        {
-            if (relativeTo == Space.World) position += translation; else position += TransformDirection(translation);
-        }
-        public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z));
-        public void Translate(Vector3 translation, Transform relativeTo)
-        {
-            if (relativeTo != null) position += relativeTo.TransformDirection(translation); else position += translation;
-        }
         public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
         public void Rotate(Vector3 eulers, Space relativeTo)
         {
@@ -124,12 +108,6 @@ namespace UnityEngine
         {
             if (relativeTo == Space.Self) localRotation = m_localRotation * Quaternion.AngleAxis(angle, axis);
             else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            var q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
         }
         public void LookAt(Transform target) { if (target != null) LookAt(target.position, Vector3.up); }
         public void LookAt(Transform target, Vector3 worldUp) { if (target != null) LookAt(target.position, worldUp); }
@@ -206,7 +184,6 @@ namespace UnityEngine
         }
         public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() { if (m_parent != null) SetSiblingIndex(m_parent.m_children.Count); }
-        public void DetachChildren() { foreach (var c in m_children.ToArray()) c.SetParent(null, true); }
 
         public IEnumerator GetEnumerator() => new List<Transform>(m_children).GetEnumerator();
     }
@@ -219,8 +196,6 @@ namespace UnityEngine
         Vector2 m_anchorMin = new Vector2(0.5f, 0.5f), m_anchorMax = new Vector2(0.5f, 0.5f), m_pivot = new Vector2(0.5f, 0.5f);
         Vector2 m_anchoredPosition, m_sizeDelta = new Vector2(100f, 100f);
         float m_z;
-
-        public static event Action<RectTransform> reapplyDrivenProperties;
 
         internal override void CopyLocalFrom(Transform other)
         {
@@ -260,11 +235,6 @@ namespace UnityEngine
         public Vector2 anchorMax { get => m_anchorMax; set => m_anchorMax = value; }
         public Vector2 pivot { get => m_pivot; set => m_pivot = value; }
         public Vector2 anchoredPosition { get => m_anchoredPosition; set => m_anchoredPosition = value; }
-        public Vector3 anchoredPosition3D
-        {
-            get => new Vector3(m_anchoredPosition.x, m_anchoredPosition.y, m_z);
-            set { m_anchoredPosition = new Vector2(value.x, value.y); m_z = value.z; }
-        }
         public Vector2 sizeDelta { get => m_sizeDelta; set => m_sizeDelta = value; }
         public Vector2 offsetMin
         {
@@ -295,7 +265,6 @@ namespace UnityEngine
                 return new Rect(-m_pivot.x * size.x, -m_pivot.y * size.y, size.x, size.y);
             }
         }
-        public Object drivenByObject { get; set; }
 
         public void GetLocalCorners(Vector3[] fourCornersArray)
         {
@@ -320,18 +289,5 @@ namespace UnityEngine
             sd[i] = size - ps[i] * (m_anchorMax[i] - m_anchorMin[i]);
             m_sizeDelta = sd;
         }
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int axis = (edge == Edge.Top || edge == Edge.Bottom) ? 1 : 0;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            float anchor = end ? 1f : 0f;
-            var amin = m_anchorMin; amin[axis] = anchor; m_anchorMin = amin;
-            var amax = m_anchorMax; amax[axis] = anchor; m_anchorMax = amax;
-            var sd = m_sizeDelta; sd[axis] = size; m_sizeDelta = sd;
-            var ap = m_anchoredPosition;
-            ap[axis] = end ? -inset - size * (1f - m_pivot[axis]) : inset + size * m_pivot[axis];
-            m_anchoredPosition = ap;
-        }
-        public void ForceUpdateRectTransforms() { }
     }
 }
