@@ -265,7 +265,7 @@ namespace ValheimMMO.Automation
                                 // colon, LastIndexOf gives -1, so the whole string is used.
                                 var tail = id.Substring(id.LastIndexOf(':') + 1).Replace("MMO_Named_", "").Replace("MMO_Nm", "");
                                 var d = NamedItems.Get(tail);
-                                return d != null && d.Source == "quest";
+                                return d != null && d.Sources.Any(s => s.Type == "quest");
                             }).ToArray()
                             : null
                     };

@@ -69,7 +69,7 @@ namespace ValheimMMO.Automation
                                 // empty and unresolvedFx stays empty in headless runs.
                                 if (string.IsNullOrEmpty(anim) || me == null) continue;
                                 var resolved = SpellFx.Anims.Resolve(me, anim, weapon);
-                                if (resolved.Type == SpellFx.AnimType.Unresolved) animUnresolved.Add($"{a.Name} {key}: {anim}");
+                                if (resolved.Type == SpellFx.Anims.Type.None) animUnresolved.Add($"{a.Name} {key}: {anim}");
                                 animRestored.Add(new { a.Name, stage = key, spec = anim,
                                     type = resolved.Type.ToString(), name = resolved.Name, from = resolved.From });
                             }

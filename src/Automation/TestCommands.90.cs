@@ -205,7 +205,7 @@ namespace ValheimMMO.Automation
                         tools = Professions.ProfessionTools.All.Select(t => new
                         {
                             name = t.Name, prefab = t.Prefab,
-                            profession = t.ProfessionKey, @group = t.Group,
+                            profession = t.Profession, @group = t.Group,
                             carried = Loot.Reforge.CountOf(Me, t.Prefab) > 0,
                         }).ToArray(),
                         carries_any = Professions.ProfessionTools.CarriesAny(Me),
