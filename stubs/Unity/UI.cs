@@ -25,14 +25,9 @@ namespace UnityEngine.UI
         float preferredHeight { get; }
         int layoutPriority { get; }
     }
-    public interface ILayoutController { }
-    public interface ILayoutGroup : ILayoutController { }
-    public interface ILayoutSelfController : ILayoutController { }
     public interface ILayoutIgnorer { bool ignoreLayout { get; } }
-    public interface IMaterialModifier { }
     public interface IMeshModifier { void ModifyMesh(Mesh mesh); void ModifyMesh(VertexHelper verts); }
     public interface IClippable { GameObject gameObject { get; } RectTransform rectTransform { get; } void Cull(Rect clipRect, bool validRect); }
-    public interface IMaskable { }
 
     public class VertexHelper : IDisposable
     {
@@ -141,7 +136,7 @@ namespace UnityEngine.UI
         Transform ICanvasElement.transform => transform;
     }
 
-    public abstract class MaskableGraphic : Graphic, IClippable, IMaskable, IMaterialModifier
+    public abstract class MaskableGraphic : Graphic, IClippable
     {
         public virtual void Cull(Rect clipRect, bool validRect) { }
         GameObject IClippable.gameObject => gameObject;
@@ -330,7 +325,7 @@ namespace UnityEngine.UI
         public bool Equals(Navigation other) => mode == other.mode && selectOnUp == other.selectOnUp && selectOnDown == other.selectOnDown && selectOnLeft == other.selectOnLeft && selectOnRight == other.selectOnRight;
     }
 
-    public class Selectable : UIBehaviour, IMoveHandler, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
+    public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
     {
         public enum Transition { None = 0, ColorTint = 1, SpriteSwap = 2, Animation = 3 }
 
@@ -382,7 +377,7 @@ namespace UnityEngine.UI
         public virtual void OnDeselect(BaseEventData eventData) { }
     }
 
-    public class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    public class Button : Selectable, IPointerClickHandler
     {
         [Serializable] public class ButtonClickedEvent : UnityEvent { }
         [SerializeField] ButtonClickedEvent m_OnClick = new ButtonClickedEvent();
@@ -399,7 +394,7 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler, ICanvasElement
+    public class Toggle : Selectable, IPointerClickHandler, ICanvasElement
     {
         [Serializable] public class ToggleEvent : UnityEvent<bool> { }
         public Graphic graphic;
@@ -462,7 +457,7 @@ namespace UnityEngine.UI
         public bool AnyTogglesOn() => m_Toggles.Any(t => t.isOn);
     }
 
-    public class Slider : Selectable, IDragHandler, IInitializePotentialDragHandler, ICanvasElement
+    public class Slider : Selectable, IDragHandler, ICanvasElement
     {
         public enum Direction { LeftToRight = 0, RightToLeft = 1, BottomToTop = 2, TopToBottom = 3 }
         [Serializable] public class SliderEvent : UnityEvent<float> { }
@@ -501,7 +496,7 @@ namespace UnityEngine.UI
         Transform ICanvasElement.transform => transform;
     }
 
-    public class Scrollbar : Selectable, IBeginDragHandler, IDragHandler, IInitializePotentialDragHandler, ICanvasElement
+    public class Scrollbar : Selectable, IBeginDragHandler, IDragHandler, ICanvasElement
     {
         public enum Direction { LeftToRight = 0, RightToLeft = 1, BottomToTop = 2, TopToBottom = 3 }
         [Serializable] public class ScrollEvent : UnityEvent<float> { }
@@ -536,7 +531,7 @@ namespace UnityEngine.UI
         Transform ICanvasElement.transform => transform;
     }
 
-    public class InputField : Selectable, IUpdateSelectedHandler, IBeginDragHandler, IDragHandler, IEndDragHandler, IPointerClickHandler, ISubmitHandler, ICanvasElement, ILayoutElement
+    public class InputField : Selectable, IBeginDragHandler, IDragHandler, IEndDragHandler, IPointerClickHandler, ICanvasElement, ILayoutElement
     {
         public enum ContentType { Standard = 0, Autocorrected = 1, IntegerNumber = 2, DecimalNumber = 3, Alphanumeric = 4, Name = 5, EmailAddress = 6, Password = 7, Pin = 8, Custom = 9 }
         public enum LineType { SingleLine = 0, MultiLineSubmit = 1, MultiLineNewline = 2 }
@@ -603,7 +598,7 @@ namespace UnityEngine.UI
 
     // ---- scrolling ----
     [RequireComponent(typeof(RectTransform))]
-    public class ScrollRect : UIBehaviour, IInitializePotentialDragHandler, IBeginDragHandler, IEndDragHandler, IDragHandler, IScrollHandler, ICanvasElement, ILayoutElement, ILayoutGroup
+    public class ScrollRect : UIBehaviour, IBeginDragHandler, IEndDragHandler, IDragHandler, IScrollHandler, ICanvasElement, ILayoutElement
     {
         public enum MovementType { Unrestricted = 0, Elastic = 1, Clamped = 2 }
         public enum ScrollbarVisibility { Permanent = 0, AutoHide = 1, AutoHideAndExpandViewport = 2 }
@@ -670,7 +665,7 @@ namespace UnityEngine.UI
 
     [RequireComponent(typeof(RectTransform))]
     [DisallowMultipleComponent]
-    public abstract class LayoutGroup : UIBehaviour, ILayoutElement, ILayoutGroup
+    public abstract class LayoutGroup : UIBehaviour, ILayoutElement
     {
         [SerializeField] protected RectOffset m_Padding = new RectOffset();
         [SerializeField] protected TextAnchor m_ChildAlignment;
@@ -748,7 +743,7 @@ namespace UnityEngine.UI
     }
 
     [RequireComponent(typeof(RectTransform))]
-    public class ContentSizeFitter : UIBehaviour, ILayoutSelfController
+    public class ContentSizeFitter : UIBehaviour
     {
         public enum FitMode { Unconstrained = 0, MinSize = 1, PreferredSize = 2 }
         [SerializeField] protected FitMode m_HorizontalFit, m_VerticalFit;
@@ -777,7 +772,7 @@ namespace UnityEngine.UI
 
     [RequireComponent(typeof(RectTransform))]
     [DisallowMultipleComponent]
-    public class Mask : UIBehaviour, IMaterialModifier
+    public class Mask : UIBehaviour
     {
         [SerializeField] bool m_ShowMaskGraphic = true;
         public RectTransform rectTransform => transform as RectTransform;
