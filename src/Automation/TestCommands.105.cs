@@ -390,7 +390,7 @@ namespace ValheimMMO.Automation
             /// effectivePath is the override path when one is set, so rebound keys are matched by
             /// their current binding.
             /// </summary>
-            internal bool UsesPaths(ZInput.ButtonDef d) => d.Source == ZInput.InputSourceType.KeyboardOrMouse &&
+            internal bool UsesPaths(ZInput.ButtonDef d) => d.Source == ZInput.InputSource.MouseKeyboard &&
                                     d.ButtonAction.bindings.Any(x => paths.Contains(x.effectivePath));
         }
         private sealed class InventoryPrefabMatch

@@ -62,7 +62,7 @@ namespace ValheimMMO.Automation {
             // of throwing.
             check("the tank swap debuff stacks and calls a swap at 3",
                 sunder != null && sunder.swapAt == 3 && sunder.perStack > 0
-                && patterns.phases.All(p => p.sunderUp > 0f && p.sunderEvery > 0f), "");
+                && sunder.first > 0f && sunder.every > 0f && patterns.phases.All(p => p.abilities.Contains(sunder.id)), "");
             // Skip(1) exempts the first phase. Every later phase needs adds, waves and a positive
             // wave interval.
             check("every phase after the first brings adds and waves",
@@ -410,7 +410,10 @@ namespace ValheimMMO.Automation {
                     // sees these captured values and not whatever the realm holds by the time it
                     // runs.
                     ThreadPool.QueueUserWorkItem(_ => {
-                        var (trusted, status) = Server.RealmDirectory.Verify(host, id, lobby, port, false);
+                        // The realm's own lobby check: null when the realm proved itself, else why not.
+                        string why = Server.Identity.RealmIdentityClient.VerifyLobby(connectHost, lobby, host, port, id);
+                        bool trusted = why == null;
+                        string status = why ?? "proved";
                         // A trusted verdict stores the status as is. An untrusted one gets the
                         // "UNTRUSTED: " prefix, so a test can tell the two apart by the text
                         // alone.
