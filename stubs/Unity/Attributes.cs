@@ -53,7 +53,3 @@ namespace UnityEngine.Serialization
         public string oldName { get; }
     }
 }
-
-namespace UnityEngine.Scripting
-{
-}

@@ -68,10 +68,6 @@ namespace UnityEngine.Rendering
     }
 }
 
-namespace UnityEngine.Audio
-{
-}
-
 namespace Unity.Collections
 {
     public enum Allocator { Invalid = 0, None = 1, Temp = 2, TempJob = 3, Persistent = 4 }
@@ -91,8 +87,4 @@ namespace Unity.Collections
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)(m_data ?? Array.Empty<T>())).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
-}
-
-namespace Unity.Collections.LowLevel.Unsafe
-{
 }
