@@ -336,7 +336,7 @@ namespace ValheimMMO.Automation
                         {
                             dayOffset = WorldEventServer.TestDayOffset,
                             dueFor = who == null ? null : WorldEventDefs.Data.bosses
-                                .Where(b => WorldEventServer.IsDue(b, who)).Select(b => b.id).ToArray(),
+                                .Where(b => !WorldEventServer.Saved(who, b.id)).Select(b => b.id).ToArray(),
                         };
                     }
                     return true;
