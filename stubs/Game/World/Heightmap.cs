@@ -137,6 +137,11 @@ public class Heightmap : MonoBehaviour
     {
         ApplyModifiers();
     }
+
+    public void Poke(int mode, bool delayed)
+    {
+        ApplyModifiers();
+    }
 }
 
 /// <summary>Stand-in for the game's HeightmapBuilder (the background terrain builder thread).</summary>

@@ -13,7 +13,7 @@ public class Hud : MonoBehaviour
     public GameObject m_rootObject;
     public RectTransform m_hudRoot;
     public bool m_userHidden;
-    public GameObject m_loadingScreen;
+    public CanvasGroup m_loadingScreen;
     public Image m_loadingImage;
     public TMP_Text m_loadingTip;
     public List<string> m_loadingTips = new List<string>();

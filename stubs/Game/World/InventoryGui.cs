@@ -32,7 +32,7 @@ public class InventoryGui : MonoBehaviour
     public RectTransform m_crafting;
     public RectTransform m_info;
     public RectTransform m_recipeListRoot;
-    public RectTransform m_splitDialog;
+    public SplitDialog m_splitDialog;
     public Scrollbar m_recipeListScroll;
     public TMP_Text m_containerName;
     public TMP_Text m_weight;
@@ -280,4 +280,10 @@ public class SkillsDialog : MonoBehaviour
 {
     public GameObject m_elementPrefab;
     public RectTransform m_listRoot;
+}
+
+/// <summary>The split-stack dialog: the plug-in only asks whether it is showing.</summary>
+public class SplitDialog : MonoBehaviour
+{
+    public bool IsActive => gameObject.activeInHierarchy;
 }

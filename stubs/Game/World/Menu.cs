@@ -6,7 +6,7 @@ public class Menu : MonoBehaviour
     public static Menu instance;
 
     public GameObject m_root;
-    public GameObject m_menuDialog;
+    public Transform m_menuDialog;
     public GameObject m_quitDialog;
     public GameObject m_logoutDialog;
     public Transform menuEntriesParent;
