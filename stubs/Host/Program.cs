@@ -84,6 +84,8 @@ namespace Host
             Shutdown();
             _log.LogMessage($"Ended after {frames} frames, exit code {HostLoop.ExitCode}");
             System.Console.Out.Flush();
+            // As the game's process does, end even while threads the plug-in started still run.
+            System.Environment.Exit(HostLoop.ExitCode);
             return HostLoop.ExitCode;
         }
 
@@ -176,6 +178,10 @@ namespace Host
 
             ZNet.HostSetup(true, dedicated, worldName);
             Create<ZNet>("ZNet");
+            // The world's scene objects beside Game (zones and global keys, time of day, raid events).
+            Create<ZoneSystem>("ZoneSystem");
+            Create<EnvMan>("EnvMan");
+            Create<RandEventSystem>("RandEventSystem");
             Create<Game>("Game");
             Create<global::Console>("Console");
             if (!dedicated)
