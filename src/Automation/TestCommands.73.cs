@@ -204,10 +204,10 @@ namespace ValheimMMO.Automation
                     // found, distance from the player
                     var id = (string)args["id"];
                     result = ValheimMMO.Quests.QuestAreas.All()
-                        .Where(a => id == null || a.Quest == id)
+                        .Where(a => id == null || a.QuestId == id)
                         .Select(a => new
                         {
-                            quest = a.Quest, objective = a.Objective, kind = a.Kind,
+                            quest = a.QuestId, objective = a.Objective, kind = a.Kind,
                             location = a.Location, destination = a.Destination, label = a.Label,
                             cx = Math.Round((double)a.Center.x), cz = Math.Round((double)a.Center.z),
                             radius = a.Radius, found = a.Found,
@@ -219,7 +219,7 @@ namespace ValheimMMO.Automation
                             {
                                 index = n, x = Math.Round((double)s.x), z = Math.Round((double)s.z),
                                 distance = Me == null ? -1.0 : Math.Round((double)Vector3.Distance(Me.transform.position, s), 1),
-                                taken = ValheimMMO.Quests.QuestAreas.SpotsTaken(a.Quest, a.Objective).Contains(n),
+                                taken = ValheimMMO.Quests.QuestAreas.SpotsTaken(a.QuestId, a.Objective).Contains(n),
                             }).ToArray(),
                         }).ToArray();
                     return true;

@@ -120,6 +120,8 @@ namespace ValheimMMO.Quests
         public List<string> legacyRequires;
         public int minLevel = 1;
         public List<string> requires = new List<string>(); // quest ids completed first
+        public List<string> related = new List<string>();  // quest ids shown beside this one, not required
+        public bool optional;        // a side quest
         /// <summary>
         /// Order matters: companion keys and active-quest progress arrays refer to objectives by
         /// position, so reordering them moves progress onto other objectives.
