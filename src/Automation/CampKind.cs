@@ -5,6 +5,6 @@ namespace ValheimMMO.Automation
     /// </summary>
     public enum CampKind
     {
-        Ruin, Bandit
+        Ruin, Bandit, Town, Outpost, Trader
     }
 }

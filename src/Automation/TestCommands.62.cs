@@ -20,7 +20,7 @@ public static partial class TestCommands
             {
                 var visited = ValheimMMO.World.Camps.Discovered(Me);
                 result = ValheimMMO.World.Camps.All
-                    .Select(c => new { name = c.Name, visited = visited.Contains(c.Name), pinned = c.Pinned })
+                    .Select(c => new { name = c.Name, visited = visited.Contains(c.Id), pinned = c.Pinned })
                     .ToArray();
                 return true;
             }

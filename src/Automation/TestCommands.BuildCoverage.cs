@@ -37,18 +37,19 @@ namespace ValheimMMO.Automation
             .Select(camp => new
             {
               camp.Id,
-              What = camp.Label,
-              camp.Kind,
-              Shape = camp.Shape,
-              Theme = camp.Theme,
-              X = System.Math.Round(camp.Centre.x, 1),
-              Z = System.Math.Round(camp.Centre.z, 1),
-              Ground = System.Math.Round(camp.Centre.y, 1),
+              What = camp.Name,
+              Kind = KindOf(camp),
+              Shape = CampBuilder.PlanName(camp.Id),
+              Theme = CampBuilder.ThemeName(camp.Id),
+              X = System.Math.Round(camp.Position.x, 1),
+              Z = System.Math.Round(camp.Position.z, 1),
+              Ground = System.Math.Round(camp.Position.y, 1),
               Distance = from == null ? (double?)null
                 : System.Math.Round(Vector2.Distance(
-                    new Vector2(camp.Centre.x, camp.Centre.z),
+                    new Vector2(camp.Position.x, camp.Position.z),
                     new Vector2(from.Value.x, from.Value.z)), 1),
-              Connects = camp.Join,
+              Connects = FlightNetwork.Graph.TryGetValue(camp.Id, out var join)
+                ? join.ToArray() : new string[0],
             }).ToArray();
           return true;
         }
@@ -70,16 +71,16 @@ namespace ValheimMMO.Automation
             .Take((int?)args["count"] ?? 10)
             .Select(t =>
             {
-              var camp = Blueprints.CampAt(t.position);
+              var camp = CampStateAt(t.position);
               var status = camp?.Root != null
-                ? Camps.Get(camp.Camp.Root.Id) : null;
+                ? camp.Camp : null;
               // A heat source with no known camp root is rated as a ruin.
-              var kind = status?.Kind ?? CampKind.Ruin;
+              var kind = KindOf(status) ?? CampKind.Ruin;
               return new
               {
-                t.name, Tags = Camps.RuntimeTags(t.gameObject),
-                status?.Base.Theme,
-                WarmthHigh = Camps.WarmthHighAt(kind, t.position),
+                t.name, Tags = RuntimeTags(t.gameObject),
+                Theme = status == null ? null : CampBuilder.ThemeName(status.Id),
+                Kind = kind, WarmthHigh = WarmthHighAt(t),
                 X = System.Math.Round(t.position.x, 1),
                 Z = System.Math.Round(t.position.z, 1),
                 From = System.Math.Round(Vector3.Distance(t.position, at), 1),
@@ -131,8 +132,8 @@ namespace ValheimMMO.Automation
           result = names.Select(name => (object)new
           {
             name,
-            mod = PieceShape.Mods(name),
-            door = PieceShape.DoorHeight(name),
+            mod = PieceShape.Of(name).Describe(),
+            door = DoorHeight(name),
           }).ToArray();
           return true;
         }
@@ -217,18 +218,20 @@ namespace ValheimMMO.Automation
           var pieces = CampBuilder.All
             .Where(state => state.Build != null)
             .SelectMany(state => state.Build.Pieces)
-            .Where(piece => Vector3.Distance(piece.Go.transform.position, at)
+            .Where(piece => piece.Go != null
+              && Vector3.Distance(piece.Go.transform.position, at)
               <= radius).ToList();
           result = new
           {
             count = pieces.Count,
-            byModel = pieces.GroupBy(piece => piece.Piece)
+            byModel = pieces.GroupBy(piece => PieceShape.Resolve(piece.Prefab) ?? piece.Prefab)
               .OrderByDescending(group => group.Count())
               .ToDictionary(group => group.Key, group => group.Count()),
             byPrefab = pieces.GroupBy(piece => piece.Prefab)
               .ToDictionary(group => group.Key, group => group.Count()),
-            placed = pieces.Sum(piece => piece.Placed),
-            cleared = pieces.Sum(piece => piece.Cleared),
+            placed = pieces.Count(piece => piece.Go != null),
+            cleared = CampBuilder.All.Where(state => state.Build != null
+              && state.Build.Pieces.Intersect(pieces).Any()).Sum(state => state.Cleared),
           };
           return true;
         }
@@ -258,9 +261,9 @@ namespace ValheimMMO.Automation
               distance = System.Math.Round(System.Math.Sqrt(frontage * frontage
                 + beside * beside), 1),
               sees = (float?)p["sight"] == null ? null
-                : Camps.Answering(new Vector3(x,
+                : AnsweringCamp(new Vector3(x,
                     state.Build.Shaper.Height(x, z), z),
-                  p["sight"].ToObject<CampKind?>())?.Flavour.What,
+                  p["sight"].ToObject<CampKind?>())?.Name,
             };
           }).ToArray();
           return true;
@@ -295,7 +298,7 @@ namespace ValheimMMO.Automation
               state?.Error ?? "no such camp");
           var below = (float?)args["below"] ?? 99f;
           var made = new List<KeyValuePair<float, object>>();
-          foreach (var piece in state.Build.Pieces.Where(p => p.Made))
+          foreach (var piece in state.Build.Pieces.Where(p => p.Go != null))
           {
             var at = piece.Go.transform.position;
             var forward = piece.Go.transform.forward;
@@ -423,12 +426,12 @@ namespace ValheimMMO.Automation
           // free pieces stand above the ground beneath them, the lowest
           // of it.
           var doorGroups = new HashSet<string>(state.Build.Pieces
-            .Where(p => p.Made && p.Prefab.Contains("door"))
+            .Where(p => p.Go != null && p.Prefab.Contains("door"))
             .Select(p => p.Group));
           // Only free pieces (no host) of groups holding a prefab whose name contains "door" are
           // measured. The match is case-sensitive.
           foreach (var doorGroup in state.Build.Pieces
-            .Where(p => p.Made && p.Host == null
+            .Where(p => p.Go != null && !p.Grounded
               && doorGroups.Contains(p.Group))
             .GroupBy(p => p.Group))
           {
@@ -477,13 +480,13 @@ namespace ValheimMMO.Automation
             var state = CampBuilder.Get(camp);
             return new
             {
-              camp.Id, X = camp.Centre.x, Z = camp.Centre.z,
-              ground = camp.Centre.y,
+              camp.Id, X = camp.Position.x, Z = camp.Position.z,
+              ground = camp.Position.y,
               distance = from == null ? null
-                : (float?)Vector3.Distance(from.Value, camp.Centre),
-              state = state?.State.ToString() ?? "never seen",
+                : (float?)Vector3.Distance(from.Value, camp.Position),
+              state = state == null ? "never seen" : StageOf(state),
               pieces = state?.Build?.Pieces.Count ?? 0,
-              placed = state?.Placed ?? 0,
+              placed = state?.Build?.Pieces.Count(p => p.Go != null) ?? 0,
               cleared = state?.Cleared ?? 0,
               live = state?.Build?.Shaper != null,
               detail = state?.Error,
@@ -576,33 +579,35 @@ namespace ValheimMMO.Automation
         {
           // FindObjectsOfType sees only active objects, so inactive bodies count as not spawned.
           var spawned = UnityEngine.Object.FindObjectsOfType<QuestNpc>().Where(
-            n => !n.name.StartsWith(NpcDef.BanditPrefabPrefix)).ToList();
+            n => !n.name.StartsWith(ValheimMMO.Humans.HumanRoster.PrefabPrefix)).ToList();
           var defs = QuestManager.Db.npcs.Concat(Camps.All
-            .Where(c => c.Kind != CampKind.Bandit).Select(c => c.Npc))
+            .Where(c => KindOf(c) != CampKind.Bandit).Select(c => c.FlightMaster))
             .ToList();
           result = defs.Select(n =>
           {
-            var camp = Camps.Nearest(n.position);
+            var position = NpcPosition(n);
+            var spot = CampBuilder.SpotOf(n, out _);
+            var camp = Camps.NearestCamp(position, float.MaxValue);
             // The debug marker is matched by name prefix, and the one nearest the declared
             // position wins.
             var env = UnityEngine.Object.FindObjectsOfType<NpcEnvDebug>()
               .Where(e => e.gameObject.name.StartsWith(
                 "ValheimMMO_" + n.id))
               .OrderBy(e => Vector3.Distance(e.transform.position,
-                n.position))
+                position))
               .FirstOrDefault();
             // Of several bodies with this id, the one nearest the declared position is reported.
-            var far = spawned.Where(s => s.npcId == n.id)
+            var far = spawned.Where(s => s.Def?.id == n.id)
               .OrderBy(s => Vector3.Distance(s.transform.position,
-                n.position))
+                position))
               .FirstOrDefault();
             return new
             {
-              n.id, n.name, occupation = n.occupation, camp = camp.Id,
-              role = n.role.ToString(), n.station, n.stationRef,
-              X = n.position.x, Z = n.position.z,
-              atCamp = (float?)(Vector3.Distance(n.position,
-                camp.Centre) - camp.Radius),
+              n.id, n.name, occupation = n.title, camp = camp?.Id,
+              role = CampBuilder.RoleOf(n), station = spot?.Building, stationRef = spot?.Index,
+              X = position.x, Z = position.z,
+              atCamp = camp == null ? null : (float?)(Vector3.Distance(position,
+                camp.Position) - Camps.WardRadiusOf(camp)),
               seat = CampNpcProof(env?.station),
               life = CampNpcLife(env, far),
               wants = env?.Available,
@@ -611,8 +616,8 @@ namespace ValheimMMO.Automation
                 X = far.transform.position.x,
                 Z = far.transform.position.z,
                 Ground = far.transform.position.y,
-                health = System.Math.Round(far.GetHealth(), 1),
-                barehanded = far.GetCurrentWeapon()?.name ?? "fists",
+                health = BodyHealth(far),
+                barehanded = far.GetComponent<Humanoid>()?.GetCurrentWeapon()?.m_shared.m_name ?? "fists",
                 moving = far.GetComponent<Rigidbody>()?.linearVelocity.magnitude,
               },
             };

@@ -583,6 +583,8 @@ namespace ValheimMMO.World
             public Vector3 Position;
             public NpcDef FlightMaster;
             public List<Building> Buildings = new List<Building>();
+            // Whether the camp is pinned on the local map this session.
+            public bool Pinned => Camps.Pinned.Contains(Id);
         }
 
         private class Outpost
