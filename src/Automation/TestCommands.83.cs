@@ -44,10 +44,10 @@ namespace ValheimMMO.Automation
                         entries = p.m_customData.TryGetValue("ValheimMMO.Seen", out string e) ? e.Length : 0,
                         tokens = Progression.Seen.Tokens(p).ToArray(),
                         pretended = Progression.Seen.TestUnseen.OrderBy(t => t).ToArray(),
-                        zones = World.Zones.All.Where(z => !string.IsNullOrEmpty(z.mapPin)).Select(z => z.name).ToArray(),
-                        factions = Progression.Reputation.Factions.Where(f => f.discoverable).Select(f => f.id).ToArray(),
-                        dungeons = Dungeons.DungeonData.Enabled.Where(d => d.reveal).Select(d => d.name).ToArray(),
-                        raids = Raids.RaidDefs.All.Where(r => r.reveal).Select(r => r.name).ToArray(),
+                        zones = World.Zones.All.Select(z => z.Name).ToArray(),
+                        factions = Progression.Reputation.Factions.Select(f => f.Id).ToArray(),
+                        dungeons = Dungeons.DungeonData.Enabled.Select(d => d.name).ToArray(),
+                        raids = Raids.RaidDefs.All.Select(r => r.name).ToArray(),
                         bosses = World.Zones.BossLevels.Keys.Where(b => !Bosses.BossRegistry.Contains(b)).ToArray(),
                         revealed = reveal == null ? (bool?)null : Progression.Seen.Reveal(p, reveal)
                     };
@@ -183,10 +183,10 @@ namespace ValheimMMO.Automation
                     result = Pets.PetCatalog.Available.Concat(specials ? Pets.PetCatalog.AvailableSpecials : new List<Pets.PetDef>()).Select(d => (object)new
                     {
                         id = d.Id,
-                        shown = DiscoveryPanel.PetShowsReal(d) ? Loot.Discovery.DisplayName(d.Prefab) : DiscoveryPanel.PetAlias(d),
+                        shown = !PetsPanel.IsVeiled(d) ? Loot.Discovery.DisplayName(d.Prefab) : Strip(PetsPanel.Tooltip(d).Split('\n')[0]),
                         realName = d.Display,
-                        real = DiscoveryPanel.PetShowsReal(d),
-                        hint = DiscoveryPanel.PetAtLeast(d, Progression.Seen.Level.Hints),
+                        real = !PetsPanel.IsVeiled(d),
+                        hint = PetHinted(d),
                         prefab = d.Prefab
                     }).ToArray();
                     return true;

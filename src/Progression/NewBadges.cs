@@ -242,6 +242,10 @@ namespace ValheimMMO.Progression
             return ok;
         }
 
+        /// <summary>A seen mark of discovery (lore), not one of the badges' own food, piece and recipe marks.</summary>
+        public static bool IsLore(string token) => !string.IsNullOrEmpty(token) && !token.StartsWith("f:", StringComparison.Ordinal)
+            && !token.StartsWith("p:", StringComparison.Ordinal) && !token.StartsWith("k:", StringComparison.Ordinal);
+
         public static bool MarkEaten(string prefab) { return MarkToken("f:", prefab); }
         public static bool MarkPlaced(string prefab) { return MarkToken("p:", prefab); }
         public static bool MarkCrafted(string prefab) { return MarkToken("k:", prefab); }

@@ -29,6 +29,18 @@ public class OceanFindView : MonoBehaviour
     public OceanFinds.Kind Kind;
     public OceanFinds.Layout Layout;
     public bool Built { get { return _built; } }
+    public string Id { get { var z = Zdo; return z != null ? z.GetString(OceanFinds.KeyId, "") : ""; } }
+    public Vector3 Pos { get { return transform.position; } }
+    public float X { get { return transform.position.x; } }
+    public float Z { get { return transform.position.z; } }
+    /// <summary>
+    /// Where the pieces were laid out from; null until built.
+    /// </summary>
+    public Vector3? Anchor;
+    public string[] DebugSpawnedPrefabs
+    {
+        get { return Made.Where(m => m != null).Select(m => m.name).ToArray(); }
+    }
     public ZDO Zdo
     {
         get { return (_nv != null && _nv.IsValid()) ? _nv.GetZDO() : null; }
@@ -175,6 +187,7 @@ public class OceanFindView : MonoBehaviour
         Layout = OceanFinds.LayoutOf(Kind, zdo.GetInt("ValheimMMO.OF.Seed", 1));
         bool headless = Headless.Is;
         Vector3 anchor = transform.position;
+        Anchor = anchor;
         Quaternion rot = transform.rotation;
         foreach (var p in Layout.Pieces)
         {

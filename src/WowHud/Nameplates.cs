@@ -76,6 +76,12 @@ namespace ValheimMMO.WowHud
             public string NameLine, HpLine;
             public int Level;
             public string ClassName;
+            // The creature is fighting you; where Place last put the bar (screen point, depth) and whether it showed.
+            public bool Mine, OnScreen;
+            public float X, Y, Depth;
+            public float MaxHp => Who != null ? Who.GetMaxHealth() : 0f;
+            public bool Boss => Who != null && Who.IsBoss();
+            public string HpText => HpLine ?? "";
             public readonly List<Image> DebuffIcons = new List<Image>();
             public float Shown = 1f, Goal = 1f;
         }
@@ -469,6 +475,7 @@ namespace ValheimMMO.WowHud
             // nor your target, nor alerted is drawn greyed.
             Color col;
             MobRank rank = MobRank.Normal;
+            p.Mine = false;
             if (p.Friendly) { col = Theme.Good; }
             else if (c is Player) { col = Theme.Enemy; }
             else
@@ -478,6 +485,7 @@ namespace ValheimMMO.WowHud
                     : rank == MobRank.Elite ? Theme.Gold
                     : Theme.Enemy;
                 Threat.Standing(c, me.GetZDOID(), out bool onMe, out _);
+                p.Mine = onMe;
                 var base_ = c.GetBaseAI();
                 if (!onMe && !p.IsTarget)
                 {
@@ -657,6 +665,8 @@ namespace ValheimMMO.WowHud
                 // A 40-pixel margin past the screen's edge before a plate is dropped.
                 float half = 40f;
                 bool offScreen = point.x < -half || point.x > Screen.width + half || point.y < -half || point.y > Screen.height + half;
+                p.X = point.x; p.Y = point.y; p.Depth = point.z;
+                p.OnScreen = !(point.z < 0.5f || offScreen || (p.Hidden && !p.IsTarget));
                 // A z below 0.5 means the point is behind the camera or almost at it, where the
                 // projected position is useless.
                 if (point.z < 0.5f || offScreen || (p.Hidden && !p.IsTarget))
