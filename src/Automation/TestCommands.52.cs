@@ -245,8 +245,8 @@ namespace ValheimMMO.Automation
                         level = lv,
                         next = ValheimMMO.UI.ClassTrainerDialog.NextTraining(Me, cd, lv),
                         trainable = ValheimMMO.Classes.Spellbook.Trainable(Me),
-                        catalogue = cd?.Abilities.Where(a => !ValheimMMO.Classes.Spellbook.Retired(a.Id)).Select(a =>
-                            new { id = a.Id, line = a.Line, level = a.Level,
+                        catalogue = cd?.Abilities.Where(a => !ValheimMMO.Classes.Spellbook.Retired(a.Name)).Select(a =>
+                            new { id = a.Name, line = a.Line, level = a.UnlockLevel,
                                   trainable = ValheimMMO.Classes.Spellbook.TrainableLevel(Me, a) }).ToArray(),
                     };
                     return true;

@@ -259,6 +259,14 @@ namespace ValheimMMO.Classes
                 Rank(p, a) < a.MaxRank && a.RankLevels[Rank(p, a)] <= level);
         }
 
+        /// <summary>The level the ability's next rank can be trained at (0 when it is at its
+        /// last rank).</summary>
+        public static int TrainableLevel(Player p, AbilityDef a)
+        {
+            int rank = Rank(p, a);
+            return rank < a.MaxRank ? a.RankLevels[rank] : 0;
+        }
+
         /// <summary>Sets a character's class and clears everything that belonged to the old one.</summary>
         public static void ChooseClass(Player player, string id)
         {

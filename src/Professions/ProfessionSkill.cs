@@ -21,6 +21,17 @@ namespace ValheimMMO.Professions
         /// <summary>When set, SkillUp's recipe skill comes from here instead of the caller's.</summary>
         public static float? ForceRecipeSkill;
 
+        /// <summary>Whether the player's profession rank lets them craft the item, by the same gate the crafting prefix enforces.</summary>
+        public static bool CraftableByRank(string itemPrefab, Player p, bool quiet)
+        {
+            string profession = Crafting.GateOf(itemPrefab, out int minSkill);
+            if (profession == null) return true;
+            if (p == null) return false;
+            bool ok = Crafting.Knows(p, profession) && Crafting.Skill(p, profession) >= minSkill;
+            if (!ok && !quiet) p.Message(MessageHud.MessageType.Center, $"Requires {profession} {minSkill}");
+            return ok;
+        }
+
         public static bool SkillUp(Player p, string profession, float recipeSkill, float factor = 1f)
         {
             return SkillUp(p, profession, recipeSkill, factor, out _);

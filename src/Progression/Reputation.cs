@@ -92,6 +92,12 @@ namespace ValheimMMO.Progression
 
             [JsonIgnore]
             public Standing MinStanding { get { return ParseStanding(Min, Standing.Revered); } }
+
+            // Whether the player's standings allow the recipe
+            public static bool Allowed(string recipeId, Player p)
+            {
+                return RecipeAllowed(recipeId, f => Server.ReputationServer.StandingOf(p != null ? p.GetPlayerName() : null, f));
+            }
         }
 
         public static IEnumerable<RecipeGate> Recipes { get { return Data.Recipes ?? new List<RecipeGate>(); } }

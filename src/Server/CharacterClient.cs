@@ -254,6 +254,17 @@ namespace ValheimMMO.Server
                             }
                         }
                     }
+                    // Then, optionally, the names already told they are Legacy.
+                    if (pkg.GetPos() < pkg.Size())
+                    {
+                        int n = pkg.ReadInt();
+                        for (int i = 0; i < n; i++)
+                        {
+                            string got = pkg.ReadString();
+                            foreach (CharacterSummary c in List)
+                                if (string.Equals(c.Name, got, StringComparison.OrdinalIgnoreCase)) c.LegacyTold = true;
+                        }
+                    }
                     ListReceived = true;
                     AutoPick();
                     break;
@@ -718,6 +729,8 @@ namespace ValheimMMO.Server
         public bool Gm;
         /// <summary>From before classes: playable in full, never earns, and carries a badge.</summary>
         public bool Legacy;
+        /// <summary>Whether the Legacy notice was already shown (the roster's last name list).</summary>
+        public bool LegacyTold;
 
         /// <summary>
         /// The order must match Read. Legacy is not on the wire; only the roster's trailing name

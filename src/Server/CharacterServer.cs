@@ -449,6 +449,9 @@ namespace ValheimMMO.Server
                 List<string> legacy = mine.Where(c => c.Legacy).Select(c => c.Name).ToList();
                 w.Write(legacy.Count);
                 foreach (string n in legacy) w.Write(n);
+                List<string> told = mine.Where(c => c.LegacyTold).Select(c => c.Name).ToList();
+                w.Write(told.Count);
+                foreach (string n in told) w.Write(n);
             });
         }
 
@@ -477,6 +480,7 @@ namespace ValheimMMO.Server
                 LastPlayed = r.LastPlayed,
                 Gm = r.Gm,
                 Legacy = r.Legacy,
+                LegacyTold = r.LegacyTold,
             }).ToList();
 
         // GM characters are only playable by admin accounts.
