@@ -279,9 +279,9 @@ namespace ValheimMMO.Automation
                         channeling = ValheimMMO.Quests.QuestObjects.Channeling,
                         objects = ValheimMMO.Quests.QuestObjects.Objects.Select(o => new
                         {
-                            quest = o.Quest, objective = o.Objective, kind = o.Kind,
+                            quest = o.QuestId, objective = o.Objective, kind = o.Kind,
                             x = Math.Round((double)o.Position.x, 2), y = Math.Round((double)o.Position.y, 2), z = Math.Round((double)o.Position.z, 2),
-                            radius = o.Radius, height = o.Height, displayName = o.DisplayName, prefab = o.MineralPrefab,
+                            radius = o.Radius, height = o.Height, displayName = o.DisplayName, prefab = o.Prefab,
                             need = o.Count, jobCount = o.JobCount,
                             spot = o.Spot, used = o.Used, timeLeft = o.TimeLeft,
                             frame_breaks = o.FrameBreaks, frame_takes = o.FrameTakes,

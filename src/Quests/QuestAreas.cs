@@ -348,6 +348,16 @@ namespace ValheimMMO.Quests
                 if (!state.IsUsed(q.id, index, s)) yield return s;
         }
 
+        /// <summary>The spots the local player has used on one objective.</summary>
+        public static IEnumerable<int> SpotsTaken(string questId, int index)
+        {
+            Player p = Player.m_localPlayer;
+            if (p == null) yield break;
+            string prefix = questId + "/" + index + "/";
+            foreach (string k in QuestState.Get(p).Used)
+                if (k.StartsWith(prefix, StringComparison.Ordinal) && int.TryParse(k.Substring(prefix.Length), out int s)) yield return s;
+        }
+
         /// <summary>Where to point the HUD marker: the nearest open spot once the player is in the area,
         /// the area's centre while she is still further than 20 m outside it.</summary>
         public static Vector3? Target(Player p, QuestDef q, int index)
