@@ -41,6 +41,13 @@ public class OceanFindView : MonoBehaviour
     {
         get { return Made.Where(m => m != null).Select(m => m.name).ToArray(); }
     }
+    /// <summary>
+    /// The layout's solid pieces: all that a headless (server) build of this find spawns.
+    /// </summary>
+    public string[] DebugServerPrefabs
+    {
+        get { return Layout == null ? new string[0] : Layout.Pieces.Where(p => p.Solid).Select(p => p.Prefab).ToArray(); }
+    }
     public ZDO Zdo
     {
         get { return (_nv != null && _nv.IsValid()) ? _nv.GetZDO() : null; }
