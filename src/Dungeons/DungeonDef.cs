@@ -85,6 +85,11 @@ public class DungeonDef
     /// The last boss in the list counts as the final one, or null when there are none.
     /// </summary>
     public BossDef FinalBoss => bosses.Count > 0 ? bosses[bosses.Count - 1] : null;
+
+    /// <summary>The rooms its packs and bosses are placed in, by id, each once.</summary>
+    [Newtonsoft.Json.JsonIgnore]
+    public List<string> rooms => trash.Select(p => p.room).Concat(bosses.Select(b => b.room))
+        .Where(r => !string.IsNullOrEmpty(r)).Distinct().ToList();
 }
 
 public class PackDef

@@ -24,6 +24,8 @@ namespace ValheimMMO.Guilds
             public string Hex;
             /// Guild level needed to choose it; 1 = from the start.
             public int MinLevel;
+            /// The stored colour index a guild wearing it has: what Effective answers for it.
+            public int Eff => Array.IndexOf(Palette, this);
         }
 
         /// <summary>

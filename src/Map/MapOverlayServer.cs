@@ -131,6 +131,12 @@ namespace ValheimMMO.Map
             /// <summary>Party and Guild as bits: a player in both lists carries both.</summary>
             public byte Flags;
             public int X, Z;
+            /// <summary>Which lists carry it: "party", "guild" or "party+guild".</summary>
+            public string Mode => (Flags & Party) != 0 ? ((Flags & Guild) != 0 ? "party+guild" : "party") : (Flags & Guild) != 0 ? "guild" : "";
+            /// <summary>The 4 m row its pin is plotted in: a move within it sends nothing new.</summary>
+            public int PlotZ => Mathf.FloorToInt(Z / MoveCell);
+            /// <summary>Where it stands, z in whole metres, as sent.</summary>
+            public int HomeZ => Z;
         }
 
         /// <summary>One of the wanderer's own pins on the maps.</summary>

@@ -25,6 +25,8 @@ namespace ValheimMMO.Professions
             public string About;
             /// <summary>Prefabs to clone the tool from, '|'-separated; the first one found is used.</summary>
             public string Base;
+            /// <summary>What the tool is carried for: "enchant" (the rod), "gems" (the loupe), else "reforge".</summary>
+            public string Group => this == EnchantTool ? "enchant" : this == GemTool ? "gems" : "reforge";
         }
 
         public static readonly Tool Hammer = new Tool { Prefab = "MMO_SmithsHammer", Name = "Smith's Hammer", Profession = "Blacksmithing", Base = "Flint|Stone",

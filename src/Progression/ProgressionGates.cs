@@ -156,6 +156,16 @@ namespace ValheimMMO.Progression
             return KeyForTier(ProgressionGuard.TierOf(item));
         }
 
+        /// <summary>The key an item prefab is walled with (as RequiredKey), or null for
+        /// anything that is not an item or not walled.</summary>
+        public static string KeyOf(string prefab)
+        {
+            GameObject go = ObjectDB.instance != null && !string.IsNullOrEmpty(prefab) ? ObjectDB.instance.GetItemPrefab(prefab) : null;
+            ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null;
+            if (drop == null) return null;
+            return RequiredKey(drop.m_itemData);
+        }
+
         /// <summary>The boss key a local player does not hold for this item, or null.
         /// GM characters pass it.</summary>
         public static string MissingKey(Player p, ItemDrop.ItemData item)

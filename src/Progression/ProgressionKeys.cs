@@ -133,6 +133,13 @@ namespace ValheimMMO.Progression
 
         public static bool HasOwnBossKey(string key) => _synced && Mine.Contains(key);
 
+        /// <summary>The keys an item prefab needs: its wall key, if it has one.</summary>
+        public static List<string> ItemKeysOf(string prefab)
+        {
+            string key = ProgressionGates.KeyOf(prefab);
+            return key == null ? new List<string>() : new List<string> { key };
+        }
+
         public static void ClientTick()
         {
             // lost the server: forget it, the next one can mean another character with another list

@@ -33,6 +33,11 @@ namespace ValheimMMO.Quests
 
         public const string Color = "#e8c872";
 
+        // What this game has handed in, by quest id and prefab.
+        private static readonly Dictionary<string, long> Given = new Dictionary<string, long>();
+        public static long GivenToMe(CapitalView v, string prefab)
+            => v?.Quest != null && Given.TryGetValue(v.Quest.Id + "|" + prefab, out long n) ? n : 0L;
+
         public static System.Action Changed;
 
         public static bool IsKey(string k)
@@ -247,6 +252,7 @@ namespace ValheimMMO.Quests
             Request("give", payload.ToString(Formatting.None));
             EscrowClient.After();
             Log.Add($"gave {it.m_stack} {prefab} (escrow {esc})");
+            Given[q.Id + "|" + prefab] = GivenToMe(State, prefab) + it.m_stack;
             // Null means success; any string returned is a message for the player.
             return null;
         }

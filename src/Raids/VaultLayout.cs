@@ -191,6 +191,7 @@ namespace ValheimMMO.Raids
         public float pillarEvery = -1f;
         public float sconceEvery = -1f;
         public string environment;
+        public string kind;                         // what the room is for, e.g. "stand": a boss may stand in it
         public List<DecorDef> decor = new List<DecorDef>();
         public List<DaisDef> daises = new List<DaisDef>();
 

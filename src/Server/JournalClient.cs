@@ -24,6 +24,12 @@ namespace ValheimMMO.Server
             public string id, name, title;
             public int found;
             public List<Item> entries = new List<Item>();
+            // As the journal page shows it: the zone's page name, the count line, whether its title
+            // is earned, and one line per entry.
+            [JsonIgnore] public string page => name;
+            [JsonIgnore] public string progress => found + " found";
+            [JsonIgnore] public bool achieved => !string.IsNullOrEmpty(title);
+            [JsonIgnore] public IEnumerable<string> lines => entries.Select(e => e.t ?? "");
         }
 
         public class Item

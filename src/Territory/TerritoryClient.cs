@@ -35,6 +35,12 @@ namespace ValheimMMO.Territory
             public string Name;
             public UnityEngine.Vector3 Position;
             public long Price;
+            /// <summary>Whether this character has learned the camp's flight path (discovered it).</summary>
+            public bool Train => Player.m_localPlayer != null && ValheimMMO.World.Camps.Discovered(Player.m_localPlayer).Contains(Id);
+            /// <summary>Whether the camp cooldown is over, as the list panel shows it.</summary>
+            public bool Ready => CampCooldownLeft <= 0;
+            /// <summary>Where the camp lies, x and z rounded to the metre.</summary>
+            public string Where => $"{Position.x:0}, {Position.z:0}";
         }
         public static readonly List<CampDestination> Camps = new List<CampDestination>();
 
@@ -581,6 +587,12 @@ namespace ValheimMMO.Territory
             public PortalVisibility Visibility;
             public Vector3 Position;
             public bool Mine;
+            /// <summary>A portal nobody built (no owner stored): the world's own.</summary>
+            public bool Server => string.IsNullOrEmpty(Owner);
+            /// <summary>The line the list panel shows under the name: visibility and whose.</summary>
+            public string Note => $"{Visibility} portal " + (Mine ? (string.IsNullOrEmpty(Owner) ? "of yours" : $"of yours ({Owner})") : $"of {Owner}");
+            /// <summary>Whether this client may open the portal's settings (its owner, or the GM bypass).</summary>
+            public bool Manageable => Mine || ValheimMMO.Server.GmBypass.Local;
         }
     }
 }

@@ -499,6 +499,9 @@ namespace ValheimMMO.World
             return found;
         }
 
+        // The awake camp a body is in, by id; null outside every awake camp.
+        public static string CampOf(Character c) => c == null ? null : ActivePostAt(c.transform.position)?.Camp.Id;
+
         // Every creature near an awake camp: hostile players and creatures draw guards, bosses and creatures the guards
         // cannot handle are banished after a while.
         private static void Scan()
@@ -678,6 +681,25 @@ namespace ValheimMMO.World
         }
         // Set by the duel code; no duels without it.
         public static Func<string, bool> DuelCheck = name => false;
+
+        // A player's blows at this guard land empty: no PVP and no duel.
+        public static bool GuardSafeFromPlayer(Player p, Character guard)
+            => p != null && CampGuard.Of(guard) != null && !p.IsPVPEnabled() && !InDuel(p);
+
+        // This guard fights the player.
+        public static bool GuardTargetsPlayer(Player p, Character guard)
+        {
+            var g = CampGuard.Of(guard);
+            return p != null && g != null && GuardFights(g, p);
+        }
+
+        // How far the guard at this ZDO sees: its AI's view range, 0 when it is not loaded.
+        public static float Witness(ZDO zdo)
+        {
+            var go = zdo != null && ZNetScene.instance != null ? ZNetScene.instance.FindInstance(zdo) : null;
+            var ai = go != null ? go.GetComponent<BaseAI>() : null;
+            return ai != null ? ai.m_viewRange : 0f;
+        }
 
         // Whether any camp's guards would go for this character.
         public static bool IsGuardTarget(Character c)

@@ -157,7 +157,15 @@ namespace ValheimMMO.Server.Visit
         public static bool XLeads(string name) =>
             XLeader != null && string.Equals(XLeader, name, StringComparison.OrdinalIgnoreCase);
 
-        public class XMember { public string Name, Where, State, RealmName, Cls; }
+        public class XMember
+        {
+            public string Name, Where, State, RealmName, Cls;
+            // The party frame's short place label, its realm line, and why the member is not in this realm's party.
+            public string Short => Where;
+            public string Full => State == "travelling" ? "Travelling to " + RealmName : "On " + RealmName;
+            public string Why => State == "here" ? "on this realm, not yet in the party" : State == "travelling" ? "travelling between realms"
+                : State == "offline" ? "offline" : "on another realm";
+        }
 
         // Party members the cross-realm list knows that this realm's party
         // doesn't hold.

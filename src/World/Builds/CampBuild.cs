@@ -26,6 +26,8 @@ namespace ValheimMMO.World.Builds
         /// </summary>
         [NonSerialized] public GameObject Go;
         [NonSerialized] public bool Queued;
+        /// <summary>Held by a capital project: its key is one the projects grant.</summary>
+        [Newtonsoft.Json.JsonIgnore] public bool Owned => !string.IsNullOrEmpty(Key) && Key.Split('+').Any(ValheimMMO.Quests.CapitalProjectClient.IsKey);
     }
 
     /// <summary>One act on the ground: levelling, smoothing and painting, with the

@@ -281,6 +281,18 @@ namespace ValheimMMO.World.Builds
             return null;
         }
 
+        /// <summary>Whether a collider is one of the held camp boxes.</summary>
+        public static bool Solid(Collider c)
+            => c != null && Entries.Values.Any(e => e.Root != null && c.transform.IsChildOf(e.Root.transform));
+
+        /// <summary>The held box a point lies inside (shrunk by m), as "kind id", where a body
+        /// would be pushed out; null when the point is clear.</summary>
+        public static string Unstable(Vector3 p, float m = 0f)
+        {
+            Box b = Inside(p, m);
+            return b == null ? null : b.Kind + " " + b.Id;
+        }
+
         /// <summary>Live status: every tracked site, its box count and the rebuild it queued.</summary>
         public static object Report(string onlyCamp)
         {

@@ -172,6 +172,23 @@ namespace ValheimMMO.World.Builds
         /// </summary>
         public static bool SafeCheated(ZDO zdo) => zdo != null && zdo.GetInt(ZDOVars.s_cheated, 0) == 2;
 
+        /// <summary>Whether a station's piece still has support (pieces without wear always do).</summary>
+        public static bool IsSupported(CraftingStation s)
+        {
+            var wear = s != null ? s.GetComponent<WearNTear>() : null;
+            return s != null && (wear == null || wear.m_support > 0f);
+        }
+
+        /// <summary>Where the game checks a station's roof: its roof check point, else the station.</summary>
+        static Vector3 RoofPoint(CraftingStation s) => (s.m_roofCheckPoint != null ? s.m_roofCheckPoint : s.transform).position;
+
+        /// <summary>Whether there is a roof over the station.</summary>
+        public static bool HasRoofOver(CraftingStation s) => s != null && Cover.IsUnderRoof(RoofPoint(s));
+
+        /// <summary>Whether something solid stands within 2 m behind the station.</summary>
+        public static bool HasShelterBehind(CraftingStation s) =>
+            s != null && Physics.Raycast(RoofPoint(s), -s.transform.forward, 2f, ~0, QueryTriggerInteraction.Ignore);
+
         /// <summary>The game's stations within radius meters of a point.</summary>
         public static List<CraftingStation> Near(Vector3 at, float radius)
         {
