@@ -37,12 +37,12 @@ namespace ValheimMMO.Automation
                         pieces = ArmorPieces.Defs.Select(d => new
                         {
                             prefab = d.Prefab, slot = d.Slot.ToString(), tier = d.Tier, class_ = d.Class,
-                            place = Place(d.Prefab), weight = ArmorWeight(d),
+                            place = Place(d.Prefab), weight = d.Weight,
                             hasPlace = db.GetItemPrefab(Place(d.Prefab)) != null,
                             hasMat = db.GetItemPrefab(d.Prefab + "_mat_mmo") != null,
                             endgame = d.Endgame, bench = Bench(d), ingredients = Ingredients(d),
                             budget = Unity(db.GetItemPrefab(d.Prefab)) is ItemDrop drop
-                                ? LootRoller.Budget(drop.m_itemData.m_shared.m_value, d.Tier)
+                                ? LootRoller.Budget(World.Zones.ItemLevelForTier(d.Tier), drop.m_itemData)
                                 : new float?()
                         }).ToArray(),
                         sets = ArmorSets.Enabled,
