@@ -166,20 +166,7 @@ namespace ValheimMMO.Automation
                         views = Sailing.OceanFindView.Live
                             .Where(v => v != null).Select(v => new
                             {
-                                id = v.Id, kind = v.Kind, hp = v.Hp, pos = (object)v.Pos,
-                                mile = v.MilepostId, x = v.X, z = v.Z,
-                                // The DRAWN mile-frame position (mile-local, 0 for other kinds),
-                                // which "ocean_open" converts to world space.
-                                treasure = (object)(v.TreasurePos ?? Vector2.zero),
-                                // The aim chain as this client sees it (why-not strings), and
-                                // the return header's instability state.
-                                why = v.DebugChain, seaHp = v.DebugSeaHp,
-                                serpent = v.DebugSerpentKills,
-                                // This client's own Hoist, and how far out its drawn spot sits
-                                // from the anchor.
-                                hoist = v.HoistFactor,
-                                drift = (object)(v.Anchor.HasValue && v.DebugTarget.HasValue
-                                    ? v.DebugTarget.Value.DistanceTo(v.Anchor.Value) : 0f),
+                                id = v.Id, kind = v.Kind, pos = (object)v.Pos, x = v.X, z = v.Z,
                                 // Spawned prefabs held by this client versus server-side prefabs.
                                 spawned = v.DebugSpawnedPrefabs, server = v.DebugServerPrefabs,
                             }).ToArray(),
