@@ -159,7 +159,7 @@ namespace ValheimMMO.Automation
                     // The camp defaults to starter. A camp with no giver throws.
                     string npc = Bounties.NpcOf(Bounties.Pool((string)args["camp"] ?? "starter")) ?? throw new ArgumentException("no such camp");
                     // Several givers can share one npc; the nearest one is taken.
-                    var giver = UnityEngine.Object.FindObjectsOfType<Npcs.QuestNpc>().Where(x => x.Npc == npc)
+                    var giver = UnityEngine.Object.FindObjectsOfType<Npcs.QuestNpc>().Where(x => x.Def?.id == npc)
                         .OrderBy(x => Vector3.Distance(x.transform.position, Me.transform.position)).FirstOrDefault();
                     if (giver == null) throw new InvalidOperationException(npc + " isn't spawned here");
                     float d = Vector3.Distance(giver.transform.position, Me.transform.position);

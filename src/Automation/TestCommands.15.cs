@@ -94,6 +94,108 @@ namespace ValheimMMO.Automation
             float breakEnds = 0f, lastSetHealth = -1f;
             string pendingCast = null, lastFrame = null;
             int ticksRun = 0;
+            // One step of the player's side at time t: trinkets and the wand fire even during a
+            // cast; abilities (the rotation, at most one a step) and weapon swings wait for it.
+            void KeepCasting()
+            {
+                if (useTrinkets)
+                {
+                    foreach (ItemDrop.ItemData d in p.GetInventory().GetAllItems())
+                    {
+                        if (!d.m_customData.TryGetValue("ValheimMMO.JewelrySlot", out string cd) || (cd != "Trinket1" && cd != "Trinket2")) continue;
+                        if (d.m_customData.TryGetValue("ValheimMMO.OnUse", out string id) && Specials.FindOnUse(id) != null && Specials.OnUseCooldown(id) <= 0f)
+                        {
+                            DamageCapture.Source = "trinket:" + id;
+                            Specials.UseOnUse(p, d);
+                            trinketUses++;
+                            StatCalculator.Invalidate();
+                        }
+                    }
+                }
+                if (wandItem != null && useWeapon)
+                {
+                    // A cast in progress holds the wand back.
+                    if (AbilityRunner.Busy) nextWandShot = Mathf.Max(nextWandShot, t + 0.25f);
+                    else if (t >= nextWandShot - 1e-4f)
+                    {
+                        nextWandShot = t + Wands.Interval(p);
+                        DamageCapture.Source = "Wand";
+                        CalcWandShot(p, c, wandItem);
+                        wandShots++;
+                    }
+                }
+                // The cast owns the attack state; a swing now would cancel it.
+                if (AbilityRunner.Busy) return;
+                TargetTracker.Select(c);
+                // A cast-time ability counts once it has landed.
+                if (pendingCast != null)
+                {
+                    if (AbilityRunner.LastCast?.Ability?.Name == pendingCast && AbilityRunner.LastEnd == AbilityRunner.CastEnd.Completed)
+                        uses[pendingCast] = uses.TryGetValue(pendingCast, out int n) ? n + 1 : 1;
+                    pendingCast = null;
+                }
+                bool swinging = t < attackUntil - 1e-4f;
+                if (useAbilities && t >= nextAbility - 1e-4f && !swinging)
+                {
+                    bool starved = false;
+                    foreach (AbilityDef a in rotation)
+                    {
+                        if (AbilityRunner.Charges(a) <= 0) continue;
+                        float cost = AbilityRunner.EffectiveCost(p, a);
+                        if (cost > 0f && !ClassResource.Has(cost)) { starved = true; continue; }
+                        if (cls.Resource == ResourceType.Mana && !CalcWorthTheMana(cls, a, cost, skip)) continue;
+                        int before = AbilityRunner.Charges(a);
+                        DamageCapture.Source = a.Name;
+                        AbilityRunner.TryUse(p, a);
+                        StatCalculator.Invalidate();
+                        if (AbilityRunner.Casting?.Ability == a && !a.IsChannel)
+                        {
+                            pendingCast = a.Name;
+                            nextAbility = t + 0.1f;
+                            return;
+                        }
+                        if (AbilityRunner.Charges(a) < before)
+                        {
+                            uses[a.Name] = uses.TryGetValue(a.Name, out int n) ? n + 1 : 1;
+                            nextAbility = t + Mathf.Max(0.1f, AbilityRunner.GlobalCooldownRemaining);
+                            return;
+                        }
+                    }
+                    if (starved)
+                    {
+                        unaffordableSeconds += step;
+                        if (cls.Resource == ResourceType.Mana)
+                        {
+                            starvedSeconds += step;
+                            if (firstStarved < 0f) firstStarved = t;
+                        }
+                    }
+                }
+                if (!swingWeapon || weapon == null || swinging || t < nextSwing - 1e-4f) return;
+                if (staminaCost > 0f && stam <= staminaCost + 0.1f) { staminaStarvedSeconds += step; return; }
+                if (manaCost > 0f)
+                {
+                    if (cls.Resource != ResourceType.Mana || !ClassResource.Has(manaCost)) { manaStarvedSeconds += step; return; }
+                    ClassResource.Spend(manaCost);
+                }
+                // The combo chain restarts after a gap of more than 0.2 s.
+                if (t - lastAttackEnd > 0.2f) chainIndex = 0;
+                HitData h = CalcWeaponHit(p, weapon, c, chainIndex, out int extra);
+                if (h == null) { noAmmo++; return; }
+                if (staminaCost > 0f)
+                {
+                    stam -= staminaCost;
+                    staminaTimer = p.m_staminaRegenDelay;
+                }
+                chainIndex = atk.m_attackChainLevels > 1 ? (chainIndex + 1) % atk.m_attackChainLevels : 0;
+                DamageCapture.Source = "Swing";
+                for (int i = 0; i < extra; i++) c.Damage(i == extra - 1 ? h : h.Clone());
+                swings++;
+                // A bow is busy only for its release; its next shot waits for the whole cycle.
+                attackUntil = t + (bow ? bowRelease : swingSeconds);
+                lastAttackEnd = attackUntil;
+                nextSwing = bow ? t + bowCycle : attackUntil;
+            }
             try
             {
                 // The finally block undoes capture, snapshot, target and health even when the run

@@ -477,7 +477,7 @@ public static partial class TestCommands
             {
                 name = name,
                 favourite = Mythic.PickOf(name),
-                bonus = DungeonData.Db.dungeons.ToDictionary(d => d.id, d => Mythic.BonusUntil(name, d.id)),
+                bonus = DungeonData.Db.dungeons.ToDictionary(d => d.id, d => Mythic.Unlocked(name, d)),
                 best = DungeonData.Db.dungeons.ToDictionary(d => d.id, d => DungeonServer.Lockouts.MythicBest(name, d.id)),
                 dungeonBest = DungeonData.Db.dungeons.ToDictionary(d => d.id, d => Mythic.DungeonBestOf(name, d.id)),
             };

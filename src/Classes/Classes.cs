@@ -483,6 +483,7 @@ namespace ValheimMMO.Classes
         public static void Spend(float amount)
         {
             Current = Mathf.Max(0f, Current - amount);
+            if (DamageCapture.Active) DamageCapture.NoteSpent(amount);
             // Only a nonzero Mana spend starts the five-second window. Spending more than Current
             // leaves 0 rather than going negative.
             if (_type == ResourceType.Mana && amount > 0f) _lastManaSpent = Time.time;

@@ -147,10 +147,11 @@ namespace ValheimMMO.Classes
         {
             string before = DamageCapture.Source;
             DamageCapture.Source = source;
+            DamageCapture.Deferred++;
             // Restored in finally so a throwing effect does not leave later damage attributed to
             // this ability.
             try { run(); }
-            finally { DamageCapture.Source = before; }
+            finally { DamageCapture.Source = before; DamageCapture.Deferred--; }
         };
 
         public static void Dot(Character target, float perTick, int ticks, float interval)
@@ -678,6 +679,7 @@ namespace ValheimMMO.Classes
             LastHealTarget = target != null ? target.GetPlayerName() : null;
             LastHealAmount = amount;
             LastHealAt = Time.time;
+            if (DamageCapture.Active) DamageCapture.NoteHeal(amount);
         }
 
         public static float LastHealAt = -1f;

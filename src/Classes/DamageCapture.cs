@@ -141,6 +141,11 @@ namespace ValheimMMO.Classes
         }
 
         public static void NoteMiss() { LineOf(Source).Misses++; }
+        public static void NoteSpent(float amount) { LineOf(Source).Spent += amount; }
+        public static void NoteHeal(float amount) { LineOf(Source).Heals += amount; }
+
+        /// Above 0 while a Combat.After effect runs: what it deals counts as indirect.
+        public static int Deferred;
 
         /// Measures what a hit on the dummy amounts to after resistances,
         /// world-level armor and damage scaling, and files it under the
@@ -167,6 +172,8 @@ namespace ValheimMMO.Classes
             Line line = LineOf(Source);
             line.Damage += total;
             if (tick) line.Ticks++; else line.Hits++;
+            if (tick) line.DotMax = Mathf.Max(line.DotMax, total);
+            if (Deferred > 0) line.Indirect += total;
             if (crit) line.Crits++;
             Unclaimed += total;
         }
@@ -428,6 +435,10 @@ namespace ValheimMMO.Classes
             public int Crits;
             public int Misses;
             public int Ticks;
+            public float Spent;     // class resource spent while this source was current
+            public float DotMax;    // the largest single tick
+            public float Heals;     // healing done
+            public float Indirect;  // damage that landed later, through Combat.After
         }
 
         public sealed class Snapshot

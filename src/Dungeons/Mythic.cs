@@ -225,12 +225,20 @@ namespace ValheimMMO.Dungeons
             return cap;
         }
 
-        public static int Unlocked(string name, DungeonDef d)
+        /// <summary>The best tier this name has cleared in the dungeon, a Normal clear without a
+        /// Mythic record counting as 0; -1 when it has none.</summary>
+        public static int DungeonBestOf(string name, string dungeon)
         {
             // A negative value means no Mythic clear is recorded.
-            int best = DungeonServer.Lockouts.MythicBest(name, d.id);
-            if (best < 0 && DungeonServer.Lockouts.Completions(name, d.id) > 0)
+            int best = DungeonServer.Lockouts.MythicBest(name, dungeon);
+            if (best < 0 && DungeonServer.Lockouts.Completions(name, dungeon) > 0)
                 best = 0; // old lockout file: the clear counts as Normal
+            return best;
+        }
+
+        public static int Unlocked(string name, DungeonDef d)
+        {
+            int best = DungeonBestOf(name, d.id);
             // One tier above the best clear, capped at MaxTier: best Mythic 2 unlocks Mythic 3, a
             // Normal clear unlocks Mythic 1, no clear gives 0.
             return best >= 0 ? Mathf.Min(MaxTier, best + 1) : 0;

@@ -304,11 +304,13 @@ namespace ValheimMMO.Quests
                 : src.Where(e => e != null && !string.IsNullOrEmpty(e.target)
                     && (kind != "dungeon" || DungeonData.Get(e.target)?.enabled == true)).ToList();
         }
+        /// <summary>The kinds a pool can post: a weight above zero and at least one usable entry.</summary>
+        public static List<string> Offers(BountyPool pool) => Kinds.Where(k => Weight(k) > 0 && Usable(pool, k).Count > 0).ToList();
         private static string PickKind(BountyPool pool, Rng rng, HashSet<string> used)
         {
             // A kind is eligible only with a weight above zero and at least one usable entry.
             // Kinds repeat only after every eligible kind has been used.
-            var usable = Kinds.Where(k => Weight(k) > 0 && Usable(pool, k).Count > 0).ToList();
+            var usable = Offers(pool);
             if (usable.Count == 0) return null;
             var fresh = usable.Where(k => !used.Contains(k)).ToList();
             if (fresh.Count > 0) usable = fresh;
