@@ -16,6 +16,15 @@ namespace ValheimMMO.Automation
             return q != null && index >= 0 && index < q.objectives.Count ? q.objectives[index] : null;
         }
 
+        private static Bounds CollidersOf(QuestObject o)
+        {
+            Collider[] all = o.GetComponentsInChildren<Collider>();
+            if (all.Length == 0) return new Bounds(o.transform.position, Vector3.zero);
+            Bounds b = all[0].bounds;
+            foreach (Collider c in all) b.Encapsulate(c.bounds);
+            return b;
+        }
+
         extension(QuestAreas.Area a)
         {
             /// <summary>The objective's type.</summary>
@@ -62,7 +71,12 @@ namespace ValheimMMO.Automation
         {
             private string Kind => o.Def?.type;
             private Vector3 Position => o.transform.position;
-            private float Radius => QuestAreas.Get(QuestManager.Get(o.QuestId), o.Objective)?.Radius ?? 0f;
+            /// <summary>Half the widest horizontal extent and the height of the marker's colliders.</summary>
+            private float Radius => Mathf.Max(CollidersOf(o).size.x, CollidersOf(o).size.z) * 0.5f;
+            private float Height => CollidersOf(o).size.y;
+            /// <summary>How many spots the objective's area holds.</summary>
+            private int JobCount => QuestAreas.Get(QuestManager.Get(o.QuestId), o.Objective)?.Spots.Count ?? 0;
+            private float TimeLeft => QuestObjects.TimeLeft(o);
             private string DisplayName => o.GetHoverName();
             private int Count => o.Def?.count ?? 0;
             private bool Used => Player.m_localPlayer != null && QuestState.Get(Player.m_localPlayer).IsUsed(o.QuestId, o.Objective, o.Spot);

@@ -179,6 +179,13 @@ namespace ValheimMMO.Quests
         /// </summary>
         private static Action _done;
         private static float _started, _duration;
+        /// <summary>The marker a running channel is on (null for a hold that is not on a marker).</summary>
+        private static QuestObject _on;
+
+        /// <summary>Seconds left of the channel running on this marker, 0 when none is.</summary>
+        public static float TimeLeft(QuestObject o)
+            => Channeling && o != null && _on == o ? Mathf.Max(0f, _duration - (Time.time - _started)) : 0f;
+
         private static Core.HealthMark _lastHealth;
         private static Vector3 _startPos;
         private static ProgressBar _bar;
@@ -196,8 +203,8 @@ namespace ValheimMMO.Quests
                     $"You need the {QuestItems.NameOf(target.Def.item)} ({QuestManager.NpcName(QuestManager.Get(target.QuestId)?.npc)} gives it out)");
                 return;
             }
-            BeginHold(target.Def.action ?? target.Def.label, target.Def.hold,
-                      () => { Finish(target); });
+            if (BeginHold(target.Def.action ?? target.Def.label, target.Def.hold,
+                      () => { Finish(target); })) _on = target;
         }
 
         /// <summary>
@@ -215,6 +222,7 @@ namespace ValheimMMO.Quests
                 return false;
             }
             _done = done;
+            _on = null;
             _started = Time.time;
             // The floor also guards the division in TickChannel. A hold of 0 or below becomes 0.5
             // s.
