@@ -498,7 +498,7 @@ public static partial class TestCommands
                     {
                         prefab = n,
                         granted = me != null
-                            && me.m_knownRecipes.Contains(Pre + GatekeeperKeys.SanitizeKey(n)),
+                            && me.m_knownRecipes.Contains(GatekeeperKeys.SanitizeKey(n)),
                     })
                     .ToArray();
                 // The power comes from the argument first, then from the local player's guardian
