@@ -48,7 +48,7 @@ namespace ValheimMMO.Automation
                         sets = ArmorSets.Enabled,
                         bonuses = ArmorSets.All.Select(s => new
                         {
-                            prefab = s.Prefab, enabled = s.IsActive, reward = s.Bonus > 0,
+                            prefab = s.Prefab, enabled = ArmorSets.IsOn(s), reward = s.Bonus > 0,
                             cheap = s.Bonus > 0 && s.Bonus < LootRoller.Budget(Math.Min(LootRoller.MaxOpenTier, 6),
                                     (ItemDrop.ItemData)null) * SetBonuses.ValueFraction
                         }).ToArray()
