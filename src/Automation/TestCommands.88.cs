@@ -131,7 +131,7 @@ namespace ValheimMMO.Automation
                     var played = new List<string>();
                     SpellFx.As(name, () =>
                     {
-                        SpellFxData.Play(entry, stages, me, ability.Element, point, played);
+                        SpellFxPlay(entry, stages, me, ability.Element, point, played);
                         // The buff is ended after the given seconds, 3 unless the caller sets it.
                         Classes.Combat.After(seconds, () => SpellFx.EndBuff(name));
                         return true;
@@ -312,6 +312,44 @@ namespace ValheimMMO.Automation
 
                 default:
                     return false;
+            }
+        }
+
+        /// <summary>Plays the named stages of an effect entry for the local player aimed at a
+        /// point, through the paths an ability's dispatch uses (call it inside SpellFx.As);
+        /// the stages that went out are added to played. Travel needs a projectile and is
+        /// skipped; an element's impact stands in when the entry has none.</summary>
+        private static void SpellFxPlay(SpellFxData.Entry entry, List<string> stages, Player me,
+            Combat.Dmg? element, Vector3 point, List<string> played)
+        {
+            // The character standing at the aim point, if any, takes the impact.
+            Character at = Character.GetAllCharacters().Where(c => c != null && c != me && !c.IsDead()
+                    && Vector3.Distance(c.transform.position, point) <= 1.5f)
+                .OrderBy(c => Vector3.Distance(c.transform.position, point)).FirstOrDefault();
+            foreach (string name in stages)
+            {
+                SpellFxData.Stage s = SpellFxData.StageOf(entry, name);
+                if (s == null)
+                {
+                    if (name == "impact" && element.HasValue && at != null && SpellFx.Element(me, at, element.Value))
+                        played.Add("element:" + element.Value.ToString().ToLowerInvariant());
+                    continue;
+                }
+                float seconds = s.Duration ?? s.Life ?? 3f;
+                switch (name)
+                {
+                    case "cast": SpellFx.Anims.Play(me, s); break;
+                    case "release": SpellFx.Replay(me); break;
+                    case "impact": if (at != null) SpellFx.HitOn(me, at); else SpellFx.HitAt(me, point); break;
+                    case "burst": SpellFx.BurstAt(me, point, s.Radius ?? 0f); break;
+                    case "tick": SpellFx.TickAt(me, point, at); break;
+                    // A lasting effect on the caster: a buff, ended by SpellFx.EndBuff.
+                    case "persist": SpellFx.Persist(me, me, seconds); break;
+                    case "ground": SpellFx.Ground(me, point, s.Radius ?? 3f, seconds); break;
+                    case "blink": case "lunge": case "leap": SpellFx.MoveFx(me, SpellFx.Context); break;
+                    default: continue;
+                }
+                played.Add(name);
             }
         }
     }

@@ -315,6 +315,9 @@ namespace ValheimMMO.Classes
             Send(Kind.Persist, Context, p, Id(target), target.GetCenterPoint(), Vector3.zero, seconds, 0f);
         }
 
+        /// <summary>Ends the lasting effects of an ability now, wherever they show here.</summary>
+        public static void EndBuff(string ability) => SpellFxSpawner.EndPersists(ability);
+
         public static void Ground(Player p, Vector3 point, float radius, float seconds, Character follow = null)
         {
             if (seconds <= 0f || !Has("ground") || !Sending(p)) return;

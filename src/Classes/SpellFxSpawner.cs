@@ -955,6 +955,13 @@ namespace ValheimMMO.Classes
             }
         }
 
+        /// <summary>Every lasting effect of the ability runs out at the next tick, which fades it.</summary>
+        internal static void EndPersists(string ability)
+        {
+            foreach (PersistTask t in Persists.Values)
+                if (t.Msg.Ability == ability) t.Until = -1f;
+        }
+
         static void StartGround(Msg m)
         {
             // Same shortening as Persist: the lesser of Seconds and the stage Life.

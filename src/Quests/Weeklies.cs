@@ -271,6 +271,13 @@ namespace ValheimMMO.Quests
             return opts;
         }
 
+        /// <summary>The labels of every line a camp's weekly board draws from (none without a zone).</summary>
+        public static string[] Lines(BountyPool pool)
+        {
+            var zone = Zones.ForCamp(pool.camp);
+            return zone == null ? new string[0] : Options(pool, zone).Select(o => o.Label).ToArray();
+        }
+
         // Three picks per camp: a weighted draw per slot, preferring kinds not yet taken.
         private static List<QuestDef> Generate(BountyPool pool, int week)
         {
