@@ -418,7 +418,7 @@ namespace ValheimMMO.Automation
                         .Where(r => r != null)
                         .Select(r => new
                         {
-                            id = r.Id, name = r.Name, accent = r.Accent, tier = r.Tier, emblem = r.Emblem,
+                            id = r.Id, name = r.Name, accent = r.Tint, tier = r.Tier, emblem = r.Emblem,
                             material = r.Material, take_all = r.TakeAll,
                             fx = r.Fx, fx_kind = r.Kind, fx_key = r.Key, piece = r.Piece,
                             outlier = r.Outlier, opacity = r.Opacity,

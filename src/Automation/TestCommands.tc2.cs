@@ -86,5 +86,15 @@ namespace ValheimMMO.Automation
                 => p != null && q != null && o.QuestId == q.id && o.Objective == objective && o.Spot == spot
                    && QuestState.Get(p).Active.ContainsKey(q.id);
         }
+
+        extension(ValheimMMO.Loot.QuestRewards.Def d)
+        {
+            /// <summary>The piece's effects (kind, key and value each).</summary>
+            private List<ValheimMMO.Classes.MasteryTrees.Effect> Fx => d.Effects;
+            /// <summary>The keys its effects apply to ("" for any ability).</summary>
+            private string[] Key => d.Effects.Select(e => e.Key).ToArray();
+            /// <summary>The item prefab the piece is registered as.</summary>
+            private string Piece => ValheimMMO.Loot.QuestRewards.PrefabName(d);
+        }
     }
 }
