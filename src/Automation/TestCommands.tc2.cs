@@ -95,6 +95,8 @@ namespace ValheimMMO.Automation
             private string[] Key => d.Effects.Select(e => e.Key).ToArray();
             /// <summary>The item prefab the piece is registered as.</summary>
             private string Piece => ValheimMMO.Loot.QuestRewards.PrefabName(d);
+            /// <summary>The action its use runs through the binder (none for most pieces).</summary>
+            private string[] Actions => string.IsNullOrEmpty(d.OnUse) ? new string[0] : new[] { d.OnUse };
         }
     }
 }
