@@ -33,6 +33,9 @@ namespace ValheimMMO.Npcs
         /// <summary>True when the flat distance is within the marker's range.</summary>
         public static bool MarkerVisible(float flatDistance) => flatDistance <= MarkerRange;
 
+        /// <summary>The name NpcSpawner gives an NPC's object, from its id.</summary>
+        public static string PrefabOf(string npc) => npc == null ? null : "ValheimMMO_NPC_" + npc;
+
         /// <summary>The marker's current text, for tests: "", "!" or "?".</summary>
         public string MarkerText => _marker != null ? _marker.text : null;
 
