@@ -109,14 +109,9 @@ namespace ValheimMMO.Automation
                 case "ecob_trash_look":
                     result = EconomyLevers.TrashItems.Select(t => new
                     {
-                        hasCrafting = t.HasCrafting,
-                        hasUpgrades = t.HasUpgradeComponents,
-                        tier = t.TrophyIcon,
-                        trophy = t.HighValue,
-                        tradeable = t.Tradeable,
-                        special = t.Special,
-                        proper = t.ProperName,
-                        trophyDrop = t.TrophyDrop
+                        prefab = t.Prefab,
+                        name = t.Name,
+                        itemLevel = t.ItemLevel
                     }).ToArray();
                     return true;
 
@@ -236,8 +231,6 @@ namespace ValheimMMO.Automation
                     result = new
                     {
                         levelUp   = Enumerable.Range(1, 60).ToDictionary(l => "to" + l.ToString(), Leveling.TrainCost),
-                        classRace = ClassRegistry.Classes.Values
-                            .ToDictionary(c => ((int)c.Class).ToString(), c => Leveling.ClassCost(c.Attribute, c.Element)),
                         share = Leveling.CostShare,
                         tilt  = Leveling.CostTilt
                     };

@@ -77,7 +77,6 @@ namespace ValheimMMO.Automation
                     var classes = ValheimMMO.Classes.ClassRegistry.Classes.Values.Select(c => new
                     {
                         id = c.Id,
-                        patches = c.Stats.Select(st => new { stat = st.Stat.ToString(), flat = st.Flat, pct = st.Pct, max = st.Max }).ToArray(),
                     }).ToArray();
                     string bandSource = ValheimMMO.Progression.Leveling.LoadedFrom;
                     var on = new
@@ -239,13 +238,12 @@ namespace ValheimMMO.Automation
                     // A player without a class gives a null cd, and catalogue is then null.
                     var cd = ValheimMMO.Classes.ClassRegistry.Of(Me);
                     int lv = ValheimMMO.Core.ProgressionData.Get(Me).Level;
-                    // Retired abilities are left out of the catalogue but not out of trainable.
                     result = new
                     {
                         level = lv,
                         next = ValheimMMO.UI.ClassTrainerDialog.NextTraining(Me, cd, lv),
                         trainable = ValheimMMO.Classes.Spellbook.Trainable(Me),
-                        catalogue = cd?.Abilities.Where(a => !ValheimMMO.Classes.Spellbook.Retired(a.Name)).Select(a =>
+                        catalogue = cd?.Abilities.Select(a =>
                             new { id = a.Name, line = a.Line, level = a.UnlockLevel,
                                   trainable = ValheimMMO.Classes.Spellbook.TrainableLevel(Me, a) }).ToArray(),
                     };

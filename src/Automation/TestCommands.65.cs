@@ -27,8 +27,6 @@ namespace ValheimMMO.Automation
                 case "gp_info":
                 {
                     var db = ObjectDB.instance;
-                    // A set bonus counts as cheap when it is positive but below the tier budget,
-                    // at the open cap but never above tier 6, scaled by the set value fraction.
                     // Budget is null when the prefab lookup gives no ItemDrop.
                     result = new
                     {
@@ -36,11 +34,9 @@ namespace ValheimMMO.Automation
                         slots = ArmorPieces.AllSlots.ToDictionary(s => s.ToString(), s => SlotShares.Of(s)),
                         pieces = ArmorPieces.Defs.Select(d => new
                         {
-                            prefab = d.Prefab, slot = d.Slot.ToString(), tier = d.Tier, class_ = d.Class,
-                            place = Place(d.Prefab), weight = d.Weight,
-                            hasPlace = db.GetItemPrefab(Place(d.Prefab)) != null,
+                            prefab = d.Prefab, slot = d.Slot.ToString(), tier = d.Tier, weight = d.Weight,
                             hasMat = db.GetItemPrefab(d.Prefab + "_mat_mmo") != null,
-                            endgame = d.Endgame, bench = Bench(d), ingredients = Ingredients(d),
+                            bench = Bench(d), ingredients = Ingredients(d),
                             budget = Unity(db.GetItemPrefab(d.Prefab)) is ItemDrop drop
                                 ? LootRoller.Budget(World.Zones.ItemLevelForTier(d.Tier), drop.m_itemData)
                                 : new float?()
@@ -48,9 +44,7 @@ namespace ValheimMMO.Automation
                         sets = ArmorSets.Enabled,
                         bonuses = ArmorSets.All.Select(s => new
                         {
-                            prefab = s.Prefab, enabled = ArmorSets.IsOn(s), reward = s.Bonus > 0,
-                            cheap = s.Bonus > 0 && s.Bonus < LootRoller.Budget(Math.Min(LootRoller.MaxOpenTier, 6),
-                                    (ItemDrop.ItemData)null) * SetBonuses.ValueFraction
+                            prefab = s.Prefab, enabled = ArmorSets.IsOn(s)
                         }).ToArray()
                     };
                     return true;

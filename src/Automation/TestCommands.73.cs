@@ -284,9 +284,6 @@ namespace ValheimMMO.Automation
                             radius = o.Radius, height = o.Height, displayName = o.DisplayName, prefab = o.Prefab,
                             need = o.Count, jobCount = o.JobCount,
                             spot = o.Spot, used = o.Used, timeLeft = o.TimeLeft,
-                            frame_breaks = o.FrameBreaks, frame_takes = o.FrameTakes,
-                            frame_names = DropController.NamesOf(o.FrameBreaks),
-                            window_closes = o.WindowCloses,
                         }).ToArray(),
                     };
                     return true;
@@ -418,11 +415,8 @@ namespace ValheimMMO.Automation
                         .Where(r => r != null)
                         .Select(r => new
                         {
-                            id = r.Id, name = r.Name, accent = r.Tint, tier = r.Tier, emblem = r.Emblem,
-                            material = r.Material, take_all = r.TakeAll,
+                            id = r.Id, name = r.Name, accent = r.Tint, tier = r.Tier,
                             fx = r.Fx, fx_kind = r.Kind, fx_key = r.Key, piece = r.Piece,
-                            outlier = r.Outlier, opacity = r.Opacity,
-                            starting_outlier = ValheimMMO.Loot.QuestRewards.StartingOf(r)?.Outlier,
                             actions = r.Actions,
                         }).ToArray();
                     return true;
