@@ -45,13 +45,8 @@ namespace ValheimMMO.Automation
                             string npc = Bounties.NpcOf(q);
                             return (object)new
                             {
-                                // The slot key follows the first kind that has entries: several
-                                // kills use "kill.0", a single entry uses the bare kind name. The
-                                // flag holds only while the player doesn't already have that
-                                // bounty active.
                                 camp = q.camp, npc = npc, giver = Npcs.QuestNpc.PrefabOf(npc),
                                 offerKinds = Bounties.Offers(q),
-                                dialogOnly = Bounties.DialogOnly(q) && !Quests.QuestState.Get(p).Active.ContainsKey(Bounties.Id(q.camp, day, q.kill?.Count > 1 ? "kill.0" : q.kill?.Count == 1 ? "kill" : q.collect?.Count == 1 ? "collect" : q.dungeon?.Count == 1 ? "dungeon" : q.interact?.Count == 1 ? "interact" : "kill.0")),
                                 zone = Zones.ForCamp(q.camp)?.Name,
                                 pos = p == null ? null : new[] { Math.Round((double)p.transform.position.x), Math.Round((double)p.transform.position.z) },
                                 kinds = Bounties.Offers(q).Select(kind =>
@@ -62,18 +57,11 @@ namespace ValheimMMO.Automation
                                     // A kind with no list yields an empty array.
                                     return (object)((list ?? new List<BountyEntry>()).Select((e, i) =>
                                     {
-                                        // The slot index is the entry's position within its own
-                                        // kind's list.
-                                        string id = Bounties.Id(q.camp, day, Bounties.SlotKey(kind, i));
                                         return new
                                         {
                                             kind = kind, target = e.target, min = e.min, max = e.max, level = e.level,
                                             line = BountyBoard.Line(e), verb = BountyBoard.Verb(kind), slot = BountyBoard.Known(kind, e)?.name ?? e.target,
-                                            prefab = e.prefab, radius = e.radius, bandits = e.bandits, dialog = e.dialog, dig = e.dig,
-                                            id = id, count = e.min,
-                                            posted = ZNet.instance != null && ZNet.instance.IsServer() && QuestManager.Get(id) != null,
-                                            status = p == null ? null : QuestManager.StatusOf(p, QuestManager.Get(id)).ToString(),
-                                            progress = p == null || QuestManager.Get(id) == null ? 0 : QuestManager.Progress(p, QuestManager.Get(id), 0)
+                                            prefab = e.prefab, radius = e.radius, bandits = e.bandits, count = e.min
                                         };
                                     }).ToArray());
                                 }).ToArray()
@@ -182,27 +170,10 @@ namespace ValheimMMO.Automation
                         credited = Weeklies.Credited,
                         pools = Bounties.Data.pools.Where(q => only == null || q.camp == only).Select(q =>
                         {
-                            string ep = Bounties.Epic(q);
-                            // The index is looked up in the first non-null list, in the order
-                            // kill, collect, dungeon, interact. It is -1 when the epic target
-                            // isn't in that list.
-                            int ei = ep == null ? -1 : (q.kill ?? q.collect ?? q.dungeon ?? q.interact ?? new List<BountyEntry>()).FindIndex(e => e.target == ep);
-                            // The slot is "kind.index", for example "collect.2", using the same
-                            // kind order as the index above.
-                            string id = ep == null ? null : Weeklies.Id(q.camp, week, (q.kill != null ? "kill" : q.collect != null ? "collect" : q.dungeon != null ? "dungeon" : "interact") + "." + ei);
                             return (object)new
                             {
                                 camp = q.camp, npc = Bounties.NpcOf(q), lineCount = Weeklies.Lines(q).Length,
                                 offerKinds = Bounties.Offers(q),
-                                weekly = ep == null ? null : new
-                                {
-                                    id = id, target = ep, name = Weeklies.Name(ep),
-                                    unique = QuestManager.WeeklyUnique(Weeklies.Slug(q.camp, ep)),
-                                    posted = ZNet.instance != null && ZNet.instance.IsServer() && QuestManager.Get(id) != null,
-                                    status = p == null ? null : QuestManager.StatusOf(p, QuestManager.Get(id)).ToString(),
-                                    progress = p == null || QuestManager.Get(id) == null ? 0 : QuestManager.Progress(p, QuestManager.Get(id), 0),
-                                    count = (q.kill != null ? q.kill.FirstOrDefault(e => e.target == ep).GetType().GetField("count") : null) == null ? 0 : (q.kill ?? q.collect ?? q.dungeon ?? q.interact ?? new List<BountyEntry>())[ei].count
-                                }
                             };
                         }).ToArray()
                     };

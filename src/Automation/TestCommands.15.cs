@@ -348,7 +348,7 @@ namespace ValheimMMO.Automation
             foreach (KeyValuePair<string, DamageCapture.Line> kv in DamageCapture.Lines.OrderByDescending(kv => kv.Value.Damage))
                 lines[kv.Key] = new { kv.Value.Damage, kv.Value.Hits, dps = Math.Round(kv.Value.Damage / Math.Max(0.1f, seconds), 1),
                     spent = Math.Round(kv.Value.Spent, 1), dotMax = kv.Value.DotMax == 0 ? (float?)null : kv.Value.DotMax, heal = kv.Value.Heals, indirect = kv.Value.Indirect == 0 ? (float?)null : kv.Value.Indirect,
-                    ability = cls.Abilities.FirstOrDefault(a => a.Name == kv.Key) is AbilityDef d ? new { d.Type, d.Effect, d.DurationSeconds, d.Interval, d.DotDamage, d.Radius, d.BuffDamage } : null };
+                    ability = cls.Abilities.FirstOrDefault(a => a.Name == kv.Key) is AbilityDef d ? new { d.Spell, d.CastTime, d.ChannelTime, d.TickInterval, d.Range } : null };
             Zones.Zone zone = Zones.ForLevel(Mathf.Max(1, level));
             List<string> warnings = new List<string>();
             if (DamageCapture.SkippedSummons > 0) warnings.Add($"{DamageCapture.SkippedSummons} summons skipped (their damage is not counted)");

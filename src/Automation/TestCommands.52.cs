@@ -244,7 +244,7 @@ namespace ValheimMMO.Automation
                         next = ValheimMMO.UI.ClassTrainerDialog.NextTraining(Me, cd, lv),
                         trainable = ValheimMMO.Classes.Spellbook.Trainable(Me),
                         catalogue = cd?.Abilities.Select(a =>
-                            new { id = a.Name, line = a.Line, level = a.UnlockLevel,
+                            new { id = a.Name, level = a.UnlockLevel,
                                   trainable = ValheimMMO.Classes.Spellbook.TrainableLevel(Me, a) }).ToArray(),
                     };
                     return true;

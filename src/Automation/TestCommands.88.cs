@@ -131,7 +131,7 @@ namespace ValheimMMO.Automation
                     var played = new List<string>();
                     SpellFx.As(name, () =>
                     {
-                        SpellFxPlay(entry, stages, me, ability.Element, point, played);
+                        SpellFxPlay(entry, stages, me, null, point, played);
                         // The buff is ended after the given seconds, 3 unless the caller sets it.
                         Classes.Combat.After(seconds, () => SpellFx.EndBuff(name));
                         return true;
