@@ -1,0 +1,67 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The plug-in started through the host program, as the README's start commands do it.
+    /// </summary>
+    public class StartTests
+    {
+        private const string ConfigName = "com.dalromex.valheimmmo.cfg";
+
+        /// <summary>Runs the host program beside this test's build output (the plug-in's dll is copied there).</summary>
+        private static (int code, string output) RunHost(string input, params string[] args)
+        {
+            string bin = AppContext.BaseDirectory;
+            string game = Path.Combine(Path.GetTempPath(), "vmmo-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
+            // The load line and the other Info lines are logged only with verbose logging.
+            File.WriteAllText(Path.Combine(game, "BepInEx", "config", ConfigName), "[Logging]\n\nVerbose = true\n");
+            var start = new ProcessStartInfo("dotnet")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false,
+                WorkingDirectory = game,
+            };
+            start.ArgumentList.Add(Path.Combine(bin, "Host.dll"));
+            start.ArgumentList.Add("--plugin");
+            start.ArgumentList.Add(Path.Combine(bin, "ValheimMMO.dll"));
+            start.ArgumentList.Add("--game-folder");
+            start.ArgumentList.Add(game);
+            foreach (string a in args) start.ArgumentList.Add(a);
+            using (Process p = Process.Start(start))
+            {
+                var stderr = p.StandardError.ReadToEndAsync();
+                p.StandardInput.Write(input);
+                p.StandardInput.Close();
+                string output = p.StandardOutput.ReadToEnd();
+                Assert.True(p.WaitForExit(240_000), "the host program did not end");
+                try { Directory.Delete(game, true); } catch (IOException) { }
+                return (p.ExitCode, output + stderr.Result);
+            }
+        }
+
+        [Fact]
+        public void ClientStartsRunsFramesAndAnswersItsHelpCommand()
+        {
+            var (code, output) = RunHost("mmohelp\n", "--frames", "300");
+            Assert.Contains("ValheimMMO 0.39.9 loaded", output);
+            Assert.Contains("Realm: /who", output);
+            Assert.Contains("Ended after 300 frames", output);
+            Assert.Equal(0, code);
+        }
+
+        [Fact]
+        public void DedicatedServerWithoutLicenceRefusesToRun()
+        {
+            var (code, output) = RunHost("", "-nographics", "-batchmode", "--frames", "3600");
+            Assert.Contains("THIS SERVER IS NOT LICENSED", output);
+            Assert.Equal(78, code);
+        }
+    }
+}
