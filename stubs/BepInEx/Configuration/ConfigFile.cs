@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using BepInEx.Logging;
 
 namespace BepInEx.Configuration
@@ -18,8 +19,16 @@ namespace BepInEx.Configuration
         private readonly object _ioLock = new object();
         private readonly BepInPlugin _ownerMetadata;
         private bool _reloading;
-        /// <summary>The comment block written above each setting (it never changes).</summary>
+        /// <summary>A Bind since the last save: the file is written once the binding stops (or sooner, see ScheduleSave).</summary>
+        private bool _savePending;
+        private Timer _saveTimer;
+        private static readonly HashSet<ConfigFile> Pending = new HashSet<ConfigFile>();
+        private int _savedLength;
+        /// <summary>The comment block and key written for each setting (they never change).</summary>
         private readonly Dictionary<ConfigEntryBase, string> _descriptions = new Dictionary<ConfigEntryBase, string>();
+        /// <summary>Every setting in the file (bound or not) by section and key, in the order they are written.</summary>
+        private readonly SortedDictionary<string, SortedDictionary<string, ConfigDefinition>> _layout =
+            new SortedDictionary<string, SortedDictionary<string, ConfigDefinition>>(StringComparer.Ordinal);
 
         /// <summary>Bound settings.</summary>
         protected Dictionary<ConfigDefinition, ConfigEntryBase> Entries { get; } = new Dictionary<ConfigDefinition, ConfigEntryBase>();
@@ -61,12 +70,13 @@ namespace BepInEx.Configuration
                     return (ConfigEntry<T>)existing;
                 var entry = new ConfigEntry<T>(this, configDefinition, defaultValue, configDescription);
                 Entries[configDefinition] = entry;
+                AddToLayout(configDefinition);
                 if (OrphanedEntries.TryGetValue(configDefinition, out string stored))
                 {
                     entry.SetSerializedValue(stored);
                     OrphanedEntries.Remove(configDefinition);
                 }
-                if (SaveOnConfigSet) Save();
+                if (SaveOnConfigSet) ScheduleSave();
                 return entry;
             }
         }
@@ -94,6 +104,48 @@ namespace BepInEx.Configuration
         public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry) =>
             TryGetEntry(new ConfigDefinition(section, key), out entry);
 
+        /// <summary>
+        /// Writes the file for a Bind: a plug-in binds its settings in a burst, so the file is written
+        /// once the burst is over (a quarter second without a Bind), or before a Reload, an explicit
+        /// Save, a changed value's save, or the end of the process, whichever comes first.
+        /// </summary>
+        private void ScheduleSave()
+        {
+            _savePending = true;
+            lock (Pending)
+            {
+                if (Pending.Count == 0 && !_exitHooked)
+                {
+                    _exitHooked = true;
+                    AppDomain.CurrentDomain.ProcessExit += (s, e) => FlushAll();
+                }
+                Pending.Add(this);
+            }
+            _saveTimer ??= new Timer(_ => FlushPending(), null, Timeout.Infinite, Timeout.Infinite);
+            _saveTimer.Change(250, Timeout.Infinite);
+        }
+
+        private static bool _exitHooked;
+
+        private void FlushPending()
+        {
+            lock (_ioLock)
+            {
+                if (_savePending) Save();
+            }
+        }
+
+        private static void FlushAll()
+        {
+            ConfigFile[] files;
+            lock (Pending) files = Pending.ToArray();
+            foreach (ConfigFile file in files)
+            {
+                try { file.FlushPending(); }
+                catch (Exception e) { Console.Error.WriteLine("Saving " + file.ConfigFilePath + " failed: " + e.Message); }
+            }
+        }
+
         internal void OnSettingChanged(object sender, ConfigEntryBase changedEntry)
         {
             SettingChanged?.Invoke(sender, new SettingChangedEventArgs(changedEntry));
@@ -107,6 +159,9 @@ namespace BepInEx.Configuration
         {
             lock (_ioLock)
             {
+                // What was bound is in the file before the file is read again.
+                if (_savePending) Save();
+                foreach (ConfigDefinition orphan in OrphanedEntries.Keys) RemoveFromLayout(orphan);
                 OrphanedEntries.Clear();
                 string section = string.Empty;
                 _reloading = true;
@@ -127,7 +182,11 @@ namespace BepInEx.Configuration
                         var definition = new ConfigDefinition(section, line.Substring(0, eq).Trim());
                         string value = line.Substring(eq + 1).Trim();
                         if (Entries.TryGetValue(definition, out ConfigEntryBase entry)) entry.SetSerializedValue(value);
-                        else OrphanedEntries[definition] = value;
+                        else
+                        {
+                            OrphanedEntries[definition] = value;
+                            AddToLayout(definition);
+                        }
                     }
                 }
                 finally
@@ -143,43 +202,58 @@ namespace BepInEx.Configuration
         {
             lock (_ioLock)
             {
+                _savePending = false;
+                lock (Pending) Pending.Remove(this);
                 string directory = Path.GetDirectoryName(ConfigFilePath);
                 if (!string.IsNullOrEmpty(directory)) Directory.CreateDirectory(directory);
-                var text = new StringBuilder();
+                var text = new StringBuilder(_savedLength + 1024);
                 if (_ownerMetadata != null)
                 {
                     text.Append("## Settings file was created by plugin ").Append(_ownerMetadata.Name).Append(" v").Append(_ownerMetadata.Version).AppendLine();
                     text.Append("## Plugin GUID: ").Append(_ownerMetadata.GUID).AppendLine();
                     text.AppendLine();
                 }
-                var all = Entries.Select(kv => new { kv.Key, Entry = kv.Value, Value = (string)null })
-                    .Concat(OrphanedEntries.Select(kv => new { kv.Key, Entry = (ConfigEntryBase)null, kv.Value }));
-                foreach (var group in all.GroupBy(x => x.Key.Section).OrderBy(g => g.Key, StringComparer.Ordinal))
+                foreach (KeyValuePair<string, SortedDictionary<string, ConfigDefinition>> section in _layout)
                 {
-                    text.Append('[').Append(group.Key).Append(']').AppendLine();
-                    foreach (var item in group.OrderBy(x => x.Key.Key, StringComparer.Ordinal))
+                    text.Append('[').Append(section.Key).Append(']').AppendLine();
+                    foreach (ConfigDefinition definition in section.Value.Values)
                     {
                         text.AppendLine();
-                        if (item.Entry != null)
+                        if (Entries.TryGetValue(definition, out ConfigEntryBase entry))
                         {
-                            if (!_descriptions.TryGetValue(item.Entry, out string description))
+                            if (!_descriptions.TryGetValue(entry, out string block))
                             {
-                                var block = new StringBuilder();
-                                WriteDescription(block, item.Entry);
-                                _descriptions[item.Entry] = description = block.ToString();
+                                var b = new StringBuilder();
+                                WriteDescription(b, entry);
+                                b.Append(definition.Key).Append(" = ");
+                                _descriptions[entry] = block = b.ToString();
                             }
-                            text.Append(description);
-                            text.Append(item.Key.Key).Append(" = ").Append(item.Entry.GetSerializedValue()).AppendLine();
+                            text.Append(block).Append(entry.GetSerializedValue()).AppendLine();
                         }
-                        else
+                        else if (OrphanedEntries.TryGetValue(definition, out string stored))
                         {
-                            text.Append(item.Key.Key).Append(" = ").Append(item.Value).AppendLine();
+                            text.Append(definition.Key).Append(" = ").Append(stored).AppendLine();
                         }
                     }
                     text.AppendLine();
                 }
+                _savedLength = text.Length;
                 File.WriteAllText(ConfigFilePath, text.ToString());
             }
+        }
+
+        private void AddToLayout(ConfigDefinition definition)
+        {
+            if (!_layout.TryGetValue(definition.Section, out SortedDictionary<string, ConfigDefinition> keys))
+                _layout[definition.Section] = keys = new SortedDictionary<string, ConfigDefinition>(StringComparer.Ordinal);
+            keys[definition.Key] = definition;
+        }
+
+        private void RemoveFromLayout(ConfigDefinition definition)
+        {
+            if (!_layout.TryGetValue(definition.Section, out SortedDictionary<string, ConfigDefinition> keys)) return;
+            keys.Remove(definition.Key);
+            if (keys.Count == 0) _layout.Remove(definition.Section);
         }
 
         private static void WriteDescription(StringBuilder text, ConfigEntryBase entry)
@@ -229,11 +303,28 @@ namespace BepInEx.Configuration
 
         public void Add(KeyValuePair<ConfigDefinition, ConfigEntryBase> item) => Add(item.Key, item.Value);
 
-        public bool Remove(ConfigDefinition key) { lock (_ioLock) return Entries.Remove(key); }
+        public bool Remove(ConfigDefinition key)
+        {
+            lock (_ioLock)
+            {
+                if (!Entries.Remove(key)) return false;
+                if (!OrphanedEntries.ContainsKey(key)) RemoveFromLayout(key);
+                return true;
+            }
+        }
 
-        public bool Remove(KeyValuePair<ConfigDefinition, ConfigEntryBase> item) { lock (_ioLock) return ((ICollection<KeyValuePair<ConfigDefinition, ConfigEntryBase>>)Entries).Remove(item); }
+        public bool Remove(KeyValuePair<ConfigDefinition, ConfigEntryBase> item)
+        {
+            lock (_ioLock) return Contains(item) && Remove(item.Key);
+        }
 
-        public void Clear() { lock (_ioLock) Entries.Clear(); }
+        public void Clear()
+        {
+            lock (_ioLock)
+            {
+                foreach (ConfigDefinition key in Entries.Keys.ToList()) Remove(key);
+            }
+        }
 
         public void CopyTo(KeyValuePair<ConfigDefinition, ConfigEntryBase>[] array, int arrayIndex)
         {
