@@ -57,6 +57,17 @@ namespace Tests
         }
 
         [Fact]
+        public void ConsoleShowsTheLocalPlayersLevelAndStatSheet()
+        {
+            var (code, output) = RunHost("mmo_info\nmmo_stats\n", "--frames", "120");
+            // A new character: level 1 with no class, whose sheet starts from the classless base of 5.
+            Assert.Contains("Level 1, XP 0/250, class ''", output);
+            Assert.Contains("Strength: 5", output);
+            Assert.Contains("SpellHit: 0", output);
+            Assert.Equal(0, code);
+        }
+
+        [Fact]
         public void DedicatedServerWithoutLicenceRefusesToRun()
         {
             var (code, output) = RunHost("", "-nographics", "-batchmode", "--frames", "3600");
