@@ -396,7 +396,7 @@ namespace ValheimMMO.WowHud
             // used.
             if (!KeyCodeToPath.IsStatic) return key.ToString();
             if (Names.TryGetValue(key, out string text)) return text;
-            text = (KeyCodeToPath.Invoke(null, new object[] { key }) as string) ?? key.ToString();
+            text = (KeyCodeToPath.Invoke(null, new object[] { key, false }) as string) ?? key.ToString();
             // Slash and Backslash print as unicode division and multiplication signs, which
             // vanish in some fonts and read as nothing at all on a keycap.
             if (key == KeyCode.Slash) text = "/";
