@@ -20,6 +20,7 @@ public class ObjectDB : MonoBehaviour
     public void Awake()
     {
         m_instance = this;
+        VanillaPrefabs.Fill(this);
         UpdateRegisters();
     }
 

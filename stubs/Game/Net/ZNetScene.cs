@@ -21,6 +21,7 @@ public class ZNetScene : MonoBehaviour
     public void Awake()
     {
         instance = this;
+        VanillaPrefabs.Fill(this);
         foreach (GameObject prefab in m_prefabs) if (prefab != null) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
         foreach (GameObject prefab in m_nonNetViewPrefabs) if (prefab != null) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
     }

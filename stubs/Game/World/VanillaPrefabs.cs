@@ -1,0 +1,195 @@
+// Stand-in for the game's content assets: the prefabs that ObjectDB (items) and ZNetScene (everything
+// networked) hold when the game loads. Only the prefabs the plug-in names (the ones it looks up, clones
+// or takes as templates), each a blank placeholder: no art, just the components its kind carries.
+// ObjectDB.Awake and ZNetScene.Awake fill themselves from here, as the game's scene data fills them.
+using System.Collections.Generic;
+using UnityEngine;
+
+public static class VanillaPrefabs
+{
+    public enum Kind { Item, Player, Monster, Animal, Trader, Piece, Container, Destructible, Spawner, Projectile, Effect }
+
+    // ---- the table: names and kinds
+
+    public static readonly string[] Items =
+    {
+        // weapons, tools, shields
+        "SwordBronze", "SwordIron", "SwordSilver", "Club", "MaceIron", "Battleaxe", "KnifeChitin", "SpearFlint",
+        "SpearElderbark", "FistBjornClaw", "Bow", "BowHuntsman", "StaffFireball", "StaffIceShards", "StaffLightning",
+        "StaffOrbofAhri", "Cultivator", "Torch", "Lantern",
+        "ShieldWood", "ShieldBanded", "ShieldBronzeBuckler", "ShieldIronTower", "ShieldSilver",
+        // armour
+        "HelmetBronze", "HelmetDrake", "HelmetIron", "HelmetLeather", "HelmetMage", "HelmetRoot",
+        "ArmorBronzeChest", "ArmorBronzeLegs", "ArmorIronChest", "ArmorIronLegs", "ArmorLeatherChest",
+        "ArmorMageChest", "ArmorMageLegs", "ArmorRagsChest", "ArmorRagsLegs", "ArmorRootChest", "ArmorRootLegs",
+        "ArmorWolfChest", "ArmorWolfLegs", "CapeDeerHide", "CapeTrollHide", "BeltStrength", "Wishbone",
+        // materials and valuables
+        "Wood", "Stone", "Flint", "Resin", "DeerHide", "TrollHide", "LeatherScraps", "Feathers", "BoneFragments",
+        "Chain", "IronNails", "SurtlingCore", "Crystal", "Ruby", "Amber", "SilverNecklace", "Coins", "Thunderstone",
+        "Thistle", "FishRaw",
+        // food and meads
+        "CookedMeat", "Salad", "ChickenEgg", "MeadHealthMinor", "MeadFrostResist", "MeadTasty",
+        // trophies
+        "TrophyDeer", "TrophySerpent",
+    };
+
+    public static readonly (string name, Kind kind)[] Others =
+    {
+        ("Player", Kind.Player),
+        ("Goblin", Kind.Monster), ("Draugr", Kind.Monster), ("Skeleton", Kind.Monster), ("Ooze", Kind.Monster),
+        ("Greydwarf", Kind.Monster), ("Greyling", Kind.Monster), ("Neck", Kind.Monster), ("BonemawSerpent", Kind.Monster),
+        ("Deer", Kind.Animal), ("Boar", Kind.Animal), ("Hen", Kind.Animal),
+        ("Haldor", Kind.Trader),
+        ("stone_pillar", Kind.Piece), ("stone_wall_1x1", Kind.Piece), ("stone_wall_2x1", Kind.Piece),
+        ("stone_floor_2x2", Kind.Piece), ("wood_floor", Kind.Piece), ("wood_pole", Kind.Piece), ("wood_pole2", Kind.Piece),
+        ("wood_pole_log", Kind.Piece), ("wood_core_stack", Kind.Piece), ("woodwall", Kind.Piece), ("bed", Kind.Piece),
+        ("darkwood_gate", Kind.Piece), ("flametal_gate", Kind.Piece), ("portal_wood", Kind.Piece), ("fire_pit", Kind.Piece),
+        ("piece_chest", Kind.Container), ("piece_chest_wood", Kind.Container), ("Player_tombstone", Kind.Container),
+        ("Spawner_GreydwarfNest", Kind.Spawner),
+        ("Greydwarf_throw_projectile", Kind.Projectile), ("bow_projectile", Kind.Projectile),
+        ("sfx_gui_button", Kind.Effect), ("sfx_gui_select", Kind.Effect), ("sfx_skill_up", Kind.Effect),
+        ("vfx_raven_feathers", Kind.Effect), ("vfx_spawn", Kind.Effect), ("vfx_spawn_small", Kind.Effect),
+    };
+
+    // The staffs' and bow's shots (Attack.m_attackProjectile).
+    public static readonly (string item, string projectile)[] Shots =
+    {
+        ("StaffFireball", "StaffFireball_projectile"), ("StaffIceShards", "StaffIceShards_projectile"),
+        ("StaffLightning", "StaffLightning_projectile"), ("Bow", "bow_projectile"), ("BowHuntsman", "bow_projectile"),
+    };
+
+    // ---- building
+
+    private static GameObject _root;
+    private static readonly List<GameObject> _items = new List<GameObject>();
+    private static readonly List<GameObject> _prefabs = new List<GameObject>();
+
+    public static void Fill(ObjectDB db)
+    {
+        Build();
+        foreach (GameObject go in _items) if (!db.m_items.Contains(go)) db.m_items.Add(go);
+    }
+
+    public static void Fill(ZNetScene scene)
+    {
+        Build();
+        foreach (GameObject go in _prefabs) if (!scene.m_prefabs.Contains(go)) scene.m_prefabs.Add(go);
+    }
+
+    private static void Build()
+    {
+        if (_root != null) return;
+        // An inactive holder: the templates never wake or join the frame loop; their instances do.
+        _root = new GameObject("_VanillaPrefabs");
+        _root.SetActive(false);
+        Object.DontDestroyOnLoad(_root);
+
+        var byName = new Dictionary<string, GameObject>();
+        foreach ((string name, Kind kind) in Others) byName[name] = Make(name, kind);
+        foreach (string name in Items) byName[name] = Make(name, Kind.Item);
+        foreach ((string item, string projectile) in Shots)
+        {
+            if (!byName.TryGetValue(projectile, out GameObject shot)) byName[projectile] = shot = Make(projectile, Kind.Projectile);
+            byName[item].GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackProjectile = shot;
+        }
+    }
+
+    private static GameObject Make(string name, Kind kind)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(_root.transform, false);
+        switch (kind)
+        {
+            case Kind.Item:
+                go.AddComponent<ZNetView>();
+                ItemDrop drop = go.AddComponent<ItemDrop>();
+                ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
+                shared.m_name = "$item_" + name.ToLowerInvariant();
+                shared.m_itemType = TypeOf(name);
+                shared.m_maxStackSize = StackOf(shared.m_itemType, name);
+                shared.m_weight = 1f;
+                drop.m_itemData.m_dropPrefab = go;
+                _items.Add(go);
+                break;
+            case Kind.Player:
+                go.AddComponent<ZNetView>();
+                go.AddComponent<Player>();
+                go.AddComponent<PlayerController>();
+                go.AddComponent<Skills>();
+                go.AddComponent<Talker>();
+                break;
+            case Kind.Monster:
+                go.AddComponent<ZNetView>();
+                go.AddComponent<Humanoid>();
+                go.AddComponent<MonsterAI>();
+                break;
+            case Kind.Animal:
+                go.AddComponent<ZNetView>();
+                go.AddComponent<Character>();
+                go.AddComponent<AnimalAI>();
+                break;
+            case Kind.Trader:
+                go.AddComponent<ZNetView>();
+                go.AddComponent<Trader>();
+                break;
+            case Kind.Piece:
+                go.AddComponent<ZNetView>();
+                go.AddComponent<Piece>();
+                go.AddComponent<WearNTear>();
+                break;
+            case Kind.Container:
+                go.AddComponent<ZNetView>();
+                go.AddComponent<Piece>();
+                go.AddComponent<Container>();
+                break;
+            case Kind.Destructible:
+                go.AddComponent<ZNetView>();
+                go.AddComponent<Destructible>();
+                break;
+            case Kind.Spawner:
+                go.AddComponent<ZNetView>();
+                go.AddComponent<Destructible>();
+                go.AddComponent<SpawnArea>();
+                break;
+            case Kind.Projectile:
+                go.AddComponent<ZNetView>();
+                go.AddComponent<Projectile>();
+                break;
+            case Kind.Effect:
+                break;
+        }
+        _prefabs.Add(go);
+        return go;
+    }
+
+    private static ItemDrop.ItemData.ItemType TypeOf(string name)
+    {
+        if (name.StartsWith("Sword") || name.StartsWith("Knife") || name.StartsWith("Mace") || name.StartsWith("Spear")
+            || name.StartsWith("Axe") || name == "Club" || name.StartsWith("Fist"))
+            return ItemDrop.ItemData.ItemType.OneHandedWeapon;
+        if (name == "Battleaxe" || name.StartsWith("Atgeir") || name.StartsWith("Staff") || name.StartsWith("Sledge"))
+            return ItemDrop.ItemData.ItemType.TwoHandedWeapon;
+        if (name.StartsWith("Bow")) return ItemDrop.ItemData.ItemType.Bow;
+        if (name.StartsWith("Shield")) return ItemDrop.ItemData.ItemType.Shield;
+        if (name.StartsWith("Helmet")) return ItemDrop.ItemData.ItemType.Helmet;
+        if (name.StartsWith("Armor") && name.EndsWith("Chest")) return ItemDrop.ItemData.ItemType.Chest;
+        if (name.StartsWith("Armor") && name.EndsWith("Legs")) return ItemDrop.ItemData.ItemType.Legs;
+        if (name.StartsWith("Cape")) return ItemDrop.ItemData.ItemType.Shoulder;
+        if (name.StartsWith("Belt") || name == "Wishbone" || name == "Lantern") return ItemDrop.ItemData.ItemType.Utility;
+        if (name == "Torch") return ItemDrop.ItemData.ItemType.Torch;
+        if (name == "Cultivator" || name == "Hammer" || name == "Hoe") return ItemDrop.ItemData.ItemType.Tool;
+        if (name.StartsWith("Trophy")) return ItemDrop.ItemData.ItemType.Trophy;
+        if (name.StartsWith("Mead") || name.StartsWith("Cooked") || name == "Salad" || name == "ChickenEgg")
+            return ItemDrop.ItemData.ItemType.Consumable;
+        return ItemDrop.ItemData.ItemType.Material;
+    }
+
+    private static int StackOf(ItemDrop.ItemData.ItemType type, string name)
+    {
+        if (name == "Coins") return 999;
+        if (type == ItemDrop.ItemData.ItemType.Material) return 50;
+        if (type == ItemDrop.ItemData.ItemType.Consumable) return 10;
+        if (type == ItemDrop.ItemData.ItemType.Trophy) return 20;
+        return 1;
+    }
+}
