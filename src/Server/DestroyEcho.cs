@@ -11,6 +11,7 @@ namespace ValheimMMO.Server;
 //    applied, sent back to that client as a routed DestroyZDO.
 //  - On a client, ids deleted in the last few seconds are remembered; if the same id is created
 //    again by incoming ZDO data, it is destroyed again once that data has been applied.
+[HarmonyPatch]
 public static class DestroyEcho
 {
     public static bool Enabled = true;
