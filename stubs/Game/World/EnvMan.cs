@@ -64,8 +64,9 @@ public class EnvMan : MonoBehaviour
         if (env != null) m_currentEnv = env;
     }
 
-    public void CheckInteriorBuildingOverride()
+    public bool CheckInteriorBuildingOverride()
     {
+        return false;
     }
 
     public Vector3 GetWindDir() => new Vector3(m_wind.x, m_wind.y, m_wind.z);
