@@ -16,5 +16,8 @@ public struct SimulationDistance
 
     public int TotalSimulationDistance => NearSimulationDistance + FarSimulationDistance;
 
+    // The distance this session simulates (the network session's synced one).
+    public static SimulationDistance GetSimulationDistance() => ZNet.instance != null ? ZNet.instance.GetSyncedSimulationDistance() : OriginalDistance;
+
     public override string ToString() => NearSimulationDistance + "+" + FarSimulationDistance;
 }
