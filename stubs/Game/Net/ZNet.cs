@@ -365,6 +365,7 @@ public class ZNet : MonoBehaviour
         {
             string host = peer.m_socket?.GetHostName() ?? "";
             if (ListContainsId(m_bannedList, host)) { rpc.Invoke("Error", (int)ConnectionStatus.ErrorBanned); InternalKick(peer); return; }
+            if (GetNrOfPlayers() >= 10) { rpc.Invoke("Error", (int)ConnectionStatus.ErrorFull); InternalKick(peer); return; }
         }
         peer.m_uid = uid;
         peer.m_playerName = playerName;
