@@ -53,6 +53,25 @@ public class InventoryGrid : MonoBehaviour
 
     public void UpdateGui(Player player, ItemDrop.ItemData dragItem)
     {
+        if (m_inventory == null) return;
+        // One element per slot, width by height, built again when the size changes.
+        int width = m_inventory.GetWidth();
+        int height = m_inventory.GetHeight();
+        if (m_elements.Count == width * height) return;
+        foreach (InventoryElement old in m_elements) if (old != null) Destroy(old.gameObject);
+        m_elements.Clear();
+        for (int y = 0; y < height; y++)
+        {
+            for (int x = 0; x < width; x++)
+            {
+                GameObject go = m_elementPrefab != null ? Instantiate(m_elementPrefab, m_gridRoot) : new GameObject("Element", typeof(RectTransform));
+                if (m_elementPrefab == null && m_gridRoot != null) go.transform.SetParent(m_gridRoot, false);
+                InventoryElement element = go.GetComponent<InventoryElement>() ?? go.AddComponent<InventoryElement>();
+                element.Position = new Vector2i(x, y);
+                if (go.transform is RectTransform rt) rt.anchoredPosition = new Vector2(x * m_elementSpace, -y * m_elementSpace);
+                m_elements.Add(element);
+            }
+        }
     }
 
     public void ResetView()
