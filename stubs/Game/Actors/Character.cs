@@ -308,6 +308,9 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
         hit.ApplyResistance(mods, out HitData.DamageModifier mod);
         float armor = GetBodyArmor();
         if (armor > 0f) hit.ApplyArmor(armor);
+        // A player hit by a creature takes the world's group-difficulty factor.
+        Character attacker = hit.GetAttacker();
+        if (IsPlayer() && attacker != null && !attacker.IsPlayer() && Game.instance != null) hit.ApplyModifier(Game.instance.GetDifficultyDamageScalePlayer(transform.position));
         ApplyDamage(hit, true, true, mod);
     }
 
@@ -315,6 +318,8 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     public virtual void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
     {
         if (IsDead()) return;
+        // A creature takes less damage the more players are near (the group-difficulty factor).
+        if (!IsPlayer() && Game.instance != null) hit.ApplyModifier(Game.instance.GetDifficultyDamageScaleEnemy(transform.position));
         float total = hit.GetTotalDamage();
         SetHealth(GetHealth() - total);
         m_lastHit = hit;
