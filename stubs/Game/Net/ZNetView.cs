@@ -57,6 +57,9 @@ public class ZNetView : MonoBehaviour
 
     public ZDO GetZDO() => m_zdo;
 
+    // An object placed or spawned through cheats carries cheated = 2 in its ZDO.
+    public static bool IsCheated(ZDO zdo) => zdo.GetInt(ZDOVars.s_cheated, 0) == 2;
+
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
 
     public void ResetZDO() => m_zdo = null;

@@ -195,6 +195,9 @@ public class InventoryGui : MonoBehaviour
     public void DoCrafting(Player player)
     {
         if (m_craftRecipe == null || player == null) return;
+        // A station placed through cheats crafts nothing.
+        CraftingStation station = player.GetCurrentCraftingStation();
+        if (station != null && ZNetView.IsCheated(station.GetComponent<ZNetView>().GetZDO())) return;
         if (m_craftUpgradeItem != null)
         {
             m_craftUpgradeItem.m_quality++;
