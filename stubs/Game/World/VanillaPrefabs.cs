@@ -14,9 +14,9 @@ public static class VanillaPrefabs
     public static readonly string[] Items =
     {
         // weapons, tools, shields
-        "SwordBronze", "SwordIron", "SwordSilver", "Club", "MaceIron", "Battleaxe", "KnifeChitin", "SpearFlint",
+        "SwordBronze", "SwordIron", "SwordSilver", "Club", "MaceIron", "Battleaxe", "BattleaxeCrystal", "AxeBronze", "KnifeChitin", "SpearFlint",
         "SpearElderbark", "FistBjornClaw", "Bow", "BowHuntsman", "StaffFireball", "StaffIceShards", "StaffLightning",
-        "StaffOrbofAhri", "Cultivator", "Torch", "Lantern",
+        "StaffOrbofAhri", "Hammer", "Hoe", "Cultivator", "Torch", "Lantern",
         "ShieldWood", "ShieldBanded", "ShieldBronzeBuckler", "ShieldIronTower", "ShieldSilver",
         // armour
         "HelmetBronze", "HelmetDrake", "HelmetIron", "HelmetLeather", "HelmetMage", "HelmetRoot",
@@ -26,9 +26,13 @@ public static class VanillaPrefabs
         // materials and valuables
         "Wood", "Stone", "Flint", "Resin", "DeerHide", "TrollHide", "LeatherScraps", "Feathers", "BoneFragments",
         "Chain", "IronNails", "SurtlingCore", "Crystal", "Ruby", "Amber", "SilverNecklace", "Coins", "Thunderstone",
-        "Thistle", "FishRaw",
+        "Thistle", "FishRaw", "Iron", "Bronze", "Silver", "Gold", "BlackMetal", "FlametalNew", "FineWood", "ElderBark",
+        "Root", "Blackwood", "Frostwood", "YggdrasilWood", "WolfPelt", "LoxPelt", "AskHide", "GreydwarfEye",
+        "FreezeGland", "AmberPearl", "LinenThread", "NornThread", "Needle", "CharredBone", "Guck", "Carapace",
+        "Mandible", "Eitr", "Dandelion", "ScaleHide", "MooseHide", "SealHide", "JuteBlue", "RoundLog",
         // food and meads
-        "CookedMeat", "Salad", "ChickenEgg", "MeadHealthMinor", "MeadFrostResist", "MeadTasty",
+        "CookedMeat", "Salad", "ChickenEgg", "Blueberries", "Raspberry", "Honey", "MeadHealthMinor", "MeadFrostResist",
+        "MeadTasty",
         // trophies
         "TrophyDeer", "TrophySerpent",
     };
@@ -45,6 +49,8 @@ public static class VanillaPrefabs
         ("wood_pole_log", Kind.Piece), ("wood_core_stack", Kind.Piece), ("woodwall", Kind.Piece), ("bed", Kind.Piece),
         ("darkwood_gate", Kind.Piece), ("flametal_gate", Kind.Piece), ("portal_wood", Kind.Piece), ("fire_pit", Kind.Piece),
         ("piece_chest", Kind.Container), ("piece_chest_wood", Kind.Container), ("Player_tombstone", Kind.Container),
+        ("piece_brazierfloor01", Kind.Piece), ("Piece_grausten_wall_4x2", Kind.Piece),
+        ("Piece_grausten_pillarbase_medium", Kind.Piece), ("Piece_grausten_floor_4x4", Kind.Piece),
         ("Spawner_GreydwarfNest", Kind.Spawner),
         ("Greydwarf_throw_projectile", Kind.Projectile), ("bow_projectile", Kind.Projectile),
         ("sfx_gui_button", Kind.Effect), ("sfx_gui_select", Kind.Effect), ("sfx_skill_up", Kind.Effect),
@@ -56,6 +62,12 @@ public static class VanillaPrefabs
     {
         ("StaffFireball", "StaffFireball_projectile"), ("StaffIceShards", "StaffIceShards_projectile"),
         ("StaffLightning", "StaffLightning_projectile"), ("Bow", "bow_projectile"), ("BowHuntsman", "bow_projectile"),
+    };
+
+    // The build tools' piece tables (SharedData.m_buildPieces).
+    public static readonly (string item, string table)[] PieceTables =
+    {
+        ("Hammer", "_HammerPieceTable"), ("Hoe", "_HoePieceTable"),
     };
 
     // ---- building
@@ -92,6 +104,12 @@ public static class VanillaPrefabs
             if (!byName.TryGetValue(projectile, out GameObject shot)) byName[projectile] = shot = Make(projectile, Kind.Projectile);
             byName[item].GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackProjectile = shot;
         }
+        foreach ((string item, string table) in PieceTables)
+        {
+            var holder = new GameObject(table);
+            holder.transform.SetParent(_root.transform, false);
+            byName[item].GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = holder.AddComponent<PieceTable>();
+        }
     }
 
     private static GameObject Make(string name, Kind kind)
@@ -106,6 +124,7 @@ public static class VanillaPrefabs
                 ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
                 shared.m_name = "$item_" + name.ToLowerInvariant();
                 shared.m_itemType = TypeOf(name);
+                shared.m_skillType = SkillOf(name);
                 shared.m_maxStackSize = StackOf(shared.m_itemType, name);
                 shared.m_weight = 1f;
                 drop.m_itemData.m_dropPrefab = go;
@@ -167,7 +186,7 @@ public static class VanillaPrefabs
         if (name.StartsWith("Sword") || name.StartsWith("Knife") || name.StartsWith("Mace") || name.StartsWith("Spear")
             || name.StartsWith("Axe") || name == "Club" || name.StartsWith("Fist"))
             return ItemDrop.ItemData.ItemType.OneHandedWeapon;
-        if (name == "Battleaxe" || name.StartsWith("Atgeir") || name.StartsWith("Staff") || name.StartsWith("Sledge"))
+        if (name.StartsWith("Battleaxe") || name.StartsWith("Atgeir") || name.StartsWith("Staff") || name.StartsWith("Sledge"))
             return ItemDrop.ItemData.ItemType.TwoHandedWeapon;
         if (name.StartsWith("Bow")) return ItemDrop.ItemData.ItemType.Bow;
         if (name.StartsWith("Shield")) return ItemDrop.ItemData.ItemType.Shield;
@@ -179,9 +198,25 @@ public static class VanillaPrefabs
         if (name == "Torch") return ItemDrop.ItemData.ItemType.Torch;
         if (name == "Cultivator" || name == "Hammer" || name == "Hoe") return ItemDrop.ItemData.ItemType.Tool;
         if (name.StartsWith("Trophy")) return ItemDrop.ItemData.ItemType.Trophy;
-        if (name.StartsWith("Mead") || name.StartsWith("Cooked") || name == "Salad" || name == "ChickenEgg")
+        if (name.StartsWith("Mead") || name.StartsWith("Cooked") || name == "Salad" || name == "ChickenEgg"
+            || name == "Blueberries" || name == "Raspberry" || name == "Honey")
             return ItemDrop.ItemData.ItemType.Consumable;
         return ItemDrop.ItemData.ItemType.Material;
+    }
+
+    private static Skills.SkillType SkillOf(string name)
+    {
+        if (name.StartsWith("Sword")) return Skills.SkillType.Swords;
+        if (name.StartsWith("Knife")) return Skills.SkillType.Knives;
+        if (name.StartsWith("Mace") || name == "Club" || name.StartsWith("Sledge")) return Skills.SkillType.Clubs;
+        if (name.StartsWith("Atgeir")) return Skills.SkillType.Polearms;
+        if (name.StartsWith("Spear")) return Skills.SkillType.Spears;
+        if (name.StartsWith("Battleaxe") || name.StartsWith("Axe")) return Skills.SkillType.Axes;
+        if (name.StartsWith("Bow")) return Skills.SkillType.Bows;
+        if (name.StartsWith("Staff")) return Skills.SkillType.ElementalMagic;
+        if (name.StartsWith("Fist")) return Skills.SkillType.Unarmed;
+        if (name.StartsWith("Shield")) return Skills.SkillType.Blocking;
+        return Skills.SkillType.None;
     }
 
     private static int StackOf(ItemDrop.ItemData.ItemType type, string name)
