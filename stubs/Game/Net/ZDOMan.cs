@@ -442,15 +442,31 @@ public class ZDOMan
     public bool SendZDOs(ZDOPeer peer, bool flush)
     {
         if (peer?.m_peer?.m_rpc == null) return false;
+        // A peer whose send queue holds more than 10240 bytes gets nothing this time.
+        int queued = peer.m_peer.m_socket != null ? peer.m_peer.m_socket.GetSendQueueSize() : 0;
+        if (!flush && queued > 10240) return false;
         var toSync = new List<ZDO>();
         CreateSyncList(peer, toSync);
         if (toSync.Count == 0) return false;
-        ZPackage pkg = new ZPackage();
-        pkg.Write(0);
-        pkg.Write(toSync.Count);
-        float time = Time.time;
+        // The package takes objects until it fills the room the queue has left.
+        int room = 10240 - queued;
+        var datas = new List<ZPackage>();
+        int size = 0;
         foreach (ZDO zdo in toSync)
         {
+            ZPackage data = new ZPackage();
+            zdo.Serialize(data);
+            size += data.Size() + 40;
+            if (!flush && datas.Count > 0 && size > room) break;
+            datas.Add(data);
+        }
+        ZPackage pkg = new ZPackage();
+        pkg.Write(0);
+        pkg.Write(datas.Count);
+        float time = Time.time;
+        for (int i = 0; i < datas.Count; i++)
+        {
+            ZDO zdo = toSync[i];
             peer.m_forceSend.Remove(zdo.m_uid);
             peer.m_zdos[zdo.m_uid] = new ZDOPeer.PeerZDOInfo(zdo.DataRevision, zdo.OwnerRevision, time);
             pkg.Write(zdo.m_uid);
@@ -458,9 +474,7 @@ public class ZDOMan
             pkg.Write(zdo.DataRevision);
             pkg.Write(zdo.GetOwner());
             pkg.Write(zdo.GetPosition());
-            ZPackage data = new ZPackage();
-            zdo.Serialize(data);
-            pkg.Write(data);
+            pkg.Write(datas[i]);
             m_zdosSent++;
         }
         peer.m_peer.m_rpc.Invoke("ZDOData", pkg);
