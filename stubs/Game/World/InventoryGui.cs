@@ -126,6 +126,8 @@ public class InventoryGui : MonoBehaviour
     public void UpdateContainer(Player player)
     {
         if (m_currentContainer == null || m_containerGrid == null) return;
+        // The container screen acts only for the container's owner.
+        if (!m_currentContainer.IsOwner()) return;
         m_containerGrid.UpdateInventory(m_currentContainer.GetInventory(), null, m_dragItem);
         if (m_firstContainerUpdate)
         {
