@@ -7,7 +7,7 @@ using UnityEngine;
 
 public static class VanillaPrefabs
 {
-    public enum Kind { Item, Player, Monster, Animal, Trader, Piece, Container, Destructible, Spawner, Projectile, Effect }
+    public enum Kind { Item, Player, Monster, Animal, Trader, Piece, Station, Ward, Sapling, Container, Destructible, Spawner, Projectile, Effect }
 
     // ---- the table: names and kinds
 
@@ -16,11 +16,11 @@ public static class VanillaPrefabs
         // weapons, tools, shields
         "SwordBronze", "SwordIron", "SwordSilver", "Club", "MaceIron", "Battleaxe", "BattleaxeCrystal", "AxeBronze", "KnifeChitin", "SpearFlint",
         "SpearElderbark", "FistBjornClaw", "Bow", "BowHuntsman", "StaffFireball", "StaffIceShards", "StaffLightning",
-        "StaffOrbofAhri", "Hammer", "Hoe", "Cultivator", "Torch", "Lantern",
+        "StaffOrbofAhri", "ArrowWood", "ArrowIron", "BoltBloodGold", "Hammer", "Hoe", "Cultivator", "Torch", "Lantern",
         "ShieldWood", "ShieldBanded", "ShieldBronzeBuckler", "ShieldIronTower", "ShieldSilver",
         // armour
         "HelmetBronze", "HelmetDrake", "HelmetIron", "HelmetLeather", "HelmetMage", "HelmetRoot",
-        "ArmorBronzeChest", "ArmorBronzeLegs", "ArmorIronChest", "ArmorIronLegs", "ArmorLeatherChest",
+        "ArmorBronzeChest", "ArmorBronzeLegs", "ArmorIronChest", "ArmorIronLegs", "ArmorLeatherChest", "ArmorLeatherLegs",
         "ArmorMageChest", "ArmorMageLegs", "ArmorRagsChest", "ArmorRagsLegs", "ArmorRootChest", "ArmorRootLegs",
         "ArmorWolfChest", "ArmorWolfLegs", "CapeDeerHide", "CapeTrollHide", "BeltStrength", "Wishbone",
         // materials and valuables
@@ -42,12 +42,14 @@ public static class VanillaPrefabs
         ("Player", Kind.Player),
         ("Goblin", Kind.Monster), ("Draugr", Kind.Monster), ("Skeleton", Kind.Monster), ("Ooze", Kind.Monster),
         ("Greydwarf", Kind.Monster), ("Greyling", Kind.Monster), ("Neck", Kind.Monster), ("BonemawSerpent", Kind.Monster),
+        ("Wolf", Kind.Monster), ("Lox", Kind.Monster),
         ("Deer", Kind.Animal), ("Boar", Kind.Animal), ("Hen", Kind.Animal),
         ("Haldor", Kind.Trader),
         ("stone_pillar", Kind.Piece), ("stone_wall_1x1", Kind.Piece), ("stone_wall_2x1", Kind.Piece),
-        ("stone_floor_2x2", Kind.Piece), ("wood_floor", Kind.Piece), ("wood_pole", Kind.Piece), ("wood_pole2", Kind.Piece),
+        ("stone_floor", Kind.Piece), ("stone_floor_2x2", Kind.Piece), ("wood_floor", Kind.Piece), ("wood_pole", Kind.Piece), ("wood_pole2", Kind.Piece),
         ("wood_pole_log", Kind.Piece), ("wood_core_stack", Kind.Piece), ("woodwall", Kind.Piece), ("bed", Kind.Piece),
         ("darkwood_gate", Kind.Piece), ("flametal_gate", Kind.Piece), ("portal_wood", Kind.Piece), ("fire_pit", Kind.Piece),
+        ("guard_stone", Kind.Ward), ("sapling_birch", Kind.Sapling), ("piece_workbench", Kind.Station),
         ("piece_chest", Kind.Container), ("piece_chest_wood", Kind.Container), ("Player_tombstone", Kind.Container),
         ("piece_brazierfloor01", Kind.Piece), ("Piece_grausten_wall_4x2", Kind.Piece),
         ("Piece_grausten_pillarbase_medium", Kind.Piece), ("Piece_grausten_floor_4x4", Kind.Piece),
@@ -156,6 +158,20 @@ public static class VanillaPrefabs
                 go.AddComponent<Piece>();
                 go.AddComponent<WearNTear>();
                 break;
+            case Kind.Station:
+                go.AddComponent<ZNetView>();
+                go.AddComponent<Piece>();
+                go.AddComponent<CraftingStation>();
+                break;
+            case Kind.Ward:
+                go.AddComponent<ZNetView>();
+                go.AddComponent<Piece>();
+                go.AddComponent<PrivateArea>();
+                break;
+            case Kind.Sapling:
+                go.AddComponent<ZNetView>();
+                go.AddComponent<Plant>();
+                break;
             case Kind.Container:
                 go.AddComponent<ZNetView>();
                 go.AddComponent<Piece>();
@@ -189,6 +205,7 @@ public static class VanillaPrefabs
         if (name.StartsWith("Battleaxe") || name.StartsWith("Atgeir") || name.StartsWith("Staff") || name.StartsWith("Sledge"))
             return ItemDrop.ItemData.ItemType.TwoHandedWeapon;
         if (name.StartsWith("Bow")) return ItemDrop.ItemData.ItemType.Bow;
+        if (name.StartsWith("Arrow") || name.StartsWith("Bolt")) return ItemDrop.ItemData.ItemType.Ammo;
         if (name.StartsWith("Shield")) return ItemDrop.ItemData.ItemType.Shield;
         if (name.StartsWith("Helmet")) return ItemDrop.ItemData.ItemType.Helmet;
         if (name.StartsWith("Armor") && name.EndsWith("Chest")) return ItemDrop.ItemData.ItemType.Chest;
@@ -223,6 +240,7 @@ public static class VanillaPrefabs
     {
         if (name == "Coins") return 999;
         if (type == ItemDrop.ItemData.ItemType.Material) return 50;
+        if (type == ItemDrop.ItemData.ItemType.Ammo) return 100;
         if (type == ItemDrop.ItemData.ItemType.Consumable) return 10;
         if (type == ItemDrop.ItemData.ItemType.Trophy) return 20;
         return 1;
