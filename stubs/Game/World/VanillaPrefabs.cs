@@ -7,15 +7,15 @@ using UnityEngine;
 
 public static class VanillaPrefabs
 {
-    public enum Kind { Item, Player, Monster, Animal, Trader, Piece, Station, Ward, Sapling, Container, Destructible, Spawner, Projectile, Effect }
+    public enum Kind { Item, Player, Monster, Animal, Trader, Piece, Station, Extension, Ward, Sapling, Container, Destructible, Spawner, Projectile, Effect }
 
     // ---- the table: names and kinds
 
     public static readonly string[] Items =
     {
         // weapons, tools, shields
-        "SwordBronze", "SwordIron", "SwordSilver", "Club", "MaceIron", "Battleaxe", "BattleaxeCrystal", "AxeBronze", "KnifeChitin", "SpearFlint",
-        "SpearElderbark", "FistBjornClaw", "Bow", "BowHuntsman", "StaffFireball", "StaffIceShards", "StaffLightning",
+        "SwordBronze", "SwordIron", "SwordSilver", "Club", "MaceIron", "Battleaxe", "BattleaxeCrystal", "AxeBronze", "KnifeChitin",
+        "SpearFlint", "SpearElderbark", "FistBjornClaw", "Bow", "BowHuntsman", "StaffFireball", "StaffIceShards", "StaffLightning",
         "StaffOrbofAhri", "ArrowWood", "ArrowIron", "BoltBloodGold", "Hammer", "Hoe", "Cultivator", "Torch", "Lantern",
         "ShieldWood", "ShieldBanded", "ShieldBronzeBuckler", "ShieldIronTower", "ShieldSilver",
         // armour
@@ -33,6 +33,15 @@ public static class VanillaPrefabs
         // food and meads
         "CookedMeat", "Salad", "ChickenEgg", "Blueberries", "Raspberry", "Honey", "MeadHealthMinor", "MeadFrostResist",
         "MeadTasty",
+        // the gear of the plug-in's NPC outfits and human enemies
+        "ArmorTrollLeatherChest", "ArmorTrollLeatherLegs", "ArrowBloodGold", "ArrowBronze", "ArrowCarapace",
+        "ArrowCharred", "ArrowFlint", "ArrowNeedle", "ArrowObsidian", "AxeBerzerkr", "AxeBlackMetal", "AxeFlint",
+        "AxeGold", "AxeIron", "AxeJotunBane", "BowAshlands", "BowDraugrFang", "BowFineWood", "BowGold",
+        "BowSpineSnap", "CapeFeather", "CapeLinen", "HelmetTrollLeather", "KnifeBlackMetal", "KnifeCopper",
+        "KnifeFlint", "KnifeGold", "KnifeSilver", "PickaxeAntler", "PickaxeBlackMetal", "PickaxeBronze",
+        "PickaxeIron", "Scythe", "ShieldBlackmetal", "ShieldCarapace", "ShieldCarapaceBuckler", "ShieldFlametal",
+        "ShieldGold", "ShieldIronBuckler", "ShieldSerpentscale", "StaffClusterbomb", "StaffFrostOrbs",
+        "StaffGreenRoots", "StaffShield", "StaffThunderBlood",
         // trophies
         "TrophyDeer", "TrophySerpent",
     };
@@ -46,10 +55,23 @@ public static class VanillaPrefabs
         ("Deer", Kind.Animal), ("Boar", Kind.Animal), ("Hen", Kind.Animal),
         ("Haldor", Kind.Trader),
         ("stone_pillar", Kind.Piece), ("stone_wall_1x1", Kind.Piece), ("stone_wall_2x1", Kind.Piece),
-        ("stone_floor", Kind.Piece), ("stone_floor_2x2", Kind.Piece), ("wood_floor", Kind.Piece), ("wood_pole", Kind.Piece), ("wood_pole2", Kind.Piece),
+        ("stone_floor", Kind.Piece), ("stone_floor_2x2", Kind.Piece), ("wood_floor", Kind.Piece), ("wood_pole", Kind.Piece),
+        ("wood_pole2", Kind.Piece),
         ("wood_pole_log", Kind.Piece), ("wood_core_stack", Kind.Piece), ("woodwall", Kind.Piece), ("bed", Kind.Piece),
         ("darkwood_gate", Kind.Piece), ("flametal_gate", Kind.Piece), ("portal_wood", Kind.Piece), ("fire_pit", Kind.Piece),
-        ("guard_stone", Kind.Ward), ("sapling_birch", Kind.Sapling), ("piece_workbench", Kind.Station),
+        ("guard_stone", Kind.Ward), ("sapling_birch", Kind.Sapling),
+        // the plug-in's buildings and raid camps
+        ("piece_workbench", Kind.Station), ("piece_cauldron", Kind.Station), ("forge", Kind.Station),
+        ("piece_stonecutter", Kind.Station), ("piece_artisanstation", Kind.Station),
+        ("piece_workbench_ext1", Kind.Extension), ("piece_workbench_ext2", Kind.Extension),
+        ("piece_workbench_ext3", Kind.Extension), ("piece_workbench_ext4", Kind.Extension),
+        ("forge_ext1", Kind.Extension), ("forge_ext2", Kind.Extension), ("forge_ext3", Kind.Extension),
+        ("forge_ext4", Kind.Extension), ("forge_ext5", Kind.Extension), ("forge_ext6", Kind.Extension),
+        ("wood_stack", Kind.Piece), ("stone_wall_4x2", Kind.Piece), ("piece_sharpstakes", Kind.Piece),
+        ("piece_TrainingDummy", Kind.Piece), ("piece_groundtorch", Kind.Piece), ("piece_chair", Kind.Piece),
+        ("piece_ArcheryTarget", Kind.Piece), ("stone_pile", Kind.Piece), ("stone_arch", Kind.Piece),
+        ("piece_bench01", Kind.Piece), ("piece_spinningwheel", Kind.Piece), ("smelter", Kind.Piece),
+        ("blastfurnace", Kind.Piece), ("charcoal_kiln", Kind.Piece), ("fermenter", Kind.Piece),
         ("piece_chest", Kind.Container), ("piece_chest_wood", Kind.Container), ("Player_tombstone", Kind.Container),
         ("piece_brazierfloor01", Kind.Piece), ("Piece_grausten_wall_4x2", Kind.Piece),
         ("Piece_grausten_pillarbase_medium", Kind.Piece), ("Piece_grausten_floor_4x4", Kind.Piece),
@@ -163,6 +185,11 @@ public static class VanillaPrefabs
                 go.AddComponent<Piece>();
                 go.AddComponent<CraftingStation>();
                 break;
+            case Kind.Extension:
+                go.AddComponent<ZNetView>();
+                go.AddComponent<Piece>();
+                go.AddComponent<StationExtension>();
+                break;
             case Kind.Ward:
                 go.AddComponent<ZNetView>();
                 go.AddComponent<Piece>();
@@ -202,7 +229,8 @@ public static class VanillaPrefabs
         if (name.StartsWith("Sword") || name.StartsWith("Knife") || name.StartsWith("Mace") || name.StartsWith("Spear")
             || name.StartsWith("Axe") || name == "Club" || name.StartsWith("Fist"))
             return ItemDrop.ItemData.ItemType.OneHandedWeapon;
-        if (name.StartsWith("Battleaxe") || name.StartsWith("Atgeir") || name.StartsWith("Staff") || name.StartsWith("Sledge"))
+        if (name.StartsWith("Battleaxe") || name.StartsWith("Atgeir") || name.StartsWith("Staff") || name.StartsWith("Sledge")
+            || name.StartsWith("Pickaxe") || name == "Scythe")
             return ItemDrop.ItemData.ItemType.TwoHandedWeapon;
         if (name.StartsWith("Bow")) return ItemDrop.ItemData.ItemType.Bow;
         if (name.StartsWith("Arrow") || name.StartsWith("Bolt")) return ItemDrop.ItemData.ItemType.Ammo;
@@ -231,6 +259,7 @@ public static class VanillaPrefabs
         if (name.StartsWith("Battleaxe") || name.StartsWith("Axe")) return Skills.SkillType.Axes;
         if (name.StartsWith("Bow")) return Skills.SkillType.Bows;
         if (name.StartsWith("Staff")) return Skills.SkillType.ElementalMagic;
+        if (name.StartsWith("Pickaxe")) return Skills.SkillType.Pickaxes;
         if (name.StartsWith("Fist")) return Skills.SkillType.Unarmed;
         if (name.StartsWith("Shield")) return Skills.SkillType.Blocking;
         return Skills.SkillType.None;
