@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace Tests
@@ -46,6 +47,10 @@ namespace Tests
             }
         }
 
+        /// <summary>Lines the log marks as errors, and exceptions logged at any level.</summary>
+        private static string[] Errors(string output) =>
+            output.Split('\n').Where(l => l.StartsWith("[Error") || l.StartsWith("[Fatal") || l.Contains("Exception")).ToArray();
+
         [Fact]
         public void ClientStartsRunsFramesAndAnswersItsHelpCommand()
         {
@@ -53,6 +58,7 @@ namespace Tests
             Assert.Contains("ValheimMMO 0.39.9 loaded", output);
             Assert.Contains("Realm: /who", output);
             Assert.Contains("Ended after 300 frames", output);
+            Assert.Empty(Errors(output));
             Assert.Equal(0, code);
         }
 
