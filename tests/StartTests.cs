@@ -74,6 +74,15 @@ namespace Tests
         }
 
         [Fact]
+        public void GlobalChatLineGoesThroughTheServerAndShowsInTheChat()
+        {
+            var (code, output) = RunHost("/global hello realm\n", "--frames", "120");
+            // Sent as a routed RPC to the world's server (this process) and broadcast back to the sender.
+            Assert.Contains("[Global] <link=\"vmmo-name:Player\">Player</link></color><color=#ffc59a>: hello realm", output);
+            Assert.Equal(0, code);
+        }
+
+        [Fact]
         public void DedicatedServerWithoutLicenceRefusesToRun()
         {
             var (code, output) = RunHost("", "-nographics", "-batchmode", "--frames", "3600");

@@ -262,7 +262,8 @@ namespace Host
             while (!HostLoop.QuitRequested)
             {
                 if (limit.HasValue && frames >= limit.Value) break;
-                while (!HostLoop.QuitRequested && lines.TryDequeue(out string line)) RunLine(line);
+                // Typed lines reach the game once its world has run a frame (the plug-in registers its RPCs in Update).
+                while (frames > 0 && !HostLoop.QuitRequested && lines.TryDequeue(out string line)) RunLine(line);
                 if (HostLoop.QuitRequested) break;
                 RunFrame();
                 frames++;

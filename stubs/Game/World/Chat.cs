@@ -1,6 +1,8 @@
 // Stand-in for the game's Chat (the chat window, a Terminal). '/command' lines run as console
-// commands; chat text goes to the output buffer and to standard output.
+// commands; chat text goes to the output buffer and to standard output, and so does each new line
+// that appears in its output box (m_output).
 using System.Collections.Generic;
+using TMPro;
 using UnityEngine;
 
 public class Chat : Terminal
@@ -11,10 +13,39 @@ public class Chat : Terminal
     public List<NpcText> m_npcTexts = new List<NpcText>();
     public List<WorldTextInstance> m_worldTexts = new List<WorldTextInstance>();
 
+    private string[] m_shownLines = new string[0];
+
     public override void Awake()
     {
         instance = this;
+        if (m_output == null)
+        {
+            var box = new GameObject("Chatbox", typeof(RectTransform));
+            box.transform.SetParent(transform, false);
+            if (m_chatWindow == null) m_chatWindow = (RectTransform)box.transform;
+            var output = new GameObject("Output", typeof(RectTransform));
+            output.transform.SetParent(box.transform, false);
+            m_output = output.AddComponent<TextMeshProUGUI>();
+        }
         base.Awake();
+    }
+
+    /// <summary>Prints the lines the output box gained since the last frame (those AddString printed already are skipped).</summary>
+    public virtual void LateUpdate()
+    {
+        string[] lines = m_output != null && !string.IsNullOrEmpty(m_output.text) ? m_output.text.Split('\n') : new string[0];
+        int overlap = System.Math.Min(m_shownLines.Length, lines.Length);
+        while (overlap > 0 && !Matches(m_shownLines, lines, overlap)) overlap--;
+        for (int i = overlap; i < lines.Length; i++)
+            if (!m_chatBuffer.Contains(lines[i])) System.Console.Out.WriteLine(LogPrefix() + lines[i]);
+        m_shownLines = lines;
+    }
+
+    private static bool Matches(string[] before, string[] now, int count)
+    {
+        for (int i = 0; i < count; i++)
+            if (before[before.Length - count + i] != now[i]) return false;
+        return true;
     }
 
     public virtual void OnDestroy()
