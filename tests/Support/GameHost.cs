@@ -1,0 +1,188 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// A running host program with the plug-in (started as the README's start commands do), its
+    /// automation bridge on (`[Automation] Enabled = true`) on a free port of 127.0.0.1. Jobs are
+    /// driven through standard input (the game's console) and the bridge's JSON lines.
+    /// </summary>
+    public sealed class GameHost : IDisposable
+    {
+        public const string ConfigName = "com.dalromex.valheimmmo.cfg";
+
+        private readonly Process _process;
+        private readonly StringBuilder _log = new StringBuilder();
+        private readonly bool _ownFolder;
+        private TcpClient _bridge;
+        private StreamReader _reader;
+        private StreamWriter _writer;
+        private int _nextId;
+
+        public string GameFolder { get; }
+        public int BridgePort { get; }
+
+        /// <summary>
+        /// Starts the host program. <paramref name="settings"/> is more of the plug-in's .cfg text
+        /// (sections and keys); <paramref name="args"/> are the host's options (for example
+        /// "-nographics", "-batchmode"). Returns once the bridge answers.
+        /// </summary>
+        public static GameHost Start(string settings = "", string gameFolder = null, params string[] args) =>
+            new GameHost(settings, gameFolder, args);
+
+        private GameHost(string settings, string gameFolder, string[] args)
+        {
+            _ownFolder = gameFolder == null;
+            GameFolder = gameFolder ?? Path.Combine(Path.GetTempPath(), "vmmo-test-" + Guid.NewGuid().ToString("N"));
+            BridgePort = FreePort();
+            string config = Path.Combine(GameFolder, "BepInEx", "config", ConfigName);
+            Directory.CreateDirectory(Path.GetDirectoryName(config));
+            File.WriteAllText(config,
+                $"[Automation]\n\nEnabled = true\nClientPort = {BridgePort}\nServerPort = {BridgePort}\n\n" +
+                $"[Logging]\n\nVerbose = true\n\n{settings}\n");
+
+            string bin = AppContext.BaseDirectory;
+            var start = new ProcessStartInfo("dotnet")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false,
+                WorkingDirectory = GameFolder,
+            };
+            start.ArgumentList.Add(Path.Combine(bin, "Host.dll"));
+            start.ArgumentList.Add("--plugin");
+            start.ArgumentList.Add(Path.Combine(bin, "ValheimMMO.dll"));
+            start.ArgumentList.Add("--game-folder");
+            start.ArgumentList.Add(GameFolder);
+            foreach (string a in args) start.ArgumentList.Add(a);
+            _process = Process.Start(start);
+            _process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_log) _log.Append(e.Data).Append('\n'); };
+            _process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (_log) _log.Append(e.Data).Append('\n'); };
+            _process.BeginOutputReadLine();
+            _process.BeginErrorReadLine();
+            Connect();
+        }
+
+        /// <summary>All that the host has logged so far (standard output and error).</summary>
+        public string Log { get { lock (_log) return _log.ToString(); } }
+
+        /// <summary>Types one line on the game's console (standard input).</summary>
+        public void Type(string line)
+        {
+            _process.StandardInput.WriteLine(line);
+            _process.StandardInput.Flush();
+        }
+
+        /// <summary>Waits until the log holds <paramref name="text"/>; false when it does not in time.</summary>
+        public bool WaitForLog(string text, int milliseconds = 20_000)
+        {
+            var clock = Stopwatch.StartNew();
+            while (clock.ElapsedMilliseconds < milliseconds)
+            {
+                if (Log.Contains(text)) return true;
+                if (_process.HasExited) return Log.Contains(text);
+                Thread.Sleep(50);
+            }
+            return false;
+        }
+
+        /// <summary>One bridge request; returns the whole reply ({id, ok, result} or {id, ok, error}).</summary>
+        public JObject Request(string cmd, object args = null)
+        {
+            var body = new JObject { ["id"] = ++_nextId, ["cmd"] = cmd, ["args"] = args == null ? new JObject() : JObject.FromObject(args) };
+            _writer.WriteLine(body.ToString(Formatting.None));
+            string line = _reader.ReadLine();
+            Assert.True(line != null, "the bridge closed\n" + Log);
+            return JObject.Parse(line);
+        }
+
+        /// <summary>One bridge request that must succeed; returns its result.</summary>
+        public JToken Send(string cmd, object args = null)
+        {
+            JObject reply = Request(cmd, args);
+            Assert.True((bool)reply["ok"], $"{cmd}: {reply["error"]}");
+            return reply["result"];
+        }
+
+        /// <summary>A console line run through the bridge; returns what it printed.</summary>
+        public string Console(string command) => Send("console", new { command }).ToString();
+
+        /// <summary>Waits up to the given time until <paramref name="check"/> holds, polling every 100 ms.</summary>
+        public static bool Until(Func<bool> check, int milliseconds = 20_000)
+        {
+            var clock = Stopwatch.StartNew();
+            do
+            {
+                if (check()) return true;
+                Thread.Sleep(100);
+            } while (clock.ElapsedMilliseconds < milliseconds);
+            return check();
+        }
+
+        private void Connect()
+        {
+            var clock = Stopwatch.StartNew();
+            while (true)
+            {
+                Assert.False(_process.HasExited, "the host program ended before its bridge answered\n" + Log);
+                try
+                {
+                    _bridge = new TcpClient();
+                    _bridge.Connect(IPAddress.Loopback, BridgePort);
+                    break;
+                }
+                catch (SocketException)
+                {
+                    _bridge.Dispose();
+                    Assert.True(clock.ElapsedMilliseconds < 90_000, "the bridge did not answer\n" + Log);
+                    Thread.Sleep(200);
+                }
+            }
+            NetworkStream stream = _bridge.GetStream();
+            _reader = new StreamReader(stream, new UTF8Encoding(false));
+            _writer = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>Ends the program (end of standard input), then removes its game folder.</summary>
+        public void Dispose()
+        {
+            try { _bridge?.Dispose(); } catch (IOException) { }
+            try { _process.StandardInput.Close(); } catch (IOException) { }
+            if (!_process.WaitForExit(30_000)) _process.Kill(true);
+            _process.Dispose();
+            if (_ownFolder) try { Directory.Delete(GameFolder, true); } catch (IOException) { }
+        }
+    }
+
+    /// <summary>One client-hosted world, shared by the tests of a class (xunit's IClassFixture).</summary>
+    public sealed class ClientWorld : IDisposable
+    {
+        public GameHost Game { get; } = GameHost.Start();
+
+        public ClientWorld()
+        {
+            Assert.True(GameHost.Until(() => Game.Send("status")["self"]?.Type == JTokenType.Object, 60_000), "no local player\n" + Game.Log);
+        }
+
+        public void Dispose() => Game.Dispose();
+    }
+}
