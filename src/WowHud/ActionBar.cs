@@ -396,9 +396,11 @@ namespace ValheimMMO.WowHud
             // used.
             if (!KeyCodeToPath.IsStatic) return key.ToString();
             if (Names.TryGetValue(key, out string text)) return text;
+            // The key's input path ("<Keyboard>/leftAlt") names it by its last part: "LeftAlt".
             text = (KeyCodeToPath.Invoke(null, new object[] { key, false }) as string) ?? key.ToString();
-            // Slash and Backslash print as unicode division and multiplication signs, which
-            // vanish in some fonts and read as nothing at all on a keycap.
+            text = text.Substring(text.LastIndexOf('/') + 1);
+            if (text.Length > 0) text = char.ToUpperInvariant(text[0]) + text.Substring(1);
+            // Slash and Backslash show as their signs on a keycap.
             if (key == KeyCode.Slash) text = "/";
             else if (key == KeyCode.Backslash) text = "\\";
             // Names are cached per key after the slash fix-up. Pad names come from PadButtons each

@@ -1,5 +1,6 @@
 // The host program: stands in for the game's executable with BepInEx (loads the plug-in, creates the
-// game's objects in their usual order, runs frames, and takes console lines from standard input).
+// game's objects in their usual order, runs frames, and takes console lines from standard input;
+// a line "key I" or "key LeftAlt+C" presses keys for one frame).
 // Usage: Host [-nographics] [-batchmode] [--game-folder DIR] [--plugin PATH] [--world NAME] [--frames N]
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -191,10 +192,19 @@ namespace Host
                 Create<Minimap>("Minimap");
                 Create<InventoryGui>("InventoryGui");
                 Create<MessageHud>("MessageHud");
+                CreateCamera();
                 GUIManager.CreateCustomGUI();
             }
             Terminal.InitTerminal();
             if (!dedicated) CreateLocalPlayer();
+        }
+
+        /// <summary>The player's camera rig: the main camera with the GameCamera on it.</summary>
+        private static void CreateCamera()
+        {
+            var go = new GameObject("_GameCamera") { tag = "MainCamera" };
+            go.AddComponent<Camera>();
+            go.AddComponent<GameCamera>();
         }
 
         private static T Create<T>(string name) where T : Component
@@ -296,6 +306,11 @@ namespace Host
         private static void RunLine(string line)
         {
             if (string.IsNullOrWhiteSpace(line)) return;
+            if (line.TrimStart().StartsWith("key ", System.StringComparison.OrdinalIgnoreCase))
+            {
+                PressKeys(line.Trim().Substring(4).Trim());
+                return;
+            }
             try
             {
                 Terminal terminal = line.TrimStart().StartsWith("/") && Chat.instance != null ? Chat.instance : global::Console.instance;
@@ -310,6 +325,24 @@ namespace Host
             {
                 _log.LogError($"{line}: {e}");
             }
+        }
+
+        /// <summary>The keyboard: "key I", "key LeftAlt+C" holds the keys (KeyCode names; a digit is the digit key)
+        /// down together for the next frame.</summary>
+        private static void PressKeys(string keys)
+        {
+            var codes = new List<KeyCode>();
+            foreach (string name in keys.Split('+', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries))
+            {
+                string n = name.Length == 1 && char.IsDigit(name[0]) ? "Alpha" + name : name;
+                if (n.Any(char.IsLetter) && System.Enum.TryParse(n, true, out KeyCode code)) codes.Add(code);
+                else
+                {
+                    _log.LogWarning("No such key: " + name);
+                    return;
+                }
+            }
+            HostLoop.PressKeys(codes);
         }
 
         /// <summary>The end of the game: Application.quitting, then every object is destroyed (OnDestroy).</summary>

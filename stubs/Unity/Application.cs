@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's application services: Application (quit, paths, log events), SystemInfo,
-// Screen, Cursor, QualitySettings, Input (no key or button is ever down), PlayerPrefs (in memory).
+// Screen, Cursor, QualitySettings, Input (keys the host presses, no mouse button), PlayerPrefs (in memory).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -136,11 +136,15 @@ namespace UnityEngine
         public static Vector3 mousePosition => Vector3.zero;
         public static Vector2 mouseScrollDelta => Vector2.zero;
 
-        public static bool GetKey(KeyCode key) => false;
+        // The keyboard: the host presses keys (HostLoop.PressKeys); each is down for the one frame it was pressed in.
+        internal static readonly Dictionary<KeyCode, int> s_downFrame = new Dictionary<KeyCode, int>();
+        static bool DownIn(KeyCode key, int frame) { lock (s_downFrame) return s_downFrame.TryGetValue(key, out int f) && f == frame; }
+
+        public static bool GetKey(KeyCode key) => DownIn(key, Time.frameCount);
         public static bool GetKey(string name) => false;
-        public static bool GetKeyDown(KeyCode key) => false;
+        public static bool GetKeyDown(KeyCode key) => DownIn(key, Time.frameCount);
         public static bool GetKeyDown(string name) => false;
-        public static bool GetKeyUp(KeyCode key) => false;
+        public static bool GetKeyUp(KeyCode key) => DownIn(key, Time.frameCount - 1);
         public static bool GetKeyUp(string name) => false;
         public static bool GetMouseButton(int button) => false;
         public static bool GetMouseButtonDown(int button) => false;

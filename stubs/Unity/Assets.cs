@@ -112,9 +112,9 @@ namespace UnityEngine
 
     public static class ImageConversion
     {
-        public static byte[] EncodeToPNG(this Texture2D tex) => Array.Empty<byte>();
-        public static byte[] EncodeToJPG(this Texture2D tex) => Array.Empty<byte>();
-        public static byte[] EncodeToJPG(this Texture2D tex, int quality) => Array.Empty<byte>();
+        public static byte[] EncodeToPNG(this Texture2D tex) => ImageEncoding.Png(tex);
+        public static byte[] EncodeToJPG(this Texture2D tex) => EncodeToJPG(tex, 75);
+        public static byte[] EncodeToJPG(this Texture2D tex, int quality) => ImageEncoding.Jpeg(tex, quality);
         public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
         // No image decoder: a PNG or JPEG is recognised and the texture takes its size; its pixels stay blank.
         public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)

@@ -15,6 +15,12 @@ namespace UnityEngine
         public static bool QuitRequested;
         public static int ExitCode;
 
+        /// <summary>The keyboard: the keys are held down together through the next frame, and up in the one after.</summary>
+        public static void PressKeys(IEnumerable<KeyCode> keys)
+        {
+            lock (Input.s_downFrame) foreach (KeyCode k in keys) Input.s_downFrame[k] = Time.frameCount + 1;
+        }
+
         /// <summary>Runs one frame: advances Time, then pending Start calls, FixedUpdate, Update,
         /// coroutines and Invoke timers, LateUpdate, end-of-frame coroutines, then deferred Destroy.</summary>
         public static void Frame(float deltaTime)

@@ -130,8 +130,10 @@ namespace UnityEngine
 
     public static class ScreenCapture
     {
-        public static void CaptureScreenshot(string filename) { }
-        public static void CaptureScreenshot(string filename, int superSize) { }
+        // No renderer: the screen is blank. The file is a PNG of the screen's size.
+        public static void CaptureScreenshot(string filename) => CaptureScreenshot(filename, 1);
+        public static void CaptureScreenshot(string filename, int superSize) =>
+            System.IO.File.WriteAllBytes(filename, CaptureScreenshotAsTexture(Math.Max(1, superSize)).EncodeToPNG());
         public static Texture2D CaptureScreenshotAsTexture() => new Texture2D(Screen.width, Screen.height);
         public static Texture2D CaptureScreenshotAsTexture(int superSize) => new Texture2D(Screen.width * superSize, Screen.height * superSize);
     }

@@ -1,4 +1,5 @@
-// Stand-in for the game's ZInput (named buttons and keys over the input system). No key or button is ever down here.
+// Stand-in for the game's ZInput (named buttons and keys over the input system). Keys read the keyboard (Input);
+// no mouse button or gamepad is ever down here.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -153,10 +154,21 @@ public class ZInput
 
     public System.DateTime GetLastInputTimerGamepad() => m_inputTimerGamepad;
 
+    /// <summary>The input system's control path of a key: "<Keyboard>/leftAlt", "<Keyboard>/1", "<Mouse>/leftButton".</summary>
     public static string KeyCodeToPath(KeyCode keyCode, bool isGamepad = false)
-        => (isGamepad ? "<Gamepad>/" : "<Keyboard>/") + keyCode.ToString().ToLowerInvariant();
+    {
+        if (isGamepad) return "<Gamepad>/" + keyCode.ToString().ToLowerInvariant();
+        if (keyCode >= KeyCode.Mouse0 && keyCode <= KeyCode.Mouse4)
+            return "<Mouse>/" + new[] { "leftButton", "rightButton", "middleButton", "backButton", "forwardButton" }[keyCode - KeyCode.Mouse0];
+        string name = keyCode.ToString();
+        if (keyCode >= KeyCode.Alpha0 && keyCode <= KeyCode.Alpha9) name = name.Substring(5);
+        else if (keyCode == KeyCode.Return) name = "enter";
+        else if (name.StartsWith("Keypad")) name = "numpad" + name.Substring(6);
+        else name = name.Replace("Control", "Ctrl");
+        return "<Keyboard>/" + char.ToLowerInvariant(name[0]) + name.Substring(1);
+    }
 
-    // ---- state (nothing is ever pressed)
+    // ---- state
 
     // Buttons are down only when code pressed them (ButtonDef.Press); no device input exists here.
     private static ButtonDef Def(string name) => instance != null ? instance.GetButtonDef(name) : null;
@@ -177,11 +189,11 @@ public class ZInput
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static bool GetKey(KeyCode key, bool logWarning = true) => false;
+    public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static bool GetKeyDown(KeyCode key, bool logWarning = true) => false;
+    public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static bool GetKeyUp(KeyCode key, bool logWarning = true) => false;
+    public static bool GetKeyUp(KeyCode key, bool logWarning = true) => Input.GetKeyUp(key);
 
     public static bool GetMouseButton(int button) => false;
     public static bool GetMouseButtonDown(int button) => false;

@@ -35,8 +35,10 @@ public class GameCamera : MonoBehaviour
         UpdateCamera(dt);
     }
 
+    /// <summary>The mouse is captured (mouse look) while the local player is in the world.</summary>
     public void UpdateMouseCapture()
     {
+        m_mouseCapture = Player.m_localPlayer != null;
     }
 
     public void UpdateCamera(float dt)

@@ -49,6 +49,17 @@ public class Terminal : MonoBehaviour
                 args.Context?.AddString(pair.Key + " " + pair.Value.Description);
             }
         });
+        // Cheats (dev commands) on or off; on a server they are for its host or an admin.
+        new ConsoleCommand("devcommands", "Toggles cheats", delegate(ConsoleEventArgs args)
+        {
+            if (ZNet.instance != null && !ZNet.instance.LocalPlayerIsAdminOrHost())
+            {
+                args.Context?.AddString("Only the server's host or an admin can turn on dev commands");
+                return;
+            }
+            m_cheat = !m_cheat;
+            args.Context?.AddString("Dev commands: " + m_cheat);
+        });
     }
 
     /// <summary>Runs one typed line: the first word names the command, the rest are its arguments.</summary>
