@@ -188,9 +188,10 @@ namespace Host
             if (!dedicated)
             {
                 Create<Chat>("Chat");
-                Create<Hud>("Hud");
-                Create<Minimap>("Minimap");
-                Create<InventoryGui>("InventoryGui");
+                SceneObject("Radial menu", () => Scene.Radial(Create<Hud>("Hud")));
+                SceneObject("Minimap", () => Scene.Minimap());
+                SceneObject("InventoryGui", () => Scene.InventoryGui());
+                SceneObject("Menu", () => Scene.Menu());
                 Create<MessageHud>("MessageHud");
                 CreateCamera();
                 GUIManager.CreateCustomGUI();
@@ -205,6 +206,18 @@ namespace Host
             var go = new GameObject("_GameCamera") { tag = "MainCamera" };
             go.AddComponent<Camera>();
             go.AddComponent<GameCamera>();
+        }
+
+        private static void SceneObject(string name, System.Action build)
+        {
+            try
+            {
+                build();
+            }
+            catch (System.Exception e)
+            {
+                _log.LogError($"{name}: {e}");
+            }
         }
 
         private static T Create<T>(string name) where T : Component

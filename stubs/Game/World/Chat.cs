@@ -27,6 +27,20 @@ public class Chat : Terminal
             output.transform.SetParent(box.transform, false);
             m_output = output.AddComponent<TextMeshProUGUI>();
         }
+        if (m_input == null)
+        {
+            // The input line: a field with its text and placeholder, hidden until the chat is opened.
+            var line = new GameObject("Input", typeof(RectTransform));
+            line.transform.SetParent(m_chatWindow != null ? m_chatWindow : transform, false);
+            line.SetActive(false);
+            var text = new GameObject("Text", typeof(RectTransform));
+            text.transform.SetParent(line.transform, false);
+            var hint = new GameObject("Placeholder", typeof(RectTransform));
+            hint.transform.SetParent(line.transform, false);
+            m_input = line.AddComponent<TMP_InputField>();
+            m_input.textComponent = text.AddComponent<TextMeshProUGUI>();
+            m_input.placeholder = hint.AddComponent<TextMeshProUGUI>();
+        }
         base.Awake();
     }
 
@@ -57,16 +71,17 @@ public class Chat : Terminal
 
     public bool HasFocus() => m_input != null && m_input.isFocused;
 
-    /// <summary>Runs what is in the input field as if Enter was pressed.</summary>
+    /// <summary>Runs what is in the input field as if Enter was pressed, then empties and closes the field.</summary>
     public void SendInput()
     {
         if (m_input == null) return;
-        string text = m_input.text;
+        if (!string.IsNullOrEmpty(m_input.text)) InputText();
         m_input.text = "";
-        if (!string.IsNullOrEmpty(text)) InputText(text);
+        m_input.DeactivateInputField();
+        m_input.gameObject.SetActive(false);
     }
 
-    /// <summary>A typed line: '/command' runs a command, anything else is said.</summary>
+    /// <summary>A typed line (the input field's text when none is given): '/command' runs a command, anything else is said.</summary>
     public void InputText(string text = null)
     {
         if (text == null) text = m_input != null ? m_input.text : "";

@@ -79,6 +79,9 @@ public class TabHandler : MonoBehaviour
     public List<Tab> m_tabs = new List<Tab>();
     public int m_selected;
 
+    /// <summary>Raised with the tab's index when a tab becomes the active one.</summary>
+    public event Action<int> ActiveTabChanged;
+
     public virtual void Update()
     {
     }
@@ -90,6 +93,7 @@ public class TabHandler : MonoBehaviour
         for (int i = 0; i < m_tabs.Count; i++)
             if (m_tabs[i].m_page != null) m_tabs[i].m_page.gameObject.SetActive(i == index);
         if (invokeOnClick) m_tabs[index].m_onClick?.Invoke();
+        ActiveTabChanged?.Invoke(index);
     }
 }
 

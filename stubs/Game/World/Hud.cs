@@ -47,7 +47,6 @@ public class Hud : MonoBehaviour
     public TMP_Text m_pieceDescription;
     public List<PieceIconData> m_pieceIcons = new List<PieceIconData>();
     public bool m_pieceSelectionVisible;
-    public bool m_radialVisible;
     public float m_staminaFlashTimer;
 
     public class PieceIconData
@@ -104,7 +103,7 @@ public class Hud : MonoBehaviour
 
     public static bool IsUserHidden() => instance != null && instance.m_userHidden;
 
-    public static bool InRadial() => instance != null && instance.m_radialVisible;
+    public static bool InRadial() => instance != null && instance.m_radialMenu != null && instance.m_radialMenu.IsOpen;
 
     public static bool IsPieceSelectionVisible() => instance != null && instance.m_pieceSelectionVisible;
 

@@ -89,6 +89,7 @@ public class InventoryGui : MonoBehaviour
     {
         Player player = Player.m_localPlayer;
         if (!m_visible || player == null) return;
+        UpdateInventory(player);
         UpdateContainer(player);
         UpdateCharacterStats(player);
         UpdateRecipe(player, Time.deltaTime);
@@ -97,18 +98,22 @@ public class InventoryGui : MonoBehaviour
 
     public static bool IsVisible() => instance != null && instance.m_visible;
 
+    /// <summary>The window animates in (the animator's "visible" bool); the container panel shows with a container.</summary>
     public void Show(Container container, int activeGroup = 1)
     {
         m_visible = true;
+        if (m_animator != null) m_animator.SetBool("visible", true);
         m_currentContainer = container;
         m_firstContainerUpdate = true;
         m_activeGroup = activeGroup;
+        if (m_container != null) m_container.gameObject.SetActive(container != null);
     }
 
     public void Hide()
     {
         if (!m_visible) return;
         m_visible = false;
+        if (m_animator != null) m_animator.SetBool("visible", false);
         CloseContainer();
         SetupDragItem(null, null, 1);
     }
@@ -116,6 +121,7 @@ public class InventoryGui : MonoBehaviour
     public void CloseContainer()
     {
         m_currentContainer = null;
+        if (m_container != null) m_container.gameObject.SetActive(false);
     }
 
     public void SetActiveGroup(int index, bool playSound)
@@ -262,8 +268,20 @@ public class InventoryGui : MonoBehaviour
     {
     }
 
+    /// <summary>The item in hand: a slot's look (m_dragGo) follows the cursor while one is held.</summary>
     public void SetupDragItem(ItemDrop.ItemData item, Inventory inventory, int amount)
     {
+        if (m_dragGo != null)
+        {
+            Destroy(m_dragGo);
+            m_dragGo = null;
+        }
+        if (item != null)
+        {
+            GameObject prefab = m_playerGrid != null ? m_playerGrid.m_elementPrefab : null;
+            m_dragGo = prefab != null ? Instantiate(prefab, transform) : new GameObject("DragItem", typeof(RectTransform));
+            if (prefab == null) m_dragGo.transform.SetParent(transform, false);
+        }
         m_dragItem = item;
         m_dragInventory = inventory;
         m_dragAmount = amount;

@@ -1,4 +1,5 @@
-// Stand-in for the game's Menu (the in-game escape menu with logout/quit dialogs).
+// Stand-in for the game's Menu (the in-game escape menu with logout/quit dialogs). Show and Hide
+// switch its root; Settings opens the settings window (an instance of m_settingsPrefab).
 using UnityEngine;
 
 public class Menu : MonoBehaviour
@@ -10,6 +11,7 @@ public class Menu : MonoBehaviour
     public GameObject m_quitDialog;
     public GameObject m_logoutDialog;
     public Transform menuEntriesParent;
+    public GameObject m_settingsPrefab;
     public bool m_visible;
 
     public virtual void Awake()
@@ -33,15 +35,18 @@ public class Menu : MonoBehaviour
     public void Show()
     {
         m_visible = true;
+        if (m_root != null) m_root.SetActive(true);
     }
 
     public void Hide()
     {
         m_visible = false;
+        if (m_root != null) m_root.SetActive(false);
     }
 
     public void OnSettings()
     {
+        if (m_settingsPrefab != null && Settings.instance == null) Instantiate(m_settingsPrefab, transform);
     }
 
     public void OnQuit()

@@ -74,9 +74,18 @@ namespace Valheim.UI
             config?.InitRadialConfig(this);
         }
 
+        /// <summary>The wheel's entries, placed under it (those of the last wheel go).</summary>
         public void ConstructRadial(List<RadialMenuElement> elements)
         {
+            ClearElements();
             m_elements = elements ?? new List<RadialMenuElement>();
+            foreach (RadialMenuElement e in m_elements) if (e != null) e.transform.SetParent(transform, false);
+        }
+
+        private void ClearElements()
+        {
+            foreach (RadialMenuElement e in m_elements) if (e != null) Destroy(e.gameObject);
+            m_elements = new List<RadialMenuElement>();
         }
 
         public void QueuedClose()
@@ -88,7 +97,7 @@ namespace Valheim.UI
         public void Close()
         {
             m_isOpen = false;
-            m_elements.Clear();
+            ClearElements();
         }
     }
 

@@ -4,6 +4,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
+using Valheim.SettingsGui;
 
 public class Settings : MonoBehaviour
 {
@@ -12,13 +13,22 @@ public class Settings : MonoBehaviour
     public GameObject[] m_tabKeyHints = new GameObject[0];
     public TabHandler m_tabHandler;
 
+    /// <summary>Every page is set up, and a page opens with its tab; the first tab shows.</summary>
     public virtual void Awake()
     {
         instance = this;
+        if (m_tabHandler == null) return;
+        foreach (TabHandler.Tab tab in m_tabHandler.m_tabs) Page(tab)?.Initialize();
+        m_tabHandler.ActiveTabChanged += index => Page(m_tabHandler.m_tabs[index])?.OnTabOpen(null, null);
+        m_tabHandler.SetActiveTab(0);
     }
+
+    private static ISettingsTab Page(TabHandler.Tab tab) => tab.m_page != null ? tab.m_page.GetComponent<ISettingsTab>() : null;
 
     public virtual void OnDestroy()
     {
+        if (m_tabHandler != null)
+            foreach (TabHandler.Tab tab in m_tabHandler.m_tabs) Page(tab)?.Terminate();
         if (instance == this) instance = null;
     }
 
@@ -28,6 +38,8 @@ public class Settings : MonoBehaviour
 
     public void OnBack()
     {
+        if (m_tabHandler != null)
+            foreach (TabHandler.Tab tab in m_tabHandler.m_tabs) Page(tab)?.OnBack();
         Object.Destroy(gameObject);
     }
 
