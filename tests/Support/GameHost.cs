@@ -37,9 +37,14 @@ namespace Tests
         /// "-nographics", "-batchmode"). Returns once the bridge answers.
         /// </summary>
         public static GameHost Start(string settings = "", string gameFolder = null, params string[] args) =>
-            new GameHost(settings, gameFolder, args);
+            new GameHost(settings, gameFolder, args, null);
 
-        private GameHost(string settings, string gameFolder, string[] args)
+        /// <summary>As <see cref="Start"/>, with more environment variables for the host program's process.</summary>
+        public static GameHost StartWithEnvironment(System.Collections.Generic.IDictionary<string, string> environment,
+            string settings, string gameFolder, params string[] args) =>
+            new GameHost(settings, gameFolder, args, environment);
+
+        private GameHost(string settings, string gameFolder, string[] args, System.Collections.Generic.IDictionary<string, string> environment)
         {
             _ownFolder = gameFolder == null;
             GameFolder = gameFolder ?? Path.Combine(Path.GetTempPath(), "vmmo-test-" + Guid.NewGuid().ToString("N"));
@@ -65,6 +70,7 @@ namespace Tests
             start.ArgumentList.Add("--game-folder");
             start.ArgumentList.Add(GameFolder);
             foreach (string a in args) start.ArgumentList.Add(a);
+            if (environment != null) foreach (var pair in environment) start.Environment[pair.Key] = pair.Value;
             _process = Process.Start(start);
             _process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_log) _log.Append(e.Data).Append('\n'); };
             _process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (_log) _log.Append(e.Data).Append('\n'); };

@@ -1,0 +1,55 @@
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Jobs that only the dedicated server runs (Plugin.Tick's dedicated list), on one dedicated
+    /// realm server started behind the licence check (RealmServer), driven through its bridge and,
+    /// for the Admin API, through the API's own socket on 127.0.0.1.
+    /// </summary>
+    public class RealmServerTests : IClassFixture<RealmServer>
+    {
+        private readonly RealmServer _realm;
+
+        public RealmServerTests(RealmServer realm) => _realm = realm;
+
+        private GameHost Server => _realm.Server;
+
+        [Fact]
+        public void AdminApiAnswersWithItsTokenAndTurnsAWrongTokenAway()
+        {
+            JObject ping = _realm.Admin("ping");
+            Assert.True((bool)ping["ok"], ping.ToString());
+            Assert.Equal("0.39.9", (string)ping["result"]["version"]);
+
+            JObject refused = _realm.Admin("ping", null, "not-the-token-of-this-realm");
+            Assert.False((bool)refused["ok"]);
+            Assert.Equal("bad token", (string)refused["error"]);
+        }
+
+        [Fact]
+        public void PregenThroughTheAdminApiGeneratesEveryZoneWithinTheRadius()
+        {
+            JObject start = _realm.Admin("pregen", new { radius = 200 });
+            Assert.True((bool)start["ok"], start.ToString());
+            // Zones (64 m) whose centre lies within 200 m of the map's middle: 29 of them.
+            Assert.Equal(29, (int)start["result"]["total"]);
+            JToken status = null;
+            Assert.True(GameHost.Until(() => !(bool)(status = _realm.Admin("pregen")["result"])["running"], 30_000),
+                "pre-generation did not finish: " + status);
+            Assert.Equal(29, (int)status["done"]);
+            Assert.Equal(0, (int)status["skipped"]);
+        }
+
+        [Fact]
+        public void ProfilerTimesASystemOnTheDedicatedServer()
+        {
+            JToken snap = Server.Send("perf_profile", new { reset = true, burn = new { name = "test.burn", count = 3, ms = 5 }, prefix = "test.burn" })["snap"];
+            JToken row = snap["minute"]["rows"][0];
+            Assert.Equal("test.burn", (string)row["name"]);
+            Assert.Equal(3, (int)row["calls"]);
+            Assert.True((double)row["totalMs"] >= 15, snap.ToString());
+        }
+    }
+}
