@@ -1,6 +1,7 @@
 // The host program: stands in for the game's executable with BepInEx (loads the plug-in, creates the
 // game's objects in their usual order, runs frames, and takes console lines from standard input).
 // Usage: Host [-nographics] [-batchmode] [--game-folder DIR] [--plugin PATH] [--world NAME] [--frames N]
+//             [--port N] [--steam-id N] [--menu] [--character NAME] [-mmojoin ADDRESS CHARACTER [PASSWORD]] [-mmochar NAME[:CLASS]]
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -26,6 +27,8 @@ namespace Host
         private const int FramesAfterInput = 10;
 
         private static ManualLogSource _log;
+        /// <summary>A scene the game asked to load (SceneManager.LoadScene); loaded after the frame.</summary>
+        private static string _pendingScene;
 
         public static int Main(string[] args)
         {
@@ -37,7 +40,8 @@ namespace Host
             catch (System.ArgumentException e)
             {
                 System.Console.Error.WriteLine(e.Message);
-                System.Console.Error.WriteLine("Usage: Host [-nographics] [-batchmode] [--game-folder DIR] [--plugin PATH] [--world NAME] [--frames N]");
+                System.Console.Error.WriteLine("Usage: Host [-nographics] [-batchmode] [--game-folder DIR] [--plugin PATH] [--world NAME] [--frames N]"
+                    + " [--port N] [--steam-id N] [--menu] [--character NAME] [-mmojoin ADDRESS CHARACTER [PASSWORD]] [-mmochar NAME[:CLASS]]");
                 return 2;
             }
 
@@ -55,7 +59,13 @@ namespace Host
             ConsoleLogListener.SkippedSources.Add(unityLog.SourceName);
             Application.logMessageReceived += (text, stack, type) => unityLog.Log(UnityLevel(type), text);
             bool dedicated = options.NoGraphics && options.BatchMode;
-            _log.LogMessage($"Game folder {HostLoop.GameFolder}; {(dedicated ? "dedicated server" : "client hosting its own world")}");
+            // The Steam id of this process: the account the servers it joins know it by.
+            Steamworks.SteamUser.HostSteamID = options.SteamId ?? (76561197960265728UL + (ulong)new System.Random().Next(1, int.MaxValue));
+            ZNet.m_hostPort = options.Port;
+            bool menu = options.MainMenu && !dedicated;
+            _log.LogMessage($"Game folder {HostLoop.GameFolder}; {(dedicated ? "dedicated server" : menu ? "client at the main menu" : "client hosting its own world")}"
+                + $"; Steam id {Steamworks.SteamUser.HostSteamID}" + (options.Port > 0 ? $"; players join on port {options.Port}" : ""));
+            UnityEngine.SceneManagement.SceneManager.HostLoadScene = name => _pendingScene = name;
 
             if (!File.Exists(options.PluginPath))
             {
@@ -77,8 +87,12 @@ namespace Host
             // The plug-ins' Start runs in the first frame, before the world loads.
             RunFrame();
 
-            // As the game: its objects in their usual order.
-            if (!HostLoop.QuitRequested) CreateGame(dedicated, options.WorldName);
+            // As the game: its objects in their usual order (or its main menu first).
+            if (!HostLoop.QuitRequested)
+            {
+                if (menu) CreateMainMenu(options.Character);
+                else CreateGame(dedicated, options.WorldName, false);
+            }
 
             int frames = RunFrames(options.Frames);
             Shutdown();
@@ -166,7 +180,29 @@ namespace Host
 
         // ---- the game's part ------------------------------------------------------------
 
-        private static void CreateGame(bool dedicated, string worldName)
+        /// <summary>The start scene: the main menu with this game folder's characters (NAME made with the new-character panel if missing).</summary>
+        private static void CreateMainMenu(string character)
+        {
+            FejdStartup menu = Create<FejdStartup>("FejdStartup");
+            if (menu == null || string.IsNullOrEmpty(character)) return;
+            if (menu.m_profiles.Exists(p => string.Equals(p.GetName(), character, System.StringComparison.OrdinalIgnoreCase))) return;
+            menu.OnCharacterNew();
+            menu.m_csNewCharacterName.text = character;
+            menu.OnNewCharacterDone();
+            _log.LogMessage("New character " + character);
+        }
+
+        /// <summary>The game scene, as a client of the server FejdStartup joins: the start scene goes.</summary>
+        private static void LoadPendingScene()
+        {
+            string scene = _pendingScene;
+            _pendingScene = null;
+            if (scene != "main") return;
+            foreach (FejdStartup menu in Object.FindObjectsOfType<FejdStartup>(true).ToList()) Object.DestroyImmediate(menu.gameObject);
+            CreateGame(false, "", true);
+        }
+
+        private static void CreateGame(bool dedicated, string worldName, bool client)
         {
             Create<ObjectDB>("ObjectDB");
             Create<ZNetScene>("ZNetScene");
@@ -176,7 +212,7 @@ namespace Host
             PieceManager.Instance.RegisterPieces();
             PrefabManager.Instance.RegisterPrefabs();
 
-            ZNet.HostSetup(true, dedicated, worldName);
+            ZNet.HostSetup(!client, dedicated, worldName);
             Create<ZNet>("ZNet");
             // The world's scene objects beside Game (zones and global keys, time of day, raid events).
             Create<ZoneSystem>("ZoneSystem");
@@ -194,7 +230,8 @@ namespace Host
                 GUIManager.CreateCustomGUI();
             }
             Terminal.InitTerminal();
-            if (!dedicated) CreateLocalPlayer();
+            // A client's player comes once it is connected (Game.UpdateRespawn).
+            if (!dedicated && !client) CreateLocalPlayer();
         }
 
         private static T Create<T>(string name) where T : Component
@@ -267,6 +304,7 @@ namespace Host
                 if (HostLoop.QuitRequested) break;
                 RunFrame();
                 frames++;
+                if (_pendingScene != null) LoadPendingScene();
                 if (Volatile.Read(ref inputEnded) && lines.IsEmpty)
                 {
                     if (afterInput < 0) afterInput = FramesAfterInput;
@@ -337,6 +375,10 @@ namespace Host
             public string PluginPath;
             public string WorldName = "Dedicated";
             public int? Frames;
+            public int Port;
+            public ulong? SteamId;
+            public bool MainMenu;
+            public string Character;
 
             public static Options Parse(string[] args)
             {
@@ -352,6 +394,24 @@ namespace Host
                         case "--game-folder": o.GameFolder = Next(); break;
                         case "--plugin": o.PluginPath = Next(); break;
                         case "--world": o.WorldName = Next(); break;
+                        case "--port":
+                            if (!int.TryParse(Next(), out int port) || port <= 0 || port > 65535) throw new System.ArgumentException("--port needs a port number");
+                            o.Port = port;
+                            break;
+                        case "--steam-id":
+                            if (!ulong.TryParse(Next(), out ulong id) || id == 0) throw new System.ArgumentException("--steam-id needs a number");
+                            o.SteamId = id;
+                            break;
+                        case "--menu": o.MainMenu = true; break;
+                        case "--character": o.Character = Next(); o.MainMenu = true; break;
+                        // The plug-in's own options (it reads the command line itself): the menu joins that server as that character.
+                        case "-mmojoin":
+                            o.MainMenu = true;
+                            Next();
+                            o.Character ??= Next();
+                            if (i + 1 < args.Length && !args[i + 1].StartsWith("-")) i++;
+                            break;
+                        case "-mmochar": Next(); break;
                         case "--frames":
                             if (!int.TryParse(Next(), out int n) || n < 0) throw new System.ArgumentException("--frames needs a number");
                             o.Frames = n;

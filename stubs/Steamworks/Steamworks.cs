@@ -256,7 +256,10 @@ namespace Steamworks
 
     public static class SteamUser
     {
-        public static CSteamID GetSteamID() => default;
+        /// <summary>Glue for the host program (not a Steamworks API): the Steam id of this process.</summary>
+        public static ulong HostSteamID;
+
+        public static CSteamID GetSteamID() => new CSteamID(HostSteamID);
 
         public static HAuthTicket GetAuthSessionTicket(byte[] pTicket, int cbMaxTicket, out uint pcbTicket, ref SteamNetworkingIdentity pSteamNetworkingIdentity)
         {

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.SceneManagement (one scene, always loaded) and UnityEngine.Resources.
+// Stand-in for UnityEngine.SceneManagement (one scene at a time; the host program loads the next) and UnityEngine.Resources.
 using System;
 using System.Linq;
 
@@ -19,7 +19,12 @@ namespace UnityEngine.SceneManagement
 
     public static class SceneManager
     {
+        /// <summary>Glue for the host program (not a Unity API): it loads a scene by name (after the frame).</summary>
+        public static Action<string> HostLoadScene;
+
         public static Scene GetActiveScene() => default;
+
+        public static void LoadScene(string sceneName) => HostLoadScene?.Invoke(sceneName);
     }
 }
 

@@ -190,7 +190,8 @@ public class Player : Humanoid
         m_faction = Faction.Players;
         m_skills = GetComponent<Skills>() ?? gameObject.AddComponent<Skills>();
         m_skills.m_player = this;
-        if (m_localPlayer == null) SetLocalPlayer();
+        // Another player's character (a ZDO this process does not own) is never the local player.
+        if (m_localPlayer == null && (m_nview == null || m_nview.GetZDO() == null || m_nview.IsOwner())) SetLocalPlayer();
         if (m_nview != null && m_nview.IsValid()) m_nview.Register<float>("UseStamina", RPC_UseStamina);
         m_maxStamina = m_baseStamina;
         m_stamina = m_baseStamina;
@@ -208,7 +209,7 @@ public class Player : Humanoid
     {
         m_localPlayer = this;
         PlayerProfile profile = Game.instance != null ? Game.instance.GetPlayerProfile() : null;
-        if (profile != null && GetPlayerID() == 0L) SetPlayerID(profile.GetPlayerID(), profile.GetName());
+        if (profile != null && m_localPlayerID == 0L) SetPlayerID(profile.GetPlayerID(), profile.GetName());
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -823,36 +824,97 @@ public class Player : Humanoid
     public void Repair(ItemDrop.ItemData toolItem, Piece repairPiece) { }
     public float GetBuildStamina() => 0f;
 
+    /// <summary>The layout of a character's player data (the fields in the order the save is read back).</summary>
+    public const int c_playerDataVersion = 33;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Save(ZPackage pkg)
     {
+        pkg.Write(c_playerDataVersion);
+        pkg.Write(GetMaxHealth());
+        pkg.Write(GetHealth());
+        pkg.Write(m_maxStamina);
+        pkg.Write(m_stamina);
+        pkg.Write(m_guardianPower ?? "");
+        pkg.Write(m_guardianPowerCooldown);
+        m_inventory.Save(pkg);
+        WriteStrings(pkg, m_knownRecipes);
+        pkg.Write(m_knownStations.Count);
+        foreach (var kv in m_knownStations) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
+        WriteStrings(pkg, m_knownMaterial);
+        WriteStrings(pkg, m_shownTutorials);
+        WriteStrings(pkg, m_uniques);
+        WriteStrings(pkg, m_trophies);
+        var biomes = new List<string>();
+        foreach (Heightmap.Biome b in m_knownBiome) biomes.Add(((int)b).ToString());
+        WriteStrings(pkg, biomes);
+        pkg.Write(m_knownTexts.Count);
+        foreach (var kv in m_knownTexts) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
+        pkg.Write(m_beardItem ?? "");
+        pkg.Write(m_hairItem ?? "");
+        pkg.Write(m_skinColor);
+        pkg.Write(m_hairColor);
+        pkg.Write(m_modelIndex);
+        pkg.Write(m_foods.Count);
+        foreach (Food f in m_foods) { pkg.Write(f.m_name); pkg.Write(f.m_time); }
+        if (m_skills != null) m_skills.Save(pkg);
+        else { pkg.Write(2); pkg.Write(0); }
         pkg.Write(m_customData.Count);
         foreach (var kv in m_customData) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
-        pkg.Write(m_knownRecipes.Count);
-        foreach (string r in m_knownRecipes) pkg.Write(r);
-        pkg.Write(m_uniques.Count);
-        foreach (string u in m_uniques) pkg.Write(u);
-        m_inventory.Save(pkg);
-        var skills = new ZPackage();
-        if (m_skills != null) m_skills.Save(skills);
-        pkg.Write(skills);
+    }
+
+    private static void WriteStrings(ZPackage pkg, ICollection<string> strings)
+    {
+        pkg.Write(strings.Count);
+        foreach (string s in strings) pkg.Write(s);
+    }
+
+    private static List<string> ReadStrings(ZPackage pkg)
+    {
+        int n = pkg.ReadInt();
+        var list = new List<string>(n);
+        for (int i = 0; i < n; i++) list.Add(pkg.ReadString());
+        return list;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Load(ZPackage pkg)
     {
-        m_customData.Clear();
-        int n = pkg.ReadInt();
-        for (int i = 0; i < n; i++) { string k = pkg.ReadString(); m_customData[k] = pkg.ReadString(); }
-        m_knownRecipes.Clear();
-        n = pkg.ReadInt();
-        for (int i = 0; i < n; i++) m_knownRecipes.Add(pkg.ReadString());
-        m_uniques.Clear();
-        n = pkg.ReadInt();
-        for (int i = 0; i < n; i++) m_uniques.Add(pkg.ReadString());
+        int version = pkg.ReadInt();
+        if (version != c_playerDataVersion) return;
+        pkg.ReadSingle();
+        float health = pkg.ReadSingle();
+        pkg.ReadSingle();
+        m_stamina = pkg.ReadSingle();
+        m_guardianPower = pkg.ReadString();
+        m_guardianPowerCooldown = pkg.ReadSingle();
         m_inventory.Load(pkg);
-        ZPackage skills = pkg.ReadPackage();
-        if (m_skills != null) m_skills.Load(skills);
+        m_knownRecipes = new HashSet<string>(ReadStrings(pkg));
+        m_knownStations.Clear();
+        int n = pkg.ReadInt();
+        for (int i = 0; i < n; i++) { string k = pkg.ReadString(); m_knownStations[k] = pkg.ReadInt(); }
+        m_knownMaterial = new HashSet<string>(ReadStrings(pkg));
+        m_shownTutorials = new HashSet<string>(ReadStrings(pkg));
+        m_uniques = new HashSet<string>(ReadStrings(pkg));
+        m_trophies = new HashSet<string>(ReadStrings(pkg));
+        m_knownBiome.Clear();
+        foreach (string b in ReadStrings(pkg)) if (int.TryParse(b, out int biome)) m_knownBiome.Add((Heightmap.Biome)biome);
+        m_knownTexts.Clear();
+        n = pkg.ReadInt();
+        for (int i = 0; i < n; i++) { string k = pkg.ReadString(); m_knownTexts[k] = pkg.ReadString(); }
+        m_beardItem = pkg.ReadString();
+        m_hairItem = pkg.ReadString();
+        m_skinColor = pkg.ReadVector3();
+        m_hairColor = pkg.ReadVector3();
+        m_modelIndex = pkg.ReadInt();
+        n = pkg.ReadInt();
+        for (int i = 0; i < n; i++) { pkg.ReadString(); pkg.ReadSingle(); }
+        if (m_skills != null) m_skills.Load(pkg);
+        else { pkg.ReadInt(); n = pkg.ReadInt(); for (int i = 0; i < n; i++) { pkg.ReadInt(); pkg.ReadSingle(); pkg.ReadSingle(); } }
+        m_customData.Clear();
+        n = pkg.ReadInt();
+        for (int i = 0; i < n; i++) { string k = pkg.ReadString(); m_customData[k] = pkg.ReadString(); }
+        SetHealth(health);
     }
 }
 

@@ -350,7 +350,7 @@ public class ZDOMan
         return result;
     }
 
-    // ---- peers and sending (no remote sockets in this process: the lists are kept, nothing is sent)
+    // ---- peers and sending
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddPeer(ZNetPeer netPeer)
@@ -505,6 +505,8 @@ public class ZDOMan
     {
         pkg.ReadInt();
         int num = pkg.ReadInt();
+        ZDOPeer from = null;
+        foreach (ZDOPeer p in m_peers) if (p.m_peer.m_rpc == rpc) from = p;
         for (int i = 0; i < num; i++)
         {
             ZDOID id = pkg.ReadZDOID();
@@ -521,6 +523,8 @@ public class ZDOMan
             zdo.OwnerRevision = ownerRevision;
             zdo.DataRevision = dataRevision;
             zdo.Deserialize(data);
+            // The sender has this revision: it is not sent back.
+            if (from != null) from.m_zdos[id] = new ZDOPeer.PeerZDOInfo(dataRevision, ownerRevision, Time.time);
         }
     }
 

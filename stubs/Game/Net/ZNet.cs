@@ -50,6 +50,8 @@ public class ZNet : MonoBehaviour
     public static int m_serverHostPort;
     public static OnlineBackendType m_onlineBackend = OnlineBackendType.CustomSocket;
     public static ConnectionStatus m_connectionStatus = ConnectionStatus.None;
+    /// <summary>The port a server listens on for players who join (0: it does not listen).</summary>
+    public static int m_hostPort;
     private static long s_uid;
 
     public ISocket m_hostSocket;
@@ -70,6 +72,10 @@ public class ZNet : MonoBehaviour
     public float m_playerListTimer;
     public SimulationDistance m_simulationDistance = SimulationDistance.OriginalDistance;
     public SimulationDistance m_syncedSimulationDistance = SimulationDistance.OriginalDistance;
+    /// <summary>A client's connection to its server while it is being made.</summary>
+    public ZTcpSocket m_connectingSocket;
+    public ZDOID m_sentCharacterID = ZDOID.None;
+    public float m_refPosTimer;
 
     /// <summary>Glue for the host program (not a game API): the role and world of this process, called before the component is added.</summary>
     public static void HostSetup(bool isServer, bool isDedicated, string worldName)
@@ -130,6 +136,20 @@ public class ZNet : MonoBehaviour
         m_routedRpc.SetUID(GetUID());
         m_zdoMan = new ZDOMan(ZDOMan.c_width);
         if (m_isServer) LoadWorld();
+        if (m_isServer && m_hostPort > 0)
+        {
+            m_hostSocket = ZTcpSocket.Listen(m_hostPort);
+            ZLog.Log("Listening for players on port " + m_hostSocket.GetHostPort());
+        }
+        if (!m_isServer) Connect();
+    }
+
+    /// <summary>A client: connects to the server set by SetServerHost (Connecting until the server answers).</summary>
+    public void Connect()
+    {
+        m_connectionStatus = ConnectionStatus.Connecting;
+        ZLog.Log("Connecting to " + m_serverHost + ":" + m_serverHostPort);
+        m_connectingSocket = ZTcpSocket.Connect(m_serverHost, m_serverHostPort);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -158,13 +178,74 @@ public class ZNet : MonoBehaviour
         float dt = Time.deltaTime;
         m_netTime += dt;
         if (!m_isDedicated && Player.m_localPlayer != null) m_referencePosition = Player.m_localPlayer.transform.position;
+        UpdateConnections();
         foreach (ZNetPeer peer in m_peers.ToArray()) peer.m_rpc?.Update(dt);
+        foreach (ZNetPeer peer in m_peers.ToArray())
+        {
+            if (peer.m_socket != null && peer.m_socket.IsConnected()) continue;
+            ZLog.Log("Connection lost: " + (peer.m_server ? "the server" : peer.m_playerName + " (" + peer.m_socket?.GetHostName() + ")"));
+            if (peer.m_server && m_connectionStatus == ConnectionStatus.Connected) m_connectionStatus = ConnectionStatus.ErrorDisconnected;
+            Disconnect(peer);
+        }
+        if (!IsServer()) UpdateClient(dt);
         m_zdoMan?.Update(dt);
         m_playerListTimer += dt;
         if (m_playerListTimer >= 1f)
         {
             m_playerListTimer = 0f;
-            if (IsServer()) UpdatePlayerList();
+            if (IsServer())
+            {
+                UpdatePlayerList();
+                SendPlayerList();
+            }
+        }
+    }
+
+    /// <summary>New connections: those the listening socket accepted (a server), the server's once it answers (a client).</summary>
+    private void UpdateConnections()
+    {
+        if (m_hostSocket != null)
+        {
+            for (ISocket socket = m_hostSocket.Accept(); socket != null; socket = m_hostSocket.Accept())
+            {
+                ZLog.Log("New connection from " + socket.GetEndPointString());
+                OnNewConnection(new ZNetPeer(socket, false));
+            }
+        }
+        if (m_connectingSocket == null) return;
+        if (m_connectingSocket.IsConnected())
+        {
+            ZNetPeer server = new ZNetPeer(m_connectingSocket, true);
+            m_connectingSocket = null;
+            OnNewConnection(server);
+            SendPeerInfo(server.m_rpc, m_serverPassword);
+        }
+        else if (m_connectingSocket.ConnectFailed)
+        {
+            m_connectingSocket = null;
+            m_connectionStatus = ConnectionStatus.ErrorConnectFailed;
+            ZLog.Log("Connection failed: " + m_connectionStatus);
+        }
+    }
+
+    /// <summary>A client tells its server where it is (each second) and which character it plays (when that changes).</summary>
+    private void UpdateClient(float dt)
+    {
+        ZNetPeer server = GetServerPeer();
+        if (server == null || !server.IsReady()) return;
+        // A client sends the objects around itself.
+        server.m_refPos = m_referencePosition;
+        m_refPosTimer += dt;
+        if (m_refPosTimer >= 1f)
+        {
+            m_refPosTimer = 0f;
+            server.m_rpc.Invoke("RefPos", m_referencePosition, m_publicReferencePosition);
+        }
+        ZDOID character = Player.m_localPlayer != null ? Player.m_localPlayer.GetZDOID() : ZDOID.None;
+        if (character != m_sentCharacterID)
+        {
+            m_sentCharacterID = character;
+            server.m_rpc.Invoke("CharacterID", character);
         }
     }
 
@@ -350,6 +431,97 @@ public class ZNet : MonoBehaviour
         peer.m_rpc.Register<ZPackage>("AdminList", RPC_AdminList);
         peer.m_rpc.Register<ZPackage>("PlayerList", RPC_PlayerList);
         peer.m_rpc.Register<ZPackage>("HistoricalPlayerList", RPC_HistoricalPlayerList);
+        peer.m_rpc.Register<int>("Error", RPC_Error);
+        peer.m_rpc.Register("Disconnect", RPC_Disconnect);
+        peer.m_rpc.Register<ZDOID>("CharacterID", RPC_CharacterID);
+        peer.m_rpc.Register<Vector3, bool>("RefPos", RPC_RefPos);
+    }
+
+    /// <summary>The introduction: a client's uid, player name, position and password; the server's also its world (name, seed, uid) and time.</summary>
+    public void SendPeerInfo(ZRpc rpc, string password = "")
+    {
+        ZPackage pkg = new ZPackage();
+        pkg.Write(GetUID());
+        pkg.Write(IsServer() ? m_ServerName : (Game.instance != null && Game.instance.GetPlayerProfile() != null ? Game.instance.GetPlayerProfile().GetName() : ""));
+        pkg.Write(m_referencePosition);
+        if (IsServer())
+        {
+            pkg.Write(m_world != null ? m_world.m_name : "");
+            pkg.Write(m_world != null ? m_world.m_seedName : "");
+            pkg.Write(m_world != null ? m_world.m_seed : 0);
+            pkg.Write(m_world != null ? m_world.m_uid : 0L);
+            pkg.Write(m_netTime);
+        }
+        else
+        {
+            pkg.Write(password ?? "");
+        }
+        rpc.Invoke("PeerInfo", pkg);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RPC_Error(ZRpc rpc, int error)
+    {
+        ZNetPeer peer = GetPeer(rpc);
+        m_connectionStatus = (ConnectionStatus)error;
+        ZLog.Log("Connection failed: " + m_connectionStatus);
+        if (peer != null) Disconnect(peer);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RPC_Disconnect(ZRpc rpc)
+    {
+        ZNetPeer peer = GetPeer(rpc);
+        if (peer == null) return;
+        ZLog.Log("Disconnected: " + (peer.m_server ? "the server" : peer.m_playerName));
+        if (peer.m_server && m_connectionStatus == ConnectionStatus.Connected) m_connectionStatus = ConnectionStatus.ErrorDisconnected;
+        Disconnect(peer);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RPC_CharacterID(ZRpc rpc, ZDOID characterID)
+    {
+        ZNetPeer peer = GetPeer(rpc);
+        if (peer == null) return;
+        peer.m_characterID = characterID;
+    }
+
+    public void RPC_RefPos(ZRpc rpc, Vector3 refPos, bool publicRefPos)
+    {
+        ZNetPeer peer = GetPeer(rpc);
+        if (peer == null) return;
+        peer.m_refPos = refPos;
+        peer.m_publicRefPos = publicRefPos;
+    }
+
+    /// <summary>The server sends each client the players (names, accounts, characters, positions) and the admin list.</summary>
+    private void SendPlayerList()
+    {
+        if (m_peers.Count == 0) return;
+        ZPackage players = new ZPackage();
+        players.Write(m_players.Count);
+        foreach (PlayerInfo info in m_players)
+        {
+            players.Write(info.m_name);
+            players.Write(info.m_host);
+            players.Write(info.m_characterID);
+            players.Write(info.m_publicPosition);
+            players.Write(info.m_publicPosition ? info.m_position : Vector3.zero);
+        }
+        foreach (ZNetPeer peer in m_peers)
+        {
+            if (!peer.IsReady()) continue;
+            peer.m_rpc.Invoke("PlayerList", players);
+        }
+    }
+
+    private void SendAdminList(ZNetPeer peer)
+    {
+        ZPackage pkg = new ZPackage();
+        List<string> admins = m_adminList.GetList();
+        pkg.Write(admins.Count);
+        foreach (string id in admins) pkg.Write(id);
+        peer.m_rpc.Invoke("AdminList", pkg);
     }
 
     /// <summary>The peer's introduction: uid, player name, reference position.</summary>
@@ -361,18 +533,42 @@ public class ZNet : MonoBehaviour
         long uid = pkg.ReadLong();
         string playerName = pkg.ReadString();
         Vector3 refPos = pkg.ReadVector3();
+        string worldName = "";
         if (IsServer())
         {
+            string password = pkg.ReadString();
             string host = peer.m_socket?.GetHostName() ?? "";
             if (ListContainsId(m_bannedList, host)) { rpc.Invoke("Error", (int)ConnectionStatus.ErrorBanned); InternalKick(peer); return; }
+            if (!string.IsNullOrEmpty(m_serverPassword) && password != m_serverPassword) { rpc.Invoke("Error", (int)ConnectionStatus.ErrorPassword); InternalKick(peer); return; }
             if (GetNrOfPlayers() >= 10) { rpc.Invoke("Error", (int)ConnectionStatus.ErrorFull); InternalKick(peer); return; }
+        }
+        else
+        {
+            worldName = pkg.ReadString();
+            string seedName = pkg.ReadString();
+            int seed = pkg.ReadInt();
+            long worldUid = pkg.ReadLong();
+            m_netTime = pkg.ReadDouble();
+            m_world = new World(worldName, seedName) { m_seed = seed, m_uid = worldUid };
         }
         peer.m_uid = uid;
         peer.m_playerName = playerName;
         peer.m_refPos = refPos;
         m_routedRpc.AddPeer(peer);
         m_zdoMan.AddPeer(peer);
-        if (!IsServer()) m_connectionStatus = ConnectionStatus.Connected;
+        if (IsServer())
+        {
+            ZLog.Log("Player joined: " + playerName + " (" + peer.m_socket?.GetHostName() + ")");
+            SendPeerInfo(rpc);
+            SendAdminList(peer);
+            UpdatePlayerList();
+            SendPlayerList();
+        }
+        else
+        {
+            m_connectionStatus = ConnectionStatus.Connected;
+            ZLog.Log("Connected to " + m_serverHost + ":" + m_serverHostPort + ", world " + worldName);
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -512,7 +708,13 @@ public class ZNet : MonoBehaviour
             SaveWorld(true);
         }
         if (m_saveThread != null && m_saveThread.IsAlive) m_saveThread.Join();
-        foreach (ZNetPeer peer in m_peers.ToArray()) InternalKick(peer);
+        foreach (ZNetPeer peer in m_peers.ToArray())
+        {
+            if (IsServer()) InternalKick(peer);
+            else { peer.m_rpc?.Invoke("Disconnect"); Disconnect(peer); }
+        }
         m_peers.Clear();
+        m_hostSocket?.Close();
+        m_connectingSocket?.Close();
     }
 }

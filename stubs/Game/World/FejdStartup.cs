@@ -1,8 +1,10 @@
 // Stand-in for the game's FejdStartup (the main menu: character selection and creation, world
-// and server choice). Awake sets instance; the menu screens are plain objects.
+// and server choice). Awake sets instance and makes the menu screens (plain objects) and reads
+// the character profiles; joining a server loads the game scene as a client of it.
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 public class FejdStartup : MonoBehaviour
@@ -33,6 +35,35 @@ public class FejdStartup : MonoBehaviour
     public virtual void Awake()
     {
         instance = this;
+        m_mainMenu = Screen("MainMenu");
+        m_characterSelectScreen = Screen("CharacterSelection");
+        m_selectCharacterPanel = Screen("SelectCharacter", m_characterSelectScreen);
+        m_newCharacterPanel = Screen("NewCharacterPanel", m_characterSelectScreen);
+        m_csNewCharacterName = new GameObject("CharacterName").AddComponent<TMP_InputField>();
+        m_csNewCharacterName.transform.SetParent(m_newCharacterPanel.transform);
+        m_startGamePanel = Screen("StartGame");
+        m_connectionFailedPanel = Screen("ConnectionFailed");
+        m_connectionFailedError = new GameObject("Error").AddComponent<TextMeshProUGUI>();
+        m_connectionFailedError.transform.SetParent(m_connectionFailedPanel.transform);
+        HideAll();
+        m_mainMenu.SetActive(true);
+        m_profiles = PlayerProfile.GetAllPlayerProfiles();
+    }
+
+    private GameObject Screen(string name, GameObject parent = null)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent((parent != null ? parent : gameObject).transform);
+        return go;
+    }
+
+    public void ShowCharacterSelection()
+    {
+        HideAll();
+        m_characterSelectScreen?.SetActive(true);
+        m_selectCharacterPanel?.SetActive(true);
+        m_profiles = PlayerProfile.GetAllPlayerProfiles();
+        if (m_profileIndex >= m_profiles.Count) m_profileIndex = 0;
     }
 
     public virtual void Start()
@@ -72,9 +103,16 @@ public class FejdStartup : MonoBehaviour
         if (m_connectionFailedError != null) m_connectionFailedError.text = statusOverride.ToString();
     }
 
+    /// <summary>Joins m_joinServer: the network session as its client, then the game scene.</summary>
     public void JoinServer()
     {
-        m_queuedJoinServer = default;
+        if (!m_joinServer.IsValid()) return;
+        ServerJoinDataDedicated target = m_joinServer.Dedicated;
+        ZNet.SetServer(false, false, false, "", ServerPassword, null);
+        ZNet.SetServerHost(target.m_host, target.m_port, OnlineBackendType.CustomSocket);
+        ZLog.Log("Joining " + target + " as " + (Game.m_profile != null ? Game.m_profile.GetName() : "?"));
+        HideAll();
+        SceneManager.LoadScene("main");
     }
 
     public void OnServerListTab()
@@ -85,8 +123,20 @@ public class FejdStartup : MonoBehaviour
     {
     }
 
+    /// <summary>Plays the selected character: joins the queued server, or shows the start panel.</summary>
     public void OnCharacterStart()
     {
+        if (m_profileIndex < 0 || m_profileIndex >= m_profiles.Count) return;
+        Game.SetProfile(m_profiles[m_profileIndex]);
+        if (m_queuedJoinServer.IsValid())
+        {
+            m_joinServer = m_queuedJoinServer;
+            m_queuedJoinServer = ServerJoinData.None;
+            JoinServer();
+            return;
+        }
+        HideAll();
+        ShowStartGame();
     }
 
     public void OnCharacterNew()
@@ -99,6 +149,7 @@ public class FejdStartup : MonoBehaviour
         string name = m_csNewCharacterName != null ? m_csNewCharacterName.text : "";
         var profile = new PlayerProfile(name);
         profile.SetName(name);
+        profile.Save();
         m_profiles.Add(profile);
         m_profileIndex = m_profiles.Count - 1;
         m_newCharacterPanel?.SetActive(false);

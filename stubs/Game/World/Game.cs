@@ -54,15 +54,53 @@ public class Game : MonoBehaviour
     public virtual void Update()
     {
         UpdatePause();
+        UpdateRespawn(Time.deltaTime);
         UpdateSleeping();
+    }
+
+    /// <summary>The profile the game plays (chosen at the main menu).</summary>
+    public static void SetProfile(PlayerProfile profile)
+    {
+        m_profile = profile;
     }
 
     public void UpdatePause()
     {
     }
 
+    /// <summary>A client's player is spawned once it is connected to its server (a world's own host spawns with the world).</summary>
     public void UpdateRespawn(float dt)
     {
+        if (Player.m_localPlayer != null || ZNet.instance == null || ZNet.instance.IsServer()) return;
+        if (ZNet.GetConnectionStatus() != ZNet.ConnectionStatus.Connected) return;
+        SpawnPlayer(m_playerProfile.HaveLogoutPoint() ? m_playerProfile.GetLogoutPoint() : Vector3.zero);
+    }
+
+    /// <summary>The local player from the profile: an instance of the Player prefab at the point, with the profile's player data.</summary>
+    public Player SpawnPlayer(Vector3 spawnPoint)
+    {
+        GameObject prefab = m_playerPrefab != null ? m_playerPrefab : ZNetScene.instance?.GetPrefab("Player");
+        GameObject go;
+        if (prefab != null && prefab.GetComponent<Player>() != null)
+        {
+            go = Object.Instantiate(prefab, spawnPoint, Quaternion.identity);
+        }
+        else
+        {
+            go = new GameObject("Player");
+            go.SetActive(false);
+            go.transform.position = spawnPoint;
+            go.AddComponent<ZNetView>();
+            go.AddComponent<Player>();
+            go.SetActive(true);
+        }
+        Player player = go.GetComponent<Player>();
+        player.SetLocalPlayer();
+        if (m_playerProfile.m_playerData != null) player.Load(new ZPackage(m_playerProfile.m_playerData));
+        player.OnSpawned(m_firstSpawn);
+        m_firstSpawn = false;
+        ZLog.Log("Spawned " + player.GetPlayerName() + " at " + spawnPoint);
+        return player;
     }
 
     public void UpdateSleeping()

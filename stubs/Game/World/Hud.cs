@@ -60,6 +60,10 @@ public class Hud : MonoBehaviour
     public virtual void Awake()
     {
         instance = this;
+        // The loading screen (shown while a client waits for its world and player).
+        var loading = new GameObject("LoadingScreen");
+        loading.transform.SetParent(transform);
+        m_loadingScreen = loading.AddComponent<CanvasGroup>();
         ShuffleTips();
     }
 

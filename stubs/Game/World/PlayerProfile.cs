@@ -1,6 +1,8 @@
 // Stand-in for the game's PlayerProfile (a character's save: name, id, spawn and logout points,
-// map data). Kept in memory; Save writes nothing.
+// map data). Save writes its name, id and player data to characters/<file>.fch under the game's
+// data folder; Load reads them back.
 using System.Collections.Generic;
+using System.IO;
 using UnityEngine;
 
 public class PlayerProfile
@@ -30,9 +32,48 @@ public class PlayerProfile
         m_dateCreated = System.DateTime.Now.Ticks;
     }
 
-    public bool Load() => m_playerData != null;
+    public static string GetCharacterFolder() => Path.Combine(Application.persistentDataPath, "characters");
 
-    public bool Save() => true;
+    public string GetPath() => Path.Combine(GetCharacterFolder(), m_filename + ".fch");
+
+    /// <summary>The character files of this game folder, by file name.</summary>
+    public static List<PlayerProfile> GetAllPlayerProfiles()
+    {
+        var profiles = new List<PlayerProfile>();
+        if (!Directory.Exists(GetCharacterFolder())) return profiles;
+        foreach (string file in Directory.GetFiles(GetCharacterFolder(), "*.fch"))
+        {
+            var profile = new PlayerProfile(Path.GetFileNameWithoutExtension(file));
+            if (profile.Load()) profiles.Add(profile);
+        }
+        profiles.Sort((a, b) => string.CompareOrdinal(a.m_filename, b.m_filename));
+        return profiles;
+    }
+
+    public bool Load()
+    {
+        if (string.IsNullOrEmpty(m_filename) || !File.Exists(GetPath())) return m_playerData != null;
+        var pkg = new ZPackage(File.ReadAllBytes(GetPath()));
+        m_playerName = pkg.ReadString();
+        m_playerID = pkg.ReadLong();
+        m_firstSpawn = pkg.ReadBool();
+        byte[] data = pkg.ReadByteArray();
+        m_playerData = data.Length > 0 ? data : null;
+        return true;
+    }
+
+    public bool Save()
+    {
+        if (string.IsNullOrEmpty(m_filename)) return false;
+        var pkg = new ZPackage();
+        pkg.Write(m_playerName);
+        pkg.Write(m_playerID);
+        pkg.Write(m_firstSpawn);
+        pkg.Write(m_playerData ?? new byte[0]);
+        Directory.CreateDirectory(GetCharacterFolder());
+        File.WriteAllBytes(GetPath(), pkg.GetArray());
+        return true;
+    }
 
     public void SavePlayerData(Player player)
     {
