@@ -1,3 +1,4 @@
+using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -15,6 +16,41 @@ namespace Tests
         public RealmServerTests(RealmServer realm) => _realm = realm;
 
         private GameHost Server => _realm.Server;
+        private GameHost Player => _realm.Player;
+
+        [Fact]
+        public void AJoiningPlayerEntersTheWorldWithANewServerStoredCharacter()
+        {
+            JToken status = Player.Send("status");
+            Assert.Equal("client", (string)status["role"]);
+            Assert.Equal(RealmServer.Character, (string)status["self"]["name"]);
+            Assert.Equal("warrior", (string)status["self"]["classId"]);
+            JToken chars = Player.Send("chars");
+            Assert.True((bool)chars["chosen"], chars.ToString());
+            // The realm's character store holds it, under the player's account, and sees it as a remote peer.
+            JToken record = Server.Send("char_records").Single(r => (string)r["Name"] == RealmServer.Character);
+            Assert.Equal("warrior", (string)record["ClassId"]);
+            Assert.Contains(RealmServer.Character, TwoHosts.Names(Server));
+        }
+
+        [Fact]
+        public void AdminApiListsTheConnectedPlayerWithItsCharacter()
+        {
+            JObject reply = _realm.Admin("players");
+            Assert.True((bool)reply["ok"], reply.ToString());
+            JToken player = reply["result"]["players"].Single();
+            Assert.Equal(RealmServer.Character, (string)player["character"]);
+            Assert.Equal("warrior", (string)player["classId"]);
+            Assert.True((bool)player["ready"], player.ToString());
+        }
+
+        [Fact]
+        public void AdminApiRefusesALoadTestWhilePlayersAreOnline()
+        {
+            JObject reply = _realm.Admin("load_test", new { count = 3 });
+            Assert.False((bool)reply["ok"]);
+            Assert.Contains("1 player(s) online", (string)reply["error"]);
+        }
 
         [Fact]
         public void AdminApiAnswersWithItsTokenAndTurnsAWrongTokenAway()

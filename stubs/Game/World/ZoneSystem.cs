@@ -214,8 +214,10 @@ public class ZoneSystem : MonoBehaviour
 
     // ---- zones ------------------------------------------------------------------------
 
-    public void CreateLocalZones(Vector3 refPoint)
+    /// <summary>Creates the zones of the active area around the point; true when it created one.</summary>
+    public bool CreateLocalZones(Vector3 refPoint)
     {
+        bool created = false;
         Vector2s center = GetZone(refPoint);
         for (int y = center.y - m_activeArea; y <= center.y + m_activeArea; y++)
             for (int x = center.x - m_activeArea; x <= center.x + m_activeArea; x++)
@@ -224,7 +226,9 @@ public class ZoneSystem : MonoBehaviour
                 if (m_zones.ContainsKey(zone)) continue;
                 SpawnZone(zone, SpawnMode.Full, out GameObject root);
                 m_zones[zone] = new ZoneData { m_root = root };
+                created = true;
             }
+        return created;
     }
 
     public bool SpawnZone(Vector2s zoneID, SpawnMode mode, out GameObject root)
