@@ -199,7 +199,7 @@ namespace ValheimMMO.Automation
                 {
                     var list = Gathering.Learned(me);
                     list.Add(g);
-                    me.m_customData["ValheimMMO.Professions"] = string.Join(",", list.Select(x => x.ToString()).ToArray());
+                    me.m_customData["ValheimMMO.Gather"] = string.Join(",", list.Select(x => x.ToString()).ToArray());
                     Gathering.SetSkill(me, g, (float?)args["skill"] ?? 1f);
                 }
                 else if (args["skill"] != null)

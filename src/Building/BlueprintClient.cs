@@ -194,7 +194,7 @@ namespace ValheimMMO.Building
             if (view == null || !view.IsValid()) return "Stand at a workbench to save a blueprint.";
             ZDOID id = view.GetZDO().m_uid;
             // The bench is sent by its ZDOID, split into user and id.
-            Request("save", new { name, uidUser = id.UserID, uidId = id.ID, w, d, h });
+            Request("save", new { Name = name, BenchUser = id.UserID, BenchId = id.ID, W = w, D = d, H = h });
             return null;
         }
 
@@ -258,7 +258,7 @@ namespace ValheimMMO.Building
             // The token from this escrow record goes with the request, which ties the server's
             // answer to the payment held.
             long token = EscrowClient.Record(0, bag);
-            Request("copy", new { id, token });
+            Request("copy", new { Id = id, EscrowId = token });
             EscrowClient.After();
             return null;
         }
@@ -275,7 +275,7 @@ namespace ValheimMMO.Building
             EscrowClient.Before();
             p.GetInventory().RemoveItem(item);
             long token = EscrowClient.Record(0, new[] { item });
-            Request("place", new { item = packed, x = at.x, y = at.y, z = at.z, yaw, token });
+            Request("place", new { Item = packed, X = at.x, Y = at.y, Z = at.z, Yaw = yaw, EscrowId = token });
             EscrowClient.After();
             p.Message(MessageHud.MessageType.TopLeft, "Laying out the blueprint...");
             return null;

@@ -5,6 +5,6 @@ namespace ValheimMMO.Loot
     /// </summary>
     public enum PieceSlot
     {
-        Shoulders, Hands, Wrists, Feet
+        Shoulders, Feet, Hands, Wrists
     }
 }

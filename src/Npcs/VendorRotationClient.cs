@@ -185,7 +185,7 @@ namespace ValheimMMO.Npcs
             _pendingVendor = vendor;
             _pendingOffer = offer.Id;
             ZRoutedRpc.instance.InvokeRoutedRPC("ValheimMMO_VrBuy", vendor, offer.Id, item.Prefab,
-                JsonConvert.SerializeObject(new { pid, pay = (long)pay }));
+                JsonConvert.SerializeObject(new { EscrowId = pid, Paid = (long)pay }));
             EscrowClient.After();
             return null;
         }

@@ -556,7 +556,7 @@ namespace ValheimMMO.Pvp
                 return "Not with " + Localization.instance.Localize(boss.m_name) + " so close.";
             }
 
-            Request("request", new { Target = who.GetPlayerName() });
+            Request("request", new { To = who.GetPlayerName() });
             return null;
         }
 

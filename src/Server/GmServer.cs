@@ -376,7 +376,7 @@ namespace ValheimMMO.Server {
 
         static void Reply(long peer, string op, bool ok, string message, object data = null) {
             if (ZRoutedRpc.instance == null) return;
-            ZRoutedRpc.instance.InvokeRoutedRPC(peer, ReplyRpc, JsonConvert.SerializeObject(new { op, ok, message = message ?? "", data }));
+            ZRoutedRpc.instance.InvokeRoutedRPC(peer, ReplyRpc, JsonConvert.SerializeObject(new { op, ok, msg = message ?? "", data }));
         }
 
         static void Tell(long peer, string op, JObject args) =>

@@ -192,7 +192,7 @@ namespace ValheimMMO.Social
             string packed = StoredItem.Pack(item);
             p.GetInventory().RemoveItem(item);
             long tx = EscrowClient.Record(deposit, new[] { item });
-            Request("list", new { startBid, buyout, hours, deposit, items = new[] { packed }, tx });
+            Request("list", new { StartBid = startBid, Buyout = buyout, Hours = hours, EscrowGold = deposit, EscrowItems = new[] { packed }, EscrowId = tx });
             EscrowClient.After();
             Refresh();
             return null;
@@ -205,7 +205,7 @@ namespace ValheimMMO.Social
             EscrowClient.Before();
             if (!Gold.TrySpend(p, amount)) return false;
             long tx = EscrowClient.Record(amount, null);
-            Request(op, new { auctionId, amount, tx });
+            Request(op, new { Id = auctionId, EscrowGold = amount, EscrowId = tx });
             EscrowClient.After();
             return true;
         }
@@ -245,7 +245,7 @@ namespace ValheimMMO.Social
         /// </summary>
         public static void Cancel(AuctionView a)
         {
-            Request("cancel", new { auctionId = a.Id });
+            Request("cancel", new { Id = a.Id });
             Refresh();
         }
 

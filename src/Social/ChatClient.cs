@@ -355,7 +355,7 @@ namespace ValheimMMO.Social
                         optionsFetcher: null);
             }
             Channel("global", "[text] - Global chat: the whole realm (and its Discord)", "1", "global", "s", "sh", "shout");
-            Channel("trade", "[text] - Trade chat: buying and selling, the whole realm", "2", "t", "trade");
+            Channel("trade", "[text] - Trade chat: buying and selling, the whole realm", "2", "t");
             Channel("zone", "[text] - Zone chat: everyone in your zone (Meadows, Black Forest...)", "3", "z", "zone");
             Channel("say", "[text] - say: players close by", "say");
             Channel("guild", "[text] - guild chat", "g", "gu", "guild");

@@ -185,8 +185,8 @@ public static class MailClient
         // it.
         long ack = EscrowClient.Record((long)due, items);
 
-        Request("send", new { to, subject = subject ?? "", body = body ?? "", gold, cod,
-            cost = (long)due, items = cells, ack });
+        Request("send", new { To = to, Subject = subject ?? "", Body = body ?? "", Gold = gold, Cod = cod,
+            EscrowGold = (long)due, EscrowItems = cells, EscrowId = ack });
         EscrowClient.After();
         return null;
     }
@@ -204,20 +204,20 @@ public static class MailClient
         // Cash on delivery is charged only when something is taken.
         long cod = count > 0 ? m.Cod : 0;
         // A take with nothing to pay skips escrow.
-        if (cod <= 0) { Request("take", new { id = m.Id, index }); return null; }
+        if (cod <= 0) { Request("take", new { Id = m.Id, Index = index }); return null; }
         if (Gold.Get(p) < cod) return $"You need {Economy.Format(cod)} to pay for this mail.";
 
         EscrowClient.Before();
         if (!Gold.TrySpend(p, cod)) return $"You need {Economy.Format(cod)} to pay for this mail.";
         long ack = EscrowClient.Record((long)cod, null);
-        Request("take", new { id = m.Id, index, cost = (long)cod, ack });
+        Request("take", new { Id = m.Id, Index = index, EscrowGold = (long)cod, EscrowId = ack });
         EscrowClient.After();
         return null;
     }
 
-    public static void Return(Mail m) => Request("return", new { id = m.Id });
-    public static void Delete(Mail m) => Request("delete", new { id = m.Id });
-    public static void MarkRead(Mail m) { if (!m.Read) Request("read", new { id = m.Id }); }
+    public static void Return(Mail m) => Request("return", new { Id = m.Id });
+    public static void Delete(Mail m) => Request("delete", new { Id = m.Id });
+    public static void MarkRead(Mail m) { if (!m.Read) Request("read", new { Id = m.Id }); }
 
     public static Mail Find(long id) => State?.Mails?.FirstOrDefault(m => m.Id == id);
 }

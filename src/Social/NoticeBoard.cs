@@ -202,7 +202,7 @@ namespace ValheimMMO.Social
             // The escrow record holds only gold. Its id goes with the request.
             long escrowId = EscrowClient.Record(paid, null);
             Request("post", new { Prefab = material.Prefab, Amount = amount,
-                Pay = pay, Paid = paid, EscrowId = escrowId });
+                Pay = pay, EscrowGold = paid, EscrowId = escrowId });
             EscrowClient.After();
             Refresh();
             return null;
@@ -254,7 +254,7 @@ namespace ValheimMMO.Social
             }
             // This escrow record holds only items and no gold.
             long escrowId = EscrowClient.Record(0, taken);
-            Request("fill", new { Id = r.Id, Items = packed, EscrowId = escrowId });
+            Request("fill", new { Id = r.Id, EscrowItems = packed, EscrowId = escrowId });
             EscrowClient.After();
             Refresh();
             return null;

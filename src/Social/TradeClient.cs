@@ -429,7 +429,7 @@ namespace ValheimMMO.Social
             ValheimMMO.Server.EscrowClient.Before();
             // Carries the revision the proposal was made against.
             Request("service", new {
-                r.Kind, r.Stat, r.GemId, r.PunchId, r.Slot,
+                r.Kind, r.Stat, Gem = r.GemId, Punch = r.PunchId, r.Slot,
                 View.Rev
             });
             return null;
@@ -509,7 +509,7 @@ namespace ValheimMMO.Social
             // this sequence.
             _goldDirty = false;
             _seq++;
-            Request("offer", new { Items = Packed(), Service = ServiceItem != null ? StoredItem.Pack(ServiceItem) : null, Gold = OfferGold, MySeq = _seq });
+            Request("offer", new { Items = Packed(), Service = ServiceItem != null ? StoredItem.Pack(ServiceItem) : null, Gold = OfferGold, Seq = _seq });
             Version++;
         }
 
@@ -582,7 +582,7 @@ namespace ValheimMMO.Social
             // Everything taken is recorded in escrow before the commit request goes out.
             var transaction = ValheimMMO.Server.EscrowClient.Record(OfferGold + cost, taken);
             // Slots is counted after the removals, so it includes the space just freed.
-            Request("commit", new { View.Id, View.Rev, Gold = OfferGold + cost, Packed = packed, Transaction = transaction, GoodsItems = goodsItems, Slots = me.GetInventory().GetEmptySlots() });
+            Request("commit", new { View.Id, View.Rev, EscrowGold = OfferGold + cost, EscrowItems = packed, EscrowId = transaction, OfferCount = goodsItems, FreeSlots = me.GetInventory().GetEmptySlots() });
             ValheimMMO.Server.EscrowClient.After();
             Show("Completing the trade...");
             // Only the local offer is cleared. The view stays until the server's closing state.
