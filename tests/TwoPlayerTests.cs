@@ -15,6 +15,26 @@ namespace Tests
             ((host.Send("status")["party"]?["members"] as JArray) ?? new JArray()).Select(m => (string)m["name"]).OrderBy(n => n).ToArray();
 
         [Fact]
+        public void WhoListsBothPlayersOnBothSides()
+        {
+            // The server samples its players once a second and answers one /who per player every 3 s.
+            string world = "";
+            Assert.True(GameHost.Until(() =>
+            {
+                world = _two.World.Console("/who");
+                if (world.Contains("[Who] 2 players online")) return true;
+                System.Threading.Thread.Sleep(3000);
+                return false;
+            }), world);
+            Assert.Contains("[Who] 2 players online", world);
+            Assert.Contains("[Who] Bob  1 Warrior  Meadows", world);
+            Assert.Contains("[Who] Player  1 ", world);
+            _two.Bob.Console("/who");
+            Assert.True(_two.Bob.WaitForLog("[Who] 2 players online"), _two.Bob.Log);
+            Assert.True(_two.Bob.WaitForLog("[Who] Player  1 "), _two.Bob.Log);
+        }
+
+        [Fact]
         public void AnInviteAcceptedMakesAPartyOfTwoOnBothSides()
         {
             Assert.Contains("Invited Bob", _two.World.Console("/invite Bob"));

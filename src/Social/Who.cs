@@ -86,6 +86,8 @@ namespace ValheimMMO.Social
                 _registeredOn.Register<string>(ResultRpc, (sender, text) => Show(text));
             }
 
+            // Here() reads the peers from Metrics, which only the dedicated server's admin API ticks.
+            if (ZNet.instance != null && ZNet.instance.IsServer() && !ZNet.instance.IsDedicated()) Metrics.Tick();
             // Publishing and reading need a server with a hub configured; without one, only this
             // realm is listed.
             if (ZNet.instance == null || !ZNet.instance.IsServer() || !HubClient.Configured)
@@ -153,7 +155,7 @@ namespace ValheimMMO.Social
         /// </summary>
         private static List<Row> Here()
         {
-            return System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(
+            var rows = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(
                 System.Linq.Enumerable.Where(Metrics.Players,
                     p => !string.IsNullOrEmpty(p.character) && !GmServer.IsVanished(p.character) && !StreamerMode.Is(p.character)),
                 p => new Row
@@ -164,6 +166,18 @@ namespace ValheimMMO.Social
                     Guild = p.guild,
                     Where = string.IsNullOrEmpty(p.zone) ? (p.biome ?? "") : p.zone
                 }));
+            // A listen server's host plays too but is no peer, so its own player is added here.
+            Player host = ZNet.instance != null && !ZNet.instance.IsDedicated() ? Player.m_localPlayer : null;
+            if (host != null && !StreamerMode.Is(host.GetPlayerName()))
+                rows.Add(new Row
+                {
+                    Name = host.GetPlayerName(),
+                    Level = Core.ProgressionData.Get(host).Level,
+                    ClassId = Core.ProgressionData.Get(host).ClassId,
+                    Guild = Guilds.GuildServer.GuildOf(host.GetPlayerName())?.Name ?? "",
+                    Where = ValheimMMO.World.Zones.ForBiome(host.GetCurrentBiome())?.Name ?? host.GetCurrentBiome().ToString()
+                });
+            return rows;
         }
 
         // Rows published by other realms; this realm's own pool is skipped.
