@@ -36,8 +36,10 @@ namespace Tests
         [Fact]
         public void AdminApiListsTheConnectedPlayerWithItsCharacter()
         {
-            JObject reply = _realm.Admin("players");
-            Assert.True((bool)reply["ok"], reply.ToString());
+            // The API answers from the server's last published snapshot; it reads the store's records every 5 s.
+            JObject reply = null;
+            Assert.True(GameHost.Until(() => (string)(reply = _realm.Admin("players"))["result"]?["players"]?.FirstOrDefault()?["classId"] != null),
+                "players: " + reply);
             JToken player = reply["result"]["players"].Single();
             Assert.Equal(RealmServer.Character, (string)player["character"]);
             Assert.Equal("warrior", (string)player["classId"]);
