@@ -91,5 +91,16 @@ namespace Tests
             JToken chosen = _game.Send("spec_choose", new { spec = (string)spec["id"] });
             Assert.True((bool)chosen["ok"], chosen.ToString());
         }
+        [Fact]
+        public void TheGuildHearthstoneIsFoundWhereItStands()
+        {
+            _game.Send("transfer_char", new { account = "acct-p", name = "Player" });
+            _game.Console("/gcreate Hearth Keepers");
+            JArray at = (JArray)_game.Send("status")["self"]!["pos"]!;
+            _game.Send("world_place", new { prefab = "MMO_GuildHearthstone", x = (float)at[0], y = (float)at[1], z = (float)at[2] + 2f });
+            string check = "";
+            Assert.True(GameHost.Until(() => (check = _game.Console("/ghallcheck")).Contains("Not a guild hall yet.")), check);
+            Assert.Contains("Walls: 0 / 12", check);
+        }
     }
 }
