@@ -1,0 +1,178 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Client perf, per-phase timings, per-world stores, the licence and realm-proof checks
+    /// (run notes: server-stores-identity.md), on one client-hosted world.
+    /// </summary>
+    public class ServerStoresTests : IClassFixture<ClientWorld>
+    {
+        private readonly GameHost _game;
+
+        public ServerStoresTests(ClientWorld world) => _game = world.Game;
+
+        private string Store(string name) => Path.Combine(_game.GameFolder, "BepInEx", "config", "ValheimMMO", name);
+
+        [Fact]
+        public void PerfSwitchesAreSetAndWrittenToTheSettingsFile()
+        {
+            JToken set = _game.Send("perf_set", new { TeleportPreload = true, SceneIdleSkip = true });
+            Assert.True((bool)set["TeleportPreload"]);
+            Assert.True((bool)set["SceneIdleSkip"]);
+            string cfg = Path.Combine(_game.GameFolder, "BepInEx", "config", GameHost.ConfigName);
+            Assert.True(GameHost.Until(() => File.ReadAllText(cfg).Contains("TeleportPreload = true") && File.ReadAllText(cfg).Contains("SceneIdleSkip = true"), 5_000),
+                File.ReadAllText(cfg));
+            Assert.Contains("no perf switch NoSuchSwitch", (string)_game.Request("perf_set", new { NoSuchSwitch = true })["error"]);
+            JToken fps = _game.Send("fps_uncap");
+            Assert.Equal(-1, (int)fps["target"]);
+            Assert.Equal(0, (int)fps["vsync"]);
+        }
+
+        [Fact]
+        public void PerPhaseTimingsAndFootprintAreReported()
+        {
+            JToken perf = _game.Send("client_perf");
+            JToken party = perf["counters"]["tick:PartyManager"];
+            Assert.True((int)party["calls"] > 0);
+            Assert.True((double)party["maxMs"] >= (double)party["avgMs"]);
+            JToken footprint = _game.Send("footprint");
+            Assert.True((int)footprint["patching"]["applied"] > 0);
+            Assert.Equal(0, (int)footprint["patching"]["skipped"]);
+        }
+
+        [Fact]
+        public void WorldIndexFillsItsSets()
+        {
+            JToken index = null;
+            Assert.True(GameHost.Until(() => (double)(index = _game.Send("world_index"))["FillPercent"] == 100.0, 10_000), "index: " + index);
+            Assert.Contains(index["Sets"], s => (string)s["Name"] == "basementDoors" && (bool)s["Ready"]);
+            Assert.Equal("prefab needed", (string)_game.Send("world_index_track", new { name = "beeches" })["error"]);
+            Assert.Equal("beeches", (string)_game.Send("world_index_track", new { name = "beeches", prefab = "Beech1" })["Name"]);
+            Assert.True(GameHost.Until(() => _game.Send("world_index")["Sets"].Any(s => (string)s["Name"] == "beeches" && (bool)s["Ready"]), 10_000), "no beeches set");
+        }
+
+        [Fact]
+        public void GuildIsKeptInThisWorldsGuildStore()
+        {
+            string name = "Wolves" + new Random().Next(1000, 9999);
+            _game.Console("/gcreate " + name);
+            Assert.True(GameHost.Until(() => File.Exists(Store("guilds_Dedicated.json")) && File.ReadAllText(Store("guilds_Dedicated.json")).Contains(name)),
+                "no guild store");
+            JToken store = JToken.Parse(File.ReadAllText(Store("guilds_Dedicated.json")));
+            Assert.Contains(store.Descendants().OfType<JValue>(), v => (string)v == name);
+            Assert.Contains(store.Descendants().OfType<JValue>(), v => (string)v == "Player");
+            Assert.Contains(_game.Console("/gcreate"), "Usage: gcreate <name>");
+        }
+
+        [Fact]
+        public void LicenceChecksRefuseAMissingOrForeignDocument()
+        {
+            JToken status = _game.Send("license_status")["license"];
+            Assert.False((bool)status["ok"]);
+            Assert.Equal("no licence file", (string)status["problem"]);
+            Assert.Equal("no licence file", (string)_game.Send("license_check")["problem"]);
+            JToken foreign = _game.Send("license_check", new { license = "{\"realm\":\"x\"}" });
+            Assert.False((bool)foreign["ok"]);
+            Assert.Contains("licence (format)", (string)foreign["problem"]);
+            JToken self = _game.Send("identity_selftest");
+            Assert.Equal(0, (int)self["failed"]);
+            Assert.True((int)self["passed"] > 0);
+        }
+
+        [Fact]
+        public void RealmProofIsRefusedWithoutOrWithAnUnknownKey()
+        {
+            Assert.Equal("no proof", (string)_game.Send("identity_verify")["problem"]);
+            JToken unknown = _game.Send("identity_verify", new { proof = new { keyId = "x" } });
+            Assert.False((bool)unknown["ok"]);
+            Assert.StartsWith("signed with an unknown key", (string)unknown["problem"]);
+        }
+    }
+
+    /// <summary>Stores written to disk across a run and at its end, each on its own host.</summary>
+    public class ServerStoresDiskTests
+    {
+        [Fact]
+        public void LuckIsFlushedByAWorldSaveAndByAGracefulEnd()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "vmmo-test-" + Guid.NewGuid().ToString("N"));
+            string file = Path.Combine(folder, "BepInEx", "config", "ValheimMMO", "legendaries_Dedicated.json");
+            try
+            {
+                using (GameHost game = GameHost.Start(gameFolder: folder))
+                {
+                    Assert.True(GameHost.Until(() => game.Send("status")["self"]?.Type == JTokenType.Object, 60_000), game.Log);
+                    game.Send("legendary_luck", new { name = "Alpha", value = 3 });
+                    Assert.True(GameHost.Until(() => File.Exists(file) && File.ReadAllText(file).Contains("Alpha")), "Alpha not written at once");
+                    // A second change within 30 s is held back, then written by the world save.
+                    game.Send("legendary_luck", new { name = "Beta", value = 7 });
+                    Assert.DoesNotContain("Beta", File.ReadAllText(file));
+                    game.Send("world_save");
+                    Assert.True(GameHost.Until(() => File.ReadAllText(file).Contains("Beta")), "Beta not written by the save");
+                    game.Send("legendary_luck", new { name = "Gamma", value = 9 });
+                }
+                JObject luck = (JObject)JObject.Parse(File.ReadAllText(file))["Luck"];
+                Assert.Equal(3.0, (double)luck["Alpha"]);
+                Assert.Equal(7.0, (double)luck["Beta"]);
+                Assert.Equal(9.0, (double)luck["Gamma"]);
+                // Written atomically: the previous version beside it, no temporary file left.
+                Assert.True(File.Exists(file + ".bak"));
+                Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(file), "*.tmp"));
+            }
+            finally
+            {
+                try { Directory.Delete(folder, true); } catch (IOException) { }
+            }
+        }
+
+        [Fact]
+        public void DedicatedStartSetsACutOffStoreAsideAndLoadsItsBackup()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "vmmo-test-" + Guid.NewGuid().ToString("N"));
+            string stores = Path.Combine(folder, "BepInEx", "config", "ValheimMMO");
+            Directory.CreateDirectory(stores);
+            try
+            {
+                File.WriteAllText(Path.Combine(stores, "mail_Dedicated.json"), "{\"Mails\": [");
+                File.WriteAllText(Path.Combine(stores, "mail_Dedicated.json.bak"), "{\"NextId\": 1, \"Mails\": []}");
+                File.WriteAllText(Path.Combine(stores, "auctions_Dedicated.json"), "");
+                File.WriteAllText(Path.Combine(folder, "BepInEx", "config", GameHost.ConfigName), "[Logging]\n\nVerbose = true\n");
+                string bin = AppContext.BaseDirectory;
+                var start = new ProcessStartInfo("dotnet")
+                {
+                    RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+                    UseShellExecute = false, WorkingDirectory = folder,
+                };
+                foreach (string a in new[] { Path.Combine(bin, "Host.dll"), "--plugin", Path.Combine(bin, "ValheimMMO.dll"),
+                                             "--game-folder", folder, "-nographics", "-batchmode", "--frames", "600" })
+                    start.ArgumentList.Add(a);
+                string log;
+                using (Process p = Process.Start(start))
+                {
+                    var errors = p.StandardError.ReadToEndAsync();
+                    p.StandardInput.Close();
+                    log = p.StandardOutput.ReadToEnd() + errors.Result;
+                    Assert.True(p.WaitForExit(120_000), "the server did not end");
+                    // The scan runs as the plug-in wakes, before the licence stops the server.
+                    Assert.Equal(78, p.ExitCode);
+                }
+                Assert.Contains("Store check: 2 stores", log);
+                Assert.Contains("mail_Dedicated.json is unreadable (the file ends in the middle", log);
+                Assert.Contains("the store will load mail_Dedicated.json.bak", log);
+                Assert.Contains("auctions_Dedicated.json is unreadable (the file is empty) and has no good backup", log);
+                Assert.Single(Directory.GetFiles(stores, "mail_Dedicated.json.corrupt-*"));
+                Assert.Single(Directory.GetFiles(stores, "auctions_Dedicated.json.corrupt-*"));
+            }
+            finally
+            {
+                try { Directory.Delete(folder, true); } catch (IOException) { }
+            }
+        }
+    }
+}
