@@ -90,7 +90,7 @@ namespace Tests
             Assert.Empty(_game.Send("basement_doors", new { x, z, radius = 5 }));
             _game.Send("world_place", new { prefab = "MMO_Basement", x, z });
             JToken doors = null;
-            Assert.True(GameHost.Until(() => (doors = _game.Send("basement_doors", new { x, z, radius = 5 })).Any(), 5_000), "no door");
+            Assert.True(GameHost.Until(() => (doors = _game.Send("basement_doors", new { x, z, radius = 5 })).Any(), 15_000), "no door");
             JToken door = doors.Single();
             Assert.Equal(1, (int)door["depth"]);
             Assert.Equal(8000.0, (double)door["room"]["centreY"]);
@@ -142,7 +142,7 @@ namespace Tests
             Assert.False((bool)_game.Send("spirit_state")["spirit"]);
             _game.Send("qw_hearth_hurt", new { damage = 5000 });
             JToken self = null;
-            Assert.True(GameHost.Until(() => (bool)(self = _game.Send("status")["self"])["dead"], 5_000), "alive: " + self);
+            Assert.True(GameHost.Until(() => (bool)(self = _game.Send("status")["self"])["dead"], 15_000), "alive: " + self);
             JToken spirit = _game.Send("spirit_state");
             Assert.True((bool)spirit["spirit"]);
             Assert.Contains("You are a spirit", (string)spirit["banner"]);

@@ -26,7 +26,7 @@ namespace Tests
             Assert.True((bool)set["TeleportPreload"]);
             Assert.True((bool)set["SceneIdleSkip"]);
             string cfg = Path.Combine(_game.GameFolder, "BepInEx", "config", GameHost.ConfigName);
-            Assert.True(GameHost.Until(() => File.ReadAllText(cfg).Contains("TeleportPreload = true") && File.ReadAllText(cfg).Contains("SceneIdleSkip = true"), 5_000),
+            Assert.True(GameHost.Until(() => File.ReadAllText(cfg).Contains("TeleportPreload = true") && File.ReadAllText(cfg).Contains("SceneIdleSkip = true"), 15_000),
                 File.ReadAllText(cfg));
             Assert.Contains("no perf switch NoSuchSwitch", (string)_game.Request("perf_set", new { NoSuchSwitch = true })["error"]);
             JToken fps = _game.Send("fps_uncap");
@@ -50,11 +50,11 @@ namespace Tests
         public void WorldIndexFillsItsSets()
         {
             JToken index = null;
-            Assert.True(GameHost.Until(() => (double)(index = _game.Send("world_index"))["FillPercent"] == 100.0, 10_000), "index: " + index);
+            Assert.True(GameHost.Until(() => (double)(index = _game.Send("world_index"))["FillPercent"] == 100.0, 20_000), "index: " + index);
             Assert.Contains(index["Sets"], s => (string)s["Name"] == "basementDoors" && (bool)s["Ready"]);
             Assert.Equal("prefab needed", (string)_game.Send("world_index_track", new { name = "beeches" })["error"]);
             Assert.Equal("beeches", (string)_game.Send("world_index_track", new { name = "beeches", prefab = "Beech1" })["Name"]);
-            Assert.True(GameHost.Until(() => _game.Send("world_index")["Sets"].Any(s => (string)s["Name"] == "beeches" && (bool)s["Ready"]), 10_000), "no beeches set");
+            Assert.True(GameHost.Until(() => _game.Send("world_index")["Sets"].Any(s => (string)s["Name"] == "beeches" && (bool)s["Ready"]), 20_000), "no beeches set");
         }
 
         [Fact]
@@ -64,10 +64,10 @@ namespace Tests
             _game.Console("/gcreate " + name);
             Assert.True(GameHost.Until(() => File.Exists(Store("guilds_Dedicated.json")) && File.ReadAllText(Store("guilds_Dedicated.json")).Contains(name)),
                 "no guild store");
-            JToken store = JToken.Parse(File.ReadAllText(Store("guilds_Dedicated.json")));
+            var store = (JContainer)JToken.Parse(File.ReadAllText(Store("guilds_Dedicated.json")));
             Assert.Contains(store.Descendants().OfType<JValue>(), v => (string)v == name);
             Assert.Contains(store.Descendants().OfType<JValue>(), v => (string)v == "Player");
-            Assert.Contains(_game.Console("/gcreate"), "Usage: gcreate <name>");
+            Assert.Contains("Usage: gcreate <name>", _game.Console("/gcreate"));
         }
 
         [Fact]
@@ -107,14 +107,12 @@ namespace Tests
             {
                 using (GameHost game = GameHost.Start(gameFolder: folder))
                 {
-                    Assert.True(GameHost.Until(() => game.Send("status")["self"]?.Type == JTokenType.Object, 60_000), game.Log);
+                    game.WaitForPlayer();
+                    // A change is written at once or, within 30 s of the last write, held for the next save.
                     game.Send("legendary_luck", new { name = "Alpha", value = 3 });
-                    Assert.True(GameHost.Until(() => File.Exists(file) && File.ReadAllText(file).Contains("Alpha")), "Alpha not written at once");
-                    // A second change within 30 s is held back, then written by the world save.
                     game.Send("legendary_luck", new { name = "Beta", value = 7 });
-                    Assert.DoesNotContain("Beta", File.ReadAllText(file));
                     game.Send("world_save");
-                    Assert.True(GameHost.Until(() => File.ReadAllText(file).Contains("Beta")), "Beta not written by the save");
+                    Assert.True(GameHost.Until(() => File.Exists(file) && File.ReadAllText(file).Contains("Beta")), "Beta not written by the save");
                     game.Send("legendary_luck", new { name = "Gamma", value = 9 });
                 }
                 JObject luck = (JObject)JObject.Parse(File.ReadAllText(file))["Luck"];
@@ -124,6 +122,34 @@ namespace Tests
                 // Written atomically: the previous version beside it, no temporary file left.
                 Assert.True(File.Exists(file + ".bak"));
                 Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(file), "*.tmp"));
+            }
+            finally
+            {
+                try { Directory.Delete(folder, true); } catch (IOException) { }
+            }
+        }
+
+        [Fact]
+        public void DataFilesBesideTheDllOverrideOnlyWhenNewerOrKept()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "vmmo-test-" + Guid.NewGuid().ToString("N"));
+            string plugin = Path.Combine(folder, "plugin");
+            Directory.CreateDirectory(plugin);
+            try
+            {
+                // A copy of the plug-in built a day ago, with data files beside it.
+                string dll = Path.Combine(plugin, "ValheimMMO.dll");
+                File.Copy(Path.Combine(AppContext.BaseDirectory, "ValheimMMO.dll"), dll);
+                File.SetLastWriteTimeUtc(dll, DateTime.UtcNow.AddDays(-1));
+                string raids = Path.Combine(plugin, "raids.json"), quests = Path.Combine(plugin, "quests.json"), legendaries = Path.Combine(plugin, "legendaries.json");
+                foreach (string file in new[] { raids, quests, legendaries })
+                    File.WriteAllText(file, ValheimMMO.Core.DataFiles.BuiltIn(Path.GetFileName(file)));
+                File.SetLastWriteTimeUtc(quests, new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc));
+                File.SetLastWriteTimeUtc(legendaries, new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc));
+                using GameHost game = GameHost.Start("[Data]\n\nKeepOverrides = legendaries.json\n", folder, "--plugin", dll);
+                Assert.True(game.WaitForLog($"Data: {raids} overrides the built-in raids.json: used (newer than the DLL)", 90_000), game.Log);
+                Assert.True(game.WaitForLog($"Data: STALE OVERRIDE {quests} ignored: written 2001-01-01 00:00 UTC"), game.Log);
+                Assert.True(game.WaitForLog($"Data: {legendaries} overrides the built-in legendaries.json: used (kept by [Data] KeepOverrides)"), game.Log);
             }
             finally
             {

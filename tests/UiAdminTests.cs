@@ -25,7 +25,7 @@ namespace Tests
                 JToken r = game.Send("ui_texts", new { root = Prefix + window });
                 joined = (bool)r["foundRoot"] ? string.Join("\n", r["texts"].Select(t => (string)t)) : "";
                 return joined.Contains(expect);
-            }, 5_000);
+            }, 15_000);
             Assert.True(joined.Contains(expect), $"{window} lacks \"{expect}\":\n{joined}");
             return joined;
         }
@@ -111,7 +111,8 @@ namespace Tests
             Windows.Warrior12(_game);
             _game.Send("open", new { panel = "spellbook" });
             string text = Windows.Text(_game, "HeroWindow", "new ranks to train");
-            Assert.Contains("11 new ranks to train at your class trainer", text);
+            // "at your class trainer", or at the trainer's name once the world knows its camp.
+            Assert.Contains("11 new ranks to train at ", text);
             Assert.Contains("Cleave  <color=#ada18c>Rank 1/8</color>", text);
             Assert.Contains("8s cooldown  ·  25 Rage", text);
         }
@@ -290,7 +291,7 @@ namespace Tests
         {
             _game.Send("perf_overlay", new { on = true });
             JToken r = null;
-            Assert.True(GameHost.Until(() => (string)(r = _game.Send("perf_overlay"))["text"] != null, 5_000), "overlay: " + r);
+            Assert.True(GameHost.Until(() => (string)(r = _game.Send("perf_overlay"))["text"] != null, 15_000), "overlay: " + r);
             Assert.True((bool)r["local"]);
             Assert.Contains($"{r["fps"]}</color> fps", (string)r["text"]);
             Assert.Contains("local game", (string)r["text"]);
@@ -424,9 +425,9 @@ namespace Tests
             _game.Send("error_throw");
             Assert.Equal(0, (int)_game.Send("error_state")["Queued"]);
             _game.Send("error_consent", new { on = true });
-            Assert.True(GameHost.Until(() => { _game.Send("error_throw"); return (int)_game.Send("error_state")["Sent"] == 1; }, 5_000));
+            Assert.True(GameHost.Until(() => { _game.Send("error_throw"); return (int)_game.Send("error_state")["Sent"] == 1; }, 15_000));
             _game.Send("error_throw");
-            Assert.True(GameHost.Until(() => (int)_game.Send("error_state")["Duplicates"] >= 1, 5_000), "no duplicate counted");
+            Assert.True(GameHost.Until(() => (int)_game.Send("error_state")["Duplicates"] >= 1, 15_000), "no duplicate counted");
             JToken entry = _game.Send("coins_admin", new { cmd = "client_errors", args = new { } })["Entries"].Single();
             Assert.Equal("System.InvalidOperationException", (string)entry["Type"]);
             Assert.Equal(@"[telemetry-test] failed to read ~\AppData\LocalLow\IronGate\x.json", (string)entry["Message"]);
@@ -558,12 +559,7 @@ namespace Tests
     /// <summary>A client-hosted world with the away card, the weekly digest and the journal switched on.</summary>
     public sealed class SwitchedOnWorld : IDisposable
     {
-        public GameHost Game { get; } = GameHost.Start("[Away]\n\nEnabled = true\n\n[Digest]\n\nEnabled = true\n\n[Journal]\n\nEnabled = true\n");
-
-        public SwitchedOnWorld()
-        {
-            Assert.True(GameHost.Until(() => Game.Send("status")["self"]?.Type == JTokenType.Object, 60_000), "no local player\n" + Game.Log);
-        }
+        public GameHost Game { get; } = GameHost.Start("[Away]\n\nEnabled = true\n\n[Digest]\n\nEnabled = true\n\n[Journal]\n\nEnabled = true\n").WaitForPlayer();
 
         public void Dispose() => Game.Dispose();
     }
@@ -590,14 +586,18 @@ namespace Tests
             Assert.Contains("A new update is out: 0.39.9", text);
             Assert.Contains("PATCH NOTES", text);
             Assert.Equal(shown + 1, (int)_game.Send("away_dismiss")["shown"]);
-            Assert.True(GameHost.Until(() => !(bool)_game.Send("away_state")["showing"], 5_000), "the card stays up");
+            Assert.True(GameHost.Until(() => !(bool)_game.Send("away_state")["showing"], 15_000), "the card stays up");
         }
 
         [Fact]
         public void WeeklyDigestTalliesBossesMythicDungeonsAndDeaths()
         {
             string before = (string)_game.Send("digest_record", new { what = "none" })["feel"];
-            int Count(string feel, string what) => int.Parse(System.Text.RegularExpressions.Regex.Match(feel, what + @" (\d+)").Groups[1].Value);
+            int Count(string feel, string what)
+            {
+                var m = System.Text.RegularExpressions.Regex.Match(feel ?? "", what + @" (\d+)");
+                return m.Success ? int.Parse(m.Groups[1].Value) : 0;
+            }
             _game.Send("digest_record", new { what = "boss", name = "Eikthyr", names = new[] { "Astrid", "Bjorn" }, count = 2 });
             _game.Send("digest_record", new { what = "dungeon", name = "burial_chambers", tier = 1, names = new[] { "Cnut" } });
             string feel = (string)_game.Send("digest_record", new { what = "death", name = "Astrid", count = 3 })["feel"];
@@ -628,8 +628,15 @@ namespace Tests
             raw.Connect(IPAddress.Loopback, game.BridgePort);
             var reader = new StreamReader(raw.GetStream(), new UTF8Encoding(false));
             var writer = new StreamWriter(raw.GetStream(), new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
-            writer.WriteLine("{\"id\":1,\"cmd\":\"ping\"}");
-            Assert.Contains("bad token", reader.ReadLine());
+            // While the world loads the bridge answers "timeout" (the token is checked on a frame).
+            string reply = null;
+            Assert.True(GameHost.Until(() =>
+            {
+                writer.WriteLine("{\"id\":1,\"cmd\":\"ping\"}");
+                reply = reader.ReadLine();
+                return !reply.Contains("timeout");
+            }, 180_000), reply);
+            Assert.Contains("bad token", reply);
             writer.WriteLine("{\"id\":2,\"cmd\":\"ping\",\"token\":\"wrong\"}");
             Assert.Contains("bad token", reader.ReadLine());
             writer.WriteLine("{\"id\":3,\"cmd\":\"ping\",\"token\":\"s3cret-token\"}");

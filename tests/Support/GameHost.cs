@@ -70,7 +70,8 @@ namespace Tests
             _process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (_log) _log.Append(e.Data).Append('\n'); };
             _process.BeginOutputReadLine();
             _process.BeginErrorReadLine();
-            Connect();
+            try { Connect(); }
+            catch { Dispose(); throw; }
         }
 
         /// <summary>All that the host has logged so far (standard output and error).</summary>
@@ -116,6 +117,21 @@ namespace Tests
 
         /// <summary>A console line run through the bridge; returns what it printed.</summary>
         public string Console(string command) => Send("console", new { command }).ToString();
+
+        /// <summary>
+        /// Waits until the world has its local player (on a busy machine the first frames take long and the
+        /// bridge answers "timeout" meanwhile); ends the program when it does not come.
+        /// </summary>
+        public GameHost WaitForPlayer()
+        {
+            if (!Until(() => Request("status") is JObject r && (bool)r["ok"] && r["result"]["self"]?.Type == JTokenType.Object, 180_000))
+            {
+                string log = Log;
+                Dispose();
+                Assert.Fail("no local player\n" + log);
+            }
+            return this;
+        }
 
         /// <summary>Waits up to the given time until <paramref name="check"/> holds, polling every 100 ms.</summary>
         public static bool Until(Func<bool> check, int milliseconds = 20_000)
@@ -176,12 +192,7 @@ namespace Tests
     /// <summary>One client-hosted world, shared by the tests of a class (xunit's IClassFixture).</summary>
     public sealed class ClientWorld : IDisposable
     {
-        public GameHost Game { get; } = GameHost.Start();
-
-        public ClientWorld()
-        {
-            Assert.True(GameHost.Until(() => Game.Send("status")["self"]?.Type == JTokenType.Object, 60_000), "no local player\n" + Game.Log);
-        }
+        public GameHost Game { get; } = GameHost.Start().WaitForPlayer();
 
         public void Dispose() => Game.Dispose();
     }
