@@ -102,5 +102,11 @@ namespace Tests
             Assert.True(GameHost.Until(() => (check = _game.Console("/ghallcheck")).Contains("Not a guild hall yet.")), check);
             Assert.Contains("Walls: 0 / 12", check);
         }
+        [Fact]
+        public void MapLearnGivesAGatheringProfessionThatGatheringKnows()
+        {
+            JToken learned = _game.Send("map_learn", new { profession = "Mining" });
+            Assert.Contains("Mining", learned["learned"]!.Select(l => (string)l));
+        }
     }
 }
