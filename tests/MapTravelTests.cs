@@ -51,7 +51,36 @@ namespace Tests
             Assert.True((bool)toggled["toggled"]);
             Assert.False((bool)toggled["has"]);
             Assert.Equal("50 m", (string)_game.Send("map_waypoint", new { x = -30, z = 40 })["text"]);
+            // A map click away from the marker moves it instead of clearing it.
+            JToken moved = _game.Send("map_waypoint", new { toggle = new { x = 100, z = 100 } });
+            Assert.False((bool)moved["toggled"]);
+            Assert.True((bool)moved["has"]);
             Assert.False((bool)_game.Send("map_waypoint", new { clear = true })["has"]);
+        }
+
+        [Fact]
+        public void PinDialogSavesANewPinWithItsFields()
+        {
+            int x = Rng.Next(100, 900), z = Rng.Next(100, 900);
+            string name = "Dialog pin " + x;
+            JToken saved = _game.Send("map_pin_dialog", new { open = "new", x, z, fill = new { name, note = "from the dialog", kind = "Mine", color = 1 }, save = true });
+            Assert.True((bool)saved["ran"]);
+            Assert.False((bool)saved["state"]["dialog"]);
+            JToken found = _game.Send("map_pins", new { search = name });
+            Assert.Contains($"{x},{z}\t{name}\tMine\t1\t0\tfrom the dialog", (string)found["store"]);
+            _game.Send("map_pin_delete", new { x, z });
+        }
+
+        [Fact]
+        public void MapZoomDoublesAndStaysWithinItsLimits()
+        {
+            double before = (double)_game.Send("map_zoom")["zoom"];
+            JToken doubled = _game.Send("map_zoom", new { factor = 2 });
+            Assert.Equal(Math.Min(before * 2, (double)doubled["max"]), (double)doubled["zoom"], 4);
+            JToken most = _game.Send("map_zoom", new { factor = 1000 });
+            Assert.Equal((double)most["max"], (double)most["zoom"], 6);
+            JToken least = _game.Send("map_zoom", new { factor = 0.00001 });
+            Assert.Equal((double)least["min"], (double)least["zoom"], 6);
         }
 
         [Fact]

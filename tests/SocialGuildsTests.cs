@@ -243,6 +243,37 @@ namespace Tests
             Assert.Equal("That character does not live on this realm.", (string)unknown["reason"]);
         }
 
+        [Fact]
+        public void CharacterStoreRefusesBadNamesAndASixthCharacterOnAnAccount()
+        {
+            string account = "acct-" + NewName("Lim");
+            foreach (string bad in new[] { "Ab", "Bob1", "Two Words", "Abcdefghijklmnopq" })
+                Assert.Equal("Names are 3-16 letters, no spaces or digits.", (string)_game.Send("transfer_char", new { account, name = bad })["error"]);
+            for (int i = 0; i < 5; i++)
+                Assert.Equal(JTokenType.Null, _game.Send("transfer_char", new { account, name = NewName("Five") })["error"].Type);
+            Assert.StartsWith("You already have 5 characters on this server", (string)_game.Send("transfer_char", new { account, name = NewName("Six") })["error"]);
+        }
+
+        [Fact]
+        public void GuildNamesAreThreeToTwentyFourLettersDigitsSpacesApostrophesOrDashes()
+        {
+            string Create(string guild) => (string)_game.Send("guild_as", new { name = Other("Gn"), op = "create", arg = guild })["message"];
+            foreach (string bad in new[] { "Ab", new string('a', 25), "Wolves!" })
+                Assert.Contains("Guild names are 3-24 letters", Create(bad));
+            string good = "O'Hara-" + Rng.Next(100000, 999999) + new string('x', 10);
+            Assert.Contains($"You founded <{good}>", Create(good));
+        }
+
+        [Fact]
+        public void RollRefusesAMaximumOutsideTwoToAMillion()
+        {
+            Chat("/roll 1", "(2 to 1000000, 100 by default)");
+            Chat("/roll 1000001", "(2 to 1000000, 100 by default)");
+            // One roll every 2 seconds.
+            Thread.Sleep(2100);
+            Chat("/roll 2", " (1-2).");
+        }
+
         // ---- chat and social ----
 
         [Fact]

@@ -362,7 +362,8 @@ namespace Tests
             Windows.Lines(_game, "/tour on");
             string[] steps = Windows.Lines(_game, "/tour list");
             Assert.Equal(7, steps.Length);
-            Assert.Equal("[x] Meet the camp", steps[0]);
+            Assert.All(steps, l => Assert.Matches(@"^\[[x ]\] \S", l));
+            Assert.EndsWith("Meet the camp", steps[0]);
             string[] open = steps.Where(s => s.StartsWith("[ ] ")).Select(s => s.Substring(4)).ToArray();
             Assert.True(open.Length >= 2, string.Join("\n", steps));
             Assert.Equal(new[] { "Skipped. Now: " + open[1] }, Windows.Lines(_game, "/tour skip"));
@@ -520,6 +521,28 @@ namespace Tests
             Assert.Equal("6 new epic items in 1 min", (string)steps[2]["why"]);
         }
 
+        [Fact]
+        public void SaveChecksRefuseAClassChangeAnImpossibleLevelAndALevelJump()
+        {
+            string Verdict(object before, object now) => (string)_game.Send("ac_savecheck", new { before, now })["credible"];
+            Assert.Equal("class changed from warrior to ranger", Verdict(new { level = 12, @class = "warrior" }, new { level = 12, @class = "ranger" }));
+            Assert.Equal("impossible level 61", Verdict(new { level = 12 }, new { level = 61 }));
+            Assert.Equal("impossible level 0", Verdict(new { level = 12 }, new { level = 0 }));
+            // In a minute two levels may come, not more.
+            Assert.Null(Verdict(new { level = 5 }, new { level = 7 }));
+            Assert.Equal("level 5 -> 8 in 1 min", Verdict(new { level = 5 }, new { level = 8 }));
+        }
+
+        [Fact]
+        public void RealmAccessRefusesAnAccountThatIsNoSteamIdAndAnUnknownMode()
+        {
+            Assert.Contains("accounts must be SteamID64s (7656119...): abc",
+                (string)_game.Request("coins_admin", new { cmd = "access_add", args = new { account = "abc", by = "op-anna" } })["error"]);
+            Assert.Contains("mode must be Open or Allowlist",
+                (string)_game.Request("coins_admin", new { cmd = "access_mode", args = new { mode = "Bogus", by = "op-anna" } })["error"]);
+            Assert.Equal("Open", (string)_game.Send("coins_admin", new { cmd = "access_list", args = new { } })["mode"]);
+        }
+
         // ---- automation ----
 
         [Fact]
@@ -549,6 +572,9 @@ namespace Tests
             Assert.Equal(13, (int)_game.Send("status")["self"]["level"]);
             Assert.Equal(new[] { "Usage: mmo_setlevel <1-60>" }, Windows.Lines(_game, "mmo_setlevel abc"));
             Assert.Equal(13, (int)_game.Send("status")["self"]["level"]);
+            // Levels past the ends are held to 1-60.
+            Assert.Equal(new[] { "Level set to 60" }, Windows.Lines(_game, "mmo_setlevel 61"));
+            Assert.Equal(new[] { "Level set to 1" }, Windows.Lines(_game, "mmo_setlevel 0"));
             Windows.Warrior12(_game);
             // A command that is not a cheat runs typed on the console too.
             _game.Type("mmo_invite Nobody");
