@@ -89,5 +89,42 @@ namespace Tests
             Assert.Equal(3, (int)row["calls"]);
             Assert.True((double)row["totalMs"] >= 15, snap.ToString());
         }
+
+        [Fact]
+        public void ANameTakenOnTheRealmIsRefused()
+        {
+            Player.Send("char_create", new { name = RealmServer.Character, @class = "warrior" });
+            JToken chars = null;
+            Assert.True(GameHost.Until(() => (string)(chars = Player.Send("chars"))["message"] == "That name is taken on this server."),
+                "chars: " + chars);
+            Assert.Single(Server.Send("char_records"));
+        }
+
+        [Fact]
+        public void WhoListsThePlayerOnTheRealmWithClassAndBiome()
+        {
+            Player.Console("/who");
+            Assert.True(Player.WaitForLog("[Who] " + RealmServer.Character + "  1 Warrior  Meadows"), Player.Log);
+        }
+
+        [Fact]
+        public void NetworkTuningRatesEachConnectedPlayer()
+        {
+            JToken peer = null;
+            Assert.True(GameHost.Until(() => (int?)(peer = Server.Send("net_perf")["interest"]["peers"].FirstOrDefault())?["sendsPerSec"] > 0),
+                "net_perf peers: " + peer);
+            Assert.Equal(RealmServer.Character, (string)peer["name"]);
+        }
+
+        [Fact]
+        public void BalanceTelemetryCountsOnlyStoredCharactersOnline()
+        {
+            JToken cell = Server.Send("balance_event", new { kind = "damage", name = RealmServer.Character, amount = 37.5 });
+            Assert.Equal("warrior", (string)cell["Class"]);
+            Assert.Equal("1-5", (string)cell["Band"]);
+            JObject nobody = Server.Request("balance_event", new { kind = "damage", name = "Nobody", amount = 37.5 });
+            Assert.False((bool)nobody["ok"]);
+            Assert.Contains("no such character online: Nobody", (string)nobody["error"]);
+        }
     }
 }
