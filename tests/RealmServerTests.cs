@@ -126,5 +126,28 @@ namespace Tests
             Assert.False((bool)nobody["ok"]);
             Assert.Contains("no such character online: Nobody", (string)nobody["error"]);
         }
+
+        [Fact]
+        public void TheRealmsLobbyAnswersTheIdentityQuestion()
+        {
+            // A client-hosted world has no lobby ("its lobby can't be reached"); the realm's answers,
+            // without an identity key of its own.
+            Player.Send("identity_probe", new { port = _realm.GamePort });
+            Assert.True(Player.WaitForLog($"[identity_probe] 127.0.0.1:{_realm.GamePort + 3} as 127.0.0.1:{_realm.GamePort} -> This server can't prove it is a realm (no identity key)."),
+                Player.Log);
+        }
+
+        [Fact]
+        public void ASaveFromThePlayerIsStoredOnTheRealm()
+        {
+            string before = (string)Server.Send("char_store_peek", new { name = RealmServer.Character })["written"];
+            Player.Send("char_save");
+            JToken stored = null;
+            Assert.True(GameHost.Until(() => (string)(stored = Server.Send("char_store_peek", new { name = RealmServer.Character }))["written"] != before),
+                "not stored: " + stored);
+            Assert.True((bool)stored["onDisk"], stored.ToString());
+            Assert.True((int)stored["bytes"] > 0, stored.ToString());
+            Assert.Equal(1, (int)stored["level"]);
+        }
     }
 }
