@@ -211,31 +211,18 @@ namespace Host
             }
         }
 
-        /// <summary>The local player: an instance of the game's Player prefab, or a player object with its network view.</summary>
+        /// <summary>The local player: the game spawns an instance of its Player prefab on the ground of the
+        /// spawn point (the world's start location) once the world has placed it, and calls its OnSpawned.</summary>
         private static void CreateLocalPlayer()
         {
-            try
+            GameObject prefab = PrefabManager.Cache.GetPrefab<GameObject>("Player");
+            if (prefab == null || prefab.GetComponent<Player>() == null || Game.instance == null)
             {
-                GameObject prefab = PrefabManager.Cache.GetPrefab<GameObject>("Player");
-                Player player;
-                if (prefab != null && prefab.GetComponent<Player>() != null)
-                {
-                    player = Object.Instantiate(prefab, Vector3.zero, Quaternion.identity).GetComponent<Player>();
-                }
-                else
-                {
-                    var go = new GameObject("Player");
-                    go.SetActive(false);
-                    go.AddComponent<ZNetView>();
-                    player = go.AddComponent<Player>();
-                    go.SetActive(true);
-                }
-                if (Player.m_localPlayer == null) player.SetLocalPlayer();
+                _log.LogError("Local player: no Player prefab");
+                return;
             }
-            catch (System.Exception e)
-            {
-                _log.LogError("Local player: " + e);
-            }
+            Game.instance.m_playerPrefab = prefab;
+            Game.instance.RequestRespawn(0f);
         }
 
         // ---- frames and standard input ---------------------------------------------------

@@ -382,6 +382,8 @@ public class MonsterAI : BaseAI
         {
             m_updateTargetTimer = 2f;
             UpdateTarget(m_character as Humanoid, dt, out bool canHear, out bool canSee);
+            // The hunted player knows it: its targeted (and, when heard or seen, sensed) timer restarts.
+            if (m_targetCreature is Player hunted) hunted.OnTargeted(canHear || canSee, IsAlerted());
         }
         m_timeSinceSensedTargetCreature += dt;
         return true;

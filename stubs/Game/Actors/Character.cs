@@ -142,6 +142,8 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     public virtual void CustomFixedUpdate(float fixedDeltaTime)
     {
         UpdateMotion(fixedDeltaTime);
+        // The owner sees a character whose health reached 0 die.
+        CheckDeath();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -167,8 +167,10 @@ public class Player : Humanoid
     public Collider[] m_attachColliders;
     public int m_comfortLevel;
     public float m_drownDamageTimer;
-    public float m_timeSinceTargeted;
-    public float m_timeSinceSensed;
+    // Seconds since a creature last targeted / sensed this player: high at the start (nobody hunts a
+    // new player), counted up each frame, reset by a creature's aggro or attack.
+    public float m_timeSinceTargeted = 999999f;
+    public float m_timeSinceSensed = 999999f;
     public float m_stealthFactorUpdateTimer;
     public float m_stealthFactor;
     public float m_wakeupTimer = -1f;
@@ -226,7 +228,14 @@ public class Player : Humanoid
         base.FixedUpdate();
         float dt = Time.fixedDeltaTime;
         UpdateStats(dt);
+        UpdateTargeted(dt);
         if (m_timeSinceDeath < 999999f) m_timeSinceDeath += dt;
+    }
+
+    public void UpdateTargeted(float dt)
+    {
+        m_timeSinceTargeted += dt;
+        m_timeSinceSensed += dt;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -508,10 +517,28 @@ public class Player : Humanoid
         if (m_skills != null) m_skills.OnDeath();
         CreateTombStone();
         m_foods.Clear();
+        if (!ReferenceEquals(this, m_localPlayer) || Game.instance == null) return;
+        // The local player's death: the profile keeps where it fell, and the game respawns it.
+        Game.instance.GetPlayerProfile()?.SetDeathPoint(transform.position);
+        Game.instance.RequestRespawn(Game.instance.m_respawnAfterDeath, true);
     }
 
+    /// <summary>The carried items go into a tombstone where the player fell, and the map gets a death pin.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void CreateTombStone() { }
+    public void CreateTombStone()
+    {
+        if (m_inventory.NrOfItems() == 0) return;
+        GameObject prefab = m_tombstone != null ? m_tombstone : ZNetScene.instance?.GetPrefab("Player_tombstone");
+        if (prefab == null) return;
+        UnequipAllItems();
+        GameObject grave = Instantiate(prefab, transform.position, transform.rotation);
+        Container container = grave.GetComponent<Container>();
+        if (container != null) container.GetInventory().MoveAll(m_inventory);
+        TombStone stone = grave.GetComponent<TombStone>();
+        if (stone != null) stone.Setup(GetPlayerName(), GetPlayerID());
+        if (ReferenceEquals(this, m_localPlayer) && Minimap.instance != null)
+            Minimap.instance.AddPin(transform.position, Minimap.PinType.Death, "", true, false, 0L);
+    }
     public override bool IsDead() => m_dead;
 
     // ---- pvp / modes ----
@@ -559,6 +586,14 @@ public class Player : Humanoid
     public bool IsTargeted() => m_timeSinceTargeted < 1f;
     public bool IsSensed() => m_timeSinceSensed < 1f;
     public void OnTargeted(bool sensed, bool alerted) { m_timeSinceTargeted = 0f; if (sensed) m_timeSinceSensed = 0f; }
+
+    /// <summary>A creature's blow counts as its aggro: the targeted and sensed timers restart.</summary>
+    public override void OnDamaged(HitData hit)
+    {
+        base.OnDamaged(hit);
+        Character attacker = hit != null ? hit.GetAttacker() : null;
+        if (attacker != null && !attacker.IsPlayer()) OnTargeted(true, true);
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetMouseLook(Vector2 mouseLook) { }
     [MethodImpl(MethodImplOptions.NoInlining)]

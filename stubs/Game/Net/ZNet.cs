@@ -453,6 +453,9 @@ public class ZNet : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SaveWorldThread()
     {
+        // The ZDOs' save hooks: the save begins, and ends by deleting the old chunks (done) or
+        // reverting to them (failed).
+        m_zdoMan.BeginSave();
         try
         {
             string path = m_world.GetDBPath();
@@ -469,11 +472,13 @@ public class ZNet : MonoBehaviour
             File.Copy(temp, path, true);
             File.Delete(temp);
             m_world.SaveWorldMetaData(DateTime.Now);
+            m_zdoMan.DeleteOldChunks();
             m_zdoMan.EndSave(true);
         }
         catch (Exception e)
         {
             ZLog.LogError("World save failed: " + e);
+            m_zdoMan.DeleteCurrentChunksAndRevert();
             m_zdoMan.EndSave(false);
         }
         SaveDoneTime = Time.realtimeSinceStartup;

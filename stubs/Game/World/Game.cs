@@ -1,5 +1,6 @@
 // Stand-in for the game's Game (the running game session: the player profile, difficulty
-// settings, logout). Awake sets Game.instance.
+// settings, the local player's spawn and respawn at the world's start location, the intro of a
+// fresh character, logout). Awake sets Game.instance.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -34,6 +35,13 @@ public class Game : MonoBehaviour
     public bool m_queuedIntro;
     public bool m_sleeping;
     public bool m_shuttingDown;
+    /// <summary>Seconds between the local player's death and its respawn.</summary>
+    public float m_respawnAfterDeath = 3f;
+    /// <summary>Seconds a requested respawn waits (m_respawnWait counts the time waited).</summary>
+    public float m_respawnDelay;
+    /// <summary>How long a fresh character's arrival (the intro) lasts, unless skipped.</summary>
+    public float m_introDuration = 10f;
+    public float m_introTimer;
     public HashSet<int> PortalPrefabHash = new HashSet<int>();
 
     public virtual void Awake()
@@ -44,6 +52,8 @@ public class Game : MonoBehaviour
 
     public virtual void Start()
     {
+        // A character that never entered a world gets the intro on its first spawn.
+        if (m_playerProfile != null && m_playerProfile.m_firstSpawn) m_queuedIntro = true;
     }
 
     public virtual void OnDestroy()
@@ -54,6 +64,8 @@ public class Game : MonoBehaviour
     public virtual void Update()
     {
         UpdatePause();
+        UpdateRespawn(Time.deltaTime);
+        UpdateIntro(Time.deltaTime);
         UpdateSleeping();
     }
 
@@ -61,8 +73,72 @@ public class Game : MonoBehaviour
     {
     }
 
+    /// <summary>Asks for the local player to be (re)spawned after the given delay.</summary>
+    public void RequestRespawn(float delay, bool afterDeath = false)
+    {
+        m_requestRespawn = true;
+        m_respawnDelay = delay;
+        m_respawnWait = 0f;
+    }
+
     public void UpdateRespawn(float dt)
     {
+        if (!m_requestRespawn || m_shuttingDown) return;
+        m_respawnWait += dt;
+        if (m_respawnWait < m_respawnDelay || ZNet.instance == null || m_playerPrefab == null) return;
+        // Waits until the world knows its spawn point.
+        if (!FindSpawnPoint(out Vector3 point)) return;
+        SpawnPlayer(point);
+    }
+
+    /// <summary>Where the local player spawns, on the ground: the logout point on the session's first
+    /// spawn, else the bed's spawn point, else the world's start location.</summary>
+    public bool FindSpawnPoint(out Vector3 point)
+    {
+        point = Vector3.zero;
+        PlayerProfile profile = m_playerProfile;
+        if (m_firstSpawn && profile != null && profile.HaveLogoutPoint()) point = profile.GetLogoutPoint();
+        else if (profile != null && profile.HaveCustomSpawnPoint()) point = profile.GetCustomSpawnPoint();
+        else if (ZoneSystem.instance == null || !ZoneSystem.instance.GetLocationIcon(m_StartLocation, out point)) return false;
+        if (ZoneSystem.instance != null) point.y = Mathf.Max(point.y, ZoneSystem.instance.GetGroundHeight(point));
+        return true;
+    }
+
+    /// <summary>The local player: a new instance of the player prefab at the spawn point, with the
+    /// profile's character data (the one it replaces, dead or alive, is saved and removed).</summary>
+    public Player SpawnPlayer(Vector3 spawnPoint)
+    {
+        m_requestRespawn = false;
+        m_respawnWait = 0f;
+        Player old = Player.m_localPlayer;
+        if (old != null)
+        {
+            m_playerProfile?.SavePlayerData(old);
+            if (ZNetScene.instance != null && old.m_nview != null && old.m_nview.IsValid()) ZNetScene.instance.Destroy(old.gameObject);
+            else Destroy(old.gameObject);
+        }
+        Player player = Instantiate(m_playerPrefab, spawnPoint, Quaternion.identity).GetComponent<Player>();
+        player.SetLocalPlayer();
+        m_playerProfile?.LoadPlayerData(player);
+        bool firstSpawn = m_playerProfile != null && m_playerProfile.m_firstSpawn;
+        if (m_playerProfile != null) m_playerProfile.m_firstSpawn = false;
+        m_firstSpawn = false;
+        if (m_queuedIntro)
+        {
+            m_queuedIntro = false;
+            player.SetIntro(true);
+            m_introTimer = m_introDuration;
+        }
+        player.OnSpawned(firstSpawn);
+        return player;
+    }
+
+    /// <summary>The intro ends by itself once its time is up.</summary>
+    public void UpdateIntro(float dt)
+    {
+        if (m_introTimer <= 0f) return;
+        m_introTimer -= dt;
+        if (m_introTimer <= 0f && Player.m_localPlayer != null) Player.m_localPlayer.SetIntro(false);
     }
 
     public void UpdateSleeping()
@@ -98,15 +174,27 @@ public class Game : MonoBehaviour
         if (m_shuttingDown) return;
         m_shuttingDown = true;
         if (save) SavePlayerProfile(true);
+        // The character leaves the world and the session ends.
+        m_requestRespawn = false;
+        Player player = Player.m_localPlayer;
+        if (player != null)
+        {
+            if (ZNetScene.instance != null && player.m_nview != null && player.m_nview.IsValid()) ZNetScene.instance.Destroy(player.gameObject);
+            else Destroy(player.gameObject);
+        }
+        if (ZNet.instance != null) ZNet.instance.Shutdown(save);
     }
 
-    public bool InIntro(bool includeQueued = false) => false;
+    public bool InIntro(bool includeQueued = false)
+        => (includeQueued && m_queuedIntro) || (m_introTimer > 0f && Player.m_localPlayer != null && Player.m_localPlayer.InIntro());
 
     public bool WaitingForRespawn() => m_requestRespawn;
 
     public void SkipIntro()
     {
         m_queuedIntro = false;
+        if (m_introTimer > 0f && Player.m_localPlayer != null) Player.m_localPlayer.SetIntro(false);
+        m_introTimer = 0f;
     }
 
     public void SetForcePlayerDifficulty(int players)

@@ -42,6 +42,13 @@ public class PlayerProfile
         m_playerData = pkg.GetArray();
     }
 
+    /// <summary>Gives a (newly spawned) player the saved character data, when there is any.</summary>
+    public void LoadPlayerData(Player player)
+    {
+        if (player == null || m_playerData == null) return;
+        player.Load(new ZPackage(m_playerData));
+    }
+
     public void SaveLogoutPoint()
     {
         if (Player.m_localPlayer != null) SetLogoutPoint(Player.m_localPlayer.transform.position);

@@ -156,6 +156,8 @@ public static class VanillaPrefabs
                 break;
             case Kind.Player:
                 go.AddComponent<ZNetView>();
+                go.AddComponent<Rigidbody>();
+                go.AddComponent<ZSyncTransform>();
                 go.AddComponent<Player>();
                 go.AddComponent<PlayerController>();
                 go.AddComponent<Skills>();

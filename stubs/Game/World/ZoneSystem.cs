@@ -1,7 +1,9 @@
 // Stand-in for the game's ZoneSystem: 64 m zones (GetZone/GetZonePos and sector/chunk indices
 // are real), the world's global keys (kept on the server, set and removed through routed RPCs
-// and sent to everybody), the location list and the set of loaded/generated zones. No terrain
-// or vegetation is generated: ground height is WorldGenerator's flat height.
+// and sent to everybody), the locations (the server places them when the world starts, from the
+// seed, at most one per zone, and spawns each when its zone loads; their icons go to every peer)
+// and the set of loaded/generated zones. No terrain or vegetation is built: ground height is
+// WorldGenerator's.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -75,6 +77,7 @@ public class ZoneSystem : MonoBehaviour
         public float m_maxAltitude = 1000f;
         public float m_minDistance;
         public float m_maxDistance;
+        public int m_quantity = 1;
         public int m_hash;
 
         public ZoneLocation Clone() => (ZoneLocation)MemberwiseClone();
@@ -116,6 +119,8 @@ public class ZoneSystem : MonoBehaviour
     public Dictionary<Vector2s, List<ZDO>> m_loadingObjectsInZones = new Dictionary<Vector2s, List<ZDO>>();
     public HashSet<string> m_globalKeys = new HashSet<string>();
     public bool m_locationsGenerated;
+    /// <summary>The peers that were sent the location icons.</summary>
+    public HashSet<long> m_iconsSentTo = new HashSet<long>();
 
     public bool LocationsGenerated => m_locationsGenerated;
 
@@ -128,6 +133,12 @@ public class ZoneSystem : MonoBehaviour
 
     public virtual void Start()
     {
+        // The server lays out the world's locations when the world starts.
+        if (ZNet.instance != null && ZNet.instance.IsServer() && ZNet.World != null)
+        {
+            WorldGenerator.Initialize(ZNet.World);
+            GenerateLocations();
+        }
         if (ZRoutedRpc.instance == null) return;
         ZRoutedRpc.instance.Register<string>("SetGlobalKey", RPC_SetGlobalKey);
         ZRoutedRpc.instance.Register<string>("RemoveGlobalKey", RPC_RemoveGlobalKey);
@@ -146,7 +157,11 @@ public class ZoneSystem : MonoBehaviour
         if (ZNet.instance.IsServer())
         {
             if (!ZNet.instance.IsDedicated()) CreateLocalZones(ZNet.instance.GetReferencePosition());
-            foreach (ZNetPeer peer in ZNet.instance.GetPeers()) CreateLocalZones(peer.GetRefPos());
+            foreach (ZNetPeer peer in ZNet.instance.GetPeers())
+            {
+                CreateLocalZones(peer.GetRefPos());
+                if (peer.IsReady() && m_iconsSentTo.Add(peer.m_uid)) SendLocationIcons(peer.m_uid);
+            }
         }
         else
         {
@@ -227,10 +242,18 @@ public class ZoneSystem : MonoBehaviour
             }
     }
 
+    /// <summary>Generates a zone: the server spawns the location placed in it, once.</summary>
     public bool SpawnZone(Vector2s zoneID, SpawnMode mode, out GameObject root)
     {
         root = null;
         m_generatedZones.Add(zoneID);
+        if (m_locationInstances.TryGetValue(zoneID, out LocationInstance li) && !li.m_placed && ZNet.instance != null && ZNet.instance.IsServer())
+        {
+            root = SpawnLocation(li.m_location, WorldGenerator.instance.GetSeed(), li.m_position, Quaternion.identity, mode, null);
+            li.m_placed = true;
+            m_locationInstances[zoneID] = li;
+            if (li.m_location.m_iconPlaced) m_locationIcons[li.m_position] = li.m_location.m_prefabName;
+        }
         return true;
     }
 
@@ -348,7 +371,68 @@ public class ZoneSystem : MonoBehaviour
 
     public GameObject SpawnLocation(ZoneLocation location, int seed, Vector3 pos, Quaternion rot, SpawnMode mode, List<GameObject> spawnedGhostObjects, bool setDistant = false)
     {
-        return null;
+        if (location == null || !location.m_prefab.IsValid) return null;
+        return Instantiate(location.m_prefab.Asset, pos, rot);
+    }
+
+    // ---- the world's layout -----------------------------------------------------------
+
+    /// <summary>Places the world's locations, drawn from the seed: the start temple 200 m from the
+    /// middle (away from the bay), every other location at random spots of its biome with room
+    /// around it, one per zone and no two in neighbouring zones.</summary>
+    public void GenerateLocations()
+    {
+        WorldGenerator gen = WorldGenerator.instance;
+        m_locations = WorldLocations.Build();
+        m_locationInstances.Clear();
+        m_locationIcons.Clear();
+        var random = new System.Random(gen.GetSeed());
+        Vector3 start = Vector3.zero;
+        foreach (ZoneLocation location in m_locations)
+        {
+            if (location.m_prefabName == "StartTemple")
+            {
+                float bearing = (gen.m_bayBearing + 180f) * Mathf.Deg2Rad;
+                start = new Vector3(Mathf.Cos(bearing) * 200f, 0f, Mathf.Sin(bearing) * 200f);
+                Place(location, start);
+                continue;
+            }
+            int placed = 0;
+            for (int attempt = 0; attempt < 50000 && placed < location.m_quantity; attempt++)
+            {
+                float angle = (float)random.NextDouble() * 2f * Mathf.PI;
+                float r = Mathf.Sqrt((float)random.NextDouble()) * WorldGenerator.c_WorldRadius;
+                var p = new Vector3(Mathf.Cos(angle) * r, 0f, Mathf.Sin(angle) * r);
+                if (Utils.DistanceXZ(p, start) < 300f || !Fits(gen, location, p)) continue;
+                Vector2s zone = GetZone(p);
+                bool taken = false;
+                for (int dy = -1; dy <= 1 && !taken; dy++)
+                    for (int dx = -1; dx <= 1 && !taken; dx++)
+                        taken = m_locationInstances.ContainsKey(new Vector2s(zone.x + dx, zone.y + dy));
+                if (taken) continue;
+                Place(location, p);
+                placed++;
+            }
+        }
+        m_locationsGenerated = true;
+        ZLog.Log($"Locations: {m_locationInstances.Count} placed");
+    }
+
+    /// <summary>Dry ground of the location's biome at the spot and all around it.</summary>
+    private bool Fits(WorldGenerator gen, ZoneLocation location, Vector3 p)
+    {
+        float reach = location.m_exteriorRadius + 20f;
+        if (gen.GetHeight(p.x, p.z) < m_waterLevel + 1f) return false;
+        return gen.GetBiome(p.x, p.z) == location.m_biome
+               && gen.GetBiome(p.x + reach, p.z) == location.m_biome && gen.GetBiome(p.x - reach, p.z) == location.m_biome
+               && gen.GetBiome(p.x, p.z + reach) == location.m_biome && gen.GetBiome(p.x, p.z - reach) == location.m_biome;
+    }
+
+    private void Place(ZoneLocation location, Vector3 p)
+    {
+        p.y = WorldGenerator.instance.GetHeight(p.x, p.z);
+        m_locationInstances[GetZone(p)] = new LocationInstance { m_location = location, m_position = p };
+        if (location.m_iconAlways) m_locationIcons[p] = location.m_prefabName;
     }
 
     public bool GetLocationIcon(string name, out Vector3 pos)
