@@ -223,6 +223,8 @@ namespace Host
             }
             Game.instance.m_playerPrefab = prefab;
             Game.instance.RequestRespawn(0f);
+            // As the game's loading screen: the world runs until the player stands in it.
+            for (int i = 0; i < 600 && Player.m_localPlayer == null && !HostLoop.QuitRequested; i++) RunFrame();
         }
 
         // ---- frames and standard input ---------------------------------------------------

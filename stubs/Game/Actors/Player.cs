@@ -192,7 +192,6 @@ public class Player : Humanoid
         m_faction = Faction.Players;
         m_skills = GetComponent<Skills>() ?? gameObject.AddComponent<Skills>();
         m_skills.m_player = this;
-        if (m_localPlayer == null) SetLocalPlayer();
         if (m_nview != null && m_nview.IsValid()) m_nview.Register<float>("UseStamina", RPC_UseStamina);
         m_maxStamina = m_baseStamina;
         m_stamina = m_baseStamina;

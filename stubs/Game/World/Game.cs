@@ -88,6 +88,18 @@ public class Game : MonoBehaviour
         if (m_respawnWait < m_respawnDelay || ZNet.instance == null || m_playerPrefab == null) return;
         // Waits until the world knows its spawn point.
         if (!FindSpawnPoint(out Vector3 point)) return;
+        // The body it replaces (dead or alive) is saved and leaves; the world around the spawn
+        // point loads, then the new body is spawned there.
+        Player old = Player.m_localPlayer;
+        if (old != null)
+        {
+            m_playerProfile?.SavePlayerData(old);
+            Player.m_localPlayer = null;
+            if (ZNetScene.instance != null && old.m_nview != null && old.m_nview.IsValid()) ZNetScene.instance.Destroy(old.gameObject);
+            else Destroy(old.gameObject);
+        }
+        ZNet.instance.SetReferencePosition(point);
+        if (ZoneSystem.instance != null && !ZoneSystem.instance.IsZoneLoaded(point)) return;
         SpawnPlayer(point);
     }
 
@@ -105,18 +117,11 @@ public class Game : MonoBehaviour
     }
 
     /// <summary>The local player: a new instance of the player prefab at the spawn point, with the
-    /// profile's character data (the one it replaces, dead or alive, is saved and removed).</summary>
+    /// profile's character data.</summary>
     public Player SpawnPlayer(Vector3 spawnPoint)
     {
         m_requestRespawn = false;
         m_respawnWait = 0f;
-        Player old = Player.m_localPlayer;
-        if (old != null)
-        {
-            m_playerProfile?.SavePlayerData(old);
-            if (ZNetScene.instance != null && old.m_nview != null && old.m_nview.IsValid()) ZNetScene.instance.Destroy(old.gameObject);
-            else Destroy(old.gameObject);
-        }
         Player player = Instantiate(m_playerPrefab, spawnPoint, Quaternion.identity).GetComponent<Player>();
         player.SetLocalPlayer();
         m_playerProfile?.LoadPlayerData(player);

@@ -158,6 +158,13 @@ public static class VanillaPrefabs
                 go.AddComponent<ZNetView>();
                 go.AddComponent<Rigidbody>();
                 go.AddComponent<ZSyncTransform>();
+                // The body the player wears its gear on: an animated visual with a skinned body model.
+                var visual = new GameObject("Visual");
+                visual.transform.SetParent(go.transform, false);
+                visual.AddComponent<Animator>();
+                var body = new GameObject("body");
+                body.transform.SetParent(visual.transform, false);
+                go.AddComponent<VisEquipment>().m_bodyModel = body.AddComponent<SkinnedMeshRenderer>();
                 go.AddComponent<Player>();
                 go.AddComponent<PlayerController>();
                 go.AddComponent<Skills>();

@@ -1,0 +1,93 @@
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Jobs that happen somewhere in the client-hosted world: its camps and their NPCs, dungeon
+    /// copies, the hearthstone, a fresh character's first spawn, sailing
+    /// courses and world events (the world's locations, map, the player's spawn and respawn).
+    /// </summary>
+    public class WorldTests : IClassFixture<ClientWorld>
+    {
+        private readonly GameHost _game;
+
+        public WorldTests(ClientWorld world) => _game = world.Game;
+
+        [Fact]
+        public void CampsAreListedAroundTheStartTempleAndTheirNpcsSpawn()
+        {
+            string camps = _game.Console("mmo_camps");
+            // The starter camp at the start temple, and an outpost found in each biome's ring.
+            Assert.Contains("Meadows Camp", camps);
+            Assert.Contains("Forest Outpost", camps);
+            Assert.Contains("Frostwatch", camps);
+            Assert.True(GameHost.Until(() => _game.Send("npc_alive")["npcs"].Any(n => (string)n["id"] == "flight_starter"), 30_000),
+                "no camp NPC\n" + _game.Send("npc_alive"));
+        }
+
+        [Fact]
+        public void DungeonCopiesAreFreeAndARunStartsInOne()
+        {
+            string lockouts = _game.Console("/lockouts");
+            Assert.Contains("Burial Chambers (Black Forest, levels 10-19, 5 players): not saved; 2/2 copies free", lockouts);
+
+            JToken run = _game.Send("dungeon5_start", new { id = "burial_chambers", members = new[] { "Player" }, level = 14 });
+            Assert.True((bool)run["ok"], run.ToString());
+            Assert.StartsWith("Crypt", (string)run["host"]["place"]);
+            _game.Send("dungeon5_end", new { id = "burial_chambers" });
+        }
+
+        [Fact]
+        public void HearthstoneTakesThePlayerHomeWithNoCreatureNear()
+        {
+            // The class prompt of a fresh character opens the spellbook, and an open window breaks a
+            // cast: the player closes it first.
+            Assert.True(GameHost.Until(() => _game.Send("status")["open"].Any()), "no class prompt");
+            _game.Send("close");
+            // Nothing refuses it once the stone has warmed up after the world's start (no creature hunts the player).
+            JToken refusal = null;
+            Assert.True(GameHost.Until(() => (refusal = _game.Send("qw_hearth_can")["refusal"]).Type == JTokenType.Null), refusal?.ToString());
+            _game.Console("/hearth");
+            Assert.True(_game.WaitForLog("Hearthstone: Player returned to Meadows Camp"), _game.Send("messages").ToString());
+        }
+
+        [Fact]
+        public void AFreshCharacterIsAskedToChooseAClass()
+        {
+            Assert.True(GameHost.Until(() => _game.Send("messages", new { count = 200 }).Any(m => (string)m == "Choose your class")),
+                _game.Send("messages", new { count = 200 }).ToString());
+            // Its first-spawn intro is skipped while the bridge tests.
+            Assert.Contains("Skipped the first-spawn intro (Automation.SkipIntro)", _game.Log);
+        }
+
+        [Fact]
+        public void SailingRaceCoursesLieAtSea()
+        {
+            JToken sprint = _game.Send("race_courses").First(c => (string)c["id"] == "meadows_sprint");
+            Assert.True((bool)sprint["ready"], sprint.ToString());
+            // Four buoys after the start, every one on the water.
+            Assert.Equal(5, sprint["points"].Count());
+            Assert.All(sprint["points"], p => Assert.Equal(30f, (float)p[1]));
+        }
+
+        [Fact]
+        public void AStartedWorldEventSpawnsItsFirstWave()
+        {
+            // A rift 90 m from the player, whose area is loaded, so the rift and its waves come at once.
+            JToken pos = _game.Send("status")["self"]["pos"];
+            JToken start = _game.Send("worldevent_start", new { id = "meadow_rift", x = (float)pos[0] + 90f, z = (float)pos[2] });
+            Assert.True((bool)start["ok"], start.ToString());
+            string key = (string)start["key"];
+            JToken run = null;
+            Assert.True(GameHost.Until(() =>
+            {
+                run = _game.Send("worldevents")["runs"].FirstOrDefault(r => (string)r["key"] == key);
+                return run != null && (int)run["wave"] >= 1;
+            }), run?.ToString());
+            Assert.NotNull((string)run["rift"]);
+            _game.Send("worldevent_stop");
+        }
+    }
+}
