@@ -69,6 +69,12 @@ public class Game : MonoBehaviour
         UpdateSleeping();
     }
 
+    /// <summary>The profile the game plays (chosen at the main menu).</summary>
+    public static void SetProfile(PlayerProfile profile)
+    {
+        m_profile = profile;
+    }
+
     public void UpdatePause()
     {
     }
@@ -83,9 +89,14 @@ public class Game : MonoBehaviour
 
     public void UpdateRespawn(float dt)
     {
-        if (!m_requestRespawn || m_shuttingDown) return;
+        if (m_shuttingDown || ZNet.instance == null) return;
+        // A client's player is spawned once it is connected to its server (a world's own host asks
+        // for its spawn with the world).
+        if (!m_requestRespawn && Player.m_localPlayer == null && !ZNet.instance.IsServer()
+            && ZNet.GetConnectionStatus() == ZNet.ConnectionStatus.Connected) RequestRespawn(0f);
+        if (!m_requestRespawn) return;
         m_respawnWait += dt;
-        if (m_respawnWait < m_respawnDelay || ZNet.instance == null || m_playerPrefab == null) return;
+        if (m_respawnWait < m_respawnDelay) return;
         // Waits until the world knows its spawn point.
         if (!FindSpawnPoint(out Vector3 point)) return;
         // The body it replaces (dead or alive) is saved and leaves; the world around the spawn
@@ -111,7 +122,12 @@ public class Game : MonoBehaviour
         PlayerProfile profile = m_playerProfile;
         if (m_firstSpawn && profile != null && profile.HaveLogoutPoint()) point = profile.GetLogoutPoint();
         else if (profile != null && profile.HaveCustomSpawnPoint()) point = profile.GetCustomSpawnPoint();
-        else if (ZoneSystem.instance == null || !ZoneSystem.instance.GetLocationIcon(m_StartLocation, out point)) return false;
+        else if (ZoneSystem.instance == null || !ZoneSystem.instance.GetLocationIcon(m_StartLocation, out point))
+        {
+            // A client that was sent no start location spawns in the world's middle after a while.
+            if (ZNet.instance.IsServer() || m_respawnWait < 10f) return false;
+            point = Vector3.zero;
+        }
         if (ZoneSystem.instance != null) point.y = Mathf.Max(point.y, ZoneSystem.instance.GetGroundHeight(point));
         return true;
     }
@@ -122,7 +138,22 @@ public class Game : MonoBehaviour
     {
         m_requestRespawn = false;
         m_respawnWait = 0f;
-        Player player = Instantiate(m_playerPrefab, spawnPoint, Quaternion.identity).GetComponent<Player>();
+        GameObject prefab = m_playerPrefab != null ? m_playerPrefab : ZNetScene.instance?.GetPrefab("Player");
+        GameObject go;
+        if (prefab != null && prefab.GetComponent<Player>() != null)
+        {
+            go = Instantiate(prefab, spawnPoint, Quaternion.identity);
+        }
+        else
+        {
+            go = new GameObject("Player");
+            go.SetActive(false);
+            go.transform.position = spawnPoint;
+            go.AddComponent<ZNetView>();
+            go.AddComponent<Player>();
+            go.SetActive(true);
+        }
+        Player player = go.GetComponent<Player>();
         player.SetLocalPlayer();
         m_playerProfile?.LoadPlayerData(player);
         bool firstSpawn = m_playerProfile != null && m_playerProfile.m_firstSpawn;
@@ -135,6 +166,7 @@ public class Game : MonoBehaviour
             m_introTimer = m_introDuration;
         }
         player.OnSpawned(firstSpawn);
+        ZLog.Log("Spawned " + player.GetPlayerName() + " at " + spawnPoint);
         return player;
     }
 
