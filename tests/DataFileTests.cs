@@ -60,8 +60,6 @@ namespace Tests
         public void ACastPlaysItsEffect()
         {
             _game.Console("mmo_setclass volva");
-            // The host leaves the player at y = 0 while creatures stand on the ground at 40.
-            _game.Send("ac2_fly", new { on = false, up = 40 });
             _game.Send("spawn", new { prefab = "Boar", distance = 5 });
             _game.Send("target_enemy");
             int sent = (int)_game.Send("spellfx_state")["spawned"]!["sent"];

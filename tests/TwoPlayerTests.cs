@@ -22,7 +22,7 @@ namespace Tests
             Assert.True(GameHost.Until(() =>
             {
                 world = _two.World.Console("/who");
-                if (world.Contains("[Who] 2 players online")) return true;
+                if (world.Contains("[Who] 2 players online") && world.Contains("[Who] Bob  1 ")) return true;
                 System.Threading.Thread.Sleep(3000);
                 return false;
             }), world);

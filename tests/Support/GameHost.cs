@@ -181,6 +181,8 @@ namespace Tests
         public ClientWorld()
         {
             Assert.True(GameHost.Until(() => Game.Send("status")["self"]?.Type == JTokenType.Object, 60_000), "no local player\n" + Game.Log);
+            // A fresh character is asked to choose a class (the spellbook opens); the tests' player closes it.
+            Game.Send("close");
         }
 
         public void Dispose() => Game.Dispose();

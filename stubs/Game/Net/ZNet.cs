@@ -550,6 +550,7 @@ public class ZNet : MonoBehaviour
             long worldUid = pkg.ReadLong();
             m_netTime = pkg.ReadDouble();
             m_world = new World(worldName, seedName) { m_seed = seed, m_uid = worldUid };
+            WorldGenerator.Initialize(m_world);
         }
         peer.m_uid = uid;
         peer.m_playerName = playerName;
