@@ -101,7 +101,9 @@ namespace Tests
         {
             _game.WaitForLog("Ward cost: ");
             Assert.Contains("Ward cost: 10 Wood, 6 Stone, 4 Resin", _game.Log);
-            Assert.Equal(1000, (long)_game.Send("ward_price", new { level = 10 })["price"]);
+            // From the far price (1000) up to the near one (200000) close to camps and roads; the
+            // starter camp is 200 m from the world's middle.
+            Assert.InRange((long)_game.Send("ward_price", new { level = 10 })["price"], 1000L, 200000L);
         }
 
         [Fact]

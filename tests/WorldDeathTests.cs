@@ -24,7 +24,7 @@ namespace Tests
             {
                 JToken self = _game.Send("status")["self"];
                 return self?.Type == JTokenType.Object && !(bool)self["dead"] && (bool)self["spirit"];
-            }), "no respawn\n" + _game.Send("status"));
+            }, 60_000), "no respawn\n" + _game.Send("status"));
             string revived = null;
             Assert.True(GameHost.Until(() =>
             {

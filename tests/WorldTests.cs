@@ -23,6 +23,8 @@ namespace Tests
             Assert.Contains("Meadows Camp", camps);
             Assert.Contains("Forest Outpost", camps);
             Assert.Contains("Frostwatch", camps);
+            // The player goes back to where it spawned (the start temple): the camp's NPCs come when a player is near.
+            _game.Send("teleport", new { x = _game.SpawnPoint[0], z = _game.SpawnPoint[2] });
             Assert.True(GameHost.Until(() => _game.Send("npc_alive")["npcs"].Any(n => (string)n["id"] == "flight_starter"), 30_000),
                 "no camp NPC\n" + _game.Send("npc_alive"));
         }
@@ -42,9 +44,7 @@ namespace Tests
         [Fact]
         public void HearthstoneTakesThePlayerHomeWithNoCreatureNear()
         {
-            // The class prompt of a fresh character opens the spellbook, and an open window breaks a
-            // cast: the player closes it first.
-            Assert.True(GameHost.Until(() => _game.Send("status")["open"].Any()), "no class prompt");
+            // An open window breaks a cast (the class prompt's spellbook was closed at the start).
             _game.Send("close");
             // Nothing refuses it once the stone has warmed up after the world's start (no creature hunts the player).
             JToken refusal = null;

@@ -122,6 +122,9 @@ namespace Tests
         /// Waits until the world has its local player (on a busy machine the first frames take long and the
         /// bridge answers "timeout" meanwhile); ends the program when it does not come.
         /// </summary>
+        /// <summary>Where the local player spawned (x, y, z), set by WaitForPlayer.</summary>
+        public float[] SpawnPoint { get; private set; }
+
         public GameHost WaitForPlayer()
         {
             if (!Until(() => Request("status") is JObject r && (bool)r["ok"] && r["result"]["self"]?.Type == JTokenType.Object, 180_000))
@@ -132,6 +135,10 @@ namespace Tests
             }
             // A fresh character is asked to choose a class (the spellbook opens); the tests' player closes it.
             Send("close");
+            // It spawned at the start temple, in the starter camp; the tests' player walks out to the
+            // world's middle (200 m away, no camp near), where the tests place what they need.
+            SpawnPoint = Send("status")["self"]["pos"].ToObject<float[]>();
+            Send("teleport", new { x = 0f, z = 0f });
             return this;
         }
 

@@ -156,6 +156,8 @@ public class Game : MonoBehaviour
         Player player = go.GetComponent<Player>();
         player.SetLocalPlayer();
         m_playerProfile?.LoadPlayerData(player);
+        // A body spawned after a death starts whole.
+        if (player.GetHealth() <= 0f) player.SetHealth(player.GetMaxHealth());
         bool firstSpawn = m_playerProfile != null && m_playerProfile.m_firstSpawn;
         if (m_playerProfile != null) m_playerProfile.m_firstSpawn = false;
         m_firstSpawn = false;
