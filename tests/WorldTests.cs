@@ -49,7 +49,12 @@ namespace Tests
             // Nothing refuses it once the stone has warmed up after the world's start (no creature hunts the player).
             JToken refusal = null;
             Assert.True(GameHost.Until(() => (refusal = _game.Send("qw_hearth_can")["refusal"]).Type == JTokenType.Null), refusal?.ToString());
-            _game.Console("/hearth");
+            // Typed again while the player's walk to the world's middle (a teleport) still settles.
+            Assert.True(GameHost.Until(() =>
+            {
+                _game.Console("/hearth");
+                return GameHost.Until(() => (bool)_game.Send("qw_hearth_state")["hearth"]["Casting"], 2_000);
+            }), "no cast");
             Assert.True(_game.WaitForLog("Hearthstone: Player returned to Meadows Camp"), _game.Send("messages").ToString());
         }
 
