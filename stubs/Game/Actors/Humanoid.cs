@@ -227,6 +227,8 @@ public class Humanoid : Character
 
     public void SetupEquipment()
     {
+        // A build tool in the right hand puts a player in place mode with its pieces.
+        if (this is Player player) player.SetPlaceMode(m_rightItem != null ? m_rightItem.m_shared.m_buildPieces : null);
         if (m_visEquipment != null) SetupVisEquipment(m_visEquipment, false);
         SetupAnimationState();
     }

@@ -167,8 +167,8 @@ public class Player : Humanoid
     public Collider[] m_attachColliders;
     public int m_comfortLevel;
     public float m_drownDamageTimer;
-    public float m_timeSinceTargeted;
-    public float m_timeSinceSensed;
+    public float m_timeSinceTargeted = 999999f;
+    public float m_timeSinceSensed = 999999f;
     public float m_stealthFactorUpdateTimer;
     public float m_stealthFactor;
     public float m_wakeupTimer = -1f;
@@ -214,7 +214,7 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Update()
     {
-        if (ReferenceEquals(m_localPlayer, this)) TakeInput();
+        if (ReferenceEquals(m_localPlayer, this)) UpdatePlacement(TakeInput(), Time.deltaTime);
         UpdateTeleport(Time.deltaTime);
     }
 
@@ -227,6 +227,8 @@ public class Player : Humanoid
         float dt = Time.fixedDeltaTime;
         UpdateStats(dt);
         if (m_timeSinceDeath < 999999f) m_timeSinceDeath += dt;
+        m_timeSinceTargeted += dt;
+        m_timeSinceSensed += dt;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -793,8 +795,36 @@ public class Player : Humanoid
         m_buildPieces.SetSelected(index);
         return true;
     }
+    // Equipping a build tool (its m_buildPieces) enters place mode; putting it away leaves it.
+    public void SetPlaceMode(PieceTable buildPieces)
+    {
+        if (m_buildPieces == buildPieces) return;
+        m_buildPieces = buildPieces;
+        if (m_placementGhost != null) UnityEngine.Object.Destroy(m_placementGhost);
+        m_placementGhost = null;
+        m_placementStatus = PlacementStatus.Invalid;
+    }
+
+    // Places the ghost's piece: a valid spot, its station in build range and its resources (unless
+    // placement costs nothing), which it then takes from the inventory.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool TryPlacePiece(Piece piece) => piece != null && m_placementStatus == PlacementStatus.Valid && PlacePiece(piece, m_placementGhost != null ? m_placementGhost.transform.position : transform.position, m_placementGhost != null ? m_placementGhost.transform.rotation : transform.rotation, true);
+    public bool TryPlacePiece(Piece piece)
+    {
+        if (piece == null || m_placementGhost == null || m_placementStatus != PlacementStatus.Valid) return false;
+        if (piece.m_craftingStation != null && CraftingStation.HaveBuildStationInRange(piece.m_craftingStation.m_name, m_placementGhost.transform.position) == null)
+        {
+            Message(MessageHud.MessageType.Center, "$msg_missingstation");
+            return false;
+        }
+        if (!HaveRequirements(piece, RequirementMode.CanBuild))
+        {
+            Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
+            return false;
+        }
+        if (!PlacePiece(piece, m_placementGhost.transform.position, m_placementGhost.transform.rotation, true)) return false;
+        if (!m_noPlacementCost) ConsumeResources(piece.m_resources, 0);
+        return true;
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack)
     {
@@ -806,19 +836,73 @@ public class Player : Humanoid
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool RemovePiece() => false;
+    // In place mode the ghost follows the spot ahead; the attack button places its piece.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdatePlacement(bool takeInput, float dt) { }
+    public void UpdatePlacement(bool takeInput, float dt)
+    {
+        if (!InPlaceMode() || IsDead()) return;
+        UpdatePlacementGhost(false);
+        if (takeInput && ZInput.GetButtonDown("Attack")) TryPlacePiece(GetSelectedPiece());
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdatePlacementGhost(bool flashGuardStone) { }
-    public void SetupPlacementGhost() { }
+    public void UpdatePlacementGhost(bool flashGuardStone)
+    {
+        Piece selected = GetSelectedPiece();
+        if (selected == null || m_placementGhost == null || m_placementGhost.name != selected.gameObject.name) SetupPlacementGhost();
+        if (m_placementGhost == null) { m_placementStatus = PlacementStatus.Invalid; return; }
+        if (!PieceRayTest(out Vector3 point, out Vector3 normal, out Piece onPiece, out Heightmap heightmap, out Collider water, selected.m_waterPiece))
+        {
+            m_placementGhost.SetActive(false);
+            m_placementStatus = PlacementStatus.Invalid;
+            return;
+        }
+        m_placementGhost.SetActive(true);
+        m_placementGhost.transform.position = point;
+        m_placementGhost.transform.rotation = Quaternion.Euler(0f, m_placeRotationDegrees * m_placeRotation, 0f);
+        m_placementStatus = PlacementStatus.Valid;
+        SetPlacementGhostValid(true);
+    }
+
+    // The ghost: a copy of the selected piece that joins no network and takes no part in the world.
+    public void SetupPlacementGhost()
+    {
+        if (m_placementGhost != null) UnityEngine.Object.Destroy(m_placementGhost);
+        m_placementGhost = null;
+        Piece selected = GetSelectedPiece();
+        if (selected == null) return;
+        ZNetView.m_forceDisableInit = true;
+        try { m_placementGhost = UnityEngine.Object.Instantiate(selected.gameObject); }
+        finally { ZNetView.m_forceDisableInit = false; }
+        m_placementGhost.name = selected.gameObject.name;
+        // Only its shape stays: a ghost station, door or chest does nothing.
+        foreach (MonoBehaviour behaviour in m_placementGhost.GetComponentsInChildren<MonoBehaviour>(true))
+            if (!(behaviour is Piece) && !(behaviour is ZNetView)) UnityEngine.Object.DestroyImmediate(behaviour);
+        s_ghosts.Add(m_placementGhost);
+    }
+
     public void SetPlacementGhostValid(bool valid) { }
+
+    // The spot the player looks at: on the ground, up to m_maxPlaceDistance ahead.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool PieceRayTest(out Vector3 point, out Vector3 normal, out Piece piece, out Heightmap heightmap, out Collider waterSurface, bool water)
     {
         point = Vector3.zero; normal = Vector3.up; piece = null; heightmap = null; waterSurface = null;
-        return false;
+        if (ZoneSystem.instance == null) return false;
+        Vector3 ahead = transform.forward;
+        ahead.y = 0f;
+        point = transform.position + (ahead.sqrMagnitude > 0.001f ? ahead.normalized : Vector3.forward) * Mathf.Min(2f, m_maxPlaceDistance);
+        point.y = ZoneSystem.instance.GetGroundHeight(point);
+        heightmap = Heightmap.FindHeightmap(point);
+        return true;
     }
-    public static bool IsPlacementGhost(GameObject obj) => false;
+
+    private static readonly List<GameObject> s_ghosts = new List<GameObject>();
+    public static bool IsPlacementGhost(GameObject obj)
+    {
+        s_ghosts.RemoveAll(g => g == null);
+        return obj != null && s_ghosts.Exists(g => obj.transform.IsChildOf(g.transform));
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Repair(ItemDrop.ItemData toolItem, Piece repairPiece) { }
     public float GetBuildStamina() => 0f;

@@ -7,7 +7,11 @@ using UnityEngine;
 
 public static class VanillaPrefabs
 {
-    public enum Kind { Item, Player, Monster, Animal, Trader, Piece, Station, Extension, Ward, Sapling, Container, Destructible, Spawner, Projectile, Effect }
+    public enum Kind
+    {
+        Item, Player, Monster, Boss, Animal, Trader, Piece, Station, Extension, Ward, Sapling, Container, Destructible, Spawner,
+        Projectile, Effect, Door, Smelter, ItemStand, RuneStone, Ship, Cart, GroundPiece
+    }
 
     // ---- the table: names and kinds
 
@@ -30,6 +34,7 @@ public static class VanillaPrefabs
         "Root", "Blackwood", "Frostwood", "YggdrasilWood", "WolfPelt", "LoxPelt", "AskHide", "GreydwarfEye",
         "FreezeGland", "AmberPearl", "LinenThread", "NornThread", "Needle", "CharredBone", "Guck", "Carapace",
         "Mandible", "Eitr", "Dandelion", "ScaleHide", "MooseHide", "SealHide", "JuteBlue", "RoundLog",
+        "CopperOre", "Copper", "TinOre", "Tin", "IronScrap", "SilverOre", "BlackMetalScrap", "Coal",
         // food and meads
         "CookedMeat", "Salad", "ChickenEgg", "Blueberries", "Raspberry", "Honey", "MeadHealthMinor", "MeadFrostResist",
         "MeadTasty",
@@ -41,7 +46,23 @@ public static class VanillaPrefabs
         "KnifeFlint", "KnifeGold", "KnifeSilver", "PickaxeAntler", "PickaxeBlackMetal", "PickaxeBronze",
         "PickaxeIron", "Scythe", "ShieldBlackmetal", "ShieldCarapace", "ShieldCarapaceBuckler", "ShieldFlametal",
         "ShieldGold", "ShieldIronBuckler", "ShieldSerpentscale", "StaffClusterbomb", "StaffFrostOrbs",
-        "StaffGreenRoots", "StaffShield", "StaffThunderBlood",
+        "StaffGreenRoots", "StaffShield", "StaffThunderBlood", "ArmorAshlandsMediumChest", "ArmorAshlandsMediumlegs",
+        "ArmorCarapaceChest", "ArmorCarapaceLegs", "ArmorDeepNorthHeavyChest", "ArmorDeepNorthHeavylegs",
+        "ArmorDeepNorthMageChest", "ArmorDeepNorthMagelegs", "ArmorDeepNorthMediumChest", "ArmorDeepNorthMediumlegs",
+        "ArmorDress1", "ArmorDress2", "ArmorDress3", "ArmorDress4", "ArmorDress5", "ArmorDress6", "ArmorDress7",
+        "ArmorDress8", "ArmorDress9", "ArmorDress10", "ArmorFenringChest", "ArmorFenringLegs", "ArmorFlametalChest",
+        "ArmorFlametalLegs", "ArmorLoxChest", "ArmorLoxLegs", "ArmorMageChest_Ashlands", "ArmorMageLegs_Ashlands",
+        "ArmorPaddedCuirass", "ArmorPaddedGreaves", "ArmorTunic1", "ArmorTunic2", "ArmorTunic3", "ArmorTunic4",
+        "ArmorTunic5", "ArmorTunic6", "ArmorTunic7", "ArmorTunic8", "ArmorTunic9", "ArmorTunic10", "AtgeirBronze",
+        "AtgeirBlackmetal", "CapeAsh", "CapeAsksvin", "CapeDeepNorth", "CapeDeepNorthMage", "CapeLox", "CapeWolf",
+        "FishingRod", "HelmetAshlandsMediumHood", "HelmetCarapace", "HelmetDNHeavy", "HelmetDNMage", "HelmetDNMediumHood",
+        "HelmetFenring", "HelmetFlametal", "HelmetLox", "HelmetMage_Ashlands", "HelmetPadded", "Lantern_DN", "MaceBronze",
+        "MaceEldner", "MaceGold", "MaceNeedle", "MaceSilver", "SpearBronze", "SpearCarapace", "SpearGold", "SpearSplitner",
+        "SpearWolfFang", "SwordBlackmetal", "SwordDyrnwyn", "SwordGold", "SwordMistwalker", "SwordNiedhogg", "ArrowFire",
+        // the food and materials the human enemies drop
+        "Barley", "Bread", "Ice", "MisthareSupreme", "OnionSoup", "QueensJam", "Sap", "Sausages",
+        // fish
+        "Fish1",
         // trophies
         "TrophyDeer", "TrophySerpent",
     };
@@ -51,7 +72,10 @@ public static class VanillaPrefabs
         ("Player", Kind.Player),
         ("Goblin", Kind.Monster), ("Draugr", Kind.Monster), ("Skeleton", Kind.Monster), ("Ooze", Kind.Monster),
         ("Greydwarf", Kind.Monster), ("Greyling", Kind.Monster), ("Neck", Kind.Monster), ("BonemawSerpent", Kind.Monster),
-        ("Wolf", Kind.Monster), ("Lox", Kind.Monster),
+        ("Wolf", Kind.Monster), ("Lox", Kind.Monster), ("Greydwarf_Shaman", Kind.Monster), ("Greydwarf_Elite", Kind.Monster),
+        ("Skeleton_Poison", Kind.Monster), ("Ghost", Kind.Monster), ("Draugr_Elite", Kind.Monster), ("Draugr_Ranged", Kind.Monster),
+        ("Fenring_Cultist", Kind.Monster),
+        ("Eikthyr", Kind.Boss), ("gd_king", Kind.Boss), ("Bjorn", Kind.Boss),
         ("Deer", Kind.Animal), ("Boar", Kind.Animal), ("Hen", Kind.Animal),
         ("Haldor", Kind.Trader),
         ("stone_pillar", Kind.Piece), ("stone_wall_1x1", Kind.Piece), ("stone_wall_2x1", Kind.Piece),
@@ -62,7 +86,8 @@ public static class VanillaPrefabs
         ("guard_stone", Kind.Ward), ("sapling_birch", Kind.Sapling),
         // the plug-in's buildings and raid camps
         ("piece_workbench", Kind.Station), ("piece_cauldron", Kind.Station), ("forge", Kind.Station),
-        ("piece_stonecutter", Kind.Station), ("piece_artisanstation", Kind.Station),
+        ("piece_stonecutter", Kind.Station), ("piece_artisanstation", Kind.Station), ("blackforge", Kind.Station),
+        ("piece_magetable", Kind.Station),
         ("piece_workbench_ext1", Kind.Extension), ("piece_workbench_ext2", Kind.Extension),
         ("piece_workbench_ext3", Kind.Extension), ("piece_workbench_ext4", Kind.Extension),
         ("forge_ext1", Kind.Extension), ("forge_ext2", Kind.Extension), ("forge_ext3", Kind.Extension),
@@ -70,15 +95,40 @@ public static class VanillaPrefabs
         ("wood_stack", Kind.Piece), ("stone_wall_4x2", Kind.Piece), ("piece_sharpstakes", Kind.Piece),
         ("piece_TrainingDummy", Kind.Piece), ("piece_groundtorch", Kind.Piece), ("piece_chair", Kind.Piece),
         ("piece_ArcheryTarget", Kind.Piece), ("stone_pile", Kind.Piece), ("stone_arch", Kind.Piece),
-        ("piece_bench01", Kind.Piece), ("piece_spinningwheel", Kind.Piece), ("smelter", Kind.Piece),
-        ("blastfurnace", Kind.Piece), ("charcoal_kiln", Kind.Piece), ("fermenter", Kind.Piece),
+        ("piece_bench01", Kind.Piece), ("piece_spinningwheel", Kind.Piece), ("smelter", Kind.Smelter),
+        ("blastfurnace", Kind.Smelter), ("charcoal_kiln", Kind.Smelter), ("fermenter", Kind.Piece),
         ("piece_chest", Kind.Container), ("piece_chest_wood", Kind.Container), ("Player_tombstone", Kind.Container),
         ("piece_brazierfloor01", Kind.Piece), ("Piece_grausten_wall_4x2", Kind.Piece),
         ("Piece_grausten_pillarbase_medium", Kind.Piece), ("Piece_grausten_floor_4x4", Kind.Piece),
         ("Spawner_GreydwarfNest", Kind.Spawner),
+        // the pieces of the plug-in's wood sets, camp themes, festival decorations and battleground arenas
+        ("piece_bed02", Kind.Piece), ("piece_chair02", Kind.Piece), ("piece_chair03", Kind.Piece), ("piece_logbench01", Kind.Piece),
+        ("piece_table", Kind.Piece), ("piece_table_oak", Kind.Piece), ("piece_table_round", Kind.Piece), ("wood_beam", Kind.Piece),
+        ("wood_beam_26", Kind.Piece), ("wood_beam_45", Kind.Piece), ("wood_fence", Kind.Piece), ("wood_floor_1x1", Kind.Piece),
+        ("wood_ladder", Kind.Piece), ("wood_roof", Kind.Piece), ("wood_roof_45", Kind.Piece), ("wood_roof_icorner", Kind.Piece),
+        ("wood_roof_icorner_45", Kind.Piece), ("wood_roof_ocorner", Kind.Piece), ("wood_roof_ocorner_45", Kind.Piece),
+        ("wood_roof_top", Kind.Piece), ("wood_roof_top_45", Kind.Piece), ("wood_stair", Kind.Piece), ("wood_stepladder", Kind.Piece),
+        ("wood_wall_half", Kind.Piece), ("wood_wall_quarter", Kind.Piece), ("wood_wall_roof", Kind.Piece),
+        ("wood_wall_roof_45", Kind.Piece), ("wood_wall_roof_top", Kind.Piece), ("wood_wall_roof_top_45", Kind.Piece),
+        ("wood_window", Kind.Piece), ("wood_pole_log_4", Kind.Piece), ("wood_dragon1", Kind.Piece), ("stake_wall", Kind.Piece),
+        ("stone_stair", Kind.Piece), ("darkwood_beam", Kind.Piece), ("darkwood_pole", Kind.Piece), ("darkwood_pole4", Kind.Piece),
+        ("darkwood_raven", Kind.Piece), ("darkwood_wolf", Kind.Piece), ("darkwood_roof", Kind.Piece), ("darkwood_roof_45", Kind.Piece),
+        ("darkwood_roof_top", Kind.Piece), ("darkwood_roof_top_45", Kind.Piece), ("ashwood_beam_2m", Kind.Piece),
+        ("ashwood_pole_2m", Kind.Piece), ("ashwood_quarterwall_1x1", Kind.Piece), ("ashwood_wall_roof_26", Kind.Piece),
+        ("ashwood_wall_roof_45", Kind.Piece), ("piece_dvergr_stake_wall", Kind.Piece), ("piece_grausten_roof_45", Kind.Piece),
+        ("piece_stakewall_blackwood", Kind.Piece), ("piece_groundtorch_wood", Kind.Piece), ("piece_groundtorch_green", Kind.Piece),
+        ("piece_groundtorch_blue", Kind.Piece), ("piece_banner02", Kind.Piece),
+        ("wood_door", Kind.Door), ("wood_gate", Kind.Door), ("wood_fence_gate", Kind.Door), ("ashwood_door", Kind.Door),
+        ("piece_dvergr_wood_door", Kind.Door), ("piece_cloth_hanging_door", Kind.Door), ("piece_cloth_hanging_door_blue", Kind.Door),
+        ("piece_cloth_hanging_door_blue2", Kind.Door),
+        ("itemstand", Kind.ItemStand), ("RuneStone", Kind.RuneStone),
+        // vehicles
+        ("Raft", Kind.Ship), ("Karve", Kind.Ship), ("VikingShip", Kind.Ship), ("VikingShip_Ashlands", Kind.Ship), ("Cart", Kind.Cart),
         ("Greydwarf_throw_projectile", Kind.Projectile), ("bow_projectile", Kind.Projectile),
         ("sfx_gui_button", Kind.Effect), ("sfx_gui_select", Kind.Effect), ("sfx_skill_up", Kind.Effect),
         ("vfx_raven_feathers", Kind.Effect), ("vfx_spawn", Kind.Effect), ("vfx_spawn_small", Kind.Effect),
+        // the effects src/Data/spellfx.json names
+        ("vfx_BombBlob_explode_lava", Kind.Effect), ("sfx_blobLava_explosion", Kind.Effect), ("vfx_ColdBall_Hit", Kind.Effect),
     };
 
     // The staffs' and bow's shots (Attack.m_attackProjectile).
@@ -88,10 +138,24 @@ public static class VanillaPrefabs
         ("StaffLightning", "StaffLightning_projectile"), ("Bow", "bow_projectile"), ("BowHuntsman", "bow_projectile"),
     };
 
-    // The build tools' piece tables (SharedData.m_buildPieces).
+    // The build tools' piece tables (SharedData.m_buildPieces): the hammer builds every piece above
+    // (stations, walls, doors, chests, wards, ...); the hoe shapes the ground, the cultivator plants.
     public static readonly (string item, string table)[] PieceTables =
     {
-        ("Hammer", "_HammerPieceTable"), ("Hoe", "_HoePieceTable"),
+        ("Hammer", "_HammerPieceTable"), ("Hoe", "_HoePieceTable"), ("Cultivator", "_CultivatorPieceTable"),
+    };
+
+    public static readonly (string name, string tool)[] GroundPieces =
+    {
+        ("path_v2", "Hoe"), ("raise_v2", "Hoe"), ("cultivate_v2", "Cultivator"), ("sapling_birch", "Cultivator"),
+    };
+
+    // The smelters' fuel and what they turn into what (Smelter.m_fuelItem, m_conversion).
+    public static readonly (string smelter, string fuel, string[] conversion)[] Smelting =
+    {
+        ("smelter", "Coal", new[] { "CopperOre", "Copper", "TinOre", "Tin", "IronScrap", "Iron", "SilverOre", "Silver" }),
+        ("blastfurnace", "Coal", new[] { "BlackMetalScrap", "BlackMetal" }),
+        ("charcoal_kiln", null, new[] { "Wood", "Coal" }),
     };
 
     // ---- building
@@ -128,11 +192,44 @@ public static class VanillaPrefabs
             if (!byName.TryGetValue(projectile, out GameObject shot)) byName[projectile] = shot = Make(projectile, Kind.Projectile);
             byName[item].GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackProjectile = shot;
         }
+        foreach ((string name, string tool) in GroundPieces)
+            if (!byName.ContainsKey(name)) byName[name] = Make(name, Kind.GroundPiece);
+        var tables = new Dictionary<string, PieceTable>();
         foreach ((string item, string table) in PieceTables)
         {
             var holder = new GameObject(table);
             holder.transform.SetParent(_root.transform, false);
-            byName[item].GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = holder.AddComponent<PieceTable>();
+            byName[item].GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = tables[item] = holder.AddComponent<PieceTable>();
+        }
+        PieceTable hammer = tables["Hammer"];
+        hammer.m_skill = Skills.SkillType.None;
+        foreach ((string name, Kind kind) in Others)
+            if (kind >= Kind.Piece && kind <= Kind.Container && kind != Kind.Sapling && name != "Player_tombstone" || kind == Kind.Door
+                || kind == Kind.Smelter || kind == Kind.ItemStand || kind == Kind.Cart || kind == Kind.Ship && name != "VikingShip_Ashlands")
+                hammer.m_pieces.Add(byName[name]);
+        foreach ((string name, string tool) in GroundPieces) tables[tool].m_pieces.Add(byName[name]);
+        // The hammer's build costs: the bench takes wood; walls, floors and the rest of wood and stone
+        // take their material and a workbench near.
+        CraftingStation bench = byName["piece_workbench"].GetComponent<CraftingStation>();
+        foreach (GameObject go in hammer.m_pieces)
+        {
+            Piece piece = go.GetComponent<Piece>();
+            string material = go.name.StartsWith("stone") || go.name.StartsWith("Piece_grausten") ? "Stone" : go.name.Contains("wood") ? "Wood" : null;
+            if (go.name == "piece_workbench")
+                piece.m_resources = new[] { new Piece.Requirement { m_resItem = byName["Wood"].GetComponent<ItemDrop>(), m_amount = 10 } };
+            else if (material != null)
+            {
+                piece.m_resources = new[] { new Piece.Requirement { m_resItem = byName[material].GetComponent<ItemDrop>(), m_amount = 2 } };
+                piece.m_craftingStation = bench;
+            }
+        }
+        foreach ((string name, string fuel, string[] conversion) in Smelting)
+        {
+            Smelter smelter = byName[name].GetComponent<Smelter>();
+            if (fuel != null) smelter.m_fuelItem = byName[fuel].GetComponent<ItemDrop>();
+            for (int i = 0; i + 1 < conversion.Length; i += 2)
+                smelter.m_conversion.Add(new Smelter.ItemConversion
+                    { m_from = byName[conversion[i]].GetComponent<ItemDrop>(), m_to = byName[conversion[i + 1]].GetComponent<ItemDrop>() });
         }
     }
 
@@ -151,7 +248,10 @@ public static class VanillaPrefabs
                 shared.m_skillType = SkillOf(name);
                 shared.m_maxStackSize = StackOf(shared.m_itemType, name);
                 shared.m_weight = 1f;
+                Values(shared, name);
+                drop.m_itemData.m_durability = drop.m_itemData.GetMaxDurability();
                 drop.m_itemData.m_dropPrefab = go;
+                if (shared.m_itemType == ItemDrop.ItemData.ItemType.Fish) go.AddComponent<Fish>();
                 _items.Add(go);
                 break;
             case Kind.Player:
@@ -162,8 +262,13 @@ public static class VanillaPrefabs
                 go.AddComponent<Talker>();
                 break;
             case Kind.Monster:
+            case Kind.Boss:
                 go.AddComponent<ZNetView>();
-                go.AddComponent<Humanoid>();
+                Humanoid monster = go.AddComponent<Humanoid>();
+                monster.m_name = Word("$enemy_" + name.ToLowerInvariant(), name);
+                monster.m_boss = kind == Kind.Boss;
+                monster.m_faction = kind == Kind.Boss ? Character.Faction.Boss : Character.Faction.ForestMonsters;
+                monster.m_health = kind == Kind.Boss ? 500f : 50f;
                 go.AddComponent<MonsterAI>();
                 break;
             case Kind.Animal:
@@ -177,22 +282,67 @@ public static class VanillaPrefabs
                 break;
             case Kind.Piece:
                 go.AddComponent<ZNetView>();
-                go.AddComponent<Piece>();
+                AddPiece(go, name);
                 go.AddComponent<WearNTear>();
+                break;
+            case Kind.Door:
+                go.AddComponent<ZNetView>();
+                AddPiece(go, name);
+                go.AddComponent<WearNTear>();
+                go.AddComponent<Door>().m_name = PieceToken(name);
+                break;
+            case Kind.Smelter:
+                go.AddComponent<ZNetView>();
+                AddPiece(go, name);
+                go.AddComponent<WearNTear>();
+                go.AddComponent<Smelter>().m_name = PieceToken(name);
+                break;
+            case Kind.ItemStand:
+                go.AddComponent<ZNetView>();
+                AddPiece(go, name);
+                go.AddComponent<WearNTear>();
+                go.AddComponent<ItemStand>().m_name = Word("$piece_itemstand", "Item stand");
+                break;
+            case Kind.GroundPiece:
+                AddPiece(go, name);
+                go.AddComponent<TerrainOp>();
+                break;
+            case Kind.RuneStone:
+                go.AddComponent<RuneStone>();
+                break;
+            case Kind.Ship:
+                go.AddComponent<ZNetView>();
+                go.AddComponent<Rigidbody>();
+                AddPiece(go, name);
+                go.AddComponent<WearNTear>();
+                go.AddComponent<Ship>();
+                var helm = new GameObject("ShipControlls");
+                helm.transform.SetParent(go.transform, false);
+                go.GetComponent<Ship>().m_shipControlls = helm.AddComponent<ShipControlls>();
+                break;
+            case Kind.Cart:
+                go.AddComponent<ZNetView>();
+                go.AddComponent<Rigidbody>();
+                AddPiece(go, name);
+                go.AddComponent<WearNTear>();
+                go.AddComponent<Container>();
+                Vagon cart = go.AddComponent<Vagon>();
+                cart.m_name = Word("$tool_cart", "Cart");
+                cart.m_container = go.GetComponent<Container>();
                 break;
             case Kind.Station:
                 go.AddComponent<ZNetView>();
-                go.AddComponent<Piece>();
-                go.AddComponent<CraftingStation>();
+                AddPiece(go, name);
+                go.AddComponent<CraftingStation>().m_name = PieceToken(name);
                 break;
             case Kind.Extension:
                 go.AddComponent<ZNetView>();
-                go.AddComponent<Piece>();
+                AddPiece(go, name);
                 go.AddComponent<StationExtension>();
                 break;
             case Kind.Ward:
                 go.AddComponent<ZNetView>();
-                go.AddComponent<Piece>();
+                AddPiece(go, name);
                 go.AddComponent<PrivateArea>();
                 break;
             case Kind.Sapling:
@@ -201,7 +351,7 @@ public static class VanillaPrefabs
                 break;
             case Kind.Container:
                 go.AddComponent<ZNetView>();
-                go.AddComponent<Piece>();
+                AddPiece(go, name);
                 go.AddComponent<Container>();
                 break;
             case Kind.Destructible:
@@ -222,6 +372,128 @@ public static class VanillaPrefabs
         }
         _prefabs.Add(go);
         return go;
+    }
+
+    // ---- names: the game's $tokens, and the plain English words the stand-in Localization gives them
+
+    private static string PieceToken(string name) =>
+        "$piece_" + (name.StartsWith("piece_", System.StringComparison.OrdinalIgnoreCase) ? name.Substring(6) : name).ToLowerInvariant();
+
+    private static void AddPiece(GameObject go, string name)
+    {
+        Piece piece = go.AddComponent<Piece>();
+        piece.m_name = Word(PieceToken(name), name.StartsWith("piece_") ? name.Substring(6) : name);
+        piece.m_category = go.GetComponent<CraftingStation>() != null || name.StartsWith("piece_workbench") || name.StartsWith("forge")
+            ? Piece.PieceCategory.Crafting : Piece.PieceCategory.BuildingWorkbench;
+    }
+
+    // Adds the token's English word ("SwordBronze" -> "Sword bronze", "wood_wall_half" -> "Wood wall half").
+    private static string Word(string token, string name)
+    {
+        var text = new System.Text.StringBuilder();
+        for (int i = 0; i < name.Length; i++)
+        {
+            char c = name[i];
+            if (c == '_') { if (text.Length > 0 && text[text.Length - 1] != ' ') text.Append(' '); continue; }
+            bool upper = char.IsUpper(c) && i > 0 && !char.IsUpper(name[i - 1]) && name[i - 1] != '_';
+            bool digit = char.IsDigit(c) && i > 0 && !char.IsDigit(name[i - 1]) && name[i - 1] != '_';
+            if (upper || digit) text.Append(' ');
+            text.Append(text.Length == 0 ? char.ToUpperInvariant(c) : upper ? char.ToLowerInvariant(c) : c);
+        }
+        Localization.instance.AddWord(token.Substring(1), text.ToString());
+        return token;
+    }
+
+    // ---- values: what weapons, gear and valuables carry (plain, by the item's material tier)
+
+    private static readonly string[][] Tiers =
+    {
+        new[] { "Wood", "Flint", "Club", "Torch", "Rags", "Leather", "DeerHide", "Antler", "Hammer", "Hoe" },
+        new[] { "Bronze", "Copper", "Troll", "Elderbark", "Root", "Cultivator", "Fine" },
+        new[] { "Iron", "Banded", "Chitin", "Huntsman", "Fishing" },
+        new[] { "Silver", "Wolf", "Drake", "Fenring", "Draugr", "Frost" },
+        new[] { "Black", "Needle", "Lox", "Padded", "Serpent", "Gold" },
+        new[] { "Carapace", "Mage", "Eldner", "Mistwalker", "Splitner", "Spine", "Crystal", "Lightning", "Fireball", "Ice", "Greenroots", "Clusterbomb", "Shield" },
+        new[] { "Flametal", "Ashlands", "Ash", "Ask", "Berzerkr", "Niedhogg", "Dyrnwyn", "Charred", "Thunder", "Blood", "Jotun" },
+        new[] { "DeepNorth", "DN" },
+    };
+
+    private static int TierOf(string name)
+    {
+        for (int t = Tiers.Length - 1; t >= 0; t--)
+            foreach (string word in Tiers[t])
+                if (name.IndexOf(word, System.StringComparison.OrdinalIgnoreCase) >= 0) return t + 1;
+        return 1;
+    }
+
+    private static void Values(ItemDrop.ItemData.SharedData s, string name)
+    {
+        s.m_name = Word(s.m_name, name);
+        int tier = TierOf(name);
+        switch (s.m_itemType)
+        {
+            case ItemDrop.ItemData.ItemType.OneHandedWeapon:
+            case ItemDrop.ItemData.ItemType.TwoHandedWeapon:
+            case ItemDrop.ItemData.ItemType.Bow:
+            case ItemDrop.ItemData.ItemType.Ammo:
+            case ItemDrop.ItemData.ItemType.Torch:
+            case ItemDrop.ItemData.ItemType.Tool:
+                float damage = 10f + 15f * (tier - 1) * (s.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon ? 1.5f : 1f);
+                s.m_damages = Damage(name, damage);
+                s.m_damagesPerLevel = Damage(name, 6f);
+                if (s.m_itemType != ItemDrop.ItemData.ItemType.Ammo) Wear(s, 100f + 50f * tier, 50f);
+                break;
+            case ItemDrop.ItemData.ItemType.Shield:
+                s.m_blockPower = 10f * tier;
+                s.m_blockPowerPerLevel = 5f;
+                Wear(s, 200f + 50f * tier, 50f);
+                break;
+            case ItemDrop.ItemData.ItemType.Helmet:
+            case ItemDrop.ItemData.ItemType.Chest:
+            case ItemDrop.ItemData.ItemType.Legs:
+            case ItemDrop.ItemData.ItemType.Shoulder:
+                s.m_armor = s.m_itemType == ItemDrop.ItemData.ItemType.Shoulder ? tier : 2f + 4f * (tier - 1);
+                s.m_armorPerLevel = 2f;
+                Wear(s, 400f + 200f * tier, 200f);
+                break;
+        }
+        switch (name)
+        {
+            case "Amber": s.m_value = 5; break;
+            case "AmberPearl": s.m_value = 10; break;
+            case "Ruby": s.m_value = 20; break;
+            case "SilverNecklace": s.m_value = 30; break;
+            case "Coins": s.m_value = 1; break;
+        }
+    }
+
+    private static void Wear(ItemDrop.ItemData.SharedData s, float max, float perLevel)
+    {
+        s.m_useDurability = true;
+        s.m_maxDurability = max;
+        s.m_durabilityPerLevel = perLevel;
+        s.m_canBeReparied = true;
+        s.m_maxQuality = 4;
+    }
+
+    private static HitData.DamageTypes Damage(string name, float amount)
+    {
+        var d = new HitData.DamageTypes();
+        if (name.StartsWith("Staff"))
+        {
+            if (name.Contains("Ice") || name.Contains("Frost")) d.m_frost = amount;
+            else if (name.Contains("Lightning") || name.Contains("Thunder")) d.m_lightning = amount;
+            else if (name.Contains("Fire")) d.m_fire = amount;
+            else d.m_blunt = amount;
+        }
+        else if (name.StartsWith("Club") || name.StartsWith("Mace") || name.StartsWith("Sledge") || name == "Hammer" || name == "Torch")
+            d.m_blunt = amount;
+        else if (name.StartsWith("Spear") || name.StartsWith("Bow") || name.StartsWith("Arrow") || name.StartsWith("Bolt")
+                 || name.StartsWith("Knife") || name.StartsWith("Atgeir") || name.StartsWith("Pickaxe"))
+            d.m_pierce = amount;
+        else d.m_slash = amount;
+        if (name == "ArrowFire" || name == "Torch") d.m_fire = amount / 2f;
+        return d;
     }
 
     private static ItemDrop.ItemData.ItemType TypeOf(string name)
