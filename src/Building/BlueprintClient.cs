@@ -130,7 +130,7 @@ namespace ValheimMMO.Building
             switch (kind)
             {
                 case "msg": Say(MessageHud.MessageType.Center, (string)d["Text"]!); break;
-                case "saved": Say(MessageHud.MessageType.Center, string.Format("Blueprint saved: {0} ({1} pieces). The copy is in your bags.", (string)d["Name"]!, (int?)d["Count"] ?? 0)); break;
+                case "saved": Say(MessageHud.MessageType.Center, string.Format("Blueprint saved: {0} ({1} pieces). The copy is in your bags.", (string)d["Name"]!, (int?)d["Pieces"] ?? 0)); break;
                 case "copied": Say(MessageHud.MessageType.TopLeft, "Copied: Blueprint: " + (string)d["Name"]); break;
                 case "mine": MineState = d; break;
                 case "preview":
@@ -194,7 +194,7 @@ namespace ValheimMMO.Building
             if (view == null || !view.IsValid()) return "Stand at a workbench to save a blueprint.";
             ZDOID id = view.GetZDO().m_uid;
             // The bench is sent by its ZDOID, split into user and id.
-            Request("save", new { name, uidUser = id.UserID, uidId = id.ID, w, d, h });
+            Request("save", new { Name = name, BenchUser = id.UserID, BenchId = id.ID, W = w, D = d, H = h });
             return null;
         }
 

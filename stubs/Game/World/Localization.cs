@@ -1,5 +1,5 @@
-// Stand-in for the game's Localization. Localize returns the text unchanged (never null); words
-// added with AddWord replace their $token.
+// Stand-in for the game's Localization. Localize replaces each $token that has a word (AddWord; the
+// stand-in content adds English words for its prefabs' names) and leaves the rest of the text as it is.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -37,13 +37,20 @@ public class Localization
     {
         if (text == null) return "";
         if (text.IndexOf('$') < 0 || m_translations.Count == 0) return text;
-        // Longer keys first, so that "$a_b" is not cut by an "$a" key.
-        foreach (var pair in m_translations.OrderByDescending(p => p.Key.Length))
+        // Each $token (letters, digits, '_') that has a word is replaced by it; others stay.
+        var sb = new System.Text.StringBuilder(text.Length);
+        int i = 0;
+        while (i < text.Length)
         {
-            string token = "$" + pair.Key;
-            if (text.Contains(token)) text = text.Replace(token, pair.Value);
+            if (text[i] != '$') { sb.Append(text[i++]); continue; }
+            int end = i + 1;
+            while (end < text.Length && (char.IsLetterOrDigit(text[end]) || text[end] == '_')) end++;
+            string key = text.Substring(i + 1, end - i - 1);
+            if (key.Length > 0 && m_translations.TryGetValue(key, out string word)) sb.Append(word);
+            else sb.Append(text, i, end - i);
+            i = end;
         }
-        return text;
+        return sb.ToString();
     }
 
     public string Localize(string text, params string[] words)
