@@ -258,7 +258,7 @@ namespace ValheimMMO.Building
             // The token from this escrow record goes with the request, which ties the server's
             // answer to the payment held.
             long token = EscrowClient.Record(0, bag);
-            Request("copy", new { id, token });
+            Request("copy", new { Id = id, EscrowId = token });
             EscrowClient.After();
             return null;
         }
@@ -275,7 +275,7 @@ namespace ValheimMMO.Building
             EscrowClient.Before();
             p.GetInventory().RemoveItem(item);
             long token = EscrowClient.Record(0, new[] { item });
-            Request("place", new { item = packed, x = at.x, y = at.y, z = at.z, yaw, token });
+            Request("place", new { Item = packed, X = at.x, Y = at.y, Z = at.z, Yaw = yaw, EscrowId = token });
             EscrowClient.After();
             p.Message(MessageHud.MessageType.TopLeft, "Laying out the blueprint...");
             return null;
