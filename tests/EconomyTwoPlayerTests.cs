@@ -45,7 +45,7 @@ namespace Tests
         {
             _world.Send("give", new { prefab = "Resin", count = 7 });
             string received = MailToBob("resin", 250, "Resin");
-            Assert.True(received.Contains("Received: <color=#e8c872>$item_resin</color> x7"), received);
+            Assert.True(received.Contains("Received: <color=#e8c872>Resin</color> x7"), received);
             Assert.Equal(7, _bob.Send("trade_item", new { op = "list", item = "Resin" })["items"]!.Sum(i => (int)i["m_stack"]));
         }
 

@@ -140,7 +140,7 @@ namespace Tests
             Windows.Text(_game, "HeroWindow", "This character has no skills yet.");
             _game.Send("open", new { panel = "collection" });
             string collection = Windows.Text(_game, "HeroWindow", "GEAR DISCOVERY");
-            Assert.Contains("0 / 96 discovered", collection);
+            Assert.Contains("0 / 99 discovered", collection);
             Assert.Contains("0 / 31 discovered", collection);
             // The collection page keeps its last view, so /cosmetics is read after the gear view.
             Windows.Lines(_game, "/cosmetics");
