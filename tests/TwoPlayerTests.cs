@@ -17,12 +17,13 @@ namespace Tests
         [Fact]
         public void WhoListsBothPlayersOnBothSides()
         {
-            // The server samples its players once a second and answers one /who per player every 3 s.
+            // The server samples its players once a second (their characters' records every 5 s)
+            // and answers one /who per player every 3 s.
             string world = "";
             Assert.True(GameHost.Until(() =>
             {
                 world = _two.World.Console("/who");
-                if (world.Contains("[Who] 2 players online")) return true;
+                if (world.Contains("[Who] 2 players online") && world.Contains("[Who] Bob  1 Warrior")) return true;
                 System.Threading.Thread.Sleep(3000);
                 return false;
             }), world);
@@ -43,6 +44,18 @@ namespace Tests
             Assert.True(GameHost.Until(() => PartyOf(_two.World).SequenceEqual(new[] { "Bob", "Player" })
                 && PartyOf(_two.Bob).SequenceEqual(new[] { "Bob", "Player" })), _two.World.Log + "\n---- Bob\n" + _two.Bob.Log);
             Assert.True(_two.World.WaitForLog("[Party] Bob joined the party."), _two.World.Log);
+        }
+
+        [Fact]
+        public void AThirdPlayerFindsTheRealmFullAndIsBackAtTheMainMenu()
+        {
+            using (GameHost carol = GameHost.Start("", null, "-mmojoin", "127.0.0.1:" + _two.Port, "Carol", "-mmochar", "Carol"))
+            {
+                JToken error = null;
+                Assert.True(GameHost.Until(() => (bool)(error = carol.Send("realm_connect_error"))["shown"], 60_000), carol.Log);
+                Assert.StartsWith("This realm is full.", (string)error["text"]);
+                Assert.DoesNotContain("Carol", TwoHosts.Names(_two.World));
+            }
         }
 
         [Fact]

@@ -193,14 +193,16 @@ namespace Host
             _log.LogMessage("New character " + character);
         }
 
-        /// <summary>The game scene, as a client of the server FejdStartup joins: the start scene goes.</summary>
+        /// <summary>A scene the game asked for: "main", the game scene as a client of the server FejdStartup joins;
+        /// "start", the main menu (a client whose connection failed or ended). The other scene goes.</summary>
         private static void LoadPendingScene()
         {
             string scene = _pendingScene;
             _pendingScene = null;
-            if (scene != "main") return;
-            foreach (FejdStartup menu in Object.FindObjectsOfType<FejdStartup>(true).ToList()) Object.DestroyImmediate(menu.gameObject);
-            CreateGame(false, "", true);
+            if (scene != "main" && scene != "start") return;
+            HostLoop.UnloadScene();
+            if (scene == "main") CreateGame(false, "", true);
+            else CreateMainMenu(null);
         }
 
         private static void CreateGame(bool dedicated, string worldName, bool client)

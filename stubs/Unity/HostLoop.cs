@@ -15,6 +15,13 @@ namespace UnityEngine
         public static bool QuitRequested;
         public static int ExitCode;
 
+        /// <summary>Unloads the scene: every root object not kept with DontDestroyOnLoad is destroyed (OnDestroy runs).</summary>
+        public static void UnloadScene()
+        {
+            foreach (GameObject go in Object.FindObjectsOfType<GameObject>(true))
+                if (go != null && go.transform.parent == null && !go.m_dontDestroyOnLoad) Object.DestroyImmediate(go);
+        }
+
         /// <summary>The keyboard: the keys are held down together through the next frame, and up in the one after.</summary>
         public static void PressKeys(IEnumerable<KeyCode> keys)
         {

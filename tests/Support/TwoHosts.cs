@@ -12,7 +12,8 @@ namespace Tests
     /// Two host programs, as the README starts them: a client hosting its world ("Player"), which
     /// players join on a free port of 127.0.0.1, and a second player who joins it from the main menu
     /// with the plug-in's own <c>-mmojoin 127.0.0.1:&lt;port&gt; Bob</c> (and <c>-mmochar Bob</c>, its
-    /// server character). Each has its own game folder; the world's anti-cheat lets test bridges in.
+    /// server character). Each has its own game folder; the world's anti-cheat lets test bridges in,
+    /// and it takes two players.
     /// </summary>
     public sealed class TwoHosts : IDisposable
     {
@@ -28,7 +29,7 @@ namespace Tests
             string antiCheat = Path.Combine(_worldFolder, "BepInEx", "config", "ValheimMMO", "anticheat_whitelist.json");
             Directory.CreateDirectory(Path.GetDirectoryName(antiCheat));
             File.WriteAllText(antiCheat, "{\"AllowTestBridge\": true}");
-            World = GameHost.Start("", _worldFolder, "--port", Port.ToString(), "--world", "TwoPlayers");
+            World = GameHost.Start("[Server]\n\nMaxPlayers = 2\n", _worldFolder, "--port", Port.ToString(), "--world", "TwoPlayers");
             Assert.True(World.WaitForLog("Listening for players on port " + Port, 60_000), "the world does not listen\n" + World.Log);
             Bob = GameHost.Start("", null, "-mmojoin", "127.0.0.1:" + Port, "Bob", "-mmochar", "Bob");
             Assert.True(GameHost.Until(() => Bob.Send("status")["self"]?.Type == JTokenType.Object

@@ -167,6 +167,10 @@ public class ZNet : MonoBehaviour
     public void OnDestroy()
     {
         if (instance != this) return;
+        foreach (ZNetPeer peer in m_peers) peer.Dispose();
+        m_peers.Clear();
+        m_hostSocket?.Close();
+        m_connectingSocket?.Close();
         m_zdoMan?.ShutDown();
         if (ZRoutedRpc.instance == m_routedRpc) ZRoutedRpc.instance = null;
         instance = null;

@@ -68,6 +68,8 @@ public class FejdStartup : MonoBehaviour
 
     public virtual void Start()
     {
+        // Back from a connection that failed or ended: the menu says why.
+        if (ZNet.GetConnectionStatus() > ZNet.ConnectionStatus.Connected) ShowConnectError();
     }
 
     public virtual void Update()
@@ -100,7 +102,8 @@ public class FejdStartup : MonoBehaviour
     public void ShowConnectError(ZNet.ConnectionStatus statusOverride = ZNet.ConnectionStatus.None)
     {
         m_connectionFailedPanel?.SetActive(true);
-        if (m_connectionFailedError != null) m_connectionFailedError.text = statusOverride.ToString();
+        ZNet.ConnectionStatus status = statusOverride == ZNet.ConnectionStatus.None ? ZNet.GetConnectionStatus() : statusOverride;
+        if (m_connectionFailedError != null) m_connectionFailedError.text = status.ToString();
     }
 
     /// <summary>Joins m_joinServer: the network session as its client, then the game scene.</summary>

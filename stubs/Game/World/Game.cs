@@ -53,6 +53,14 @@ public class Game : MonoBehaviour
 
     public virtual void Update()
     {
+        // A client whose connection failed or ended goes back to the main menu (which shows why).
+        if (ZNet.instance != null && !ZNet.instance.IsServer() && ZNet.GetConnectionStatus() > ZNet.ConnectionStatus.Connected && !m_shuttingDown)
+        {
+            m_shuttingDown = true;
+            ZLog.Log("Back to the main menu: " + ZNet.GetConnectionStatus());
+            UnityEngine.SceneManagement.SceneManager.LoadScene("start");
+            return;
+        }
         UpdatePause();
         UpdateRespawn(Time.deltaTime);
         UpdateSleeping();
