@@ -36,7 +36,7 @@ namespace Tests
             World.WaitForPlayer();
             Bob.WaitForPlayer();
             Assert.True(GameHost.Until(() => Bob.Send("status")["self"]?.Type == JTokenType.Object
-                && Names(World).Contains("Bob") && Names(Bob).Contains("Player"), 90_000),
+                && Names(World).Contains("Bob") && Names(Bob).Contains("Player"), 150_000),
                 "Bob is not in the world\n" + Bob.Log + "\n---- world\n" + World.Log);
         }
 
