@@ -149,5 +149,14 @@ namespace Tests
             Assert.True((int)stored["bytes"] > 0, stored.ToString());
             Assert.Equal(1, (int)stored["level"]);
         }
+
+        [Fact]
+        public void PingProbeMeasuresTheConnectedPlayersRoundTripAndFrameRate()
+        {
+            JToken peer = null;
+            Assert.True(GameHost.Until(() => (int?)(peer = Server.Send("sim_status")["peers"].FirstOrDefault())?["jitter"] >= 0
+                && (int?)peer["fps"] > 0, 30_000), "sim_status peers: " + peer?.ToString(Newtonsoft.Json.Formatting.None));
+            Assert.Equal(RealmServer.Character, (string)peer["name"]);
+        }
     }
 }
