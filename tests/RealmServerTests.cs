@@ -126,5 +126,37 @@ namespace Tests
             Assert.False((bool)nobody["ok"]);
             Assert.Contains("no such character online: Nobody", (string)nobody["error"]);
         }
+
+        [Fact]
+        public void TheRealmsLobbyAnswersTheIdentityQuestion()
+        {
+            // A client-hosted world has no lobby ("its lobby can't be reached"); the realm's answers,
+            // without an identity key of its own.
+            Player.Send("identity_probe", new { port = _realm.GamePort });
+            Assert.True(Player.WaitForLog($"[identity_probe] 127.0.0.1:{_realm.GamePort + 3} as 127.0.0.1:{_realm.GamePort} -> This server can't prove it is a realm (no identity key)."),
+                Player.Log);
+        }
+
+        [Fact]
+        public void ASaveFromThePlayerIsStoredOnTheRealm()
+        {
+            string before = (string)Server.Send("char_store_peek", new { name = RealmServer.Character })["written"];
+            Player.Send("char_save");
+            JToken stored = null;
+            Assert.True(GameHost.Until(() => (string)(stored = Server.Send("char_store_peek", new { name = RealmServer.Character }))["written"] != before),
+                "not stored: " + stored);
+            Assert.True((bool)stored["onDisk"], stored.ToString());
+            Assert.True((int)stored["bytes"] > 0, stored.ToString());
+            Assert.Equal(1, (int)stored["level"]);
+        }
+
+        [Fact]
+        public void PingProbeMeasuresTheConnectedPlayersRoundTripAndFrameRate()
+        {
+            JToken peer = null;
+            Assert.True(GameHost.Until(() => (int?)(peer = Server.Send("sim_status")["peers"].FirstOrDefault())?["jitter"] >= 0
+                && (int?)peer["fps"] > 0, 30_000), "sim_status peers: " + peer?.ToString(Newtonsoft.Json.Formatting.None));
+            Assert.Equal(RealmServer.Character, (string)peer["name"]);
+        }
     }
 }
