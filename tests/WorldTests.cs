@@ -54,8 +54,9 @@ namespace Tests
             {
                 _game.Console("/hearth");
                 return GameHost.Until(() => (bool)_game.Send("qw_hearth_state")["hearth"]["Casting"], 2_000);
-            }), "no cast");
-            Assert.True(_game.WaitForLog("Hearthstone: Player returned to Meadows Camp"), _game.Send("messages").ToString());
+            }, 30_000), "no cast");
+            // A 10 s cast of game time, longer while the machine is busy.
+            Assert.True(_game.WaitForLog("Hearthstone: Player returned to Meadows Camp", 60_000), _game.Send("messages").ToString());
         }
 
         [Fact]
