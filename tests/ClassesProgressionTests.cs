@@ -136,7 +136,7 @@ namespace Tests
         public void ThulDeedsFillTheStaveLineAndTheVerseBuffsTheSpeaker()
         {
             Be("thul", 30);
-            _game.Send("arm");
+            Assert.True((bool)_game.Send("arm")["armed"]);
             _game.Send("thul_reset");
             _game.Send("thul_renown", new { value = 0 });
             Assert.Equal("Your stave line needs three staves (0/3)", (string)Use("Speak the Verse")["announced"].Single());
@@ -316,6 +316,8 @@ namespace Tests
         [Fact]
         public void ReputationGainIsReportedInChatAndStored()
         {
+            // The reputation server starts a moment after the world.
+            Assert.True(GameHost.Until(() => (bool)_game.Request("reputation_add", new { name = "Player", amount = 0 })["ok"], 20_000));
             JToken before = _game.Send("reputation_add", new { name = "Player", amount = 0 })["report"][0]["Factions"][0];
             JToken added = _game.Send("reputation_add", new { name = "Player", amount = 300 });
             Assert.Equal(300, (int)added["added"]);
@@ -391,7 +393,7 @@ namespace Tests
 
         public JournalWorld()
         {
-            Assert.True(GameHost.Until(() => Game.Send("status")["self"]?.Type == JTokenType.Object, 60_000), "no local player\n" + Game.Log);
+            Assert.True(GameHost.Until(() => Game.Request("status")["result"]?["self"]?.Type == JTokenType.Object, 60_000), "no local player\n" + Game.Log);
         }
 
         public void Dispose() => Game.Dispose();
