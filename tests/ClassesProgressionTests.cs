@@ -23,6 +23,9 @@ namespace Tests
             _game.Console("mmo_learnall");
             _game.Console("mmo_resetcd");
             _game.Send("despawn");
+            // The despawned creatures go on a later frame.
+            Assert.True(GameHost.Until(() => !_game.Send("target_scan")["near"].Any(), 10_000), _game.Send("target_scan").ToString());
+            _game.Send("target_esc");
             // The host leaves the player at y 0 under the ground the creatures stand on (y 40).
             if ((double)_game.Send("status")["self"]["pos"][1] < 20) _game.Send("ac2_fly", new { on = false, up = 40 });
             return _game.Send("status")["self"];
@@ -230,10 +233,12 @@ namespace Tests
             Assert.True((bool)enemy["hostile"]);
             Assert.Equal(3.0, (double)enemy["distance"], 1);
             Assert.Equal("No friendly player nearby", (string)_game.Send("target_friendly")["picked"]);
-            Assert.Equal("Nothing under your crosshair", (string)_game.Send("target_aimed")["picked"]);
             JToken esc = _game.Send("target_esc");
             Assert.True((bool)esc["hadTarget"]);
             Assert.Equal(-1.0, (double)esc["target"]["distance"]);
+            _game.Send("despawn");
+            Assert.True(GameHost.Until(() => !_game.Send("target_scan")["near"].Any(), 10_000));
+            Assert.Equal("Nothing under your crosshair", (string)_game.Send("target_aimed")["picked"]);
         }
 
         [Fact]
@@ -265,7 +270,8 @@ namespace Tests
             int kills = (int?)_game.Send("achievements")["counters"]["kills"] ?? 0;
             long xp = (long)_game.Send("status")["self"]["xp"];
             JToken spawned = _game.Send("spawn", new { prefab = "Boar" });
-            Assert.True((bool)_game.Send("lv_kill", new { zdo = (string)spawned["zdo"] })["dead"]);
+            // A swing can miss or be dodged (the attack table): swung again until the Boar dies.
+            Assert.True(GameHost.Until(() => (bool)_game.Send("lv_kill", new { zdo = (string)spawned["zdo"] })["dead"], 5000));
             JToken credit = _game.Send("kill_credits");
             Assert.Equal("Boar", (string)credit["credited"].Single());
             // The base XP follows the creature's level: 26 for a level 2 Boar, 37 for level 3.

@@ -19,8 +19,8 @@ namespace Tests
 
         private string Say(string command) => string.Join("\n", Lines(command));
 
-        /// <summary>The chat window's lines, as shown.</summary>
-        private string Chat() => (string)_game.Send("chat_log", new { count = 60 })["window"]["rendered"];
+        /// <summary>The chat's lines, as the host logs them ("[Chat] ...").</summary>
+        private string Chat() => string.Join("\n", _game.Log.Split('\n').Where(l => l.StartsWith("[Chat] ")));
 
         /// <summary>A fresh party: this player as leader and <paramref name="sims"/> simulated members.</summary>
         private void Party(int sims, string cls = "warrior")

@@ -180,7 +180,8 @@ namespace Tests
 
         public ClientWorld()
         {
-            Assert.True(GameHost.Until(() => Game.Send("status")["self"]?.Type == JTokenType.Object, 60_000), "no local player\n" + Game.Log);
+            // Asked again while the bridge answers "timeout" (a slow first frames on a busy machine).
+            Assert.True(GameHost.Until(() => Game.Request("status")["result"]?["self"]?.Type == JTokenType.Object, 60_000), "no local player\n" + Game.Log);
         }
 
         public void Dispose() => Game.Dispose();
