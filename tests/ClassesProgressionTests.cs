@@ -395,12 +395,7 @@ namespace Tests
     /// <summary>A client-hosted world with the explorer journal on (`[Journal] Enabled = true`; off by default).</summary>
     public sealed class JournalWorld : System.IDisposable
     {
-        public GameHost Game { get; } = GameHost.Start("[Journal]\n\nEnabled = true\n");
-
-        public JournalWorld()
-        {
-            Assert.True(GameHost.Until(() => Game.Request("status")["result"]?["self"]?.Type == JTokenType.Object, 60_000), "no local player\n" + Game.Log);
-        }
+        public GameHost Game { get; } = GameHost.Start("[Journal]\n\nEnabled = true\n").WaitForPlayer();
 
         public void Dispose() => Game.Dispose();
     }

@@ -334,12 +334,7 @@ namespace Tests
     /// <summary>A client-hosted world where every zone is open (`[Progression] OpenZones = 7`), so the raid's own gates show.</summary>
     public sealed class OpenZonesWorld : System.IDisposable
     {
-        public GameHost Game { get; } = GameHost.Start("[Progression]\n\nOpenZones = 7\n");
-
-        public OpenZonesWorld()
-        {
-            Assert.True(GameHost.Until(() => Game.Request("status")["result"]?["self"]?.Type == JTokenType.Object, 60_000), "no local player\n" + Game.Log);
-        }
+        public GameHost Game { get; } = GameHost.Start("[Progression]\n\nOpenZones = 7\n").WaitForPlayer();
 
         public void Dispose() => Game.Dispose();
     }
