@@ -192,13 +192,17 @@ namespace Tests
             Assert.StartsWith("Usage: mmo_lootmode", Say("mmo_lootmode sideways"));
             Assert.Equal("Loot mode: NeedGreed", Say("mmo_lootmode needgreed"));
             Say("mmo_loot rare 0 melee");
-            JToken prompt = _game.Send("rolls", new { choose = "Need" })["prompts"].Last();
+            // Greed: open to every class (Need only for gear the class can use).
+            JToken prompt = _game.Send("rolls", new { choose = "Greed" })["prompts"].Last();
             Assert.Equal(60.0, (double)prompt["left"], 0);
-            // Everyone has chosen: the rolls are shown, and a Need beats every Greed.
-            string won = null;
-            Assert.True(GameHost.Until(() => (won = Chat().Split('\n').LastOrDefault(l => l.Contains(" wins " + (string)prompt["item"]))) != null, 30_000),
+            // Everyone has chosen: the rolls are shown, then the winner; a Need beats every Greed.
+            string[] chat = null;
+            int won = -1;
+            Assert.True(GameHost.Until(() => (won = System.Array.FindLastIndex(chat = Chat().Split('\n'), l => l.Contains(" wins " + (string)prompt["item"]))) > 0, 30_000),
                 prompt + "\n" + string.Join("\n", Chat().Split('\n').TakeLast(12)));
-            Assert.Contains("(Need ", won);
+            string rolls = chat[won - 1];
+            Assert.Contains("Player: Greed ", rolls);
+            Assert.Contains(rolls.Contains(": Need ") ? "(Need " : "(Greed ", chat[won]);
             _game.Console("leave");
             _game.Send("loot_take");
         }
