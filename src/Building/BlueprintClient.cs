@@ -130,7 +130,7 @@ namespace ValheimMMO.Building
             switch (kind)
             {
                 case "msg": Say(MessageHud.MessageType.Center, (string)d["Text"]!); break;
-                case "saved": Say(MessageHud.MessageType.Center, string.Format("Blueprint saved: {0} ({1} pieces). The copy is in your bags.", (string)d["Name"]!, (int?)d["Count"] ?? 0)); break;
+                case "saved": Say(MessageHud.MessageType.Center, string.Format("Blueprint saved: {0} ({1} pieces). The copy is in your bags.", (string)d["Name"]!, (int?)d["Pieces"] ?? 0)); break;
                 case "copied": Say(MessageHud.MessageType.TopLeft, "Copied: Blueprint: " + (string)d["Name"]); break;
                 case "mine": MineState = d; break;
                 case "preview":
