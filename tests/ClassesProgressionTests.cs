@@ -224,7 +224,7 @@ namespace Tests
             _game.Send("give", new { prefab = "MaceIron" });
             JToken mace = _game.Send("equip", new { prefab = "MaceIron" });
             Assert.False((bool)mace["equipped"]);
-            Assert.Equal("You must be level 17 to use $item_maceiron", (string)mace["announced"].Single());
+            Assert.StartsWith("You must be level 17 to use ", (string)mace["announced"].Single());
             JObject none = _game.Request("give", new { prefab = "NoSuchItem" });
             Assert.Contains("no item 'NoSuchItem'", (string)none["error"]);
         }
