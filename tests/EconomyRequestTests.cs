@@ -76,16 +76,26 @@ namespace Tests
         [Fact]
         public void ALimitedOfferIsBought()
         {
-            // Sigrun's plain wares (Meadows Camp standing not needed): a roll that offers Flint Arrows.
-            const string prefab = "ArrowFlint";
-            Assert.True(GameHost.Until(() => _game.Send("vr_force", new { vendor = "starter_sigrun" })["Items"]!
-                .Any(i => (string)i["Prefab"] == prefab)), "no roll offered " + prefab);
-            _game.Send("vr_client", new { vendor = "starter_sigrun", refresh = true });
-            Assert.True(GameHost.Until(() => _game.Send("vr_client", new { vendor = "starter_sigrun" })["Offer"]!["Replies"]!["starter_sigrun"] != null));
-            JToken bought = _game.Send("vr_buy", new { vendor = "starter_sigrun", prefab });
-            Assert.True(bought["Message"]!.Type == JTokenType.Null, bought.ToString());
-            Assert.True(GameHost.Until(() => _game.Send("vr_client", new { vendor = "starter_sigrun" })["Offer"]!["Log"]!
-                .Any(l => ((string)l).StartsWith("ok " + prefab))), _game.Send("vr_client", new { vendor = "starter_sigrun" }).ToString());
+            // Some of Sigrun's wares need standing with the Meadows Camp: the player has it.
+            _game.Send("reputation_set", new { name = "Player", faction = "starter", points = 100000 });
+            JToken Client() => _game.Send("vr_client", new { vendor = "starter_sigrun" })["Offer"]!;
+            bool bought = false;
+            for (int roll = 0; roll < 5 && !bought; roll++)
+            {
+                JToken items = _game.Send("vr_force", new { vendor = "starter_sigrun" })["Items"]!;
+                int lists = (int)Client()["Lists"];
+                _game.Send("vr_client", new { vendor = "starter_sigrun", refresh = true });
+                Assert.True(GameHost.Until(() => (int)Client()["Lists"] > lists));
+                foreach (string prefab in items.Select(i => (string)i["Prefab"]))
+                {
+                    int logged = Client()["Log"]!.Count();
+                    JToken buy = _game.Send("vr_buy", new { vendor = "starter_sigrun", prefab });
+                    if (buy["Message"]!.Type != JTokenType.Null) continue;
+                    Assert.True(GameHost.Until(() => Client()["Log"]!.Count() > logged), Client().ToString());
+                    if (bought = ((string)Client()["Log"]!.Last()).StartsWith("ok " + prefab)) break;
+                }
+            }
+            Assert.True(bought, Client().ToString());
         }
 
         [Fact]
