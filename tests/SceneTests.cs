@@ -103,11 +103,11 @@ namespace Tests
         public void ItemLinkIsSentInChat()
         {
             _game.Send("give", new { prefab = "SwordBronze" });
-            _game.Send("link_insert", new { prefab = "SwordBronze" });
-            // The label goes into the chat's input line on the next frame.
-            Assert.True(GameHost.Until(() => ((string)_game.Send("link_state")["state"]["input"] ?? "").Contains("[$item_swordbronze]"), 10_000), _game.Log);
+            string label = (string)_game.Send("link_insert", new { prefab = "SwordBronze" })["pending"][0];
+            // The label ("[Sword bronze]") goes into the chat's input line on the next frame.
+            Assert.True(GameHost.Until(() => ((string)_game.Send("link_state")["state"]["input"] ?? "").Contains(label), 10_000), _game.Log);
             _game.Send("link_send", new { text = "look at this" });
-            Assert.True(_game.WaitForLog("<color=#e8c872>[$item_swordbronze]</color></link> look at this"), _game.Log);
+            Assert.True(_game.WaitForLog("<color=#e8c872>" + label + "</color></link> look at this"), _game.Log);
             Assert.Single(_game.Send("link_state")["linkIDs"]);
         }
 
