@@ -318,9 +318,13 @@ namespace Tests
         [Fact]
         public void SunkenVaultsEntranceIsDressedAndDiscovered()
         {
-            JToken vault = _game.Send("dungeon_entrances")["entrances"].Single(e => (string)e["id"] == "sunken_vault");
+            JToken Vault() => _game.Send("dungeon_entrances")["entrances"].SingleOrDefault(e => (string)e["id"] == "sunken_vault");
+            JToken vault = null;
+            Assert.True(GameHost.Until(() => (vault = Vault()) != null, 30_000), "no vault entrance");
             Assert.True((bool)vault["built"]);
-            Assert.True((bool)vault["doorFound"]);
+            // Its entrance lies by the swamp's camp: the player goes there, and the door is found once its area loads.
+            _game.Send("teleport", new { x = (float)vault["pos"][0], z = (float)vault["pos"][2] });
+            Assert.True(GameHost.Until(() => (bool)(vault = Vault())["doorFound"], 30_000), vault.ToString());
             Assert.Equal("19-27", (string)vault["level"]);
             _game.Send("dungeon_entrance_discover", new { id = "sunken_vault", clear = true });
             Assert.True(GameHost.Until(() => _game.Send("messages", new { count = 20 }).Any(m => (string)m == "Dungeon discovered: Sunken Vault (levels 19-27)"), 5000));
