@@ -554,6 +554,7 @@ public class ZNet : MonoBehaviour
             long worldUid = pkg.ReadLong();
             m_netTime = pkg.ReadDouble();
             m_world = new World(worldName, seedName) { m_seed = seed, m_uid = worldUid };
+            WorldGenerator.Initialize(m_world);
         }
         peer.m_uid = uid;
         peer.m_playerName = playerName;
@@ -653,6 +654,9 @@ public class ZNet : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SaveWorldThread()
     {
+        // The ZDOs' save hooks: the save begins, and ends by deleting the old chunks (done) or
+        // reverting to them (failed).
+        m_zdoMan.BeginSave();
         try
         {
             string path = m_world.GetDBPath();
@@ -669,11 +673,13 @@ public class ZNet : MonoBehaviour
             File.Copy(temp, path, true);
             File.Delete(temp);
             m_world.SaveWorldMetaData(DateTime.Now);
+            m_zdoMan.DeleteOldChunks();
             m_zdoMan.EndSave(true);
         }
         catch (Exception e)
         {
             ZLog.LogError("World save failed: " + e);
+            m_zdoMan.DeleteCurrentChunksAndRevert();
             m_zdoMan.EndSave(false);
         }
         SaveDoneTime = Time.realtimeSinceStartup;
