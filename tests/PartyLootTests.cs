@@ -361,6 +361,7 @@ namespace Tests
         public void RaidVaultRefusesUntilEachGateIsMetThenLetsTheRaidInAndOut()
         {
             _game.Console("mmo_setlevel 60");
+            _game.Send("raid_goto", new { where = "entrance" });
             Assert.Contains("No raid here", Say("raidenter nosuchraid"));
             Assert.Contains("You are not in a raid vault", Say("raidleave"));
             Assert.Contains("Ember Vault is sealed to you: defeat ", Say("raidenter"));
