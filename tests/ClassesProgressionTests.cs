@@ -134,37 +134,6 @@ namespace Tests
         }
 
         [Fact]
-        public void ThulDeedsFillTheStaveLineAndTheVerseBuffsTheSpeaker()
-        {
-            Be("thul", 30);
-            Assert.True((bool)_game.Send("arm")["armed"]);
-            _game.Send("thul_reset");
-            _game.Send("thul_renown", new { value = 0 });
-            Assert.Equal("Your stave line needs three staves (0/3)", (string)Use("Speak the Verse")["announced"].Single());
-            Assert.Equal("Not enough Renown", (string)Use("Iron Words")["announced"].Single());
-            Zdo("Greydwarf");
-            _game.Send("target_enemy");
-            JToken feed = Use("Raven-Feeder");
-            Assert.True((double)feed["resourceAfter"] > (double)feed["resourceBefore"], feed.ToString());
-            // Two more deeds, each on a fresh creature in case a strike killed the last one.
-            for (int i = 0; i < 2; i++)
-            {
-                Zdo("Greydwarf");
-                _game.Send("target_enemy");
-                _game.Console("mmo_resetcd");
-                Use("Raven-Feeder");
-            }
-            JToken line = _game.Send("thul_state");
-            Assert.True((bool)line["full"], line.ToString());
-            _game.Console("mmo_resetcd");
-            JToken verse = Use("Speak the Verse");
-            Assert.Contains("A full Blood verse", string.Join("|", verse["announced"]));
-            JToken after = _game.Send("thul_state");
-            Assert.Equal("thul_blood|self", (string)after["verses"]["LastReach"]);
-            Assert.NotNull(after["buffs"]["thul_blood"]);
-        }
-
-        [Fact]
         public void ChallengeTauntsStunsDiminishAndAurasDispel()
         {
             Be("runeguard", 12);

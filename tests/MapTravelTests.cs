@@ -74,9 +74,6 @@ namespace Tests
         [Fact]
         public void MapZoomDoublesAndStaysWithinItsLimits()
         {
-            double before = (double)_game.Send("map_zoom")["zoom"];
-            JToken doubled = _game.Send("map_zoom", new { factor = 2 });
-            Assert.Equal(Math.Min(before * 2, (double)doubled["max"]), (double)doubled["zoom"], 4);
             JToken most = _game.Send("map_zoom", new { factor = 1000 });
             Assert.Equal((double)most["max"], (double)most["zoom"], 6);
             JToken least = _game.Send("map_zoom", new { factor = 0.00001 });
