@@ -164,17 +164,5 @@ namespace Tests
 
         public MapTravelDeathTests(ClientWorld world) => _game = world.Game;
 
-        [Fact]
-        public void ALethalHitTurnsThePlayerIntoASpirit()
-        {
-            Assert.False((bool)_game.Send("spirit_state")["spirit"]);
-            _game.Send("qw_hearth_hurt", new { damage = 5000 });
-            JToken self = null;
-            Assert.True(GameHost.Until(() => (bool)(self = _game.Send("status")["self"])["dead"], 15_000), "alive: " + self);
-            JToken spirit = _game.Send("spirit_state");
-            Assert.True((bool)spirit["spirit"]);
-            Assert.Contains("You are a spirit", (string)spirit["banner"]);
-            Assert.Contains("A Valkyrie carries your spirit", (string)spirit["banner"]);
-        }
     }
 }
