@@ -63,8 +63,9 @@ namespace Tests
             _game.Send("spawn", new { prefab = "Boar", distance = 5 });
             _game.Send("target_enemy");
             int sent = (int)_game.Send("spellfx_state")["spawned"]!["sent"];
-            JToken use = _game.Send("use", new { ability = "Hex Bolt" });
-            Assert.True((bool)use["casting"], use.ToString());
+            // The console line and the bridge request reach the game in separate frames: cast once the new class's Mana is in place.
+            JToken use = null;
+            Assert.True(GameHost.Until(() => (bool)(use = _game.Send("use", new { ability = "Hex Bolt" }))["casting"]), use?.ToString());
             Assert.True(GameHost.Until(() => _game.Send("spellfx_state")["spawned"]!["recent"]!.Any(r => (string)r == "Hex Bolt:Release")),
                 _game.Send("spellfx_state").ToString());
             Assert.True((int)_game.Send("spellfx_state")["spawned"]!["sent"] > sent);
