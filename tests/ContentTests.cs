@@ -37,7 +37,9 @@ namespace Tests
             Assert.True((string)learn["why"] == "You learned Fishing", learn.ToString());
             JToken caught = _game.Send("fishing_catch", new { zone = "Meadows", outcome = "none" });
             Assert.True((bool)caught["counted"]);
-            JToken fish = _game.Send("fishing_state")["catches"].Single(c => (string)c["prefab"] == "Fish1");
+            // The weight is rolled by the world's owner and arrives in a later frame.
+            JToken fish = null;
+            Assert.True(GameHost.Until(() => (float)(fish = _game.Send("fishing_state")["catches"].Single(c => (string)c["prefab"] == "Fish1"))["weight"] > 0f));
             // fishing.json: a Meadows perch weighs 0.5 to 2.
             Assert.InRange((float)fish["weight"], 0.5f, 2f);
         }
