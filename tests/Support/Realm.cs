@@ -21,7 +21,7 @@ namespace Tests
     /// the realm's character selection as a player does: it creates the server-stored character
     /// "Astrid" (warrior) with the picker's bridge verb and enters the world with it.
     /// </summary>
-    public sealed class RealmServer : IDisposable
+    public class RealmServer : IDisposable
     {
         /// <summary>The Admin API's shared secret ([Admin] Token, at least 24 characters).</summary>
         public const string AdminToken = "realm-tests-admin-token-0123456789";
@@ -33,7 +33,10 @@ namespace Tests
         public int AdminPort { get; }
         private readonly string _serverFolder;
 
-        public RealmServer()
+        public RealmServer() : this("") { }
+
+        /// <summary>As the parameterless one, with more of the plug-in's .cfg text for the server and the player alike.</summary>
+        protected RealmServer(string settings)
         {
             GamePort = FreePortWithLobby();
             AdminPort = FreePort();
@@ -44,12 +47,12 @@ namespace Tests
             File.WriteAllText(antiCheat, "{\"AllowTestBridge\": true}");
             string hook = Path.Combine(AppContext.BaseDirectory, "LicenceHook.dll");
             Server = GameHost.StartWithEnvironment(new Dictionary<string, string> { ["DOTNET_STARTUP_HOOKS"] = hook },
-                $"[Admin]\n\nPort = {AdminPort}\nToken = {AdminToken}\n\n[Server]\n\nLobbyPort = {GamePort + 3}\n",
+                $"[Admin]\n\nPort = {AdminPort}\nToken = {AdminToken}\n\n[Server]\n\nLobbyPort = {GamePort + 3}\n\n{settings}",
                 _serverFolder, "-nographics", "-batchmode", "--port", GamePort.ToString());
             Assert.True(Server.WaitForLog("Licence: valid", 60_000), "the server did not pass the licence check\n" + Server.Log);
             Assert.True(Server.WaitForLog("Listening for players on port " + GamePort, 60_000), "the server does not listen\n" + Server.Log);
 
-            Player = GameHost.Start("", null, "-mmojoin", "127.0.0.1:" + GamePort, "Alice");
+            Player = GameHost.Start(settings, null, "-mmojoin", "127.0.0.1:" + GamePort, "Alice");
             Assert.True(GameHost.Until(() => (bool)Player.Send("chars")["listReceived"], 90_000),
                 "the player got no character list from the realm\n" + Player.Log + "\n---- server\n" + Server.Log);
             Player.Send("char_create", new { name = Character, @class = "warrior" });

@@ -344,7 +344,8 @@ public class ZDOMan
     {
         var result = new List<ZDO>();
         foreach (ZDO zdo in m_objectsByID.Values)
-            if (zdo.GetConnectionType() == ZDOExtraData.ConnectionType.Portal) result.Add(zdo);
+            if (zdo.GetConnectionType() == ZDOExtraData.ConnectionType.Portal
+                || Game.instance != null && Game.instance.PortalPrefabHash.Contains(zdo.GetPrefab())) result.Add(zdo);
         foreach (List<ZDO> list in m_portalObjects.Values)
             foreach (ZDO zdo in list) if (!result.Contains(zdo)) result.Add(zdo);
         return result;

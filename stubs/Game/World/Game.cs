@@ -48,6 +48,10 @@ public class Game : MonoBehaviour
     {
         instance = this;
         if (m_playerProfile == null) m_playerProfile = m_profile ?? new PlayerProfile("Player");
+        // The portals of the world are the objects whose prefab is a teleport (ZDOMan.GetPortalList).
+        if (ZNetScene.instance != null)
+            foreach (GameObject prefab in ZNetScene.instance.m_prefabs)
+                if (prefab != null && prefab.GetComponent<TeleportWorld>() != null) PortalPrefabHash.Add(prefab.name.GetStableHashCode());
     }
 
     public virtual void Start()

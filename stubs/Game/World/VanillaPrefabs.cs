@@ -9,7 +9,7 @@ public static class VanillaPrefabs
 {
     public enum Kind
     {
-        Item, Player, Monster, Boss, Animal, Trader, Piece, Station, Extension, Ward, Sapling, Container, Destructible, Spawner,
+        Item, Player, Monster, Boss, Animal, Trader, Piece, Station, Extension, Ward, Portal, Sapling, Container, Destructible, Spawner,
         Projectile, Effect, Door, Smelter, ItemStand, RuneStone, Ship, Cart, GroundPiece
     }
 
@@ -82,7 +82,7 @@ public static class VanillaPrefabs
         ("stone_floor", Kind.Piece), ("stone_floor_2x2", Kind.Piece), ("wood_floor", Kind.Piece), ("wood_pole", Kind.Piece),
         ("wood_pole2", Kind.Piece),
         ("wood_pole_log", Kind.Piece), ("wood_core_stack", Kind.Piece), ("woodwall", Kind.Piece), ("bed", Kind.Piece),
-        ("darkwood_gate", Kind.Piece), ("flametal_gate", Kind.Piece), ("portal_wood", Kind.Piece), ("fire_pit", Kind.Piece),
+        ("darkwood_gate", Kind.Piece), ("flametal_gate", Kind.Piece), ("portal_wood", Kind.Portal), ("fire_pit", Kind.Piece),
         ("guard_stone", Kind.Ward), ("sapling_birch", Kind.Sapling),
         // the plug-in's buildings and raid camps
         ("piece_workbench", Kind.Station), ("piece_cauldron", Kind.Station), ("forge", Kind.Station),
@@ -353,6 +353,11 @@ public static class VanillaPrefabs
                 go.AddComponent<ZNetView>();
                 AddPiece(go, name);
                 go.AddComponent<PrivateArea>();
+                break;
+            case Kind.Portal:
+                go.AddComponent<ZNetView>();
+                AddPiece(go, name);
+                go.AddComponent<TeleportWorld>();
                 break;
             case Kind.Sapling:
                 go.AddComponent<ZNetView>();
