@@ -230,6 +230,8 @@ public class Game : MonoBehaviour
             else Destroy(player.gameObject);
         }
         if (ZNet.instance != null) ZNet.instance.Shutdown(save);
+        // Back to the main menu (the start scene), where the player may join again.
+        if (changeToStartScene) UnityEngine.SceneManagement.SceneManager.LoadScene("start");
     }
 
     public bool InIntro(bool includeQueued = false)

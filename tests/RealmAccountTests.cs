@@ -1,0 +1,168 @@
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The dedicated server's account jobs (Plugin.Tick's dedicated list: the character store's
+    /// selection, logout stand-ins, cosmetics, the Saga and account progress), on one dedicated
+    /// realm server started behind the licence check with one joined player (RealmServer). The
+    /// player leaves through the game's menu and comes back from the main menu as a player does
+    /// (join, the realm's character selection, a pick); each test leaves the player in the world.
+    /// </summary>
+    public class RealmAccountTests : IClassFixture<RealmServer>
+    {
+        private readonly RealmServer _realm;
+
+        public RealmAccountTests(RealmServer realm) => _realm = realm;
+
+        private GameHost Server => _realm.Server;
+        private GameHost Player => _realm.Player;
+
+        /// <summary>The character the player is in the world with (tests that pick another leave it so).</summary>
+        private string Current => Self()?["name"]?.ToString();
+
+        private JObject Self() => Player.Send("status")["self"] as JObject;
+
+        private string Message => (string)Player.Send("chars")["message"];
+
+        /// <summary>Back at the main menu after leaving the world.</summary>
+        private void AwaitMainMenu() =>
+            Assert.True(GameHost.Until(() => (string)Player.Send("status")["role"] == "menu", 60_000),
+                "the player is not back at the main menu\n" + Player.Log);
+
+        /// <summary>Joins the realm from the main menu and, at its character selection, runs
+        /// <paramref name="atSelection"/> and then picks <paramref name="character"/>.</summary>
+        private void JoinAndPick(string character, System.Action atSelection = null)
+        {
+            Player.Send("join", new { address = "127.0.0.1:" + _realm.GamePort, character = "Alice" });
+            Assert.True(GameHost.Until(() => (bool)Player.Send("chars")["listReceived"], 60_000),
+                "no character list from the realm\n" + Player.Log);
+            atSelection?.Invoke();
+            Player.Send("char_select", new { name = character });
+            Assert.True(GameHost.Until(() => Current == character, 60_000),
+                character + " did not enter the world\n" + Player.Send("chars") + "\n" + Player.Log);
+        }
+
+        [Fact]
+        public void ASecondCharacterOnTheAccountIsPickedAtTheRealmsSelection()
+        {
+            // Logging out through the menu (the countdown, if one opens, runs out at once).
+            Player.Send("menu_logout");
+            AwaitMainMenu();
+            JoinAndPick("Brynja", () =>
+            {
+                Player.Send("char_create", new { name = "Brynja", @class = "ranger" });
+                Assert.True(GameHost.Until(() => Message == "Brynja was created."), "chars: " + Player.Send("chars"));
+            });
+
+            Assert.Equal("ranger", (string)Self()["classId"]);
+            Assert.Equal("client", (string)Player.Send("status")["role"]);
+            string[] listed = Player.Send("chars")["list"].Select(c => (string)c["Name"]).ToArray();
+            Assert.Contains("Brynja", listed);
+            Assert.Contains(RealmServer.Character, listed);
+            // Both are stored under the one account, and the realm sees the new one as the peer's character.
+            JToken[] records = Server.Send("char_records").ToArray();
+            Assert.Equal((string)records.Single(r => (string)r["Name"] == RealmServer.Character)["Account"],
+                (string)records.Single(r => (string)r["Name"] == "Brynja")["Account"]);
+            Assert.True(Server.WaitForLog("entered the world as Brynja"), Server.Log);
+        }
+
+        [Fact]
+        public void DeletingAStoredCharacterSetsItsFileAsideButTheOneInTheWorldStays()
+        {
+            Player.Send("char_create", new { name = "Sigrun", @class = "volva" });
+            Assert.True(GameHost.Until(() => Message == "Sigrun was created."), "chars: " + Player.Send("chars"));
+            string current = Current;
+
+            Player.Send("char_delete", new { name = current });
+            Assert.True(GameHost.Until(() => Message == "That character is in the world."), "chars: " + Player.Send("chars"));
+
+            Player.Send("char_delete", new { name = "Sigrun" });
+            Assert.True(GameHost.Until(() => Message == "Sigrun was deleted."), "chars: " + Player.Send("chars"));
+            Assert.DoesNotContain("Sigrun", Player.Send("chars")["list"].Select(c => (string)c["Name"]));
+            string[] stored = Server.Send("char_records").Select(r => (string)r["Name"]).ToArray();
+            Assert.DoesNotContain("Sigrun", stored);
+            Assert.Contains(current, stored);
+            string characters = Path.Combine(Server.GameFolder, "BepInEx", "config", "ValheimMMO", "characters");
+            Assert.False(File.Exists(Path.Combine(characters, "sigrun.bin")));
+            Assert.Single(Directory.GetFiles(characters, "sigrun.bin.deleted-*"));
+        }
+
+        [Fact]
+        public void LeavingTheLogoutCountdownEarlyLeavesAStandInUntilThePlayerIsBack()
+        {
+            string name = Current;
+            // Away from the camp (where leaving is at once), the menu's logout counts down 30 s.
+            float[] at = Self()["pos"].Select(v => (float)v).ToArray();
+            Player.Send("teleport", new { x = at[0] + 150f, z = at[2] });
+            Assert.True(GameHost.Until(() => !(bool)Player.Send("rested_state")["here"]["camp"]), "still in the camp");
+            JToken timer = Player.Send("menu_logout", new { timer = true })["timer"];
+            Assert.True((bool)timer["open"], "no countdown: " + timer);
+            Assert.Equal(30.0, (double)timer["left"], 0);
+            Player.Send("ui_click", new { label = "Leave now" });
+
+            AwaitMainMenu();
+            string line = null;
+            Assert.True(GameHost.Until(() => (line = Regex.Match(Server.Log, "Logout stand-ins: " + name + " left early: a stand-in for (\\d+) s").Value) != "", 30_000),
+                "no stand-in\n" + Server.Log);
+            int seconds = int.Parse(Regex.Match(line, "(\\d+) s").Groups[1].Value);
+            Assert.InRange(seconds, 25, 30);
+
+            // Back in the world, the stand-in goes.
+            JoinAndPick(name);
+            Assert.True(Server.WaitForLog("Logout stand-ins: " + name + ": the stand-in is gone", 30_000), Server.Log);
+        }
+
+        [Fact]
+        public void AnEarnedCosmeticIsWornForAllAndAnUnearnedOneIsRefused()
+        {
+            string name = Current;
+            JObject grant = _realm.Admin("cosmetic_grant", new { name, id = "valkyrie_wings" });
+            Assert.True((bool)grant["ok"], grant.ToString());
+            JToken mine = null;
+            Assert.True(GameHost.Until(() => (mine = Player.Send("cosmetics_state"))["entitled"].Any(e => (string)e == "valkyrie_wings"), 30_000),
+                "cosmetics: " + mine);
+            Assert.Equal("New cosmetic: Valkyrie Wings. Wear it from the Character window (Collection, Cosmetics).", (string)mine["message"]);
+
+            Player.Send("cosmetics_wear", new { id = "valkyrie_wings" });
+            JToken server = null;
+            Assert.True(GameHost.Until(() => (string)(server = Server.Send("cosmetics_server"))["worn"][name.ToLowerInvariant()] == "valkyrie_wings"),
+                "server: " + server);
+
+            Player.Send("cosmetics_wear", new { id = "gilded_aura" });
+            Assert.True(GameHost.Until(() => (string)(mine = Player.Send("cosmetics_state"))["message"]
+                == "You haven't earned Gilded Aura yet. You can try it on, but only you will see it."), "cosmetics: " + mine);
+            Assert.Equal("valkyrie_wings", (string)mine["worn"]);
+            Assert.Equal("valkyrie_wings", (string)Server.Send("cosmetics_server")["worn"][name.ToLowerInvariant()]);
+        }
+
+        [Fact]
+        public void ASagaPointIsSpentOnAPerkTheRealmKeepsForTheAccount()
+        {
+            string name = Current;
+            // Locked below level 20: the realm's answer says so.
+            JToken refused = Player.Send("saga_spend", new { perk = "w_xp", click = true });
+            Assert.Equal("The Saga unlocks when one of your characters reaches level 20.", (string)refused["error"]);
+
+            // An admin grant of one point reaches the player's Saga.
+            Server.Send("saga_grant", new { name, points = 1 });
+            JToken state = null;
+            Assert.True(GameHost.Until(() => (bool)(state = Player.Send("saga_state"))["unlocked"] && (int)state["points"] == 1),
+                "saga: " + state);
+
+            JToken spent = Player.Send("saga_spend", new { perk = "w_xp", click = true });
+            Assert.Null((string)spent["error"]);
+            JObject account = null;
+            Assert.True(GameHost.Until(() => (int?)(account = _realm.Admin("account_progress", new { name }))["result"]?["perks"]?["w_xp"] == 1),
+                "account: " + account);
+            Assert.Equal(1, (int)account["result"]["spent"]);
+
+            JToken more = Player.Send("saga_spend", new { perk = "w_xp", click = true });
+            Assert.Equal("No Saga points left. Complete deeds to earn more.", (string)more["error"]);
+        }
+    }
+}
