@@ -299,6 +299,8 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     public void Damage(HitData hit)
     {
         if (hit == null) return;
+        // A character another machine owns (another player) takes the hit there.
+        if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) { m_nview.InvokeRPC("RPC_Damage", hit); return; }
         RPC_Damage(0L, hit);
     }
 
