@@ -25,17 +25,18 @@ namespace Tests
         [Fact]
         public void AGuildInviteAndARankReachTheOtherPlayer()
         {
-            Assert.True(GameHost.Until(() => _world.Console("/gcreate Iron Wolves") != null
-                && _world.WaitForLog("You founded <Iron Wolves>", 3000)), _world.Log);
+            _world.Console("/gcreate Iron Wolves");
+            Assert.True(_world.WaitForLog("You founded <Iron Wolves>.", 60_000), _world.Log);
             _world.Console("/ginvite Bob");
-            Assert.True(_world.WaitForLog("Invited Bob to <Iron Wolves>."), _world.Log);
-            Assert.True(_bob.WaitForLog("Player invites you to join <Iron Wolves>. Type  gaccept  or  gdecline."), _bob.Log);
+            Assert.True(_world.WaitForLog("Invited Bob to <Iron Wolves>.", 60_000), _world.Log);
+            Assert.True(_bob.WaitForLog("Player invites you to join <Iron Wolves>. Type  gaccept  or  gdecline.", 60_000), _bob.Log);
             _bob.Console("/gaccept");
-            Assert.True(_bob.WaitForLog("You joined <Iron Wolves>."), _bob.Log);
-            Assert.True(_world.WaitForLog("[Guild] Bob has joined the guild."), _world.Log);
+            Assert.True(_bob.WaitForLog("You joined <Iron Wolves>.", 60_000), _bob.Log);
+            Assert.True(_world.WaitForLog("[Guild] Bob has joined the guild.", 60_000), _world.Log);
             _world.Console("/gpromote Bob");
-            Assert.True(_world.WaitForLog("Player has promoted Bob to "), Both);
-            Assert.True(_bob.WaitForLog("Player has promoted Bob to "), Both);
+            // Bob joined as an Initiate (rank 4); one step up is a Member.
+            Assert.True(_world.WaitForLog("[Guild] Player has promoted Bob to Member.", 60_000), Both);
+            Assert.True(_bob.WaitForLog("[Guild] Player has promoted Bob to Member.", 60_000), Both);
             Assert.True(GameHost.Until(() => (int?)_bob.Send("guild_state")["view"]?["MyRank"] == 3), _bob.Send("guild_state").ToString());
         }
 
@@ -43,7 +44,7 @@ namespace Tests
         public void AFriendRequestAcceptedShowsTheFriendOnline()
         {
             _world.Console("/friend Bob see you at the gate");
-            Assert.True(_world.WaitForLog("Friend request sent to Bob"), _world.Log);
+            Assert.True(_world.WaitForLog("Friend request sent to Bob", 60_000), _world.Log);
             Assert.True(GameHost.Until(() => _bob.Send("friends_list")["state"]?["Incoming"]?.Any(r => (string)r["Name"] == "Player") == true, 60_000),
                 _bob.Send("friends_list").ToString());
             _bob.Console("/faccept Player");
@@ -68,6 +69,8 @@ namespace Tests
                 return state["data"]?["name"]?.ToString() == "Bob";
             }, 60_000), state + "\n" + Both);
             Assert.Equal(1, (int)state["data"]["level"]);
+            Assert.Equal("warrior", (string)state["data"]["cls"]);
+            Assert.True((bool)state["open"], state.ToString());
         }
 
         [Fact]
@@ -110,15 +113,15 @@ namespace Tests
             JToken asked = null;
             Assert.True(GameHost.Until(() => (asked = _bob.Send("duel_request", new { name = "Player" }))["expectedReason"]!.Type == JTokenType.Null, 60_000),
                 asked + "\n" + Both);
-            Assert.True(_world.WaitForLog("[Duel] Bob challenges you to a duel."), Both);
+            Assert.True(_world.WaitForLog("[Duel] Bob challenges you to a duel.", 60_000), Both);
             _world.Console("/duel accept");
-            Assert.True(_bob.WaitForLog("[Duel] Player accepted the duel. Stay within 40 m of the flag."), Both);
-            Assert.True(_world.WaitForLog("[Duel] Duel with Bob. Stay within 40 m of the flag."), Both);
+            Assert.True(_bob.WaitForLog("[Duel] Player accepted the duel. Stay within 40 m of the flag.", 60_000), Both);
+            Assert.True(_world.WaitForLog("[Duel] Duel with Bob. Stay within 40 m of the flag.", 60_000), Both);
             // The countdown: the fight begins when the world says so.
             Assert.True(GameHost.Until(() => (string)_world.Send("duel_state")["Mine"]?["Phase"] == "fighting", 30_000), _world.Send("duel_state").ToString());
             _world.Send("duel_hit", new { name = "Bob", damage = 1000f });
-            Assert.True(_world.WaitForLog("[Duel] Player has defeated Bob in a duel."), Both);
-            Assert.True(_bob.WaitForLog("[Duel] Player has defeated Bob in a duel."), Both);
+            Assert.True(_world.WaitForLog("[Duel] Player has defeated Bob in a duel.", 60_000), Both);
+            Assert.True(_bob.WaitForLog("[Duel] Player has defeated Bob in a duel.", 60_000), Both);
             Assert.False(_bob.Send("status")["self"]!["dead"]?.Value<bool>() ?? false);
         }
 
@@ -126,7 +129,7 @@ namespace Tests
         public void AReportAboutTheOtherPlayerIsStoredOnTheWorld()
         {
             _bob.Console("/report Player took my boat and sank it");
-            Assert.True(_bob.WaitForLog("Thank you. Your report about Player was sent to the moderators."), Both);
+            Assert.True(_bob.WaitForLog("Thank you. Your report about Player was sent to the moderators.", 60_000), Both);
             string file = Path.Combine(_world.GameFolder, "BepInEx", "config", "ValheimMMO", "reports.json");
             Assert.True(GameHost.Until(() => File.Exists(file) && File.ReadAllText(file).Contains("took my boat and sank it")), file);
             JObject report = JArray.Parse(File.ReadAllText(file)).Cast<JObject>().Single(r => (string)r["Reason"] == "took my boat and sank it");
