@@ -25,13 +25,17 @@ namespace Tests
         /// <summary>The character the player is in the world with (tests that pick another leave it so).</summary>
         private string Current => Self()?["name"]?.ToString();
 
-        private JObject Self() => Player.Send("status")["self"] as JObject;
+        private JObject Self() => Poll(Player, "status")?["self"] as JObject;
 
-        private string Message => (string)Player.Send("chars")["message"];
+        private string Message => (string)Poll(Player, "chars")?["message"];
+
+        /// <summary>A request's result, or null while the host answers "timeout" (a scene loading).</summary>
+        private static JToken Poll(GameHost host, string cmd, object args = null) =>
+            host.Request(cmd, args) is JObject r && (bool)r["ok"] ? r["result"] : null;
 
         /// <summary>Back at the main menu after leaving the world.</summary>
         private void AwaitMainMenu() =>
-            Assert.True(GameHost.Until(() => (string)Player.Send("status")["role"] == "menu", 60_000),
+            Assert.True(GameHost.Until(() => (string)Poll(Player, "status")?["role"] == "menu", 60_000),
                 "the player is not back at the main menu\n" + Player.Log);
 
         /// <summary>Joins the realm from the main menu and, at its character selection, runs
@@ -39,12 +43,12 @@ namespace Tests
         private void JoinAndPick(string character, System.Action atSelection = null)
         {
             Player.Send("join", new { address = "127.0.0.1:" + _realm.GamePort, character = "Alice" });
-            Assert.True(GameHost.Until(() => (bool)Player.Send("chars")["listReceived"], 60_000),
+            Assert.True(GameHost.Until(() => (bool?)Poll(Player, "chars")?["listReceived"] == true, 60_000),
                 "no character list from the realm\n" + Player.Log);
             atSelection?.Invoke();
             Player.Send("char_select", new { name = character });
             Assert.True(GameHost.Until(() => Current == character, 60_000),
-                character + " did not enter the world\n" + Player.Send("chars") + "\n" + Player.Log);
+                character + " did not enter the world\n" + Poll(Player, "chars") + "\n" + Player.Log);
         }
 
         [Fact]
@@ -56,7 +60,7 @@ namespace Tests
             JoinAndPick("Brynja", () =>
             {
                 Player.Send("char_create", new { name = "Brynja", @class = "ranger" });
-                Assert.True(GameHost.Until(() => Message == "Brynja was created."), "chars: " + Player.Send("chars"));
+                Assert.True(GameHost.Until(() => Message == "Brynja was created."), "chars: " + Poll(Player, "chars"));
             });
 
             Assert.Equal("ranger", (string)Self()["classId"]);
@@ -75,14 +79,14 @@ namespace Tests
         public void DeletingAStoredCharacterSetsItsFileAsideButTheOneInTheWorldStays()
         {
             Player.Send("char_create", new { name = "Sigrun", @class = "volva" });
-            Assert.True(GameHost.Until(() => Message == "Sigrun was created."), "chars: " + Player.Send("chars"));
+            Assert.True(GameHost.Until(() => Message == "Sigrun was created."), "chars: " + Poll(Player, "chars"));
             string current = Current;
 
             Player.Send("char_delete", new { name = current });
-            Assert.True(GameHost.Until(() => Message == "That character is in the world."), "chars: " + Player.Send("chars"));
+            Assert.True(GameHost.Until(() => Message == "That character is in the world."), "chars: " + Poll(Player, "chars"));
 
             Player.Send("char_delete", new { name = "Sigrun" });
-            Assert.True(GameHost.Until(() => Message == "Sigrun was deleted."), "chars: " + Player.Send("chars"));
+            Assert.True(GameHost.Until(() => Message == "Sigrun was deleted."), "chars: " + Poll(Player, "chars"));
             Assert.DoesNotContain("Sigrun", Player.Send("chars")["list"].Select(c => (string)c["Name"]));
             string[] stored = Server.Send("char_records").Select(r => (string)r["Name"]).ToArray();
             Assert.DoesNotContain("Sigrun", stored);
@@ -98,8 +102,13 @@ namespace Tests
             string name = Current;
             // Away from the camp (where leaving is at once), the menu's logout counts down 30 s.
             float[] at = Self()["pos"].Select(v => (float)v).ToArray();
-            Player.Send("teleport", new { x = at[0] + 150f, z = at[2] });
-            Assert.True(GameHost.Until(() => !(bool)Player.Send("rested_state")["here"]["camp"]), "still in the camp");
+            bool away = false;
+            foreach ((float dx, float dz) in new[] { (150f, 0f), (0f, 150f), (-150f, 0f), (0f, -150f) })
+            {
+                Player.Send("teleport", new { x = at[0] + dx, z = at[2] + dz });
+                if (away = GameHost.Until(() => (bool?)Poll(Player, "rested_state")?["here"]["camp"] == false, 15_000)) break;
+            }
+            Assert.True(away, "still in a camp at " + Self()?["pos"]);
             JToken timer = Player.Send("menu_logout", new { timer = true })["timer"];
             Assert.True((bool)timer["open"], "no countdown: " + timer);
             Assert.Equal(30.0, (double)timer["left"], 0);
@@ -121,20 +130,22 @@ namespace Tests
         public void AnEarnedCosmeticIsWornForAllAndAnUnearnedOneIsRefused()
         {
             string name = Current;
+            // The realm has answered the player's hello (what it has and wears).
+            Assert.True(GameHost.Until(() => Poll(Player, "cosmetics_state")?["byName"][name] != null), "no answer from the realm's cosmetics");
             JObject grant = _realm.Admin("cosmetic_grant", new { name, id = "valkyrie_wings" });
             Assert.True((bool)grant["ok"], grant.ToString());
             JToken mine = null;
-            Assert.True(GameHost.Until(() => (mine = Player.Send("cosmetics_state"))["entitled"].Any(e => (string)e == "valkyrie_wings"), 30_000),
+            Assert.True(GameHost.Until(() => (mine = Poll(Player, "cosmetics_state"))?["entitled"].Any(e => (string)e == "valkyrie_wings") == true, 30_000),
                 "cosmetics: " + mine);
             Assert.Equal("New cosmetic: Valkyrie Wings. Wear it from the Character window (Collection, Cosmetics).", (string)mine["message"]);
 
             Player.Send("cosmetics_wear", new { id = "valkyrie_wings" });
             JToken server = null;
-            Assert.True(GameHost.Until(() => (string)(server = Server.Send("cosmetics_server"))["worn"][name.ToLowerInvariant()] == "valkyrie_wings"),
+            Assert.True(GameHost.Until(() => (string)(server = Poll(Server, "cosmetics_server"))?["worn"][name.ToLowerInvariant()] == "valkyrie_wings"),
                 "server: " + server);
 
             Player.Send("cosmetics_wear", new { id = "gilded_aura" });
-            Assert.True(GameHost.Until(() => (string)(mine = Player.Send("cosmetics_state"))["message"]
+            Assert.True(GameHost.Until(() => (string)(mine = Poll(Player, "cosmetics_state"))?["message"]
                 == "You haven't earned Gilded Aura yet. You can try it on, but only you will see it."), "cosmetics: " + mine);
             Assert.Equal("valkyrie_wings", (string)mine["worn"]);
             Assert.Equal("valkyrie_wings", (string)Server.Send("cosmetics_server")["worn"][name.ToLowerInvariant()]);
@@ -144,6 +155,7 @@ namespace Tests
         public void ASagaPointIsSpentOnAPerkTheRealmKeepsForTheAccount()
         {
             string name = Current;
+            Assert.True(GameHost.Until(() => (bool?)Poll(Player, "saga_state")?["ready"] == true), "the realm sent no Saga state");
             // Locked below level 20: the realm's answer says so.
             JToken refused = Player.Send("saga_spend", new { perk = "w_xp", click = true });
             Assert.Equal("The Saga unlocks when one of your characters reaches level 20.", (string)refused["error"]);
@@ -151,7 +163,7 @@ namespace Tests
             // An admin grant of one point reaches the player's Saga.
             Server.Send("saga_grant", new { name, points = 1 });
             JToken state = null;
-            Assert.True(GameHost.Until(() => (bool)(state = Player.Send("saga_state"))["unlocked"] && (int)state["points"] == 1),
+            Assert.True(GameHost.Until(() => (state = Poll(Player, "saga_state")) != null && (bool)state["unlocked"] && (int)state["points"] == 1),
                 "saga: " + state);
 
             JToken spent = Player.Send("saga_spend", new { perk = "w_xp", click = true });
