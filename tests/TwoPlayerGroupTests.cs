@@ -62,6 +62,14 @@ namespace Tests
             Assert.Equal(1, GroupOf(Bob, "Player"));
             Assert.Equal(3, GroupOf(World, "Bob"));
             Assert.Equal(1, (int)Party(World)["myGroup"]);
+
+            // An assistant's move goes to the leader, who makes it and sends the raid out again.
+            int world = World.Log.Length;
+            Assert.Contains("Bob is a raid assistant", World.Console("/raidassist Bob"));
+            Assert.True(GameHost.Until(() => Bob.Console("/raidgroup Bob 4").Contains("Moving Bob to group 4..."), 60_000), Bob.Log);
+            Assert.True(GameHost.Until(() => (int)Party(Bob)["myGroup"] == 4, 60_000), Party(Bob).ToString());
+            Assert.True(Seen(World, world, "[Group] Bob: Bob moved to group 4"), World.Log);
+            Assert.Equal(4, GroupOf(World, "Bob"));
         }
 
         [Fact]
