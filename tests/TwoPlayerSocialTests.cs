@@ -45,9 +45,10 @@ namespace Tests
         {
             _world.Console("/friend Bob see you at the gate");
             Assert.True(_world.WaitForLog("Friend request sent to Bob", 60_000), _world.Log);
-            Assert.True(GameHost.Until(() => _bob.Send("friends_list")["state"]?["Incoming"]?.Any(r => (string)r["Name"] == "Player") == true, 60_000),
-                _bob.Send("friends_list").ToString());
+            Assert.True(_bob.WaitForLog("Player wants to be your friend.", 60_000), _bob.Log);
             _bob.Console("/faccept Player");
+            Assert.True(_bob.WaitForLog("You and Player are now friends.", 60_000), _bob.Log);
+            Assert.True(_world.WaitForLog("Bob accepted your friend request.", 60_000), _world.Log);
             JToken mine = null, his = null;
             Assert.True(GameHost.Until(() =>
             {
@@ -90,6 +91,8 @@ namespace Tests
             Accept(_bob);
             Assert.True(GameHost.Until(() => _bob.Send("trade_item", new { op = "list", item = "Resin" })["items"]!.Sum(i => (int)i["m_stack"]) == 5, 60_000),
                 _world.Send("trade_state") + "\n" + _bob.Send("trade_state"));
+            Assert.True(_bob.WaitForLog("[Trade] Trade with Player: <color=#e8c872>Resin</color> x5", 60_000), Both);
+            Assert.True(_world.WaitForLog("[Trade] Trade complete.", 60_000), Both);
             Assert.Equal(0, _world.Send("trade_item", new { op = "list", item = "Resin" })["items"]!.Sum(i => (int)i["m_stack"]));
         }
 
