@@ -170,14 +170,16 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_RequestStack(long uid, long playerID)
     {
-        bool granted = CheckAccess(playerID);
-        if (granted && Player.m_localPlayer != null && Player.m_localPlayer.GetPlayerID() == playerID)
-            m_inventory.StackAll(Player.m_localPlayer.GetInventory(), true);
-        RPC_StackResponse(uid, granted);
+        RPC_StackResponse(uid, CheckAccess(playerID));
     }
 
+    /// <summary>The asker's side: a granted request stacks its bags into the chest.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RPC_StackResponse(long uid, bool granted) { }
+    public void RPC_StackResponse(long uid, bool granted)
+    {
+        if (granted && Player.m_localPlayer != null)
+            m_inventory.StackAll(Player.m_localPlayer.GetInventory(), true);
+    }
 
     public bool TakeAll(Humanoid character)
     {
