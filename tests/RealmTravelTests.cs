@@ -80,10 +80,10 @@ namespace Tests
             JToken state = null;
             Assert.True(GameHost.Until(() =>
             {
-                Player.Send("portal_net", new { op = "list", zdo = _realm.PortalA });
-                return GameHost.Until(() => (state = Player.Send("territory_state"))["listFrom"].Type != JTokenType.Null, 5_000)
+                Ask("portal_net", new { op = "list", zdo = _realm.PortalA });
+                return GameHost.Until(() => (state = Ask("territory_state"))?["listFrom"]?.Type == JTokenType.String, 5_000)
                     && state["list"].Any();
-            }, 40_000), "territory: " + state + "\n" + Server.Log);
+            }, 60_000), "territory: " + state + "\n" + Server.Log);
             JToken dest = state["list"].Single();
             Assert.Equal(_realm.PortalB, $"{dest["Zdo"]["UserID"]}:{dest["Zdo"]["ID"]}");
             Assert.Equal("Private portal of yours (" + RealmServer.Character + ")", (string)dest["Note"]);
@@ -92,9 +92,16 @@ namespace Tests
             JToken pos = null;
             Assert.True(GameHost.Until(() =>
             {
-                pos = Player.Send("status")["self"]["pos"];
-                return Math.Abs((float)pos[0] - b[0]) < 4 && Math.Abs((float)pos[2] - b[2]) < 4;
-            }, 30_000), $"the player is at {pos}, portal B at {string.Join(",", b)}\n" + Player.Log);
+                pos = Ask("status")?["self"]?["pos"];
+                return pos != null && Math.Abs((float)pos[0] - b[0]) < 4 && Math.Abs((float)pos[2] - b[2]) < 4;
+            }, 60_000), $"the player is at {pos}, portal B at {string.Join(",", b)}\n" + Player.Log);
+        }
+
+        /// <summary>A bridge request whose answer may be "timeout" while a zone loads: its result, or null.</summary>
+        private JToken Ask(string cmd, object args = null)
+        {
+            JObject reply = Player.Request(cmd, args);
+            return (bool)reply["ok"] ? reply["result"] : null;
         }
 
         private float[] Position(string zdo)
