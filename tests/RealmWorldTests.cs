@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -79,6 +82,56 @@ namespace Tests
                 Assert.Equal((int)lean["pathBudget"] - 1, (int)lean["effectivePathSearches"]);
             }
             finally { Server.Send("lean_set", new { framePressure = -1 }); }
+        }
+
+        [Fact]
+        public void SpreadSaveCopiesTheWorldOverFramesAndTheSaveThreadWritesIt()
+        {
+            Server.Send("save_set", new { spread = true });
+            Assert.Equal(40, (int)Server.Send("save_probe", new { op = "create", n = 40, tag = "spread" })["probes"]);
+            int saves = (int)Server.Send("save_status")["saves"];
+            Server.Send("save_now");
+            JToken status = null;
+            Assert.True(GameHost.Until(() => (int)(status = Server.Send("save_status"))["saves"] > saves
+                && status["lastSave"].Type == JTokenType.Object && (bool)status["lastSave"]["done"] && (string)status["phase"] == "Idle", 60_000), "save_status: " + status);
+            Assert.Equal(0, (int)status["fallbacks"]);
+            Assert.Equal(0, (int)status["cancelled"]);
+            // The copy held the 40 probes (persistent objects) and the save thread wrote them.
+            Assert.True((int)status["lastInstall"]["objects"] >= 40, status.ToString());
+            Assert.True((int)status["lastSave"]["objects"] >= 40, status.ToString());
+            Assert.False((bool)status["lastSave"]["failed"]);
+        }
+
+        [Fact]
+        public void TheWorldMapImageIsRenderedByBiomeAndServedByTheAdminApi()
+        {
+            JObject reply = null;
+            Assert.True(GameHost.Until(() => (bool)(reply = _realm.Admin("world_map_image"))["result"]?["Ready"] == true, 90_000),
+                "world_map_image: " + reply?.ToString().Substring(0, Math.Min(300, reply.ToString().Length)));
+            byte[] png = Convert.FromBase64String((string)reply["result"]["Png"]);
+            Assert.Equal((int)Player.Send("status")["worldSeed"], (int)reply["result"]["seed"]);
+            // 1024 x 1024 RGB, 24 m a pixel: the middle is the Meadows at the world's centre, a corner the sea.
+            Assert.Equal(new byte[] { 0x7c, 0xb3, 0x42 }, Pixel(png, 512, 512));
+            Assert.Equal(new byte[] { 0x1f, 0x4e, 0x79 }, Pixel(png, 0, 0));
+        }
+
+        /// <summary>One RGB pixel of an 8-bit RGB PNG whose rows are unfiltered.</summary>
+        private static byte[] Pixel(byte[] png, int x, int y)
+        {
+            int width = (png[16] << 24) | (png[17] << 16) | (png[18] << 8) | png[19];
+            Assert.Equal(1024, width);
+            var data = new MemoryStream();
+            for (int at = 8; at < png.Length;)
+            {
+                int length = (png[at] << 24) | (png[at + 1] << 16) | (png[at + 2] << 8) | png[at + 3];
+                if (System.Text.Encoding.ASCII.GetString(png, at + 4, 4) == "IDAT") data.Write(png, at + 8, length);
+                at += 12 + length;
+            }
+            data.Position = 0;
+            var raw = new MemoryStream();
+            using (var z = new ZLibStream(data, CompressionMode.Decompress)) z.CopyTo(raw);
+            int row = 1 + width * 3;
+            return raw.ToArray().Skip(y * row + 1 + x * 3).Take(3).ToArray();
         }
     }
 }

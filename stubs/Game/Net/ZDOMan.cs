@@ -601,7 +601,10 @@ public class ZDOMan
         m_currentSaveState = SaveState.Saving;
     }
 
-    public void DecideChunkSize(uint zones, byte level, int count, int smallerCount) { }
+    /// <summary>Decides which chunks of one size (zones x zones cells, object counts in count) are
+    /// written as they are and which go into the next coarser size (smallerCount). This stand-in
+    /// writes one file (SaveAsync), so it keeps every chunk at its size and moves none.</summary>
+    public void DecideChunkSize(uint zones, byte level, ref int[] count, ref int[] smallerCount) { }
 
     /// <summary>Writes the copies taken by PrepareSave (called on the save thread).</summary>
     public void SaveAsync(BinaryWriter writer)

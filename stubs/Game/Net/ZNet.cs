@@ -192,6 +192,8 @@ public class ZNet : MonoBehaviour
             Disconnect(peer);
         }
         if (!IsServer()) UpdateClient(dt);
+        // A save thread that has ended is let go, so the next save may start.
+        if (m_saveThread != null && !m_saveThread.IsAlive) m_saveThread = null;
         m_zdoMan?.Update(dt);
         m_playerListTimer += dt;
         if (m_playerListTimer >= 1f)
