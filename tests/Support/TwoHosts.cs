@@ -15,21 +15,24 @@ namespace Tests
     /// server character). Each has its own game folder; the world's anti-cheat lets test bridges in,
     /// and it takes two players.
     /// </summary>
-    public sealed class TwoHosts : IDisposable
+    public class TwoHosts : IDisposable
     {
         public GameHost World { get; }
         public GameHost Bob { get; }
         public int Port { get; }
         private readonly string _worldFolder;
 
-        public TwoHosts()
+        public TwoHosts() : this("[Server]\n\nMaxPlayers = 2\n") { }
+
+        /// <summary>As above, with <paramref name="worldSettings"/> as the world's more settings (its .cfg text).</summary>
+        protected TwoHosts(string worldSettings)
         {
             Port = FreePort();
             _worldFolder = Path.Combine(Path.GetTempPath(), "vmmo-test-" + Guid.NewGuid().ToString("N"));
             string antiCheat = Path.Combine(_worldFolder, "BepInEx", "config", "ValheimMMO", "anticheat_whitelist.json");
             Directory.CreateDirectory(Path.GetDirectoryName(antiCheat));
             File.WriteAllText(antiCheat, "{\"AllowTestBridge\": true}");
-            World = GameHost.Start("[Server]\n\nMaxPlayers = 2\n", _worldFolder, "--port", Port.ToString(), "--world", "TwoPlayers");
+            World = GameHost.Start(worldSettings, _worldFolder, "--port", Port.ToString(), "--world", "TwoPlayers");
             Assert.True(World.WaitForLog("Listening for players on port " + Port, 60_000), "the world does not listen\n" + World.Log);
             Bob = GameHost.Start("", null, "-mmojoin", "127.0.0.1:" + Port, "Bob", "-mmochar", "Bob");
             // On a busy machine the bridges answer "timeout" while the worlds load.

@@ -193,6 +193,7 @@ public class Player : Humanoid
         m_skills = GetComponent<Skills>() ?? gameObject.AddComponent<Skills>();
         m_skills.m_player = this;
         if (m_nview != null && m_nview.IsValid()) m_nview.Register<float>("UseStamina", RPC_UseStamina);
+        if (m_nview != null && m_nview.IsValid()) m_nview.Register<Vector3, Quaternion, bool>("RPC_TeleportTo", RPC_TeleportTo);
         m_maxStamina = m_baseStamina;
         m_stamina = m_baseStamina;
         m_health = m_baseHP;
@@ -653,6 +654,12 @@ public class Player : Humanoid
     }
 
     public bool IsTeleporting() => m_teleporting;
+
+    /// <summary>A teleport the server asks of this player's owner.</summary>
+    private void RPC_TeleportTo(long sender, Vector3 pos, Quaternion rot, bool distantTeleport)
+    {
+        if (m_nview.IsOwner()) TeleportTo(pos, rot, distantTeleport);
+    }
 
     // ---- attach / ship / doodad ----
     [MethodImpl(MethodImplOptions.NoInlining)]

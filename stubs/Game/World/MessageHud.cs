@@ -29,7 +29,11 @@ public class MessageHud : MonoBehaviour
     public virtual void Awake()
     {
         instance = this;
+        ZRoutedRpc.instance?.Register<int, string>("ShowMessage", RPC_ShowMessage);
     }
+
+    /// <summary>A message the server (or another player) sends this player.</summary>
+    private void RPC_ShowMessage(long sender, int type, string text) => ShowMessage((MessageType)type, text);
 
     public virtual void OnDestroy()
     {
