@@ -169,7 +169,8 @@ namespace Tests
                 using (GameHost carol = GameHost.Start("", carolFolder, "-mmojoin", "127.0.0.1:" + _two.Port, "Carol", "-mmochar", "Carol"))
                 {
                     JToken error = null;
-                    Assert.True(GameHost.Until(() => (bool)(error = carol.Send("realm_connect_error"))["shown"], 120_000), carol.Log + "\n---- world\n" + _world.Log);
+                    // While the game loads its bridge answers "timeout".
+                    Assert.True(GameHost.Until(() => carol.Request("realm_connect_error") is JObject r && (bool)r["ok"] && (bool)(error = r["result"])["shown"], 120_000), carol.Log + "\n---- world\n" + _world.Log);
                     Assert.StartsWith("Your game has a mod or file the realm doesn't allow.", (string)error["text"]);
                     Assert.True(_world.WaitForLog("Kicking Carol ("), _world.Log);
                     Assert.Contains("): not approved: BepInEx Trainer.dll", _world.Log);

@@ -52,7 +52,8 @@ namespace Tests
             using (GameHost carol = GameHost.Start("", null, "-mmojoin", "127.0.0.1:" + _two.Port, "Carol", "-mmochar", "Carol"))
             {
                 JToken error = null;
-                Assert.True(GameHost.Until(() => (bool)(error = carol.Send("realm_connect_error"))["shown"], 120_000), carol.Log);
+                // While the game loads its bridge answers "timeout".
+                Assert.True(GameHost.Until(() => carol.Request("realm_connect_error") is JObject r && (bool)r["ok"] && (bool)(error = r["result"])["shown"], 120_000), carol.Log);
                 Assert.StartsWith("This realm is full.", (string)error["text"]);
                 Assert.DoesNotContain("Carol", TwoHosts.Names(_two.World));
             }
