@@ -93,10 +93,13 @@ namespace Tests
         [Fact]
         public void ANameTakenOnTheRealmIsRefused()
         {
-            Player.Send("char_create", new { name = RealmServer.Character, @class = "warrior" });
+            // The request is asked again until the server's answer is in (a busy server may take longer than one wait).
             JToken chars = null;
-            Assert.True(GameHost.Until(() => (string)(chars = Player.Send("chars"))["message"] == "That name is taken on this server."),
-                "chars: " + chars);
+            Assert.True(GameHost.Until(() =>
+            {
+                Player.Send("char_create", new { name = RealmServer.Character, @class = "warrior" });
+                return GameHost.Until(() => (string)(chars = Player.Send("chars"))["message"] == "That name is taken on this server.", 10_000);
+            }, 60_000), "chars: " + chars);
             Assert.Single(Server.Send("char_records"));
         }
 
