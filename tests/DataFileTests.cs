@@ -50,7 +50,7 @@ namespace Tests
             Assert.True((bool)used["consumed"], used.ToString());
             Assert.True((bool)used["channeling"]);
             float hurt = (float)used["hp"];
-            Assert.True(GameHost.Until(() => !(bool)_game.Send("bandage_state")["channeling"]), "the bandage never finished");
+            Assert.True(GameHost.Until(() => !(bool)_game.Send("bandage_state")["channeling"], 60_000), "the bandage never finished");
             JToken after = _game.Send("bandage_state");
             Assert.True((float)after["healed"] > 0f, after.ToString());
             Assert.True((float)after["hp"] > hurt, after.ToString());

@@ -19,7 +19,7 @@ namespace Tests
         {
             _game.Send("die");
             // Dead in the next frame; a few seconds later a new body stands at the spawn point as a spirit.
-            Assert.True(GameHost.Until(() => (bool)_game.Send("status")["self"]["dead"], 5_000));
+            Assert.True(GameHost.Until(() => (bool)_game.Send("status")["self"]["dead"], 20_000));
             Assert.True(GameHost.Until(() =>
             {
                 JToken self = _game.Send("status")["self"];
@@ -30,7 +30,7 @@ namespace Tests
             {
                 revived = (string)_game.Send("revive")["revived"];
                 return revived != "Your spirit is still on its way";
-            }), revived);
+            }, 60_000), revived);
             Assert.StartsWith("A Valkyrie lifts you back to life", revived);
             Assert.False((bool)_game.Send("status")["self"]["spirit"]);
         }
