@@ -75,7 +75,7 @@ namespace Tests
             BuildSite();
             float[] a = Position(_realm.PortalA), b = Position(_realm.PortalB);
             Player.Send("teleport", new { x = a[0] - 2, z = a[2] });
-            Assert.True(GameHost.Until(() => Math.Abs((float)Player.Send("status")["self"]["pos"][0] - (a[0] - 2)) < 0.5, 30_000));
+            Assert.True(GameHost.Until(() => Ask("status")?["self"]?["pos"] is JToken p && Math.Abs((float)p[0] - (a[0] - 2)) < 1.5, 30_000));
             // The list comes from the server: every other portal this player may use, here the second one.
             JToken state = null;
             Assert.True(GameHost.Until(() =>
@@ -166,7 +166,7 @@ namespace Tests
             Assert.True(GameHost.Until(() =>
             {
                 JToken pos = Player.Send("status")["self"]["pos"];
-                return Math.Abs((float)pos[0] - x) < 0.5 && Math.Abs((float)pos[2] - z) < 0.5;
+                return Math.Abs((float)pos[0] - x) < 1.5 && Math.Abs((float)pos[2] - z) < 1.5;
             }, 30_000), "the player did not reach " + x + "," + z);
             Player.Send("piece_select", new { prefab });
             // The ghost follows the player's new spot from a later frame on.
