@@ -1,0 +1,38 @@
+using System;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// A dedicated realm server with two joined players: the <see cref="RealmServer"/> (its server and
+    /// "Astrid", a warrior) and a second host program with its own game folder that joins with
+    /// <c>-mmojoin 127.0.0.1:&lt;port&gt; Bob -mmochar Bjorn:runeguard</c>, so the realm's character
+    /// picker creates and enters the runeguard "Bjorn" for it. Both players are network peers of the
+    /// server, which jobs between two players need (a client-hosted world's own player is none).
+    /// </summary>
+    public sealed class RealmTwoPlayers : IDisposable
+    {
+        public const string Second = "Bjorn";
+
+        public RealmServer Realm { get; }
+        public GameHost Astrid => Realm.Player;
+        public GameHost Bjorn { get; }
+
+        public RealmTwoPlayers()
+        {
+            Realm = new RealmServer();
+            Bjorn = GameHost.Start("", null, "-mmojoin", "127.0.0.1:" + Realm.GamePort, "Bob", "-mmochar", Second + ":runeguard");
+            Assert.True(GameHost.Until(() => Bjorn.Send("status")["self"]?.Type == JTokenType.Object
+                && TwoHosts.Names(Astrid).Contains(Second) && TwoHosts.Names(Bjorn).Contains(RealmServer.Character), 150_000),
+                "Bjorn is not in the realm\n" + Bjorn.Log + "\n---- server\n" + Realm.Server.Log);
+        }
+
+        public void Dispose()
+        {
+            Bjorn?.Dispose();
+            Realm.Dispose();
+        }
+    }
+}
