@@ -193,3 +193,45 @@ namespace Tests
         }
     }
 }
+
+namespace Tests
+{
+    /// <summary>
+    /// Key and menu jobs that only a player on a realm has (a client of a dedicated server, with a
+    /// server-stored character): the 30 s logout countdown.
+    /// </summary>
+    public class KeyWindowRealmTests : IClassFixture<RealmServer>
+    {
+        private readonly GameHost _player;
+
+        public KeyWindowRealmTests(RealmServer realm)
+        {
+            _player = realm.Player;
+            // Out of the starter camp (a camp lets the player leave at once), to the world's middle.
+            _player.Send("close");
+            _player.Send("teleport", new { x = 0f, z = 0f });
+        }
+
+        private string[] Texts(string window) =>
+            _player.Send("ui_texts", new { root = Windows.Prefix + window })["texts"]?.Select(t => (string)t).ToArray() ?? new string[0];
+
+        [Fact]
+        public void LogoutFromTheEscMenuCountsDownThirtySecondsAndCancels()
+        {
+            _player.Send("open", new { panel = "menu" });
+            Assert.True(GameHost.Until(() => (bool)_player.Send("esc_menu", new { press = "Logout" })["menuShown"], 10_000), _player.Log);
+            _player.Send("ui_click", new { label = "Yes" });
+            string[] texts = null;
+            Assert.True(GameHost.Until(() => (texts = Texts("LogoutTimer")).Any(t => t.StartsWith("Logging out in ")), 10_000), _player.Log);
+            // A countdown of 30 s (the seconds left, read a moment after it opened).
+            int left = int.Parse(System.Text.RegularExpressions.Regex.Match(texts.First(t => t.StartsWith("Logging out in ")), @">(\d+)<").Groups[1].Value);
+            Assert.InRange(left, 20, 30);
+            // The menu gave way to the countdown; Cancel keeps the player in the world.
+            Assert.False((bool)_player.Send("esc_menu")["menuShown"]);
+            _player.Send("ui_click", new { label = "Cancel" });
+            Assert.True(GameHost.Until(() => !Texts("LogoutTimer").Any(), 10_000));
+            Assert.True(GameHost.Until(() => _player.Send("messages").Any(m => (string)m == "Logout cancelled"), 10_000), _player.Send("messages").ToString());
+            Assert.Equal(JTokenType.Object, _player.Send("status")["self"].Type);
+        }
+    }
+}
