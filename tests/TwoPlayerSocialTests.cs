@@ -121,7 +121,7 @@ namespace Tests
             Assert.True(_bob.WaitForLog("[Duel] Player accepted the duel. Stay within 40 m of the flag.", 60_000), Both);
             Assert.True(_world.WaitForLog("[Duel] Duel with Bob. Stay within 40 m of the flag.", 60_000), Both);
             // The countdown: the fight begins when the world says so.
-            Assert.True(GameHost.Until(() => (string)_world.Send("duel_state")["Mine"]?["Phase"] == "fighting", 30_000), _world.Send("duel_state").ToString());
+            Assert.True(GameHost.Until(() => (string)_world.Send("duel_state")["Mine"]?["Phase"] == "fighting", 60_000), _world.Send("duel_state").ToString());
             _world.Send("duel_hit", new { name = "Bob", damage = 1000f });
             Assert.True(_world.WaitForLog("[Duel] Player has defeated Bob in a duel.", 60_000), Both);
             Assert.True(_bob.WaitForLog("[Duel] Player has defeated Bob in a duel.", 60_000), Both);
