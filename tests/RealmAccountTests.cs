@@ -63,7 +63,8 @@ namespace Tests
                 Assert.True(GameHost.Until(() => Message == "Brynja was created."), "chars: " + Poll(Player, "chars"));
             });
 
-            Assert.Equal("ranger", (string)Self()["classId"]);
+            // The stored class is applied a few frames after the character stands in the world.
+            Assert.True(GameHost.Until(() => (string)Poll(Player, "status")?["self"]?["classId"] == "ranger", 30_000), Player.Send("status").ToString());
             Assert.Equal("client", (string)Player.Send("status")["role"]);
             string[] listed = Player.Send("chars")["list"].Select(c => (string)c["Name"]).ToArray();
             Assert.Contains("Brynja", listed);
