@@ -64,7 +64,7 @@ namespace Tests
             });
 
             // The stored class is applied a few frames after the character stands in the world.
-            Assert.True(GameHost.Until(() => (string)Poll(Player, "status")?["self"]?["classId"] == "ranger", 30_000), Player.Send("status").ToString());
+            Assert.True(GameHost.Until(() => (string)(Poll(Player, "status")?["self"] as JObject)?["classId"] == "ranger", 30_000), Player.Send("status").ToString());
             Assert.Equal("client", (string)Player.Send("status")["role"]);
             string[] listed = Player.Send("chars")["list"].Select(c => (string)c["Name"]).ToArray();
             Assert.Contains("Brynja", listed);
