@@ -53,9 +53,16 @@ namespace Tests
                 JToken trained = Bjorn.Send("train", new { ability = "Warding Rune" });
                 Assert.True((int)trained["rank"] > 0, trained.ToString());
             }
-            JToken cast = Bjorn.Send("use", new { ability = "Warding Rune" });
-            Assert.True(GameHost.Until(() => ((string)Astrid.Send("shared_buffs")["LastReceived"]) == "Warding Rune from Bjorn", 60_000),
-                cast + "\n" + Bjorn.Send("shared_buffs") + "\n" + Logs);
+            // The server passes a buff on only between players who stand near each other: Bjorn goes to Astrid, and casts again
+            // (its cooldown is 5 s) until the server has his new position.
+            JToken cast = null;
+            Assert.True(GameHost.Until(() =>
+            {
+                JToken at = Astrid.Send("status")["self"]["pos"];
+                Bjorn.Send("teleport", new { x = (float)at[0] + 2f, z = (float)at[2] });
+                cast = Bjorn.Send("use", new { ability = "Warding Rune" });
+                return GameHost.Until(() => ((string)Astrid.Send("shared_buffs")["LastReceived"]) == "Warding Rune from Bjorn", 8_000);
+            }, 90_000), cast + "\n" + Bjorn.Send("shared_buffs") + "\n" + Logs);
         }
 
         [Fact]
