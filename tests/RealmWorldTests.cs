@@ -10,7 +10,7 @@ namespace Tests
     /// <summary>
     /// The dedicated server's world jobs (Plugin.Tick's dedicated list): map overlays and pings,
     /// vehicle access, server simulation, lean mode, spread save, world refresh, terrain guard,
-    /// fall guard and the world map image, on one realm server started behind the licence check
+    /// fall guard and the world map image, chest names, the valuables market and deliveries, on one realm server started behind the licence check
     /// (RealmServer) with its joined player, driven through the bridges and the Admin API.
     /// </summary>
     public class RealmWorldTests : IClassFixture<RealmServer>
@@ -113,6 +113,58 @@ namespace Tests
             // 1024 x 1024 RGB, 24 m a pixel: the middle is the Meadows at the world's centre, a corner the sea.
             Assert.Equal(new byte[] { 0x7c, 0xb3, 0x42 }, Pixel(png, 512, 512));
             Assert.Equal(new byte[] { 0x1f, 0x4e, 0x79 }, Pixel(png, 0, 0));
+        }
+
+        /// <summary>Asks the realm once to rename a chest; true when the reply reached the player's chat.</summary>
+        private bool Renamed(string zdo, string name, string reply)
+        {
+            Player.Send("chestname_rename", new { zdo, name });
+            // The realm takes one rename every 2 s; a chest placed a moment ago may not be known to it yet.
+            return Player.WaitForLog(reply, 3000);
+        }
+
+        [Fact]
+        public void TheBuilderRenamesAChestAndTheRealmCleansTheName()
+        {
+            Server.Send("chestname_set", new { on = true });
+            string near = (string)Player.Send("world_place", new { prefab = "piece_chest_wood", distance = 3 })["zdo"];
+            string far = (string)Player.Send("world_place", new { prefab = "piece_chest_wood", distance = 30 })["zdo"];
+            Assert.True(GameHost.Until(() => Renamed(near, "<b>Tin</b> & Copper!!", "The chest is now called \"Tin Copper\"."), 60_000),
+                Player.Log);
+            Assert.True(GameHost.Until(() => (string)Player.Send("chestname_get", new { zdo = near })["name"] == "Tin Copper", 30_000),
+                Player.Send("chestname_get", new { zdo = near }).ToString());
+            Assert.True(GameHost.Until(() => Renamed(far, "Ore box", "You are too far from that chest."), 60_000), Player.Log);
+            Assert.True(GameHost.Until(() => Renamed(near, "", "The chest's name is cleared."), 60_000), Player.Log);
+        }
+
+        [Fact]
+        public void ValuablesAreSoldToTheRealmForCopperAndOtherItemsAreNot()
+        {
+            Player.Send("vm_give", new { prefab = "Amber", count = 5 });
+            JToken sold = Player.Send("vm_sell", new { prefab = "Amber", count = 3 });
+            Assert.Equal(JTokenType.Null, sold["reply"].Type);
+            long paid = (long)sold["beforeGold"] + (long)sold["quoted"];
+            Assert.True((long)sold["quoted"] > 0, sold.ToString());
+            // The realm pays through the player's delivery journal.
+            Assert.True(GameHost.Until(() => (long)Player.Send("status")["self"]["gold"] == paid, 60_000), "gold " + Player.Send("status")["self"]["gold"]);
+            Assert.Equal(2, Player.Send("inventory").Where(i => (string)i["prefab"] == "Amber").Sum(i => (int)i["stack"]));
+            Assert.True(Player.WaitForLog($"Sold 3x Amber for {(long)sold["quoted"]}c"), Player.Log);
+            Player.Send("give", new { prefab = "Wood", count = 3 });
+            Assert.Equal("not a valuable", (string)Player.Send("vm_sell", new { prefab = "Wood" })["reply"]);
+        }
+
+        [Fact]
+        public void ADeliveryReachesTheStoredCharactersBagsAndPurse()
+        {
+            long gold = (long)Player.Send("status")["self"]["gold"];
+            int stone = Player.Send("inventory").Where(i => (string)i["prefab"] == "Stone").Sum(i => (int)i["stack"]);
+            string id = (string)Server.Send("delivery_give", new { name = RealmServer.Character, prefab = "Stone", count = 7, gold = 120 })["id"];
+            JToken state = null;
+            Assert.True(GameHost.Until(() => (state = Server.Send("delivery_state", new { name = RealmServer.Character }))["acknowledged"]
+                .Any(a => (string)a["Id"] == id), 60_000), "delivery_state: " + state);
+            Assert.Equal(gold + 120, (long)Player.Send("status")["self"]["gold"]);
+            Assert.Equal(stone + 7, Player.Send("inventory").Where(i => (string)i["prefab"] == "Stone").Sum(i => (int)i["stack"]));
+            Assert.Contains("no journal for Nobody", (string)Server.Request("delivery_give", new { name = "Nobody", gold = 1 })["error"]);
         }
 
         /// <summary>One RGB pixel of an 8-bit RGB PNG whose rows are unfiltered.</summary>
