@@ -137,8 +137,8 @@ namespace Tests
             Windows.Lines(_game, "/saga");
             Assert.Contains("The Saga is kept by the realm's server", Windows.Text(_game, "HeroWindow", "SAGA LEVEL 0"));
             _game.Send("open", new { panel = "skills" });
-            // The skills the spawn gave (the plug-in starts Quarterstaff from Elemental Magic).
-            Windows.Text(_game, "HeroWindow", "Quarterstaff");
+            // The skills the spawn gave (the plug-in starts Quarterstaff from Elemental Magic), named in words.
+            Assert.DoesNotContain("$skill_", Windows.Text(_game, "HeroWindow", "Quarterstaff"));
             _game.Send("open", new { panel = "collection" });
             string collection = Windows.Text(_game, "HeroWindow", "GEAR DISCOVERY");
             Assert.Contains("0 / 99 discovered", collection);

@@ -381,11 +381,11 @@ public class MonsterAI : BaseAI
         if (m_updateTargetTimer <= 0f)
         {
             m_updateTargetTimer = 2f;
-            UpdateTarget(m_character as Humanoid, dt, out bool canHear, out bool canSee);
-            // The hunted player knows it: its targeted (and, when heard or seen, sensed) timer restarts.
-            if (m_targetCreature is Player hunted) hunted.OnTargeted(canHear || canSee, IsAlerted());
+            UpdateTarget(m_character as Humanoid, dt, out _, out _);
         }
         m_timeSinceSensedTargetCreature += dt;
+        // The hunted player knows it each frame: its targeted (and, when lately heard or seen, sensed) timer restarts.
+        if (m_targetCreature is Player hunted) hunted.OnTargeted(m_timeSinceSensedTargetCreature < 2f, IsAlerted());
         return true;
     }
 
@@ -394,16 +394,19 @@ public class MonsterAI : BaseAI
     {
         canHearTarget = false;
         canSeeTarget = false;
-        if (m_targetCreature != null && (m_targetCreature.IsDead() || !IsEnemy(m_targetCreature))) m_targetCreature = null;
-        if (m_targetCreature == null && IsAlerted())
+        // A target that died, became a friend or went unsensed for 10 s is given up.
+        if (m_targetCreature != null && (m_targetCreature.IsDead() || !IsEnemy(m_targetCreature) || m_timeSinceSensedTargetCreature > 10f))
+            m_targetCreature = null;
+        if (m_targetCreature == null)
         {
+            // The nearest enemy it hears or sees becomes its target.
             Character best = null;
-            float bestDist = m_viewRange;
+            float bestDist = float.MaxValue;
             foreach (Character c in Character.GetAllCharacters())
             {
-                if (c == m_character || !IsEnemy(c) || c.IsDead()) continue;
+                if (c == m_character || c.IsDead() || !IsEnemy(c)) continue;
                 float d = Vector3.Distance(c.transform.position, transform.position);
-                if (d < bestDist) { best = c; bestDist = d; }
+                if (d < bestDist && CanSenseTarget(c)) { best = c; bestDist = d; }
             }
             m_targetCreature = best;
         }
@@ -411,11 +414,13 @@ public class MonsterAI : BaseAI
         {
             canHearTarget = CanHearTarget(m_targetCreature);
             canSeeTarget = CanSeeTarget(m_targetCreature);
-            if (canHearTarget || canSeeTarget)
+            if (CanSenseTarget(m_targetCreature))
             {
                 m_timeSinceSensedTargetCreature = 0f;
                 m_lastKnownTargetPos = m_targetCreature.transform.position;
                 m_beenAtLastPos = false;
+                // A creature that senses its target is alerted.
+                if (!IsAlerted()) Alert();
             }
         }
     }

@@ -360,6 +360,12 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
         if (!IsPlayer())
         {
             CharacterDrop drops = GetComponent<CharacterDrop>();
+            // The body falls as a ragdoll (one of its death effects), which takes over the drop list.
+            foreach (GameObject effect in m_deathEffects.Create(transform.position, transform.rotation, transform))
+            {
+                Ragdoll ragdoll = effect.GetComponent<Ragdoll>();
+                if (ragdoll != null) ragdoll.Setup(Vector3.zero, 0f, 0f, 0f, drops != null && drops.m_dropsEnabled ? drops : null);
+            }
             if (drops != null) drops.OnDeath();
             if (m_baseAI != null) m_baseAI.OnDeath();
             if (ZNetScene.instance != null && m_nview != null && m_nview.IsValid()) ZNetScene.instance.Destroy(gameObject);

@@ -83,11 +83,51 @@ public class Ragdoll : MonoBehaviour
     public GameObject m_lootSpawnJoint;
     public ZNetView m_nview;
 
+    public float m_age;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake() { m_nview = GetComponent<ZNetView>(); }
-    public void Setup(Vector3 velocity, float hue, float saturation, float value, CharacterDrop characterDrop) { if (characterDrop != null) SaveLootList(characterDrop); }
+
+    // The dead creature's drops are the ragdoll's now: its CharacterDrop drops nothing itself.
+    public void Setup(Vector3 velocity, float hue, float saturation, float value, CharacterDrop characterDrop)
+    {
+        if (characterDrop == null) return;
+        SaveLootList(characterDrop);
+        characterDrop.SetDropsEnabled(false);
+    }
+
+    // Rolls the drop list and keeps it in the ragdoll's ZDO, to fall where the ragdoll lies when it goes.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SaveLootList(CharacterDrop characterDrop) { }
+    public void SaveLootList(CharacterDrop characterDrop)
+    {
+        if (m_nview == null || !m_nview.IsValid()) return;
+        List<KeyValuePair<GameObject, int>> drops = characterDrop.GenerateDropList();
+        ZDO zdo = m_nview.GetZDO();
+        zdo.Set("drops", drops.Count);
+        for (int i = 0; i < drops.Count; i++)
+        {
+            zdo.Set("drop_hash" + i, drops[i].Key.name.GetStableHashCode());
+            zdo.Set("drop_amount" + i, drops[i].Value);
+        }
+    }
+
+    // Its owner removes it after m_ttl seconds, dropping the saved loot where it lies.
+    public void Update()
+    {
+        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
+        m_age += Time.deltaTime;
+        if (m_age < m_ttl) return;
+        ZDO zdo = m_nview.GetZDO();
+        var drops = new List<KeyValuePair<GameObject, int>>();
+        for (int i = 0, n = zdo.GetInt("drops"); i < n; i++)
+        {
+            GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(zdo.GetInt("drop_hash" + i)) : null;
+            if (prefab != null) drops.Add(new KeyValuePair<GameObject, int>(prefab, zdo.GetInt("drop_amount" + i)));
+        }
+        CharacterDrop.DropItems(drops, transform.position + Vector3.up * 0.75f, 0.5f);
+        DestroyNow();
+    }
+
     public void DestroyNow()
     {
         if (m_nview != null && m_nview.IsValid() && ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);

@@ -871,6 +871,8 @@ public class Player : Humanoid
         GameObject go = UnityEngine.Object.Instantiate(piece.gameObject, pos, rot);
         Piece placed = go.GetComponent<Piece>();
         if (placed != null) placed.SetCreator(GetPlayerID(), Splatform.PlatformUserID.None);
+        // A ward keeps its builder's name.
+        go.GetComponent<PrivateArea>()?.Setup(GetPlayerName());
         return true;
     }
     [MethodImpl(MethodImplOptions.NoInlining)]

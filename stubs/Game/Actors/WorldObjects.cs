@@ -591,7 +591,14 @@ public class Smelter : MonoBehaviour
     public float m_fuel;
     public float m_bakeTimer;
 
-    public void Awake() { m_nview = GetComponent<ZNetView>(); }
+    // Its switches take ore and fuel from the one who uses them.
+    public void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_addOreSwitch != null) m_addOreSwitch.m_onUse = OnAddOre;
+        if (m_addWoodSwitch != null) m_addWoodSwitch.m_onUse = OnAddFuel;
+        if (m_emptyOreSwitch != null) m_emptyOreSwitch.m_onUse = OnEmpty;
+    }
     public void Update() => UpdateSmelter();
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateSmelter() { }
@@ -610,9 +617,17 @@ public class Smelter : MonoBehaviour
 
     public bool IsItemAllowed(ItemDrop.ItemData item) => item != null && m_conversion.Exists(c => c.m_from != null && c.m_from.m_itemData.m_shared.m_name == item.m_shared.m_name);
     public float GetBakeTimer() => m_bakeTimer;
-    public float GetFuel() => m_fuel;
-    public int GetQueueSize() => m_queue.Count;
-    public void QueueOre(string name, bool fromPlayer = true) { m_queue.Add(name); }
+    // The fuel and the queued ore are kept in the smelter's ZDO.
+    public float GetFuel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, m_fuel) : m_fuel;
+    public int GetQueueSize() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_queued, m_queue.Count) : m_queue.Count;
+    public void QueueOre(string name, bool fromPlayer = true)
+    {
+        int queued = GetQueueSize();
+        m_queue.Add(name);
+        if (m_nview == null || !m_nview.IsValid()) return;
+        m_nview.GetZDO().Set("item" + queued, name);
+        m_nview.GetZDO().Set(ZDOVars.s_queued, queued + 1);
+    }
 
     public bool OnAddFuel(Switch sw, Humanoid user, ItemDrop.ItemData item)
     {
@@ -620,7 +635,8 @@ public class Smelter : MonoBehaviour
         string fuel = m_fuelItem.m_itemData.m_shared.m_name;
         if (!user.GetInventory().HaveItem(fuel)) return false;
         user.GetInventory().RemoveItem(fuel, 1);
-        m_fuel += 1f;
+        m_fuel = GetFuel() + 1f;
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_fuel, m_fuel);
         return true;
     }
 

@@ -10,7 +10,7 @@ public static class VanillaPrefabs
     public enum Kind
     {
         Item, Player, Monster, Boss, Animal, Trader, Piece, Station, Extension, Ward, Portal, Sapling, Container, Destructible, Spawner,
-        Projectile, Effect, Door, Smelter, ItemStand, RuneStone, Ship, Cart, GroundPiece
+        Projectile, Effect, Door, Smelter, ItemStand, RuneStone, Ship, Cart, GroundPiece, Ragdoll
     }
 
     // ---- the table: names and kinds
@@ -29,7 +29,7 @@ public static class VanillaPrefabs
         "ArmorWolfChest", "ArmorWolfLegs", "CapeDeerHide", "CapeTrollHide", "BeltStrength", "Wishbone",
         // materials and valuables
         "Wood", "Stone", "Flint", "Resin", "DeerHide", "TrollHide", "LeatherScraps", "Feathers", "BoneFragments",
-        "Chain", "IronNails", "SurtlingCore", "Crystal", "Ruby", "Amber", "SilverNecklace", "Coins", "Thunderstone",
+        "Chain", "IronNails", "BronzeNails", "SurtlingCore", "Crystal", "Ruby", "Amber", "SilverNecklace", "Coins", "Thunderstone",
         "Thistle", "FishRaw", "Iron", "Bronze", "Silver", "Gold", "BlackMetal", "FlametalNew", "FineWood", "ElderBark",
         "Root", "Blackwood", "Frostwood", "YggdrasilWood", "WolfPelt", "LoxPelt", "AskHide", "GreydwarfEye",
         "FreezeGland", "AmberPearl", "LinenThread", "NornThread", "Needle", "CharredBone", "Guck", "Carapace",
@@ -74,7 +74,7 @@ public static class VanillaPrefabs
         ("Greydwarf", Kind.Monster), ("Greyling", Kind.Monster), ("Neck", Kind.Monster), ("BonemawSerpent", Kind.Monster),
         ("Wolf", Kind.Monster), ("Lox", Kind.Monster), ("Greydwarf_Shaman", Kind.Monster), ("Greydwarf_Elite", Kind.Monster),
         ("Skeleton_Poison", Kind.Monster), ("Ghost", Kind.Monster), ("Draugr_Elite", Kind.Monster), ("Draugr_Ranged", Kind.Monster),
-        ("Fenring_Cultist", Kind.Monster),
+        ("Fenring_Cultist", Kind.Monster), ("Asksvin", Kind.Monster),
         ("Eikthyr", Kind.Boss), ("gd_king", Kind.Boss), ("Bjorn", Kind.Boss),
         ("Deer", Kind.Animal), ("Boar", Kind.Animal), ("Hen", Kind.Animal),
         ("Haldor", Kind.Trader),
@@ -158,6 +158,28 @@ public static class VanillaPrefabs
         ("charcoal_kiln", null, new[] { "Wood", "Coal" }),
     };
 
+    // What creatures drop (CharacterDrop.m_drops): one or two of their materials.
+    public static readonly (string creature, string[] drops)[] CreatureDrops =
+    {
+        ("Greydwarf", new[] { "Resin", "GreydwarfEye" }), ("Greyling", new[] { "Resin" }), ("Boar", new[] { "LeatherScraps" }),
+        ("Deer", new[] { "DeerHide" }), ("Wolf", new[] { "WolfPelt" }), ("Lox", new[] { "LoxPelt" }),
+        ("Asksvin", new[] { "AskHide" }), ("Skeleton", new[] { "BoneFragments" }), ("Draugr", new[] { "Chain" }),
+    };
+
+    // The mounts: tameable, with a saddle that has an attach point for its rider.
+    public static readonly string[] Mounts = { "Lox", "Asksvin" };
+
+    // The pieces that give comfort (Piece.m_comfort) and the group it counts in.
+    public static readonly (string piece, Piece.ComfortGroup group, int comfort)[] Comfort =
+    {
+        ("bed", Piece.ComfortGroup.Bed, 1), ("piece_bed02", Piece.ComfortGroup.Bed, 2), ("piece_chair", Piece.ComfortGroup.Chair, 1),
+        ("piece_chair02", Piece.ComfortGroup.Chair, 2), ("piece_chair03", Piece.ComfortGroup.Chair, 2),
+        ("piece_bench01", Piece.ComfortGroup.Chair, 1), ("piece_logbench01", Piece.ComfortGroup.Chair, 1),
+        ("piece_table", Piece.ComfortGroup.Table, 1), ("piece_table_oak", Piece.ComfortGroup.Table, 2),
+        ("piece_table_round", Piece.ComfortGroup.Table, 2), ("fire_pit", Piece.ComfortGroup.Fire, 1),
+        ("piece_brazierfloor01", Piece.ComfortGroup.Fire, 1), ("piece_banner02", Piece.ComfortGroup.Banner, 1),
+    };
+
     // ---- building
 
     private static GameObject _root;
@@ -185,6 +207,12 @@ public static class VanillaPrefabs
         Object.DontDestroyOnLoad(_root);
 
         var byName = new Dictionary<string, GameObject>();
+        // The skills' names ("$skill_elementalmagic" -> "Elemental magic"); their texts are blank.
+        foreach (Skills.SkillType skill in System.Enum.GetValues(typeof(Skills.SkillType)))
+        {
+            Word("$skill_" + skill.ToString().ToLowerInvariant(), skill.ToString());
+            Localization.instance.AddWord("skill_" + skill.ToString().ToLowerInvariant() + "_description", "");
+        }
         foreach ((string name, Kind kind) in Others) byName[name] = Make(name, kind);
         foreach (string name in Items) byName[name] = Make(name, Kind.Item);
         foreach ((string item, string projectile) in Shots)
@@ -226,11 +254,38 @@ public static class VanillaPrefabs
         foreach ((string name, string fuel, string[] conversion) in Smelting)
         {
             Smelter smelter = byName[name].GetComponent<Smelter>();
+            // Its switches: one takes ore, one (where it burns fuel) takes fuel.
+            smelter.m_addOreSwitch = Child(smelter.gameObject, "add_ore").AddComponent<Switch>();
+            if (fuel != null) smelter.m_addWoodSwitch = Child(smelter.gameObject, "add_fuel").AddComponent<Switch>();
             if (fuel != null) smelter.m_fuelItem = byName[fuel].GetComponent<ItemDrop>();
             for (int i = 0; i + 1 < conversion.Length; i += 2)
                 smelter.m_conversion.Add(new Smelter.ItemConversion
                     { m_from = byName[conversion[i]].GetComponent<ItemDrop>(), m_to = byName[conversion[i + 1]].GetComponent<ItemDrop>() });
         }
+        foreach ((string creature, string[] drops) in CreatureDrops)
+            foreach (string item in drops)
+                byName[creature].GetComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = byName[item] });
+        foreach ((string name, Piece.ComfortGroup group, int comfort) in Comfort)
+        {
+            Piece piece = byName[name].GetComponent<Piece>();
+            piece.m_comfort = comfort;
+            piece.m_comfortGroup = group;
+        }
+        foreach (string name in Mounts)
+        {
+            GameObject saddle = Child(byName[name], "Saddle");
+            Tameable tame = byName[name].AddComponent<Tameable>();
+            tame.m_saddle = saddle.AddComponent<Sadle>();
+            tame.m_saddle.m_attachPoint = Child(saddle, "attach").transform;
+            tame.m_saddle.m_attachPoint.localPosition = new Vector3(0f, 1.5f, 0f);
+        }
+    }
+
+    private static GameObject Child(GameObject parent, string name)
+    {
+        var child = new GameObject(name);
+        child.transform.SetParent(parent.transform, false);
+        return child;
     }
 
     private static GameObject Make(string name, Kind kind)
@@ -278,12 +333,20 @@ public static class VanillaPrefabs
                 monster.m_boss = kind == Kind.Boss;
                 monster.m_faction = kind == Kind.Boss ? Character.Faction.Boss : Character.Faction.ForestMonsters;
                 monster.m_health = kind == Kind.Boss ? 500f : 50f;
-                go.AddComponent<MonsterAI>();
+                monster.m_deathEffects = RagdollOf(name);
+                // It hears what moves within 20 m (a player only as far as its noise carries).
+                go.AddComponent<MonsterAI>().m_hearRange = 20f;
+                go.AddComponent<CharacterDrop>();
                 break;
             case Kind.Animal:
                 go.AddComponent<ZNetView>();
-                go.AddComponent<Character>();
+                go.AddComponent<Character>().m_deathEffects = RagdollOf(name);
                 go.AddComponent<AnimalAI>();
+                go.AddComponent<CharacterDrop>();
+                break;
+            case Kind.Ragdoll:
+                go.AddComponent<ZNetView>();
+                go.AddComponent<Ragdoll>().m_ttl = 8f;
                 break;
             case Kind.Trader:
                 go.AddComponent<ZNetView>();
@@ -387,6 +450,10 @@ public static class VanillaPrefabs
         _prefabs.Add(go);
         return go;
     }
+
+    // A creature's death effect: its body, a ragdoll.
+    private static EffectList RagdollOf(string name) =>
+        new EffectList { m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = Make(name + "_ragdoll", Kind.Ragdoll) } } };
 
     // ---- names: the game's $tokens, and the plain English words the stand-in Localization gives them
 

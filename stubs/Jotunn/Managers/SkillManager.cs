@@ -1,4 +1,4 @@
-// Stand-in for Jotunn's SkillManager (skills added by plug-ins: the Quarterstaff skill).
+// Stand-in for Jotunn's SkillManager (skills added by plug-ins: the Quarterstaff skill, its name and text).
 using System;
 using System.Collections.Generic;
 using Jotunn.Configs;
@@ -23,6 +23,9 @@ namespace Jotunn.Managers
                 m_description = config.Description ?? "",
                 m_increseStep = config.IncreaseStep,
             };
+            // Its name and text, under the game's tokens for the skill.
+            Localization.instance.AddWord("skill_" + (int)type, config.Name ?? "");
+            Localization.instance.AddWord("skill_" + (int)type + "_description", config.Description ?? "");
             return type;
         }
 
