@@ -303,9 +303,17 @@ namespace Tests
             Assert.Empty(_game.Send("pvp_trading", new { kills = new[] { new[] { "Cara", "Dag" } } }));
         }
 
+        /// <summary>The player without sailing training (the realm's admin takes it away).</summary>
+        private void Untrained()
+        {
+            _game.Send("sail_grant", new { name = "Player", tier = 0 });
+            Assert.True(GameHost.Until(() => Windows.Lines(_game, "/sail").Any(l => l.StartsWith("You have no sailing training")), 20_000), "still trained");
+        }
+
         [Fact]
         public void SailingIsLearnedAtItsLevelForItsPrice()
         {
+            Untrained();
             _game.Console("mmo_setlevel 5");
             Assert.Equal("Novice Sailing needs level 10.", (string)_game.Send("sail_learn", new { tier = 1 })["status"]);
             _game.Console("mmo_setlevel 12");
@@ -329,14 +337,10 @@ namespace Tests
                 _game.Send("give", new { prefab = "Wood", count = 20 });
                 _game.Send("give", new { prefab = "DeerHide", count = 6 });
                 int wood = Count("Wood"), hide = Count("DeerHide");
-                // Fitting a ship needs the tier that may captain it.
-                if (Windows.Lines(_game, "/sail").Any(l => l.StartsWith("You have no sailing training")))
-                {
-                    Assert.StartsWith("Captaining a Karve needs Novice Sailing (level 10).", (string)_game.Send("sail_upgrade_can", new { zdo = karve, upgrade = "cargo" })["refusal"]);
-                    _game.Console("mmo_setlevel 12");
-                    Purse(3000);
-                    Assert.Equal(JTokenType.Null, _game.Send("sail_learn", new { tier = 1 })["status"].Type);
-                }
+                // Fitting a ship needs the tier that may captain it (the realm's admin grants it here).
+                Untrained();
+                Assert.StartsWith("Captaining a Karve needs Novice Sailing (level 10).", (string)_game.Send("sail_upgrade_can", new { zdo = karve, upgrade = "cargo" })["refusal"]);
+                _game.Send("sail_grant", new { name = "Player", tier = 1 });
                 JToken can = null;
                 Assert.True(GameHost.Until(() => (can = _game.Send("sail_upgrade_can", new { zdo = karve, upgrade = "cargo" }))["refusal"].Type == JTokenType.Null, 20_000), can?.ToString());
                 Assert.Equal(JTokenType.Null, _game.Send("sail_upgrade", new { zdo = karve, upgrade = "cargo" })["status"].Type);
