@@ -26,7 +26,7 @@ namespace Tests
             _game.Send("core_table", new { enabled = false });
             _game.Send("despawn");
             // The despawned creatures go on a later frame.
-            Assert.True(GameHost.Until(() => !_game.Send("target_scan")["near"].Any(), 10_000), _game.Send("target_scan").ToString());
+            Assert.True(GameHost.Until(() => !_game.Send("target_scan")["near"].Any()), _game.Send("target_scan").ToString());
             _game.Send("target_esc");
             // The host leaves the player at y 0 under the ground the creatures stand on (y 40).
             if ((double)_game.Send("status")["self"]["pos"][1] < 20) _game.Send("ac2_fly", new { on = false, up = 40 });
@@ -45,9 +45,9 @@ namespace Tests
             _game.Console("mmo_setclass none");
             _game.Send("open", new { panel = "spellbook" });
             // The panel builds its rows on a frame after it opens.
-            Assert.True(GameHost.Until(() => (bool)_game.Request("ui_click", new { label = "Become Thul" })["ok"], 5000));
+            Assert.True(GameHost.Until(() => (bool)_game.Request("ui_click", new { label = "Become Thul" })["ok"]), GameHost.LastSeen);
             JToken self = null;
-            Assert.True(GameHost.Until(() => (string)(self = _game.Send("status")["self"])["resourceType"] == "Renown", 5000), self?.ToString());
+            Assert.True(GameHost.Until(() => (string)(self = _game.Send("status")["self"])["resourceType"] == "Renown"), self?.ToString());
             Assert.Equal("thul", (string)self["classId"]);
             Assert.NotNull(self["spellbook"]["Raven-Feeder"]);
             Assert.Contains("You are now a Thul", _game.Send("messages", new { count = 10 }).Select(m => (string)m));
@@ -211,7 +211,7 @@ namespace Tests
             Assert.True((bool)esc["hadTarget"]);
             Assert.Equal(-1.0, (double)esc["target"]["distance"]);
             _game.Send("despawn");
-            Assert.True(GameHost.Until(() => !_game.Send("target_scan")["near"].Any(), 10_000));
+            Assert.True(GameHost.Until(() => !_game.Send("target_scan")["near"].Any()), GameHost.LastSeen);
             Assert.Equal("Nothing under your crosshair", (string)_game.Send("target_aimed")["picked"]);
         }
 
@@ -296,17 +296,17 @@ namespace Tests
         public void ReputationGainIsReportedInChatAndStored()
         {
             // The reputation server starts a moment after the world.
-            Assert.True(GameHost.Until(() => (bool)_game.Request("reputation_add", new { name = "Player", amount = 0 })["ok"], 20_000));
+            Assert.True(GameHost.Until(() => (bool)_game.Request("reputation_add", new { name = "Player", amount = 0 })["ok"]), GameHost.LastSeen);
             JToken before = _game.Send("reputation_add", new { name = "Player", amount = 0 })["report"][0]["Factions"][0];
             JToken added = _game.Send("reputation_add", new { name = "Player", amount = 300 });
             Assert.Equal(300, (int)added["added"]);
             Assert.Equal((int)before["Points"] + 300, (int)added["report"][0]["Factions"][0]["Points"]);
             Assert.True(GameHost.Until(() => _game.Send("chat_log", new { count = 30 })["log"].ToString().Contains("+300 reputation with Meadows Camp")
-                || _game.Send("chat_log", new { count = 30 })["window"].ToString().Contains("+300 reputation with Meadows Camp"), 5000));
+                || _game.Send("chat_log", new { count = 30 })["window"].ToString().Contains("+300 reputation with Meadows Camp")), GameHost.LastSeen);
             JObject nobody = _game.Request("reputation_kill", new { name = "Nobody" });
             Assert.Contains("Nobody is not online", (string)nobody["error"]);
             string store = System.IO.Path.Combine(_game.GameFolder, "BepInEx", "config", "ValheimMMO", "reputation_Dedicated.json");
-            Assert.True(GameHost.Until(() => System.IO.File.Exists(store) && System.IO.File.ReadAllText(store).Contains("\"starter\": " + ((int)before["Points"] + 300)), 15000));
+            Assert.True(GameHost.Until(() => System.IO.File.Exists(store) && System.IO.File.ReadAllText(store).Contains("\"starter\": " + ((int)before["Points"] + 300))), GameHost.LastSeen);
         }
 
         [Fact]
@@ -338,13 +338,13 @@ namespace Tests
         {
             JToken grant = _game.Send("pet_grant", new { name = "Player", species = "Hen" });
             Assert.Contains("Hen", grant["pets"].Select(p => (string)p));
-            Assert.True(GameHost.Until(() => _game.Send("pets_state")["client"]["owned"].Any(p => (string)p == "Hen"), 5000));
+            Assert.True(GameHost.Until(() => _game.Send("pets_state")["client"]["owned"].Any(p => (string)p == "Hen")), GameHost.LastSeen);
             _game.Console("pet Hen");
-            Assert.True(GameHost.Until(() => (string)_game.Send("pets_state")["client"]["active"] == "Hen", 5000));
+            Assert.True(GameHost.Until(() => (string)_game.Send("pets_state")["client"]["active"] == "Hen"), GameHost.LastSeen);
             Assert.Equal("+2% mana regeneration", (string)_game.Send("pets_state")["client"]["bonus"]["text"]);
             Assert.Equal("No pet called 'NoSuchPet'.", Lines(_game.Console("pet NoSuchPet")).Single());
             // The server takes one pet request a moment: asked again until it is put away.
-            Assert.True(GameHost.Until(() => { _game.Console("pet off"); return (string)_game.Send("pets_state")["client"]["active"] == ""; }, 8000));
+            Assert.True(GameHost.Until(() => { _game.Console("pet off"); return (string)_game.Send("pets_state")["client"]["active"] == ""; }), GameHost.LastSeen);
             string store = System.IO.Path.Combine(_game.GameFolder, "BepInEx", "config", "ValheimMMO", "pets.json");
             Assert.Contains("\"Hen\"", System.IO.File.ReadAllText(store));
         }
@@ -358,7 +358,7 @@ namespace Tests
             JToken buffs = _game.Send("buffs");
             Assert.Contains("warding", buffs.ToString());
             _game.Send("shared_buff_request", new { peer = 0, id = "wardingrune" });
-            Assert.True(_game.WaitForLog("'wardingrune' refused (not a buff others can get)", 5000));
+            Assert.True(_game.WaitForLog("'wardingrune' refused (not a buff others can get)"), GameHost.LastSeen);
         }
     }
 }
@@ -391,7 +391,7 @@ namespace Tests
             Assert.True((bool)_game.Send("journal_request")["featureOn"]);
             JToken meadows = null;
             Assert.True(GameHost.Until(() => (meadows = _game.Send("journal_state")["zones"]?.FirstOrDefault(z => (string)z["page"] == "Meadows")) != null
-                && meadows["body"].Any(b => (string)b == "A rune stone"), 5000), meadows?.ToString());
+                && meadows["body"].Any(b => (string)b == "A rune stone")), meadows?.ToString());
             Assert.Equal("1 found", (string)meadows["progress"]);
         }
     }

@@ -32,14 +32,14 @@ namespace Tests
         {
             _game.Console("mmo_gold 600");
             // Learning costs 5s (500 copper), paid once the gold has arrived.
-            Assert.True(GameHost.Until(() => (long)_game.Send("status")["self"]["gold"] >= 500));
+            Assert.True(GameHost.Until(() => (long)_game.Send("status")["self"]["gold"] >= 500), GameHost.LastSeen);
             JToken learn = _game.Send("fishing_learn");
             Assert.True((string)learn["why"] == "You learned Fishing", learn.ToString());
             JToken caught = _game.Send("fishing_catch", new { zone = "Meadows", outcome = "none" });
             Assert.True((bool)caught["counted"]);
             // The weight is rolled by the world's owner and arrives in a later frame.
             JToken fish = null;
-            Assert.True(GameHost.Until(() => (float)(fish = _game.Send("fishing_state")["catches"].Single(c => (string)c["prefab"] == "Fish1"))["weight"] > 0f));
+            Assert.True(GameHost.Until(() => (float)(fish = _game.Send("fishing_state")["catches"].Single(c => (string)c["prefab"] == "Fish1"))["weight"] > 0f), GameHost.LastSeen);
             // fishing.json: a Meadows perch weighs 0.5 to 2.
             Assert.InRange((float)fish["weight"], 0.5f, 2f);
         }
@@ -59,7 +59,7 @@ namespace Tests
         public void DamagedSwordIsRepairedForGold()
         {
             _game.Console("mmo_gold 5000");
-            Assert.True(GameHost.Until(() => (long)_game.Send("status")["self"]["gold"] >= 5000));
+            Assert.True(GameHost.Until(() => (long)_game.Send("status")["self"]["gold"] >= 5000), GameHost.LastSeen);
             _game.Send("give", new { prefab = "SwordIron" });
             _game.Send("set_durability", new { prefab = "SwordIron", pct = 0.25 });
             JToken worn = _game.Send("durability").Single(i => (string)i["prefab"] == "SwordIron");

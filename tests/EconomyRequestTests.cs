@@ -70,7 +70,7 @@ namespace Tests
             // 300 of pay and a 5 % posting fee of 15 leave the purse.
             Assert.Equal(315, (long)posted["gold"] - (long)posted["after"]);
             Assert.True(GameHost.Until(() => _game.Send("nb_server")["state"]!["Requests"]!
-                .Any(r => (string)r["Prefab"] == "Stone" && (int)r["Amount"] == 20 && (long)r["Pay"] == 300)));
+                .Any(r => (string)r["Prefab"] == "Stone" && (int)r["Amount"] == 20 && (long)r["Pay"] == 300)), GameHost.LastSeen);
         }
 
         [Fact]
@@ -85,7 +85,7 @@ namespace Tests
                 JToken items = _game.Send("vr_force", new { vendor = "starter_sigrun" })["Items"]!;
                 int lists = (int)Client()["Lists"];
                 _game.Send("vr_client", new { vendor = "starter_sigrun", refresh = true });
-                Assert.True(GameHost.Until(() => (int)Client()["Lists"] > lists));
+                Assert.True(GameHost.Until(() => (int)Client()["Lists"] > lists), GameHost.LastSeen);
                 foreach (string prefab in items.Select(i => (string)i["Prefab"]))
                 {
                     int logged = Client()["Log"]!.Count();

@@ -68,7 +68,7 @@ namespace Tests
             Assert.True(bought["answer"]!.Type == JTokenType.Null, bought.ToString());
             Assert.True(GameHost.Until(() => Log(_bob, "ah_state").Contains("You bought ")), Log(_bob, "ah_state"));
             Assert.Equal(2000, (long)bought["goldBefore"] - (long)bought["goldAfter"]);
-            Assert.True(GameHost.Until(() => !_world.Send("ah_server")["auctions"]!.Any(a => (long)a["Id"] == (long)seen["Id"])));
+            Assert.True(GameHost.Until(() => !_world.Send("ah_server")["auctions"]!.Any(a => (long)a["Id"] == (long)seen["Id"])), GameHost.LastSeen);
         }
     }
 }

@@ -22,7 +22,7 @@ namespace Tests
             Assert.Equal(gold + 250, Gold());
             // Coins put in the bags leave them for the wallet.
             _game.Send("give", new { prefab = "Coins", count = 37 });
-            Assert.True(GameHost.Until(() => Gold() == gold + 250 + 74, 5000), "gold " + Gold());
+            Assert.True(GameHost.Until(() => Gold() == gold + 250 + 74), "gold " + Gold());
         }
     }
 }

@@ -22,9 +22,9 @@ namespace Tests
         public void KeyIOpensThePartyPanelAndKeyKTheCharacterWindow()
         {
             _game.Type("key I");
-            Assert.True(GameHost.Until(() => Open().Contains("party"), 10_000), "party panel\n" + _game.Log);
+            Assert.True(GameHost.Until(() => Open().Contains("party")), "party panel\n" + _game.Log);
             _game.Type("key K");
-            Assert.True(GameHost.Until(() => Open().Contains("character"), 10_000), "character window\n" + _game.Log);
+            Assert.True(GameHost.Until(() => Open().Contains("character")), "character window\n" + _game.Log);
             _game.Send("close");
         }
 
@@ -36,7 +36,7 @@ namespace Tests
             GameHost.Until(() => false, 1_000);
             Assert.False(Shows("ValheimMMO_CalendarWindow"));
             _game.Type("key LeftAlt+C");
-            Assert.True(GameHost.Until(() => Shows("ValheimMMO_CalendarWindow"), 10_000), "calendar\n" + _game.Log);
+            Assert.True(GameHost.Until(() => Shows("ValheimMMO_CalendarWindow")), "calendar\n" + _game.Log);
             _game.Send("close");
         }
 
@@ -50,7 +50,7 @@ namespace Tests
                 JToken shown = _game.Send("ui_texts", new { root = "ValheimMMO_LootPanel" });
                 texts = shown["texts"]?.Select(t => (string)t).ToArray() ?? new string[0];
                 return texts.Any(t => t.StartsWith("TAKE ALL"));
-            }, 10_000), "loot window\n" + _game.Log);
+            }), "loot window\n" + _game.Log);
             // The default keys: L to interact, B to take all (Shift+B takes the gear).
             Assert.Contains("[L] to interact", texts);
             Assert.Contains("TAKE ALL  <color=#ada18c>[B]</color>", texts);

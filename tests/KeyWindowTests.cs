@@ -42,10 +42,10 @@ namespace Tests
             foreach (var (key, window, text) in windows)
             {
                 _game.Type("key " + key);
-                Assert.True(GameHost.Until(() => Shows(window) || OpenByStatus(window), 10_000), $"{key}: {window} did not open\n{_game.Log}");
+                Assert.True(GameHost.Until(() => Shows(window) || OpenByStatus(window)), $"{key}: {window} did not open\n{_game.Log}");
                 if (text != null) Assert.Contains(text, Windows.Text(_game, window, text));
                 _game.Type("key " + key);
-                Assert.True(GameHost.Until(() => !Shows(window) && !OpenByStatus(window), 10_000), $"{key}: {window} did not close");
+                Assert.True(GameHost.Until(() => !Shows(window) && !OpenByStatus(window)), $"{key}: {window} did not close");
             }
         }
 
@@ -57,27 +57,27 @@ namespace Tests
         public void F8TakesAScreenshotForTheBugReport()
         {
             _game.Type("key F8");
-            Assert.True(GameHost.Until(() => (bool)_game.Send("bug_state")["open"], 10_000), _game.Log);
+            Assert.True(GameHost.Until(() => (bool)_game.Send("bug_state")["open"]), _game.Log);
             JToken bug = _game.Send("bug_state");
             // The screen (1920 x 1080) scaled to at most 1600 px wide, kept as a JPEG for the report.
             Assert.Equal(new[] { 1600, 900 }, bug["shotTexture"].Select(v => (int)v));
             Assert.True((int)bug["shotJpg"] > 1000, bug.ToString());
             Assert.Contains(Windows.Text(_game, "BugReport", "1600 x 900").Split('\n'), t => t.StartsWith("1600 x 900, ") && t.Contains(" KB"));
             _game.Type("key Escape");
-            Assert.True(GameHost.Until(() => !(bool)_game.Send("bug_state")["open"], 10_000));
+            Assert.True(GameHost.Until(() => !(bool)_game.Send("bug_state")["open"]), GameHost.LastSeen);
         }
 
         [Fact]
         public void LFreesTheLootWindowAndBTakesEverything()
         {
             _game.Console("mmo_loot rare 1 melee");
-            Assert.True(GameHost.Until(() => Texts("LootPanel").Contains("[L] to interact"), 10_000), "loot window\n" + _game.Log);
+            Assert.True(GameHost.Until(() => Texts("LootPanel").Contains("[L] to interact")), "loot window\n" + _game.Log);
             _game.Type("key L");
-            Assert.True(GameHost.Until(() => Texts("LootPanel").Contains("Esc to close"), 10_000), string.Join("\n", Texts("LootPanel")));
+            Assert.True(GameHost.Until(() => Texts("LootPanel").Contains("Esc to close")), string.Join("\n", Texts("LootPanel")));
             string item = (string)_game.Send("loot_window").Single()["prefab"];
             int had = _game.Send("inventory").Count(i => (string)i["prefab"] == item);
             _game.Type("key B");
-            Assert.True(GameHost.Until(() => !_game.Send("loot_window").Any(), 10_000), _game.Send("loot_window").ToString());
+            Assert.True(GameHost.Until(() => !_game.Send("loot_window").Any()), _game.Send("loot_window").ToString());
             Assert.Equal(had + 1, _game.Send("inventory").Count(i => (string)i["prefab"] == item));
         }
 
@@ -87,12 +87,12 @@ namespace Tests
             // A club (level 2) in the first set.
             _game.Console("mmo_setlevel 2");
             _game.Send("give", new { prefab = "Club" });
-            Assert.True(GameHost.Until(() => (bool)_game.Send("equip", new { prefab = "Club" })["equipped"], 10_000), _game.Log);
+            Assert.True(GameHost.Until(() => (bool)_game.Send("equip", new { prefab = "Club" })["equipped"]), _game.Log);
             _game.Type("key Z");
-            Assert.True(GameHost.Until(() => !Equipped("Club"), 10_000), "still holds the club");
+            Assert.True(GameHost.Until(() => !Equipped("Club")), "still holds the club");
             Assert.True(_game.WaitForLog("[Message TopLeft] Weapon set 2"), _game.Log);
             _game.Type("key Z");
-            Assert.True(GameHost.Until(() => Equipped("Club"), 10_000), "the club is not back");
+            Assert.True(GameHost.Until(() => Equipped("Club")), "the club is not back");
         }
 
         private bool Equipped(string prefab) =>
@@ -107,7 +107,7 @@ namespace Tests
             _game.Send("quickstack_foreign", new { prefab = "piece_chest_wood", x = (float)pos[0] + 2f, z = (float)pos[2] + 2f, items = new { Resin = 1 } });
             _game.Type("key F10");
             JToken last = null;
-            Assert.True(GameHost.Until(() => (last = _game.Send("quickstack_state")["last"]).Type == JTokenType.Object, 10_000), _game.Log);
+            Assert.True(GameHost.Until(() => (last = _game.Send("quickstack_state")["last"]).Type == JTokenType.Object), _game.Log);
             Assert.Equal("Stacked 20 items into 1 chest", (string)last["toast"]);
             Assert.DoesNotContain(_game.Send("inventory"), i => (string)i["prefab"] == "Resin");
         }
@@ -123,7 +123,7 @@ namespace Tests
             int sent = (int)_game.Send("spellfx_state")["spawned"]["sent"];
             // Slot 2's key.
             _game.Type("key 2");
-            Assert.True(GameHost.Until(() => _game.Send("spellfx_state")["spawned"]["recent"].Any(r => (string)r == "Hex Bolt:Release"), 15_000),
+            Assert.True(GameHost.Until(() => _game.Send("spellfx_state")["spawned"]["recent"].Any(r => (string)r == "Hex Bolt:Release")),
                 _game.Send("spellfx_state").ToString());
             Assert.True((int)_game.Send("spellfx_state")["spawned"]["sent"] > sent);
         }
@@ -136,20 +136,20 @@ namespace Tests
             try
             {
                 JToken state = null;
-                Assert.True(GameHost.Until(() => (bool)(state = _game.Send("controls_state"))["active"], 10_000), state?.ToString());
+                Assert.True(GameHost.Until(() => (bool)(state = _game.Send("controls_state"))["active"]), state?.ToString());
                 Assert.Equal("turn", (string)state["mode"]);
                 Assert.False((bool)state["cursorLocked"]);
                 // Holding the right button steers: the camera takes the mouse.
                 _game.Send("controls_mouse", new { right = true });
-                Assert.True(GameHost.Until(() => (bool)(state = _game.Send("controls_state"))["steering"], 10_000), state.ToString());
+                Assert.True(GameHost.Until(() => (bool)(state = _game.Send("controls_state"))["steering"]), state.ToString());
                 Assert.Equal("strafe", (string)state["mode"]);
                 Assert.True((bool)state["cursorLocked"]);
                 _game.Send("controls_mouse", new { right = false });
                 // A window that needs the cursor turns them off.
                 _game.Type("key J");
-                Assert.True(GameHost.Until(() => !(bool)_game.Send("controls_state")["active"], 10_000));
+                Assert.True(GameHost.Until(() => !(bool)_game.Send("controls_state")["active"]), GameHost.LastSeen);
                 _game.Type("key J");
-                Assert.True(GameHost.Until(() => !Shows("GuildPanel"), 10_000));
+                Assert.True(GameHost.Until(() => !Shows("GuildPanel")), GameHost.LastSeen);
             }
             finally
             {
@@ -162,14 +162,14 @@ namespace Tests
         public void UiAuditMeasuresTheOpenWindowAndTheMap()
         {
             _game.Type("key O");
-            Assert.True(GameHost.Until(() => Shows("FriendsPanel"), 10_000));
+            Assert.True(GameHost.Until(() => Shows("FriendsPanel")), GameHost.LastSeen);
             JToken audit = _game.Send("ui_audit");
             Assert.Equal(new[] { 1920, 1080 }, audit["screen"].Select(v => (int)v));
             string[] rects = audit["nativeRects"].Select(r => (string)r["rect"]).ToArray();
             Assert.Contains("mmo:ValheimMMO_FriendsPanel", rects);
             Assert.True((int)audit["texts"]["count"] > 0, audit["texts"].ToString());
             _game.Type("key O");
-            Assert.True(GameHost.Until(() => !Shows("FriendsPanel"), 10_000));
+            Assert.True(GameHost.Until(() => !Shows("FriendsPanel")), GameHost.LastSeen);
         }
 
         [Fact]
@@ -219,18 +219,18 @@ namespace Tests
         public void LogoutFromTheEscMenuCountsDownThirtySecondsAndCancels()
         {
             _player.Send("open", new { panel = "menu" });
-            Assert.True(GameHost.Until(() => (bool)_player.Send("esc_menu", new { press = "Logout" })["menuShown"], 10_000), _player.Log);
+            Assert.True(GameHost.Until(() => (bool)_player.Send("esc_menu", new { press = "Logout" })["menuShown"]), _player.Log);
             _player.Send("ui_click", new { label = "Yes" });
             string[] texts = null;
-            Assert.True(GameHost.Until(() => (texts = Texts("LogoutTimer")).Any(t => t.StartsWith("Logging out in ")), 10_000), _player.Log);
+            Assert.True(GameHost.Until(() => (texts = Texts("LogoutTimer")).Any(t => t.StartsWith("Logging out in "))), _player.Log);
             // A countdown of 30 s (the seconds left, read a moment after it opened).
             int left = int.Parse(System.Text.RegularExpressions.Regex.Match(texts.First(t => t.StartsWith("Logging out in ")), @">(\d+)<").Groups[1].Value);
             Assert.InRange(left, 20, 30);
             // The menu gave way to the countdown; Cancel keeps the player in the world.
             Assert.False((bool)_player.Send("esc_menu")["menuShown"]);
             _player.Send("ui_click", new { label = "Cancel" });
-            Assert.True(GameHost.Until(() => !Texts("LogoutTimer").Any(), 10_000));
-            Assert.True(GameHost.Until(() => _player.Send("messages").Any(m => (string)m == "Logout cancelled"), 10_000), _player.Send("messages").ToString());
+            Assert.True(GameHost.Until(() => !Texts("LogoutTimer").Any()), GameHost.LastSeen);
+            Assert.True(GameHost.Until(() => _player.Send("messages").Any(m => (string)m == "Logout cancelled")), _player.Send("messages").ToString());
             Assert.Equal(JTokenType.Object, _player.Send("status")["self"].Type);
         }
     }

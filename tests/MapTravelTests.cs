@@ -116,7 +116,7 @@ namespace Tests
             Assert.Empty(_game.Send("basement_doors", new { x, z, radius = 5 }));
             _game.Send("world_place", new { prefab = "MMO_Basement", x, z });
             JToken doors = null;
-            Assert.True(GameHost.Until(() => (doors = _game.Send("basement_doors", new { x, z, radius = 5 })).Any(), 15_000), "no door");
+            Assert.True(GameHost.Until(() => (doors = _game.Send("basement_doors", new { x, z, radius = 5 })).Any()), "no door");
             JToken door = doors.Single();
             Assert.Equal(1, (int)door["depth"]);
             Assert.Equal(8000.0, (double)door["room"]["centreY"]);

@@ -49,7 +49,7 @@ namespace Tests
             Assert.Contains("You lead the raid", Say("raidassist Player"));
             Assert.Contains("A party holds 5: remove members first", Say("convertparty"));
             JToken frame = null;
-            Assert.True(GameHost.Until(() => (frame = _game.Send("ui_texts", new { root = "ValheimMMO_RaidFrame" }))["texts"].ToString().Contains("Ragnar (sim)"), 5000), frame?.ToString());
+            Assert.True(GameHost.Until(() => (frame = _game.Send("ui_texts", new { root = "ValheimMMO_RaidFrame" }))["texts"].ToString().Contains("Ragnar (sim)")), frame?.ToString());
             _game.Console("leave");
             Party(2);
             Say("convertraid");
@@ -99,13 +99,13 @@ namespace Tests
         {
             Party(3);
             JToken first = null;
-            Assert.True(GameHost.Until(() => (first = _game.Send("ui_texts", new { root = "ValheimMMO_PartyMember0" }))["texts"].Any(), 5000));
+            Assert.True(GameHost.Until(() => (first = _game.Send("ui_texts", new { root = "ValheimMMO_PartyMember0" }))["texts"].Any()), GameHost.LastSeen);
             Assert.Equal("Ragnar (sim)", (string)first["texts"][0]);
             Assert.Equal("Leif (sim)", (string)_game.Send("ui_texts", new { root = "ValheimMMO_PartyMember2" })["texts"][0]);
             Assert.False((bool)_game.Send("ui_texts", new { root = "ValheimMMO_PartyMember3" })["open"]);
             _game.Send("open", new { panel = "party" });
             string[] panel = null;
-            Assert.True(GameHost.Until(() => (panel = _game.Send("ui_texts", new { root = "ValheimMMO_PartyPanel" })["texts"].Select(t => (string)t).ToArray()).Contains("PARTY"), 5000));
+            Assert.True(GameHost.Until(() => (panel = _game.Send("ui_texts", new { root = "ValheimMMO_PartyPanel" })["texts"].Select(t => (string)t).ToArray()).Contains("PARTY")), GameHost.LastSeen);
             Assert.Contains(panel, t => t.StartsWith("4 / 5 members") && t.Contains("Need before Greed"));
             Assert.Contains(panel, t => t.Contains("Freydis (sim)"));
             Assert.Contains("No other players on this server.", panel);
@@ -145,7 +145,7 @@ namespace Tests
             JToken hit = _game.Send("affix_hit", new { zdo = mob, damage = 5000, from = "Player" });
             Assert.True((double)hit["health"] == 0, hit.ToString());
             JToken window = null;
-            Assert.True(GameHost.Until(() => (window = _game.Send("loot_list")).Any(), 5000), "nothing in the loot window");
+            Assert.True(GameHost.Until(() => (window = _game.Send("loot_list")).Any()), "nothing in the loot window");
             Assert.Contains(window, e => ((string)e["prefab"]).StartsWith("MMO_Trash_"));
             Assert.StartsWith("Usage: mmo_loot", Say("mmo_loot"));
             Say("mmo_loot rare 1 melee");
@@ -198,7 +198,7 @@ namespace Tests
             // Everyone has chosen: the rolls are shown, then the winner; a Need beats every Greed.
             string[] chat = null;
             int won = -1;
-            Assert.True(GameHost.Until(() => (won = System.Array.FindLastIndex(chat = Chat().Split('\n'), l => l.Contains(" wins " + (string)prompt["item"]))) > 0, 30_000),
+            Assert.True(GameHost.Until(() => (won = System.Array.FindLastIndex(chat = Chat().Split('\n'), l => l.Contains(" wins " + (string)prompt["item"]))) > 0),
                 prompt + "\n" + string.Join("\n", Chat().Split('\n').TakeLast(12)));
             string rolls = chat[won - 1];
             Assert.Contains("Player: Greed ", rolls);
@@ -251,7 +251,7 @@ namespace Tests
         {
             // The kit comes with the first class the character picks; it fills the four new slots.
             _game.Console("mmo_setclass stormcaller");
-            Assert.True(GameHost.Until(() => _game.Send("messages", new { count = 200 }).Any(m => (string)m == "New armor slots: you received starter pieces for shoulders, feet, hands and wrists"), 5000));
+            Assert.True(GameHost.Until(() => _game.Send("messages", new { count = 200 }).Any(m => (string)m == "New armor slots: you received starter pieces for shoulders, feet, hands and wrists")), GameHost.LastSeen);
             Assert.True(_game.Send("messages", new { count = 200 }).Count(m => ((string)m).EndsWith(" is now soulbound")) >= 4);
             Assert.Contains("no such class", (string)_game.Request("starter_kit_pick", new { cls = "nosuchclass" })["error"]);
             JToken pick = _game.Send("starter_kit_pick", new { cls = "warrior" });
@@ -267,11 +267,11 @@ namespace Tests
             _game.Send("give_rolled", new { prefab = "AxeFlint", rarity = "Rare" });
             Assert.True((bool)_game.Send("equip", new { prefab = "AxeFlint" })["equipped"]);
             JToken state = null;
-            Assert.True(GameHost.Until(() => (int)(state = _game.Send("discovery_state"))["known"] == known + 1, 5000), state?.ToString());
+            Assert.True(GameHost.Until(() => (int)(state = _game.Send("discovery_state"))["known"] == known + 1), state?.ToString());
             string found = (string)state["announcement"];
             Assert.StartsWith("Discovered: ", found);
             Assert.EndsWith(" — it can now drop in the world.", found);
-            Assert.True(GameHost.Until(() => Chat().Contains(found), 5000), Chat());
+            Assert.True(GameHost.Until(() => Chat().Contains(found)), Chat());
         }
 
         [Fact]
@@ -282,7 +282,7 @@ namespace Tests
             Assert.Equal(new[] { "skarnbrand: Skarnbrand (Warrior, SwordIron)", "seidrmantle: Seidr Mantle (Völva, ArmorMageChest)" }, Lines("mmo_legendary list"));
             Assert.StartsWith("Usage: mmo_legendary", Say("mmo_legendary no_such_id"));
             _game.Send("legendary_kill", new { prefab = "GoblinBrute", level = 50, rank = 1, force = true });
-            Assert.True(GameHost.Until(() => Chat().Contains("LEGENDARY! Player (Lv 20 Warrior)") && Chat().Contains("found [Skarnbrand] on an Elite"), 10_000), Chat());
+            Assert.True(GameHost.Until(() => Chat().Contains("LEGENDARY! Player (Lv 20 Warrior)") && Chat().Contains("found [Skarnbrand] on an Elite")), Chat());
         }
 
         [Fact]
@@ -320,14 +320,14 @@ namespace Tests
         {
             JToken Vault() => _game.Send("dungeon_entrances")["entrances"].SingleOrDefault(e => (string)e["id"] == "sunken_vault");
             JToken vault = null;
-            Assert.True(GameHost.Until(() => (vault = Vault()) != null, 30_000), "no vault entrance");
+            Assert.True(GameHost.Until(() => (vault = Vault()) != null), "no vault entrance");
             Assert.True((bool)vault["built"]);
             // Its entrance lies by the swamp's camp: the player goes there, and the door is found once its area loads.
             _game.Send("teleport", new { x = (float)vault["pos"][0], z = (float)vault["pos"][2] });
-            Assert.True(GameHost.Until(() => (bool)(vault = Vault())["doorFound"], 30_000), vault.ToString());
+            Assert.True(GameHost.Until(() => (bool)(vault = Vault())["doorFound"]), vault.ToString());
             Assert.Equal("19-27", (string)vault["level"]);
             _game.Send("dungeon_entrance_discover", new { id = "sunken_vault", clear = true });
-            Assert.True(GameHost.Until(() => _game.Send("messages", new { count = 20 }).Any(m => (string)m == "Dungeon discovered: Sunken Vault (levels 19-27)"), 5000));
+            Assert.True(GameHost.Until(() => _game.Send("messages", new { count = 20 }).Any(m => (string)m == "Dungeon discovered: Sunken Vault (levels 19-27)")), GameHost.LastSeen);
         }
 
         [Fact]
@@ -373,9 +373,9 @@ namespace Tests
             Assert.Contains("Ember Vault needs a raid of at least 5 (your raid: 1).", Say("raidenter"));
             // The vault's copy is built a few pieces a frame.
             JToken admin = null;
-            Assert.True(GameHost.Until(() => (int)(admin = _game.Send("raid_admin", new { op = "min_size", size = 1 }))["pieces"].Single(p => (string)p["raid"] == "ember_vault")["pieces"] == 414, 20_000), admin?.ToString());
+            Assert.True(GameHost.Until(() => (int)(admin = _game.Send("raid_admin", new { op = "min_size", size = 1 }))["pieces"].Single(p => (string)p["raid"] == "ember_vault")["pieces"] == 414), admin?.ToString());
             Assert.Contains("You enter Ember Vault (copy 1, a 10-player raid).", Say("raidenter"));
-            Assert.True(GameHost.Until(() => (double)_game.Send("status")["self"]["pos"][1] > 3000, 5000));
+            Assert.True(GameHost.Until(() => (double)_game.Send("status")["self"]["pos"][1] > 3000), GameHost.LastSeen);
             Assert.Contains("You leave Ember Vault", Say("raidleave"));
             // A leave asked while the entering teleport is still settling is asked again.
             Assert.True(GameHost.Until(() =>
@@ -383,7 +383,7 @@ namespace Tests
                 if ((double)_game.Send("status")["self"]["pos"][1] < 1000) return true;
                 Say("raidleave");
                 return false;
-            }, 15_000), _game.Send("status").ToString());
+            }), _game.Send("status").ToString());
             JToken attune = _game.Send("raid_attunement");
             Assert.Equal("", (string)attune["item"]);
             Assert.Null((string)attune["refusal"]);

@@ -64,7 +64,7 @@ namespace Tests
             });
 
             // The stored class is applied a few frames after the character stands in the world.
-            Assert.True(GameHost.Until(() => (string)(Poll(Player, "status")?["self"] as JObject)?["classId"] == "ranger", 30_000), Player.Send("status").ToString());
+            Assert.True(GameHost.Until(() => (string)(Poll(Player, "status")?["self"] as JObject)?["classId"] == "ranger"), Player.Send("status").ToString());
             Assert.Equal("client", (string)Player.Send("status")["role"]);
             string[] listed = Player.Send("chars")["list"].Select(c => (string)c["Name"]).ToArray();
             Assert.Contains("Brynja", listed);
@@ -117,14 +117,14 @@ namespace Tests
 
             AwaitMainMenu();
             string line = null;
-            Assert.True(GameHost.Until(() => (line = Regex.Match(Server.Log, "Logout stand-ins: " + name + " left early: a stand-in for (\\d+) s").Value) != "", 30_000),
+            Assert.True(GameHost.Until(() => (line = Regex.Match(Server.Log, "Logout stand-ins: " + name + " left early: a stand-in for (\\d+) s").Value) != ""),
                 "no stand-in\n" + Server.Log);
             int seconds = int.Parse(Regex.Match(line, "(\\d+) s").Groups[1].Value);
             Assert.InRange(seconds, 25, 30);
 
             // Back in the world, the stand-in goes.
             JoinAndPick(name);
-            Assert.True(Server.WaitForLog("Logout stand-ins: " + name + ": the stand-in is gone", 30_000), Server.Log);
+            Assert.True(Server.WaitForLog("Logout stand-ins: " + name + ": the stand-in is gone"), Server.Log);
         }
 
         [Fact]
@@ -136,7 +136,7 @@ namespace Tests
             JObject grant = _realm.Admin("cosmetic_grant", new { name, id = "valkyrie_wings" });
             Assert.True((bool)grant["ok"], grant.ToString());
             JToken mine = null;
-            Assert.True(GameHost.Until(() => (mine = Poll(Player, "cosmetics_state"))?["entitled"].Any(e => (string)e == "valkyrie_wings") == true, 30_000),
+            Assert.True(GameHost.Until(() => (mine = Poll(Player, "cosmetics_state"))?["entitled"].Any(e => (string)e == "valkyrie_wings") == true),
                 "cosmetics: " + mine);
             Assert.Equal("New cosmetic: Valkyrie Wings. Wear it from the Character window (Collection, Cosmetics).", (string)mine["message"]);
 

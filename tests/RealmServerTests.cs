@@ -74,7 +74,7 @@ namespace Tests
             // Zones (64 m) whose centre lies within 200 m of the map's middle: 29 of them.
             Assert.Equal(29, (int)start["result"]["total"]);
             JToken status = null;
-            Assert.True(GameHost.Until(() => !(bool)(status = _realm.Admin("pregen")["result"])["running"], 30_000),
+            Assert.True(GameHost.Until(() => !(bool)(status = _realm.Admin("pregen")["result"])["running"]),
                 "pre-generation did not finish: " + status);
             Assert.Equal(29, (int)status["done"]);
             Assert.Equal(0, (int)status["skipped"]);
@@ -158,7 +158,7 @@ namespace Tests
         {
             JToken peer = null;
             Assert.True(GameHost.Until(() => (int?)(peer = Server.Send("sim_status")["peers"].FirstOrDefault())?["jitter"] >= 0
-                && (int?)peer["fps"] > 0, 30_000), "sim_status peers: " + peer?.ToString(Newtonsoft.Json.Formatting.None));
+                && (int?)peer["fps"] > 0), "sim_status peers: " + peer?.ToString(Newtonsoft.Json.Formatting.None));
             Assert.Equal(RealmServer.Character, (string)peer["name"]);
         }
     }

@@ -63,7 +63,7 @@ namespace Tests
         {
             BuildSite();
             JToken state = null;
-            Assert.True(GameHost.Until(() => (int)(state = Player.Send("territory_state", new { refresh = true }))["wards"] == 1, 30_000),
+            Assert.True(GameHost.Until(() => (int)(state = Player.Send("territory_state", new { refresh = true }))["wards"] == 1),
                 "territory: " + state + "\n" + Server.Log);
             Assert.Equal(3, (int)state["maxWards"]);
             Assert.True((bool)state["active"], state.ToString());
@@ -75,7 +75,7 @@ namespace Tests
             BuildSite();
             float[] a = Position(_realm.PortalA), b = Position(_realm.PortalB);
             Player.Send("teleport", new { x = a[0] - 2, z = a[2] });
-            Assert.True(GameHost.Until(() => Ask("status")?["self"]?["pos"] is JToken p && Math.Abs((float)p[0] - (a[0] - 2)) < 1.5, 30_000));
+            Assert.True(GameHost.Until(() => Ask("status")?["self"]?["pos"] is JToken p && Math.Abs((float)p[0] - (a[0] - 2)) < 1.5), GameHost.LastSeen);
             // The list comes from the server: every other portal this player may use, here the second one.
             JToken state = null;
             Assert.True(GameHost.Until(() =>
@@ -167,15 +167,15 @@ namespace Tests
             {
                 JToken pos = Player.Send("status")["self"]["pos"];
                 return Math.Abs((float)pos[0] - x) < 1.5 && Math.Abs((float)pos[2] - z) < 1.5;
-            }, 30_000), "the player did not reach " + x + "," + z);
+            }), "the player did not reach " + x + "," + z);
             Player.Send("piece_select", new { prefab });
             // The ghost follows the player's new spot from a later frame on.
             Assert.True(GameHost.Until(() =>
             {
                 JToken ghost = Player.Send("nobuild")["ghost"];
                 return ghost.Type == JTokenType.Array && Math.Abs((float)ghost[0] - x) < 3 && Math.Abs((float)ghost[1] - z) < 3;
-            }, 30_000), "the ghost did not follow the player to " + x + "," + z);
-            Assert.True(GameHost.Until(() => (bool)Player.Send("nobuild_place")["ok"], 15_000),
+            }), "the ghost did not follow the player to " + x + "," + z);
+            Assert.True(GameHost.Until(() => (bool)Player.Send("nobuild_place")["ok"]),
                 $"{prefab} at {x},{z} was not placed: " + Player.Send("zdos_near", new { x, z, r = 20 }) + Player.Send("buildqol_state") + "\n" + Player.Send("nobuild", new { x, z }));
         }
     }

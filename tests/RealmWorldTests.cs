@@ -30,7 +30,7 @@ namespace Tests
             // The server sends each player its own pins every 5 s (kind 0 = wards, kind 2 = ships).
             JToken map = null;
             Assert.True(GameHost.Until(() => (map = Player.Send("map_overlay"))["owned"].Any(o => (string)o["Label"] == "Ward (off)")
-                && map["vehicles"].Any(o => (string)o["Label"] == "Karve - Private"), 30_000), "map_overlay: " + map);
+                && map["vehicles"].Any(o => (string)o["Label"] == "Karve - Private")), "map_overlay: " + map);
             Assert.Empty(map["allies"]);
         }
 

@@ -49,24 +49,24 @@ namespace Tests
         public void EscMenuSettingsKeybindsAndMapOpen()
         {
             _game.Send("open", new { panel = "menu" });
-            Assert.True(GameHost.Until(() => Texts("GameMenu").Contains("LOG OUT"), 10_000), "menu\n" + _game.Log);
+            Assert.True(GameHost.Until(() => Texts("GameMenu").Contains("LOG OUT")), "menu\n" + _game.Log);
             _game.Send("open", new { panel = "keybinds" });
             JToken esc = null;
-            Assert.True(GameHost.Until(() => (bool)(esc = _game.Send("esc_menu"))["mmoShown"], 10_000), "keybinds\n" + _game.Log);
+            Assert.True(GameHost.Until(() => (bool)(esc = _game.Send("esc_menu"))["mmoShown"]), "keybinds\n" + _game.Log);
             // The plug-in's two tabs go in front of the game's own.
             Assert.Equal(new[] { "ValheimMMO", "Keybinds", "Gameplay", "Controls" }, esc["tabs"].Select(t => (string)t).Take(4));
             // The game's key list gives way to the plug-in's note while in the world.
             Assert.True((bool)_game.Send("esc_menu", new { press = "controls" })["keys"]["keyNote"]);
             _game.Send("esc_menu", new { press = "close" });
             _game.Send("open", new { panel = "map" });
-            Assert.True(GameHost.Until(() => Texts("ValheimMMO_MapChipTitle").Any(t => t.StartsWith("WORLD MAP")), 10_000), "map\n" + _game.Log);
+            Assert.True(GameHost.Until(() => Texts("ValheimMMO_MapChipTitle").Any(t => t.StartsWith("WORLD MAP"))), "map\n" + _game.Log);
             _game.Send("close");
         }
 
         [Fact]
         public void RoundMinimapAndCompassShow()
         {
-            Assert.True(GameHost.Until(() => (bool)_game.Send("minimap_state")["round"]["active"], 10_000), _game.Log);
+            Assert.True(GameHost.Until(() => (bool)_game.Send("minimap_state")["round"]["active"]), _game.Log);
             JToken round = _game.Send("minimap_state")["round"];
             // The disc sits on the game's small map (256 px at the top right of a 1920 x 1080 screen).
             Assert.Equal(new[] { 1642, 802, 1898, 1058 }, round["slot"].Select(v => (int)v));
@@ -79,8 +79,8 @@ namespace Tests
         {
             _game.Send("give", new { prefab = "MMO_SmithsHammer" });
             _game.Send("open", new { panel = "inventory" });
-            Assert.True(GameHost.Until(() => _game.Request("ui_click", new { label = "SALVAGE & REFORGE" })["ok"].Value<bool>(), 10_000), _game.Log);
-            Assert.True(GameHost.Until(() => Texts("ValheimMMO_ReforgePanel").Contains("No Uncommon or better gear in your bags."), 10_000), _game.Log);
+            Assert.True(GameHost.Until(() => _game.Request("ui_click", new { label = "SALVAGE & REFORGE" })["ok"].Value<bool>()), _game.Log);
+            Assert.True(GameHost.Until(() => Texts("ValheimMMO_ReforgePanel").Contains("No Uncommon or better gear in your bags.")), _game.Log);
             _game.Send("close");
         }
 
@@ -88,12 +88,12 @@ namespace Tests
         public void BankAndGuildVaultOpenInTheInventoryWindow()
         {
             _game.Send("bank_open");
-            Assert.True(GameHost.Until(() => (bool)_game.Send("bank_state")["open"], 10_000), _game.Log);
+            Assert.True(GameHost.Until(() => (bool)_game.Send("bank_state")["open"]), _game.Log);
             _game.Send("bank_close");
             _game.Console("/gcreate Iron Wolves");
             _game.Send("gvault_need_steward", new { on = false });
             _game.Send("gvault_open");
-            Assert.True(GameHost.Until(() => (bool)_game.Send("gvault_state")["IsOpen"], 10_000), _game.Log);
+            Assert.True(GameHost.Until(() => (bool)_game.Send("gvault_state")["IsOpen"]), _game.Log);
             GameHost.Until(() => false, 500);
             _game.Send("gvault_close");
             Assert.DoesNotContain("NullReferenceException", _game.Log);
@@ -105,7 +105,7 @@ namespace Tests
             _game.Send("give", new { prefab = "SwordBronze" });
             string label = (string)_game.Send("link_insert", new { prefab = "SwordBronze" })["pending"][0];
             // The label ("[Sword bronze]") goes into the chat's input line on the next frame.
-            Assert.True(GameHost.Until(() => ((string)_game.Send("link_state")["state"]["input"] ?? "").Contains(label), 10_000), _game.Log);
+            Assert.True(GameHost.Until(() => ((string)_game.Send("link_state")["state"]["input"] ?? "").Contains(label)), _game.Log);
             _game.Send("link_send", new { text = "look at this" });
             Assert.True(_game.WaitForLog("<color=#e8c872>" + label + "</color></link> look at this"), _game.Log);
             Assert.Single(_game.Send("link_state")["linkIDs"]);
@@ -117,7 +117,7 @@ namespace Tests
             _game.Send("give", new { prefab = "Wood", count = 20 });
             _game.Send("open", new { panel = "inventory" });
             // Wood lands in the bags' last material cell.
-            Assert.True(GameHost.Until(() => (bool)_game.Send("inv_mouse_pickup_half", new { x = 7, y = 3 })["holding"], 10_000), _game.Log);
+            Assert.True(GameHost.Until(() => (bool)_game.Send("inv_mouse_pickup_half", new { x = 7, y = 3 })["holding"]), _game.Log);
             Assert.Equal(10, (int)_game.Send("inv_mouse_state")["held"]);
             JToken placed = _game.Send("inv_mouse_place_one", new { x = 2, y = 2 });
             Assert.True((bool)placed["placed"]);
@@ -131,7 +131,7 @@ namespace Tests
             _game.Send("open", new { panel = "inventory" });
             _game.Send("bags", new { crafting = true });
             JToken crafting = null;
-            Assert.True(GameHost.Until(() => (float)(crafting = _game.Send("bags")["payload"]["crafting2"])["scale"] > 0.5f, 10_000), _game.Log);
+            Assert.True(GameHost.Until(() => (float)(crafting = _game.Send("bags")["payload"]["crafting2"])["scale"] > 0.5f), _game.Log);
             Assert.True((bool)crafting["active"]);
             _game.Send("bags", new { crafting = false });
             _game.Send("close");

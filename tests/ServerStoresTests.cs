@@ -26,7 +26,7 @@ namespace Tests
             Assert.True((bool)set["TeleportPreload"]);
             Assert.True((bool)set["SceneIdleSkip"]);
             string cfg = Path.Combine(_game.GameFolder, "BepInEx", "config", GameHost.ConfigName);
-            Assert.True(GameHost.Until(() => File.ReadAllText(cfg).Contains("TeleportPreload = true") && File.ReadAllText(cfg).Contains("SceneIdleSkip = true"), 15_000),
+            Assert.True(GameHost.Until(() => File.ReadAllText(cfg).Contains("TeleportPreload = true") && File.ReadAllText(cfg).Contains("SceneIdleSkip = true")),
                 File.ReadAllText(cfg));
             Assert.Contains("no perf switch NoSuchSwitch", (string)_game.Request("perf_set", new { NoSuchSwitch = true })["error"]);
             JToken fps = _game.Send("fps_uncap");
@@ -50,11 +50,11 @@ namespace Tests
         public void WorldIndexFillsItsSets()
         {
             JToken index = null;
-            Assert.True(GameHost.Until(() => (double)(index = _game.Send("world_index"))["FillPercent"] == 100.0, 20_000), "index: " + index);
+            Assert.True(GameHost.Until(() => (double)(index = _game.Send("world_index"))["FillPercent"] == 100.0), "index: " + index);
             Assert.Contains(index["Sets"], s => (string)s["Name"] == "basementDoors" && (bool)s["Ready"]);
             Assert.Equal("prefab needed", (string)_game.Send("world_index_track", new { name = "beeches" })["error"]);
             Assert.Equal("beeches", (string)_game.Send("world_index_track", new { name = "beeches", prefab = "Beech1" })["Name"]);
-            Assert.True(GameHost.Until(() => _game.Send("world_index")["Sets"].Any(s => (string)s["Name"] == "beeches" && (bool)s["Ready"]), 20_000), "no beeches set");
+            Assert.True(GameHost.Until(() => _game.Send("world_index")["Sets"].Any(s => (string)s["Name"] == "beeches" && (bool)s["Ready"])), "no beeches set");
         }
 
         [Fact]

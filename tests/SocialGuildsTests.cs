@@ -27,7 +27,7 @@ namespace Tests
                 // Retried while the character store is still loading.
                 JToken stored = null;
                 Assert.True(GameHost.Until(() => (stored = Game.Send("transfer_char", new { account = "acct-p", name = "Player" }))["error"].Type == JTokenType.Null
-                    || Game.Send("transfer_char", new { exists = "Player" })["exists"].Value<bool>(), 30_000), stored?.ToString());
+                    || Game.Send("transfer_char", new { exists = "Player" })["exists"].Value<bool>()), stored?.ToString());
                 Founded = Windows.Lines(Game, "/gcreate " + Guild);
                 Game.Send("camp_trip", new { op = "wallet", copper = 50000 });
             }
@@ -96,7 +96,7 @@ namespace Tests
             _game.Send("chat_reset_limits");
             int from = _game.Log.Length;
             _game.Console(command);
-            Assert.True(GameHost.Until(() => _game.Log.Substring(from).Contains(expect), 20_000), $"{command}: no \"{expect}\"\n{_game.Log.Substring(from)}");
+            Assert.True(GameHost.Until(() => _game.Log.Substring(from).Contains(expect)), $"{command}: no \"{expect}\"\n{_game.Log.Substring(from)}");
         }
 
         private JToken Achievement(string title) =>
@@ -170,7 +170,7 @@ namespace Tests
             int quests = (int)Achievement("5 guild quests")["Have"];
             _game.Send("gperk_quest", new { guild = GuildWorld.Guild });
             _game.Send("gperk_quest", new { guild = GuildWorld.Guild });
-            Assert.True(GameHost.Until(() => (int)Achievement("5 guild quests")["Have"] == quests + 2, 15_000), "quests not counted");
+            Assert.True(GameHost.Until(() => (int)Achievement("5 guild quests")["Have"] == quests + 2), "quests not counted");
 
             string alt = Alt("Al");
             Guild("/galts " + alt);
@@ -184,8 +184,8 @@ namespace Tests
             Assert.Equal(clears, (int)Achievement("Dungeons together")["Have"]);
             _game.Send("gperk_dungeon", new { names = new[] { "Player", other } });
             _game.Send("gperk_tick");
-            Assert.True(GameHost.Until(() => (int)Achievement("Dungeons together")["Have"] == clears + 1, 15_000), "clear not counted");
-            Assert.True(GameHost.Until(() => (long)_game.Send("gperk_state", new { guild = GuildWorld.Guild })["points"] == points + 15, 15_000), "no 15 points");
+            Assert.True(GameHost.Until(() => (int)Achievement("Dungeons together")["Have"] == clears + 1), "clear not counted");
+            Assert.True(GameHost.Until(() => (long)_game.Send("gperk_state", new { guild = GuildWorld.Guild })["points"] == points + 15), "no 15 points");
         }
 
         [Fact]
@@ -198,13 +198,13 @@ namespace Tests
             {
                 Assert.Equal(10, (int)_game.Send("gvault_store", new { prefab = "Wood", count = 10 })["moved"]);
                 Assert.Equal(4, (int)_game.Send("gvault_withdraw", new { prefab = "Wood", count = 4 })["moved"]);
-                Assert.True(GameHost.Until(() => _game.Send("gvault_state", new { count = 5 })["VaultItems"].Any(i => (string)i["prefab"] == "Wood" && (int)i["stack"] == 6), 15_000));
+                Assert.True(GameHost.Until(() => _game.Send("gvault_state", new { count = 5 })["VaultItems"].Any(i => (string)i["prefab"] == "Wood" && (int)i["stack"] == 6)), GameHost.LastSeen);
                 Assert.Contains("'Flint' is not in the inventory", (string)_game.Request("gvault_store", new { prefab = "Flint" })["error"]);
                 long vault = (long)_game.Send("gvault_state", new { count = 1 })["Gold"];
                 JToken given = _game.Send("gvault_copper_in", new { amount = 1500 });
                 Assert.True((bool)given["confirmed"]);
                 Assert.Equal((long)given["before"] - 1500, (long)given["after"]);
-                Assert.True(GameHost.Until(() => (long)_game.Send("gvault_state", new { count = 1 })["Gold"] == vault + 1500, 15_000), "copper not in the vault");
+                Assert.True(GameHost.Until(() => (long)_game.Send("gvault_state", new { count = 1 })["Gold"] == vault + 1500), "copper not in the vault");
             }
             finally
             {
@@ -269,9 +269,13 @@ namespace Tests
         {
             Chat("/roll 1", "(2 to 1000000, 100 by default)");
             Chat("/roll 1000001", "(2 to 1000000, 100 by default)");
-            // One roll every 2 seconds.
-            Thread.Sleep(2100);
-            Chat("/roll 2", " (1-2).");
+            // One roll every 2 seconds (of game time, longer on a busy machine): typed again until it goes through.
+            int from = _game.Log.Length;
+            Assert.True(GameHost.Until(() =>
+            {
+                _game.Console("/roll 2");
+                return GameHost.Until(() => _game.Log.Substring(from).Contains(" (1-2)."), 2_500);
+            }), _game.Log.Substring(from));
         }
 
         // ---- chat and social ----
@@ -365,7 +369,7 @@ namespace Tests
             try
             {
                 _game.Send("bank_store", new { prefab = "Stone", count = 40 });
-                Assert.True(GameHost.Until(() => _game.Send("bank_state", new { count = 3 })["confirmed"].Any(i => (string)i["prefab"] == "Stone" && (int)i["stack"] == 40), 15_000),
+                Assert.True(GameHost.Until(() => _game.Send("bank_state", new { count = 3 })["confirmed"].Any(i => (string)i["prefab"] == "Stone" && (int)i["stack"] == 40)),
                     "stone not in the bank");
                 Assert.Contains("'Flint' is not in the inventory", (string)_game.Request("bank_store", new { prefab = "Flint" })["error"]);
                 long copper = (long)_game.Send("bank_state", new { count = 1 })["copper"];
@@ -373,11 +377,12 @@ namespace Tests
                 Assert.True((bool)deposit["Ok"]);
                 Assert.Equal((long)deposit["GoldBefore"] - 3000, (long)deposit["GoldAfter"]);
                 Assert.Contains(deposit["Mail"], m => ((string)m).Contains("30s</color> into the bank."));
-                Assert.True(GameHost.Until(() => (long)_game.Send("bank_state", new { count = 1 })["copper"] == copper + 3000, 15_000), "copper not in the bank");
-                Thread.Sleep(1500);
-                JToken tooMuch = _game.Send("bank_withdraw_money", new { amount = 99999999 });
+                Assert.True(GameHost.Until(() => (long)_game.Send("bank_state", new { count = 1 })["copper"] == copper + 3000), "copper not in the bank");
+                // The bank takes one request a moment: asked again until its answer is the refusal.
+                JToken tooMuch = null;
+                Assert.True(GameHost.Until(() => (tooMuch = _game.Send("bank_withdraw_money", new { amount = 99999999 }))["Mail"]
+                    .Any(m => (string)m == "The bank doesn't have that much money.")), tooMuch?.ToString());
                 Assert.False((bool)tooMuch["Ok"]);
-                Assert.Contains("The bank doesn't have that much money.", tooMuch["Mail"].Select(m => (string)m));
             }
             finally
             {

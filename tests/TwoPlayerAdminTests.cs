@@ -100,10 +100,10 @@ namespace Tests
                 _bob.Send("teleport", new { x = x + 4f, z });
                 foreach (GameHost host in new[] { _world, _bob })
                 {
-                    Assert.True(GameHost.Until(() => Math.Abs(Pos(host)[2] - z) < 2f, 30_000), string.Join("\n", host.Send("messages")) + "\n" + host.Log);
+                    Assert.True(GameHost.Until(() => Math.Abs(Pos(host)[2] - z) < 2f), string.Join("\n", host.Send("messages")) + "\n" + host.Log);
                     host.Console("/finder");
                     // The button is live once the server has said the entrance is near and open to them.
-                    Assert.True(GameHost.Until(() => host.Request("ui_click", new { label = "Join queue" })["error"] == null, 30_000),
+                    Assert.True(GameHost.Until(() => host.Request("ui_click", new { label = "Join queue" })["error"] == null),
                         Texts(host, "ValheimMMO_FinderPanel") + "\n" + host.Log);
                 }
                 Assert.True(_bob.WaitForLog("[Finder] You joined the finder for Sunken Vault, as damage."), _bob.Log);
@@ -116,7 +116,7 @@ namespace Tests
                 _bob.Send("ui_click", new { label = "Accept" });
                 string[] group = { "Bob", "Fake1tank", "Fake2healer", "Fake3dps", "Player" };
                 string[] PartyOf(GameHost host) => ((host.Send("status")["party"]?["members"] as JArray) ?? new JArray()).Select(m => (string)m["name"]).OrderBy(n => n).ToArray();
-                Assert.True(GameHost.Until(() => PartyOf(_world).SequenceEqual(group) && PartyOf(_bob).SequenceEqual(group), 30_000), Logs);
+                Assert.True(GameHost.Until(() => PartyOf(_world).SequenceEqual(group) && PartyOf(_bob).SequenceEqual(group)), Logs);
                 Assert.True(_world.WaitForLog(" formed, leader "), _world.Log);
             }
             finally
@@ -131,25 +131,25 @@ namespace Tests
             float[] was = Pos(_bob);
             float x = was[0] + 30f, z = was[2] + 20f;
             Assert.Equal("Bob", (string)_world.Send("coins_admin", new { cmd = "teleport", args = new { name = "Bob", x, z } })["name"]);
-            Assert.True(GameHost.Until(() => { float[] at = Pos(_bob); return Math.Abs(at[0] - x) < 1f && Math.Abs(at[2] - z) < 1f; }, 30_000), _bob.Log);
+            Assert.True(GameHost.Until(() => { float[] at = Pos(_bob); return Math.Abs(at[0] - x) < 1f && Math.Abs(at[2] - z) < 1f; }), _bob.Log);
 
             Assert.Equal("Bob", (string)_world.Send("coins_admin", new { cmd = "message", args = new { name = "Bob", text = "The gates close at dusk" } })["to"]);
-            Assert.True(GameHost.Until(() => _bob.Send("messages").Any(m => (string)m == "The gates close at dusk"), 30_000), _bob.Log);
+            Assert.True(GameHost.Until(() => _bob.Send("messages").Any(m => (string)m == "The gates close at dusk")), _bob.Log);
 
             Assert.Equal("Bob is muted for 5 minute(s).",
                 (string)_world.Send("coins_admin", new { cmd = "chat_mute", args = new { name = "Bob", minutes = 5, reason = "spam" } })["text"]);
             try
             {
-                Assert.True(_bob.WaitForLog("You have been muted for 5 minute(s) by a moderator: spam", 30_000), _bob.Log);
+                Assert.True(_bob.WaitForLog("You have been muted for 5 minute(s) by a moderator: spam"), _bob.Log);
                 _bob.Console("/s hello everyone");
-                Assert.True(_bob.WaitForLog("You are muted for 5 more minute(s).", 30_000), _bob.Log);
+                Assert.True(_bob.WaitForLog("You are muted for 5 more minute(s)."), _bob.Log);
                 Assert.DoesNotContain("hello everyone", _world.Log);
             }
             finally
             {
                 _world.Send("coins_admin", new { cmd = "chat_mute", args = new { name = "Bob", minutes = 0 } });
             }
-            Assert.True(_bob.WaitForLog("You are no longer muted.", 30_000), _bob.Log);
+            Assert.True(_bob.WaitForLog("You are no longer muted."), _bob.Log);
         }
 
         [Fact]
@@ -190,13 +190,13 @@ namespace Tests
         {
             _bob.Send("rpcguard_send", new { rpc = "ValheimMMO_NoticeMsg", to = "server", @params = new[] { new { t = "string", v = "a forged notice from Bob" } } });
             JToken status = null;
-            Assert.True(GameHost.Until(() => (status = _world.Send("rpcguard_status")["status"])["DropsBy"]["ValheimMMO_NoticeMsg|only the server sends this"] != null, 30_000),
+            Assert.True(GameHost.Until(() => (status = _world.Send("rpcguard_status")["status"])["DropsBy"]["ValheimMMO_NoticeMsg|only the server sends this"] != null),
                 status + "\n" + Logs);
             Assert.Contains(status["Recent"], r => ((string)r).EndsWith("dropped ValheimMMO_NoticeMsg from Bob (" + (long)_bob.Send("rpcguard_status")["selfPeer"] + "): only the server sends this"));
             Assert.DoesNotContain("a forged notice from Bob", _world.Log);
             // A message a player's game may send goes through.
             _bob.Console("/w Player are you there");
-            Assert.True(_world.WaitForLog("Bob</link></color><color=#ff80ff> whispers: are you there", 30_000), _world.Log);
+            Assert.True(_world.WaitForLog("Bob</link></color><color=#ff80ff> whispers: are you there"), _world.Log);
         }
 
         [Fact]
@@ -206,7 +206,7 @@ namespace Tests
             long dropped = (long)_world.Send("rpcguard_adminlist_state", new { account })["status"]["dropped"];
             _bob.Send("rpcguard_adminlist_forge", new { ids = new[] { account } });
             JToken state = null;
-            Assert.True(GameHost.Until(() => (long)(state = _world.Send("rpcguard_adminlist_state", new { account }))["status"]["dropped"] > dropped, 30_000), Logs);
+            Assert.True(GameHost.Until(() => (long)(state = _world.Send("rpcguard_adminlist_state", new { account }))["status"]["dropped"] > dropped), Logs);
             Assert.False((bool)state["isAdmin"]);
             Assert.False((bool)state["listed"]);
             Assert.True(_world.WaitForLog("AdminListGuard: Bob (" + account + ", peer "), _world.Log);

@@ -81,12 +81,12 @@ namespace Tests
             JToken asked = null;
             Assert.True(GameHost.Until(() => (asked = _world.Send("trade_request", new { name = "Bob" }))["error"]!.Type == JTokenType.Null, 60_000),
                 asked + "\n" + Both);
-            Assert.True(GameHost.Until(() => (string)_bob.Send("trade_state")["phase"] == "asked", 30_000), _bob.Send("trade_state").ToString());
+            Assert.True(GameHost.Until(() => (string)_bob.Send("trade_state")["phase"] == "asked"), _bob.Send("trade_state").ToString());
             _bob.Send("trade_accept_request");
             Assert.True(GameHost.Until(() => (string)_world.Send("trade_state")["phase"] == "open"
-                && (string)_bob.Send("trade_state")["phase"] == "open", 30_000), _world.Send("trade_state") + "\n" + _bob.Send("trade_state"));
+                && (string)_bob.Send("trade_state")["phase"] == "open"), _world.Send("trade_state") + "\n" + _bob.Send("trade_state"));
             _world.Send("trade_offer", new { items = new[] { "Resin" } });
-            Assert.True(GameHost.Until(() => (_bob.Send("trade_state")["theirs"]?["Items"] as JArray)?.Count > 0, 30_000), _bob.Send("trade_state").ToString());
+            Assert.True(GameHost.Until(() => (_bob.Send("trade_state")["theirs"]?["Items"] as JArray)?.Count > 0), _bob.Send("trade_state").ToString());
             Accept(_world);
             Accept(_bob);
             Assert.True(GameHost.Until(() => _bob.Send("trade_item", new { op = "list", item = "Resin" })["items"]!.Sum(i => (int)i["m_stack"]) == 5, 60_000),
@@ -107,7 +107,7 @@ namespace Tests
                 if ((bool)state["settled"] && (float)state["lockLeft"] <= 0f) side.Send("trade_accept");
                 System.Threading.Thread.Sleep(500);
                 return false;
-            }, 30_000), state?.ToString());
+            }), state?.ToString());
         }
 
         [Fact]

@@ -25,7 +25,7 @@ namespace Tests
                 JToken r = game.Send("ui_texts", new { root = Prefix + window });
                 joined = (bool)r["foundRoot"] ? string.Join("\n", r["texts"].Select(t => (string)t)) : "";
                 return joined.Contains(expect);
-            }, 15_000);
+            });
             Assert.True(joined.Contains(expect), $"{window} lacks \"{expect}\":\n{joined}");
             return joined;
         }
@@ -292,7 +292,7 @@ namespace Tests
         {
             _game.Send("perf_overlay", new { on = true });
             JToken r = null;
-            Assert.True(GameHost.Until(() => (string)(r = _game.Send("perf_overlay"))["text"] != null, 15_000), "overlay: " + r);
+            Assert.True(GameHost.Until(() => (string)(r = _game.Send("perf_overlay"))["text"] != null), "overlay: " + r);
             Assert.True((bool)r["local"]);
             Assert.Contains($"{r["fps"]}</color> fps", (string)r["text"]);
             Assert.Contains("local game", (string)r["text"]);
@@ -414,9 +414,9 @@ namespace Tests
             _game.Send("error_throw");
             Assert.Equal(0, (int)_game.Send("error_state")["Queued"]);
             _game.Send("error_consent", new { on = true });
-            Assert.True(GameHost.Until(() => { _game.Send("error_throw"); return (int)_game.Send("error_state")["Sent"] == 1; }, 15_000));
+            Assert.True(GameHost.Until(() => { _game.Send("error_throw"); return (int)_game.Send("error_state")["Sent"] == 1; }), GameHost.LastSeen);
             _game.Send("error_throw");
-            Assert.True(GameHost.Until(() => (int)_game.Send("error_state")["Duplicates"] >= 1, 15_000), "no duplicate counted");
+            Assert.True(GameHost.Until(() => (int)_game.Send("error_state")["Duplicates"] >= 1), "no duplicate counted");
             JToken entry = _game.Send("coins_admin", new { cmd = "client_errors", args = new { } })["Entries"].Single();
             Assert.Equal("System.InvalidOperationException", (string)entry["Type"]);
             Assert.Equal(@"[telemetry-test] failed to read ~\AppData\LocalLow\IronGate\x.json", (string)entry["Message"]);
@@ -600,7 +600,7 @@ namespace Tests
             Assert.Contains("A new update is out: 0.39.9", text);
             Assert.Contains("PATCH NOTES", text);
             Assert.Equal(shown + 1, (int)_game.Send("away_dismiss")["shown"]);
-            Assert.True(GameHost.Until(() => !(bool)_game.Send("away_state")["showing"], 15_000), "the card stays up");
+            Assert.True(GameHost.Until(() => !(bool)_game.Send("away_state")["showing"]), "the card stays up");
         }
 
         [Fact]

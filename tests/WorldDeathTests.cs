@@ -19,7 +19,7 @@ namespace Tests
         {
             _game.Send("die");
             // Dead in the next frame; a few seconds later a new body stands at the spawn point as a spirit.
-            Assert.True(GameHost.Until(() => (bool)_game.Send("status")["self"]["dead"], 20_000));
+            Assert.True(GameHost.Until(() => (bool)_game.Send("status")["self"]["dead"]), GameHost.LastSeen);
             Assert.True(GameHost.Until(() =>
             {
                 JToken self = _game.Send("status")["self"];

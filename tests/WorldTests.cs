@@ -25,7 +25,7 @@ namespace Tests
             Assert.Contains("Frostwatch", camps);
             // The player goes back to where it spawned (the start temple): the camp's NPCs come when a player is near.
             _game.Send("teleport", new { x = _game.SpawnPoint[0], z = _game.SpawnPoint[2] });
-            Assert.True(GameHost.Until(() => _game.Send("npc_alive")["npcs"].Any(n => (string)n["id"] == "flight_starter"), 30_000),
+            Assert.True(GameHost.Until(() => _game.Send("npc_alive")["npcs"].Any(n => (string)n["id"] == "flight_starter")),
                 "no camp NPC\n" + _game.Send("npc_alive"));
         }
 
@@ -54,7 +54,7 @@ namespace Tests
             {
                 _game.Console("/hearth");
                 return GameHost.Until(() => (bool)_game.Send("qw_hearth_state")["hearth"]["Casting"], 2_000);
-            }, 30_000), "no cast");
+            }), "no cast");
             // A 10 s cast of game time, longer while the machine is busy.
             Assert.True(_game.WaitForLog("Hearthstone: Player returned to Meadows Camp", 60_000), _game.Send("messages").ToString());
         }

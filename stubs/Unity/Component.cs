@@ -92,13 +92,18 @@ namespace UnityEngine
         internal bool Started => m_started;
         internal bool CanRun => !m_destroyed && m_enabledState;
 
-        internal static void Register(MonoBehaviour mb) { lock (s_all) s_all.Add(mb); }
+        // The sorted live behaviours that a frame runs, kept until one is added or destroyed.
+        static List<MonoBehaviour> s_snapshot;
+        MethodInfo[] m_messages;
+
+        internal static void Register(MonoBehaviour mb) { lock (s_all) { s_all.Add(mb); s_snapshot = null; } }
         internal static List<MonoBehaviour> Snapshot()
         {
             lock (s_all)
             {
+                if (s_snapshot != null) return s_snapshot;
                 if (s_dead > 64 && s_dead > s_all.Count / 4) { s_all.RemoveAll(b => b.m_destroyed); s_dead = 0; }
-                return s_all.Where(b => !b.m_destroyed).OrderBy(b => ExecutionOrder(b.GetType())).ToList();
+                return s_snapshot = s_all.Where(b => !b.m_destroyed).OrderBy(b => ExecutionOrder(b.GetType())).ToList();
             }
         }
 
@@ -137,7 +142,7 @@ namespace UnityEngine
 
         internal object CallMessage(Msg msg)
         {
-            var m = MessagesOf(GetType())[(int)msg];
+            var m = (m_messages ??= MessagesOf(GetType()))[(int)msg];
             if (m == null) return null;
             try { return m.Invoke(this, null); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e, this); }
@@ -220,7 +225,7 @@ namespace UnityEngine
             m_coroutines.Clear();
             m_invokes.Clear();
             if (m_awoken) CallMessage(Msg.OnDestroy);
-            lock (s_all) s_dead++;
+            lock (s_all) { s_dead++; s_snapshot = null; }
         }
 
         internal override void DestroyComponent()

@@ -427,7 +427,21 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.gameObject.CompareTag("MainCamera")) ?? null;
+        // Every camera made, so that main needs no search of the whole scene (the plug-in asks for it each frame).
+        static readonly List<Camera> s_cameras = new List<Camera>();
+        public Camera() { lock (s_cameras) s_cameras.Add(this); }
+
+        public static Camera main
+        {
+            get
+            {
+                lock (s_cameras)
+                {
+                    s_cameras.RemoveAll(c => c.m_destroyed);
+                    return s_cameras.FirstOrDefault(c => c.gameObject.activeInHierarchy && c.gameObject.CompareTag("MainCamera"));
+                }
+            }
+        }
         public static Camera current => null;
 
         public float fieldOfView { get; set; } = 60f;

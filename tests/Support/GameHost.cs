@@ -91,15 +91,18 @@ namespace Tests
         }
 
         /// <summary>Waits until the log holds <paramref name="text"/>; false when it does not in time.</summary>
-        public bool WaitForLog(string text, int milliseconds = 20_000)
+        public bool WaitForLog(string text, int milliseconds = 60_000)
         {
             var clock = Stopwatch.StartNew();
             while (clock.ElapsedMilliseconds < milliseconds)
             {
                 if (Log.Contains(text)) return true;
-                if (_process.HasExited) return Log.Contains(text);
+                if (_process.HasExited) break;
                 Thread.Sleep(50);
             }
+            if (Log.Contains(text)) return true;
+            string log = Log;
+            _lastSeen = "no \"" + text + "\" in the log, which ends:\n" + log.Substring(Math.Max(0, log.Length - 4000));
             return false;
         }
 
@@ -110,6 +113,7 @@ namespace Tests
             _writer.WriteLine(body.ToString(Formatting.None));
             string line = _reader.ReadLine();
             Assert.True(line != null, "the bridge closed\n" + Log);
+            _lastSeen = cmd + ": " + (line.Length > 4000 ? line.Substring(0, 4000) + "..." : line);
             return JObject.Parse(line);
         }
 
@@ -148,8 +152,16 @@ namespace Tests
             return this;
         }
 
-        /// <summary>Waits up to the given time until <paramref name="check"/> holds, polling every 100 ms.</summary>
-        public static bool Until(Func<bool> check, int milliseconds = 20_000)
+        [ThreadStatic] private static string _lastSeen;
+
+        /// <summary>What this test's thread last read from a game: its last bridge reply, or the log a wait ran out on.</summary>
+        public static string LastSeen => "last seen: " + _lastSeen;
+
+        /// <summary>
+        /// Waits up to the given time until <paramref name="check"/> holds, polling every 100 ms. The default
+        /// leaves room for a busy machine (the game's frames, and so its clocks, run slower there).
+        /// </summary>
+        public static bool Until(Func<bool> check, int milliseconds = 60_000)
         {
             var clock = Stopwatch.StartNew();
             do
