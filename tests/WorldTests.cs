@@ -49,14 +49,17 @@ namespace Tests
             // Nothing refuses it once the stone has warmed up after the world's start (no creature hunts the player).
             JToken refusal = null;
             Assert.True(GameHost.Until(() => (refusal = _game.Send("qw_hearth_can")["refusal"]).Type == JTokenType.Null), refusal?.ToString());
-            // Typed again while the player's walk to the world's middle (a teleport) still settles.
+            // Typed again while the player's walk to the world's middle (a teleport) still settles: the class
+            // prompt that a spawn opens may break a cast, which is then cast again.
             Assert.True(GameHost.Until(() =>
             {
+                _game.Send("close");
                 _game.Console("/hearth");
-                return GameHost.Until(() => (bool)_game.Send("qw_hearth_state")["hearth"]["Casting"], 2_000);
-            }), "no cast");
-            // A 10 s cast of game time, longer while the machine is busy.
-            Assert.True(_game.WaitForLog("Hearthstone: Player returned to Meadows Camp", 60_000), _game.Send("messages").ToString());
+                // A 10 s cast of game time, longer while the machine is busy.
+                return GameHost.Until(() => (bool)_game.Send("qw_hearth_state")["hearth"]["Casting"], 2_000)
+                    && GameHost.Until(() => !(bool)_game.Send("qw_hearth_state")["hearth"]["Casting"])
+                    && _game.WaitForLog("Hearthstone: Player returned to Meadows Camp", 1_000);
+            }, 180_000), _game.Send("messages").ToString());
         }
 
         [Fact]

@@ -51,9 +51,12 @@ namespace Tests
             BridgePort = FreePort();
             string config = Path.Combine(GameFolder, "BepInEx", "config", ConfigName);
             Directory.CreateDirectory(Path.GetDirectoryName(config));
+            // A world plans its road network in slices of [Roads] PlanBudgetMs a frame (6 by default) until it is
+            // planned, many minutes on a busy machine: the tests' worlds spend the least on it (1), unless a test sets it.
+            string roads = settings.Contains("[Roads]") ? "" : "[Roads]\n\nPlanBudgetMs = 1\n\n";
             File.WriteAllText(config,
                 $"[Automation]\n\nEnabled = true\nClientPort = {BridgePort}\nServerPort = {BridgePort}\n\n" +
-                $"[Logging]\n\nVerbose = true\n\n{settings}\n");
+                $"[Logging]\n\nVerbose = true\n\n{roads}{settings}\n");
 
             string bin = AppContext.BaseDirectory;
             var start = new ProcessStartInfo("dotnet")
