@@ -74,7 +74,7 @@ namespace Tests
             int before = (int)_game.Send("qol_state")["deathDrops"];
             string zdo = (string)_game.Send("spawn", new { prefab = "Greydwarf", distance = 4 })["zdo"];
             // A blow may miss: the player strikes again until it dies.
-            Assert.True(GameHost.Until(() => (bool)_game.Send("lv_kill", new { zdo })["dead"], 30_000), "the Greydwarf survived");
+            Assert.True(GameHost.Until(() => (bool)_game.Send("lv_kill", new { zdo })["dead"]), "the Greydwarf survived");
             Assert.True((int)_game.Send("qol_state")["deathDrops"] > before);
             JToken near = null;
             Assert.True(GameHost.Until(() => (near = _game.Send("items_near", new { radius = 6 })).Any(i => (string)i["prefab"] == "Resin"), 60_000),
@@ -86,7 +86,7 @@ namespace Tests
         {
             float[] at = GoTo(20f, 30f, 40);
             Assert.True(GameHost.Until(() => _game.Send("transfer_char", new { account = "acct-p", name = "Player" })["error"].Type == JTokenType.Null
-                || (bool)_game.Send("transfer_char", new { exists = "Player" })["exists"], 30_000));
+                || (bool)_game.Send("transfer_char", new { exists = "Player" })["exists"]), GameHost.LastSeen);
             Windows.Lines(_game, "/gcreate Hall Keepers");
             float x = at[0], z = at[2] + 4f;
             _game.Send("world_place", new { prefab = "MMO_GuildHearthstone", x, z });
@@ -195,7 +195,7 @@ namespace Tests
             JToken fitted = _game.Send("sail_upgrade", new { zdo = karve, upgrade = "rim" });
             Assert.True(fitted["status"].Type == JTokenType.Null, fitted.ToString());
             Assert.Equal(0, Count("BronzeNails"));
-            Assert.True(GameHost.Until(() => (string)_game.Send("sail_upgrade_can", new { zdo = karve, upgrade = "rim" })["refusal"] == "This Karve already has a shield rim.", 60_000));
+            Assert.True(GameHost.Until(() => (string)_game.Send("sail_upgrade_can", new { zdo = karve, upgrade = "rim" })["refusal"] == "This Karve already has a shield rim.", 60_000), GameHost.LastSeen);
         }
     }
 }

@@ -22,7 +22,7 @@ namespace Tests
         private void Purse(long copper)
         {
             if (Gold() < copper) _game.Console("mmo_gold " + copper);
-            Assert.True(GameHost.Until(() => Gold() >= copper, 20_000), "gold " + Gold());
+            Assert.True(GameHost.Until(() => Gold() >= copper), "gold " + Gold());
         }
 
         /// <summary>Takes the player to the starter camp, where its NPCs stand.</summary>
@@ -58,7 +58,7 @@ namespace Tests
             _game.Request("unequip", new { prefab = "ArmorLeatherChest" });
             _game.Console("mmo_setclass volva");
             // The class is applied a few frames later.
-            Assert.True(GameHost.Until(() => (string)_game.Send("status")["self"]["classId"] == "volva", 20_000), "not a volva");
+            Assert.True(GameHost.Until(() => (string)_game.Send("status")["self"]["classId"] == "volva"), "not a volva");
             _game.Send("give", new { prefab = "ArmorLeatherChest" });
             JToken volva = _game.Send("equip", new { prefab = "ArmorLeatherChest" });
             Assert.False((bool)volva["equipped"]);
@@ -149,7 +149,7 @@ namespace Tests
             // The weight is rolled by the world's owner in a later frame.
             JToken board = null;
             Assert.True(GameHost.Until(() => (board = _game.Send("fishing_contest", new { op = "state", name = "Player" })["board"])["Board"]
-                .Any(e => (string)e["Name"] == "Player"), 20_000), board?.ToString());
+                .Any(e => (string)e["Name"] == "Player")), board?.ToString());
             float weight = (float)board["Board"].Single(e => (string)e["Name"] == "Player")["Weight"];
             Assert.Equal(1, (int)board["View"]["MyRank"]);
             _game.Send("fishing_contest", new { op = "entry", name = "Other", weight = weight / 2 });
@@ -157,7 +157,7 @@ namespace Tests
             JToken settled = _game.Send("fishing_contest", new { op = "settle" });
             Assert.Equal(new[] { "Player", "Other" }, settled["settled"]["Winners"].Select(w => (string)w["Name"]));
             // The first prize (1g) reaches the winner by mail; Other is no stored character.
-            Assert.True(GameHost.Until(() => Gold() == gold + 10000, 20_000), "gold " + Gold());
+            Assert.True(GameHost.Until(() => Gold() == gold + 10000), "gold " + Gold());
             Assert.Contains("Other: place 2 not paid, no such character", settled["board"]["Log"].Select(l => (string)l));
         }
 
@@ -194,8 +194,8 @@ namespace Tests
             // The trash of the boar's level, and enough coin behind it for at least one piece.
             JToken coin = _game.Send("ecob_coin", new { prefab = "Boar", level = (int)boar["level"] });
             Assert.True((bool)coin["beast"]);
-            Assert.True(GameHost.Until(() => (bool)_game.Send("lv_kill", new { zdo = (string)boar["zdo"] })["dead"], 20_000));
-            Assert.True(GameHost.Until(() => _game.Send("loot_window").Any(e => (string)e["prefab"] == (string)coin["trash"]), 20_000),
+            Assert.True(GameHost.Until(() => (bool)_game.Send("lv_kill", new { zdo = (string)boar["zdo"] })["dead"]), GameHost.LastSeen);
+            Assert.True(GameHost.Until(() => _game.Send("loot_window").Any(e => (string)e["prefab"] == (string)coin["trash"])),
                 _game.Send("loot_window").ToString());
         }
 
@@ -245,7 +245,7 @@ namespace Tests
             long price = (long)_game.Send("vendor_buy", new { prefab = "ArrowFlint" })["price"];
             _game.Send("close");
             // The client's tallies reach the world's owner in batches.
-            Assert.True(GameHost.Until(() => { _game.Send("ecob_tally_flush"); return Spent() == before + price; }, 20_000), "vendorBuy " + Spent());
+            Assert.True(GameHost.Until(() => { _game.Send("ecob_tally_flush"); return Spent() == before + price; }), "vendorBuy " + Spent());
         }
 
         [Fact]
@@ -258,13 +258,13 @@ namespace Tests
             Assert.Equal(clubs - 1, Count("Club"));
             JToken entry = null;
             Assert.True(GameHost.Until(() => (entry = _game.Send("qui_bb_list", new { refresh = true })["items"]
-                .LastOrDefault(e => (string)e["prefab"] == "Club")) != null, 20_000), "no club to buy back");
+                .LastOrDefault(e => (string)e["prefab"] == "Club")) != null), "no club to buy back");
             Assert.Equal((long)sold["price"], (long)entry["price"]);
             long gold = Gold();
             _game.Send("qui_bb_buy", new { id = (int)entry["id"], price = (long)entry["price"] - 1 });
-            Assert.True(GameHost.Until(() => _game.Send("qui_bb_list")["log"].Any(l => (string)l == "refused: wrong price"), 20_000));
+            Assert.True(GameHost.Until(() => _game.Send("qui_bb_list")["log"].Any(l => (string)l == "refused: wrong price")), GameHost.LastSeen);
             _game.Send("qui_bb_buy", new { id = (int)entry["id"] });
-            Assert.True(GameHost.Until(() => Count("Club") == clubs, 20_000), _game.Send("qui_bb_list").ToString());
+            Assert.True(GameHost.Until(() => Count("Club") == clubs), _game.Send("qui_bb_list").ToString());
             Assert.Equal(gold - (long)entry["price"], Gold());
         }
 
@@ -286,7 +286,7 @@ namespace Tests
             _game.Send("ui_click", new { label = strip });
             // The confirmation's Sell button.
             Assert.StartsWith("Sell ", (string)_game.Send("ward_zone", new { op = "answer", yes = true })["q"]);
-            Assert.True(GameHost.Until(() => Commons() <= commons - 2, 20_000), "commons " + Commons());
+            Assert.True(GameHost.Until(() => Commons() <= commons - 2), "commons " + Commons());
             Assert.Contains(_game.Send("inventory"), i => (string)i["display"] == rare);
             Assert.True(Gold() > gold, "gold " + Gold());
             _game.Send("close");
@@ -305,12 +305,12 @@ namespace Tests
             Assert.True((bool)met["ok"] && (bool)met["open"], met.ToString());
             JToken item = null;
             Assert.True(GameHost.Until(() => (item = _game.Send("vr_client", new { vendor = "bjarni", refresh = true })["Offer"]["Replies"]?["bjarni"]?["Reply"]?["Offer"]?["Items"]
-                ?.FirstOrDefault(i => (int)i["Left"] > 0)) != null, 20_000), "no offer from Bjarni");
+                ?.FirstOrDefault(i => (int)i["Left"] > 0)) != null), "no offer from Bjarni");
             string prefab = (string)item["Prefab"];
             int had = Count(prefab);
             long gold = Gold();
             _game.Send("vr_buy", new { vendor = "bjarni", prefab });
-            Assert.True(GameHost.Until(() => Count(prefab) == had + (int)item["Count"], 20_000), prefab + " " + Count(prefab));
+            Assert.True(GameHost.Until(() => Count(prefab) == had + (int)item["Count"]), prefab + " " + Count(prefab));
             Assert.Equal(gold - (long)item["Price"], Gold());
             _game.Send("close");
         }

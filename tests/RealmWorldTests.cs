@@ -131,7 +131,7 @@ namespace Tests
             string far = (string)Player.Send("world_place", new { prefab = "piece_chest_wood", distance = 30 })["zdo"];
             Assert.True(GameHost.Until(() => Renamed(near, "<b>Tin</b> & Copper!!", "The chest is now called \"Tin Copper\"."), 60_000),
                 Player.Log);
-            Assert.True(GameHost.Until(() => (string)Player.Send("chestname_get", new { zdo = near })["name"] == "Tin Copper", 30_000),
+            Assert.True(GameHost.Until(() => (string)Player.Send("chestname_get", new { zdo = near })["name"] == "Tin Copper"),
                 Player.Send("chestname_get", new { zdo = near }).ToString());
             Assert.True(GameHost.Until(() => Renamed(far, "Ore box", "You are too far from that chest."), 60_000), Player.Log);
             Assert.True(GameHost.Until(() => Renamed(near, "", "The chest's name is cleared."), 60_000), Player.Log);
