@@ -1,6 +1,6 @@
 // The host program: stands in for the game's executable with BepInEx (loads the plug-in, creates the
 // game's objects in their usual order, runs frames, and takes console lines from standard input;
-// a line "key I" or "key LeftAlt+C" presses keys for one frame).
+// a line "key I" or "key LeftAlt+C" presses keys for one frame, "key CapsLock 2" holds it for two seconds).
 // Usage: Host [-nographics] [-batchmode] [--game-folder DIR] [--plugin PATH] [--world NAME] [--frames N]
 //             [--port N] [--steam-id N] [--menu] [--character NAME] [-mmojoin ADDRESS CHARACTER [PASSWORD]] [-mmochar NAME[:CLASS]]
 using System.Collections.Concurrent;
@@ -60,8 +60,8 @@ namespace Host
             ConsoleLogListener.SkippedSources.Add(unityLog.SourceName);
             Application.logMessageReceived += (text, stack, type) => unityLog.Log(UnityLevel(type), text);
             bool dedicated = options.NoGraphics && options.BatchMode;
-            // The Steam id of this process: the account the servers it joins know it by.
-            Steamworks.SteamUser.HostSteamID = options.SteamId ?? (76561197960265728UL + (ulong)new System.Random().Next(1, int.MaxValue));
+            // The Steam id of this process: the account the servers it joins know it by (a SteamID64, 7656119...).
+            Steamworks.SteamUser.HostSteamID = options.SteamId ?? (76561197960265728UL + (ulong)new System.Random().Next(1, 2_000_000_000));
             ZNet.m_hostPort = options.Port;
             bool menu = options.MainMenu && !dedicated;
             _log.LogMessage($"Game folder {HostLoop.GameFolder}; {(dedicated ? "dedicated server" : menu ? "client at the main menu" : "client hosting its own world")}"
@@ -73,6 +73,9 @@ namespace Host
                 _log.LogFatal($"Plug-in not found: {options.PluginPath} (build it first, or give --plugin PATH)");
                 return 1;
             }
+
+            // As the game: Steam starts with it (its SteamManager runs Steam's callbacks each frame).
+            Object.DontDestroyOnLoad(new GameObject("SteamManager").AddComponent<SteamManager>().gameObject);
 
             // As BepInEx: load Jotunn (a plug-in itself) and the plug-in, Awake each.
             var manager = new GameObject("BepInEx_Manager");
@@ -185,6 +188,8 @@ namespace Host
         private static void CreateMainMenu(string character)
         {
             FejdStartup menu = Create<FejdStartup>("FejdStartup");
+            // As Jotunn does on each scene with the game's GUI: the plug-in's GUI layers (its main-menu windows).
+            GUIManager.CreateCustomGUI();
             if (menu == null || string.IsNullOrEmpty(character)) return;
             if (menu.m_profiles.Exists(p => string.Equals(p.GetName(), character, System.StringComparison.OrdinalIgnoreCase))) return;
             menu.OnCharacterNew();
@@ -370,11 +375,19 @@ namespace Host
         }
 
         /// <summary>The keyboard: "key I", "key LeftAlt+C" holds the keys (KeyCode names; a digit is the digit key)
-        /// down together for the next frame.</summary>
+        /// down together for the next frame; "key CapsLock 2" holds it for two seconds of frames.</summary>
         private static void PressKeys(string keys)
         {
             var codes = new List<KeyCode>();
-            foreach (string name in keys.Split('+', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries))
+            string[] words = keys.Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
+            float seconds = 0f;
+            if (words.Length == 0 || words.Length > 2 || words.Length == 2
+                && !float.TryParse(words[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out seconds))
+            {
+                _log.LogWarning("A key line is: key NAME [SECONDS]");
+                return;
+            }
+            foreach (string name in words[0].Split('+', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries))
             {
                 string n = name.Length == 1 && char.IsDigit(name[0]) ? "Alpha" + name : name;
                 if (n.Any(char.IsLetter) && System.Enum.TryParse(n, true, out KeyCode code)) codes.Add(code);
@@ -384,7 +397,7 @@ namespace Host
                     return;
                 }
             }
-            HostLoop.PressKeys(codes);
+            HostLoop.PressKeys(codes, Mathf.CeilToInt(seconds / FrameTime));
         }
 
         /// <summary>The end of the game: Application.quitting, then every object is destroyed (OnDestroy).</summary>

@@ -1,7 +1,11 @@
 // Stand-in for Steamworks.NET (com.rlabrecque.steamworks.net): the Steam API types the plug-in
-// names. There is no Steam here: every call does nothing and returns its default (false, 0,
-// a failing result), and no callback is ever raised.
+// names. Steam runs in every host process: auth session tickets (handed out by a client, checked
+// by a server), a microphone that gives a plain tone while recording, and messages between players
+// over a relay (LocalSteam.cs); callbacks are raised by SteamAPI.RunCallbacks, which the game's
+// SteamManager calls each frame. The rest does nothing and returns its default.
 using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
 
 namespace Steamworks
 {
@@ -95,10 +99,13 @@ namespace Steamworks
         public SteamNetworkingIdentity m_identityPeer;
         public int m_nChannel;
 
-        public static SteamNetworkingMessage_t FromIntPtr(IntPtr ptr) => default;
+        public static SteamNetworkingMessage_t FromIntPtr(IntPtr ptr) => ptr == IntPtr.Zero ? default : Marshal.PtrToStructure<SteamNetworkingMessage_t>(ptr);
 
         public static void Release(IntPtr ptr)
         {
+            if (ptr == IntPtr.Zero) return;
+            Marshal.FreeHGlobal(FromIntPtr(ptr).m_pData);
+            Marshal.FreeHGlobal(ptr);
         }
     }
 
@@ -126,19 +133,29 @@ namespace Steamworks
         public SteamNetworkingIdentity m_identityRemote;
     }
 
-    /// <summary>A Steam callback registration; never called back here.</summary>
+    /// <summary>A Steam callback registration: called back from SteamAPI.RunCallbacks.</summary>
     public class Callback<T>
     {
         public delegate void DispatchDelegate(T param);
 
         public DispatchDelegate m_Func;
         public bool m_bGameServer;
+        private static readonly List<Callback<T>> Registered = new List<Callback<T>>();
 
         public Callback(DispatchDelegate func, bool bGameServer = false)
         {
             m_Func = func;
             m_bGameServer = bGameServer;
+            lock (Registered) Registered.Add(this);
         }
+
+        /// <summary>Queues the answer for the registrations of its side (client or game server).</summary>
+        internal static void Post(T param, bool gameServer) => LocalSteam.Post(() =>
+        {
+            Callback<T>[] all;
+            lock (Registered) all = Registered.ToArray();
+            foreach (Callback<T> c in all) if (c.m_bGameServer == gameServer) c.m_Func?.Invoke(param);
+        });
 
         public static Callback<T> Create(DispatchDelegate func) => new Callback<T>(func);
 
@@ -147,12 +164,10 @@ namespace Steamworks
         public void Unregister()
         {
             m_Func = null;
+            lock (Registered) Registered.Remove(this);
         }
 
-        public void Dispose()
-        {
-            m_Func = null;
-        }
+        public void Dispose() => Unregister();
     }
 
     public enum EResult
@@ -167,7 +182,9 @@ namespace Steamworks
         k_EVoiceResultOK = 0,
         k_EVoiceResultNotInitialized = 1,
         k_EVoiceResultNotRecording = 2,
-        k_EVoiceResultNoData = 3
+        k_EVoiceResultNoData = 3,
+        k_EVoiceResultBufferTooSmall = 4,
+        k_EVoiceResultDataCorrupted = 5
     }
 
     public enum EAuthSessionResponse
@@ -254,50 +271,111 @@ namespace Steamworks
         public const int k_nSteamNetworkingSend_Reliable = 8;
     }
 
+    /// <summary>Glue for the game's SteamManager (it calls this each frame): raises the callbacks that are due.</summary>
+    public static class SteamAPI
+    {
+        public static void RunCallbacks() => LocalSteam.RunCallbacks();
+    }
+
     public static class SteamUser
     {
         /// <summary>Glue for the host program (not a Steamworks API): the Steam id of this process.</summary>
         public static ulong HostSteamID;
 
+        private static readonly Dictionary<uint, byte[]> Tickets = new Dictionary<uint, byte[]>();
+        private static uint _lastTicket;
+        private static System.Diagnostics.Stopwatch _recording;
+        private static long _given;
+
         public static CSteamID GetSteamID() => new CSteamID(HostSteamID);
 
+        /// <summary>A ticket is this Steam id and 16 random bytes; Steam's servers (LocalSteam) keep it until it is cancelled.</summary>
         public static HAuthTicket GetAuthSessionTicket(byte[] pTicket, int cbMaxTicket, out uint pcbTicket, ref SteamNetworkingIdentity pSteamNetworkingIdentity)
         {
             pcbTicket = 0;
-            return HAuthTicket.Invalid;
+            if (pTicket == null || cbMaxTicket < LocalSteam.TicketLength) return HAuthTicket.Invalid;
+            byte[] ticket = new byte[LocalSteam.TicketLength];
+            BitConverter.GetBytes(HostSteamID).CopyTo(ticket, 0);
+            System.Security.Cryptography.RandomNumberGenerator.Fill(ticket.AsSpan(8));
+            LocalSteam.IssueTicket(ticket);
+            ticket.CopyTo(pTicket, 0);
+            pcbTicket = (uint)ticket.Length;
+            var handle = new HAuthTicket(++_lastTicket);
+            lock (Tickets) Tickets[handle.m_HAuthTicket] = ticket;
+            Callback<GetAuthSessionTicketResponse_t>.Post(new GetAuthSessionTicketResponse_t { m_hAuthTicket = handle, m_eResult = EResult.k_EResultOK }, false);
+            return handle;
         }
 
         public static void CancelAuthTicket(HAuthTicket hAuthTicket)
         {
+            byte[] ticket;
+            lock (Tickets) if (!Tickets.Remove(hAuthTicket.m_HAuthTicket, out ticket)) return;
+            LocalSteam.CancelTicket(ticket);
         }
+
+        // The microphone: while recording, a 440 Hz tone in 20 ms frames, as fast as real time gives them.
+        // A frame is its 16-bit samples (little-endian) at the optimal sample rate.
+        private const int Rate = 24000, FrameSamples = Rate / 50, FrameBytes = FrameSamples * 2;
 
         public static void StartVoiceRecording()
         {
+            if (_recording != null) return;
+            _recording = System.Diagnostics.Stopwatch.StartNew();
+            _given = 0;
         }
 
         public static void StopVoiceRecording()
         {
+            _recording = null;
         }
+
+        private static long FramesDue() => _recording == null ? 0 : (long)(_recording.Elapsed.TotalSeconds * 50) - _given;
 
         public static EVoiceResult GetAvailableVoice(out uint pcbCompressed)
         {
-            pcbCompressed = 0;
-            return EVoiceResult.k_EVoiceResultNotInitialized;
+            pcbCompressed = (uint)(FramesDue() * FrameBytes);
+            if (_recording == null) return EVoiceResult.k_EVoiceResultNotRecording;
+            return pcbCompressed > 0 ? EVoiceResult.k_EVoiceResultOK : EVoiceResult.k_EVoiceResultNoData;
         }
 
         public static EVoiceResult GetVoice(bool bWantCompressed, byte[] pDestBuffer, uint cbDestBufferSize, out uint nBytesWritten)
         {
             nBytesWritten = 0;
-            return EVoiceResult.k_EVoiceResultNotInitialized;
+            if (_recording == null) return EVoiceResult.k_EVoiceResultNotRecording;
+            long frames = Math.Min(FramesDue(), Math.Min(cbDestBufferSize, pDestBuffer?.Length ?? 0) / FrameBytes);
+            if (FramesDue() == 0) return EVoiceResult.k_EVoiceResultNoData;
+            if (frames == 0) return EVoiceResult.k_EVoiceResultBufferTooSmall;
+            for (int i = 0; i < frames * FrameSamples; i++)
+            {
+                long n = _given * FrameSamples + i;
+                short sample = (short)(3000 * Math.Sin(2 * Math.PI * 440 * n / Rate));
+                pDestBuffer[2 * i] = (byte)sample;
+                pDestBuffer[2 * i + 1] = (byte)(sample >> 8);
+            }
+            _given += frames;
+            nBytesWritten = (uint)(frames * FrameBytes);
+            return EVoiceResult.k_EVoiceResultOK;
         }
 
+        /// <summary>Gives a frame's samples back, at the rate asked for (the nearest sample).</summary>
         public static EVoiceResult DecompressVoice(byte[] pCompressed, uint cbCompressed, byte[] pDestBuffer, uint cbDestBufferSize, out uint nBytesWritten, uint nDesiredSampleRate)
         {
             nBytesWritten = 0;
-            return EVoiceResult.k_EVoiceResultNotInitialized;
+            if (pCompressed == null || cbCompressed % 2 != 0 || cbCompressed > pCompressed.Length) return EVoiceResult.k_EVoiceResultDataCorrupted;
+            long rate = nDesiredSampleRate == 0 ? Rate : nDesiredSampleRate;
+            long samples = cbCompressed / 2 * rate / Rate;
+            if (samples * 2 > Math.Min(cbDestBufferSize, pDestBuffer?.Length ?? 0)) return EVoiceResult.k_EVoiceResultBufferTooSmall;
+            for (long i = 0; i < samples; i++)
+            {
+                long from = i * Rate / rate;
+                pDestBuffer[2 * i] = pCompressed[2 * from];
+                pDestBuffer[2 * i + 1] = pCompressed[2 * from + 1];
+            }
+            nBytesWritten = (uint)(samples * 2);
+            return EVoiceResult.k_EVoiceResultOK;
         }
 
-        public static uint GetVoiceOptimalSampleRate() => 0;
+        public static uint GetVoiceOptimalSampleRate() => Rate;
     }
 
     public static class SteamFriends
@@ -328,24 +406,39 @@ namespace Steamworks
 
     public static class SteamGameServer
     {
+        private static readonly HashSet<ulong> Sessions = new HashSet<ulong>();
+
         public static void SetMaxPlayerCount(int cPlayersMax)
         {
         }
 
-        public static EBeginAuthSessionResult BeginAuthSession(byte[] pAuthTicket, int cbAuthTicket, CSteamID steamID) => EBeginAuthSessionResult.k_EBeginAuthSessionResultInvalidTicket;
+        /// <summary>OK for a ticket of this Steam id that Steam handed out and that is not cancelled;
+        /// Steam's answer (ValidateAuthTicketResponse_t) follows with the callbacks.</summary>
+        public static EBeginAuthSessionResult BeginAuthSession(byte[] pAuthTicket, int cbAuthTicket, CSteamID steamID)
+        {
+            if (pAuthTicket == null || cbAuthTicket != LocalSteam.TicketLength || cbAuthTicket > pAuthTicket.Length
+                || BitConverter.ToUInt64(pAuthTicket, 0) != steamID.m_SteamID || !LocalSteam.TicketIssued(pAuthTicket))
+                return EBeginAuthSessionResult.k_EBeginAuthSessionResultInvalidTicket;
+            lock (Sessions) if (!Sessions.Add(steamID.m_SteamID)) return EBeginAuthSessionResult.k_EBeginAuthSessionResultDuplicateRequest;
+            Callback<ValidateAuthTicketResponse_t>.Post(new ValidateAuthTicketResponse_t
+            {
+                m_SteamID = steamID, m_OwnerSteamID = steamID, m_eAuthSessionResponse = EAuthSessionResponse.k_EAuthSessionResponseOK
+            }, true);
+            return EBeginAuthSessionResult.k_EBeginAuthSessionResultOK;
+        }
 
         public static void EndAuthSession(CSteamID steamID)
         {
+            lock (Sessions) Sessions.Remove(steamID.m_SteamID);
         }
     }
 
     public static class SteamNetworkingUtils
     {
-        public static void InitRelayNetworkAccess()
-        {
-        }
+        public static void InitRelayNetworkAccess() => LocalSteam.OpenRelay();
 
-        public static bool SetConfigValue(ESteamNetworkingConfigValue eValue, ESteamNetworkingConfigScope eScopeType, IntPtr scopeObj, ESteamNetworkingConfigDataType eDataType, IntPtr pArg) => false;
+        /// <summary>Steam takes the value (the relay here has no settings to change).</summary>
+        public static bool SetConfigValue(ESteamNetworkingConfigValue eValue, ESteamNetworkingConfigScope eScopeType, IntPtr scopeObj, ESteamNetworkingConfigDataType eDataType, IntPtr pArg) => true;
     }
 
     public static class SteamGameServerNetworkingUtils
@@ -353,25 +446,75 @@ namespace Steamworks
         public static bool SetConfigValue(ESteamNetworkingConfigValue eValue, ESteamNetworkingConfigScope eScopeType, IntPtr scopeObj, ESteamNetworkingConfigDataType eDataType, IntPtr pArg) => false;
     }
 
+    /// <summary>Messages between players over the relay (LocalSteam). Sending to a player opens a session with them;
+    /// a message from a player without a session asks for one (SteamNetworkingMessagesSessionRequest_t) and is
+    /// dropped until it is accepted.</summary>
     public static class SteamNetworkingMessages
     {
-        public static EResult SendMessageToUser(ref SteamNetworkingIdentity identityRemote, IntPtr pubData, uint cubData, int nSendFlags, int nRemoteChannel) => EResult.k_EResultFail;
+        private static readonly HashSet<ulong> Sessions = new HashSet<ulong>();
+        private static readonly Dictionary<ulong, DateTime> Asked = new Dictionary<ulong, DateTime>();
 
-        public static EResult SendMessageToUser(ref SteamNetworkingIdentity identityRemote, byte[] pubData, uint cubData, int nSendFlags, int nRemoteChannel) => EResult.k_EResultFail;
+        public static EResult SendMessageToUser(ref SteamNetworkingIdentity identityRemote, IntPtr pubData, uint cubData, int nSendFlags, int nRemoteChannel)
+        {
+            var data = new byte[cubData];
+            Marshal.Copy(pubData, data, 0, (int)cubData);
+            return SendMessageToUser(ref identityRemote, data, cubData, nSendFlags, nRemoteChannel);
+        }
 
-        public static int ReceiveMessagesOnChannel(int nLocalChannel, IntPtr[] ppOutMessages, int nMaxMessages) => 0;
+        public static EResult SendMessageToUser(ref SteamNetworkingIdentity identityRemote, byte[] pubData, uint cubData, int nSendFlags, int nRemoteChannel)
+        {
+            ulong to = identityRemote.GetSteamID64();
+            if (!LocalSteam.Send(to, nRemoteChannel, pubData, (int)cubData)) return EResult.k_EResultFail;
+            Sessions.Add(to);
+            return EResult.k_EResultOK;
+        }
 
-        public static bool AcceptSessionWithUser(ref SteamNetworkingIdentity identityRemote) => false;
+        public static int ReceiveMessagesOnChannel(int nLocalChannel, IntPtr[] ppOutMessages, int nMaxMessages)
+        {
+            int n = 0;
+            while (n < Math.Min(nMaxMessages, ppOutMessages.Length) && LocalSteam.Receive(nLocalChannel, out ulong from, out byte[] data))
+            {
+                if (!Sessions.Contains(from))
+                {
+                    // Asked again at most once a second while the sender keeps trying.
+                    if (!Asked.TryGetValue(from, out DateTime at) || DateTime.UtcNow - at > TimeSpan.FromSeconds(1))
+                    {
+                        Asked[from] = DateTime.UtcNow;
+                        var request = new SteamNetworkingMessagesSessionRequest_t();
+                        request.m_identityRemote.SetSteamID64(from);
+                        Callback<SteamNetworkingMessagesSessionRequest_t>.Post(request, false);
+                    }
+                    continue;
+                }
+                var message = new SteamNetworkingMessage_t { m_pData = Marshal.AllocHGlobal(Math.Max(1, data.Length)), m_cbSize = data.Length, m_nChannel = nLocalChannel };
+                message.m_identityPeer.SetSteamID64(from);
+                Marshal.Copy(data, 0, message.m_pData, data.Length);
+                ppOutMessages[n] = Marshal.AllocHGlobal(Marshal.SizeOf<SteamNetworkingMessage_t>());
+                Marshal.StructureToPtr(message, ppOutMessages[n++], false);
+            }
+            return n;
+        }
 
-        public static bool CloseSessionWithUser(ref SteamNetworkingIdentity identityRemote) => false;
+        public static bool AcceptSessionWithUser(ref SteamNetworkingIdentity identityRemote)
+        {
+            Sessions.Add(identityRemote.GetSteamID64());
+            return true;
+        }
 
-        public static bool CloseChannelWithUser(ref SteamNetworkingIdentity identityRemote, int nLocalChannel) => false;
+        public static bool CloseSessionWithUser(ref SteamNetworkingIdentity identityRemote) => Sessions.Remove(identityRemote.GetSteamID64());
 
+        public static bool CloseChannelWithUser(ref SteamNetworkingIdentity identityRemote, int nLocalChannel) => Sessions.Contains(identityRemote.GetSteamID64());
+
+        /// <summary>Connected, through the relay (no remote address), while a session is open with a player whose Steam runs.</summary>
         public static ESteamNetworkingConnectionState GetSessionConnectionInfo(ref SteamNetworkingIdentity identityRemote, out SteamNetConnectionInfo_t pConnectionInfo, out SteamNetConnectionRealTimeStatus_t pQuickStatus)
         {
             pConnectionInfo = default;
             pQuickStatus = default;
-            return ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_None;
+            ulong id = identityRemote.GetSteamID64();
+            if (!Sessions.Contains(id) || !LocalSteam.Running(id)) return ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_None;
+            pConnectionInfo.m_identityRemote = identityRemote;
+            pConnectionInfo.m_eState = pQuickStatus.m_eState = ESteamNetworkingConnectionState.k_ESteamNetworkingConnectionState_Connected;
+            return pConnectionInfo.m_eState;
         }
     }
 }

@@ -136,15 +136,16 @@ namespace UnityEngine
         public static Vector3 mousePosition => Vector3.zero;
         public static Vector2 mouseScrollDelta => Vector2.zero;
 
-        // The keyboard: the host presses keys (HostLoop.PressKeys); each is down for the one frame it was pressed in.
-        internal static readonly Dictionary<KeyCode, int> s_downFrame = new Dictionary<KeyCode, int>();
-        static bool DownIn(KeyCode key, int frame) { lock (s_downFrame) return s_downFrame.TryGetValue(key, out int f) && f == frame; }
+        // The keyboard: the host presses keys (HostLoop.PressKeys); each is down from the frame it was pressed in
+        // to the last frame it is held (the same frame for a plain press).
+        internal static readonly Dictionary<KeyCode, (int From, int To)> s_downFrame = new Dictionary<KeyCode, (int, int)>();
+        static (int From, int To) Held(KeyCode key) { lock (s_downFrame) return s_downFrame.TryGetValue(key, out var f) ? f : (-2, -2); }
 
-        public static bool GetKey(KeyCode key) => DownIn(key, Time.frameCount);
+        public static bool GetKey(KeyCode key) => Held(key).From <= Time.frameCount && Time.frameCount <= Held(key).To;
         public static bool GetKey(string name) => false;
-        public static bool GetKeyDown(KeyCode key) => DownIn(key, Time.frameCount);
+        public static bool GetKeyDown(KeyCode key) => Held(key).From == Time.frameCount;
         public static bool GetKeyDown(string name) => false;
-        public static bool GetKeyUp(KeyCode key) => DownIn(key, Time.frameCount - 1);
+        public static bool GetKeyUp(KeyCode key) => Held(key).To == Time.frameCount - 1;
         public static bool GetKeyUp(string name) => false;
         public static bool GetMouseButton(int button) => false;
         public static bool GetMouseButtonDown(int button) => false;

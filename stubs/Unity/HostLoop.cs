@@ -22,10 +22,10 @@ namespace UnityEngine
                 if (go != null && go.transform.parent == null && !go.m_dontDestroyOnLoad) Object.DestroyImmediate(go);
         }
 
-        /// <summary>The keyboard: the keys are held down together through the next frame, and up in the one after.</summary>
-        public static void PressKeys(IEnumerable<KeyCode> keys)
+        /// <summary>The keyboard: the keys are held down together through the next frame (or that many frames), and up in the one after.</summary>
+        public static void PressKeys(IEnumerable<KeyCode> keys, int frames = 1)
         {
-            lock (Input.s_downFrame) foreach (KeyCode k in keys) Input.s_downFrame[k] = Time.frameCount + 1;
+            lock (Input.s_downFrame) foreach (KeyCode k in keys) Input.s_downFrame[k] = (Time.frameCount + 1, Time.frameCount + System.Math.Max(1, frames));
         }
 
         /// <summary>Runs one frame: advances Time, then pending Start calls, FixedUpdate, Update,

@@ -1,7 +1,7 @@
 // Stand-in for the smaller UnityEngine services the plug-in names: the player loop (UnityEngine.LowLevel,
 // UnityEngine.PlayerLoop; its update delegates are run by HostLoop.Frame), Profiler, GarbageCollector,
-// Graphics, ScreenCapture, UnityWebRequest (no network: every request ends with a connection error),
-// JsonUtility.
+// Graphics, ScreenCapture, UnityWebRequest (no network: a GET of a file: address reads that file of
+// this machine, every other request ends with a connection error), JsonUtility.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -152,7 +152,12 @@ namespace UnityEngine.Networking
         protected virtual string GetText() => data.Length == 0 ? "" : System.Text.Encoding.UTF8.GetString(data);
         public virtual void Dispose() { }
     }
-    public sealed class DownloadHandlerBuffer : DownloadHandler { public static string GetContent(UnityWebRequest www) => www?.downloadHandler?.text ?? ""; }
+    public sealed class DownloadHandlerBuffer : DownloadHandler
+    {
+        internal byte[] m_data;
+        protected override byte[] GetData() => m_data;
+        public static string GetContent(UnityWebRequest www) => www?.downloadHandler?.text ?? "";
+    }
     public sealed class DownloadHandlerAudioClip : DownloadHandler
     {
         public DownloadHandlerAudioClip(string url, AudioType audioType) { }
@@ -201,6 +206,17 @@ namespace UnityEngine.Networking
             result = Result.ConnectionError;
             error = "Cannot connect to destination host";
             downloadHandler ??= new DownloadHandlerBuffer();
+            if (method == kHttpVerbGET && Uri.TryCreate(url, UriKind.Absolute, out Uri address) && address.IsFile)
+            {
+                try
+                {
+                    byte[] body = System.IO.File.ReadAllBytes(address.LocalPath);
+                    if (downloadHandler is DownloadHandlerBuffer buffer) buffer.m_data = body;
+                    result = Result.Success;
+                    error = null;
+                }
+                catch (Exception e) when (e is System.IO.IOException || e is UnauthorizedAccessException) { error = "Cannot read " + address.LocalPath + ": " + e.Message; }
+            }
             return new UnityWebRequestAsyncOperation { webRequest = this };
         }
         public void Abort() { isDone = true; result = Result.ConnectionError; error = "Request aborted"; }
