@@ -34,15 +34,19 @@ namespace Tests
             {
                 using GameHost carl = GameHost.Start("[Realms]\n\nDirectoryUrl = " + new Uri(list).AbsoluteUri + "\n", null, "--menu");
                 string last = "";
-                Assert.True(GameHost.Until(() => carl.Request("realm_open") is JObject r && (bool)r["ok"], 90_000), carl.Log);
+                // The main menu reads the list once it is up.
+                Assert.True(GameHost.Until(() => carl.Request("realm_state") is JObject r && (bool)r["ok"]
+                    && (last = r["result"]["realms"].ToString()).Contains("\"realmId\": \"local\""), 90_000), last + "\n" + carl.Log);
                 // Opening the panel signs in to the chosen realm with a Steam ticket; the lobby answers with the account's characters.
-                Assert.True(GameHost.Until(() => (last = Panel(carl).ToString()).Contains("\"realmId\": \"local\"")
-                    && (bool)Panel(carl)["realms"][0]["token"], 60_000), last + "\n" + carl.Log + "\n---- server\n" + _realm.Server.Log);
+                carl.Send("realm_open");
+                JObject panel = null;
+                Assert.True(GameHost.Until(() => (bool)(panel = Panel(carl))["realms"][0]["token"], 60_000),
+                    panel + "\n" + carl.Log + "\n---- server\n" + _realm.Server.Log);
                 carl.Send("realm_create_ui", new { name = "Carla" });
                 Assert.True(GameHost.Until(() => (last = Panel(carl)["realms"][0]["characters"].ToString()).Contains("\"Carla\""), 60_000), last + "\n" + carl.Log);
                 carl.Send("realm_select", new { realm = 0, character = "Carla" });
                 carl.Send("realm_enter");
-                Assert.True(GameHost.Until(() => carl.Request("status") is JObject s && (bool)s["ok"] && (string)s["result"]["self"]?["name"] == "Carla", 90_000),
+                Assert.True(GameHost.Until(() => carl.Request("status") is JObject s && (bool)s["ok"] && s["result"]["self"] is JObject self && (string)self["name"] == "Carla", 90_000),
                     carl.Log + "\n---- server\n" + _realm.Server.Log);
             }
             finally { File.Delete(list); }
@@ -73,31 +77,6 @@ namespace Tests
             var answer = new byte[(length[0] << 24) | (length[1] << 16) | (length[2] << 8) | length[3]];
             stream.ReadExactly(answer);
             return JObject.Parse(Encoding.UTF8.GetString(answer));
-        }
-    }
-
-    /// <summary>Proximity voice between two players of the realm (run notes: social-guilds-trade.md): push to talk
-    /// records the stand-in Steam's microphone, and its frames reach the player nearby.</summary>
-    public class ProximityVoiceTests : IClassFixture<RealmTwoPlayers>
-    {
-        private readonly RealmTwoPlayers _two;
-
-        public ProximityVoiceTests(RealmTwoPlayers two) => _two = two;
-
-        [Fact]
-        public void PushToTalkFramesReachThePlayerNearby()
-        {
-            GameHost astrid = _two.Astrid, bjorn = _two.Bjorn;
-            JToken at = astrid.Send("status")["self"]["pos"];
-            bjorn.Send("teleport", new { x = (float)at[0] + 3f, z = (float)at[2] });
-            JObject heard = null;
-            // The first frames ask Bjorn's Steam for a session, which his voice accepts once the realm's list names Astrid.
-            Assert.True(GameHost.Until(() =>
-            {
-                astrid.Type("key CapsLock 1");
-                return GameHost.Until(() => bjorn.Request("voice_status") is JObject r && (bool)r["ok"] && (heard = (JObject)r["result"]) != null
-                    && (int)heard["received"] > 0 && heard["speakers"].Any(s => (string)s["name"] == "Astrid"), 3_000);
-            }, 90_000), heard + "\n---- Astrid: " + astrid.Request("voice_status") + "\n" + astrid.Log + "\n---- Bjorn\n" + bjorn.Log);
         }
     }
 

@@ -1,6 +1,7 @@
 // Stand-in for the Discord desktop program, as far as Rich Presence reaches it: its local RPC pipe
 // discord-ipc-N, a Unix socket in the first folder the game looks in (XDG_RUNTIME_DIR, TMPDIR, TMP,
-// TEMP, else /tmp). It takes the first free discord-ipc-0..9, answers a client's handshake with
+// TEMP, else /tmp). It takes the first free discord-ipc-0..9 (a socket file nobody answers on is left
+// over from an earlier run, and taken), answers a client's handshake with
 // READY and a PING with a PONG, and prints each frame it is sent (an activity as its details and
 // state, then the whole frame) on standard output. It runs until it is stopped (Ctrl+C).
 // Frames: opcode and body length as little-endian 32-bit numbers, then the JSON body.
@@ -30,8 +31,6 @@ namespace Discord
                 var listener = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
                 listener.Bind(new UnixDomainSocketEndPoint(path));
                 listener.Listen(8);
-                AppDomain.CurrentDomain.ProcessExit += (_, _) => File.Delete(path);
-                Console.CancelKeyPress += (_, _) => File.Delete(path);
                 Console.WriteLine("Discord stand-in listening on " + path);
                 while (true)
                 {
