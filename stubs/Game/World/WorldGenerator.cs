@@ -93,7 +93,8 @@ public class WorldGenerator
         if (sea >= 0f) return c_WaterLevel - Mathf.Min(60f, 2f + sea * 0.2f);
         Heightmap.Biome biome = LandBiome(wx, wy);
         float roll = Mathf.Sin(wx / 97f + m_rollX) * Mathf.Cos(wy / 113f + m_rollZ);
-        return LandHeight(biome) + roll * (biome == Heightmap.Biome.Swamp ? 0.3f : 1.5f);
+        // The land rises from the shore's sea floor, half a metre for every metre inland, to its biome's height.
+        return Mathf.Min(LandHeight(biome) + roll * (biome == Heightmap.Biome.Swamp ? 0.3f : 1.5f), c_WaterLevel - 2f - sea * 0.5f);
     }
 
     public float GetHeight(float wx, float wy, out Color mask)
