@@ -412,7 +412,7 @@ namespace ValheimMMO.Automation
                     if (furnace == null) throw new InvalidOperationException("no smelter near");
                     result = new
                     {
-                        id = FurnaceWindow.AddAllowed(furnace, Me, out int addedFuel, out int addedOre),
+                        id = FurnaceWindow.AddAllowed(furnace, Me, out int addedOre, out int addedFuel),
                         addedFuel,
                         addedOre,
                     };
