@@ -134,6 +134,38 @@ namespace Tests
         }
 
         [Fact]
+        public void ThulDeedsFillTheStaveLineAndTheVerseBuffsTheSpeaker()
+        {
+            Be("thul", 30);
+            // Thuls fight with spears (a club is refused: "Thuls can't use maces").
+            Assert.True((bool)_game.Send("arm", new { prefab = "SpearFlint" })["armed"]);
+            _game.Send("thul_reset");
+            _game.Send("thul_renown", new { value = 0 });
+            Assert.Equal("Your stave line needs three staves (0/3)", (string)Use("Speak the Verse")["announced"].Single());
+            Assert.Equal("Not enough Renown", (string)Use("Iron Words")["announced"].Single());
+            Zdo("Greydwarf");
+            _game.Send("target_enemy");
+            JToken feed = Use("Raven-Feeder");
+            Assert.True((double)feed["resourceAfter"] > (double)feed["resourceBefore"], feed.ToString());
+            // Two more deeds, each on a fresh creature in case a strike killed the last one.
+            for (int i = 0; i < 2; i++)
+            {
+                Zdo("Greydwarf");
+                _game.Send("target_enemy");
+                _game.Console("mmo_resetcd");
+                Use("Raven-Feeder");
+            }
+            JToken line = _game.Send("thul_state");
+            Assert.True((bool)line["full"], line.ToString());
+            _game.Console("mmo_resetcd");
+            JToken verse = Use("Speak the Verse");
+            Assert.Contains("A full Blood verse", string.Join("|", verse["announced"]));
+            JToken after = _game.Send("thul_state");
+            Assert.Equal("thul_blood|self", (string)after["verses"]["LastReach"]);
+            Assert.NotNull(after["buffs"]["thul_blood"]);
+        }
+
+        [Fact]
         public void ChallengeTauntsStunsDiminishAndAurasDispel()
         {
             Be("runeguard", 12);
@@ -347,6 +379,138 @@ namespace Tests
             Assert.True(GameHost.Until(() => { _game.Console("pet off"); return (string)_game.Send("pets_state")["client"]["active"] == ""; }), GameHost.LastSeen);
             string store = System.IO.Path.Combine(_game.GameFolder, "BepInEx", "config", "ValheimMMO", "pets.json");
             Assert.Contains("\"Hen\"", System.IO.File.ReadAllText(store));
+        }
+
+        /// <summary>Takes the player to a camp, where its NPCs stand; <see cref="Home"/> brings it back.</summary>
+        private void ToCamp(string id)
+        {
+            JToken camp = _game.Send("camps").First(c => (string)c["id"] == id);
+            _game.Send("teleport", new { x = (float)camp["x"] + 3, z = (float)camp["z"] + 3 });
+        }
+
+        private void Home() => _game.Send("teleport", new { x = 0f, z = 0f });
+
+        private long Gold() => (long)_game.Send("status")["self"]["gold"];
+
+        private void OpenNpc(string role) =>
+            Assert.True(GameHost.Until(() => (bool)_game.Request("open", new { panel = "npc:" + role })["ok"], 60_000),
+                _game.Request("open", new { panel = "npc:" + role }).ToString());
+
+        [Fact]
+        public void ASecondSpecIsBoughtFromRagnaAndSwitchedToInTheMasteryWindow()
+        {
+            Be("warrior", 20);
+            ToCamp("capital");
+            try
+            {
+                _game.Send("camp_trip", new { op = "wallet", copper = 400_000 });
+                Assert.True(GameHost.Until(() => Gold() == 400_000, 20_000), "gold " + Gold());
+                OpenNpc("dualspec");
+                _game.Send("ui_click", new { label = "Unlock" });
+                Assert.True(GameHost.Until(() => Gold() == 50_000, 20_000), "gold " + Gold());
+                _game.Send("open", new { panel = "mastery" });
+                Assert.True(GameHost.Until(() => (bool)_game.Request("ui_click", new { label = "Switch to Spec 2" })["ok"], 20_000), "no switch");
+                Windows.Text(_game, "HeroWindow", "Spec 2 (active)");
+                _game.Send("ui_click", new { label = "Switch to Spec 1" });
+                Windows.Text(_game, "HeroWindow", "Spec 1 (active)");
+                _game.Send("close");
+            }
+            finally { Home(); }
+        }
+
+        [Fact]
+        public void ACollectedLookIsWornOverTheHelmetForItsPrice()
+        {
+            Be("warrior", 20);
+            _game.Console("mmo_gold 1000");
+            _game.Send("give", new { prefab = "HelmetLeather" });
+            Assert.True((bool)_game.Send("equip", new { prefab = "HelmetLeather" })["equipped"]);
+            _game.Send("transmog_learn", new { prefabs = new[] { "HelmetBronze" } });
+            JToken set = _game.Send("transmog_set", new { slot = "Head", look = "HelmetBronze" });
+            Assert.Equal(JTokenType.Null, set["immediate"].Type);
+            JToken head = null;
+            Assert.True(GameHost.Until(() => (string)(head = _game.Send("transmog_state")["slots"].First(sl => (string)sl["slot"] == "Head"))["appearance"] == "HelmetBronze", 20_000),
+                head?.ToString());
+            Assert.Equal((long)set["gold"] - (long)head["cost"], Gold());
+            Assert.Equal("You haven't collected that appearance.", (string)_game.Send("transmog_set", new { slot = "Head", look = "HelmetIron" })["immediate"]);
+            Assert.Equal("That is not an appearance.", (string)_game.Send("transmog_set", new { slot = "Head", look = "NoSuchLook" })["immediate"]);
+        }
+
+        [Fact]
+        public void AGamesTableHoldsTheStakeUntilItIsClosed()
+        {
+            _game.Console("mmo_gold 1000");
+            ToCamp("starter");
+            try
+            {
+                OpenNpc("games");
+                Windows.Text(_game, "MiniGamesPanel", "RAVEN'S LUCK (DICE)");
+                long gold = Gold();
+                Assert.Equal("Unknown game.", (string)_game.Send("mg_create", new { game = "nosuchgame", stake = 100 })["id"]);
+                _game.Send("mg_create", new { game = "raven", stake = 100 });
+                JToken mine = null;
+                Assert.True(GameHost.Until(() => (mine = _game.Send("mg_state")["view"]?["Mine"])?.Type == JTokenType.Object, 20_000), "no table");
+                Assert.Equal(100, (long)mine["Seats"][0]["Held"]);
+                Assert.Equal("open", (string)mine["Phase"]);
+                Assert.Equal(gold - 100, Gold());
+                _game.Send("mg_cancel");
+                Assert.True(GameHost.Until(() => Gold() == gold, 20_000), "gold " + Gold());
+                Assert.Contains("[Games] The table was closed. The stakes are returned.", _game.Send("mg_state")["log"].Select(l => (string)l));
+                _game.Send("close");
+            }
+            finally { Home(); }
+        }
+
+        [Fact]
+        public void TheMeadowStepsAreClimbedBannerByBannerToTheirCache()
+        {
+            _game.Send("puzzle_reset");
+            // The server's pace check reads game time, which a busy machine slows; the climb is judged without it.
+            _game.Send("puzzle_server_relax", new { on = true });
+            try
+            {
+                string Events() => string.Join("\n", _game.Send("puzzle_state")["client"]["events"].Select(e => (string)e));
+                void Stand(int stop, string expect)
+                {
+                    _game.Send("puzzle_tp", new { id = "meadow_steps", stop });
+                    Assert.True(GameHost.Until(() => Events().Contains(expect), 30_000), Events());
+                }
+                Stand(0, "Meadow Steps: the climb begins.");
+                _game.Send("puzzle_touch", new { id = "meadow_steps", index = 1 });
+                Assert.True(GameHost.Until(() => Events().Contains("You are not on that platform."), 30_000), Events());
+                long gold = Gold();
+                Stand(1, "Checkpoint 1/1.");
+                Stand(2, "Meadow Steps: you reached the top!");
+                Assert.True(GameHost.Until(() => Gold() >= gold + 50, 20_000), "gold " + Gold());
+            }
+            finally
+            {
+                _game.Send("puzzle_server_relax", new { on = false });
+                Home();
+            }
+        }
+
+        [Fact]
+        public void ATrainingDummyMetersDamageAndHealingWithoutXp()
+        {
+            Be("warrior", 5);
+            ToCamp("starter");
+            try
+            {
+                Assert.NotEqual(JTokenType.Null, _game.Send("qui_dummy_find", new { spawn = true }).Type);
+                _game.Send("qui_dummy_reset");
+                long xp = (long)_game.Send("status")["self"]["xp"];
+                _game.Send("qui_dummy_hit", new { amount = 120 });
+                _game.Send("qui_dummy_hit", new { amount = 80 });
+                _game.Send("qui_dummy_heal", new { amount = 50 });
+                JToken meter = null;
+                Assert.True(GameHost.Until(() => (float)(meter = _game.Send("qui_dummy_state"))["dummyTotal"] == 200f && (float)meter["dummyHealed"] == 50f, 20_000), meter?.ToString());
+                Assert.True((float)meter["dummyDps"] > 0f, meter.ToString());
+                Assert.Equal(xp, (long)_game.Send("status")["self"]["xp"]);
+                _game.Send("qui_dummy_reset");
+                Assert.Equal(0f, (float)_game.Send("qui_dummy_state")["dummyTotal"]);
+            }
+            finally { Home(); }
         }
 
         [Fact]

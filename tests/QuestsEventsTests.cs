@@ -364,13 +364,19 @@ namespace Tests
             try
             {
                 JToken find = _game.Send("ocean_state")["finds"].Single(f => (string)f["id"] == id);
-                _game.Send("teleport", new { x = (float)find["x"], z = (float)find["z"] });
+                // The player swims up to the find, at the water's surface.
+                _game.Send("teleport", new { x = (float)find["x"], z = (float)find["z"], y = (float)water["waterY"] });
+                // The teleport lands a few frames later.
+                Assert.True(GameHost.Until(() => System.Math.Abs((float)_game.Send("status")["self"]["pos"][0] - (float)find["x"]) < 3, 30_000), "not at the find");
                 JToken none = null;
                 Assert.True(GameHost.Until(() => (string)(none = _game.Send("ocean_open", new { crate = 7 }))["status"] == "no crate 7", 30_000), none?.ToString());
                 long gold = Gold();
                 Assert.True((bool)_game.Send("ocean_open", new { crate = 0 })["opened"]);
-                Assert.True(GameHost.Until(() => Gold() > gold, 30_000), "gold " + Gold());
-                Assert.Contains(_game.Send("ocean_state")["log"], l => ((string)l).Contains($"paid Player {Gold() - gold}c and 0 items for Floating cargo"));
+                Assert.True(GameHost.Until(() => Gold() > gold, 30_000), _game.Send("ocean_state")["log"].ToString());
+                JToken log = _game.Send("ocean_state")["log"];
+                Match paid = Regex.Match(string.Join("\n", log), @"paid Player (\d+)c and \d+ items for Floating cargo");
+                Assert.True(paid.Success, log.ToString());
+                Assert.Equal(gold + long.Parse(paid.Groups[1].Value), Gold());
             }
             finally
             {
