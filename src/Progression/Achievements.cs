@@ -185,7 +185,7 @@ namespace ValheimMMO.Progression
             {
                 // A missing file reads as "{}", and a null result becomes an empty list, so All is
                 // never null after Load.
-                All = JsonConvert.DeserializeObject<DefFile>(DataFiles.Text("achievements.json") ?? "{}")?.achievements ?? new List<Def>();
+                All = JsonConvert.DeserializeObject<DefFile>(DataFiles.Text(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "achievements.json")) ?? "{}")?.achievements ?? new List<Def>();
             }
             catch (Exception ex)
             {

@@ -232,7 +232,7 @@ namespace ValheimMMO.Progression
             PointsPerRow = DefaultPointsPerRow;
             try
             {
-                DeedFile file = JsonConvert.DeserializeObject<DeedFile>(DataFiles.Text("saga.json") ?? "{}");
+                DeedFile file = JsonConvert.DeserializeObject<DeedFile>(DataFiles.Text(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "saga.json")) ?? "{}");
                 Deeds = file?.deeds ?? new List<Deed>();
                 layout = file?.perks;
                 // A negative pointsPerRow becomes 0, which opens every defaulted row at once.

@@ -119,7 +119,7 @@ namespace ValheimMMO.Puzzles
         {
             // A missing file reads as "{}" and a broken one is logged; either way the catalog is
             // left empty, never null.
-            try { All = JsonConvert.DeserializeObject<DefFile>(DataFiles.Text("puzzles.json") ?? "{}")?.puzzles ?? new List<PuzzleDef>(); }
+            try { All = JsonConvert.DeserializeObject<DefFile>(DataFiles.Text(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "puzzles.json")) ?? "{}")?.puzzles ?? new List<PuzzleDef>(); }
             catch (System.Exception e) { Plugin.Log.LogError("Puzzles: could not read puzzles.json: " + e.Message); All = new List<PuzzleDef>(); }
             // A course whose start, finish or checkpoints are not among its elements is left out.
             foreach (var p in System.Linq.Enumerable.ToList(All))
