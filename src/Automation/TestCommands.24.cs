@@ -1201,7 +1201,7 @@ namespace ValheimMMO.Automation
 
                 case "nobuild_dump":
                 // What the registry returns from storage for the given keys
-                    result = NoBuildRestore.Dump(args["keys"].ToObject<string[]>());
+                    result = NoBuildRestore.Dump(args["keys"]?.ToObject<string[]>());
                     break;
 
                 case "nobuild_restore":

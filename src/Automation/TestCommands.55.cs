@@ -120,11 +120,11 @@ namespace ValheimMMO.Automation
                                           x = a.X, z = a.Z }).ToArray(),
                         owned       = MapOverlayClient.OwnedList.Where(o => o.Kind == 0)
                                         .Select(o => new { o.Label, o.X, o.Z }).ToArray(),
-                        beds        = MapOverlayClient.OwnedList.Where(o => o.Kind == 1)
+                        portals     = MapOverlayClient.OwnedList.Where(o => o.Kind == 1)
                                         .Select(o => new { o.Label, o.X, o.Z }).ToArray(),
                         vehicles    = MapOverlayClient.OwnedList.Where(o => o.Kind == 2)
                                         .Select(o => new { o.Label, o.X, o.Z }).ToArray(),
-                        ships       = MapOverlayClient.OwnedList.Where(o => o.Kind == 3)
+                        carts       = MapOverlayClient.OwnedList.Where(o => o.Kind == 3)
                                         .Select(o => new { o.Label, o.X, o.Z }).ToArray(),
                         pin_keys    = MapOverlayClient.PinKeys.ToArray(),
                         allies_version = MapOverlayClient.AlliesVersion,

@@ -425,7 +425,7 @@ namespace ValheimMMO.Automation
                 case "nameplates":
                     // The plates currently shown, with their on-screen placement.
                     var cam = GameCamera.instance ? GameCamera.instance.GetComponent<Camera>() : Camera.main;
-                    var shown = Nameplates.Shown().Select(p => new { ref_ = p.Name, level = p.Level, hp = p.Hp,
+                    var shown = Nameplates.Shown().Select(p => new { ref_ = p.NameLine, level = p.Level, hp = p.Who.GetHealth(),
                         maxHp = p.MaxHp, boss = p.Boss, friendly = p.Friendly, mine = p.Mine, job = p.ClassName,
                         hpText = p.HpText,
                         x = Math.Round(p.X, 1), y = Math.Round(p.Y, 1), depth = Math.Round(p.Depth, 1), onScreen = p.OnScreen }).ToArray();

@@ -931,7 +931,7 @@ namespace ValheimMMO.Server
             {
                 case "marked":
                 {
-                    int key = SaveIntegrityCore.KeyOfZone((int)q["zx"], (int)q["zy"]);
+                    int key = SaveIntegrityCore.KeyOfZone((int?)q["zx"] ?? 0, (int?)q["zy"] ?? 0);
                     return new { key, marked = IsMarked(key), pending = Book.Pending.Contains(key) };
                 }
                 case "scan":
