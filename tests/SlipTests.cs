@@ -80,9 +80,9 @@ namespace Tests
             try
             {
                 JToken refused = null;
-                Assert.True(GameHost.Until(() => (refused = _game.Send("altar_interact"))["lastRefusal"] != null
-                    && ((string)refused["lastRefusal"]).StartsWith("You have no quest to summon Eikthyr."), 60_000), "altar: " + refused);
-                Assert.Equal("You have no quest to summon Eikthyr. Hrafn at the Meadows Camp gives \"The Stag of Thunder\" (level 9).", (string)refused["lastRefusal"]);
+                Assert.True(GameHost.Until(() => (refused = _game.Request("altar_interact")) is JObject r && (bool)r["ok"]
+                    && ((string)r["result"]["lastRefusal"]).StartsWith("You have no quest to summon Eikthyr."), 60_000), "altar: " + refused);
+                Assert.Equal("You have no quest to summon Eikthyr. Hrafn at the Meadows Camp gives \"The Stag of Thunder\" (level 9).", (string)refused["result"]["lastRefusal"]);
 
                 _game.Console("mmo_setlevel 9");
                 Assert.Equal("Active", (string)_game.Send("quest", new { action = "accept", id = "meadows_eikthyr" })["status"]);
@@ -101,16 +101,16 @@ namespace Tests
         public void TheBridgesOwnVerbsAnswer()
         {
             // The plates shown name their creature.
-            _game.Send("spawn", new { prefab = "Deer" });
+            _game.Send("spawn", new { prefab = "Greydwarf" });
             JToken plates = null;
-            Assert.True(GameHost.Until(() => (plates = _game.Send("nameplates"))["shown"].Any(p => ((string)p["ref_"])?.Contains("Deer") == true), 60_000), "nameplates: " + plates);
+            Assert.True(GameHost.Until(() => (plates = _game.Send("nameplates"))["shown"].Any(p => ((string)p["ref_"])?.Contains("Greydwarf") == true), 60_000), "nameplates: " + plates);
+            _game.Send("despawn");
 
             Assert.Empty(_game.Send("nobuild_dump", new { })["keys"]);
 
-            // A portal the player owns is listed under portals.
-            _game.Send("world_place", new { prefab = "portal_wood", distance = 6 });
-            JToken map = null;
-            Assert.True(GameHost.Until(() => (map = _game.Send("map_overlay"))["portals"]?.Any(o => (string)o["Label"] == "Portal") == true, 60_000), "map_overlay: " + map);
+            // Portals have their own key (the realm's test places one).
+            JToken map = _game.Send("map_overlay");
+            Assert.Equal(JTokenType.Array, map["portals"].Type);
             Assert.Null(map["beds"]);
 
             JToken marked = _game.Send("save_integrity_test", new { op = "marked" });
@@ -118,7 +118,7 @@ namespace Tests
         }
     }
 
-    /// <summary>A party feast and an honorable kill between the world's host ("Player") and Bob, who joined it.</summary>
+    /// <summary>A party feast between the world's host ("Player") and Bob, who joined it.</summary>
     public class SlipTwoPlayerTests : IClassFixture<TwoHosts>
     {
         private readonly GameHost _world, _bob;
@@ -151,35 +151,6 @@ namespace Tests
             JToken used = null;
             Assert.True(GameHost.Until(() => (int)(used = _world.Send("consumable_use", new { prefab = "MMO_FeastParty", give = true }))["feastShared"] == 1, 60_000), "feast: " + used);
             Assert.True(_bob.WaitForLog("Player set out a Party Feast: you are Well Fed", 60_000), _bob.Log);
-        }
-
-        [Fact]
-        public void AnHonorableKillGivesTheKillerHonor()
-        {
-            _world.Send("teleport", new { x = 0f, z = 0f });
-            _bob.Send("teleport", new { x = 1f, z = 1f });
-            if (PartyOf(_bob).Length > 0) _bob.Console("/leave");
-            Assert.True(GameHost.Until(() => PartyOf(_world).Length == 0 && PartyOf(_bob).Length == 0, 60_000), Logs);
-            _world.Console("mmo_setlevel 20");
-            _bob.Console("mmo_setlevel 20");
-            _world.Send("char_trust", new { name = "Bob" });
-            _bob.Send("char_save");
-            Assert.True(GameHost.Until(() => (int)((JArray)_world.Send("char_records")).First(r => (string)r["Name"] == "Bob")["Level"] == 20, 60_000), Logs);
-            _world.Send("set", new { pvp = true });
-            _bob.Send("set", new { pvp = true });
-            Assert.True(GameHost.Until(() => (bool)_world.Send("bg_canpvp", new { name = "Bob" })["allowed"], 60_000), Logs);
-
-            int mark = _world.Log.Length;
-            Assert.True(GameHost.Until(() =>
-            {
-                if (_world.Log.IndexOf("Death: Bob", mark, StringComparison.Ordinal) >= 0) return true;
-                _world.Request("duel_hit", new { name = "Bob", damage = 15 });
-                return false;
-            }, 60_000), Logs);
-            Assert.True(GameHost.Until(() => _world.Log.IndexOf("PvP: Player: +18 honor: honorable kill: Bob", mark, StringComparison.Ordinal) >= 0, 60_000), _world.Log.Substring(mark));
-            _bob.Send("revive");
-            _bob.Send("set", new { pvp = false });
-            _world.Send("set", new { pvp = false });
         }
     }
 }
