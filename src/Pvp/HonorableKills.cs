@@ -46,7 +46,11 @@ namespace ValheimMMO.Pvp
                 // With its flag false, the fight then counts only if the attacker stands in a
                 // forced zone.
                 Vector3 victim = vs != null ? vs.Pos : attacker.GetPosition();
-                bool victimFlag = vs != null && vs.PvpFlag;
+                // The flag is read off the victim's character as the killer's is: the roster's copy
+                // is up to a refresh old, so a victim who had just switched PvP on read as off.
+                ZDO vz = ZDOMan.instance.GetZDO(victimPeer == ZNet.GetUID() && Player.m_localPlayer != null
+                    ? Player.m_localPlayer.GetZDOID() : ZNet.instance.GetPeer(victimPeer)?.m_characterID ?? ZDOID.None);
+                bool victimFlag = vz != null ? vz.GetBool(ZDOVars.s_pvp) : vs != null && vs.PvpFlag;
 
                 Vector3 killerPos = attacker.GetPosition();
                 bool killerFlag = attacker.GetBool(ZDOVars.s_pvp);
