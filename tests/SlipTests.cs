@@ -170,15 +170,20 @@ namespace Tests
             _bob.Send("set", new { pvp = true });
             Assert.True(GameHost.Until(() => (bool)_world.Send("bg_canpvp", new { name = "Bob" })["allowed"], 60_000), Logs);
 
-            // Hit at once: the judge must see the flag Bob has just switched on.
+            // Hits at once, one every 2 s (the anti-cheat drops a faster stream): the judge must
+            // see the flag Bob has just switched on.
             int mark = _world.Log.Length;
             JToken hit = null;
+            var pace = System.Diagnostics.Stopwatch.StartNew();
+            long due = 0;
             Assert.True(GameHost.Until(() =>
             {
                 if (_world.Log.IndexOf("Death: Bob", mark, StringComparison.Ordinal) >= 0) return true;
+                if (pace.ElapsedMilliseconds < due) return false;
+                due = pace.ElapsedMilliseconds + 2000;
                 hit = _world.Request("duel_hit", new { name = "Bob", damage = 15 });
                 return false;
-            }, 120_000), "last hit: " + hit + "\n" + Logs);
+            }, 180_000), "last hit: " + hit + "\n" + Logs);
             Assert.True(GameHost.Until(() => _world.Log.IndexOf("PvP: Player: +18 honor: honorable kill: Bob", mark, StringComparison.Ordinal) >= 0, 60_000), _world.Log.Substring(mark));
             _bob.Send("revive");
             _bob.Send("set", new { pvp = false });
