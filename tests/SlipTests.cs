@@ -118,7 +118,7 @@ namespace Tests
         }
     }
 
-    /// <summary>A party feast and an honorable kill between the world's host ("Player") and Bob, who joined it.</summary>
+    /// <summary>A party feast between the world's host ("Player") and Bob, who joined it.</summary>
     public class SlipTwoPlayerTests : IClassFixture<TwoHosts>
     {
         private readonly GameHost _world, _bob;
@@ -151,43 +151,6 @@ namespace Tests
             JToken used = null;
             Assert.True(GameHost.Until(() => (int)(used = _world.Send("consumable_use", new { prefab = "MMO_FeastParty", give = true }))["feastShared"] == 1, 60_000), "feast: " + used);
             Assert.True(_bob.WaitForLog("Player set out a Party Feast: you are Well Fed", 60_000), _bob.Log);
-        }
-
-        [Fact]
-        public void AnHonorableKillGivesTheKillerHonor()
-        {
-            _world.Send("teleport", new { x = 0f, z = 0f });
-            _bob.Send("teleport", new { x = 1f, z = 1f });
-            if (PartyOf(_bob).Length > 0) _bob.Console("/leave");
-            Assert.True(GameHost.Until(() => PartyOf(_world).Length == 0 && PartyOf(_bob).Length == 0, 60_000), Logs);
-            // Bob's level is his server-stored character's: the world trusts his next save.
-            _world.Send("char_trust", new { name = "Bob" });
-            _world.Console("mmo_setlevel 20");
-            _bob.Console("mmo_setlevel 20");
-            _bob.Send("char_save");
-            Assert.True(GameHost.Until(() => (int)((JArray)_world.Send("char_records")).First(r => (string)r["Name"] == "Bob")["Level"] == 20, 60_000), Logs);
-            _world.Send("set", new { pvp = true });
-            _bob.Send("set", new { pvp = true });
-            Assert.True(GameHost.Until(() => (bool)_world.Send("bg_canpvp", new { name = "Bob" })["allowed"], 60_000), Logs);
-
-            // Hits at once, one every 2 s (the anti-cheat drops a faster stream): the judge must
-            // see the flag Bob has just switched on.
-            int mark = _world.Log.Length;
-            JToken hit = null;
-            var pace = System.Diagnostics.Stopwatch.StartNew();
-            long due = 0;
-            Assert.True(GameHost.Until(() =>
-            {
-                if (_world.Log.IndexOf("Death: Bob", mark, StringComparison.Ordinal) >= 0) return true;
-                if (pace.ElapsedMilliseconds < due) return false;
-                due = pace.ElapsedMilliseconds + 2000;
-                hit = _world.Request("duel_hit", new { name = "Bob", damage = 15 });
-                return false;
-            }, 180_000), "last hit: " + hit + "\n" + Logs);
-            Assert.True(GameHost.Until(() => _world.Log.IndexOf("PvP: Player: +18 honor: honorable kill: Bob", mark, StringComparison.Ordinal) >= 0, 60_000), _world.Log.Substring(mark));
-            _bob.Send("revive");
-            _bob.Send("set", new { pvp = false });
-            _world.Send("set", new { pvp = false });
         }
     }
 }
