@@ -397,11 +397,13 @@ namespace ValheimMMO.World
 			foreach (var z in Found) before.Add(z.m_uid);
 
 			foreach (var part in scan.Parts) Destroy(part.Zdo);
+			// The proxy's seed and rotation are read before it goes: a destroyed ZDO keeps no values.
+			var respawn = new object[] { scan.Location, proxy.GetInt(ZDOVars.s_seed, 0), scan.Position,
+				proxy.GetRotation(), ZoneSystem.SpawnMode.Full, null, false };
 			Destroy(proxy);
 			removed = scan.Parts.Count;
 			LastKept = scan.Kept;
-			SpawnLocationMethod.Invoke(ZoneSystem.instance, new object[] { scan.Location, proxy.GetInt(ZDOVars.s_seed, 0), scan.Position,
-				proxy.GetRotation(), ZoneSystem.SpawnMode.Full, null, false });
+			SpawnLocationMethod.Invoke(ZoneSystem.instance, respawn);
 			_lastReset[Key(scan.Position)] = ZNet.instance.GetTimeSeconds();
 			Blocked.Remove(Key(scan.Position));
 			_dirty = true;

@@ -209,6 +209,7 @@ namespace Host
         {
             Create<ObjectDB>("ObjectDB");
             Create<ZNetScene>("ZNetScene");
+            Create<DungeonDB>("DungeonDB");
             // Jotunn: the vanilla prefabs exist; the plug-in's content goes in.
             PrefabManager.RaiseVanillaPrefabsAvailable();
             ItemManager.Instance.RegisterInObjectDB();

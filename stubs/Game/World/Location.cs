@@ -1,5 +1,7 @@
 // Stand-in for the game's Location (a placed location such as a dungeon entrance or the start
-// temple). Every Location registers itself so that the static look-ups find it.
+// temple) and LocationProxy (the networked marker of a placed location: its ZDO keeps the location's
+// hash and seed, and every machine that loads it lays out the location's parts under it). Every
+// Location registers itself so that the static look-ups find it.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -61,5 +63,29 @@ public class Location : MonoBehaviour
         foreach (Location location in m_allLocations)
             if (location != null && location.m_noBuild && location.IsInside(point, 0f, true)) return true;
         return false;
+    }
+}
+
+public class LocationProxy : MonoBehaviour
+{
+    public ZNetView m_nview;
+    public GameObject m_instance;
+
+    public virtual void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        // A proxy loaded from the world lays out its location; the one the server places now is given it.
+        SpawnLocation();
+    }
+
+    /// <summary>Lays out the location its ZDO names, without the networked parts (the world has them).</summary>
+    public bool SpawnLocation()
+    {
+        ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
+        int hash = zdo != null ? zdo.GetInt(ZDOVars.s_location, 0) : 0;
+        ZoneSystem.ZoneLocation location = hash != 0 && ZoneSystem.instance != null ? ZoneSystem.instance.GetLocation(hash) : null;
+        if (m_instance != null || location == null || !location.m_prefab.IsValid) return false;
+        m_instance = WorldLocations.Place(location.m_prefab.Asset, transform.position, transform.rotation, transform, ZoneSystem.SpawnMode.Client);
+        return true;
     }
 }

@@ -63,8 +63,8 @@ public static class VanillaPrefabs
         "Barley", "Bread", "Ice", "MisthareSupreme", "OnionSoup", "QueensJam", "Sap", "Sausages",
         // fish
         "Fish1",
-        // trophies
-        "TrophyDeer", "TrophySerpent",
+        // trophies, and the other offerings of the boss altars
+        "TrophyDeer", "TrophySerpent", "AncientSeed", "WitheredBone", "DragonEgg", "GoblinTotem",
     };
 
     public static readonly (string name, Kind kind)[] Others =
@@ -77,7 +77,7 @@ public static class VanillaPrefabs
         ("Fenring_Cultist", Kind.Monster),
         ("Eikthyr", Kind.Boss), ("gd_king", Kind.Boss), ("Bjorn", Kind.Boss),
         ("Deer", Kind.Animal), ("Boar", Kind.Animal), ("Hen", Kind.Animal),
-        ("Haldor", Kind.Trader),
+        ("Haldor", Kind.Trader), ("Hildir", Kind.Trader),
         ("stone_pillar", Kind.Piece), ("stone_wall_1x1", Kind.Piece), ("stone_wall_2x1", Kind.Piece),
         ("stone_floor", Kind.Piece), ("stone_floor_2x2", Kind.Piece), ("wood_floor", Kind.Piece), ("wood_pole", Kind.Piece),
         ("wood_pole2", Kind.Piece),
@@ -174,6 +174,7 @@ public static class VanillaPrefabs
     {
         Build();
         foreach (GameObject go in _prefabs) if (!scene.m_prefabs.Contains(go)) scene.m_prefabs.Add(go);
+        foreach (GameObject go in WorldLocations.Networked()) if (!scene.m_prefabs.Contains(go)) scene.m_prefabs.Add(go);
     }
 
     private static void Build()

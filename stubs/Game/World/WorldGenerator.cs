@@ -1,9 +1,10 @@
 // Stand-in for the game's WorldGenerator: a plain map drawn from the world seed. The biomes lie in
-// rings around the middle of the world: Meadows, Black Forest, a ring of Swamp (north half) and
-// Mountain (south half), Plains, Mistlands, then Ash Lands in the south and Deep North in the north;
-// the open sea lies past the world's edge (10 km) and in a bay that opens out from 700 m off the
-// middle on a bearing drawn from the seed. Land stands above the water level (30 m) with gentle
-// rolls; the sea floor falls away from the shore, so the sea is deep a little way out.
+// whole rings around the middle of the world, so that a point's biome hangs on its distance from the
+// middle alone: Meadows, Black Forest, Swamp, Mountain, Plains, Mistlands, Ash Lands, Deep North. The
+// open sea lies past the world's edge (10 km) and in a bay, 90 degrees wide, that opens out eastwards
+// (+x) from 700 m off the middle. Land stands above the water level (30 m) with gentle rolls drawn from
+// the seed and slopes down to a beach along the shore; the sea floor falls away from the shore, so the
+// sea is deep a little way out.
 using UnityEngine;
 
 public class WorldGenerator
@@ -12,13 +13,24 @@ public class WorldGenerator
     public const float c_WorldRadius = 10000f;
     /// <summary>The bay's mouth: its distance from the middle, and its half width in degrees.</summary>
     public const float c_BayStart = 700f;
-    public const float c_BayHalfAngle = 25f;
+    public const float c_BayHalfAngle = 45f;
+    /// <summary>How far inland the beach reaches, and how steeply the sea floor falls (metres down a metre out).</summary>
+    public const float c_BeachWidth = 80f;
+    public const float c_SeaFloorFall = 0.5f;
+
+    /// <summary>The biome rings, from the middle out: each biome up to its outer radius.</summary>
+    public static readonly (float outer, Heightmap.Biome biome)[] Rings =
+    {
+        (1500f, Heightmap.Biome.Meadows), (3000f, Heightmap.Biome.BlackForest), (3750f, Heightmap.Biome.Swamp),
+        (4500f, Heightmap.Biome.Mountain), (6000f, Heightmap.Biome.Plains), (8000f, Heightmap.Biome.Mistlands),
+        (9000f, Heightmap.Biome.AshLands), (float.MaxValue, Heightmap.Biome.DeepNorth),
+    };
 
     private static WorldGenerator m_instance;
 
     public World m_world;
     public int m_seed;
-    /// <summary>The bay's bearing (degrees from +x towards +z) and the land's roll phases, from the seed.</summary>
+    /// <summary>The bay's bearing (degrees from +x towards +z), and the land's roll phases, from the seed.</summary>
     public float m_bayBearing;
     public float m_rollX;
     public float m_rollZ;
@@ -30,7 +42,6 @@ public class WorldGenerator
         m_world = world;
         m_seed = world != null ? world.m_seed : 0;
         var random = new System.Random(m_seed);
-        m_bayBearing = random.Next(0, 360);
         m_rollX = (float)random.NextDouble() * 100f;
         m_rollZ = (float)random.NextDouble() * 100f;
     }
@@ -46,29 +57,30 @@ public class WorldGenerator
     public static Heightmap.Biome LandBiome(float wx, float wy)
     {
         float r = Mathf.Sqrt(wx * wx + wy * wy);
-        if (r < 1500f) return Heightmap.Biome.Meadows;
-        if (r < 3000f) return Heightmap.Biome.BlackForest;
-        if (r < 4500f) return wy > 0f ? Heightmap.Biome.Swamp : Heightmap.Biome.Mountain;
-        if (r < 6000f) return Heightmap.Biome.Plains;
-        if (r < 8000f) return Heightmap.Biome.Mistlands;
-        return wy > 0f ? Heightmap.Biome.DeepNorth : Heightmap.Biome.AshLands;
+        foreach (var ring in Rings)
+            if (r < ring.outer) return ring.biome;
+        return Heightmap.Biome.DeepNorth;
     }
 
-    /// <summary>How far a point lies out in the sea (negative on land): past the world's edge or inside the bay.</summary>
+    /// <summary>How far a point lies out in the sea, past the world's edge or inside the bay; on land, how
+    /// far it lies from the nearest shore, negative.</summary>
     public float SeaDistance(float wx, float wy)
     {
         float r = Mathf.Sqrt(wx * wx + wy * wy);
-        float sea = r - c_WorldRadius;
-        if (r > c_BayStart)
+        float off = Mathf.Abs(Mathf.DeltaAngle(Mathf.Atan2(wy, wx) * Mathf.Rad2Deg, m_bayBearing));
+        float bay;
+        if (off <= c_BayHalfAngle)
+            // Within the bay's bearings: inside it past the mouth (to the mouth or a side), else short of the mouth.
+            bay = r >= c_BayStart ? Mathf.Min(r - c_BayStart, r * Mathf.Sin((c_BayHalfAngle - off) * Mathf.Deg2Rad)) : r - c_BayStart;
+        else
         {
-            float bearing = Mathf.Atan2(wy, wx) * Mathf.Rad2Deg;
-            float off = Mathf.Abs(Mathf.DeltaAngle(bearing, m_bayBearing));
-            // Inside the bay: the distance to its nearest shore (its mouth or a side).
-            float side = r * Mathf.Sin(Mathf.Min(90f, Mathf.Abs(c_BayHalfAngle - off)) * Mathf.Deg2Rad);
-            float bay = off < c_BayHalfAngle ? Mathf.Min(r - c_BayStart, side) : -side;
-            sea = Mathf.Max(sea, bay);
+            // Beside the bay: to its side, or to the corner where the side meets the mouth.
+            float beyond = (off - c_BayHalfAngle) * Mathf.Deg2Rad;
+            bay = beyond < Mathf.PI / 2f && r * Mathf.Cos(beyond) >= c_BayStart
+                ? -r * Mathf.Sin(beyond)
+                : -Mathf.Sqrt(r * r + c_BayStart * c_BayStart - 2f * r * c_BayStart * Mathf.Cos(beyond));
         }
-        return sea;
+        return Mathf.Max(r - c_WorldRadius, bay);
     }
 
     private static float LandHeight(Heightmap.Biome biome)
@@ -89,11 +101,14 @@ public class WorldGenerator
     public float GetHeight(float wx, float wy)
     {
         float sea = SeaDistance(wx, wy);
-        // The sea floor: 2 m under water at the shore, 0.2 m deeper for every metre out, down to 60 m.
-        if (sea >= 0f) return c_WaterLevel - Mathf.Min(60f, 2f + sea * 0.2f);
+        // The sea floor: at the water at the shore, falling away from it down to 60 m under.
+        if (sea >= 0f) return c_WaterLevel - Mathf.Min(60f, sea * c_SeaFloorFall);
         Heightmap.Biome biome = LandBiome(wx, wy);
         float roll = Mathf.Sin(wx / 97f + m_rollX) * Mathf.Cos(wy / 113f + m_rollZ);
-        return LandHeight(biome) + roll * (biome == Heightmap.Biome.Swamp ? 0.3f : 1.5f);
+        float land = LandHeight(biome) + roll * (biome == Heightmap.Biome.Swamp ? 0.3f : 1.5f);
+        // The beach: half a metre above the water at the shore, rising to the land's height inland.
+        float beach = c_WaterLevel + 0.5f;
+        return beach + (land - beach) * Mathf.Min(1f, -sea / c_BeachWidth);
     }
 
     public float GetHeight(float wx, float wy, out Color mask)

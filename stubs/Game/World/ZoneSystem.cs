@@ -1,9 +1,10 @@
 // Stand-in for the game's ZoneSystem: 64 m zones (GetZone/GetZonePos and sector/chunk indices
 // are real), the world's global keys (kept on the server, set and removed through routed RPCs
-// and sent to everybody), the locations (the server places them when the world starts, from the
-// seed, at most one per zone, and spawns each when its zone loads; their icons go to every peer)
-// and the set of loaded/generated zones. No terrain or vegetation is built: ground height is
-// WorldGenerator's.
+// and sent to everybody), the locations (every machine knows the list; the server places them when
+// the world starts, from the seed, at most one per zone, and spawns each when its zone loads: a
+// LocationProxy with the location's hash and seed, the location's networked parts and its dungeon's
+// rooms; their icons go to every peer) and the set of loaded/generated zones. No terrain or
+// vegetation is built: ground height is WorldGenerator's.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -133,6 +134,7 @@ public class ZoneSystem : MonoBehaviour
 
     public virtual void Start()
     {
+        m_locations = WorldLocations.Build();
         // The server lays out the world's locations when the world starts.
         if (ZNet.instance != null && ZNet.instance.IsServer() && ZNet.World != null)
         {
@@ -253,7 +255,9 @@ public class ZoneSystem : MonoBehaviour
         m_generatedZones.Add(zoneID);
         if (m_locationInstances.TryGetValue(zoneID, out LocationInstance li) && !li.m_placed && ZNet.instance != null && ZNet.instance.IsServer())
         {
-            root = SpawnLocation(li.m_location, WorldGenerator.instance.GetSeed(), li.m_position, Quaternion.identity, mode, null);
+            // Each copy of a location has its own seed, from the world's and its zone.
+            int seed = WorldGenerator.instance.GetSeed() + zoneID.x * 4271 + zoneID.y * 9187;
+            root = SpawnLocation(li.m_location, seed, li.m_position, Quaternion.identity, mode, null);
             li.m_placed = true;
             m_locationInstances[zoneID] = li;
             if (li.m_location.m_iconPlaced) m_locationIcons[li.m_position] = li.m_location.m_prefabName;
@@ -373,21 +377,35 @@ public class ZoneSystem : MonoBehaviour
         return found;
     }
 
+    /// <summary>Spawns a location. In full mode (the server placing it) that is its proxy, which keeps the
+    /// location's hash and seed, the location under it, its networked parts as objects of their own and
+    /// its dungeon laid out from the seed; otherwise the location's own parts alone.</summary>
     public GameObject SpawnLocation(ZoneLocation location, int seed, Vector3 pos, Quaternion rot, SpawnMode mode, List<GameObject> spawnedGhostObjects, bool setDistant = false)
     {
         if (location == null || !location.m_prefab.IsValid) return null;
-        return Instantiate(location.m_prefab.Asset, pos, rot);
+        LocationProxy proxy = null;
+        GameObject proxyPrefab = mode == SpawnMode.Full && ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("LocationProxy") : null;
+        if (proxyPrefab != null)
+        {
+            proxy = Instantiate(proxyPrefab, pos, rot).GetComponent<LocationProxy>();
+            proxy.m_nview.GetZDO().Set(ZDOVars.s_location, location.m_hash);
+            proxy.m_nview.GetZDO().Set(ZDOVars.s_seed, seed);
+        }
+        GameObject root = WorldLocations.Place(location.m_prefab.Asset, pos, rot, proxy != null ? proxy.transform : null, mode);
+        if (proxy != null) proxy.m_instance = root;
+        DungeonGenerator generator = root.GetComponent<Location>()?.m_generator;
+        if (mode == SpawnMode.Full && generator != null) generator.Generate(seed, mode);
+        return root;
     }
 
     // ---- the world's layout -----------------------------------------------------------
 
     /// <summary>Places the world's locations, drawn from the seed: the start temple 200 m from the
-    /// middle (away from the bay), every other location at random spots of its biome with room
+    /// middle towards the bay, every other location at random spots of its biome with room
     /// around it, one per zone and no two in neighbouring zones.</summary>
     public void GenerateLocations()
     {
         WorldGenerator gen = WorldGenerator.instance;
-        m_locations = WorldLocations.Build();
         m_locationInstances.Clear();
         m_locationIcons.Clear();
         var random = new System.Random(gen.GetSeed());
@@ -396,7 +414,7 @@ public class ZoneSystem : MonoBehaviour
         {
             if (location.m_prefabName == "StartTemple")
             {
-                float bearing = (gen.m_bayBearing + 180f) * Mathf.Deg2Rad;
+                float bearing = gen.m_bayBearing * Mathf.Deg2Rad;
                 start = new Vector3(Mathf.Cos(bearing) * 200f, 0f, Mathf.Sin(bearing) * 200f);
                 Place(location, start);
                 continue;
