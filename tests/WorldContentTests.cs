@@ -130,9 +130,10 @@ namespace Tests
             _game.Send("teleport", new { x, y = (float)cave["y"] + 5000f, z });
             JToken one = null;
             Assert.True(GameHost.Until(() => (one = _game.Send("creatures_near", new { radius = 60 }).FirstOrDefault(c => (string)c["name"] == "$enemy_fenring_cultist")) != null, Wait));
-            _game.Send("affix_hit", new { zdo = (string)one["zdo"], from = "Player", damage = 1_000_000 });
+            _game.Send("creature_set", new { zdo = (string)one["zdo"], healthPct = 0f });
             _game.Send("teleport", new { x, z = z + 30f });
-            Assert.True(GameHost.Until(() => (int)_game.Send("location_loot", new { x, z })["creatures"] == held - 1, Wait));
+            Assert.True(GameHost.Until(() => (int)_game.Send("location_loot", new { x, z })["creatures"] == held - 1, Wait),
+                _game.Send("location_loot", new { x, z }).ToString());
             JToken reset = _game.Send("location_reset", new { x, z });
             Assert.True((bool)reset["ok"], reset.ToString());
             Assert.True(GameHost.Until(() => (int)_game.Send("location_loot", new { x, z })["creatures"] == held, Wait),
