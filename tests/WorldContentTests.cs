@@ -174,9 +174,8 @@ namespace Tests
                 _game.Send("close");
                 if (!(bool)_game.Request("open", new { panel = "npc:ferryman_meadows_forest_0" })["ok"]) return false;
                 texts = _game.Send("ui_texts", new { root = "ValheimMMO_FerryDialog" })["texts"].Select(t => (string)t).ToArray();
-                return texts.Any(t => t.StartsWith("About "));
+                return texts.Any(t => t.StartsWith("About ")) && (bool)_game.Request("ui_click", new { label = texts.Single(t => t.StartsWith("Sail alone")) })["ok"];
             }, Wait), string.Join("\n", texts ?? new string[0]));
-            _game.Send("ui_click", new { label = texts.Single(t => t.StartsWith("Sail alone")) });
             // The crossing takes a minute or more of game time, longer while the machine is busy.
             Assert.True(GameHost.Until(() => Messages().Contains("Welcome to Forest Outpost"), 3 * Wait), string.Join("\n", Messages()));
             float[] at = Pos();
