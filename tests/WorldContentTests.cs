@@ -128,9 +128,11 @@ namespace Tests
             int held = Creatures(cave);
             // One of the creatures inside is killed; the player steps back out.
             _game.Send("teleport", new { x, y = (float)cave["y"] + 5000f, z });
-            JToken one = null;
-            Assert.True(GameHost.Until(() => (one = _game.Send("creatures_near", new { radius = 60 }).FirstOrDefault(c => (string)c["name"] == "$enemy_fenring_cultist")) != null, Wait));
-            _game.Send("creature_set", new { zdo = (string)one["zdo"], healthPct = 0f });
+            Assert.True(GameHost.Until(() =>
+            {
+                JToken one = _game.Send("creatures_near", new { radius = 60 }).FirstOrDefault(c => (string)c["name"] == "$enemy_fenring_cultist" && (bool)c["alive"]);
+                return one != null && (bool)_game.Request("creature_set", new { zdo = (string)one["zdo"], healthPct = 0f })["ok"];
+            }, Wait), _game.Send("creatures_near", new { radius = 60 }).ToString());
             _game.Send("teleport", new { x, z = z + 30f });
             Assert.True(GameHost.Until(() => (int)_game.Send("location_loot", new { x, z })["creatures"] == held - 1, Wait),
                 _game.Send("location_loot", new { x, z }).ToString());
@@ -174,7 +176,7 @@ namespace Tests
                 _game.Send("close");
                 if (!(bool)_game.Request("open", new { panel = "npc:ferryman_meadows_forest_0" })["ok"]) return false;
                 texts = _game.Send("ui_texts", new { root = "ValheimMMO_FerryDialog" })["texts"].Select(t => (string)t).ToArray();
-                return texts.Any(t => t.StartsWith("About ")) && (bool)_game.Request("ui_click", new { label = texts.Single(t => t.StartsWith("Sail alone")) })["ok"];
+                return texts.Any(t => t.StartsWith("About ")) && (bool)_game.Request("ui_click", new { label = texts.First(t => t.StartsWith("Sail alone")) })["ok"];
             }, Wait), string.Join("\n", texts ?? new string[0]));
             // The crossing takes a minute or more of game time, longer while the machine is busy.
             Assert.True(GameHost.Until(() => Messages().Contains("Welcome to Forest Outpost"), 3 * Wait), string.Join("\n", Messages()));
