@@ -484,7 +484,7 @@ public class Player : Humanoid
     public float GetStealthFactor() => m_stealthFactor;
     public float GetNoiseRange() => m_noise;
     public void AddNoise(float range) { m_noise = Mathf.Max(m_noise, range); }
-    public Heightmap.Biome GetCurrentBiome() => Heightmap.Biome.Meadows;
+    public Heightmap.Biome GetCurrentBiome() => WorldGenerator.instance?.GetBiome(transform.position) ?? Heightmap.Biome.Meadows;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DamageArmorDurability(HitData hit)
