@@ -431,8 +431,10 @@ namespace Host
                         case "--game-folder": o.GameFolder = Next(); break;
                         case "--plugin": o.PluginPath = Next(); break;
                         case "--world": o.WorldName = Next(); break;
+                        // -port: the game's own dedicated-server option (the plug-in reads it too, as the port its licence and proofs name).
                         case "--port":
-                            if (!int.TryParse(Next(), out int port) || port <= 0 || port > 65535) throw new System.ArgumentException("--port needs a port number");
+                        case "-port":
+                            if (!int.TryParse(Next(), out int port) || port <= 0 || port > 65535) throw new System.ArgumentException(a + " needs a port number");
                             o.Port = port;
                             break;
                         case "--steam-id":
