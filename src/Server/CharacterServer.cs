@@ -458,8 +458,7 @@ namespace ValheimMMO.Server
         static void Create(long peer, string account, ZPackage pkg)
         {
             CharacterData data = CharacterData.Read(pkg);
-            string problem = TryCreate(account, data, out string created, data.Gm);
-            SendList(peer, account, problem ?? created + " was created.");
+            CreateThroughHub(account, data, data.Gm, (problem, created) => SendList(peer, account, problem ?? created + " was created."));
         }
 
         static void Delete(long peer, string account, string name)
