@@ -62,13 +62,21 @@ namespace Tests
         public void AVisitTakesAPlayerToTheOtherRealmAndBack()
         {
             PartyAcrossRealms();
-            Bjorn.Console("/xtravel");
-            Assert.True(GameHost.Until(() => Players(Bjorn).Contains("Astrid") && (bool?)Ask(Bjorn, "visit_client")?["visiting"] == true, 300_000),
-                "Bjorn did not arrive on Asgard: " + Ask(Bjorn, "visit_client") + "\n" + _r.Logs);
-            Assert.Contains("Bjorn", Players(Astrid));
-            Bjorn.Console("/gohome");
-            Assert.True(GameHost.Until(() => Players(Bjorn) is { Length: > 0 } p && !p.Contains("Astrid") && (bool?)Ask(Bjorn, "visit_client")?["visiting"] == false, 300_000),
-                "Bjorn did not come home: " + Ask(Bjorn, "visit_client") + "\n" + _r.Logs);
+            try
+            {
+                Bjorn.Console("/xtravel");
+                Assert.True(GameHost.Until(() => Players(Bjorn).Contains("Astrid") && Players(Astrid).Contains("Bjorn"), 300_000),
+                    "Bjorn did not arrive on Asgard: " + Ask(Bjorn, "visit_client") + "\n" + _r.Logs);
+                Assert.True((bool?)Ask(Bjorn, "visit_client")?["visiting"] == true, Ask(Bjorn, "visit_client")?.ToString());
+            }
+            finally
+            {
+                // Home from wherever the trip left him.
+                GameHost.Until(() => Ask(Bjorn, "status")?["self"]?.Type == JTokenType.Object, 300_000);
+                Bjorn.Request("console", new { command = "/gohome" });
+                Assert.True(GameHost.Until(() => Players(Bjorn) is { Length: > 0 } p && !p.Contains("Astrid") && (bool?)Ask(Bjorn, "visit_client")?["visiting"] == false, 300_000),
+                    "Bjorn did not come home: " + Ask(Bjorn, "visit_client") + "\n" + _r.Logs);
+            }
             Assert.True(Until(() => !Players(Astrid).Contains("Bjorn")), string.Join(", ", Players(Astrid)));
         }
 

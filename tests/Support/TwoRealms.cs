@@ -17,7 +17,7 @@ namespace Tests
     /// (tests/LicenceHook) with it, so the realms pass the licence check as realms "a" (Asgard) and "b" (Vanaheim)
     /// and sign with that key, which the realms and players trust in these processes alone. Realm b serves realm
     /// a's map (its world's seed file is a's). Alice joins a as the warrior Astrid, Bob joins b as the runeguard
-    /// Bjorn; both know the two realms from their saved realm directory.
+    /// Bjorn; both read the two realms from their realm directory (a file).
     /// </summary>
     public sealed class TwoRealms : IDisposable
     {
@@ -113,15 +113,13 @@ namespace Tests
         /// the caller ends it unless it is one of the fixture's own.</summary>
         public GameHost Player(string folderName, int port, string profile, string character, params string[] more)
         {
-            string folder = Path.Combine(_dir, folderName);
-            string directory = Path.Combine(folder, "BepInEx", "config", "ValheimMMO", "realms_directory.json");
-            Directory.CreateDirectory(Path.GetDirectoryName(directory));
+            string folder = Path.Combine(_dir, folderName), directory = Path.Combine(_dir, "realms.json");
             File.WriteAllText(directory, "{\"realms\":[{\"id\":\"" + RealmA + "\",\"name\":\"" + NameA + "\",\"address\":\"127.0.0.1:" + PortA + "\"},"
                                          + "{\"id\":\"" + RealmB + "\",\"name\":\"" + NameB + "\",\"address\":\"127.0.0.1:" + PortB + "\"}]}");
             var args = new List<string> { "-mmojoin", "127.0.0.1:" + port, profile };
             if (character != null) args.AddRange(new[] { "-mmochar", character });
             args.AddRange(more);
-            return GameHost.StartWithEnvironment(Hook(null), "", folder, args.ToArray());
+            return GameHost.StartWithEnvironment(Hook(null), "[Realms]\n\nDirectoryUrl = file://" + directory + "\n", folder, args.ToArray());
         }
 
         /// <summary>Every log, for a failed wait's message.</summary>
