@@ -30,7 +30,7 @@ namespace Tests
             // The server sends each player its own pins every 5 s (kind 0 = wards, kind 2 = ships).
             JToken map = null;
             Assert.True(GameHost.Until(() => (map = Player.Send("map_overlay"))["owned"].Any(o => (string)o["Label"] == "Ward (off)")
-                && map["vehicles"].Any(o => (string)o["Label"] == "Karve - Private"), 30_000), "map_overlay: " + map);
+                && map["vehicles"].Any(o => (string)o["Label"] == "Karve - Private")), "map_overlay: " + map);
             Assert.Empty(map["allies"]);
         }
 
@@ -131,7 +131,7 @@ namespace Tests
             string far = (string)Player.Send("world_place", new { prefab = "piece_chest_wood", distance = 30 })["zdo"];
             Assert.True(GameHost.Until(() => Renamed(near, "<b>Tin</b> & Copper!!", "The chest is now called \"Tin Copper\"."), 60_000),
                 Player.Log);
-            Assert.True(GameHost.Until(() => (string)Player.Send("chestname_get", new { zdo = near })["name"] == "Tin Copper", 30_000),
+            Assert.True(GameHost.Until(() => (string)Player.Send("chestname_get", new { zdo = near })["name"] == "Tin Copper"),
                 Player.Send("chestname_get", new { zdo = near }).ToString());
             Assert.True(GameHost.Until(() => Renamed(far, "Ore box", "You are too far from that chest."), 60_000), Player.Log);
             Assert.True(GameHost.Until(() => Renamed(near, "", "The chest's name is cleared."), 60_000), Player.Log);
