@@ -28,6 +28,53 @@ namespace Tests
         }
 
         [Fact]
+        public void HammerPlacesAWorkbenchThenAWallWithinItsRange()
+        {
+            _game.Send("give", new { prefab = "Hammer" });
+            _game.Send("give", new { prefab = "Wood", count = 14 });
+            int wood = Count("Wood");
+            Assert.True((bool)_game.Send("equip", new { prefab = "Hammer" })["equipped"]);
+
+            // A wall needs a workbench in range: refused, and nothing is taken.
+            Assert.False((bool)Place("woodwall"));
+            Assert.Equal(wood, Count("Wood"));
+            // The bench takes 10 wood, then the wall beside it 2.
+            Assert.True((bool)Place("piece_workbench"));
+            Assert.True((bool)Place("woodwall"));
+            Assert.Equal(wood - 12, Count("Wood"));
+
+            JToken ghost = _game.Send("place_lock")["position"];
+            JToken[] built = _game.Send("zdos_near", new { x = (float)ghost[0], z = (float)ghost[2], r = 1 })
+                .Where(z => (string)z["prefab"] != "Player").ToArray();
+            Assert.Equal(new[] { "piece_workbench", "woodwall" }, built.Select(z => (string)z["prefab"]).OrderBy(n => n));
+            Assert.All(built, z => Assert.NotEqual(0L, (long)z["creator"]));
+            foreach (JToken z in built) _game.Send("world_remove", new { zdo = (string)z["zdo"] });
+            _game.Send("unequip", new { prefab = "Hammer" });
+        }
+
+        [Fact]
+        public void BlueprintSavesTheAreaOfAWorkbenchInAWard()
+        {
+            float y = PlayerY();
+            string bench = (string)_game.Send("world_place", new { prefab = "piece_workbench", distance = 2, y })["zdo"];
+            string ward = (string)_game.Send("world_place", new { prefab = "guard_stone", distance = 1, y })["zdo"];
+            _game.Send("world_interact", new { zdo = ward });   // switches the ward on
+            try
+            {
+                // The bench is found by its station name ($piece_workbench) within 5 m of the player.
+                Assert.Equal(JTokenType.Null, _game.Send("bp_save", new { name = "Longhouse" })["ok"].Type);
+                Assert.True(_game.WaitForLog("Blueprints: Player saved 'Longhouse'"), _game.Log);
+                JToken saved = _game.Send("bp_server")["list"].Single(b => (string)b["name"] == "Longhouse");
+                Assert.Equal(new[] { "piece_workbench" }, saved["prefabs"].Select(p => (string)p));
+            }
+            finally
+            {
+                _game.Send("world_remove", new { zdo = bench });
+                _game.Send("world_remove", new { zdo = ward });
+            }
+        }
+
+        [Fact]
         public void FishingCatchLandsAPerchWithItsWeight()
         {
             _game.Console("mmo_gold 600");
@@ -84,6 +131,22 @@ namespace Tests
             {
                 _game.Send("furnace_close");
                 _game.Send("world_remove", new { zdo = smelter });
+            }
+        }
+
+        [Fact]
+        public void ShipPlacedIsFoundByVehicleAccess()
+        {
+            string ship = (string)_game.Send("world_place", new { prefab = "Karve", distance = 3, y = PlayerY() })["zdo"];
+            try
+            {
+                JToken access = _game.Send("vehicle_access_get", new { nearest = "ship" });
+                Assert.Equal("Ship", (string)access["kind"]);
+                Assert.Equal(ship, (string)access["zdo"]);
+            }
+            finally
+            {
+                _game.Send("world_remove", new { zdo = ship });
             }
         }
 

@@ -74,6 +74,9 @@ namespace Tests
         [Fact]
         public void MapZoomDoublesAndStaysWithinItsLimits()
         {
+            // The zoom before is read in the same frame: the map eases out of the start camp's zoom meanwhile.
+            JToken doubled = _game.Send("map_zoom", new { factor = 2 });
+            Assert.Equal(Math.Min((double)doubled["before"] * 2, (double)doubled["max"]), (double)doubled["zoom"], 4);
             JToken most = _game.Send("map_zoom", new { factor = 1000 });
             Assert.Equal((double)most["max"], (double)most["zoom"], 6);
             JToken least = _game.Send("map_zoom", new { factor = 0.00001 });
@@ -164,5 +167,17 @@ namespace Tests
 
         public MapTravelDeathTests(ClientWorld world) => _game = world.Game;
 
+        [Fact]
+        public void ALethalHitTurnsThePlayerIntoASpirit()
+        {
+            Assert.False((bool)_game.Send("spirit_state")["spirit"]);
+            _game.Send("qw_hearth_hurt", new { damage = 5000 });
+            JToken self = null;
+            Assert.True(GameHost.Until(() => (bool)(self = _game.Send("status")["self"])["dead"], 15_000), "alive: " + self);
+            JToken spirit = _game.Send("spirit_state");
+            Assert.True((bool)spirit["spirit"]);
+            Assert.Contains("You are a spirit", (string)spirit["banner"]);
+            Assert.Contains("A Valkyrie carries your spirit", (string)spirit["banner"]);
+        }
     }
 }

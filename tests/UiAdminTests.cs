@@ -383,6 +383,19 @@ namespace Tests
         }
 
         [Fact]
+        public void HudShowsTheXpBarAndTheStaminaPool()
+        {
+            Windows.Warrior12(_game);
+            JToken xp = _game.Send("xpbar_state");
+            Assert.True((bool)xp["barExists"]);
+            Assert.Equal(12, (int)xp["level"]);
+            Assert.Equal(20, (int)xp["levelCap"]);
+            Assert.True((bool)_game.Send("hud_eitr")["eitrHidden"]);
+            JToken stamina = _game.Send("stamina_bar");
+            Assert.Equal($"{Math.Round((double)stamina["stamina"], MidpointRounding.AwayFromZero)} / {Math.Round((double)stamina["max"], MidpointRounding.AwayFromZero)}", (string)stamina["text"]);
+        }
+
+        [Fact]
         public void KeyAuditListsTheModsBindingsWithoutCollisions()
         {
             JToken audit = _game.Send("keys_audit");
