@@ -174,9 +174,10 @@ namespace Tests
             _game.Send("qw_hearth_hurt", new { damage = 5000 });
             JToken self = null;
             Assert.True(GameHost.Until(() => (bool)(self = _game.Send("status")["self"])["dead"], 15_000), "alive: " + self);
-            JToken spirit = _game.Send("spirit_state");
+            // The spirit's banner is shown from a later frame on.
+            JToken spirit = null;
+            Assert.True(GameHost.Until(() => ((string)(spirit = _game.Send("spirit_state"))["banner"] ?? "").Contains("You are a spirit"), 60_000), "spirit_state: " + spirit);
             Assert.True((bool)spirit["spirit"]);
-            Assert.Contains("You are a spirit", (string)spirit["banner"]);
             Assert.Contains("A Valkyrie carries your spirit", (string)spirit["banner"]);
         }
     }

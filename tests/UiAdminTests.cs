@@ -391,8 +391,10 @@ namespace Tests
             Assert.Equal(12, (int)xp["level"]);
             Assert.Equal(20, (int)xp["levelCap"]);
             Assert.True((bool)_game.Send("hud_eitr")["eitrHidden"]);
-            JToken stamina = _game.Send("stamina_bar");
-            Assert.Equal($"{Math.Round((double)stamina["stamina"], MidpointRounding.AwayFromZero)} / {Math.Round((double)stamina["max"], MidpointRounding.AwayFromZero)}", (string)stamina["text"]);
+            // The bar shows the pool rounded up; it is drawn each frame, so a pool still filling is read until the two agree.
+            JToken stamina = null;
+            Assert.True(GameHost.Until(() => (string)(stamina = _game.Send("stamina_bar"))["text"]
+                == $"{Math.Ceiling((double)stamina["stamina"])} / {Math.Ceiling((double)stamina["max"])}", 60_000), "stamina_bar: " + stamina);
         }
 
         [Fact]
