@@ -173,7 +173,7 @@ namespace Tests
             Assert.False((bool)_game.Send("spirit_state")["spirit"]);
             _game.Send("qw_hearth_hurt", new { damage = 5000 });
             JToken self = null;
-            Assert.True(GameHost.Until(() => (bool)(self = _game.Send("status")["self"])["dead"], 15_000), "alive: " + self);
+            Assert.True(GameHost.Until(() => (bool)(self = _game.Send("status")["self"])["dead"]), "alive: " + self);
             // The spirit's banner is shown from a later frame on.
             JToken spirit = null;
             Assert.True(GameHost.Until(() => ((string)(spirit = _game.Send("spirit_state"))["banner"] ?? "").Contains("You are a spirit"), 60_000), "spirit_state: " + spirit);

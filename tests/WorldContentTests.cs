@@ -161,14 +161,14 @@ namespace Tests
         public void FerryCarriesThePlayerToTheForestOutpost()
         {
             _game.Console("mmo_gold 500");
-            Assert.True(GameHost.Until(() => (long)_game.Send("status")["self"]["gold"] >= 500, Wait));
+            Assert.True(GameHost.Until(() => (long)_game.Send("status")["self"]["gold"] >= 500, Wait), GameHost.LastSeen);
             _game.Send("ferry_set", new { speed = 30 });
             JToken crossing = _game.Send("ferry_state")["crossings"].Single(c => (string)c["id"] == "meadows_forest");
             Assert.True((bool)crossing["runs"], crossing.ToString());
             // The ferry sails only to a camp the player has found.
             JToken forest = _game.Send("camps").Single(c => (string)c["id"] == "forest");
             _game.Send("teleport", new { x = (float)forest["x"], z = (float)forest["z"] });
-            Assert.True(GameHost.Until(() => _game.Send("camps_revealed").Any(c => (string)c["name"] == "Forest Outpost" && (bool)c["visited"]), Wait));
+            Assert.True(GameHost.Until(() => _game.Send("camps_revealed").Any(c => (string)c["name"] == "Forest Outpost" && (bool)c["visited"]), Wait), GameHost.LastSeen);
             _game.Send("teleport", new { x = (float)crossing["a"][0], z = (float)crossing["a"][1] });
             string[] texts = null;
             Assert.True(GameHost.Until(() =>
@@ -190,7 +190,7 @@ namespace Tests
         {
             JToken altar = Location("Eikthyrnir");
             _game.Send("teleport", new { x = (float)altar["x"], z = (float)altar["z"] + 8f });
-            Assert.True(GameHost.Until(() => (string)_game.Send("altar_state")["location"] == "Eikthyrnir", Wait));
+            Assert.True(GameHost.Until(() => (string)_game.Send("altar_state")["location"] == "Eikthyrnir", Wait), GameHost.LastSeen);
             _game.Send("qc_quest", new { id = "slay_eikthyr", @do = "inject", def = new { npc = "sigrun", objectives = new[] { new { type = "kill", target = "Eikthyr", count = 1 } } } });
             _game.Send("give", new { prefab = "TrophyDeer", count = 2 });
             JToken offered = _game.Send("altar_interact");

@@ -128,6 +128,9 @@ namespace Tests
             return reply["result"];
         }
 
+        /// <summary>A request whose answer a wait polls: its result, or null while the game can't answer (the bridge's "timeout" as a scene loads).</summary>
+        public JToken Poll(string cmd, object args = null) => Request(cmd, args) is JObject r && (bool)r["ok"] ? r["result"] : null;
+
         /// <summary>A console line run through the bridge; returns what it printed.</summary>
         public string Console(string command) => Send("console", new { command }).ToString();
 

@@ -38,14 +38,14 @@ namespace Tests
             // On a busy machine the bridges answer "timeout" while the worlds load.
             World.WaitForPlayer();
             Bob.WaitForPlayer();
-            Assert.True(GameHost.Until(() => Bob.Send("status")["self"]?.Type == JTokenType.Object
+            Assert.True(GameHost.Until(() => Bob.Poll("status")?["self"]?.Type == JTokenType.Object
                 && Names(World).Contains("Bob") && Names(Bob).Contains("Player"), 150_000),
                 "Bob is not in the world\n" + Bob.Log + "\n---- world\n" + World.Log);
         }
 
         /// <summary>The names of the players a process knows of (its status).</summary>
         public static string[] Names(GameHost host) =>
-            ((host.Send("status")["players"] as JArray) ?? new JArray()).Select(p => (string)p["name"]).ToArray();
+            ((host.Poll("status")?["players"] as JArray) ?? new JArray()).Select(p => (string)p["name"]).ToArray();
 
         private static int FreePort()
         {
