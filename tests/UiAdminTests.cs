@@ -383,6 +383,21 @@ namespace Tests
         }
 
         [Fact]
+        public void HudShowsTheXpBarAndTheStaminaPool()
+        {
+            Windows.Warrior12(_game);
+            JToken xp = _game.Send("xpbar_state");
+            Assert.True((bool)xp["barExists"]);
+            Assert.Equal(12, (int)xp["level"]);
+            Assert.Equal(20, (int)xp["levelCap"]);
+            Assert.True((bool)_game.Send("hud_eitr")["eitrHidden"]);
+            // The bar shows the pool rounded up; it is drawn each frame, so a pool still filling is read until the two agree.
+            JToken stamina = null;
+            Assert.True(GameHost.Until(() => (string)(stamina = _game.Send("stamina_bar"))["text"]
+                == $"{Math.Ceiling((double)stamina["stamina"])} / {Math.Ceiling((double)stamina["max"])}", 60_000), "stamina_bar: " + stamina);
+        }
+
+        [Fact]
         public void KeyAuditListsTheModsBindingsWithoutCollisions()
         {
             JToken audit = _game.Send("keys_audit");
