@@ -10,5 +10,8 @@ namespace Jotunn
         public const string ModName = "Jotunn";
         /// <summary>The stand-in's own version (it is not the published library).</summary>
         public const string Version = "0.0.0";
+
+        /// <summary>Each frame: the admin-only settings' sync (Managers.SynchronizationManager).</summary>
+        public void Update() => Managers.SynchronizationManager.Instance.Update();
     }
 }

@@ -192,9 +192,23 @@ namespace UnityEngine
         public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
         public void GetComponents(Type type, List<Component> results) { results.Clear(); results.AddRange(GetComponents(type)); }
 
+        /// <summary>Active for a search of components: activeInHierarchy, where a prefab asset's chain ends at HostLoop.AssetHolder.</summary>
+        internal bool ActiveForSearch
+        {
+            get
+            {
+                for (var t = m_transform; t != null; t = t.m_parent)
+                {
+                    if (t.gameObject == HostLoop.AssetHolder) return true;
+                    if (t.gameObject.m_destroyed || !t.gameObject.m_activeSelf) return false;
+                }
+                return !m_destroyed;
+            }
+        }
+
         internal IEnumerable<GameObject> Subtree(bool includeInactive)
         {
-            if (!includeInactive && !activeInHierarchy) yield break;
+            if (!includeInactive && !ActiveForSearch) yield break;
             yield return this;
             foreach (var child in m_transform.m_children.ToArray())
             {
@@ -206,7 +220,7 @@ namespace UnityEngine
         internal IEnumerable<GameObject> Ancestry(bool includeInactive)
         {
             for (var t = m_transform; t != null; t = t.m_parent)
-                if (includeInactive || t.gameObject.activeInHierarchy) yield return t.gameObject;
+                if (includeInactive || t.gameObject.ActiveForSearch) yield return t.gameObject;
         }
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);

@@ -14,6 +14,9 @@ namespace UnityEngine
         /// <summary>Set by Application.Quit.</summary>
         public static bool QuitRequested;
         public static int ExitCode;
+        /// <summary>The inactive holder of the game's prefab assets (they never wake); a search of their
+        /// components sees them as the assets they stand for, active as each is set.</summary>
+        public static GameObject AssetHolder;
 
         /// <summary>Unloads the scene: every root object not kept with DontDestroyOnLoad is destroyed (OnDestroy runs).</summary>
         public static void UnloadScene()

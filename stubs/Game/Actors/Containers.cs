@@ -55,11 +55,14 @@ public class Container : MonoBehaviour, Hoverable, Interactable
             m_nview.Register<long>("RequestOpen", RPC_RequestOpen);
             m_nview.Register<long>("RPC_RequestOpen", RPC_RequestOpen);
             m_nview.Register<bool>("OpenRespons", RPC_OpenRespons);
+            m_nview.Register<bool>("RPC_OpenResponse", RPC_OpenRespons);
             m_nview.Register<long>("RequestStack", RPC_RequestStack);
             m_nview.Register<long>("RPC_RequestStack", RPC_RequestStack);
             m_nview.Register<bool>("StackResponse", RPC_StackResponse);
+            m_nview.Register<bool>("RPC_StackResponse", RPC_StackResponse);
             m_nview.Register<long>("RequestTakeAll", RPC_RequestTakeAll);
             m_nview.Register<bool>("TakeAllRespons", RPC_TakeAllResponse);
+            m_nview.Register<bool>("RPC_TakeAllResponse", RPC_TakeAllResponse);
         }
     }
 
@@ -145,20 +148,35 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         if (hold) return false;
         long id = character is Player p ? p.GetPlayerID() : 0L;
         if (!CheckAccess(id)) return true;
-        RPC_RequestOpen(0L, id);
+        if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("RequestOpen", id);
         return true;
     }
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
+    /// <summary>The owner's side: a chest nobody uses opens for the asking peer (uid), which gets
+    /// the chest (marked in use) and the answer.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_RequestOpen(long uid, long playerID)
     {
-        if (!CheckAccess(playerID)) return;
-        SetInUse(true);
+        if (m_nview == null || !m_nview.IsOwner()) return;
+        bool granted = CheckAccess(playerID) && !IsInUse();
+        if (granted)
+        {
+            m_nview.GetZDO().Set(s_inUseKey, 1);
+            m_nview.GetZDO().SetOwner(uid);
+        }
+        m_nview.InvokeRPC(uid, "OpenRespons", granted);
     }
 
-    public void RPC_OpenRespons(long uid, bool granted) { }
+    /// <summary>The asker's side: a granted chest shows in the inventory window.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RPC_OpenRespons(long uid, bool granted)
+    {
+        if (!granted || Player.m_localPlayer == null || InventoryGui.instance == null) return;
+        SetInUse(true);
+        InventoryGui.instance.Show(this);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void StackAll()

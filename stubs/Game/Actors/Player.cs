@@ -691,7 +691,12 @@ public class Player : Humanoid
     public IDoodadController GetDoodadController() => m_doodadController;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void StartDoodadControl(IDoodadController shipControl) { m_doodadController = shipControl; }
-    public void StopDoodadControl() { m_doodadController = null; }
+    public void StopDoodadControl()
+    {
+        // The controlled thing lets go of its user (a ship's helm frees it in the ship's ZDO).
+        if (m_doodadController != null && m_doodadController.IsValid()) m_doodadController.OnUseStop(this);
+        m_doodadController = null;
+    }
     public void StartShipControl(ShipControlls shipControl) { m_doodadController = shipControl; }
 
     // ---- guardian power ----

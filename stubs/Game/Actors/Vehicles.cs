@@ -283,10 +283,11 @@ public class Ship : MonoBehaviour, IDoodadController, IMonoUpdater
         return null;
     }
 
-    public void Forward() => RPC_Forward(0L);
-    public void Backward() => RPC_Backward(0L);
-    public void Rudder(float rudder) => RPC_Rudder(0L, rudder);
-    public void Stop() => RPC_Stop(0L);
+    // The controls go to the ship's owner, which learns who sent them.
+    public void Forward() => m_nview?.InvokeRPC("Forward");
+    public void Backward() => m_nview?.InvokeRPC("Backward");
+    public void Rudder(float rudder) => m_nview?.InvokeRPC("Rudder", rudder);
+    public void Stop() => m_nview?.InvokeRPC("Stop");
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Forward(long sender) { if (m_speed < Speed.Full) m_speed++; }
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -321,7 +322,6 @@ public class ShipControlls : MonoBehaviour, Interactable, Hoverable, IDoodadCont
     public Vector3 m_detachOffset = new Vector3(0f, 0.5f, 0f);
     public string m_attachAnimation = "attach_chair";
     public ZNetView m_nview;
-    public long m_userID;
 
     public void Awake()
     {
@@ -331,34 +331,52 @@ public class ShipControlls : MonoBehaviour, Interactable, Hoverable, IDoodadCont
         {
             m_nview.Register<long>("RequestControl", RPC_RequestControl);
             m_nview.Register<long>("ReleaseControl", RPC_ReleaseControl);
+            m_nview.Register<bool>("RequestRespons", RPC_RequestRespons);
         }
     }
 
+    /// <summary>Asks the ship's owner for the helm.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {
-        if (repeat || !(character is Player p)) return false;
-        RPC_RequestControl(0L, p.GetPlayerID());
-        if (m_userID == p.GetPlayerID()) p.StartDoodadControl(this);
+        if (repeat || !(character is Player p) || m_nview == null || !m_nview.IsValid()) return false;
+        m_nview.InvokeRPC("RequestControl", p.GetPlayerID());
         return true;
     }
 
+    /// <summary>The ship's owner: the helm goes to the asking player while nobody else holds it; its
+    /// user is kept in the ship's ZDO, and the asker (sender) gets the answer.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_RequestControl(long sender, long playerID)
     {
-        if (m_userID == 0L || m_userID == playerID) m_userID = playerID;
+        if (!m_nview.IsOwner()) return;
+        bool granted = GetUser() == 0L || GetUser() == playerID;
+        if (granted) m_nview.GetZDO().Set(ZDOVars.s_user, playerID);
+        m_nview.InvokeRPC(sender, "RequestRespons", granted);
     }
 
-    public void RPC_ReleaseControl(long sender, long playerID) { if (m_userID == playerID) m_userID = 0L; }
+    /// <summary>The asker: a granted helm seats the local player and gives it the ship's controls.</summary>
+    public void RPC_RequestRespons(long sender, bool granted)
+    {
+        Player p = Player.m_localPlayer;
+        if (!granted || p == null) return;
+        p.AttachStart(m_attachPoint, null, false, false, true, m_attachAnimation, m_detachOffset);
+        p.StartDoodadControl(this);
+    }
+
+    public void RPC_ReleaseControl(long sender, long playerID)
+    {
+        if (m_nview.IsOwner() && GetUser() == playerID) m_nview.GetZDO().Set(ZDOVars.s_user, 0L);
+    }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => m_hoverText;
     public string GetHoverName() => m_hoverText;
-    public long GetUser() => m_userID;
-    public bool HaveValidUser() => m_userID != 0L;
-    public bool IsLocalUser() => Player.m_localPlayer != null && m_userID == Player.m_localPlayer.GetPlayerID();
+    public long GetUser() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_user, 0L) : 0L;
+    public bool HaveValidUser() => GetUser() != 0L;
+    public bool IsLocalUser() => Player.m_localPlayer != null && GetUser() == Player.m_localPlayer.GetPlayerID();
 
-    public void OnUseStop(Player player) { if (player != null) RPC_ReleaseControl(0L, player.GetPlayerID()); }
+    public void OnUseStop(Player player) { if (player != null && m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("ReleaseControl", player.GetPlayerID()); }
     public void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block) { }
     public Component GetControlledComponent() => m_ship;
     public Vector3 GetPosition() => transform.position;

@@ -461,9 +461,11 @@ public class ZDOMan
             if (!flush && datas.Count > 0 && size > room) break;
             datas.Add(data);
         }
+        // The invalid-sector count and ids, then one record per object, ended by ZDOID.None.
         ZPackage pkg = new ZPackage();
-        pkg.Write(0);
-        pkg.Write(datas.Count);
+        pkg.Write(peer.m_invalidSector.Count);
+        foreach (ZDOID id in peer.m_invalidSector) pkg.Write(id);
+        peer.m_invalidSector.Clear();
         float time = Time.time;
         for (int i = 0; i < datas.Count; i++)
         {
@@ -478,6 +480,7 @@ public class ZDOMan
             pkg.Write(datas[i]);
             m_zdosSent++;
         }
+        pkg.Write(ZDOID.None);
         peer.m_peer.m_rpc.Invoke("ZDOData", pkg);
         return true;
     }
@@ -500,17 +503,26 @@ public class ZDOMan
         objects.Sort((a, b) => Vector3.Distance(a.GetPosition(), refPos).CompareTo(Vector3.Distance(b.GetPosition(), refPos)));
     }
 
-    /// <summary>Applies objects another peer sent (the format SendZDOs writes).</summary>
+    /// <summary>Applies objects another peer sent (the layout SendZDOs writes). A client drops its copy
+    /// of the objects that left its area on the sender's side.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_ZDOData(ZRpc rpc, ZPackage pkg)
     {
-        pkg.ReadInt();
-        int num = pkg.ReadInt();
+        int invalid = pkg.ReadInt();
+        for (int i = 0; i < invalid; i++)
+        {
+            ZDO gone = GetZDO(pkg.ReadZDOID());
+            if (gone == null || gone.IsOwner() || ZNet.instance == null || ZNet.instance.IsServer()) continue;
+            RemoveFromSector(gone, gone.GetSector());
+            m_objectsByID.Remove(gone.m_uid);
+            gone.m_valid = false;
+        }
         ZDOPeer from = null;
         foreach (ZDOPeer p in m_peers) if (p.m_peer.m_rpc == rpc) from = p;
-        for (int i = 0; i < num; i++)
+        while (true)
         {
             ZDOID id = pkg.ReadZDOID();
+            if (id.IsNone()) break;
             ushort ownerRevision = pkg.ReadUShort();
             uint dataRevision = pkg.ReadUInt();
             long owner = pkg.ReadLong();

@@ -101,6 +101,7 @@ public class InventoryGui : MonoBehaviour
     /// <summary>The window animates in (the animator's "visible" bool); the container panel shows with a container.</summary>
     public void Show(Container container, int activeGroup = 1)
     {
+        if (m_currentContainer != container) CloseContainer();
         m_visible = true;
         if (m_animator != null) m_animator.SetBool("visible", true);
         m_currentContainer = container;
@@ -118,8 +119,10 @@ public class InventoryGui : MonoBehaviour
         SetupDragItem(null, null, 1);
     }
 
+    /// <summary>Closing the container panel ends the chest's use.</summary>
     public void CloseContainer()
     {
+        if (m_currentContainer != null) m_currentContainer.SetInUse(false);
         m_currentContainer = null;
         if (m_container != null) m_container.gameObject.SetActive(false);
     }

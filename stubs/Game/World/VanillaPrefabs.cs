@@ -182,6 +182,7 @@ public static class VanillaPrefabs
         // An inactive holder: the templates never wake or join the frame loop; their instances do.
         _root = new GameObject("_VanillaPrefabs");
         _root.SetActive(false);
+        HostLoop.AssetHolder = _root;
         Object.DontDestroyOnLoad(_root);
 
         var byName = new Dictionary<string, GameObject>();
@@ -317,6 +318,7 @@ public static class VanillaPrefabs
                 go.AddComponent<TerrainOp>();
                 break;
             case Kind.RuneStone:
+                go.AddComponent<ZNetView>();
                 go.AddComponent<RuneStone>();
                 break;
             case Kind.Ship:
@@ -384,6 +386,10 @@ public static class VanillaPrefabs
             case Kind.Effect:
                 break;
         }
+        // The world keeps its objects (saved, and handed between owners near players); shots and
+        // effects come and go, and a player's body is its own.
+        ZNetView view = go.GetComponent<ZNetView>();
+        if (view != null && kind != Kind.Player && kind != Kind.Projectile && kind != Kind.Effect) view.m_persistent = true;
         _prefabs.Add(go);
         return go;
     }
