@@ -1,0 +1,168 @@
+using System;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Jobs that need the realm to pass the players' world on to each other: the other player's body
+    /// (inspect, trade), objects one places (a cart, a chest), creatures the server runs (level sync),
+    /// admin-only settings, a ship's helm and a rune stone. Astrid (warrior) and Bjorn (runeguard) on a
+    /// dedicated realm with default settings.
+    /// </summary>
+    public class RealmNetworkTests : IClassFixture<RealmTwoPlayers>
+    {
+        private readonly RealmTwoPlayers _two;
+        private GameHost Astrid => _two.Astrid;
+        private GameHost Bjorn => _two.Bjorn;
+        private string Logs => Astrid.Log + "\n---- Bjorn\n" + Bjorn.Log + "\n---- server\n" + _two.Realm.Server.Log;
+
+        public RealmNetworkTests(RealmTwoPlayers two) => _two = two;
+
+        /// <summary>Bjorn stands 2 m from Astrid.</summary>
+        private void Beside()
+        {
+            JToken at = Astrid.Send("status")["self"]["pos"];
+            Bjorn.Send("teleport", new { x = (float)at[0] + 2f, z = (float)at[2] });
+        }
+
+        [Fact]
+        public void InspectAndTradeReachThePlayerBeside()
+        {
+            Beside();
+            JToken seen = null;
+            Assert.True(GameHost.Until(() =>
+            {
+                Astrid.Console("/inspect Bjorn");
+                seen = Astrid.Send("inspect_state");
+                return seen["data"] is JObject d && (string)d["name"] == "Bjorn";
+            }, 60_000), seen + "\n" + Logs);
+            int mark = Bjorn.Log.Length;
+            Astrid.Console("/trade Bjorn");
+            Assert.True(GameHost.Until(() => Bjorn.Log.IndexOf("Astrid wants to trade with you.", mark, StringComparison.Ordinal) >= 0, 60_000), Logs);
+        }
+
+        [Fact]
+        public void ACartOnePlayerPlacesIsSeenByTheOther()
+        {
+            Beside();
+            string zdo = (string)Astrid.Send("world_place", new { prefab = "Cart" })["zdo"];
+            JObject seen = null;
+            Assert.True(GameHost.Until(() => (bool)(seen = Bjorn.Request("world_object", new { zdo }))["ok"], 60_000), seen + "\n" + Logs);
+            Assert.Equal("Cart", (string)seen["result"]["prefab"]);
+        }
+
+        [Fact]
+        public void LevelSyncCountsAFightBesideALowerPartyMember()
+        {
+            var both = new[] { "Astrid", "Bjorn" };
+            string[] PartyOf(GameHost h) => ((h.Send("status")["party"]?["members"] as JArray) ?? new JArray()).Select(m => (string)m["name"]).OrderBy(n => n).ToArray();
+            if (!PartyOf(Bjorn).SequenceEqual(both))
+            {
+                int mark = Bjorn.Log.Length;
+                Assert.True(GameHost.Until(() => Astrid.Console("/invite Bjorn").Contains("Invited Bjorn"), 60_000), Logs);
+                Assert.True(GameHost.Until(() => Bjorn.Log.IndexOf("invited you to a party", mark, StringComparison.Ordinal) >= 0, 60_000), Bjorn.Log);
+                Bjorn.Console("/accept");
+                Assert.True(GameHost.Until(() => PartyOf(Astrid).SequenceEqual(both) && PartyOf(Bjorn).SequenceEqual(both), 60_000), Logs);
+            }
+            Beside();
+            Bjorn.Console("devcommands");
+            Assert.Contains("Level set to 20", Bjorn.Console("mmo_setlevel 20"));
+            try
+            {
+                // A boar beside the two; the server runs it once it has it, and then counts Bjorn's hits.
+                string boar = (string)Bjorn.Send("world_place", new { prefab = "Boar", distance = 3f })["zdo"];
+                JToken state = null;
+                Assert.True(GameHost.Until(() =>
+                {
+                    Bjorn.Request("world_hit", new { zdo = boar, damage = 1f });
+                    System.Threading.Thread.Sleep(1000);
+                    state = Bjorn.Send("levelsync_state");
+                    return (bool)state["synced"];
+                }, 90_000), state + "\n" + _two.Realm.Server.Send("levelsync_server") + "\n" + Logs);
+                Assert.Equal("carry", (string)state["target"]["Kind"]);
+                Assert.True((int)state["combatLevel"] < 20, state.ToString());
+            }
+            finally
+            {
+                Bjorn.Console("mmo_setlevel 1");
+            }
+        }
+
+        [Fact]
+        public void AnAdminOnlySettingTheAdminChangesReachesTheClient()
+        {
+            try
+            {
+                JObject set = _two.Realm.Admin("config_set", new { section = "Loot", key = "ServerRolls", value = "true" });
+                Assert.True((bool)set["ok"], set.ToString());
+                JToken loot = null;
+                Assert.True(GameHost.Until(() => (bool)(loot = Astrid.Send("serverloot_enable"))["enabled"], 60_000), loot + "\n" + Logs);
+            }
+            finally
+            {
+                _two.Realm.Admin("config_set", new { section = "Loot", key = "ServerRolls", value = "false" });
+            }
+        }
+
+        [Fact]
+        public void AChestTheOtherPlacedOpensInTheWindowAndPutSimilarFillsIt()
+        {
+            Beside();
+            string chest = (string)Bjorn.Send("world_place", new { prefab = "piece_chest_wood", distance = 1f })["zdo"];
+            Astrid.Send("give", new { prefab = "Wood", count = 7 });
+            JToken open = null;
+            Assert.True(GameHost.Until(() =>
+            {
+                if (Astrid.Request("world_interact", new { zdo = chest })["ok"].Value<bool>()) System.Threading.Thread.Sleep(1000);
+                return (bool)(open = Astrid.Send("world_container"))["open"];
+            }, 60_000), open + "\n" + Logs);
+            Assert.Equal(chest, (string)open["zdo"]);
+            Astrid.Send("world_container_put", new { prefab = "Wood" });
+            Astrid.Send("give", new { prefab = "Wood", count = 5 });
+            Assert.Equal("ok", (string)Astrid.Send("chest_similar", new { mode = "put" })["outcome"]);
+            Assert.Equal(12, (int)Astrid.Send("world_container")["items"].Single(i => (string)i["prefab"] == "Wood")["stack"]);
+            Astrid.Send("close");
+            JToken after = null;
+            Assert.True(GameHost.Until(() => !(bool)(after = Astrid.Send("world_object", new { zdo = chest }))["inUse"], 60_000), after.ToString());
+        }
+
+        [Fact]
+        public void ANoviceSailorTakesAKarvesHelm()
+        {
+            _two.Realm.Server.Send("sail_grant", new { name = RealmServer.Character, tier = 1 });
+            JToken water = Astrid.Send("world_find_water");
+            float x = (float)water["x"], z = (float)water["z"];
+            Astrid.Send("teleport", new { x = x - 4f * (float)water["ox"], z = z - 4f * (float)water["oz"] });
+            string karve = (string)Astrid.Send("world_place", new { prefab = "Karve", x, z, y = (float)water["waterY"] })["zdo"];
+            JToken ship = null;
+            Assert.True(GameHost.Until(() =>
+            {
+                ship = Astrid.Send("ship", new { zdo = karve, op = "take" });
+                return GameHost.Until(() => (bool)(ship = Astrid.Send("ship", new { zdo = karve }))["attached"], 5_000);
+            }, 60_000), ship + "\n" + Logs);
+            JToken info = Astrid.Send("sail_ship", new { zdo = karve });
+            Assert.NotEqual(0L, (long)info["user"]);
+            // The order goes to the ship's owner (Astrid's game, or the realm once it has taken the ship).
+            Astrid.Send("ship", new { zdo = karve, op = "forward" });
+            Assert.True(GameHost.Until(() => new[] { Astrid, _two.Realm.Server }.Any(h =>
+                h.Request("sail_ship", new { zdo = karve }) is JObject r && (bool)r["ok"] && (bool)r["result"]["owner"]
+                && (string)(info = r["result"])["setting"] != "Stop"), 60_000), info + "\n" + Logs);
+            Astrid.Send("sail_release");
+        }
+
+        [Fact]
+        public void ARuneStoneGivesItsLore()
+        {
+            Astrid.Send("world_place", new { prefab = "RuneStone", distance = 2f });
+            JToken lore = null;
+            Assert.True(GameHost.Until(() =>
+            {
+                Astrid.Send("qw_lore_read", new { stone = true });
+                System.Threading.Thread.Sleep(1000);
+                return (string)(lore = Astrid.Send("qw_lore_state"))["lore"]["last"] == "Lore found: Rune stone";
+            }, 60_000), lore + "\n" + Logs);
+        }
+    }
+}
