@@ -66,6 +66,10 @@ namespace Tests
                 Bjorn.Console("/accept");
                 Assert.True(GameHost.Until(() => PartyOf(Astrid).SequenceEqual(both) && PartyOf(Bjorn).SequenceEqual(both), 60_000), Logs);
             }
+            // At the start camp, where the realm runs the creatures (its guards fight them); elsewhere the
+            // default [Server] BalancedAreaCreatures hands an area's creatures to a player's game.
+            JToken camp = Astrid.Send("camps")[0];
+            Astrid.Send("teleport", new { x = (float)camp["x"] + 6f, z = (float)camp["z"] + 6f });
             Beside();
             Bjorn.Console("devcommands");
             Assert.Contains("Level set to 20", Bjorn.Console("mmo_setlevel 20"));
@@ -155,14 +159,12 @@ namespace Tests
         [Fact]
         public void ARuneStoneGivesItsLore()
         {
-            Astrid.Send("world_place", new { prefab = "RuneStone", distance = 2f });
+            string stone = (string)Astrid.Send("world_place", new { prefab = "RuneStone", distance = 2f })["zdo"];
+            // The realm looks for the stone where she reads it: it has to have the stone first.
+            Assert.True(GameHost.Until(() => (bool)_two.Realm.Server.Send("zdo_exists", new { zdo = stone })["exists"], 60_000), Logs);
+            Astrid.Send("qw_lore_read", new { stone = true });
             JToken lore = null;
-            Assert.True(GameHost.Until(() =>
-            {
-                Astrid.Send("qw_lore_read", new { stone = true });
-                System.Threading.Thread.Sleep(1000);
-                return (string)(lore = Astrid.Send("qw_lore_state"))["lore"]["last"] == "Lore found: Rune stone";
-            }, 60_000), lore + "\n" + Logs);
+            Assert.True(GameHost.Until(() => (string)(lore = Astrid.Send("qw_lore_state"))["lore"]["last"] == "Lore found: Rune stone", 60_000), lore + "\n" + Logs);
         }
     }
 }
