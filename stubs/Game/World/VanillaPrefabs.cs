@@ -63,8 +63,8 @@ public static class VanillaPrefabs
         "Barley", "Bread", "Ice", "MisthareSupreme", "OnionSoup", "QueensJam", "Sap", "Sausages",
         // fish
         "Fish1",
-        // trophies
-        "TrophyDeer", "TrophySerpent",
+        // trophies, and the other offerings of the boss altars
+        "TrophyDeer", "TrophySerpent", "AncientSeed", "WitheredBone", "DragonEgg", "GoblinTotem",
     };
 
     public static readonly (string name, Kind kind)[] Others =
@@ -77,7 +77,7 @@ public static class VanillaPrefabs
         ("Fenring_Cultist", Kind.Monster), ("Asksvin", Kind.Monster),
         ("Eikthyr", Kind.Boss), ("gd_king", Kind.Boss), ("Bjorn", Kind.Boss),
         ("Deer", Kind.Animal), ("Boar", Kind.Animal), ("Hen", Kind.Animal),
-        ("Haldor", Kind.Trader),
+        ("Haldor", Kind.Trader), ("Hildir", Kind.Trader),
         ("stone_pillar", Kind.Piece), ("stone_wall_1x1", Kind.Piece), ("stone_wall_2x1", Kind.Piece),
         ("stone_floor", Kind.Piece), ("stone_floor_2x2", Kind.Piece), ("wood_floor", Kind.Piece), ("wood_pole", Kind.Piece),
         ("wood_pole2", Kind.Piece),
@@ -196,6 +196,7 @@ public static class VanillaPrefabs
     {
         Build();
         foreach (GameObject go in _prefabs) if (!scene.m_prefabs.Contains(go)) scene.m_prefabs.Add(go);
+        foreach (GameObject go in WorldLocations.Networked()) if (!scene.m_prefabs.Contains(go)) scene.m_prefabs.Add(go);
     }
 
     private static void Build()
@@ -204,6 +205,7 @@ public static class VanillaPrefabs
         // An inactive holder: the templates never wake or join the frame loop; their instances do.
         _root = new GameObject("_VanillaPrefabs");
         _root.SetActive(false);
+        HostLoop.AssetHolder = _root;
         Object.DontDestroyOnLoad(_root);
 
         var byName = new Dictionary<string, GameObject>();
@@ -380,6 +382,7 @@ public static class VanillaPrefabs
                 go.AddComponent<TerrainOp>();
                 break;
             case Kind.RuneStone:
+                go.AddComponent<ZNetView>();
                 go.AddComponent<RuneStone>();
                 break;
             case Kind.Ship:
@@ -447,6 +450,10 @@ public static class VanillaPrefabs
             case Kind.Effect:
                 break;
         }
+        // The world keeps its objects (saved, and handed between owners near players); shots and
+        // effects come and go, and a player's body is its own.
+        ZNetView view = go.GetComponent<ZNetView>();
+        if (view != null && kind != Kind.Player && kind != Kind.Projectile && kind != Kind.Effect) view.m_persistent = true;
         _prefabs.Add(go);
         return go;
     }
