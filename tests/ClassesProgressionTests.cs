@@ -388,7 +388,12 @@ namespace Tests
             _game.Send("teleport", new { x = (float)camp["x"] + 3, z = (float)camp["z"] + 3 });
         }
 
-        private void Home() => _game.Send("teleport", new { x = 0f, z = 0f });
+        private void Home()
+        {
+            _game.Send("teleport", new { x = 0f, z = 0f });
+            Assert.True(GameHost.Until(() => _game.Send("status")["self"]["pos"] is JToken p && System.Math.Abs((float)p[0]) < 3 && System.Math.Abs((float)p[2]) < 3, 60_000),
+                "not back home");
+        }
 
         private long Gold() => (long)_game.Send("status")["self"]["gold"];
 

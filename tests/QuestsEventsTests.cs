@@ -32,6 +32,14 @@ namespace Tests
             _game.Send("teleport", new { x = (float)camp["x"] + 3, z = (float)camp["z"] + 3 });
         }
 
+        /// <summary>Back to the world's middle, once the teleport has landed (a far one waits for its zone).</summary>
+        private void Home()
+        {
+            _game.Send("teleport", new { x = 0f, z = 0f });
+            Assert.True(GameHost.Until(() => _game.Send("status")["self"]["pos"] is JToken p && System.Math.Abs((float)p[0]) < 3 && System.Math.Abs((float)p[2]) < 3, 60_000),
+                "not back home");
+        }
+
         private void Kill(string prefab)
         {
             string zdo = (string)_game.Send("spawn", new { prefab })["zdo"];
@@ -265,7 +273,7 @@ namespace Tests
             finally
             {
                 _game.Send("gp_zones", new { count = zones });
-                _game.Send("teleport", new { x = 0f, z = 0f });
+                Home();
             }
         }
 
@@ -290,7 +298,7 @@ namespace Tests
             finally
             {
                 _game.Send("gp_zones", new { count = zones });
-                _game.Send("teleport", new { x = 0f, z = 0f });
+                Home();
             }
         }
 
@@ -330,7 +338,7 @@ namespace Tests
         [Fact]
         public void ACargoHoldIsFittedToAKarveForItsMaterialsOnce()
         {
-            _game.Send("teleport", new { x = 0f, z = 0f });
+            Home();
             string karve = (string)_game.Send("world_place", new { prefab = "Karve", distance = 6 })["zdo"];
             try
             {
@@ -349,13 +357,13 @@ namespace Tests
                 Assert.True(GameHost.Until(() => (string)_game.Send("sail_upgrade_can", new { zdo = karve, upgrade = "cargo" })["refusal"] == "This Karve already has a cargo hold.", 20_000));
                 Assert.Equal("There is no such upgrade.", (string)_game.Send("sail_upgrade_can", new { zdo = karve, upgrade = "nosuch" })["refusal"]);
             }
-            finally { _game.Send("world_remove", new { zdo = karve }); }
+            finally { _game.Request("world_remove", new { zdo = karve }); }
         }
 
         [Fact]
         public void FloatingCargoAtSeaIsOpenedForItsCopper()
         {
-            _game.Send("teleport", new { x = 0f, z = 0f });
+            Home();
             JToken water = _game.Send("world_find_water");
             JToken placed = _game.Send("ocean_spawn", new { x = (float)water["x"], z = (float)water["z"], dx = (float)water["ox"], dz = (float)water["oz"], kind = "cargo", force = true });
             Assert.True((bool)placed["ok"], placed.ToString());
@@ -381,7 +389,7 @@ namespace Tests
             finally
             {
                 _game.Send("ocean_remove", new { id });
-                _game.Send("teleport", new { x = 0f, z = 0f });
+                Home();
             }
         }
     }
