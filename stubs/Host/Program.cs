@@ -88,9 +88,10 @@ namespace Host
             // The plug-ins' Start runs in the first frame, before the world loads.
             RunFrame();
 
-            // As the game: its objects in their usual order (or its main menu first).
+            // As the game: its input, then its objects in their usual order (or its main menu first).
             if (!HostLoop.QuitRequested)
             {
+                if (!dedicated) ZInput.Initialize();
                 if (menu) CreateMainMenu(options.Character);
                 else CreateGame(dedicated, options.WorldName, false);
             }
@@ -184,7 +185,9 @@ namespace Host
         /// <summary>The start scene: the main menu with this game folder's characters (NAME made with the new-character panel if missing).</summary>
         private static void CreateMainMenu(string character)
         {
-            FejdStartup menu = Create<FejdStartup>("FejdStartup");
+            FejdStartup menu = null;
+            SceneObject("FejdStartup", () => menu = Scene.MainMenu());
+            GUIManager.CreateCustomGUI();
             if (menu == null || string.IsNullOrEmpty(character)) return;
             if (menu.m_profiles.Exists(p => string.Equals(p.GetName(), character, System.StringComparison.OrdinalIgnoreCase))) return;
             menu.OnCharacterNew();

@@ -1,5 +1,6 @@
-// The host's part as the game's client scene: the GUI objects the game's scene holds (escape menu
-// with its settings window, minimap, inventory window, the radial menu's assets), built with the
+// The host's part as the game's scenes: the main menu's (its player model, logo and changelog) and the
+// GUI objects the game's scene holds (escape menu with its settings window, minimap, inventory window,
+// the radial menu's assets), built with the
 // children the plug-in looks up and blank where the game has art. Each is built inactive and then
 // woken, as a scene loads: its fields are set before its Awake runs.
 using System;
@@ -113,6 +114,27 @@ namespace Host
             Button b = rt.gameObject.AddComponent<Button>();
             Text("Text", rt, label);
             return b;
+        }
+
+        // ---- the main menu ----
+
+        /// <summary>The start scene's menu: the player prefab its new character's preview is made of, its logo
+        /// (a blank image) and its changelog panel (hidden, its text blank); FejdStartup's Awake makes the rest.</summary>
+        public static FejdStartup MainMenu()
+        {
+            var prefabs = new GameObject("_PrefabList");
+            prefabs.SetActive(false);
+            ZNetScene list = prefabs.AddComponent<ZNetScene>();
+            VanillaPrefabs.Fill(list);
+            GameObject player = list.m_prefabs.Find(p => p.name == "Player");
+            Object.Destroy(prefabs);
+            FejdStartup menu = Wake<FejdStartup>("FejdStartup", Gui, m => m.m_playerPrefab = player);
+            Rect("Logo", menu.m_mainMenu.transform, new Vector2(0.5f, 1f), new Vector2(0f, -160f), new Vector2(700f, 240f)).gameObject.AddComponent<Image>();
+            RectTransform changelog = Rect("Changelog", menu.m_mainMenu.transform, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(700f, 600f), false);
+            Bkg(changelog);
+            changelog.gameObject.AddComponent<ChangeLog>();
+            Text("Text", changelog);
+            return menu;
         }
 
         // ---- the escape menu ----

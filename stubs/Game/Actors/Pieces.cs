@@ -324,9 +324,12 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
     public string GetHoverText() => m_name;
     public string GetHoverName() => m_name;
 
+    /// <summary>The player stands at this station: the inventory window opens with its crafting panel.</summary>
     public bool Interact(Humanoid user, bool repeat, bool alt)
     {
-        if (user is Player p) p.SetCraftingStation(this);
+        if (repeat || !(user is Player p)) return false;
+        p.SetCraftingStation(this);
+        if (p == Player.m_localPlayer && InventoryGui.instance != null) InventoryGui.instance.Show(null);
         return true;
     }
 

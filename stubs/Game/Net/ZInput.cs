@@ -1,4 +1,5 @@
-// Stand-in for the game's ZInput (named buttons and keys over the input system). Keys read the keyboard (Input);
+// Stand-in for the game's ZInput (named buttons and keys over the input system). Load binds the game's
+// default keys of the buttons the plug-in reads; keys and keyboard buttons read the keyboard (Input);
 // no mouse button or gamepad is ever down here.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -108,9 +109,17 @@ public class ZInput
         Load();
     }
 
+    /// <summary>The game's default keys, for the buttons the plug-in reads (no saved bindings here).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Load()
     {
+        foreach ((string name, string path) in new[]
+        {
+            ("Forward", "<Keyboard>/w"), ("Backward", "<Keyboard>/s"), ("Left", "<Keyboard>/a"), ("Right", "<Keyboard>/d"),
+            ("Use", "<Keyboard>/e"), ("Map", "<Keyboard>/m"), ("GP", "<Keyboard>/f"),
+            ("Attack", "<Mouse>/leftButton"), ("Block", "<Mouse>/rightButton"), ("Remove", "<Mouse>/middleButton"),
+        })
+            if (!m_buttons.ContainsKey(name)) AddButton(name, path);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -170,14 +179,25 @@ public class ZInput
 
     // ---- state
 
-    // Buttons are down only when code pressed them (ButtonDef.Press); no device input exists here.
+    // A button is down when code pressed it (ButtonDef.Press) or, bound to a key, while that key is.
     private static ButtonDef Def(string name) => instance != null ? instance.GetButtonDef(name) : null;
+    private static Dictionary<string, KeyCode> s_keyOfPath;
+    private static KeyCode KeyOf(ButtonDef d)
+    {
+        if (s_keyOfPath == null)
+        {
+            s_keyOfPath = new Dictionary<string, KeyCode>(System.StringComparer.OrdinalIgnoreCase);
+            foreach (KeyCode k in System.Enum.GetValues(typeof(KeyCode)))
+                if (k != KeyCode.None) s_keyOfPath.TryAdd(KeyCodeToPath(k), k);
+        }
+        return d != null && s_keyOfPath.TryGetValue(d.GetActionPath(), out KeyCode key) ? key : KeyCode.None;
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static bool GetButton(string name) => Def(name)?.Held ?? false;
+    public static bool GetButton(string name) { ButtonDef d = Def(name); return d != null && (d.Held || Input.GetKey(KeyOf(d))); }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static bool GetButtonDown(string name) { ButtonDef d = Def(name); return d != null && d.Pressed && d.m_pressedFrame == Time.frameCount; }
+    public static bool GetButtonDown(string name) { ButtonDef d = Def(name); return d != null && (d.Pressed && d.m_pressedFrame == Time.frameCount || Input.GetKeyDown(KeyOf(d))); }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static bool GetButtonUp(string name) { ButtonDef d = Def(name); return d != null && d.Released && d.m_releasedFrame == Time.frameCount; }
+    public static bool GetButtonUp(string name) { ButtonDef d = Def(name); return d != null && (d.Released && d.m_releasedFrame == Time.frameCount || Input.GetKeyUp(KeyOf(d))); }
     public static float GetButtonLastPressedTimer(string name) { ButtonDef d = Def(name); return d != null && d.m_pressedFrame >= 0 ? Time.time - d.m_lastPressedTime : float.MaxValue; }
     public static void ResetButtonStatus(string name)
     {

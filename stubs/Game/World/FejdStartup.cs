@@ -1,6 +1,7 @@
 // Stand-in for the game's FejdStartup (the main menu: character selection and creation, world
 // and server choice). Awake sets instance and makes the menu screens (plain objects) and reads
-// the character profiles; joining a server loads the game scene as a client of it.
+// the character profiles; a new character gets a preview player (from m_playerPrefab), whose data
+// it is saved with; joining a server loads the game scene as a client of it.
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
@@ -145,6 +146,7 @@ public class FejdStartup : MonoBehaviour
     public void OnCharacterNew()
     {
         m_newCharacterPanel?.SetActive(true);
+        SetupCharacterPreview(null);
     }
 
     public void OnNewCharacterDone(bool isConsole = false)
@@ -152,6 +154,7 @@ public class FejdStartup : MonoBehaviour
         string name = m_csNewCharacterName != null ? m_csNewCharacterName.text : "";
         var profile = new PlayerProfile(name);
         profile.SetName(name);
+        if (m_playerInstance != null) profile.SavePlayerData(m_playerInstance.GetComponent<Player>());
         profile.Save();
         m_profiles.Add(profile);
         m_profileIndex = m_profiles.Count - 1;
@@ -171,12 +174,22 @@ public class FejdStartup : MonoBehaviour
     {
     }
 
+    /// <summary>Shows the menu's changelog panel (its ChangeLog starts when first shown).</summary>
     public void OnButtonShowChangelog()
     {
+        ChangeLog log = GetComponentInChildren<ChangeLog>(true);
+        if (log != null) log.gameObject.SetActive(true);
     }
 
+    /// <summary>The preview player: a new one of m_playerPrefab (outside the network), with the profile's data if any.</summary>
     public void SetupCharacterPreview(PlayerProfile profile)
     {
+        ClearCharacterPreview();
+        if (m_playerPrefab == null) return;
+        ZNetView.m_forceDisableInit = true;
+        try { m_playerInstance = Instantiate(m_playerPrefab); }
+        finally { ZNetView.m_forceDisableInit = false; }
+        profile?.LoadPlayerData(m_playerInstance.GetComponent<Player>());
     }
 
     public void ClearCharacterPreview()

@@ -1,6 +1,6 @@
 // Stand-in for the game's InventoryGui (the inventory, container and crafting window). Awake sets
-// instance; the window state (shown, open container, selected recipe, dragged item) is kept,
-// nothing is drawn.
+// instance; the window state (shown, open container, selected recipe, dragged item) is kept, and
+// the crafting panel lists the current station's recipes, a row each; nothing is drawn.
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
@@ -107,6 +107,7 @@ public class InventoryGui : MonoBehaviour
         m_firstContainerUpdate = true;
         m_activeGroup = activeGroup;
         if (m_container != null) m_container.gameObject.SetActive(container != null);
+        UpdateCraftingPanel();
     }
 
     public void Hide()
@@ -151,15 +152,34 @@ public class InventoryGui : MonoBehaviour
         m_playerGrid?.UpdateInventory(player.GetInventory(), player, m_dragItem);
     }
 
+    /// <summary>The recipe rows anew: one for each recipe, craftable or not (a plain row when the bags fall short).</summary>
     public void UpdateRecipeList(List<Recipe> recipes)
     {
+        foreach (RecipeDataPair pair in m_availableRecipes) if (pair.InterfaceElement != null) Destroy(pair.InterfaceElement);
         m_availableRecipes.Clear();
-        foreach (Recipe recipe in recipes) AddRecipeToList(Player.m_localPlayer, recipe, null, true);
+        Player player = Player.m_localPlayer;
+        foreach (Recipe recipe in recipes) AddRecipeToList(player, recipe, null, player != null && player.HaveRequirements(recipe, false, 1));
     }
 
+    /// <summary>A row under the list root: the item's name in its "name" label; a click selects it.</summary>
     public void AddRecipeToList(Player player, Recipe recipe, ItemDrop.ItemData item, bool canCraft)
     {
-        m_availableRecipes.Add(new RecipeDataPair(recipe, item, null, canCraft));
+        int index = m_availableRecipes.Count;
+        GameObject row = null;
+        if (m_recipeElementPrefab != null && m_recipeListRoot != null && recipe.m_item != null)
+        {
+            row = Instantiate(m_recipeElementPrefab, m_recipeListRoot);
+            var rt = (RectTransform)row.transform;
+            rt.anchoredPosition = new Vector2(0f, -index * rt.sizeDelta.y);
+            TMP_Text label = row.transform.Find("name")?.GetComponent<TMP_Text>();
+            if (label != null)
+            {
+                label.text = Localization.instance.Localize(recipe.m_item.m_itemData.m_shared.m_name) + (recipe.m_amount > 1 ? " x" + recipe.m_amount : "");
+                label.color = canCraft ? Color.white : Color.gray;
+            }
+            row.GetComponent<Button>()?.onClick.AddListener(() => SetRecipe(index, false));
+        }
+        m_availableRecipes.Add(new RecipeDataPair(recipe, item, row, canCraft));
     }
 
     public void SetRecipe(int index, bool center)
@@ -183,8 +203,30 @@ public class InventoryGui : MonoBehaviour
         }
     }
 
+    /// <summary>The recipes of the player's station (without one, those made by hand) that the player knows;
+    /// a recipe whose materials are all in the bags becomes known here, as the game learns it once its
+    /// materials are found. The selected recipe stays selected.</summary>
     public void UpdateCraftingPanel(bool focusView = false)
     {
+        Player player = Player.m_localPlayer;
+        if (player == null || ObjectDB.instance == null) return;
+        CraftingStation station = player.GetCurrentCraftingStation();
+        var recipes = new List<Recipe>();
+        foreach (Recipe recipe in ObjectDB.instance.m_recipes)
+        {
+            if (recipe == null || !recipe.m_enabled || recipe.m_item == null) continue;
+            CraftingStation need = recipe.GetRequiredStation(1);
+            if (need == null ? station != null : station == null || need.m_name != station.m_name || recipe.GetRequiredStationLevel(1) > station.GetLevel()) continue;
+            if (!player.IsRecipeKnown(recipe.m_item.m_itemData.m_shared.m_name) && !player.NoCostCheat())
+            {
+                if (!player.HaveRequirements(recipe, true, 1)) continue;
+                player.AddKnownRecipe(recipe);
+            }
+            recipes.Add(recipe);
+        }
+        Recipe selected = m_selectedRecipe.Recipe;
+        UpdateRecipeList(recipes);
+        SetRecipe(m_availableRecipes.FindIndex(p => p.Recipe == selected), false);
     }
 
     public void OnCraftPressed()
@@ -206,6 +248,8 @@ public class InventoryGui : MonoBehaviour
         // A station placed through cheats crafts nothing.
         CraftingStation station = player.GetCurrentCraftingStation();
         if (station != null && ZNetView.IsCheated(station.GetComponent<ZNetView>().GetZDO())) return;
+        int quality = m_craftUpgradeItem != null ? m_craftUpgradeItem.m_quality + 1 : 1;
+        if (!player.NoCostCheat()) player.ConsumeResources(m_craftRecipe.m_resources, quality);
         if (m_craftUpgradeItem != null)
         {
             m_craftUpgradeItem.m_quality++;

@@ -1,5 +1,5 @@
 // Stand-in for the game's Minimap (the small and large map with pins and explored area). Pins are
-// kept in m_pins; nothing is drawn.
+// kept in m_pins; the Map button toggles the large map; nothing is drawn.
 using System.Collections.Generic;
 using Splatform;
 using TMPro;
@@ -158,6 +158,8 @@ public class Minimap : MonoBehaviour
     {
         Player player = Player.m_localPlayer;
         if (player == null) return;
+        // The Map button opens the big map and closes it again (not while a pin's name is typed).
+        if (ZInput.GetButtonDown("Map") && !InTextInput()) SetMapMode(m_mode == MapMode.Large ? MapMode.Small : MapMode.Large);
         UpdateExplore(Time.deltaTime, player);
         UpdateMap(player, Time.deltaTime, false);
         UpdatePins();

@@ -83,7 +83,7 @@ namespace Jotunn.Managers
 
         // ---- host glue: not a Jotunn API ----------------------------------------------
 
-        /// <summary>Creates the two GUI layers and raises OnCustomGUIAvailable; the host program calls it on the client once the game's GUI exists.</summary>
+        /// <summary>Creates the scene's two GUI layers (they go with the scene) and raises OnCustomGUIAvailable; the host program calls it on the client once a scene's GUI exists (main menu, game).</summary>
         public static void CreateCustomGUI()
         {
             GUIManager manager = Instance;
@@ -98,7 +98,6 @@ namespace Jotunn.Managers
         private static GameObject CreateLayer(string name, int sortingOrder)
         {
             var layer = new GameObject(name, typeof(RectTransform));
-            Object.DontDestroyOnLoad(layer);
             Canvas canvas = layer.AddComponent<Canvas>();
             canvas.renderMode = RenderMode.ScreenSpaceOverlay;
             canvas.sortingOrder = sortingOrder;
