@@ -118,8 +118,9 @@ namespace Host
 
         // ---- the main menu ----
 
-        /// <summary>The start scene's menu: the player prefab its new character's preview is made of, its logo
-        /// (a blank image) and its changelog panel (hidden, its text blank); FejdStartup's Awake makes the rest.</summary>
+        /// <summary>The start scene's menu: the player prefab its new character's preview is made of, the new
+        /// character panel's Create button, its logo (a blank image) and its changelog panel (hidden, its text
+        /// blank); FejdStartup's Awake makes the rest.</summary>
         public static FejdStartup MainMenu()
         {
             var prefabs = new GameObject("_PrefabList");
@@ -129,6 +130,7 @@ namespace Host
             GameObject player = list.m_prefabs.Find(p => p.name == "Player");
             Object.Destroy(prefabs);
             FejdStartup menu = Wake<FejdStartup>("FejdStartup", Gui, m => m.m_playerPrefab = player);
+            Button("Create", menu.m_newCharacterPanel.transform, "Create").onClick.AddListener(() => menu.OnNewCharacterDone());
             Rect("Logo", menu.m_mainMenu.transform, new Vector2(0.5f, 1f), new Vector2(0f, -160f), new Vector2(700f, 240f)).gameObject.AddComponent<Image>();
             RectTransform changelog = Rect("Changelog", menu.m_mainMenu.transform, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(700f, 600f), false);
             Bkg(changelog);

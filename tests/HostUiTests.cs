@@ -1,0 +1,84 @@
+using System.IO;
+using System.Linq;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The game's screens the plug-in builds on: crafting at a workbench with a chest's materials (Bob,
+    /// who joined the world), the big map on the Map key (the world's own player), and the main menu
+    /// (a client started at it): the class picker of a new character, the logo and the patch notes.
+    /// </summary>
+    public class HostUiTests : IClassFixture<TwoHosts>
+    {
+        private readonly TwoHosts _hosts;
+
+        public HostUiTests(TwoHosts hosts) => _hosts = hosts;
+
+        [Fact]
+        public void WorkbenchListsItsRecipesAndCraftsWithWoodFromANearbyChest()
+        {
+            GameHost bob = _hosts.Bob, world = _hosts.World;
+            JToken pos = bob.Send("status")["self"]["pos"];
+            float x = (float)pos[0], z = (float)pos[2];
+            string bench = (string)world.Send("quickstack_foreign", new { prefab = "piece_workbench", x = x + 3f, z })["uid"];
+            string chest = (string)world.Send("quickstack_foreign", new { prefab = "piece_chest_wood", x = x - 2f, z = z + 2f, items = new { Wood = 20 } })["uid"];
+            // With the birch wand's materials in the bags, the bench's panel lists its recipe.
+            bob.Send("give", new { prefab = "Wood", count = 4 });
+            bob.Send("give", new { prefab = "Flint", count = 2 });
+            bob.Send("give", new { prefab = "LeatherScraps", count = 2 });
+            JObject reply = null;
+            Assert.True(GameHost.Until(() => (bool)(reply = bob.Request("world_interact", new { zdo = bench }))["ok"], 60_000), reply?.ToString());
+            Assert.Equal("Recipe_MMO_WandBirch", (string)bob.Send("craft", new { recipe = "WandBirch" })["recipe"]);
+            // The wood leaves the bags: the craft takes the chest's.
+            bob.Send("item_drop", new { prefab = "Wood" });
+            bob.Send("craft", new { recipe = "WandBirch", press = true });
+            JToken bags = null;
+            Assert.True(GameHost.Until(() => (bags = bob.Send("inventory")).Any(i => (string)i["prefab"] == "MMO_WandBirch"), 120_000),
+                bags + "\n" + bob.Send("craft"));
+            Assert.DoesNotContain(bags, i => (string)i["prefab"] == "Flint");
+            Assert.Contains("x16", (string)world.Send("chest_peek", new { uid = chest })["text"]);
+        }
+
+        [Fact]
+        public void KeyMOpensAndClosesTheBigMap()
+        {
+            GameHost game = _hosts.World;
+            string mode = null;
+            game.Type("key M");
+            Assert.True(GameHost.Until(() => (mode = (string)game.Send("minimap_state")["mode"]) == "Large", 60_000), mode);
+            game.Type("key M");
+            Assert.True(GameHost.Until(() => (mode = (string)game.Send("minimap_state")["mode"]) == "Small", 60_000), mode);
+        }
+
+        [Fact]
+        public void NewCharacterMadeAtTheMainMenuIsSavedWithThePickersClass()
+        {
+            using GameHost menu = GameHost.Start("", null, "--menu");
+            menu.Send("creator_open");
+            // The class picker opens beside the new-character panel (its footer holds Random name).
+            JToken state = null;
+            Assert.True(GameHost.Until(() => (bool)(state = menu.Send("creator_state"))["hasRandomNameButton"], 60_000), state + "\n" + menu.Log);
+            menu.Send("ui_click", new { label = "Random name" });
+            string name = (string)menu.Send("creator_state")["name"];
+            menu.Send("ui_click", new { label = "Create" });
+            Assert.True(menu.WaitForLog("New character created as warrior", 60_000), menu.Log);
+            string saved = Encoding.UTF8.GetString(File.ReadAllBytes(
+                Directory.GetFiles(menu.GameFolder, name + ".fch", SearchOption.AllDirectories).Single()));
+            Assert.Contains("ValheimMMO.Class", saved);
+            Assert.Contains("warrior", saved);
+        }
+
+        [Fact]
+        public void MainMenuShowsTheLogoAndThisVersionsPatchNotes()
+        {
+            using GameHost menu = GameHost.Start("", null, "--menu");
+            JToken state = null;
+            Assert.True(GameHost.Until(() => (bool)(state = menu.Send("branding_state"))["logoReplaced"], 60_000), state + "\n" + menu.Log);
+            Assert.True(GameHost.Until(() => (bool)(state = menu.Send("menu_changelog"))["shown"], 60_000), state?.ToString());
+            Assert.Equal(1, (int)state["versions"]);
+        }
+    }
+}
