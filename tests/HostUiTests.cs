@@ -57,7 +57,9 @@ namespace Tests
         public void NewCharacterMadeAtTheMainMenuIsSavedWithThePickersClass()
         {
             using GameHost menu = GameHost.Start("", null, "--menu");
-            menu.Send("creator_open");
+            // The bridge answers before the menu is up.
+            JObject opened = null;
+            Assert.True(GameHost.Until(() => (bool)(opened = menu.Request("creator_open"))["ok"], 60_000), opened?.ToString());
             // The class picker opens beside the new-character panel (its footer holds Random name).
             JToken state = null;
             Assert.True(GameHost.Until(() => (bool)(state = menu.Send("creator_state"))["hasRandomNameButton"], 60_000), state + "\n" + menu.Log);
