@@ -62,7 +62,8 @@ namespace Tests
             Assert.True(GameHost.Until(() => (bool)(opened = menu.Request("creator_open"))["ok"], 60_000), opened?.ToString());
             // The class picker opens beside the new-character panel (its footer holds Random name).
             JToken state = null;
-            Assert.True(GameHost.Until(() => (bool)(state = menu.Send("creator_state"))["hasRandomNameButton"], 60_000), state + "\n" + menu.Log);
+            Assert.True(GameHost.Until(() => menu.Request("creator_state") is JObject r && (bool)r["ok"]
+                && (bool)(state = r["result"])["hasRandomNameButton"], 60_000), state + "\n" + menu.Log);
             menu.Send("ui_click", new { label = "Random name" });
             string name = (string)menu.Send("creator_state")["name"];
             menu.Send("ui_click", new { label = "Create" });
@@ -78,8 +79,11 @@ namespace Tests
         {
             using GameHost menu = GameHost.Start("", null, "--menu");
             JToken state = null;
-            Assert.True(GameHost.Until(() => (bool)(state = menu.Send("branding_state"))["logoReplaced"], 60_000), state + "\n" + menu.Log);
-            Assert.True(GameHost.Until(() => (bool)(state = menu.Send("menu_changelog"))["shown"], 60_000), state?.ToString());
+            // On a busy machine the bridge answers "timeout" while the menu loads.
+            Assert.True(GameHost.Until(() => menu.Request("branding_state") is JObject r && (bool)r["ok"]
+                && (bool)(state = r["result"])["logoReplaced"], 90_000), state + "\n" + menu.Log);
+            Assert.True(GameHost.Until(() => menu.Request("menu_changelog") is JObject r && (bool)r["ok"]
+                && (bool)(state = r["result"])["shown"], 60_000), state?.ToString());
             Assert.Equal(1, (int)state["versions"]);
         }
     }
