@@ -36,8 +36,9 @@ namespace Tests
             bob.Send("item_drop", new { prefab = "Wood" });
             bob.Send("craft", new { recipe = "WandBirch", press = true });
             JToken bags = null;
-            Assert.True(GameHost.Until(() => (bags = bob.Send("inventory")).Any(i => (string)i["prefab"] == "MMO_WandBirch"), 120_000),
-                bags + "\n" + bob.Send("craft"));
+            // The craft takes 2 s of game time once the wood is in the bags: many seconds on a busy machine.
+            Assert.True(GameHost.Until(() => (bags = bob.Send("inventory")).Any(i => (string)i["prefab"] == "MMO_WandBirch"), 300_000),
+                bags.ToString(Newtonsoft.Json.Formatting.None) + "\n" + bob.Send("craft") + "\n" + bob.Send("status")["open"]);
             Assert.DoesNotContain(bags, i => (string)i["prefab"] == "Flint");
             Assert.Contains("x16", (string)world.Send("chest_peek", new { uid = chest })["text"]);
         }
