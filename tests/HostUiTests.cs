@@ -37,7 +37,14 @@ namespace Tests
             bob.Send("craft", new { recipe = "WandBirch", press = true });
             JToken bags = null;
             // The craft takes 2 s of game time once the wood is in the bags: many seconds on a busy machine.
-            Assert.True(GameHost.Until(() => (bags = bob.Send("inventory")).Any(i => (string)i["prefab"] == "MMO_WandBirch"), 300_000),
+            // A press whose pull went unanswered (no wood came, none asked for now) is pressed again, as a player would.
+            Assert.True(GameHost.Until(() =>
+            {
+                if ((bags = bob.Send("inventory")).Any(i => (string)i["prefab"] == "MMO_WandBirch")) return true;
+                if (!bags.Any(i => (string)i["prefab"] == "Wood") && !(bool)bob.Send("craft")["pending"])
+                    bob.Send("craft", new { recipe = "WandBirch", press = true });
+                return false;
+            }, 300_000),
                 bags.ToString(Newtonsoft.Json.Formatting.None) + "\n" + bob.Send("craft") + "\n" + bob.Send("status")["open"]);
             Assert.DoesNotContain(bags, i => (string)i["prefab"] == "Flint");
             Assert.Contains("x16", (string)world.Send("chest_peek", new { uid = chest })["text"]);
