@@ -74,6 +74,9 @@ namespace Tests
         [Fact]
         public void MapZoomDoublesAndStaysWithinItsLimits()
         {
+            // The zoom before is read in the same frame: the map eases out of the start camp's zoom meanwhile.
+            JToken doubled = _game.Send("map_zoom", new { factor = 2 });
+            Assert.Equal(Math.Min((double)doubled["before"] * 2, (double)doubled["max"]), (double)doubled["zoom"], 4);
             JToken most = _game.Send("map_zoom", new { factor = 1000 });
             Assert.Equal((double)most["max"], (double)most["zoom"], 6);
             JToken least = _game.Send("map_zoom", new { factor = 0.00001 });
@@ -164,5 +167,18 @@ namespace Tests
 
         public MapTravelDeathTests(ClientWorld world) => _game = world.Game;
 
+        [Fact]
+        public void ALethalHitTurnsThePlayerIntoASpirit()
+        {
+            Assert.False((bool)_game.Send("spirit_state")["spirit"]);
+            _game.Send("qw_hearth_hurt", new { damage = 5000 });
+            JToken self = null;
+            Assert.True(GameHost.Until(() => (bool)(self = _game.Send("status")["self"])["dead"]), "alive: " + self);
+            // The spirit's banner is shown from a later frame on.
+            JToken spirit = null;
+            Assert.True(GameHost.Until(() => ((string)(spirit = _game.Send("spirit_state"))["banner"] ?? "").Contains("You are a spirit"), 60_000), "spirit_state: " + spirit);
+            Assert.True((bool)spirit["spirit"]);
+            Assert.Contains("A Valkyrie carries your spirit", (string)spirit["banner"]);
+        }
     }
 }
