@@ -80,6 +80,31 @@ namespace Tests
         }
     }
 
+    /// <summary>Proximity voice between two players of the realm (run notes: social-guilds-trade.md): push to talk
+    /// records the stand-in Steam's microphone, and its frames reach the player nearby.</summary>
+    public class ProximityVoiceTests : IClassFixture<RealmTwoPlayers>
+    {
+        private readonly RealmTwoPlayers _two;
+
+        public ProximityVoiceTests(RealmTwoPlayers two) => _two = two;
+
+        [Fact]
+        public void PushToTalkFramesReachThePlayerNearby()
+        {
+            GameHost astrid = _two.Astrid, bjorn = _two.Bjorn;
+            JToken at = astrid.Send("status")["self"]["pos"];
+            bjorn.Send("teleport", new { x = (float)at[0] + 3f, z = (float)at[2] });
+            JObject heard = null;
+            // The first frames ask Bjorn's Steam for a session, which his voice accepts once the realm's list names Astrid.
+            Assert.True(GameHost.Until(() =>
+            {
+                astrid.Type("key CapsLock 1");
+                return GameHost.Until(() => bjorn.Request("voice_status") is JObject r && (bool)r["ok"] && (heard = (JObject)r["result"]) != null
+                    && (int)heard["received"] > 0 && heard["speakers"].Any(s => (string)s["name"] == "Astrid"), 3_000);
+            }, 90_000), heard + "\n---- Astrid: " + astrid.Request("voice_status") + "\n" + astrid.Log + "\n---- Bjorn\n" + bjorn.Log);
+        }
+    }
+
     /// <summary>Discord Rich Presence (run notes: social-guilds-trade.md): the stand-in Discord program takes the
     /// presence the plug-in sends over the discord-ipc pipe and prints it.</summary>
     public class DiscordPresenceTests
