@@ -95,4 +95,49 @@ namespace Tests
             Assert.Equal(1, (int)state["versions"]);
         }
     }
+
+    /// <summary>A new character made at the main menu on a realm: the realm panel's Create opens the game's creator
+    /// with the class picker beside it, and the character enters the realm's world with the class picked.</summary>
+    public class HostUiRealmTests : IClassFixture<RealmServer>
+    {
+        private readonly RealmServer _realm;
+
+        public HostUiRealmTests(RealmServer realm) => _realm = realm;
+
+        [Fact]
+        public void NewCharacterMadeAtTheMainMenuEntersTheWorldWithThePickersClass()
+        {
+            string list = Path.Combine(Path.GetTempPath(), "vmmo-realms-" + System.Guid.NewGuid().ToString("N") + ".json");
+            File.WriteAllText(list, "{\"realms\": [{\"id\": \"local\", \"name\": \"Local realm\", \"address\": \"127.0.0.1:" + _realm.GamePort + "\"}]}");
+            try
+            {
+                using GameHost menu = GameHost.Start("[Realms]\n\nDirectoryUrl = " + new System.Uri(list).AbsoluteUri + "\n", null, "--menu");
+                JToken panel = null;
+                Assert.True(GameHost.Until(() => menu.Request("realm_state") is JObject r && (bool)r["ok"]
+                    && (panel = r["result"])["realms"].Any(), 90_000), panel + "\n" + menu.Log);
+                menu.Send("realm_open");
+                Assert.True(GameHost.Until(() => (bool)(panel = menu.Send("realm_state"))["realms"][0]["token"], 60_000), panel + "\n" + menu.Log);
+                // The panel's Create opens the game's creator, and the class picker beside it.
+                menu.Send("ui_click", new { label = "Create" });
+                JToken state = null;
+                Assert.True(GameHost.Until(() => (bool)(state = menu.Send("creator_state"))["hasRandomNameButton"], 60_000), state + "\n" + menu.Log);
+                menu.Send("ui_click", new { label = "Ranger" });
+                menu.Send("ui_click", new { label = "Random name" });
+                string name = (string)menu.Send("creator_state")["name"];
+                menu.Send("ui_click", new { label = "Create" });
+                JToken made = null;
+                Assert.True(GameHost.Until(() => (made = ((JArray)menu.Send("realm_state")["realms"][0]["characters"])?.FirstOrDefault(c => (string)c["name"] == name)) != null, 60_000),
+                    menu.Send("realm_state") + "\n" + menu.Log);
+                Assert.Equal("ranger", (string)made["cls"]);
+
+                menu.Send("realm_select", new { realm = 0, character = name });
+                menu.Send("realm_enter");
+                JToken self = null;
+                Assert.True(GameHost.Until(() => menu.Request("status") is JObject s && (bool)s["ok"] && (self = s["result"]["self"]) is JObject && (string)self["name"] == name
+                    && (string)self["classId"] == "ranger", 90_000),
+                    "self: " + self + "\n" + menu.Log + "\n---- server\n" + _realm.Server.Log);
+            }
+            finally { File.Delete(list); }
+        }
+    }
 }

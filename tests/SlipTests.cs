@@ -153,4 +153,56 @@ namespace Tests
             Assert.True(_bob.WaitForLog("Player set out a Party Feast: you are Well Fed", 60_000), _bob.Log);
         }
     }
+
+    /// <summary>An honorable kill between the world's host ("Player") and Bob, in a world of their own (no party or feast before it).</summary>
+    public class SlipHonorTests : IClassFixture<TwoHosts>
+    {
+        private readonly GameHost _world, _bob;
+
+        public SlipHonorTests(TwoHosts two)
+        {
+            _world = two.World;
+            _bob = two.Bob;
+        }
+
+        [Fact]
+        public void AnHonorableKillGivesTheKillerHonor()
+        {
+            GameHost world = _world, bob = _bob;
+            string Logs() => world.Log + "\n---- Bob\n" + bob.Log;
+            world.Send("teleport", new { x = 0f, z = 0f });
+            bob.Send("teleport", new { x = 1f, z = 1f });
+            // Bob's level is his server-stored character's: the world trusts his next save.
+            world.Send("char_trust", new { name = "Bob" });
+            world.Console("mmo_setlevel 20");
+            bob.Console("mmo_setlevel 20");
+            bob.Send("char_save");
+            JToken bobRecord = null;
+            Assert.True(GameHost.Until(() => (int)(bobRecord = ((JArray)world.Send("char_records")).First(r => (string)r["Name"] == "Bob"))["Level"] == 20, 60_000), "Bob's record: " + bobRecord);
+            world.Send("set", new { pvp = true });
+            bob.Send("set", new { pvp = true });
+            JToken mine = null, his = null;
+            Assert.True(GameHost.Until(() => (bool)(mine = world.Send("bg_canpvp", new { name = "Bob" }))["allowed"]
+                && (bool)(his = bob.Send("bg_canpvp", new { name = "Player" }))["allowed"], 60_000),
+                "Player on Bob: " + mine + "\nBob on Player: " + his
+                + "\nBob's flag as the world sees it: " + world.Send("guard_enemy_check", new { name = "Bob" })["pvp"]
+                + ", Player's as Bob sees it: " + bob.Send("guard_enemy_check", new { name = "Player" })["pvp"]);
+
+            // One hit every 2 s (the anti-cheat drops a faster stream) until Bob dies.
+            int mark = world.Log.Length;
+            JToken hit = null;
+            var pace = System.Diagnostics.Stopwatch.StartNew();
+            long due = 0;
+            Assert.True(GameHost.Until(() =>
+            {
+                if (world.Log.IndexOf("Death: Bob", mark, StringComparison.Ordinal) >= 0) return true;
+                if (pace.ElapsedMilliseconds < due) return false;
+                due = pace.ElapsedMilliseconds + 2000;
+                hit = world.Request("duel_hit", new { name = "Bob", damage = 15 });
+                return false;
+            }, 180_000), "last hit: " + hit + "\nBob: " + bob.Send("status")["self"] + "\n" + Logs());
+            Assert.True(GameHost.Until(() => world.Log.IndexOf("PvP: Player: +18 honor: honorable kill: Bob", mark, StringComparison.Ordinal) >= 0, 60_000), world.Log.Substring(mark));
+            Assert.DoesNotContain("no honor (not a PvP fight)", world.Log.Substring(mark));
+        }
+    }
 }

@@ -220,13 +220,14 @@ namespace ValheimMMO.Automation
                 case "ui_click":
                 {
                     var label = (string)args["label"];
-                    // Only active, enabled, interactable buttons are considered. Legacy Text is
+                    // Only active, enabled, interactable buttons are considered. The first non-empty
+                    // legacy Text (a class card's empty slot labels come before its name) is
                     // preferred over TMP text, the match ignores case, and with
                     // FindObjectsSortMode.None the first match among duplicates is in no
                     // guaranteed order.
                     var target = UnityEngine.Object.FindObjectsByType<Button>(FindObjectsInactive.Exclude, FindObjectsSortMode.None)
                         .Where(b => b.isActiveAndEnabled && b.interactable)
-                        .FirstOrDefault(b => string.Equals(b.GetComponentInChildren<UnityEngine.UI.Text>()?.text
+                        .FirstOrDefault(b => string.Equals(b.GetComponentsInChildren<UnityEngine.UI.Text>().Select(t => t.text).FirstOrDefault(t => !string.IsNullOrEmpty(t))
                                                            ?? b.GetComponentInChildren<TMPro.TMP_Text>()?.text, label, StringComparison.OrdinalIgnoreCase));
                     if (target == null)
                     {
