@@ -8,7 +8,7 @@ namespace Tests
     /// <summary>
     /// Jobs that need the realm to pass the players' world on to each other: the other player's body
     /// (inspect, trade), objects one places (a cart, a chest), creatures the server runs (level sync),
-    /// admin-only settings, a ship's helm and a rune stone. Astrid (warrior) and Bjorn (runeguard) on a
+    /// admin-only settings, a shared chest, a ship's helm, a race and a rune stone. Astrid (warrior) and Bjorn (runeguard) on a
     /// dedicated realm with default settings.
     /// </summary>
     public class RealmNetworkTests : IClassFixture<RealmTwoPlayers>
@@ -133,6 +133,54 @@ namespace Tests
         }
 
         [Fact]
+        public void ASharedChestOpensForBothAndWhatOnePutsTheOtherTakes()
+        {
+            JObject on = _two.Realm.Admin("config_set", new { section = "SharedChests", key = "Enabled", value = "true" });
+            Assert.True((bool)on["ok"], on.ToString());
+            try
+            {
+                Beside();
+                string chest = (string)Astrid.Send("world_place", new { prefab = "piece_chest_wood", distance = 1f })["zdo"];
+                Astrid.Send("give", new { prefab = "Wood", count = 7 });
+                Astrid.Request("world_interact", new { zdo = chest });
+                Assert.True(GameHost.Until(() => (bool)Astrid.Send("world_container")["open"], 60_000), Logs);
+                Astrid.Send("close");
+                // The realm takes the chest from the builder's game once she no longer uses it.
+                JToken held = null;
+                Assert.True(GameHost.Until(() => (bool)(held = Astrid.Send("world_object", new { zdo = chest }))["serverOwned"], 60_000), held + "\n" + Logs);
+                JToken OpenFor(GameHost h)
+                {
+                    JToken open = null, state = null;
+                    Assert.True(GameHost.Until(() =>
+                    {
+                        if (h.Request("world_interact", new { zdo = chest })["ok"].Value<bool>()) System.Threading.Thread.Sleep(1000);
+                        open = h.Send("world_container");
+                        state = h.Send("sc_state");
+                        return (bool)open["open"] && state.ToString().Contains(chest);
+                    }, 60_000), open + "\n" + state + "\n" + Logs);
+                    return open;
+                }
+                OpenFor(Astrid);
+                OpenFor(Bjorn);
+                Astrid.Send("world_container_put", new { prefab = "Wood" });
+                JToken seen = null;
+                Assert.True(GameHost.Until(() => (seen = Bjorn.Send("world_container"))["items"].Any(i => (string)i["prefab"] == "Wood" && (int)i["stack"] == 7), 60_000), seen + "\n" + Logs);
+                int WoodOf(JToken state) => (int?)state["Bags"]?["Wood"] ?? 0;
+                int had = WoodOf(Bjorn.Send("sc_state"));
+                Bjorn.Send("world_container_take", new { prefab = "Wood" });
+                JToken after = null;
+                Assert.True(GameHost.Until(() => WoodOf(after = Bjorn.Send("sc_state")) == had + 7
+                    && !Astrid.Send("world_container")["items"].Any(i => (string)i["prefab"] == "Wood"), 60_000), after + "\n" + Logs);
+            }
+            finally
+            {
+                Astrid.Send("close");
+                Bjorn.Send("close");
+                _two.Realm.Admin("config_set", new { section = "SharedChests", key = "Enabled", value = "false" });
+            }
+        }
+
+        [Fact]
         public void ANoviceSailorTakesAKarvesHelm()
         {
             _two.Realm.Server.Send("sail_grant", new { name = RealmServer.Character, tier = 1 });
@@ -154,6 +202,39 @@ namespace Tests
                 h.Request("sail_ship", new { zdo = karve }) is JObject r && (bool)r["ok"] && (bool)r["result"]["owner"]
                 && (string)(info = r["result"])["setting"] != "Stop"), 60_000), info + "\n" + Logs);
             Astrid.Send("sail_release");
+        }
+
+        [Fact]
+        public void ANoviceSailorSailsARaceCourse()
+        {
+            GameHost server = _two.Realm.Server;
+            server.Send("sail_grant", new { name = RealmServer.Character, tier = 1 });
+            JToken[] points = server.Send("race_courses").First(c => (string)c["id"] == "meadows_sprint")["points"].ToArray();
+            // The stand-in boat has no sail force: the race's own hop carries it buoy to buoy, past the speed check.
+            server.Send("race_test", new { countdown = 2f, speedcheck = false });
+            try
+            {
+                JToken open = null;
+                Assert.True(GameHost.Until(() => (open = Astrid.Send("race_open", new { course = "meadows_sprint" }))["status"].Type == JTokenType.Null, 60_000), open.ToString());
+                JToken race = null;
+                JToken Racer() => (race = server.Send("race_state")["races"].FirstOrDefault(r => (string)r["opener"] == RealmServer.Character))?["racers"]?[0];
+                Assert.True(GameHost.Until(() => Racer() != null, 60_000), server.Send("race_state").ToString());
+                Astrid.Send("race_call");
+                // She is sent to her boat, takes its helm, and the countdown runs out.
+                Assert.True(GameHost.Until(() => Racer() != null && (string)race["state"] == "Racing", 60_000), race + "\n" + Astrid.Send("race_state") + "\n" + Logs);
+                string boat = (string)Racer()["boat"];
+                for (int buoy = 1; buoy < points.Length; buoy++)
+                {
+                    server.Send("race_hop", new { zdo = boat, x = (float)points[buoy][0], z = (float)points[buoy][2] });
+                    Assert.True(GameHost.Until(() => (int?)Racer()?["next"] > buoy || race == null, 60_000), buoy + "\n" + race + "\n" + Logs);
+                }
+                JToken end = null;
+                Assert.True(GameHost.Until(() => ((string)(end = Astrid.Send("race_state")["client"]["last_end"])?["Text"] ?? "").StartsWith("You finished 1st of 1 in "), 60_000), end + "\n" + Logs);
+            }
+            finally
+            {
+                server.Send("race_test", new { countdown = -1f, speedcheck = true });
+            }
         }
 
         [Fact]
