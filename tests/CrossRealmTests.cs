@@ -196,5 +196,33 @@ namespace Tests
                 message + "\n" + carl.Log + "\n---- a\n" + _r.A.Log);
             Assert.NotEqual(JTokenType.Object, Ask(carl, "status")?["self"]?.Type);
         }
+
+        [Fact]
+        public void AnInstanceServerHostsADungeonRunOfAPlayerOfTheRealm()
+        {
+            using GameHost c = _r.Realm(TwoRealms.RealmC, _r.PortC, _r.A.GameFolder, "[Instances]\n\nEnabled = true\nRole = instance\n");
+            // Astrid may enter the Sunken Vault (levels 19-27, behind The Elder): level 20, in a save the realm takes, and The Elder's key.
+            Astrid.Console("mmo_setlevel 20");
+            _r.A.Send("char_trust", new { name = "Astrid" });
+            Astrid.Send("char_save");
+            _r.A.Send("pg_grant", new { name = "Astrid", key = "defeated_gdking" });
+            Assert.True(Until(() => (int)_r.A.Send("transfer_char", new { exists = "Astrid" })["level"] >= 19
+                && _r.A.Send("instance_state")["route"]["pool"].Any(i => (string)i["Realm"] == "c" && (bool)i["usable"])), _r.A.Send("instance_state") + "\n" + c.Log);
+            try
+            {
+                JToken door = _r.A.Send("instance_door", new { name = "Astrid", dungeon = "sunken_vault" });
+                Assert.Equal("Opening a copy of Sunken Vault...", (string)door["why"]);
+                Assert.True(GameHost.Until(() => Astrid.Log.Contains("[Realm] Entering Sunken Vault...") && Players(c).Contains("Astrid"), 300_000),
+                    Ask(Astrid, "visit_client") + "\n" + Astrid.Log + "\n---- c\n" + c.Log);
+                Assert.Contains("\"content\": \"sunken_vault\"", c.Send("instance_state")["runs"].ToString());
+            }
+            finally
+            {
+                GameHost.Until(() => Ask(Astrid, "status")?["self"]?.Type == JTokenType.Object, 300_000);
+                Astrid.Request("console", new { command = "/gohome" });
+                Assert.True(GameHost.Until(() => Players(_r.A).Contains("Astrid") && (bool?)Ask(Astrid, "visit_client")?["visiting"] == false, 300_000),
+                    "Astrid did not come home: " + Ask(Astrid, "visit_client") + "\n" + _r.Logs);
+            }
+        }
     }
 }

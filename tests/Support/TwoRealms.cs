@@ -17,11 +17,12 @@ namespace Tests
     /// (tests/LicenceHook) with it, so the realms pass the licence check as realms "a" (Asgard) and "b" (Vanaheim)
     /// and sign with that key, which the realms and players trust in these processes alone. Realm b serves realm
     /// a's map (its world's seed file is a's). Alice joins a as the warrior Astrid, Bob joins b as the runeguard
-    /// Bjorn; both read the two realms from their realm directory (a file).
+    /// Bjorn; both read the realms from their realm directory (a file). Realm a sends dungeon parties to instance servers;
+    /// a test may start one as realm "c" (Hollow) on <see cref="PortC"/>.
     /// </summary>
     public sealed class TwoRealms : IDisposable
     {
-        public const string RealmA = "a", RealmB = "b", NameA = "Asgard", NameB = "Vanaheim";
+        public const string RealmA = "a", RealmB = "b", RealmC = "c", NameA = "Asgard", NameB = "Vanaheim", NameC = "Hollow";
         /// <summary>The account the hub knows as registered on its website, with terms not yet accepted.</summary>
         public const string RegisteredAccount = "76561190000000077";
 
@@ -34,6 +35,8 @@ namespace Tests
         public string HubUrl { get; }
         public int PortA { get; }
         public int PortB { get; }
+        /// <summary>Where an instance server of realm a's map (realm c, Hollow) listens when a test starts one.</summary>
+        public int PortC { get; }
         public GameHost A { get; }
         public GameHost B { get; }
         public GameHost Astrid { get; }
@@ -49,7 +52,7 @@ namespace Tests
             _hub = Process.Start(new ProcessStartInfo("dotnet")
             {
                 ArgumentList = { Path.Combine(AppContext.BaseDirectory, "Hub.dll"), "--port", hubPort.ToString(), "--realm", RealmA + "=" + NameA,
-                                 "--realm", RealmB + "=" + NameB, "--terms", "terms.2", "--privacy", "privacy.2", "--registered", RegisteredAccount },
+                                 "--realm", RealmB + "=" + NameB, "--realm", RealmC + "=" + NameC, "--terms", "terms.2", "--privacy", "privacy.2", "--registered", RegisteredAccount },
                 RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false
             });
             _hub.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_hubLog) _hubLog.Append(e.Data).Append('\n'); };
@@ -60,9 +63,12 @@ namespace Tests
             {
                 Assert.True(GameHost.Until(() => HubLog.Contains("listening"), 60_000), "the hub did not start\n" + HubLog);
                 PortA = FreePortWithLobby();
-                A = Realm(RealmA, PortA, null);
+                // Realm a sends dungeon parties to instance servers when one is up.
+                A = Realm(RealmA, PortA, null, "[Instances]\n\nEnabled = true\n");
+                _hosts.Add(A);
                 PortB = FreePortWithLobby();
-                B = Realm(RealmB, PortB, A.GameFolder);
+                _hosts.Add(B = Realm(RealmB, PortB, A.GameFolder));
+                PortC = FreePortWithLobby();
                 _hosts.Add(Astrid = Player("alice", PortA, "Alice", "Astrid:warrior"));
                 _hosts.Add(Bjorn = Player("bob", PortB, "Bob", "Bjorn:runeguard"));
                 foreach (GameHost p in new[] { Astrid, Bjorn })
@@ -86,8 +92,9 @@ namespace Tests
             ["LICENCEHOOK_REALM"] = realm ?? "",
         };
 
-        /// <summary>A dedicated realm server with the hub, the tests' key and an anti-cheat that lets test bridges in.</summary>
-        private GameHost Realm(string id, int port, string sameMapAs)
+        /// <summary>A dedicated realm server with the hub, the tests' key and an anti-cheat that lets test bridges in,
+        /// on the map of the realm in <paramref name="sameMapAs"/> (a game folder) if given; the caller ends it unless it is one of the fixture's own.</summary>
+        public GameHost Realm(string id, int port, string sameMapAs, string settings = "")
         {
             string folder = Path.Combine(_dir, "realm-" + id);
             string antiCheat = Path.Combine(folder, "BepInEx", "config", "ValheimMMO", "anticheat_whitelist.json");
@@ -100,11 +107,18 @@ namespace Tests
                 File.Copy(Path.Combine(sameMapAs, "persistent", "worlds_local", "Dedicated.fwl"), Path.Combine(worlds, "Dedicated.fwl"));
             }
             GameHost realm = GameHost.StartWithEnvironment(Hook(id),
-                $"[Server]\n\nLobbyPort = {port + 3}\n\n[Hub]\n\nUrl = {HubUrl}\n\n[Realm]\n\nIdentityKeyFile = {KeyFile}\n",
+                $"[Server]\n\nLobbyPort = {port + 3}\n\n[Hub]\n\nUrl = {HubUrl}\n\n[Realm]\n\nIdentityKeyFile = {KeyFile}\n\n{settings}",
                 folder, "-nographics", "-batchmode", "-port", port.ToString());
-            _hosts.Add(realm);
-            Assert.True(realm.WaitForLog("Listening for players on port " + port, 120_000), "the realm does not listen\n" + realm.Log);
-            Assert.True(realm.WaitForLog("Realm hub: " + id + " listening at", 120_000), "the realm does not listen to the hub\n" + realm.Log + "\n---- hub\n" + HubLog);
+            try
+            {
+                Assert.True(realm.WaitForLog("Listening for players on port " + port, 120_000), "the realm does not listen\n" + realm.Log);
+                Assert.True(realm.WaitForLog("Realm hub: " + id + " listening at", 120_000), "the realm does not listen to the hub\n" + realm.Log + "\n---- hub\n" + HubLog);
+            }
+            catch
+            {
+                realm.Dispose();
+                throw;
+            }
             return realm;
         }
 
@@ -115,7 +129,8 @@ namespace Tests
         {
             string folder = Path.Combine(_dir, folderName), directory = Path.Combine(_dir, "realms.json");
             File.WriteAllText(directory, "{\"realms\":[{\"id\":\"" + RealmA + "\",\"name\":\"" + NameA + "\",\"address\":\"127.0.0.1:" + PortA + "\"},"
-                                         + "{\"id\":\"" + RealmB + "\",\"name\":\"" + NameB + "\",\"address\":\"127.0.0.1:" + PortB + "\"}]}");
+                                         + "{\"id\":\"" + RealmB + "\",\"name\":\"" + NameB + "\",\"address\":\"127.0.0.1:" + PortB + "\"},"
+                                         + "{\"id\":\"" + RealmC + "\",\"name\":\"" + NameC + "\",\"address\":\"127.0.0.1:" + PortC + "\"}]}");
             var args = new List<string> { "-mmojoin", "127.0.0.1:" + port, profile };
             if (character != null) args.AddRange(new[] { "-mmochar", character });
             args.AddRange(more);
