@@ -484,7 +484,7 @@ public class Player : Humanoid
     public float GetStealthFactor() => m_stealthFactor;
     public float GetNoiseRange() => m_noise;
     public void AddNoise(float range) { m_noise = Mathf.Max(m_noise, range); }
-    public Heightmap.Biome GetCurrentBiome() => Heightmap.Biome.Meadows;
+    public Heightmap.Biome GetCurrentBiome() => WorldGenerator.instance?.GetBiome(transform.position) ?? Heightmap.Biome.Meadows;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DamageArmorDurability(HitData hit)
@@ -691,7 +691,12 @@ public class Player : Humanoid
     public IDoodadController GetDoodadController() => m_doodadController;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void StartDoodadControl(IDoodadController shipControl) { m_doodadController = shipControl; }
-    public void StopDoodadControl() { m_doodadController = null; }
+    public void StopDoodadControl()
+    {
+        // The controlled thing lets go of its user (a ship's helm frees it in the ship's ZDO).
+        if (m_doodadController != null && m_doodadController.IsValid()) m_doodadController.OnUseStop(this);
+        m_doodadController = null;
+    }
     public void StartShipControl(ShipControlls shipControl) { m_doodadController = shipControl; }
 
     // ---- guardian power ----
