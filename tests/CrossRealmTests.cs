@@ -67,7 +67,8 @@ namespace Tests
                 Bjorn.Console("/xtravel");
                 Assert.True(GameHost.Until(() => Players(Bjorn).Contains("Astrid") && Players(Astrid).Contains("Bjorn"), 300_000),
                     "Bjorn did not arrive on Asgard: " + Ask(Bjorn, "visit_client") + "\n" + _r.Logs);
-                Assert.True((bool?)Ask(Bjorn, "visit_client")?["visiting"] == true, Ask(Bjorn, "visit_client")?.ToString());
+                // The realm's visit status reaches the client a moment after the arrival.
+                Assert.True(Until(() => (bool?)Ask(Bjorn, "visit_client")?["visiting"] == true), Ask(Bjorn, "visit_client")?.ToString());
             }
             finally
             {
