@@ -55,7 +55,7 @@ namespace Tests
         public void APlayerInvitedFromTheOtherRealmJoinsTheParty()
         {
             PartyAcrossRealms();
-            Assert.Contains("[Realm] You joined Astrid's party. They play on Asgard.", Bjorn.Log);
+            Assert.True(Bjorn.WaitForLog("[Realm] You joined Astrid's party. They play on Asgard."), Bjorn.Log);
         }
 
         [Fact]
