@@ -128,12 +128,21 @@ namespace Tests
         {
             Server.Send("chestname_set", new { on = true });
             string near = (string)Player.Send("world_place", new { prefab = "piece_chest_wood", distance = 3 })["zdo"];
-            string far = (string)Player.Send("world_place", new { prefab = "piece_chest_wood", distance = 30 })["zdo"];
             Assert.True(GameHost.Until(() => Renamed(near, "<b>Tin</b> & Copper!!", "The chest is now called \"Tin Copper\"."), 60_000),
                 Player.Log);
             Assert.True(GameHost.Until(() => (string)Player.Send("chestname_get", new { zdo = near })["name"] == "Tin Copper"),
                 Player.Send("chestname_get", new { zdo = near }).ToString());
-            Assert.True(GameHost.Until(() => Renamed(far, "Ore box", "You are too far from that chest."), 60_000), Player.Log);
+            JToken at = Player.Send("world_object", new { zdo = near })["pos"];
+            string far = null;
+            int turn = 0;
+            Assert.True(GameHost.Until(() =>
+            {
+                // The realm takes down a chest that stands on a road; the next one goes a quarter turn round.
+                if (far == null || !(bool)Player.Request("world_object", new { zdo = far })["ok"])
+                    far = (string)Player.Send("world_place", new { prefab = "piece_chest_wood",
+                        x = (float)at[0] + 30f * (float)Math.Cos(turn * Math.PI / 2), z = (float)at[2] + 30f * (float)Math.Sin(turn++ * Math.PI / 2) })["zdo"];
+                return Renamed(far, "Ore box", "You are too far from that chest.");
+            }, 60_000), Player.Log);
             Assert.True(GameHost.Until(() => Renamed(near, "", "The chest's name is cleared."), 60_000), Player.Log);
         }
 
