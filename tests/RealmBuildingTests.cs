@@ -1,0 +1,121 @@
+using System;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The realm server of <see cref="RealmBuildingTests"/>: VIP perks apply ([VIP] NonCommercialMode = false).
+    /// </summary>
+    public sealed class VipRealm : RealmServer
+    {
+        public VipRealm() : base("[VIP]\n\nNonCommercialMode = false\n") { }
+    }
+
+    /// <summary>
+    /// Realm-only jobs of building, travel and the realm's watch over its players (run notes:
+    /// map-travel-building-world.md, ui-admin-anticheat-automation.md), on one dedicated realm with "Astrid".
+    /// </summary>
+    public class RealmBuildingTests : IClassFixture<VipRealm>
+    {
+        private readonly VipRealm _realm;
+
+        public RealmBuildingTests(VipRealm realm) => _realm = realm;
+
+        private GameHost Server => _realm.Server;
+        private GameHost Player => _realm.Player;
+
+        [Fact]
+        public void StuckMovesTheStillPlayerToTheNearestCamp()
+        {
+            Windows.Lines(Player, "/stuck");
+            Assert.True(Server.WaitForLog("Stuck: " + RealmServer.Character + " moved to Meadows Camp at "), Server.Log);
+            // The player is told in the middle of the screen (the plug-in's notices).
+            Assert.True(GameHost.Until(() => Player.Send("messages").Any(m => (string)m == "Moved to Meadows Camp.")), GameHost.LastSeen);
+        }
+
+        [Fact]
+        public void VipExtrasRaiseThePlayersWardAndPortalLimits()
+        {
+            JObject set = _realm.Admin("vip_set", new { name = RealmServer.Character, extraWards = 2, extraPortals = 3 });
+            Assert.True((bool)set["ok"], set.ToString());
+            JToken territory = _realm.Admin("territory", new { name = RealmServer.Character })["result"];
+            Assert.Equal(5, (int)territory["allowedWards"]);
+            Assert.Equal(6, (int)territory["allowedPortals"]);
+            JToken state = null;
+            Assert.True(GameHost.Until(() => (int)(state = Player.Send("territory_state", new { refresh = true }))["maxWards"] == 5),
+                "territory_state: " + state);
+            Assert.Equal(6, (int)state["maxPortals"]);
+        }
+
+        [Fact]
+        public void APieceOutsideAnyWardIsWarnedAbout()
+        {
+            Player.Send("give", new { prefab = "Hammer" });
+            Assert.True((bool)Player.Send("equip", new { prefab = "Hammer" })["equipped"]);
+            try
+            {
+                Player.Send("piece_select", new { prefab = "wood_floor" });
+                JToken state = null;
+                Assert.True(GameHost.Until(() => (bool)(state = Player.Send("unwarded_state")["state"])["shown"]), "unwarded_state: " + state);
+                Assert.Equal("Outside your ward", (string)state["title"]);
+                Assert.False((bool)state["protected_"]);
+            }
+            finally { Player.Send("unequip", new { prefab = "Hammer" }); }
+        }
+
+        [Fact]
+        public void ADroppedStackIsWrittenToTheItemAudit()
+        {
+            Player.Send("give", new { prefab = "Resin", count = 13 });
+            Assert.True((bool)Player.Send("item_drop", new { prefab = "Resin" })["Thrown"]);
+            JToken audit = null;
+            Assert.True(GameHost.Until(() => (audit = _realm.Admin("item_audit", new { name = RealmServer.Character })["result"])["lines"]
+                .Any(l => (string)l["k"] == "drop" && (string)l["p"] == "Resin" && (int)l["n"] == 13)), "item_audit: " + audit);
+        }
+
+        [Fact]
+        public void AWorldSaveIsCountedBySaveIntegrity()
+        {
+            int before = (int)_realm.Admin("save_integrity")["result"]["saves"]["completed"];
+            JToken started = null, status = null;
+            Assert.True(GameHost.Until(() => (bool)(started = _realm.Admin("save")["result"])["started"]), "save: " + started);
+            Assert.True(GameHost.Until(() => (int)(status = _realm.Admin("save_integrity")["result"])["saves"]["completed"] > before),
+                "save_integrity: " + status);
+            Assert.Equal(0, (int)status["saves"]["failed"]);
+        }
+
+        [Fact]
+        public void ABugReportSentByThePlayerReachesTheRealm()
+        {
+            Windows.Lines(Player, "/bug");
+            Assert.True(GameHost.Until(() => (bool)Player.Send("bug_state")["open"]), GameHost.LastSeen);
+            Player.Send("bug_send", new { title = "Wolves walk through my wall", text = "Near the camp, twice." });
+            JToken bugs = null;
+            Assert.True(GameHost.Until(() => (bugs = _realm.Admin("bugs")["result"])["reports"]
+                .Any(b => b.ToString().Contains("Wolves walk through my wall"))), "bugs: " + bugs);
+        }
+
+        [Fact]
+        public void AltGOpensTheAccessPanelOfTheOwnersCart()
+        {
+            string cart = (string)Player.Send("world_place", new { prefab = "Cart", distance = 3 })["zdo"];
+            try
+            {
+                // The key works on the ship or cart the player looks at or stands beside, once the realm has named its owner.
+                Assert.True(GameHost.Until(() => (string)Player.Send("vehicle_key")["targeting"] == cart
+                    && (string)Player.Send("vehicle_access_get", new { zdo = cart })["owner"] == RealmServer.Character), GameHost.LastSeen);
+                Player.Send("close");   // the realm's welcome windows take the keys while open
+                Player.Type("key LeftAlt+G");
+                string text = Windows.Text(Player, "VehiclePanel", "CART ACCESS");
+                Assert.Contains("Who may use your cart", text);
+            }
+            finally
+            {
+                Player.Send("vehicle_panel", new { close = true });
+                Player.Send("world_remove", new { zdo = cart });
+            }
+        }
+    }
+}
