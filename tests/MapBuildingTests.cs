@@ -8,13 +8,14 @@ namespace Tests
     /// <summary>
     /// The client-hosted world of <see cref="MapBuildingTests"/>: ghost building on everywhere, the game's
     /// own deaths (tombstones and death pins, not the plug-in's spirit), and a road network of the Meadows
-    /// planned at 20 ms a frame, so that it is ready within the first minute.
+    /// planned at 20 ms a frame, so that it is ready within the first minute. The bridge leaves the
+    /// first-spawn intro to the plug-in's own skip ([Automation] SkipIntro = false).
     /// </summary>
     public sealed class BuildWorld : IDisposable
     {
         public GameHost Game { get; } = GameHost.Start(
             "[GhostBuild]\n\nEnabled = true\nOnlyInWard = false\n\n[Death]\n\nMmoDeath = false\n\n" +
-            "[Roads]\n\nPlanBudgetMs = 20\nBiomes = Meadows\n").WaitForPlayer();
+            "[Roads]\n\nPlanBudgetMs = 20\nBiomes = Meadows\n\n[Automation]\n\nSkipIntro = false\n").WaitForPlayer();
 
         public void Dispose() => Game.Dispose();
     }
@@ -96,6 +97,14 @@ namespace Tests
             JToken pos = null;
             Assert.True(GameHost.Until(() => Math.Abs((float)(pos = Self()["pos"])[0] - (float)forest["x"]) < 12
                 && Math.Abs((float)pos[2] - (float)forest["z"]) < 12), $"the player is at {pos}, the Forest Outpost at {forest}");
+        }
+
+        [Fact]
+        public void TheFirstSpawnIntroIsSkippedByThePlugIn()
+        {
+            Assert.True(GameHost.Until(() => _game.Log.Split('\n').Any(l => l.TrimEnd().EndsWith("] Skipped the first-spawn intro"))),
+                "no skip of the plug-in's own in the log:\n" + _game.Log);
+            Assert.DoesNotContain("(Automation.SkipIntro)", _game.Log);
         }
 
         [Fact]

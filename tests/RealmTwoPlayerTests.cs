@@ -82,5 +82,16 @@ namespace Tests
             Assert.Equal(30, (int)state["level"]);
             Assert.True((int)state["combatLevel"] < 30, state.ToString());
         }
+
+        [Fact]
+        public void AMapPingReachesThePartyMember()
+        {
+            PartyOfTwo();
+            int got = (int)Bjorn.Send("gperk_state")["pingsGot"];
+            Assert.True((bool)Astrid.Send("map_ping", new { x = 33, z = 44 })["sent"]);
+            JToken state = null;
+            Assert.True(GameHost.Until(() => (int)(state = Bjorn.Send("gperk_state"))["pingsGot"] > got), "gperk_state: " + state + "\n" + Logs);
+            Assert.Contains(state["pings"], p => (string)p["name"] == "Astrid" && (float)p["x"] == 33f && (float)p["z"] == 44f);
+        }
     }
 }
