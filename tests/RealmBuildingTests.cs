@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -116,6 +118,54 @@ namespace Tests
                 Player.Send("vehicle_panel", new { close = true });
                 Player.Send("world_remove", new { zdo = cart });
             }
+        }
+
+        [Fact]
+        public void ACrashLeftByTheLastRunIsOfferedAndSentAsABugReport()
+        {
+            // The game leaves its crash folders in the temporary folder: this player's own, so that no other host sees it.
+            string temp = Path.Combine(Path.GetTempPath(), "vmmo-crash-" + Guid.NewGuid().ToString("N"));
+            string crash = Path.Combine(temp, "valheim", "Crashes", "Crash_2026-12-18_20-00-00");
+            Directory.CreateDirectory(crash);
+            File.WriteAllText(Path.Combine(crash, "error.log"), "NullReferenceException in the last run\n");
+            try
+            {
+                using (GameHost cara = GameHost.StartWithEnvironment(new Dictionary<string, string> { ["TMPDIR"] = temp }, "", null,
+                    "-mmojoin", "127.0.0.1:" + _realm.GamePort, "Cara", "-mmochar", "Cara:warrior"))
+                {
+                    Assert.True(GameHost.Until(() => cara.Poll("status")?["self"]?.Type == JTokenType.Object), "Cara is not in the realm\n" + cara.Log);
+                    // Asked once the player has been in the world for 20 s.
+                    Assert.True(cara.WaitForLog("Crash reports: found Crash_2026-12-18_20-00-00, asking the player"), GameHost.LastSeen);
+                    cara.Send("ui_click", new { label = "Send report" });
+                    JToken bugs = null;
+                    Assert.True(GameHost.Until(() => (bugs = _realm.Admin("bugs")["result"])["reports"]
+                        .Any(b => b.ToString().Contains("Crash to desktop "))), "bugs: " + bugs);
+                }
+            }
+            finally
+            {
+                try { Directory.Delete(temp, true); } catch (IOException) { }
+            }
+        }
+
+        [Fact]
+        public void AWardOnTheRealmIsJournalledByTheWardTerrainGuard()
+        {
+            // A spot near the world's middle in no camp or other no-build area.
+            float[] spot = new[] { 40f, 55f, 70f }.SelectMany(r => Enumerable.Range(0, 8).Select(i => new[] { r * (float)Math.Cos(i * Math.PI / 4), r * (float)Math.Sin(i * Math.PI / 4) }))
+                .First(p => Player.Send("nobuild", new { x = p[0], z = p[1] })["area"].Type == JTokenType.Null);
+            Player.Send("teleport", new { x = spot[0], z = spot[1] });
+            Assert.True(GameHost.Until(() => Math.Abs((float)Player.Send("status")["self"]["pos"][0] - spot[0]) < 1.5), GameHost.LastSeen);
+            string ward = (string)Player.Send("world_place", new { prefab = "guard_stone", distance = 3 })["zdo"];
+            try
+            {
+                Player.Send("world_interact", new { zdo = ward });   // switches the ward on, as E does
+                JToken status = null;
+                Assert.True(GameHost.Until(() => (status = Server.Send("ward_terrain_scan"))["list"] is JArray list
+                    && list.Any(w => Math.Abs((int)w["x"] - spot[0]) < 6 && Math.Abs((int)w["z"] - spot[1]) < 6)), "ward_terrain_scan: " + status);
+                Assert.True((bool)status["registered"], status.ToString());
+            }
+            finally { Player.Send("world_remove", new { zdo = ward }); }
         }
     }
 }
