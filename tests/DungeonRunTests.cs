@@ -64,7 +64,7 @@ namespace Tests
             Assert.Equal(414, (int)built["layouts"][0]["copies"][0]["stats"]["pieces"]);
             Assert.Equal(0, (int)built["layouts"][0]["copies"][0]["stats"]["missing"]);
             JToken run = null;
-            Assert.True(GameHost.Until(() => (bool)(run = _game.Send("dungeon5_inspect", new { id = "sunken_vault" })["run"])["spawned"]), GameHost.LastSeen);
+            Assert.True(GameHost.Until(() => (run = _game.Send("dungeon5_inspect", new { id = "sunken_vault" })["run"])["bosses"].All(b => (bool)b["spawned"])), GameHost.LastSeen);
             Assert.Equal(3, (int)run["packs"][0]["alive"]);
             JToken boss = run["bosses"].Single();
             Assert.Equal("The Drowned Jarl", (string)boss["name"]);
