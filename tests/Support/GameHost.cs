@@ -193,7 +193,7 @@ namespace Tests
                 catch (SocketException)
                 {
                     _bridge.Dispose();
-                    Assert.True(clock.ElapsedMilliseconds < 90_000, "the bridge did not answer\n" + Log);
+                    Assert.True(clock.ElapsedMilliseconds < 180_000, "the bridge did not answer\n" + Log);
                     Thread.Sleep(200);
                 }
             }

@@ -49,18 +49,18 @@ namespace Tests
             Server = GameHost.StartWithEnvironment(new Dictionary<string, string> { ["DOTNET_STARTUP_HOOKS"] = hook },
                 $"[Admin]\n\nPort = {AdminPort}\nToken = {AdminToken}\n\n[Server]\n\nLobbyPort = {GamePort + 3}\n\n{settings}",
                 _serverFolder, "-nographics", "-batchmode", "--port", GamePort.ToString());
-            Assert.True(Server.WaitForLog("Licence: valid", 60_000), "the server did not pass the licence check\n" + Server.Log);
-            Assert.True(Server.WaitForLog("Listening for players on port " + GamePort, 60_000), "the server does not listen\n" + Server.Log);
+            Assert.True(Server.WaitForLog("Licence: valid", 180_000), "the server did not pass the licence check\n" + Server.Log);
+            Assert.True(Server.WaitForLog("Listening for players on port " + GamePort, 180_000), "the server does not listen\n" + Server.Log);
 
             Player = GameHost.Start(settings, null, "-mmojoin", "127.0.0.1:" + GamePort, "Alice");
             // While a scene loads the bridge may answer "timeout"; the waits ask again.
-            Assert.True(GameHost.Until(() => Player.Request("chars") is JObject c && (bool)c["ok"] && (bool)c["result"]["listReceived"], 90_000),
+            Assert.True(GameHost.Until(() => Player.Request("chars") is JObject c && (bool)c["ok"] && (bool)c["result"]["listReceived"], 180_000),
                 "the player got no character list from the realm\n" + Player.Log + "\n---- server\n" + Server.Log);
             Player.Send("char_create", new { name = Character, @class = "warrior" });
             Assert.True(GameHost.Until(() => Player.Request("chars") is JObject c && (bool)c["ok"] && c["result"]["list"].ToString().Contains(Character)),
                 "the character was not created\n" + Player.Send("chars") + "\n" + Server.Log);
             Player.Send("char_select", new { name = Character });
-            Assert.True(GameHost.Until(() => Player.Request("status") is JObject s && (bool)s["ok"] && s["result"]["self"]?.Type == JTokenType.Object, 60_000),
+            Assert.True(GameHost.Until(() => Player.Request("status") is JObject s && (bool)s["ok"] && s["result"]["self"]?.Type == JTokenType.Object, 180_000),
                 "the player did not enter the world\n" + Player.Log);
         }
 

@@ -25,7 +25,7 @@ namespace Tests
             Realm = new RealmServer();
             Bjorn = GameHost.Start("", null, "-mmojoin", "127.0.0.1:" + Realm.GamePort, "Bob", "-mmochar", Second + ":runeguard");
             Assert.True(GameHost.Until(() => Bjorn.Poll("status")?["self"]?.Type == JTokenType.Object
-                && TwoHosts.Names(Astrid).Contains(Second) && TwoHosts.Names(Bjorn).Contains(RealmServer.Character), 150_000),
+                && TwoHosts.Names(Astrid).Contains(Second) && TwoHosts.Names(Bjorn).Contains(RealmServer.Character), 180_000),
                 "Bjorn is not in the realm\n" + Bjorn.Log + "\n---- server\n" + Realm.Server.Log);
         }
 

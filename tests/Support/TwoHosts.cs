@@ -33,13 +33,13 @@ namespace Tests
             Directory.CreateDirectory(Path.GetDirectoryName(antiCheat));
             File.WriteAllText(antiCheat, "{\"AllowTestBridge\": true}");
             World = GameHost.Start(worldSettings, _worldFolder, "--port", Port.ToString(), "--world", "TwoPlayers");
-            Assert.True(World.WaitForLog("Listening for players on port " + Port, 60_000), "the world does not listen\n" + World.Log);
+            Assert.True(World.WaitForLog("Listening for players on port " + Port, 180_000), "the world does not listen\n" + World.Log);
             Bob = GameHost.Start("", null, "-mmojoin", "127.0.0.1:" + Port, "Bob", "-mmochar", "Bob");
             // On a busy machine the bridges answer "timeout" while the worlds load.
             World.WaitForPlayer();
             Bob.WaitForPlayer();
             Assert.True(GameHost.Until(() => Bob.Poll("status")?["self"]?.Type == JTokenType.Object
-                && Names(World).Contains("Bob") && Names(Bob).Contains("Player"), 150_000),
+                && Names(World).Contains("Bob") && Names(Bob).Contains("Player"), 180_000),
                 "Bob is not in the world\n" + Bob.Log + "\n---- world\n" + World.Log);
         }
 

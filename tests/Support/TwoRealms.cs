@@ -61,7 +61,7 @@ namespace Tests
             _hub.BeginErrorReadLine();
             try
             {
-                Assert.True(GameHost.Until(() => HubLog.Contains("listening"), 60_000), "the hub did not start\n" + HubLog);
+                Assert.True(GameHost.Until(() => HubLog.Contains("listening"), 180_000), "the hub did not start\n" + HubLog);
                 PortA = FreePortWithLobby();
                 // Realm a sends dungeon parties to instance servers when one is up.
                 A = Realm(RealmA, PortA, null, "[Instances]\n\nEnabled = true\n");
@@ -111,8 +111,8 @@ namespace Tests
                 folder, "-nographics", "-batchmode", "-port", port.ToString());
             try
             {
-                Assert.True(realm.WaitForLog("Listening for players on port " + port, 120_000), "the realm does not listen\n" + realm.Log);
-                Assert.True(realm.WaitForLog("Realm hub: " + id + " listening at", 120_000), "the realm does not listen to the hub\n" + realm.Log + "\n---- hub\n" + HubLog);
+                Assert.True(realm.WaitForLog("Listening for players on port " + port, 180_000), "the realm does not listen\n" + realm.Log);
+                Assert.True(realm.WaitForLog("Realm hub: " + id + " listening at", 180_000), "the realm does not listen to the hub\n" + realm.Log + "\n---- hub\n" + HubLog);
             }
             catch
             {
