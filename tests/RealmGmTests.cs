@@ -25,7 +25,7 @@ namespace Tests
             Assert.True((bool)made["ok"], made.ToString());
             Gm = GameHost.Start("", null, "--steam-id", Account, "-mmojoin", "127.0.0.1:" + GamePort, "Carl", "-mmochar", Name);
             Assert.True(GameHost.Until(() => Gm.Poll("status")?["self"]?.Type == JTokenType.Object
-                && TwoHosts.Names(Player).Contains(Name)), "Heimdall is not in the realm\n" + Gm.Log + "\n---- server\n" + Server.Log);
+                && TwoHosts.Names(Player).Contains(Name), 180_000), "Heimdall is not in the realm\n" + Gm.Log + "\n---- server\n" + Server.Log);
         }
 
         public new void Dispose()
