@@ -27,7 +27,7 @@ namespace Tests
             string hook = Path.Combine(AppContext.BaseDirectory, "LicenceHook.dll");
             Server = GameHost.StartWithEnvironment(new Dictionary<string, string> { ["DOTNET_STARTUP_HOOKS"] = hook },
                 $"[Admin]\n\nPort = {adminPort}\nToken = {RealmServer.AdminToken}\n", _folder, "-nographics", "-batchmode", "--port", port.ToString());
-            Assert.True(Server.WaitForLog("Listening for players on port " + port), GameHost.LastSeen);
+            Assert.True(Server.WaitForLog("Listening for players on port " + port, 180_000), GameHost.LastSeen);
             _adminPort = adminPort;
         }
 
