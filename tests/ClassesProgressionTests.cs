@@ -409,12 +409,12 @@ namespace Tests
             try
             {
                 _game.Send("camp_trip", new { op = "wallet", copper = 400_000 });
-                Assert.True(GameHost.Until(() => Gold() == 400_000, 20_000), "gold " + Gold());
+                Assert.True(GameHost.Until(() => Gold() == 400_000), "gold " + Gold());
                 OpenNpc("dualspec");
                 _game.Send("ui_click", new { label = "Unlock" });
-                Assert.True(GameHost.Until(() => Gold() == 50_000, 20_000), "gold " + Gold());
+                Assert.True(GameHost.Until(() => Gold() == 50_000), "gold " + Gold());
                 _game.Send("open", new { panel = "mastery" });
-                Assert.True(GameHost.Until(() => (bool)_game.Request("ui_click", new { label = "Switch to Spec 2" })["ok"], 20_000), "no switch");
+                Assert.True(GameHost.Until(() => (bool)_game.Request("ui_click", new { label = "Switch to Spec 2" })["ok"]), "no switch");
                 Windows.Text(_game, "HeroWindow", "Spec 2 (active)");
                 _game.Send("ui_click", new { label = "Switch to Spec 1" });
                 Windows.Text(_game, "HeroWindow", "Spec 1 (active)");
@@ -434,7 +434,7 @@ namespace Tests
             JToken set = _game.Send("transmog_set", new { slot = "Head", look = "HelmetBronze" });
             Assert.Equal(JTokenType.Null, set["immediate"].Type);
             JToken head = null;
-            Assert.True(GameHost.Until(() => (string)(head = _game.Send("transmog_state")["slots"].First(sl => (string)sl["slot"] == "Head"))["appearance"] == "HelmetBronze", 20_000),
+            Assert.True(GameHost.Until(() => (string)(head = _game.Send("transmog_state")["slots"].First(sl => (string)sl["slot"] == "Head"))["appearance"] == "HelmetBronze"),
                 head?.ToString());
             Assert.Equal((long)set["gold"] - (long)head["cost"], Gold());
             Assert.Equal("You haven't collected that appearance.", (string)_game.Send("transmog_set", new { slot = "Head", look = "HelmetIron" })["immediate"]);
@@ -454,12 +454,12 @@ namespace Tests
                 Assert.Equal("Unknown game.", (string)_game.Send("mg_create", new { game = "nosuchgame", stake = 100 })["id"]);
                 _game.Send("mg_create", new { game = "raven", stake = 100 });
                 JToken mine = null;
-                Assert.True(GameHost.Until(() => (mine = _game.Send("mg_state")["view"]?["Mine"])?.Type == JTokenType.Object, 20_000), "no table");
+                Assert.True(GameHost.Until(() => (mine = _game.Send("mg_state")["view"]?["Mine"])?.Type == JTokenType.Object), "no table");
                 Assert.Equal(100, (long)mine["Seats"][0]["Held"]);
                 Assert.Equal("open", (string)mine["Phase"]);
                 Assert.Equal(gold - 100, Gold());
                 _game.Send("mg_cancel");
-                Assert.True(GameHost.Until(() => Gold() == gold, 20_000), "gold " + Gold());
+                Assert.True(GameHost.Until(() => Gold() == gold), "gold " + Gold());
                 Assert.Contains("[Games] The table was closed. The stakes are returned.", _game.Send("mg_state")["log"].Select(l => (string)l));
                 _game.Send("close");
             }
@@ -478,15 +478,15 @@ namespace Tests
                 void Stand(int stop, string expect)
                 {
                     _game.Send("puzzle_tp", new { id = "meadow_steps", stop });
-                    Assert.True(GameHost.Until(() => Events().Contains(expect), 30_000), Events());
+                    Assert.True(GameHost.Until(() => Events().Contains(expect)), Events());
                 }
                 Stand(0, "Meadow Steps: the climb begins.");
                 _game.Send("puzzle_touch", new { id = "meadow_steps", index = 1 });
-                Assert.True(GameHost.Until(() => Events().Contains("You are not on that platform."), 30_000), Events());
+                Assert.True(GameHost.Until(() => Events().Contains("You are not on that platform.")), Events());
                 long gold = Gold();
                 Stand(1, "Checkpoint 1/1.");
                 Stand(2, "Meadow Steps: you reached the top!");
-                Assert.True(GameHost.Until(() => Gold() >= gold + 50, 20_000), "gold " + Gold());
+                Assert.True(GameHost.Until(() => Gold() >= gold + 50), "gold " + Gold());
             }
             finally
             {
@@ -509,7 +509,7 @@ namespace Tests
                 _game.Send("qui_dummy_hit", new { amount = 80 });
                 _game.Send("qui_dummy_heal", new { amount = 50 });
                 JToken meter = null;
-                Assert.True(GameHost.Until(() => (float)(meter = _game.Send("qui_dummy_state"))["dummyTotal"] == 200f && (float)meter["dummyHealed"] == 50f, 20_000), meter?.ToString());
+                Assert.True(GameHost.Until(() => (float)(meter = _game.Send("qui_dummy_state"))["dummyTotal"] == 200f && (float)meter["dummyHealed"] == 50f), meter?.ToString());
                 Assert.True((float)meter["dummyDps"] > 0f, meter.ToString());
                 Assert.Equal(xp, (long)_game.Send("status")["self"]["xp"]);
                 _game.Send("qui_dummy_reset");

@@ -23,7 +23,7 @@ namespace Tests
         private void Purse(long copper)
         {
             if (Gold() < copper) _game.Console("mmo_gold " + copper);
-            Assert.True(GameHost.Until(() => Gold() >= copper, 20_000), "gold " + Gold());
+            Assert.True(GameHost.Until(() => Gold() >= copper), "gold " + Gold());
         }
 
         private void ToCamp(string id)
@@ -43,7 +43,7 @@ namespace Tests
         private void Kill(string prefab)
         {
             string zdo = (string)_game.Send("spawn", new { prefab })["zdo"];
-            Assert.True(GameHost.Until(() => (bool)_game.Send("lv_kill", new { zdo })["dead"], 20_000), prefab + " lives");
+            Assert.True(GameHost.Until(() => (bool)_game.Send("lv_kill", new { zdo })["dead"]), prefab + " lives");
         }
 
         private string Tracker() => string.Join("\n", _game.Send("ui_texts", new { root = Windows.Prefix + "QuestTracker" })["texts"]?.Select(t => (string)t) ?? new string[0]);
@@ -96,9 +96,9 @@ namespace Tests
             Assert.Equal("Active", (string)Quest("accept", "meadows_deliver")["status"]);
             JToken tracked = _game.Send("quest_track", new { id = "meadows_deliver" });
             Assert.Contains("meadows_deliver", tracked["tracked"].Select(t => (string)t));
-            Assert.True(GameHost.Until(() => Tracker().Contains("A Parcel for the Outpost") && Tracker().Contains("Deliver the parcel to Eira  0/1"), 20_000), Tracker());
+            Assert.True(GameHost.Until(() => Tracker().Contains("A Parcel for the Outpost") && Tracker().Contains("Deliver the parcel to Eira  0/1")), Tracker());
             Quest("abandon", "meadows_deliver");
-            Assert.True(GameHost.Until(() => !Tracker().Contains("A Parcel for the Outpost"), 20_000), Tracker());
+            Assert.True(GameHost.Until(() => !Tracker().Contains("A Parcel for the Outpost")), Tracker());
         }
 
         [Fact]
@@ -108,7 +108,7 @@ namespace Tests
             string id = (string)bounty["quest"];
             Assert.Equal("Active", (string)bounty["status"]);
             // The day's objective is met (items given, kills or a cleared dungeon reported), then handed in.
-            Assert.True(GameHost.Until(() => (string)_game.Send("bounty", new { id, action = "progress" })["status"] == "ReadyToTurnIn", 20_000));
+            Assert.True(GameHost.Until(() => (string)_game.Send("bounty", new { id, action = "progress" })["status"] == "ReadyToTurnIn"), GameHost.LastSeen);
             JToken paid = _game.Send("bounty", new { id, action = "turnin" });
             Assert.Equal("Done", (string)paid["status"]);
             Assert.True((long)paid["goldDelta"] > 0, paid.ToString());
@@ -122,7 +122,7 @@ namespace Tests
             ToCamp("capital");
             Assert.True(GameHost.Until(() => (bool)_game.Send("camps").First(c => (string)c["id"] == "capital")["discovered"], 60_000), "the capital is not found");
             Assert.Equal("Active", (string)Quest("accept", weekly)["status"]);
-            Assert.True(GameHost.Until(() => (string)_game.Send("bounty", new { id = weekly, action = "progress" })["status"] == "ReadyToTurnIn", 20_000));
+            Assert.True(GameHost.Until(() => (string)_game.Send("bounty", new { id = weekly, action = "progress" })["status"] == "ReadyToTurnIn"), GameHost.LastSeen);
             JToken week = Quest("turnin", weekly);
             Assert.Equal("Done", (string)week["status"]);
             Assert.True((long)week["goldDelta"] > 0, week.ToString());
@@ -162,7 +162,7 @@ namespace Tests
             Kill("Greydwarf");
             Kill("Boar");
             JToken after = null;
-            Assert.True(GameHost.Until(() => (int?)(after = Greydwarfs())["By"]["Player"] == mine + 2, 20_000), after?.ToString());
+            Assert.True(GameHost.Until(() => (int?)(after = Greydwarfs())["By"]["Player"] == mine + 2), after?.ToString());
             Assert.Equal((int)before["Progress"] + 2, (int)after["Progress"]);
         }
 
@@ -175,7 +175,7 @@ namespace Tests
             var drop = new { items = new[] { new { prefab = "Wood", stack = 5 }, new { prefab = "Resin", stack = 2 } } };
             Assert.Equal(new[] { "Wood x5" }, _game.Send("qc_drop", drop)["accepting"].Select(a => (string)a));
             _game.Send("give", new { prefab = "Wood", count = 12 });
-            Assert.True(GameHost.Until(() => (string)Quest("status", "meadows_wood")["status"] == "ReadyToTurnIn", 20_000));
+            Assert.True(GameHost.Until(() => (string)Quest("status", "meadows_wood")["status"] == "ReadyToTurnIn"), GameHost.LastSeen);
             Assert.Empty(_game.Send("qc_drop", drop)["accepting"]);
             Quest("abandon", "meadows_wood");
         }
@@ -201,7 +201,7 @@ namespace Tests
                 long needed = (long)_game.Send("qw_lore_state")["needed"];
                 Assert.True((bool)_game.Send("qw_lore_read", new { id = "ash", title = "The Ash Stone" })["claimed"]);
                 JToken lore = null;
-                Assert.True(GameHost.Until(() => (int)(lore = _game.Send("qw_lore_state")["lore"])["paid"] == 1, 20_000), lore?.ToString());
+                Assert.True(GameHost.Until(() => (int)(lore = _game.Send("qw_lore_state")["lore"])["paid"] == 1), lore?.ToString());
                 Assert.Equal("Lore found: The Ash Stone", (string)lore["last"]);
                 Assert.Equal(needed, (long)lore["xp"]);
                 Assert.False((bool)_game.Send("qw_lore_read", new { id = "ash", title = "The Ash Stone" })["claimed"]);
@@ -218,13 +218,13 @@ namespace Tests
                 Assert.True((bool)_game.Send("mech_attach", new { zdo = boss, key = "zone:Eikthyr" })["inFight"]);
                 // The encounter's state is made on the boss's next frame.
                 JObject forcing = null;
-                Assert.True(GameHost.Until(() => (bool)(forcing = _game.Request("mech_force", new { key = "zone:Eikthyr", type = "bristlehide" }))["ok"], 20_000), forcing?.ToString());
+                Assert.True(GameHost.Until(() => (bool)(forcing = _game.Request("mech_force", new { key = "zone:Eikthyr", type = "bristlehide" }))["ok"]), forcing?.ToString());
                 JToken forced = forcing["result"];
                 Assert.Equal("wheels on Player", (string)forced["sent"]);
                 JToken run = forced["state"]["runs"].Single();
                 Assert.True((bool)run["wheeling"]);
                 Assert.Equal("Player", (string)run["target"]);
-                Assert.True(GameHost.Until(() => _game.Send("mech_state")["sentLog"].Any(l => (string)l == "banner|Eikthyr's hide bristles: strike from behind."), 20_000),
+                Assert.True(GameHost.Until(() => _game.Send("mech_state")["sentLog"].Any(l => (string)l == "banner|Eikthyr's hide bristles: strike from behind.")),
                     _game.Send("mech_state").ToString());
                 Assert.Contains("is not in a fight", (string)_game.Request("mech_force", new { key = "zone:NoSuch", type = "bristlehide" })["error"]);
             }
@@ -239,14 +239,14 @@ namespace Tests
         public void BossAlertsRunWhileABossIsNearAndCarryTheCentreMessages()
         {
             _game.Send("spawn", new { prefab = "Eikthyr", distance = 8 });
-            Assert.True(GameHost.Until(() => (bool)_game.Send("boss_alerts")["active"], 20_000));
+            Assert.True(GameHost.Until(() => (bool)_game.Send("boss_alerts")["active"]), GameHost.LastSeen);
             Quest("forget", "meadows_deliver");
             Quest("accept", "meadows_deliver");
-            Assert.True(GameHost.Until(() => _game.Send("boss_alerts")["shown"].Any(s => (string)s == "Quest accepted: A Parcel for the Outpost"), 20_000),
+            Assert.True(GameHost.Until(() => _game.Send("boss_alerts")["shown"].Any(s => (string)s == "Quest accepted: A Parcel for the Outpost")),
                 _game.Send("boss_alerts").ToString());
             Quest("abandon", "meadows_deliver");
             _game.Send("despawn");
-            Assert.True(GameHost.Until(() => !(bool)_game.Send("boss_alerts")["active"], 20_000));
+            Assert.True(GameHost.Until(() => !(bool)_game.Send("boss_alerts")["active"]), GameHost.LastSeen);
         }
 
         [Fact]
@@ -315,7 +315,7 @@ namespace Tests
         private void Untrained()
         {
             _game.Send("sail_grant", new { name = "Player", tier = 0 });
-            Assert.True(GameHost.Until(() => Windows.Lines(_game, "/sail").Any(l => l.StartsWith("You have no sailing training")), 20_000), "still trained");
+            Assert.True(GameHost.Until(() => Windows.Lines(_game, "/sail").Any(l => l.StartsWith("You have no sailing training"))), "still trained");
         }
 
         [Fact]
@@ -330,7 +330,7 @@ namespace Tests
             JToken learned = _game.Send("sail_learn", new { tier = 1 });
             Assert.Equal(JTokenType.Null, learned["status"].Type);
             Assert.Equal(gold - 3000, (long)learned["gold"]);
-            Assert.True(GameHost.Until(() => Windows.Lines(_game, "/sail").Contains("Novice Sailing: Sailing 1 / 25. You may captain a Karve and smaller ships."), 20_000),
+            Assert.True(GameHost.Until(() => Windows.Lines(_game, "/sail").Contains("Novice Sailing: Sailing 1 / 25. You may captain a Karve and smaller ships.")),
                 string.Join("\n", Windows.Lines(_game, "/sail")));
             Assert.Equal("Seafarer needs level 26.", (string)_game.Send("sail_learn", new { tier = 2 })["status"]);
         }
@@ -350,11 +350,11 @@ namespace Tests
                 Assert.StartsWith("Captaining a Karve needs Novice Sailing (level 10).", (string)_game.Send("sail_upgrade_can", new { zdo = karve, upgrade = "cargo" })["refusal"]);
                 _game.Send("sail_grant", new { name = "Player", tier = 1 });
                 JToken can = null;
-                Assert.True(GameHost.Until(() => (can = _game.Send("sail_upgrade_can", new { zdo = karve, upgrade = "cargo" }))["refusal"].Type == JTokenType.Null, 20_000), can?.ToString());
+                Assert.True(GameHost.Until(() => (can = _game.Send("sail_upgrade_can", new { zdo = karve, upgrade = "cargo" }))["refusal"].Type == JTokenType.Null), can?.ToString());
                 Assert.Equal(JTokenType.Null, _game.Send("sail_upgrade", new { zdo = karve, upgrade = "cargo" })["status"].Type);
                 Assert.Equal(wood - 20, Count("Wood"));
                 Assert.Equal(hide - 6, Count("DeerHide"));
-                Assert.True(GameHost.Until(() => (string)_game.Send("sail_upgrade_can", new { zdo = karve, upgrade = "cargo" })["refusal"] == "This Karve already has a cargo hold.", 20_000));
+                Assert.True(GameHost.Until(() => (string)_game.Send("sail_upgrade_can", new { zdo = karve, upgrade = "cargo" })["refusal"] == "This Karve already has a cargo hold."), GameHost.LastSeen);
                 Assert.Equal("There is no such upgrade.", (string)_game.Send("sail_upgrade_can", new { zdo = karve, upgrade = "nosuch" })["refusal"]);
             }
             finally { _game.Request("world_remove", new { zdo = karve }); }
@@ -375,12 +375,12 @@ namespace Tests
                 // The player swims up to the find, at the water's surface.
                 _game.Send("teleport", new { x = (float)find["x"], z = (float)find["z"], y = (float)water["waterY"] });
                 // The teleport lands a few frames later.
-                Assert.True(GameHost.Until(() => System.Math.Abs((float)_game.Send("status")["self"]["pos"][0] - (float)find["x"]) < 3, 30_000), "not at the find");
+                Assert.True(GameHost.Until(() => System.Math.Abs((float)_game.Send("status")["self"]["pos"][0] - (float)find["x"]) < 3), "not at the find");
                 JToken none = null;
-                Assert.True(GameHost.Until(() => (string)(none = _game.Send("ocean_open", new { crate = 7 }))["status"] == "no crate 7", 30_000), none?.ToString());
+                Assert.True(GameHost.Until(() => (string)(none = _game.Send("ocean_open", new { crate = 7 }))["status"] == "no crate 7"), none?.ToString());
                 long gold = Gold();
                 Assert.True((bool)_game.Send("ocean_open", new { crate = 0 })["opened"]);
-                Assert.True(GameHost.Until(() => Gold() > gold, 30_000), _game.Send("ocean_state")["log"].ToString());
+                Assert.True(GameHost.Until(() => Gold() > gold), _game.Send("ocean_state")["log"].ToString());
                 JToken log = _game.Send("ocean_state")["log"];
                 Match paid = Regex.Match(string.Join("\n", log), @"paid Player (\d+)c and \d+ items for Floating cargo");
                 Assert.True(paid.Success, log.ToString());

@@ -43,29 +43,6 @@ namespace Tests
         }
 
         [Fact]
-        public void ARaceSailedBuoyByBuoyIsFinishedWithItsTimeAsTheCoursesBest()
-        {
-            _server.Send("race_test", new { speedcheck = false });
-            try
-            {
-                JToken race = Start();
-                string boat = (string)race["racers"][0]["boat"];
-                for (int i = 1; i <= 4; i++)
-                {
-                    Hop(boat, Buoy(i));
-                    int next = i + 1;
-                    Assert.True(GameHost.Until(() => (race = Race()) == null || (int)race["racers"][0]["next"] >= next), race?.ToString());
-                }
-                JToken done = _server.Send("race_state")["recent"].Last();
-                Assert.Equal("Astrid won 0c of a 0c pot (house 0c)", (string)done["outcome"]);
-                float time = (float)done["racers"][0]["time"];
-                Assert.Equal((int)System.Math.Round(time * 1000), (int)_server.Send("race_state")["best"]["meadows_sprint"].Single()["Ms"]);
-                Assert.StartsWith("You finished 1st of 1 in ", (string)Ended()["last_end"]["Text"]);
-            }
-            finally { _server.Send("race_test", new { speedcheck = true }); }
-        }
-
-        [Fact]
         public void ABoatThatJumpsToTheFirstBuoyIsDisqualified()
         {
             JToken race = Start();

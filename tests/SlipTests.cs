@@ -63,7 +63,7 @@ namespace Tests
                 _game.Send("cap_server").ToString());
 
             _game.Send("teleport", new { x = (float)point[0], z = (float)point[2] });
-            Assert.True(GameHost.Until(() => _game.Send("cap_give", new { prefab = "Stone", count = 60 })["error"].Type == JTokenType.Null, 60_000));
+            Assert.True(GameHost.Until(() => _game.Send("cap_give", new { prefab = "Stone", count = 60 })["error"].Type == JTokenType.Null, 60_000), GameHost.LastSeen);
             JToken quest = null;
             Assert.True(GameHost.Until(() => (int)(quest = _game.Send("cap_state", new { refresh = true })["state"]["Quest"])["Mine"] == 60, 60_000), "quest: " + quest);
             Assert.True(_game.WaitForLog("Capital projects: Player handed in 60 Stone for realm_stone (60 counted)"), _game.Log);

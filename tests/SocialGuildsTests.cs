@@ -433,13 +433,13 @@ namespace Tests
             void Book(string title, string camp, int startIn, string expect)
             {
                 _game.Send("pe_book", new { kind = "Hunt", title, camp, startIn });
-                Assert.True(GameHost.Until(() => Log().Contains(expect), 20_000), Log());
+                Assert.True(GameHost.Until(() => Log().Contains(expect)), Log());
             }
             _game.Send("pe_ask");
-            Assert.True(GameHost.Until(() => (bool)_game.Send("pe_state")["canBook"], 20_000), _game.Send("pe_state").ToString());
+            Assert.True(GameHost.Until(() => (bool)_game.Send("pe_state")["canBook"]), _game.Send("pe_state").ToString());
             Book("Elder run", "starter", 90, "Booked: Elder run. It is on the calendar.");
             JToken booked = null;
-            Assert.True(GameHost.Until(() => (booked = _game.Send("pe_state")["events"].FirstOrDefault(e => (string)e["title"] == "Elder run")) != null, 20_000), Log());
+            Assert.True(GameHost.Until(() => (booked = _game.Send("pe_state")["events"].FirstOrDefault(e => (string)e["title"] == "Elder run")) != null), Log());
             Assert.Equal(GuildWorld.Guild, (string)booked["guild"]);
             Assert.Equal("starter", (string)booked["camp"]);
             Assert.Equal(1, (int)booked["interested"]);
@@ -448,7 +448,7 @@ namespace Tests
             Book("", "starter", 90, "Give the event a title of at least 3 characters.");
             Book("Quick run", "starter", 1, "An event must start at least 1 h from now.");
             _game.Send("pe_cancel", new { id = (int)booked["id"] });
-            Assert.True(GameHost.Until(() => !_game.Send("pe_state")["events"].Any(e => (int)e["id"] == (int)booked["id"]), 20_000), Log());
+            Assert.True(GameHost.Until(() => !_game.Send("pe_state")["events"].Any(e => (int)e["id"] == (int)booked["id"])), Log());
         }
     }
 }
