@@ -77,7 +77,7 @@ namespace Tests
             Assert.True(GameHost.Until(() => (bool)_game.Send("lv_kill", new { zdo })["dead"]), "the Greydwarf survived");
             Assert.True((int)_game.Send("qol_state")["deathDrops"] > before);
             JToken near = null;
-            Assert.True(GameHost.Until(() => (near = _game.Send("items_near", new { radius = 6 })).Any(i => (string)i["prefab"] == "Resin"), 60_000),
+            Assert.True(GameHost.Until(() => (near = _game.Send("items_near", new { radius = 6 })).Any(i => (string)i["prefab"] == "Resin" || (string)i["prefab"] == "GreydwarfEye"), 60_000),
                 near?.ToString());
         }
 

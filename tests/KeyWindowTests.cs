@@ -223,9 +223,10 @@ namespace Tests
             _player.Send("ui_click", new { label = "Yes" });
             string[] texts = null;
             Assert.True(GameHost.Until(() => (texts = Texts("LogoutTimer")).Any(t => t.StartsWith("Logging out in "))), _player.Log);
-            // A countdown of 30 s (the seconds left, read a moment after it opened).
+            // A countdown of 30 s (the seconds left, read a moment after it opened; on its first frame the
+            // float clock's rounding can leave a hair over 30 s, shown rounded up as 31).
             int left = int.Parse(System.Text.RegularExpressions.Regex.Match(texts.First(t => t.StartsWith("Logging out in ")), @">(\d+)<").Groups[1].Value);
-            Assert.InRange(left, 20, 30);
+            Assert.InRange(left, 20, 31);
             // The menu gave way to the countdown; Cancel keeps the player in the world.
             Assert.False((bool)_player.Send("esc_menu")["menuShown"]);
             _player.Send("ui_click", new { label = "Cancel" });

@@ -158,8 +158,9 @@ namespace Tests
                 Assert.True(GameHost.Until(() => (string)(here = _game.Send("nobuild"))["status"] == "NoBuildZone"), "nobuild: " + here);
                 Assert.Equal("camp:starter", (string)here["areaId"]);
                 Assert.Equal("Meadows Camp", (string)here["area"]);
-                JToken rules = _game.Send("placement_rules");
-                Assert.Equal("camp no-build area and roads", (string)rules["rule"]);
+                // The hammer's placement ghost is judged on a later frame.
+                JToken rules = null;
+                Assert.True(GameHost.Until(() => (string)(rules = _game.Send("placement_rules"))["rule"] == "camp no-build area and roads"), "placement_rules: " + rules);
                 Assert.StartsWith("No building near Meadows Camp: move ", (string)rules["refusing"]);
                 Assert.False((bool)_game.Send("nobuild_place")["ok"]);
                 Assert.Equal(wood, Count("Wood"));

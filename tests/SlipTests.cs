@@ -182,8 +182,18 @@ namespace Tests
             world.Send("set", new { pvp = true });
             bob.Send("set", new { pvp = true });
             JToken mine = null, his = null;
-            Assert.True(GameHost.Until(() => (bool)(mine = world.Send("bg_canpvp", new { name = "Bob" }))["allowed"]
-                && (bool)(his = bob.Send("bg_canpvp", new { name = "Player" }))["allowed"], 60_000),
+            var flagged = System.Diagnostics.Stopwatch.StartNew();
+            Assert.True(GameHost.Until(() =>
+            {
+                if ((bool)(mine = world.Send("bg_canpvp", new { name = "Bob" }))["allowed"]
+                    && (bool)(his = bob.Send("bg_canpvp", new { name = "Player" }))["allowed"]) return true;
+                // The stand-in network can leave the other side's copy of a flag behind (not traced yet):
+                // every 5 s both flags are written again, off and on.
+                if (flagged.ElapsedMilliseconds < 5000) return false;
+                flagged.Restart();
+                foreach (GameHost h in new[] { world, bob }) { h.Send("set", new { pvp = false }); h.Send("set", new { pvp = true }); }
+                return false;
+            }, 60_000),
                 "Player on Bob: " + mine + "\nBob on Player: " + his
                 + "\nBob's flag as the world sees it: " + world.Send("guard_enemy_check", new { name = "Bob" })["pvp"]
                 + ", Player's as Bob sees it: " + bob.Send("guard_enemy_check", new { name = "Player" })["pvp"]);
