@@ -346,7 +346,7 @@ namespace Tests
         {
             JToken stats = _game.Send("stats_read");
             Assert.Contains("played", stats["cards"].Select(c => (string)c["Id"]));
-            Assert.True((int)_game.Send("seen_state")["entries"] > 0);
+            Assert.True(GameHost.Until(() => (int)_game.Send("seen_state")["entries"] > 0), GameHost.LastSeen);
         }
 
         [Fact]

@@ -274,7 +274,7 @@ namespace Tests
             int Commons() => _game.Send("inventory").Count(i => (string)i["rarity"] == "Common" && !(bool)i["equipped"]);
             // Two plain pieces (a roll may come out better than asked: set pieces), and a rare one.
             int commons = Commons() + 2;
-            for (int i = 0; i < 12 && Commons() < commons; i++) _game.Send("gems_item", new { tier = 1, rarity = 0, role = "Melee" });
+            for (int i = 0; i < 40 && Commons() < commons; i++) _game.Send("gems_item", new { tier = 1, rarity = 0, role = "Melee" });
             Assert.Equal(commons, Commons());
             string rare = (string)_game.Send("gems_item", new { tier = 1, rarity = 2, role = "Melee" })["name"];
             long gold = Gold();

@@ -152,9 +152,12 @@ namespace Tests
             Say("mmo_loot epic 2 caster");
             _game.Send("loot_add", new { prefab = "Wood", count = 7 });
             Assert.Contains("no such item", (string)_game.Request("loot_add", new { prefab = "NoSuchThing" })["error"]);
-            string[] panel = _game.Send("ui_texts", new { root = "ValheimMMO_LootPanel" })["texts"].Select(t => (string)t).ToArray();
-            Assert.Contains(panel, t => t.EndsWith("LOOT"));
-            Assert.Contains("5:00 left", panel);
+            // The panel is drawn on a later frame.
+            string[] panel = null;
+            Assert.True(GameHost.Until(() => (panel = _game.Send("ui_texts", new { root = "ValheimMMO_LootPanel" })["texts"].Select(t => (string)t).ToArray())
+                .Any(t => t.EndsWith("LOOT"))), GameHost.LastSeen);
+            // Five minutes to take it, counting down from when the window opened.
+            Assert.Contains(panel, t => System.Text.RegularExpressions.Regex.IsMatch(t, @"^(5:00|4:[0-5]\d) left$"));
             Assert.Contains(panel, t => t.StartsWith("TAKE GEAR"));
             JToken left = _game.Send("loot_take", new { what = "gear" });
             Assert.DoesNotContain(left, e => (bool)e["gear"]);

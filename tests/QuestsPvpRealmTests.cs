@@ -25,6 +25,8 @@ namespace Tests
             string refused = null;
             Assert.True(GameHost.Until(() => (refused = (string)_player.Send("race_open", new { course = "meadows_sprint" })["status"]) == null), refused);
             Assert.True(GameHost.Until(() => Race() != null), GameHost.LastSeen);
+            // A short countdown: the realm's frames are slow on a busy machine.
+            _server.Send("race_test", new { countdown = 2f });
             _player.Send("race_call");
             JToken race = null;
             Assert.True(GameHost.Until(() => (string)(race = Race())?["state"] == "Racing"), race?.ToString());
