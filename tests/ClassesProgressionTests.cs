@@ -346,6 +346,8 @@ namespace Tests
         {
             JToken stats = _game.Send("stats_read");
             Assert.Contains("played", stats["cards"].Select(c => (string)c["Id"]));
+            // What the character has seen is stored with it (here an item it is shown).
+            _game.Send("seen_mark", new { mark = "item:Wood" });
             Assert.True(GameHost.Until(() => (int)_game.Send("seen_state")["entries"] > 0), GameHost.LastSeen);
         }
 
