@@ -60,7 +60,7 @@ namespace Tests
             JoinAndPick("Brynja", () =>
             {
                 Player.Send("char_create", new { name = "Brynja", @class = "ranger" });
-                Assert.True(GameHost.Until(() => Message == "Brynja was created."), "chars: " + Poll(Player, "chars"));
+                Assert.True(GameHost.Until(() => Message == "Brynja was created."), "chars: " + Poll(Player, "chars") + "\n" + Player.Log + "\n" + Server.Log);
             });
 
             // The stored class is applied a few frames after the character stands in the world.

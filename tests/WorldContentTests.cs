@@ -79,7 +79,7 @@ namespace Tests
             Assert.Equal("The Bone Warden", (string)boss["name"]);
             // The player's hit engages the boss; its death ends the fight.
             _game.Send("affix_hit", new { zdo = (string)boss["zdo"], from = "Player", damage = 500 });
-            Assert.True((float)_game.Send("dungeon5_inspect", new { id = "burial_chambers" })["run"]["bosses"][0]["health"] < 4000f);
+            Assert.True(GameHost.Until(() => (float)(run = _game.Send("dungeon5_inspect", new { id = "burial_chambers" })["run"])["bosses"][0]["health"] < 4000f, Wait), run.ToString());
             Assert.True((bool)_game.Send("dungeon5_kill", new { id = "burial_chambers", boss = "warden", by = "Player" })["killed"]);
             Assert.True(GameHost.Until(() => Messages().Any(m => m.Contains("The Bone Warden is defeated! (1/1 bosses)")), Wait), string.Join("\n", Messages()));
             _game.Send("dungeon5_end", new { id = "burial_chambers" });
