@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -13,11 +14,12 @@ namespace Tests
     /// player leaves through the game's menu and comes back from the main menu as a player does
     /// (join, the realm's character selection, a pick); each test leaves the player in the world.
     /// </summary>
-    public class RealmAccountTests : IClassFixture<RealmServer>
+    public class RealmAccountTests : IClassFixture<TravelRealm>
     {
         private readonly RealmServer _realm;
 
-        public RealmAccountTests(RealmServer realm) => _realm = realm;
+        // Wards and portals cost nothing on this realm (TravelRealm).
+        public RealmAccountTests(TravelRealm realm) => _realm = realm;
 
         private GameHost Server => _realm.Server;
         private GameHost Player => _realm.Player;
@@ -176,6 +178,50 @@ namespace Tests
 
             JToken more = Player.Send("saga_spend", new { perk = "w_xp", click = true });
             Assert.Equal("No Saga points left. Complete deeds to earn more.", (string)more["error"]);
+        }
+
+        [Fact]
+        public void ACampTripFromAPortalChargesItsPriceAndTakesThePlayerToTheCamp()
+        {
+            string name = Current;
+            // A spot clear of the camps' no-build areas, for the portal.
+            float[] site = RealmTravelTests.FreeSpot(Player);
+            // The realm's gold is set by the Admin API while the character is out of the world.
+            Player.Send("menu_logout");
+            AwaitMainMenu();
+            // The realm closes the character's session a moment after the player is at the menu.
+            JObject corrected = null;
+            Assert.True(GameHost.Until(() => (bool)(corrected = _realm.Admin("character_correct", new { name, gold = 5000 }))["ok"]),
+                corrected + "\n" + Server.Log);
+            JoinAndPick(name);
+            Assert.True(GameHost.Until(() => (long?)Self()?["gold"] == 5000), "gold: " + Self()?["gold"]);
+
+            // A workbench and a portal built with the hammer.
+            Player.Send("give", new { prefab = "Hammer" });
+            Player.Send("give", new { prefab = "Wood", count = 12 });
+            Player.Send("equip", new { prefab = "Hammer" });
+            RealmTravelTests.Place(Player, "piece_workbench", site[0] + 6, site[1]);
+            RealmTravelTests.Place(Player, "portal_wood", site[0] + 2, site[1] + 5);
+            Player.Send("unequip", new { prefab = "Hammer" });
+            string portal = null;
+            Assert.True(GameHost.Until(() => (portal = (string)Player.Send("zdos_near", new { x = site[0], z = site[1], r = 30 })
+                .FirstOrDefault(o => (string)o["prefab"] == "portal_wood")?["zdo"]) != null), "no portal near " + site[0] + "," + site[1]);
+            Player.Send("teleport", new { x = site[0], z = site[1] + 5 });
+
+            // The portal's list, from the server, prices the camps from here.
+            JToken trip = null, camp = null;
+            Assert.True(GameHost.Until(() => (camp = (trip = Poll(Player, "camp_trip", new { op = "list", zdo = portal }))?["camps"]
+                ?.FirstOrDefault(c => (string)c["Name"] == "Meadows Camp")) != null), "camp_trip list: " + trip + "\n" + Server.Log);
+            long price = (long)camp["Price"], before = (long)trip["money"];
+            float[] at = ((string)camp["Where"]).Split(',').Select(float.Parse).ToArray();
+
+            Player.Send("camp_trip", new { op = "travel", zdo = portal, camp = "starter" });
+            Assert.True(Server.WaitForLog("Camp trips: " + name + " to Meadows Camp for " + price + "c"), Server.Log);
+            JToken self = null;
+            Assert.True(GameHost.Until(() => (self = Self()) != null && (long)self["gold"] == before - price
+                && Math.Abs((float)self["pos"][0] - at[0]) < 10 && Math.Abs((float)self["pos"][2] - at[1]) < 10),
+                $"before {before}, price {price}, the camp at {camp["Where"]}, the player: {self}\n" + Player.Log);
+            Assert.Equal("Travelling to Meadows Camp", (string)Player.Send("territory_state")["message"]);
         }
     }
 }

@@ -127,11 +127,11 @@ namespace Tests
                 Player.Send("give", new { prefab = "Stone", count = 6 });
                 Player.Send("give", new { prefab = "Resin", count = 4 });
                 Player.Send("equip", new { prefab = "Hammer" });
-                float[] site = FreeSpot();
-                Place("guard_stone", site[0], site[1]);
-                Place("piece_workbench", site[0] + 6, site[1]);
-                Place("portal_wood", site[0] + 2, site[1] + 5);
-                Place("portal_wood", site[0] + 10, site[1] + 5);
+                float[] site = FreeSpot(Player);
+                Place(Player, "guard_stone", site[0], site[1]);
+                Place(Player, "piece_workbench", site[0] + 6, site[1]);
+                Place(Player, "portal_wood", site[0] + 2, site[1] + 5);
+                Place(Player, "portal_wood", site[0] + 10, site[1] + 5);
                 JToken portals = null;
                 Assert.True(GameHost.Until(() => (portals = new JArray(Player.Send("zdos_near", new { x = site[0], z = site[1], r = 30 })
                     .Where(o => (string)o["prefab"] == "portal_wood"))).Count() == 2), "portals: " + portals);
@@ -143,7 +143,7 @@ namespace Tests
         }
 
         /// <summary>A spot 110-200 m from the start camp whose ground lies in no camp, site or road area.</summary>
-        private float[] FreeSpot()
+        internal static float[] FreeSpot(GameHost Player)
         {
             JToken camp = Player.Send("nobuild", new { x = 0, z = 0 })["camps"].Single(c => (string)c["id"] == "starter");
             float cx = (float)camp["x"], cz = (float)camp["z"];
@@ -159,7 +159,7 @@ namespace Tests
         }
 
         /// <summary>Stands at the spot and places the piece with the hammer, as the attack button does (TryPlacePiece at the ghost).</summary>
-        private void Place(string prefab, float x, float z)
+        internal static void Place(GameHost Player, string prefab, float x, float z)
         {
             Player.Send("teleport", new { x, z });
             // A teleport to a zone not yet loaded lands in a later frame.
