@@ -7,7 +7,7 @@ namespace Tests
 {
     /// <summary>
     /// Jobs between two players of a dedicated realm: a runeguard's party buff reaching the other
-    /// player, and level sync (mentoring) between two party members. Astrid (warrior, level 1) leads;
+    /// player, level sync (mentoring) between two party members, and one player's ward guarding against the other. Astrid (warrior, level 1) leads;
     /// Bjorn (runeguard) is raised to level 30 with the dev console.
     /// </summary>
     public class RealmTwoPlayerTests : IClassFixture<RealmTwoPlayers>
@@ -92,6 +92,65 @@ namespace Tests
             JToken state = null;
             Assert.True(GameHost.Until(() => (int)(state = Bjorn.Send("gperk_state"))["pingsGot"] > got), "gperk_state: " + state + "\n" + Logs);
             Assert.Contains(state["pings"], p => (string)p["name"] == "Astrid" && (float)p["x"] == 33f && (float)p["z"] == 44f);
+        }
+
+        [Fact]
+        public void APieceBuiltInAnotherPlayersWardIsTakenDownAndTheBuilderToldWhy()
+        {
+            // Astrid builds a ward with the hammer on ground clear of camps and sites, and switches it on as E does.
+            float[] site = ClearSpot();
+            Astrid.Send("give", new { prefab = "Hammer" });
+            Astrid.Send("give", new { prefab = "Wood", count = 10 });
+            Astrid.Send("give", new { prefab = "Stone", count = 6 });
+            Astrid.Send("give", new { prefab = "Resin", count = 4 });
+            Astrid.Send("equip", new { prefab = "Hammer" });
+            Place(Astrid, "guard_stone", site[0], site[1]);
+            string ward = null;
+            Assert.True(GameHost.Until(() => (ward = (string)Astrid.Send("zdos_near", new { x = site[0], z = site[1], r = 10 })
+                .FirstOrDefault(o => (string)o["prefab"] == "guard_stone")?["zdo"]) != null), GameHost.LastSeen);
+            bool On(GameHost host) => host.Poll("world_object", new { zdo = ward })?["enabled"]?.Value<bool>() == true;
+            Assert.True(GameHost.Until(() =>
+            {
+                if (!On(Astrid)) { Astrid.Send("world_interact", new { zdo = ward }); GameHost.Until(() => On(Astrid), 5_000); }
+                return On(_two.Realm.Server);
+            }, 90_000), "the server's ward: " + GameHost.LastSeen + "\n" + Logs);
+
+            // Bjorn, who has no rights in her ward, puts a workbench down inside it: the realm takes it down and tells him why.
+            Bjorn.Send("give", new { prefab = "Hammer" });
+            Bjorn.Send("give", new { prefab = "Wood", count = 10 });
+            Bjorn.Send("equip", new { prefab = "Hammer" });
+            Place(Bjorn, "piece_workbench", site[0] + 4, site[1] + 4);
+            Assert.True(GameHost.Until(() => Bjorn.Send("messages").Any(m => (string)m == "Astrid's ward doesn't let you build here.")), GameHost.LastSeen + "\n" + Logs);
+            Assert.Contains("Territory: took down piece_workbench(Clone) by Bjorn: Astrid's ward doesn't let you build here.", _two.Realm.Server.Log);
+            JToken near = null;
+            Assert.True(GameHost.Until(() => !(near = _two.Realm.Server.Send("zdos_near", new { x = site[0], z = site[1], r = 20 }))
+                .Any(o => (string)o["prefab"] == "piece_workbench")), "the server's pieces there: " + near);
+        }
+
+        /// <summary>A spot 130-210 m from the start camp whose ground, 8 m around, lies in no camp or site area.</summary>
+        private float[] ClearSpot()
+        {
+            JToken camp = Astrid.Send("nobuild", new { x = 0, z = 0 })["camps"].Single(c => (string)c["id"] == "starter");
+            foreach (float r in new[] { 130f, 170f, 210f })
+                for (int i = 0; i < 12; i++)
+                {
+                    float x = (float)camp["x"] + r * (float)Math.Cos(i * Math.PI / 6), z = (float)camp["z"] + r * (float)Math.Sin(i * Math.PI / 6);
+                    if (new[] { (0f, 0f), (8f, 8f), (-8f, -8f) }.All(d => Astrid.Send("nobuild", new { x = x + d.Item1, z = z + d.Item2 })["area"].Type == JTokenType.Null))
+                        return new[] { x, z };
+                }
+            throw new InvalidOperationException("no spot clear of no-build areas near the start camp");
+        }
+
+        /// <summary>The player stands at the spot and places the piece with the hammer, as the attack button does (at the ghost).</summary>
+        private static void Place(GameHost player, string prefab, float x, float z)
+        {
+            player.Send("teleport", new { x, z });
+            Assert.True(GameHost.Until(() => player.Send("status")["self"]["pos"] is JToken p
+                && Math.Abs((float)p[0] - x) < 1.5 && Math.Abs((float)p[2] - z) < 1.5), GameHost.LastSeen);
+            player.Send("piece_select", new { prefab });
+            Assert.True(GameHost.Until(() => player.Send("nobuild")["ghost"] is JArray g
+                && Math.Abs((float)g[0] - x) < 3 && Math.Abs((float)g[1] - z) < 3), GameHost.LastSeen);
+            Assert.True(GameHost.Until(() => (bool)player.Send("nobuild_place")["ok"]), prefab + " was not placed: " + GameHost.LastSeen + "\n" + player.Log);
         }
     }
 }

@@ -11,6 +11,7 @@ namespace Tests
     /// <c>-mmojoin 127.0.0.1:&lt;port&gt; Bob -mmochar Bjorn:runeguard</c>, so the realm's character
     /// picker creates and enters the runeguard "Bjorn" for it. Both players are network peers of the
     /// server, which jobs between two players need (a client-hosted world's own player is none).
+    /// Wards cost nothing on this realm ([Territory] WardPriceEnabled = false), so a new character can build one.
     /// </summary>
     public sealed class RealmTwoPlayers : IDisposable
     {
@@ -22,7 +23,7 @@ namespace Tests
 
         public RealmTwoPlayers()
         {
-            Realm = new RealmServer();
+            Realm = new FreeWardRealm();
             Bjorn = GameHost.Start("", null, "-mmojoin", "127.0.0.1:" + Realm.GamePort, "Bob", "-mmochar", Second + ":runeguard");
             Assert.True(GameHost.Until(() => Bjorn.Poll("status")?["self"]?.Type == JTokenType.Object
                 && TwoHosts.Names(Astrid).Contains(Second) && TwoHosts.Names(Bjorn).Contains(RealmServer.Character), 180_000),
@@ -33,6 +34,11 @@ namespace Tests
         {
             Bjorn?.Dispose();
             Realm.Dispose();
+        }
+
+        private sealed class FreeWardRealm : RealmServer
+        {
+            public FreeWardRealm() : base("[Territory]\n\nWardPriceEnabled = false\n") { }
         }
     }
 }
