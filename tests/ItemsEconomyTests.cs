@@ -165,9 +165,15 @@ namespace Tests
         public void TheFishingBarGameIsPlayedOutAndAStartTooSoonIsRefused()
         {
             const long sender = 424242;
-            JToken started = _game.Send("fishgame_server", new { op = "start", prefab = "Fish1", sender })["current"];
-            Assert.True((float)started["Difficulty"] > 0f, started.ToString());
-            JToken ended = _game.Send("fishgame_server", new { op = "end", bot = true, sender });
+            JToken ended = null;
+            // A few of the bot's catches have fewer than the 3 inputs a catch needs (refused): the pace is let go and it plays again.
+            for (int i = 0; i < 5 && (string)ended?["current"]["outcome"] is null or "Refused"; i++)
+            {
+                _game.Send("fishgame_server", new { op = "pace", sender });
+                JToken started = _game.Send("fishgame_server", new { op = "start", prefab = "Fish1", sender })["current"];
+                Assert.True((float)started["Difficulty"] > 0f, started.ToString());
+                ended = _game.Send("fishgame_server", new { op = "end", bot = true, sender });
+            }
             Assert.Contains((string)ended["current"]["outcome"], new[] { "Caught", "Escaped" });
             Assert.Equal(1, (int)ended["text"]["caught"] + (int)ended["text"]["escaped"]);
             Assert.Equal("too soon", (string)_game.Send("fishgame_server", new { op = "start", prefab = "Fish1", sender })["current"]["refusal"]);
