@@ -8,11 +8,11 @@ namespace Tests
     /// <summary>
     /// The realm server of <see cref="RealmTravelTests"/>: wards and portals cost nothing here
     /// ([Territory] WardPriceEnabled = false on the server and the player), so a new character
-    /// without gold can build them.
+    /// without gold can build them; basements may be built, in a ward or not ([Basements]).
     /// </summary>
     public sealed class TravelRealm : RealmServer
     {
-        public TravelRealm() : base("[Territory]\n\nWardPriceEnabled = false\n") { }
+        public TravelRealm() : base("[Territory]\n\nWardPriceEnabled = false\n\n[Basements]\n\nEnabled = true\nRequireWard = false\n") { }
 
         /// <summary>Where the player builds: chosen once, away from camps, sites and roads.</summary>
         public float[] Site;
@@ -95,6 +95,41 @@ namespace Tests
                 pos = Ask("status")?["self"]?["pos"];
                 return pos != null && Math.Abs((float)pos[0] - b[0]) < 4 && Math.Abs((float)pos[2] - b[2]) < 4;
             }, 60_000), $"the player is at {pos}, portal B at {string.Join(",", b)}\n" + Player.Log);
+        }
+
+        [Fact]
+        public void AHatchBuiltBesideAStonecutterTakesItsOwnerDownIntoTheBasement()
+        {
+            BuildSite();
+            float[] site = _realm.Site;
+            // The hatch's recipe: 200 Stone and 100 Wood at a stonecutter.
+            Player.Send("give", new { prefab = "Stone", count = 200 });
+            Player.Send("give", new { prefab = "Wood", count = 100 });
+            Place("piece_stonecutter", site[0] + 4, site[1] - 5);
+            Place("MMO_Basement", site[0], site[1] - 8);
+            Assert.True(Server.WaitForLog("Basements: " + RealmServer.Character + " built a basement at "), GameHost.LastSeen);
+            JToken doors = null;
+            Assert.True(GameHost.Until(() => (doors = Server.Send("basement_doors", new { x = site[0], z = site[1] - 8, radius = 6 })).Any()),
+                "basement_doors: " + doors);
+            string door = (string)doors.Single()["id"];
+            JToken state = null;
+            try
+            {
+                Player.Send("basement_go", new { zdo = door });
+                Assert.True(Server.WaitForLog("Basements: " + RealmServer.Character + " went down into " + RealmServer.Character + "'s basement"),
+                    GameHost.LastSeen + "\n" + Player.Send("messages"));
+                Assert.True(GameHost.Until(() => (bool?)(state = Ask("basement_state"))?["inInterior"] == true), "basement_state: " + state);
+                Assert.InRange((double)state["groundY"], 7990.0, 8010.0);
+            }
+            finally
+            {
+                // Up again for the class's other tests: asked again while the server still sees the player on the stairs.
+                Assert.True(GameHost.Until(() =>
+                {
+                    Player.Send("basement_up");
+                    return GameHost.Until(() => (bool?)(state = Ask("basement_state"))?["inInterior"] == false, 10_000);
+                }), "the player did not come up: " + state + "\n" + Player.Send("messages"));
+            }
         }
 
         /// <summary>A bridge request whose answer may be "timeout" while a zone loads: its result, or null.</summary>
