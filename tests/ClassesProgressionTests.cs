@@ -138,7 +138,10 @@ namespace Tests
         {
             Be("thul", 30);
             // Thuls fight with spears (a club is refused: "Thuls can't use maces").
-            Assert.True((bool)_game.Send("arm", new { prefab = "SpearFlint" })["armed"]);
+            // A spear in hand (not a club an earlier test left there, which the class takes out of the hand later).
+            _game.Send("give", new { prefab = "SpearFlint" });
+            JToken spear = _game.Send("equip", new { prefab = "SpearFlint" });
+            Assert.True((bool)spear["equipped"], spear.ToString());
             _game.Send("thul_reset");
             _game.Send("thul_renown", new { value = 0 });
             Assert.Equal("Your stave line needs three staves (0/3)", (string)Use("Speak the Verse")["announced"].Single());

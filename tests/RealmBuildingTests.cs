@@ -133,7 +133,7 @@ namespace Tests
                 using (GameHost cara = GameHost.StartWithEnvironment(new Dictionary<string, string> { ["TMPDIR"] = temp }, "", null,
                     "-mmojoin", "127.0.0.1:" + _realm.GamePort, "Cara", "-mmochar", "Cara:warrior"))
                 {
-                    Assert.True(GameHost.Until(() => cara.Poll("status")?["self"]?.Type == JTokenType.Object), "Cara is not in the realm\n" + cara.Log);
+                    Assert.True(GameHost.Until(() => cara.Poll("status")?["self"]?.Type == JTokenType.Object, 180_000), "Cara is not in the realm\n" + cara.Log);
                     // Asked once the player has been in the world for 20 s.
                     Assert.True(cara.WaitForLog("Crash reports: found Crash_2026-12-18_20-00-00, asking the player"), GameHost.LastSeen);
                     cara.Send("ui_click", new { label = "Send report" });

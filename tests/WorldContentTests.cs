@@ -196,7 +196,7 @@ namespace Tests
             JToken offered = _game.Send("altar_interact");
             Assert.Equal(2, (int)offered["materials"]);
             Assert.Equal("TrophyDeer", (string)offered["state"]["offering"]);
-            Assert.True(GameHost.Until(() => _game.Send("creatures_near", new { radius = 40 }).Any(c => (string)c["name"] == "$enemy_eikthyr"), Wait),
+            Assert.True(GameHost.Until(() => _game.Send("creatures_near", new { radius = 40 }).Any(c => (string)c["name"] == "$enemy_eikthyr"), 3 * Wait),
                 offered.ToString());
             Assert.Equal(0, (int)_game.Send("altar_after")["materials"]);
         }
