@@ -105,8 +105,8 @@ namespace Tests
             // The hatch's recipe: 200 Stone and 100 Wood at a stonecutter.
             Player.Send("give", new { prefab = "Stone", count = 200 });
             Player.Send("give", new { prefab = "Wood", count = 100 });
-            Place("piece_stonecutter", site[0] + 4, site[1] - 5);
-            Place("MMO_Basement", site[0], site[1] - 8);
+            Place(Player, "piece_stonecutter", site[0] + 4, site[1] - 5);
+            Place(Player, "MMO_Basement", site[0], site[1] - 8);
             Assert.True(Server.WaitForLog("Basements: " + RealmServer.Character + " built a basement at "), GameHost.LastSeen);
             JToken doors = null;
             Assert.True(GameHost.Until(() => (doors = Server.Send("basement_doors", new { x = site[0], z = site[1] - 8, radius = 6 })).Any()),
