@@ -154,6 +154,40 @@ namespace Tests
         }
 
         [Fact]
+        public void CopiedRareItemsAreFlaggedAndTooManyInOneSaveAreRefusedAsAStrike()
+        {
+            Assert.True((bool)Player.Send("gp_give", new { prefab = "SwordIron", rarity = "Rare", role = "Melee" })["added"]);
+            JToken bags = Player.Send("bags_state")["items"];
+            string pos = bags.Where(i => (string)i["prefab"] == "SwordIron").Select(i => i["x"] + "," + i["y"]).Single();
+            Stored();
+            // One copy is stored, and the dupe watch notes the twin with the same roll.
+            Player.Send("dupe_clone", new { pos });
+            Stored();
+            Assert.True(Server.WaitForLog("possible dupe: 2 identical SwordIron (the same roll id and stats, so it was copied)"), Server.Log);
+            // Five more rare items in one save are past the realm's burst of four: refused, one strike.
+            for (int n = 0; n < 5; n++) Player.Send("dupe_clone", new { pos });
+            Player.Send("char_save");
+            JToken chars = null;
+            Assert.True(GameHost.Until(() => ((string)(chars = Player.Send("chars"))["lastSaveResult"]).Length > 0), "chars: " + chars);
+            Assert.StartsWith("The server refused this save: 5 new rare items in ", (string)chars["lastSaveResult"]);
+            Assert.Equal(1, (int)Server.Send("char_records").Single(r => (string)r["Name"] == RealmServer.Character)["Strikes"]);
+            // The copies go, and the next save is stored again.
+            Player.Send("remove_items", new { prefab = "SwordIron" });
+            Stored();
+            Assert.True(GameHost.Until(() => (string)(chars = Player.Send("chars"))["lastSaveResult"] == ""), "chars: " + chars);
+        }
+
+        /// <summary>Saves the player's character and waits until the realm has written it.</summary>
+        private void Stored()
+        {
+            string before = (string)Server.Send("char_store_peek", new { name = RealmServer.Character })["written"];
+            Player.Send("char_save");
+            JToken stored = null;
+            Assert.True(GameHost.Until(() => (string)(stored = Server.Send("char_store_peek", new { name = RealmServer.Character }))["written"] != before),
+                "not stored: " + stored + "; last save result: " + Player.Send("chars")["lastSaveResult"]);
+        }
+
+        [Fact]
         public void PingProbeMeasuresTheConnectedPlayersRoundTripAndFrameRate()
         {
             JToken peer = null;
