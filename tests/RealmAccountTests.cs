@@ -81,15 +81,17 @@ namespace Tests
         [Fact]
         public void DeletingAStoredCharacterSetsItsFileAsideButTheOneInTheWorldStays()
         {
+            // In the world the territory's list refresh (each 60 s) may replace the answer's message with none.
+            bool Listed(string who) => Poll(Player, "chars")?["list"].Any(c => (string)c["Name"] == who) == true;
             Player.Send("char_create", new { name = "Sigrun", @class = "volva" });
-            Assert.True(GameHost.Until(() => Message == "Sigrun was created."), "chars: " + Poll(Player, "chars"));
+            Assert.True(GameHost.Until(() => Message == "Sigrun was created." || Message == "" && Listed("Sigrun")), "chars: " + Poll(Player, "chars"));
             string current = Current;
 
             Player.Send("char_delete", new { name = current });
             Assert.True(GameHost.Until(() => Message == "That character is in the world."), "chars: " + Poll(Player, "chars"));
 
             Player.Send("char_delete", new { name = "Sigrun" });
-            Assert.True(GameHost.Until(() => Message == "Sigrun was deleted."), "chars: " + Poll(Player, "chars"));
+            Assert.True(GameHost.Until(() => Message == "Sigrun was deleted." || Message == "" && !Listed("Sigrun")), "chars: " + Poll(Player, "chars"));
             Assert.DoesNotContain("Sigrun", Player.Send("chars")["list"].Select(c => (string)c["Name"]));
             string[] stored = Server.Send("char_records").Select(r => (string)r["Name"]).ToArray();
             Assert.DoesNotContain("Sigrun", stored);
@@ -195,6 +197,9 @@ namespace Tests
                 corrected + "\n" + Server.Log);
             JoinAndPick(name);
             Assert.True(GameHost.Until(() => (long?)Self()?["gold"] == 5000), "gold: " + Self()?["gold"]);
+            // Back in the world, the client knows the camps (and their no-build areas) again.
+            JToken nobuild = null;
+            Assert.True(GameHost.Until(() => (nobuild = Poll(Player, "nobuild"))?["camps"].Any(c => (string)c["id"] == "starter") == true), "nobuild: " + nobuild);
 
             // A workbench and a portal built with the hammer.
             Player.Send("give", new { prefab = "Hammer" });

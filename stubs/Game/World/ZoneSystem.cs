@@ -159,6 +159,8 @@ public class ZoneSystem : MonoBehaviour
         if (ZNet.instance.IsServer())
         {
             if (!ZNet.instance.IsDedicated()) CreateLocalZones(ZNet.instance.GetReferencePosition());
+            // A player who comes back keeps the process's uid: the icons go to them again.
+            m_iconsSentTo.RemoveWhere(uid => ZNet.instance.GetPeer(uid) == null);
             foreach (ZNetPeer peer in ZNet.instance.GetPeers())
             {
                 CreateLocalZones(peer.GetRefPos());
