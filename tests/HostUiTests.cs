@@ -113,8 +113,9 @@ namespace Tests
             {
                 using GameHost menu = GameHost.Start("[Realms]\n\nDirectoryUrl = " + new System.Uri(list).AbsoluteUri + "\n", null, "--menu");
                 JToken panel = null;
+                // The built-in list shows first; the panel is opened once the local list has replaced it.
                 Assert.True(GameHost.Until(() => menu.Request("realm_state") is JObject r && (bool)r["ok"]
-                    && (panel = r["result"])["realms"].Any(), 90_000), panel + "\n" + menu.Log);
+                    && (panel = r["result"])["realms"].Any(x => (string)x["realmId"] == "local"), 90_000), panel + "\n" + menu.Log);
                 menu.Send("realm_open");
                 Assert.True(GameHost.Until(() => (bool)(panel = menu.Send("realm_state"))["realms"][0]["token"], 60_000), panel + "\n" + menu.Log);
                 // The panel's Create opens the game's creator, and the class picker beside it.
