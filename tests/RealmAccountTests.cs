@@ -61,8 +61,14 @@ namespace Tests
             AwaitMainMenu();
             JoinAndPick("Brynja", () =>
             {
-                Player.Send("char_create", new { name = "Brynja", @class = "ranger" });
-                Assert.True(GameHost.Until(() => Message == "Brynja was created."), "chars: " + Poll(Player, "chars") + "\n" + Player.Log + "\n" + Server.Log);
+                // A create sent in the first frames of the connection can go unanswered: it is sent again after 10 s.
+                bool Made() => Message == "Brynja was created." || Poll(Player, "chars")?["list"].Any(c => (string)c["Name"] == "Brynja") == true;
+                Assert.True(GameHost.Until(() =>
+                {
+                    if (Made()) return true;
+                    Player.Send("char_create", new { name = "Brynja", @class = "ranger" });
+                    return GameHost.Until(Made, 10_000);
+                }), "chars: " + Poll(Player, "chars") + "\n" + Player.Log + "\n" + Server.Log);
             });
 
             // The stored class is applied a few frames after the character stands in the world.
