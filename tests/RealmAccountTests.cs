@@ -48,9 +48,13 @@ namespace Tests
             Assert.True(GameHost.Until(() => (bool?)Poll(Player, "chars")?["listReceived"] == true, 60_000),
                 "no character list from the realm\n" + Player.Log);
             atSelection?.Invoke();
-            Player.Send("char_select", new { name = character });
-            Assert.True(GameHost.Until(() => Current == character, 60_000),
-                character + " did not enter the world\n" + Poll(Player, "chars") + "\n" + Player.Log);
+            // A pick the realm has not answered (neither the world nor a message) is made again after 15 s.
+            Assert.True(GameHost.Until(() =>
+            {
+                Player.Send("char_select", new { name = character });
+                return GameHost.Until(() => Current == character || Message?.Length > 0, 15_000);
+            }, 60_000) && GameHost.Until(() => Current == character, 30_000),
+                character + " did not enter the world\n" + Player.Log + "\n---- server\n" + Server.Log + "\n" + Poll(Player, "chars"));
         }
 
         [Fact]

@@ -194,8 +194,9 @@ namespace Tests
                 ship = Astrid.Send("ship", new { zdo = karve, op = "take" });
                 return GameHost.Until(() => (bool)(ship = Astrid.Send("ship", new { zdo = karve }))["attached"], 5_000);
             }, 60_000), ship + "\n" + Logs);
-            JToken info = Astrid.Send("sail_ship", new { zdo = karve });
-            Assert.NotEqual(0L, (long)info["user"]);
+            JToken info = null;
+            Assert.True(GameHost.Until(() => (info = (Astrid.Request("sail_ship", new { zdo = karve }) as JObject)?["result"]) is JObject
+                && (long)info["user"] != 0), info + "\n" + Logs);
             // The order goes to the ship's owner (Astrid's game, or the realm once it has taken the ship).
             Astrid.Send("ship", new { zdo = karve, op = "forward" });
             Assert.True(GameHost.Until(() => new[] { Astrid, _two.Realm.Server }.Any(h =>
