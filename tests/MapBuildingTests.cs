@@ -295,7 +295,7 @@ namespace Tests
             finally
             {
                 _game.Send("stand_picker", new { @do = "close" });
-                _game.Send("world_remove", new { zdo = stand });
+                _game.Request("world_remove", new { zdo = stand });
             }
         }
     }
