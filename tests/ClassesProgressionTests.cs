@@ -22,6 +22,8 @@ namespace Tests
             _game.Console("mmo_setlevel " + level);
             _game.Console("mmo_learnall");
             _game.Console("mmo_resetcd");
+            // No rested XP left from an earlier test: a bank doubles kill XP (src/Progression/RestedXp.cs TakeBonus).
+            _game.Send("rested_set", new { bank = 0 });
             // Misses, dodges and parries off, so a strike lands (the attack table's own test turns them on).
             _game.Send("core_table", new { enabled = false });
             _game.Send("despawn");

@@ -142,6 +142,8 @@ namespace Tests
             _game.Send("loot_take");
             if ((double)_game.Send("status")["self"]["pos"][1] < 20) _game.Send("ac2_fly", new { on = false, up = 40 });
             string mob = (string)_game.Send("spawn", new { prefab = "Greydwarf" })["zdo"];
+            // No rolled affixes: an arcane one makes it immune to a damage type, which may be the hit's.
+            _game.Send("affix_set", new { zdo = mob, affixes = new string[0] });
             JToken hit = _game.Send("affix_hit", new { zdo = mob, damage = 5000, from = "Player" });
             Assert.True((double)hit["health"] == 0, hit.ToString());
             JToken window = null;
