@@ -125,7 +125,7 @@ namespace Tests
             }
             Assert.True(away, "still in a camp at " + Self()?["pos"]);
             JToken timer = Player.Send("menu_logout", new { timer = true })["timer"];
-            Assert.True((bool)timer["open"], "no countdown: " + timer);
+            Assert.True((bool)timer["open"], "no countdown: " + timer + "\n" + Player.Log + "\n---- server\n" + Server.Log);
             Assert.Equal(30.0, (double)timer["left"], 0);
             Player.Send("ui_click", new { label = "Leave now" });
 

@@ -77,7 +77,8 @@ namespace Tests
             Assert.Equal(2, run["packs"].Count());
             JToken boss = run["bosses"].Single();
             Assert.Equal("The Bone Warden", (string)boss["name"]);
-            // The player's hit engages the boss; its death ends the fight.
+            // The player's hit engages the boss (with no rolled affixes: an arcane one is immune to a damage type); its death ends the fight.
+            _game.Send("affix_set", new { zdo = (string)boss["zdo"], affixes = new string[0] });
             _game.Send("affix_hit", new { zdo = (string)boss["zdo"], from = "Player", damage = 500 });
             Assert.True(GameHost.Until(() => (float)(run = _game.Send("dungeon5_inspect", new { id = "burial_chambers" })["run"])["bosses"][0]["health"] < 4000f, Wait), run.ToString());
             Assert.True((bool)_game.Send("dungeon5_kill", new { id = "burial_chambers", boss = "warden", by = "Player" })["killed"]);
