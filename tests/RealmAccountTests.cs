@@ -57,9 +57,20 @@ namespace Tests
                 character + " did not enter the world\n" + Player.Log + "\n---- server\n" + Server.Log + "\n" + Poll(Player, "chars"));
         }
 
+        /// <summary>The character the player is in the world with. A player the realm has let go (its log says why)
+        /// comes back in from the main menu first, so one test's loss is not the next one's.</summary>
+        private string InWorld()
+        {
+            if (GameHost.Until(() => (bool?)Poll(Player, "chars")?["active"] == true && Current != null, 10_000)) return Current;
+            AwaitMainMenu();
+            JoinAndPick(RealmServer.Character);
+            return RealmServer.Character;
+        }
+
         [Fact]
         public void ASecondCharacterOnTheAccountIsPickedAtTheRealmsSelection()
         {
+            InWorld();
             // Logging out through the menu (the countdown, if one opens, runs out at once).
             Player.Send("menu_logout");
             AwaitMainMenu();
@@ -91,6 +102,7 @@ namespace Tests
         [Fact]
         public void DeletingAStoredCharacterSetsItsFileAsideButTheOneInTheWorldStays()
         {
+            InWorld();
             // In the world the territory's list refresh (each 60 s) may replace the answer's message with none.
             bool Listed(string who) => Poll(Player, "chars")?["list"].Any(c => (string)c["Name"] == who) == true;
             Player.Send("char_create", new { name = "Sigrun", @class = "volva" });
@@ -114,7 +126,7 @@ namespace Tests
         [Fact]
         public void LeavingTheLogoutCountdownEarlyLeavesAStandInUntilThePlayerIsBack()
         {
-            string name = Current;
+            string name = InWorld();
             // Away from the camp (where leaving is at once), the menu's logout counts down 30 s.
             float[] at = Self()["pos"].Select(v => (float)v).ToArray();
             bool away = false;
@@ -144,7 +156,7 @@ namespace Tests
         [Fact]
         public void AnEarnedCosmeticIsWornForAllAndAnUnearnedOneIsRefused()
         {
-            string name = Current;
+            string name = InWorld();
             // The realm has answered the player's hello (what it has and wears).
             Assert.True(GameHost.Until(() => Poll(Player, "cosmetics_state")?["byName"][name] != null), "no answer from the realm's cosmetics");
             JObject grant = _realm.Admin("cosmetic_grant", new { name, id = "valkyrie_wings" });
@@ -169,7 +181,7 @@ namespace Tests
         [Fact]
         public void ASagaPointIsSpentOnAPerkTheRealmKeepsForTheAccount()
         {
-            string name = Current;
+            string name = InWorld();
             Assert.True(GameHost.Until(() => (bool?)Poll(Player, "saga_state")?["ready"] == true), "the realm sent no Saga state");
             // Locked below level 20: the realm's answer says so.
             JToken refused = Player.Send("saga_spend", new { perk = "w_xp", click = true });
@@ -195,7 +207,7 @@ namespace Tests
         [Fact]
         public void ACampTripFromAPortalChargesItsPriceAndTakesThePlayerToTheCamp()
         {
-            string name = Current;
+            string name = InWorld();
             // A spot clear of the camps' no-build areas, for the portal.
             float[] site = RealmTravelTests.FreeSpot(Player);
             // The realm's gold is set by the Admin API while the character is out of the world.
