@@ -197,6 +197,8 @@ namespace Tests
         public void ABeastKilledDropsItsLevelsTrashInsteadOfCoin()
         {
             JToken boar = _game.Send("spawn", new { prefab = "Boar", level = 8 });
+            // No rolled affixes: an arcane one makes it immune to a damage type, which may be the killing blow's.
+            _game.Send("affix_set", new { zdo = (string)boar["zdo"], affixes = new string[0] });
             // The trash of the boar's level, and enough coin behind it for at least one piece.
             JToken coin = _game.Send("ecob_coin", new { prefab = "Boar", level = (int)boar["level"] });
             Assert.True((bool)coin["beast"]);
