@@ -608,7 +608,13 @@ namespace Tests
             JToken summary = built["summary"];
             Assert.Equal(1800, (int)summary["AwayMinutes"]);
             Assert.Contains(summary["Rows"], r => (string)r["Text"] == "A new update is out: 0.39.9" && (string)r["Action"] == "patchnotes");
-            Assert.Contains(summary["Rows"], r => (string)r["Kind"] == "festival");
+            // The festival row names a festival that begins within the next 7 days (src/Server/Away.cs
+            // AddFestival), so whether there is one depends on today's date.
+            DateTime today = DateTime.UtcNow.Date;
+            bool soon = _game.Send("events")["running"]["events"].Any(e => e["nextWindow"].Type == JTokenType.String
+                && DateTime.ParseExact(((string)e["nextWindow"]).Substring(0, 10), "yyyy-MM-dd", CultureInfo.InvariantCulture) is DateTime first
+                && first > today && first <= today.AddDays(7));
+            Assert.Equal(soon, summary["Rows"].Any(r => (string)r["Kind"] == "festival"));
             int shown = (int)_game.Send("away_state")["shown"];
             _game.Send("away_show", new { json = summary.ToString(Newtonsoft.Json.Formatting.None) });
             string text = Windows.Text(_game, "AwayCard", "WHILE YOU WERE AWAY");

@@ -141,7 +141,8 @@ namespace Tests
             Assert.True((bool)reset["ok"], reset.ToString());
             Assert.True(GameHost.Until(() => (int)_game.Send("location_loot", new { x, z })["creatures"] == held, Wait),
                 _game.Send("location_loot", new { x, z }).ToString());
-            Assert.Equal(12.0, (double)_game.Send("location_resets", new { x, z }).Single()["dueInHours"], 1);
+            // The nearest is the cave itself; another location may lie within the 200 m looked at.
+            Assert.Equal(12.0, (double)_game.Send("location_resets", new { x, z }).First()["dueInHours"], 1);
         }
 
         [Fact]
