@@ -36,6 +36,8 @@ namespace Tests
             // After a trip Bjorn's client hears of the party again within seconds; Astrid's holds it throughout.
             if (!XParty(Astrid).SequenceEqual(both))
             {
+                // The invitation carries realm a's name, which realm a asks of the hub once it is first needed (its id until then).
+                Assert.True(Until(() => (string)Ask(_r.A, "visit_state")?["realmName"] == TwoRealms.NameA), GameHost.LastSeen);
                 Astrid.Console("/invite Bjorn@b");
                 Assert.True(Until(() => Bjorn.Request("ui_click", new { label = "Join party" }) is JObject c && (bool)c["ok"]), "no invitation reached Bjorn\n" + _r.Logs);
             }

@@ -144,8 +144,10 @@ namespace Tests
             string mob = (string)_game.Send("spawn", new { prefab = "Greydwarf" })["zdo"];
             // No rolled affixes: an arcane one makes it immune to a damage type, which may be the hit's.
             _game.Send("affix_set", new { zdo = mob, affixes = new string[0] });
-            JToken hit = _game.Send("affix_hit", new { zdo = mob, damage = 5000, from = "Player" });
-            Assert.True((double)hit["health"] == 0, hit.ToString());
+            // A creature that can't reach the player, who stands higher up, goes home untouchable for a few seconds
+            // (src/World/CreatureAI.cs Evade); the player strikes again until the blow lands.
+            JToken hit = null;
+            Assert.True(GameHost.Until(() => (double)(hit = _game.Send("affix_hit", new { zdo = mob, damage = 5000, from = "Player" }))["health"] == 0), hit?.ToString());
             JToken window = null;
             Assert.True(GameHost.Until(() => (window = _game.Send("loot_list")).Any()), "nothing in the loot window");
             Assert.Contains(window, e => ((string)e["prefab"]).StartsWith("MMO_Trash_"));
