@@ -49,7 +49,8 @@ namespace Tests
             Beside();
             string zdo = (string)Astrid.Send("world_place", new { prefab = "Cart" })["zdo"];
             JObject seen = null;
-            Assert.True(GameHost.Until(() => (bool)(seen = Bjorn.Request("world_object", new { zdo }))["ok"], 60_000), seen + "\n" + Logs);
+            Assert.True(GameHost.Until(() => (bool)(seen = Bjorn.Request("world_object", new { zdo }))["ok"], 60_000),
+                seen + "\nAstrid's game: " + Astrid.Request("world_object", new { zdo }) + "\n" + Logs);
             Assert.Equal("Cart", (string)seen["result"]["prefab"]);
         }
 
@@ -189,10 +190,12 @@ namespace Tests
             Astrid.Send("teleport", new { x = x - 4f * (float)water["ox"], z = z - 4f * (float)water["oz"] });
             string karve = (string)Astrid.Send("world_place", new { prefab = "Karve", x, z, y = (float)water["waterY"] })["zdo"];
             JToken ship = null;
+            // Until the realm hears where Astrid now stands, it may tell her game to drop the new ship as out of her
+            // area, and send it again a moment later: a take that finds no ship is tried again.
             Assert.True(GameHost.Until(() =>
             {
-                ship = Astrid.Send("ship", new { zdo = karve, op = "take" });
-                return GameHost.Until(() => (bool)(ship = Astrid.Send("ship", new { zdo = karve }))["attached"], 5_000);
+                ship = Astrid.Request("ship", new { zdo = karve, op = "take" });
+                return GameHost.Until(() => (ship = Astrid.Poll("ship", new { zdo = karve })) != null && (bool)ship["attached"], 5_000);
             }, 60_000), ship + "\n" + Logs);
             JToken info = null;
             Assert.True(GameHost.Until(() => (info = (Astrid.Request("sail_ship", new { zdo = karve }) as JObject)?["result"]) is JObject
