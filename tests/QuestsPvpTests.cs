@@ -19,7 +19,11 @@ namespace Tests
         public void AFreeRaceCalledSendsTheRacerToTheLineAtABoatsHelmAndGivingUpSendsHimHome()
         {
             float[] home = Pos();
-            Assert.Null((string)_game.Send("race_open", new { course = "meadows_sprint" })["status"]);
+            // Until the race server has answered the game's hello, an opening is refused for now.
+            string refusal = null;
+            Assert.True(GameHost.Until(() => (refusal = (string)_game.Send("race_open", new { course = "meadows_sprint" })["status"])
+                != "The harbour master is still checking the records."), refusal);
+            Assert.Null(refusal);
             JToken race = null;
             Assert.True(GameHost.Until(() => (race = Server()["races"].FirstOrDefault()) != null), GameHost.LastSeen);
             Assert.Equal("Player", (string)race["opener"]);

@@ -202,13 +202,25 @@ namespace Tests
             _writer = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
         }
 
-        private static int FreePort()
+        private static readonly System.Collections.Generic.HashSet<int> Given = new System.Collections.Generic.HashSet<int>();
+
+        /// <summary>Takes a port for this run; false when it was handed out before.</summary>
+        internal static bool Claim(int port) { lock (Given) return Given.Add(port); }
+
+        /// <summary>
+        /// A free port of 127.0.0.1 that no other host of this run was given: its program binds it seconds later, and the
+        /// system may hand the same free port out again meanwhile (a realm's bridge and its game port were once the same).
+        /// </summary>
+        internal static int FreePort()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
+            while (true)
+            {
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+                if (Claim(port)) return port;
+            }
         }
 
         /// <summary>Ends the program (end of standard input), then removes its game folder.</summary>

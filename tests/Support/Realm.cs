@@ -82,14 +82,7 @@ namespace Tests
             }
         }
 
-        public static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
+        public static int FreePort() => GameHost.FreePort();
 
         /// <summary>A free port whose lobby port (+3) is free too.</summary>
         private static int FreePortWithLobby()
@@ -97,7 +90,7 @@ namespace Tests
             while (true)
             {
                 int port = FreePort();
-                if (port > 65532) continue;
+                if (port > 65532 || !GameHost.Claim(port + 3)) continue;
                 try
                 {
                     var lobby = new TcpListener(IPAddress.Any, port + 3);

@@ -47,14 +47,7 @@ namespace Tests
         public static string[] Names(GameHost host) =>
             ((host.Poll("status")?["players"] as JArray) ?? new JArray()).Select(p => (string)p["name"]).ToArray();
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
+        private static int FreePort() => GameHost.FreePort();
 
         public void Dispose()
         {

@@ -145,7 +145,7 @@ namespace Tests
             while (true)
             {
                 int port = RealmServer.FreePort();
-                if (port > 65532) continue;
+                if (port > 65532 || !GameHost.Claim(port + 3)) continue;
                 try
                 {
                     var lobby = new TcpListener(IPAddress.Any, port + 3);
