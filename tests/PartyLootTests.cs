@@ -141,6 +141,9 @@ namespace Tests
             _game.Console("mmo_setlevel 12");
             _game.Send("loot_take");
             if ((double)_game.Send("status")["self"]["pos"][1] < 20) _game.Send("ac2_fly", new { on = false, up = 40 });
+            // Kills near one spot pay less after the first few (src/Progression/SpawnerFatigue.cs), and the beast's
+            // trash follows the kill's pay: the class's earlier kills are forgotten.
+            _game.Send("fatigue_reset");
             string mob = (string)_game.Send("spawn", new { prefab = "Greydwarf" })["zdo"];
             // No rolled affixes: an arcane one makes it immune to a damage type, which may be the hit's.
             _game.Send("affix_set", new { zdo = mob, affixes = new string[0] });
