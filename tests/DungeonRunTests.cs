@@ -120,6 +120,8 @@ namespace Tests
             Assert.Equal("The Ember Jarl", (string)jarl["name"]);
             Assert.Equal(new[] { "Draugr_Elite", "Draugr_Elite" }, mobs.Where(m => !(bool)m["boss"]).Select(m => (string)m["prefab"]));
 
+            // No rolled affixes: an arcane one makes it immune to a damage type, which may be the hit's.
+            _game.Send("affix_set", new { zdo = (string)jarl["id"], affixes = new string[0] });
             JObject hit = null;
             Assert.True(GameHost.Until(() =>
             {
