@@ -48,11 +48,12 @@ namespace Tests
             Assert.True(GameHost.Until(() => (bool?)Poll(Player, "chars")?["listReceived"] == true, 60_000),
                 "no character list from the realm\n" + Player.Log);
             atSelection?.Invoke();
-            // A pick the realm has not answered (neither the world nor a message) is made again after 15 s.
+            // A pick the realm has not answered (neither the world nor a message) is made again after 15 s, and so is one
+            // the realm refused because it had not yet closed the account's last session (it does so a moment after).
             Assert.True(GameHost.Until(() =>
             {
                 Player.Send("char_select", new { name = character });
-                return GameHost.Until(() => Current == character || Message?.Length > 0, 15_000);
+                return GameHost.Until(() => Current == character || Message?.Length > 0, 15_000) && Message != "This account is already in the world.";
             }, 60_000) && GameHost.Until(() => Current == character, 30_000),
                 character + " did not enter the world\n" + Player.Log + "\n---- server\n" + Server.Log + "\n" + Poll(Player, "chars"));
         }

@@ -132,6 +132,9 @@ public class ZNet : MonoBehaviour
         m_adminList = new SyncedList(new FileHelpers.FileLocation { m_fileSource = FileHelpers.FileSource.Local, m_path = Path.Combine(root, "adminlist.txt") }, "List admin players ID  ONE per line");
         m_bannedList = new SyncedList(new FileHelpers.FileLocation { m_fileSource = FileHelpers.FileSource.Local, m_path = Path.Combine(root, "bannedlist.txt") }, "List banned players ID  ONE per line");
         m_permittedList = new SyncedList(new FileHelpers.FileLocation { m_fileSource = FileHelpers.FileSource.Local, m_path = Path.Combine(root, "permittedlist.txt") }, "List permitted players ID ONE per line");
+        // A client's every connection is a new session with a new uid: its objects are numbered from 1 again
+        // and must not take the ids of those an earlier connection left on the server.
+        if (!m_isServer) s_uid = Utils.GenerateUID();
         m_routedRpc = new ZRoutedRpc(m_isServer);
         m_routedRpc.SetUID(GetUID());
         m_zdoMan = new ZDOMan(ZDOMan.c_width);
