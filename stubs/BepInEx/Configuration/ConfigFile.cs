@@ -121,7 +121,12 @@ namespace BepInEx.Configuration
                 }
                 Pending.Add(this);
             }
-            _saveTimer ??= new Timer(_ => FlushPending(), null, Timeout.Infinite, Timeout.Infinite);
+            // A failed write on the timer's thread is logged and tried again, not left to end the process.
+            _saveTimer ??= new Timer(_ =>
+            {
+                try { FlushPending(); }
+                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { Log.LogWarning("Saving " + ConfigFilePath + " failed: " + e.Message); ScheduleSave(); }
+            }, null, Timeout.Infinite, Timeout.Infinite);
             _saveTimer.Change(250, Timeout.Infinite);
         }
 
