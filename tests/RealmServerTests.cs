@@ -143,10 +143,10 @@ namespace Tests
         [Fact]
         public void ASaveFromThePlayerIsStoredOnTheRealm()
         {
-            string before = (string)Server.Send("char_store_peek", new { name = RealmServer.Character })["written"];
+            System.DateTime? before = (System.DateTime?)Server.Send("char_store_peek", new { name = RealmServer.Character })["written"];
             Player.Send("char_save");
             JToken stored = null;
-            Assert.True(GameHost.Until(() => (string)(stored = Server.Send("char_store_peek", new { name = RealmServer.Character }))["written"] != before),
+            Assert.True(GameHost.Until(() => (System.DateTime?)(stored = Server.Send("char_store_peek", new { name = RealmServer.Character }))["written"] != before),
                 "not stored: " + stored);
             Assert.True((bool)stored["onDisk"], stored.ToString());
             Assert.True((int)stored["bytes"] > 0, stored.ToString());
@@ -180,10 +180,10 @@ namespace Tests
         /// <summary>Saves the player's character and waits until the realm has written it.</summary>
         private void Stored()
         {
-            string before = (string)Server.Send("char_store_peek", new { name = RealmServer.Character })["written"];
+            System.DateTime? before = (System.DateTime?)Server.Send("char_store_peek", new { name = RealmServer.Character })["written"];
             Player.Send("char_save");
             JToken stored = null;
-            Assert.True(GameHost.Until(() => (string)(stored = Server.Send("char_store_peek", new { name = RealmServer.Character }))["written"] != before),
+            Assert.True(GameHost.Until(() => (System.DateTime?)(stored = Server.Send("char_store_peek", new { name = RealmServer.Character }))["written"] != before),
                 "not stored: " + stored + "; last save result: " + Player.Send("chars")["lastSaveResult"]);
         }
 
