@@ -49,8 +49,9 @@ namespace Tests
         public void AClientJoiningARealmLogsThatTheRealmProvedItsIdentity()
         {
             Assert.True(Until(() => (string)Ask(Astrid, "identity_status")?["gameResult"] == "ok"), Ask(Astrid, "identity_status") + "\n" + Astrid.Log);
-            Assert.Contains($"Realm identity: 127.0.0.1:{_r.PortA} proved it is realm 'a' (key 'tests-realm')", Astrid.Log);
-            Assert.Contains($"Realm identity: the game server proved it is realm 'a' at 127.0.0.1:{_r.PortA} (key 'tests-realm')", Astrid.Log);
+            // The program's output is read a moment after the bridge's answer.
+            Assert.True(Astrid.WaitForLog($"Realm identity: 127.0.0.1:{_r.PortA} proved it is realm 'a' (key 'tests-realm')"), Astrid.Log);
+            Assert.True(Astrid.WaitForLog($"Realm identity: the game server proved it is realm 'a' at 127.0.0.1:{_r.PortA} (key 'tests-realm')"), Astrid.Log);
         }
 
         [Fact]

@@ -109,7 +109,7 @@ public class ZDOMan
         instance = this;
         m_width = width;
         m_halfWidth = width / 2;
-        m_objectsBySector = new List<ZDO>[width * width];
+        m_objectsBySector = new List<ZDO>[width * width + 1];
         for (int i = 0; i < m_dirtyChunks.Length; i++) m_dirtyChunks[i] = new HashSet<ZoneSystem.ChunkIndex>();
         ZDOExtraData.Init();
         s_sessionID = ZNet.GetUID();
@@ -131,17 +131,18 @@ public class ZDOMan
 
     public static long GetSessionID() => s_sessionID;
 
-    // ---- zone maths (64 m zones; a 512 x 512 array of sectors centred on zone 0,0)
+    // ---- zone maths (64 m zones; a 512 x 512 array of sectors centred on zone 0,0, after an unused slot 0)
 
     internal static Vector2s GetZone(Vector3 point)
         => new Vector2s(Mathf.FloorToInt((point.x + c_zoneSize / 2f) / c_zoneSize), Mathf.FloorToInt((point.z + c_zoneSize / 2f) / c_zoneSize));
 
     internal static ZoneSystem.SectorIndex SectorIndexOf(Vector2s sector) => ZoneSystem.SectorToIndex(sector);
 
+    // The plug-in reads m_objectsBySector at ZoneSystem's index (0 outside the world, each sector one past that).
     public int SectorToIndex(Vector2s s)
     {
-        if (s.x <= -m_halfWidth || s.y <= -m_halfWidth || s.x >= m_halfWidth || s.y >= m_halfWidth) return -1;
-        return (s.y + m_halfWidth) * m_width + (s.x + m_halfWidth);
+        uint index = ZoneSystem.SectorToIndex(s).Sector;
+        return index == 0 ? -1 : (int)index;
     }
 
     // ---- create, find, destroy
@@ -531,7 +532,8 @@ public class ZDOMan
             m_zdosRecv++;
             if (m_deadZDOs.ContainsKey(id)) continue;
             ZDO zdo = GetZDO(id) ?? CreateNewZDO(id, position);
-            if (zdo.OwnerRevision > ownerRevision && zdo.DataRevision >= dataRevision) continue;
+            // An older copy (the plug-in's compressed packages can arrive after a later plain one) is not applied.
+            if (ownerRevision < zdo.OwnerRevision || ownerRevision == zdo.OwnerRevision && dataRevision < zdo.DataRevision) continue;
             zdo.SetOwnerInternal(owner);
             zdo.OwnerRevision = ownerRevision;
             zdo.DataRevision = dataRevision;
