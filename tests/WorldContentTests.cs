@@ -78,9 +78,11 @@ namespace Tests
             JToken boss = run["bosses"].Single();
             Assert.Equal("The Bone Warden", (string)boss["name"]);
             // The player's hit engages the boss (with no rolled affixes: an arcane one is immune to a damage type); its death ends the fight.
+            // An evading creature is untouchable for a few seconds (src/World/CreatureAI.cs Evade): the player strikes again until the blow lands.
             _game.Send("affix_set", new { zdo = (string)boss["zdo"], affixes = new string[0] });
-            _game.Send("affix_hit", new { zdo = (string)boss["zdo"], from = "Player", damage = 500 });
-            Assert.True(GameHost.Until(() => (float)(run = _game.Send("dungeon5_inspect", new { id = "burial_chambers" })["run"])["bosses"][0]["health"] < 4000f, Wait), run.ToString());
+            JToken hit = null;
+            Assert.True(GameHost.Until(() => (double)(hit = _game.Send("affix_hit", new { zdo = (string)boss["zdo"], from = "Player", damage = 500 }))["health"] < 4000, Wait),
+                hit + "\n" + _game.Send("dungeon5_inspect", new { id = "burial_chambers" })["run"]);
             Assert.True((bool)_game.Send("dungeon5_kill", new { id = "burial_chambers", boss = "warden", by = "Player" })["killed"]);
             Assert.True(GameHost.Until(() => Messages().Any(m => m.Contains("The Bone Warden is defeated! (1/1 bosses)")), Wait), string.Join("\n", Messages()));
             _game.Send("dungeon5_end", new { id = "burial_chambers" });
