@@ -281,7 +281,10 @@ namespace Tests
             int kills = (int?)_game.Send("achievements")["counters"]["kills"] ?? 0;
             long xp = (long)_game.Send("status")["self"]["xp"];
             JToken spawned = _game.Send("spawn", new { prefab = "Boar" });
-            Assert.True((bool)_game.Send("lv_kill", new { zdo = (string)spawned["zdo"] })["dead"]);
+            // No rolled affixes (an arcane one is immune to a damage type); an evading creature is untouchable for a few seconds,
+            // so the blow is struck again until it lands.
+            _game.Send("affix_set", new { zdo = (string)spawned["zdo"], affixes = new string[0] });
+            Assert.True(GameHost.Until(() => (bool)_game.Send("lv_kill", new { zdo = (string)spawned["zdo"] })["dead"]));
             JToken credit = _game.Send("kill_credits");
             Assert.Equal("Boar", (string)credit["credited"].Single());
             // The base XP follows the creature's level: 26 for a level 2 Boar, 37 for level 3.
