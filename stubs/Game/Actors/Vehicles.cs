@@ -289,14 +289,15 @@ public class Ship : MonoBehaviour, IDoodadController, IMonoUpdater
     public void Rudder(float rudder) => m_nview?.InvokeRPC("Rudder", rudder);
     public void Stop() => m_nview?.InvokeRPC("Stop");
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RPC_Forward(long sender) { if (m_speed < Speed.Full) m_speed++; }
+    public void RPC_Forward(long sender) { if (GetSpeedSetting() < Speed.Full) m_nview.GetZDO().Set(ZDOVars.s_forward, (int)(m_speed = GetSpeedSetting() + 1)); }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RPC_Backward(long sender) { if (m_speed > Speed.Back) m_speed--; }
+    public void RPC_Backward(long sender) { if (GetSpeedSetting() > Speed.Back) m_nview.GetZDO().Set(ZDOVars.s_forward, (int)(m_speed = GetSpeedSetting() - 1)); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Rudder(long sender, float value) { m_rudderValue = value; }
-    public void RPC_Stop(long sender) { m_speed = Speed.Stop; }
+    public void RPC_Stop(long sender) { m_nview.GetZDO().Set(ZDOVars.s_forward, (int)(m_speed = Speed.Stop)); }
     public float GetSpeed() => m_body != null ? Vector3.Dot(m_body.linearVelocity, transform.forward) : 0f;
-    public Speed GetSpeedSetting() => m_speed;
+    // The setting is kept in the ship's ZDO (s_forward), so it follows the ship to a new owner.
+    public Speed GetSpeedSetting() => m_nview != null && m_nview.IsValid() ? (Speed)m_nview.GetZDO().GetInt(ZDOVars.s_forward, (int)m_speed) : m_speed;
     public float GetWindAngle() => 0f;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetWindAngleFactor() => 1f;
