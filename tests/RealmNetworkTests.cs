@@ -234,6 +234,9 @@ namespace Tests
                 }
                 JToken end = null;
                 Assert.True(GameHost.Until(() => ((string)(end = Astrid.Send("race_state")["client"]["last_end"])?["Text"] ?? "").StartsWith("You finished 1st of 1 in "), 60_000), end + "\n" + Logs);
+                // The race then sends her back to where it took her from (the next test reads where she stands).
+                JToken trip = null;
+                Assert.True(GameHost.Until(() => (string)(trip = Astrid.Send("race_travel"))["reason"] == "home", 60_000), trip + "\n" + Logs);
             }
             finally
             {
