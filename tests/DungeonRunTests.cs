@@ -122,6 +122,10 @@ namespace Tests
 
             // No rolled affixes: an arcane one makes it immune to a damage type, which may be the hit's.
             _game.Send("affix_set", new { zdo = (string)jarl["id"], affixes = new string[0] });
+            // Raised to 60 while still in the Sunken Vault, the player is synced to its level until the sync's grace
+            // after leaving runs out; until then every swing at the level-56 boss misses.
+            JToken sync = null;
+            Assert.True(GameHost.Until(() => !(bool)(sync = _game.Send("levelsync_state"))["synced"], 180_000), "still synced: " + sync);
             JObject hit = null;
             Assert.True(GameHost.Until(() =>
             {
