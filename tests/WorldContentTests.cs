@@ -183,7 +183,7 @@ namespace Tests
                 return texts.Any(t => t.StartsWith("About ")) && (bool)_game.Request("ui_click", new { label = texts.First(t => t.StartsWith("Sail alone")) })["ok"];
             }, Wait), string.Join("\n", texts ?? new string[0]));
             // The crossing takes a minute or more of game time, longer while the machine is busy.
-            Assert.True(GameHost.Until(() => Messages().Contains("Welcome to Forest Outpost"), 3 * Wait), string.Join("\n", Messages()));
+            Assert.True(GameHost.Until(() => Messages().Contains("Welcome to Forest Outpost"), 6 * Wait), string.Join("\n", Messages()));
             float[] at = Pos();
             Assert.True(System.Math.Abs(at[0] - (float)crossing["b"][0]) < 30f && System.Math.Abs(at[2] - (float)crossing["b"][1]) < 30f, string.Join(", ", at));
             Assert.True((long)_game.Send("status")["self"]["gold"] <= 440);
