@@ -391,6 +391,29 @@ namespace Tests
             Assert.Contains("\"Hen\"", System.IO.File.ReadAllText(store));
         }
 
+        [Fact]
+        public void ASummonedLoxIsRiddenAndLetGo()
+        {
+            Be("warrior", 40);
+            _game.Send("mount_grant", new { name = "Player", tier = 1, mount = "lox" });
+            JToken state = null;
+            try
+            {
+                // Typed again whenever no summoning cast runs (the mounts still loading, a fight of another test).
+                Assert.True(GameHost.Until(() =>
+                {
+                    state = _game.Send("mounts_state");
+                    if ((bool)state["state"]["Riding"]) return true;
+                    if (state["casting"].Type == JTokenType.Null && !(bool)state["state"]["Summoning"]) _game.Console("/mount lox");
+                    return false;
+                }, 120_000), state?.ToString());
+                Assert.True((bool)state["state"]["Player"]["Attached"], state.ToString());
+            }
+            finally { _game.Console("/mount off"); }
+            Assert.True(GameHost.Until(() => !(bool)(state = _game.Send("mounts_state"))["state"]["Player"]["Riding"]
+                && !(bool)state["state"]["Player"]["Attached"]), state.ToString());
+        }
+
         /// <summary>Takes the player to a camp, where its NPCs stand; <see cref="Home"/> brings it back.</summary>
         private void ToCamp(string id)
         {

@@ -491,7 +491,6 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
     public ZNetView m_nview;
     public Tameable m_tambable;
     public MonsterAI m_monsterAI;
-    public long m_userID;
 
     public void Awake()
     {
@@ -503,34 +502,62 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
         {
             m_nview.Register<long>("RequestControl", RPC_RequestControl);
             m_nview.Register<long>("ReleaseControl", RPC_ReleaseControl);
+            m_nview.Register<bool>("RequestRespons", RPC_RequestRespons);
         }
     }
 
+    /// <summary>Asks the creature's owner for the saddle; a rider is known by its character's UserID.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {
-        if (repeat || !(character is Player p)) return false;
-        RPC_RequestControl(0L, p.GetPlayerID());
-        if (m_userID == p.GetPlayerID()) p.StartDoodadControl(this);
+        if (repeat || !(character is Player p) || m_nview == null || !m_nview.IsValid()) return false;
+        m_nview.InvokeRPC("RequestControl", p.GetZDOID().UserID);
         return true;
     }
 
+    /// <summary>The creature's owner: a free saddle, or the one the asker already holds, goes to the
+    /// asker; its user is kept in the creature's ZDO, and the asker (sender) gets the answer.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RPC_RequestControl(long sender, long playerID) { if (m_userID == 0L || m_userID == playerID) m_userID = playerID; }
-    public void RPC_ReleaseControl(long sender, long playerID) { if (m_userID == playerID) m_userID = 0L; }
+    public void RPC_RequestControl(long sender, long playerID)
+    {
+        if (!m_nview.IsOwner()) return;
+        bool granted = GetUser() == 0L || GetUser() == playerID;
+        if (granted) m_nview.GetZDO().Set(ZDOVars.s_user, playerID);
+        m_nview.InvokeRPC(sender, "RequestRespons", granted);
+    }
+
+    /// <summary>The asker: a granted saddle seats the local player and gives it the creature's controls.</summary>
+    public void RPC_RequestRespons(long sender, bool granted)
+    {
+        Player p = Player.m_localPlayer;
+        if (!granted || p == null) return;
+        p.AttachStart(m_attachPoint, null, false, false, false, m_attachAnimation, m_detachOffset);
+        p.StartDoodadControl(this);
+    }
+
+    public void RPC_ReleaseControl(long sender, long playerID)
+    {
+        if (m_nview.IsOwner() && GetUser() == playerID) m_nview.GetZDO().Set(ZDOVars.s_user, 0L);
+    }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => m_hoverText;
     public string GetHoverName() => m_hoverText;
     public Character GetCharacter() => m_character;
     public Tameable GetTameable() => m_tambable;
-    public long GetUser() => m_userID;
-    public bool HaveValidUser() => m_userID != 0L;
+    public long GetUser() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_user, 0L) : 0L;
+    public bool HaveValidUser() => GetUser() != 0L;
     public float GetStamina() => m_maxStamina;
     public float GetMaxStamina() => m_maxStamina;
     public bool UpdateRiding(float dt) => m_character != null && !m_character.IsDead() && HaveValidUser();
 
-    public void OnUseStop(Player player) { if (player != null) RPC_ReleaseControl(0L, player.GetPlayerID()); }
+    // The rider gets off, and the saddle is freed.
+    public void OnUseStop(Player player)
+    {
+        if (player == null) return;
+        player.AttachStop();
+        if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("ReleaseControl", player.GetZDOID().UserID);
+    }
     public void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block) { }
     public Component GetControlledComponent() => m_character;
     public Vector3 GetPosition() => transform.position;
