@@ -200,11 +200,21 @@ namespace Tests
             JToken info = null;
             Assert.True(GameHost.Until(() => (info = (Astrid.Request("sail_ship", new { zdo = karve }) as JObject)?["result"]) is JObject
                 && (long)info["user"] != 0), info + "\n" + Logs);
-            // The order goes to the ship's owner (Astrid's game, or the realm once it has taken the ship).
+            // The order goes to the ship's owner (Astrid's game, or the realm once it has taken the ship): from Stop forward is Slow.
             Astrid.Send("ship", new { zdo = karve, op = "forward" });
             Assert.True(GameHost.Until(() => new[] { Astrid, _two.Realm.Server }.Any(h =>
                 h.Request("sail_ship", new { zdo = karve }) is JObject r && (bool)r["ok"] && (bool)r["result"]["owner"]
-                && (string)(info = r["result"])["setting"] != "Stop"), 60_000), info + "\n" + Logs);
+                && (string)(info = r["result"])["setting"] == "Slow"), 60_000), info + "\n" + Logs);
+            // At the helm she pushes off and calls a rowing burst (typed again past her game's cooldowns, should the ship
+            // change owner on the way): the owner names her its captain and counts one of each.
+            Assert.True(GameHost.Until(() =>
+            {
+                Astrid.Console("/sail push");
+                Astrid.Console("/sail burst");
+                return new[] { Astrid, _two.Realm.Server }.Any(h => h.Request("sail_ship", new { zdo = karve }) is JObject r && (bool)r["ok"]
+                    && (string)(info = r["result"])["skipper"]["captain"] == RealmServer.Character
+                    && (int)info["skipper"]["nudges"] == 1 && (int)info["skipper"]["bursts"] == 1);
+            }, 60_000), info + "\n" + Logs);
             Astrid.Send("sail_release");
         }
 

@@ -269,7 +269,14 @@ public class Ship : MonoBehaviour, IDoodadController, IMonoUpdater
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start() { }
     public void OnDestroy() { s_currentShips.Remove(this); Instances.Remove(this); }
-    public void FixedUpdate() => CustomFixedUpdate(Time.fixedDeltaTime);
+    public void FixedUpdate()
+    {
+        // Aboard: the player who holds the helm (the stand-in ship has no deck of its own to stand on).
+        long user = m_shipControlls != null ? m_shipControlls.GetUser() : 0L;
+        m_players.Clear();
+        if (user != 0L) m_players.AddRange(Player.GetAllPlayers().FindAll(p => p.GetPlayerID() == user));
+        CustomFixedUpdate(Time.fixedDeltaTime);
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CustomFixedUpdate(float fixedDeltaTime) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -288,10 +295,12 @@ public class Ship : MonoBehaviour, IDoodadController, IMonoUpdater
     public void Backward() => m_nview?.InvokeRPC("Backward");
     public void Rudder(float rudder) => m_nview?.InvokeRPC("Rudder", rudder);
     public void Stop() => m_nview?.InvokeRPC("Stop");
+    // Forward and backward step one place along this order.
+    public static readonly Speed[] s_speedOrder = { Speed.Back, Speed.Stop, Speed.Slow, Speed.Half, Speed.Full };
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RPC_Forward(long sender) { if (GetSpeedSetting() < Speed.Full) m_nview.GetZDO().Set(ZDOVars.s_forward, (int)(m_speed = GetSpeedSetting() + 1)); }
+    public void RPC_Forward(long sender) { int i = Array.IndexOf(s_speedOrder, GetSpeedSetting()); if (i < s_speedOrder.Length - 1) m_nview.GetZDO().Set(ZDOVars.s_forward, (int)(m_speed = s_speedOrder[i + 1])); }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RPC_Backward(long sender) { if (GetSpeedSetting() > Speed.Back) m_nview.GetZDO().Set(ZDOVars.s_forward, (int)(m_speed = GetSpeedSetting() - 1)); }
+    public void RPC_Backward(long sender) { int i = Array.IndexOf(s_speedOrder, GetSpeedSetting()); if (i > 0) m_nview.GetZDO().Set(ZDOVars.s_forward, (int)(m_speed = s_speedOrder[i - 1])); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Rudder(long sender, float value) { m_rudderValue = value; }
     public void RPC_Stop(long sender) { m_nview.GetZDO().Set(ZDOVars.s_forward, (int)(m_speed = Speed.Stop)); }
