@@ -213,6 +213,27 @@ namespace Tests
         }
 
         [Fact]
+        public void HallTabShowsTheLastCheckWithItsMetRowsMet()
+        {
+            // A hearthstone with a fire pit beside it: the fire's row is met, the walls' missing.
+            _game.Send("world_place", new { prefab = "MMO_GuildHearthstone" });
+            _game.Send("world_place", new { prefab = "fire_pit", distance = 6 });
+            Assert.True(GameHost.Until(() => Guild("/ghallcheck").Contains("OK</color> A hearth or fire inside: 1 / 1")), GameHost.LastSeen);
+            _game.Send("open", new { panel = "guild" });
+            try
+            {
+                Assert.True(GameHost.Until(() => (bool)_game.Request("ui_click", new { label = "Hall" })["ok"]), GameHost.LastSeen);
+                string tab = Windows.Text(_game, "GuildPanel", "LAST REQUIREMENT CHECK");
+                Assert.Contains("<color=#73d161>+ </color>A hearth or fire inside: 1 / 1", tab);
+                Assert.Contains("<color=#e65242>- </color>Walls: 0 / ", tab);
+            }
+            finally
+            {
+                _game.Send("close");
+            }
+        }
+
+        [Fact]
         public void CopperIsGivenToTheTreasury()
         {
             Assert.Contains("You gave 2s 50c to the guild treasury.", Guild("/ggive 2s 50c"));

@@ -134,11 +134,10 @@ namespace ValheimMMO.UI
                 flow.Header("Last requirement check");
                 foreach (string row in v.Report.Take(8))
                 {
-                    // Any row without the "[ok]" tag is shown as failing.
-                    bool ok = row.StartsWith("[ok]", StringComparison.Ordinal);
-                    // Assumes a five-character tag in front of the text. Rows that short or
-                    // shorter are shown whole.
-                    string text = row.Length > 5 ? row.Substring(5) : row;
+                    // Any row without the server's green "OK" tag is shown as failing.
+                    bool ok = row.StartsWith("<color=#5fd35f>OK</color> ", StringComparison.Ordinal);
+                    // The text after the server's OK or MISSING tag; a row without one is shown whole.
+                    string text = row.Split(new[] { "</color> " }, 2, StringSplitOptions.None).Last();
                     flow.Text((ok ? Theme.Tint("+ ", "#73d161") : Theme.Tint("- ", "#e65242")) + text,
                         TextStyle.Caption, ok ? Theme.Text : Theme.TextDim, TextAnchor.MiddleLeft, 20f, 2f);
                 }
