@@ -62,6 +62,14 @@ namespace Tests
         }
 
         [Fact]
+        public void PartyChatReachesTheMemberOnTheOtherRealm()
+        {
+            PartyAcrossRealms();
+            Astrid.Console("/p hello Bjorn, from Asgard");
+            Assert.True(Until(() => Bjorn.Log.Contains("[Party] Astrid (Asgard)</color>") && Bjorn.Log.Contains(": hello Bjorn, from Asgard</color>")), _r.Logs);
+        }
+
+        [Fact]
         public void AVisitTakesAPlayerToTheOtherRealmAndBack()
         {
             PartyAcrossRealms();

@@ -160,7 +160,7 @@ namespace ValheimMMO.Social
                 case "officer":
                     why = "Your rank can't talk in officer chat.";
                     return Guilds.GuildClient.InGuild && Guilds.GuildClient.State.Can(Guilds.GuildPerm.OfficerChatWrite);
-                case "party": why = "You are not in a party."; return Party.PartyManager.InParty;
+                case "party": why = "You are not in a party."; return Party.PartyManager.InParty || Server.Visit.VisitClient.CrossPartyActive;
                 case "raid": why = "You are not in a raid."; return Party.PartyManager.InParty && Party.PartyManager.IsRaid;
                 case "whisper": why = "Whisper to whom? /w <name> <text>"; return !string.IsNullOrEmpty(target);
                 default: return channel != null;
