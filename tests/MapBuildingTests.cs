@@ -204,6 +204,47 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void GhostBuildingBuildsAFloorPlannedOnTheGroundThenTheWallPlannedOnIt()
+        {
+            GoToClearSpot(4);
+            if (!(bool)_game.Send("ghost_state")["on"]) Windows.Lines(_game, "/ghost");
+            JToken state = null;
+            JToken Plan(string prefab) => (state = _game.Send("ghost_state"))["pieces"].FirstOrDefault(p => (string)p["prefab"] == prefab);
+            string Confirm(string prefab) => (string)_game.Send("ghost_confirm", new { zdo = (string)Plan(prefab)["id"] })["reply"];
+
+            _game.Send("give", new { prefab = "Wood", count = 20 });
+            int wood = Count("Wood");
+            // The bench stands behind the player, clear of the plans ahead.
+            string bench = (string)_game.Send("world_place", new { prefab = "piece_workbench", distance = -3 })["zdo"];
+            JToken ahead = _game.Send("ghost_place", new { prefab = "wood_floor" });
+            try
+            {
+                Assert.True(GameHost.Until(() => Plan("wood_floor") != null), "ghost_state: " + state);
+                // The wall planned on the floor's top is held up by a plan only.
+                _game.Send("ghost_place", new { prefab = "woodwall", height = 0.2 });
+                Assert.True(GameHost.Until(() => Plan("woodwall") != null), "ghost_state: " + state);
+                Assert.Equal("Build the planned pieces under it first.", Confirm("woodwall"));
+
+                // The floor stands on the ground: it is built, and then the wall on it.
+                Assert.Null(Confirm("wood_floor"));
+                Assert.True(_game.WaitForLog(" built wood_floor at "), _game.Log);
+                Assert.True(GameHost.Until(() => (string)Plan("woodwall")["support"] == "Ground"), "ghost_state: " + state);
+                Assert.Null(Confirm("woodwall"));
+                Assert.True(_game.WaitForLog(" built woodwall at "), _game.Log);
+                Assert.Equal(wood - 4, Count("Wood"));
+            }
+            finally
+            {
+                // The pieces built, or the plans left by a failure.
+                foreach (JToken z in _game.Send("zdos_near", new { x = (float)ahead["x"], z = (float)ahead["z"], r = 1 })
+                    .Where(z => new[] { "wood_floor", "woodwall", "MMO_GhostPiece" }.Contains((string)z["prefab"])))
+                    _game.Send("world_remove", new { zdo = (string)z["zdo"] });
+                _game.Send("world_remove", new { zdo = bench });
+                Windows.Lines(_game, "/ghost");
+            }
+        }
+
         /// <summary>The placement lock's readout under the crosshair, once it matches <paramref name="expect"/> (null: once hidden).</summary>
         private string Readout(string expect)
         {

@@ -164,6 +164,10 @@ namespace UnityEngine
         {
             var n = new string[32];
             n[0] = "Default"; n[1] = "TransparentFX"; n[2] = "Ignore Raycast"; n[4] = "Water"; n[5] = "UI";
+            // The layers the plug-in's solid, character and plan masks name, from the first user layer (8) on.
+            string[] game = { "static_solid", "Default_small", "piece", "piece_nonsolid", "terrain", "vehicle", "viewblock",
+                "character", "character_net", "character_ghost", "character_noenv", "ghost" };
+            for (int i = 0; i < game.Length; i++) n[8 + i] = game[i];
             return n;
         }
 

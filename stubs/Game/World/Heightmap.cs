@@ -94,6 +94,10 @@ public class Heightmap : MonoBehaviour
         return true;
     }
 
+    // The ground the stand-in physics' box overlaps meet: the height read here.
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    public static void GroundForPhysics() => Physics.HostGroundHeight = p => GetHeight(p, out float h) ? h : float.NegativeInfinity;
+
     public Biome GetBiome(Vector3 point, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) => m_cornerBiomes[0];
 
     public static Color GetBiomeColor(Biome biome)

@@ -473,6 +473,16 @@ public static class VanillaPrefabs
         piece.m_name = Word(PieceToken(name), name.StartsWith("piece_") ? name.Substring(6) : name);
         piece.m_category = go.GetComponent<CraftingStation>() != null || name.StartsWith("piece_workbench") || name.StartsWith("forge")
             ? Piece.PieceCategory.Crafting : Piece.PieceCategory.BuildingWorkbench;
+        // A floor or a wall has a body, standing on its pivot: a box of its size, seen (its mesh's bounds) and
+        // solid (a box collider). The other pieces stay blank.
+        Vector3 size = name.Contains("floor") ? new Vector3(2f, 0.2f, 2f) : name.Contains("wall") ? new Vector3(2f, 2f, 0.2f) : Vector3.zero;
+        if (size == Vector3.zero) return;
+        var middle = new Vector3(0f, size.y * 0.5f, 0f);
+        go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name, bounds = new Bounds(middle, size) };
+        go.AddComponent<MeshRenderer>();
+        BoxCollider box = go.AddComponent<BoxCollider>();
+        box.center = middle;
+        box.size = size;
     }
 
     // Adds the token's English word ("SwordBronze" -> "Sword bronze", "wood_wall_half" -> "Wood wall half").
