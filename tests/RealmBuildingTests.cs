@@ -167,5 +167,27 @@ namespace Tests
             }
             finally { Player.Send("world_remove", new { zdo = ward }); }
         }
+
+        [Fact]
+        public void TheRealmFindsEachZonesTerrainCompiler()
+        {
+            // The player tills the ground: the zone's terrain compiler is made and reaches the realm, whose terrain safety
+            // finds it.
+            JToken at = Player.Send("status")["self"]["pos"];
+            float x = (float)at[0] + 6f, z = (float)at[2] + 6f;
+            Player.Send("terrain_op", new { piece = "cultivate_v2", x, z });
+            JToken near = null;
+            Assert.True(GameHost.Until(() => (near = Server.Send("zdos_near", new { x, z, r = 64 })).Any(o => (string)o["prefab"] == "_TerrainCompiler")),
+                "the server's objects there: " + near);
+            int found = (int)Server.Send("terrain_dupes")["found"];
+            Assert.True(found >= 1);
+            // The server digs in the middle of a zone 4 zones off, which has none yet: it makes that zone's compiler.
+            float zx = (float)Math.Round(x / 64f) * 64f + 256f, zz = (float)Math.Round(z / 64f) * 64f;
+            Assert.Matches(@"^\d+ raised/dug vertices \(max 1\.00 m\), 0 painted, 1 compilers$",
+                (string)Server.Send("ward_terrain_dig", new { x = zx, z = zz, r = 2, depth = 1 }));
+            JToken dupes = Server.Send("terrain_dupes");
+            Assert.Equal(found + 1, (int)dupes["found"]);
+            Assert.Empty(dupes["zones"]);
+        }
     }
 }

@@ -94,26 +94,37 @@ namespace Tests
             Assert.Contains(state["pings"], p => (string)p["name"] == "Astrid" && (float)p["x"] == 33f && (float)p["z"] == 44f);
         }
 
-        [Fact]
-        public void APieceBuiltInAnotherPlayersWardIsTakenDownAndTheBuilderToldWhy()
+        /// <summary>Astrid's ward, switched on, on ground clear of camps and sites: she builds it with the hammer and switches it
+        /// on as E does (once: a later test finds it standing). Astrid stands at it.</summary>
+        private float[] AstridsWard()
         {
-            // Astrid builds a ward with the hammer on ground clear of camps and sites, and switches it on as E does.
             float[] site = ClearSpot();
+            JToken Ward(GameHost host) => host.Send("zdos_near", new { x = site[0], z = site[1], r = 10 }).FirstOrDefault(o => (string)o["prefab"] == "guard_stone");
             Astrid.Send("give", new { prefab = "Hammer" });
-            Astrid.Send("give", new { prefab = "Wood", count = 10 });
-            Astrid.Send("give", new { prefab = "Stone", count = 6 });
-            Astrid.Send("give", new { prefab = "Resin", count = 4 });
             Astrid.Send("equip", new { prefab = "Hammer" });
-            Place(Astrid, "guard_stone", site[0], site[1]);
+            if (Ward(_two.Realm.Server) == null)
+            {
+                Astrid.Send("give", new { prefab = "Wood", count = 10 });
+                Astrid.Send("give", new { prefab = "Stone", count = 6 });
+                Astrid.Send("give", new { prefab = "Resin", count = 4 });
+                Place(Astrid, "guard_stone", site[0], site[1]);
+            }
+            else Astrid.Send("teleport", new { x = site[0], z = site[1] });
             string ward = null;
-            Assert.True(GameHost.Until(() => (ward = (string)Astrid.Send("zdos_near", new { x = site[0], z = site[1], r = 10 })
-                .FirstOrDefault(o => (string)o["prefab"] == "guard_stone")?["zdo"]) != null), GameHost.LastSeen);
+            Assert.True(GameHost.Until(() => (ward = (string)Ward(Astrid)?["zdo"]) != null), GameHost.LastSeen);
             bool On(GameHost host) => host.Poll("world_object", new { zdo = ward })?["enabled"]?.Value<bool>() == true;
             Assert.True(GameHost.Until(() =>
             {
                 if (!On(Astrid)) { Astrid.Send("world_interact", new { zdo = ward }); GameHost.Until(() => On(Astrid), 5_000); }
                 return On(_two.Realm.Server);
             }, 90_000), "the server's ward: " + GameHost.LastSeen + "\n" + Logs);
+            return site;
+        }
+
+        [Fact]
+        public void APieceBuiltInAnotherPlayersWardIsTakenDownAndTheBuilderToldWhy()
+        {
+            float[] site = AstridsWard();
 
             // Bjorn, who has no rights in her ward, puts a workbench down inside it: the realm takes it down and tells him why.
             Bjorn.Send("give", new { prefab = "Hammer" });
@@ -125,6 +136,32 @@ namespace Tests
             JToken near = null;
             Assert.True(GameHost.Until(() => !(near = _two.Realm.Server.Send("zdos_near", new { x = site[0], z = site[1], r = 20 }))
                 .Any(o => (string)o["prefab"] == "piece_workbench")), "the server's pieces there: " + near);
+        }
+
+        [Fact]
+        public void AHoeEditInAnotherPlayersWardIsJudgedAndItsGroundPutBack()
+        {
+            float[] site = AstridsWard();
+            GameHost server = _two.Realm.Server;
+            JToken status = server.Send("ward_terrain_status");
+            long stored = (long)status["terrain_stored"], merged = (long)status["guard"]["merged"];
+
+            // Astrid raises ground in her own ward with the hoe: the zone's terrain compiler keeps it and the ward's journal
+            // stores it.
+            Astrid.Send("terrain_op", new { piece = "raise_v2", x = site[0] - 5, z = site[1] - 5 });
+            Assert.True(GameHost.Until(() => (long)(status = server.Send("ward_terrain_scan"))["terrain_stored"] > stored),
+                "ward_terrain_scan: " + status + "\n" + Logs);
+
+            // Bjorn, who has no rights there, digs a path inside it once his game has the zone's compiler: the server judges
+            // his copy and puts the protected ground back.
+            Bjorn.Send("teleport", new { x = site[0] + 5, z = site[1] + 5 });
+            Assert.True(GameHost.Until(() => Bjorn.Send("zdos_near", new { x = site[0], z = site[1], r = 64 })
+                .Any(o => (string)o["prefab"] == "_TerrainCompiler")), GameHost.LastSeen);
+            long judged = (long)status["guard"]["judged"];
+            Bjorn.Send("terrain_op", new { piece = "path_v2", x = site[0] + 5, z = site[1] + 5 });
+            Assert.True(GameHost.Until(() => (long)(status = server.Send("ward_terrain_status"))["guard"]["judged"] > judged
+                && (long)status["guard"]["merged"] > merged), "ward_terrain_status: " + status + "\n" + Logs);
+            Assert.Contains("Ward terrain: put back protected ground from Bjorn at ", server.Log);
         }
 
         /// <summary>A spot 130-210 m from the start camp whose ground, 8 m around, lies in no camp or site area.</summary>

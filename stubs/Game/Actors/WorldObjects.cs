@@ -1172,6 +1172,25 @@ public class TerrainOp : MonoBehaviour
     public bool m_spawnAtMaxLevelDepth = true;
 
     public float GetRadius() => m_settings.GetRadius();
+
+    // A placed edit (not a build ghost) applies its settings to the compiler of every zone it reaches,
+    // making one where a zone has none, and is gone.
+    public void Awake()
+    {
+        if (ZNetView.m_forceDisableInit || ZNetScene.instance == null || ZDOMan.instance == null) return;
+        Vector3 pos = transform.position, reach = new Vector3(GetRadius(), 0f, GetRadius());
+        Vector2s min = ZoneSystem.GetZone(pos - reach), max = ZoneSystem.GetZone(pos + reach);
+        GameObject prefab = ZNetScene.instance.GetPrefab("_TerrainCompiler");
+        for (int x = min.x; x <= max.x; x++)
+            for (int y = min.y; y <= max.y; y++)
+            {
+                Vector3 zone = ZoneSystem.GetZonePos(new Vector2s(x, y));
+                TerrainComp compiler = TerrainComp.FindTerrainCompiler(zone);
+                if (compiler == null && prefab != null) compiler = Instantiate(prefab, zone, Quaternion.identity).GetComponent<TerrainComp>();
+                compiler?.DoOperation(pos, transform.rotation.eulerAngles, m_settings);
+            }
+        Destroy(gameObject);
+    }
 }
 
 public class TerrainModifier : MonoBehaviour
@@ -1207,6 +1226,11 @@ public class TerrainModifier : MonoBehaviour
     public float GetRadius() => Mathf.Max(m_level ? m_levelRadius : 0f, m_smooth ? m_smoothRadius : 0f, m_paintCleared ? m_paintRadius : 0f);
 }
 
+// A zone's terrain edits (the "_TerrainCompiler" object, one a zone): for each vertex of its grid (a
+// metre apart, row by row from the zone's south-west corner) whether its height was edited, its level
+// and smoothing deltas, and its paint. Kept in its ZDO (s_TCData), compressed: version, edit count, last
+// edit's point and radius, the vertices (flag, then level and smoothing where set) and the paint
+// (flag, then the colour where set).
 public class TerrainComp : MonoBehaviour
 {
     public static List<TerrainComp> s_instances = new List<TerrainComp>();
@@ -1225,6 +1249,7 @@ public class TerrainComp : MonoBehaviour
     public float m_lastOpRadius;
     public ZNetView m_nview;
     public Heightmap m_hmap;
+    public uint m_lastDataRevision;
 
     public void Awake()
     {
@@ -1236,9 +1261,74 @@ public class TerrainComp : MonoBehaviour
         m_smoothDelta = new float[n];
         m_modifiedPaint = new bool[n];
         m_paintMask = new Color[n];
+        Load();
+    }
+
+    // Edits another game saved (or the server put back) are taken up.
+    public void Update()
+    {
+        if (m_nview != null && m_nview.IsValid() && m_nview.GetZDO().DataRevision != m_lastDataRevision) Load();
     }
 
     public void OnDestroy() { s_instances.Remove(this); s_duplicateInstances.Remove(this); }
+
+    public void Load()
+    {
+        if (m_nview == null || !m_nview.IsValid()) return;
+        m_lastDataRevision = m_nview.GetZDO().DataRevision;
+        byte[] data = m_nview.GetZDO().GetByteArray(ZDOVars.s_TCData);
+        if (data == null) return;
+        var pkg = new ZPackage(Utils.Decompress(data));
+        pkg.ReadInt();
+        m_operations = pkg.ReadInt();
+        m_lastOpPoint = pkg.ReadVector3();
+        m_lastOpRadius = pkg.ReadSingle();
+        int n = pkg.ReadInt();
+        m_modifiedHeight = new bool[n];
+        m_levelDelta = new float[n];
+        m_smoothDelta = new float[n];
+        for (int i = 0; i < n; i++)
+            if (m_modifiedHeight[i] = pkg.ReadBool())
+            {
+                m_levelDelta[i] = pkg.ReadSingle();
+                m_smoothDelta[i] = pkg.ReadSingle();
+            }
+        int paints = pkg.ReadInt();
+        m_modifiedPaint = new bool[paints];
+        m_paintMask = new Color[paints];
+        for (int i = 0; i < paints; i++)
+            if (m_modifiedPaint[i] = pkg.ReadBool())
+                m_paintMask[i] = new Color(pkg.ReadSingle(), pkg.ReadSingle(), pkg.ReadSingle(), pkg.ReadSingle());
+    }
+
+    public void Save()
+    {
+        var pkg = new ZPackage();
+        pkg.Write(1);
+        pkg.Write(m_operations);
+        pkg.Write(m_lastOpPoint);
+        pkg.Write(m_lastOpRadius);
+        pkg.Write(m_modifiedHeight.Length);
+        for (int i = 0; i < m_modifiedHeight.Length; i++)
+        {
+            pkg.Write(m_modifiedHeight[i]);
+            if (!m_modifiedHeight[i]) continue;
+            pkg.Write(m_levelDelta[i]);
+            pkg.Write(m_smoothDelta[i]);
+        }
+        pkg.Write(m_modifiedPaint.Length);
+        for (int i = 0; i < m_modifiedPaint.Length; i++)
+        {
+            pkg.Write(m_modifiedPaint[i]);
+            if (!m_modifiedPaint[i]) continue;
+            pkg.Write(m_paintMask[i].r);
+            pkg.Write(m_paintMask[i].g);
+            pkg.Write(m_paintMask[i].b);
+            pkg.Write(m_paintMask[i].a);
+        }
+        m_nview.GetZDO().Set(ZDOVars.s_TCData, Utils.Compress(pkg.GetArray()));
+        m_lastDataRevision = m_nview.GetZDO().DataRevision;
+    }
 
     public static TerrainComp FindTerrainCompiler(Vector3 pos)
     {
@@ -1255,11 +1345,48 @@ public class TerrainComp : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void TryCleanInvalidTCs() { s_duplicateInstances.Clear(); }
 
+    // The game that makes the edit takes the compiler, applies the edit to its latest data and saves it:
+    // levelling sets a vertex to the edit's height, raising lifts it up to that height and m_raiseDelta
+    // more, smoothing draws it towards the edit's height (fully at the centre), and paint colours it.
     public void DoOperation(Vector3 pos, Vector3 rot, TerrainOp.Settings modifier)
     {
+        if (m_nview == null || !m_nview.IsValid() || modifier == null) return;
+        m_nview.ClaimOwnership();
+        Load();
+        int row = m_width + 1;
+        float step = m_size / m_width;
+        for (int i = 0; i < m_modifiedHeight.Length && i < m_modifiedPaint.Length; i++)
+        {
+            Vector3 v = transform.position + new Vector3((i % row) * step - m_size * 0.5f, 0f, (i / row) * step - m_size * 0.5f);
+            float d = Utils.DistanceXZ(v, pos), ground = WorldGenerator.instance.GetHeight(v.x, v.z);
+            if (modifier.m_level && d <= modifier.m_levelRadius)
+            {
+                m_modifiedHeight[i] = true;
+                m_levelDelta[i] = pos.y + modifier.m_levelOffset - ground;
+                m_smoothDelta[i] = 0f;
+            }
+            if (modifier.m_raise && d <= modifier.m_raiseRadius)
+            {
+                m_modifiedHeight[i] = true;
+                m_levelDelta[i] = Mathf.Max(m_levelDelta[i], pos.y + modifier.m_raiseDelta - ground - m_smoothDelta[i]);
+            }
+            if (modifier.m_smooth && d <= modifier.m_smoothRadius)
+            {
+                m_modifiedHeight[i] = true;
+                m_smoothDelta[i] = Mathf.Lerp(m_smoothDelta[i], pos.y - ground - m_levelDelta[i], 1f - d / modifier.m_smoothRadius);
+            }
+            if (modifier.m_paintCleared && d <= modifier.m_paintRadius && modifier.m_paintType != TerrainModifier.PaintType.ClearVegetation)
+            {
+                m_modifiedPaint[i] = modifier.m_paintType != TerrainModifier.PaintType.Reset;
+                m_paintMask[i] = modifier.m_paintType == TerrainModifier.PaintType.Dirt ? Heightmap.m_paintMaskDirt
+                    : modifier.m_paintType == TerrainModifier.PaintType.Cultivate ? Heightmap.m_paintMaskCultivated
+                    : modifier.m_paintType == TerrainModifier.PaintType.Paved ? Heightmap.m_paintMaskPaved : Heightmap.m_paintMaskNothing;
+            }
+        }
         m_operations++;
         m_lastOpPoint = pos;
-        m_lastOpRadius = modifier != null ? modifier.GetRadius() : 0f;
+        m_lastOpRadius = modifier.GetRadius();
+        Save();
     }
 
     public bool IsOwner() => m_nview != null && m_nview.IsValid() && m_nview.IsOwner();

@@ -10,7 +10,7 @@ public static class VanillaPrefabs
     public enum Kind
     {
         Item, Player, Monster, Boss, Animal, Trader, Piece, Station, Extension, Ward, Portal, Sapling, Container, Destructible, Spawner,
-        Projectile, Effect, Door, Smelter, ItemStand, RuneStone, Ship, Cart, GroundPiece, Ragdoll
+        Projectile, Effect, Door, Smelter, ItemStand, RuneStone, Ship, Cart, GroundPiece, Ragdoll, Terrain
     }
 
     // ---- the table: names and kinds
@@ -129,6 +129,8 @@ public static class VanillaPrefabs
         ("vfx_raven_feathers", Kind.Effect), ("vfx_spawn", Kind.Effect), ("vfx_spawn_small", Kind.Effect),
         // the effects src/Data/spellfx.json names
         ("vfx_BombBlob_explode_lava", Kind.Effect), ("sfx_blobLava_explosion", Kind.Effect), ("vfx_ColdBall_Hit", Kind.Effect),
+        // a zone's store of terrain edits, which the ground pieces make or edit
+        ("_TerrainCompiler", Kind.Terrain),
     };
 
     // The staffs' and bow's shots (Attack.m_attackProjectile).
@@ -379,7 +381,16 @@ public static class VanillaPrefabs
                 break;
             case Kind.GroundPiece:
                 AddPiece(go, name);
-                go.AddComponent<TerrainOp>();
+                // The hoe's path smooths the ground and its raise lifts it a metre, both leaving dirt; the cultivator tills it.
+                TerrainOp.Settings ground = go.AddComponent<TerrainOp>().m_settings;
+                ground.m_smooth = name == "path_v2";
+                ground.m_raise = name == "raise_v2";
+                ground.m_raiseDelta = 1f;
+                ground.m_paintType = name == "cultivate_v2" ? TerrainModifier.PaintType.Cultivate : TerrainModifier.PaintType.Dirt;
+                break;
+            case Kind.Terrain:
+                go.AddComponent<ZNetView>();
+                go.AddComponent<TerrainComp>();
                 break;
             case Kind.RuneStone:
                 go.AddComponent<ZNetView>();
