@@ -14,8 +14,8 @@ namespace Tests
 
     /// <summary>
     /// Jobs that rest on what the world's locations hold: a Burial Chambers run through its door, a
-    /// champion in an interior, the reset throttle, a location reset, Haldor's move, a ferry crossing
-    /// and a boss altar's offering, on one client-hosted world.
+    /// champion in an interior, the reset throttle, a location reset, Haldor's move, a ferry crossing,
+    /// a boss altar's offering and Mistgate's demister, on one client-hosted world.
     /// </summary>
     public class WorldContentTests : IClassFixture<FerryWorld>
     {
@@ -203,6 +203,22 @@ namespace Tests
             Assert.True(GameHost.Until(() => _game.Send("creatures_near", new { radius = 40 }).Any(c => (string)c["name"] == "$enemy_eikthyr"), 3 * Wait),
                 offered.ToString());
             Assert.Equal(0, (int)_game.Send("altar_after")["materials"]);
+        }
+
+        [Fact]
+        public void MistgateClearsItsMistWithADemistersField()
+        {
+            // The Mistlands are closed in the beta: they are opened while the player stands at Mistgate.
+            _game.Send("gp_zones", new { count = 8 });
+            try
+            {
+                JToken camp = _game.Send("camps").Single(c => (string)c["id"] == "mistlands");
+                _game.Send("teleport", new { x = (float)camp["x"], z = (float)camp["z"] - 10f });
+                JToken field = null;
+                Assert.True(GameHost.Until(() => (bool)(field = _game.Send("camp_demister"))["registered"], Wait), field?.ToString());
+                Assert.DoesNotContain("Mistgate: no demister", _game.Log);
+            }
+            finally { _game.Send("gp_zones", new { count = 2 }); }
         }
     }
 }

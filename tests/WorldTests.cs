@@ -7,7 +7,8 @@ namespace Tests
     /// <summary>
     /// Jobs that happen somewhere in the client-hosted world: its camps and their NPCs, dungeon
     /// copies, the hearthstone, a fresh character's first spawn, sailing
-    /// courses and world events (the world's locations, map, the player's spawn and respawn).
+    /// courses, world events and the resources top-up (the world's locations, map, the
+    /// player's spawn and respawn).
     /// </summary>
     public class WorldTests : IClassFixture<ClientWorld>
     {
@@ -97,6 +98,24 @@ namespace Tests
             }), run?.ToString());
             Assert.NotNull((string)run["rift"]);
             _game.Send("worldevent_stop");
+        }
+
+        [Fact]
+        public void ADueTopUpSpawnsItsPickable()
+        {
+            // A top-up waits half to all of PickableRespawnMinutes (here 3 s) in a Meadows zone with none of its stones.
+            _game.Send("resource_override", new { pickMinutes = 0.05 });
+            try
+            {
+                JToken tick = _game.Send("resource_tick", new { x = -120, z = 60, topUp = true });
+                Assert.Contains(tick["due"], d => (string)d["what"] == "Pickable_Stone" && (string)d["result"] == "queued");
+                Assert.True(GameHost.Until(() =>
+                {
+                    tick = _game.Send("resource_tick", new { x = -120, z = 60 });
+                    return _game.Send("resource_at", new { x = -120, z = 60, r = 200, prefab = "Pickable_Stone" }).Any();
+                }), tick.ToString());
+            }
+            finally { _game.Send("resource_override", new { reset = true }); }
         }
     }
 }

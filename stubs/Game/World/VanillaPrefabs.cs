@@ -180,6 +180,39 @@ public static class VanillaPrefabs
         ("piece_brazierfloor01", Piece.ComfortGroup.Fire, 1), ("piece_banner02", Piece.ComfortGroup.Banner, 1),
     };
 
+    // The world's resources its refresh brings back (the plug-in's default pickable, gather, regrow and ore lists):
+    // networked, each with the part that makes it a pickable, a tree, a log, a rock or a vein; nothing else.
+    public static readonly (string name, System.Type part)[] Resources =
+    {
+        ("Pickable_Stone", typeof(Pickable)), ("Pickable_Flint", typeof(Pickable)), ("Pickable_Branch", typeof(Pickable)),
+        ("Pickable_Branch_Snow", typeof(Pickable)), ("Pickable_StoneRock", typeof(Pickable)), ("Pickable_HardRockOffspring", typeof(Pickable)),
+        ("Pickable_Tin", typeof(Pickable)), ("Pickable_BogIronOre", typeof(Pickable)), ("Pickable_Obsidian", typeof(Pickable)),
+        ("Pickable_Meteorite", typeof(Pickable)), ("Pickable_SulfurRock", typeof(Pickable)), ("Pickable_Ashstone", typeof(Pickable)),
+        ("Pickable_Charredskull", typeof(Pickable)), ("Pickable_Pot_Shard", typeof(Pickable)), ("Pickable_Snowball", typeof(Pickable)),
+        ("Pickable_Mushroom_Magecap", typeof(Pickable)), ("Pickable_Mushroom_JotunPuffs", typeof(Pickable)),
+        ("Pickable_Barley_Wild", typeof(Pickable)), ("Pickable_Flax_Wild", typeof(Pickable)), ("Pickable_SeedCarrot", typeof(Pickable)),
+        ("Pickable_SeedTurnip", typeof(Pickable)), ("Pickable_SeedOnion", typeof(Pickable)), ("Pickable_SeedKale", typeof(Pickable)),
+        ("Pickable_Thistle", typeof(Pickable)), ("Pickable_Mushroom", typeof(Pickable)), ("Pickable_Mushroom_yellow", typeof(Pickable)),
+        ("Pickable_Mushroom_blue", typeof(Pickable)), ("Pickable_Dandelion", typeof(Pickable)), ("RaspberryBush", typeof(Pickable)),
+        ("BlueberryBush", typeof(Pickable)), ("CloudberryBush", typeof(Pickable)), ("LingonberryBush", typeof(Pickable)),
+        ("Pickable_SmokePuff", typeof(Pickable)), ("Pickable_Fiddlehead", typeof(Pickable)), ("VineGreen", typeof(Pickable)),
+        ("VineAsh", typeof(Pickable)), ("Pickable_RoyalJelly", typeof(Pickable)), ("Pickable_GlowWorm", typeof(Pickable)),
+        ("Beech1", typeof(TreeBase)), ("Beech_small1", typeof(TreeBase)), ("Beech_small2", typeof(TreeBase)), ("Birch1", typeof(TreeBase)),
+        ("Birch2", typeof(TreeBase)), ("Birch1_aut", typeof(TreeBase)), ("Birch2_aut", typeof(TreeBase)), ("Oak1", typeof(TreeBase)),
+        ("FirTree", typeof(TreeBase)), ("FirTree_small", typeof(TreeBase)), ("FirTree_small_dead", typeof(TreeBase)),
+        ("Pinetree_01", typeof(TreeBase)), ("SwampTree1", typeof(TreeBase)), ("SwampTree2", typeof(TreeBase)),
+        ("FirTree_oldLog", typeof(TreeLog)), ("Rock_3", typeof(Destructible)), ("Rock_4", typeof(Destructible)),
+        ("rock4_forest", typeof(Destructible)), ("rock4_coast", typeof(Destructible)),
+        ("rock4_copper", typeof(MineRock5)), ("MineRock_Copper", typeof(MineRock)), ("minerock_copper", typeof(MineRock)),
+        ("MineRock_Tin", typeof(MineRock)), ("minerock_tin", typeof(MineRock)), ("MineRock_Iron", typeof(MineRock)),
+        ("minerock_iron", typeof(MineRock)), ("silvervein", typeof(MineRock5)), ("MineRock_Obsidian", typeof(MineRock)),
+        ("minerock_obsidian", typeof(MineRock)), ("mudpile", typeof(MineRock5)), ("mudpile2", typeof(MineRock5)),
+        ("mudpile_old", typeof(MineRock5)),
+    };
+
+    // The pieces the Mistgate camp borrows its mist-clearing field from: a Demister with its force field.
+    public static readonly string[] Demisters = { "dverger_demister_large", "dverger_demister", "piece_wisplure" };
+
     // ---- building
 
     private static GameObject _root;
@@ -217,6 +250,19 @@ public static class VanillaPrefabs
         }
         foreach ((string name, Kind kind) in Others) byName[name] = Make(name, kind);
         foreach (string name in Items) byName[name] = Make(name, Kind.Item);
+        foreach ((string name, System.Type part) in Resources)
+        {
+            GameObject go = Child(_root, name);
+            go.AddComponent<ZNetView>().m_persistent = true;
+            go.AddComponent(part);
+            _prefabs.Add(go);
+        }
+        foreach (string name in Demisters)
+        {
+            GameObject go = Child(_root, name);
+            go.AddComponent<Demister>().m_forceField = go.AddComponent<ParticleSystemForceField>();
+            _prefabs.Add(go);
+        }
         foreach ((string item, string projectile) in Shots)
         {
             if (!byName.TryGetValue(projectile, out GameObject shot)) byName[projectile] = shot = Make(projectile, Kind.Projectile);
