@@ -7,7 +7,7 @@ namespace Tests
     /// <summary>
     /// Jobs that happen somewhere in the client-hosted world: its camps and their NPCs, dungeon
     /// copies, the hearthstone, a fresh character's first spawn, sailing
-    /// courses, world events and the resources top-up (the world's locations, map, the
+    /// courses, world events, the resources top-up and camp stamina (the world's locations, map, the
     /// player's spawn and respawn).
     /// </summary>
     public class WorldTests : IClassFixture<ClientWorld>
@@ -116,6 +116,15 @@ namespace Tests
                 }), tick.ToString());
             }
             finally { _game.Send("resource_override", new { reset = true }); }
+        }
+
+        [Fact]
+        public void RunningAndJumpingCostStaminaOutsideACampOnly()
+        {
+            JToken outside = _game.Send("gf_camp_stamina", new { inCamp = false });
+            Assert.True((float)outside["jump"] > 0f && (float)outside["run"] > 0f, outside.ToString());
+            JToken inside = _game.Send("gf_camp_stamina", new { inCamp = true });
+            Assert.True((bool)inside["free"] && (float)inside["jump"] == 0f && (float)inside["run"] == 0f, inside.ToString());
         }
     }
 }

@@ -61,6 +61,7 @@ public class Player : Humanoid
     public float m_staminaRegenTimeMultiplier = 1f;
     public float m_staminaRegenDelay = 1f;
     public float m_runStaminaDrain = 10f;
+    public float m_jumpStaminaUsage = 10f;
     public float m_sneakStaminaDrain = 5f;
     public float m_swimStaminaDrainMinSkill = 5f;
     public float m_swimStaminaDrainMaxSkill = 2f;
@@ -602,10 +603,20 @@ public class Player : Humanoid
         m_moveDir = movedir;
         m_autoRun = autoRun;
     }
+    // Running drains the run stamina a second and trains Run; a jump costs the jump stamina and trains Jump.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void CheckRun(Vector3 moveDir, float dt) { }
+    public void CheckRun(Vector3 moveDir, float dt)
+    {
+        if (!m_run || moveDir.magnitude < 0.1f) return;
+        UseStamina(m_runStaminaDrain * dt);
+        RaiseSkill(Skills.SkillType.Run, dt);
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnJump() { }
+    public void OnJump()
+    {
+        UseStamina(m_jumpStaminaUsage);
+        RaiseSkill(Skills.SkillType.Jump);
+    }
     public void Dodge(Vector3 dodgeDir) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool AlwaysRotateCamera() => false;
