@@ -4,10 +4,10 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>A client-hosted world whose ferries run (`[Ferry] Enabled = true`).</summary>
+    /// <summary>A client-hosted world whose ferries run (`[Ferry] Enabled = true`) and whose server sweeps away items a minute on the ground.</summary>
     public sealed class FerryWorld : System.IDisposable
     {
-        public GameHost Game { get; } = GameHost.Start("[Ferry]\n\nEnabled = true\n").WaitForPlayer();
+        public GameHost Game { get; } = GameHost.Start("[Ferry]\n\nEnabled = true\n\n[Server]\n\nGroundItemMinutes = 1\n").WaitForPlayer();
 
         public void Dispose() => Game.Dispose();
     }
@@ -15,7 +15,7 @@ namespace Tests
     /// <summary>
     /// Jobs that rest on what the world's locations hold: a Burial Chambers run through its door, a
     /// champion in an interior, the reset throttle, a location reset, Haldor's move, a ferry crossing,
-    /// a boss altar's offering and Mistgate's demister, on one client-hosted world.
+    /// a boss altar's offering, Mistgate's demister and the ground cleanup, on one client-hosted world.
     /// </summary>
     public class WorldContentTests : IClassFixture<FerryWorld>
     {
@@ -219,6 +219,18 @@ namespace Tests
                 Assert.DoesNotContain("Mistgate: no demister", _game.Log);
             }
             finally { _game.Send("gp_zones", new { count = 2 }); }
+        }
+
+        [Fact]
+        public void ADropOlderThanGroundItemMinutesIsSweptAway()
+        {
+            _game.Send("teleport", new { x = 30f, z = 30f });
+            Assert.True(GameHost.Until(() => System.Math.Abs(Pos()[0] - 30f) < 2f && System.Math.Abs(Pos()[2] - 30f) < 2f, Wait), GameHost.LastSeen);
+            string wood = (string)_game.Send("world_place", new { prefab = "Wood", distance = 4 })["zdo"];
+            // A sweep a minute removes what has lain a minute: two minutes or more of game time.
+            Assert.True(GameHost.Until(() => !(bool)_game.Send("zdo_exists", new { zdo = wood })["exists"], 6 * Wait),
+                _game.Send("qw_cleanup_state").ToString());
+            Assert.Contains(_game.Send("qw_cleanup_state")["recent"], r => ((string)r).StartsWith("removed Wood x1"));
         }
     }
 }

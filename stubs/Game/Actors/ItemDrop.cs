@@ -331,6 +331,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     static readonly int s_qualityKey = ZDOVars.s_quality;
     static readonly int s_variantKey = "variant".GetStableHashCode();
     static readonly int s_durabilityKey = "durability".GetStableHashCode();
+    static readonly int s_spawnTimeKey = ZDOVars.s_spawnTime;
 
     public bool m_autoPickup = true;
     public bool m_autoDestroy = true;
@@ -344,6 +345,9 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         if (!s_instances.Contains(this)) s_instances.Add(this);
         m_nview = GetComponent<ZNetView>();
         m_spawnTime = Time.time;
+        // A new drop is stamped with the world time it appeared (DateTime ticks); a loaded one keeps its stamp.
+        if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner() && m_nview.GetZDO().GetLong(s_spawnTimeKey, 0L) == 0L && ZNet.instance != null)
+            m_nview.GetZDO().Set(s_spawnTimeKey, ZNet.instance.GetTime().Ticks);
         if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null)
             m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject));
         Load();
