@@ -4,18 +4,18 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>A client-hosted world whose ferries run (`[Ferry] Enabled = true`).</summary>
+    /// <summary>A client-hosted world whose ferries run (`[Ferry] Enabled = true`) and whose server sweeps away items a minute on the ground.</summary>
     public sealed class FerryWorld : System.IDisposable
     {
-        public GameHost Game { get; } = GameHost.Start("[Ferry]\n\nEnabled = true\n").WaitForPlayer();
+        public GameHost Game { get; } = GameHost.Start("[Ferry]\n\nEnabled = true\n\n[Server]\n\nGroundItemMinutes = 1\n").WaitForPlayer();
 
         public void Dispose() => Game.Dispose();
     }
 
     /// <summary>
     /// Jobs that rest on what the world's locations hold: a Burial Chambers run through its door, a
-    /// champion in an interior, the reset throttle, a location reset, Haldor's move, a ferry crossing
-    /// and a boss altar's offering, on one client-hosted world.
+    /// champion in an interior, the reset throttle, a location reset, Haldor's move, a ferry crossing,
+    /// a boss altar's offering, Mistgate's demister and the ground cleanup, on one client-hosted world.
     /// </summary>
     public class WorldContentTests : IClassFixture<FerryWorld>
     {
@@ -203,6 +203,34 @@ namespace Tests
             Assert.True(GameHost.Until(() => _game.Send("creatures_near", new { radius = 40 }).Any(c => (string)c["name"] == "$enemy_eikthyr"), 3 * Wait),
                 offered.ToString());
             Assert.Equal(0, (int)_game.Send("altar_after")["materials"]);
+        }
+
+        [Fact]
+        public void MistgateClearsItsMistWithADemistersField()
+        {
+            // The Mistlands are closed in the beta: they are opened while the player stands at Mistgate.
+            _game.Send("gp_zones", new { count = 8 });
+            try
+            {
+                JToken camp = _game.Send("camps").Single(c => (string)c["id"] == "mistlands");
+                _game.Send("teleport", new { x = (float)camp["x"], z = (float)camp["z"] - 10f });
+                JToken field = null;
+                Assert.True(GameHost.Until(() => (bool)(field = _game.Send("camp_demister"))["registered"], Wait), field?.ToString());
+                Assert.DoesNotContain("Mistgate: no demister", _game.Log);
+            }
+            finally { _game.Send("gp_zones", new { count = 2 }); }
+        }
+
+        [Fact]
+        public void ADropOlderThanGroundItemMinutesIsSweptAway()
+        {
+            _game.Send("teleport", new { x = 30f, z = 30f });
+            Assert.True(GameHost.Until(() => System.Math.Abs(Pos()[0] - 30f) < 2f && System.Math.Abs(Pos()[2] - 30f) < 2f, Wait), GameHost.LastSeen);
+            string wood = (string)_game.Send("world_place", new { prefab = "Wood", distance = 4 })["zdo"];
+            // A sweep a minute removes what has lain a minute: two minutes or more of game time.
+            Assert.True(GameHost.Until(() => !(bool)_game.Send("zdo_exists", new { zdo = wood })["exists"], 6 * Wait),
+                _game.Send("qw_cleanup_state").ToString());
+            Assert.Contains(_game.Send("qw_cleanup_state")["recent"], r => ((string)r).StartsWith("removed Wood x1"));
         }
     }
 }
