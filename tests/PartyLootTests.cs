@@ -144,7 +144,10 @@ namespace Tests
             // Kills near one spot pay less after the first few (src/Progression/SpawnerFatigue.cs), and the beast's
             // trash follows the kill's pay: the class's earlier kills are forgotten.
             _game.Send("fatigue_reset");
-            string mob = (string)_game.Send("spawn", new { prefab = "Greydwarf" })["zdo"];
+            // The trash's count rolls its fraction (src/Currency/EconomyLevers.cs TrashCount): a Greydwarf of level 10 (its
+            // floor, rolled 10-12 here) is worth 0.85-1.28 Black Forest trash and sometimes drops none. A second star makes it
+            // 12-17 (src/World/MobLevels.cs EffectiveLevel), where the lowest coin roll is worth 1.2 of that trash.
+            string mob = (string)_game.Send("spawn", new { prefab = "Greydwarf", level = 2 })["zdo"];
             // No rolled affixes: an arcane one makes it immune to a damage type, which may be the hit's.
             _game.Send("affix_set", new { zdo = mob, affixes = new string[0] });
             // A creature that can't reach the player, who stands higher up, goes home untouchable for a few seconds
