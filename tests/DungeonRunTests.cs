@@ -21,12 +21,15 @@ namespace Tests
         private string Messages() => string.Join("\n", _game.Send("messages", new { count = 30 }).Select(m => (string)m));
 
         /// <summary>
-        /// Walks to the vault's door and uses it: sent again (now and then, so that a teleport under way can
-        /// land) until the door's area has loaded and the player stands in front of it.
+        /// Walks to the vault's door and uses it: asked until the entrance is known (the world lists its entrances
+        /// late in the player's first frame, after up to 8 bridge requests that frame answers first), then sent again
+        /// (now and then, so that a teleport under way can land) until the door's area has loaded and the player
+        /// stands in front of it.
         /// </summary>
         private void UseVaultDoor()
         {
-            JToken spot = _game.Send("dungeon_entrance_goto", new { id = "sunken_vault" });
+            JToken spot = null;
+            Assert.True(GameHost.Until(() => (spot = _game.Poll("dungeon_entrance_goto", new { id = "sunken_vault" })) != null), GameHost.LastSeen);
             int polls = 0;
             Assert.True(GameHost.Until(() =>
             {
