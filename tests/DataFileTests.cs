@@ -61,11 +61,15 @@ namespace Tests
         {
             _game.Console("mmo_setclass volva");
             _game.Send("spawn", new { prefab = "Boar", distance = 5 });
-            _game.Send("target_enemy");
             int sent = (int)_game.Send("spellfx_state")["spawned"]!["sent"];
             // The console line and the bridge request reach the game in separate frames: cast once the new class's Mana is in place.
+            // A boar is peaceful and never chosen on its own, so it is selected again before each try.
             JToken use = null;
-            Assert.True(GameHost.Until(() => (bool)(use = _game.Send("use", new { ability = "Hex Bolt" }))["casting"]), use?.ToString());
+            Assert.True(GameHost.Until(() =>
+            {
+                _game.Send("target_enemy");
+                return (bool)(use = _game.Send("use", new { ability = "Hex Bolt" }))["casting"];
+            }), use?.ToString());
             Assert.True(GameHost.Until(() => _game.Send("spellfx_state")["spawned"]!["recent"]!.Any(r => (string)r == "Hex Bolt:Release")),
                 _game.Send("spellfx_state").ToString());
             Assert.True((int)_game.Send("spellfx_state")["spawned"]!["sent"] > sent);

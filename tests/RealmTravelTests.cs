@@ -180,6 +180,10 @@ namespace Tests
         /// <summary>A spot 110-200 m from the start camp whose ground lies in no camp, site or road area.</summary>
         internal static float[] FreeSpot(GameHost Player)
         {
+            // Roads block building along their corridor once the realm's network has come (its status reads "ready: ...").
+            JToken roads = null;
+            Assert.True(GameHost.Until(() => (string)(roads = Player.Send("roads_state"))["status"] is var status && (status.StartsWith("ready") || status == "none"), 180_000),
+                "roads_state: " + roads);
             JToken camp = Player.Send("nobuild", new { x = 0, z = 0 })["camps"].Single(c => (string)c["id"] == "starter");
             float cx = (float)camp["x"], cz = (float)camp["z"];
             foreach (float r in new[] { 130f, 170f, 210f })
@@ -187,7 +191,8 @@ namespace Tests
                 {
                     float x = cx + r * (float)Math.Cos(i * Math.PI / 6), z = cz + r * (float)Math.Sin(i * Math.PI / 6);
                     bool clear = new[] { (0f, 0f), (12f, 0f), (0f, 8f), (12f, 8f), (0f, -8f) }
-                        .All(d => Player.Send("nobuild", new { x = x + d.Item1, z = z + d.Item2 })["area"].Type == JTokenType.Null);
+                        .All(d => Player.Send("nobuild", new { x = x + d.Item1, z = z + d.Item2 })["area"].Type == JTokenType.Null)
+                        && ((double)Player.Send("roads_near", new { x = x + 6, z })["distance"] is var road && (road < 0 || road > 30));
                     if (clear) return new[] { x, z };
                 }
             throw new InvalidOperationException("no spot clear of no-build areas near the start camp");
