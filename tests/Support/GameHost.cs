@@ -155,6 +155,10 @@ namespace Tests
             // world's middle (200 m away, no camp near), where the tests place what they need.
             SpawnPoint = Send("status")["self"]["pos"].ToObject<float[]>();
             Send("teleport", new { x = 0f, z = 0f });
+            // The world's active area follows the player once a frame; until a later frame has run, an
+            // object placed at the middle may still lie outside it and be taken away again.
+            int frame = (int)Send("ping")["frame"];
+            Until(() => (int)Send("ping")["frame"] >= frame + 2);
             return this;
         }
 
