@@ -362,9 +362,11 @@ namespace Tests
         [Fact]
         public void WardrobeLearnsLooksOnceEach()
         {
-            int count = (int)_game.Send("transmog_state")["count"];
             Assert.Equal(2, (int)_game.Send("transmog_learn", new { prefabs = new[] { "HelmetBronze", "ArmorIronChest" } })["added"]);
-            Assert.Equal(count + 2, (int)_game.Send("transmog_state")["count"]);
+            // The wardrobe also learns what the other tests wear, in a frame of its own: the two are read by name.
+            var looks = _game.Send("transmog_state", new { list = true })["list"].Select(l => (string)l).ToList();
+            Assert.Contains("HelmetBronze", looks);
+            Assert.Contains("ArmorIronChest", looks);
             Assert.Equal(0, (int)_game.Send("transmog_learn", new { prefabs = new[] { "HelmetBronze" } })["added"]);
         }
 

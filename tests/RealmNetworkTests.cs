@@ -243,7 +243,7 @@ namespace Tests
                     Assert.True(GameHost.Until(() => (int?)Racer()?["next"] > buoy || race == null, 60_000), buoy + "\n" + race + "\n" + Logs);
                 }
                 JToken end = null;
-                Assert.True(GameHost.Until(() => ((string)(end = Astrid.Send("race_state")["client"]["last_end"])?["Text"] ?? "").StartsWith("You finished 1st of 1 in "), 60_000), end + "\n" + Logs);
+                Assert.True(GameHost.Until(() => ((end = Astrid.Send("race_state")["client"]["last_end"]).Type == JTokenType.Object ? (string)end["Text"] : "").StartsWith("You finished 1st of 1 in "), 60_000), end + "\n" + Logs);
                 // The race then sends her back to where it took her from (the next test reads where she stands).
                 JToken trip = null;
                 Assert.True(GameHost.Until(() => (string)(trip = Astrid.Send("race_travel"))["reason"] == "home", 60_000), trip + "\n" + Logs);
