@@ -218,6 +218,8 @@ namespace Tests
             _r.A.Send("char_trust", new { name = "Astrid" });
             Astrid.Send("char_save");
             _r.A.Send("pg_grant", new { name = "Astrid", key = "defeated_gdking" });
+            // Her client hears of her cross-realm party again a moment after she is home, which the party's tests read.
+            string[] party = XParty(Astrid);
             Assert.True(Until(() => (int)_r.A.Send("transfer_char", new { exists = "Astrid" })["level"] >= 19
                 && _r.A.Send("instance_state")["route"]["pool"].Any(i => (string)i["Realm"] == "c" && (bool)i["usable"])), _r.A.Send("instance_state") + "\n" + c.Log);
             try
@@ -234,6 +236,7 @@ namespace Tests
                 Astrid.Request("console", new { command = "/gohome" });
                 Assert.True(GameHost.Until(() => Players(_r.A).Contains("Astrid") && (bool?)Ask(Astrid, "visit_client")?["visiting"] == false, 300_000),
                     "Astrid did not come home: " + Ask(Astrid, "visit_client") + "\n" + _r.Logs);
+                Assert.True(Until(() => XParty(Astrid).SequenceEqual(party)), "the party: " + Ask(Astrid, "visit_client")?["xparty"]);
             }
         }
     }
