@@ -7,7 +7,7 @@ namespace Tests
 {
     /// <summary>
     /// Jobs that need the realm to pass the players' world on to each other: the other player's body
-    /// (inspect, trade), objects one places (a cart, a chest), creatures the server runs (level sync),
+    /// (inspect, trade, a said line), objects one places (a cart, a chest), creatures the server runs (level sync),
     /// admin-only settings, a shared chest, a ship's helm, a race and a rune stone. Astrid (warrior) and Bjorn (runeguard) on a
     /// dedicated realm with default settings.
     /// </summary>
@@ -41,6 +41,42 @@ namespace Tests
             int mark = Bjorn.Log.Length;
             Astrid.Console("/trade Bjorn");
             Assert.True(GameHost.Until(() => Bjorn.Log.IndexOf("Astrid wants to trade with you.", mark, StringComparison.Ordinal) >= 0, 60_000), Logs);
+        }
+
+        [Fact]
+        public void ASaidLineReachesThePlayerBesideButNotFarOffNorFromAMutedPlayer()
+        {
+            int mark = Bjorn.Log.Length;
+            bool Heard(string line) => Bjorn.Log.IndexOf(line, mark, StringComparison.Ordinal) >= 0;
+            // Astrid says it again until Bjorn's game has her where she stands; a whisper, which the realm passes on after
+            // what she said before it, shows that an unheard line has come and gone.
+            void SayUntilHeard(string text) => Assert.True(GameHost.Until(() =>
+            {
+                Astrid.Console("/say " + text);
+                return GameHost.Until(() => Heard("Astrid: " + text), 3_000);
+            }), Logs);
+            Beside();
+            SayUntilHeard("close by");
+
+            JToken at = Astrid.Send("status")["self"]["pos"];
+            Bjorn.Send("teleport", new { x = (float)at[0] + 40f, z = (float)at[2] });
+            Assert.True(GameHost.Until(() => Math.Abs((float)Bjorn.Send("status")["self"]["pos"][0] - (float)at[0] - 40f) < 1f), GameHost.LastSeen);
+            Astrid.Console("/say far off");
+            Astrid.Console("/w Bjorn after far off");
+            Assert.True(GameHost.Until(() => Heard("after far off")), Logs);
+            Assert.False(Heard("Astrid: far off"), Bjorn.Log);
+
+            Beside();
+            Assert.Equal("Astrid is muted for 5 minute(s).", (string)_two.Realm.Admin("chat_mute", new { name = "Astrid", minutes = 5 })["result"]["text"]);
+            try
+            {
+                Astrid.Console("/say while muted");
+                Astrid.Console("/w Bjorn muted whisper");
+                Assert.True(Astrid.WaitForLog("You are muted for 5 more minute(s)."), Astrid.Log);
+            }
+            finally { _two.Realm.Admin("chat_mute", new { name = "Astrid", minutes = 0 }); }
+            SayUntilHeard("unmuted");
+            Assert.False(Heard("while muted"), Bjorn.Log);
         }
 
         [Fact]

@@ -162,6 +162,11 @@ namespace Tests
             Assert.True(GameHost.Until(() => (long)(status = server.Send("ward_terrain_status"))["guard"]["judged"] > judged
                 && (long)status["guard"]["merged"] > merged), "ward_terrain_status: " + status + "\n" + Logs);
             Assert.Contains("Ward terrain: put back protected ground from Bjorn at ", server.Log);
+
+            // The bridge's forge digs into the compiler there as a peer's copy would: it changes its cells and the guard
+            // judges the copy.
+            JToken forged = server.Send("ward_terrain_forge", new { x = site[0] + 5, z = site[1] + 5 });
+            Assert.True((int)forged["touched"] > 0 && (long)forged["guard"]["judged"] > (long)status["guard"]["judged"], forged.ToString());
         }
 
         /// <summary>A spot 130-210 m from the start camp whose ground, 8 m around, lies in no camp or site area.</summary>

@@ -125,7 +125,7 @@ namespace ValheimMMO.Automation
                     // Candidates are the ZDOs found around the zone containing at whose prefab
                     // hash matches. The nearest one is edited.
                     ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(at), new SimulationDistance(1, 0, false), all, null);
-                    ZDO victim = all.Where(z => z.m_prefab == ZoneSystem.instance.name.GetStableHashCode())
+                    ZDO victim = all.Where(z => z.m_prefab == TerrainCodec.Prefab.GetStableHashCode())
                         .OrderBy(z => (z.GetPosition() - at).sqrMagnitude).FirstOrDefault();
                     // A compiler object must already exist near the point, for example one created
                     // by ward_terrain_dig.

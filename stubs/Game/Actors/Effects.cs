@@ -176,7 +176,30 @@ public class Talker : MonoBehaviour
     public float m_visperDistance = 4f;
     public float m_normalDistance = 15f;
     public float m_shoutDistance = 70f;
-    public void Say(Type type, string text) { }
+    public ZNetView m_nview;
+
+    public void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_nview?.Register<int, string, string>("Say", RPC_Say);
+    }
+
+    /// <summary>Says a line to everybody over the object's network view, with its type and the speaker's name.</summary>
+    public void Say(Type type, string text)
+    {
+        Player player = GetComponent<Player>();
+        m_nview?.InvokeRPC(ZNetView.Everybody, "Say", (int)type, player != null ? player.GetPlayerName() : name, text);
+    }
+
+    /// <summary>A line said by this talker: shown when the local player is within its reach.</summary>
+    public void RPC_Say(long sender, int ctype, string user, string text)
+    {
+        if (Player.m_localPlayer == null || Chat.instance == null) return;
+        if (Vector3.Distance(transform.position, Player.m_localPlayer.transform.position) > Reach((Type)ctype)) return;
+        Chat.instance.AddInworldText(gameObject, sender, transform.position, (Type)ctype, user, text);
+    }
+
+    public float Reach(Type type) => type == Type.Whisper ? m_visperDistance : type == Type.Shout ? m_shoutDistance : m_normalDistance;
 }
 
 public class ZSFX : MonoBehaviour

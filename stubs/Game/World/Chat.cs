@@ -1,6 +1,7 @@
 // Stand-in for the game's Chat (the chat window, a Terminal). '/command' lines run as console
 // commands; chat text goes to the output buffer and to standard output, and so does each new line
-// that appears in its output box (m_output).
+// that appears in its output box (m_output). Said lines cross the network (Talker's "Say", the routed
+// "ChatMessage" for shouts) and show where the local player is within reach.
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
@@ -42,6 +43,7 @@ public class Chat : Terminal
             m_input.placeholder = hint.AddComponent<TextMeshProUGUI>();
         }
         base.Awake();
+        ZRoutedRpc.instance?.Register<Vector3, int, string, string>("ChatMessage", RPC_ChatMessage);
     }
 
     /// <summary>Prints the lines the output box gained since the last frame (those AddString printed already are skipped).</summary>
@@ -90,11 +92,22 @@ public class Chat : Terminal
         else SendText(Talker.Type.Normal, text);
     }
 
-    /// <summary>Says a line: shown in the local chat log under the local player's name.</summary>
+    /// <summary>Says a line as the local player: a shout goes to everybody as the routed "ChatMessage", any other line through the player's Talker.</summary>
     public void SendText(Talker.Type type, string text)
     {
-        string user = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerName() : "";
-        AddString(user, text, type);
+        Player player = Player.m_localPlayer;
+        if (player == null) return;
+        if (type == Talker.Type.Shout)
+            ZRoutedRpc.instance?.InvokeRoutedRPC(ZRoutedRpc.Everybody, "ChatMessage", player.transform.position, (int)type, player.GetPlayerName(), text);
+        else player.GetComponent<Talker>()?.Say(type, text);
+    }
+
+    /// <summary>A routed chat line: shown when the local player is within its type's reach of where it was said.</summary>
+    public void RPC_ChatMessage(long sender, Vector3 position, int type, string user, string text)
+    {
+        Talker talker = Player.m_localPlayer != null ? Player.m_localPlayer.GetComponent<Talker>() : null;
+        if (talker == null || Vector3.Distance(position, talker.transform.position) > talker.Reach((Talker.Type)type)) return;
+        AddInworldText(null, sender, position, (Talker.Type)type, user, text);
     }
 
     public void AddString(string user, string text, Talker.Type type, bool timestamp = false)
