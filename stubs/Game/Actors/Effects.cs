@@ -196,7 +196,7 @@ public class Talker : MonoBehaviour
     {
         if (Player.m_localPlayer == null || Chat.instance == null) return;
         if (Vector3.Distance(transform.position, Player.m_localPlayer.transform.position) > Reach((Type)ctype)) return;
-        Chat.instance.AddInworldText(gameObject, sender, transform.position, (Type)ctype, user, text);
+        Chat.instance.OnNewChatMessage(gameObject, sender, transform.position, (Type)ctype, user, text);
     }
 
     public float Reach(Type type) => type == Type.Whisper ? m_visperDistance : type == Type.Shout ? m_shoutDistance : m_normalDistance;

@@ -107,7 +107,14 @@ public class Chat : Terminal
     {
         Talker talker = Player.m_localPlayer != null ? Player.m_localPlayer.GetComponent<Talker>() : null;
         if (talker == null || Vector3.Distance(position, talker.transform.position) > talker.Reach((Talker.Type)type)) return;
-        AddInworldText(null, sender, position, (Talker.Type)type, user, text);
+        OnNewChatMessage(null, sender, position, (Talker.Type)type, user, text);
+    }
+
+    /// <summary>A line heard: its in-world text, and the line in the chat log (each gets the text as said).</summary>
+    public void OnNewChatMessage(GameObject go, long senderID, Vector3 position, Talker.Type type, string user, string text)
+    {
+        AddInworldText(go, senderID, position, type, user, text);
+        AddString(user, text, type);
     }
 
     public void AddString(string user, string text, Talker.Type type, bool timestamp = false)
@@ -120,7 +127,6 @@ public class Chat : Terminal
     public void AddInworldText(GameObject go, long senderID, Vector3 position, Talker.Type type, string user, string text)
     {
         m_worldTexts.Add(new WorldTextInstance { m_talkerID = senderID, m_go = go, m_position = position, m_type = type, m_name = user, m_text = text });
-        AddString(user, text, type);
     }
 
     public void SetNpcText(GameObject talker, Vector3 offset, float cullDistance, float ttl, string topic, string text, bool large)
