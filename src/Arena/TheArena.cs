@@ -154,7 +154,17 @@ namespace ValheimMMO.Arena
 
         internal static void ClientTick(float dt)
         {
-            if (!ArenaSystem.Enabled || EnvMan.instance == null)
+            if (!ArenaSystem.Enabled)
+            {
+                MarcaNoMapa();
+                if (_forcado && EnvMan.instance != null)
+                {
+                    EnvMan.instance.SetForceEnvironment("");
+                    _forcado = false;
+                }
+                return;
+            }
+            if (EnvMan.instance == null)
                 return;
             ArenaBout.ClientTickVolta(dt);
             Player p = Player.m_localPlayer;
