@@ -435,12 +435,15 @@ namespace ValheimMMO.Automation
             // The first space-separated word, lowercased, picks the command; unmatched names go
             // through TryRunCommand instead.
             var name = command.Split(' ')[0].ToLowerInvariant();
-            if (commands != null && commands.TryGetValue(name, out var cmd))
-                cmd.RunAction(new Terminal.ConsoleEventArgs(command, term, cmd));
-            else
-                term.TryRunCommand(command, false, true);
             var lines = _capture;
-            _capture = null;
+            try
+            {
+                if (commands != null && commands.TryGetValue(name, out var cmd))
+                    cmd.RunAction(new Terminal.ConsoleEventArgs(command, term, cmd));
+                else
+                    term.TryRunCommand(command, false, true);
+            }
+            finally { _capture = null; }
             return new { command, lines };
         }
 
