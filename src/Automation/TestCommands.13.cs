@@ -324,7 +324,6 @@ namespace ValheimMMO.Automation
                 // origin.
                 var box = rrs[0].bounds;
                 foreach (var r in rrs) box.Encapsulate(r.bounds);
-                hanging++;
                 var contact = box.min.y;
                 var c = box.center;
                 // Terrain at the box centre is used both for the sunk check and for the floor
