@@ -232,7 +232,8 @@ public static partial class TestCommands
         if (ZoneSystem.instance) pos.y = BalanceArena.Ground(pos) + 0.2f;
         // Rotated along -fwd so the creature faces the player it was spawned in front of.
         var go = UnityEngine.Object.Instantiate(prefab, pos, Quaternion.LookRotation(-fwd));
-        var c = go.GetComponent<Character>() ?? throw new ArgumentException($"'{prefabName}' is not a creature");
+        var c = go.GetComponent<Character>();
+        if (c == null) { ZNetScene.instance.Destroy(go); throw new ArgumentException($"'{prefabName}' is not a creature"); }
         // Level 1 or below leaves the prefab's own level.
         if (level > 1) c.SetLevel(level);
         // Turns the player toward the spawn.
