@@ -160,10 +160,10 @@ namespace ValheimMMO.Automation
                     int extra = (bool?)args["remove"] == true ? 0 : (int?)args["add"] ?? 0;
                     var usedRooms = new HashSet<string>((dungeon.trash.Select(p => p.room)
                         .Concat(dungeon.bosses.Select(b => b.room))).Where(id => id != (string)null));
-                    var roomsAll = dungeon.layout?.rooms.Where(r => r.kind == "stand").ToList() ?? new List<RoomDef>();
+                    var roomsAll = dungeon.layout?.rooms.Where(r => r.kind == "stand" && !usedRooms.Contains(r.id)).ToList() ?? new List<RoomDef>();
                     var final = dungeon.FinalBoss;
-                    // Makes the fewest of "add" and the number of stand rooms, and none at all
-                    // when there is no final boss. For example, add 5 with 3 stand rooms gives
+                    // Makes the fewest of "add" and the number of free stand rooms, and none at all
+                    // when there is no final boss. For example, add 5 with 3 free stand rooms gives
                     // test_boss_1 to test_boss_3.
                     for (int n = 0; n < extra && n < roomsAll.Count && final != null; n++)
                     {
