@@ -173,6 +173,7 @@ namespace ValheimMMO.Automation
                 k2.Yaw = k1.Yaw + Mathf.DeltaAngle(k1.Yaw, k2.Yaw);
                 k3.Yaw = k2.Yaw + Mathf.DeltaAngle(k2.Yaw, k3.Yaw);
             }
+            else if (_flyClosed && s + 2 >= _flyKeys.Count) k3.Yaw = k2.Yaw + Mathf.DeltaAngle(k2.Yaw, k3.Yaw);
             // On the first segment of a closed path, the previous key is the last one, so its yaw
             // is unwrapped the same way.
             if (_flyClosed && s == 0) k0.Yaw = k1.Yaw + Mathf.DeltaAngle(k1.Yaw, k0.Yaw);
