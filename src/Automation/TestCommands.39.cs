@@ -306,7 +306,7 @@ namespace ValheimMMO.Automation
                     int ownedAfterLoose = Owned();
 
                     // Remove the items again and abandon the quest.
-                    p.GetInventory().RemoveItem(shared, p.GetInventory().CountItems(shared));
+                    p.GetInventory().RemoveItem(shared, Math.Max(0, p.GetInventory().CountItems(shared) - ownedBefore));
                     QuestManager.Abandon(p, q);
 
                     result = new { quest = q.id, collect = wanted, owned = ownedBefore, droppedBeforeVanilla, droppedAfterVanilla, droppedPlayerOwned, pickedUp, ownedAfter, pickedUpLoose, ownedAfterLoose, chain, why, whyLoose };
