@@ -273,7 +273,7 @@ namespace ValheimMMO.Automation
                     {
                         continue;
                     }
-                    if (asset == null) continue;
+                    if (asset == null) { location.m_prefab.Release(); continue; }
                     // The name falls back from the prefab reference to the location's prefab name
                     // and then to the asset name.
                     string location_ = location.m_prefab.name ?? location.m_prefabName ?? asset.name;
@@ -297,6 +297,7 @@ namespace ValheimMMO.Automation
                                 .Select(li => new[] { Math.Round(li.m_position.x, 1), Math.Round(li.m_position.y, 1), Math.Round(li.m_position.z, 1) }).ToArray(),
                         });
                     }
+                    location.m_prefab.Release();
                 }
                 result = rows.ToArray();
                 return true;
