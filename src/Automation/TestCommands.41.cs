@@ -612,7 +612,8 @@ namespace ValheimMMO.Automation
                 var item = ((Humanoid)p).GetInventory().GetAllItems()
                     .FirstOrDefault(i => !i.m_equipped)
                     ?? ItemCodec.NewItem("Wood", 5, 1) ?? throw new InvalidOperationException("no item");
-                ((Humanoid)p).GetInventory().AddItem(item);
+                if (!((Humanoid)p).GetInventory().GetAllItems().Contains(item))
+                    ((Humanoid)p).GetInventory().AddItem(item);
                 return new { refusedAction = ((Humanoid)p).DropItem(((Humanoid)p).GetInventory(), item, item.m_stack) };
             }
 
