@@ -131,10 +131,10 @@ namespace ValheimMMO.Automation
                     // generator height when no ground height is available.
                     spot.y = (ZoneSystem.instance.GetGroundHeight(spot, out float gh)
                         ? gh : WorldGenerator.instance.GetHeight(spot.x, spot.z)) + 0.5f;
-                    // A prefab without a `Character` throws here, after it has been instantiated.
-                    var creature = UnityEngine.Object.Instantiate(source, spot, Quaternion.identity)
-                        .GetComponent<Character>()
-                        ?? throw new ArgumentException("'" + prefab + "' is no creature");
+                    // A prefab without a `Character` is destroyed again and throws here.
+                    var spawned = UnityEngine.Object.Instantiate(source, spot, Quaternion.identity);
+                    var creature = spawned.GetComponent<Character>();
+                    if (creature == null) { ZNetScene.instance.Destroy(spawned); throw new ArgumentException("'" + prefab + "' is no creature"); }
                     if (args["level"] != null)
                         MobLevels.SetZoneLevel(creature, (int)args["level"]);
                     if ((bool?)args["still"] == true)
@@ -685,8 +685,8 @@ namespace ValheimMMO.Automation
                             layer = LayerMask.LayerToName(c.gameObject.layer),
                             solid = CampSolids.Solid(c),
                             // Relative to the asked point.
-                            center = new[] { (float)Math.Floor(c.bounds.center.x - at.x), (float)Math.Floor(c.bounds.center.y - at.y), (float)Math.Floor(c.bounds.center.z - at.z) }.Select(v => Math.Round(v)).ToArray(),
-                            size = new[] { (float)Math.Floor(c.bounds.size.x), (float)Math.Floor(c.bounds.size.y), (float)Math.Floor(c.bounds.size.z) }.Select(v => Math.Round(v)).ToArray(),
+                            center = new[] { c.bounds.center.x - at.x, c.bounds.center.y - at.y, c.bounds.center.z - at.z }.Select(v => Math.Round(v, 2)).ToArray(),
+                            size = new[] { c.bounds.size.x, c.bounds.size.y, c.bounds.size.z }.Select(v => Math.Round(v, 2)).ToArray(),
                         })
                         .OrderBy(c => Math.Abs(c.center[0]) + Math.Abs(c.center[2]))
                         .ToArray();
