@@ -198,7 +198,7 @@ namespace ValheimMMO.Automation
                 bandsWithoutCamp = bandsWithoutCamp,
                 factionsWithoutCloak = factionsWithoutCloak,
                 prefabProblems = HumanPrefabs.Problems.ToArray(),
-                ok = absent.Length == 0 && quest.Length == 0 && refs.Count == 0 && factionsWithoutCloak.Length == 0 && HumanPrefabs.Problems.Count == 0,
+                ok = absent.Length == 0 && missing.Length == 0 && quest.Length == 0 && refs.Count == 0 && factionsWithoutCloak.Length == 0 && HumanPrefabs.Problems.Count == 0,
             };
         }
 
