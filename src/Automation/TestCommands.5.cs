@@ -332,7 +332,7 @@ namespace ValheimMMO.Automation
                     bool raid = PartyManager.IsRaid;
                     int lvl = ProgressionData.Get(me).Level;
                     bool ok = QuestManager.TurnIn(me, q);
-                    result = new { ok, plate = ArmorWeights.PlateLearned(me), playerGold, playerGoldBefore = Gold.Get(me),
+                    result = new { ok, plate = ArmorWeights.PlateLearned(me), playerGold = Gold.Get(me), playerGoldBefore = playerGold,
                         doneAfter = state.Done.Contains(plateId), status, dead, raid, level = lvl, minLevel = q.minLevel };
                     return true;
                 }
@@ -463,7 +463,7 @@ namespace ValheimMMO.Automation
                     // inventory.
                     foreach (var p in ArmorPieces.AllWorn(me).Where(i => !KitTakenOff.Contains(i)).ToList())
                     { me.GetInventory().RemoveItem(p); gave++; }
-                    foreach (var i in KitTakenOff.Where(i => ReferenceEquals(i.m_dropPrefab, i.m_shared))) i.m_customData["ValheimMMO.JewelrySlot"]
+                    foreach (var i in KitTakenOff.Where(i => i != null)) i.m_customData["ValheimMMO.JewelrySlot"]
                         = ArmorPieces.SlotName(ArmorPieces.Resolve(i).Slot);
                     // The flag is written back only if it existed before reset; otherwise it stays
                     // absent.
