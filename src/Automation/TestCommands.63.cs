@@ -568,7 +568,7 @@ namespace ValheimMMO.Automation
                 spot.y = Mathf.Max(spot.y, ZoneSystem.instance.GetGroundHeight(spot)) + 0.2f;
             var go = UnityEngine.Object.Instantiate(prefab, spot, Quaternion.identity);
             var c = go.GetComponent<Character>();
-            if (c == null) throw new ArgumentException("'" + prefabName + "' is not a creature");
+            if (c == null) { ZNetScene.instance.Destroy(go); throw new ArgumentException("'" + prefabName + "' is not a creature"); }
             MobLevels.SetRank(c, MobRank.Normal);
             return c;
         }
