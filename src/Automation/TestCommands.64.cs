@@ -215,8 +215,8 @@ public static partial class TestCommands
         // The quality levers apply every frame, photo mode or not.
         if (_photoLod > 0f || _photoShadow > 0f || _photoCamFar > 0f) ApplyPhotoQuality();
         if (!_photoMode || Time.frameCount < _photoNext) return;
-        // The canvas sweep runs at most once every 5 frames.
-        _photoNext = Time.frameCount + 5;
+        // The canvas sweep runs on frame numbers that are multiples of 5.
+        _photoNext = Time.frameCount - Time.frameCount % 5 + 5;
         foreach (var c in UnityEngine.Object.FindObjectsOfType<Canvas>())
             if (c.enabled) c.enabled = false;
         // Indicators are rescanned only every 15 frames.
