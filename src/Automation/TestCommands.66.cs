@@ -90,8 +90,8 @@ namespace ValheimMMO.Automation
                     .All(g => g != null && g.GetComponent<Renderer>() != null && g.GetComponent<Renderer>().enabled),
                 bootPartsRendering = rig.Boots
                     .All(b => b != null && b.enabled && b.sharedMesh != null && b.sharedMaterial != null),
-                rigBootBones = rig.Boots.Select(b => b.bones.Length).ToArray(),
-                rigBoots = rig.Boots.Select(b => new
+                rigBootBones = rig.Boots.Where(b => b != null).Select(b => b.bones.Length).ToArray(),
+                rigBoots = rig.Boots.Where(b => b != null).Select(b => new
                 {
                     part = b.name,
                     bounds = b.bounds.size.ToString("F2"),
