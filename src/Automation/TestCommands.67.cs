@@ -183,7 +183,7 @@ namespace ValheimMMO.Automation
                         knows = Gathering.Knows(Me, prof),
                         learned,
                         learnWhy,
-                        learnedNow = before,
+                        learnedNow = Gathering.Learned(Me).Select(x => x.ToString()).ToArray(),
                         skillBefore = before0,
                         skillAfter = Gathering.Skill(Me, prof),
                         messages = MessagesSince(msgBefore),
