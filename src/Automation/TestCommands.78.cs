@@ -324,6 +324,7 @@ namespace ValheimMMO.Automation {
                 // ----- realm directory -----
 
                 case "realm_directory_state":
+                    lock (DirectoryVerdicts)
                     result = new {
                         cache = Server.RealmDirectory.State(),
                         version = Server.LobbyClient.ListVersion,
