@@ -52,6 +52,8 @@ namespace ValheimMMO.Automation
             int amount = item.m_stack;
             // Storing an equipped item unequips it first, without equip effects. Withdrawing never
             // touches equipment.
+            if (count.HasValue && count.Value < item.m_stack && EmptySlot(to).x < 0)
+                throw new InvalidOperationException("no empty slot");
             if (store && item.m_equipped) Me.UnequipItem(item, triggerEquipEffects: false);
             // A partial move happens only when count is below the stack. A null count, or one at
             // or above the stack, moves the whole stack through the plain overload.
@@ -67,11 +69,11 @@ namespace ValheimMMO.Automation
 
             // Only the item's presence in the source after the move is checked: if it is still
             // there, its remaining stack counts, and if not, the result is 0.
-            int moved = from.ContainsItem(item) ? item.m_stack : 0;
+            int left = from.ContainsItem(item) ? item.m_stack : 0;
             return new
             {
-                requested = amount - moved,
-                moved,
+                requested = count ?? amount,
+                moved = amount - left,
                 messages  = MessagesSince(before)
             };
         }
