@@ -128,8 +128,9 @@ namespace ValheimMMO.Automation
                     // match the game's field name.
                     var instances = Traverse.Create(ZNetScene.instance).Field("m_instances").GetValue<Dictionary<ZDO, ZNetView>>();
                     string part = (string)args["prefab"];
-                    // This picks the loaded view closest to the player, whatever its prefab.
-                    ZNetView nearest = instances.Values.Where(v => v != null).OrderBy(v => UnityEngine.Vector3.Distance(v.transform.position, Me.transform.position)).FirstOrDefault();
+                    // This picks the loaded view closest to the player, other than the player itself,
+                    // whose name contains the prefab argument when one is given.
+                    ZNetView nearest = instances.Values.Where(v => v != null && v.gameObject != Me.gameObject && (part == null || v.gameObject.name.Contains(part))).OrderBy(v => UnityEngine.Vector3.Distance(v.transform.position, Me.transform.position)).FirstOrDefault();
                     if (nearest == null) throw new InvalidOperationException("nothing loaded to destroy");
                     string prefab = nearest.gameObject.name;
                     // DestroyImmediate leaves the entry in m_instances. Unity's overloaded == then
