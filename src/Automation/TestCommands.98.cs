@@ -191,11 +191,15 @@ namespace ValheimMMO.Automation
                 {
                     var v = CharacterServer.PeerOfCharacter((string)args["name"]);
                     if (v == 0) { result = new { error = "not in the world" }; return true; }
-                    // A positive "flight" registers an expected flight from the peer's position to
-                    // 100 units along +x. Zero or a negative value ends any flight. Without the
-                    // key, flight state is untouched.
+                    // A positive "flight" registers an expected flight from the peer's position
+                    // (Vector3.zero without a ZNet peer object) to 100 units along +x. Zero or a
+                    // negative value ends any flight. Without the key, flight state is untouched.
                     if (args["flight"] != null && (float)args["flight"] > 0)
-                        AntiCheat.ExpectFlight(v, new List<Vector3> { ZNet.instance.GetPeer(v).m_refPos, ZNet.instance.GetPeer(v).m_refPos + Vector3.right * 100f }, (float)args["flight"], false);
+                    {
+                        var ren = ZNet.instance.GetPeer(v);
+                        var from = ren == null ? Vector3.zero : ren.m_refPos;
+                        AntiCheat.ExpectFlight(v, new List<Vector3> { from, from + Vector3.right * 100f }, (float)args["flight"], false);
+                    }
                     else if (args["flight"] != null)
                         AntiCheat.EndFlight(v);
                     result = new { problem = VisitHome.PeerProblem(v) };
