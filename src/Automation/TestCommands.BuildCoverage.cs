@@ -260,7 +260,7 @@ namespace ValheimMMO.Automation
               abeam = System.Math.Round(beside, 1),
               distance = System.Math.Round(System.Math.Sqrt(frontage * frontage
                 + beside * beside), 1),
-              sees = (float?)p["sight"] == null ? null
+              sees = p["sight"] == null || p["sight"].Type == JTokenType.Null ? null
                 : AnsweringCamp(new Vector3(x,
                     state.Build.Shaper.Height(x, z), z),
                   p["sight"].ToObject<CampKind?>())?.Name,
