@@ -186,7 +186,7 @@ namespace ValheimMMO.Automation
                                                                     out var plan, out var reason);
                             var after = migrated != null ? SaveSummary.Inspect(migrated) : null;
                             // The migration runs a second time on its own output, and idempotent
-                            // records whether that second run returned data.
+                            // records whether that second run returned no data.
                             var byteAfter = migrated != null ? BagMigration.MigrateSave(migrated, data.Name, data.PlayerId,
                                                                     false, out _, out _) : null;
                             rows.Add(new { file = Path.GetFileName(file), name = data.Name, reason,
@@ -196,7 +196,7 @@ namespace ValheimMMO.Automation
                                            beforeItems = before?.Items, afterItems = after?.Items,
                                            beforeLevel = before?.Level, afterLevel = after?.Level,
                                            beforeGold = before?.Gold, afterGold = after?.Gold,
-                                           idempotent = byteAfter != null });
+                                           idempotent = byteAfter == null });
                         }
                         catch (Exception ex) { rows.Add(new { file = Path.GetFileName(file), error = ex.Message }); }
                     }
