@@ -223,7 +223,7 @@ namespace ValheimMMO.Bank
             BankAccount a;
             // An unknown name also returns null, but leaves report null.
             if (_banks == null || name == null || !_banks.TryGetValue(name, out a)) return null;
-            if (Waiting.ContainsKey(a.Name) || RowWaiting.Contains(a.Name)) return "The bank has a move waiting: try again in a moment.";
+            if ((Waiting.TryGetValue(a.Name, out List<BankBatch> pending) && pending.Count > 0) || RowWaiting.Contains(a.Name)) return "The bank has a move waiting: try again in a moment.";
             // what is there now
             var before = a.Items.GroupBy(i => i.Prefab).ToDictionary(g => g.Key, g => g.Sum(i => i.Stack));
             // keep can only lower the slot count. With 4 slots, asking for 6 keeps 4, a negative
