@@ -113,7 +113,7 @@ namespace ValheimMMO.Bank
         public static bool DisplayCell(int sockets, int[] bagSlots, int x, int y, int cols, out int col, out int row)
         {
             col = row = 0;
-            if (y == SocketRow) { if (x < 0 || x > MaxSockets) return false; col = x; return true; }
+            if (y == SocketRow) { if (x < 0 || x >= MaxSockets) return false; col = x; return true; }
             int s;
             if (y >= 0 && y < 2 && x >= 0 && x < Width) s = y * Width + x;
             else
