@@ -357,7 +357,9 @@ namespace ValheimMMO.Battlegrounds
             var names = new List<string> { name };
             if (req.party)
             {
-                if (!string.IsNullOrEmpty(req.leader) && !string.Equals(req.leader, name, StringComparison.OrdinalIgnoreCase))
+                // The request must name the requester as the party leader, and a requester with
+                // party members on the server's roster must lead that party.
+                if (!string.Equals(req.leader, name, StringComparison.OrdinalIgnoreCase) || PartyRegistry.RosterOf(name).Count() > 1 && !PartyRegistry.LeadsGroup(name))
                 {
                     Notice(name, "Only your party leader can queue the party."); return;
                 }
@@ -831,7 +833,7 @@ namespace ValheimMMO.Battlegrounds
             {
                 if (!Online.TryGetValue(p.Name, out var peer)) continue;
                 if (!BgDefs.Inside(m.Map, m.Copy, peer.Pos, 2f)) { p.MovedFrom = peer.Pos; p.LastMoved = now; continue; }
-                if (p.Fallen || Vector3.Distance(peer.Pos, p.MovedFrom) > 1.5f) { p.MovedFrom = peer.Pos; p.LastMoved = now; }
+                if (p.Fallen || Vector3.Distance(peer.Pos, p.MovedFrom) > 1.5f) { p.MovedFrom = peer.Pos; p.LastMoved = now; p.ReportedBy.Clear(); }
                 var idle = now - p.LastMoved;
                 if (timeout > 0 && idle > timeout) { Remove(m, p, true, "inactive"); continue; }
                 // Enough of the team says you are afk: the fight shouldn't wait for them.
