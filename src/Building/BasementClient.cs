@@ -71,8 +71,8 @@ namespace ValheimMMO.Building
                 _registeredOn.Register<ZPackage>("ValheimMMO_BasementReply", RPC_Reply);
             }
             Player p = Player.m_localPlayer;
-            // With no player, the forced environment is no longer treated as ours.
-            if (p == null) { _forcedEnv = false; return; }
+            // With no player, nothing is managed this frame; the forced environment stays ours.
+            if (p == null) return;
 
             Vector3 post = p.transform.position;
             bool inside = Basements.IsBasement(post);
@@ -176,6 +176,9 @@ namespace ValheimMMO.Building
 
         private static void RPC_Reply(long sender, ZPackage pkg)
         {
+            if (ZNet.instance == null) return;
+            long server = ZNet.instance.IsServer() ? ZNet.GetUID() : (ZNet.instance.GetServerPeer()?.m_uid ?? 0L);
+            if (sender != server) return;
             // Reply kinds are "msg" (text), "built" (room set changed) and "go" (position,
             // rotation, text). Anything else is ignored.
             string kind = pkg.ReadString();
