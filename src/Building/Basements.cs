@@ -574,9 +574,9 @@ namespace ValheimMMO.Building
                     return "Put the cellar door on the basement's floor.";
                 }
 
-                // A cellar door within 12 m of the room's centre and inside this room means the
+                // A cellar door within 28 m of the room's centre and inside this room means the
                 // basement already has its cellar.
-                if (Near(room.Center, 12f).Any(d => d.Depth == 2 && room.Contains(d.Pos, 1.5f)))
+                if (Near(room.Center, 28f).Any(d => d.Depth == 2 && room.Contains(d.Pos, 1.5f)))
                 {
                     return "This basement already has a cellar.";
                 }
