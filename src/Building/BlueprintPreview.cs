@@ -468,7 +468,7 @@ namespace ValheimMMO.Building
                 // the current view.
                 if (_root == null || _renderedVersion != Version)
                 {
-                    if (_root != null) UnityEngine.Object.Destroy(_root);
+                    if (_root != null) { _root.SetActive(false); UnityEngine.Object.Destroy(_root); }
                     _root = Model(v, _at);
                     _renderedVersion = Version;
                     // Forces a render of the rebuilt model.
