@@ -144,7 +144,7 @@ namespace ValheimMMO.Building
             // Must come after _station is set, because Constrain uses _station to keep the start
             // point inside its build range.
             _pos = Constrain(p, cam.position);
-            _savedReach = MaxPlaceDistance(p);
+            if (!Active) _savedReach = MaxPlaceDistance(p);
             MaxPlaceDistance(p) = Mathf.Max(_savedReach, Radius);
             Active = true;
         }
