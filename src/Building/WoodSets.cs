@@ -43,8 +43,8 @@ namespace ValheimMMO.Building
         private static readonly List<WoodPieceInfo> Made = new List<WoodPieceInfo>();
         private static readonly List<string> Skipped = new List<string>();
         /// <summary>
-        /// Tinted copies keyed by source material, so every clone using one vanilla material shares
-        /// one tinted instance.
+        /// Tinted copies keyed by source material, so every clone of one tint using one vanilla
+        /// material shares one tinted instance.
         /// </summary>
         private static readonly Dictionary<Material, Material> Tinted = new Dictionary<Material, Material>();
 
@@ -253,13 +253,15 @@ namespace ValheimMMO.Building
                     cfgs.Add(new RequirementConfig { Item = cost(r.m_resItem.gameObject.name), Amount = r.m_amount, Recover = true });
                 }
                 bool comfort = from.m_comfort > 0;
-                var piece = new CustomPiece(clone, new PieceConfig
+                var custom = new CustomPiece(clone, new PieceConfig
                 {
                     Name = entry[1],
                     Description = Describe(set, comfort),
                     PieceTable = PieceTables.Hammer,
                     Requirements = cfgs.ToArray(),
-                }).Piece;
+                });
+                PieceManager.Instance.AddPiece(custom);
+                var piece = custom.Piece;
                 if (comfort) piece.m_name = from.m_name; // same name as the source, so the comfort does not add up
 
                 string appearance = swap != null ? "swapped for " + swap.name : "tinted";
@@ -337,8 +339,9 @@ namespace ValheimMMO.Building
             // A material without _Color comes back unchanged, which Restyle treats as nothing to
             // replace.
             if (!m.HasProperty("_Color")) return m;
-            if (Tinted.TryGetValue(m, out var cached)) return cached;
-            var n = new Material(m) { name = m.name + (set == "fine" ? "_fine" : "_dark") };
+            string suffix = set == "fine" ? "_fine" : "_dark";
+            if (Tinted.TryGetValue(m, out var cached) && cached.name == m.name + suffix) return cached;
+            var n = new Material(m) { name = m.name + suffix };
             var c = m.GetColor("_Color");
             // Base colour (0.6, 0.5, 0.4) becomes (0.9, 0.675, 0.44) for fine and (0.27, 0.2,
             // 0.152) for dark; alpha is kept. Any set other than fine gets the dark factors.
