@@ -82,7 +82,7 @@ namespace ValheimMMO.Cities
             GameObject prefab = zoneLoc.m_prefab.Asset;
             Location original = prefab != null ? prefab.GetComponent<Location>() : null;
             if (original == null || original.m_interiorTransform == null)
-            { log.Add("'" + nome + "' nao tem interior: nada a repor."); return log; }
+            { zoneLoc.m_prefab.Release(); log.Add("'" + nome + "' nao tem interior: nada a repor."); return log; }
 
             Transform modelo = prefab.transform;
             Vector3 pos = loc.transform.position;
@@ -153,6 +153,7 @@ namespace ValheimMMO.Cities
                 else
                     log.Add($"  {prefabRef} reposto em {alvo:F0}.");
             }
+            zoneLoc.m_prefab.Release();
             log.Add($"{nome}: {reposto} objeto(s) reposto(s) ({geradas} masmorra(s) gerada(s)), {ja} ja estava(m) la.");
             Plugin.Log.LogInfo($"[Restauro] {nome}: {reposto} reposto(s), {geradas} masmorra(s), {ja} intacto(s).");
             return log;
