@@ -298,14 +298,17 @@ fence 15 90
             {
                 try
                 {
-                    // A parse error partway through the file leaves the entries already read from
-                    // it in place, while _loadedFrom still says built-in.
+                    // A parse error partway through the file drops the entries already read from
+                    // it and reloads the built-in plans alone, so _loadedFrom stays built-in.
                     Parse(File.ReadAllText(PlanPath));
                     _loadedFrom = PlanPath;
                 }
                 catch (Exception ex)
                 {
                     Plugin.Log.LogWarning($"[Cidade] plano '{PlanPath}': {ex.Message}");
+                    _templates = new Dictionary<string, List<Placement>>(StringComparer.OrdinalIgnoreCase);
+                    _layouts = new Dictionary<string, Layout>(StringComparer.OrdinalIgnoreCase);
+                    Parse(BuiltinPlans);
                 }
             }
             return $"{_templates.Count} template(s), {_layouts.Count} layout(s) de {_loadedFrom}";
@@ -526,9 +529,8 @@ fence 15 90
             float step = 360f / n;
             // The gate takes the segment nearest gateAngle; NaN (no angle in the layout) gives -1,
             // which no k matches, so the ring has no gate. With gateAngle 90 and step 7.5 the gate
-            // is segment 12. A negative angle gives a negative remainder, which also matches no
-            // segment.
-            int gateSeg = float.IsNaN(gateAngle) ? -1 : Mathf.RoundToInt(gateAngle / step) % n;
+            // is segment 12. A negative angle wraps around, so -90 gives the same segment as 270.
+            int gateSeg = float.IsNaN(gateAngle) ? -1 : ((Mathf.RoundToInt(gateAngle / step) % n) + n) % n;
 
             int placed = 0, semChao = 0;
             for (int k = 0; k < n; k++)
