@@ -193,6 +193,7 @@ namespace ValheimMMO.Cities
             Quaternion inverso = Quaternion.Inverse(giro);
             List<Peca> pecas = new List<Peca>();
             List<Peca> marcas = new List<Peca>();
+            List<Peca> marcasDePlaca = new List<Peca>();
             int placasSemPapel = 0;
 
             // NPCs da cidade: a marca fica 1,5 m atras do boneco, olhando para onde ele olha.
@@ -271,7 +272,9 @@ namespace ValheimMMO.Cities
                     string papel = SpawnVillage.PapelDaPlaca(texto);
                     if (papel.Length > 0)
                     {
-                        marcas.Add(new Peca { Prefab = papel, Local = local, Giro = giroLocal, Marca = true });
+                        Peca marcaPlaca = new Peca { Prefab = papel, Local = local, Giro = giroLocal, Marca = true };
+                        marcas.Add(marcaPlaca);
+                        marcasDePlaca.Add(marcaPlaca);
                         continue;
                     }
                     placasSemPapel++;
@@ -293,12 +296,12 @@ namespace ValheimMMO.Cities
 
             // Pecas logo abaixo de uma marca sao o suporte da placa, nao fazem parte do desenho.
             int postes = 0;
-            // A piece at or below a mark and within 1.2 m horizontally is treated as that sign's
+            // A piece at or below a sign mark and within 1.2 m horizontally is treated as that sign's
             // post. Example: a mark at (0, 1, 0) drops a post at (0.5, 0, 0.8), since its
             // horizontal distance is about 0.94 m.
             pecas.RemoveAll(peca =>
             {
-                foreach (Peca marca in marcas)
+                foreach (Peca marca in marcasDePlaca)
                 {
                     if (peca.Local.y <= marca.Local.y && new Vector2(peca.Local.x - marca.Local.x, peca.Local.z - marca.Local.z).magnitude <= 1.2f)
                     {
@@ -340,9 +343,8 @@ namespace ValheimMMO.Cities
                 {
                     templo.y = alturaTemplo;
                 }
-                // Local here is a world-axis offset, not rotated into the player's frame like the
-                // other lines.
-                ancoras.Add(new Peca { Prefab = "ancora", Local = origem - templo, Giro = giro, Marca = true });
+                // Local here is rotated into the player's frame like the other lines.
+                ancoras.Add(new Peca { Prefab = "ancora", Local = inverso * (origem - templo), Giro = giro, Marca = true });
                 saida.Add(string.Format("  ancorado a {0:0.#} m das pedras iniciais.", Vector3.Distance(origem, templo)));
             }
 
