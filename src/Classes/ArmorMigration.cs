@@ -456,7 +456,7 @@ namespace ValheimMMO.Classes
                 if (all[i].m_equipped)
                 {
                     ItemDrop.ItemData off = all[i];
-                    if (ArmorWeights.Blocks(cls, off))
+                    if (ArmorWeights.Blocks(cls, off, ArmorWeights.PlateLearned(p.m_customData)))
                     {
                         string note;
                         ItemDrop.ItemData twin = MakeTwin(off, cls, out note);
@@ -474,7 +474,7 @@ namespace ValheimMMO.Classes
             }
             // The matches are copied first because unequipping changes m_equipped, which the
             // filter reads.
-            foreach (ItemDrop.ItemData it in all.Where(it => (it.m_equipped || it.m_customData.ContainsKey("ValheimMMO.JewelrySlot")) && ArmorWeights.Blocks(cls, it)).ToList())
+            foreach (ItemDrop.ItemData it in all.Where(it => (it.m_equipped || it.m_customData.ContainsKey("ValheimMMO.JewelrySlot")) && ArmorWeights.Blocks(cls, it, ArmorWeights.PlateLearned(p.m_customData))).ToList())
             {
                 it.m_customData.Remove("ValheimMMO.JewelrySlot");
                 p.UnequipItem(it, false);
