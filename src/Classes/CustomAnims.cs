@@ -375,6 +375,10 @@ namespace ValheimMMO.Classes
             {
                 // The runner already holds the clip, so Recycle records this attempt in History
                 // with end "gone".
+                r.EndReason = null;
+                r.Frames = 0;
+                r.MaxWeight = 0f;
+                r.StartedAtTime = Time.time;
                 Recycle(r);
                 Failed++;
                 if (MissingLogged.Add("bones"))
@@ -533,7 +537,7 @@ namespace ValheimMMO.Classes
         {
             foreach (Runner r in Active)
             {
-                if (r.Player == p && !r.FadingOut && (name == null || r.Clip.Name == name))
+                if (r.Player == p && !r.FadingOut && (name == null || string.Equals(r.Clip.Name, name, StringComparison.OrdinalIgnoreCase)))
                     return true;
             }
             return false;
