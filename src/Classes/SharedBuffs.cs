@@ -131,19 +131,22 @@ namespace ValheimMMO.Classes {
             catch (Exception) { Refused++; return; }
 
             ZNetPeer caster = ZNet.instance.GetPeer(sender), recipient = ZNet.instance.GetPeer(target);
+            // The player who hosts the session has no peer of its own: its local player stands in.
+            Player host = target == ZNet.GetUID() && !ZNet.instance.IsDedicated() ? Player.m_localPlayer : null;
+            string recipientName = host != null ? host.GetPlayerName() : recipient?.m_playerName;
             string refusal = null;
             if (!IsShareable(id)) refusal = "not a buff others can get";
             else if (float.IsNaN(strength) || strength <= 0f || strength > MaxStrength || float.IsNaN(seconds)) refusal = "not a real strength or length";
-            else if (caster == null || recipient == null || !caster.IsReady() || !recipient.IsReady()) refusal = "a player is not online";
-            else if (Vector3.Distance(caster.GetRefPos(), recipient.GetRefPos()) > Range + 15f) refusal = "too far apart";
+            else if (caster == null || !caster.IsReady() || host == null && (recipient == null || !recipient.IsReady())) refusal = "a player is not online";
+            else if (Vector3.Distance(caster.GetRefPos(), host != null ? host.transform.position : recipient.GetRefPos()) > Range + 15f) refusal = "too far apart";
             else if (!Allow(sender)) refusal = "too many at once";
             // A buff on yourself is always allowed; otherwise a duel on either side blocks it.
-            else if (sender != target && (Duels.InDuel(caster.m_playerName) || Duels.InDuel(recipient.m_playerName))) refusal = "in a duel";
+            else if (sender != target && (Duels.InDuel(caster.m_playerName) || Duels.InDuel(recipientName))) refusal = "in a duel";
 
             if (refusal != null) {
                 Refused++;
                 Plugin.Log.LogInfo("Shared buffs: " + (caster?.m_playerName ?? sender.ToString()) + " -> "
-                    + (recipient?.m_playerName ?? target.ToString()) + " '" + id + "' refused (" + refusal + ")");
+                    + (recipientName ?? target.ToString()) + " '" + id + "' refused (" + refusal + ")");
                 return;
             }
             var answer = new ZPackage();
@@ -187,10 +190,11 @@ namespace ValheimMMO.Classes {
         // ---- target ---------------------------------------------------------------------------
 
         static void RPC_Apply(long sender, ZPackage pkg) {
-            if (ZNet.instance == null || ZNet.instance.IsServer()) return;
-            // Accept server-relayed buffs only.
+            if (ZNet.instance == null) return;
+            // Accept server-relayed buffs only; on a hosting client the server is this session itself.
             var from = ZNet.instance.GetServerPeer();
-            if (from == null || sender != from.m_uid) return;
+            long server = ZNet.instance.IsServer() ? ZDOMan.GetSessionID() : (from != null ? from.m_uid : 0L);
+            if (server == 0L || sender != server) return;
             string id = pkg.ReadString();
             float seconds = Mathf.Clamp(pkg.ReadSingle(), 1f, MaxSeconds);
             float strength = Mathf.Clamp(pkg.ReadSingle(), 0.01f, 2f);
