@@ -787,7 +787,7 @@ namespace ValheimMMO.Classes
             {
                 t.Light = HandLight(hand, m.Tint);
                 // Same value as CastLightBase, so a cast light glows dimmer than the 1.1 default.
-                if (t.Light != null) t.Light.Base = 0.45f;
+                if (t.Light != null) { t.Light.Base = 0.45f; t.Light.Until = t.Until; }
             }
 
             // Cast circles use CastSigilRadius and 40% strength and follow the caster.
@@ -927,7 +927,8 @@ namespace ValheimMMO.Classes
                     foreach (var go in t.Objects) Fade(go);
                     // A lost target fades the circle early; otherwise it runs
                     // out on its own lifetime.
-                    if (t.Sigil != null && (target == null || target.IsDead()))
+                    if (t.Sigil != null && target != null && target.IsDead()
+                        && t.Sigil.Follow == target.transform)
                         t.Sigil.FadeOut();
                     Persists.Remove(t.Key);
                     continue;
@@ -2009,7 +2010,10 @@ namespace ValheimMMO.Classes
             // One material per slot, rebuilt only when the shader choice changes. Queue 3100 lies
             // in the transparent range, after opaque geometry.
             if (slot.Mat == null || slot.Mat.shader != shader)
+            {
+                if (slot.Mat != null) UnityEngine.Object.Destroy(slot.Mat);
                 slot.Mat = new Material(shader) { name = "ValheimMMO_SpellGhost", renderQueue = 3100 };
+            }
 
             slot.Root.SetActive(true);
             slot.Root.transform.SetPositionAndRotation(t.Caster.transform.position,
