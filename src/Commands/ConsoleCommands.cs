@@ -1231,7 +1231,7 @@ namespace ValheimMMO.Commands
                             // The list always holds every tier exactly once, so the loop below can
                             // fall through to altars when no city is founded at all.
                             for (int k = 1; k <= Cities.CitySystem.Defs.Length; k++)
-                                tiers.Add((pl - 1 + k) % Cities.CitySystem.Defs.Length + 1);
+                                tiers.Add((Math.Max(pl, 1) - 2 + k) % Cities.CitySystem.Defs.Length + 1);
                         }
 
                         foreach (int t in tiers)
