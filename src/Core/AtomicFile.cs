@@ -117,6 +117,31 @@ namespace ValheimMMO.Core
             }
             // The temp file is removed too, since it can hold a full copy of the data.
             TryDelete(path + ".tmp");
+            // So are the copies Load set aside.
+            TryDelete(path + ".bad");
+            DeleteQuarantined(path);
+        }
+
+        private static void DeleteQuarantined(string path)
+        {
+            try
+            {
+                var dir = Path.GetDirectoryName(path);
+                if (string.IsNullOrEmpty(dir))
+                {
+                    dir = ".";
+                }
+                foreach (var c in Candidates(path))
+                {
+                    foreach (var f in Directory.GetFiles(dir, Path.GetFileName(c) + ".corrupt-*"))
+                    {
+                        TryDelete(f);
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
         }
 
         private static void TryDelete(string p)
@@ -163,6 +188,9 @@ namespace ValheimMMO.Core
                     {
                         TryDelete(path + suffix);
                     }
+                    // The copies Load set aside hold the same data, so they go as well.
+                    TryDelete(path + ".bad");
+                    DeleteQuarantined(path);
                 }
                 else
                 {
