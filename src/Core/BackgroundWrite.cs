@@ -24,6 +24,9 @@ namespace ValheimMMO.Core
         // Files whose write failed, so the saver can be told to try again.
         private static readonly HashSet<string> Failed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
+        // Files a worker has taken text for and may be writing to disk right now.
+        private static readonly HashSet<string> Writing = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
         public static void Text(string path, string text, string what)
         {
             lock (Gate)
@@ -51,12 +54,14 @@ namespace ValheimMMO.Core
                 {
                     // Text is taken and removed under the lock, but written outside it, so Text()
                     // never waits on the disk.
+                    Writing.Remove(path);
                     if (!Waiting.TryGetValue(path, out text))
                     {
                         Busy.Remove(path);
                         return;
                     }
                     Waiting.Remove(path);
+                    Writing.Add(path);
                 }
 
                 try
@@ -89,7 +94,8 @@ namespace ValheimMMO.Core
         }
 
         /// <summary>
-        /// Writes everything waiting, then waits up to five seconds for the workers to finish. Called when the
+        /// Writes everything waiting that no worker is writing now, then waits up to five seconds for the workers
+        /// (which take the rest) to finish. Called when the
         /// server is stopping, so no change stays in memory only.
         /// </summary>
         public static void FlushAll()
@@ -97,8 +103,18 @@ namespace ValheimMMO.Core
             List<KeyValuePair<string, string>> left;
             lock (Gate)
             {
-                left = new List<KeyValuePair<string, string>>(Waiting);
-                Waiting.Clear();
+                left = new List<KeyValuePair<string, string>>();
+                foreach (var kv in Waiting)
+                {
+                    if (!Writing.Contains(kv.Key))
+                    {
+                        left.Add(kv);
+                    }
+                }
+                foreach (var kv in left)
+                {
+                    Waiting.Remove(kv.Key);
+                }
             }
             foreach (var kv in left)
             {
@@ -112,8 +128,8 @@ namespace ValheimMMO.Core
                     Plugin.Log?.LogWarning("Could not save " + kv.Key + ": " + e.Message);
                 }
             }
-            // After five seconds this returns even if a worker is still writing. That worker finds
-            // Waiting empty and exits on its own.
+            // After five seconds this returns even if a worker is still writing. That worker writes
+            // the text still waiting for its file, then exits on its own.
             var until = DateTime.UtcNow.AddSeconds(5);
             while (DateTime.UtcNow < until)
             {
