@@ -121,7 +121,7 @@ namespace ValheimMMO.Core
 
         /// <summary>An override next to the DLL or a built-in copy.</summary>
         public static bool Exists(string path)
-            => File.Exists(path) || Self.GetManifestResourceInfo("ValheimMMO." + Path.GetFileName(path)) != null || Self.GetManifestResourceInfo("ValheimMMO." + Path.GetFileName(path) + ".gz") != null;
+            => File.Exists(path) || HasBuiltIn(Path.GetFileName(path));
 
         /// <summary>An embedded resource from this DLL as raw bytes.</summary>
         public static byte[] Bytes(string resource)
