@@ -284,7 +284,15 @@ namespace ValheimMMO.Cosmetics {
       if (vis == null) return;
       // Only null hands the VisEquipment back to its ZDO. An empty look is kept and shows nothing.
       if (look == null) Overrides.Remove(vis);
-      else Overrides[vis] = look;
+      else {
+        Overrides[vis] = look;
+        // A Rig is attached even when nothing shows yet, so its teardown removes the entry.
+        if (!Rigs.ContainsKey(vis)) {
+          var rig = vis.gameObject.AddComponent<Rig>();
+          rig.Vis = vis;
+          Rigs[vis] = rig;
+        }
+      }
     }
 
     // The codes a VisEquipment should be wearing, override first. "right;left".
