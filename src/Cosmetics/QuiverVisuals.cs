@@ -147,7 +147,11 @@ namespace ValheimMMO.Cosmetics
             foreach (KeyValuePair<VisEquipment, Rig> entry in Rigs)
             {
                 if (entry.Key != null && entry.Value != null)
-                    entry.Value.Rebuild(entry.Key, DesiredOf(entry.Key));
+                {
+                    string want = DesiredOf(entry.Key);
+                    if (want.Length > 0 && CapeOn(entry.Key)) want += "|+cape";
+                    entry.Value.Rebuild(entry.Key, want);
+                }
             }
         }
 
