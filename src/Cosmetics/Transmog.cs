@@ -327,7 +327,7 @@ namespace ValheimMMO.Cosmetics
         private static void Announce(Player p, List<string> added)
         {
             // Only the local player is shown the message.
-            if (p != Player.m_localPlayer || added.Count == 0) { return; }
+            if (p == null || p != Player.m_localPlayer || added.Count == 0) { return; }
             var msg = added.Count == 1
                 ? "Appearance collected: " + DisplayName(added[0])
                 : $"{added.Count} appearances collected";
