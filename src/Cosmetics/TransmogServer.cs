@@ -90,6 +90,7 @@ namespace ValheimMMO.Cosmetics
                 // No world up: forget everything, the next one is somebody else's
                 if (ZNet.instance == null)
                 {
+                    FlushIfDirty();
                     _wardrobes = null;
                     _registeredOn = null;
                     _migrated = false;
@@ -101,6 +102,9 @@ namespace ValheimMMO.Cosmetics
             {
                 _registeredOn = ZRoutedRpc.instance;
                 _registeredOn.Register<ZPackage>(ReqRpc, RPC_Request);
+                // Written with the other stores when the world is saved, the server stops or the
+                // process quits, so a change younger than the 5 s throttle is not lost.
+                StoreFlush.Register("Transmog wardrobes", FlushIfDirty);
             }
             // Load already calls TryMigrate, so the else only retries on later ticks.
             if (_wardrobes == null)
@@ -259,6 +263,12 @@ namespace ValheimMMO.Cosmetics
             {
                 Plugin.Log.LogWarning($"Transmog: could not take the account out of wardrobe.json: {ex.Message}");
             }
+        }
+
+        static void FlushIfDirty()
+        {
+            if (_dirty && _wardrobes != null)
+                Save();
         }
 
         static void Save()
