@@ -367,7 +367,7 @@ namespace ValheimMMO.Currency
             }
             DropsGiven++;
             bool booked = NoteGold(killer, copper, prefab);
-            if (killer == ZNet.GetUID()) { Pay(copper, prefab, true); return null; } // no RPC goes to yourself
+            if (killer == ZNet.GetUID()) { Pay(copper, prefab, booked); return null; } // no RPC goes to yourself
             var pkg = new ZPackage();
             pkg.Write(copper);
             pkg.Write(prefab);
@@ -420,7 +420,7 @@ namespace ValheimMMO.Currency
         {
             var p = Player.m_localPlayer;
             if (p == null || copper <= 0) return;
-            copper = Math.Max(1, (long)Math.Round(copper * Progression.SpawnerFatigue.LastFactor));
+            if (!booked) copper = Math.Max(1, (long)Math.Round(copper * Progression.SpawnerFatigue.LastFactor));
             Gold.Add(p, copper, true);
             EconomyTelemetry.Count("coinDrop", copper, null);
             if (booked) return;
