@@ -51,7 +51,7 @@ namespace ValheimMMO.Currency
             void Part(long v, string unit, string hex)
             {
                 if (out_.Length > (negative ? 1 : 0)) out_.Append(' ');
-                string part = (unit == "g" ? v.ToString("N0") : v.ToString()) + unit;
+                string part = (unit == "g" && color ? v.ToString("N0") : v.ToString()) + unit;
                 out_.Append(color ? "<color=" + hex + ">" + part + "</color>" : part);
             }
             if (negative) out_.Append('-');
