@@ -168,6 +168,10 @@ namespace ValheimMMO.Currency
                 // Old flat rule: still counted against the day, exactly.
                 long old = (long)ValuableMarket.BaseCopper(prefab) * count;
                 // The cap is taken before anything moves. A non-null reason refuses the sale.
+                var bags = player.GetInventory();
+                if (!bags.ContainsItem(item) && !bags.GetAllItems().Exists(i => i != null
+                        && ValuableMarket.PrefabOf(i) == prefab && i.m_stack >= count))
+                    return "no longer in your bags";
                 var cap = NoCoins.TakeFromCap(player, old);
                 if (cap != null) return cap;
                 Finish(player, item, prefab, count, old, done);
@@ -204,8 +208,9 @@ namespace ValheimMMO.Currency
             catch (Exception) { return; }
             Results++;
             var pending = _pending;
-            // Any parsed result clears the pending sale, even one with a different escrow id.
-            _pending = null;
+            // Only a result carrying the pending sale's escrow id clears it.
+            if (pending == null || (long?)r["id"] != pending.EscrowId) pending = null;
+            else _pending = null;
             var player = Player.m_localPlayer;
             Log.Add(json);
             if (Log.Count > 20) Log.RemoveAt(0);
