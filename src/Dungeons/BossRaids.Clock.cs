@@ -73,7 +73,7 @@ namespace ValheimMMO.Dungeons
             }
             RandEventSystem.instance.ResetRandomEvent();
             Plugin.Log.LogInfo("[Raid de boss] " + eventName + ": boss derrotado, evento encerrado.");
-            MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center, "A vinganca foi contida!", 0, null, false, true);
+            ZRoutedRpc.instance?.InvokeRoutedRPC(ZRoutedRpc.Everybody, "ShowMessage", (int)MessageHud.MessageType.Center, "A vinganca foi contida!");
         }
 
         private static int ReadDay(string key)
