@@ -160,7 +160,7 @@ namespace ValheimMMO.Dungeons
             var from = online.FirstOrDefault(o => DungeonServer.Same(o.Name, caster));
             var who = online.FirstOrDefault(o => DungeonServer.Same(o.Name, target));
             if (from == null || who == null) { message = "No one to cleanse."; return 0; }
-            if (Vector3.Distance(from.Pos, who.Pos) > 45f) { message = target + " is too far away."; return 0; }
+            if (Vector3.Distance(from.Pos, who.Pos) > DispelRange) { message = target + " is too far away."; return 0; }
 
             // The caster must be in the affliction's run, unless they are cleansing themselves.
             var gone = All.Where(a => DungeonServer.Same(a.Player, target) && take.Contains(a.Def.kind, StringComparer.OrdinalIgnoreCase)
