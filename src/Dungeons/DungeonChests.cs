@@ -474,7 +474,7 @@ public static class DungeonChests
                         continue;
                     }
                     // A Root that Unity has destroyed is spawned again.
-                    if (s == null || s.Root == null) Here[tag] = s = Make(def, l, copy, chest);
+                    if (s == null || s.Root == null) { s = Make(def, l, copy, chest); if (s == null) Here.Remove(tag); else Here[tag] = s; }
                     // A chest whose prefab does not resolve is retried on every tick.
                     if (s == null) continue;
 
