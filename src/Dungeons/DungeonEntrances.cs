@@ -502,6 +502,7 @@ namespace ValheimMMO.Dungeons
             {
                 raw = Vector3.one;
                 rawLo = new Vector3(-0.5f, 0f, -0.5f);
+                rawHi = new Vector3(0.5f, 1f, 0.5f);
             }
 
             // a piece authored with its long side along +Z is turned 90 degrees before sizing
