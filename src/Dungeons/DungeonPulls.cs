@@ -76,7 +76,7 @@ namespace ValheimMMO.Dungeons
             PackDef def, Vector3 center, List<Character> mobs)
         {
             DungeonDef dungeon = run.Host.Def;
-            Pack p = new Pack { Run = run, Def = def, Id = packId, Index = index, Center = center };
+            Pack p = new Pack { Run = run, Def = def, Id = packId, Index = index, Center = center, LegStarted = Time.time };
             // The pack's own aggro wins, then the dungeon's, then the configured default.
             p.Aggro = def.aggro > 0f ? def.aggro
                 : dungeon.aggro > 0f ? dungeon.aggro : DefaultAggro;
@@ -105,8 +105,8 @@ namespace ValheimMMO.Dungeons
             // mis-placed pack (the catalog invariants say the same), so it sits.
             if (def.patrol != null && def.patrol.points.Count >= 2)
             {
-                // Route is assigned even when fewer than two waypoints resolve; only the walk
-                // speed depends on the resolved count.
+                // Route is kept only when at least two waypoints resolve; otherwise the pack
+                // sits.
                 p.Route = RouteOf(run.Host, def, center);
                 if (p.Route.Count >= 2)
                     foreach (Character c in mobs)
@@ -117,6 +117,7 @@ namespace ValheimMMO.Dungeons
                         // whole pack, which walks as one.
                         if (def.patrol.speed > 0f) c.m_walkSpeed = def.patrol.speed;
                     }
+                else p.Route = null;
             }
 
             Packs[packId] = p;
@@ -336,7 +337,7 @@ namespace ValheimMMO.Dungeons
                 // one pull happens per pack per tick.
                 if (TryProximity(p, alive, online)) continue;
                 // Advance runs only for a pack with a route that TryJoin did not pull.
-                if (p.Route == null || !TryJoin(p, alive))
+                if (!TryJoin(p, alive))
                     if (p.Route != null) Advance(p, alive, now);
             }
         }
