@@ -363,8 +363,8 @@ namespace ValheimMMO.Events
         {
             if (e == null) return false;
             if (RunningNow.Any(r => r.Def == e && r.Season == season)) return true;
-            // A forced run counts above. The grace day needs events on and Force other than "off".
-            if (!Enabled || Force == "off") return false;
+            // A forced run counts above. The grace day needs events on and Force other than "off" or "none".
+            if (!Enabled || Force == "off" || Force == NoFaction) return false;
             DateTime end = EndOf(e, season);
             DateTime now = DateTime.UtcNow;
             // The grace day runs from the end to one day after it. Ends Jan 7 00:00 keeps the
