@@ -423,6 +423,7 @@ public static class Seasons
         private const uint DwellSpan = 240u;
         private static GameObject _go;
         private static ParticleSystem _ps;
+        private static Material _mat;                       // kept for the next snow object
         private static float _level, _nextCheck;            // eased 0..1 so it fades in/out
 
         public static object State() => new {
@@ -539,12 +540,12 @@ public static class Seasons
             // material.
             var shader = Shader.Find("Legacy Shaders/Particles/Alpha Blended")
                          ?? Shader.Find("Sprites/Default") ?? Shader.Find("UI/Default");
-            if (shader != null)
+            if (_mat == null && shader != null)
             {
-                var mat = new Material(shader) { name = "ValheimMMO_Snowflake" };
-                mat.mainTexture = Dot();
-                rend.sharedMaterial = mat;
+                _mat = new Material(shader) { name = "ValheimMMO_Snowflake" };
+                _mat.mainTexture = Dot();
             }
+            if (_mat != null) rend.sharedMaterial = _mat;
             _ps.Play();
         }
 
