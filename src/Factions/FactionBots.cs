@@ -343,9 +343,9 @@ namespace ValheimMMO.Factions
                 {
                     foreach (string w in dt.WeaponChoices)
                     {
-                        // Ranged dungeon weapons are dropped for a creature that cannot use ranged
-                        // weapons, because its own weapon set would not match.
-                        if (!baseHasRanged && IsRangedWeapon(ObjectDB.instance?.GetItemPrefab(w)))
+                        // Ranged dungeon weapons are dropped from the melee pick, because the
+                        // creature's own weapon set would not match.
+                        if (IsRangedWeapon(ObjectDB.instance?.GetItemPrefab(w)))
                         {
                             continue;
                         }
@@ -460,7 +460,7 @@ namespace ValheimMMO.Factions
         /// A random start staggers the 20-second ticks so that many bots do not all think on the
         /// same frame.
         /// </summary>
-        private float _t = UnityEngine.Random.Range(0f, 10f);
+        private float _t;
         private Character _c;
         private MonsterAI _ai;
         private float _raidT;
@@ -472,6 +472,7 @@ namespace ValheimMMO.Factions
 
         private void Awake()
         {
+            _t = UnityEngine.Random.Range(0f, 10f);
             _c = GetComponent<Character>();
             _ai = GetComponent<MonsterAI>();
         }
