@@ -609,13 +609,18 @@ namespace ValheimMMO.Factions
             _pinT += dt;
             if (_pinT < 5f) return;
             _pinT = 0f;
-            for (int t = 1; t <= Tiers; t++)
+            for (int t = 1; t <= MaxTier; t++)
                 for (int f = 1; f <= 2; f++)
                 {
                     bool founded = Founded(f, t, out var pos);
                     // Planned camps are pinned only for tier 1 or for tiers the local player has
                     // discovered; founded camps are always pinned.
-                    if (!founded && !(Planned(f, t, out pos) && (t <= 1 || CitySystem.IsDiscovered(Player.m_localPlayer, t)))) continue;
+                    if (t > Tiers || (!founded && !(Planned(f, t, out pos) && (t <= 1 || CitySystem.IsDiscovered(Player.m_localPlayer, t)))))
+                    {
+                        if (_pins.TryGetValue((f, t), out var stale) && stale != null) { try { Minimap.instance.RemovePin(stale); } catch { } }
+                        _pins.Remove((f, t));
+                        continue;
+                    }
                     string label = "Acamp. " + Factions.Name(f) + " T" + t + (!founded ? " (planejado)" : IsRazed(f, t) ? " (saqueado)" : "");
                     if (_pins.TryGetValue((f, t), out var pin) && pin != null)
                     {
