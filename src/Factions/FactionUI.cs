@@ -78,10 +78,15 @@ namespace ValheimMMO.Factions
                     {
                         sb.Append(Mathf.RoundToInt(Vector3.Distance(p.transform.position, fp) / 10f));
                     }
+                    if (planned)
+                    {
+                        sb.Append(':').Append((tier <= 1 || CitySystem.IsDiscovered(p, tier)) ? 1 : 0);
+                    }
                     if (founded)
                     {
                         sb.Append(':').Append((FactionCamps.IsRazed(f, tier) ? 1 : 0)).Append(':').Append(FactionCamps.Raids(f, tier)).Append(':')
-                          .Append(FactionCamps.DefendersNear(f, fp, 250f));
+                          .Append(FactionCamps.DefendersNear(f, fp, 250f)).Append(':')
+                          .Append(FactionCamps.IsRazed(f, tier) ? Mathf.CeilToInt((float)FactionCamps.RazedLeft(f, tier) / 60f) : 0);
                     }
                 }
             }
