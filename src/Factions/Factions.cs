@@ -122,7 +122,7 @@ namespace ValheimMMO.Factions
             }
             int f = Of(p);
             // One cached value is shared by all callers. A forced call bypasses it.
-            if (!force && f == _lastSynced)
+            if (!force && f == _lastSynced && p.m_nview.GetZDO().GetInt(ZdoFaction, 0) == f)
             {
                 return;
             }
