@@ -228,7 +228,7 @@ namespace ValheimMMO.Finder {
                     StatusAt = Time.time;
                     // The immediate alert happens only when a ready check first appears. Tick then
                     // repeats it every 4 s while it is unanswered.
-                    if (Status.ready != null && !wasReady) { _nextAlert = 0; Alert(); }
+                    if (Status.ready != null && !wasReady) { _nextAlert = Time.time + 4f; Alert(); }
                     break;
                 case "info":
                     Info = FinderNet.Read<FinderInfo>(json);
