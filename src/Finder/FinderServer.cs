@@ -500,8 +500,9 @@ namespace ValheimMMO.Finder
             // The party leader may queue the whole party.
             if (req.party)
             {
-                // An empty req.leader passes this check.
-                if (!string.IsNullOrEmpty(req.leader) && !Same(req.leader, name))
+                // The request must name the requester as the party leader, and a requester with
+                // party members on the server's roster must lead that party.
+                if (!Same(req.leader, name) || Territory.PartyRegistry.RosterOf(name).Count() > 1 && !Territory.PartyRegistry.LeadsGroup(name))
                 { Notice(name, "Only your party leader can queue the party."); return; }
                 foreach (string other in req.roster)
                 {
