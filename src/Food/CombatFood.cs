@@ -188,9 +188,9 @@ namespace ValheimMMO.Food
                 case Efeito.CustoEitr: return v >= 0f ? "−" + pct + "% de eitr por ataque" : "+" + pct + "% de eitr por ataque";
                 case Efeito.Atordoamento: return s + pct + "% de atordoamento";
                 case Efeito.RD: return v >= 0f ? "−" + pct + "% de dano recebido" : "+" + pct + "% de dano recebido";
-                // The resistance lines always show a minus, even for negative values.
-                case Efeito.ResFogo: return "−" + pct + "% de dano de fogo recebido";
-                case Efeito.ResGelo: return "−" + pct + "% de dano de gelo recebido";
+                // The resistance lines show a minus for positive values and a plus for negative ones.
+                case Efeito.ResFogo: return v >= 0f ? "−" + pct + "% de dano de fogo recebido" : "+" + pct + "% de dano de fogo recebido";
+                case Efeito.ResGelo: return v >= 0f ? "−" + pct + "% de dano de gelo recebido" : "+" + pct + "% de dano de gelo recebido";
                 default: return e + " " + s + pct + "%";
             }
         }
