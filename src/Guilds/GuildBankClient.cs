@@ -209,10 +209,10 @@ namespace ValheimMMO.Guilds
         /// </summary>
         private static void MoveStarts(bool vault) { if (vault && _moveDepth++ == 0) EscrowClient.Before(); }
         /// <summary>
-        /// The bracket closes only when the outermost move ends and a batch was actually sent. A
-        /// move that changed nothing leaves the escrow open until the next tick.
+        /// The bracket closes when the outermost move ends, whether or not a batch was sent, so a
+        /// move that changed nothing does not leave the escrow open.
         /// </summary>
-        private static void MoveEnds(bool vault) { if (vault && --_moveDepth == 0 && _sentSinceSave) SavedAfterMove(); }
+        private static void MoveEnds(bool vault) { if (vault && --_moveDepth == 0) SavedAfterMove(); }
         private static void SavedAfterMove()
         { _sentSinceSave = false; EscrowClient.After(); }
 
@@ -612,7 +612,7 @@ namespace ValheimMMO.Guilds
                 UI.Toast.Show(r.Message, r.Ok ? (Color?)null : UI.Theme.Bad, 6f);
             // The treasury has changed: ask again and redraw.
             RepairInfo = null;
-            RepairInfoNow(false);
+            RepairInfoNow(true);
             _repairRebuild?.Invoke();
         }
         public static void RepairInfoNow(bool force = false)
