@@ -41,8 +41,8 @@ namespace ValheimMMO.Guilds
         {
             return new
             {
-                disband = true,
-                rename = true,
+                disband = rank == 0,
+                rename = rank == 0,
                 setMotd = GuildServer.Can(g, rank, GuildPerm.ManageGuild),
                 editMotd = GuildServer.Can(g, rank, GuildPerm.EditMotd),
                 recruiting = GuildServer.Can(g, rank, GuildPerm.ManageGuild),
@@ -95,7 +95,7 @@ namespace ValheimMMO.Guilds
             if (!GuildServer.Active) throw new InvalidOperationException("guilds are not running (no world loaded)");
             var g = GuildServer.GuildOf(rec.Name);
             var me = g?.Find(rec.Name);
-            if (g == null || me == null) return new { inGuild = true, guild = (object)null };
+            if (g == null || me == null) return new { inGuild = false, guild = (object)null };
             var online = GuildServer.OnlineNames();
             var officer = GuildServer.Can(g, me, GuildPerm.OfficerChatRead);
             var rights = new List<string>();
@@ -417,7 +417,7 @@ namespace ValheimMMO.Guilds
                     {
                         name = g.Name, created = g.Created, level = GuildAchievements.LevelOf(g), realm = world,
                         members = g.Members.Count, online = g.Members.Count(m => online.Contains(m.Name)),
-                        master = g.Members.FirstOrDefault(m => m.Rank == 0)?.Name ?? "",
+                        master = g.Members.Where(m => m.Rank == 0 && Highlights.MayName(m.Name)).Select(m => m.Name).FirstOrDefault() ?? "",
                         // Officers who may accept members, named only where Highlights allows it.
                         leaders = g.Members.Where(m => m.Rank > 0 && GuildServer.Can(g, m, GuildPerm.ManageGuild)
                                                        && Highlights.MayName(m.Name)).Select(m => m.Name).ToArray(),
