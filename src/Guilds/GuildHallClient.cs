@@ -59,6 +59,7 @@ namespace ValheimMMO.Guilds
             {
                 _registeredOn = null;
                 State = null;
+                Version++;
                 _askedFor = null;
                 Casting = false;
                 _travel = false;
