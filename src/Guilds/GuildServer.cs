@@ -114,7 +114,14 @@ namespace ValheimMMO.Guilds
             catch (Exception e)
             {
                 Plugin.Log.LogError("Guilds: could not read " + path + ": " + e.Message);
-                File.Copy(path, path + ".bad", true);
+                try
+                {
+                    File.Copy(path, path + ".bad", true);
+                }
+                catch (Exception copyError)
+                {
+                    Plugin.Log.LogWarning("Guilds: could not keep a copy of " + path + ": " + copyError.Message);
+                }
                 _guilds = new List<Guild>();
             }
 
@@ -1078,7 +1085,9 @@ namespace ValheimMMO.Guilds
             if (self == null) return null;
             if (g.Members.Count == 1)
             {
-                Disband(g, self.Name);
+                string outcome = Disband(g, self.Name);
+                if (_guilds.Contains(g))
+                    return "still listed in <" + g.Name + ">, its last member: " + outcome;
                 return "left <" + g.Name + ">, its last member: the guild was disbanded";
             }
             string notice = self.Name + " has moved to " + realmName + ".";
