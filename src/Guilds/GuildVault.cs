@@ -275,8 +275,8 @@ namespace ValheimMMO.Guilds
                 slots[key] = (slots.TryGetValue(key, out int s) ? s : 0) - 1;
             }
 
-            bool parkedSome = net.Values.Any(n => n > 0);
-            bool clearedSome = net.Values.Any(n => n < 0);
+            bool parkedSome = net.Values.Any(n => n < 0);
+            bool clearedSome = net.Values.Any(n => n > 0);
             // Net per kind is units withdrawn minus units stored. Only kinds with a positive net
             // count. Each of those counts its net slot change, but never less than one stack.
             // Withdrawing Wood 50 from one slot and storing Wood 20 in two slots nets 10 units and
