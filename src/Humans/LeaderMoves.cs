@@ -347,7 +347,11 @@ namespace ValheimMMO.Humans
             // Each new wind carries a new end time, so repeated blows never compare equal here.
             if (wind == _seenWind) return;
             _seenWind = wind;
-            if (wind.Length == 0) return;
+            if (wind.Length == 0)
+            {
+                if (_cone != null && Time.time < _coneEnd) UnityEngine.Object.Destroy(_cone);
+                return;
+            }
 
             string[] p = wind.Split('|');
             // A dedicated server draws nothing. Values with fewer than five fields are ignored.
