@@ -38,16 +38,17 @@ namespace ValheimMMO.Hunger
         }
     }
 
-    // Quando pode comer decide o HungerSystem
+    // O HungerSystem pode vetar a refeicao; o resto decidem as regras vanilla
     [HarmonyPatch(typeof(Player), "CanEat")]
     internal static class Player_CanEat_Patch
     {
         private static bool Prefix(Player __instance, ItemDrop.ItemData item, bool showMessages, ref bool __result)
         {
             if (!ModConfig.HungerEnabled.Value) return true;
-            // Returning false skips vanilla CanEat entirely. HungerSystem alone decides while
-            // hunger is enabled.
-            __result = HungerSystem.CanEatNow(__instance, item, showMessages);
+            // Returning false skips vanilla CanEat only when HungerSystem refuses. Otherwise the
+            // vanilla food checks still run.
+            if (HungerSystem.CanEatNow(__instance, item, showMessages)) return true;
+            __result = false;
             return false;
         }
     }
