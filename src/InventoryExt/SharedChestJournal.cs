@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using BepInEx;
 using HarmonyLib;
 using Newtonsoft.Json;
@@ -25,6 +26,9 @@ namespace ValheimMMO.InventoryExt
         private static long _preparedGen;
         private static long _writtenGen;
         private static volatile bool _saveDone;
+        // The generation whose save thread finished last, and the one each save thread belongs to.
+        private static long _doneGen;
+        [ThreadStatic] private static long _threadGen;
         private static readonly object Gate = new object();
         public static int Replayed, ReplayMissing, ReplayMailed;
         // The tag of this run in every take id, so a take from the last run is kept apart from one
@@ -194,8 +198,12 @@ namespace ValheimMMO.InventoryExt
         // Whether the save that the timer asked for has finished: the game hands the next one over
         // while the last is still writing.
         [HarmonyPatch(typeof(ZNet), "SaveWorldThread")]
+        [HarmonyPrefix]
+        private static void ZNet_SaveWorldThreadStart() { _threadGen = Interlocked.Read(ref _preparedGen); }
+
+        [HarmonyPatch(typeof(ZNet), "SaveWorldThread")]
         [HarmonyPostfix]
-        private static void ZNet_SaveWorldThread() { _saveDone = true; }
+        private static void ZNet_SaveWorldThread() { Interlocked.Exchange(ref _doneGen, _threadGen); _saveDone = true; }
 
         // Every world save also runs a tick, so a finished save is confirmed in the journal without
         // waiting for the next outside call.
@@ -225,7 +233,8 @@ namespace ValheimMMO.InventoryExt
 
             // A confirm is written only for a save that was prepared and has finished, and only
             // once per generation.
-            if (!_saveDone || _preparedGen == 0 || _preparedGen == _writtenGen) return;
+            if (!_saveDone || _preparedGen == 0 || _preparedGen == _writtenGen
+                || Interlocked.Read(ref _doneGen) != _preparedGen) return;
             _saveDone = false;
             _writtenGen = _preparedGen;
             // The confirm goes in before compaction, so Compact sees the new base.
