@@ -95,9 +95,9 @@ namespace ValheimMMO.InventorySlots
             _slotRoot.pivot = gridRoot.pivot;
             _slotRoot.sizeDelta = gridRoot.rect.size;
             var sourceParent = gridRoot.parent;
-            // Subtracting anchoredPosition leaves the anchor reference point of the grid, so slot
-            // positions are measured from the same origin the grid uses.
-            var gridPos = gridRoot.localPosition - (Vector3)gridRoot.anchoredPosition;
+            // The grid's local position is its pivot point, so the slot root, with the same size
+            // and pivot, lands exactly over the grid.
+            var gridPos = gridRoot.localPosition;
             if (ToPanelSpace(sourceParent, player, ref gridPos))
             {
                 _slotRoot.localPosition = gridPos;
