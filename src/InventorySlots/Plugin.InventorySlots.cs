@@ -282,7 +282,11 @@ internal static class EquipmentRow
                         if (inv.GetItemAt(x, y) == null) { free = new Vector2i(x, y); break; }
             }
             if (free.x < 0) // banda cheia tambem: cresce uma linha
-            { inv.m_height++; bandH++; free = new Vector2i(0, bandH - 1); }
+            {
+                foreach (var o in inv.GetAllItems())
+                    if (o.m_gridPos.y >= bagRows && o.m_gridPos.y < bandH) o.m_gridPos = new Vector2i(o.m_gridPos.x, o.m_gridPos.y + 1);
+                inv.m_height++; bandH++; free = new Vector2i(0, bagRows); bagRows++;
+            }
             it.m_gridPos = free;
             changed = true;
         }
@@ -453,6 +457,7 @@ internal static class InventoryGui_OnSelectedItem_RowPatch
         }
 
         // item da fileira -> mochila (ou fileira -> fileira)
+        var fromSlot = EquipmentRow.SlotAt(pi, dragged.m_gridPos.x, dragged.m_gridPos.y);
         if (dragged.m_equipped) player.UnequipItem(dragged, false);
         if (target == pi)
         {
@@ -462,7 +467,7 @@ internal static class InventoryGui_OnSelectedItem_RowPatch
             {
                 // A swap is allowed only if the occupant can go into the slot the dragged item is
                 // leaving. Otherwise the dragged item just goes back to the first free bag cell.
-                if (!EquipmentRow.Fits(EquipmentRow.SlotAt(pi, dragged.m_gridPos.x, dragged.m_gridPos.y), occ))
+                if (!EquipmentRow.Fits(fromSlot, occ))
                 {
                     EquipmentRow.ReturnToBag(pi, dragged, force: true);
                     __instance.SetupDragItem(null, null, 1);
