@@ -138,7 +138,7 @@ namespace ValheimMMO.Loot
             if (Masks.TryGetValue(set + "/" + file, out cached)) { return cached; }
 
             Texture2D tex = null;
-            byte[] png = DataFiles.Bytes(set + "tex/" + file);
+            byte[] png = DataFiles.Bytes((string.IsNullOrEmpty(set) || set.EndsWith("/") || set.EndsWith("\\") ? set : set + "/") + "tex/" + file);
             if (png != null && LoadImage != null)
             {
                 // The 2×2 size is only a placeholder; LoadImage resizes the texture to the PNG's
@@ -155,13 +155,15 @@ namespace ValheimMMO.Loot
         public static Texture2D Dyed(Texture2D tex, Texture2D mask, Color dye)
         {
             if (tex == null || mask == null || !mask.isReadable) { return tex; }
-            if (!tex.isReadable) { tex = Readable(tex); }
+            Texture2D read = null;
+            if (!tex.isReadable) { tex = read = Readable(tex); }
             if (tex == null) { return null; }
 
             var pixels = tex.GetPixels();
             int w = tex.width, h = tex.height;
             Texture2D dyed = new Texture2D(w, h, TextureFormat.RGBA32, true) { name = tex.name + "_dyed" };
             dyed.wrapMode = tex.wrapMode;
+            if (read != null) { UnityEngine.Object.Destroy(read); }
 
             // Example: dye grey 0.3 and pixel grey 0.6 give dye × 2. The pixel keeps its light and
             // dark in the dye's hue, and channels above 1 are clamped when stored.
