@@ -222,7 +222,7 @@ namespace ValheimMMO.Loot
                 SetPalettes.Pal pal = Core.Headless.Is ? null : SetPalettes.Get(d.Palette);
                 if (pal != null) RecolorPalette(ci.ItemPrefab, sh, pal);
                 else if (!Core.Headless.Is && !string.IsNullOrEmpty(d.Tint) && ColorUtility.TryParseHtmlString(d.Tint, out Color tint))
-                    Recolor(ci.ItemPrefab, sh, tint, d.Prefab.EndsWith("Ring"), d.Prefab.EndsWith("IronPlate"));
+                    Recolor(ci.ItemPrefab, sh, tint, d.Prefab.EndsWith("Ring"), d.Weight == ArmorWeight.Plate);
                 // Dress() reports whether the chest/leg mesh pulled through.
                 if (ClassSetModels.IsModelled(d.Prefab) && ClassSetModels.Dress(ci.ItemPrefab, d.Prefab)) models++;
                 // Our own icon for it; the base's own icon stays for any piece without one.
