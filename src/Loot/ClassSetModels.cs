@@ -112,7 +112,7 @@ namespace ValheimMMO.Loot
             // prefab.
             if (_bones != null)
             {
-                return true;
+                return _bind.Length == _bones.Length;
             }
             GameObject player = PrefabManager.Instance.GetPrefab("Player");
             // Falls back to the start screen's player prefab when the prefab manager has none.
@@ -297,6 +297,19 @@ namespace ValheimMMO.Loot
                     // The clone carries the prefab's renamed vanilla children. Restoring their
                     // names lets Dress record them as vanilla attach points again.
                     child.name = child.name.Substring(Off.Length);
+                }
+            }
+            // The clone's item data carries the look already applied to the source prefab, so the
+            // source's recorded vanilla icons and hair/beard hiding are put back before dressing.
+            Dressed src = All.Find(x => x.Prefab != null && x.Prefab != clone && x.Prefab.name == key && x.Shared != null);
+            ItemDrop cloneDrop = clone.GetComponent<ItemDrop>();
+            if (src != null && cloneDrop != null && cloneDrop.m_itemData.m_shared != null && !All.Exists(x => x.Prefab == clone))
+            {
+                cloneDrop.m_itemData.m_shared.m_icons = src.VanillaIcons;
+                if (src.Helmet)
+                {
+                    cloneDrop.m_itemData.m_shared.m_helmetHideHair = src.VanillaHair;
+                    cloneDrop.m_itemData.m_shared.m_helmetHideBeard = src.VanillaBeard;
                 }
             }
             // Only MMO keys are accepted here, not VanillaItems.
