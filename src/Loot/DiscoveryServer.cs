@@ -258,7 +258,7 @@ namespace ValheimMMO.Loot
             if (!(add != null && add.Any()) && !(remove != null && remove.Any())) return 0;
 
             Entry e;
-            if (!_store.Characters.TryGetValue(name, out e)) _store.Characters[name] = e = new Entry { Id = PlayerIdOf(name) };
+            if (!_store.Characters.TryGetValue(name, out e)) e = new Entry { Id = PlayerIdOf(name) };
             var set = new HashSet<string>(e.Items);
             int n = 0;
             // Only real changes count. Adding a present name or removing an absent one adds
@@ -269,6 +269,7 @@ namespace ValheimMMO.Loot
             if (n > 0)
             {
                 e.Items = set.OrderBy(x => x).ToList();
+                if (set.Count > 0) _store.Characters[name] = e;
                 _dirty = true;
                 Note(string.Format("{0}: admin changed {1}", name, n));
             }
