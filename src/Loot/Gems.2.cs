@@ -726,7 +726,7 @@ namespace ValheimMMO.Loot
         public static void OnRaise(ItemDrop.ItemData item)
         {
             // Signature pieces keep their fixed count. Without a Rare range nothing changes.
-            if (!Active || IsSignature(item) || !SocketRange.TryGetValue(Rarity.Rare, out var r))
+            if (!Active || IsSignature(item) || !IsSocketable(item) || !SocketRange.TryGetValue(Rarity.Rare, out var r))
                 return;
             TryRead(item, out var slots);
             var cap = CapFor(item);
