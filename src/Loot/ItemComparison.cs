@@ -231,11 +231,12 @@ namespace ValheimMMO.Loot
                 }
                 score += delta * StatWeights.Get(profKey, s.ToString());
             }
-            score += (item.GetArmor() - (worn?.GetArmor() ?? 0f)) * StatWeights.Get(profKey, "BaseArmor");
+            float armorDelta = item.GetArmor() - (worn?.GetArmor() ?? 0f);
+            if (Mathf.Abs(armorDelta) >= 0.5f) { score += armorDelta * StatWeights.Get(profKey, "BaseArmor"); }
             if (item.IsWeapon())
             {
-                score += (item.GetDamage().GetTotalDamage() - (worn != null && worn.IsWeapon() ? worn.GetDamage().GetTotalDamage() : 0f))
-                         * StatWeights.Get(profKey, "WeaponDamage");
+                float dmgDelta = item.GetDamage().GetTotalDamage() - (worn != null && worn.IsWeapon() ? worn.GetDamage().GetTotalDamage() : 0f);
+                if (Mathf.Abs(dmgDelta) >= 0.5f) { score += dmgDelta * StatWeights.Get(profKey, "WeaponDamage"); }
             }
             return score;
         }
