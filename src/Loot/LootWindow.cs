@@ -62,6 +62,7 @@ public static class LootWindow
                 if (existing.Item.m_dropPrefab != item.m_dropPrefab) continue;
                 if (existing.Item.m_quality != item.m_quality) continue;
                 if (existing.Item.m_customData.Count > 0) continue;
+                if (existing.DeliveryId != null) continue;
                 int room = maxStackSize - existing.Item.m_stack;
                 if (room <= 0) continue;
                 int move = Mathf.Min(room, item.m_stack);
