@@ -127,7 +127,9 @@ namespace ValheimMMO.Loot
         {
             float f = _materialFactor != null ? Mathf.Clamp(_materialFactor.Value, 0f, 1f) : 1f;
             if (f >= 0.999f) return drops;
-            var keep = Quests.QuestManager.ActiveCollectTargets(Player.m_localPlayer);
+            // Another peer's kill: its quests aren't known on this machine, so whatever a quest
+            // collects is spared.
+            var keep = _pendingPeer != 0 ? Quests.SharedQuestDrops.CollectTargets() : Quests.QuestManager.ActiveCollectTargets(Player.m_localPlayer);
             var outList = new List<KeyValuePair<GameObject, int>>(drops.Count);
             foreach (var kv in drops)
             {
