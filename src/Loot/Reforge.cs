@@ -786,7 +786,7 @@ namespace ValheimMMO.Loot
             if (why != null) return why;
             gave = SalvageYield(item, p);
             List<Amount> mainYield;
-            if (Yields.TryGetValue(LootRoller.GetRarity(item), out mainYield) && mainYield.Count > 0 && Enchants.ExtraEssenceChance(p) > UnityEngine.Random.value)
+            if (Yields.TryGetValue(LootRoller.GetRarity(item), out mainYield) && mainYield.Count > 0 && !string.IsNullOrEmpty(mainYield[0].Item) && ObjectDB.instance.GetItemPrefab(mainYield[0].Item) != null && Enchants.ExtraEssenceChance(p) > UnityEngine.Random.value)
             {
                 // The extra essence is one more of the rarity's first listed yield item, added to
                 // its existing entry when there is one.
