@@ -418,7 +418,7 @@ public static class ServerLoot
     {
         // Grants are issued for every drop, to the names it lists, before any drop is assigned or
         // rolled for.
-        foreach (Drop d in drops) LootGrants.Issue(d.Item, d.Names, source);
+        foreach (Drop d in drops) { d.Source = source; LootGrants.Issue(d.Item, d.Names, source); }
 
         string roster = string.Join("|", parts.Select(p => p.Name).OrderBy(x => x, System.StringComparer.OrdinalIgnoreCase).ToArray());
 
@@ -575,6 +575,7 @@ public static class ServerLoot
         {
             Id = "srv:" + (++_counter),
             Drop = d,
+            Source = d.Source,
             Position = position,
             Killer = killer,
             All = all,
@@ -759,11 +760,11 @@ public static class ServerLoot
             // Others who aren't online become simulated recipients.
             all.Add(new Part { Name = other, Peer = otherPeer, Simulated = otherPeer == 0, ClassId = ClassOf(other, "") });
         }
-        var d = new Drop { Item = item, Names = all.Select(x => x.Name).ToList() };
+        var d = new Drop { Item = item, Names = all.Select(x => x.Name).ToList(), Source = "test" };
         LootGrants.Issue(item, d.Names, "test");
         Vector3 position = ZNet.instance.GetPeer(peer)?.m_refPos ?? Vector3.zero;
         Hold(d, leader, all, all, position, "test");
-        return HeldItems.Keys.Last();
+        return "ml:" + _counter;
     }
 
     public static string? TestGive(string leaderName, string id, string member)
@@ -846,7 +847,7 @@ public static class ServerLoot
             if (remaining.Count == 0)
             {
                 Note($"{h.Id}: {name} left and nobody else can roll: it waits for {name} (journal)");
-                Award(new RollSession { Id = h.Id, Drop = h.Drop, Position = h.Position, All = h.All, Source = h.Source }, h.Leader, null);
+                Award(new RollSession { Id = h.Id, Drop = h.Drop, Position = h.Position, All = h.All, Source = h.Source }, new Part { Name = h.Leader.Name, ClassId = h.Leader.ClassId }, null);
             }
             else
             {
@@ -928,6 +929,7 @@ public static class ServerLoot
     {
         public ItemDrop.ItemData Item = null!;
         public List<string> Names = new();
+        public string? Source;
     }
 
     private class RollSession
