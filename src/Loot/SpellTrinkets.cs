@@ -119,7 +119,7 @@ namespace ValheimMMO.Loot
 
         private static bool CastWard(Player p, Specials.OnUse def, int level)
         {
-            float dur = def.Duration > 0 ? def.Duration : RootDamage;
+            float dur = def.Duration > 0 ? def.Duration : 10f;
             float factor = LevelFactor(level);
             Combat.AddAbsorb(p.GetMaxHealth() * WardFraction * factor, dur);
             LastAbsorb = Combat.AbsorbLeft;
