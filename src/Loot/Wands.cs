@@ -646,7 +646,7 @@ namespace ValheimMMO.Loot
             {
                 ElementDef e = Of(ElementOf(item));
                 string calc = string.Format("<color={0}>{1} wand</color>: shoots {2:0} {3} damage every {4:0.##} s (before your stats)\n",
-                    e.Color, e.Id, ShotBase(item), e.Id.ToString().ToLowerInvariant(), ShotInterval) +
+                    e.Color, e.Label, ShotBase(item), e.Id.ToString().ToLowerInvariant(), ShotInterval) +
                     "<color=#9d9d9d>Worn in the Wand slot (K). Put it on your action bar and press it to shoot your target; press again to stop. While it shoots it is in your hand: your weapon can't attack, and casting a spell stops it.</color>\n";
                 // The wand's level requirement: red until the local player meets it.
                 bool hitsLevel = Player.m_localPlayer == null
