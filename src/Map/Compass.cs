@@ -276,7 +276,7 @@ public static class Compass
             if (Mathf.Abs(mouse.x - clamp * pxPerDeg) >= 13f) continue; // under the marker — 13 = half an icon
             // Hover only counts in the lower half of the strip, where the icons sit, not over the
             // tick and label row.
-            if (mouse.y >= _strip.rect.height * 0.5f) continue;
+            if (mouse.y < _strip.rect.yMin || mouse.y >= _strip.rect.center.y) continue;
             hovered = i;
         }
         SetActive(_wpText.gameObject, wpShown);
