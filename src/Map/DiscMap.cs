@@ -31,7 +31,7 @@ namespace ValheimMMO.Map
         public void SetUv(Rect uv)
         {
             if (Mathf.Abs(uv.x - Uv.x) < 1e-7f && Mathf.Abs(uv.y - Uv.y) < 1e-7f
-                && Mathf.Abs(uv.width - Uv.width) < 1e-7f) return;
+                && Mathf.Abs(uv.width - Uv.width) < 1e-7f && Mathf.Abs(uv.height - Uv.height) < 1e-7f) return;
             Uv = uv;
             SetVerticesDirty();
         }
