@@ -224,7 +224,16 @@ namespace ValheimMMO.Map
                     {
                         v.OnRead = r => Arrived(v, r);
                     }
-                    AsyncGPUReadback.Request(v.Rt, 0, TextureFormat.RGBA32, v.OnRead);
+                    // A read issued before the view was last dropped is ignored, so it cannot
+                    // touch the state of a later request.
+                    int gen = v.Generation;
+                    AsyncGPUReadback.Request(v.Rt, 0, TextureFormat.RGBA32, r =>
+                    {
+                        if (gen == v.Generation)
+                        {
+                            v.OnRead(r);
+                        }
+                    });
                     v.Note = "async";
                 }
                 else
