@@ -1554,7 +1554,7 @@ namespace ValheimMMO.Map
                 pinSize = mm != null ? mm.m_pinSizeLarge : 0f,
                 pinBase = _pinBase,
                 nameScale = MapPrefs.NameScale,
-                shared = ZNet.instance != null && ZNet.instance.IsReferencePositionPublic(),
+                shared = mm != null && ShowShared(mm),
                 counts = CountState()
             };
         }
