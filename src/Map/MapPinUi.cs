@@ -628,7 +628,9 @@ namespace ValheimMMO.Map
                 // otherwise.
                 v.Icon.color = new Color(1f, 1f, 1f, shared ? 0.6f : (MapPrefs.KindShown(MapPins.KindOf(p)) ? 1f : 0.35f));
                 string name = string.IsNullOrEmpty(p.m_name) ? "(" + PinKinds.Name(MapPins.KindOf(p)) + ")" : p.m_name;
-                if (changed || name != v.NameShown) { v.NameShown = name; v.Name.text = name; v.Name.color = shared ? Theme.TextDim : (p.m_checked ? Theme.TextMuted : Theme.Text); }
+                if (changed || name != v.NameShown) { v.NameShown = name; v.Name.text = name; }
+                Color nameColor = shared ? Theme.TextDim : (p.m_checked ? Theme.TextMuted : Theme.Text);
+                if (v.Name.color != nameColor) v.Name.color = nameColor;
                 MapPins.Meta m = MapPins.MetaOf(p);
                 // Rounds the distance to the nearest 10. For example, 1234 becomes 123.4, then
                 // 123, then 1230. The row text is then rewritten only when the distance crosses a
