@@ -359,9 +359,9 @@ namespace ValheimMMO.Map
             s.direction = Slider.Direction.LeftToRight;
             s.minValue = min;
             s.maxValue = max;
-            // The Slider rounds every value to a whole number before the step snap runs, so a step
-            // below 1 can never be reached.
-            s.wholeNumbers = true;
+            // The Slider's own whole-number rounding stays off, so steps below 1 stay reachable;
+            // the listener below snaps to the step.
+            s.wholeNumbers = false;
             Navigation nav = s.navigation;
             nav.mode = Navigation.Mode.None;
             s.navigation = nav;
