@@ -582,6 +582,7 @@ namespace ValheimMMO.Map
                 _tint.raycastTarget = false;
                 // One texel per cell: cell c = cy*64 + cx is pixel (cx, cy), and bilinear
                 // filtering softens the cell edges.
+                if (_tintTex != null) { UnityEngine.Object.Destroy(_tintTex); }
                 _tintTex = new Texture2D(G, G, TextureFormat.RGBA32, false);
                 _tintTex.filterMode = FilterMode.Bilinear;
                 _tintTex.wrapMode = TextureWrapMode.Clamp;
