@@ -179,7 +179,7 @@ namespace ValheimMMO.Map
         [HarmonyPatch(typeof(Container), "RPC_RequestOpen")]
         [HarmonyPrefix, HarmonyPriority(Priority.First)]
         static bool Container_RequestOpen(Container __instance, long uid, ZNetView ___m_nview)
-            => GateContainer(uid, __instance, "RPC_OpenResponse", ___m_nview);
+            => GateContainer(uid, __instance, "OpenRespons", ___m_nview);
 
         [HarmonyPatch(typeof(Container), "RPC_RequestStack")]
         [HarmonyPrefix, HarmonyPriority(Priority.First)]
@@ -189,7 +189,7 @@ namespace ValheimMMO.Map
         [HarmonyPatch(typeof(Container), "RPC_RequestTakeAll")]
         [HarmonyPrefix, HarmonyPriority(Priority.First)]
         static bool Container_RequestTakeAll(Container __instance, long uid, ZNetView ___m_nview)
-            => GateContainer(uid, __instance, "RPC_TakeAllResponse", ___m_nview);
+            => GateContainer(uid, __instance, "TakeAllRespons", ___m_nview);
 
         // The rudder. The server decides who drives, so this is where a stranger is refused the helm.
         [HarmonyPatch(typeof(ShipControlls), "RPC_RequestControl")]
