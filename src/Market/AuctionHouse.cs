@@ -436,7 +436,7 @@ namespace ValheimMMO.Market
             ItemDrop.ItemData item = ItemFromB64(b64);
             if (item == null) // NUNCA inventa item.
             {
-                Deliver(uid, 0, null, "Anuncio recusado: item invalido. Fale com o admin.");
+                Deliver(uid, Fee(price), new List<string> { b64 }, "Anuncio recusado: item invalido. Fale com o admin.");
                 return;
             }
             List<Listing> list = ReadListings(zdo);
@@ -462,9 +462,9 @@ namespace ValheimMMO.Market
             Listing l = list.Find(x => x.Id == id);
             if (l == null)
             {
-                Deliver(buyer, 0, null, "Esse anuncio ja foi vendido ou cancelado. Ouro devolvido.");
                 // ouro também volta: o cliente tirou do saldo antes do leilão.
                 RefundLater(buyer, id);
+                Deliver(buyer, 0, null, "Esse anuncio ja foi vendido ou cancelado. Ouro devolvido.");
                 return;
             }
             list.Remove(l);
