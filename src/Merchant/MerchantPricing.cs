@@ -48,7 +48,11 @@ namespace ValheimMMO.Merchant
             public float Markup;
             public float Fee;
             public string Station;
+            public string Fuel;           // combustivel do Smelter, precificado na consulta
+            public float FuelPer;         // combustivel gasto por produto
         }
+
+        private static int _cycleHits;
 
         private enum Source
         {
@@ -143,17 +147,22 @@ namespace ValheimMMO.Merchant
                         }
 
                     // Conversões: Smelter, CookingStation, Fermenter. No Smelter o
-                    // combustivel por produto entra na taxa, junto de uma taxa fixa.
+                    // combustivel por produto entra no custo na consulta, junto de uma taxa fixa.
                     var smelter = go.GetComponent<Smelter>();
                     if (smelter != null && smelter.m_conversion != null)
                     {
-                        float fuelPer = 0f;
-                        if (smelter.m_fuelItem != null)
-                            fuelPer = smelter.m_fuelPerProduct * Mathf.Max(1,
-                                PriceOf(smelter.m_fuelItem.gameObject.name));
+                        string fuel = smelter.m_fuelItem != null ? smelter.m_fuelItem.gameObject.name : null;
                         foreach (var c in smelter.m_conversion)
+                        {
                             AddConversion(c?.m_to, c?.m_from,
-                                ModConfig.MerchantConversionMarkup.Value, fuelPer + 2f, 1f, smelter.m_name);
+                                ModConfig.MerchantConversionMarkup.Value, 2f, 1f, smelter.m_name);
+                            if (fuel != null && c?.m_to != null && c.m_from != null)
+                            {
+                                var added = _conversions[c.m_to.gameObject.name];
+                                added[added.Count - 1].Fuel = fuel;
+                                added[added.Count - 1].FuelPer = smelter.m_fuelPerProduct;
+                            }
+                        }
                     }
                     var cook = go.GetComponent<CookingStation>();
                     if (cook != null && cook.m_conversion != null)
@@ -263,8 +272,10 @@ namespace ValheimMMO.Merchant
             if (Visiting.Contains(prefabName))
             {
                 Sources[prefabName] = Source.Cycle;
+                _cycleHits++;
                 return Mathf.Max(1, Mathf.RoundToInt(ModConfig.MerchantUnknownBase.Value));
             }
+            int hitsBefore = _cycleHits;
             Visiting.Add(prefabName);
             try
             {
@@ -322,7 +333,8 @@ namespace ValheimMMO.Merchant
                 {
                     int fromUnit = PriceOf(c.From);
                     // A conversion only wins when it is cheaper than every recipe found before it.
-                    float cand = fromUnit / c.Divide * c.Markup + c.Fee;
+                    float cand = fromUnit / c.Divide * c.Markup + c.Fee
+                        + (c.Fuel != null ? c.FuelPer * Mathf.Max(1, PriceOf(c.Fuel)) : 0f);
                     if (cand < sum)
                     {
                         sum = cand;
@@ -367,7 +379,11 @@ namespace ValheimMMO.Merchant
             // 8) Floor — NUNCA grátis.
             return Store(prefabName, Scaled(Mathf.RoundToInt(ModConfig.MerchantUnknownBase.Value)), Source.Unknown, "SEM ORIGEM CONHECIDA (revisar)");
             }
-            finally { Visiting.Remove(prefabName); }
+            finally
+            {
+                Visiting.Remove(prefabName);
+                if (_cycleHits != hitsBefore && Visiting.Count > 0) Cache.Remove(prefabName);
+            }
         }
 
         /// <summary>
