@@ -401,7 +401,7 @@ namespace ValheimMMO.Merchant
             if (removeu > 0)
             {
                 // Sem espaco para as moedas: desfaz TUDO.
-                if (criou > 0) inv.RemoveItem(coinName, criou);
+                if (criou > 0) inv.RemoveItem(coin.m_itemData.m_shared.m_name, criou);
                 var volta = inv.AddItem(prefab, amount, quality, variant, crafterId, crafterName, false, false);
                 if (volta != null) volta.m_durability = durability;
                 player.Message(MessageHud.MessageType.Center, "Sem espaco na mochila para as moedas.");
