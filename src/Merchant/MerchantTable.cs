@@ -105,11 +105,12 @@ namespace ValheimMMO.Merchant
             var db = ObjectDB.instance;
             if (db != null)
             {
-                // A Dual prefab that is also listed in the table with the same tier is returned
-                // twice, once from each loop.
+                // A Dual prefab that is also listed in the table keeps only its own table entry,
+                // as in EntradaDe.
                 foreach (var item in db.m_items)
                 {
                     if (item == null) continue;
+                    if (_porPrefab.ContainsKey(item.name)) continue;
                     var nome = FacaBase(item.name);
                     if (nome.Length == 0) continue;
                     if (!_porPrefab.TryGetValue(nome, out var faca) || faca.Tier != tier) continue;
