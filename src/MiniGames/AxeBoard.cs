@@ -51,6 +51,7 @@ namespace ValheimMMO.MiniGames
 
         private static float _next;
         private static Material _shared;
+        private static readonly Dictionary<Color, Material> _byColor = new Dictionary<Color, Material>();
 
         // Every stood target.
         public static System.Collections.Generic.IEnumerable<AxeTarget> Targets
@@ -200,8 +201,10 @@ namespace ValheimMMO.MiniGames
                 if (s == null) return null;
                 _shared = new Material(s);
             }
-            // Each part gets its own copy of the material, carrying its colour.
-            return new Material(_shared) { color = color };
+            // Each colour gets one copy of the material, shared by every part of that colour.
+            Material m;
+            if (!_byColor.TryGetValue(color, out m) || m == null) { m = new Material(_shared) { color = color }; _byColor[color] = m; }
+            return m;
         }
 
         private static GameObject Part(Transform parent, PrimitiveType type, Vector3 localPos, Vector3 scale, Quaternion localRot, Color color)
@@ -345,9 +348,9 @@ namespace ValheimMMO.MiniGames
                 float t = Mathf.Clamp01(_t);
                 // The arc peaks 0.4 m above the straight line at the halfway point.
                 transform.position = Vector3.Lerp(From, To, t) + Vector3.up * Mathf.Sin(t * Mathf.PI) * 0.4f;
-                // 900° is two and a half turns on the way in. On landing, the handle points
+                // 720° is two turns on the way in. On landing, the handle points
                 // straight out from the board's front.
-                transform.rotation = t < 1f ? Quaternion.LookRotation(Normal) * Quaternion.Euler(t * 900f, 0f, 0f)
+                transform.rotation = t < 1f ? Quaternion.LookRotation(Normal) * Quaternion.Euler(t * 720f, 0f, 0f)
                     : Quaternion.LookRotation(Normal);
                 // Stops once it lands.
                 if (t >= 1f) enabled = false;
