@@ -355,6 +355,8 @@ namespace ValheimMMO.MiniGames
             // One seat left to be somebody: the match is won, whatever the number of seats.
             if (playing.Count == 1) { End(m, playing[0], why + ". " + m.Seats[playing[0]].Name + " wins.", false); return; }
             if (m.Game == "raven" && m.Dice.Turn == idx) EndTurn(m);
+            // The seat's turn counts as a missed axe, which moves the turn on and restarts the clock.
+            if (m.Game == "axe" && m.Axe.Turn == idx) RecordThrow(m, idx, 0, 0, true);
             if (m.Dice != null) m.Dice.LastText = why + ".";
             PushAll(m);
         }
