@@ -72,6 +72,7 @@ namespace ValheimMMO.Mounts
         /// the life of the process.
         /// </summary>
         static readonly System.Collections.Generic.Dictionary<object, long> OldPrice = new System.Collections.Generic.Dictionary<object, long>();
+        static readonly System.Collections.Generic.Dictionary<object, long> OldLevel = new System.Collections.Generic.Dictionary<object, long>();
         public static void ApplyPrices()
         {
             // remember the original values, so turning the lever back off gives
@@ -86,8 +87,9 @@ namespace ValheimMMO.Mounts
                 // its original price.
                 int i = tr.Tier - 1;
                 tr.Price = on && i < Currency.EconomyLevers.RidingPrice.Length ? Currency.EconomyLevers.RidingPrice[i] : OldPrice[tr];
-                // OldPrice keeps only Price, so Level holds whatever value was last assigned.
-                if (on && i < Currency.EconomyLevers.RidingLevel.Length) tr.Level = Currency.EconomyLevers.RidingLevel[i];
+                // OldLevel keeps the original Level, so it reverts along with Price.
+                if (!OldLevel.ContainsKey(tr)) OldLevel[tr] = tr.Level;
+                tr.Level = on && i < Currency.EconomyLevers.RidingLevel.Length ? Currency.EconomyLevers.RidingLevel[i] : (int)OldLevel[tr];
             }
             foreach (var m in All)
             {
