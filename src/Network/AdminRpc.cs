@@ -209,6 +209,7 @@ namespace ValheimMMO.Network
         /// </summary>
         private static void AoReceberMatar(long sender, float raio, int domesticados)
         {
+            if (ZRoutedRpc.instance == null || sender != ZRoutedRpc.instance.GetServerPeerID()) { return; }
             Player eu = Player.m_localPlayer;
             if (eu == null) { return; }
 
@@ -248,6 +249,7 @@ namespace ValheimMMO.Network
         /// altar (BossLocationRestore.Executa) e imprime as linhas no console.</summary>
         private static void AoReceberRestaura(long sender, Vector3 altar)
         {
+            if (ZRoutedRpc.instance == null || sender != ZRoutedRpc.instance.GetServerPeerID()) { return; }
             Player eu = Player.m_localPlayer;
             if (eu == null) { return; }
 
@@ -265,6 +267,7 @@ namespace ValheimMMO.Network
 
         private static void AoReceberTp(long sender, Vector3 destino)
         {
+            if (ZRoutedRpc.instance == null || sender != ZRoutedRpc.instance.GetServerPeerID()) { return; }
             Player eu = Player.m_localPlayer;
             if (eu == null) { return; }
             eu.TeleportTo(destino, eu.transform.rotation, true);
