@@ -69,7 +69,10 @@ namespace ValheimMMO.Network
             if (_snapshot == null)
             {
                 _snapshot = new Dictionary<ConfigDefinition, string>();
-                foreach (KeyValuePair<ConfigDefinition, ConfigEntryBase> kv in cfg) { _snapshot[kv.Key] = kv.Value.GetSerializedValue(); }
+                foreach (KeyValuePair<ConfigDefinition, ConfigEntryBase> kv in cfg)
+                {
+                    if (!IsLocalOnly(kv.Key.Section)) { _snapshot[kv.Key] = kv.Value.GetSerializedValue(); }
+                }
             }
 
             // SaveOnConfigSet em false: senão cada entrada grava no .cfg do cliente os valores do servidor.
