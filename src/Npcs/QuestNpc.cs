@@ -167,7 +167,8 @@ namespace ValheimMMO.Npcs
         private static bool Refuses(NpcDef def)
         {
             // Only these three roles deal in reputation; every other role always goes through.
-            if (def.role != "vendor" && def.role != "quest" && def.role != "dailies") return false;
+            var role = string.IsNullOrEmpty(def.role) ? "quest" : def.role;
+            if (role != "vendor" && role != "quest" && role != "dailies") return false;
             var faction = string.IsNullOrEmpty(def.camp) ? "starter" : def.camp;
             if (!ReputationClient.Refuses(faction)) return false;
             // f may be null, and the message then says "The camp".
