@@ -97,6 +97,9 @@ namespace ValheimMMO.Npcs.Traders
                 // When there are more traders than spots, they wrap round and share. With 3 spots,
                 // trader 4 gets spot 1.
                 var spot = plan.traders[who % plan.traders.Count];
+                // The site is asked for first, as below, so the spots stand on the ground the build
+                // shaped rather than the plain heightmap. Without a build the spot is not kept.
+                planned = BuildOf(camp)?.Shaper != null;
                 market = new Market
                 {
                     Camp = campId,
