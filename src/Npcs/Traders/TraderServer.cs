@@ -521,7 +521,7 @@ namespace ValheimMMO.Npcs.Traders
         {
             var cfg = TraderData.Data;
             var rng = Rng(t, "road", s.Visit * 10000L + segment);
-            var at = leg.PointAt(leg.SegmentEnd(segment, cfg.segmentMeters), out bool sea);
+            var at = leg.PointAt(leg.SegmentEnd(segment, Mathf.Max(50f, cfg.segmentMeters)), out bool sea);
             if (sea && !force) return null;
             if (rng.NextDouble() >= cfg.encounterChance && !force) return null;
             bool hard = forceHard ?? rng.NextDouble() < cfg.hardShare;
