@@ -70,6 +70,8 @@ namespace ValheimMMO.Npcs.VanillaTraders
             RelocateHoursMax = ServerConfig.Bind(config, "VanillaTraders", "RelocateHoursMax",
                 6f, "Longest stay (real hours) of a vanilla trader at one spot before it moves on "
                 + "(each stay is rolled between the two)");
+            // Changes not yet saved are written when the server saves the world or stops.
+            StoreFlush.Register("Vanilla traders", () => { if (_dirty) Save(); });
         }
 
         /// <summary>Test clock offset in seconds, added to the wall clock. Zero normally.</summary>
@@ -183,7 +185,7 @@ namespace ValheimMMO.Npcs.VanillaTraders
             {
                 // ZNet gone means the world was left. Per-world caches are dropped so the next
                 // world reloads state and registers again.
-                if (ZNet.instance == null) { _store = null; _worldKey = null; _registeredOn = null;
+                if (ZNet.instance == null) { if (_dirty) Save(); _store = null; _worldKey = null; _registeredOn = null;
                     NextLookFor.Clear(); Searches.Clear(); }
                 return;
             }
