@@ -176,7 +176,7 @@ namespace ValheimMMO.Npcs
             EscrowClient.Before();
             // This can still fail after the balance check; nothing has been recorded yet when it
             // does.
-            if (!Gold.TrySpend(player, pay)) return "Not enough money";
+            if (!Gold.TrySpend(player, pay)) { EscrowClient.After(); return "Not enough money"; }
             // The escrow record id goes to the server along with the price.
             long pid = EscrowClient.Record(pay);
             // These fields carry the purchase to RPC_Result. While Pending is set, Buy refuses.
@@ -254,15 +254,15 @@ namespace ValheimMMO.Npcs
             ItemDrop.ItemData made = go != null ? Make(vendor, r.Prefab) : null;
             bool room = go != null && (made != null ? ((Humanoid)player).GetInventory().CanAddItem(made)
                 : ((Humanoid)player).GetInventory().CanAddItem(go, r.Count));
-            // Telemetry counts the buy only when both room and money suffice.
-            if (room && Gold.Get(player) >= pay) EconomyTelemetry.Count("vendorBuy", pay);
-            if (!room || !Gold.TrySpend(player, pay))
+            // Telemetry counts the buy only when there is room; the money already left in Buy.
+            if (room) EconomyTelemetry.Count("vendorBuy", pay);
+            if (!room)
             {
                 // Cannot take it after all: ask the server to refund.
                 ZRoutedRpc.instance.InvokeRoutedRPC("ValheimMMO_VrRefund", vendor, offerId);
                 Note("failed: money or room");
-                // When money and room are both short, the money message wins.
-                Toast.Show(Gold.Get(player) < pay ? "Not enough money" : "Inventory full", Theme.Bad);
+                // Only room can be short here, since the money was taken in Buy.
+                Toast.Show("Inventory full", Theme.Bad);
                 return;
             }
             if (made != null) ((Humanoid)player).GetInventory().AddItem(made);
