@@ -663,6 +663,7 @@ namespace ValheimMMO.Npcs
             _store.Bought.Clear();
             _store.Forced.Clear();
             _store.Stock.Clear();
+            _store.Refunded?.Clear();
             ClockOffset = 0;
             Save();
         }
