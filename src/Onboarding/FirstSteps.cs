@@ -260,6 +260,9 @@ namespace ValheimMMO.Onboarding
         {
             if (!Ready()) return;
             _save.Off = true;
+            var keep = Waiting.Where(c => !c.Key.StartsWith("step:", StringComparison.Ordinal)).ToList();
+            Waiting.Clear();
+            foreach (var c in keep) Waiting.Enqueue(c);
             Log.Add("off");
             Persist();
         }
