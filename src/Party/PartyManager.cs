@@ -796,7 +796,7 @@ namespace ValheimMMO.Party
             PendingInviteFrom = sender;
             PendingInviteName = CleanName(fromName);
             _pendingInviteAt = Time.time;
-            PartyChat.Show(null, fromName + " invited you to a party.", "#7fd4ff");
+            PartyChat.Show(null, PendingInviteName + " invited you to a party.", "#7fd4ff");
         }
 
         private static void RPC_Decline(long sender, string name)
