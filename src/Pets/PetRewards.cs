@@ -136,7 +136,7 @@ namespace ValheimMMO.Pets
         /// </summary>
         public static void CryptSteps(string character, SaveSummary now)
         {
-            if (now == null || string.IsNullOrEmpty(character)) return;
+            if (now == null || string.IsNullOrEmpty(character) || CharacterServer.IsGmName(character)) return;
             foreach (var st in Steps)
             {
                 if (!now.AchEarned.ContainsKey(st.Id) || PetServer.StepPaid(character, st.Id, true)) continue;
