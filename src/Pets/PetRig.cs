@@ -22,6 +22,7 @@ namespace ValheimMMO.Pets
         private GameObject _root;
         private Animator _anim;
         private readonly HashSet<int> _params = new HashSet<int>();
+        private readonly List<Material> _mats = new List<Material>();
         private float _scale = 0.35f;
         private float _runSpeed = 6f;
         private float _failedUntil;
@@ -45,7 +46,7 @@ namespace ValheimMMO.Pets
         /// <summary>
         /// Null is stored as empty, which means no pet.
         /// </summary>
-        public void Want(string species) { _want = species ?? ""; }
+        public void Want(string species) { string s = species ?? ""; if (s != _want) { _failedUntil = 0f; } _want = s; }
 
         /// <summary>
         /// LateUpdate runs after every Update, so the pet follows the owner's final position for
@@ -74,6 +75,7 @@ namespace ValheimMMO.Pets
                     return;
                 }
                 _built = _want;
+                Error = null;
                 Snap();
             }
 
@@ -157,6 +159,7 @@ namespace ValheimMMO.Pets
                     // Renderer.materials hands back per-renderer copies, so tinting them and
                     // assigning them back leaves the shared materials untouched.
                     Material[] mats = r.materials;   // instances
+                    _mats.AddRange(mats);
                     foreach (Material m in mats)
                     {
                         if (m == null || !m.HasProperty("_Hue")) { continue; }
@@ -414,6 +417,8 @@ namespace ValheimMMO.Pets
             if (_root != null) { Destroy(_root); }
             _root = null;
             _anim = null;
+            foreach (Material m in _mats) { if (m != null) { Destroy(m); } }
+            _mats.Clear();
             _built = "";
         }
 
