@@ -275,7 +275,7 @@ public static class PhotoMode
         // End turns them back on.
         if (Time.frameCount >= _nextHide)
         {
-            _nextHide = Time.frameCount + 10;
+            _nextHide = (Time.frameCount / 10 + 1) * 10;
             foreach (var canvas in UnityEngine.Object.FindObjectsOfType<Canvas>())
             {
                 if (!canvas.enabled) continue;
