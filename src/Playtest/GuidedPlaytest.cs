@@ -259,7 +259,7 @@ namespace ValheimMMO.Playtest
                 return;
             }
             string name = p.GetPlayerName();
-            if (_loadedFor != name)
+            if (_loadedFor != name && Allowed)
             {
                 _loadedFor = name;
                 // Taking the wand count, the panel states and the run together means shots already
@@ -272,7 +272,7 @@ namespace ValheimMMO.Playtest
             }
             if (_d == null || !_d.Active) return;
             // The file stays on disk. Only the in-memory run is dropped.
-            if (!Allowed) { _d = null; return; } // test bridge and GM mode were switched off mid run
+            if (!Allowed) { if (_dirty) Save(); _d = null; _loadedFor = null; return; } // test bridge and GM mode were switched off mid run
             // New wand shots since the last tick count towards the Shots step.
             int shots = Wands.Shots;
             // Only growth counts: going from 12 to 15 shots adds 3. A drop, such as a reset count,
@@ -562,7 +562,7 @@ namespace ValheimMMO.Playtest
                 if (weaponPrefab != null)
                 {
                     Plugin.Log.LogWarning("Playtest: gear with " + weaponPrefab + " failed (" + e.Message + "), trying the default weapon");
-                    try { gear = TestCommands.PlaytestGear(grade, metal, null, null, true); }
+                    try { gear = TestCommands.PlaytestGear(grade, metal, null, null, wantTower); }
                     catch (Exception e2) { say("Playtest: could not give gear: " + e2.Message); }
                 }
                 else say("Playtest: could not give gear: " + e.Message);
