@@ -527,6 +527,7 @@ namespace ValheimMMO.Playtest
             if (!_pinned)
             {
                 int was = Cur;
+                bool wasDone = Step != null && IsDone(Step);
                 // A bill taken out because the character could not pay comes
                 // back (nearest to the top first) as soon as the purse reaches
                 // it.
@@ -540,9 +541,9 @@ namespace ValheimMMO.Playtest
                     Toast.Show($"Playtest guide: you can pay for {Plan.Steps[back].Title} now.", Theme.Good, 3f);
                 }
                 AdvanceFrom(p, Cur);
-                // A step that is done under the cursor also counts. At the end of the list Cur
-                // stays on the last (done) step, and the end notice fires from here.
-                if (Cur != was || (Step != null && IsDone(Step)))
+                // A step newly done under the cursor also counts. At the end of the list Cur
+                // stays on the last (done) step, and the end notice fires from here once.
+                if (Cur != was || (Step != null && IsDone(Step) && !wasDone))
                 {
                     Persist(p);
                     if (AtEnd)
