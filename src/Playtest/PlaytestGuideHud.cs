@@ -116,7 +116,7 @@ namespace ValheimMMO.Playtest
         public static void Tick()
         {
             // The window is built only once the guide becomes active.
-            if (_root == null) { if (PlaytestGuide.Active) Create(); else return; }
+            if (_root == null) { if (PlaytestGuide.Active) Create(); if (_root == null) return; }
             var p = Player.m_localPlayer;
             bool want = PlaytestGuide.Active && p != null && PlaytestGuide.Allowed && Hud.instance != null && !Hud.IsUserHidden();
             // A window that has just been shown must redraw, since its texts may be stale.
