@@ -743,7 +743,6 @@ namespace ValheimMMO
                 Timed("Classes.SharedBuffs", Classes.SharedBuffs.Tick);
                 Timed("Classes.AllyBuffs", Classes.AllyBuffs.Tick);
                 Timed("Classes.ThulVerses", Classes.ThulVerses.Tick);
-                Timed("Classes.ThulVerses", Classes.ThulVerses.Tick);
                 Timed("Social.StreamerMode", Social.StreamerMode.Tick);
                 Timed("Social.VoiceChat", Social.VoiceChat.Tick);
                 Timed("Server.Reports", Server.Reports.Tick);
