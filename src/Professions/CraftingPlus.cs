@@ -61,7 +61,7 @@ namespace ValheimMMO.Professions
         internal static bool RequestPull(Dictionary<string,int> wants,Action<int> done)
         {
             // Refused while any pull waits, so one reply never serves two callers.
-            if(_pending||PullDone!=null||ZRoutedRpc.instance==null||wants.Count==0) { return false; }
+            if(_pending||PullDone!=null||_afterPull!=null||ZRoutedRpc.instance==null||wants.Count==0) { return false; }
             var pkg=new ZPackage();
             // At most 16 entries, the number the server reads.
             pkg.Write(Mathf.Min(wants.Count,16));
@@ -284,8 +284,10 @@ namespace ValheimMMO.Professions
         {
             if(ZRoutedRpc.instance==null||ZNet.instance==null)
             {
-                // Forget the old instance so the next session registers afresh.
+                // Forget the old instance so the next session registers afresh. A PullFor of the
+                // old session gets no reply, so it no longer holds back the next pull.
                 _registeredOn=null;
+                _afterPull=null;
                 return;
             }
             // Handlers are registered once per ZRoutedRpc instance. A new instance gets them
@@ -430,7 +432,14 @@ namespace ValheimMMO.Professions
                     int take=Mathf.Min(inv.GetAllItems().Where(x=>x.m_shared.m_name==name&&Pullable(x)).Sum(x=>x.m_stack),
                         want.Value-got);
                     if(take<=0) { continue; }
-                    inv.RemoveItem(name,take,-1,true);
+                    int rest=take;
+                    foreach(ItemDrop.ItemData stack in inv.GetAllItems().Where(x=>x.m_shared.m_name==name&&Pullable(x)).ToList())
+                    {
+                        if(rest<=0) { break; }
+                        int n=Mathf.Min(stack.m_stack,rest);
+                        inv.RemoveItem(stack,n);
+                        rest-=n;
+                    }
                     got+=take;
                     changed.Add(c);
                     // The handed-over item records the first chest it came from.
@@ -528,7 +537,7 @@ namespace ValheimMMO.Professions
         }
         public static bool PullFor(Dictionary<string,int> wants,Action<int> after)
         {
-            if(!Enabled||ZRoutedRpc.instance==null||wants==null||wants.Count==0||_pending) { return false; }
+            if(!Enabled||ZRoutedRpc.instance==null||wants==null||wants.Count==0||_pending||_afterPull!=null) { return false; }
             var pkg=new ZPackage();
             pkg.Write(wants.Count);
             foreach(var kv in wants) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
