@@ -227,10 +227,10 @@ namespace ValheimMMO.Professions
         {
             Run run = _store.Active;
             if (run == null) return null;
-            // Active is cleared and LastSettled recorded before any payout. Advance therefore
-            // can't settle or reopen this run a second time.
+            // Active is cleared and, for a scheduled run, LastSettled recorded before any payout.
+            // Advance therefore can't settle or reopen this run a second time.
             _store.Active = null;
-            _store.LastSettled = run.Id;
+            if (!run.Forced) _store.LastSettled = run.Id;
             // Without this, CurrentWindow would still return the forced run until its End and it
             // would begin again.
             if (run.Forced) _store.Forced = null;
@@ -419,7 +419,7 @@ namespace ValheimMMO.Professions
                 // before the clear are no longer remembered.
                 if (Counted.Count > CountedCap) Counted.Clear();
                 // The fish is marked as counted before the prefab and distance checks. A fish
-                // refused for either reason can't be reported again.
+                // refused for either reason is unmarked again.
                 if (!Counted.Add(fish))
                 {
                     Note($"{name}: refused {prefab}, that fish was already counted");
@@ -435,6 +435,7 @@ namespace ValheimMMO.Professions
                     if (zdo.GetPrefab() != prefab.GetStableHashCode())
                     {
                         Note($"{name}: refused {prefab}, the object is something else");
+                        Counted.Remove(fish);
                         return null;
                     }
                     Vector3 at = PositionOf(sender);
@@ -443,6 +444,7 @@ namespace ValheimMMO.Professions
                     if (at != Vector3.zero && Utils.DistanceXZ(at, zdo.GetPosition()) > MaxCatchDistance)
                     {
                         Note($"{name}: refused {prefab}, {Utils.DistanceXZ(at, zdo.GetPosition()):0} m away");
+                        Counted.Remove(fish);
                         return null;
                     }
                     // The report's quality is only the fallback when the object has no stored
@@ -596,7 +598,7 @@ namespace ValheimMMO.Professions
             if (_store == null) return;
             // Recording the Id as settled keeps Advance from reopening the same scheduled window
             // on its next tick.
-            if (_store.Active != null) _store.LastSettled = _store.Active.Id;
+            if (_store.Active != null && !_store.Active.Forced) _store.LastSettled = _store.Active.Id;
             _store.Active = null;
             _store.Forced = null;
             Save();
