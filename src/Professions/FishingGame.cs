@@ -750,7 +750,7 @@ namespace ValheimMMO.Professions
                 _title.text = title;
             }
             _title.color = p.Lunker ? Theme.GoldBright : Theme.Text;
-            _wasInside = true;
+            _wasInside = !p.Sim.Inside;
             _wasPerfect = true;
             _perfect.text = "Perfect so far";
             _state.text = "";
