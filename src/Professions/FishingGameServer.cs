@@ -448,6 +448,8 @@ namespace ValheimMMO.Professions
             r.Prefab = s.Prefab;
             float now = Time.realtimeSinceStartup;
             LastEnd[sender] = now;
+            if (!s.Fish.IsNone() && (Granted.Contains(s.Fish) || FishingContest.WasCounted(s.Fish)))
+            { Note(name + ": refused " + s.Prefab + ", that fish was already caught"); Refused++; r.Note = "That catch was not valid."; return r; }
             float elapsed = now - s.StartedAt;
             // Each step counts as 0.02 s, so 500 ticks claim 10 s of play.
             float played = ticks * 0.02f;
