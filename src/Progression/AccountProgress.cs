@@ -855,7 +855,7 @@ namespace ValheimMMO.Progression
             r.Unlocked = true;
             _dirty = true;
             var name = CharacterServer.All
-                .Where(c => c.Account == account && CharacterServer.InWorld(account))
+                .Where(c => c.Account == account && PeerOf(c.Name) != 0)
                 .Select(c => c.Name)
                 .FirstOrDefault();
             Evaluate(account, name, name != null ? CharacterServer.SummaryOf(name) : null);
