@@ -33,6 +33,8 @@ namespace ValheimMMO.Progression
             public float LastPlayerHit;
             public float LastHitOnPlayer;
             public int Evades;
+            // The ledger bytes this entry was last loaded from or stored as.
+            internal byte[] Raw;
 
             /// <summary>
             /// Excludes Other and is summed on every call.
@@ -74,7 +76,12 @@ namespace ValheimMMO.Progression
                 return null;
             var uid = zn.GetZDO().m_uid;
             if (Entries.TryGetValue(uid, out var e))
-                return e;
+            {
+                // An owner reloads when the stored ledger changed since this entry last saw it.
+                if (!zn.IsOwner() || (e.Raw ?? Array.Empty<byte>()).SequenceEqual(zn.GetZDO().GetByteArray(ZdoKey) ?? Array.Empty<byte>()))
+                    return e;
+                Entries.Remove(uid);
+            }
             e = Load(c, zn.GetZDO());
             if (e != null)
                 Entries[uid] = e;
@@ -123,7 +130,8 @@ namespace ValheimMMO.Progression
             }
             pkg.Write(e.Other);
             pkg.Write(e.Evades);
-            zn.GetZDO().Set(ZdoKey, pkg.GetArray());
+            e.Raw = pkg.GetArray();
+            zn.GetZDO().Set(ZdoKey, e.Raw);
         }
 
         private static Entry Load(Character c, ZDO zdo)
@@ -146,6 +154,7 @@ namespace ValheimMMO.Progression
                 }
                 e.Other = pkg.ReadSingle();
                 e.Evades = pkg.ReadInt();
+                e.Raw = raw;
                 return e;
             }
             catch (Exception ex)
