@@ -105,16 +105,6 @@ namespace ValheimMMO.Progression
             int gold = pkg.ReadInt();
             ZDOID bossDungeonTid = pkg.GetPos() < pkg.Size() ? pkg.ReadZDOID() : ZDOID.None;
             int bossKind = pkg.GetPos() < pkg.Size() ? pkg.ReadInt() : 0; // 0 none, 1 dboss, 2 wboss, 3 hunt
-            if (dungeonBossId > 0 && !bossDungeonTid.IsNone())
-            {
-                // Trava de loot do boss de dungeon por jogador.
-                if (Dungeons.DungeonLoot.IsLocked(local, bossDungeonTid))
-                {
-                    local.Message(MessageHud.MessageType.Center, "Voce ja derrotou o boss desta dungeon hoje (sem XP nem recompensa).");
-                    return;
-                }
-                Dungeons.DungeonLoot.Lock(local, bossDungeonTid);
-            }
 
             float radius = Mathf.Max(1f, ModConfig.XpNearbyRadius.Value);
             bool nearby = Vector3.Distance(local.transform.position, victimPos) <= radius;
@@ -128,6 +118,16 @@ namespace ValheimMMO.Progression
                 xp = (long)(xp * Mathf.Clamp(ValheimMMO.Config.ModConfig.GroupXpShare.Value, 0.05f, 2f));
             }
             if (!contributor) return;
+            if (dungeonBossId > 0 && !bossDungeonTid.IsNone())
+            {
+                // Trava de loot do boss de dungeon por jogador.
+                if (Dungeons.DungeonLoot.IsLocked(local, bossDungeonTid))
+                {
+                    local.Message(MessageHud.MessageType.Center, "Voce ja derrotou o boss desta dungeon hoje (sem XP nem recompensa).");
+                    return;
+                }
+                Dungeons.DungeonLoot.Lock(local, bossDungeonTid);
+            }
             // Cacada: multiplicador de XP.
             if (bossKind == 3) xp = (long)(xp * Mathf.Max(1f, ValheimMMO.Config.ModConfig.HuntXpMultiplier.Value));
             Award(local, xp, victimName);
@@ -167,7 +167,7 @@ namespace ValheimMMO.Progression
                 {
                     CharacterDrop.DropItems(new List<KeyValuePair<GameObject, int>>
                     {
-                        new KeyValuePair<GameObject, int>(prefab.gameObject, 1)
+                        new KeyValuePair<GameObject, int>(prefab.gameObject, remaining)
                     }, player.transform.position + Vector3.up, 0.3f, false);
                     break;
                 }
@@ -221,7 +221,7 @@ namespace ValheimMMO.Progression
         private static void Prefix(Character __instance)
         {
             // Players NAO geram XP.
-            if (__instance == null || __instance.IsPlayer()) return;
+            if (__instance == null || (__instance.IsPlayer() && !ValheimMMO.Factions.FactionBots.IsBot(__instance))) return;
             // So o dono envia.
             if (__instance.m_nview == null || !__instance.m_nview.IsValid() || !__instance.m_nview.IsOwner()) return;
             KillXpNetwork.BroadcastKill(__instance);
