@@ -969,7 +969,7 @@ namespace ValheimMMO.Progression
                 if (ps.Online && !ps.Fake)
                 {
                     int mine = ValheimMMO.Server.CharacterServer.ByName(ps.Name)?.Level ?? 0;
-                    ps.Level = Mathf.Max(mine, ps.Reported);
+                    ps.Level = mine > 0 ? mine : ps.Reported;
                 }
             _goneBuffer.Clear();
             foreach (var kv in States)
