@@ -111,9 +111,11 @@ namespace ValheimMMO.Progression {
             var bands = root["bands"] as JArray;
             // The list is replaced only by a non-empty array, so Bands.Last always has an element.
             if (bands != null && bands.Count > 0) {
-                Bands.Clear();
+                var nb = new List<Band>();
                 foreach (var t in bands)
-                    Bands.Add(new Band { Name = (string)t["name"], MaxDiff = (int)t["maxDiff"], Color = (string)t["color"] });
+                    nb.Add(new Band { Name = (string)t["name"], MaxDiff = (int)t["maxDiff"], Color = (string)t["color"] });
+                Bands.Clear();
+                Bands.AddRange(nb);
                 // BandFor depends on this ascending order.
                 Bands.Sort((a, b) => a.MaxDiff.CompareTo(b.MaxDiff));
             }
