@@ -358,8 +358,8 @@ namespace ValheimMMO.Progression
             if (___m_recipeDecription == null || !On) return;
             if (___m_craftRecipe == null || ___m_craftRecipe.m_item == null) return;
             // Food wins over crafted, matching the badge kind in the list.
-            string tip = FoodNew(___m_craftRecipe.m_item.m_itemData) ? TipEaten
-                : RecipeNew(___m_craftRecipe) ? TipCrafted : null;
+            int kind = RecipeKind(___m_craftRecipe);
+            string tip = kind == Food ? TipEaten : kind == New ? TipCrafted : null;
             if (tip == null) return;
 
             // Appended only when not already there, so it never stacks.
