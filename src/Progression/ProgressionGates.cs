@@ -357,7 +357,7 @@ namespace ValheimMMO.Progression
         {
             // Only characters the key store knows are judged. The first breach found is returned,
             // with equipped items checked before the power.
-            if (!Enabled || !ProgressionKeys.ServerActive || string.IsNullOrEmpty(name) || !ProgressionKeys.IsKnown(name))
+            if (TestAllKeys || !Enabled || !ProgressionKeys.ServerActive || string.IsNullOrEmpty(name) || GmBypass.ForName(name) || !ProgressionKeys.IsKnown(name))
                 return null;
             List<string> keys = new List<string>(ProgressionKeys.KeysOf(name));
             foreach (ItemDrop.ItemData item in now.Equipped)
