@@ -86,7 +86,11 @@ namespace ValheimMMO.Progression
                         if (int.TryParse(p.Key, out int tier)) foreach (var l in p.Value) MaterialTier[(string)l] = tier;
                 }
                 if (json["itemLevels"] is JObject overrides)
-                    foreach (var p in overrides) ItemLevelOverride[p.Key] = (int)p.Value;
+                    foreach (var p in overrides)
+                    {
+                        try { ItemLevelOverride[p.Key] = (int)p.Value; }
+                        catch (Exception e) { Plugin.Log.LogWarning("Progression gates: item level of " + p.Key + " skipped: " + e.Message); }
+                    }
                 ProgressionKeys.LoadBosses(json["bosses"] as JArray);
                 ProgressionGates.Load(json);
                 WorldKeys.LoadNames(json["worldKeysOff"] as JArray);
@@ -395,7 +399,10 @@ namespace ValheimMMO.Progression
         {
             // Only the local player's eating is refused; other characters pass through.
             if (__instance != Player.m_localPlayer || item == null || CanUse(__instance, item)) return true;
-            Refuse(__instance, item, "consume");
+            Zones.Zone closed = ClosedZone(item);
+            if (RequiredLevel(item) > LevelOf(__instance)) Refuse(__instance, item, "consume");
+            else if (closed != null) Say(__instance, Localization.instance.Localize(item.m_shared.m_name) + " can be used when the " + closed.Name + " opens");
+            else Say(__instance, ProgressionGates.RequiresText(ProgressionGates.MissingKey(__instance, item)));
             __result = false;
             return false;
         }
