@@ -41,6 +41,7 @@ namespace ValheimMMO.Progression
         private static int _pendingComfort;
         private static float _lastSent;
         private static float _nextIcon;
+        private static Game _spawnedIn;       // the session whose first spawn already read the logout record
         private const string IconName = "ValheimMMO_restedxp";
         public static void Bind(ConfigFile cfg)
         {
@@ -309,7 +310,9 @@ namespace ValheimMMO.Progression
         [HarmonyPostfix]
         private static void Player_OnSpawned(Player __instance)
         {
-            if (__instance != Player.m_localPlayer || ServerDecides) return;
+            if (__instance != Player.m_localPlayer || ServerDecides || Game.instance == _spawnedIn) return;
+            // Only the first spawn of a session reads the record; later respawns find autosaves.
+            _spawnedIn = Game.instance;
             if (!__instance.m_customData.TryGetValue(KeyLocalLogout, out string away)) return;
             // Removed before parsing, so a short or malformed record is used once and never
             // retried.
