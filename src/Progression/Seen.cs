@@ -299,7 +299,8 @@ namespace ValheimMMO.Progression
                 case "boss":
                     // Bare boss names are turned into the localization key, e.g. "boss:Eikthyr"
                     // becomes "$enemy_eikthyr".
-                    return Boss(p, what.StartsWith("$", StringComparison.Ordinal) ? what : "$enemy_" + what.ToLowerInvariant());
+                    return Boss(p, what.StartsWith("$", StringComparison.Ordinal)
+                        || what.Contains("/") ? what : "$enemy_" + what.ToLowerInvariant());
                 case "dungeon":
                     return Dungeon(p, DungeonData.Enabled.FirstOrDefault(d => d.id == what));
                 case "raid":
