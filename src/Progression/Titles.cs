@@ -144,6 +144,7 @@ namespace ValheimMMO.Progression
         }
 
         private static string _lastSynced;
+        private static ZDOID _lastZdo;
 
         // Replica o titulo ativo no ZDO do dono. Chamado ao equipar (force) e periodicamente
         // (tick barato, dedup).
@@ -151,9 +152,11 @@ namespace ValheimMMO.Progression
         {
             if (p == null || p.m_nview == null || !p.m_nview.IsValid() || !p.m_nview.IsOwner()) return;
             string id = ActiveId(p);
-            if (!force && id == _lastSynced) return;
+            var zdo = p.m_nview.GetZDO();
+            if (!force && id == _lastSynced && zdo.m_uid == _lastZdo) return;
             _lastSynced = id;
-            p.m_nview.GetZDO().Set(ZdoTitle, id);
+            _lastZdo = zdo.m_uid;
+            zdo.Set(ZdoTitle, id);
         }
     }
 
