@@ -442,7 +442,7 @@ namespace ValheimMMO.Progression
         [HarmonyPrefix]
         static bool RandEventSystem_HaveGlobalKeys(RandomEvent ev, ref bool __result)
         {
-            if (!Active || ev == null || ZoneSystem.instance == null || !ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoMonsters)) return true;
+            if (!Active || ev == null || ZoneSystem.instance == null || ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoMonsters)) return true;
             // Only events whose requirements are world keys alone, and that include a progression
             // key, are handled here.
             if (!OnlyWorldRequirements(ev) || !HasProgressionKeys(ev)) return true;
