@@ -64,6 +64,7 @@ namespace ValheimMMO.Progression
             if (!Roll(ref level, ref xp, OpenZones.LevelCap)) return;
             data.Level = level;
             data.Xp = xp;
+            if (data.Level >= OpenZones.LevelCap) data.Xp = 0;
             data.Save(player);
             // The save happens for any player, but messages and effects only for the local one.
             if (player != Player.m_localPlayer) return;
