@@ -428,7 +428,7 @@ namespace ValheimMMO.Progression
                 if (q != null) add("quest:" + q.id, QuestPrefix(q) + q.title, "Taken quests");
             }
             if (AccountProgress.Ready && AccountProgress.Unlocked && Saga.NextReward(AccountProgress.Points) != null)
-                add("saga", "Saga: next reward", "Other");
+                add("saga:", "Saga: next reward", "Other");
 
             foreach (var c in Achievements.Categories)
             {
