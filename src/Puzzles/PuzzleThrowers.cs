@@ -38,6 +38,7 @@ namespace ValheimMMO.Puzzles
             public Vector3 Vel;
             public float Dies;
             public bool Spent;
+            public Thrower By;
         }
 
         private static readonly List<Thrower> Set = new List<Thrower>();
@@ -416,7 +417,7 @@ namespace ValheimMMO.Puzzles
             // throw in 1 s, 12 m/s across and 4.9 m/s up. The rock lives 1.5 flights plus 1 s, 2.8
             // s for a 1.2 s throw.
             var r = new Rock { Go = go, Vel = (aim - t.Hand - 0.5f * g * flight * flight) / flight,
-                               Dies = Time.time + flight * 1.5f + 1f };
+                               Dies = Time.time + flight * 1.5f + 1f, By = t };
             Rocks.Add(r);
             t.Throws++;
             Note(string.Format("throw {0}", t.Throws));
@@ -445,9 +446,8 @@ namespace ValheimMMO.Puzzles
                     Hit(me, r.Vel);
                     UnityEngine.Object.Destroy(r.Go);
                     Rocks.RemoveAt(i);
-                    // The rock keeps no thrower, so the first thrower in Set whose hand lies
-                    // within 40 m of the impact gets the hit.
-                    foreach (var t in Set) if (Vector3.Distance(t.Hand, p) < 40f) { t.Hits++; break; }
+                    // The rock keeps the thrower that flung it, and that thrower gets the hit.
+                    if (r.By != null) r.By.Hits++;
                 }
                 else if (p.y < GroundAt(p.x, p.z)) { UnityEngine.Object.Destroy(r.Go); Rocks.RemoveAt(i); }
             }
