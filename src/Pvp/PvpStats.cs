@@ -85,7 +85,14 @@ namespace ValheimMMO.Pvp {
                 string want = $"<color=#e0a060>{title}</color> ";
                 // The postfix runs on every HUD update. While the text still carries the title,
                 // prepending again would stack it.
-                if (!name.text.Contains($"<color=#e0a060>{title}</color>")) name.text = want + name.text;
+                if (!name.text.Contains(want)) {
+                    string text = name.text;
+                    // An earlier title is dropped before the current one is prepended.
+                    int start = text.IndexOf("<color=#e0a060>");
+                    int end = start >= 0 ? text.IndexOf("</color> ", start) : -1;
+                    if (end >= 0) text = text.Remove(start, end + "</color> ".Length - start);
+                    name.text = want + text;
+                }
             }
         }
 
