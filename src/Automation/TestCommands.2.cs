@@ -592,7 +592,8 @@ public static partial class TestCommands
         }
 
         GameObject go = UnityEngine.Object.Instantiate(p, at, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f));
-        Character C = go.GetComponent<Character>() ?? throw new ArgumentException("'" + prefab + "' is not a creature");
+        Character C = go.GetComponent<Character>();
+        if (C == null) { ZNetScene.instance.Destroy(go); throw new ArgumentException("'" + prefab + "' is not a creature"); }
         // A missing or unparsable rank becomes Elite. Parsing ignores case.
         MobRank rank = Enum.TryParse((string)args["rank"] ?? "Elite", true, out MobRank r) ? r : MobRank.Elite;
         if (args["mythic"] != null) // marks it as a pack of a run at that tier
