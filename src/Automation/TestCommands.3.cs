@@ -68,8 +68,8 @@ public static partial class TestCommands
                     : ZoneSystem.instance.GetGroundHeight(standinSpot) + 0.3f;
                 GameObject standinGo = UnityEngine.Object.Instantiate(standinKit, standinSpot,
                     Quaternion.identity);
-                Character standin = standinGo.GetComponent<Character>()
-                    ?? throw new ArgumentException("not a creature");
+                Character standin = standinGo.GetComponent<Character>();
+                if (standin == null) { ZNetScene.instance.Destroy(standinGo); throw new ArgumentException("not a creature"); }
                 // No target of its own, so the picker must choose among the players.
                 standin.SetTamed(true);
 
