@@ -749,8 +749,9 @@ namespace ValheimMMO.World
             RemoveStandIn(name);
             GameObject pf = ZNetScene.instance.GetPrefab(string.IsNullOrEmpty(prefab) ? "Boar" : prefab)
                 ?? throw new ArgumentException("no prefab " + prefab);
-            Character c = UnityEngine.Object.Instantiate(pf, at, Quaternion.identity).GetComponent<Character>()
-                ?? throw new ArgumentException(prefab + " is not a creature");
+            GameObject go = UnityEngine.Object.Instantiate(pf, at, Quaternion.identity);
+            Character c = go.GetComponent<Character>();
+            if (c == null) { ZNetScene.instance.Destroy(go); throw new ArgumentException(prefab + " is not a creature"); }
             ZNetView nv = c.GetComponent<ZNetView>();
             nv.GetZDO().Set(ZDOVars.s_tamed, true);
             nv.GetZDO().Set(PropKey, "standin|");
