@@ -309,6 +309,8 @@ namespace ValheimMMO.Automation
             int msgBefore = MessagesTotal, before = item.m_stack;
 
             // An equipped item is taken off before it is stored.
+            if (count.HasValue && count.Value < item.m_stack && EmptySlot(to).x < 0)
+                throw new InvalidOperationException("no empty slot");
             if (store && item.m_equipped) Me.UnequipItem(item, false);
 
             // Only a count below the stack splits. No count, or a count of the whole stack or
