@@ -96,9 +96,11 @@ namespace Tests
         [Fact]
         public void GatherTrackingCyclesThroughTheLearnedProfessionsThenOff()
         {
+            _game.Send("gather_item", new { unlearn = "Mining" });
             JToken mining = _game.Send("gather_item", new { item = "CopperOre", learn = true });
             Assert.Equal("Mining", (string)mining["prof"]);
             Assert.True((bool)mining["knows"]);
+            Assert.Contains("Mining", mining["learnedNow"].Select(l => (string)l));
             Assert.True((bool)_game.Send("gather_item", new { item = "Thistle", learn = true })["knows"]);
             Assert.False((bool)_game.Send("gather_item", new { item = "Bogus", learn = true })["gatherable"]);
             // Tracking opens at skill 60: 25 m there, growing to 45 m at 100.

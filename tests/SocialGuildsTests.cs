@@ -389,7 +389,7 @@ namespace Tests
             _game.Send("bank_open");
             try
             {
-                _game.Send("bank_store", new { prefab = "Stone", count = 40 });
+                Assert.Equal(40, (int)_game.Send("bank_store", new { prefab = "Stone", count = 40 })["moved"]);
                 Assert.True(GameHost.Until(() => _game.Send("bank_state", new { count = 3 })["confirmed"].Any(i => (string)i["prefab"] == "Stone" && (int)i["stack"] == 40)),
                     "stone not in the bank");
                 Assert.Contains("'Flint' is not in the inventory", (string)_game.Request("bank_store", new { prefab = "Flint" })["error"]);
