@@ -42,11 +42,16 @@ namespace Tests
             Assert.True((bool)Place("piece_workbench"));
             Assert.True((bool)Place("woodwall"));
             Assert.Equal(wood - 12, Count("Wood"));
+            // The fine wood set's wall is in the same hammer and takes fine wood instead.
+            _game.Send("give", new { prefab = "FineWood", count = 2 });
+            int fine = Count("FineWood");
+            Assert.True((bool)Place("MMO_FineWood_woodwall"));
+            Assert.Equal(fine - 2, Count("FineWood"));
 
             JToken ghost = _game.Send("place_lock")["position"];
             JToken[] built = _game.Send("zdos_near", new { x = (float)ghost[0], z = (float)ghost[2], r = 1 })
                 .Where(z => (string)z["prefab"] != "Player").ToArray();
-            Assert.Equal(new[] { "piece_workbench", "woodwall" }, built.Select(z => (string)z["prefab"]).OrderBy(n => n));
+            Assert.Equal(new[] { "MMO_FineWood_woodwall", "piece_workbench", "woodwall" }, built.Select(z => (string)z["prefab"]).OrderBy(n => n));
             Assert.All(built, z => Assert.NotEqual(0L, (long)z["creator"]));
             foreach (JToken z in built) _game.Send("world_remove", new { zdo = (string)z["zdo"] });
             _game.Send("unequip", new { prefab = "Hammer" });
