@@ -153,6 +153,23 @@ namespace Tests
         }
 
         [Fact]
+        public void AWardingRuneBobSharesReachesTheWorldsHost()
+        {
+            // The host's player is its own session on the server: Bob asks the server to pass the
+            // rune on to it (the owner of its character), standing beside it.
+            long host = (long)Bob.Send("scaling_state")["players"].First(p => (string)p["name"] == "Player")["owner"];
+            JToken at = World.Send("status")["self"]["pos"];
+            JToken received = null;
+            Assert.True(GameHost.Until(() =>
+            {
+                Bob.Send("teleport", new { x = (float)at[0] + 2f, z = (float)at[2] });
+                Bob.Send("shared_buff_request", new { peer = host, id = "warding", seconds = 60 });
+                return GameHost.Until(() => (string)(received = World.Send("shared_buffs"))["LastReceived"] == "Warding Rune from Bob", 8_000);
+            }, 90_000), received + "\n" + Logs);
+            Assert.Contains("warding", World.Send("buffs").ToString());
+        }
+
+        [Fact]
         public void AFallenBobIsBroughtBackByTheLeadersResurrection()
         {
             PartyOfTwo();
