@@ -103,6 +103,7 @@ namespace Tests
         {
             string folder = Path.Combine(Path.GetTempPath(), "vmmo-test-" + Guid.NewGuid().ToString("N"));
             string file = Path.Combine(folder, "BepInEx", "config", "ValheimMMO", "legendaries_Dedicated.json");
+            string wardrobes = Path.Combine(folder, "BepInEx", "config", "ValheimMMO", "wardrobes.json");
             try
             {
                 using (GameHost game = GameHost.Start(gameFolder: folder))
@@ -114,7 +115,13 @@ namespace Tests
                     game.Send("world_save");
                     Assert.True(GameHost.Until(() => File.Exists(file) && File.ReadAllText(file).Contains("Beta")), "Beta not written by the save");
                     game.Send("legendary_luck", new { name = "Gamma", value = 9 });
+                    // The wardrobes are written at most every 5 s: a look added right after a write is held until the end.
+                    game.Send("transmog_server", new { name = "Astrid", account = "acc-1", add = new[] { "HelmetBronze" } });
+                    Assert.True(GameHost.Until(() => File.Exists(wardrobes) && File.ReadAllText(wardrobes).Contains("HelmetBronze")), "the wardrobes were not written");
+                    game.Send("transmog_server", new { name = "Astrid", account = "acc-1", add = new[] { "ArmorIronChest" } });
                 }
+                Assert.Equal(new[] { "ArmorIronChest", "HelmetBronze" },
+                    JObject.Parse(File.ReadAllText(wardrobes))["Characters"]["acc-1|astrid"].Select(l => (string)l));
                 JObject luck = (JObject)JObject.Parse(File.ReadAllText(file))["Luck"];
                 Assert.Equal(3.0, (double)luck["Alpha"]);
                 Assert.Equal(7.0, (double)luck["Beta"]);
