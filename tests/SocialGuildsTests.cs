@@ -262,6 +262,11 @@ namespace Tests
             JToken unknown = _game.Send("guild_act", new { character = "Nobody", op = "info" });
             Assert.False((bool)unknown["ok"]);
             Assert.Equal("That character does not live on this realm.", (string)unknown["reason"]);
+            // Only the Guild Master may disband or rename the guild; a member of the lowest rank may not.
+            Assert.True((bool)_game.Send("guild_act", new { character = "Player", op = "info" })["info"]["rights"]["disband"]);
+            JToken rights = _game.Send("guild_act", new { character = Joined("Dr"), op = "info" })["info"]["rights"];
+            Assert.False((bool)rights["disband"], rights.ToString());
+            Assert.False((bool)rights["rename"], rights.ToString());
         }
 
         [Fact]
