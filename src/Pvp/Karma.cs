@@ -97,7 +97,7 @@ namespace ValheimMMO.Pvp
             if (nv == null || !nv.IsValid() || !nv.IsOwner()) return;
 
             float k = Local(p);
-            if (!force && Mathf.Abs(k - _lastSynced) < 0.05f) return;
+            if (!force && Mathf.Abs(k - _lastSynced) < 0.05f && nv.GetZDO().GetFloat(ZdoKey, -1f) == _lastSynced) return;
 
             nv.GetZDO().Set(ZdoKey, k);
             _lastSynced = k;
