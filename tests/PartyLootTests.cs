@@ -285,6 +285,11 @@ namespace Tests
             Assert.StartsWith("Discovered: ", found);
             Assert.EndsWith(" — it can now drop in the world.", found);
             Assert.True(GameHost.Until(() => Chat().Contains(found)), Chat());
+            // An admin taking away a piece that a character without a book never had changes
+            // nothing, so no book is made for it (its first sight still seeds what it carries).
+            JToken none = _game.Send("discovery_server", new { name = "Nobody", remove = new[] { "AxeFlint" } });
+            Assert.Equal(0, (int)none["changed"]);
+            Assert.False((bool)none["seen"], none.ToString());
         }
 
         [Fact]
