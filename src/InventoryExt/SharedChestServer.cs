@@ -161,7 +161,7 @@ namespace ValheimMMO.InventoryExt
                 return true;
             string why = Open(uid, __instance, ___m_nview);
             // The open succeeds only when Open returned no reason.
-            ___m_nview.InvokeRPC(uid, "RPC_OpenResponse", (object)(why == null));
+            ___m_nview.InvokeRPC(uid, "OpenRespons", (object)(why == null));
             if (why != null)
                 Tell(uid, why);
             return false;
@@ -191,7 +191,7 @@ namespace ValheimMMO.InventoryExt
                 return false;
             if (ZNet.instance == null || !ZNet.instance.IsServer() || uid == ZDOMan.GetSessionID() || !Handles(__instance, ___m_nview))
                 return true;
-            ___m_nview.InvokeRPC(uid, "RPC_TakeAllResponse", false);
+            ___m_nview.InvokeRPC(uid, "TakeAllRespons", false);
             return false;
         }
 
