@@ -866,7 +866,7 @@ namespace ValheimMMO.Territory {
             // Skipping the original would leave the client waiting, so the refusal is answered
             // with the response vanilla sends, carrying false.
             if (Gate(uid, __instance, WardPerm.Containers)) return true;
-            ___m_nview.InvokeRPC(uid, "RPC_OpenResponse", false);
+            ___m_nview.InvokeRPC(uid, "OpenRespons", false);
             return false;
         }
 
@@ -882,7 +882,7 @@ namespace ValheimMMO.Territory {
         [HarmonyPrefix]
         private static bool Container_RequestTakeAll(Container __instance, long uid, ZNetView ___m_nview) {
             if (Gate(uid, __instance, WardPerm.Containers)) return true;
-            ___m_nview.InvokeRPC(uid, "RPC_TakeAllResponse", false);
+            ___m_nview.InvokeRPC(uid, "TakeAllRespons", false);
             return false;
         }
 
