@@ -373,6 +373,31 @@ namespace Tests
         }
 
         [Fact]
+        public void TourOffDropsAStepCardHeldBackByTheOpenInventory()
+        {
+            _game.Send("onboarding_reset");
+            // The open inventory holds every card back in the queue.
+            _game.Send("open", new { panel = "inventory" });
+            try
+            {
+                _game.Send("onboarding_resume");
+                // The next open step's card (the first one's may count as seen).
+                _game.Send("onboarding_skip");
+                JToken state = _game.Send("onboarding_tick")["state"];
+                Assert.Contains("step:" + (string)state["current"], state["queued"].Select(k => (string)k));
+                JToken off = _game.Send("onboarding_dismiss")["state"];
+                Assert.DoesNotContain(off["queued"], k => ((string)k).StartsWith("step:"));
+            }
+            finally
+            {
+                _game.Send("close");
+                // A fresh tour, started and its met goals flagged at once, as the world's start left it.
+                _game.Send("onboarding_reset");
+                _game.Send("onboarding_tick");
+            }
+        }
+
+        [Fact]
         public void WelcomeWindowNamesThePlayerAndClass()
         {
             Windows.Warrior12(_game);
