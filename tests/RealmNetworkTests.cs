@@ -110,6 +110,8 @@ namespace Tests
             Beside();
             Bjorn.Console("devcommands");
             Assert.Contains("Level set to 20", Bjorn.Console("mmo_setlevel 20"));
+            // The realm syncs by the level of Bjorn's stored character: it trusts his next save.
+            Assert.True(SavedAtLevel(20), Logs);
             try
             {
                 // A boar beside the two; the server runs it once it has it, and then counts Bjorn's hits.
@@ -128,7 +130,16 @@ namespace Tests
             finally
             {
                 Bjorn.Console("mmo_setlevel 1");
+                SavedAtLevel(1);
             }
+        }
+
+        /// <summary>The realm trusts Bjorn's next save, he saves, and his stored character reaches that level.</summary>
+        private bool SavedAtLevel(int level)
+        {
+            _two.Realm.Server.Send("char_trust", new { name = RealmTwoPlayers.Second });
+            Bjorn.Send("char_save");
+            return GameHost.Until(() => (int)((JArray)_two.Realm.Server.Send("char_records")).First(r => (string)r["Name"] == RealmTwoPlayers.Second)["Level"] == level, 60_000);
         }
 
         [Fact]

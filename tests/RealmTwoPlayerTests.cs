@@ -8,7 +8,7 @@ namespace Tests
     /// <summary>
     /// Jobs between two players of a dedicated realm: a runeguard's party buff reaching the other
     /// player, level sync (mentoring) between two party members, and one player's ward guarding against the other. Astrid (warrior, level 1) leads;
-    /// Bjorn (runeguard) is raised to level 30 with the dev console.
+    /// Bjorn (runeguard) is raised to level 30 with the dev console, in a save the realm trusts.
     /// </summary>
     public class RealmTwoPlayerTests : IClassFixture<RealmTwoPlayers>
     {
@@ -40,6 +40,13 @@ namespace Tests
             {
                 Bjorn.Console("devcommands");
                 Assert.Contains("Level set to 30", Bjorn.Console("mmo_setlevel 30"));
+            }
+            // The realm syncs by the level of Bjorn's stored character: it trusts his next save.
+            if ((int)((JArray)_two.Realm.Server.Send("char_records")).First(r => (string)r["Name"] == RealmTwoPlayers.Second)["Level"] < 30)
+            {
+                _two.Realm.Server.Send("char_trust", new { name = RealmTwoPlayers.Second });
+                Bjorn.Send("char_save");
+                Assert.True(GameHost.Until(() => (int)((JArray)_two.Realm.Server.Send("char_records")).First(r => (string)r["Name"] == RealmTwoPlayers.Second)["Level"] == 30, 60_000), Logs);
             }
         }
 
