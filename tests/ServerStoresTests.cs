@@ -153,10 +153,20 @@ namespace Tests
                     File.WriteAllText(file, ValheimMMO.Core.DataFiles.BuiltIn(Path.GetFileName(file)));
                 File.SetLastWriteTimeUtc(quests, new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc));
                 File.SetLastWriteTimeUtc(legendaries, new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc));
+                // A slip in a newer file: one item level that is no number, one level band without its maxDiff.
+                JObject gates = JObject.Parse(ValheimMMO.Core.DataFiles.BuiltIn("progression.json"));
+                gates["itemLevels"]["Club"] = "two";
+                File.WriteAllText(Path.Combine(plugin, "progression.json"), gates.ToString());
+                JObject leveling = JObject.Parse(ValheimMMO.Core.DataFiles.BuiltIn("leveling.json"));
+                leveling["bands"] = JArray.Parse("[{\"name\": \"grey\", \"maxDiff\": -9, \"color\": \"#9d9d9d\"}, {\"name\": \"yellow\", \"color\": \"#f5e15a\"}]");
+                File.WriteAllText(Path.Combine(plugin, "leveling.json"), leveling.ToString());
                 using GameHost game = GameHost.Start("[Data]\n\nKeepOverrides = legendaries.json\n", folder, "--plugin", dll);
                 Assert.True(game.WaitForLog($"Data: {raids} overrides the built-in raids.json: used (newer than the DLL)", 90_000), game.Log);
                 Assert.True(game.WaitForLog($"Data: STALE OVERRIDE {quests} ignored: written 2001-01-01 00:00 UTC"), game.Log);
                 Assert.True(game.WaitForLog($"Data: {legendaries} overrides the built-in legendaries.json: used (kept by [Data] KeepOverrides)"), game.Log);
+                // The slip costs only its own entry: the rest of the gates load, and the level bands stay whole.
+                Assert.True(game.WaitForLog("Progression gates: 11 materials, 1 item levels"), game.Log);
+                Assert.Equal("yellow", (string)game.Send("lv_data")["curves"]["0"]);
             }
             finally
             {
