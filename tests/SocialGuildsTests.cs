@@ -262,6 +262,11 @@ namespace Tests
             JToken unknown = _game.Send("guild_act", new { character = "Nobody", op = "info" });
             Assert.False((bool)unknown["ok"]);
             Assert.Equal("That character does not live on this realm.", (string)unknown["reason"]);
+            // Only the Guild Master may disband or rename the guild; a member of the lowest rank may not.
+            Assert.True((bool)_game.Send("guild_act", new { character = "Player", op = "info" })["info"]["rights"]["disband"]);
+            JToken rights = _game.Send("guild_act", new { character = Joined("Dr"), op = "info" })["info"]["rights"];
+            Assert.False((bool)rights["disband"], rights.ToString());
+            Assert.False((bool)rights["rename"], rights.ToString());
         }
 
         [Fact]
@@ -389,7 +394,7 @@ namespace Tests
             _game.Send("bank_open");
             try
             {
-                _game.Send("bank_store", new { prefab = "Stone", count = 40 });
+                Assert.Equal(40, (int)_game.Send("bank_store", new { prefab = "Stone", count = 40 })["moved"]);
                 Assert.True(GameHost.Until(() => _game.Send("bank_state", new { count = 3 })["confirmed"].Any(i => (string)i["prefab"] == "Stone" && (int)i["stack"] == 40)),
                     "stone not in the bank");
                 Assert.Contains("'Flint' is not in the inventory", (string)_game.Request("bank_store", new { prefab = "Flint" })["error"]);
