@@ -45,6 +45,8 @@ namespace ValheimMMO.Quests
             // Entries are keyed by bowl and nothing else removes them, so the map is simply
             // emptied past 32 to keep it bounded. A summon in flight at that moment loses its
             // summoner.
+            // A summon already queued at this bowl keeps its own summoner.
+            if (Queued(__instance)) return;
             if (SummonerOf.Count > 32) SummonerOf.Clear();
             SummonerOf[__instance] = senderId;
         }
