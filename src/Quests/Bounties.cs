@@ -51,6 +51,7 @@ namespace ValheimMMO.Quests
             // JSON can set these to null explicitly, so they are restored.
             if (Data.rewards == null) Data.rewards = new BountyRewards();
             if (Data.weights == null) Data.weights = new Dictionary<string, float>();
+            if (Data.pools == null) Data.pools = new List<BountyPool>();
             // Reloaded pools must regenerate, so both caches are cleared.
             Bounties.Sets.Clear();
             Bounties.Bonuses.Clear();
