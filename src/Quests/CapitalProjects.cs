@@ -94,7 +94,7 @@ namespace ValheimMMO.Quests
         private static bool FromServer(long sender)
         {
             if (ZNet.instance == null) return false;
-            if (ZNet.instance.IsServer()) return true;  // single-player: the peer IS the server
+            if (ZNet.instance.IsServer()) return sender == ZDOMan.GetSessionID();  // hosting: only our own server side counts
             ZNetPeer sp = ZNet.instance.GetServerPeer();
             return sp != null && sender == sp.m_uid;
         }
