@@ -185,10 +185,10 @@ namespace ValheimMMO.Quests
             if (!IsFreight(id)) return true;
             if (!Arrived(character, id)) return false;
             int day = DayOfId(id);
-            // Only same-day ids that sort before this one in ordinal order count against the cap.
-            // With a cap of 3, an id pays only while fewer than three of that day's finished ids
-            // sort ahead of it.
-            return done.Count(d => IsFreight(d) && DayOfId(d) == day && string.CompareOrdinal(d, id) < 0)
+            // Every other same-day finished id counts against the cap, whatever its order.
+            // With a cap of 3, an id pays only while fewer than three other finished ids of that
+            // day exist.
+            return done.Count(d => IsFreight(d) && DayOfId(d) == day && !string.Equals(d, id, StringComparison.Ordinal))
                    < DailyCap;
         }
 
