@@ -964,8 +964,6 @@ namespace ValheimMMO.Quests
                     if (LastSent.TryGetValue(r.Id, out t) && Time.time - t < 30f)
                         continue;
                     LastSent[r.Id] = Time.time;
-                    CharacterServer.Credit(name, r.Copper, 0, 0);
-                    EconomyTelemetry.Count("guildQuest", r.Copper, name);
                     ZRoutedRpc.instance.InvokeRoutedRPC(peer, RewardRpc, JsonConvert.SerializeObject(r));
                 }
             }
@@ -1231,11 +1229,16 @@ namespace ValheimMMO.Quests
                     {
                         long id;
                         List<GroupReward> list;
+                        GroupReward claimed = null;
                         // A claim removes the reward by id and saves at once. An unknown or
                         // already-claimed id changes nothing.
                         if (long.TryParse(arg, NumberStyles.Integer, CultureInfo.InvariantCulture, out id)
-                            && _store.Pending.TryGetValue(name, out list) && list.RemoveAll(r => r.Id == id) > 0)
+                            && _store.Pending.TryGetValue(name, out list)
+                            && (claimed = list.FirstOrDefault(r => r.Id == id)) != null && list.RemoveAll(r => r.Id == id) > 0)
                         {
+                            // The reward's coin is paid once, when the claim takes it out of Pending.
+                            CharacterServer.Credit(name, claimed.Copper, 0, 0);
+                            EconomyTelemetry.Count("guildQuest", claimed.Copper, name);
                             // The resend timestamp is dropped with the reward so LastSent doesn't
                             // keep claimed ids.
                             LastSent.Remove(id);
