@@ -182,6 +182,7 @@ namespace ValheimMMO.Quests
                 // respawn 120, DeadSince becomes now minus 90.
                 if (made == null) { s.DeadSince = Time.time - respawn + 30f; continue; } // no ground yet
                 s.Zdo = made.GetComponent<ZNetView>().GetZDO().m_uid;
+                s.StillSince = -1f;
             }
         }
 
@@ -332,7 +333,7 @@ namespace ValheimMMO.Quests
                 {
                     prefab = s.Prefab,
                     alive = !s.Zdo.IsNone() && ZDOMan.instance.GetZDO(s.Zdo) != null,
-                    back = s.Zdo.IsNone() ? Mathf.Max(0f, Mathf.Round(p.Def.guardRespawn - (Time.time - s.DeadSince))) : 0f
+                    back = s.Zdo.IsNone() ? Mathf.Max(0f, Mathf.Round(Mathf.Max(30f, p.Def.guardRespawn) - (Time.time - s.DeadSince))) : 0f
                 }).ToArray()
             }).ToArray();
         }
