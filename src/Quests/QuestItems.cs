@@ -174,7 +174,7 @@ namespace ValheimMMO.Quests
         /// Quest items are lost when the local player dies; the quest's giver can hand out another.
         /// </summary>
         [HarmonyPatch(typeof(Player), "OnDeath")]
-        [HarmonyPostfix]
+        [HarmonyPrefix]
         private static void Player_OnDeath(Player __instance)
         {
             // Only the local player's inventory is cleared.
