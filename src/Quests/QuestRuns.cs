@@ -1114,7 +1114,7 @@ namespace ValheimMMO.Quests
 
                     // While a rescue run is live the freed companion belongs to the run; the post
                     // only wakes again once Remove has set its cooldown.
-                    if (Runs.TryGetValue(key, out Run armed) && armed.Phase != Phase.Ended)
+                    if (Runs.ContainsKey(key))
                     {
                         continue;
                     }
