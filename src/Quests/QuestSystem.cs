@@ -347,6 +347,8 @@ internal static class QuestSystem
         // Coins are added one max-size stack at a time, so 250 gold with stacks of 100 goes in as
         // 100, 100, 50.
         int stack = Mathf.Max(1, coins.m_itemData.m_shared.m_maxStackSize);
+        string coinName = coins.m_itemData.m_shared.m_name;
+        int before = inv.CountItems(coinName);
         while (left > 0)
         {
             int put = Mathf.Min(stack, left);
@@ -354,6 +356,8 @@ internal static class QuestSystem
             // can make room and claim again.
             if (inv.AddItem(coins.gameObject.name, put, coins.m_itemData.m_quality, coins.m_itemData.m_variant, 0L, "") == null)
             {
+                int added = inv.CountItems(coinName) - before;
+                if (added > 0) inv.RemoveItem(coinName, added);
                 message = "Sem espaco na mochila para a recompensa.";
                 return false;
             }
