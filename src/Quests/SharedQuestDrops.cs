@@ -135,7 +135,7 @@ namespace ValheimMMO.Quests
                 || drops == null || ZRoutedRpc.instance == null) return;
             if (!PartyManager.InParty) return; // the copy reaches nobody else
             // Raid dungeon kills are not shared.
-            if (PartyManager.IsRaid && pos.y <= 1000f) return;
+            if (PartyManager.IsRaid && pos.y > 1000f) return;
             // Simulated members and the local player do not count; at least one real member is
             // needed.
             if (!PartyManager.Members.Any(m => !m.Simulated && !PartyManager.Self(m))) return;
@@ -266,7 +266,7 @@ namespace ValheimMMO.Quests
             {
                 // 80 m matches the 60 m range plus the 20 m slack used on the server.
                 if (!PartyManager.InParty || Vector3.Distance(me.transform.position, pos) > 80f) return granted;
-                if (PartyManager.IsRaid && pos.y <= 1000f) return granted;
+                if (PartyManager.IsRaid && pos.y > 1000f) return granted;
                 // The level gap to the highest party member near the kill must allow quest credit.
                 int mine = ProgressionData.Get(me).Level;
                 // The level compared is never below the player's own.
