@@ -90,7 +90,8 @@ namespace ValheimMMO.Quests
             // NumberStyles.None rejects signs, spaces and separators. The week must also be a week
             // start, so an id naming a mid-week day does not parse.
             if (!int.TryParse(id.Substring(gut + 1, cut - gut - 1), NumberStyles.None, CultureInfo.InvariantCulture, out week)
-                || WeekOf(week) != week) return false;
+                || WeekOf(week) != week
+                || id.Substring(gut + 1, cut - gut - 1) != week.ToString(CultureInfo.InvariantCulture)) return false;
             // Canonical digits only, so a forged id cannot wear several names per quest.
             return int.TryParse(id.Substring(cut + 1), NumberStyles.None, CultureInfo.InvariantCulture, out slot)
                 && slot >= 0 && slot < PerCamp
@@ -417,7 +418,7 @@ namespace ValheimMMO.Quests
             int week = ThisWeek;
             // The first week seen after joining is only recorded. The announcement fires only when
             // the week changes while the player is in the game.
-            if (_seenWeek != 0 && _seenWeek != week && Bounties.Enabled)
+            if (_seenWeek != 0 && _seenWeek != week && Enabled)
                 local.Message(MessageHud.MessageType.TopLeft, "New weekly quests are posted at the camps.");
             _seenWeek = week;
             Prune(local, week);
