@@ -141,7 +141,6 @@ namespace ValheimMMO.QuickUi
 
             // The item is rebuilt from the server's entry, not from the one passed to Buy.
             ItemDrop.ItemData copy = res.Entry.Item.ToItem();
-            if (copy != null) EconomyTelemetry.Count("vendorBuy", res.Entry.Price);
             if (copy == null || !Gold.TrySpend(player, res.Entry.Price))
             {
                 Report(res.Entry);   // the server has already sold it back; do not lose it
@@ -158,6 +157,7 @@ namespace ValheimMMO.QuickUi
                 Toast.Show("Inventory full", Theme.Bad, 3f);
                 return;
             }
+            EconomyTelemetry.Count("vendorBuy", res.Entry.Price);
             Note($"ok {res.Entry.Item.Prefab} {res.Entry.Price}");
             Changed?.Invoke();
         }
