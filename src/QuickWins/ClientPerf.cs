@@ -292,7 +292,7 @@ namespace ValheimMMO.QuickWins
                 _inPass = false;
                 // When the skip is switched off or there is no network, Idle is cleared, so
                 // turning it on again starts with a full pass.
-                if (!On(SceneSkip) || IsBroken("SceneSkip") || ZNet.instance == null || ZDOMan.instance == null) { Idle = false; return true; }
+                if (!On(SceneSkip) || IsBroken("SceneIdleSkip") || ZNet.instance == null || ZDOMan.instance == null) { Idle = false; return true; }
                 try
                 {
                     Player local = Player.m_localPlayer;
