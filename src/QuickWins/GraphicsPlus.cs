@@ -296,7 +296,7 @@ namespace ValheimMMO.QuickWins
         /// had are kept per instance, and ClearAll rebuilds the grass with the new amount;
         /// nothing is done again until the settings change.</summary>
         private static ClutterSystem _clutter;
-        private static float _vanillaDistance, _vanillaAmount;
+        private static float _vanillaDistance, _vanillaAmount, _setDistance, _setAmount;
         public static void Tick()
         {
             if (Headless.Is || GrassDistance == null || ClientPerf.IsBroken("Graphics")) return;
@@ -310,6 +310,15 @@ namespace ValheimMMO.QuickWins
                 _clutter = cl;
                 _vanillaDistance = cl.m_distance;
                 _vanillaAmount = cl.m_amountScale;
+                _setDistance = cl.m_distance;
+                _setAmount = cl.m_amountScale;
+            }
+            else
+            {
+                // A value that differs from what was last written here was set by the game itself,
+                // so it becomes the game's own.
+                if (!Mathf.Approximately(cl.m_distance, _setDistance)) _vanillaDistance = cl.m_distance;
+                if (!Mathf.Approximately(cl.m_amountScale, _setAmount)) _vanillaAmount = cl.m_amountScale;
             }
 
             // Density scales the game's amount. Example: amount 1 at 0.5 gives 0.5, and 1 keeps
@@ -322,6 +331,8 @@ namespace ValheimMMO.QuickWins
 
             cl.m_distance = wantDistance;
             cl.m_amountScale = wantAmount;
+            _setDistance = cl.m_distance;
+            _setAmount = cl.m_amountScale;
             cl.ClearAll();    // rebuild the grass
         }
 
