@@ -890,8 +890,9 @@ namespace ValheimMMO.Raids
                 if (mz && (wall == "n" || wall == "s") && !string.IsNullOrEmpty(d.side))
                     wall = wall == "n" ? "s" : "n";
                 float along = (wall == "n" || wall == "s") ? x : z;
+                // The yaw is relative to the wall, so each mirror negates it.
                 OnWall(b, root, r, room, wall, along, d.y, VAnchor.Middle, d.prefab,
-                    d.yaw, d.pitch, d.roll, Vector3.one * d.scale, d.height, d.solid, d.light, d.range, d.intensity, d.panel);
+                    d.yaw * sx * sz, d.pitch, d.roll, Vector3.one * d.scale, d.height, d.solid, d.light, d.range, d.intensity, d.panel);
                 return;
             }
 
