@@ -33,6 +33,7 @@ namespace ValheimMMO.Raids
 
         private static string _world;
         private static bool _dirty;
+        private static bool _unread;   // the lockouts file could not be read: it is left as it is on disk
         private static ZRoutedRpc _registeredOn;
         private static float _next, _nextBroadcast, _nextSave, _nextPrune;
         /// <summary>Shifts the lockout clock (tests).</summary>
@@ -134,7 +135,7 @@ namespace ValheimMMO.Raids
             {
                 if (!RaidDefs.Find(p.Pos, out RaidDef r, out int copy)) continue;
                 Lock l = LockOf(r.id, copy);
-                bool hasKey = HasKey(p.Name, r);
+                bool hasKey = HasKey(p.Name, r) || Server.GmBypass.ForPeer(p.Uid, false);
                 if (l != null && l.Members.Contains(p.Name) && hasKey) continue;
                 if (ExpelledAt.TryGetValue(p.Uid, out float at) && Time.time - at < 5f) continue;
                 ExpelledAt[p.Uid] = Time.time;
@@ -1093,7 +1094,9 @@ namespace ValheimMMO.Raids
 
                 TimeOffsetDays = offset + 7;
                 Check("a week on, no instance binds anyone", BoundTo("ST_L1", r) == null && Saved("ST_L1", r).Count == 0);
+                var liveIds = Locks.ToDictionary(x => x, x => x.InstanceId);
                 Prune();
+                foreach (var kv in liveIds) kv.Key.InstanceId = kv.Value;
                 Check("... and the reset removes the old instances", _state.instances.Count == 0 && _state.bindings.Count == 0, $"{_state.instances.Count} left");
                 TimeOffsetDays = offset;
                 DateTime start = WeekStart();
@@ -1125,17 +1128,18 @@ namespace ValheimMMO.Raids
         private static void Load(string world)
         {
             _world = world;
+            _unread = false;
             _state = new StateFile();
             Locks.Clear();
             Queue.Clear();
             try
             {
-                _state = AtomicFile.Load<StateFile>(PathFor(world), "RaidServer", s => JsonConvert.DeserializeObject<StateFile>(s)) ?? _state;
+                _state = AtomicFile.Load<StateFile>(PathFor(world), "RaidServer", s => JsonConvert.DeserializeObject<StateFile>(s), out _unread) ?? _state;
                 _state.lockouts = new Dictionary<string, Dictionary<string, Dictionary<string, long>>>(_state.lockouts ?? new Dictionary<string, Dictionary<string, Dictionary<string, long>>>(), StringComparer.OrdinalIgnoreCase);
                 _state.instances = _state.instances ?? new Dictionary<string, InstanceRec>();
                 _state.bindings = new Dictionary<string, Dictionary<string, string>>(_state.bindings ?? new Dictionary<string, Dictionary<string, string>>(), StringComparer.OrdinalIgnoreCase);
             }
-            catch (Exception e) { Plugin.Log.LogWarning("Raids: could not read the lockouts: " + e.Message); }
+            catch (Exception e) { _unread = true; Plugin.Log.LogWarning("Raids: could not read the lockouts: " + e.Message); }
             try
             {
                 Migrate();
@@ -1153,6 +1157,7 @@ namespace ValheimMMO.Raids
         {
             _dirty = false;
             _nextSave = Time.time + 10f;
+            if (_unread) return;   // keep the unread file as it is
             try
             {
                 string json = JsonConvert.SerializeObject(_state, Formatting.Indented);
