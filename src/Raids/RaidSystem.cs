@@ -719,6 +719,22 @@ namespace ValheimMMO.Raids
                 ZNetScene.instance.Destroy(nv.gameObject);
                 removed++;
             }
+            // objetos do interior sem instancia carregada saem direto pelos ZDOs
+            List<ZDO> zdos = new List<ZDO>();
+            if (ZDOMan.instance != null)
+                ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(new Vector3(anchor.x, 2600f, anchor.z)), new SimulationDistance(14, 0, true), zdos, new List<ZDO>());
+            foreach (ZDO z in zdos)
+            {
+                if (z == null) continue;
+                Vector3 zp = z.GetPosition();
+                bool cityZ = zp.y > 200f && ((good && box.Contains(zp)) || Vector2.Distance(new Vector2(zp.x, zp.z), new Vector2(anchor.x, anchor.z)) <= 200f);
+                if (!cityZ && z.GetString(ZdoRaid, "") != def.Id) continue;
+                GameObject zprefab = ZNetScene.instance.GetPrefab(z.GetPrefab());
+                if (zprefab != null && zprefab.GetComponent<Player>() != null) continue; // jogadores ficam
+                DestroyZdoAnywhere(z);
+                removed++;
+            }
+            FlushDestroyed();
             DelKey(PosKey(def.Id));
             DelKey(BoxKey(def.Id));
             DelKey(BucketKey(def.Id));
