@@ -83,8 +83,8 @@ namespace ValheimMMO.Sailing
         // Pass-through: no collider of this boat collides with any other boat
         private static void Pair(Ship ship)
         {
-            // Includes inactive children, but Pair then skips any disabled collider, so those
-            // pairs keep colliding.
+            // Includes inactive children, but Pair then skips any disabled or inactive collider,
+            // so those pairs keep colliding until a later pairing pass.
             Collider[] mine = ship.GetComponentsInChildren<Collider>(true);
             foreach (Ship other in Live)
             {
@@ -94,7 +94,7 @@ namespace ValheimMMO.Sailing
                 {
                     foreach (Collider b in other.GetComponentsInChildren<Collider>(true))
                     {
-                        if (a != null && b != null && a.enabled && b.enabled)
+                        if (a != null && b != null && a.enabled && b.enabled && a.gameObject.activeInHierarchy && b.gameObject.activeInHierarchy)
                             Physics.IgnoreCollision(a, b, true);
                     }
                 }
