@@ -409,7 +409,11 @@ namespace ValheimMMO.Sailing
                 {
                     if (me.Active) OutOf(race, me, "left the game", null);
                 }
-                else Withdraw(race, me, "You left the race: your stake is back.");
+                else
+                {
+                    Withdraw(race, me, "You left the race: your stake is back.");
+                    if (race.Racers.Count < MinToRun(race)) Cancel(race, "Too few racers are left.");
+                }
             }
             // Any home still saved from an earlier race is sent on every hello, until the client
             // answers home_ok.
