@@ -353,7 +353,7 @@ namespace ValheimMMO.Sailing
             // The server reads these fields in this exact order. A null variant goes out as an
             // empty string.
             pkg.Write(req); pkg.Write(nview.GetZDO().m_uid); pkg.Write(id); pkg.Write(variant ?? "");
-            pkg.Write(ShipUpgrades.Paid(wanted)); pkg.Write(gold); pkg.Write(escrow);
+            pkg.Write(ShipUpgrades.Paid(paid)); pkg.Write(gold); pkg.Write(escrow);
             ZRoutedRpc.instance.InvokeRoutedRPC("ValheimMMO_ShipUpg", pkg);
             EscrowClient.After();
             return null;
