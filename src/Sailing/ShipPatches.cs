@@ -352,7 +352,7 @@ namespace ValheimMMO.Sailing
         {
             // Falls back to 100 when there is no minimap.
             var radius = Minimap.instance != null ? Minimap.instance.m_exploreRadius : 100f;
-            if (p == null || !SailingClient.Knows || Ship.GetLocalShip() == null) return radius;
+            if (!SailingCatalog.On || p == null || !SailingClient.Knows || Ship.GetLocalShip() == null) return radius;
             return radius * SailingCatalog.ExploreFactor(SailingClient.Skill(p));
         }
 
