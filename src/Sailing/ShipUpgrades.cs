@@ -364,10 +364,14 @@ namespace ValheimMMO.Sailing
             // A missing build multiplier counts as 1, and the value is held within 1 to
             // MaxHealthFactor.
             float built = Mathf.Clamp(zdo.GetFloat(ShipPatches.BuiltKey, 1f), 1f, SailingCatalog.MaxHealthFactor);
-            // Nothing is reapplied unless the upgrade string or the build multiplier changed. The
+            // Nothing is reapplied unless the upgrade string or the build multiplier changed, or a
+            // cargo, sail or figurehead pass is still outstanding. The
             // -1 starting values can never equal a clamped multiplier of at least 1, so the first
             // pass always runs.
-            if (upgrades == a.Upgrades && Mathf.Approximately(built, a.BuiltMul)) return;
+            string sail = VariantOf(zdo, "sail"), fig = VariantOf(zdo, "figurehead");
+            bool pending = (Has(zdo, "cargo") && !a.CargoDone) || sail != a.SailColor
+                || (fig != null ? "ValheimMMO_Figurehead_" + fig : null) != (a.Figurehead != null ? a.Figurehead.name : null);
+            if (!pending && upgrades == a.Upgrades && Mathf.Approximately(built, a.BuiltMul)) return;
             a.Upgrades = upgrades;
             a.BuiltMul = built;
 
