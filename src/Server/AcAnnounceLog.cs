@@ -54,14 +54,14 @@ namespace ValheimMMO.Server
                 return false;
             }
 
-            // Full weight anywhere else; a banner right where one went up a few seconds ago is free, and
-            // one near any earlier banner costs a quarter.
+            // Full weight anywhere else; a banner right where a counted one went up a few seconds ago is
+            // free, and one near any earlier banner costs a quarter.
             float w = 1f;
             foreach (E e in _e)
             {
                 // Distance is measured on the ground plane only.
                 float d = (float)System.Math.Sqrt((e.X - x) * (e.X - x) + (e.Z - z) * (e.Z - z));
-                if (now - e.T <= EchoSeconds && d <= EchoRadius)
+                if (e.W > 0f && now - e.T <= EchoSeconds && d <= EchoRadius)
                 {
                     // A free echo ends the scan; otherwise the lowest weight found wins.
                     w = 0f;
