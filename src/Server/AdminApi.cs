@@ -2008,9 +2008,10 @@ namespace ValheimMMO.Server
             // A new schedule replaces any running countdown and also clears a pending final quit.
             _quitAt = 0f;
             Warned.Clear();
-            // Marks every threshold longer than the delay as already given. With 900, the 3600 and
-            // 1800 thresholds are marked, and 900 and below stay due.
-            foreach (var s in WarnSeconds) if (s <= delay == false || s > delay) Warned.Add(s);   // skip warnings already past
+            // Marks every threshold longer than the delay as already given, and one equal to it
+            // when the delay is announced below. With 900, the 3600, 1800 and 900 thresholds are
+            // marked, and 600 and below stay due.
+            foreach (var s in WarnSeconds) if (s > delay || (delay > 10 && s == delay)) Warned.Add(s);   // skip warnings already past
 
             // Delays of 10 s or less are not announced up front. A delay of exactly 10 still gets
             // the 10-second warning from ShutdownTick.
