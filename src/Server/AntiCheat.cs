@@ -1074,7 +1074,7 @@ namespace ValheimMMO.Server
                             radius = Mathf.Max(radius, MaxXZ(box.size) * 0.5f * scale);
                     }
                 }
-                PrefabRadius[prefab] = Mathf.Min(radius, 15f);
+                PrefabRadius[prefab] = radius = Mathf.Min(radius, 15f);
             }
             Vector3 zdoScale = victim.GetVec3(ZDOVars.s_scaleHash, Vector3.one);
             return radius * Mathf.Clamp(MaxXZ(zdoScale), 0.1f, 10f);
