@@ -137,9 +137,12 @@ namespace ValheimMMO.Server
             {
                 Plugin.Log.LogWarning("Anti-cheat timeline: " + ex.Message);
             }
-            // the duplicate check runs on every save, whatever happened above
-            try { DupeWatch.Report(account, name, before, now, seconds, creditGold); }
-            catch (Exception ex) { Plugin.Log.LogWarning("Dupe watch: " + ex.Message); }
+            finally
+            {
+                // the duplicate check runs on every save, whatever happened above
+                try { DupeWatch.Report(account, name, before, now, seconds, creditGold); }
+                catch (Exception ex) { Plugin.Log.LogWarning("Dupe watch: " + ex.Message); }
+            }
         }
 
         // ---- notes kept outside any save ------------------------------------
