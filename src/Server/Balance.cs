@@ -1100,7 +1100,9 @@ namespace ValheimMMO.Server
                         // into its week is never added twice, even if its daily file is still
                         // there.
                         if (w.Days.Contains(day)) continue;
-                        var d = Newtonsoft.Json.JsonConvert.DeserializeObject<DayData>(File.ReadAllText(file));
+                        DayData d;
+                        try { d = Newtonsoft.Json.JsonConvert.DeserializeObject<DayData>(File.ReadAllText(file)); }
+                        catch (Exception e) { Plugin.Log.LogWarning("Balance: could not read " + file + ": " + e.Message); continue; }
                         if (d == null) continue;
                         d.Index();
                         MergeInto(w, d);
