@@ -76,7 +76,12 @@ public static class BedRestServer
 
         // While nobody rests, _last follows the clock, so the first paying tick doesn't count the
         // idle gap.
-        if (States.Count == 0) { _last = UnityEngine.Time.time; return; }
+        if (States.Count == 0)
+        {
+            _last = UnityEngine.Time.time;
+            if (_dirty) { _dirty = false; _nextSave = UnityEngine.Time.time + 30f; RestedServer.SaveLedger(); }
+            return;
+        }
         float dt = UnityEngine.Time.time - _last;
         if (dt < 1f) return;
         _last = UnityEngine.Time.time;
