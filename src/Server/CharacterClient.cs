@@ -109,6 +109,7 @@ namespace ValheimMMO.Server
                 Legacy = _tellLegacy = false;
                 _appearanceApplied = false;
                 _autoTried = false;
+                SavesAccepted = 0;
                 // _wasConnected and PreferredCharacter survive the world load that happens between
                 // connecting and the first roster reply: the title screen's destination is still
                 // wanted at that point. Dropping the connection is the only thing that forgets it.
