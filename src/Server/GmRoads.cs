@@ -130,7 +130,8 @@ namespace ValheimMMO.Server
             if (Spots.Count == 0) { GmClient.Say("Run /roads report first."); return; }
             // C# % keeps the dividend's sign, so the count is added back before the second %. Five
             // spots, Index 0, prev: (-1 % 5 + 5) % 5 = 4, the last spot.
-            Index = ((Index + d) % Spots.Count + Spots.Count) % Spots.Count;
+            int from = Index < 0 && d < 0 ? 0 : Index;
+            Index = ((from + d) % Spots.Count + Spots.Count) % Spots.Count;
             GoTo(Spots[Index].N);
         }
 
