@@ -41,6 +41,8 @@ namespace ValheimMMO.Server {
         const int MaxAudit = 20000;
         static float _nextTick;
         static float _nextSweep;
+        /// <summary>When a refusal from a sender with no GM state was last written to the audit.</summary>
+        static float _strangerRefusalLogged = float.NegativeInfinity;
 
         public static bool Enabled => _enabled == null || _enabled.Value;
         /// <summary>The admin playtest guide in the GM panel, default on. GM characters and admin accounts only.</summary>
@@ -304,9 +306,10 @@ namespace ValheimMMO.Server {
             if (op == "playtest_guide") { PlaytestGuideRequest(sender, account, me); return; }   // any admin character, not only GMs
             string refusal = Authorize(sender, account, me, op, json, out JObject args, out State st);
             if (refusal != null) {
-                // Refusals are written once per op per minute, so the audit keeps the fact and drops the flood.
-                if (st == null || !st.RefusalLogged.TryGetValue(op, out float last) || Time.time - last > 60f) {
-                    if (st != null) st.RefusalLogged[op] = Time.time;
+                // Refusals are written once per op per minute for a GM, and once per minute for everyone else,
+                // so the audit keeps the fact and drops the flood.
+                if (st == null ? Time.time - _strangerRefusalLogged > 60f : (!st.RefusalLogged.TryGetValue(op, out float last) || Time.time - last > 60f)) {
+                    if (st != null) st.RefusalLogged[op] = Time.time; else _strangerRefusalLogged = Time.time;
                     Audit(account, me, op, "", "", refusal, false);
                 }
                 Reply(sender, op, false, refusal);
