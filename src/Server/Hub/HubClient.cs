@@ -136,7 +136,7 @@ namespace ValheimMMO.Server.Hub
             var wantsInbox = Configured && CharacterServer.Active && Handlers.Count > 0;
             // Turning off only clears the flag; the loop leaves once its current wait or backoff
             // sleep returns.
-            if (wantsInbox && !_running) { StartInbox(); }
+            if (wantsInbox && !_running && (_inbox == null || !_inbox.IsAlive)) { StartInbox(); }
             else if (!wantsInbox && _running) { _running = false; }
 
             if (!Configured || !CharacterServer.Active || Time.time < _nextStats) { return; }
@@ -302,6 +302,11 @@ namespace ValheimMMO.Server.Hub
                     return r.ReadToEnd();
                 }
             }
+            catch (System.Net.WebException e) when (e.Response != null)
+            {
+                e.Response.Close();
+                throw;
+            }
         }
 
         // ---------- inbox ----------
@@ -408,7 +413,7 @@ namespace ValheimMMO.Server.Hub
             ["active"] = ActiveAccounts(),
             ["characters"] = CharacterServer.All.Count(r => !r.Gm),
             ["accepting"] = Accepting(),
-            ["version"] = "0.39.9"
+            ["version"] = Version
         };
 
         /// <summary>
