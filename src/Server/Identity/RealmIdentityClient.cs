@@ -388,7 +388,15 @@ namespace ValheimMMO.Server.Identity
             UnifiedPopup.Push(new TaskPopup("ValheimMMO", "Checking the realm's identity...", false));
             System.Threading.ThreadPool.QueueUserWorkItem(_ =>
             {
-                var reason = VerifyLobby(host, lobby, expected.Host, expected.Port, expected.RealmId);
+                string reason;
+                try
+                {
+                    reason = VerifyLobby(host, lobby, expected.Host, expected.Port, expected.RealmId);
+                }
+                catch (Exception)
+                {
+                    reason = "its lobby didn't answer properly";
+                }
                 MainThread.Enqueue(() =>
                 {
                     _verifyingJoin = false;
@@ -568,21 +576,32 @@ namespace ValheimMMO.Server.Identity
             // The nonce is cleared first, so a second answer to the same challenge is ignored.
             _gameNonce = null;
             JObject response;
+            bool ok;
             try
             {
                 response = JObject.Parse(json ?? "");
+                ok = (bool)(response["ok"] ?? false);
             }
             catch (Exception)
             {
                 GameFailed("the server's answer is damaged");
                 return;
             }
-            if (!(bool)(response["ok"] ?? false))
+            if (!ok)
             {
                 GameFailed((string)response["error"] ?? "no proof");
                 return;
             }
-            var proof = RealmProof.FromJson(response["proof"]);
+            RealmProof proof;
+            try
+            {
+                proof = RealmProof.FromJson(response["proof"]);
+            }
+            catch (Exception)
+            {
+                GameFailed("the server's answer is damaged");
+                return;
+            }
             var expect = new ProofExpectation
             {
                 Context = "game",
