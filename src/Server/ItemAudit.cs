@@ -286,7 +286,13 @@ namespace ValheimMMO.Server
                 while (recent.Times.Count > 0 && Time.time - recent.Times.Peek() > 60f) recent.Times.Dequeue();
                 if (recent.Times.Count >= MaxPerMinute) break;
                 if (!(tok is JObject o)) continue;
-                var k = (string)o["k"]; var p = (string)o["p"]; int n = (int?)o["n"] ?? 0;
+                string k, p; int n; long v;
+                try
+                {
+                    k = (string)o["k"]; p = (string)o["p"]; n = (int?)o["n"] ?? 0;
+                    v = k == "sold" ? ((long?)o["v"] ?? 0L) : 0L;
+                }
+                catch (Exception e) when (e is FormatException || e is OverflowException || e is ArgumentException) { continue; }
                 // Counts must be 1..99999, and prefab names 1..64 letters, digits or underscores.
                 if (Array.IndexOf(Kinds, k) < 0 || p == null || !PrefabName.IsMatch(p)
                     || n < 1 || n > 99999) continue;
@@ -298,7 +304,7 @@ namespace ValheimMMO.Server
                     T = now, K = k, P = p, N = n,
                     X = Mathf.RoundToInt(pos.x), Z = Mathf.RoundToInt(pos.z),
                     C = c != null && PrefabName.IsMatch(c) ? c : null,
-                    V = k == "sold" ? Math.Max(0L, Math.Min((long?)o["v"] ?? 0L, 100000000L)) : 0L,
+                    V = k == "sold" ? Math.Max(0L, Math.Min(v, 100000000L)) : 0L,
                 };
                 // Only accepted lines count toward the rate limit.
                 recent.Times.Enqueue(Time.time);
