@@ -38,6 +38,7 @@ namespace ValheimMMO.Server
         static TcpListener _listener;
         static Thread _thread;
         static volatile bool _running;
+        static int _failedPort;
         static int _connections;
         static Callback<ValidateAuthTicketResponse_t> _validated;
 
@@ -77,7 +78,7 @@ namespace ValheimMMO.Server
 
         public static void Tick()
         {
-            var wanted = ZNet.instance != null && ZNet.instance.IsDedicated() && Port.Value > 0 && CharacterServer.Active;
+            var wanted = ZNet.instance != null && ZNet.instance.IsDedicated() && Port.Value > 0 && CharacterServer.Active && Port.Value != _failedPort;
             if (wanted && _running && (_thread == null || !_thread.IsAlive))
             {
                 // The accept thread died on its own; restart the lobby.
@@ -136,9 +137,9 @@ namespace ValheimMMO.Server
             {
                 Plugin.Log.LogError($"Lobby: could not listen on TCP {Port.Value}: {e.Message}");
                 _listener = null;
-                // With the port at 0, wanted stays false, so Tick stops retrying Start every
-                // frame.
-                Port.Value = 0;                     // one warning, not one a second
+                // With the failed port noted, wanted stays false until the port changes, so Tick
+                // stops retrying Start every frame.
+                _failedPort = Port.Value;           // one warning, not one a second
                 return;
             }
             _running = true;
@@ -172,10 +173,10 @@ namespace ValheimMMO.Server
                     // so it is closed at once.
                     if (_endForTest) { _endForTest = false; client.Close(); break; }
                     var address = (client.Client.RemoteEndPoint as IPEndPoint)?.Address.ToString() ?? "?";
-                    // _connections rises before the comparison, so a refused client is released
+                    // Both counts rise before the comparison, so a refused client is released
                     // too. Release keeps the per-address count from going below zero.
                     if (Interlocked.Increment(ref _connections) > MaxConnections
-                        || PerAddress.AddOrUpdate(address, 1, (_, n) => n + 1) > MaxPerAddress)
+                        | PerAddress.AddOrUpdate(address, 1, (_, n) => n + 1) > MaxPerAddress)
                     {
                         Release(address);
                         client.Close();
