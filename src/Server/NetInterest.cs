@@ -316,9 +316,9 @@ namespace ValheimMMO.Server
             if (kbps <= 0 || _sending == null) return limit;
             var cap = kbps * 1024f;
             var now = Time.time;
-            // A negative Tokens value marks a bucket not yet started, which begins half full. The
-            // bucket never holds more than half a second of the cap.
-            if (_sending.Tokens < 0f) _sending.Tokens = cap * 0.5f;
+            // A Tokens value of negative infinity marks a bucket not yet started, which begins half
+            // full. The bucket never holds more than half a second of the cap.
+            if (float.IsNegativeInfinity(_sending.Tokens)) _sending.Tokens = cap * 0.5f;
             else _sending.Tokens = Mathf.Min(cap * 0.5f, _sending.Tokens + cap * (now - _sending.TokensAt));
             _sending.TokensAt = now;
             // Example at 100 KB/s: cap = 102400 B/s and the bucket holds at most 51200. After 0.1
@@ -340,7 +340,7 @@ namespace ValheimMMO.Server
             _sending.SentBytes += sent;
             // Only bytes after compression are charged, matching PeerUploadKBps "as sent". Raw
             // bytes are counted for statistics only.
-            if (_sending.Tokens >= 0f) _sending.Tokens -= sent;
+            if (!float.IsNegativeInfinity(_sending.Tokens)) _sending.Tokens -= sent;
         }
 
         public static long UidOf(object zdoPeer)
@@ -377,9 +377,9 @@ namespace ValheimMMO.Server
             public int Scanned;
             public float TokensAt;
             /// <summary>
-            /// -1 means the bucket has not started; see SendRoom.
+            /// Negative infinity means the bucket has not started; see SendRoom.
             /// </summary>
-            public float Tokens = -1f;
+            public float Tokens = float.NegativeInfinity;
         }
 
         /// <summary>Once a second: turns the counters into per second rates and drops peers no longer connected.</summary>
