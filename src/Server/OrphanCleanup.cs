@@ -294,25 +294,24 @@ public static class OrphanCleanup {
 
     public static object RunNow(bool dryRun) {
         Prepare();
-        _firstPass = true;
+        var kill = new List<KeyValuePair<ZDOID, string>>();
         var w = new ZdoWalker();
         var found = new List<object>();
-        Kill.Clear();
         var sw = Stopwatch.StartNew();
         // With an unlimited budget the whole walk happens in this one call.
         w.Step(double.MaxValue, z => {
             var what = Inspect(z, out bool orphan, out string detail);
             if (what == null || !orphan || found.Count >= MaxPerPass) return;
             found.Add(new { id = z.m_uid.ToString(), what, detail, prefab = ZNetScene.instance.GetPrefab(z.GetPrefab())?.name });
-            Kill.Add(new KeyValuePair<ZDOID, string>(z.m_uid, what + " " + detail));
+            kill.Add(new KeyValuePair<ZDOID, string>(z.m_uid, what + " " + detail));
         });
         int removed = 0;
         if (!dryRun) {
             // All removals happen at once, without the per-tick limit.
-            foreach (var v in Kill) if (Remove(v.Key)) removed++;
+            foreach (var v in kill) if (Remove(v.Key)) removed++;
             TotalRemoved += removed;
         }
-        Kill.Clear();
+        kill.Clear();
         return new { scanned = w.Visited, walkMs = System.Math.Round(sw.Elapsed.TotalMilliseconds, 1), dryRun, found = found.ToArray(), removed };
     }
 
