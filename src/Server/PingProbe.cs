@@ -99,7 +99,7 @@ namespace ValheimMMO.Server
             foreach (ZNetPeer p in peers)
                 if (p.IsReady())
                     ZRoutedRpc.instance.InvokeRoutedRPC(p.m_uid, ProbeRpc,
-                        (double)Time.realtimeSinceStartup);
+                        Time.realtimeSinceStartupAsDouble);
             _present.Clear();
             foreach (ZNetPeer p in peers) _present.Add(p.m_uid);
             _goneBuf.Clear();
@@ -135,7 +135,7 @@ namespace ValheimMMO.Server
         private static void RPC_Echo(long sender, double sentAt)
         {
             if (ZNet.instance == null || !ZNet.instance.IsServer()) return;
-            double ms = (Time.realtimeSinceStartup - sentAt) * 1000.0;
+            double ms = (Time.realtimeSinceStartupAsDouble - sentAt) * 1000.0;
             // Round trips that are negative or longer than 10 s are discarded.
             if (ms < 0 || ms > 10000) return;
             int rtt = (int)ms;
