@@ -70,9 +70,13 @@ namespace ValheimMMO.Server
                     // Priority 800 runs this prefix ahead of default-priority prefixes, so their
                     // time is counted. The priority-0 finalizer runs late and also runs when the
                     // method throws, so failing calls are timed too.
-                    _harmony.Patch(m,
-                        prefix: new HarmonyMethod(pre) { priority = 800 },
-                        finalizer: new HarmonyMethod(fin) { priority = 0 });
+                    try
+                    {
+                        _harmony.Patch(m,
+                            prefix: new HarmonyMethod(pre) { priority = 800 },
+                            finalizer: new HarmonyMethod(fin) { priority = 0 });
+                    }
+                    catch { Map.Remove(m); throw; }
                 }
                 catch (Exception e) { Skipped.Add(t.Name + "." + n + " (" + e.GetType().Name + ")"); }
             }
