@@ -222,8 +222,8 @@ namespace ValheimMMO.Server
             // A boss with no ZDOID is always counted; otherwise HashSet.Add returns false for an
             // id already counted.
             if (!boss.IsNone() && !CountedBosses.Add(boss)) return;
-            // The set never holds more than 201 ids before it starts over from empty.
-            if (CountedBosses.Count > 200) CountedBosses.Clear(); // never-repeating ids
+            // The set never holds more than 201 ids before it starts over with only the newest id.
+            if (CountedBosses.Count > 200) { CountedBosses.Clear(); CountedBosses.Add(boss); } // never-repeating ids
             Week w = Current();
             int n;
             w.Bosses[name] = w.Bosses.TryGetValue(name, out n) ? n + 1 : 1;
