@@ -42,6 +42,7 @@ namespace ValheimMMO.Server
         private static List<Report> _reports;
         private static ZRoutedRpc _registeredOn;
         private static ConfigEntry<bool> _enabled;
+        private static bool _readFailed;
 
         // Off: /report answers that reports are closed and nothing is stored.
         public static bool On => _enabled == null || _enabled.Value;
@@ -237,22 +238,28 @@ namespace ValheimMMO.Server
         private static void Load()
         {
             // The file is read once per run. After a read failure the empty list stays in use for
-            // the rest of the run.
+            // the rest of the run, and the file on disk is left as it was.
             if (_reports != null) return;
             try
             {
                 _reports = AtomicFile.Load(FilePath, "Reports",
-                    s => JsonConvert.DeserializeObject<List<Report>>(s)) ?? new List<Report>();
+                    s => JsonConvert.DeserializeObject<List<Report>>(s), out _readFailed) ?? new List<Report>();
             }
             catch (Exception e)
             {
                 Plugin.Log.LogWarning($"Reports: could not read {FilePath}: {e.Message}");
                 _reports = new List<Report>();
+                _readFailed = true;
             }
         }
 
         private static void Save()
         {
+            if (_readFailed)
+            {
+                Plugin.Log.LogWarning($"Reports: not writing {FilePath} because it could not be read");
+                return;
+            }
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
             AtomicFile.WriteAllText(FilePath, JsonConvert.SerializeObject(_reports, Formatting.Indented));
         }
