@@ -123,7 +123,7 @@ namespace ValheimMMO.Server
             _dirty = false;
             _nextSave = Time.time + 10f;
             try { JsonStore.Save(JsonStore.PathFor("reputation", _world), _store); }
-            catch (Exception err) { Plugin.Log.LogWarning("Reputation: could not save: " + err.Message); }
+            catch (Exception err) { _dirty = true; Plugin.Log.LogWarning("Reputation: could not save: " + err.Message); }
         }
 
         static void Changed(bool now)
