@@ -740,7 +740,7 @@ namespace ValheimMMO.Server
                 lastSaveAgeSec = Book.LastSaveEnd < 0 ? -1 : (int)(now - Book.LastSaveEnd),
                 alertsTotal = _alertsTotal,
                 lastAlert = _lastAlert,
-                lastAlertMinAgo = _lastAlertAt < 0 ? -1 : (int)(now - _lastAlertAt),
+                lastAlertMinAgo = _lastAlertAt < 0 ? -1 : (int)((now - _lastAlertAt) / 60),
             };
         }
 
@@ -791,7 +791,7 @@ namespace ValheimMMO.Server
                 blocksRemarked = Book.RemarkedTotal,
                 alertsTotal = _alertsTotal,
                 lastAlert = _lastAlert,
-                lastAlertMinAgo = _lastAlertAt < 0 ? -1 : (int)(now - _lastAlertAt),
+                lastAlertMinAgo = _lastAlertAt < 0 ? -1 : (int)((now - _lastAlertAt) / 60),
                 playerBlocks = playerBlocks.Count,
                 playerObjects = playerBlocks.Sum(k => Book.Get(k, false)?.Players ?? 0),
                 playerWards = _lastWards,
