@@ -124,8 +124,8 @@ namespace ValheimMMO.Server
                     _thread = new Thread(Run) { IsBackground = true, Name = "ValheimMMO " + _name, Priority = ThreadPriority.BelowNormal };
                     _thread.Start();
                 }
+                _wake.Set();
             }
-            _wake.Set();
             return true;
         }
 
@@ -212,12 +212,20 @@ namespace ValheimMMO.Server
         public List<string> Stop(int tries = 3)
         {
             // Set first, so Enqueue refuses saves that arrive during the final flushes.
-            lock (_gate) _stopped = true;
+            bool first;
+            lock (_gate) { first = !_stopped; _stopped = true; }
             for (int i = 0; i < tries; i++)
             {
                 if (FlushAll() == 0) break;
                 // Gives a failing disk 200 ms between rounds.
                 Thread.Sleep(200);
+            }
+            if (first)
+            {
+                Thread t;
+                lock (_gate) { t = _thread; _wake.Set(); }
+                if (t != null) t.Join();
+                lock (_gate) _wake.Close();
             }
             lock (_gate) return new List<string>(_pending.Keys);
         }
@@ -225,8 +233,7 @@ namespace ValheimMMO.Server
         // Whatever is waiting for its next try gets the writer at once.
         public void Hurry()
         {
-            lock (_gate) foreach (var job in _pending.Values) job.Due = 0;
-            _wake.Set();
+            lock (_gate) { foreach (var job in _pending.Values) job.Due = 0; if (!_stopped) _wake.Set(); }
         }
 
         public bool IsPending(string path) { lock (_gate) return _pending.ContainsKey(path); }
@@ -282,6 +289,7 @@ namespace ValheimMMO.Server
                     // Enqueue and Hurry signal the event. Otherwise this polls at least once a
                     // second, which is also how a lifted Hold is noticed.
                     if (wait > 0) _wake.WaitOne(wait);
+                    lock (_gate) if (_stopped) return;
                     lock (_io)
                     {
                         Job job;
