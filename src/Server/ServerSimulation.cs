@@ -826,6 +826,7 @@ namespace ValheimMMO.Server
             {
                 // Destroyed objects still listed in the scene break the removal pass: drop them and retry.
                 int fixedUp = ValheimMMO.World.HeightLayers.DropDead(__instance);
+                if (fixedUp == 0) throw;
                 // Logs at most once a minute. The start value of -999 lets the first one through.
                 if (Time.time - _lastDeadNote > 60f)
                 {
