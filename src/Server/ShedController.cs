@@ -9,6 +9,7 @@ namespace ValheimMMO.Server
         public int Level;
         public float SlowMs = 28f, UpSeconds = 4f, DownSeconds = 20f;
         private float _since = -1f;
+        private bool _rising;
 
         public int Wanted(float p95)
         {
@@ -35,7 +36,7 @@ namespace ValheimMMO.Server
             {
                 // Each change restarts the hold, so the level moves one step per hold. A call with
                 // no pending move resets it.
-                if (_since < 0f) _since = now;
+                if (_since < 0f || !_rising) { _since = now; _rising = true; }
                 if (now - _since < UpSeconds) return false;
                 Level++;
                 _since = now;
@@ -43,7 +44,7 @@ namespace ValheimMMO.Server
             }
             if (wanted < Level && Calm(p95))
             {
-                if (_since < 0f) _since = now;
+                if (_since < 0f || _rising) { _since = now; _rising = false; }
                 if (now - _since < DownSeconds) return false;
                 Level--;
                 _since = now;
