@@ -48,7 +48,7 @@ namespace ValheimMMO.Server.Transfer
                 // The first piece with the mark wins, not the nearest. It must be the same kind,
                 // with the same prefab unless the record has none, and within MarkReach.
                 for (int i = 0; i < mine.Count; i++)
-                    if (mine[i].Mark == mark && mine[i].Ward == ward && (prefab.Length == 0 || mine[i].Prefab == prefab) && Dxz(mine[i], x, z) <= MarkReach)
+                    if (mine[i].Mark == mark && mine[i].Ward == ward && (string.IsNullOrEmpty(prefab) || mine[i].Prefab == prefab) && Dxz(mine[i], x, z) <= MarkReach)
                     { how = "mark"; return i; }
             }
             // A record with a prefab ends here: its id is never consulted, and no piece of that
