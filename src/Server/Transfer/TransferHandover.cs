@@ -335,6 +335,7 @@ namespace ValheimMMO.Server.Transfer
                 System.IO.File.AppendAllText(LogPath, s + "\n");
             }
             catch (System.IO.IOException ex) { Plugin.Log.LogWarning("Transfers: could not write the handover log: " + ex.Message); }
+            catch (System.UnauthorizedAccessException ex) { Plugin.Log.LogWarning("Transfers: could not write the handover log: " + ex.Message); }
         }
 
         /// <summary>The newest lines, newest first.</summary>
