@@ -63,6 +63,15 @@ namespace ValheimMMO.Server
             return ((ulong)(a & 0xffffffffL) << 32) | (uint)(b & 0xffffffffL);
         }
 
+        // A candidate whose lead over the owner is under the margin loses its hold timer, whichever
+        // object is being picked for, so a timer only lasts through a continuous lead.
+        private void ClearTimers(long owner)
+        {
+            float ping = PingOf(owner);
+            foreach (var kv in _peers)
+                if (ping - kv.Value.Smooth < Margin) _betterSince.Remove(PairKey(owner, kv.Key));
+        }
+
         // covering = players inside the zone's 3x3 exchange block, first is earliest-joined
         public long Pick(IList<long> covering, long current, float now)
         {
@@ -87,6 +96,7 @@ namespace ValheimMMO.Server
             // When the owner is not covering, the best candidate takes over with no margin or
             // hold.
             if (!currentIsCovering) return best;   // owner gone: instant failover
+            ClearTimers(current);
             if (best == current) return current;
 
             // current owner is still covering: switch only with a strict margin, held for a while
