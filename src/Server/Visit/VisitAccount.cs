@@ -31,8 +31,8 @@ namespace ValheimMMO.Server.Visit
         private static List<string> Strings(JToken t) =>
             (t as JArray ?? new JArray()).Select(x => (string)x).Where(x => !string.IsNullOrEmpty(x)).Distinct().ToList();
         /// <summary>
-        /// Any failure reading pets or mounts gives an empty list. In Arrive that means granting
-        /// everything brought, and in Leave it means taking nothing back.
+        /// Any failure reading pets or mounts gives an empty list. Arrive reads them directly, so
+        /// a failure there propagates, and in Leave it means taking nothing back.
         /// </summary>
         private static string[] PetsOf(string name)
         {
@@ -75,7 +75,7 @@ namespace ValheimMMO.Server.Visit
             ProgressionKeys.SetKeys(name, Strings(parts["keys"]), false);
             if (parts["account"] is JObject tape) AccountProgress.VisitOverlay(account, tape);
             // Ownership is additive: keep what they have and add what the journey carried.
-            var before = new JObject { ["pets"] = new JArray(PetsOf(name).Cast<object>().ToArray()), ["mounts"] = new JArray(MountsOf(name, account).Cast<object>().ToArray()), ["wardrobe"] = new JArray(TransmogServer.WardrobeOf(account, name).Cast<object>().ToArray()), ["cosmetics"] = new JArray(CosmeticsServer.VisitUnlocks(account).Cast<object>().ToArray()) };
+            var before = new JObject { ["pets"] = new JArray(Strings(JObject.FromObject(PetServer.AdminInfo(name))["pets"]).Cast<object>().ToArray()), ["mounts"] = new JArray(Strings(JObject.FromObject(MountServer.AdminInfo(name, account))["owned"]).Cast<object>().ToArray()), ["wardrobe"] = new JArray(TransmogServer.WardrobeOf(account, name).Cast<object>().ToArray()), ["cosmetics"] = new JArray(CosmeticsServer.VisitUnlocks(account).Cast<object>().ToArray()) };
             v.Use["before"] = before;
             // What they brought from home, so it is never counted back as earned when they
             // return.
