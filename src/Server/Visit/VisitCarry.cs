@@ -79,8 +79,9 @@ namespace ValheimMMO.Server.Visit
                 if (d.Effects.Count >= MaxEffects || d.Effects.Any(x => x.Hash == h)) { refused++; continue; }
                 // The lookup cannot be null here, since a limit above 0 needs a found effect.
                 // Example: a burn sent with 600 s left and 9000 damage is kept at 180 s and 5000.
+                float dmg = (float?)row["damage"] ?? 0f;
                 d.Effects.Add(new Effect {Hash = h, Name = ObjectDB.instance.GetStatusEffect(h).name,
-                    Left = Mathf.Min(left, limit), Damage = dot ? Mathf.Clamp((float?)row["damage"] ?? 0f, 0, DotMaxDamage) : 0});
+                    Left = Mathf.Min(left, limit), Damage = dot && !float.IsNaN(dmg) ? Mathf.Clamp(dmg, 0, DotMaxDamage) : 0});
             }
             d.Hp = Bar(a["hp"]); d.Stamina = Bar(a["stamina"]); d.Mana = Bar(a["mana"]);
             // Replaces anything already remembered under the same name, matched without case.
