@@ -412,6 +412,8 @@ namespace ValheimMMO.Server.Visit
 
         private static void RPC_Msg(long sender, string kind, string json)
         {
+            // Only the server may send these messages.
+            if (ZRoutedRpc.instance == null || sender != ZRoutedRpc.instance.GetServerPeerID()) return;
             JObject a;
             // A null payload counts as an empty object. Unparsable JSON drops the message.
             try { a = JObject.Parse(json ?? "{}"); } catch (JsonException) { return; }
