@@ -36,6 +36,9 @@ namespace ValheimMMO.Server.Visit
 
         private static readonly List<string> Fenced = new List<string>();
 
+        /// <summary>Per visit id, the time up to which played time has been counted.</summary>
+        private static readonly Dictionary<string, long> PlayedTo = new Dictionary<string, long>();
+
         /// <summary>
         /// A test hook: "before_claim" ignores new claims, and "hold_checkpoints" stops checkpoints
         /// and drop notes. SimulateCrash sets it and TestRestart clears it.
@@ -671,6 +674,7 @@ namespace ValheimMMO.Server.Visit
             VisitCommit.VisitEnding(v, true);
             VisitAccount.Leave(v);
             VisitParts.Forget(v.Name);
+            PlayedTo.Remove(v.Id);
             // Mail that came in too late for the final checkpoint still reaches
             // them, just at home (design section 11).
             MailServer.ForwardAllTo(v.Name, v.Home, v.Name + " went home to " + v.HomeName + ": ");
@@ -711,7 +715,10 @@ namespace ValheimMMO.Server.Visit
             v.CreditRare += usedRare;
             v.CreditEpic += usedEpic;
             // How long this particular visit has been played, for the report home.
-            v.Played += Math.Min(600L, Math.Max(0L, Visits.Now - Math.Max(v.LastPresent, v.ArrivedAt)));
+            long counted;
+            if (!PlayedTo.TryGetValue(v.Id, out counted)) counted = 0;
+            v.Played += Math.Min(600L, Math.Max(0L, Visits.Now - Math.Max(counted, v.ArrivedAt)));
+            PlayedTo[v.Id] = Visits.Now;
             // && binds tighter than ||: a checkpoint goes out when something waits on it, or when
             // credits were used and at least 10 s have passed since the last one.
             if (VisitCommit.Waiting(v) || (usedGold > 0 || usedRare > 0 || usedEpic > 0) && Visits.Now - v.LastSent >= 10)
