@@ -135,7 +135,7 @@ namespace ValheimMMO.Social
         public static void Request(string op, object args = null)
         {
             // With no RPC layer or the auction switch off, the request is dropped with no reply,
-            // so Waiting stays set.
+            // and Ask does not set Waiting then.
             if (ZRoutedRpc.instance == null || !FeatureSwitches.Auction) return;
             ZRoutedRpc.instance.InvokeRoutedRPC("ValheimMMO_AuctionReq",
                 op, args == null ? "" : Newtonsoft.Json.JsonConvert.SerializeObject(args));
@@ -153,7 +153,7 @@ namespace ValheimMMO.Social
         private static void Ask()
         {
             // Version is bumped here too, so a view can show the waiting state at once.
-            Waiting = true;
+            Waiting = ZRoutedRpc.instance != null && FeatureSwitches.Auction;
             Version++;
             Request("search", LastQuery);
         }
