@@ -97,6 +97,13 @@ namespace ValheimMMO.Social
                         a.Bid *= factor;
                         a.Deposit *= factor;
                     }
+                    if (_store.Outbox != null)
+                    {
+                        foreach (AuctionOutMail o in _store.Outbox)
+                        {
+                            o.Gold *= factor;
+                        }
+                    }
                     _store.Copper = 1;
                     Save();
                     Plugin.Log.LogInfo("Auctions: " + _store.Auctions.Count + " moved to copper (x" + factor + ")");
