@@ -698,12 +698,12 @@ namespace ValheimMMO.Social
                 }
                 if (method == ChatMessageHash)
                 {
-                    // the message type follows the position: 2 = shout, 3 = whisper
+                    // the message type follows the position: 0 = whisper, 2 = shout, 3 = ping
                     ZPackage wrapped = pkg.ReadPackage();
                     wrapped.ReadVector3();
                     int channel = wrapped.ReadInt();
                     if (channel == 2) return false;     // shouts are not part of this game
-                    if (channel == 3) return true;      // whisper: private by nature
+                    if (channel == 0) return true;      // whisper: private by nature
                 }
                 // Vanilla Say and ChatMessage from a muted character are dropped, so a mute also
                 // covers the game's own chat and not just the channels here.
