@@ -323,9 +323,7 @@ namespace ValheimMMO.Social
             if (me == null || info == null || string.IsNullOrWhiteSpace(text) || ZRoutedRpc.instance == null) return;
             text = text.Trim();
             if (text.Length > 200) text = text.Substring(0, 200);
-            foreach (Player p in Player.GetAllPlayers())
-                if (p != null && info.Has(p.GetPlayerID()))
-                    ZRoutedRpc.instance.InvokeRoutedRPC(p.GetZDOID().UserID, RpcChat, new object[] { info.Tag, me.GetPlayerName(), text });
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, RpcChat, new object[] { info.Tag, me.GetPlayerName(), text });
         }
 
         // ---------------- queries ----------------
@@ -387,6 +385,14 @@ namespace ValheimMMO.Social
             ZoneSystem.instance.RemoveGlobalKey(MembersKey(id));
         }
 
+        private static long SenderUid(long sender)
+        {
+            if (Player.m_localPlayer != null && sender == Player.m_localPlayer.GetZDOID().UserID) return MyUid;
+            ZNetPeer peer = ZNet.instance.GetPeer(sender);
+            ZDO z = (peer != null && ZDOMan.instance != null) ? ZDOMan.instance.GetZDO(peer.m_characterID) : null;
+            return z != null ? z.GetLong("playerID", 0L) : 0L;
+        }
+
         private static void OnOp(long sender, ZPackage pkg)
         {
             if (ZNet.instance == null || !ZNet.instance.IsServer() || ZoneSystem.instance == null) return;
@@ -428,10 +434,22 @@ namespace ValheimMMO.Social
                             int id = pkg.ReadInt();
                             long uid = pkg.ReadLong();
                             string pname = pkg.ReadString();
+                            if (uid != SenderUid(sender)) { Reply(sender, false, "Convite invalido.", 0); break; }
                             Info info = Get(id);
                             if (info == null) { Reply(sender, false, "Esse cla nao existe mais.", 0); break; }
                             if (info.Has(uid)) { Reply(sender, true, "Voce ja esta em " + info.Name + ".", id); break; }
                             if (info.Members.Count >= Mathf.Max(2, ModConfig.ClanMaxMembers.Value)) { Reply(sender, false, "Cla cheio.", 0); break; }
+                            string nextStr;
+                            int parsed;
+                            int next = ZoneSystem.instance.GetGlobalKey("mmo_clan_next", out nextStr) && int.TryParse(nextStr, out parsed) ? parsed : 1;
+                            bool elsewhere = false;
+                            for (int o = 1; o < next; ++o)
+                            {
+                                if (o == id) continue;
+                                Info oi = Get(o);
+                                if (oi != null && oi.Has(uid)) elsewhere = true;
+                            }
+                            if (elsewhere) { Reply(sender, false, "Saia do seu cla antes de entrar em outro.", 0); break; }
                             info.Members.Add(new System.ValueTuple<long, string>(uid, pname));
                             Write(info);
                             Reply(sender, true, "Bem-vindo ao cla " + info.Name + " [" + info.Tag + "].", id);
@@ -443,7 +461,7 @@ namespace ValheimMMO.Social
                             int id = pkg.ReadInt();
                             long uid = pkg.ReadLong();
                             Info info = Get(id);
-                            if (info == null) break;
+                            if (info == null || uid != SenderUid(sender)) break;
                             info.Members.RemoveAll(delegate(System.ValueTuple<long, string> m) { return m.Item1 == uid; });
                             if (info.Members.Count == 0) { Remove(id); Plugin.Log.LogInfo("[Cla] " + info.Name + " dissolvido (sem membros)."); break; }
                             if (info.LeaderUid == uid) info.LeaderUid = info.Members[0].Item1; // heranca: o proximo assume
@@ -457,7 +475,7 @@ namespace ValheimMMO.Social
                             long targetUid = pkg.ReadLong();
                             Info info = Get(id);
                             if (info == null) break;
-                            if (info.LeaderUid != leader) { Reply(sender, false, "So o lider expulsa.", id); break; }
+                            if (info.LeaderUid != leader || leader != SenderUid(sender)) { Reply(sender, false, "So o lider expulsa.", id); break; }
                             int before = info.Members.Count;
                             info.Members.RemoveAll(delegate(System.ValueTuple<long, string> m) { return m.Item1 == targetUid; });
                             if (info.Members.Count != before) { Write(info); Reply(sender, true, "Membro expulso.", id); }
@@ -487,7 +505,7 @@ namespace ValheimMMO.Social
                             long leader = pkg.ReadLong();
                             int gold = pkg.ReadInt();
                             Info info = Get(id);
-                            if (info == null || info.LeaderUid != leader) { Reply(sender, false, "So o lider saca.", id); break; }
+                            if (info == null || info.LeaderUid != leader || leader != SenderUid(sender)) { Reply(sender, false, "So o lider saca.", id); break; }
                             if (gold <= 0 || info.Bank < gold) { Reply(sender, false, string.Format("O cofre tem {0} moedas.", info != null ? info.Bank : 0), id); break; }
                             info.Bank -= gold;
                             Write(info);
@@ -522,6 +540,8 @@ namespace ValheimMMO.Social
         private static void OnChat(long sender, string tag, string from, string text)
         {
             if (global::Chat.instance == null) return;
+            Info mine = Mine;
+            if (mine == null || mine.Tag != tag) return;
             try
             {
                 global::Chat.instance.AddString("<color=#F2C766>[" + tag + "]</color> " + from, text, Talker.Type.Normal, false);
