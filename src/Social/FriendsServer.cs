@@ -328,7 +328,11 @@ namespace ValheimMMO.Social
             return true;
         }
         /// <summary>Record an attempt that <see cref="Allow"/> had deferred until it knew the name was real.</summary>
-        private static void Count(Dictionary<string, List<float>> table, string who) { table[who].Add(Time.realtimeSinceStartup); }
+        private static void Count(Dictionary<string, List<float>> table, string who)
+        {
+            if (!table.TryGetValue(who, out List<float> hits)) table[who] = hits = new List<float>();
+            hits.Add(Time.realtimeSinceStartup);
+        }
 
         /// <summary>Test/GM hook: land two names directly as friends. Returns true if the pair is now on each other's lists.</summary>
         public static bool TestMake(string a, string b)
