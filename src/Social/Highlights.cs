@@ -197,7 +197,7 @@ namespace ValheimMMO.Social {
       }
     }
 
-    // At most one report every 0.2 seconds per sender.
+    // At most one achievement report every 0.2 seconds per sender.
     static readonly Dictionary<long, float> LastFrom = new Dictionary<long, float>();
 
     static void RPC_Report(long sender, ZPackage pkg) {
@@ -209,14 +209,17 @@ namespace ValheimMMO.Social {
       if (!(CharacterServer.CharacterOf(sender) is string name) || name.Length == 0) {
         return;
       }
-      if (LastFrom.TryGetValue(sender, out float last) && UnityEngine.Time.realtimeSinceStartup - last < 0.2f) {
-        return;
-      }
-      LastFrom[sender] = UnityEngine.Time.realtimeSinceStartup;
       // "a" carries an achievement id and "l" a milestone as decimal text. Any other kind is
       // ignored.
       string kind = pkg.ReadString();
       string value = pkg.ReadString();
+      // Milestone reports are bounded by Milestones, and one level-up may send several at once.
+      if (kind != "l") {
+        if (LastFrom.TryGetValue(sender, out float last) && UnityEngine.Time.realtimeSinceStartup - last < 0.2f) {
+          return;
+        }
+        LastFrom[sender] = UnityEngine.Time.realtimeSinceStartup;
+      }
       if (kind == "a") {
         Achievement(name, value);
       } else if (kind == "l" && int.TryParse(value, out var milestone)) {
