@@ -41,7 +41,7 @@ public static class MailClient
         {
             _registeredOn = ZRoutedRpc.instance;
             _registeredOn.Register<string>("ValheimMMO_MailState", RPC_State);
-            _registeredOn.Register<string>("ValheimMMO_MailMsg", (sender, text) => Show(text));
+            _registeredOn.Register<string>("ValheimMMO_MailMsg", (sender, text) => { if (ZRoutedRpc.instance != null && sender == ZRoutedRpc.instance.GetServerPeerID()) Show(text); });
             _registeredOn.Register<string>("ValheimMMO_MailGive", RPC_Give);
         }
         Player p = Player.m_localPlayer;
@@ -76,6 +76,8 @@ public static class MailClient
 
     private static void RPC_State(long sender, string json)
     {
+        // Views come from the realm only.
+        if (ZRoutedRpc.instance == null || sender != ZRoutedRpc.instance.GetServerPeerID()) return;
         // An empty reply clears the view. Version bumps either way so the pane redraws.
         State = string.IsNullOrEmpty(json) ? null : JsonConvert.DeserializeObject<MailView>(json);
         Version++;
