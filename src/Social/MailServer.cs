@@ -425,7 +425,8 @@ public static class MailServer
 
     /// <summary>
     /// A character has moved home for good. Mail still addressed to them here
-    /// is sent on to their new realm; mail with nothing attached is dropped.
+    /// is sent on to their new realm; mail with nothing attached is dropped,
+    /// and cash-on-delivery mail goes back to its sender.
     /// </summary>
     public static int ForwardAllTo(string name, string homeRealm, string why) {
         if (_store == null || string.IsNullOrEmpty(name)) return 0;
@@ -433,6 +434,7 @@ public static class MailServer
         // Names are compared ignoring case, and the list is copied first because mails are removed
         // while looping. Mail with nothing attached is removed and not forwarded.
         foreach (var m in _store.Mails.Where(x => string.Equals(x.To, name, System.StringComparison.OrdinalIgnoreCase)).ToList()) {
+            if (m.Cod > 0 && !m.Empty) { ReturnToSender(m, why + m.Subject); continue; }
             _store.Mails.Remove(m);
             if (m.Empty) continue; // nothing worth carrying
             _store.Outbox.Add(new CrossMail {
