@@ -79,7 +79,9 @@ namespace ValheimMMO.Social
             // Header values stand as they are: Name is the prefab and Type stays "Other".
             if (ObjectDB.instance == null) { error = null; return stored; }
 
-            ItemDrop.ItemData prefabItem = ItemCodec.Unpack(new ZPackage(bytes));
+            ItemDrop.ItemData prefabItem;
+            try { prefabItem = ItemCodec.Unpack(new ZPackage(bytes)); }
+            catch { return null; }
             if (prefabItem == null) { error = "Unknown item '" + prefab + "'."; return null; }
             // A max stack of 0 or less counts as 1. For example, a max of 50 rejects a stack of
             // 51.
