@@ -261,13 +261,14 @@ namespace ValheimMMO.Social
                     break;
                 case ServiceKinds.ExtractGem:
                     {
+                        var made = ItemCodec.NewItem(ps.GemId, 1, 1);
+                        if (made == null) return null;
                         Gems.TryRead(item, out var cur);
                         // An empty string marks the socket as free, and SetGem's default search
                         // finds it.
                         cur[ps.Slot] = "";
                         Gems.Put(item, cur);
                         var gem = Gems.Find(ps.GemId);
-                        var made = ItemCodec.NewItem(ps.GemId, 1, 1);
                         if (made != null)
                         {
                             if (gem != null && gem.IsSpec)
@@ -276,8 +277,8 @@ namespace ValheimMMO.Social
                                 Binding.Set(made, BindType.Pickup);
                                 made.m_customData["ValheimMMO.BoundTo"] = ps.Owner;
                             }
-                            // If the gem item could not be made, null is returned while the socket
-                            // is already cleared.
+                            // If the gem item could not be made, null is returned and the socket
+                            // is left as it was.
                             spec = StoredItem.Pack(made);
                         }
                         break;
