@@ -176,7 +176,8 @@ namespace ValheimMMO.Social
         {
             // Only a routed call from the server peer counts. A list from any other sender is
             // ignored.
-            if (ZRoutedRpc.instance == null || ZNet.instance == null || ZNet.instance.GetServerPeer() == null || sender != ZNet.instance.GetServerPeer().m_uid) return;
+            if (ZRoutedRpc.instance == null || ZNet.instance == null) return;
+            if (ZNet.instance.IsServer() ? sender != ZNet.GetUID() : (ZNet.instance.GetServerPeer() == null || sender != ZNet.instance.GetServerPeer().m_uid)) return;
             try
             {
                 // A format byte other than 1 means the whole list is ignored.
@@ -283,7 +284,7 @@ namespace ValheimMMO.Social
             }
             // With no list for 8 s every link goes. Shutdown also clears _toldSent, so the server
             // is told the on/off state again on the next tick.
-            if (Time.realtimeSinceStartup - _listAt > 8f && _links.Count > 0) { _links.Clear(); Shutdown(); }
+            if (Time.realtimeSinceStartup - _listAt > 8f && _links.Count > 0) { Shutdown(); _links.Clear(); }
             if (Time.realtimeSinceStartup >= _nextLinks)
             {
                 // Bodies and distances are refreshed five times a second.
@@ -950,6 +951,7 @@ namespace ValheimMMO.Social
         private static void Drop(Speaker s)
         {
             _speakers.Remove(s.Id);
+            if (s.Src != null && s.Src.clip != null) UnityEngine.Object.Destroy(s.Src.clip);
             if (s.Go != null) UnityEngine.Object.Destroy(s.Go);
         }
 
