@@ -499,7 +499,8 @@ namespace ValheimMMO.Territory
             if (Camps.All.Count == 0) return;
 
             List<Area> areas = Areas;
-            if (areas.Count == 0) return;
+            // An incomplete set (entrances not known yet) waits for a later sweep.
+            if (areas.Count == 0 || _areasKey == -1) return;
 
             // Returns true at most once per session: when no record file exists on the first call.
             bool first = LoadKept();
