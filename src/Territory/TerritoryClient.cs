@@ -167,6 +167,8 @@ namespace ValheimMMO.Territory
 
         private static void RPC_Reply(long sender, ZPackage pkg)
         {
+            // Replies are taken only from the server this client is connected to.
+            if (ZRoutedRpc.instance == null || sender != ZRoutedRpc.instance.GetServerPeerID()) return;
             switch (pkg.ReadString())
             {
                 case "msg":
