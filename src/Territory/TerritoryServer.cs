@@ -768,6 +768,11 @@ namespace ValheimMMO.Territory {
             var creatorId = zdo.GetLong(ZDOVars.s_creator, 0);
             var creator = CharacterServer.ByPlayerId(creatorId);
             bool isWard = Access.IsWard(zdo), isPortal = Access.IsPortal(zdo);
+            // A ward or portal whose creator names no known character counts as the builder's own.
+            if (creator == null && (isWard || isPortal)) {
+                creator = CharacterServer.ByName(NameOf(builder));
+                if (creator != null) creatorId = creator.PlayerId;
+            }
 
             // The checks run in order and the first refusal wins; each later check runs only while
             // nothing has refused yet.
