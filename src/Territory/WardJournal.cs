@@ -42,6 +42,8 @@ namespace ValheimMMO.Territory
         static readonly Dictionary<string, float> PlayerRemoved = new Dictionary<string, float>();
         static readonly Dictionary<int, bool> PieceMemo = new Dictionary<int, bool>();
         static readonly HashSet<string> NotedLost = new HashSet<string>();
+        // Ward and compiler pairs whose last reading looked reset against the kept copy
+        static readonly HashSet<(string, ZDOID)> ResetSeen = new HashSet<(string, ZDOID)>();
         static readonly Dictionary<string, ZDOID> _pending = new Dictionary<string, ZDOID>();
         static bool _dirty;
         static float _nextSave;
@@ -434,7 +436,8 @@ namespace ValheimMMO.Territory
             var list = new List<ZDO>();
             ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(new Vector3(a.X, 0f, a.Z)), new SimulationDistance(1, 0, false), list, (List<ZDO>)null);
 
-            foreach (ZDO z in Compilers(a, list))
+            List<ZDO> comps = Compilers(a, list);
+            foreach (ZDO z in comps)
             {
                 if (OverBudget(spent)) { stopped = true; break; }
                 spent += 5;
@@ -464,6 +467,7 @@ namespace ValheimMMO.Territory
                     // Edits that were kept now read as gone: the ward is marked suspect and the last good copy is kept for a restore
                     if (TerrainSnapshot.LooksReset(lastCells, cur, test))
                     {
+                        ResetSeen.Add((key, z.m_uid));
                         if (!old.Suspect) { old.Suspect = true; old.SuspectAt = Now; MarkDirty(key); }
                         SuspectStates++;
                         Plugin.Log.LogWarning($"Ward journal: {key}: terrain in the ward looks reset ({WardTerrainRules.CountReverted(lastCells, cur, test)} vertices lost their edits, operations {lastCells.Operations} -> {cur.Operations}); the good copy is kept. Admin: ward_terrain_restore");
@@ -471,6 +475,7 @@ namespace ValheimMMO.Territory
                         continue;
                     }
                 }
+                ResetSeen.Remove((key, z.m_uid));
 
                 SnapshotZone now = TerrainSnapshot.Pack(cur, zp.x, zp.z, test);
                 // Nothing kept and nothing of this ward in the compiler: there is no record to
@@ -484,7 +489,8 @@ namespace ValheimMMO.Territory
                     if (old0 != null) old.Zones.Remove(old0);
                     old.Zones.Add(now);
                     old.At = Now;
-                    old.Suspect = false; // fresh good data: the next reading is judged against this
+                    // fresh good data: the next reading is judged against this; still suspect while another zone reads reset
+                    old.Suspect = comps.Any(c => ResetSeen.Contains((key, c.m_uid)));
                     TerrainChangedAt[key] = Time.realtimeSinceStartup; // the cause given to a piece lost soon after
                     TerrainStored++;
                     MarkDirty(key);
