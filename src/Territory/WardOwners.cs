@@ -496,9 +496,11 @@ namespace ValheimMMO.Territory
         // For tests: a record whose piece is not in the world.
         public static string TestAddStale(string prefab, Vector3 at, string account)
         {
-            // The tick count makes the id unique on each call, and the "0:" prefix ties it to no
-            // real peer.
-            var k = "0:" + DateTime.UtcNow.Ticks;   // a zdo that is not in this session's cache
+            // The tick count, stepped past any id already bound, makes the id unique on each call,
+            // and the "0:" prefix ties it to no real peer.
+            long t = DateTime.UtcNow.Ticks;
+            while (Book.MarkOf("0:" + t) != null) t++;
+            var k = "0:" + t;   // a zdo that is not in this session's cache
             Book.Remember(new WardPiece(k, prefab, at.x, at.y, at.z, "", 1L), account, "Stale", 1, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
             _dirty = true;
             return Book.MarkOf(k);
