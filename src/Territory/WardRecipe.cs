@@ -14,6 +14,7 @@ namespace ValheimMMO.Territory
         static ConfigEntry<string> _recipe;
         static string _applied;
         static ZNetScene _appliedTo;
+        static readonly System.Collections.Generic.Dictionary<Piece, Piece.Requirement[]> _vanilla = new System.Collections.Generic.Dictionary<Piece, Piece.Requirement[]>();
 
         public static void Bind(ConfigFile config)
         {
@@ -69,13 +70,23 @@ namespace ValheimMMO.Territory
                 reqs.Add(new Piece.Requirement { m_resItem = item, m_amount = amount, m_recover = true });
             }
             // Returning true records this recipe as applied, so it isn't retried every tick.
-            if (reqs.Count == 0) { Plugin.Log.LogWarning("WardRecipe '" + recipe + "' has no valid items: Valheim's cost is kept"); return true; }   // a typo mustn't make the ward free
+            if (reqs.Count == 0)
+            {
+                foreach (var prefab in Access.WardPrefabs)
+                {
+                    var piece = ZNetScene.instance.GetPrefab(prefab)?.GetComponent<Piece>();
+                    if (piece != null && _vanilla.TryGetValue(piece, out var vanilla)) piece.m_resources = vanilla;
+                }
+                Plugin.Log.LogWarning("WardRecipe '" + recipe + "' has no valid items: Valheim's cost is kept");
+                return true;   // a typo mustn't make the ward free
+            }
 
             var done = false;
             foreach (var prefab in Access.WardPrefabs)
             {
                 var piece = ZNetScene.instance.GetPrefab(prefab)?.GetComponent<Piece>();
                 if (piece == null) continue;
+                if (!_vanilla.ContainsKey(piece)) _vanilla[piece] = piece.m_resources;
                 piece.m_resources = reqs.ToArray();
                 done = true;
             }
