@@ -294,6 +294,7 @@ namespace ValheimMMO.Territory
                     pkg.ReadLong();
                     pkg.ReadVector3();
                     int size = pkg.ReadInt();
+                    if (size < 0) throw new InvalidDataException("negative entry size");
                     // Each entry's data is skipped by its stated size, so the next entry's id is
                     // read from the right place.
                     pkg.SetPos(pkg.GetPos() + size);
