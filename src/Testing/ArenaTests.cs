@@ -288,6 +288,7 @@ namespace ValheimMMO.Testing
 
                     yield return SaiDaArena();
                     MmoTest.Ok(!ArenaSystem.Dentro(Eu), "estou fora da arena para a segunda metade do caso");
+                    MmoTest.Ok(Eu.ConsumeItem(Eu.GetInventory(), item.Clone()), "consumivel ACEITO fora da arena");
                 }
             }
 
