@@ -13,12 +13,45 @@ namespace ValheimMMO.Testing
 
         internal static void Registrar()
         {
-            MmoTest.Registrar(G, "guardar e retirar mantem o total", GuardarRetirar);
-            MmoTest.Registrar(G, "escala de 200 mil", EscalaGrande);
-            MmoTest.Registrar(G, "sobrevive a gravar e carregar o personagem", Persistencia);
-            MmoTest.Registrar(G, "cofre antigo: ouro migra e o resto fica para resgate", Migracao);
-            MmoTest.Registrar(G, "compra usa o ouro do cofre", CompraComCofre);
-            MmoTest.Registrar(G, "venda no mercador deposita no cofre", VendaNoCofre);
+            MmoTest.Registrar(G, "guardar e retirar mantem o total", () => Protegido(GuardarRetirar));
+            MmoTest.Registrar(G, "escala de 200 mil", () => Protegido(EscalaGrande));
+            MmoTest.Registrar(G, "sobrevive a gravar e carregar o personagem", () => Protegido(Persistencia));
+            MmoTest.Registrar(G, "cofre antigo: ouro migra e o resto fica para resgate", () => Protegido(Migracao));
+            MmoTest.Registrar(G, "compra usa o ouro do cofre", () => Protegido(CompraComCofre));
+            MmoTest.Registrar(G, "venda no mercador deposita no cofre", () => Protegido(VendaNoCofre));
+        }
+
+        // Guarda o cofre, o cofre antigo e as moedas da bolsa antes do caso
+        // e devolve tudo ao fim, para o personagem sair como entrou.
+        private static IEnumerator Protegido(System.Func<IEnumerator> caso)
+        {
+            Player p = Eu;
+            string[] chaves = { KeyOuro, KeyLegado, "mmo.bank.bak" };
+            var salvo = new System.Collections.Generic.Dictionary<string, string>();
+            int bolsa = 0;
+            if (p != null)
+            {
+                foreach (string k in chaves)
+                {
+                    string v;
+                    if (p.m_customData.TryGetValue(k, out v)) salvo[k] = v;
+                }
+                bolsa = NaMochila(p);
+            }
+            try
+            {
+                IEnumerator it = caso();
+                while (it.MoveNext()) yield return it.Current;
+            }
+            finally
+            {
+                if (p != null)
+                {
+                    Zera(p);
+                    foreach (var kv in salvo) p.m_customData[kv.Key] = kv.Value;
+                    if (bolsa > 0) DaMoedas(p, bolsa);
+                }
+            }
         }
 
         private static Player Eu => Player.m_localPlayer;
