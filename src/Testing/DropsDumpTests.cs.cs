@@ -66,7 +66,7 @@ namespace ValheimMMO.Testing
             sb.AppendLine("criatura\tnome\tvida\tfaccao\tchefe\tbiomas\titem\tnome_item\ttipo\tchance\tmin\tmax\tpor_estrela\tvalor_atual\tvende_hoje\ttier_material");
             int n = 0;
             // Ordering by name keeps rows stable between runs, so two dumps can be diffed.
-            foreach (var prefab in zns.m_prefabs.OrderBy(p => p.name))
+            foreach (var prefab in zns.m_prefabs.OrderBy(p => p != null ? p.name : ""))
             {
                 if (prefab == null) continue;
                 var ch = prefab.GetComponent<Character>();
