@@ -31,17 +31,22 @@ namespace ValheimMMO.Testing
             yield return new WaitForSeconds(1f);
             var go = zl.m_prefab.Asset;
             MmoTest.Ok(go != null, "prefab carregado");
-            if (go == null) yield break;
+            if (go == null) { zl.m_prefab.Release(); yield break; }
 
             var sb = new StringBuilder();
-            sb.AppendLine($"location {nome}: interiorRadius={zl.m_interiorRadius} exteriorRadius={zl.m_exteriorRadius} snapToWater={zl.m_snapToWater}");
-            Walk(go.transform, go.transform, 0, sb);
-            string path = Path.Combine(BepInEx.Paths.ConfigPath, "ValheimMMO_location_" + nome + ".txt");
-            File.WriteAllText(path, sb.ToString());
-            MmoTest.Ok(true, $"gravado em {path}");
-            // Released only on the success path. The early exits after Load return without calling
-            // Release.
-            zl.m_prefab.Release();
+            try
+            {
+                sb.AppendLine($"location {nome}: interiorRadius={zl.m_interiorRadius} exteriorRadius={zl.m_exteriorRadius} snapToWater={zl.m_snapToWater}");
+                Walk(go.transform, go.transform, 0, sb);
+                string path = Path.Combine(BepInEx.Paths.ConfigPath, "ValheimMMO_location_" + nome + ".txt");
+                File.WriteAllText(path, sb.ToString());
+                MmoTest.Ok(true, $"gravado em {path}");
+            }
+            finally
+            {
+                // Released on every path after Load, including the early exit and a failed write.
+                zl.m_prefab.Release();
+            }
         }
 
         private static void Walk(Transform raiz, Transform t, int nivel, StringBuilder sb)
