@@ -74,13 +74,20 @@ namespace ValheimMMO.Testing
 
                 string nome = r.m_prefab.Name;
                 Room room = null;
+                bool carregou = false;
                 try
                 {
                     r.m_prefab.Load();
+                    carregou = true;
                     room = r.m_prefab.Asset != null ? r.m_prefab.Asset.GetComponent<Room>() : null;
                 }
                 catch (Exception ex) { MmoTest.Nota($"sala '{nome}': falha ao carregar ({ex.GetType().Name})"); }
-                if (room == null) { sb.AppendLine($"| `{nome}` | {tema} | (nao carregou) | | | | | | | | | |"); continue; }
+                if (room == null)
+                {
+                    if (carregou) { r.m_prefab.Release(); }
+                    sb.AppendLine($"| `{nome}` | {tema} | (nao carregou) | | | | | | | | | |");
+                    continue;
+                }
 
                 Vector3Int sz = room.m_size;
                 int vol = sz.x * sz.y * sz.z;
@@ -117,6 +124,7 @@ namespace ValheimMMO.Testing
                               $"{(room.m_divider ? "sim" : "")} | {(room.m_perimeter ? "sim" : "")} | " +
                               $"{room.m_weight:0.##} | {(conns == null ? 0 : conns.Length)} [{string.Join(" ", tipos)}] | " +
                               $"{objetos} | {spawners} |");
+                r.m_prefab.Release();
                 if (++detalhadas % 12 == 0) { yield return null; }
             }
 
