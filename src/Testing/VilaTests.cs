@@ -228,11 +228,10 @@ namespace ValheimMMO.Testing
                 }
                 yield return MmoTest.EsperaAte(() => Eu != null && !Eu.IsTeleporting() && Eu.m_teleportCooldown >= 2f,
                     30f, $"poder teleportar para o tier {def.Tier}");
-                // The player can disappear during the wait, and the lambda below has no null
-                // check.
+                // The player can disappear during the wait.
                 if (Eu == null) yield break;
                 Eu.TeleportTo(centro + new Vector3(0f, 2f, 0f), Quaternion.identity, true);
-                yield return MmoTest.EsperaAte(() => !Eu.IsTeleporting()
+                yield return MmoTest.EsperaAte(() => Eu != null && !Eu.IsTeleporting()
                         && Vector3.Distance(((Component)Eu).transform.position, centro) < 30f,
                     120f, $"chegar ao tier {def.Tier}");
                 yield return MmoTest.Espera(5f);
@@ -308,13 +307,17 @@ namespace ValheimMMO.Testing
                     // The piece is measured along its longer local axis. Right (local x) is the
                     // default, and forward is used only when the prefab box is longer in z.
                     // Without this, a rotated long piece would read as 90 degrees off.
-                    if (TamanhoReal(nome, out Vector3 tam) && tam.z > tam.x) eixo = go.transform.forward;
+                    bool temTam = TamanhoReal(nome, out Vector3 tam);
+                    if (temTam && tam.z > tam.x) eixo = go.transform.forward;
                     // The absolute dot product makes a piece lying along the tangent in either
                     // direction count as straight, and Clamp01 keeps rounding error from pushing
                     // Acos past 1. For example, a dot of 0.94 gives about 20 degrees, right at the
                     // limit for counting a piece as crooked.
                     float desvio = Mathf.Acos(Mathf.Clamp01(Mathf.Abs(Vector3.Dot(new Vector3(eixo.x, 0f, eixo.z).normalized, tangente)))) * Mathf.Rad2Deg;
-                    if (desvio > 20f) { tortas++; piorTorta = Mathf.Max(piorTorta, desvio); }
+                    // A footprint whose sides differ by less than 0.4 m has no long axis and is
+                    // never judged crooked.
+                    bool quadrada = temTam && Mathf.Abs(tam.x - tam.z) < 0.4f;
+                    if (desvio > 20f && !quadrada) { tortas++; piorTorta = Mathf.Max(piorTorta, desvio); }
                 }
 
                 MmoTest.Nota($"[{def.Tier}] {def.Name}: {terreno}");
@@ -370,6 +373,7 @@ namespace ValheimMMO.Testing
                 }
                 // Cities that are already founded are skipped, so rerunning is harmless for them.
                 if (CitySystem.FoundedPos(def.Tier, out Vector3 _)) continue;
+                if (Eu == null) { MmoTest.Ok(false, "sem jogador local"); break; }
 
                 Vector3? altar = CitySystem.AnchorPositionFor(def.Tier, ((Component)Eu).transform.position, out string anc);
                 if (altar == null)
