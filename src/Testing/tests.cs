@@ -360,6 +360,19 @@ namespace ValheimMMO.Testing
 
             // Apaga a cidadela, que e o estrago do bug.
             DungeonGenerator gen = GeradorPerto(entrada);
+            if (gen == null)
+            {
+                MmoTest.Ok(false, "gerador da cidadela encontrado");
+                p.SetGodMode(deus);
+                float sai_fim = Time.time + 8f;
+                while (!p.TeleportTo(volta, p.transform.rotation, true) && Time.time < sai_fim)
+                {
+                    yield return new WaitForSeconds(0.5f);
+                }
+
+                yield break;
+            }
+
             int salasAntes = Salas(gen);
             gen.GetComponent<ZNetView>().ClaimOwnership();
             ZNetScene.instance.Destroy(gen.gameObject);
