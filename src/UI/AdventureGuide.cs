@@ -861,11 +861,14 @@ namespace ValheimMMO.UI
 
         // Once per boss, not once per open, is enough: drops do not change while a world is running.
         private static readonly Dictionary<string, string[]> DropCache = new Dictionary<string, string[]>();
+        // The scene the cached drops were read from; a new scene means a new world.
+        private static ZNetScene _dropScene;
 
         /// <summary>The engine's own drops of the boss's creature (its trophy and so on).</summary>
         private static string[] VanillaDrops(string boss)
         {
             // An empty result is cached too.
+            if (ZNetScene.instance != _dropScene) { DropCache.Clear(); _dropScene = ZNetScene.instance; }
             if (DropCache.TryGetValue(boss, out var cached)) return cached;
             // Nothing is cached while the scene is missing, so a later open tries again.
             if (ZNetScene.instance == null) return new string[0];
