@@ -673,7 +673,7 @@ namespace ValheimMMO.UI
                 {
                     // Example: with 10 offers, 3 story cards and 4 others, 10 > 7 adds the pointer
                     // to Can take now.
-                    Header("Also open to you", offers.Count > storyOffers.Count + more.Count ? "more in Can take now" : null);
+                    Header("Also open to you", offers.Count > storyOffers.Count + classq.Count(q => !log.Contains(q)) + more.Count ? "more in Can take now" : null);
                     foreach (var q in more) Card(q, true);
                 }
                 if (log.Count == 0 && offers.Count == 0) cards.Add(() => flow.Note("Nothing to do here right now. Level up, or look for a gold ! over a camp's people.", IconS, TextAnchor.MiddleCenter));
