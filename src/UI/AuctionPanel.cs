@@ -103,9 +103,9 @@ namespace ValheimMMO.UI
 
             // The result line doubles as the toast channel for panel actions.
             string line = AuctionClient.Log.LastOrDefault();
-            // Only a line that differs from the last one seen becomes the status. The same line
-            // repeated does not show again.
-            if (line != _lastLine) { _lastLine = line; _status = line; }
+            // Only a log entry other than the last one seen becomes the status, even when its text
+            // repeats. The same entry seen again does not show again.
+            if (!ReferenceEquals(line, _lastLine)) { _lastLine = line; _status = line; }
 
             // On the Sell tab the server's version is left out, so incoming auction data does not
             // rebuild the listing form while the player is filling it in. Every other input below
