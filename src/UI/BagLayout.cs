@@ -416,9 +416,15 @@ namespace ValheimMMO.UI
             }
 
             // Choose the largest panel that fits all rows under the limit.
-            float fit = Mathf.Clamp((limit - above * unit - bottom) / (_chrome1 + rows * step) / BagScale,
-                                    MinFit, 1f);
+            float room = limit - above * unit - bottom;
+            float raw = room / (_chrome1 + rows * step) / BagScale;
+            float fit = Mathf.Clamp(raw, MinFit, 1f);
             int cap = int.MaxValue;
+            // Even the smallest panel cannot hold every row: show only the rows that fit.
+            if (raw < MinFit && step > 0f)
+            {
+                cap = Mathf.Max(1, Mathf.FloorToInt((room / (MinFit * BagScale) - _chrome1) / step));
+            }
 
             // The dead band stops tiny changes from rewriting the scale every frame.
             if (Mathf.Abs(fit - _bagFit) > 0.002f)
