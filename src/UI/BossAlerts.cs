@@ -115,7 +115,7 @@ namespace ValheimMMO.UI
             // The last entry is the oldest, so that is the one that gives way.
             if (Lines.Count >= MaxLines)
             {
-                Object.Destroy(Lines[Lines.Count - 1].Label.gameObject);
+                Object.Destroy(Lines[Lines.Count - 1].Label.transform.parent.gameObject);
                 Lines.RemoveAt(Lines.Count - 1);
             }
 
@@ -151,7 +151,7 @@ namespace ValheimMMO.UI
                 float left = line.Until - Time.time;
                 if (left <= 0f)
                 {
-                    Object.Destroy(line.Label.gameObject);
+                    Object.Destroy(line.Label.transform.parent.gameObject);
                     Lines.RemoveAt(i);
                     removed = true;
                 }
