@@ -194,7 +194,9 @@ namespace ValheimMMO.UI
             // so it reflects the current category and screenshot.
             if (_win == null || !_win.Alive) _win = UiWindow.Create("BugReport", Width, Height, Close);
             _win.SetTitle("Bug, help or feedback", "Goes straight to the team as a ticket. Answers come by in-game mail, on the website and on Discord.");
-            _sending = false;
+            // A report still uploading keeps Send off and its progress shown. One waiting for the
+            // server's answer does not: the answer may never come.
+            if (BugReports.SendLeft == 0) _sending = false;
             _closeAt = 0f;
             Build();
             _win.Open();
