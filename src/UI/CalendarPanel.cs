@@ -610,7 +610,7 @@ namespace ValheimMMO.UI
             if (offerCount > 0 && space > 20)
             {
                 Color c = inMonth ? Theme.Good : new Color(Theme.Good.r, Theme.Good.g, Theme.Good.b, 0.5f);
-                Text owner = UiKit.MakeText(box, offerCount + " offers", TextStyle.Caption, c, TextAnchor.MiddleRight);
+                Text owner = UiKit.MakeText(box, offerCount == 1 ? "1 offer" : offerCount + " offers", TextStyle.Caption, c, TextAnchor.MiddleRight);
                 UiKit.PlaceBox(owner.rectTransform, w - 6 - (space - 11), 1, space - 11, 21);
                 Single(owner, space - 11);
                 // If "N offers" had to be cut, the bare number is shown instead.
