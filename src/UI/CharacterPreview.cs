@@ -47,7 +47,7 @@ namespace ValheimMMO.UI
             int h = Mathf.RoundToInt(height * 1.5f);
             if (_texture == null || _texture.width != w || _texture.height != h)
             {
-                if (_texture != null) _texture.Release();
+                if (_texture != null) { _texture.Release(); UnityEngine.Object.Destroy(_texture); }
                 _texture = new RenderTexture(w, h, 24, RenderTextureFormat.ARGB32) { antiAliasing = 4 };
                 _texture.Create();
                 // A new texture has nothing drawn yet, so the next Tick must render.
