@@ -155,7 +155,7 @@ namespace ValheimMMO.UI
                     ? tc : (Color?)null;
                 // A character row selects it and disarms delete; an empty row opens creation.
                 var row = flow.Row(RowH, sel, ch != null ? () => { _selected = name; _deleteArmed = null; _built = -1; }
-                    : (Action)(() => { _creating = true; _built = -1; }), 8f, tint);
+                    : (Action)(() => { _creatingGm = false; _creating = true; _built = -1; }), 8f, tint);
                 if (ch != null)
                 {
                     var nameTxt = UiKit.RowText(row, ch.Name, TextStyle.BodyBold, 20f, 480f, Theme.Text, height: 24f, y: 11f);
@@ -287,6 +287,7 @@ namespace ValheimMMO.UI
                 // Tick.
                 _creating = false;
                 _nameText = "";
+                _nameInput.text = "";
             }, true, PickerX);
         }
 
