@@ -289,7 +289,7 @@ namespace ValheimMMO.UI
             // These boxes are kept only for Describe.
             LastTitle[0] = titleLeft; LastTitle[1] = held; LastTitle[2] = bagsMax.x; LastTitle[3] = headerTop;
             LastButtons[0] = cx0; LastButtons[1] = buttonTop; LastButtons[2] = cx1; LastButtons[3] = buttonTop + buttonH;
-            LastChest[0] = cx0; LastChest[1] = C[0].y; LastChest[2] = cx1; LastChest[3] = cTop;
+            LastChest[0] = cx0; LastChest[1] = cTop - space; LastChest[2] = cx1; LastChest[3] = cTop;
 
             return true;
         }
@@ -478,7 +478,7 @@ namespace ValheimMMO.UI
         {
             _docked = false;
 
-            for (int i = 0; i < _count; i++)
+            for (int i = _count - 1; i >= 0; i--)
             {
                 Moved m = Buttons[i];
                 Buttons[i] = null;
