@@ -207,7 +207,7 @@ namespace ValheimMMO.UI {
             const float indent = 10;
             // Level 10 is also passed to TrainPassive and used in the ready count, so all three
             // must agree.
-            bool have = level >= 10;
+            bool have = level >= 10 && Spellbook.TeachesUpTo(_npc.Def) >= 10;
             string desc = (have ? "" : Theme.Tint("Requires level 10", "#e65242") + "  ")
                           + DualWield.PassiveText(cls);
             float rowH = DescRowH(desc);
