@@ -90,9 +90,9 @@ namespace ValheimMMO.UI
             // Records the side this build draws, so Tick compares against what is on screen.
             _builtBack = FromBehind;
 
-            // Only entitled definitions are kept, so every count below counts owned items.
-            var all = CosmeticCatalog.All.Where(d => CosmeticsClient.Entitled.Contains(d.Id)).ToList();
-            // Slots follow enum order. A slot with no owned item gets no rail entry and no header.
+            // Every definition is kept, locked ones included, so they can be tried on.
+            var all = CosmeticCatalog.All.ToList();
+            // Slots follow enum order. A slot with no item gets no rail entry and no header.
             var slots = ((CosmeticSlot[])Enum.GetValues(typeof(CosmeticSlot)))
                 .Where(s => all.Any(d => d.Slot == s)).ToList();
 
@@ -157,8 +157,8 @@ namespace ValheimMMO.UI
                 out var vScroll);
             float w = listW - 22f;
             var Flowc = new Flow(list, 0f, 0f, 0f);
-            // With nothing owned the list shows only this intro, because slots is empty too.
-            if (all.Count == 0)
+            // With nothing owned the list opens with this intro; the locked items follow.
+            if (wornSet == 0)
                 Flowc.Intro("No cosmetics yet. They are earned by playing.",
                     "No cosmetics yet. They are earned by playing on the realm.", 4f);
             else
@@ -167,7 +167,8 @@ namespace ValheimMMO.UI
             {
                 if (filter.Length > 0 && slot.ToString() != filter) continue;
                 var group = all.Where(d => d.Slot == slot).ToList();
-                Flowc.Header(CosmeticCatalog.SlotName(slot), $"{group.Count} unlocked");
+                Flowc.Header(CosmeticCatalog.SlotName(slot),
+                    $"{group.Count(d => CosmeticsClient.Entitled.Contains(d.Id))} unlocked");
                 foreach (var def in group) Row(list, Flowc, def, w);
             }
             // The content height is set before the scroll offset is restored, so the offset
