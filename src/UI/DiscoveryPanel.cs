@@ -285,8 +285,8 @@ namespace ValheimMMO.UI
         /// <summary>The tooltip for a veiled piece of gear: just enough to say come back later.</summary>
         public static string VeiledTooltip(Player p, string prefab)
         {
-            int tier = Enumerable.Range(0, LootRoller.TierCount).FirstOrDefault(t => LootRoller.TierPrefabs(t).Contains(prefab));
-            var z = Zones.All.FirstOrDefault(v => v.Tier == tier);
+            int tier = TierOf(prefab);
+            var z = tier >= 0 ? Zones.All.FirstOrDefault(v => v.Tier == tier) : null;
             // The land is named only when the player has seen its zone and its tier is open.
             string where = z != null && Seen.Zone(p, z) && Seen.TierOpen(p, tier) ? $"Gear of the {z.Name}." : "Gear of lands you haven't explored yet.";
             return "<b>Not discovered yet</b>\n" + Theme.Tint(where, "#ada18c") + "\n"
