@@ -234,6 +234,7 @@ namespace ValheimMMO.UI
             if (canvas == null) return;
 
             _entries.Clear();
+            _captionDay = -1;
 
             _root = UiKit.Stretch("GameMenu", canvas, 0f);
             Graphic dim = _root.gameObject.AddComponent<Image>();
