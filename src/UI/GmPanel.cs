@@ -376,7 +376,7 @@ public static class GmPanel
         var s = flow.Strip(StripH);
         Field(s, "name", "character name", 0f, 200f, 16);
         var x = Btn(s, 208f, "Use target" + (GmClient.TargetPlayer.Length > 0 ? " (" + GmClient.TargetPlayer + ")" : ""),
-            () => { Fields["name"] = GmClient.TargetPlayer; _built = ""; }, 230f);
+            () => { Fields["name"] = GmClient.TargetPlayer; if (Inputs.TryGetValue("name", out var ni) && ni != null) ni.text = GmClient.TargetPlayer; _built = ""; }, 230f);
         Btn(s, x, "Inspect", () => GmClient.Request("inspect", Args("name", V("name"))), 90f);
         s = flow.Strip(StripH);
         x = Btn(s, 0f, "Go to", () => GmClient.Request("tp_to", Args("name", V("name"))), 80f);
