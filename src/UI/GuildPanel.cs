@@ -353,7 +353,7 @@ namespace ValheimMMO.UI
             // Clamped so a rank index out of range still picks a name rather than throwing.
             string sub = $"{g.Ranks[Mathf.Clamp(m.Rank, 0, g.Ranks.Length - 1)]}  ·  {seen}"
                 + (string.IsNullOrEmpty(where) ? "" : $"  ·  {Theme.Tint(where, m.Online ? "#7fccff" : "#807869")}")
-                + (string.IsNullOrEmpty(m.PublicNote) ? "" : $"  ·  {Theme.Tint(m.PublicNote, "#ada18c")}");
+                + (string.IsNullOrEmpty(m.PublicNote) ? "" : $"  ·  {Theme.Tint(Plain(m.PublicNote), "#ada18c")}");
             UiKit.RowText(row, sub, TextStyle.Caption, 16, textW, Theme.TextDim, false, 20, -11);
 
             // Notes can run past the column, so the whole of them rides a tooltip.
@@ -421,6 +421,12 @@ namespace ValheimMMO.UI
             UiKit.PlaceInRow(UiKit.Button(row, "Public note", ButtonKind.Secondary, () => { GuildClient.Request("note", $"{_noteFor}|{_noteInput.text}"); _noteFor = null; _built = -1; }, g.Can(GuildPerm.EditPublicNote), false, 150).transform as RectTransform, 0, 150, 40, true);
             UiKit.PlaceInRow(UiKit.Button(row, "Officer note", ButtonKind.Secondary, () => { GuildClient.Request("onote", $"{_noteFor}|{_noteInput.text}"); _noteFor = null; _built = -1; }, g.Can(GuildPerm.EditOfficerNote), false, 150).transform as RectTransform, 158, 150, 40, true);
         }
+
+        /// <summary>
+        /// Player-written text inside a rich-text line: a zero-width space after
+        /// each '<' keeps it from being read as a tag, so it shows as typed.
+        /// </summary>
+        private static string Plain(string s) => s.Replace("<", "<\u200B");
 
         private static string LastSeen(long unix)
         {
