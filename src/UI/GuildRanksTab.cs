@@ -134,6 +134,7 @@ namespace ValheimMMO.UI
             RectTransform nameRow = flow.Strip(40f, 8f);
             _nameInput = UiKit.Input(nameRow, "Rank name", _nameFor == _selected ? _nameText : g.Ranks[_selected], new Vector2(0f, 0.5f), Vector2.zero, width - 130f, InputField.ContentType.Standard, 20, 36f);
             UiKit.PlaceInRow(_nameInput.transform as RectTransform, 0f, width - 130f, 36f, false);
+            _nameInput.onValueChanged.AddListener(s => _nameFor = _selected);
             UiKit.PlaceInRow(UiKit.Button(nameRow, "Rename", ButtonKind.Secondary, delegate
             {
                 _nameFor = -1;
@@ -167,6 +168,7 @@ namespace ValheimMMO.UI
             UiKit.PlaceInRow(UiKit.Button(addRow, "Add", ButtonKind.Primary, delegate
             {
                 GuildClient.Request("rankadd", _addInput.text);
+                _addInput.text = "";
                 _addText = "";
             }, g.Ranks.Length < 9, false, 120f).transform as RectTransform, 0f, 120f, 40f, true);
 
