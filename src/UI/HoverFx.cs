@@ -62,8 +62,13 @@ namespace ValheimMMO.UI
 
         private void Fade(float to)
         {
-            _target = to;
+            bool hover = _hover;
+            float from = _current;
             enabled = true;
+            _hover = hover;
+            _current = from;
+            SetAlpha(_current);
+            _target = to;
         }
 
         private void Update()
