@@ -17,9 +17,17 @@ namespace ValheimMMO.UI
         internal static void Update(Hud hud)
         {
             var player = Player.m_localPlayer;
-            if (hud == null || player == null) return;
+            if (hud == null || player == null)
+            {
+                if (_xp != null && _xp.Alive) _xp.SetVisible(false);
+                return;
+            }
             var progress = PlayerProgress.Get(player);
-            if (progress == null) return;
+            if (progress == null)
+            {
+                if (_xp != null && _xp.Alive) _xp.SetVisible(false);
+                return;
+            }
 
             // XP bar cloned from the second stamina bar root, placed by the configured offset.
             bool wantXp = ModConfig.ShowXpBar.Value && !InventoryGui.IsVisible();
