@@ -26,6 +26,8 @@ namespace ValheimMMO.UI
         private static int _builtVersion = -1;
         private static bool _builtClickable;
         private static bool _focused;
+        // Focus given up while the window was only hidden (map, HUD off, no player) with loot left.
+        private static bool _refocus;
         private static float _nextTimers;
         private static readonly List<KeyValuePair<Text, Func<string>>> LiveTexts =
             new List<KeyValuePair<Text, Func<string>>>();
@@ -49,7 +51,7 @@ namespace ValheimMMO.UI
             _content = UiKit.Stretch("Content", _root, 0f);
             // This resets the built key so the next visible Tick builds rows under this new root.
             _builtVersion = -1;
-            _focused = false;
+            _focused = _refocus = false;
             _root.gameObject.SetActive(false);
         }
 
@@ -67,10 +69,18 @@ namespace ValheimMMO.UI
                            !Hud.IsUserHidden() &&
                            !(Minimap.instance != null && Minimap.instance.m_mode == Minimap.MapMode.Large);
 
-            // Escape closes the window while it has focus.
-            if (_focused && (!open || ZInput.GetKeyDown(KeyCode.Escape)))
+            // Escape closes the window while it has focus. Hiding gives focus up too; it comes
+            // back when the window shows again with loot left.
+            if (!open) _refocus = false;
+            if (_focused && (!visible || ZInput.GetKeyDown(KeyCode.Escape)))
             {
+                _refocus = !visible && open;
                 SetFocus(false);
+            }
+            else if (_refocus && visible)
+            {
+                _refocus = false;
+                SetFocus(true);
             }
             else if (visible &&
                      ((Plugin.LootKey.Value != KeyCode.None && ZInput.GetKeyDown(Plugin.LootKey.Value)) ||
