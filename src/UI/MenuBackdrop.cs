@@ -238,12 +238,13 @@ namespace ValheimMMO.UI
                 // The next still loads into the back layer, so the front one stays up until it is ready
                 var into = first ? cur : _layers[1 - _front];
                 int guard = 0;
+                bool loaded = false;
                 // The guard allows at most one try per still, so if every still fails to load the
                 // loop stops. _next keeps advancing past the stills that failed.
-                while (guard++ < _list.Count && !Show(into, _list[_next++ % _list.Count], t)) { }
+                while (guard++ < _list.Count && !(loaded = Show(into, _list[_next++ % _list.Count], t))) { }
                 // The layers trade places only if a still loaded. Otherwise the old front stays,
                 // and the same check runs again next frame.
-                if (!first && into.Tex != null) _front = 1 - _front;
+                if (!first && loaded) _front = 1 - _front;
             }
             for (int i = 0; i < _layers.Length; i++) Animate(_layers[i], t, i == _front);
         }
