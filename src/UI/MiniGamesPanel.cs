@@ -301,7 +301,7 @@ namespace ValheimMMO.UI
                 // Each button's callback captures its own amount.
                 long amt = a;
                 UiKit.PlaceInRow((RectTransform)UiKit.Button(money, amt == 0L ? "None" : Economy.Format(amt, false), ButtonKind.Secondary,
-                    () => { _stake = amt; _built = null; }, true, true, 76f).transform, qx, 76f, 30f, false);
+                    () => { _stake = amt; _money = null; _built = null; }, true, true, 76f).transform, qx, 76f, 30f, false);
                 qx += 82f;
             }
             // The bounds the realm accepts, and what happens to the stakes.
