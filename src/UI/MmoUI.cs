@@ -476,9 +476,10 @@ namespace ValheimMMO.UI
             }
             // _tab holds a tab id (0, 1, 3, 4), not a toolbar index, because the visible tabs
             // depend on config. If the stored id's tab has been hidden, IndexOf returns -1, and
-            // the clamp falls back to the first tab. The switch below still draws by _tab, so a
-            // hidden id falls to the default attributes view only when it matches no case.
+            // _tab falls back to the first tab, so the switch below draws the tab the toolbar
+            // shows.
             int cur2 = Mathf.Max(0, tabIds.IndexOf(_tab));
+            if (tabIds.IndexOf(_tab) < 0) _tab = tabIds[0];
             int pick = GUILayout.Toolbar(cur2, tabs.ToArray(), GUILayout.Height(26f));
             // Maps the toolbar index back to a stable tab id and resets scroll so the new tab
             // opens at the top. Example: with specialization disabled, the tabs are [0, 3, 4], and
