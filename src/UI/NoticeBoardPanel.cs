@@ -296,7 +296,7 @@ namespace ValheimMMO.UI
                 // cannot wrap negative.
                 string error = NoticeBoardClient.Post(_picked, (int)Math.Min(int.MaxValue, TradeUi.Number(_amount)), _pay.Value);
                 // The form is cleared only on success, so a rejected post keeps what was entered.
-                if (error == null) { _amountText = ""; _payValue = 0; _picked = null; }
+                if (error == null) { _amountText = ""; _payValue = 0; _picked = null; _amount = null; _pay = null; }
                 Act(error ?? "Posting...");
             }, _picked != null);
         }
