@@ -312,7 +312,7 @@ public static class MmoNav {
         if (button == null || !button.IsInteractable()) return;
         button.onClick.Invoke();
         // Focus is dropped so the new page gets its default item on the next tick.
-        _focused = null;
+        Blur();
         _focusPath = null;
         _scanAt = 0f;
     }
