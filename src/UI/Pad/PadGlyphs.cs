@@ -23,18 +23,19 @@ namespace ValheimMMO.UI.Pad
             go.SetActive(false);
             go.transform.SetParent(parent, false);
             var t = go.AddComponent<TextMeshProUGUI>();
-            // The font is looked up on first use and cached. Inactive KeyHints children are
+            // The font is looked up until it is found, then cached. Inactive KeyHints children are
             // searched too.
             if (_font == null)
             {
                 var fromHud = KeyHints.instance != null
                     ? KeyHints.instance.GetComponentsInChildren<TMP_Text>(true).FirstOrDefault(x => x.font != null)
                     : null;
-                // If KeyHints does not exist yet, TextMeshPro's default font is cached and kept
-                // for all later glyphs.
-                _font = fromHud != null ? fromHud.font : TMP_Settings.defaultFontAsset;
+                // If KeyHints does not exist yet, TextMeshPro's default font is used for this
+                // glyph only, and the lookup is tried again for later glyphs.
+                if (fromHud != null) _font = fromHud.font;
             }
-            if (_font != null) t.font = _font;
+            var font = _font != null ? _font : TMP_Settings.defaultFontAsset;
+            if (font != null) t.font = font;
             t.fontSize = size;
             t.alignment = align;
             // The glyph takes no raycasts, so clicks reach the buttons and rows under it.
