@@ -174,6 +174,7 @@ namespace ValheimMMO.UI.Pad
             lr.sizeDelta = new Vector2(140f, 30f);
 
             // Ряд идущих кулдаунов — до 10 штук по 44px центр-центр.
+            RowSlots.Clear();
             _row = UiKit.Rect("Cooling", _root, new Vector2(0.5f, 0f),
                 new Vector2(0f, 204f), new Vector2(10f, 10f));
             _hint = PadGlyphs.Make(_diamonds, "Hint", 17f, TextAlignmentOptions.Center);
