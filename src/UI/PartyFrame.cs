@@ -204,7 +204,7 @@ namespace ValheimMMO.UI
                 .Select(x => new
                 {
                     name = x.Member != null ? x.Member.Name : x.Remote,
-                    local = x.Member == null,
+                    local = x.Member != null,
                     where = x.RemoteWhere,
                     leader = x.Leader.enabled,
                     cls = x.Class.enabled ? x.ClassName : null,
@@ -229,6 +229,7 @@ namespace ValheimMMO.UI
             SetClass(s, x.Cls);
             s.Leader.enabled = VisitClient.XLeads(x.Name);
             s.Targeted.enabled = false;
+            s.Shield.enabled = false;
             bool online = x.State == "online" || x.State == "travelling";
             s.Realm.enabled = online;
             s.RealmText = x.State == "travelling" ? "Travelling to " + x.RealmName : "On " + x.RealmName;
