@@ -77,7 +77,7 @@ namespace ValheimMMO.UI {
                 groups = kept;
             }
             int total = groups.Sum(g => g.Total);
-            ShownTotal = Seen.ShowAll ? all.Count : total; // the page total
+            ShownTotal = total; // the page total
             flow.Header("Pets", $"{collected} / {total} collected" + (hidden > 0 ? $"  (+{hidden} hidden)" : ""));
             // Active may name a pet that isn't owned; it only shows as summoned once owned.
             var active = PetClient.Owns(PetClient.Active) ? PetCatalog.Get(PetClient.Active) : null;
