@@ -133,7 +133,7 @@ namespace ValheimMMO.UI
             if (!fejd.m_characterSelectScreen.activeSelf) fejd.m_characterSelectScreen.SetActive(true);
             if (fejd.m_selectCharacterPanel.activeSelf) fejd.m_selectCharacterPanel.SetActive(false);
             // The stock creator closed on its own: creating is over.
-            if (Creating && !fejd.m_newCharacterPanel.activeSelf) Creating = false;
+            if (Creating && !fejd.m_newCharacterPanel.activeSelf) { Creating = false; Dirty(); }
 
             // While creating, all three parts hide so the stock creator is visible.
             bool show = !Creating;
