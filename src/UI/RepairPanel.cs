@@ -94,7 +94,7 @@ namespace ValheimMMO.UI
             bool away = _smith
                 ? Vector3.Distance(p?.transform.position ?? _smithAt, _smithAt) > SmithReach
                 : !global::InventoryGui.IsVisible()
-                  || (p.GetCurrentCraftingStation() == null && !p.NoCostCheat());
+                  || (p != null && p.GetCurrentCraftingStation() == null && !p.NoCostCheat());
             if (p == null || UiKit.EscPressed() || away)
             {
                 Close();
