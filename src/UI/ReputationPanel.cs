@@ -60,9 +60,11 @@ namespace ValheimMMO.UI
         private static void Build()
         {
             RectTransform content = HeroWindow.NewContent();
-            // Camps at exactly zero points are left out, and so are the rail and the count.
-            var rows = Reputation.Factions.Where(f => ReputationClient.Points(f.Id) != 0).ToList();
-            var groups = rows.Select(f => new CategoryRail.Entry(f.Id, f.Name, "")).ToList();
+            // Every camp is listed, including those at exactly zero points.
+            var rows = Reputation.Factions.ToList();
+            // An undiscovered camp keeps its name hidden on the rail, as in its row.
+            var groups = rows.Select(f => new CategoryRail.Entry(f.Id, !Seen.ShowAll && ReputationClient.Points(f.Id) == 0
+                && !Seen.Camp(Player.m_localPlayer, f.Id) ? "Undiscovered camp" : f.Name, "")).ToList();
             CategoryRail.Build(content, HeroWindow.ContentHeight, HeroWindow.Page.Reputation,
                 groups, "", () => { _built = null; }, null);
             // An empty string means no camp is picked, and every row is shown.
@@ -71,7 +73,7 @@ namespace ValheimMMO.UI
             // The first 218 units of width are left for the category rail.
             RectTransform body = UiKit.Box("Body", content, 218f, 0f, bodyW, HeroWindow.ContentHeight);
             Flow head = new Flow(body, 0f, 0f, 0f);
-            int known = rows.Count;
+            int known = rows.Count(x => ReputationClient.Points(x.Id) != 0);
             // A null State means no reply has arrived yet. Otherwise the header reads, for
             // example, "1 camp knows you" or "3 camps know you".
             head.Header("Reputation", ReputationClient.State == null
@@ -94,7 +96,7 @@ namespace ValheimMMO.UI
                 + "people turn you away.", 4f);
             // Shown only once state has arrived, so an empty list is not claimed while still
             // waiting.
-            if (rows.Count == 0 && ReputationClient.State != null)
+            if (known == 0 && ReputationClient.State != null)
             {
                 f.Text("No reputation yet. Help the people of the camps to earn their trust.",
                     TextStyle.Small, Theme.TextMuted, TextAnchor.UpperLeft, height: 32f);
@@ -200,7 +202,7 @@ namespace ValheimMMO.UI
                 (int)now >= (int)Reputation.Standing.Exalted && intoBand >= bandSize - 1
                     ? "Exalted" : string.Format("{0:N0} / {1:N0}", intoBand, bandSize));
             // The text is made on hover, but points and standing are the values from build time.
-            ItemTooltip.AttachText(row.gameObject, () => Tip(f, points, now));
+            if (!unseen) ItemTooltip.AttachText(row.gameObject, () => Tip(f, points, now));
         }
     }
 }
