@@ -104,6 +104,8 @@ namespace ValheimMMO.UI
             _built = null;
             _footerFor = null;
             _scrollPos = 1f;
+            // The old scroll view is forgotten, so Build keeps the top position above.
+            _scroll = null;
         }
 
         // -- Lifecycle ------------------------------------------------------
