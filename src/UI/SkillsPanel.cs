@@ -146,7 +146,7 @@ namespace ValheimMMO.UI
             float bonus = fromGear - s.m_level;
             if (Mathf.Abs(bonus) >= 0.05f)
                 lines.Add(string.Format("Level {0:0} with gear, food and effects: {1:0.#}  ({2}{3:0.#})",
-                    s.m_level, fromGear, bonus > 0 ? "+" : "", bonus));
+                    (int)s.m_level, fromGear, bonus > 0 ? "+" : "", bonus));
             lines.Add(s.m_level >= 100f ? "Maximum level."
                 : string.Format("{0:0}% to level {1}", Fraction(s) * 100f, (int)s.m_level + 1));
             string cat = CategoryOf(s.m_info.m_skill);
