@@ -19,13 +19,28 @@ namespace ValheimMMO.UI
             {
                 vh.PopulateUIVertex(ref v, i);
                 // Assumes four vertices per quad, as text and image meshes produce.
-                Color tint = (i % 4 < 2) ? Top : Bottom; // quad order: 0,1 top edge — 2,3 bottom edge
+                Color tint = IsTopEdge(vh, i, v.position.y) ? Top : Bottom; // upper half of the quad is the top edge
                 Color32 old = v.color;
                 // RGB is replaced, while alpha multiplies the vertex's existing alpha, so fades on
                 // the graphic still apply.
                 v.color = new Color(tint.r, tint.g, tint.b, tint.a * (old.a / 255f));
                 vh.SetUIVertex(v, i);
             }
+        }
+
+        private static bool IsTopEdge(VertexHelper vh, int i, float y)
+        {
+            var q = default(UIVertex);
+            int start = i - i % 4;
+            int end = Mathf.Min(start + 4, vh.currentVertCount);
+            float min = float.MaxValue, max = float.MinValue;
+            for (int j = start; j < end; j++)
+            {
+                vh.PopulateUIVertex(ref q, j);
+                min = Mathf.Min(min, q.position.y);
+                max = Mathf.Max(max, q.position.y);
+            }
+            return y >= (min + max) * 0.5f;
         }
     }
 }
