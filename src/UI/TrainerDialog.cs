@@ -351,7 +351,7 @@ namespace ValheimMMO.UI
                 // Rows taught elsewhere show the place name in place of a button.
                 if (!row.Knows && row.Elsewhere != null)
                 {
-                    UiKit.RowText(card, Theme.Tint(row.Elsewhere, "#ada18c"), TextStyle.BodyBold, 24f, btnW);
+                    UiKit.RowText(card, Theme.Tint(row.Elsewhere, "#ada18c"), TextStyle.BodyBold, 16f, btnW, null, true);
                     continue;
                 }
                 Row captured = row;
