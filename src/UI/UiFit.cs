@@ -125,7 +125,7 @@ namespace ValheimMMO.UI
                 if (!(t is RectTransform rt)) continue;
                 // A missing Mask gives null, which is not true, so such an ancestor is skipped
                 // like a disabled one.
-                if (t.GetComponent<RectMask2D>() == null &&
+                if (t.GetComponent<RectMask2D>()?.enabled != true &&
                     t.GetComponent<Mask>()?.enabled != true) continue;
                 // Each masking ancestor narrows the box. A graphic masked off entirely ends up
                 // inverted and therefore empty, so Union drops it.
