@@ -383,13 +383,13 @@ namespace ValheimMMO.UI
 
         public void Close(bool animate = true)
         {
-            // A second Close, or a Close on a destroyed root, does nothing.
-            if (!IsOpen) return;
+            // A second Close does nothing. A destroyed root still releases its stack entry and block.
+            if (!_open) return;
             _open = false;
             MmoWindowStack.Remove(this);
             // The tooltip is hidden on close so it doesn't stay on screen over a closed window.
             ItemTooltip.Hide();
-            _anim.Hide(animate);
+            if (_anim != null) _anim.Hide(animate);
             if (_backdrop != null) _backdrop.SetActive(false);
             // Input is released only if this window took the block, which keeps a non-blocking
             // window from unblocking others.
