@@ -226,6 +226,7 @@ namespace ValheimMMO.UI
 
         private const float HintScale = 0.8f, HintInset = 14f;
         private static readonly HashSet<HorizontalLayoutGroup> Unstacked = new HashSet<HorizontalLayoutGroup>();
+        private static readonly Dictionary<HorizontalLayoutGroup, Vector2> UnstackedPivots = new Dictionary<HorizontalLayoutGroup, Vector2>();
 
         // Every hint row is scaled down and its entries stacked upward from
         // the bottom-right corner, each sized to its own preferred size.
@@ -244,7 +245,7 @@ namespace ValheimMMO.UI
                         // Only groups disabled here are recorded, so Restore re-enables those
                         // alone. While disabled, a group cannot override the manual positions
                         // below.
-                        if (group.enabled) { group.enabled = false; Unstacked.Add(group); }
+                        if (group.enabled) { group.enabled = false; Unstacked.Add(group); UnstackedPivots[group] = ((RectTransform)entry).pivot; }
                         entry.localScale = new Vector3(HintScale, HintScale, 1f);
                         var groupRt = (RectTransform)entry;
                         groupRt.pivot = new Vector2(1f, 0f);
@@ -741,9 +742,10 @@ namespace ValheimMMO.UI
                 if (g == null) continue;
                 g.enabled = true;
                 g.transform.localScale = Vector3.one;
-                ((RectTransform)g.transform).pivot = new Vector2(0f, 0f);
+                if (UnstackedPivots.TryGetValue(g, out var pivot)) ((RectTransform)g.transform).pivot = pivot;
             }
             Unstacked.Clear();
+            UnstackedPivots.Clear();
             Plates.Clear();
             // Roots are gathered again so that prefabs and live clones that still carry kit copies
             // are found and reverted.
