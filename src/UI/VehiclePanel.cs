@@ -34,6 +34,7 @@ public static class VehiclePanel
         _names = VehicleAccess.NamesOf(vehicle);
         // This stops text typed for a previous vehicle from reappearing.
         _nameText = "";
+        if (_nameInput != null) _nameInput.text = "";
         if (_win == null || !_win.Alive)
             _win = UiWindow.Create("VehiclePanel", Width, Height, Close, true, false);
         _win.Open();
