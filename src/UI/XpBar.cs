@@ -49,6 +49,7 @@ namespace ValheimMMO.UI
             _shownXp = -1;
             _shownGold = -1;
             _shownBank = -1;
+            _shownTrack = null;
             float width = WowHud.ActionBar.Width;
 
             _root = UiKit.Rect("ValheimMMO_XpBar", canvas, new Vector2(0.5f, 0f), new Vector2(0f, 8f),
