@@ -69,7 +69,7 @@ namespace ValheimMMO.World
         }
 
         [HarmonyPatch(typeof(Character), "OnDeath")]
-        [HarmonyPostfix]
+        [HarmonyPrefix]
         static void Character_OnDeath(Character __instance)
         {
             if (__instance == null || Utils.GetPrefabName(__instance.gameObject) != "Deer") return;
