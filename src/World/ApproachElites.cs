@@ -155,7 +155,15 @@ namespace ValheimMMO.World
             foreach (ApproachDef def in Db.approaches)
             {
                 DungeonDef dungeon = DungeonData.Get(def.dungeon);
-                if (dungeon?.layout == null || !ZoneOpen(def)) continue;
+                if (dungeon?.layout == null || !ZoneOpen(def))
+                {
+                    foreach (ApproachPack idlePack in def.packs)
+                    {
+                        if (Posts.TryGetValue(def.dungeon + "/" + idlePack.id, out Post idle) && idle.Active && Time.time - idle.LastNear > IdleDespawn)
+                            Despawn(idle);
+                    }
+                    continue;
+                }
                 Vector3 door = RaidDefs.Entrance(dungeon.layout);
                 bool near = players.Any(p => Utils.DistanceXZ(p, door) < ActiveRange + 40f);
                 foreach (ApproachPack pack in def.packs)
