@@ -24,7 +24,7 @@ namespace ValheimMMO.World
         static int Mask
         {
             // 0 marks the mask as not yet built.
-            get { return _mask == 0 ? _mask = LayerMask.GetMask("static_solid", "piece") : _mask; }
+            get { return _mask == 0 ? _mask = LayerMask.GetMask("static_solid", "terrain", "piece") : _mask; }
         }
 
         [HarmonyPatch(typeof(Attack), "DoAreaAttack")]
@@ -44,7 +44,7 @@ namespace ValheimMMO.World
             // Players and the attacker itself are never blocked.
             if (_attacker == null || __instance == null || (Character)__instance == _attacker || __instance.IsPlayer()) return true;
             if (_on != null && !_on.Value) return true;
-            // Any hit on the static_solid or piece layers between the two centre points cancels
+            // Any hit on the static_solid, terrain or piece layers between the two centre points cancels
             // the damage.
             if (!Physics.Linecast(_attacker.GetCenterPoint(), __instance.GetCenterPoint(), Mask)) return true;
             Blocked++;
