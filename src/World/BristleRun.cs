@@ -109,8 +109,9 @@ namespace ValheimMMO.World
         public override string Force(float now)
         {
             // Bypasses Due, so neither Casts nor the cast clock moves.
+            int before = Wheels;
             Wheel(now);
-            return _target == null ? "no one to wheel on" : $"wheels on {_target.Name}";
+            return Wheels == before ? "no one to wheel on" : $"wheels on {_target.Name}";
         }
         public override object Counts(int n) =>
             new { type = Def.type, name = Def.name, n, frontArc = Def.frontArc,
