@@ -342,7 +342,7 @@ namespace ValheimMMO.World.Builds
             }
 
             // Eaves overhang only on shallow roofs or on buildings of two or more storeys.
-            float ridge = GableRoof(k, s.Width, s.Depth, s.Porch, s.Pitch, eave, s.Overhang && (s.Pitch < 40 || s.Rows >= 2), false);
+            float ridge = GableRoof(k, s.Width, s.Depth, s.Porch, s.Pitch, eave, s.Overhang && (s.Pitch < 40 || s.Rows >= 2), s.OpenFront);
             if (stilts > 0) Stilts(k, hw, hd, s.Porch, y0, stilts);
             Interior(k, def, s, hw, hd, y0, eave, ridge);
             // Lamps beside the plinth stair, otherwise at the entrance.
