@@ -98,6 +98,7 @@ namespace ValheimMMO.World.Builds
                 }
                 // The "ruin " prefix keeps these counts apart from the loose prefab names below.
                 if (found != null) found["ruin " + kind] = found.TryGetValue("ruin " + kind, out int c1) ? c1 + 1 : 1;
+                foreach (ZDO part in ruin) gone.Add(part.m_uid);
                 if (remove)
                 {
                     foreach (ZDO part in ruin) { gone.Add(part.m_uid); Destroy(part); }
