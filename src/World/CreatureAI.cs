@@ -441,7 +441,10 @@ namespace ValheimMMO.World
                 // The list is copied before removing, since the dictionary can't change while it
                 // is being enumerated.
                 foreach (var gone in Returning.Keys.Where(k => k == null || k.IsDead() || !k.IsOwner()).ToList())
+                {
                     Returning.Remove(gone);
+                    if (gone != null) Dungeons.DungeonMobs.Zdo(gone)?.Set(EvadeKey, 0);
+                }
             }
             if (CalmUntil.Count > 0)
             {
