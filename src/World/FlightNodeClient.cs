@@ -153,12 +153,21 @@ public static class FlightNodeClient
             Drop(Standing[id]);
             Standing.Remove(id);
         }
+        // Pins whose site is no longer known go too
+        foreach (string id in _pinned.Keys.Where(id => FlightNodes.Find(id) == null).ToList())
+        {
+            if (Minimap.instance != null) Minimap.instance.RemovePin(_pinned[id]);
+            _pinned.Remove(id);
+        }
         Pins();
     }
 
     private static void Clear()
     {
         foreach (Shrine s in Standing.Values) { Drop(s); Unpin(s); }
+        if (Minimap.instance != null)
+            foreach (Minimap.PinData p in _pinned.Values) Minimap.instance.RemovePin(p);
+        _pinned.Clear();
         Standing.Clear();
         Found.Clear();
         // Told is emptied so the offered sites come only from the next reply.
