@@ -90,6 +90,7 @@ namespace ValheimMMO.World
             r2._phase = Phase.Ascend;
 
             Active = r2;
+            PassedLog.Clear();
             p.SetIntro(true);
             p.Message(MessageHud.MessageType.Center, r2._over.Count > 0
                 ? "Flying to " + destinationName + ", over " + string.Join(", ", r2._overNames.ToArray())
@@ -202,6 +203,8 @@ namespace ValheimMMO.World
                     if (remaining < 1f && Mathf.Abs(pos.y - end.y) < 0.5f)
                     {
                         Drop(p, ground);
+                        transform.position = pos;
+                        return;
                     }
                     break;
                 }
