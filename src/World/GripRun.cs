@@ -150,7 +150,7 @@ namespace ValheimMMO.World
     {
       type = Def.type, name = Def.name, level = n, duration = Def.duration?.At(n) ?? 0f,
       maxBlows = Mathf.FloorToInt((Def.duration?.At(n) ?? 0f) / Mathf.Max(0.2f, Def.blowEvery)),
-      blowStamina = Def.blowStamina?.At(n) ?? 0f, guardBreakAt = Def.breakAt?.At(n) ?? 0f,
+      blowStamina = Def.blowStamina?.At(n) ?? 0f, guardBreakAt = Def.guardBreakAt,
       blowDamage = Def.blowDamage * Def.Scale(n), crushDamage = Def.crushDamage * Def.Scale(n),
     };
 
