@@ -214,7 +214,9 @@ namespace ValheimMMO.World
         {
             var u = S.Units.FirstOrDefault(x => x.StandIn) ?? S.Units.FirstOrDefault();
             if (u == null) return "nobody engaged";
-            Fall(new Seen { Unit = u, Pos = u.Pos, Look = u.Player != null ? BossMechanics.LookOf(DungeonMobs.Zdo(u.Body), Def.riseSkin) : "", MaxHealth = u.Body.GetMaxHealth(), Near = true, At = now }, now);
+            // Without a body, the last sighting gives the spot and the health.
+            _seen.TryGetValue(u.Name, out var last);
+            Fall(new Seen { Unit = u, Pos = u.Body == null && last != null ? last.Pos : u.Pos, Look = u.Player != null ? BossMechanics.LookOf(DungeonMobs.Zdo(u.Body), Def.riseSkin) : "", MaxHealth = u.Body != null ? u.Body.GetMaxHealth() : last?.MaxHealth ?? 0f, Near = true, At = now }, now);
             return $"a body for {u.Name}";
         }
         public override object Counts(int n) =>
