@@ -327,8 +327,8 @@ namespace ValheimMMO.World
         static readonly Dictionary<ZoneSystem.ZoneLocation, bool> ResettableMemo = new Dictionary<ZoneSystem.ZoneLocation, bool>();
         static bool ResettableCached(ZoneSystem.ZoneLocation loc)
         {
-            // Keys both lists: a changed policy mustn't ride a stale answer.
-            string policy = _extra?.Value + "|" + _never?.Value;
+            // Keys both lists and the auto setting: a changed policy mustn't ride a stale answer.
+            string policy = _extra?.Value + "|" + _never?.Value + "|" + _auto?.Value;
             if (policy != _memoFor) { _memoFor = policy; ResettableMemo.Clear(); }
             if (!ResettableMemo.TryGetValue(loc, out bool r)) ResettableMemo[loc] = r = Resettable(loc, out _);
             return r;
@@ -477,6 +477,7 @@ namespace ValheimMMO.World
 					}
 					else job.Done.Remove(z.m_uid);	// try again on the next pass
 				}
+				else if (ore.Contains(prefab)) job.Done.Remove(z.m_uid);	// over this pass's cap: try again on the next pass
 			}
 		}
 
@@ -984,7 +985,7 @@ namespace ValheimMMO.World
 				}
 			}
 			if (!dryRun)
-				Plugin.Log.LogWarning($"Location sweep ({prefix}): removed {removed} creatures at {locations - playersNear} locations ({linked} from their spawners, {looseFound} loose), {madeDue} made due, {playersNear} skipped (players near)");
+				Plugin.Log.LogWarning($"Location sweep ({prefix}): removed {removed} creatures at {locations - playersNear - builtNear} locations ({linked} from their spawners, {looseFound} loose), {madeDue} made due, {playersNear} skipped (players near)");
 			if (dryRun)
 			{
 				_sweepDryKey = options;
