@@ -41,7 +41,7 @@ namespace ValheimMMO.World
         static bool _quit;
         static float _endsAt;
         static bool _leaving;
-        static bool _early;   // left through Leave now, which already told the server
+        static bool _early;   // the server was already told how the player left
         /// <summary>
         /// Lets WantsToQuit pass the application quit without opening a new countdown.
         /// </summary>
@@ -329,6 +329,7 @@ namespace ValheimMMO.World
             if (Time.time >= _endsAt)
             {
                 Send(LogoutTimer.Done);
+                _early = true;
                 Leave();
             }
         }
