@@ -146,7 +146,8 @@ namespace ValheimMMO.World
             try
             {
                 ZNetView nv;
-                if (!Mine(__instance, out nv) || AddDefaultItems == null)
+                // A chest already open for another character refuses the request, so it is not refilled.
+                if (!Mine(__instance, out nv) || AddDefaultItems == null || __instance.IsInUse())
                     return;
                 // An empty list means nobody has claimed it.
                 if (!ShouldRefill(nv.GetZDO().GetString(KeyClaimed, ""), playerID, HoldsDefaults(__instance)))
