@@ -522,7 +522,7 @@ namespace ValheimMMO.World.Roads
                         pier = b.Pier,
                         x = b.Mid.x,
                         z = b.Mid.y,
-                        length = b.Pier ? PierLength : b.Road.Length,
+                        length = b.Pier ? Mathf.Clamp(Vector2.Distance(b.Mid, b.End == 0 ? b.Road.At(1) : b.Road.At(b.Road.Count - 2)) - 6f, 4f, PierLength) : b.Road.Length,
                         standing = b.Root != null,
                         pieces = b.Pieces,
                         deckA = a,
