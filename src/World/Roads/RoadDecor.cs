@@ -328,8 +328,8 @@ namespace ValheimMMO.World.Roads
                 if (torch != null && RoadDecor.Ground(pos + new Vector3(1.4f, 0f, 0f), 0.25f, out y2))
                 {
                     torch.transform.position = new Vector3(pos.x + 1.4f, y2, pos.z);
-                    torch.transform.SetParent(root.transform, true);
                 }
+                if (torch != null) torch.transform.SetParent(root.transform, true);
                 foreach (Collider c in root.GetComponentsInChildren<Collider>(true))
                     c.gameObject.AddComponent<RoadHover>().Text = "Escort destination";
                 Up[kv.Key] = root;
