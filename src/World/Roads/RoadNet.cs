@@ -105,7 +105,7 @@ namespace ValheimMMO.World.Roads
             {
                 // Leaving the world drops every piece of state, including the RPC registration. A
                 // missing ZRoutedRpc alone, with ZNet still up, only skips the tick.
-                if (ZNet.instance == null && (Graph != null || Planner != null)) Reset();
+                if (ZNet.instance == null && (Graph != null || Planner != null || _scan != null || _startedAt >= 0f)) Reset();
                 return;
             }
             // Handlers are registered once per ZRoutedRpc instance. A new instance after a
