@@ -644,20 +644,20 @@ public static class RoadTerrain
             // Only player strips set MaxChange. It caps how far their surface may move away from
             // the existing ground.
             if (s.MaxChange < float.MaxValue) h = Mathf.Clamp(h, ground - s.MaxChange, ground + s.MaxChange);
-            // Layers stay sorted by descending Order. A new layer goes after every layer of equal
-            // or higher order.
+            // Layers stay sorted by ascending Order. A new layer goes after every layer of equal
+            // or lower order.
             int at = Layers.Count;
-            while (at > 0 && Layers[at - 1].Order < s.Order) at--;
+            while (at > 0 && Layers[at - 1].Order > s.Order) at--;
             Layers.Insert(at, new Layer { S = s, Order = s.Order, W = w, H = h });
         }
         if (Layers.Count == 0) return false;
         float blended = ground, top = 0f;
         // Each layer pulls the running height towards its own by its weight. The last layer, the
-        // one of lowest order, therefore has the final say where layers overlap.
+        // one of highest order, therefore has the final say where layers overlap.
         foreach (var layer in Layers)
         {
             blended += (layer.H - blended) * layer.W;
-            if (layer.W > top) { top = layer.W; strip = layer.S; }
+            if (layer.W >= top) { top = layer.W; strip = layer.S; }
         }
         weight = top;
         // Dividing by the top weight undoes the caller's lerp by that same weight. One layer of
