@@ -38,6 +38,7 @@ namespace ValheimMMO.World
 
         private static string _published;
         private static int _publishedLevel;
+        private static ZDOID _publishedId;
         private static bool _warned;
         // Read by the selftest: how many spawner entries had their timers or caps changed.
         public static int Sped;
@@ -89,9 +90,11 @@ namespace ValheimMMO.World
             int level = ProgressionData.Get(p).Level;
             // The first call always writes, since the stored list starts null, and an empty list
             // still differs from null.
-            if (list == _published && level == _publishedLevel) return;
+            ZDOID id = nv.GetZDO().m_uid;
+            if (list == _published && level == _publishedLevel && id == _publishedId) return;
             _published = list;
             _publishedLevel = level;
+            _publishedId = id;
             nv.GetZDO().Set(KeyDemand, list);
             nv.GetZDO().Set(KeyLevel, level);
         }
