@@ -192,6 +192,7 @@ namespace ValheimMMO.World {
         TextAnchor.MiddleCenter, 20f, 6f, 20f, 6f);
       // A long revive prompt breaks onto a second line instead of running past the 720 px banner.
       _text.horizontalOverflow = HorizontalWrapMode.Wrap;
+      _text.raycastTarget = false;
     }
   }
 }
