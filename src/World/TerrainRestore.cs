@@ -192,6 +192,7 @@ namespace ValheimMMO.World
                 // Compilers with nothing to undo are neither rewritten nor taken over.
                 if (dirty)
                 {
+                    t.Operations++;
                     z.SetOwner(ZDOMan.GetSessionID());
                     z.Set(ZDOVars.s_TCData, TerrainCodec.Encode(t));
                 }
