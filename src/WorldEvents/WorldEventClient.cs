@@ -227,9 +227,9 @@ namespace ValheimMMO.WorldEvents
             if (local == null) return;
 
             int lvl = Core.ProgressionData.Get(local).Level;
-            // The level used is the lower of the local level and the sent one (at least 1). 0.25
+            // The level used is the sent one (at least 1). 0.25
             // levels at 1000 XP to the next level gives 250.
-            long raw = (long)Mathf.Round(xpLevels * Progression.XpSystem.XpToNextRaw(Mathf.Min(lvl, Mathf.Max(1, level))));
+            long raw = (long)Mathf.Round(xpLevels * Progression.XpSystem.XpToNextRaw(Mathf.Max(1, level)));
             if (raw > 0) Progression.XpSystem.AddXp(local, raw, Progression.XpSource.Quest);
             if (gold > 0) Currency.Gold.Add(local, gold, true);
             foreach (ItemDrop.ItemData it in items) Loot.LootWindow.Add(it, local.transform.position + Vector3.up);
