@@ -2568,7 +2568,7 @@ namespace ValheimMMO.WorldEvents
                         health = c != null ? c.GetHealth() : 0f, maxHealth = c != null ? c.GetMaxHealth() : 0f,
                         serverBoss = c != null && c.IsBoss(), creature = c?.m_name,
                         engaged = b != null && b.Engaged, enraged = b != null && b.Enraged,
-                        scale = b != null ? b.ScalePlayers : 0, scaleMax = b != null ? b.ScalePlayers : 0,
+                        scale = b != null ? b.ScalePlayers : 0, scaleMax = b != null ? ScaleMax : 0,
                         adds = b != null ? b.Adds.Count : 0, items = PersonalItems(d), total = b != null ? b.Tally.Total : 0f,
                         tallies = b != null ? b.Tally.By.ToDictionary(kv => kv.Key, kv => new { damage = kv.Value.Damage, presence = kv.Value.Presence }) : null
                     };
