@@ -276,10 +276,10 @@ namespace ValheimMMO.WorldEvents
                     Say(gone.Name + " on " + gone.RealmName + " has ended.");
                 Remote[realm] = incoming;
             }
-            // A realm that is missing from the reply altogether has its events announced as ended
-            // early and removed.
+            // A realm that is missing from the reply altogether, or has left the group, has its
+            // events announced as ended early and removed.
             foreach (var realm in Remote.Keys.ToList())
-                if (!pools.OfType<JObject>().Any(p => (string)p["realm"] == realm))
+                if (!group.Contains(realm) || !pools.OfType<JObject>().Any(p => (string)p["realm"] == realm))
                 {
                     foreach (var e in Remote[realm])
                         Say(e.Name + " on " + e.RealmName + " ended early: that realm can't be reached.");
