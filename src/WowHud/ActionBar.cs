@@ -1112,6 +1112,8 @@ namespace ValheimMMO.WowHud
                     : FirstFree(extraBars: true);
                 if (slot >= 0) _slots[slot] = _carry.Value;
                 _carry = null;
+                _carryFrom = -1;
+                _dragging = false;
                 // Save rather than SaveEdited, so putting content back by itself doesn't mark the
                 // layout as arranged.
                 Save(p);
