@@ -122,9 +122,9 @@ namespace ValheimMMO.Mentor
         {
             ZNet net = ZNet.instance;
             if (net == null) return false;
-            // On the hosting process every sender is accepted. On a client, only the server peer's
-            // uid is accepted and everything else is dropped.
-            if (net.IsServer()) return true;
+            // On the hosting process only its own server side is accepted. On a client, only the
+            // server peer's uid is accepted and everything else is dropped.
+            if (net.IsServer()) return sender == ZNet.GetUID();
             ZNetPeer server = net.GetServerPeer();
             return server != null && sender == server.m_uid;
         }
