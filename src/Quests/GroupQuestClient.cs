@@ -101,13 +101,13 @@ namespace ValheimMMO.Quests
         }
 
         /// <summary>
-        /// On the host everything counts as from the server. On a client, only the server peer's
-        /// uid does. Without ZNet nothing is accepted.
+        /// On the host only its own server side counts as from the server. On a client, only the
+        /// server peer's uid does. Without ZNet nothing is accepted.
         /// </summary>
         static bool FromServer(long sender)
         {
             if (ZNet.instance == null) return false;
-            if (ZNet.instance.IsServer()) return true;
+            if (ZNet.instance.IsServer()) return sender == ZNet.GetUID();
             ZNetPeer peer = ZNet.instance.GetServerPeer();
             return peer != null && sender == peer.m_uid;
         }
