@@ -127,9 +127,9 @@ namespace ValheimMMO.Quests
         private static bool FromServer(long sender)
         {
             var srv = ZNet.instance?.GetServerPeer();
-            // On the hosting machine every sender passes this check. On a client only the server
-            // peer's uid passes.
-            return ZNet.instance != null && (ZNet.instance.IsServer() || (srv != null && sender == srv.m_uid));
+            // On the hosting machine only its own server side passes this check. On a client only
+            // the server peer's uid passes.
+            return ZNet.instance != null && (ZNet.instance.IsServer() ? sender == ZNet.GetUID() : srv != null && sender == srv.m_uid);
         }
 
         private static void RPC_Credit(long sender, string questId, int index, int step, int amount)
