@@ -126,8 +126,9 @@ namespace ValheimMMO.QuickWins {
 
         private static void RPC_Reply(long sender, ZPackage pkg) {
             var server = ZNet.instance != null ? ZNet.instance.GetServerPeer() : null;
-            // Replies from any peer other than the server are ignored, except on the host itself.
+            // Replies from any peer other than the server are ignored; on the host, from any but itself.
             if (server != null && sender != server.m_uid && !ZNet.instance.IsServer()) return;
+            if (ZNet.instance != null && ZNet.instance.IsServer() && sender != ZNet.GetUID()) return;
             string op = pkg.ReadString();
             if (op == "claimed") {
                 int n = pkg.ReadInt();
