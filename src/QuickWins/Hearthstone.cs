@@ -307,8 +307,9 @@ namespace ValheimMMO.QuickWins
         {
             var peer = ZNet.instance?.GetServerPeer();
             // Replies are taken only from the server peer. A host that is itself the server has no
-            // server peer and accepts its own reply.
+            // server peer and accepts only its own reply.
             if (peer != null && sender != peer.m_uid && !ZNet.instance.IsServer()) return;
+            if (ZNet.instance != null && ZNet.instance.IsServer() && sender != ZNet.GetUID()) return;
             var kind = pkg.ReadString();
             var p = Player.m_localPlayer;
             // The read order must match the writes in Reply and in the "use" branch: kind, home,
