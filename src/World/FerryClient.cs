@@ -272,9 +272,10 @@ namespace ValheimMMO.World
         public static void RPC_Reply(long sender, ZPackage pkg)
         {
             ZNetPeer server = ZNet.instance?.GetServerPeer();
-            // A reply is dropped only when a server peer is known, the sender is not that peer,
-            // and this instance is not the server itself.
+            // A reply is dropped when a server peer is known and the sender is not that peer, or
+            // when this instance is the server itself and the sender is not its own server side.
             if (server != null && sender != server.m_uid && !ZNet.instance.IsServer()) return;
+            if (ZNet.instance != null && ZNet.instance.IsServer() && sender != ZNet.GetUID()) return;
 
             string tag = pkg.ReadString();
 
