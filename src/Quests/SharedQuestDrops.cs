@@ -241,8 +241,9 @@ namespace ValheimMMO.Quests
         {
             // Only the server may deliver a copy.
             var sp = ZNet.instance?.GetServerPeer();
-            // A host that is itself the server accepts without the sender check.
+            // A host that is itself the server accepts only its own server side.
             if (!(ZNet.instance?.IsServer() ?? false) && (sp == null || sender != sp.m_uid)) return;
+            if ((ZNet.instance?.IsServer() ?? false) && sender != ZNet.GetUID()) return;
 
             var pos = pkg.ReadVector3();
             // The read is still needed to keep the package position for the fields that follow.
