@@ -381,9 +381,10 @@ namespace ValheimMMO.Quests
         private static void RPC_Credit(long sender, string kind, string target)
         {
             var server = ZNet.instance?.GetServerPeer();
-            // On a client, credit is accepted only from the server peer. A server, or a game with
-            // no ZNet, accepts it from any sender.
+            // On a client, credit is accepted only from the server peer, and on a server only from
+            // itself. A game with no ZNet accepts it from any sender.
             if (ZNet.instance != null && !ZNet.instance.IsServer() && (server == null || sender != server.m_uid)) return;
+            if (ZNet.instance != null && ZNet.instance.IsServer() && sender != ZDOMan.GetSessionID()) return;
             var local = Player.m_localPlayer;
             if (local != null) QuestManager.OnWeeklyCredit(local, kind, target);
         }
