@@ -98,6 +98,13 @@ namespace Tests
             }), run?.ToString());
             Assert.NotNull((string)run["rift"]);
             _game.Send("worldevent_stop");
+
+            // An awake world boss reports the configured most players it scales to (20), not its current count.
+            JToken boss = _game.Send("worldboss_spawn", new { id = "bjorn_the_old" });
+            Assert.True((bool)boss["ok"], boss.ToString());
+            boss = _game.Send("worldevents")["bosses"].Single(b => (string)b["id"] == "bjorn_the_old");
+            _game.Send("worldboss_sleep", new { id = "bjorn_the_old" });
+            Assert.Equal(20, (int)boss["scaleMax"]);
         }
 
         [Fact]
