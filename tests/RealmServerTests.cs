@@ -47,6 +47,26 @@ namespace Tests
         }
 
         [Fact]
+        public void AShutdownAtAWarningThresholdIsAnnouncedOnceAndCanBeCancelled()
+        {
+            // 900 s is both the default delay and a warning threshold: scheduling announces it, and the
+            // countdown's own warnings start below it.
+            const string text = "Server shutdown in 15 minutes. Tests.";
+            int Shown() => Player.Send("messages", new { count = 50 }).Count(m => (string)m == text);
+            int before = Shown();
+            Assert.True((bool)_realm.Admin("shutdown", new { delaySeconds = 900, reason = "Tests." })["ok"]);
+            try
+            {
+                Assert.True(GameHost.Until(() => Shown() > before), Player.Send("messages").ToString());
+                System.Threading.Thread.Sleep(3000);
+                Assert.Equal(before + 1, Shown());
+            }
+            finally { _realm.Admin("shutdown_cancel"); }
+            Assert.True(GameHost.Until(() => Player.Send("messages").Any(m => (string)m == "The server shutdown was cancelled.")),
+                Player.Send("messages").ToString());
+        }
+
+        [Fact]
         public void AdminApiRefusesALoadTestWhilePlayersAreOnline()
         {
             JObject reply = _realm.Admin("load_test", new { count = 3 });
