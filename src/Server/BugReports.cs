@@ -435,6 +435,7 @@ public static class BugReports
     }
 
     private static List<Bug> _bugs;
+    private static bool _readFailed;
 
     private static void Load()
     {
@@ -443,18 +444,24 @@ public static class BugReports
         if (_bugs != null) return;
         try
         {
-            _bugs = AtomicFile.Load(ListPath, "BugReports", s => JsonConvert.DeserializeObject<List<Bug>>(s)) ?? new List<Bug>();
+            _bugs = AtomicFile.Load(ListPath, "BugReports", s => JsonConvert.DeserializeObject<List<Bug>>(s), out _readFailed) ?? new List<Bug>();
         }
         catch (Exception e)
         {
             Plugin.Log.LogWarning($"Bug reports: could not read {ListPath}: {e.Message}");
-            // An unreadable list starts empty. The next Save writes over the file.
+            // An unreadable list starts empty, and the file on disk is left as it was.
             _bugs = new List<Bug>();
+            _readFailed = true;
         }
     }
 
     private static void Save()
     {
+        if (_readFailed)
+        {
+            Plugin.Log.LogWarning($"Bug reports: not writing {ListPath} because it could not be read");
+            return;
+        }
         Directory.CreateDirectory(Dir);
         AtomicFile.WriteAllText(ListPath, JsonConvert.SerializeObject(_bugs, Formatting.Indented));
     }
