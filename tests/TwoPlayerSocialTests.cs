@@ -140,4 +140,33 @@ namespace Tests
             Assert.Equal("Player", (string)report["Target"]);
         }
     }
+
+    /// <summary>Two hosts whose world has a reports file that cannot be read.</summary>
+    public sealed class UnreadableReports : TwoHosts
+    {
+        public const string Text = "{ not a list of reports";
+
+        protected override void Prepare(string worldFolder) =>
+            File.WriteAllText(Path.Combine(worldFolder, "BepInEx", "config", "ValheimMMO", "reports.json"), Text);
+    }
+
+    public class TwoPlayerReportsFileTests : IClassFixture<UnreadableReports>
+    {
+        private readonly UnreadableReports _two;
+
+        public TwoPlayerReportsFileTests(UnreadableReports two)
+        {
+            _two = two;
+            _two.World.Send("transfer_char", new { account = "acct-p", name = "Player" });
+        }
+
+        [Fact]
+        public void AReportDoesNotWriteOverAReportsFileThatCouldNotBeRead()
+        {
+            _two.Bob.Console("/report Player took my boat and sank it");
+            Assert.True(_two.Bob.WaitForLog("Thank you. Your report about Player was sent to the moderators.", 60_000), _two.Bob.Log);
+            string file = Path.Combine(_two.World.GameFolder, "BepInEx", "config", "ValheimMMO", "reports.json");
+            Assert.Equal(UnreadableReports.Text, File.ReadAllText(file));
+        }
+    }
 }

@@ -32,6 +32,7 @@ namespace Tests
             string antiCheat = Path.Combine(_worldFolder, "BepInEx", "config", "ValheimMMO", "anticheat_whitelist.json");
             Directory.CreateDirectory(Path.GetDirectoryName(antiCheat));
             File.WriteAllText(antiCheat, "{\"AllowTestBridge\": true}");
+            Prepare(_worldFolder);
             World = GameHost.Start(worldSettings, _worldFolder, "--port", Port.ToString(), "--world", "TwoPlayers");
             Assert.True(World.WaitForLog("Listening for players on port " + Port, 180_000), "the world does not listen\n" + World.Log);
             Bob = GameHost.Start("", null, "-mmojoin", "127.0.0.1:" + Port, "Bob", "-mmochar", "Bob");
@@ -42,6 +43,9 @@ namespace Tests
                 && Names(World).Contains("Bob") && Names(Bob).Contains("Player"), 180_000),
                 "Bob is not in the world\n" + Bob.Log + "\n---- world\n" + World.Log);
         }
+
+        /// <summary>Puts files into the world's game folder before the world starts.</summary>
+        protected virtual void Prepare(string worldFolder) { }
 
         /// <summary>The names of the players a process knows of (its status).</summary>
         public static string[] Names(GameHost host) =>
