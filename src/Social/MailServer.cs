@@ -55,6 +55,7 @@ public static class MailServer
             if (_store.Copper == 0) {
                 // Gold and copper were one field; a world saved before copper held gold.
                 foreach (Mail one in _store.Mails) { one.Gold *= 10; one.Cod *= 10; }
+                foreach (CrossMail one in _store.Outbox) one.Gold *= 10;
                 _store.Copper = 1; Save();
                 Plugin.Log.LogInfo($"Mail: {_store.Mails.Count} mails moved to copper (x10)");
             }
