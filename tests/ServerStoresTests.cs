@@ -137,6 +137,33 @@ namespace Tests
         }
 
         [Fact]
+        public void AnAuctionStoreFromBeforeCopperSendsItsQueuedMailInCopper()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "vmmo-test-" + Guid.NewGuid().ToString("N"));
+            string stores = Path.Combine(folder, "BepInEx", "config", "ValheimMMO");
+            Directory.CreateDirectory(stores);
+            try
+            {
+                // Saved before copper: a refund of 7 gold still queued in the outbox.
+                File.WriteAllText(Path.Combine(stores, "auctions_Dedicated.json"),
+                    "{\"NextId\": 1, \"Auctions\": [], \"Copper\": 0, \"NextOut\": 2, \"Outbox\": [" +
+                    "{\"Once\": \"ahbox:Dedicated:1\", \"To\": \"Player\", \"Subject\": \"Old refund\", \"Body\": \"\", \"Gold\": 7, \"Items\": []}]}");
+                using (GameHost game = GameHost.Start(gameFolder: folder))
+                {
+                    game.WaitForPlayer();
+                    JToken mail = null;
+                    Assert.True(GameHost.Until(() => (mail = (game.Send("mail_inbox", new { refresh = true })["state"]?["Mails"] as JArray)?
+                        .FirstOrDefault(m => (string)m["Subject"] == "Old refund")) != null), game.Log);
+                    Assert.Equal(70L, (long)mail["Gold"]);
+                }
+            }
+            finally
+            {
+                try { Directory.Delete(folder, true); } catch (IOException) { }
+            }
+        }
+
+        [Fact]
         public void DataFilesBesideTheDllOverrideOnlyWhenNewerOrKept()
         {
             string folder = Path.Combine(Path.GetTempPath(), "vmmo-test-" + Guid.NewGuid().ToString("N"));
