@@ -76,7 +76,7 @@ namespace ValheimMMO.UI
 
             // Surface the newest server message.
             var last = MailClient.Log.LastOrDefault();
-            if (last != _lastLine)
+            if (!ReferenceEquals(last, _lastLine))
             {
                 _lastLine = last;
                 _status = last;
