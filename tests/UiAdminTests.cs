@@ -145,7 +145,10 @@ namespace Tests
             Assert.Contains("0 / 31 discovered", collection);
             // The collection page keeps its last view, so /cosmetics is read after the gear view.
             Windows.Lines(_game, "/cosmetics");
-            Assert.Contains("No cosmetics yet.", Windows.Text(_game, "HeroWindow", "0 unlocked"));
+            string cosmetics = Windows.Text(_game, "HeroWindow", "0 unlocked");
+            Assert.Contains("No cosmetics yet.", cosmetics);
+            // The ones not earned yet are listed too, to be tried on.
+            Assert.Contains("not unlocked yet", cosmetics);
             _game.Send("open", new { panel = "achievements" });
             Assert.Contains("Combat\n0 / 3", Windows.Text(_game, "HeroWindow", "0 / 6 earned"));
             _game.Send("open", new { panel = "reputation" });
