@@ -82,6 +82,23 @@ namespace Tests
         }
 
         [Fact]
+        public void TheLargeMapFreesTheFocusedLootWindowAndItsCloseGivesTheFocusBack()
+        {
+            _game.Console("mmo_loot rare 1 melee");
+            Assert.True(GameHost.Until(() => Texts("LootPanel").Contains("[L] to interact")), "loot window\n" + _game.Log);
+            _game.Type("key L");
+            Assert.True(GameHost.Until(() => Texts("LootPanel").Contains("Esc to close")), string.Join("\n", Texts("LootPanel")));
+            // Hidden under the map, the window holds no input.
+            _game.Send("map_open", new { open = true });
+            Assert.True(GameHost.Until(() => !LootHoldsInput()), _game.Send("pad_state").ToString());
+            _game.Send("map_open", new { open = false });
+            Assert.True(GameHost.Until(() => Texts("LootPanel").Contains("Esc to close")), string.Join("\n", Texts("LootPanel")));
+            Assert.True(LootHoldsInput(), _game.Send("pad_state").ToString());
+        }
+
+        private bool LootHoldsInput() => _game.Send("pad_state")["windows"]!.Any(w => (string)w["name"] == "loot");
+
+        [Fact]
         public void ZSwapsToTheEmptySecondWeaponSetAndBack()
         {
             // A club (level 2) in the first set.
