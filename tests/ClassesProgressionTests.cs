@@ -496,6 +496,14 @@ namespace Tests
                 _game.Send("mg_cancel");
                 Assert.True(GameHost.Until(() => Gold() == gold), "gold " + Gold());
                 Assert.Contains("[Games] The table was closed. The stakes are returned.", _game.Send("mg_state")["log"].Select(l => (string)l));
+                // A quick wager button sets what the next table from the window holds.
+                Assert.True(GameHost.Until(() => _game.Send("mg_state")["view"]?["Mine"]?.Type != JTokenType.Object), "table kept");
+                Assert.True(GameHost.Until(() => (bool)_game.Request("ui_click", new { label = "1s" })["ok"]), GameHost.LastSeen);
+                Assert.True(GameHost.Until(() => (bool)_game.Request("ui_click", new { label = "Open a table" })["ok"]), GameHost.LastSeen);
+                Assert.True(GameHost.Until(() => (mine = _game.Send("mg_state")["view"]?["Mine"])?.Type == JTokenType.Object), "no table");
+                Assert.Equal(100, (long)mine["Seats"][0]["Held"]);
+                _game.Send("mg_cancel");
+                Assert.True(GameHost.Until(() => Gold() == gold), "gold " + Gold());
                 _game.Send("close");
             }
             finally { Home(); }
