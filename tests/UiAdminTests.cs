@@ -152,7 +152,8 @@ namespace Tests
             _game.Send("open", new { panel = "achievements" });
             Assert.Contains("Combat\n0 / 3", Windows.Text(_game, "HeroWindow", "0 / 6 earned"));
             _game.Send("open", new { panel = "reputation" });
-            Windows.Text(_game, "HeroWindow", "0 camps know you");
+            // Camps nobody has points with yet are listed too.
+            Assert.Contains("Forest Outpost", Windows.Text(_game, "HeroWindow", "0 camps know you"));
             _game.Send("open", new { panel = "stats" });
             string stats = Windows.Text(_game, "HeroWindow", "THIS CHARACTER");
             Assert.Contains("THIS CHARACTER\nLevel\n12", stats);
