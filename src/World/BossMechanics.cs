@@ -79,7 +79,13 @@ namespace ValheimMMO.World
             catch (Exception ex) { Problems.Add("bossmechanics.json: " + ex.Message); Data = new MechFile(); }
             // Keys are rebuilt case-insensitively, so boss keys match regardless of case. A
             // missing "bosses" becomes empty.
-            Data.bosses = new Dictionary<string, List<MechDef>>(Data.bosses ?? new Dictionary<string, List<MechDef>>(), StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, List<MechDef>> read = Data.bosses ?? new Dictionary<string, List<MechDef>>();
+            Data.bosses = new Dictionary<string, List<MechDef>>(StringComparer.OrdinalIgnoreCase);
+            foreach (KeyValuePair<string, List<MechDef>> kv in read)
+            {
+                if (Data.bosses.ContainsKey(kv.Key)) Problems.Add(kv.Key + ": boss key listed more than once");
+                else Data.bosses[kv.Key] = kv.Value;
+            }
 
             foreach (KeyValuePair<string, List<MechDef>> kv in Data.bosses)
             {
@@ -771,6 +777,7 @@ namespace ValheimMMO.World
         public static void RemoveStandIn(string name)
         {
             if (name == null) { foreach (Character c in StandIns.Values.ToList()) if (c != null) DestroyZdo(c.GetComponent<ZNetView>().GetZDO().m_uid); StandIns.Clear(); DeadStandIns.Clear(); return; }
+            DeadStandIns.Remove(name);
             Character dead;
             if (!StandIns.TryGetValue(name, out dead)) return;
             StandIns.Remove(name);
