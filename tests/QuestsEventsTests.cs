@@ -227,9 +227,19 @@ namespace Tests
                 Assert.True(GameHost.Until(() => _game.Send("mech_state")["sentLog"].Any(l => (string)l == "banner|Eikthyr's hide bristles: strike from behind.")),
                     _game.Send("mech_state").ToString());
                 Assert.Contains("is not in a fight", (string)_game.Request("mech_force", new { key = "zone:NoSuch", type = "bristlehide" })["error"]);
+
+                // A stand-in marked dead, then added again under the same name, stands in the fight alive.
+                float[] at = _game.Send("status")["self"]["pos"].ToObject<float[]>();
+                _game.Send("mech_standin", new { name = "Astrid", x = at[0] + 2, z = at[2] });
+                _game.Send("mech_standin", new { name = "Astrid", dead = true });
+                _game.Send("mech_standin", new { name = "Astrid", x = at[0] + 2, z = at[2] });
+                JToken units = null;
+                Assert.True(GameHost.Until(() => (units = _game.Send("mech_state")["states"].Single(s => (string)s["key"] == "zone:Eikthyr")["units"])
+                    .Any(u => (string)u["name"] == "Astrid" && (bool)u["alive"])), units?.ToString());
             }
             finally
             {
+                _game.Request("mech_standin", new { name = "Astrid", remove = true });
                 _game.Request("mech_reset", new { key = "zone:Eikthyr" });
                 _game.Send("despawn");
             }
