@@ -185,10 +185,16 @@ namespace ValheimMMO.Testing
                 int salasAntes = Salas(gen);
                 MmoTest.Ok(location != null && gen != null && salasAntes > 5,
                     $"cidadela original: {salasAntes} sala(s)");
-                // Leaving here skips the return trip after the finally, so the player stays at the
-                // citadel.
+                // Leaving here takes the player back first, so the player is not left at the citadel.
                 if (location == null || gen == null)
                 {
+                    p.SetGodMode(deus);
+                    float sai_fim = Time.time + 8f;
+                    while (!p.TeleportTo(volta, p.transform.rotation, true) && Time.time < sai_fim)
+                    {
+                        yield return new WaitForSeconds(0.5f);
+                    }
+
                     yield break;
                 }
 
