@@ -371,6 +371,27 @@ namespace Tests
         }
 
         [Fact]
+        public void ACargoHoldIsNotFittedForPartOfItsMaterials()
+        {
+            Home();
+            string karve = (string)_game.Send("world_place", new { prefab = "Karve", distance = 6 })["zdo"];
+            try
+            {
+                _game.Send("give", new { prefab = "Wood", count = 20 });
+                int wood = Count("Wood");
+                Assert.True(Count("DeerHide") < 6);
+                _game.Send("sail_grant", new { name = "Player", tier = 1 });
+                JToken can = null;
+                Assert.True(GameHost.Until(() => ((string)(can = _game.Poll("sail_upgrade_can", new { zdo = karve, upgrade = "cargo" }))?["refusal"] ?? "").StartsWith("Needs 6 ")), can?.ToString());
+                // raw skips the client's checks: the wood is taken without the hides, and the server, told what was paid, refuses and gives it back.
+                Assert.Equal(JTokenType.Null, _game.Send("sail_upgrade", new { zdo = karve, upgrade = "cargo", raw = true })["status"].Type);
+                Assert.True(GameHost.Until(() => Count("Wood") == wood), "wood " + Count("Wood"));
+                Assert.StartsWith("Needs 6 ", (string)_game.Send("sail_upgrade_can", new { zdo = karve, upgrade = "cargo" })["refusal"]);
+            }
+            finally { _game.Request("world_remove", new { zdo = karve }); }
+        }
+
+        [Fact]
         public void FloatingCargoAtSeaIsOpenedForItsCopper()
         {
             Home();
