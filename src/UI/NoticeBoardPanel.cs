@@ -72,7 +72,7 @@ namespace ValheimMMO.UI
                 || (!TradeUi.Typing && UiKit.EscPressed()) || Vector3.Distance(p.transform.position, _npc.transform.position) > 6f)
             { Close(); return; }
             string line = NoticeBoardClient.Log.LastOrDefault();
-            if (line != _lastLine) { _lastLine = line; _status = line; }
+            if (!ReferenceEquals(line, _lastLine)) { _lastLine = line; _status = line; }
             // On the My request tab with none of your requests up, the board version is left out,
             // so board refreshes do not rebuild the posting form under the player while they type.
             int signature = unchecked((_tab != Tab.Mine || NoticeBoardClient.Board == null
