@@ -534,9 +534,10 @@ public static class FlightNodeClient
     public static void RPC_Reply(long sender, ZPackage pkg)
     {
         ZNetPeer srv = ZNet.instance?.GetServerPeer();
-        // Replies are taken only from the server peer, or by the server itself. When no server
-        // peer is known, any sender is accepted.
+        // Replies are taken only from the server peer, or by the server itself from its own server
+        // side. When no server peer is known, any sender is accepted.
         if (srv != null && sender != srv.m_uid && !ZNet.instance.IsServer()) return;
+        if (ZNet.instance != null && ZNet.instance.IsServer() && sender != ZNet.GetUID()) return;
         string op = pkg.ReadString();
         switch (op)
         {
