@@ -227,9 +227,19 @@ namespace Tests
                 Assert.True(GameHost.Until(() => _game.Send("mech_state")["sentLog"].Any(l => (string)l == "banner|Eikthyr's hide bristles: strike from behind.")),
                     _game.Send("mech_state").ToString());
                 Assert.Contains("is not in a fight", (string)_game.Request("mech_force", new { key = "zone:NoSuch", type = "bristlehide" })["error"]);
+
+                // A stand-in marked dead, then added again under the same name, stands in the fight alive.
+                float[] at = _game.Send("status")["self"]["pos"].ToObject<float[]>();
+                _game.Send("mech_standin", new { name = "Astrid", x = at[0] + 2, z = at[2] });
+                _game.Send("mech_standin", new { name = "Astrid", dead = true });
+                _game.Send("mech_standin", new { name = "Astrid", x = at[0] + 2, z = at[2] });
+                JToken units = null;
+                Assert.True(GameHost.Until(() => (units = _game.Send("mech_state")["states"].Single(s => (string)s["key"] == "zone:Eikthyr")["units"])
+                    .Any(u => (string)u["name"] == "Astrid" && (bool)u["alive"])), units?.ToString());
             }
             finally
             {
+                _game.Request("mech_standin", new { name = "Astrid", remove = true });
                 _game.Request("mech_reset", new { key = "zone:Eikthyr" });
                 _game.Send("despawn");
             }
@@ -356,6 +366,27 @@ namespace Tests
                 Assert.Equal(hide - 6, Count("DeerHide"));
                 Assert.True(GameHost.Until(() => (string)_game.Send("sail_upgrade_can", new { zdo = karve, upgrade = "cargo" })["refusal"] == "This Karve already has a cargo hold."), GameHost.LastSeen);
                 Assert.Equal("There is no such upgrade.", (string)_game.Send("sail_upgrade_can", new { zdo = karve, upgrade = "nosuch" })["refusal"]);
+            }
+            finally { _game.Request("world_remove", new { zdo = karve }); }
+        }
+
+        [Fact]
+        public void ACargoHoldIsNotFittedForPartOfItsMaterials()
+        {
+            Home();
+            string karve = (string)_game.Send("world_place", new { prefab = "Karve", distance = 6 })["zdo"];
+            try
+            {
+                _game.Send("give", new { prefab = "Wood", count = 20 });
+                int wood = Count("Wood");
+                Assert.True(Count("DeerHide") < 6);
+                _game.Send("sail_grant", new { name = "Player", tier = 1 });
+                JToken can = null;
+                Assert.True(GameHost.Until(() => ((string)(can = _game.Poll("sail_upgrade_can", new { zdo = karve, upgrade = "cargo" }))?["refusal"] ?? "").StartsWith("Needs 6 ")), can?.ToString());
+                // raw skips the client's checks: the wood is taken without the hides, and the server, told what was paid, refuses and gives it back.
+                Assert.Equal(JTokenType.Null, _game.Send("sail_upgrade", new { zdo = karve, upgrade = "cargo", raw = true })["status"].Type);
+                Assert.True(GameHost.Until(() => Count("Wood") == wood), "wood " + Count("Wood"));
+                Assert.StartsWith("Needs 6 ", (string)_game.Send("sail_upgrade_can", new { zdo = karve, upgrade = "cargo" })["refusal"]);
             }
             finally { _game.Request("world_remove", new { zdo = karve }); }
         }

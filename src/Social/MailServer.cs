@@ -55,6 +55,7 @@ public static class MailServer
             if (_store.Copper == 0) {
                 // Gold and copper were one field; a world saved before copper held gold.
                 foreach (Mail one in _store.Mails) { one.Gold *= 10; one.Cod *= 10; }
+                foreach (CrossMail one in _store.Outbox) one.Gold *= 10;
                 _store.Copper = 1; Save();
                 Plugin.Log.LogInfo($"Mail: {_store.Mails.Count} mails moved to copper (x10)");
             }
@@ -425,7 +426,8 @@ public static class MailServer
 
     /// <summary>
     /// A character has moved home for good. Mail still addressed to them here
-    /// is sent on to their new realm; mail with nothing attached is dropped.
+    /// is sent on to their new realm; mail with nothing attached is dropped,
+    /// and cash-on-delivery mail goes back to its sender.
     /// </summary>
     public static int ForwardAllTo(string name, string homeRealm, string why) {
         if (_store == null || string.IsNullOrEmpty(name)) return 0;
@@ -433,6 +435,7 @@ public static class MailServer
         // Names are compared ignoring case, and the list is copied first because mails are removed
         // while looping. Mail with nothing attached is removed and not forwarded.
         foreach (var m in _store.Mails.Where(x => string.Equals(x.To, name, System.StringComparison.OrdinalIgnoreCase)).ToList()) {
+            if (m.Cod > 0 && !m.Empty) { ReturnToSender(m, why + m.Subject); continue; }
             _store.Mails.Remove(m);
             if (m.Empty) continue; // nothing worth carrying
             _store.Outbox.Add(new CrossMail {

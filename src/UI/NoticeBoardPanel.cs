@@ -72,7 +72,7 @@ namespace ValheimMMO.UI
                 || (!TradeUi.Typing && UiKit.EscPressed()) || Vector3.Distance(p.transform.position, _npc.transform.position) > 6f)
             { Close(); return; }
             string line = NoticeBoardClient.Log.LastOrDefault();
-            if (line != _lastLine) { _lastLine = line; _status = line; }
+            if (!ReferenceEquals(line, _lastLine)) { _lastLine = line; _status = line; }
             // On the My request tab with none of your requests up, the board version is left out,
             // so board refreshes do not rebuild the posting form under the player while they type.
             int signature = unchecked((_tab != Tab.Mine || NoticeBoardClient.Board == null
@@ -296,7 +296,7 @@ namespace ValheimMMO.UI
                 // cannot wrap negative.
                 string error = NoticeBoardClient.Post(_picked, (int)Math.Min(int.MaxValue, TradeUi.Number(_amount)), _pay.Value);
                 // The form is cleared only on success, so a rejected post keeps what was entered.
-                if (error == null) { _amountText = ""; _payValue = 0; _picked = null; }
+                if (error == null) { _amountText = ""; _payValue = 0; _picked = null; _amount = null; _pay = null; }
                 Act(error ?? "Posting...");
             }, _picked != null);
         }

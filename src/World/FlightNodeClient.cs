@@ -153,12 +153,21 @@ public static class FlightNodeClient
             Drop(Standing[id]);
             Standing.Remove(id);
         }
+        // Pins whose site is no longer known go too
+        foreach (string id in _pinned.Keys.Where(id => FlightNodes.Find(id) == null).ToList())
+        {
+            if (Minimap.instance != null) Minimap.instance.RemovePin(_pinned[id]);
+            _pinned.Remove(id);
+        }
         Pins();
     }
 
     private static void Clear()
     {
         foreach (Shrine s in Standing.Values) { Drop(s); Unpin(s); }
+        if (Minimap.instance != null)
+            foreach (Minimap.PinData p in _pinned.Values) Minimap.instance.RemovePin(p);
+        _pinned.Clear();
         Standing.Clear();
         Found.Clear();
         // Told is emptied so the offered sites come only from the next reply.
@@ -525,9 +534,10 @@ public static class FlightNodeClient
     public static void RPC_Reply(long sender, ZPackage pkg)
     {
         ZNetPeer srv = ZNet.instance?.GetServerPeer();
-        // Replies are taken only from the server peer, or by the server itself. When no server
-        // peer is known, any sender is accepted.
+        // Replies are taken only from the server peer, or by the server itself from its own server
+        // side. When no server peer is known, any sender is accepted.
         if (srv != null && sender != srv.m_uid && !ZNet.instance.IsServer()) return;
+        if (ZNet.instance != null && ZNet.instance.IsServer() && sender != ZNet.GetUID()) return;
         string op = pkg.ReadString();
         switch (op)
         {
