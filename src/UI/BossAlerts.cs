@@ -7,7 +7,7 @@ using UnityEngine.UI;
 namespace ValheimMMO.UI
 {
     /// <summary>
-    /// Boss announcements get their own place (issue #56), right below the compass.
+    /// Boss announcements get their own place, right below the compass.
     /// Vanilla posts these mid-fight ("Boss X has clenched his fist!") as centre
     /// messages, so while a boss is nearby we swallow them and show them here as
     /// short-lived lines that stack and fade away.

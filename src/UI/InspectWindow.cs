@@ -6,7 +6,7 @@ namespace ValheimMMO.UI
 {
     /// <summary>
     /// Another player's gear and level, shown in the same visual language as our own
-    /// character menu (issue #29). Read only: you can see what they wear, you cannot
+    /// character menu. Read only: you can see what they wear, you cannot
     /// take anything from it, so it sits beside the other panels instead of taking
     /// their place.
     /// </summary>
@@ -78,7 +78,7 @@ namespace ValheimMMO.UI
             flow.Header("Equipped", r.Gear.Count == 0 ? "nothing" : $"{r.Gear.Count} pieces");
 
             // The four trinket or ring slots would swallow the window, so the list scrolls
-            // rather than the panel growing as tall as a character screen does (issue #56).
+            // rather than the panel growing as tall as a character screen does.
             ScrollRect view;
             // The list takes whatever height is left below the header, never less than 120.
             var list = UiKit.ScrollView(UiKit.Box("List", c, 0f, flow.Y, w, Mathf.Max(120f, _win.ContentHeight - flow.Y)), out view);

@@ -6,7 +6,7 @@ namespace ValheimMMO.UI
 {
     /// <summary>
     /// A character that has already arrived should not have to sit through the
-    /// cinematic on every new spawn or every start-up (issue #17). The first-spawn
+    /// cinematic on every new spawn or every start-up. The first-spawn
     /// intro (Odin's text, the cinematic and the Valkyrie ride) and the start-up
     /// cinematic (<c>CinematicsManager.m_introOnStartup</c>) can each be turned off
     /// in the config.

@@ -7,7 +7,7 @@ namespace ValheimMMO.UI
     /// <summary>
     /// What the player is holding in the inventory right now, if anything. Lets the
     /// destroy button work on the item in the drag slot instead of needing a second
-    /// right-click (issue #16).
+    /// right-click.
     /// </summary>
     public static class InventoryDrag
     {

@@ -8,7 +8,7 @@ namespace ValheimMMO.UI
     /// Reflect an item's rarity - and equipped jewellery - on its inventory slot,
     /// every time that grid refreshes.
     /// One postfix covers the player's grid, container grids and the merchant panel's
-    /// borrowed grid (issue #29).
+    /// borrowed grid.
     /// </summary>
     [HarmonyPatch]
     internal static class InventoryRarityPatch

@@ -4,7 +4,7 @@ namespace ValheimMMO.UI
 {
     /// <summary>
     /// The prompt for a party invitation. It used to be a line of chat you had to
-    /// go and type /party Accept for (issue #13); chat is a fine place for
+    /// go and type /party Accept for; chat is a fine place for
     /// announcements but not for a decision that times out.
     /// </summary>
     public static class InvitePopup

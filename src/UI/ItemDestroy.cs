@@ -6,7 +6,7 @@ namespace ValheimMMO.UI
 {
     /// <summary>
     /// Permanently delete the item on the cursor (the "Destroy" button). The
-    /// confirmation is ConfirmDialog (issue #63): it names the item and amount, and
+    /// confirmation is ConfirmDialog: it names the item and amount, and
     /// asks a second time for a locked item.
     /// </summary>
     public static class ItemDestroy
@@ -22,7 +22,7 @@ namespace ValheimMMO.UI
             ItemDrop.ItemData dragged = InventoryDrag.Current;
             // Nothing happens without a local player, and no message is shown.
             if (p == null) return;
-            // Pick up a stack and press Destroy - the amount held says how many (issue #16).
+            // Pick up a stack and press Destroy - the amount held says how many.
             if (dragged == null)
             {
                 p.Message(MessageHud.MessageType.Center, "Pick up an item in your bags, then press Destroy.");

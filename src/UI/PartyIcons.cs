@@ -5,7 +5,7 @@ namespace ValheimMMO.UI
 {
     /// <summary>
     /// Flat icons for the party overlays. Drawn rather than shipped as art so they are
-    /// recoloured and resized with everything else, at any scale (issue #56).
+    /// recoloured and resized with everything else, at any scale.
     ///
     /// Each shape is a function of the pixel position.
     /// </summary>

@@ -9,7 +9,7 @@ using UnityEngine.UI;
 using ValheimMMO.WowHud;
 
 namespace ValheimMMO.UI;
-// Ticket #124: a tracker under the minimap showing the quests you chose to watch, with
+// A tracker under the minimap showing the quests you chose to watch, with
 // per-objective progress and a direction to each unfinished objective ("ahead-left · 180 m").
 // Up to TrackedQuests quests at once. Tracked ids live in player custom data; with none
 // tracked, completed quests come first, then the newest taken.
@@ -38,7 +38,7 @@ public static class QuestTracker
     /// </summary>
     public static bool TrackReputationQuests { get => _trackRep?.Value ?? false; set { if (_trackRep != null) _trackRep.Value = value; } }
 
-    // Ticket #40: the tracker text read at 17px and was hard to see against the world.
+    // The tracker text read at 17px and was hard to see against the world.
     public static int TextSize => Mathf.Clamp(_textSize?.Value ?? 19, 14, 26);
 
     public static void Bind(ConfigFile config)
@@ -213,7 +213,7 @@ public static class QuestTracker
             if (done)
             {
                 // Hand-in beats the objective list: one line pointing at the NPC, with the
-                // distance so the player knows how far before they arrive (ticket #91)
+                // distance so the player knows how far before they arrive
                 var hand = Quests.QuestManager.HandInNpc(q);
                 // "Return to" when the hand-in NPC is the one who gave the quest, "Go to"
                 // otherwise.
@@ -233,7 +233,7 @@ public static class QuestTracker
                         .Append('/').Append(obj.count);
                 if (!oDone && obj.type == "talk") Sb.Append(Near(player, Quests.QuestManager.NpcPosition(Quests.QuestManager.TalkTarget(player, obj.target))));
                 if (!oDone && obj.type == "interact") Sb.Append(Near(player, Quests.QuestAreas.Target(player, q, oi)));
-                // Ticket #129: a live run gets its own status line under the objective.
+                // A live run gets its own status line under the objective.
                 string runLine = null, runErr = null;
                 if (!oDone && Quests.QuestRunClient.Handles(obj))
                 {
@@ -253,7 +253,7 @@ public static class QuestTracker
                 }
             }
         }
-        // Ticket #92: group quest progress, shown once below the player's own quests.
+        // Group quest progress, shown once below the player's own quests.
         string groupText = Quests.GroupQuestClient.TrackerText();
         // The blank separator is added only when quest text precedes it.
         if (groupText.Length > 0) { Sb.Append(Sb.Length > 0 ? "\n" : ""); Sb.Append(groupText); Sb.Append('\n'); }

@@ -7,7 +7,7 @@ using ValheimMMO.Loot;
 using ValheimMMO.WowHud;
 
 namespace ValheimMMO.UI;
-// Ticket #76: the three quiver pockets of the worn bow. Each one shows the arrow type it holds
+// The three quiver pockets of the worn bow. Each one shows the arrow type it holds
 // and how many are in the bags. Left-click makes a pocket the one the bow shoots, right-click
 // empties it, and clicking while holding a stack of arrows loads that type into the pocket.
 public static class QuiverPockets
