@@ -8,7 +8,7 @@ using ValheimMMO.Core;
 namespace ValheimMMO.Server
 {
     /// <summary>
-    /// Ticket #123: a client sent the server a forged admin list and became an admin.
+    /// A client sent the server a forged admin list and became an admin.
     ///
     /// Valheim sends AdminList, PlayerList and HistoricalPlayerList from the server to clients, so a message of
     /// these kinds that reaches the server from a connected peer is a forgery: drop it (no reply), log it, and

@@ -7,7 +7,7 @@ using ValheimMMO.Core;
 namespace ValheimMMO.Server
 {
     // GM bypass: a GM character on an admin account skips the world's own
-    // access rules (DESIGN.md 63). This class grants private chests and
+    // access rules. This class grants private chests and
     // no-build placement itself and answers the question for the other rule
     // checks. Every bypass the server grants is written to the GM audit,
     // rate-limited per character.

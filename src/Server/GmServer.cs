@@ -13,7 +13,7 @@ using ValheimMMO.Core;
 
 namespace ValheimMMO.Server {
     /// <summary>
-    /// Staff tools for GM characters (DESIGN.md 63), held server-side like every other system.
+    /// Staff tools for GM characters, held server-side like every other system.
     ///
     /// Requests arrive as routed RPCs and are checked against the sender's own GM character. Every request is
     /// counted and rate-limited; destructive calls are rate-limited harder and carry a confirmation, some also
@@ -74,7 +74,7 @@ namespace ValheimMMO.Server {
             public int Id;
             public long T;
             public string Account = "";
-            public string Gm = "";                // GM characters, not accounts: several run at once (DESIGN.md)
+            public string Gm = "";                // GM characters, not accounts: several run at once
             public string Action = "";
             public string Target = "";
             public string Reason = "";
@@ -149,7 +149,7 @@ namespace ValheimMMO.Server {
         // --- state -----------------------------------------------------------------------------------------
 
         /// <summary>One GM's server-held facts. Keyed by connection, not by account: several characters of
-        /// one staff account may be GMs at once (DESIGN.md, one staff account, several GMs at once).</summary>
+        /// one staff account may be GMs at once.</summary>
         class State {
             public string Account;
             public string Name;
@@ -179,8 +179,7 @@ namespace ValheimMMO.Server {
         public static readonly Dictionary<string, int> Counts = new Dictionary<string, int>();
         static readonly HashSet<ZDOID> SeenDrops = new HashSet<ZDOID>();
 
-        /// <summary>Requests that must carry a reason, because the audit file is the only record they leave
-        /// (DESIGN.md 63, GM characters).</summary>
+        /// <summary>Requests that must carry a reason, because the audit file is the only record they leave.</summary>
         static readonly HashSet<string> NeedsReason = new HashSet<string> { "give_item", "give_copper", "piece_remove", "boss_key", "capital_set", "blueprint_delete" };
 
         /// <summary>Calls that change the world or someone's session.</summary>
@@ -193,7 +192,7 @@ namespace ValheimMMO.Server {
         // --- entry / exit ----------------------------------------------------------------------------------
 
         public static bool IsVanished(string name) => Gms.Values.Any(s => s.Vanish && string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase));
-        public static bool IsGm(string name) => CharacterServer.IsGmName(name);   // CharacterServer.Record.Gm: admin-chosen, server-set (DESIGN.md 63)
+        public static bool IsGm(string name) => CharacterServer.IsGmName(name);   // CharacterServer.Record.Gm: admin-chosen, server-set
         public static void OnEnter(long peer, string account, string name) {
             // Replaces any earlier State for this peer, so god, fly, vanish and speed start off or
             // at 1 on every entry.
@@ -295,7 +294,7 @@ namespace ValheimMMO.Server {
 
         /// <summary>Every request is counted and rate-limited: a stuck client loop or a modified one must not
         /// scan the world in a Tick or write the audit log forty times a second. Destructive calls are
-        /// limited harder and need a confirmation (DESIGN.md 63).</summary>
+        /// limited harder and need a confirmation.</summary>
         static void RPC_Request(long sender, string op, string json) {
             var account = CharacterServer.AccountOf(sender);
             var me = CharacterServer.CharacterOf(sender);
@@ -434,11 +433,11 @@ namespace ValheimMMO.Server {
 
         static void Teleport(ZNetPeer peer, Vector3 pos, float yaw = 0f) {
             // Declared before the teleport RPC so anti-cheat expects the position jump.
-            AntiCheat.ExpectJump(peer.m_uid);       // a move the GM asked for (DESIGN.md 11)
+            AntiCheat.ExpectJump(peer.m_uid);       // a move the GM asked for
             ZRoutedRpc.instance.InvokeRoutedRPC(peer.m_uid, peer.m_characterID, "RPC_TeleportTo", pos, Quaternion.Euler(0f, yaw, 0f), true);
         }
 
-        // --- find roads (DESIGN.md 63) ------------------------------------------------------------------
+        // --- find roads ---------------------------------------------------------------------------------
 
         /// <summary>Runs the route-file checks and keeps the numbered list of flagged spots for /roads tp.
         /// At most once every five seconds per GM.</summary>
@@ -701,7 +700,7 @@ namespace ValheimMMO.Server {
                         // With an id, a world boss matches by definition id at any distance.
                         // Without one, only bosses with a loaded instance within 400 m match.
                         if (id.Length > 0 ? !string.Equals(b.Def.id, id, StringComparison.OrdinalIgnoreCase) : inst == null || Utils.DistanceXZ(inst.transform.position, here) > 400f) continue;
-                        ValheimMMO.WorldEvents.WorldEventServer.Slumber(b);    // through the boss's own rule (DESIGN.md 58/60)
+                        ValheimMMO.WorldEvents.WorldEventServer.Slumber(b);    // through the boss's own rule
                         cleared++;
                     }
                     // Live bosses outside the world-boss manager too.
@@ -821,7 +820,7 @@ namespace ValheimMMO.Server {
                     return null;
                 }
                 case "boss_key": {
-                    // Boss-defeat keys (DESIGN.md 11): give or take a boss key on the character's server-held record.
+                    // Boss-defeat keys: give or take a boss key on the character's server-held record.
                     var rec = ValheimMMO.Server.CharacterServer.ByName(Str(a, "name", 32)) ?? throw new ArgumentException("No such character.");
                     target = rec.Name;
                     var key = Str(a, "key", 60); var action = Str(a, "action", 10);
@@ -845,7 +844,7 @@ namespace ValheimMMO.Server {
                     return null;
                 }
                 case "lockout_reset": {
-                    // Bring a dungeon, raid or boss back as if the character had never been through it (DESIGN.md 11).
+                    // Bring a dungeon, raid or boss back as if the character had never been through it.
                     target = Str(a, "name", 32);
                     var rec = ValheimMMO.Server.CharacterServer.ByName(target) ?? throw new ArgumentException("No such character.");
                     target = rec.Name;

@@ -7,7 +7,7 @@ using ValheimMMO.UI;
 
 namespace ValheimMMO.Server
 {
-    // DESIGN.md 136: the client half. One routed request at sign-in, summaries pushed by the server, the view
+    // The explorer's journal, the client half. One routed request at sign-in, summaries pushed by the server, the view
     // rebuilt from the summary and a short message when a title is earned. Nothing here is authoritative:
     // how completion is decided stays server-side.
     public static class JournalClient

@@ -12,7 +12,7 @@ using Zone = ValheimMMO.World.Zones.Zone;
 
 namespace ValheimMMO.Server
 {
-    // DESIGN.md 136: the explorer's journal, one record per character, one page per open zone (Vegvisirs count
+    // The explorer's journal: one record per character, one page per open zone (Vegvisirs count
     // as lore), and a title when a zone's lore and puzzle set is complete. The record is kept per world.
     public static class JournalServer
     {

@@ -18,7 +18,7 @@ using ValheimMMO.World;
 
 namespace ValheimMMO.Server
 {
-    // Camp reputation (DESIGN.md 44): one store per world, one record per character name. Points come from killing
+    // Camp reputation: one store per world, one record per character name. Points come from killing
     // camp humans and from handed-in quests; rivals of a camp lose a share of what it gains, a camp whose standing
     // refuses you will not deal with you, and reaching Honored and above earns a mailed reward.
     public static class ReputationServer

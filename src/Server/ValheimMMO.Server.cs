@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace ValheimMMO.Server
 {
     // =====================================================================
-    // OwnerPicker - which player's client simulates a zone (section 19)
+    // OwnerPicker - which player's client simulates a zone
     //
     // The job goes to whoever can do it well: awake instances go to the
     // best-connected nearby player, and a player with a bad link never wins
@@ -121,7 +121,7 @@ namespace ValheimMMO.Server
     }
 
     // =====================================================================
-    // Hand-over token bucket (section 11)
+    // Hand-over token bucket
     //
     // A rejoining client and its build queue would otherwise both be re-sent
     // everything nearby in a single frame. The budget refills with elapsed
@@ -147,7 +147,7 @@ namespace ValheimMMO.Server
     }
 
     // =====================================================================
-    // Automatic performance mode (section 20)
+    // Automatic performance mode
     // =====================================================================
     public sealed class AutoSwitch
     {

@@ -8,7 +8,7 @@ using ValheimMMO.Server.Visit;
 namespace ValheimMMO.Server.Instances
 {
     /// <summary>
-    /// Instance servers (DESIGN.md "Instance servers"): a realm sends dungeon parties to a fresh server that does nothing else,
+    /// Instance servers: a realm sends dungeon parties to a fresh server that does nothing else,
     /// and brings them back.
     /// </summary>
     public static class Instances

@@ -20,7 +20,7 @@ namespace ValheimMMO.Server.Visit
     /// Where we are the visited realm: who is here from another realm, whether
     /// that is decided yet, and getting them home afterwards. Things are written
     /// before they are acted on, and re-checked on every running-world tick, so
-    /// a restart just picks up where it was (design section 4, 5).
+    /// a restart just picks up where it was.
     /// </summary>
     public static class VisitHost
     {
@@ -57,7 +57,7 @@ namespace ValheimMMO.Server.Visit
             public string Account = "";
             public string Name = "";
             public string Purpose = "";
-            /// <summary>Fences the visit: a note from home with an epoch no newer than this one is ignored (section 6).</summary>
+            /// <summary>Fences the visit: a note from home with an epoch no newer than this one is ignored.</summary>
             public long Epoch;
             public string State = "here";
             public string Error = "";
@@ -88,7 +88,7 @@ namespace ValheimMMO.Server.Visit
             public float[] Arrive;
             /// <summary>What the package said about the stay.</summary>
             public JObject Detail = new JObject();
-            /// <summary>The lease time on this realm's clock, which both realms keep alive with checkpoints (design section 5); 0 on old rows.</summary>
+            /// <summary>The lease time on this realm's clock, which both realms keep alive with checkpoints; 0 on old rows.</summary>
             public long Lease;
             /// <summary>Mail to carry home with the next checkpoint.</summary>
             public List<string> Mail = new List<string>();
@@ -308,8 +308,7 @@ namespace ValheimMMO.Server.Visit
             var me = Visits.RealmName;
             if (!Visits.On) return me + " doesn't take visitors right now.";
             // A character passing through stays the responsibility of whoever
-            // it is on their way back to: there is nothing to book here
-            // (world_map.md, part 5, rule two).
+            // it is on their way back to: there is nothing to book here.
             var pass = InstanceBookings.WhyNotVisitor(from, name, purpose, detail);
             if (pass != null) return pass;
             if (!Visits.UseOn(purpose)) return me + " doesn't take that kind of visit.";
@@ -328,8 +327,7 @@ namespace ValheimMMO.Server.Visit
                 return "A character named " + name + " lives on " + me + ", so " + name + " can't visit it.";
             if (CharacterServer.InWorld(account)) return "You are in the world on " + me + " already.";
             // Two realms bonded before either asked must not both end up here:
-            // the one who gets here first stays, and the other hears why
-            // (player-visits.md, decisions).
+            // the one who gets here first stays, and the other hears why.
             if (TransferServer.Incoming.Any(t => t.Account == account && t.State == "importing")) return "A character of yours is arriving there.";
             if (LoginQueue.MayConnect(account, null) != null) return me + " is full right now.";
             return null;
@@ -360,7 +358,7 @@ namespace ValheimMMO.Server.Visit
             Claiming.Add(id);
             // Talk to the hub, not to the visiting realm: someone else changing
             // the latest state first turns ours away instead of double-admitting
-            // (design section 5, the hub is the authority).
+            // (the hub is the authority).
             HubClient.Call("claim", new JObject { ["id"] = id, ["from"] = from }, r =>
             {
                 Claiming.Remove(id);
@@ -368,7 +366,7 @@ namespace ValheimMMO.Server.Visit
                 var payload = (string)r["payload"] ?? "";
                 // Kept as is before anything runs: the package says who they
                 // are, and a crash after this must not lose the answer or the
-                // character (design section 7).
+                // character.
                 try
                 {
                     Directory.CreateDirectory(VisitorDir);
@@ -406,7 +404,7 @@ namespace ValheimMMO.Server.Visit
             if (pkg == null) return "The visit package is not good (" + why + ").";
 
             // Too old: a fresh claim will ask again properly, and the
-            // character stays on their home side meanwhile (design section 5).
+            // character stays on their home side meanwhile.
             var age = Visits.Now - pkg.Time;
             // The package must be recent: with the default claim window of 90 s, anything stamped
             // more than 210 s ago is refused. Up to 300 s in the future is tolerated for clock
@@ -471,7 +469,7 @@ namespace ValheimMMO.Server.Visit
             return null;
         }
 
-        /// <summary>Their home realm took the character back (section 6).</summary>
+        /// <summary>Their home realm took the character back.</summary>
         private static void OnDrop(string from, JObject note)
         {
             var v = ById((string)note["id"] ?? "");
@@ -521,7 +519,7 @@ namespace ValheimMMO.Server.Visit
             return v.Lease > 0 ? v.Lease : Visits.Lease;
         }
 
-        /// <summary>Nobody from here has been in touch for a fraction of the lease, so hear from them with a checkpoint (section 5).</summary>
+        /// <summary>Nobody from here has been in touch for a fraction of the lease, so hear from them with a checkpoint.</summary>
         private static bool KeepAliveDue(Visitor v, long now)
         {
             // A visit with no lease of its own (Lease 0) never asks for a keep-alive. With a lease
@@ -548,7 +546,7 @@ namespace ValheimMMO.Server.Visit
                 // final checkpoint waits until they are gone.
                 if (peer != 0) { CharacterServer.Kick(peer, "visit over"); return; }
                 // A quiet moment, not "right as they left": everything they got is
-                // already home in the checkpoints (design section 5.6).
+                // already home in the checkpoints.
                 if (!v.InFlight && Time.time >= v.NextTry && FinalReady(v, now)) SendCheckpoint(v, true);
                 // Home has been silent for the whole lease plus ten more minutes, so the visit is
                 // closed without a final checkpoint.
@@ -564,8 +562,7 @@ namespace ValheimMMO.Server.Visit
 
                 // Their home has stopped answering for this whole window: bring
                 // them back rather than keeping them somewhere nobody is keeping
-                // the manifest. What they earned so far is already at home
-                // (design section 6).
+                // the manifest. What they earned so far is already at home.
                 if (now > v.LastAccepted + LeaseOf(v) - LeaseMargin && v.ReturnAt == 0)
                     GoHome(v.Name, "Your home realm can't be reached, so you are going home.", false);
 
@@ -613,7 +610,7 @@ namespace ValheimMMO.Server.Visit
             VisitCommit.VisitEnding(v, false);
 
             // Once their last save is in there is nothing to wait for: send the
-            // final checkpoint right away (design section 11, shorter tails).
+            // final checkpoint right away.
             if (FinalReady(v, Visits.Now)) SendCheckpoint(v, true);
         }
 
@@ -631,7 +628,7 @@ namespace ValheimMMO.Server.Visit
         private const long FinalWait = 20;
 
         /// <summary>On our side: mark them as leaving first, then ask for a last
-        /// save and move them (design section 6, step 1).</summary>
+        /// save and move them.</summary>
         public static void GoHome(string name, string why, bool chosen = false)
         {
             var a = Of(name);
@@ -653,7 +650,7 @@ namespace ValheimMMO.Server.Visit
         }
 
         /// <summary>Stop them here. What they earned so far is already with their
-        /// home (design section 5), so this loses nothing.</summary>
+        /// home, so this loses nothing.</summary>
         private static void Drop(Visitor v, string why)
         {
             var peer = CharacterServer.PeerOfCharacter(v.Name);
@@ -676,7 +673,7 @@ namespace ValheimMMO.Server.Visit
             VisitParts.Forget(v.Name);
             PlayedTo.Remove(v.Id);
             // Mail that came in too late for the final checkpoint still reaches
-            // them, just at home (design section 11).
+            // them, just at home.
             MailServer.ForwardAllTo(v.Name, v.Home, v.Name + " went home to " + v.HomeName + ": ");
             CharacterServer.RemoveVisitor(v.Name, v.Id);
             // The file is settled before it is copied to done and then deleted, so the kept copy
@@ -725,8 +722,8 @@ namespace ValheimMMO.Server.Visit
                 if (!v.InFlight) SendCheckpoint(v, false);
         }
 
-        /// <summary>Checkpoints in order, one at a time, never overlapping (design
-        /// section 5, the home knows the latest sequence). What the player has
+        /// <summary>Checkpoints in order, one at a time, never overlapping (the
+        /// home knows the latest sequence). What the player has
         /// done so far travels with every one.</summary>
         internal static void SendCheckpoint(Visitor v, bool final)
         {
@@ -803,7 +800,7 @@ namespace ValheimMMO.Server.Visit
                     // stays for the next one.
                     v.Mail.RemoveAll(mail.Contains);
                     Save();
-                    // What was waiting on this home is safe with it now (jump.md 5.9).
+                    // What was waiting on this home is safe with it now.
                     VisitCommit.Accepted(v, goodSeq);
                     if (final) Finish(v, "home");
                 }
@@ -823,7 +820,7 @@ namespace ValheimMMO.Server.Visit
         private static void Failed(Visitor v, bool final, string why)
         {
             // Not Drop: a home that does not answer may still have it, and
-            // the visit goes on until the lease says otherwise (design section 5).
+            // the visit goes on until the lease says otherwise.
             v.HomeDown = true;
             // Retry delays are in game seconds: shorter for the final checkpoint, which is all
             // that still holds the visit open.
@@ -871,7 +868,7 @@ namespace ValheimMMO.Server.Visit
             return null;
         }
 
-        /// <summary>A host crash, for tests (section 10, step 7.1): checkpoints
+        /// <summary>A host crash, for tests: checkpoints
         /// stop going out and the visitor is kicked.</summary>
         public static void SimulateCrash(string name)
         {

@@ -12,7 +12,7 @@ using ValheimMMO.WorldEvents;
 namespace ValheimMMO.Server.Visit
 {
     /// <summary>
-    /// Visits between realms (DESIGN.md 120): the settings, the time limits, the players'
+    /// Visits between realms: the settings, the time limits, the players'
     /// request channel and the messages sent back to them. The home and host sides do the work.
     /// </summary>
     public static class Visits
