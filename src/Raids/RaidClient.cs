@@ -24,7 +24,7 @@ namespace ValheimMMO.Raids
         public const string FxRpc    = "ValheimMMO_RaidFx";      // server → near players: play a cue's effect
         public const string DebuffRpc = "ValheimMMO_RaidDebuff"; // server → one peer: caste debuff stacks
 
-        /// <summary>Raid the "refused" confirm is pending for, if any (M3).</summary>
+        /// <summary>Raid the "refused" confirm is pending for, if any.</summary>
         public static string PendingConfirm;
         /// <summary>
         /// The RPC instance the handlers are on. A new instance gets them registered again.
@@ -171,7 +171,7 @@ namespace ValheimMMO.Raids
 
             if (insideRaid)
             {
-                // §2.7: a raid that can't be left isn't a dungeon, it's a death trap.
+                // A raid that can't be left isn't a dungeon, it's a death trap.
                 foreach (var ex in r.exits)
                 {
                     // Within 2 m of any exit counts as leaving, and only the first exit hit
@@ -348,7 +348,7 @@ namespace ValheimMMO.Raids
             if (me == null) return;
             switch (kind)
             {
-                case "confirm": // M3: entering costs a character save — ask before crossing
+                case "confirm": // entering costs a character save — ask before crossing
                     // Stamping the refusal time stops Tick from asking again while the player
                     // still stands at the door.
                     _refusedAt = Time.time;
@@ -450,7 +450,7 @@ namespace ValheimMMO.Raids
         }
 
         /// <summary>
-        /// Raid clear §2.10: this client's party beat every boss in a copy it
+        /// Raid clear: this client's party beat every boss in a copy it
         /// watched being emptied.
         /// </summary>
         private static void CountClear(RaidDef r, CopyState[] before, CopyState[] now)
@@ -462,7 +462,7 @@ namespace ValheimMMO.Raids
             var mine = me.GetPlayerName();
             for (int i = 0; i < now.Length && i < before.Length; i++)
             {
-                // M2: the raid kill counter tracks membership, not the party lock —
+                // The raid kill counter tracks membership, not the party lock —
                 // a slot we were never in must not count bosses we did not beat
                 if (!now[i].Members.Contains(mine)) continue;
                 // Only copies that were ours and have now been emptied out.
@@ -473,7 +473,7 @@ namespace ValheimMMO.Raids
         }
 
         /// <summary>Is this gate physically shut? Predicate grammar:
-        /// "engaged:&lt;room&gt;" or "alive:&lt;boss&gt;" — §2.5.</summary>
+        /// "engaged:&lt;room&gt;" or "alive:&lt;boss&gt;".</summary>
         public static bool GateClosed(GateDef g, string engaged, HashSet<string> killed)
         {
             // Only exactly two parts are understood. "alive:a:b" splits into three and leaves the
@@ -532,7 +532,7 @@ namespace ValheimMMO.Raids
             }
         }
 
-        // ---- caste debuff messages (§2.4) -------------------------------------
+        // ---- caste debuff messages --------------------------------------------
 
         public static string LastDebuff = "";
 
