@@ -11,7 +11,7 @@ using HarmonyLib;
 
 namespace ValheimMMO.Dungeons
 {
-    // ─── Mob Casting (D5) — the caster's loop. Abilities come from the catalogue's mobSpells[] — bolt, fear,
+    // ─── Mob Casting — the caster's loop. Abilities come from the catalogue's mobSpells[] — bolt, fear,
     // heal, shield, frenzy, summon — each with its own target rule. An interrupt locks the spell's whole
     // school for the lockout. Over the wire a casting mob carries its callout in one string — name, end
     // time, cast length, interruptible, school — and every client draws the same ring and countdown. ───

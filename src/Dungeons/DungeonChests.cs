@@ -264,7 +264,7 @@ public static class DungeonChests
             // A failed create is skipped, not re-rolled, so the board can hold fewer pieces than
             // planned.
             if (item == null) continue;
-            Binding.Set(item, BindType.Pickup); // it leaves with the person who picks it up (§4)
+            Binding.Set(item, BindType.Pickup); // it leaves with the person who picks it up
             item.m_customData["ValheimMMO.Dungeon"] = def.id;
             if (LootRoller.GetRarity(item) == Rarity.Rare) rares++;
             items.Add(item);

@@ -6,7 +6,7 @@ using Object = UnityEngine.Object;
 
 namespace ValheimMMO.Dungeons
 {
-    /// Clearing is a tactical decision (PLAN-dungeons.md decision 5; spatial only,
+    /// Clearing is a tactical decision (spatial only,
     /// not timers):
     ///
     ///   1. A pack has an aggro radius: a living player within it, and in line
@@ -29,7 +29,7 @@ namespace ValheimMMO.Dungeons
         public static System.Func<Character, Player, float, float> AggroRadiusHook;
 
         /// The effective horizontal aggro radius: the one composition rule
-        /// (decision 26), set by the extended-statuses pack, clamped.
+        /// set by the extended-statuses pack, clamped.
         public static float AggroRadius(Character mob, Player p, float baseRadius)
         {
             // A zero or negative base short-circuits before the hook, so a hook can never give
@@ -351,8 +351,8 @@ namespace ValheimMMO.Dungeons
                     pl.InGhostMode()) continue;
                 // Only players registered in this pack's run can pull it.
                 if (p.Run.Find(o.Name) == null) continue;
-                // The prevention layer's business (PLAN-status-effects, the sany
-                // pack): a sanctuary, a ward past its warning.
+                // The prevention layer's business: a sanctuary, a ward past
+                // its warning.
                 if (ValheimMMO.World.AggroRules.Protected(pl) > 0f) continue;
                 foreach (Character c in alive)
                 {

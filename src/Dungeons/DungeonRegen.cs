@@ -6,8 +6,7 @@ using ValheimMMO.Classes;
 namespace ValheimMMO.Dungeons
 {
     /// Inside a dungeon, out of combat, current health comes from consumables
-    /// (food, resting foods, meads, healers), not a bare innate trickle
-    /// (PLAN-dungeons.md decision 28).
+    /// (food, resting foods, meads, healers), not a bare innate trickle.
     ///
     /// It is a proposal, not a balance. Default 1 (off): nothing changes until
     /// the factor is lowered.
@@ -32,7 +31,7 @@ namespace ValheimMMO.Dungeons
             get { return _factor != null ? Mathf.Clamp(_factor.Value, 0.1f, 1f) : 1f; }
         }
 
-        /// Deep inside a run (the instance height band, decision 11).
+        /// Deep inside a run (the instance height band).
         public static bool Inside(Player p)
         {
             // Either above the run height threshold, or the local player while the client reports

@@ -5,16 +5,16 @@ using UnityEngine;
 
 namespace ValheimMMO.Dungeons;
 
-/// D5.2 — the systems layered on the authored content: trash packs, interruptible casts, the
+/// The systems layered on the authored content: trash packs, interruptible casts, the
 /// minimal affliction set, boss mechanics and quest progress.
 ///
-/// Determinism (§10.5): everything keys off the instance id so a given instance behaves the same
+/// Determinism: everything keys off the instance id so a given instance behaves the same
 /// for everyone in it. Server-authoritative: quests and bosses count from the SERVER's `Killed` set;
 /// casts, bars and tracker rows are client presentation. Hooks cost nothing outside dungeons
-/// (§13.3 — the only server check that must enumerate is the tracker send, capped at Hosts.Count).
+/// (the only server check that must enumerate is the tracker send, capped at Hosts.Count).
 public static class DungeonSystems
 {
-    /// Per-run tally that isn't in the run object (SESSION_BOUND run state, §10.3): plain adds in
+    /// Per-run tally that isn't in the run object (SESSION_BOUND run state): plain adds in
     /// one handler thread, no lock. Cleared with the run.
     public sealed class Progress
     {
@@ -119,7 +119,7 @@ public static class DungeonSystems
         return t <= 0 ? 100 : Mathf.FloorToInt(100f * k / t);
     }
 
-    /// § an objective's current count, capped at what it needs.
+    /// An objective's current count, capped at what it needs.
     public static void Count(DungeonServer.Run run, Progress p, QuestObjectiveDef o, out int have, out int need)
     {
         // A count of 0 or less still needs 1.
@@ -209,7 +209,7 @@ public static class DungeonSystems
         {
             // Members more than 10 s out get no packet, so their client's InRun runs out after 8
             // s.
-            if (Time.time - m.LastInside > 10f) continue;   // §10.5 — out (not back yet): nothing to show, nothing sent
+            if (Time.time - m.LastInside > 10f) continue;   // out (not back yet): nothing to show, nothing sent
             ZPackage pkg = new ZPackage();
             pkg.Write(def.id);
             pkg.Write(def.name);
@@ -275,8 +275,8 @@ public static class DungeonSystems
     }
 }
 
-/// Client side of the D5.2 systems: the tracker store and the cast bars floating over in-dungeon
-/// mobs. Bounded work (§13.6) — a per-frame pass over the handful of dungeon mobs in range.
+/// Client side of these systems: the tracker store and the cast bars floating over in-dungeon
+/// mobs. Bounded work — a per-frame pass over the handful of dungeon mobs in range.
 [HarmonyPatch]
 public static class DungeonSystemsClient
 {
@@ -288,7 +288,7 @@ public static class DungeonSystemsClient
         public int Mythic, TrashKilled, TrashTotal, Saved;
         public float ResetHours, At;
         public readonly List<KeyValuePair<string, bool>> Bosses = new List<KeyValuePair<string, bool>>();
-        /// Wire ids parallel to Bosses, so the tracker row can carry the objective title (§10.30).
+        /// Wire ids parallel to Bosses, so the tracker row can carry the objective title.
         public readonly List<string> BossIds = new List<string>();
         public readonly List<Quest> Quests = new List<Quest>();
         public readonly List<string> ChestIds = new List<string>();
@@ -399,7 +399,7 @@ public static class DungeonSystemsClient
     private static void HideAll() { foreach (Bar b in Bars) if (b.Root != null && b.Root.gameObject.activeSelf) b.Root.gameObject.SetActive(false); }
 
     /// World → local point in the kit root → anchored position. One bar per casting mob, pooled,
-    /// deactivated when not shown (§13.5).
+    /// deactivated when not shown.
     private static void DrawBars(Player me)
     {
         BarsShown.Clear();
