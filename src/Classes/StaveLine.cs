@@ -21,7 +21,7 @@ namespace ValheimMMO.Classes
         public bool Empty { get { return Head == Stave.None; } }
     }
 
-    /// <summary>The three-stave line (master plan §5.3 "The Line" step 3).
+    /// <summary>The three-stave line.
     /// Every local deed sets one; anyone in your party carving does the same.
     /// Speaking spends the line.</summary>
     public static class StaveLine
@@ -173,7 +173,7 @@ namespace ValheimMMO.Classes
             // The timestamp moves only on accepted deeds. A reason repeated faster than once a
             // second still lands about once a second.
             if (why != null) LastOwn[why] = now;
-            // Thul outlawry (FEA-61): renown doubles against the marked one.
+            // Thul outlawry: renown doubles against the marked one.
             if (against != null && ThulMarks.IsOutlawedByMe(against)) renown *= 2f;
             // Only deeds against actual people compete for the cap; a mob kill is still renown.
             if (pvp || (against != null && against.IsPlayer())) renown = PvpCapped(renown, now);
@@ -220,8 +220,8 @@ namespace ValheimMMO.Classes
                 Deed(Stave.Mead, RenownHeal, "heal");
         }
 
-        /// <summary>A party member's ability cast, read from the replicated effects
-        /// (FEA-61). Self casts are the local player's own deed path, not doubles.</summary>
+        /// <summary>A party member's ability cast, read from the replicated effects.
+        /// Self casts are the local player's own deed path, not doubles.</summary>
         public static void OnSpellFx(string ability, int kind, ZDOID casterId)
         {
             if (!Active || kind != 2 || ability == null) return;

@@ -3,9 +3,9 @@ using UnityEngine;
 
 namespace ValheimMMO.Classes
 {
-    /// <summary>Thul's seals (FEA-61), encoded in the FEA-63 aura records.
+    /// <summary>Thul's seals, encoded in the aura records.
     /// Night's Verse and Thul's Pole shrink what the marked one deals; Outlawry
-    /// and the Pole raise party damage on the marked (master plan §5.7.1).</summary>
+    /// and the Pole raise party damage on the marked.</summary>
     public static class ThulMarks
     {
         public const string Outlawry = "thul_outlawry";
