@@ -19,7 +19,7 @@ using Combat = ValheimMMO.Classes.Combat;
 namespace ValheimMMO.Loot
 {
     /// <summary>
-    /// Item effects (#210): small named bonuses that can sit on crafted or rolled gear.
+    /// Item effects: small named bonuses that can sit on crafted or rolled gear.
     /// A flat stat line and an on-hit proc can live on the same item; procs also work as
     /// set bonuses. The stat lines are 2.13.7's itemization, this is what the item DOES.
     /// Every effect here is a name, a rule and a number, there is no per-item code.
@@ -92,7 +92,7 @@ namespace ValheimMMO.Loot
         static readonly string[] Conditions = { "targetAbove", "targetBelow", "dotted", "grouped", "elite", "biome", "all" };
         public static readonly string[] Biomes = { "Meadows", "Black Forest", "Swamp", "Mountains" };
 
-        /// <summary>Soft rules, #203's bar: a rolled effect costs at most a fifth of its budget.</summary>
+        /// <summary>Soft rules: a rolled effect costs at most a fifth of its budget.</summary>
         public const float MaxRolledCost = 0.2f;
         public const float AffixChance = 0.5f;
         public static IEnumerable<string> Problems()
@@ -168,7 +168,7 @@ namespace ValheimMMO.Loot
             ParseRest(root);
         }
 
-        /// <summary>A mod's own effects (#119): added over the base file's. Existing ids are kept.</summary>
+        /// <summary>A mod's own effects: added over the base file's. Existing ids are kept.</summary>
         public static void AddEffects(JObject root)
         {
             // Problems is not rerun for added effects, but their uses are registered.
@@ -256,7 +256,7 @@ namespace ValheimMMO.Loot
             Plugin.Log.LogInfo($"Item effects: {All.Count} effects ({string.Join(", ", All.Values.GroupBy(d => d.Kind).Select(g => $"{g.Key} {g.Count()}"))}), {Affixes.Count} affixes, {Sets.Count} sets");
         }
 
-        /// <summary>Drinks come off the same effect list (#210), one bar, one needed-desire rule.</summary>
+        /// <summary>Drinks come off the same effect list, one bar, one needed-desire rule.</summary>
         static void RegisterUses()
         {
             foreach (Def d in All.Values.Where(x => x.Kind == "use"))
@@ -642,7 +642,7 @@ namespace ValheimMMO.Loot
                     break;
                 case "ward":
                 {
-                    // A named class's ward (#242): the caster's is direct, an ally's goes to theirs over RPC.
+                    // A named class's ward: the caster's is direct, an ally's goes to theirs over RPC.
                     Player who = ally ?? p;
                     // Without an ally the ward goes on the caster. An ally's size uses their own
                     // max health, and it is skipped when their peer is unknown (0).
@@ -819,7 +819,7 @@ namespace ValheimMMO.Loot
         }
 
         /// <summary>
-        /// One mastery line's worth of class fantasy on the worn items (#210): its own
+        /// One mastery line's worth of class fantasy on the worn items: its own
         /// catalogue and numbers, summed over what is worn. Masteries call this for theirs.
         /// </summary>
         public static float MasteryFx(Player p, Fx kind, string key)

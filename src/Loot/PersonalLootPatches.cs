@@ -91,7 +91,7 @@ namespace ValheimMMO.Loot
         // ---- shared boss drops ------------------------------------------------
         // A zone boss drops to everyone who hurt it, plus their group members who are near the
         // fight right now, not just whoever landed the killing blow.
-        private static ConfigEntry<float> _materialFactor; // ticket #91
+        private static ConfigEntry<float> _materialFactor;
 
         public static bool SharesDrops(Character c)
         {
@@ -121,7 +121,7 @@ namespace ValheimMMO.Loot
                 + "chance (ticket #91: a little less loot). Trophies, gear, coins, boss drops and what "
                 + "an active quest still needs are never cut. 1 = Valheim's amounts");
         }
-        /// <summary>Thin the material drops and keep the fraction by chance (ticket #91). Items an active
+        /// <summary>Thin the material drops and keep the fraction by chance. Items an active
         /// quest still collects drop in full.</summary>
         private static List<KeyValuePair<GameObject, int>> Thin(List<KeyValuePair<GameObject, int>> drops)
         {
@@ -173,7 +173,7 @@ namespace ValheimMMO.Loot
 
             // Material thinning, spared for what a quest still needs. Bosses keep everything.
             drops = Thin(drops);
-            // Offer the quest drops to the killer and the players around (ticket #81).
+            // Offer the quest drops to the killer and the players around.
             Quests.SharedQuestDrops.Offer(victim, drops, pos, _pendingPeer != 0 ? _pendingPeer : ZNet.GetUID(), characterDrop.m_cheated);
             if (_pendingPeer != 0)
             {

@@ -605,7 +605,7 @@ namespace ValheimMMO.Loot
             return null;
         }
 
-        /// <summary>Drops the rerolled stat and puts its points on one of the free stats at that stat's own worth (DESIGN.md section 37).</summary>
+        /// <summary>Drops the rerolled stat and puts its points on one of the free stats at that stat's own worth.</summary>
         public static StatType ApplyReroll(ItemDrop.ItemData item, StatType stat)
         {
             List<KeyValuePair<StatType, int>> outcomes = RerollOutcomes(item, stat);
@@ -685,7 +685,7 @@ namespace ValheimMMO.Loot
         }
 
         /// <summary>The Rare budget is spent 40% by the main stat, the rest split between the carried
-        /// stats (by their points) and the new one (DESIGN.md section 37).</summary>
+        /// stats (by their points) and the new one.</summary>
         public static StatType ApplyRaise(ItemDrop.ItemData item, List<StatType> candidates)
         {
             float rareBudget = LootRoller.Budget(StatLevel(item, Rarity.Rare), item);
@@ -884,7 +884,7 @@ namespace ValheimMMO.Loot
                 if (piece.Slot != PieceSlot.Feet && stats.Contains(StatType.MoveSpeed))
                     return "movement speed on armor pieces other than boots";
             }
-            // a cosmetic is skin: no stats of any kind (DESIGN.md section 41)
+            // a cosmetic is skin: no stats of any kind
             if (stats.Count > 0 && Cosmetics.CosmeticSlots.Is(item)) return "stats on a cosmetic (shirts and tabards never carry stats)";
             // a quiver rolls Agility and its own stat list only
             if (quiver && stats.Any(x => x != StatType.Agility && System.Array.IndexOf(Quivers.Stats, x) < 0))
