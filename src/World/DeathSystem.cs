@@ -14,7 +14,7 @@ using UnityEngine;
 
 namespace ValheimMMO.World
 {
-    /// <summary>Death (DESIGN.md section 9): the vanilla tombstone and skill loss are replaced by a
+    /// <summary>Death: the vanilla tombstone and skill loss are replaced by a
     /// spirit walk back to the body, or a Valkyrie's mercy at a shrine, and equipped gear loses
     /// durability. The spirit is a custom-data entry on the player, so it survives logging out;
     /// the ghost flags other clients read are kept in the player's own ZDO.</summary>
@@ -35,7 +35,7 @@ namespace ValheimMMO.World
         public  const string HelsChill = "helschill";
         private const string KeyEntrance = "ValheimMMO.SpiritEntrance"; // dungeon/cave door the player entered by
 
-        // Dungeon / cave bodies (DESIGN.md death rework): a death inside an interior stays
+        // Dungeon / cave bodies: a death inside an interior stays
         // inside, but the spirit rises at the door the player went in by, not above the body.
         private static Vector3 _lastOutside; private static bool _haveOutside;
         private const float DungeonHeight = 1000f;
@@ -440,7 +440,7 @@ namespace ValheimMMO.World
                 me.Message(MessageHud.MessageType.Center, TryRevive(me));
         }
 
-        // ------------------------------ ghost as data (DESIGN.md section 27.6-B)
+        // ------------------------------ ghost as data
 
         private static readonly int GhostKey = "ValheimMMO.Ghost".GetStableHashCode();
         private static readonly int LawfulGhostKey = "ValheimMMO.GhostLawful".GetStableHashCode();
@@ -543,7 +543,7 @@ namespace ValheimMMO.World
             __result = false; return false;
         }
 
-        /// <summary>Ghosts can not activate crafting stations, containers, doors, fire (DESIGN.md section 9).</summary>
+        /// <summary>Ghosts can not activate crafting stations, containers, doors, fire.</summary>
         [HarmonyPatch(typeof(Player), "Interact", typeof(GameObject), typeof(bool), typeof(bool))]
         [HarmonyPrefix]
         private static bool Player_Interact(Player __instance, GameObject go)

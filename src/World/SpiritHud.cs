@@ -4,7 +4,7 @@ using ValheimMMO.UI;
 using ValheimMMO.WowHud;
 
 namespace ValheimMMO.World {
-  // Health tab part 21. Presentation only.
+  // Presentation only.
   // A soul must not stumble over its own death, so instead of the red
   // flash and the low-health heartbeat it gets a slow pale tint, and a
   // banner that says plainly that this is a death.
@@ -177,7 +177,7 @@ namespace ValheimMMO.World {
       tint.SetAsFirstSibling();
       _tint = tint.gameObject;
 
-      // Painted, not flat, like the rest of the HUD. Health tab part 22.
+      // Painted, not flat, like the rest of the HUD.
       RectTransform banner = UiKit.Rect("ValheimMMO_SpiritBanner", root,
         new Vector2(0.5f, 1f), new Vector2(0f, -BannerTop),
         new Vector2(720f, BannerHeight), new Vector2(0.5f, 1f));
