@@ -17,7 +17,7 @@ using ValheimMMO.World;
 namespace ValheimMMO.Building
 {
     /// <summary>
-    /// <para>Basements (DESIGN.md 112): <see cref="PrefabName"/> is the entrance piece a player
+    /// <para>Basements: <see cref="PrefabName"/> is the entrance piece a player
     /// places with the hammer. Its Use climbs down into a room kept in a height band far above
     /// the world (<see cref="BandFrom"/>..<see cref="BandTo"/>); alt + its Use fills the room in
     /// again. A cellar door placed on a basement's floor leads one level further down.</para>

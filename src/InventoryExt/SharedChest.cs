@@ -14,7 +14,7 @@ using ValheimMMO.Server;
 namespace ValheimMMO.InventoryExt
 {
     /// <summary>
-    /// Several players working one chest at once. DESIGN.md 110: the dedicated server keeps the
+    /// Several players working one chest at once: the dedicated server keeps the
     /// chest; every move inside it is a server transaction; a crash journal makes it whole again.
     /// Off until the live shared test and the stock relog test both pass with it on.
     /// </summary>
