@@ -7,7 +7,7 @@ using ValheimMMO.Factions;
 namespace ValheimMMO.Pvp
 {
     /// <summary>
-    /// Karma e justiça (H-09-B7): a partir do limiar de KARMA o jogador vira
+    /// Karma e justiça: a partir do limiar de KARMA o jogador vira
     /// <b>procurado</b>: o mercador recusa negócio e o portal da cidade o rejeita.
     ///
     /// Karma sobe com cada jogador morto e desce sozinho com o tempo e com

@@ -10,7 +10,7 @@ using ValheimMMO.UI;
 namespace ValheimMMO.Quests
 {
     /// <summary>
-    /// Rastreador flutuante, no canto superior direito (H-09-B8): as missões
+    /// Rastreador flutuante, no canto superior direito: as missões
     /// ativas com progresso. Reconstruído quando o <see cref="Hud"/> é recriado.
     /// Some com menus abertos ou sem missões ativas.
     /// </summary>
