@@ -173,7 +173,7 @@ namespace ValheimMMO.Automation
         }
 
         // -------------------------------------------------------------------
-        // Instances (#211)
+        // Instances
         // -------------------------------------------------------------------
         //
         // Lets the smoke test read and set the instance flags, and drive the door
@@ -257,7 +257,7 @@ namespace ValheimMMO.Automation
         }
 
         // -------------------------------------------------------------------
-        // Itemization (#146)
+        // Itemization
         // -------------------------------------------------------------------
 
         // What the harness needs to judge the itemization work: what is on, the

@@ -17,10 +17,10 @@ public static partial class TestCommands
         result = null;
         switch (cmd)
         {
-            // tl# 46: which frontier zones are open, and what
+            // Which frontier zones are open, and what
             // `ask` would say at given points. Answered in one command
             // so a test can add and forget coordinates.
-            // On the server: issue=55 --
+            // On the server --
             // that is what a server QA script runs. A command's scope
             // is the process it ran in, so `zones` on a pure dedicated
             // server answered about the local OpenZones, which is empty
@@ -37,14 +37,14 @@ public static partial class TestCommands
                 }
                 result = new
                 {
-                    // tl# 56: the zones the probe has learned so far,
+                    // The zones the probe has learned so far,
                     // with one still pending -- so QA can wait on the
                     // probe's progress rather than guess at it.
                     zones = Progression.OpenZones.State(),
                     last = Progression.OpenZones.LastClient,
                 };
                 return true;
-            // tl#63: the client's view of one closed-zone creature.
+            // The client's view of one closed-zone creature.
             // prefab names the kind (real spawning is game-driven, so a
             // test finds one rather than spawning one).
             case "closed_lookup":
@@ -69,13 +69,13 @@ public static partial class TestCommands
                 };
                 return true;
             }
-            // tl# 75 probe: reset the "probe already asked this visit"
+            // Reset the "probe already asked this visit"
             // flag, as closing and reopening the game would.
             case "closed_forget":
                 World.ClosedZoneCreatures.TestForget();
                 result = new { ok = true };
                 return true;
-            // tl#75 mass fix. The closed creatures the scan found this visit
+            // The closed creatures the scan found this visit
             // and the open-land ones It left alone.
             case "closed_stats":
                 result = World.ClosedZoneCreatures.Stats();
@@ -158,7 +158,7 @@ public static partial class TestCommands
             }
             case "closed_mark":
             {
-                // tl#75 mass fix scope (2026-05-18): what the client does to a
+                // What the client does to a
                 // foreign closed-zone creature it scans, without loading one.
                 // Reads coordinates and whether it would mark, never writes.
                 var p = Me;
@@ -183,7 +183,7 @@ public static partial class TestCommands
                 {
                     at = new[] { mark.Value.x, mark.Value.z },
                     levels = World.ClosedZoneCreatures.Describe(c),
-                    // tl#63 #2: cross-level hostility, distinct from the
+                    // Cross-level hostility, distinct from the
                     // level-range match measured above.
                     hostile = BaseAI.IsEnemy(c, p),
                 };
@@ -191,7 +191,7 @@ public static partial class TestCommands
             }
             case "closed_creatures":
             {
-                // tl#75 mass fix. Everything the server sent that is not a player,
+                // Everything the server sent that is not a player,
                 // with how the client sees it.
                 var p = Me;
                 // The radius defaults to 60 when it is not given.
@@ -207,7 +207,7 @@ public static partial class TestCommands
                         return new
                         {
                             prefab = Utils.GetPrefabName(c.gameObject),
-                            // tl#63 #2: Character.m_level doubles as the star index (system.md),
+                            // Character.m_level doubles as the star index (system.md),
                             // so close reports it as named star, not as a level.
                             stars = c.GetLevel(),
                             level = World.ClosedZoneCreatures.Describe(c),
@@ -248,11 +248,11 @@ public static partial class TestCommands
                 };
                 return true;
             }
-            // tl#104: guarded progression-gating diagnosis. Reads who/what
+            // Guarded progression-gating diagnosis. Reads who/what
             // Synced(), which keys this world knows, and what each item/power
             // command would do, so a "this command didn't unlock everything"
             // report can be answered from the server log alone.
-            // tl#104: the multiplayer player state as one object, so a
+            // The multiplayer player state as one object, so a
             // two-account test can check each player without a raw zdo dump.
             case "pg_state":
             {
@@ -273,12 +273,12 @@ public static partial class TestCommands
                             .Where(Progression.ProgressionKeys.IsBossKey)
                             .OrderBy(k => k).ToArray()
                         : Array.Empty<string>(),
-                    // issue=20 #6: the effective level ranges -- what is
+                    // The effective level ranges -- what is
                     // getting throttled or denied right now and what to dial.
-                    // tl#20 #6: vanishing, dishonoured loot was reported as
+                    // Vanishing, dishonoured loot was reported as
                     // nondeterministic without this. Ranges only say what the
                     // band is; grace says how long the KO stays eligible and
-                    // what kills it. tl#22 adds freeTier, gate, party XP and
+                    // what kills it. Also freeTier, gate, party XP and
                     // group quest credit.
                     ranges = new
                     {
@@ -293,12 +293,12 @@ public static partial class TestCommands
                         denyCheated = Progression.ProgressionGuard.NoRewardsFromCheated.Value,
                         tiered = Progression.ProgressionKeys.PerCharacterKeys.Value,
                         holdoverBossKeys = Progression.ProgressionKeys.BossCreditMaxLevelsBelow.Value,
-                        // tl#20 #3/#4: grace only helps when the earning kind
+                        // Grace only helps when the earning kind
                         // was recognised -- these say what "earned" costs.
                         minBossShare = Progression.DamageLedger.MinBossPlayerShare.Value,
                         evadeSeconds = Progression.DamageLedger.BossEvadeSeconds.Value,
                     },
-                    // tl#20 #6: the early warning. Cheated is the anticheat's
+                    // The early warning. Cheated is the anticheat's
                     // call; strictCheated is the test flag it answers on.
                     cheated = Progression.ProgressionGuard.TestStrictCheated,
                     has = new[]
@@ -309,7 +309,7 @@ public static partial class TestCommands
                 };
                 return true;
             }
-            // tl#104: what item_ key(s) does a command map to? With
+            // What item_ key(s) does a command map to? With
             // {prefabs:[...]} the union is what a P12 recipe grant coerces to
             // -- clang_axe masks magecle_axe, and every caller can see it.
             case "pg_item":
@@ -328,7 +328,7 @@ public static partial class TestCommands
                 }).ToArray();
                 return true;
             }
-            // tl#104: party level pressure and who gets quest credit, computed
+            // Party level pressure and who gets quest credit, computed
             // for an arbitrary pair so a test can check both directions without
             // needing two druids online at distinct levels.
             case "pg_party":
@@ -344,7 +344,7 @@ public static partial class TestCommands
                 };
                 return true;
             }
-            // tl#104: what a KO pays. The credit rules need a real close
+            // What a KO pays. The credit rules need a real close
             // player, not a /spawn mob, so feed the kill record directly.
             case "pg_reward":
             {
@@ -358,7 +358,7 @@ public static partial class TestCommands
                 result = new { deny, held };
                 return true;
             }
-            // tl#104: the server's cheat flag source. The anticheat's own
+            // The server's cheat flag source. The anticheat's own
             // ban-command signal needs an external trigger; TEST_STRICT_CHEATED
             // stands in for it the way TEST_FORCE_REQ does for the LevelReq gate.
             case "pg_test":
@@ -374,7 +374,7 @@ public static partial class TestCommands
                 };
                 return true;
             }
-            // tl#104: does this vanilla boss key turn on the *other* player's
+            // Does this vanilla boss key turn on the *other* player's
             // own ProgressionKeys mirror? A vanilla key (defeated_bonemass) is
             // a player-local string there, not part of the synced relay.
             case "pg_vanilla_key":
@@ -387,7 +387,7 @@ public static partial class TestCommands
                 };
                 return true;
             }
-            // tl#104: what the server itself says each named player holds.
+            // What the server itself says each named player holds.
             // The player's own log is enough otherwise (keysHere/keysSynced),
             // but this is the check that does not depend on their client
             // having connected cleanly -- so it exercises the same path a
@@ -418,7 +418,7 @@ public static partial class TestCommands
                 };
                 return true;
             }
-            // tl#63 #5 freezes the boss key by NAME. Feed a prefab name and a
+            // The boss key is frozen by NAME. Feed a prefab name and a
             // level straight into Award() so the freeze is checkable without
             // summoning a boss -- lets us exercise Eikthyr (3) and Bonemass (6).
             case "pg_award":
@@ -445,7 +445,7 @@ public static partial class TestCommands
                     .Award(ZNet.GetUID(), down, true, members).ToArray();
                 return true;
             }
-            // tl#63 #5 "a character that was offline when it died is owed its
+            // "A character that was offline when it died is owed its
             // credit when it next enters the world". Pins the save rule with no
             // world: the saved credit must beat the recomputation in either
             // direction, or a boss dying while offline is lost on reconnect.
@@ -464,16 +464,16 @@ public static partial class TestCommands
                 result = new
                 {
                     save = Progression.ProgressionGuard.CheckSave(saved, now),
-                    // tl#68: the keys live in character.fch, so a death_item
+                    // The keys live in character.fch, so a death_item
                     // dl# written before the world knew the player's name
-                    // (r35) is re-pinned here by the server itself. For an
+                    // is re-pinned here by the server itself. For an
                     // offline player the dropping summary is read here as the
                     // item shows; null when there is nothing to repin.
                     repin = name != null ? Progression.ProgressionGates.CheckSave(name, now) : null,
                 };
                 return true;
             }
-            // tl#63 #4: the recipe gate. Read every effective CraftKey off the
+            // The recipe gate. Read every effective CraftKey off the
             // local Player.m_knownRecipes -- the SAME field Patch_RecipeGates
             // writes -- plus the in-world googles stick, back as booleans the
             // instance test asserts. We deliberately do not call the private
@@ -523,7 +523,7 @@ public static partial class TestCommands
                 };
                 return true;
             }
-            // tl#75 Phase 2. The server's own view of one
+            // The server's own view of one
             // recipe: which world keys open it, what the player holds right
             // now, and what would unlock it. Named per player because a
             // kind-2 key is only reachable by the player who actually killed
@@ -571,7 +571,7 @@ public static partial class TestCommands
                 };
                 return true;
             }
-            // tl#75 Phase 2. The world-level keys, and what each one
+            // The world-level keys, and what each one
             // currently tells the server about its own level.
             case "pg_worldkeys":
             {
@@ -581,7 +581,7 @@ public static partial class TestCommands
                 {
                     description = Progression.WorldKeys.DescribeRequirements(),
                     remembered = Progression.ProgressionKeys.RememberedWorldKeys.ToArray(),
-                    // tl#52: kind the way the player sees it, so a
+                    // Kind the way the player sees it, so a
                     // test can tell the progression family apart from the
                     // world-setting one.
                     kinds = keys.ToDictionary(k => k, k =>
@@ -596,7 +596,7 @@ public static partial class TestCommands
                 };
                 return true;
             }
-            // tl# 26: the per-player efficiency ledger, exactly as the
+            // The per-player efficiency ledger, exactly as the
             // server holds it -- one entry per creature a player's hits
             // are crediting, so a test can show several players accruing
             // inefficiency on the same creature independently.
@@ -609,14 +609,14 @@ public static partial class TestCommands
                     target = target.m_name,
                     health = target.GetHealth(),
                     players = Progression.DamageLedger.Describe(target),
-                    // tl#63 #3: the other half of the spam-farm closure --
+                    // The other half of the spam-farm closure --
                     // the cheated mark is part of the per-player data, and
                     // it is what drops a whole entry out of the economy.
                     cheated = Progression.DamageLedger.IsCheated(target),
                 };
                 return true;
             }
-            // tl# 26: inject a real hit, so QA can put damage on the
+            // Inject a real hit, so QA can put damage on the
             // server without waiting on the player's client budget.
             case "pg_hit":
             {
@@ -638,7 +638,7 @@ public static partial class TestCommands
                 };
                 return true;
             }
-            // tl# 26 (r141): mark a creature cheated the way the anticheat's
+            // Mark a creature cheated the way the anticheat's
             // ban path does (m_cheated >= 2). DamageLedger mirrors this flag
             // into its own zdos, so TEST_INEFFICIENT_XL can exercise the
             // "cheated stays cheated across a restart" rule in one process
@@ -655,11 +655,11 @@ public static partial class TestCommands
                 };
                 return true;
             }
-            // tl# 26 (r141): no-lawful-ghost mode. Setting mode "ghost" takes
+            // No-lawful-ghost mode. Setting mode "ghost" takes
             // the real Character.SetGhostMode path, so the lawful-death mark
             // is awarded exactly the way the client's own 3rd death does it
             // -- and the test mode flips that re-check off without needing a
-            // real boss hit (tl# 48 killings are not farmable while testing).
+            // real boss hit (killings are not farmable while testing).
             // "lawful" (re)arms the mark by itself; "ghost":false clears it,
             // exactly like a respawn.
             case "pg_mode":
@@ -680,7 +680,7 @@ public static partial class TestCommands
                 };
                 return true;
             }
-            // tl# 26 (r141): strike with a poison hit -- the one the
+            // Strike with a poison hit -- the one the
             // spirit-form arrow intercept exists to block (the arrow still
             // lands and lowers health, so PROBE shows a real position change).
             // revive clears the death mark first, for probes that only need
@@ -708,7 +708,7 @@ public static partial class TestCommands
                 result = new { health = target.GetHealth() };
                 return true;
             }
-            // tl# 26 (r141): make the ledger's hit stamp look older than
+            // Make the ledger's hit stamp look older than
             // the retention window, or inside the anti-evade reach, so a
             // test can show the sweep/scale in seconds. inReachOnly keeps
             // the stamp fresh when it already is -- a grown reach is how a
@@ -740,8 +740,8 @@ public static partial class TestCommands
                 };
                 return true;
             }
-            // tl# 26: the distance rule directly, for the fractional-reach
-            // cases the issue table quotes (1.5 vs 1.5+r, 2.85 vs 2.85).
+            // The distance rule directly, for the fractional-reach
+            // cases (1.5 vs 1.5+r, 2.85 vs 2.85).
             case "pg_reach":
             {
                 // The geometry is placed on the x/y plane from the origin, with flat along x and
@@ -757,7 +757,7 @@ public static partial class TestCommands
                 };
                 return true;
             }
-            // tl# 26 (r141): what holding a QA surface does to the entry
+            // What holding a QA surface does to the entry
             // itself -- the reach refreshes the hit stamp and sheds the
             // farm flag, exactly the two fields the live hit handler keeps
             // current for a player standing next to the creature.

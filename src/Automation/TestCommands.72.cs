@@ -45,7 +45,7 @@ namespace ValheimMMO.Automation
                         };
                     }
                     return true;
-                // The party rule, pure (#30): fold peer args into a Plan. Rosters are {name,[names]}.
+                // The party rule, pure: fold peer args into a Plan. Rosters are {name,[names]}.
                 case "qc_plan":
                     {
                         JObject k = (JObject)args["killer"];
@@ -131,7 +131,7 @@ namespace ValheimMMO.Automation
                         };
                     }
                     return true;
-                // Quest drop-to-accept (#50): hand a list of dropped items at a spot to Accept.
+                // Quest drop-to-accept: hand a list of dropped items at a spot to Accept.
                 case "qc_drop":
                     {
                         var list = ((JArray)args["items"]).Select(i => new KeyValuePair<string, int>((string)i["prefab"], (int)i["stack"])).ToList();
@@ -142,7 +142,7 @@ namespace ValheimMMO.Automation
                         result = new { accepting = accepting };
                     }
                     return true;
-                // Lost a goods-turn-in's items (#39): take one stack (or all) as a death would, and
+                // Lost a goods-turn-in's items: take one stack (or all) as a death would, and
                 // read back the loser report's inputs — data only, no UI driven.
                 case "qc_lost":
                     {
@@ -161,7 +161,7 @@ namespace ValheimMMO.Automation
                         };
                     }
                     return true;
-                // The lead quest's own numbers (#44): the gate without a scene, Check's trace.
+                // The lead quest's own numbers: the gate without a scene, Check's trace.
                 case "qc_prereq":
                     {
                         var pq = QuestManager.Get((string)args["id"]) ?? throw new ArgumentException("no such quest");
@@ -193,7 +193,7 @@ namespace ValheimMMO.Automation
                         };
                     }
                     return true;
-                // Who this runner's quests are hunting (#45) — the player's KillDemand mirror — after
+                // Who this runner's quests are hunting — the player's KillDemand mirror — after
                 // publishing it.
                 case "qc_hunt":
                     {
@@ -203,7 +203,7 @@ namespace ValheimMMO.Automation
                         result = new { targets = SpawnDemand.TargetsOf(Me), demand = Me.GetComponent<ZNetView>().GetZDO().GetString("ValheimMMO.KillDemand", "") };
                     }
                     return true;
-                // The quick bar's placement (#47): raw slots, the knob and its value, the class's
+                // The quick bar's placement: raw slots, the knob and its value, the class's
                 // list; `arranged` flips the runner's own flag.
                 case "qc_bar":
                     {
