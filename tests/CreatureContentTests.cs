@@ -24,7 +24,7 @@ namespace Tests
     /// <summary>
     /// The game's content the plug-in builds on: creatures that hunt and die as ragdolls with their drops,
     /// pieces with comfort, saddled mounts, the smelter's switches and the ship rim's nails
-    /// (issue 25; run notes: map-travel-building-world, party-loot-dungeons-raids, social-guilds-trade,
+    /// (run notes: map-travel-building-world, party-loot-dungeons-raids, social-guilds-trade,
     /// classes-progression-collections, items-crafting-economy, quests-events-pvp-sailing).
     /// </summary>
     public class CreatureContentTests : IClassFixture<CreatureWorld>

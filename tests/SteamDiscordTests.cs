@@ -12,7 +12,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The realm panel at the main menu (run notes: server-stores-identity.md, job 22): the realm list read
+    /// The realm panel at the main menu (run notes: server-stores-identity.md): the realm list read
     /// from `[Realms] DirectoryUrl` (a file of this machine), the Steam sign-in to the realm's lobby
     /// (the stand-in Steam's auth ticket, checked by the server's stand-in Steam), the lobby's characters
     /// and the way in.

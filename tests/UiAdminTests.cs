@@ -44,7 +44,7 @@ namespace Tests
     }
 
     /// <summary>
-    /// Section 2 windows, onboarding, help and HUD, admin verbs, anti-cheat limits and the test bridge
+    /// Windows, onboarding, help and HUD, admin verbs, anti-cheat limits and the test bridge
     /// (run notes: ui-admin-anticheat-automation.md), on one client-hosted world.
     /// </summary>
     public class UiAdminTests : IClassFixture<ClientWorld>
@@ -57,7 +57,7 @@ namespace Tests
             _game.Send("close");
         }
 
-        // ---- section 2: keys and commands -> windows ----
+        // ---- keys and commands -> windows ----
 
         [Fact]
         public void PartyPanelShowsTheLonePlayerAndTheLootRule()
