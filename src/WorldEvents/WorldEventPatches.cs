@@ -99,8 +99,7 @@ namespace ValheimMMO.WorldEvents
 
             var zdo = nview != null && nview.IsValid() ? nview.GetZDO() : null;
             // An invalid view or a missing key gives "", so callers never see null.
-            var value = zdo?.GetString(WorldEventServer.TagKey) ?? "";
-            return value;
+            return zdo?.GetString(WorldEventServer.TagKey) ?? "";
         }
 
         public static string TagOf(Character c) => Tag(c);

@@ -39,8 +39,7 @@ namespace ValheimMMO.World.Builds
             get
             {
                 // A single snap point, or points clustered within 0.3 m, give no usable box.
-                bool live = Snaps >= 2 && (SnapMax - SnapMin).magnitude > .3f;
-                return live;
+                return Snaps >= 2 && (SnapMax - SnapMin).magnitude > .3f;
             }
         }
 
