@@ -297,7 +297,7 @@ namespace ValheimMMO.Building
         private static bool Spend(long peer)
         {
             float now = Time.time;
-            float tokens = Budget.TryGetValue(peer, out var t) ? t : (float)12;
+            float tokens = Budget.TryGetValue(peer, out var t) ? t : 12f;
             // Refill is six tokens a second, capped at twelve. A peer that emptied its bucket gets
             // one request back after about 0.17 s, and a full bucket after 2 s.
             if (BudgetAt.TryGetValue(peer, out var last)) tokens = Mathf.Min(12, tokens + (now - last) * 6f);

@@ -768,7 +768,7 @@ namespace ValheimMMO.Map
                 open = _wasOpen,
                 zoom = mm != null ? mm.LargeZoom : -1f,
                 labelsActive = mm != null && LabelsActive(mm),
-                hover = _hover != null ? _hover.Zone.Name : (string)null,
+                hover = _hover != null ? _hover.Zone.Name : null,
                 zones,
                 chip = ChipBox(out var cb) ? cb.Ints : null,
                 chipOverlap = ChipOverlap(),

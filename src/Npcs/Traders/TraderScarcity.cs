@@ -280,7 +280,7 @@ namespace ValheimMMO.Npcs.Traders
                 Demand = _store.Demand,
                 Forced = _store.Forced,
                 // The scarcity per profession per tier, rounded to hundredths.
-                Have = All.ToDictionary(p => p, p => Enumerable.Range(0, Zones.All.Length).Select(t => (float)Mathf.Round(Of(p, t) * 100f) / 100f).ToArray()),
+                Have = All.ToDictionary(p => p, p => Enumerable.Range(0, Zones.All.Length).Select(t => Mathf.Round(Of(p, t) * 100f) / 100f).ToArray()),
                 Counted = _store.Have
             };
         }
