@@ -419,12 +419,12 @@ namespace ValheimMMO.Building
             int skipped, outside;
             List<Blueprints.Piece> pieces = Capture(peer, bench, area, out skipped, out outside);
             // At least one piece is always allowed, whatever the setting.
-            int cap2 = Mathf.Max(1, Blueprints.MaxPieces.Value);
+            int pieceCap = Mathf.Max(1, Blueprints.MaxPieces.Value);
             if (pieces.Count == 0) return outside > 0
                 ? "Every piece in that area stands outside a ward where you may build."
                 : "There is nothing here to draw: build something round the workbench first.";
-            if (pieces.Count > cap2)
-                return "That area holds " + pieces.Count + " pieces; a blueprint holds at most " + cap2 + ". Make the area smaller.";
+            if (pieces.Count > pieceCap)
+                return "That area holds " + pieces.Count + " pieces; a blueprint holds at most " + pieceCap + ". Make the area smaller.";
             Vector3 size = Blueprints.Size(pieces);
             Vector3 at = bench.GetPosition();
             record = new BlueprintRecord

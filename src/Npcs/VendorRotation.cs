@@ -282,16 +282,16 @@ namespace ValheimMMO.Npcs
                         // takes the first row, 3 the second. The last row takes whatever is left.
                         int total = pool.Sum(r => r.weight), cut = rng.Next(0, total), i = 0;
                         while (i < pool.Count - 1 && cut >= pool[i].weight) cut -= pool[i++].weight;
-                        var picked2 = pool[i];
+                        var row = pool[i];
                         // Removed so one vendor never sells the same row twice in a day.
                         pool.RemoveAt(i);
                         int qty = rng.Next(Mathf.Max(1, cfg.qtyMin), Mathf.Max(cfg.qtyMin, cfg.qtyMax) + 1);
                         picks.Add(new LimitedItem
                         {
-                            Prefab = picked2.prefab, Label = picked2.label ?? picked2.prefab,
-                            Tag = picked2.tag ?? "", Count = Mathf.Max(1, picked2.count),
-                            MinLevel = picked2.minLevel, Qty = qty, Left = qty,
-                            Price = Mathf.Max(1, rng.Next(picked2.priceMin, picked2.priceMax + 1)),
+                            Prefab = row.prefab, Label = row.label ?? row.prefab,
+                            Tag = row.tag ?? "", Count = Mathf.Max(1, row.count),
+                            MinLevel = row.minLevel, Qty = qty, Left = qty,
+                            Price = Mathf.Max(1, rng.Next(row.priceMin, row.priceMax + 1)),
                             Max = Mathf.Max(1, cfg.perPlayerMax), Daily = true,
                             RestockStep = Mathf.Max(1, cfg.restockStep),
                             RestockEvery = Mathf.Max(0, cfg.restockMinutes) * 60L,

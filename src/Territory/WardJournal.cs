@@ -455,14 +455,14 @@ namespace ValheimMMO.Territory
                 Vector3 zp = z.GetPosition();
                 Func<int, bool> test = WardTerrain.CellTestIn(a, zp.x, zp.z, cur.Pitch);
                 // The kept zone is matched by its centre, within one unit on each axis.
-                SnapshotZone old0 = old?.Zones.FirstOrDefault(s => Mathf.Abs(s.CX - zp.x) < 1f && Mathf.Abs(s.CZ - zp.z) < 1f);
+                SnapshotZone oldZone = old?.Zones.FirstOrDefault(s => Mathf.Abs(s.CX - zp.x) < 1f && Mathf.Abs(s.CZ - zp.z) < 1f);
                 // Noted before the reset check, so a reading that looks reset is not judged again
                 // until the compiler's revision moves. Meanwhile the ward stays suspect and the
                 // kept copy stays.
                 CompRev[z.m_uid] = rev; // noted whatever happens below
-                if (old0 != null)
+                if (oldZone != null)
                 {
-                    TerrainCells lastCells = TerrainSnapshot.Unpack(old0);
+                    TerrainCells lastCells = TerrainSnapshot.Unpack(oldZone);
 
                     // Edits that were kept now read as gone: the ward is marked suspect and the last good copy is kept for a restore
                     if (TerrainSnapshot.LooksReset(lastCells, cur, test))
@@ -480,13 +480,13 @@ namespace ValheimMMO.Territory
                 SnapshotZone now = TerrainSnapshot.Pack(cur, zp.x, zp.z, test);
                 // Nothing kept and nothing of this ward in the compiler: there is no record to
                 // start.
-                if (old0 == null && now.Count == 0) continue;
+                if (oldZone == null && now.Count == 0) continue;
                 if (old == null) { old = new WardSnapshot { Key = key, X = a.X, Z = a.Z }; store.Wards[key] = old; changedOwner = true; }
                 // Stored only when the packed cells or the operation count differ from what was
                 // kept.
-                if (old0 == null || old0.Cells != now.Cells || old0.Operations != now.Operations)
+                if (oldZone == null || oldZone.Cells != now.Cells || oldZone.Operations != now.Operations)
                 {
-                    if (old0 != null) old.Zones.Remove(old0);
+                    if (oldZone != null) old.Zones.Remove(oldZone);
                     old.Zones.Add(now);
                     old.At = Now;
                     // fresh good data: the next reading is judged against this; still suspect while another zone reads reset

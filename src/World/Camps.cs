@@ -520,8 +520,8 @@ namespace ValheimMMO.World
             // they are hidden from the repeatable pool
             foreach (NpcDef n in ValheimMMO.Quests.QuestManager.Db.npcs.Where(n => n.camp == camp.Id && string.IsNullOrEmpty(n.key) && n.RoleOn && !ValheimMMO.Quests.RepeatableNpcs.Hidden(n)))
             {
-                GameObject npc2 = ValheimMMO.Npcs.NpcSpawner.SpawnNpc(n, camp.Position);
-                if (npc2 != null) spawned.Add(npc2);
+                GameObject giver = ValheimMMO.Npcs.NpcSpawner.SpawnNpc(n, camp.Position);
+                if (giver != null) spawned.Add(giver);
             }
         }
 

@@ -30,11 +30,11 @@ public static class CultivatedGround
         hm.WorldToVertexMask(worldPos, out int ix, out int iy);
         // The grid is vertex-based, so each side holds width+1 entries; a width of 64 gives 65 by
         // 65, or 4225 entries.
-        int num2 = CompWidth(comp) + 1;
-        if (ix < 0 || iy < 0 || ix >= num2 || iy >= num2)
+        int side = CompWidth(comp) + 1;
+        if (ix < 0 || iy < 0 || ix >= side || iy >= side)
             return null;
         // Row-major index: ix 3 and iy 2 with a row of 65 give 2*65+3 = 133.
-        int i = iy * num2 + ix;
+        int i = iy * side + ix;
         // Only vertices flagged as modified count. The length checks keep arrays shorter than the
         // grid from throwing.
         if (i >= modified.Length || i >= paint.Length || !modified[i])

@@ -250,13 +250,13 @@ namespace ValheimMMO.World
 
             // Mesh space to boat space in one matrix: renderer local-to-world, then world-to-boat.
             Matrix4x4 toBoat = boat.transform.worldToLocalMatrix * r.transform.localToWorldMatrix;
-            Bounds m3 = m.bounds;
+            Bounds meshBounds = m.bounds;
             bool first = true;
             // All eight corners are transformed so a rotated part still gets a box that encloses
             // it. The bits of i pick the sign per axis: i = 5 gives (+1, -1, +1).
             for (int i = 0; i < 8; i++)
             {
-                Vector3 corner = m3.center + Vector3.Scale(m3.extents,
+                Vector3 corner = meshBounds.center + Vector3.Scale(meshBounds.extents,
                     new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
                 Vector3 p = toBoat.MultiplyPoint3x4(corner);
                 // The first corner seeds the box; growing a default Bounds would also take in the

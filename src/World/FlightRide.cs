@@ -77,23 +77,23 @@ namespace ValheimMMO.World
                 return true;
             }
 
-            FlightRide r2 = ride.GetComponent<FlightRide>();
-            r2._animator = ride.GetComponentInChildren<Animator>();
-            r2._target = destination;
-            r2._destinationName = destinationName;
-            if (over != null) r2._over.AddRange(over);
-            if (overNames != null) r2._overNames.AddRange(overNames);
-            while (r2._overNames.Count < r2._over.Count) r2._overNames.Add("a camp");
-            r2._next = 0;
-            r2._heading = Flat(r2.Aim - p.transform.position).normalized;
-            r2._pace = Mathf.Clamp(pace, 0.2f, 1f);
-            r2._phase = Phase.Ascend;
+            FlightRide flight = ride.GetComponent<FlightRide>();
+            flight._animator = ride.GetComponentInChildren<Animator>();
+            flight._target = destination;
+            flight._destinationName = destinationName;
+            if (over != null) flight._over.AddRange(over);
+            if (overNames != null) flight._overNames.AddRange(overNames);
+            while (flight._overNames.Count < flight._over.Count) flight._overNames.Add("a camp");
+            flight._next = 0;
+            flight._heading = Flat(flight.Aim - p.transform.position).normalized;
+            flight._pace = Mathf.Clamp(pace, 0.2f, 1f);
+            flight._phase = Phase.Ascend;
 
-            Active = r2;
+            Active = flight;
             PassedLog.Clear();
             p.SetIntro(true);
-            p.Message(MessageHud.MessageType.Center, r2._over.Count > 0
-                ? "Flying to " + destinationName + ", over " + string.Join(", ", r2._overNames.ToArray())
+            p.Message(MessageHud.MessageType.Center, flight._over.Count > 0
+                ? "Flying to " + destinationName + ", over " + string.Join(", ", flight._overNames.ToArray())
                 : "Flying to " + destinationName, 0, null);
             return true;
         }

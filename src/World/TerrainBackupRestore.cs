@@ -103,11 +103,11 @@ namespace ValheimMMO.World
                     else
                     {
                         // exact bytes from the save, ownerless
-                        ZDO created0 = ZDOMan.instance.CreateNewZDO(new Vector3(keep.X, keep.Y, keep.Z), Prefab);
-                        created0.Persistent = true;
-                        created0.SetPrefab(Prefab);
-                        created0.SetOwner(0);
-                        created0.Set(ZDOVars.s_TCData, data);
+                        ZDO fresh = ZDOMan.instance.CreateNewZDO(new Vector3(keep.X, keep.Y, keep.Z), Prefab);
+                        fresh.Persistent = true;
+                        fresh.SetPrefab(Prefab);
+                        fresh.SetOwner(0);
+                        fresh.Set(ZDOVars.s_TCData, data);
                         created++;
                     }
 

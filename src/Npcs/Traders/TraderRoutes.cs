@@ -317,9 +317,9 @@ namespace ValheimMMO.Npcs.Traders
             if (markets.Count == 0) return null;
 
             // When fewer spots were found than the index needs, traders wrap round and share them.
-            var market2 = markets[index % markets.Count];
-            Plugin.Log.LogInfo($"Traders: {camp.Id} has no market spots in its plan; trader {index} stands at {market2.Pos - camp.Position} (worked out)");
-            return market2;
+            var chosen = markets[index % markets.Count];
+            Plugin.Log.LogInfo($"Traders: {camp.Id} has no market spots in its plan; trader {index} stands at {chosen.Pos - camp.Position} (worked out)");
+            return chosen;
         }
 
         /// <summary>

@@ -1209,13 +1209,13 @@ namespace ValheimMMO.Npcs.Traders
             string prof = scarce.Last().Key;
             foreach (var c in scarce) { if (pick < c.Value) { prof = c.Key; break; } pick -= c.Value; }
             var options = GoodsOf(prof, zone.Tier).Where(g => offer.Items.All(i => i.Prefab != g.prefab)).ToList();
-            var g2 = options[rng.Next(options.Count)];
-            int qty = rng.Next(Mathf.Max(1, g2.qtyMin), Mathf.Clamp(g2.qtyMax, 1, 3) + 1);
+            var good = options[rng.Next(options.Count)];
+            int qty = rng.Next(Mathf.Max(1, good.qtyMin), Mathf.Clamp(good.qtyMax, 1, 3) + 1);
             offer.Items.Add(new LimitedItem
             {
-                Prefab = g2.prefab, Label = g2.label ?? g2.prefab, Count = Mathf.Max(1, g2.count),
-                Qty = qty, Left = qty, Max = 1, Tag = g2.kind == "gear" ? "Crafted:" + zone.Tier : "Profession",
-                MinLevel = Mathf.Max(1, zone.Min), Price = price(g2.hoursMin, g2.hoursMax),
+                Prefab = good.prefab, Label = good.label ?? good.prefab, Count = Mathf.Max(1, good.count),
+                Qty = qty, Left = qty, Max = 1, Tag = good.kind == "gear" ? "Crafted:" + zone.Tier : "Profession",
+                MinLevel = Mathf.Max(1, zone.Min), Price = price(good.hoursMin, good.hoursMax),
             });
             offer.Note = cfg.professionHints.TryGetValue(prof, out var hint) ? hint : null;
         }

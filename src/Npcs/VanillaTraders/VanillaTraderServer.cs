@@ -1007,13 +1007,13 @@ namespace ValheimMMO.Npcs.VanillaTraders
                     Hidden = s.Hidden.ToArray(), Mark = s.Mark,
                     RoadCamps = s.Spots.Count(x => !x.Home),
                     Search = Searches.TryGetValue(k.Id, out search) ? search.Describe() : null,
-                    SitesList = s.Spots.Select(sp2 => new
+                    SitesList = s.Spots.Select(spot => new
                     {
-                        Index = sp2.Index, Home = sp2.Home, Site = sp2.Site,
-                        X = Math.Round(sp2.X, 1), Y = Math.Round(sp2.Y, 2), Z = Math.Round(sp2.Z, 1),
-                        Yaw = Math.Round(sp2.Yaw), IconX = Math.Round(sp2.IconX, 1),
-                        IconZ = Math.Round(sp2.IconZ, 1), Strolls = StrollCount(k, s, sp2.Index),
-                        Biome = WorldGenerator.instance.GetBiome(sp2.X, sp2.Z).ToString()
+                        Index = spot.Index, Home = spot.Home, Site = spot.Site,
+                        X = Math.Round(spot.X, 1), Y = Math.Round(spot.Y, 2), Z = Math.Round(spot.Z, 1),
+                        Yaw = Math.Round(spot.Yaw), IconX = Math.Round(spot.IconX, 1),
+                        IconZ = Math.Round(spot.IconZ, 1), Strolls = StrollCount(k, s, spot.Index),
+                        Biome = WorldGenerator.instance.GetBiome(spot.X, spot.Z).ToString()
                     }).ToArray(),
                     IconsRegistered = traders.Where(kv => kv.Value == k.Location).Select(kv =>
                         new[] { Math.Round(kv.Key.x, 1), Math.Round(kv.Key.z, 1) }).ToArray(),

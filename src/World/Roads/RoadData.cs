@@ -284,14 +284,14 @@ namespace ValheimMMO.World.Roads
             order.Reverse();
 
             var pts = new List<Vector2> { a.Point };
-            int cur2 = e;
+            int node = e;
             foreach (int ei in order)
             {
                 Edge edge = es[ei];
-                bool forward = edge.u == cur2;
+                bool forward = edge.u == node;
                 float from2 = forward ? edge.s0 : edge.s1, to2 = forward ? edge.s1 : edge.s0;
                 AppendStretch(edge.r, from2, to2, pts);
-                cur2 = forward ? edge.v : edge.u;
+                node = forward ? edge.v : edge.u;
             }
             return pts;
         }

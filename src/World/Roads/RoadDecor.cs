@@ -80,9 +80,9 @@ namespace ValheimMMO.World.Roads
                     Vector2 side = new Vector2(-dir.y, dir.x) * ((Hash(r.Id * 31 + n) & 1) == 0 ? 1f : -1f);
                     // The marker sits half the road width plus 1.6 m from the centre line, off the
                     // road surface.
-                    Vector2 at2 = p + side * (r.Width * 0.5f + 1f + 0.6f);
-                    if (clearOfKeep(at2))
-                        All.Add(new Spot { Kind = "marker", Pos = new Vector3(at2.x, 0f, at2.y), Yaw = Mathf.Atan2(dir.x, dir.y) * Mathf.Rad2Deg, Text = "Waymarker" });
+                    Vector2 markerAt = p + side * (r.Width * 0.5f + 1f + 0.6f);
+                    if (clearOfKeep(markerAt))
+                        All.Add(new Spot { Kind = "marker", Pos = new Vector3(markerAt.x, 0f, markerAt.y), Yaw = Mathf.Atan2(dir.x, dir.y) * Mathf.Rad2Deg, Text = "Waymarker" });
                     n++;
                 }
             }
