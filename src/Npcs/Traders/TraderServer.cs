@@ -238,7 +238,7 @@ namespace ValheimMMO.Npcs.Traders
             Rng(t, "stay", visit).Next(t.stayMin, t.stayMax + 1);
 
         /// <summary>The camps this leg runs between.</summary>
-        public static void Camps2(TraderDef t, TraderState s, out string at, out string next)
+        public static void LegCamps(TraderDef t, TraderState s, out string at, out string next)
         {
             var route = Route(t);
             at = next = null;
@@ -258,7 +258,7 @@ namespace ValheimMMO.Npcs.Traders
 
         public static TraderRoutes.Leg LegOf(TraderDef t, TraderState s)
         {
-            Camps2(t, s, out var at, out var next);
+            LegCamps(t, s, out var at, out var next);
             return at != null ? TraderRoutes.Get(at, next, t.id) : null;
         }
 
@@ -266,7 +266,7 @@ namespace ValheimMMO.Npcs.Traders
         public static Vector3? Position(TraderDef t, TraderState s, out bool sea)
         {
             sea = false;
-            Camps2(t, s, out string at, out string next);
+            LegCamps(t, s, out string at, out string next);
             if (at == null) return null;
             if (!s.Travelling)
             {
@@ -469,7 +469,7 @@ namespace ValheimMMO.Npcs.Traders
             s.Segment = 0;
             s.DelayUntil = 0L;
             _dirty = true;
-            Camps2(t, s, out var at, out var next);
+            LegCamps(t, s, out var at, out var next);
             Note($"{t.id}: leaves {at} for {next}");
         }
 
@@ -629,7 +629,7 @@ namespace ValheimMMO.Npcs.Traders
             TraderRoutes.Market market = null;
             if (!s.Travelling)
             {
-                Camps2(t, s, out string camp, out _);
+                LegCamps(t, s, out string camp, out _);
                 market = camp != null ? TraderRoutes.MarketOf(camp, t.id) : null;
             }
             // Fighting or busy, he holds where he is; on the road he walks Lead ahead of
@@ -735,7 +735,7 @@ namespace ValheimMMO.Npcs.Traders
                 var dir = pos + Quaternion.Euler(0f, 140f + i * 80f, 0f) * Vector3.forward * 2.5f;
                 if (!s.Travelling)
                 {
-                    Camps2(t, s, out string camp, out _);
+                    LegCamps(t, s, out string camp, out _);
                     var market = camp != null ? TraderRoutes.MarketOf(camp, t.id) : null;
                     if (market != null && market.Guards.Count > 0) dir = market.Guards[i % market.Guards.Count] - market.FacingDir * (1.5f * (i / market.Guards.Count));
                 }
@@ -1102,7 +1102,7 @@ namespace ValheimMMO.Npcs.Traders
             var s = StateOf(t);
             if (s.Dead) return null;
             var live = LiveOf(t.id);
-            Camps2(t, s, out string at, out _);
+            LegCamps(t, s, out string at, out _);
             string key = s.Visit + "|" + at;
             if (live.OfferKey != key || live.Offer == null) { live.Offer = Plan(t, s, at); live.OfferKey = key; }
             live.Offer.End = Math.Max(Now + 60L, EstimateEnd(t, s));
@@ -1272,7 +1272,7 @@ namespace ValheimMMO.Npcs.Traders
         {
             if (s.Dead || t.errand == null) return null;
             if (Rng(t, "errand", s.Visit).NextDouble() >= TraderData.Data.errandChance) return null;
-            Camps2(t, s, out _, out string at);
+            LegCamps(t, s, out _, out string at);
             var id = TraderData.ErrandId(t.id, at);
             return Quests.QuestManager.Get(id) != null ? id : null;
         }
@@ -1525,7 +1525,7 @@ namespace ValheimMMO.Npcs.Traders
                 {
                     var s = StateOf(t);
                     var live = LiveOf(t.id);
-                    Camps2(t, s, out string at, out string next);
+                    LegCamps(t, s, out string at, out string next);
                     var p = Position(t, s, out bool sea);
                     var leg = LegOf(t, s);
                     var body = Body(t.id);
