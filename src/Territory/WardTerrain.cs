@@ -670,7 +670,7 @@ namespace ValheimMMO.Territory
             v.Older = !lost && v.Changed > 0 && next.Operations < baseline.Operations;
             // Four is the threshold, matching RevertCells: three lost vertices are put back one by
             // one, four refuse the copy whole.
-            if (v.Older || v.Reverted >= 4)
+            if (v.Older || v.Reverted >= RevertCells)
             {
                 v.Action = TerrainAction.Reject;
                 v.Result = old;
@@ -969,7 +969,7 @@ namespace ValheimMMO.Territory
         {
             if (snapshot == null || now == null || snapshot.Count != now.Count) return false;
             // The same four-vertex threshold as the guard's refusal.
-            if (WardTerrainRules.CountReverted(snapshot, now, inWard) >= 4) return true;
+            if (WardTerrainRules.CountReverted(snapshot, now, inWard) >= WardTerrainRules.RevertCells) return true;
             // With no lost edits, a copy that records at least the snapshot's operations never
             // looks reset.
             if (now.Operations >= snapshot.Operations) return false;

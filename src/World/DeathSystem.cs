@@ -194,7 +194,7 @@ namespace ValheimMMO.World
 
         /// <summary>The body sits in closed land: Valkyrie's mercy is offered here, not back there.</summary>
         public static bool BodyUnreachable(Player p)
-            => Corpse(p) is Vector3 b && b.y < 1000f && ClosedLand(b);
+            => Corpse(p) is Vector3 b && b.y < DungeonHeight && ClosedLand(b);
 
         /// <summary>A spirit whose rise is still in progress. Revive refuses, so reviving cannot
         /// pull the body to the last rise point and leave the spirit behind.</summary>

@@ -345,7 +345,7 @@ namespace ValheimMMO.World
 
             var target = CampGuard.AiTarget(guard.Ai);
             // A live target, or standing within 5 m of the post, means it is not away.
-            if ((target != null && !target.IsDead()) || Utils.DistanceXZ(character.transform.position, s.Post) < 5f) { s.AwaySince = -1f; return; }
+            if ((target != null && !target.IsDead()) || Utils.DistanceXZ(character.transform.position, s.Post) < LeashDistance) { s.AwaySince = -1f; return; }
             // The first pass away only starts the clock.
             if (s.AwaySince < 0f) { s.AwaySince = Time.time; return; }
             // A guard still making its way home is left to it.

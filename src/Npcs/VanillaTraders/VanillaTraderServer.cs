@@ -303,7 +303,7 @@ namespace ValheimMMO.Npcs.VanillaTraders
                 {
                     // Max keeps a later NextMove that was already set. Otherwise a blocked move is
                     // retried no sooner than 60 s on.
-                    s.NextMove = System.Math.Max(s.NextMove, now + 60);   // let them get clear
+                    s.NextMove = System.Math.Max(s.NextMove, now + RetrySeconds);   // let them get clear
                     return;
                 }
                 Relocate(k, s, zdo, target, now, "roam");

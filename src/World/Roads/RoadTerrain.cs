@@ -394,7 +394,7 @@ public static class RoadTerrain
             target[i] = Mathf.Clamp(sum / count, ground[i] - SoftBand, ground[i] + SoftBand);
         }
         // The local grade is at least 0.12. BendCaps with g = 1 returns bend factors, not grades.
-        s.H = Solve(ground, target, pinValue, pinned, at, cap, grade, Mathf.Max(grade, 0.12f), BendCaps(s, at, 1f));
+        s.H = Solve(ground, target, pinValue, pinned, at, cap, grade, Mathf.Max(grade, LocalGrade), BendCaps(s, at, 1f));
         return s;
     }
 
@@ -724,7 +724,7 @@ public static class RoadTerrain
         var pts = new List<Vector2> { new(from.x, from.z), new(to.x, to.z) };
         // Segments under 1 m are ignored, and any earlier segment under this key stays as it was.
         if ((pts[1] - pts[0]).magnitude < 1f) return;
-        var s = Make(pts, width, 0.12f, Network, 100000, null, null, 0.6f); // player strips layer over roads
+        var s = Make(pts, width, PlayerMaxGrade, Network, 100000, null, null, 0.6f); // player strips layer over roads
         // Make never follows player strips, so player segments follow network roads but never each
         // other.
         s.Player = true;
