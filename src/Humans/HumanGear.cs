@@ -12,7 +12,7 @@ namespace ValheimMMO.Humans
         /// SharedData is copied shallowly through MemberwiseClone, so the attacks are cloned
         /// separately below.
         /// </summary>
-        private static readonly MethodInfo Mwc = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
+        private static readonly MethodInfo MemberwiseCloneMethod = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
         /// <summary>
         /// Keyed by band, prefab, kind and an optional tag.
         /// </summary>
@@ -82,7 +82,7 @@ namespace ValheimMMO.Humans
             ItemDrop.ItemData.SharedData origin = go.GetComponent<ItemDrop>().m_itemData.m_shared;
             // One clone (its own attacks), then only fields rewritten, so the prefab itself
             // stays untouched.
-            var shared = (ItemDrop.ItemData.SharedData)Mwc.Invoke(origin, null);
+            var shared = (ItemDrop.ItemData.SharedData)MemberwiseCloneMethod.Invoke(origin, null);
             shared.m_attack = origin.m_attack != null ? origin.m_attack.Clone() : null;
             shared.m_secondaryAttack = origin.m_secondaryAttack != null ? origin.m_secondaryAttack.Clone() : null;
             // The total damage comes from the band; the prefab supplies only the mix.
