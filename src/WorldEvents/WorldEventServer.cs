@@ -1419,9 +1419,9 @@ namespace ValheimMMO.WorldEvents
         /// <summary>Pay one player: currency, levels and items, with a reward message.</summary>
         private static void Pay(PeerView p, string title, long copper, float xpLevels, int level, List<ItemDrop.ItemData> items)
         {
-            int epics = items.Count(i => LootRoller.GetRarity(i) == Rarity.Rare);
-            int legend = items.Count(i => LootRoller.GetRarity(i) >= Rarity.Epic);
-            CharacterServer.Credit(p.Name, copper, epics, legend);
+            int rares = items.Count(i => LootRoller.GetRarity(i) == Rarity.Rare);
+            int epics = items.Count(i => LootRoller.GetRarity(i) >= Rarity.Epic);
+            CharacterServer.Credit(p.Name, copper, rares, epics);
             EconomyTelemetry.Count("worldEvent", copper, p.Name);
             var package = new ZPackage();
             package.Write(title); package.Write(copper); package.Write(xpLevels);
@@ -2017,9 +2017,9 @@ namespace ValheimMMO.WorldEvents
             {
                 List<ItemDrop.ItemData> items = RollPersonal(def, zone, p.Name);
                 if (items.Count == 0) continue;
-                int epics = items.Count(i => LootRoller.GetRarity(i) == Rarity.Rare);
-                int legend = items.Count(i => LootRoller.GetRarity(i) >= Rarity.Epic);
-                CharacterServer.Credit(p.Name, 0L, epics, legend);
+                int rares = items.Count(i => LootRoller.GetRarity(i) == Rarity.Rare);
+                int epics = items.Count(i => LootRoller.GetRarity(i) >= Rarity.Epic);
+                CharacterServer.Credit(p.Name, 0L, rares, epics);
                 var package = new ZPackage();
                 package.Write("personal:worldboss:" + def.id);
                 package.Write(def.name);
