@@ -42,7 +42,7 @@ namespace ValheimMMO.World
         static bool Character_Damage(Character __instance)
         {
             // Players and the attacker itself are never blocked.
-            if (_attacker == null || __instance == null || (Character)__instance == _attacker || __instance.IsPlayer()) return true;
+            if (_attacker == null || __instance == null || __instance == _attacker || __instance.IsPlayer()) return true;
             if (_on != null && !_on.Value) return true;
             // Any hit on the static_solid, terrain or piece layers between the two centre points cancels
             // the damage.
