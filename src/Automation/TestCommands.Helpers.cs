@@ -210,7 +210,7 @@ namespace ValheimMMO.Automation
             return new[] { Math.Round(v.x, 1), Math.Round(v.y, 1), Math.Round(v.z, 1) };
         }
 
-        // ---- targeting scan (TestCommands.23) ----
+        // ---- targeting scan (TestCommands.ControlsAndCosmetics) ----
 
         /// <summary>A character the scan lists: alive and not the scanning player.</summary>
         private static bool ScanIncludes(Player me, Character c)

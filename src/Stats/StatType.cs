@@ -3,7 +3,7 @@ namespace ValheimMMO.Stats
     /// <summary>
     /// Stat sheet entries. StatSheet indexes its Values by (int)StatType, so the values run from 0 to Count-1
     /// with no gaps; FireDmg..PoisonDmg and FireRes..SpiritRes are ranges (StatSheet.IsSchoolDamage,
-    /// IsResistance); TestCommands.5 resets ArmorPct as Values[20].
+    /// IsResistance); TestCommands.Armor resets ArmorPct as Values[20].
     /// </summary>
     public enum StatType
     {
