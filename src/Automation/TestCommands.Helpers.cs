@@ -91,7 +91,7 @@ namespace ValheimMMO.Automation
             return Utils.DistanceXZ(a, b);
         }
 
-        // ---- map verbs (TestCommands.54) ----
+        // ---- map verbs (TestCommands.Map) ----
 
         /// <summary>The client's map snapshot: minimap_state and map_click return it.</summary>
         private static object MapStateInfo()
@@ -176,7 +176,7 @@ namespace ValheimMMO.Automation
                 .Select(p => Map.MapPins.Describe(p, from)).ToArray();
         }
 
-        // ---- movement and pickup probes (TestCommands.39) ----
+        // ---- movement and pickup probes (TestCommands.FreightFriendsGameplayFixes) ----
 
         /// <summary>The player's level in one skill.</summary>
         private static float SkillLevel(Player p, Skills.SkillType skill)
@@ -234,7 +234,7 @@ namespace ValheimMMO.Automation
             };
         }
 
-        // ---- ghost transport and identity probe (TestCommands.41, .47) ----
+        // ---- ghost transport and identity probe (TestCommands.GhostBuildAndGm, .IconCheckAndIdentity) ----
 
         /// <summary>The body of a raw ghost request after its op: the ghost's zdo id, then the
         /// escrow the client opened for it (read by confirm; the other ops read the id only).</summary>
@@ -255,7 +255,7 @@ namespace ValheimMMO.Automation
                 + " -> " + (why ?? "proved"));
         }
 
-        // ---- model rig and retired staves (TestCommands.66, .89) ----
+        // ---- model rig and retired staves (TestCommands.PlayerEventsTradeAndPlaytest, .89) ----
 
         /// <summary>One rigid part of a worn model: where it hangs and whether it shows.</summary>
         private static object RigidRow(GameObject g)

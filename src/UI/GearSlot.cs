@@ -1,7 +1,7 @@
 namespace ValheimMMO.UI
 {
     /// <summary>
-    /// Character sheet slots. The 14 body slots come first (TestCommands.41 lists values below 14), Ring1..Trinket2
+    /// Character sheet slots. The 14 body slots come first (TestCommands.GhostBuildAndGm lists values below 14), Ring1..Trinket2
     /// and Bag1..Bag4 are ranges with every bag slot after the rings and trinkets (CharacterMenu,
     /// EquipShortcuts). Ring and Trinket are other names for Ring1 and Trinket1.
     /// </summary>
