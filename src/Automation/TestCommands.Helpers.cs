@@ -9,7 +9,7 @@ namespace ValheimMMO.Automation
     public static partial class TestCommands
     {
         // The helpers some commands call by a short name, with their arguments passed in: each hands
-        // them to the TestCommands.102 method that does the work, through that method's scope.
+        // them to the TestCommands.FieldsAndScopedHelpers method that does the work, through that method's scope.
 
         /// <summary>One hand's damage report for dw_damage (HandReport with the caller's sheet).</summary>
         private static object Factor(string hand, ItemDrop.ItemData w, float factor, ValheimMMO.Stats.StatSheet s)
@@ -202,7 +202,7 @@ namespace ValheimMMO.Automation
             return "a loose drop: the pickup counts";
         }
 
-        // ---- quest geography (TestCommands.74) ----
+        // ---- quest geography (TestCommands.QuestTypes) ----
 
         /// <summary>A world point rounded to a decimetre.</summary>
         private static double[] Pt(Vector3 v)
@@ -255,7 +255,7 @@ namespace ValheimMMO.Automation
                 + " -> " + (why ?? "proved"));
         }
 
-        // ---- model rig and retired staves (TestCommands.PlayerEventsTradeAndPlaytest, .89) ----
+        // ---- model rig and retired staves (TestCommands.PlayerEventsTradeAndPlaytest, .SpellTrinkets) ----
 
         /// <summary>One rigid part of a worn model: where it hangs and whether it shows.</summary>
         private static object RigidRow(GameObject g)

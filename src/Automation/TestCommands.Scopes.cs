@@ -6,7 +6,7 @@ namespace ValheimMMO.Automation
 {
     public static partial class TestCommands
     {
-        // The variables the helper methods of TestCommands.102.cs share with the command that
+        // The variables the helper methods of TestCommands.FieldsAndScopedHelpers.cs share with the command that
         // calls them: each helper takes its scope by ref and reads (or adds to) these fields.
 
         private struct ChatLayoutScope { public Chat chat; }
