@@ -16,7 +16,7 @@ namespace ValheimMMO.Automation
         /// Returns false for any command it does not know so the caller can offer it to another
         /// handler, with result left null.
         /// </summary>
-        static bool TryHandleAntiCheat2(string cmd, JObject args, out object result)
+        static bool TryHandleAntiCheatIncidents(string cmd, JObject args, out object result)
         {
             result = null;
             switch (cmd)
