@@ -189,7 +189,7 @@ namespace ValheimMMO.Battlegrounds
                 _durability.Clear();
                 // the whole fight is played at one time of day and, where the arena has one,
                 // in its own weather - set once, here.
-                if ((UnityEngine.Object)EnvMan.instance != (UnityEngine.Object)null)
+                if (EnvMan.instance != null)
                 {
                     if (!string.IsNullOrEmpty(map.environment) && Raids.RaidClient.HasEnvironment(map.environment))
                         EnvMan.instance.SetForceEnvironment(map.environment);
@@ -249,7 +249,7 @@ namespace ValheimMMO.Battlegrounds
             // and clock back to the world.
             _forced = false;
             if (me.IsPVPEnabled() != _pvpBefore) me.SetPVP(_pvpBefore);
-            if ((UnityEngine.Object)EnvMan.instance != (UnityEngine.Object)null)
+            if (EnvMan.instance != null)
             {
                 EnvMan.instance.SetForceEnvironment("");
                 EnvMan.instance.m_debugTimeOfDay = false;
