@@ -385,7 +385,7 @@ using Object = UnityEngine.Object;
             List<CalendarEntry> dated;
             List<CalendarEntry> regular;
             Month(year, month, now, out dated, out regular);
-            Func<CalendarEntry, object> shape = (CalendarEntry e) => (object)new {
+            Func<CalendarEntry, object> shape = (CalendarEntry e) => new {
                 id = e.Id,
                 title = e.Title,
                 category = e.Category,

@@ -109,7 +109,7 @@ public static class Seasons
             _serverOn = ZRoutedRpc.instance;
             // Each new ZRoutedRpc belongs to a new session. The handler is registered on it once,
             // and Told is cleared so every peer is told again.
-            _serverOn.Register(AskRpc, (Action<long>)RPC_Ask);
+            _serverOn.Register(AskRpc, RPC_Ask);
             Told.Clear();
         }
 
@@ -195,7 +195,7 @@ public static class Seasons
         if (ZRoutedRpc.instance != null && _clientOn != ZRoutedRpc.instance)
         {
             _clientOn = ZRoutedRpc.instance;
-            _clientOn.Register<ZPackage>(StateRpc, (Action<long, ZPackage>)RPC_State);
+            _clientOn.Register<ZPackage>(StateRpc, RPC_State);
             // The registration is new, so the season has to be heard again.
             _heard = false;
         }
@@ -214,7 +214,7 @@ public static class Seasons
         // When Visuals is off, or a remote client hasn't heard yet, the season is None. That
         // restores the original colours and stops the snow.
         var s = on && Heard ? Current : Season.None;
-        bool ground = (int)s != 0 && GroundBiome();
+        bool ground = s != Season.None && GroundBiome();
         // Crossing into or out of Meadows or the Black Forest only redoes ground materials.
         if (ground != _groundOn)
         {
@@ -230,7 +230,7 @@ public static class Seasons
             // ApplyAll has just scanned, so the periodic scan is pushed back.
             _nextScan = Time.time + ScanInterval;
         }
-        else if ((int)s != 0 && Time.time >= _nextScan)
+        else if (s != Season.None && Time.time >= _nextScan)
         {
             _nextScan = Time.time + ScanInterval;
             Scan(s);
