@@ -1113,7 +1113,7 @@ namespace ValheimMMO.Dungeons
                 // 80% of the time the role is one of the party's class roles. Otherwise it is any
                 // of roles 1-3, since Random.Range with ints excludes the upper bound.
                 var role = roles.Count > 0 && UnityEngine.Random.value < 0.8f
-                    ? (ValheimMMO.Loot.ItemRole)roles[UnityEngine.Random.Range(0, roles.Count)]
+                    ? roles[UnityEngine.Random.Range(0, roles.Count)]
                     : (ValheimMMO.Loot.ItemRole)UnityEngine.Random.Range(1, 4);
                 var best = ValheimMMO.Loot.LootRoller.BestForLevel(d.level);
                 ItemDrop.ItemData item;

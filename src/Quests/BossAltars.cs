@@ -118,7 +118,7 @@ namespace ValheimMMO.Quests
                 ZdoSet set = WorldIndex.Track("altarBoss:" + prefab, StringExtensionMethods.GetStableHashCode(prefab));
                 // Tracked gets every ZDO the index reports for these prefabs, not only those
                 // stamped by DelayedSpawnBoss.
-                set.Added += (Action<ZDO>)(z => Tracked.Add(z.m_uid));
+                set.Added += z => Tracked.Add(z.m_uid);
                 _sets.Add(set);
             }
         }
@@ -604,7 +604,7 @@ namespace ValheimMMO.Quests
             foreach (ItemStand stand in empty)
                 Place(stand, bowl, user);
             result = true;
-            ((MonoBehaviour)bowl).StartCoroutine(SummonWhenFilled(bowl, user, all));
+            bowl.StartCoroutine(SummonWhenFilled(bowl, user, all));
             return false;
         }
 

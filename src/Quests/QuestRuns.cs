@@ -1138,7 +1138,7 @@ namespace ValheimMMO.Quests
                             // again.
                             post.Spot = DryNear(post.Spot);
                             Character c = SpawnCompanion(key, q, i, post.Spot,
-                                (uint)QuestAreas.Hash(key) % 360, true, q.objectives[i].npcHealth);
+                                QuestAreas.Hash(key) % 360, true, q.objectives[i].npcHealth);
                             if (c != null)
                             {
                                 post.Zdo = c.GetComponent<ZNetView>().GetZDO().m_uid;
