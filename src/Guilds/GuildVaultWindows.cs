@@ -80,7 +80,7 @@ namespace ValheimMMO.Guilds
             // the old one.
             long start = _amount != null ? _amount.Value : 0L;
             _amount = MoneyField.Create(box, start, new Vector2(0f, 1f), new Vector2(0f, -flow.Y), _copper.ContentWidth);
-            ((RectTransform)_amount.Root).pivot = new Vector2(0f, 1f);
+            _amount.Root.pivot = new Vector2(0f, 1f);
             flow.Space(48f);
 
             flow.Intro("Copper you take out comes to your mailbox.", GuildBankClient.AllowanceText(v), 8f);
