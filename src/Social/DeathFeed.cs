@@ -93,7 +93,7 @@ namespace ValheimMMO.Social
             pkg.Write(lastHit != null ? (int)lastHit.m_hitType : 0); // HitData.HitType
             // A self-inflicted hit sends ZDOID.None, so it is reported as a cause rather than a
             // killer.
-            pkg.Write(attacker != null && attacker != (Character)__instance
+            pkg.Write(attacker != null && attacker != __instance
                 ? attacker.GetZDOID() : ZDOID.None);
             // The creature's prefab, for when its ZDO is already gone.
             pkg.Write(attacker != null && !attacker.IsPlayer() ? Utils.GetPrefabName(attacker.gameObject) : "");

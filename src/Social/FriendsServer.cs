@@ -126,7 +126,7 @@ namespace ValheimMMO.Social
         private static void ExpireRequests()
         {
             // Treats Now as seconds: 30 days gives a cutoff 2,592,000 below Now.
-            long cutoff = Now - (long)(RequestDays * 86400);
+            long cutoff = Now - RequestDays * 86400;
             // Writes only when something actually expired.
             if (_store.Requests.RemoveAll(r => r.At < cutoff) > 0) Save();
         }

@@ -185,10 +185,10 @@ public static class MailClient
         foreach (ItemDrop.ItemData it in items) { cells.Add(StoredItem.Pack(it)); p.GetInventory().RemoveItem(it); }
         // The escrow record of cost and items is made before the request, and its ack travels with
         // it.
-        long ack = EscrowClient.Record((long)due, items);
+        long ack = EscrowClient.Record(due, items);
 
         Request("send", new { To = to, Subject = subject ?? "", Body = body ?? "", Gold = gold, Cod = cod,
-            EscrowGold = (long)due, EscrowItems = cells, EscrowId = ack });
+            EscrowGold = due, EscrowItems = cells, EscrowId = ack });
         EscrowClient.After();
         return null;
     }
@@ -211,8 +211,8 @@ public static class MailClient
 
         EscrowClient.Before();
         if (!Gold.TrySpend(p, cod)) return $"You need {Economy.Format(cod)} to pay for this mail.";
-        long ack = EscrowClient.Record((long)cod, null);
-        Request("take", new { Id = m.Id, Index = index, EscrowGold = (long)cod, EscrowId = ack });
+        long ack = EscrowClient.Record(cod, null);
+        Request("take", new { Id = m.Id, Index = index, EscrowGold = cod, EscrowId = ack });
         EscrowClient.After();
         return null;
     }
