@@ -46,7 +46,7 @@ public class StatusEffect : ScriptableObject
 
     public StatusEffect Clone()
     {
-        StatusEffect copy = (StatusEffect)Instantiate(this);
+        StatusEffect copy = Instantiate(this);
         copy.name = name;
         copy.m_nameHash = 0;
         copy.m_time = 0f;
