@@ -597,8 +597,7 @@ namespace ValheimMMO.Events
             NpcDef npc = QuestManager.Npc(r.Def.npc);
             string quests = npc == null ? "" : " " + npc.name + " at the " + (Camps.Get(string.IsNullOrEmpty(npc.camp) ? "starter" : npc.camp)?.Name ?? "Meadows Camp") + " has festival quests.";
             string whose = string.IsNullOrEmpty(r.Def.holiday) ? "" : " (" + r.Def.holiday + ")";
-            string body = (until != null ? "The camps celebrate" + whose + " until " + until + "." : "The camps celebrate" + whose + ".") + quests + " Press the calendar key for the festival days.";
-            return body;
+            return (until != null ? "The camps celebrate" + whose + " until " + until + "." : "The camps celebrate" + whose + ".") + quests + " Press the calendar key for the festival days.";
         }
 
         private static void Ended(string sig)

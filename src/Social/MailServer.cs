@@ -146,8 +146,7 @@ public static class MailServer
         // with no postage.
         var stored = items.Select(d => {
             // Unreadable data is kept under a placeholder, so the item is stored, not lost.
-            StoredItem parsed = StoredItem.Describe(d, out _) ?? new StoredItem { Data = d, Prefab = "?", Name = "Item", Stack = 1, Quality = 1 };
-            return parsed;
+            return StoredItem.Describe(d, out _) ?? new StoredItem { Data = d, Prefab = "?", Name = "Item", Stack = 1, Quality = 1 };
         }).ToList();
         // The once key passes through, so a repeated offline delivery makes no second mail.
         Deliver(name, Postmaster, note ?? "Returned to you", "", gold, stored, 0L, system: true, once: once);
@@ -412,8 +411,7 @@ public static class MailServer
     internal static bool DeliverAcross(string to, string from, string subject, string body, long gold, List<string> items, string once) {
         if (_store == null) return false;
         var stored = items.Select(d => {
-            StoredItem parsed = StoredItem.Describe(d, out _) ?? new StoredItem { Data = d, Prefab = "?", Name = "Item", Stack = 1, Quality = 1 };
-            return parsed;
+            return StoredItem.Describe(d, out _) ?? new StoredItem { Data = d, Prefab = "?", Name = "Item", Stack = 1, Quality = 1 };
         }).ToList();
         Deliver(KnownName(to) ?? to, from, subject, body, gold, stored, 0, system: false, once: once);
         return true;
