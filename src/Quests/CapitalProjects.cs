@@ -160,8 +160,7 @@ namespace ValheimMMO.Quests
 
         public static CapitalView.P Project(string id)
         {
-            var v = State;
-            return v?.Projects.FirstOrDefault(p => p.Id == id);
+            return State?.Projects.FirstOrDefault(p => p.Id == id);
         }
 
         // Matching is by what the item is. Equipped pieces, other qualities
