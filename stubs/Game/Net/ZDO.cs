@@ -76,8 +76,7 @@ public class ZDO : IEquatable<ZDO>
 
     public ZDO Clone()
     {
-        var c = (ZDO)MemberwiseClone();
-        return c;
+        return (ZDO)MemberwiseClone();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
