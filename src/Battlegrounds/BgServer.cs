@@ -847,13 +847,13 @@ namespace ValheimMMO.Battlegrounds
             var m = MatchOf(reporter);
             if (m == null || m.Phase != "active" || !m.Players.TryGetValue(reporter, out var rp))
             { Notice(reporter, "You can only report a teammate in a running battleground."); return; }
-            var target2 = m.Players.Values.FirstOrDefault(x => string.Equals(x.Name, target, StringComparison.OrdinalIgnoreCase));
-            if (target2 == null || target2.Team != rp.Team || ReferenceEquals(target2, rp))
+            var reported = m.Players.Values.FirstOrDefault(x => string.Equals(x.Name, target, StringComparison.OrdinalIgnoreCase));
+            if (reported == null || reported.Team != rp.Team || ReferenceEquals(reported, rp))
             { Notice(reporter, "Report a teammate of yours."); return; }
-            target2.ReportedBy.Add(reporter);
-            Notice(reporter, $"You reported {target2.Name} as AFK. If they stay idle they will be removed.");
-            Notice(target2.Name, "You were reported AFK. Move, or you will be removed from the battle (deserter).", true, "#ffd75e");
-            Log(reporter + " reported " + target2.Name + " AFK in " + m.Id);
+            reported.ReportedBy.Add(reporter);
+            Notice(reporter, $"You reported {reported.Name} as AFK. If they stay idle they will be removed.");
+            Notice(reported.Name, "You were reported AFK. Move, or you will be removed from the battle (deserter).", true, "#ffd75e");
+            Log(reporter + " reported " + reported.Name + " AFK in " + m.Id);
         }
 
         // Deaths, respawn, kills
@@ -992,9 +992,9 @@ namespace ValheimMMO.Battlegrounds
                             break;
                         }
                         f.Pos = cpos;
-                        var base2 = m.Flags[1 - t];
-                        var base2Pos = BgDefs.ToWorld(map, m.Copy, map.flags[1 - t].x, map.flags[1 - t].z, map.flags[1 - t].y);
-                        if (base2.State == "home" && Vector3.Distance(cpos, base2Pos) <= map.captureRadius)
+                        var ownFlag = m.Flags[1 - t];
+                        var ownBasePos = BgDefs.ToWorld(map, m.Copy, map.flags[1 - t].x, map.flags[1 - t].z, map.flags[1 - t].y);
+                        if (ownFlag.State == "home" && Vector3.Distance(cpos, ownBasePos) <= map.captureRadius)
                         {
                             m.Score[carrier.Team]++;
                             carrier.Obj1++;

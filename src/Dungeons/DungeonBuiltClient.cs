@@ -209,9 +209,9 @@ namespace ValheimMMO.Dungeons
             RaidGeometry.EnsureBuilt(d.layout, copy);
 
             // A refused teleport is retried from Tick for a while.
-            bool ok2 = p.TeleportTo(point, Quaternion.Euler(0f, yaw, 0f), false);
-            Plugin.Log.LogInfo($"Dungeons: entering {d.name} copy {copy + 1}: teleport to {point} {(ok2 ? "started" : "refused, retrying")}");
-            if (!ok2) { _enterAt = point; _enterYaw = yaw; _enterUntil = Time.time + 15f; }
+            bool teleporting = p.TeleportTo(point, Quaternion.Euler(0f, yaw, 0f), false);
+            Plugin.Log.LogInfo($"Dungeons: entering {d.name} copy {copy + 1}: teleport to {point} {(teleporting ? "started" : "refused, retrying")}");
+            if (!teleporting) { _enterAt = point; _enterYaw = yaw; _enterUntil = Time.time + 15f; }
         }
 
         public static bool Leave(Player p, string why = null)

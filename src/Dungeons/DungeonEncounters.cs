@@ -1056,7 +1056,7 @@ namespace ValheimMMO.Dungeons
             var c = Instance(b) ?? throw new InvalidOperationException("the boss isn't loaded on the server");
             int i = b.Def.mechanics.FindIndex(m => m.type == type);
             if (i < 0) throw new ArgumentException($"{b.Def.name} has no '{type}' mechanic");
-            var m2 = b.Def.mechanics[i];
+            var mechanic = b.Def.mechanics[i];
             var near = DungeonServer.OnlinePlayers()
                 .Where(p => p.Body != null && !p.Body.IsDead() && run.Host.Inside(p.Pos) && Vector3.Distance(p.Pos, c.transform.position) < b.Def.leash)
                 .Select(p => p.Body).ToList();
@@ -1064,15 +1064,15 @@ namespace ValheimMMO.Dungeons
             b.LastNear = Time.time;
             switch (type)
             {
-                case "adds": Warn(c, b, m2, null); SpawnAdds(run, b, c, m2, near); break;
-                case "enrage": Enrage(c, b, m2); break;
+                case "adds": Warn(c, b, mechanic, null); SpawnAdds(run, b, c, mechanic, near); break;
+                case "enrage": Enrage(c, b, mechanic); break;
                 case "crush": case "cleave":
                     var ct = DungeonMobs.TargetOf(c) ?? near.FirstOrDefault();   // the current target, else the first player near
                     if (ct != null) DungeonMobs.SetTarget(c, ct);
-                    Start(c, b, m2, i, ct, near); break;
-                default: Start(c, b, m2, i, DungeonMobs.TargetOf(c), near); break;
+                    Start(c, b, mechanic, i, ct, near); break;
+                default: Start(c, b, mechanic, i, DungeonMobs.TargetOf(c), near); break;
             }
-            return $"{m2.type} fired at {near.Count} players near {b.Def.name}";
+            return $"{mechanic.type} fired at {near.Count} players near {b.Def.name}";
         }
 
         // ---------------- helpers ----------------

@@ -793,31 +793,31 @@ namespace ValheimMMO.Dungeons
 
             // The Mythic tier is picked for the party before any member is shed above.
             int picked = Mythic.TierForNewRun(name, party, d, out var pickNote);
-            var run2 = new Run
+            var newRun = new Run
             {
                 Id = NewRunId(), Host = h, Leader = name, StartedAt = Time.time, LastInside = Time.time,
                 Mythic = picked, Heroic = heroic, LevelBoost = boost,
             };
-            h.Run = run2;
+            h.Run = newRun;
             DungeonChests.CloseDoors(h);
             foreach (var p in party)
-                run2.Members.Add(new Member { Name = p, Level = ValheimMMO.Server.CharacterServer.ByName(p)?.Level ?? 0 });
+                newRun.Members.Add(new Member { Name = p, Level = ValheimMMO.Server.CharacterServer.ByName(p)?.Level ?? 0 });
             if (!gm)
             {
                 // Entry limits are recorded only for a non-gm start. The same list is kept so a
                 // run nobody enters can be refunded.
                 DungeonResets.Record(party);
-                run2.Counted = party.ToList();
+                newRun.Counted = party.ToList();
             }
             // The entrant's own level and class, as resolved at the door.
-            var self = run2.Find(name);
+            var self = newRun.Find(name);
             self.Level = level;
             self.ClassId = cls;
             self.LastInside = Time.time;
-            Plugin.Log.LogInfo($"Dungeons: {name} starts a run of {d.name} (copy {h.Index + 1}, run {run2.Id}, {Mythic.TierName(picked)}{(heroic > 0 ? ", Heroic " + heroic : "")}) with " + string.Join(", ", party)
+            Plugin.Log.LogInfo($"Dungeons: {name} starts a run of {d.name} (copy {h.Index + 1}, run {newRun.Id}, {Mythic.TierName(picked)}{(heroic > 0 ? ", Heroic " + heroic : "")}) with " + string.Join(", ", party)
                 + (sealedOut.Count > 0 ? "; sealed out: " + string.Join(", ", sealedOut) : ""));
             // The welcome, the Mythic pick's note, the party warning and who stays out.
-            message = Welcome(d, name, run2) + pickNote + (string.IsNullOrEmpty(noteHead) ? "" : " " + noteHead) + heroicShed;
+            message = Welcome(d, name, newRun) + pickNote + (string.IsNullOrEmpty(noteHead) ? "" : " " + noteHead) + heroicShed;
             // Only sealed-out members without the key are named here.
             var unsealed = sealedOut.Where(n => !ValheimMMO.Progression.ProgressionGates.ServerHasKey(n, key)).ToArray();
             if (unsealed.Length > 0)

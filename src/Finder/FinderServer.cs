@@ -515,8 +515,8 @@ namespace ValheimMMO.Finder
                     if (!Online.TryGetValue(other, out p)) { Notice(name, other + " is not online."); return; }
                     string wait = EntryRefusal(other);
                     if (wait != null) { Notice(name, wait); return; }
-                    long left2 = PenaltyLeft(other);
-                    if (left2 > 0) { Notice(name, other + " can't join the finder for " + Clock(left2) + "."); return; }
+                    long penaltyLeft = PenaltyLeft(other);
+                    if (penaltyLeft > 0) { Notice(name, other + " can't join the finder for " + Clock(penaltyLeft) + "."); return; }
                     int lvl;
                     string cl;
                     Describe(other, req, false, out lvl, out cl);

@@ -354,9 +354,9 @@ namespace ValheimMMO.Quests
                 // Built indexes the next stage: Built 2 of 5 stages shows Stages[2] and "(2/5)".
                 // Built at or past the count shows Finished.
                 if (cur != null) s += $"\n<color=#c8c8c8>{(cur.Built < cur.Stages.Count ? "Building " + cur.Stages[cur.Built] : "Finished")} ({cur.Built}/{cur.Stages.Count})</color>";
-                var q2 = v != null ? v.Quest : null;
-                if (q2 != null && q2.HandIn && !q2.Done)
-                    s += $"\n<color=#c8c8c8>{q2.Title}: {q2.Progress:N0} / {q2.Goal:N0}</color>";
+                var quest = v != null ? v.Quest : null;
+                if (quest != null && quest.HandIn && !quest.Done)
+                    s += $"\n<color=#c8c8c8>{quest.Title}: {quest.Progress:N0} / {quest.Goal:N0}</color>";
                 s += "\n[<color=yellow><b>$KEY_Use</b></color>] Hand in materials";
             }
             else if (p?.Reward?.kind == "monument")

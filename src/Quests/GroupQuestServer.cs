@@ -891,7 +891,7 @@ namespace ValheimMMO.Quests
             // A finished gather quest is no longer watched, and the capital project hears of it.
             RebuildGather();
             CapitalProjectServer.OnRealmQuestDone(q);
-            string who2 = who.Count == 1 ? "1 player took part" : who.Count + " players took part";
+            string tookPart = who.Count == 1 ? "1 player took part" : who.Count + " players took part";
             string buffed = !string.IsNullOrEmpty(q.Buff) && q.BuffPct > 0f
                 ? " +" + q.BuffPct.ToString("0") + "% " + BuffWord(q.Buff) + " for " + q.BuffHours.ToString("0") + " h" + (q.IsRealm ? " for everyone who took part." : " for the whole guild.")
                 : "";
@@ -900,7 +900,7 @@ namespace ValheimMMO.Quests
                 string big = top.Count > 0
                     ? " Top: " + string.Join(", ", who.Take(3).Select(kv => kv.Key).ToArray()) + "."
                     : "";
-                Announce("Realm quest complete: " + q.Title + "! " + who2 + "." + buffed + big);
+                Announce("Realm quest complete: " + q.Title + "! " + tookPart + "." + buffed + big);
             }
             else
             {
@@ -908,7 +908,7 @@ namespace ValheimMMO.Quests
                 Guild g = GuildServer.All.FirstOrDefault(x => string.Equals(x.Name, q.Guild, StringComparison.OrdinalIgnoreCase));
                 if (g != null)
                     foreach (GuildMember m in g.Members)
-                        Tell(m.Name, "Guild quest complete: " + q.Title + "! " + who2 + "." + buffed + " +" + q.Renown + " renown.");
+                        Tell(m.Name, "Guild quest complete: " + q.Title + "! " + tookPart + "." + buffed + " +" + q.Renown + " renown.");
             }
             AddLog(q.Scope + " " + q.Id + (q.IsRealm ? "" : " <" + q.Guild + ">") + " done: "
                 + string.Join(", ", who.Select(kv => kv.Key + " " + kv.Value).ToArray()));

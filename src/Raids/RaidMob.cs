@@ -123,13 +123,13 @@ public class RaidMob : MonoBehaviour
         }
         else
         {
-            var prefab2 = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefab) : null;
-            if (prefab2 == null || prefab2.GetComponent<Character>() == null)
+            var prefabObject = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefab) : null;
+            if (prefabObject == null || prefabObject.GetComponent<Character>() == null)
             {
                 Plugin.Log.LogWarning("Raids: creature '" + prefab + "' not found");
                 return null;
             }
-            var go = UnityEngine.Object.Instantiate(prefab2, pos + Vector3.up * 0.5f, Quaternion.Euler(0f, yaw, 0f));
+            var go = UnityEngine.Object.Instantiate(prefabObject, pos + Vector3.up * 0.5f, Quaternion.Euler(0f, yaw, 0f));
             c = go.GetComponent<Character>();
         }
         // The ZDO keys must be written before Attach, because Init reads the tag back from them.
