@@ -371,14 +371,14 @@ namespace ValheimMMO.Dungeons
             if (!s.interruptible) return s.name + " can't be interrupted";
             float now = Time.time;
             // Requested lockouts are held to 0–8 seconds, so asking for 12 locks the school for 8.
-            k.LockedUntil[s.school ?? ""] = now + Mathf.Clamp(lockout, 0f, 8f);
+            k.LockedUntil[s.school ?? ""] = now + Mathf.Clamp(lockout, 0f, MaxLockout);
             // Max means an interrupt never brings a spell's own cooldown forward.
-            k.NextAt[k.Casting] = Mathf.Max(k.NextAt[k.Casting], now + Mathf.Clamp(lockout, 0f, 8f));
+            k.NextAt[k.Casting] = Mathf.Max(k.NextAt[k.Casting], now + Mathf.Clamp(lockout, 0f, MaxLockout));
             k.Interrupted++;
             Stop(k, c);
             // The optional silence lasts half the lockout, so an 8-second lockout adds 4 seconds
             // of silence.
-            if (CrowdControl.InterruptSilence) CrowdControl.Apply(null, c, CcCategory.Silence, Mathf.Clamp(lockout, 0f, 8f) * 0.5f);
+            if (CrowdControl.InterruptSilence) CrowdControl.Apply(null, c, CcCategory.Silence, Mathf.Clamp(lockout, 0f, MaxLockout) * 0.5f);
             DungeonSystems.OnInterrupt(k.Run); // staves that count interrupts — this is the ONE funnel for everyone
             Note("interrupt|" + Name(c) + "|" + s.name + "|" + by);
             DungeonServer.Note(k.Run, by + " interrupts " + Name(c) + "'s " + s.name + "!");
