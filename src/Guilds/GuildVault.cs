@@ -213,7 +213,7 @@ namespace ValheimMMO.Guilds
                     CopperPerDay = At(copper, r), RepairPerDay = At(repair, r)
                 });
                 if (rr.Tabs == null) rr.Tabs = new List<TabRights>();
-                while (rr.Tabs.Count < v.Tabs.Count) rr.Tabs.Add(new TabRights { StacksPerDay = (int)Math.Max(-1, Math.Min(100000, At(stacks, r))) });
+                while (rr.Tabs.Count < v.Tabs.Count) rr.Tabs.Add(new TabRights { StacksPerDay = (int)Math.Max(-1, Math.Min(MaxStacksPerDay, At(stacks, r))) });
                 // Rights per tab are trimmed so each index lines up with a stored tab.
                 if (rr.Tabs.Count > v.Tabs.Count) rr.Tabs.RemoveRange(v.Tabs.Count, rr.Tabs.Count - v.Tabs.Count);
                 if (r == 0) // the leader signs the vault off: no money cap, and everything reachable
