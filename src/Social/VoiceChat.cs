@@ -284,7 +284,7 @@ namespace ValheimMMO.Social
             }
             // With no list for 8 s every link goes. Shutdown also clears _toldSent, so the server
             // is told the on/off state again on the next tick.
-            if (Time.realtimeSinceStartup - _listAt > 8f && _links.Count > 0) { Shutdown(); _links.Clear(); }
+            if (Time.realtimeSinceStartup - _listAt > ListStale && _links.Count > 0) { Shutdown(); _links.Clear(); }
             if (Time.realtimeSinceStartup >= _nextLinks)
             {
                 // Bodies and distances are refreshed five times a second.
