@@ -640,5 +640,4 @@ namespace UnityEngine
     }
     public class Cloth : Component { public bool enabled { get; set; } = true; }
     public class Tree : Component { }
-    public class Billboard : Component { }
 }
