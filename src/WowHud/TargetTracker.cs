@@ -86,14 +86,13 @@ namespace ValheimMMO.WowHud
         {
             get
             {
-                // The Object casts use Unity's null test, so a destroyed character also counts as
-                // null.
-                if ((UnityEngine.Object)_selected == (UnityEngine.Object)null) return null;
+                // Unity's null test counts a destroyed character as null too.
+                if (_selected == null) return null;
                 Player me = Player.m_localPlayer;
                 float keep = _selected is Player || _selected.IsTamed() ? KeepRange : EnemyKeepRange;
                 // A dead player stays selected. Only creatures are dropped on death, while players
                 // are dropped only by distance.
-                if ((UnityEngine.Object)me == (UnityEngine.Object)null ||
+                if (me == null ||
                     (!_selected.IsPlayer() && _selected.IsDead()) ||
                     UnityEngine.Vector3.Distance(_selected.transform.position, me.transform.position) > keep)
                     _selected = null;
@@ -103,7 +102,7 @@ namespace ValheimMMO.WowHud
         public static void Select(Character c) { _selected = c; }
         public static void Clear()
         {
-            if ((UnityEngine.Object)_selected != (UnityEngine.Object)null)
+            if (_selected != null)
             {
                 // Remembered so Tick's auto-acquire does not pick the same creature straight back
                 // up.
@@ -116,15 +115,15 @@ namespace ValheimMMO.WowHud
         public static void OnLocalHit(Character victim)
         {
             // Players are never remembered as the last hit, so Auto never shows one this way.
-            if ((UnityEngine.Object)victim == (UnityEngine.Object)null || victim.IsPlayer()) return;
+            if (victim == null || victim.IsPlayer()) return;
             _last = victim;
             _lastTime = UnityEngine.Time.time;
             // Only fills an empty slot. A chosen target is never replaced by a hit.
-            if ((UnityEngine.Object)Selected == (UnityEngine.Object)null && !victim.IsDead())
+            if (Selected == null && !victim.IsDead())
                 _selected = victim;
         }
         public static Character Hovered(Player p)
-            => (UnityEngine.Object)p != (UnityEngine.Object)null ? Hovering(p) : null;
+            => p != null ? Hovering(p) : null;
         /// <summary>Your choice if you made one, otherwise the hovered creature or the one you
         /// recently hit.</summary>
         public static Character Current(Player p) => Selected ?? Auto(p);
@@ -134,11 +133,11 @@ namespace ValheimMMO.WowHud
         {
             // Read once, because the getter can clear the selection as a side effect.
             Character selected = Selected;
-            if ((UnityEngine.Object)selected != (UnityEngine.Object)null &&
+            if (selected != null &&
                 ValheimMMO.Classes.Combat.Hostile(p, selected))
                 return selected;   // the selected enemy wins
             Character shown = Auto(p);
-            if ((UnityEngine.Object)shown != (UnityEngine.Object)null && ValheimMMO.Classes.Combat.Hostile(p, shown))
+            if (shown != null && ValheimMMO.Classes.Combat.Hostile(p, shown))
                 return shown;
             // Nothing shown is hostile, so take the nearest hostile roughly in front. Roaming ones
             // count too, not only alerted ones.
@@ -167,7 +166,7 @@ namespace ValheimMMO.WowHud
         public static string CycleEnemy()
         {
             Player me = Player.m_localPlayer;
-            if ((UnityEngine.Object)me == (UnityEngine.Object)null) return "Not in game";
+            if (me == null) return "Not in game";
             var list = EnemiesInFront(me, EnemyRange);   // in front, and within 2 m whatever the direction
             if (list.Count == 0) return "No enemy in front of you";
             // Selection not in the list gives -1, so the next pick is index 0, the nearest. The
@@ -181,13 +180,13 @@ namespace ValheimMMO.WowHud
         public static string TargetAimed()
         {
             Player p = Player.m_localPlayer;
-            if ((UnityEngine.Object)p == (UnityEngine.Object)null) return "Not in game";
+            if (p == null) return "Not in game";
             // A dead or missing hovered character falls back to the crosshair pick.
             Character c = Hovering(p);
             // Hovering yourself also falls back to the ray pick.
-            if ((UnityEngine.Object)c == (UnityEngine.Object)null || (UnityEngine.Object)c == (UnityEngine.Object)p ||
+            if (c == null || c == p ||
                 c.IsDead()) c = AimedAt(p);
-            if ((UnityEngine.Object)c == (UnityEngine.Object)null) return "Nothing under your crosshair";
+            if (c == null) return "Nothing under your crosshair";
             Select(c);
             return null;
         }
@@ -196,9 +195,9 @@ namespace ValheimMMO.WowHud
         /// character blocking the line of sight.</summary>
         private static Character AimedAt(Player p)
         {
-            Camera cam = (UnityEngine.Object)GameCamera.instance != (UnityEngine.Object)null
+            Camera cam = GameCamera.instance != null
                 ? GameCamera.instance.GetComponent<Camera>() : null;
-            if ((UnityEngine.Object)cam == (UnityEngine.Object)null) return null;
+            if (cam == null) return null;
             // Mask is computed on first use and cached.
             if (_aimMask == 0)
                 _aimMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
@@ -209,7 +208,7 @@ namespace ValheimMMO.WowHud
             float bestProgress = float.MaxValue;
             foreach (var t in AimNear)
             {
-                if ((UnityEngine.Object)t == (UnityEngine.Object)null || (UnityEngine.Object)t == (UnityEngine.Object)p ||
+                if (t == null || t == p ||
                     t.IsDead())
                     continue;
                 Vector3 to = t.GetCenterPoint() - o;
@@ -243,24 +242,24 @@ namespace ValheimMMO.WowHud
         {
             var f = Selected as Player;
             // Null only for another player who is not friendly. Yourself is always returned.
-            return (UnityEngine.Object)f != (UnityEngine.Object)null && (UnityEngine.Object)f != (UnityEngine.Object)p &&
+            return f != null && f != p &&
                 !ValheimMMO.Classes.Combat.Friendly(p, f) ? null : f;
         }
         /// <summary>Friendly frame semantics: yourself, a friendly player, or a tamed
         /// creature.</summary>
         public static bool IsFriendly(Player p, Character c)
         {
-            if ((UnityEngine.Object)c == (UnityEngine.Object)p) return true;
+            if (c == p) return true;
             Player pl = c as Player;
             // Non-players count as friendly only when tamed.
-            return pl == null ? (UnityEngine.Object)c != (UnityEngine.Object)null && c.IsTamed()
+            return pl == null ? c != null && c.IsTamed()
                               : ValheimMMO.Classes.Combat.Friendly(p, pl);
         }
         private static Character Auto(Player p)
         {
             Character h = Hovering(p);   // only show it while it is alive
             // Hovered players are never shown automatically.
-            if ((UnityEngine.Object)h != (UnityEngine.Object)null && !h.IsPlayer() && !h.IsDead()) return h;
+            if (h != null && !h.IsPlayer() && !h.IsDead()) return h;
             // The creature we hurt, for a while after the hit and only while it is near.
             return _last != null && !_last.IsDead() && UnityEngine.Time.time - _lastTime < 12f &&
                 Vector3.Distance(_last.transform.position, p.transform.position) < EnemyKeepRange ? _last : null;
@@ -271,7 +270,7 @@ namespace ValheimMMO.WowHud
         {
             Player me = Player.m_localPlayer;
             // Without a local player the selection is cleared outright.
-            if ((UnityEngine.Object)me == (UnityEngine.Object)null) { _selected = null; return; }
+            if (me == null) { _selected = null; return; }
             // At most one acquire every 0.25 s.
             if (UnityEngine.Time.time >= _nextAcquire)       // Physics query, cheap to throttle
             {
@@ -282,10 +281,10 @@ namespace ValheimMMO.WowHud
               {
                     // An empty slot takes any suitable hostile. A self target is replaced only by
                     // an alerted one.
-                    if (_selected == null || _selected == (UnityEngine.Object)me)
+                    if (_selected == null || _selected == me)
                     {
-                        Character c = Acquire(me, _selected == (UnityEngine.Object)me);
-                        if ((UnityEngine.Object)c != (UnityEngine.Object)null) _selected = c;
+                        Character c = Acquire(me, _selected == me);
+                        if (c != null) _selected = c;
                     }
                 }
             }
@@ -313,7 +312,7 @@ namespace ValheimMMO.WowHud
             float bestDist = float.MaxValue;
             foreach (var c in Near)
             {
-                if ((UnityEngine.Object)c == (UnityEngine.Object)null || (UnityEngine.Object)c == (UnityEngine.Object)p ||
+                if (c == null || c == p ||
                     c is Player || c.IsDead())
                     continue;
                 var ai = c.GetBaseAI() as MonsterAI;
@@ -321,7 +320,7 @@ namespace ValheimMMO.WowHud
                 // Only things that can actually hurt you; alerted ones first, nearest wins
                 // either way.
                 if (!ValheimMMO.Classes.Combat.Hostile(p, c)) continue;
-                if (c == (UnityEngine.Object)_cleared && UnityEngine.Time.time - _clearedAt < ClearedMemory) continue;
+                if (c == _cleared && UnityEngine.Time.time - _clearedAt < ClearedMemory) continue;
                 var to = c.transform.position - p.transform.position;
                 to.y = 0;
                 // Alerted, chasing you, or within 8 m.
@@ -347,7 +346,7 @@ namespace ValheimMMO.WowHud
         public static string TargetSelf()
         {
             Player p = Player.m_localPlayer;
-            if ((UnityEngine.Object)p == (UnityEngine.Object)null) return "Not in game";
+            if (p == null) return "Not in game";
             Select(p);
             return null;
         }
@@ -367,7 +366,7 @@ namespace ValheimMMO.WowHud
             if (m.Simulated) return PartyManager.DisplayName(m) + " is simulated (no character to target)";
             // Only loaded players are found, so one beyond load distance reads as too far.
             var pl = PlayerOf(m.PeerId);
-            if ((UnityEngine.Object)pl == (UnityEngine.Object)null) return m.Name + " is too far away";
+            if (pl == null) return m.Name + " is too far away";
             Select(pl);
             return null;
         }
@@ -376,11 +375,11 @@ namespace ValheimMMO.WowHud
         public static string CycleFriendly()
         {
             Player p = Player.m_localPlayer;
-            if ((UnityEngine.Object)p == (UnityEngine.Object)null) return "Not in game";
+            if (p == null) return "Not in game";
             var near = new List<Player>();
             // Searches within EnemyRange (40 m).
             Player.GetPlayersInRange(p.transform.position, EnemyRange, near);
-            var list = near.Where(x => (UnityEngine.Object)x != (UnityEngine.Object)p &&
+            var list = near.Where(x => x != p &&
                     ValheimMMO.Classes.Combat.Friendly(p, x))
                 .OrderBy(x => Vector3.Distance(x.transform.position, p.transform.position)).ToList();
             if (list.Count == 0) return "No friendly player nearby";
@@ -391,11 +390,11 @@ namespace ValheimMMO.WowHud
         /// <summary>A loaded player by name.</summary>
         public static string TargetName(string name)
         {
-            if ((UnityEngine.Object)Player.m_localPlayer == (UnityEngine.Object)null) return "Not in game";
+            if (Player.m_localPlayer == null) return "Not in game";
             // Case-insensitive. With duplicate names the first loaded match wins.
             var pl = Player.GetAllPlayers().FirstOrDefault(x =>
                 string.Equals(x.GetPlayerName(), name, StringComparison.OrdinalIgnoreCase));
-            if ((UnityEngine.Object)pl == (UnityEngine.Object)null) return "No player '" + name + "' nearby";
+            if (pl == null) return "No player '" + name + "' nearby";
             Select(pl);
             return null;
         }
@@ -410,10 +409,10 @@ namespace ValheimMMO.WowHud
         public static long PeerOf(Player pl)
         {
             // The local player's peer comes from the party manager, not from its ZDO.
-            if ((UnityEngine.Object)pl == (UnityEngine.Object)Player.m_localPlayer) return PartyManager.MyPeer;
-            var nv = (UnityEngine.Object)pl != (UnityEngine.Object)null ? pl.GetComponent<ZNetView>() : null;
+            if (pl == Player.m_localPlayer) return PartyManager.MyPeer;
+            var nv = pl != null ? pl.GetComponent<ZNetView>() : null;
             // Without a valid ZNetView the peer is 0.
-            return (UnityEngine.Object)nv != (UnityEngine.Object)null && nv.IsValid()
+            return nv != null && nv.IsValid()
                 ? nv.GetZDO().GetOwner() : 0L;
         }
 #region Escape
@@ -428,7 +427,7 @@ namespace ValheimMMO.WowHud
             // reported to all.
             if (_escFrame == UnityEngine.Time.frameCount) return true;
             // Returns false when nothing is selected, so Escape keeps its normal use.
-            if ((UnityEngine.Object)_selected == (UnityEngine.Object)null ||
+            if (_selected == null ||
                 !ZInput.GetKeyDown(KeyCode.Escape, false) ||
                 !ValheimMMO.Classes.AbilityRunner.CanTakeInput())
                 return false;
