@@ -155,7 +155,7 @@ namespace ValheimMMO.UI
             if (WowHud.ActionBar.Bounds(out aaLeft, out aaRight, out aaTop) && gui.m_container != null)
             {
                 float left = br.x - 24f * unit;
-                float right = left - gui.m_container.rect.width * ((Transform)gui.m_player).lossyScale.x;
+                float right = left - gui.m_container.rect.width * gui.m_player.lossyScale.x;
                 // The crafting column spans from left back by one container width at bag scale. If
                 // the action bar overlaps that span, within 6 units, the crafting top is lifted
                 // clear of the bar.
@@ -402,7 +402,7 @@ namespace ValheimMMO.UI
             gui.m_player.GetWorldCorners(Corners);
             float chrome0 = drawn.Empty ? Corners[1].y
                                                     : Mathf.Max(Corners[1].y, drawn.Y1);
-            float visibleSpan = grid.m_gridRoot.rect.height * ((Transform)grid.m_gridRoot).lossyScale.y;
+            float visibleSpan = grid.m_gridRoot.rect.height * grid.m_gridRoot.lossyScale.y;
 
             // Row pitch in screen units.
             float step = grid.m_elementSpace * unit;

@@ -83,10 +83,10 @@ namespace ValheimMMO.UI
                          + string.Join(",", live.score.Select(x => x.ToString()).ToArray())
                          + string.Join(",", live.players.Select(p => $"{p.name}{p.team}{p.kills}{p.deaths}{p.obj1}{p.obj2}{p.honor}").ToArray())
                          + Mathf.FloorToInt(live.timeLeft / 10f)   // the clock ticks, but a rebuild every ten seconds is enough
-                         + "/" + (live.phase == "prep" ? Mathf.RoundToInt((float)live.phaseLeft) : 0);
+                         + "/" + (live.phase == "prep" ? Mathf.RoundToInt(live.phaseLeft) : 0);
             // The tab, the selection, the party state and the entered match are here too, so any
             // of them changing also forces a rebuild.
-            return $"{_tab}|{_selected}|{s.queued}{s.map}{Mathf.FloorToInt(s.since / 10f)}{s.deserter > 0f}{Mathf.FloorToInt(s.deserter / 30f)}{s.inMatch}{s.invite?.match}/{(s.invite != null ? Mathf.RoundToInt((float)BgClient.InviteLeft) : 0)}|{maps}|{match}|{PartyManager.InParty}{PartyManager.IsLeader}|{BgClient.Entered?.match}";
+            return $"{_tab}|{_selected}|{s.queued}{s.map}{Mathf.FloorToInt(s.since / 10f)}{s.deserter > 0f}{Mathf.FloorToInt(s.deserter / 30f)}{s.inMatch}{s.invite?.match}/{(s.invite != null ? Mathf.RoundToInt(BgClient.InviteLeft) : 0)}|{maps}|{match}|{PartyManager.InParty}{PartyManager.IsLeader}|{BgClient.Entered?.match}";
         }
 
         private static void Rebuild(string sig)

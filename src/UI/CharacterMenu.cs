@@ -386,7 +386,7 @@ namespace ValheimMMO.UI
         /// slots are left out.
         /// </summary>
         private static IEnumerable<GearSlot> AllSlots =>
-            ((IEnumerable<GearSlot>)LeftColumn).Concat(RightColumn).Concat(BottomRow).Concat(BottomExtrasCaster).Concat(new[] { GearSlot.Quiver });
+            LeftColumn.Concat(RightColumn).Concat(BottomRow).Concat(BottomExtrasCaster).Concat(new[] { GearSlot.Quiver });
         public static float AverageItemLevel(Player p)
         {
             List<int> levels = AllSlots.Select(s => ItemIn(p, s)).Where(i => i != null).Select(LootRoller.ItemLevel).ToList();

@@ -841,7 +841,7 @@ public static class ChatLayout
             window = R(s?.Win), background = R(s?.Back), backgroundOn = s?.BackImage != null && s.BackImage.enabled,
             frame = frameOn ? R(_frame) : null,
             view = s?.View != null ? R(view) : null,
-            viewMasked = mask != null && mask.enabled && s.Out != null && s.Out.parent == (Transform)s.View,
+            viewMasked = mask != null && mask.enabled && s.Out != null && s.Out.parent == s.View,
             field = R(s?.Out), input = R(s?.In),
             inputVisible = s?.In != null && s.In.gameObject.activeInHierarchy,
             tabs = R(bar), tabsOn = bar != null && bar.gameObject.activeInHierarchy, tabScale = bar != null ? bar.transform.localScale.x : 0f,

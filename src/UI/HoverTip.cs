@@ -93,7 +93,7 @@ namespace ValheimMMO.UI
         {
             RectTransform canvas = UiKit.Canvas as RectTransform;
             if (canvas == null || _box == null) return;
-            Canvas c = ((RectTransform)canvas).GetComponentInParent<Canvas>();
+            Canvas c = canvas.GetComponentInParent<Canvas>();
             Camera cam = c != null && c.renderMode != RenderMode.ScreenSpaceOverlay ? c.worldCamera : null;
             if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(canvas, MmoNav.PointerOverride ?? (Vector2)Input.mousePosition, cam, out Vector2 cursor)) return;
 

@@ -69,7 +69,7 @@ namespace ValheimMMO.UI
             // pointer events.
             Graphic graphic = target.GetComponent<Graphic>();
             if (graphic != null) graphic.raycastTarget = true;
-            else ((Image)target.AddComponent<Image>()).color = new Color(0f, 0f, 0f, 0f);
+            else target.AddComponent<Image>().color = new Color(0f, 0f, 0f, 0f);
             // Reuses an existing trigger, so several attaches on one object add entries to the
             // same list.
             return target.GetComponent<EventTrigger>() ?? target.AddComponent<EventTrigger>();

@@ -709,8 +709,8 @@ namespace ValheimMMO.UI
                 long got = System.Math.Min(Progress.Progress(d), (long)d.count);
                 var bar = new ProgressBar(row, new Vector2(0f, 1f), new Vector2(right - 200f, -Mathf.Round((bodyH - EarnH) / 2f)),
                     new Vector2(200f, EarnH), Theme.Gold, 15, new Vector2(0f, 1f));
-                bar.Snap((float)got / (float)d.count);
-                bar.Set((float)got / (float)d.count, string.Format("{0:N0} / {1:N0}", got, d.count));
+                bar.Snap((float)got / d.count);
+                bar.Set((float)got / d.count, string.Format("{0:N0} / {1:N0}", got, d.count));
             }
             UiKit.PlaceBox(UiKit.PointsTag(row, 1, done), tagX, Mathf.Round((bodyH - 24f) / 2f), IconS, 24f);
             HoverTip.Add(row, done ? "Done: +1 Saga point for the account." : "Gives the whole account 1 Saga point, once.");

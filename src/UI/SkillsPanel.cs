@@ -32,7 +32,7 @@ namespace ValheimMMO.UI
             // Clearing on close means reopening always rebuilds.
             if (!IsOpen) { _built = null; return; }
             Player player = Player.m_localPlayer;
-            if ((Object)player == null) return;
+            if (player == null) return;
             HeroWindow.Place();
             string signature = Signature(player);
             // The page is rebuilt only when the signature differs from the one it was last built

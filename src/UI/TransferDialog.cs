@@ -63,7 +63,7 @@ public static class TransferDialog
     while (Results.TryDequeue(out var apply))
     {
       try { apply(); }
-      catch (Exception e) { Plugin.Log.LogWarning((object)("Move character: " + e.Message)); }
+      catch (Exception e) { Plugin.Log.LogWarning("Move character: " + e.Message); }
       // The version is bumped even when a result throws, so the next open tick still rebuilds.
       _version++;
     }

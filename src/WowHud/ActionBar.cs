@@ -1550,7 +1550,7 @@ namespace ValheimMMO.WowHud
             // it flashes.
             if (show == b.ShownDurability) return;
             b.ShownDurability = show;
-            var bar = ((Component)b.Durability).transform.parent.gameObject;
+            var bar = b.Durability.transform.parent.gameObject;
             bool visible = show != -1f;
             if (bar.activeSelf != visible) bar.SetActive(visible);
             if (!visible) return;

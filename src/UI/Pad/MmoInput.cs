@@ -325,7 +325,7 @@ public static class MmoInput {
         if (_worldPad && !layer && p && ValheimMMO.Classes.AbilityRunner.CanTakeInput()) {
             if (Down("TargetNextEnemy")) Say(p, WowHud.TargetTracker.CycleEnemy());
             else if (Down("TargetFriendly")) Say(p, WowHud.TargetTracker.CycleFriendly());
-            else if (Down("TargetSelf")) { if (WowHud.TargetTracker.Selected == (Character)p) WowHud.TargetTracker.Clear(); else Say(p, WowHud.TargetTracker.TargetSelf()); }
+            else if (Down("TargetSelf")) { if (WowHud.TargetTracker.Selected == p) WowHud.TargetTracker.Clear(); else Say(p, WowHud.TargetTracker.TargetSelf()); }
         }
         /// Valheim's Sit moves to a quick R3 tap: released within 0.33s of the press.
         if (_worldPad && !layer && p && !Hud.InRadial() && ZInput.GetButtonUp("JoyRStick") && ZInput.GetButtonLastPressedTimer("JoyRStick") < 0.33f) ToggleSit(p);
