@@ -644,8 +644,8 @@ namespace ValheimMMO.Playtest
             // An empty string means nothing is worn. The report prints "none" for wand and
             // off-hand.
             snap.Weapon = w != null ? Localization.instance.Localize(w.m_shared.m_name) : "";
-            ItemDrop.ItemData wand2 = Wands.Worn(p);
-            snap.Wand = wand2 != null ? Localization.instance.Localize(wand2.m_shared.m_name) : "";
+            ItemDrop.ItemData wand = Wands.Worn(p);
+            snap.Wand = wand != null ? Localization.instance.Localize(wand.m_shared.m_name) : "";
             ItemDrop.ItemData off = ((Humanoid)p).GetInventory().GetAllItems().FirstOrDefault(i => i.m_equipped && CasterOffhands.Is(i));
             snap.Offhand = off != null ? Localization.instance.Localize(off.m_shared.m_name) : "";
             if (gear?["missing"] is JArray m && m.Count > 0)

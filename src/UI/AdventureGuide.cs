@@ -591,10 +591,10 @@ namespace ValheimMMO.UI
                 // Leader lines and the Outlaws fact are kept only when the camp's zone is known.
                 // Veil strips the Outlaws fact, so it is added back afterwards.
                 var bosses = known ? e.Bosses.ToList() : new List<BossLine>();
-                var band2 = known ? e.Facts.FirstOrDefault(x => x.Label == "Outlaws") : null;
+                var outlaws = known ? e.Facts.FirstOrDefault(x => x.Label == "Outlaws") : null;
                 Veil(e, "Undiscovered camp", zone);
                 e.Intro = "A safe town with a Flight Master, quest givers and a sanctuary ward. " + FindHint(zone);
-                if (band2 != null) e.Facts.Add(band2);
+                if (outlaws != null) e.Facts.Add(outlaws);
                 e.Bosses.AddRange(bosses);
                 e.Loot.AddRange(loot);
             }

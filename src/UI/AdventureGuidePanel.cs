@@ -533,17 +533,17 @@ namespace ValheimMMO.UI
         public static List<QuestDef> Offers(Player p)
         {
             var seen = new HashSet<string>();
-            var out0 = new List<QuestDef>();
+            var offers = new List<QuestDef>();
             // The set keeps a quest listed once even if several NPCs return it. The npc check
             // keeps it only under the NPC named as its giver.
             foreach (var npc in QuestManager.Db.npcs)
                 foreach (var q in QuestManager.ForNpc(npc.id))
                     if (q.npc == npc.id && seen.Add(q.id) && QuestManager.StatusOf(p, q) == QuestStatus.Available)
-                        out0.Add(q);
+                        offers.Add(q);
             int level = ProgressionData.Get(p).Level;
             // Quests sort by distance from the player's level, then by title. Example: at level
             // 10, a level 8 quest (distance 2) comes before a level 13 one (distance 3).
-            return out0.OrderBy(q => Math.Abs(QuestManager.QuestLevel(q) - level)).ThenBy(q => q.title).ToList();
+            return offers.OrderBy(q => Math.Abs(QuestManager.QuestLevel(q) - level)).ThenBy(q => q.title).ToList();
         }
 
         private static Sprite QuestGlyph(string cat)

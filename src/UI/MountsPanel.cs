@@ -230,11 +230,11 @@ namespace ValheimMMO.UI
 
             if (descH > 0f)
             {
-                Text desc2 = UiKit.Fill(UiKit.Box("Desc", card, TextX, DescY,
+                Text descText = UiKit.Fill(UiKit.Box("Desc", card, TextX, DescY,
                     textW, descH), desc, TextStyle.Small,
                     own ? Theme.Text : Theme.TextDim);
-                desc2.horizontalOverflow = HorizontalWrapMode.Wrap;
-                desc2.verticalOverflow = VerticalWrapMode.Overflow;
+                descText.horizontalOverflow = HorizontalWrapMode.Wrap;
+                descText.verticalOverflow = VerticalWrapMode.Overflow;
             }
 
             // Owned mounts get a Summon/Dismiss button: click to ride,

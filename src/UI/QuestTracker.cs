@@ -187,9 +187,9 @@ public static class QuestTracker
             .Where(id => Quests.QuestManager.Get(id) != null).ToList();
         // Filtered against actives too, so a tracked id whose definition is gone is never looked
         // up.
-        var show4 = Tracked(player).Where(actives.Contains).Take(MaxShown).ToList();
+        var tracked = Tracked(player).Where(actives.Contains).Take(MaxShown).ToList();
         // Nothing tracked: completed quests first, then the newest taken.
-        var quests = show4.Count > 0 ? show4 : actives
+        var quests = tracked.Count > 0 ? tracked : actives
             .Select((id, i) => new { id, i })
             .OrderByDescending(x => Quests.QuestManager.IsComplete(player, Quests.QuestManager.Get(x.id)))
             .ThenByDescending(x => x.i)

@@ -205,12 +205,12 @@ namespace ValheimMMO.UI
                     // bad when nothing was repaired.
                     Action go = () =>
                     {
-                        string left2;
-                        int n = RepairKits.RepairAll(p, out left2);
+                        string firstWhy;
+                        int n = RepairKits.RepairAll(p, out firstWhy);
                         string msg = n <= 0
-                            ? (left2 ?? "Nothing to repair")
+                            ? (firstWhy ?? "Nothing to repair")
                             : string.Format("Repaired {0} item{1}", n, n == 1 ? "" : "s")
-                              + (left2 != null ? ". " + left2 : "");
+                              + (firstWhy != null ? ". " + firstWhy : "");
                         Toast.Show(msg, n <= 0 ? (Color?)Theme.Bad : null, 4f);
                         _built = null;
                     };

@@ -182,12 +182,12 @@ public static class VehiclePanel
         {
             var row = flow.Row(44f, gap: 6f);
             UiKit.RowText(row, who, TextStyle.BodyBold, 16f, 340f, Theme.Text, false, 0f, 0f);
-            var keep2 = who;
+            var name = who;
             UiKit.RowButton(row, "Remove", 4f, 120f, () =>
             {
                 // This is an exact match, which is enough because AddName already refuses
                 // case-only duplicates.
-                _names.RemoveAll(n => n == keep2);
+                _names.RemoveAll(n => n == name);
                 Rebuild();
             }, true, ButtonKind.Secondary);
         }

@@ -681,17 +681,17 @@ namespace ValheimMMO.WowHud
                 // For example, a creature 20 m away with a 40 m range gives 0.5: scale 0.875 times
                 // Scale.
                 float near = Mathf.Clamp01(p.Distance / range);
-                float target2 = Scale * (p.IsTarget ? 1.25f : Mathf.Lerp(1f, 0.75f, near));
+                float targetScale = Scale * (p.IsTarget ? 1.25f : Mathf.Lerp(1f, 0.75f, near));
                 // Only written when it changes.
-                if (p.Root.localScale.x != target2)
-                    p.Root.localScale = new Vector3(target2, target2, 1f);
+                if (p.Root.localScale.x != targetScale)
+                    p.Root.localScale = new Vector3(targetScale, targetScale, 1f);
                 // Alpha stays at 1 up to about 41% of the range, then drops to 0.15 at the edge.
                 // At half range it is 0.875.
                 float alpha = p.IsTarget ? 1f : Mathf.Clamp(Mathf.Lerp(1.6f, 0.15f, near), 0.15f, 1f);
 
                 // A bar that would show half off the screen fades the rest of the way, instead of popping
                 // out the moment its centre crosses the edge.
-                float halfWidth = 0.5f * p.Root.sizeDelta.x * target2;
+                float halfWidth = 0.5f * p.Root.sizeDelta.x * targetScale;
                 // Horizontally, the bar's scaled half width is taken off. Vertically, only the
                 // distance of the centre from the edge counts.
                 float inset = Mathf.Min(Mathf.Min(point.x - halfWidth, Screen.width - point.x - halfWidth), Mathf.Min(point.y, Screen.height - point.y));
