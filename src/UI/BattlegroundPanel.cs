@@ -186,9 +186,7 @@ namespace ValheimMMO.UI
             var m = BgClient.Match ?? BgClient.LastMatch;
             if (m == null)
             {
-                var e0 = _win.NewContent();
-                var f0 = new Flow(e0);
-                f0.Note("No battle yet. Queue for one on the Queue tab.", 60f);
+                new Flow(_win.NewContent()).Note("No battle yet. Queue for one on the Queue tab.", 60f);
                 _win.NoFooter();
                 return;
             }
