@@ -93,7 +93,7 @@ namespace ValheimMMO.UI
         private static List<Skills.Skill> List(Player p)
         {
             return p.GetSkills().GetSkillList()
-                .Where(s => s.m_info != null && s.m_info.m_skill != Skills.SkillType.None && (int)s.m_info.m_skill != 999)
+                .Where(s => s.m_info != null && s.m_info.m_skill != Skills.SkillType.None && s.m_info.m_skill != Skills.SkillType.All)
                 .ToList();
         }
 

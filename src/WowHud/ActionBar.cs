@@ -294,7 +294,7 @@ namespace ValheimMMO.WowHud
                     // Unity numbers Keypad0 to Keypad9 as 256 to 265, so Keypad3 shows "N3". Mouse
                     // buttons count from one, so Mouse3 shows "M4". Any other name longer than
                     // three letters keeps its first three.
-                    string name = (int)Key >= 256 && (int)Key <= 265 ? "N" + ((int)Key - 256)
+                    string name = (int)Key >= (int)KeyCode.Keypad0 && (int)Key <= (int)KeyCode.Keypad9 ? "N" + ((int)Key - (int)KeyCode.Keypad0)
                         : (int)Key >= (int)KeyCode.Mouse0 && (int)Key <= (int)KeyCode.Mouse6 ? "M" + ((int)Key - (int)KeyCode.Mouse0 + 1)
                         : cap.Length <= 3 ? cap : cap.Substring(0, 3);
                     // Modifier letters come in the order c, a, s, so Ctrl+Shift+F2 shows "csF2".
