@@ -285,7 +285,7 @@ namespace ValheimMMO.UI
                 e.Intro = string.Format("Not explored yet. Creatures of level {0} to {1}. Travel there to learn more.", z.Min, z.Max);
                 e.Facts.Add(new Fact("Levels", z.Min + "-" + z.Max));
                 e.Facts.Add(new Fact("Gear", z.Name + " tier, item level " + z.ItemLevel));
-                e.Facts.Add(new Fact("Status", "Not explored yet", "#ada18c"));
+                e.Facts.Add(new Fact("Status", "Not explored yet", Theme.HexDim));
                 AddShipFact(e, found);
                 return e;
             }
@@ -300,7 +300,7 @@ namespace ValheimMMO.UI
             if (camp != null) Place(e, camp.Id, found);
             e.Facts.Add(new Fact("Levels", z.Min + "-" + z.Max));
             e.Facts.Add(new Fact("Gear", z.Name + " tier, item level " + z.ItemLevel));
-            if (camp != null) e.Facts.Add(new Fact("Camp", campFound ? camp.Name : "Not found yet", campFound ? null : "#ada18c"));
+            if (camp != null) e.Facts.Add(new Fact("Camp", campFound ? camp.Name : "Not found yet", campFound ? null : Theme.HexDim));
             e.Facts.Add(new Fact("Boss", (bossSeen ? boss : UnknownBoss) + " (level " + z.BossLevel + ")"));
             var bandRoster = Humans.HumanRoster.ForBiome(z.Biome);
             if (bandRoster != null) e.Facts.Add(new Fact("Outlaws", bandRoster.Name));
@@ -502,7 +502,7 @@ namespace ValheimMMO.UI
 
             e.Facts.Add(new Fact("Level", level + " (come at " + e.Min + "+)"));
             e.Facts.Add(new Fact("Zone", zone.Name));
-            e.Facts.Add(new Fact("Status", e.Defeated ? "Defeated" : "Not defeated yet", e.Defeated ? "#73d161" : "#ada18c"));
+            e.Facts.Add(new Fact("Status", e.Defeated ? "Defeated" : "Not defeated yet", e.Defeated ? Theme.HexGood : Theme.HexDim));
             e.Bosses.Add(new BossLine { Name = locName, Level = level, Note = "A group fight: three to five players" });
 
             int tier = zone.Tier;
@@ -521,7 +521,7 @@ namespace ValheimMMO.UI
                 Veil(e, UnknownBoss, zone);
                 e.Intro = "The boss of the " + (ZoneKnown(zone) ? zone.Name : "lands beyond") + ", a fight for a group of three to five. " + FindHint(zone);
                 e.Facts.RemoveAll(f => f.Label == "Status");
-                e.Facts.Add(new Fact("Status", "Not seen yet", "#ada18c"));
+                e.Facts.Add(new Fact("Status", "Not seen yet", Theme.HexDim));
                 e.Loot.Add(new LootLine("Two pieces of boss gear, Bind on Pickup", Loot.LootRoller.RarityColor(Loot.Rarity.Rare)));
             }
             return e;
@@ -555,8 +555,8 @@ namespace ValheimMMO.UI
 
             // The flight path: unknown until the player has discovered the camp.
             e.Facts.Add(found.Contains(f.Id)
-                ? new Fact("Flight path", "Discovered", "#73d161")
-                : new Fact("Flight path", "Not discovered yet", "#ada18c"));
+                ? new Fact("Flight path", "Discovered", Theme.HexGood)
+                : new Fact("Flight path", "Not discovered yet", Theme.HexDim));
             // What this camp's quest-givers send the player on. Quests are per camp rather than per
             // zone, so three camps in one zone each have their own quests, and each must be counted.
             var givers = new HashSet<string>(QuestManager.Db.npcs
@@ -629,8 +629,8 @@ namespace ValheimMMO.UI
             e.Facts.Add(new Fact("Zone", zone.Name + " (levels " + zone.Min + "-" + zone.Max + ")"));
             if (camp?.FlightMaster != null) e.Facts.Add(new Fact("Flight Master", camp.FlightMaster.name));
             e.Facts.Add(e.Visited
-                ? new Fact("Flight path", "Discovered", "#73d161")
-                : new Fact("Flight path", "Not discovered yet", "#ada18c"));
+                ? new Fact("Flight path", "Discovered", Theme.HexGood)
+                : new Fact("Flight path", "Not discovered yet", Theme.HexDim));
             // The services inside it.
             var services = QuestManager.Db.npcs
                 .Where(n => n.camp == "capital" && !string.IsNullOrEmpty(n.role) && n.role != "quest" && n.role != "flight" && n.RoleOn)
@@ -728,7 +728,7 @@ namespace ValheimMMO.UI
         {
             // For a 10-15 range: level 7 or less is red, 8-9 orange, 10-17 green, and 18 and up
             // grey.
-            return level < min - 2 ? "#e65242" : level < min ? "#ff9e40" : level > max + 2 ? "#807869" : "#73d161";
+            return level < min - 2 ? Theme.HexBad : level < min ? Theme.HexWarn : level > max + 2 ? Theme.HexMuted : Theme.HexGood;
         }
 
         /// <summary>The fact naming the boss a key needs, and whether it is done.</summary>
@@ -747,8 +747,8 @@ namespace ValheimMMO.UI
                 title2 = z != null && ZoneKnown(z) && TierOpenOf(z) ? "the boss of the " + z.Name : "a boss you haven't met yet";
             }
             return e.HasKey
-                ? new Fact("Requires", title2 + " defeated (done)", "#73d161")
-                : new Fact("Requires", "Defeat " + title2 + " first", "#e65242");
+                ? new Fact("Requires", title2 + " defeated (done)", Theme.HexGood)
+                : new Fact("Requires", "Defeat " + title2 + " first", Theme.HexBad);
         }
 
         private static void AddShipFact(Entry e, HashSet<string> found)
@@ -760,7 +760,7 @@ namespace ValheimMMO.UI
             string from = master != null && CampKnown(camp, found) ? ", from " + master.name + " at the " + (Camps.Get(camp)?.Name ?? "camp") : ", from a harbour master";
             // A ship counts as known once the player's sailing tier reaches the zone's tier.
             bool have = Sailing.SailingClient.Tier >= tier.Tier;
-            e.Facts.Add(new Fact("By sea", string.Format("A {0}: {1} (level {2}){3}{4}", tier.Ship, tier.Name, tier.Level, from, have ? " (known)" : ""), have ? "#73d161" : null));
+            e.Facts.Add(new Fact("By sea", string.Format("A {0}: {1} (level {2}){3}{4}", tier.Ship, tier.Name, tier.Level, from, have ? " (known)" : ""), have ? Theme.HexGood : null));
         }
 
         private static void Place(Entry e, string campId, HashSet<string> found)

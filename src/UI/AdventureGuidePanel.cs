@@ -280,7 +280,7 @@ namespace ValheimMMO.UI
             _builtTab = _tab;
             var zone = Zones.ForLevel(_level);
             // The level cap shows only while the realm is not fully open.
-            string cap = OpenZones.All ? "" : Theme.Tint("  ·  The realm is open to level " + OpenZones.LevelCap, "#ada18c");
+            string cap = OpenZones.All ? "" : Theme.Tint("  ·  The realm is open to level " + OpenZones.LevelCap, Theme.HexDim);
             _win.SetTitle("Adventure Guide", "Level " + _level + ": " + zone.Name + cap);
             _win.SetTabs(Tabs, _tab, SelectTab);
             var root = _win.NewContent();
@@ -343,7 +343,7 @@ namespace ValheimMMO.UI
             // The id is copied to a local so each card's click selects its own entry.
             ListCard(flow, width, selected, () => { Selected[_tab] = id; },
                 null, KindGlyph(e.Kind), e.Name, name,
-                Theme.Tint(e.Levels, e.Open ? AdventureGuide.LevelHex(_level, e.Min, e.Max) : "#807869"),
+                Theme.Tint(e.Levels, e.Open ? AdventureGuide.LevelHex(_level, e.Min, e.Max) : Theme.HexMuted),
                 sub);
         }
 
@@ -404,7 +404,7 @@ namespace ValheimMMO.UI
             string lv = e.Kind == AdventureGuide.Kind.Raid ? "Level " + e.Min + "+" : "Levels " + e.Levels;
             Para(flow, KindLabel(e.Kind) + "  ·  " + e.Zone + "  ·  " + Theme.Tint(lv, AdventureGuide.LevelHex(_level, e.Min, e.Max)),
                 TextStyle.SmallBold, Theme.TextDim, gap: 4f);
-            Para(flow, "Where: " + e.Where + (e.Known ? "" : Theme.Tint("  (not found yet: once you have been there, Show on map marks it)", "#807869")), TextStyle.Caption, Theme.Text, gap: 8f);
+            Para(flow, "Where: " + e.Where + (e.Known ? "" : Theme.Tint("  (not found yet: once you have been there, Show on map marks it)", Theme.HexMuted)), TextStyle.Caption, Theme.Text, gap: 8f);
             // The not-open note takes precedence over the locked note.
             if (!e.Open)
                 Para(flow, e.Closed + ".", TextStyle.SmallBold, Theme.Warn, gap: 8f);
@@ -458,7 +458,7 @@ namespace ValheimMMO.UI
                     // Picking a related entry may switch to its own chapter.
                     var line = flow.Row(36f, false, () => Select(entry), 4f, null);
                     UiKit.RowText(line, r.Name, TextStyle.Small, 14f, 360f, Theme.Text, false);
-                    UiKit.RowText(line, Theme.Tint(KindLabel(r.Kind) + "  ·  " + r.Levels, "#ada18c"), TextStyle.Caption, CardPad, 200f, Theme.Text, true);
+                    UiKit.RowText(line, Theme.Tint(KindLabel(r.Kind) + "  ·  " + r.Levels, Theme.HexDim), TextStyle.Caption, CardPad, 200f, Theme.Text, true);
                 }
             }
             UiKit.SetScrollHeight(page, flow.Y + CardPad);
@@ -772,7 +772,7 @@ namespace ValheimMMO.UI
             if (!string.IsNullOrEmpty(right))
                 UiKit.Fill(UiKit.Box("Level", card, width - CardPad - CardRightW, 11f, CardRightW, 24f), right, TextStyle.SmallBold, Theme.Text, TextAnchor.MiddleRight);
             // The line under a row, shrinking to one line before it runs over the row's own edge.
-            UiKit.OneLine(UiKit.Fill(UiKit.Box("Sub", card, CardTextX, 35f, width - CardTextX - CardPad, 20f), Theme.Tint(sub, "#ada18c"), TextStyle.Caption, Theme.Text, TextAnchor.MiddleLeft), 3);
+            UiKit.OneLine(UiKit.Fill(UiKit.Box("Sub", card, CardTextX, 35f, width - CardTextX - CardPad, 20f), Theme.Tint(sub, Theme.HexDim), TextStyle.Caption, Theme.Text, TextAnchor.MiddleLeft), 3);
             if (!string.IsNullOrEmpty(tip)) HoverTip.Add(card, tip);
             // Each card advances the flow by 64 + 8 = 72 px.
             flow.Space(CardH + CardGap);
@@ -844,7 +844,7 @@ namespace ValheimMMO.UI
             Color accent;
             ColorUtility.TryParseHtmlString("#3fa9ff", out accent);
             ListCard(flow, width, selected, () => { Selected[QuestsTab] = id; }, null, KitSprites.Band,
-                q.Title, q.Done ? Theme.Good : accent, Theme.Tint(pct, q.Done ? "#73d161" : "#ffd47a"), sub);
+                q.Title, q.Done ? Theme.Good : accent, Theme.Tint(pct, q.Done ? Theme.HexGood : Theme.HexGold), sub);
         }
 
         /// <summary>One quest's page: who it is for, its goal and how to reach it, where its turn-in goes (which may be another camp's NPC) and what it pays.</summary>
@@ -916,13 +916,13 @@ namespace ValheimMMO.UI
             flow.Space(6f);
             flow.Header(offer ? "Where to take it" : ready ? "Hand it in" : "Who gave it", null);
             if (offer)
-                Para(flow, "Talk to " + QuestManager.NpcName(q.npc) + ", " + CampOf(q.npc) + Theme.Tint(QuestTracker.Where(p, pos), "#ada18c")
-                    + Theme.Tint("  ·  look for the gold ! over them", "#ada18c"), TextStyle.Body, Theme.Text, gap: 8f);
+                Para(flow, "Talk to " + QuestManager.NpcName(q.npc) + ", " + CampOf(q.npc) + Theme.Tint(QuestTracker.Where(p, pos), Theme.HexDim)
+                    + Theme.Tint("  ·  look for the gold ! over them", Theme.HexDim), TextStyle.Body, Theme.Text, gap: 8f);
             else
                 Para(flow, ready
-                    ? (handIn == q.npc ? "Return to " : "Go to ") + QuestManager.NpcName(handIn) + ", " + CampOf(handIn) + Theme.Tint(QuestTracker.Where(p, pos), "#ada18c")
+                    ? (handIn == q.npc ? "Return to " : "Go to ") + QuestManager.NpcName(handIn) + ", " + CampOf(handIn) + Theme.Tint(QuestTracker.Where(p, pos), Theme.HexDim)
                     : QuestManager.NpcName(q.npc) + ", " + CampOf(q.npc) + (handIn != q.npc
-                        ? Theme.Tint("  ·  hand it in to " + QuestManager.NpcName(handIn) + ", " + CampOf(handIn), "#ada18c") : ""),
+                        ? Theme.Tint("  ·  hand it in to " + QuestManager.NpcName(handIn) + ", " + CampOf(handIn), Theme.HexDim) : ""),
                     TextStyle.Body, Theme.Text, gap: 8f);
 
             flow.Header("Rewards", null);
@@ -1093,13 +1093,13 @@ namespace ValheimMMO.UI
             {
                 // Step topics show no status unless the tour has started and is not legacy.
                 if (!FirstSteps.Started || FirstSteps.Legacy) return "";
-                if (FirstSteps.IsSkipped(step)) return Theme.Tint("Skipped", "#807869");
-                if (!FirstSteps.IsDone(step)) return FirstSteps.Current == step ? Theme.Tint("Next", "#ffd47a") : "";
-                return Theme.Tint("Done", "#73d161");
+                if (FirstSteps.IsSkipped(step)) return Theme.Tint("Skipped", Theme.HexMuted);
+                if (!FirstSteps.IsDone(step)) return FirstSteps.Current == step ? Theme.Tint("Next", Theme.HexGold) : "";
+                return Theme.Tint("Done", Theme.HexGood);
             }
             // Topics that are not steps show Seen once their card has been seen, except for legacy
             // characters.
-            return FirstSteps.Seen("card:" + t.Id) && !FirstSteps.Legacy ? Theme.Tint("Seen", "#ada18c") : "";
+            return FirstSteps.Seen("card:" + t.Id) && !FirstSteps.Legacy ? Theme.Tint("Seen", Theme.HexDim) : "";
         }
     }
 }

@@ -148,7 +148,7 @@ namespace ValheimMMO.UI
             Player p = Player.m_localPlayer;
             _win.SetTitle("Auction House", "Your purse: " + Theme.GoldText(Gold.Get(p))
                 + "   " + Theme.Tint($"The house keeps {AuctionServer.CutPercent}% of every sale. "
-                    + "Items and money arrive by mail.", "#ada18c"));
+                    + "Items and money arrive by mail.", Theme.HexDim));
 
             // Counts both sold and bid-on auctions for the tab label. It is 0 while nothing has
             // arrived yet.
@@ -281,11 +281,11 @@ namespace ValheimMMO.UI
             TradeUi.Tooltip(row, item);
 
             string bid = a.HasBids
-                ? "Bid " + TradeUi.Gold(a.Bid) + (a.HighBidder ? "  " + Theme.Tint("(you)", "#73d161")
-                    : "  " + Theme.Tint($"min {a.MinBid}", "#ada18c"))
+                ? "Bid " + TradeUi.Gold(a.Bid) + (a.HighBidder ? "  " + Theme.Tint("(you)", Theme.HexGood)
+                    : "  " + Theme.Tint($"min {a.MinBid}", Theme.HexDim))
                 : "Start " + TradeUi.Gold(a.StartBid);
             UiKit.RowText(row, bid, TextStyle.Small, 392f, 220f, Theme.Text, false, 20f, 11f);
-            UiKit.RowText(row, a.Buyout > 0 ? "Buyout " + TradeUi.Gold(a.Buyout) : Theme.Tint("no buyout", "#807869"),
+            UiKit.RowText(row, a.Buyout > 0 ? "Buyout " + TradeUi.Gold(a.Buyout) : Theme.Tint("no buyout", Theme.HexMuted),
                 TextStyle.Small, 392f, 220f, Theme.Text, false, 20f, -11f);
 
             AuctionView view = a;
@@ -376,7 +376,7 @@ namespace ValheimMMO.UI
             void CommitBid(long unused)
             {
                 deposit.text = depText + TradeUi.Gold(AuctionClient.DepositOf(_selling, _hours))
-                    + "\n" + Theme.Tint("Kept if it doesn't sell, returned with the money if it does.", "#ada18c");
+                    + "\n" + Theme.Tint("Kept if it doesn't sell, returned with the money if it does.", Theme.HexDim);
             }
             CommitBid(0L);
             _startBid.Changed += CommitBid;

@@ -85,7 +85,7 @@ namespace ValheimMMO.UI
                 string k = QuickStack.Key != null && QuickStack.Key.Value != KeyCode.None
                     ? ActionBar.KeyLabel(QuickStack.Key.Value) : "";
                 return "Quick stack" + (k.Length > 0
-                    ? "  " + Theme.Tint("[" + k + "]", "#ada18c") : "");
+                    ? "  " + Theme.Tint("[" + k + "]", Theme.HexDim) : "");
             }
         };
 
@@ -97,7 +97,7 @@ namespace ValheimMMO.UI
             Danger = true,
             Tip = delegate
             {
-                return "Destroy  " + Theme.Tint("pick an item up, then click", "#ada18c");
+                return "Destroy  " + Theme.Tint("pick an item up, then click", Theme.HexDim);
             }
         };
 

@@ -88,19 +88,19 @@ namespace ValheimMMO.UI
             BgStatus s = BgClient.Status;
             if (s.invite != null)
                 return string.Format("{0} is ready: {1:0} s to enter",
-                    Theme.Tint(s.invite.mapName, "#ffd47a"), BgClient.InviteLeft);
+                    Theme.Tint(s.invite.mapName, Theme.HexGold), BgClient.InviteLeft);
             // The server-reported wait plus the time since that status arrived, so the clock keeps
             // running between updates.
             float waited = s.since + (Time.time - BgClient.StatusAt);
-            return "In the queue: " + Theme.Tint(s.mapName, "#ffd47a") + "   "
-                + Clock(waited) + "   " + Theme.Tint("[" + BgClient.Key + "]", "#ada18c");
+            return "In the queue: " + Theme.Tint(s.mapName, Theme.HexGold) + "   "
+                + Clock(waited) + "   " + Theme.Tint("[" + BgClient.Key + "]", Theme.HexDim);
         }
 
         static string MatchText()
         {
             BgMatchView m = BgClient.Match;
             BgMapDef def = BgClient.MapDef;
-            if (m == null || def == null) return Theme.Tint("Entering the battleground...", "#ada18c");
+            if (m == null || def == null) return Theme.Tint("Entering the battleground...", Theme.HexDim);
             // Seconds since the match view arrived. They are taken off the server's countdowns so
             // those tick down locally, and Clock floors anything below zero at 0:00.
             float lag = Time.time - m.received;
@@ -109,13 +109,13 @@ namespace ValheimMMO.UI
             string head;
             switch (m.phase)
             {
-                case "forming": head = Theme.Tint("waiting for everyone to enter", "#ada18c"); break;
-                case "prep": head = Theme.Tint("the battle begins in " + Clock(m.phaseLeft - lag), "#ffd47a"); break;
+                case "forming": head = Theme.Tint("waiting for everyone to enter", Theme.HexDim); break;
+                case "prep": head = Theme.Tint("the battle begins in " + Clock(m.phaseLeft - lag), Theme.HexGold); break;
                 case "active": head = Clock(m.timeLeft - lag); break;
                 // Any phase other than the three above is read as over, and a negative winner is a
                 // draw.
                 default:
-                    head = m.winner < 0 ? Theme.Tint("a draw", "#ffd47a")
+                    head = m.winner < 0 ? Theme.Tint("a draw", Theme.HexGold)
                         : BgDefs.Tinted(m.winner, "the " + BgDefs.TeamName(m.winner) + " win");
                     break;
             }
@@ -126,7 +126,7 @@ namespace ValheimMMO.UI
                 sb.Append(string.Format("\n{0} {1}  -  {2} {3}   {4}",
                     BgDefs.Tinted(0, BgDefs.TeamName(0)), m.score[0],
                     m.score[1], BgDefs.Tinted(1, BgDefs.TeamName(1)),
-                    Theme.Tint("first to " + Goal(def), "#ada18c")));
+                    Theme.Tint("first to " + Goal(def), Theme.HexDim)));
             else
                 sb.Append(string.Format("\n{0} {1} / {2}     {3} {4} / {5}",
                     BgDefs.Tinted(0, BgDefs.TeamName(0)), m.score[0], Goal(def),
@@ -136,12 +136,12 @@ namespace ValheimMMO.UI
                 foreach (BgFlagView f in m.flags)
                 {
                     string owner = BgDefs.Tinted(f.team, BgDefs.TeamName(f.team) + "' flag");
-                    string s = f.state == "home" ? Theme.Tint("at its base", "#ada18c")
+                    string s = f.state == "home" ? Theme.Tint("at its base", Theme.HexDim)
                         : f.state == "carried" ? "carried by " + BgDefs.Tinted(1 - f.team, f.carrier)
                             + (f.stacks > 0 ? Theme.Tint(string.Format("  (+{0:0}% damage taken)",
-                                f.stacks * def.debuffPct * 100f), "#e65242") : "")
+                                f.stacks * def.debuffPct * 100f), Theme.HexBad) : "")
                         : Theme.Tint(string.Format("dropped! back in {0:0} s",
-                            Mathf.Max(0f, f.left - lag)), "#ff9e40");
+                            Mathf.Max(0f, f.left - lag)), Theme.HexWarn);
                     sb.Append("\n" + owner + ": " + s);
                 }
             else
@@ -150,10 +150,10 @@ namespace ValheimMMO.UI
                 sb.Append(string.Join("   ", m.points.Select(p =>
                 {
                     string name = p.owner >= 0 ? BgDefs.Tinted(p.owner, p.name)
-                        : Theme.Tint(p.name, "#ede3cf");
+                        : Theme.Tint(p.name, Theme.HexText);
                     // Contested takes precedence over capture progress. Progress shows only for a
                     // capturing team with progress above zero.
-                    if (p.contested) return name + Theme.Tint(" (contested)", "#ff9e40");
+                    if (p.contested) return name + Theme.Tint(" (contested)", Theme.HexWarn);
                     if (p.capTeam >= 0 && p.progress > 0f)
                         return name + BgDefs.Tinted(p.capTeam, string.Format(" {0:0}%",
                             p.progress * 100f));
@@ -161,10 +161,10 @@ namespace ValheimMMO.UI
                 }).ToArray()));
             }
             if (BgClient.MyFlag != null)
-                sb.Append("\n" + Theme.Tint("You carry the flag: bring it to your own flag (slowed)", "#ffd47a"));
+                sb.Append("\n" + Theme.Tint("You carry the flag: bring it to your own flag (slowed)", Theme.HexGold));
             if (BgClient.Fallen)
                 sb.Append("\n" + Theme.Tint(string.Format("You have fallen. Resurrection in {0:0} s",
-                    Mathf.Max(0f, BgClient.RespawnAt - Time.time)), "#e65242"));
+                    Mathf.Max(0f, BgClient.RespawnAt - Time.time)), Theme.HexBad));
             return sb.ToString();
         }
 
@@ -217,7 +217,7 @@ namespace ValheimMMO.UI
             if (!_ready.IsOpen) return;
             // Both sides take invite.size, for example 5 v 5.
             string line = string.Format("{0} ({1}, {2} v {3}) is ready.\nEnter within {4:0} seconds.",
-                Theme.Tint(invite.mapName, "#ffd47a"), invite.kind, invite.size, invite.size,
+                Theme.Tint(invite.mapName, Theme.HexGold), invite.kind, invite.size, invite.size,
                 BgClient.InviteLeft);
             if (_readyText.text != line) _readyText.text = line;
         }

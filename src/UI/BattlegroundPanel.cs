@@ -113,13 +113,13 @@ namespace ValheimMMO.UI
 
             f.Header("Your bracket", $"level {level}");
             string note = level < BgDefs.Db.minLevel
-                ? Theme.Tint($"Battlegrounds open at level {BgDefs.Db.minLevel}.", "#ada18c")
-                : s.deserter > 0f ? Theme.Tint("Deserter: you may queue again in " + Clock(s.deserter) + ".", "#e65242")
-                : !string.IsNullOrEmpty(s.inMatch) ? Theme.Tint("You are in a battle. The scoreboard tab shows how it goes.", "#73d161")
-                : s.invite != null ? Theme.Tint($"{s.invite.mapName} is ready for you: enter within {BgClient.InviteLeft:0} s.", "#ffd47a")
-                : s.queued ? "In the queue for " + Theme.Tint(s.mapName, "#ffd47a") + " (" + Clock(s.since) + ")."
-                : Theme.Tint("Not queued. Pick a battleground, or any.", "#ada18c");
-            f.Text("Bracket " + Theme.Tint(bracket?.Label ?? "-", "#ffd47a") +
+                ? Theme.Tint($"Battlegrounds open at level {BgDefs.Db.minLevel}.", Theme.HexDim)
+                : s.deserter > 0f ? Theme.Tint("Deserter: you may queue again in " + Clock(s.deserter) + ".", Theme.HexBad)
+                : !string.IsNullOrEmpty(s.inMatch) ? Theme.Tint("You are in a battle. The scoreboard tab shows how it goes.", Theme.HexGood)
+                : s.invite != null ? Theme.Tint($"{s.invite.mapName} is ready for you: enter within {BgClient.InviteLeft:0} s.", Theme.HexGold)
+                : s.queued ? "In the queue for " + Theme.Tint(s.mapName, Theme.HexGold) + " (" + Clock(s.since) + ")."
+                : Theme.Tint("Not queued. Pick a battleground, or any.", Theme.HexDim);
+            f.Text("Bracket " + Theme.Tint(bracket?.Label ?? "-", Theme.HexGold) +
                    ": inside, everyone fights at the bracket's top level. " + note,
                    TextStyle.Body, Theme.Text, height: 48f);
 
@@ -159,7 +159,7 @@ namespace ValheimMMO.UI
                 _win.FooterButton("Leave battle", ButtonKind.Danger, () => BgClient.Request("leave"));
             else if (s.queued || s.invite != null)
                 _win.FooterButton("Leave queue", ButtonKind.Danger, () => BgClient.Request(s.invite != null ? "decline" : "leave_queue"));
-            _win.FooterText(Theme.Tint("Deserters (leaving a battle early) wait 15 minutes.", "#807869"));
+            _win.FooterText(Theme.Tint("Deserters (leaving a battle early) wait 15 minutes.", Theme.HexMuted));
         }
 
         private static void Row(Flow flow, string id, string name, string line, string right, string description = null)
@@ -204,7 +204,7 @@ namespace ValheimMMO.UI
             var flow = new Flow(content);
             flow.Header(map?.name ?? m.map, phase);
             string goal = ctf ? "captures" : "resources";
-            flow.Text($"{BgDefs.Tinted(0, BgDefs.TeamName(0))} {m.score[0]}   -   {m.score[1]} {BgDefs.Tinted(1, BgDefs.TeamName(1))}   {Theme.Tint(goal, "#ada18c")}",
+            flow.Text($"{BgDefs.Tinted(0, BgDefs.TeamName(0))} {m.score[0]}   -   {m.score[1]} {BgDefs.Tinted(1, BgDefs.TeamName(1))}   {Theme.Tint(goal, Theme.HexDim)}",
                       TextStyle.BodyBold, Theme.Text, align: TextAnchor.MiddleCenter, height: 28f);
 
             // One table per team, honor decides the order inside it.
@@ -226,7 +226,7 @@ namespace ValheimMMO.UI
                 foreach (var p in rows)
                 {
                     var row = g.Row(32f, p.name == me, null, 3f, BgDefs.Team(team).Color);
-                    string name = p.name + (p.fallen ? Theme.Tint("  fallen", "#ada18c") : "") + (p.away ? Theme.Tint("  away", "#807869") : "");
+                    string name = p.name + (p.fallen ? Theme.Tint("  fallen", Theme.HexDim) : "") + (p.away ? Theme.Tint("  away", Theme.HexMuted) : "");
                     Columns(row, name, p.kills.ToString(), p.deaths.ToString(), p.obj1.ToString(), fourth.Length > 0 ? p.obj2.ToString() : "", p.honor.ToString(), Theme.Text, TextStyle.Small);
                 }
                 g.Space();
@@ -238,7 +238,7 @@ namespace ValheimMMO.UI
                 _win.FooterButton("Leave battle", ButtonKind.Danger, () => ConfirmDialog.Show(
                     "Leave the battle?", "Leaving early makes you a deserter: no battlegrounds for 15 minutes.", "Leave",
                     () => BgClient.Request("leave"), danger: true));
-            _win.FooterText(Theme.Tint("Honorable kills are shared with teammates near the fallen.", "#807869"));
+            _win.FooterText(Theme.Tint("Honorable kills are shared with teammates near the fallen.", Theme.HexMuted));
         }
 
         private static void Columns(RectTransform row, string name, string k, string d, string o1, string o2, string honor, Color? color = null, TextStyle style = TextStyle.Body)

@@ -134,7 +134,7 @@ namespace ValheimMMO.UI
             ItemTooltip.Hide();
 
             _win!.SetTitle("Blueprints",
-                Theme.Tint("Draw a build from your ward and lay it out again as plans. Each copy can be used once.", "#ada18c"));
+                Theme.Tint("Draw a build from your ward and lay it out again as plans. Each copy can be used once.", Theme.HexDim));
             // Changing tabs forces a rebuild, and opening the list asks the server for fresh data.
             _win.SetTabs(new[] { "Save", "Your blueprints" }, _tab, i => { _tab = i; _built = null; if (i == 1) BlueprintClient.RefreshMine(); });
 
@@ -414,7 +414,7 @@ namespace ValheimMMO.UI
             _viewBuilt = sig;
 
             _viewWin!.SetTitle(view != null ? $"Blueprint: {view.Name}" : "Blueprint",
-                Theme.Tint("Drag the picture to turn the build.", "#ada18c"));
+                Theme.Tint("Drag the picture to turn the build.", Theme.HexDim));
             _viewText!.text = view == null ? "" : ValheimMMO.Building.BlueprintPreview.Lines(view.Id, null).TrimStart('\n');
             // Until the drawing is known, the refusal or a waiting line is shown.
             if (view == null) _viewText.text = ValheimMMO.Building.BlueprintPreview.RefusalOf(_viewer.Id) ?? "Reading the drawing...";
@@ -428,7 +428,7 @@ namespace ValheimMMO.UI
             if (_chooseWin == null || !_chooseWin.Alive)
                 _chooseWin = UiWindow.Create("BlueprintChooser", 520f, 480f, () => { if (_chooseWin!.IsOpen) _chooseWin.Close(true); }, true, false);
             _chooseWin.Open();
-            _chooseWin.SetTitle("Lay out a blueprint", Theme.Tint("Pick the one to lay out where you stand.", "#ada18c"));
+            _chooseWin.SetTitle("Lay out a blueprint", Theme.Tint("Pick the one to lay out where you stand.", Theme.HexDim));
             var content = _chooseWin.NewContent();
             _chooseWin.NoFooter();
             var body = UiKit.ScrollView(content, out ScrollRect _);

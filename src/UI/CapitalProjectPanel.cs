@@ -98,7 +98,7 @@ namespace ValheimMMO.UI
             {
                 if (!string.IsNullOrEmpty(cur.Text))
                 {
-                    Text story = f.Text(Theme.Tint(cur.Text, "#ada18c"), TextStyle.Small, height: 34f, gap: 6f);
+                    Text story = f.Text(Theme.Tint(cur.Text, Theme.HexDim), TextStyle.Small, height: 34f, gap: 6f);
                     story.fontStyle = FontStyle.Italic;
                 }
                 f.Header("Stages", $"{cur.Built} of {cur.Stages.Count} built");
@@ -106,9 +106,9 @@ namespace ValheimMMO.UI
                 {
                     // Stages are marked by their place against Built. With Built 2 of 4, stages 0
                     // and 1 are Built, 2 is Next and 3 is Later.
-                    string state = i < cur.Built ? Theme.Tint("Built", "#73d161")
-                        : i == cur.Built ? Theme.Tint("Next", "#ffd47a")
-                        : Theme.Tint("Later", "#ada18c");
+                    string state = i < cur.Built ? Theme.Tint("Built", Theme.HexGood)
+                        : i == cur.Built ? Theme.Tint("Next", Theme.HexGold)
+                        : Theme.Tint("Later", Theme.HexDim);
                     RectTransform row = f.Row(30f, gap: 6f);
                     UiKit.RowText(row, cur.Stages[i], TextStyle.Body, 10f, 380f);
                     UiKit.RowText(row, state, TextStyle.SmallBold, 10f, 140f, null, true);
@@ -120,7 +120,7 @@ namespace ValheimMMO.UI
                     string reward = cur.Reward.kind == "monument"
                         ? cur.Reward.name + ", with the names of the realm's top builders"
                         : cur.Reward.name + " (" + CapitalProjectServer.BuffText(cur.Reward) + ")";
-                    f.Text(Theme.Tint("When it is finished: ", "#ada18c") + Theme.Tint(reward, "#7fccff"),
+                    f.Text(Theme.Tint("When it is finished: ", Theme.HexDim) + Theme.Tint(reward, Theme.HexInfo),
                         TextStyle.Caption, height: 34f, gap: 6f);
                 }
             }
@@ -142,7 +142,7 @@ namespace ValheimMMO.UI
             }
             else
             {
-                f.Text(Theme.Tint(quest.Title, "#ffd47a") + (string.IsNullOrEmpty(quest.Text) ? "" : "  " + Theme.Tint(quest.Text, "#ada18c")),
+                f.Text(Theme.Tint(quest.Title, Theme.HexGold) + (string.IsNullOrEmpty(quest.Text) ? "" : "  " + Theme.Tint(quest.Text, Theme.HexDim)),
                     TextStyle.Small, height: 40f, gap: 6f);
                 ProgressBar bar = new ProgressBar(f.Row(30f, gap: 6f), new Vector2(0f, 1f), new Vector2(10f, -6f), new Vector2(560f, 18f),
                     quest.Done ? Theme.Good : Theme.Gold);
@@ -154,8 +154,8 @@ namespace ValheimMMO.UI
                 // Need is the share that counts as taking part. With Need 100 and Mine 40 this
                 // reads "Give 60 more".
                 string mine = quest.Mine >= quest.Need
-                    ? Theme.Tint("You take part", "#73d161")
-                    : Theme.Tint($"Give {quest.Need - quest.Mine:N0} more to take part", "#ff9e40");
+                    ? Theme.Tint("You take part", Theme.HexGood)
+                    : Theme.Tint($"Give {quest.Need - quest.Mine:N0} more to take part", Theme.HexWarn);
                 f.Text($"Your share: {quest.Mine:N0}  ·  " + mine, TextStyle.Caption, null, TextAnchor.MiddleLeft, 22f, 6f);
 
                 // Quests without hand-ins still count gathering, so no give buttons are offered
@@ -176,7 +176,7 @@ namespace ValheimMMO.UI
                     {
                         int has = CapitalProjectClient.Have(p, prefab);
                         RectTransform row = f.Row(42f, gap: 6f);
-                        UiKit.RowText(row, CapitalProjectClient.NameOf(prefab) + "  " + Theme.Tint($"(you carry {has:N0})", "#ada18c"), TextStyle.Body, 10f, 260f);
+                        UiKit.RowText(row, CapitalProjectClient.NameOf(prefab) + "  " + Theme.Tint($"(you carry {has:N0})", Theme.HexDim), TextStyle.Body, 10f, 260f);
                         // Each button keeps its own row's prefab.
                         string item = prefab;
                         bool enabled = has > 0 && quest.Room > 0;
@@ -185,7 +185,7 @@ namespace ValheimMMO.UI
                         UiKit.RowButton(row, "50", 86f, 56f, () => Send(item, 50), enabled, ButtonKind.Secondary);
                         UiKit.RowButton(row, "10", 148f, 56f, () => Send(item, 10), enabled, ButtonKind.Secondary);
                     }
-                    f.Text(Theme.Tint("Only what your bags carry can be given, never the bank. Items with rolls or binding stay with you.", "#ada18c"),
+                    f.Text(Theme.Tint("Only what your bags carry can be given, never the bank. Items with rolls or binding stay with you.", Theme.HexDim),
                         TextStyle.Caption, height: 34f, gap: 6f);
                 }
             }

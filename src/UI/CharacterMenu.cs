@@ -569,7 +569,7 @@ namespace ValheimMMO.UI
             Player p = Player.m_localPlayer;
             string line = p == null ? null : SpecMastery.Current(p);
             return line == null ? "\n\nSpend mastery points in a spec to unlock its own Mastery effect."
-                : "\n\n" + Theme.Tint("Your spec", "#ffd47a") + "\n" + line;
+                : "\n\n" + Theme.Tint("Your spec", Theme.HexGold) + "\n" + line;
         }
 
         private static string StatHelp(string label)
@@ -634,20 +634,20 @@ namespace ValheimMMO.UI
             float hit = StatCalculator.Hit(s);
             // At or above the cap, the line shows "(capped)"; below it, the distance to the cap.
             string hitLine = hit >= StatCalculator.HitCap
-                ? $"{hit:0.#}% {Theme.Tint("(capped)", "#73d161")}"
-                : $"{hit:0.#}% {Theme.Tint($"/ {StatCalculator.HitCap:0}% cap", "#ada18c")}";
+                ? $"{hit:0.#}% {Theme.Tint("(capped)", Theme.HexGood)}"
+                : $"{hit:0.#}% {Theme.Tint($"/ {StatCalculator.HitCap:0}% cap", Theme.HexDim)}";
             // "All breakpoints" only once there's nothing left to reach, not
             // at exactly the last threshold.
             float nextHaste = StatCalculator.NextHasteBreakpoint(s);
             // A next breakpoint of zero or less means none is left to reach.
             string hasteLine = $"{StatCalculator.Haste(s):0}%" + (nextHaste > 0f
-                ? $" {Theme.Tint($"(next {nextHaste:0}%)", "#ada18c")}"
-                : $" {Theme.Tint("(all breakpoints)", "#73d161")}");
+                ? $" {Theme.Tint($"(next {nextHaste:0}%)", Theme.HexDim)}"
+                : $" {Theme.Tint("(all breakpoints)", Theme.HexGood)}");
             float rawCrit = StatCalculator.RawCrit(s);
             // The note appears once the raw chance passes 30%, the point the tooltip says halves
             // further gains.
             string critLine = $"{StatCalculator.CritChance(s):0.#}%"
-                + (rawCrit > 30f ? $" {Theme.Tint("(reduced above 30%)", "#ada18c")}" : "");
+                + (rawCrit > 30f ? $" {Theme.Tint("(reduced above 30%)", Theme.HexDim)}" : "");
             // These values are matched to the rows by position: AttributeLabels (9) then
             // EnhancementLabels (14), 23 in all. Adding, removing or reordering a label needs the
             // same change here.
@@ -657,11 +657,11 @@ namespace ValheimMMO.UI
                 $"{p.GetBodyArmor():0}",  $"{p.GetMaxHealth():0}", $"{p.GetMaxStamina():0}",
                 Economy.Format(Gold.Get(p), true), Theme.Tint(Honor.Mine.ToString("N0"), "#e0a060"), critLine, hasteLine, hitLine, $"+{StatCalculator.Mastery(s):0}%",
                 $"+{s[StatType.DamagePct]:0}%", $"+{StatCalculator.MoveSpeed(s):0}%", ResolveText(s),
-                s[StatType.SpellCrit] > 0f ? $"+{s[StatType.SpellCrit]:0.#}%" : Theme.Tint("0%", "#ada18c"),
-                s[StatType.Spirit] > 0f ? $"{s[StatType.Spirit]:0}" : Theme.Tint("0", "#ada18c"),
+                s[StatType.SpellCrit] > 0f ? $"+{s[StatType.SpellCrit]:0.#}%" : Theme.Tint("0%", Theme.HexDim),
+                s[StatType.Spirit] > 0f ? $"{s[StatType.Spirit]:0}" : Theme.Tint("0", Theme.HexDim),
                 SchoolText(s),
-                s[StatType.Guard] > 0f ? $"{s[StatType.Guard]:0}" : Theme.Tint("0", "#ada18c"),
-                s[StatType.ArmorPct] > 0f ? $"+{Mathf.Min(12f, s[StatType.ArmorPct]):0.#}%" : Theme.Tint("0%", "#ada18c"),
+                s[StatType.Guard] > 0f ? $"{s[StatType.Guard]:0}" : Theme.Tint("0", Theme.HexDim),
+                s[StatType.ArmorPct] > 0f ? $"+{Mathf.Min(12f, s[StatType.ArmorPct]):0.#}%" : Theme.Tint("0%", Theme.HexDim),
                 ResistText(s),
                 $"{p.GetMaxCarryWeight():0}",
             };
@@ -673,10 +673,10 @@ namespace ValheimMMO.UI
                 : ClassRegistry.Of(p)?.Resource == ResourceType.Mana ? "Mana regen, spell damage, healing"
                 : ClassRegistry.Of(p)?.Resource == ResourceType.Renown ? "Renown from deeds, healing" : "no class";
             string spec = SpecMastery.Current(p);
-            _specialsFull = PvpRankLine() + "\n" + Theme.Tint($"Mastery: {resource}", "#ada18c")
-                + (spec != null ? "\n" + Theme.Tint(spec, "#ada18c") : "")
+            _specialsFull = PvpRankLine() + "\n" + Theme.Tint($"Mastery: {resource}", Theme.HexDim)
+                + (spec != null ? "\n" + Theme.Tint(spec, Theme.HexDim) : "")
                 + "\n" + Specials.Summary(p);
-            string rankHead = PvpRankHead() + "  " + Theme.Tint("(hover for more)", "#ada18c");
+            string rankHead = PvpRankHead() + "  " + Theme.Tint("(hover for more)", Theme.HexDim);
             if (_specials != null && _specials.text != rankHead) _specials.text = rankHead;
         }
 
@@ -695,7 +695,7 @@ namespace ValheimMMO.UI
                 parts.Add($"{StatSheet.Label(t).Replace(" resistance", "")} {StatCalculator.Resist(s, t):0.#}%");
                 best = Mathf.Max(best, StatCalculator.Resist(s, t));
             }
-            if (parts.Count == 0) return Theme.Tint("0%", "#ada18c");
+            if (parts.Count == 0) return Theme.Tint("0%", Theme.HexDim);
             // Two fit on the line; past that the tooltip has the list.
             return parts.Count <= 2 ? string.Join(", ", parts.ToArray())
                 : $"{parts.Count} types, best {best:0.#}%";
@@ -706,7 +706,7 @@ namespace ValheimMMO.UI
             var parts = new System.Collections.Generic.List<string>();
             for (StatType t = StatType.FireRes; t <= StatType.SpiritRes; t++)
                 if (s[t] > 0f) parts.Add($"{StatSheet.Label(t).Replace(" resistance", "")} {StatCalculator.Resist(s, t):0.#}%");
-            return parts.Count == 0 ? "" : "\n\n" + Theme.Tint("Yours", "#ffd47a") + "\n" + string.Join("\n", parts.ToArray());
+            return parts.Count == 0 ? "" : "\n\n" + Theme.Tint("Yours", Theme.HexGold) + "\n" + string.Join("\n", parts.ToArray());
         }
 
         private static string SchoolDetail(StatSheet s)
@@ -714,7 +714,7 @@ namespace ValheimMMO.UI
             var parts = new System.Collections.Generic.List<string>();
             for (StatType t = StatType.FireDmg; t <= StatType.PoisonDmg; t++)
                 if (s[t] > 0f) parts.Add($"{StatSheet.Label(t).Replace(" damage", "")} +{s[t]:0.#}%");
-            return parts.Count == 0 ? "" : "\n\n" + Theme.Tint("Yours", "#ffd47a") + "\n" + string.Join("\n", parts.ToArray());
+            return parts.Count == 0 ? "" : "\n\n" + Theme.Tint("Yours", Theme.HexGold) + "\n" + string.Join("\n", parts.ToArray());
         }
 
         private static string SchoolText(StatSheet s)
@@ -727,7 +727,7 @@ namespace ValheimMMO.UI
                 parts.Add($"{StatSheet.Label(t).Replace(" damage", "")} +{s[t]:0.#}%");
                 best = Mathf.Max(best, s[t]);
             }
-            if (parts.Count == 0) return Theme.Tint("0%", "#ada18c");
+            if (parts.Count == 0) return Theme.Tint("0%", Theme.HexDim);
             return parts.Count <= 2 ? string.Join(", ", parts.ToArray()) : $"{parts.Count} schools, best +{best:0.#}%";
         }
 
@@ -739,9 +739,9 @@ namespace ValheimMMO.UI
         {
             float v = s[StatType.Resolve];
             float cap = Pvp.PvpData.Db.gear.resolveCap;
-            if (v <= 0f) return Theme.Tint("0%", "#ada18c");
+            if (v <= 0f) return Theme.Tint("0%", Theme.HexDim);
             // At or over the cap, the cap is shown rather than the raw value.
-            return v >= cap ? $"{cap:0}% {Theme.Tint("(capped)", "#73d161")}" : $"{v:0}% {Theme.Tint($"/ {cap:0}%", "#ada18c")}";
+            return v >= cap ? $"{cap:0}% {Theme.Tint("(capped)", Theme.HexGood)}" : $"{v:0}% {Theme.Tint($"/ {cap:0}%", Theme.HexDim)}";
         }
 
         private static string PvpRankHead()
@@ -759,7 +759,7 @@ namespace ValheimMMO.UI
             string what = title != null ? $"PvP rank {rank}: {title}" : "No PvP rank yet";
             // "next at" is left out when NextRankAt returns zero or less.
             string detail = $"{Honor.MineLifetime:N0} lifetime honor" + (next > 0 ? $", next at {next:N0}" : "") + $"; {PvpClient.Kills:N0} honorable kills";
-            return Theme.Tint(what, "#e0a060") + " " + Theme.Tint($"({detail})", "#ada18c");
+            return Theme.Tint(what, "#e0a060") + " " + Theme.Tint($"({detail})", Theme.HexDim);
         }
 
         private static void BuildPicker(RectTransform root, Player p, GearSlot slot)
@@ -791,8 +791,8 @@ namespace ValheimMMO.UI
                 // Shows the slot an item is already tagged for, else whether the game marks it
                 // equipped.
                 string extra = it.m_customData.TryGetValue("ValheimMMO.JewelrySlot", out string js)
-                    ? "  " + Theme.Tint($"({js})", "#ada18c")
-                    : it.m_equipped ? "  " + Theme.Tint("(equipped)", "#ada18c") : "";
+                    ? "  " + Theme.Tint($"({js})", Theme.HexDim)
+                    : it.m_equipped ? "  " + Theme.Tint("(equipped)", Theme.HexDim) : "";
                 UiKit.RowText(r, ItemCodec.DisplayName(it) + extra,
                     TextStyle.Body, 54f, root.rect.width - Icon);
             }

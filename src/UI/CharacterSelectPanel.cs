@@ -166,7 +166,7 @@ namespace ValheimMMO.UI
                             new Color(1f, 0.25f, 0.2f), height: 24f, y: 11f).supportRichText = false;
                     else if (ch.Legacy) UiKit.RowText(row, "Legacy", TextStyle.BodyBold, 540f, 80f,
                             RealmPanel.LegacyColor, height: 24f, y: 11f).supportRichText = false;
-                    var sub = UiKit.RowText(row, $"Level {ch.Level}  <color={def?.ColorHex ?? "#ede3cf"}>{def?.Name ?? "No class"}</color>",
+                    var sub = UiKit.RowText(row, $"Level {ch.Level}  <color={def?.ColorHex ?? Theme.HexText}>{def?.Name ?? "No class"}</color>",
                         TextStyle.Caption, 20f, 480f, Theme.TextDim, height: 20f, y: -12f);
                 }
                 else
@@ -242,7 +242,7 @@ namespace ValheimMMO.UI
                 d => { _classIndex = (_classIndex + d + Classes.Count) % Classes.Count; });
             y += 42f;
             var roleTxt = UiKit.Fill(UiKit.Box("ClassText", root, PickerX, y,
-                    _win.ContentWidth - PickerX, RowH), $"{Theme.Tint(cls.Roles, "#7fccff")}\n{cls.Description}",
+                    _win.ContentWidth - PickerX, RowH), $"{Theme.Tint(cls.Roles, Theme.HexInfo)}\n{cls.Description}",
                 TextStyle.Caption, Theme.TextDim, TextAnchor.UpperLeft);
             roleTxt.verticalOverflow = VerticalWrapMode.Truncate;
             y += 76f;

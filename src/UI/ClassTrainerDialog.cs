@@ -113,13 +113,13 @@ namespace ValheimMMO.UI {
                 Flow flow = new Flow(list);
 
                 // Point a new character at the quests, but only when work is actually waiting.
-                if (todo > 0) flow.Note(Theme.Tint($"{(todo == 1 ? "A quest is" : todo + " quests are")} waiting for you: open the Quests tab.", "#7fccff"), 28);
+                if (todo > 0) flow.Note(Theme.Tint($"{(todo == 1 ? "A quest is" : todo + " quests are")} waiting for you: open the Quests tab.", Theme.HexInfo), 28);
                 // int.MaxValue means no cap. The cap note and the wand are shown only at capped
                 // trainers.
                 if (upTo < int.MaxValue) flow.Note(Theme.Tint($"I teach up to level {upTo}. Beyond that, train with "
-                                                              + (Spellbook.CapitalTrainer(cls.Id) is { } master ? master.name + " in " : "the masters of ") + "Jarlsheim" + ".", "#7fccff"), 28);
+                                                              + (Spellbook.CapitalTrainer(cls.Id) is { } master ? master.name + " in " : "the masters of ") + "Jarlsheim" + ".", Theme.HexInfo), 28);
                 string hint = NextTraining(p, cls, level);
-                if (hint != null) flow.Note(Theme.Tint(hint, "#807869"), 28);
+                if (hint != null) flow.Note(Theme.Tint(hint, Theme.HexMuted), 28);
 
                 if (CasterWeapons.TrainerSells(cls.Id) && upTo < int.MaxValue) WandRow(flow, p, cls.Id);
                 foreach (AbilityDef a in ready) Row(flow, p, a, Spellbook.Rank(p, a), level, upTo);
@@ -208,7 +208,7 @@ namespace ValheimMMO.UI {
             // Level 10 is also passed to TrainPassive and used in the ready count, so all three
             // must agree.
             bool have = level >= 10 && Spellbook.TeachesUpTo(_npc.Def) >= 10;
-            string desc = (have ? "" : Theme.Tint("Requires level 10", "#e65242") + "  ")
+            string desc = (have ? "" : Theme.Tint("Requires level 10", Theme.HexBad) + "  ")
                           + DualWield.PassiveText(cls);
             float rowH = DescRowH(desc);
             RectTransform row = flow.Row(rowH, false, null, 6, have ? (Color?)Theme.Good : null);
@@ -216,7 +216,7 @@ namespace ValheimMMO.UI {
             UiKit.PlaceInRow(icon.Root, indent, 52, 52, false);
             icon.Icon.color = have ? Color.white : new Color(0.35f, 0.35f, 0.35f, 1f);
             RectTransform text = UiKit.Stretch("Text", row, indent + 52 + 14, 8, 180, 8);
-            UiKit.Fill(text, "Dual Wield" + "  " + Theme.Tint("Passive", "#ada18c"), TextStyle.BodyBold, have ? Theme.GoldBright : Theme.Text, TextAnchor.UpperLeft, 0, 0, 0, rowH - 16 - 22);
+            UiKit.Fill(text, "Dual Wield" + "  " + Theme.Tint("Passive", Theme.HexDim), TextStyle.BodyBold, have ? Theme.GoldBright : Theme.Text, TextAnchor.UpperLeft, 0, 0, 0, rowH - 16 - 22);
             UiKit.Fill(text, desc, TextStyle.Caption, Theme.TextDim, TextAnchor.UpperLeft, 0, 24, 0, 0).verticalOverflow = VerticalWrapMode.Truncate;
             UiKit.RowButton(row, $"Train ({Economy.Format(DualWield.PassiveCost)})", 14, 150, () => {
                 Spellbook.TrainPassive(p, "Dual Wield", 10, DualWield.PassiveCost, out string msg, _npc?.Def);
@@ -238,10 +238,10 @@ namespace ValheimMMO.UI {
             bool affordable = !maxed && level >= at && !blocked;
             // The cap test comes before the level test, so a rank beyond this trainer always
             // points to the capital, whatever the player's level.
-            string desc = maxed ? Theme.Tint("Known", "#ada18c")
+            string desc = maxed ? Theme.Tint("Known", Theme.HexDim)
                 : affordable ? a.TextFor(next)
-                : blocked ? Theme.Tint($"Level {at}, trained in Jarlsheim", "#7fccff") + "  " + a.TextFor(next)
-                : Theme.Tint($"Requires level {at}", "#e65242") + "  " + a.TextFor(next);
+                : blocked ? Theme.Tint($"Level {at}, trained in Jarlsheim", Theme.HexInfo) + "  " + a.TextFor(next)
+                : Theme.Tint($"Requires level {at}", Theme.HexBad) + "  " + a.TextFor(next);
             float rowH = DescRowH(desc);
             RectTransform row = flow.Row(rowH, false, null, 6, affordable ? (Color?)Theme.Good : null);
             UiKit.SlotView icon = UiKit.Slot(row, 52, Icons.Ability(a.Name));
@@ -249,7 +249,7 @@ namespace ValheimMMO.UI {
             icon.Icon.color = maxed || affordable ? Color.white : new Color(0.35f, 0.35f, 0.35f, 1f);
             RectTransform text = UiKit.Stretch("Text", row, indent + 52 + 14, 8, 180, 8);
             // The rank label is shown only for abilities with more than one rank.
-            string name = a.MaxRank > 1 ? $"{a.Name}  " + Theme.Tint($"Rank {(maxed ? rank : next)}", "#ada18c") : a.Name;
+            string name = a.MaxRank > 1 ? $"{a.Name}  " + Theme.Tint($"Rank {(maxed ? rank : next)}", Theme.HexDim) : a.Name;
             UiKit.Fill(text, name, TextStyle.BodyBold, affordable ? Theme.GoldBright : Theme.Text, TextAnchor.UpperLeft, 0, 0, 0, rowH - 16 - 22);
             // Top-anchored under the name.
             UiKit.Fill(text, desc, TextStyle.Caption, Theme.TextDim, TextAnchor.UpperLeft, 0, 24, 0, 0).verticalOverflow = VerticalWrapMode.Truncate;

@@ -232,9 +232,9 @@ namespace ValheimMMO.UI
             if (def.Source == CosmeticSource.IapVipClan) UiKit.SetRarity(slot, Theme.GoldBright, 2);
 
             string tag = def.Source == CosmeticSource.IapVipClan
-                ? Theme.Tint("VIP", "#ffd47a")
-                : def.Source == CosmeticSource.Earned ? Theme.Tint("Reward", "#7fccff")
-                : Theme.Tint("Free", "#73d161");
+                ? Theme.Tint("VIP", Theme.HexGold)
+                : def.Source == CosmeticSource.Earned ? Theme.Tint("Reward", Theme.HexInfo)
+                : Theme.Tint("Free", Theme.HexGood);
             UiKit.Fill(UiKit.Box("Name", row, TextX, NameY, textW, NameH),
                 $"{def.Name}   {tag}", TextStyle.BodyBold);
             var notes = UiKit.Fill(UiKit.Box("Desc", row, TextX, DescY, textW, descH),
@@ -254,9 +254,9 @@ namespace ValheimMMO.UI
                     new Vector2(1f, 1f), new Vector2(-70f, -26f), 120f, () => CosmeticsClient.TryOn(id));
 
             // Worn outranks trying on. An owned item that is neither gets no state box.
-            string state = worn ? Theme.Tint("worn", "#73d161")
-                : (trying ? Theme.Tint("trying on", "#7fccff")
-                : (!has ? Theme.Tint(LockedWhy(def), "#807869") : ""));
+            string state = worn ? Theme.Tint("worn", Theme.HexGood)
+                : (trying ? Theme.Tint("trying on", Theme.HexInfo)
+                : (!has ? Theme.Tint(LockedWhy(def), Theme.HexMuted) : ""));
             if (state.Length > 0)
                 UiKit.Fill(UiKit.Box("State", row, width - RightCol - 4f, 46f, RightCol, 22f), state,
                     TextStyle.Caption, align: TextAnchor.MiddleCenter).horizontalOverflow = HorizontalWrapMode.Wrap;

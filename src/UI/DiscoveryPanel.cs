@@ -134,15 +134,15 @@ namespace ValheimMMO.UI
             string note = !Discovery.On
                 ? "Gear discovery is off on this realm: any gear can drop anywhere."
                 : "Craft or equip a piece of gear to discover it. Discovered gear can drop from creatures in the open world in any rarity; gear you haven't discovered drops only in dungeons and raids. Jewelry and bags can always drop.";
-            if (!Discovery.Ready) note = Theme.Tint("Loading your discoveries...", "#ada18c");
+            if (!Discovery.Ready) note = Theme.Tint("Loading your discoveries...", Theme.HexDim);
             else if (Discovery.Unconfirmed.Count > 0)
-                note += "\n" + Theme.Tint($"{Discovery.Unconfirmed.Count} new discoveries are being confirmed by the realm.", "#ada18c");
+                note += "\n" + Theme.Tint($"{Discovery.Unconfirmed.Count} new discoveries are being confirmed by the realm.", Theme.HexDim);
             // With discovery off or still loading, the short intro and the full note are the same
             // text.
             string intro = !Discovery.On ? note : !Discovery.Ready ? note
                 : "Craft or equip gear to discover it; discovered gear can drop in the open world.";
             if (Discovery.Ready && Discovery.On && Discovery.Unconfirmed.Count > 0)
-                intro += "  " + Theme.Tint($"{Discovery.Unconfirmed.Count} being confirmed.", "#ada18c");
+                intro += "  " + Theme.Tint($"{Discovery.Unconfirmed.Count} being confirmed.", Theme.HexDim);
             flow.Intro(intro, note, 8f);
 
             // Left rail of tiers, right column of icons.
@@ -238,7 +238,7 @@ namespace ValheimMMO.UI
                 // undiscovered.
                 slot.Icon.color = veiled ? new Color(0f, 0f, 0f, 0.55f) : pending ? new Color(1f, 1f, 1f, 0.6f) : new Color(0.55f, 0.55f, 0.55f, 0.32f);
             }
-            if (veiled && slot.Key != null) slot.Key.text = Theme.Tint("?", "#ada18c");
+            if (veiled && slot.Key != null) slot.Key.text = Theme.Tint("?", Theme.HexDim);
             if (veiled)
             {
                 ItemTooltip.AttachText(slot.Root.gameObject, () => VeiledTooltip(p, prefab));
@@ -289,8 +289,8 @@ namespace ValheimMMO.UI
             var z = tier >= 0 ? Zones.All.FirstOrDefault(v => v.Tier == tier) : null;
             // The land is named only when the player has seen its zone and its tier is open.
             string where = z != null && Seen.Zone(p, z) && Seen.TierOpen(p, tier) ? $"Gear of the {z.Name}." : "Gear of lands you haven't explored yet.";
-            return "<b>Not discovered yet</b>\n" + Theme.Tint(where, "#ada18c") + "\n"
-                + Theme.Tint(Discovery.On ? "Craft or equip one to discover it; until then it drops in dungeons and raids." : "Craft or equip one to discover it.", "#807869");
+            return "<b>Not discovered yet</b>\n" + Theme.Tint(where, Theme.HexDim) + "\n"
+                + Theme.Tint(Discovery.On ? "Craft or equip one to discover it; until then it drops in dungeons and raids." : "Craft or equip one to discover it.", Theme.HexMuted);
         }
 
         /// <summary>The game's own tooltip for an item, falling back to just its name.</summary>

@@ -24,7 +24,7 @@ namespace ValheimMMO.UI
             // _text is only set once Show has run, so nothing below runs while the popup is
             // closed.
             if (!active || !IsOpen) return;
-            string txt = Theme.Tint(ask.Partner, "#ffd47a") + " challenges you to a duel.\nNothing is won or lost: no XP, no loot, no gear wear.";
+            string txt = Theme.Tint(ask.Partner, Theme.HexGold) + " challenges you to a duel.\nNothing is won or lost: no XP, no loot, no gear wear.";
             // Skips reassigning the same text every tick.
             if (_text.text != txt) _text.text = txt;
             // Esc declines, the same as the Decline button.

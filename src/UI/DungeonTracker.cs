@@ -138,7 +138,7 @@ namespace ValheimMMO.UI
             }
 
             // The tier tag is shown only for a mythic level above zero.
-            string title = t.Name + (t.Mythic > 0 ? "  " + Theme.Tint(Mythic.TierName(t.Mythic), "#ada18c") : "");
+            string title = t.Name + (t.Mythic > 0 ? "  " + Theme.Tint(Mythic.TierName(t.Mythic), Theme.HexDim) : "");
 
             // The chest count appears only when the dungeon has chests.
             string head = $"Bosses {t.BossesDown}/{t.Bosses.Count}    Creatures cleared {t.TrashPct}%" + (t.ChestIds.Count > 0 ? $"    Chests {t.ChestsOpened.Count}/{t.ChestIds.Count}" : "");
@@ -162,24 +162,24 @@ namespace ValheimMMO.UI
 
                     string line = seen ? text : "A foe deeper in";
                     // Three looks: green "defeated", plain for seen, greyed for an unnamed one.
-                    sb.Append(down ? Theme.Tint(line + "  defeated", "#73d161") : seen ? line : Theme.Tint(line, "#807869")).Append('\n');
+                    sb.Append(down ? Theme.Tint(line + "  defeated", Theme.HexGood) : seen ? line : Theme.Tint(line, Theme.HexMuted)).Append('\n');
                 }
 
                 if (t.Keys.Count > 0)
                 {
-                    sb.Append(Theme.Tint("Keys: " + string.Join(", ", t.Keys.ToArray()), "#ffd47a")).Append('\n');
+                    sb.Append(Theme.Tint("Keys: " + string.Join(", ", t.Keys.ToArray()), Theme.HexGold)).Append('\n');
                 }
 
                 // Every quest under its own heading, with its objectives beneath it.
                 foreach (var q in t.Quests)
                 {
-                    sb.Append('\n').Append(Theme.Tint(q.Name + (q.Done ? "  (complete)" : ""), q.Done ? "#73d161" : "#ffd47a")).Append('\n');
+                    sb.Append('\n').Append(Theme.Tint(q.Name + (q.Done ? "  (complete)" : ""), q.Done ? Theme.HexGood : Theme.HexGold)).Append('\n');
                     foreach (var o in q.Objectives)
                     {
                         string ol = $"  {o.Text}  {o.Have}/{o.Need}";
                         // An objective counts as done at Have >= Need, so an overshoot such as 7/5
                         // is also greyed.
-                        sb.Append(o.Have >= o.Need ? Theme.Tint(ol, "#807869") : ol).Append('\n');
+                        sb.Append(o.Have >= o.Need ? Theme.Tint(ol, Theme.HexMuted) : ol).Append('\n');
                     }
                 }
 

@@ -81,16 +81,16 @@ namespace ValheimMMO.UI
                 string estimate = mine.estimate < 0 ? ""
                     : mine.estimate < 45 ? "   about a minute left"
                     : $"   about {Mathf.CeilToInt(mine.estimate / 60f)} min left";
-                lines.Add($"{Theme.Tint("Group finder", "#ada18c")}: {Theme.Tint(mine.name, "#ffd47a")}"
-                    + (mine.tier > 0 ? $" {Mythic.TierName(mine.tier)}" : "") + $"   {FinderRoles.Names(mine.roles)}   {Clock(waited)}{Theme.Tint(estimate, "#ada18c")}");
-                lines.Add(Theme.Tint("/finder leave  ends the queue", "#807869"));
+                lines.Add($"{Theme.Tint("Group finder", Theme.HexDim)}: {Theme.Tint(mine.name, Theme.HexGold)}"
+                    + (mine.tier > 0 ? $" {Mythic.TierName(mine.tier)}" : "") + $"   {FinderRoles.Names(mine.roles)}   {Clock(waited)}{Theme.Tint(estimate, Theme.HexDim)}");
+                lines.Add(Theme.Tint("/finder leave  ends the queue", Theme.HexMuted));
             }
             if (FinderClient.Casting)
-                lines.Add($"{Theme.Tint("Summoned to", "#ada18c")} {Theme.Tint(s.summon?.name ?? "the entrance", "#ffd47a")} in {FinderClient.CastLeft:0} s   "
-                    + Theme.Tint("(damage breaks it; /finder cancel stops it)", "#807869"));
+                lines.Add($"{Theme.Tint("Summoned to", Theme.HexDim)} {Theme.Tint(s.summon?.name ?? "the entrance", Theme.HexGold)} in {FinderClient.CastLeft:0} s   "
+                    + Theme.Tint("(damage breaks it; /finder cancel stops it)", Theme.HexMuted));
             else if (s.summon != null)
-                lines.Add(Theme.Tint("Your group waits at", "#ada18c") + " " + Theme.Tint(s.summon.name, "#ffd47a") + "   "
-                          + Theme.Tint("/finder go  takes you there", "#807869"));
+                lines.Add(Theme.Tint("Your group waits at", Theme.HexDim) + " " + Theme.Tint(s.summon.name, Theme.HexGold) + "   "
+                          + Theme.Tint("/finder go  takes you there", Theme.HexMuted));
             return string.Join("\n", lines.ToArray());
         }
 
@@ -124,8 +124,8 @@ namespace ValheimMMO.UI
             if (!_ready.IsOpen) return;
 
             string content = ready.answered
-                ? $"{Theme.Tint(ready.name, "#ffd47a")}: waiting for the others ({ready.accepted} of {ready.total} accepted).\n{FinderClient.ReadyLeft:0} seconds left."
-                : $"{Theme.Tint(ready.name, "#ffd47a")}{(ready.tier > 0 ? " " + Mythic.TierName(ready.tier) : "")}: a group of {ready.size} is ready.\nYou are the {Theme.Tint(ready.role.ToLowerInvariant(), "#ffd47a")}. Accept within {FinderClient.ReadyLeft:0} seconds.\n{ready.accepted} of {ready.total} have accepted.";
+                ? $"{Theme.Tint(ready.name, Theme.HexGold)}: waiting for the others ({ready.accepted} of {ready.total} accepted).\n{FinderClient.ReadyLeft:0} seconds left."
+                : $"{Theme.Tint(ready.name, Theme.HexGold)}{(ready.tier > 0 ? " " + Mythic.TierName(ready.tier) : "")}: a group of {ready.size} is ready.\nYou are the {Theme.Tint(ready.role.ToLowerInvariant(), Theme.HexGold)}. Accept within {FinderClient.ReadyLeft:0} seconds.\n{ready.accepted} of {ready.total} have accepted.";
             if (_readyText.text != content) _readyText.text = content;
             // Esc declines while you have not answered yet.
             if (!ready.answered && UiKit.EscPressed()) FinderClient.Decline();

@@ -95,15 +95,15 @@ namespace ValheimMMO.UI
                 string estimate = mine.estimate < 0 ? "no estimate yet"
                     : mine.estimate < 45 ? "about a minute"
                     : $"about {Mathf.CeilToInt(mine.estimate / 60f)} min";
-                flow.Text($"{Theme.Tint(mine.name, "#ffd47a")}{(mine.tier > 0 ? " (" + Mythic.TierName(mine.tier) + ")" : "")} · {mine.size} players · as {FinderRoles.Names(mine.roles).ToLowerInvariant()} · "
+                flow.Text($"{Theme.Tint(mine.name, Theme.HexGold)}{(mine.tier > 0 ? " (" + Mythic.TierName(mine.tier) + ")" : "")} · {mine.size} players · as {FinderRoles.Names(mine.roles).ToLowerInvariant()} · "
                           + $"waiting {Clock(mine.since + (Time.time - FinderClient.StatusAt))} ({estimate})", TextStyle.Body, Theme.Text, TextAnchor.UpperLeft, 24f, 2f);
                 flow.Text(Theme.Tint($"In the line: {mine.waiting} players ({mine.waitingTank} offer tank, {mine.waitingHealer} healer, {mine.waitingDps} damage)"
-                          + (mine.members.Count > 1 ? " · your party: " + string.Join(", ", mine.members.ToArray()) : ""), "#ada18c"), TextStyle.Caption, null, TextAnchor.UpperLeft, 20f, 6f);
+                          + (mine.members.Count > 1 ? " · your party: " + string.Join(", ", mine.members.ToArray()) : ""), Theme.HexDim), TextStyle.Caption, null, TextAnchor.UpperLeft, 20f, 6f);
             }
             else if (status.penalty > 0f)
-                flow.Text(Theme.Tint($"You may join the finder again in {Clock(FinderClient.PenaltyLeft)}.", "#e65242"), TextStyle.Body, null, TextAnchor.UpperLeft, 24f, 6f);
+                flow.Text(Theme.Tint($"You may join the finder again in {Clock(FinderClient.PenaltyLeft)}.", Theme.HexBad), TextStyle.Body, null, TextAnchor.UpperLeft, 24f, 6f);
             else
-                flow.Text(Theme.Tint("Not queued. Pick your roles and a dungeon or raid below, at its entrance.", "#ada18c"), TextStyle.Body, null, TextAnchor.UpperLeft, 24f, 6f);
+                flow.Text(Theme.Tint("Not queued. Pick your roles and a dungeon or raid below, at its entrance.", Theme.HexDim), TextStyle.Body, null, TextAnchor.UpperLeft, 24f, 6f);
 
             // --- Roles.
             flow.Header("Roles you will fill", info == null ? "asking the server..." : $"your class can be: {FinderRoles.Names(offered)}");
@@ -168,9 +168,9 @@ namespace ValheimMMO.UI
                 _win.FooterButton("Leave queue", ButtonKind.Danger, () => FinderClient.Leave());
 
             if (sel != null && !sel.canQueue && mine == null && !string.IsNullOrEmpty(sel.why))
-                _win.FooterText(Theme.Tint(sel.why, "#807869"));
+                _win.FooterText(Theme.Tint(sel.why, Theme.HexMuted));
             else
-                _win.FooterText(Theme.Tint("Walk away if you like: the finder tells you when the group is ready.", "#807869"));
+                _win.FooterText(Theme.Tint("Walk away if you like: the finder tells you when the group is ready.", Theme.HexMuted));
         }
 
         static void Row(Flow flow, FinderListing l)
@@ -179,10 +179,10 @@ namespace ValheimMMO.UI
             RectTransform row = flow.Row(78f, selected, () => { _selected = l.id; _size = 0; _tier = 0; _built = null; }, 6f, selected ? Theme.Gold : (Color?)null);
             string levels = l.kind == "raid" ? $"level {l.minLevel}+" : $"levels {l.minLevel}-{l.maxLevel}";
             string queued = $"{l.queued} queued";
-            string near = l.near ? Theme.Tint("at the entrance", "#73d161") : Theme.Tint("not at its entrance", "#807869");
+            string near = l.near ? Theme.Tint("at the entrance", Theme.HexGood) : Theme.Tint("not at its entrance", Theme.HexMuted);
             UiKit.RowText(row, l.name, TextStyle.BodyBold, 18f, 520f, selected ? Theme.GoldBright : Theme.Text, false, 24f, 20f);
             UiKit.RowText(row, (l.kind == "raid" ? "Raid" : "Dungeon") + " · " + levels + " · " + string.Join("  |  ", l.setups.ToArray()), TextStyle.Caption, 18f, 700f, Theme.TextDim, false, 20f, -1f);
-            UiKit.RowText(row, near + (string.IsNullOrEmpty(l.why) || (l.near && l.canQueue) ? "" : Theme.Tint("  " + l.why, "#ff9e40")), TextStyle.Caption, 18f, 700f, Theme.TextMuted, false, 20f, -21f);
+            UiKit.RowText(row, near + (string.IsNullOrEmpty(l.why) || (l.near && l.canQueue) ? "" : Theme.Tint("  " + l.why, Theme.HexWarn)), TextStyle.Caption, 18f, 700f, Theme.TextMuted, false, 20f, -21f);
             UiKit.RowText(row, queued, TextStyle.Small, 16f, 160f, Theme.TextDim, true, 24f, 20f);
         }
 

@@ -253,7 +253,7 @@ namespace ValheimMMO.UI
 
                 if (here_)
                 {
-                    UiKit.RowText(row, Theme.Tint("You are here", "#73d161"), TextStyle.BodyBold, 18f, 160f,
+                    UiKit.RowText(row, Theme.Tint("You are here", Theme.HexGood), TextStyle.BodyBold, 18f, 160f,
                         null, true, 0f, 0f);
                 }
                 else if (route != null)
@@ -294,7 +294,7 @@ namespace ValheimMMO.UI
 
                     if (here_)
                     {
-                        UiKit.RowText(row, Theme.Tint("You are here", "#73d161"), TextStyle.BodyBold, 18f, 160f,
+                        UiKit.RowText(row, Theme.Tint("You are here", Theme.HexGood), TextStyle.BodyBold, 18f, 160f,
                             null, true, 0f, 0f);
                     }
                     else if (route != null)

@@ -176,7 +176,7 @@ namespace ValheimMMO.UI
                 }, true, _showFind ? ButtonKind.Secondary : ButtonKind.Primary);
                 var lead = UiKit.RowText(findRow, Theme.Tint(
                     "Players who linked Discord and chose to be found (Settings > Discord).",
-                    "#ada18c"), TextStyle.Caption, 14f, cw - 190f, null, false, 0f, 0f);
+                    Theme.HexDim), TextStyle.Caption, 14f, cw - 190f, null, false, 0f, 0f);
                 lead.horizontalOverflow = HorizontalWrapMode.Wrap;
             }
 
@@ -249,14 +249,14 @@ namespace ValheimMMO.UI
                 float txtW = _win.ContentWidth - 16f - btn - 8f;
 
                 // The default colour is used when the class is unknown or has no colour.
-                string line = "<color=" + ((def != null ? def.ColorHex : null) ?? "#ede3cf")
+                string line = "<color=" + ((def != null ? def.ColorHex : null) ?? Theme.HexText)
                     + ">" + Clean(e.Name) + "</color>"
-                    + (e.Level > 0 ? "  " + Theme.Tint(e.Level.ToString(), "#ffd47a") : "")
-                    + (def != null ? "  " + Theme.Tint(def.Name, "#ada18c") : "");
+                    + (e.Level > 0 ? "  " + Theme.Tint(e.Level.ToString(), Theme.HexGold) : "")
+                    + (def != null ? "  " + Theme.Tint(def.Name, Theme.HexDim) : "");
                 UiKit.RowText(row, line, TextStyle.BodyBold, 16f, txtW, null, false, 24f, 10f);
                 // Who they are outside the game, for the player who found them.
-                string sub = (e.Online ? Theme.Tint("online", "#73d161")
-                                       : Theme.Tint("offline", "#807869"))
+                string sub = (e.Online ? Theme.Tint("online", Theme.HexGood)
+                                       : Theme.Tint("offline", Theme.HexMuted))
                     + "  ·  " + Theme.Tint("Discord: "
                     + (StreamerMode.On ? "(hidden: streamer mode)" : Clean(e.DiscordName)),
                                               "#8c9eff");
@@ -289,7 +289,7 @@ namespace ValheimMMO.UI
             UiKit.RowText(row, Clean(who), TextStyle.BodyBold, 16f, txtW, null, false, 24f, 10f);
             string sub = (toMe ? "wants to be your friend" : "waiting for an answer")
                 + "  ·  " + Age(r.At);
-            UiKit.RowText(row, Theme.Tint(sub, "#ada18c"), TextStyle.Caption, 16f, txtW,
+            UiKit.RowText(row, Theme.Tint(sub, Theme.HexDim), TextStyle.Caption, 16f, txtW,
                 Theme.TextDim, false, 20f, -11f);
         }
 
@@ -342,20 +342,20 @@ namespace ValheimMMO.UI
             float txtW = _win.ContentWidth - 16f - right - 8f;
 
             string line = f.Online
-                ? "<color=" + ((def != null ? def.ColorHex : null) ?? "#ede3cf") + ">" + f.Name + "</color>"
-                    + (f.Level > 0 ? "  " + Theme.Tint(f.Level.ToString(), "#ffd47a") : "")
-                    + (def != null ? "  " + Theme.Tint(def.Name, "#ada18c") : "")
-                : Theme.Tint(f.Name, "#807869");
+                ? "<color=" + ((def != null ? def.ColorHex : null) ?? Theme.HexText) + ">" + f.Name + "</color>"
+                    + (f.Level > 0 ? "  " + Theme.Tint(f.Level.ToString(), Theme.HexGold) : "")
+                    + (def != null ? "  " + Theme.Tint(def.Name, Theme.HexDim) : "")
+                : Theme.Tint(f.Name, Theme.HexMuted);
             UiKit.RowText(row, line, TextStyle.BodyBold, 16f, txtW, null, false, 24f, 10f);
 
             string sub = (f.Online
-                ? Theme.Tint(string.IsNullOrEmpty(f.Zone) ? "online" : f.Zone, "#73d161")
-                : Theme.Tint("offline", "#807869"))
+                ? Theme.Tint(string.IsNullOrEmpty(f.Zone) ? "online" : f.Zone, Theme.HexGood)
+                : Theme.Tint("offline", Theme.HexMuted))
                 + (f.Online && f.Discord
                     ? "  ·  " + Theme.Tint("Discord" + (string.IsNullOrEmpty(f.DiscordName) || StreamerMode.On ? "" : ": " + Clean(f.DiscordName)),
                         "#8c9eff")
                     : "")
-                + (string.IsNullOrEmpty(f.Note) ? "" : "  ·  " + Theme.Tint(f.Note.Replace("<", "").Replace(">", ""), "#ada18c"));
+                + (string.IsNullOrEmpty(f.Note) ? "" : "  ·  " + Theme.Tint(f.Note.Replace("<", "").Replace(">", ""), Theme.HexDim));
             UnityEngine.UI.Text note = UiKit.RowText(row, sub, TextStyle.Caption, 16f, txtW,
                 Theme.TextDim, false, 20f, -11f);
             note.horizontalOverflow = HorizontalWrapMode.Wrap;   // zone/note can be long

@@ -30,7 +30,7 @@ namespace ValheimMMO.UI
         public static void BuildGuildTab(UiWindow win, RectTransform root)
         {
             win.NewFooter();
-            win.FooterText(Theme.Tint(GroupQuestClient.EndsText(), "#ada18c"), Theme.Text);
+            win.FooterText(Theme.Tint(GroupQuestClient.EndsText(), Theme.HexDim), Theme.Text);
 
             // Saves the scroll position before ScrollView replaces _scroll, so a rebuild keeps the
             // reader's place; the first build starts at the top (1).
@@ -50,7 +50,7 @@ namespace ValheimMMO.UI
             // A RenownNext of zero or below means there is no next rank, so only the total is
             // shown.
             string points = s.RenownNext > 0 ? $"{s.Renown:N0} / {s.RenownNext:N0}" : $"{s.Renown:N0}";
-            flow.Header("Guild renown", Theme.Tint(s.RenownRank, "#ffd47a") + Theme.Tint("  (" + points + ")", "#ada18c"));
+            flow.Header("Guild renown", Theme.Tint(s.RenownRank, Theme.HexGold) + Theme.Tint("  (" + points + ")", Theme.HexDim));
             flow.Text($"Guild quests completed: {s.GuildDone}. Renown is your guild's standing on the realm: it shows who you are, it buys nothing.",
                 TextStyle.Caption, Theme.TextDim, TextAnchor.UpperLeft, height: 22f, gap: 6f);
 
@@ -86,7 +86,7 @@ namespace ValheimMMO.UI
             if (active.Count == 0) return;
             string line = string.Join("  ·  ", active.Take(3)
                 .Select(b => $"+{b.Pct:0}% {GroupQuestServer.BuffWord(b.Kind)} ({Left(b.Until - now)}, {b.Source})").ToArray());
-            var t = flow.Text(Theme.Tint("Active: ", "#73d161") + line, TextStyle.Caption, Theme.Text,
+            var t = flow.Text(Theme.Tint("Active: ", Theme.HexGood) + line, TextStyle.Caption, Theme.Text,
                 TextAnchor.MiddleLeft, height: 22f, gap: 6f);
             UiKit.OneLine(t, 4);
         }
@@ -113,9 +113,9 @@ namespace ValheimMMO.UI
             // Clamped at zero so a player past the share never sees a negative amount: Need 500
             // and Mine 320 show "Add 180".
             var state = UiKit.Fill(UiKit.Box("State", root, textW - 156f, 6f, 170f, 24f),
-                q.Done ? Theme.Tint("Complete", "#73d161")
-                       : (q.Participant ? Theme.Tint("You take part", "#ffd47a")
-                                        : Theme.Tint($"Add {Math.Max(0L, q.Need - q.Mine):N0} to take part", "#ada18c")),
+                q.Done ? Theme.Tint("Complete", Theme.HexGood)
+                       : (q.Participant ? Theme.Tint("You take part", Theme.HexGold)
+                                        : Theme.Tint($"Add {Math.Max(0L, q.Need - q.Mine):N0} to take part", Theme.HexDim)),
                 TextStyle.Caption, Theme.Text, TextAnchor.MiddleRight);
             UiKit.OneLine(state, 4);
 
@@ -135,10 +135,10 @@ namespace ValheimMMO.UI
             string top = q.Top != null && q.Top.Count > 0
                 ? "  ·  Top: " + string.Join(", ", q.Top.Select(kv => $"{kv.Key} {kv.Value:N0}").ToArray()) : "";
             UiKit.OneLine(UiKit.Fill(UiKit.Box("Mine", root, 14f, 76f, textW, 18f),
-                Theme.Tint($"Your part: {q.Mine:N0} (take part from {q.Need:N0})  ·  {q.Participants} taking part", "#ede3cf")
-                + Theme.Tint(top, "#ada18c"), TextStyle.Caption, Theme.Text, TextAnchor.MiddleLeft), 4);
+                Theme.Tint($"Your part: {q.Mine:N0} (take part from {q.Need:N0})  ·  {q.Participants} taking part", Theme.HexText)
+                + Theme.Tint(top, Theme.HexDim), TextStyle.Caption, Theme.Text, TextAnchor.MiddleLeft), 4);
             UiKit.OneLine(UiKit.Fill(UiKit.Box("Rewards", root, 14f, 96f, textW, 18f),
-                Theme.Tint("Rewards: ", "#ada18c") + Theme.Tint(q.Rewards ?? "", "#7fccff"),
+                Theme.Tint("Rewards: ", Theme.HexDim) + Theme.Tint(q.Rewards ?? "", Theme.HexInfo),
                 TextStyle.Caption, Theme.Text, TextAnchor.MiddleLeft), 4);
         }
 
@@ -169,14 +169,14 @@ namespace ValheimMMO.UI
                 // Floored, so 999 / 1000 shows 99% and 100% appears only at the goal. A goal of
                 // zero shows nothing.
                 UiKit.Fill(UiKit.Box("Pct", row, inner - 80f, 7f, 74f, 24f),
-                    Theme.Tint(q.Goal > 0 ? $"{Mathf.FloorToInt(100f * q.Progress / q.Goal)}%" : "", q.Done ? "#73d161" : "#ffd47a"),
+                    Theme.Tint(q.Goal > 0 ? $"{Mathf.FloorToInt(100f * q.Progress / q.Goal)}%" : "", q.Done ? Theme.HexGood : Theme.HexGold),
                     TextStyle.SmallBold, Theme.Text, TextAnchor.MiddleRight);
                 // Any scope other than "guild" is labelled Realm.
                 string scope = q.Scope == "guild" ? "Guild" : "Realm";
                 string tracked = GroupQuestClient.IsTracked(Player.m_localPlayer, id) ? "  ·  Tracked" : "";
                 string state = q.Done ? "Complete" : (q.Participant ? $"You take part ({q.Mine:N0})" : $"Your part {q.Mine:N0} of {q.Need:N0}");
                 var sub = UiKit.Fill(UiKit.Box("Sub", row, 14f, 32f, inner - 20f, 20f),
-                    Theme.Tint($"{scope}{tracked}  ·  {state}", "#ada18c"),
+                    Theme.Tint($"{scope}{tracked}  ·  {state}", Theme.HexDim),
                     TextStyle.Caption, Theme.Text, TextAnchor.MiddleLeft);
                 UiKit.OneLine(sub, 3);
             }
@@ -205,7 +205,7 @@ namespace ValheimMMO.UI
 
             // With no State, the guild name between the brackets is empty.
             string scope = q.Scope == "guild" ? "Guild quest of <" + GroupQuestClient.State?.Guild + ">" : "Realm quest: everyone on the realm adds to it";
-            flow.Text(Theme.Tint(scope + "  ·  " + GroupQuestClient.EndsText(), "#ada18c"),
+            flow.Text(Theme.Tint(scope + "  ·  " + GroupQuestClient.EndsText(), Theme.HexDim),
                 TextStyle.SmallBold, Theme.TextDim, TextAnchor.MiddleLeft, height: 22f, gap: 8f).supportRichText = true;
             if (!string.IsNullOrEmpty(q.Text))
                 flow.Text(q.Text, TextStyle.Body, Theme.TextDim, TextAnchor.UpperLeft, height: 48f, gap: 8f).fontStyle = FontStyle.Italic;

@@ -75,7 +75,7 @@ namespace ValheimMMO.UI
                 GuildPanel.Close();
             }, h.Has && h.Active);
 
-            win.FooterText(Theme.Tint("Treasury ", "#ada18c") + Theme.GoldText(h.Gold), Theme.Text);
+            win.FooterText(Theme.Tint("Treasury ", Theme.HexDim) + Theme.GoldText(h.Gold), Theme.Text);
         }
 
         static void GuildPanelRefresh()
@@ -102,7 +102,7 @@ namespace ValheimMMO.UI
         {
             if (v.Has)
             {
-                flow.Header("Guild hall", v.Active ? Theme.Tint("active", "#73d161") : Theme.Tint("ward off: perks paused", "#ff9e40"));
+                flow.Header("Guild hall", v.Active ? Theme.Tint("active", Theme.HexGood) : Theme.Tint("ward off: perks paused", Theme.HexWarn));
 
                 flow.KeyValue("Where", v.X.ToString("0") + ", " + v.Z.ToString("0") + "  ·  " + v.Radius.ToString("0") + " m around the hearthstone");
                 flow.KeyValue("Registered", "by " + v.RegisteredBy + ", " + Ago(v.Now, v.Registered));
@@ -117,10 +117,10 @@ namespace ValheimMMO.UI
             }
             else
             {
-                flow.Header("Guild hall", Theme.Tint("none", "#807869"));
+                flow.Header("Guild hall", Theme.Tint("none", Theme.HexMuted));
                 if (!string.IsNullOrEmpty(v.Lapsed))
                 {
-                    flow.Text(Theme.Tint("The last hall lapsed: " + v.Lapsed + ". Upgrades and the treasury are kept.", "#ff9e40"), TextStyle.Caption,
+                    flow.Text(Theme.Tint("The last hall lapsed: " + v.Lapsed + ". Upgrades and the treasury are kept.", Theme.HexWarn), TextStyle.Caption,
                         null, TextAnchor.UpperLeft, 22f, 6f);
                 }
                 flow.Text("Build a hall with normal pieces, place a Guild Hearthstone inside it (Hammer, Misc) "
@@ -138,7 +138,7 @@ namespace ValheimMMO.UI
                     bool ok = row.StartsWith("<color=#5fd35f>OK</color> ", StringComparison.Ordinal);
                     // The text after the server's OK or MISSING tag; a row without one is shown whole.
                     string text = row.Split(new[] { "</color> " }, 2, StringSplitOptions.None).Last();
-                    flow.Text((ok ? Theme.Tint("+ ", "#73d161") : Theme.Tint("- ", "#e65242")) + text,
+                    flow.Text((ok ? Theme.Tint("+ ", Theme.HexGood) : Theme.Tint("- ", Theme.HexBad)) + text,
                         TextStyle.Caption, ok ? Theme.Text : Theme.TextDim, TextAnchor.MiddleLeft, 20f, 2f);
                 }
             }
@@ -178,24 +178,24 @@ namespace ValheimMMO.UI
                 // Bought upgrades get a gold tint.
                 RectTransform row = flow.Row(UpgradeRowH, accent: u.Level > 0 ? (Color?)Theme.Gold : null);
 
-                string name = u.Name + "  " + Theme.Tint(u.Level + "/" + u.Max, "#ffd47a");
+                string name = u.Name + "  " + Theme.Tint(u.Level + "/" + u.Max, Theme.HexGold);
                 // The text is 160 px narrower than the content to leave room for the Buy button.
                 RowText(row, name, TextStyle.BodyBold, 16f, width - 160f, height: 22f, y: 18f);
-                string status = u.Level > 0 ? Theme.Tint("Now: " + u.Current, "#73d161") : Theme.Tint(u.Description, "#ada18c");
+                string status = u.Level > 0 ? Theme.Tint("Now: " + u.Current, Theme.HexGood) : Theme.Tint(u.Description, Theme.HexDim);
                 RowText(row, status, TextStyle.Caption, 16f, width - 160f, height: 18f);
 
                 string cost;
                 // No next level means the upgrade is at its maximum.
                 if (u.Next == null)
                 {
-                    cost = Theme.Tint("Highest level", "#807869");
+                    cost = Theme.Tint("Highest level", Theme.HexMuted);
                 }
                 else
                 {
                     List<string> parts = u.Cost.Select(kv => kv.Value + " " + ItemName(kv.Key)).ToList();
                     if (u.Gold > 0) parts.Add(Currency.Economy.Format(u.Gold));
-                    cost = Theme.Tint("Next: " + u.Next, "#ede3cf") + Theme.Tint("  ·  " + string.Join(", ", parts.ToArray()),
-                        u.Missing == null ? "#73d161" : "#ada18c");
+                    cost = Theme.Tint("Next: " + u.Next, Theme.HexText) + Theme.Tint("  ·  " + string.Join(", ", parts.ToArray()),
+                        u.Missing == null ? Theme.HexGood : Theme.HexDim);
                 }
                 RowText(row, cost, TextStyle.Caption, 16f, width - 160f, height: 18f, y: -20f);
 
@@ -252,13 +252,13 @@ namespace ValheimMMO.UI
                 if (amount > 0 && GuildHallClient.ContributeGold(amount)) { _goldValue = 0; _goldInput.Value = 0; }
             }).transform as RectTransform, 222f, 150f, 40f);
 
-            RowText(row, Theme.Tint("Your purse: ", "#ada18c") + Theme.GoldText(Currency.Gold.Get(Player.m_localPlayer)),
+            RowText(row, Theme.Tint("Your purse: ", Theme.HexDim) + Theme.GoldText(Currency.Gold.Get(Player.m_localPlayer)),
                 TextStyle.Caption, 0f, 200f, fromRight: true);
 
             if (v.Top.Count > 0)
             {
                 // Shows the first five givers in the order the server sent them.
-                flow.Text(Theme.Tint("Top givers: ", "#ada18c") + string.Join(", ", v.Top.Take(5)
+                flow.Text(Theme.Tint("Top givers: ", Theme.HexDim) + string.Join(", ", v.Top.Take(5)
                     .Select(kv => kv.Key + " (" + kv.Value + ")").ToArray()),
                     TextStyle.Caption, Theme.Text, TextAnchor.MiddleLeft, 22f, 6f);
             }
@@ -272,8 +272,8 @@ namespace ValheimMMO.UI
             // Only the first eight log entries are shown.
             foreach (HallLogEntry e in v.Log.Take(8))
             {
-                string who = string.IsNullOrEmpty(e.Name) ? "" : Theme.Tint(e.Name, "#ffd47a") + " ";
-                Text t = flow.Text(who + e.Text + "  " + Theme.Tint(Ago(v.Now, e.T), "#807869"),
+                string who = string.IsNullOrEmpty(e.Name) ? "" : Theme.Tint(e.Name, Theme.HexGold) + " ";
+                Text t = flow.Text(who + e.Text + "  " + Theme.Tint(Ago(v.Now, e.T), Theme.HexMuted),
                     TextStyle.Caption, Theme.Text, TextAnchor.MiddleLeft, 20f, 2f);
                 // Names and times carry colour tags, which need rich text.
                 t.supportRichText = true;

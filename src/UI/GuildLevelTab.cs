@@ -35,7 +35,7 @@ namespace ValheimMMO.UI
                     Theme.Text, TextAnchor.MiddleCenter), 4);
             }
 
-            flow.Header("Guild level " + g.Level, Theme.Tint(progress, "#ada18c"));
+            flow.Header("Guild level " + g.Level, Theme.Tint(progress, Theme.HexDim));
             ProgressBar bar = new ProgressBar(flow.Row(34f), new Vector2(0f, 1f), new Vector2(14f, -8f),
                 new Vector2(width - 28f, 18f), GuildPerks.ColorOf(g.Colour), 16, new Vector2(0f, 1f));
             // lo is the point total of the current level, with LevelAt indexed by level minus one.
@@ -72,7 +72,7 @@ namespace ValheimMMO.UI
                     // unlocked and the viewer is an officer.
                     bool has = s.MinLevel <= g.Level;
                     bool cur = g.Colour == p;
-                    string label = has ? Theme.Tint((cur ? "> " : "") + s.Name, s.Hex) : Theme.Tint(s.Name + " (level " + s.MinLevel + ")", "#ada18c");
+                    string label = has ? Theme.Tint((cur ? "> " : "") + s.Name, s.Hex) : Theme.Tint(s.Name + " (level " + s.MinLevel + ")", Theme.HexDim);
                     RowButton(row, label, 14f + (p - i) * (cell + 8f), cell,
                         delegate { GuildClient.Request("colour", index.ToString()); }, has && g.IsOfficer, cur ? ButtonKind.Primary : ButtonKind.Secondary);
                 }
@@ -87,9 +87,9 @@ namespace ValheimMMO.UI
                 OneLine(Fill(Box("Title", row, 14f, 4f, w - 150f, 22f), a.Title, TextStyle.BodyBold, a.Done ? Theme.Good : Theme.GoldBright,
                     TextAnchor.MiddleLeft), 4);
                 OneLine(Fill(Box("Pts", row, w - 136f, 4f, 150f, 22f), Theme.Tint(a.Need > 0
-                    ? "+" + a.Points + " points each" : "+" + a.Points + " points", "#ada18c"), TextStyle.Caption, Theme.Text, TextAnchor.MiddleRight), 4);
+                    ? "+" + a.Points + " points each" : "+" + a.Points + " points", Theme.HexDim), TextStyle.Caption, Theme.Text, TextAnchor.MiddleRight), 4);
                 string p = a.Need > 0 ? "  ·  " + a.Have.ToString("N0") + " / " + a.Need.ToString("N0") : "  ·  " + a.Have.ToString("N0") + " so far";
-                OneLine(Fill(Box("Text", row, 14f, 28f, w, 20f), Theme.Tint(a.Text + p, "#ada18c"), TextStyle.Caption, Theme.Text, TextAnchor.MiddleLeft), 4);
+                OneLine(Fill(Box("Text", row, 14f, 28f, w, 20f), Theme.Tint(a.Text + p, Theme.HexDim), TextStyle.Caption, Theme.Text, TextAnchor.MiddleLeft), 4);
             }
 
             // The content height is set before the saved position is restored, so the position

@@ -114,9 +114,9 @@ namespace ValheimMMO.UI
                 int onlineN = g.Members.Count(m => m.Online);
                 GroupQuestView qv = GroupQuestClient.State;
                 string renown = qv != null && GroupQuestClient.Open && qv.Guild == g.Name
-                    ? $"  ·  Renown: {Theme.Tint(qv.RenownRank, "#ffd47a")} ({qv.Renown:N0})" : "";
+                    ? $"  ·  Renown: {Theme.Tint(qv.RenownRank, Theme.HexGold)} ({qv.Renown:N0})" : "";
                 _win.SetTitle(Theme.Tint(g.Name, GuildPerks.HexOf(g.Colour)),
-                    $"Level {g.Level}  ·  {g.Members.Length} members, {onlineN} online  ·  Your rank: {Theme.Tint(g.Ranks[g.MyRank], "#ffd47a")}{renown}");
+                    $"Level {g.Level}  ·  {g.Members.Length} members, {onlineN} online  ·  Your rank: {Theme.Tint(g.Ranks[g.MyRank], Theme.HexGold)}{renown}");
             }
 
             // Without quests unlocked the Quests tab is missing, so the visible
@@ -206,7 +206,7 @@ namespace ValheimMMO.UI
 
             // Message of the day.
             string byline = string.IsNullOrEmpty(g.MotdBy) || string.IsNullOrEmpty(g.Motd) ? "" : $"set by {g.MotdBy}{(g.MotdAt > 0 ? ", " + LastSeen(g.MotdAt) : "")}";
-            flow.Header("Message of the day", byline.Length > 0 ? Theme.Tint(byline, "#ada18c") : null);
+            flow.Header("Message of the day", byline.Length > 0 ? Theme.Tint(byline, Theme.HexDim) : null);
             if (g.Can(GuildPerm.EditMotd))
             {
                 RectTransform row = flow.Strip(40, 8);
@@ -342,18 +342,18 @@ namespace ValheimMMO.UI
 
             // Capped, not stretched, so the text never runs under the buttons.
             float textW = Mathf.Min(380, _win.ContentWidth - 16 - hx - 8);
-            string line = $"<color={(m.Online ? cls?.ColorHex ?? "#ede3cf" : "#807869")}>{m.Name}</color>"
-                + (m.Level > 0 ? "  " + Theme.Tint(m.Level.ToString(), "#ffd47a") : "")
-                + "  " + Theme.Tint(cls?.Name ?? "", "#ada18c")
-                + (m.Mine ? "  " + Theme.Tint("your character", "#ffd47a") : "");
+            string line = $"<color={(m.Online ? cls?.ColorHex ?? Theme.HexText : Theme.HexMuted)}>{m.Name}</color>"
+                + (m.Level > 0 ? "  " + Theme.Tint(m.Level.ToString(), Theme.HexGold) : "")
+                + "  " + Theme.Tint(cls?.Name ?? "", Theme.HexDim)
+                + (m.Mine ? "  " + Theme.Tint("your character", Theme.HexGold) : "");
             UiKit.RowText(row, line, TextStyle.BodyBold, 16, textW, null, false, 24, 10);
 
-            string seen = m.Online ? Theme.Tint("online", "#73d161") : Theme.Tint(LastSeen(m.LastSeen), "#807869");
+            string seen = m.Online ? Theme.Tint("online", Theme.HexGood) : Theme.Tint(LastSeen(m.LastSeen), Theme.HexMuted);
             string where = m.Online ? m.Zone : m.LastZone;
             // Clamped so a rank index out of range still picks a name rather than throwing.
             string sub = $"{g.Ranks[Mathf.Clamp(m.Rank, 0, g.Ranks.Length - 1)]}  ·  {seen}"
-                + (string.IsNullOrEmpty(where) ? "" : $"  ·  {Theme.Tint(where, m.Online ? "#7fccff" : "#807869")}")
-                + (string.IsNullOrEmpty(m.PublicNote) ? "" : $"  ·  {Theme.Tint(Plain(m.PublicNote), "#ada18c")}");
+                + (string.IsNullOrEmpty(where) ? "" : $"  ·  {Theme.Tint(where, m.Online ? Theme.HexInfo : Theme.HexMuted)}")
+                + (string.IsNullOrEmpty(m.PublicNote) ? "" : $"  ·  {Theme.Tint(Plain(m.PublicNote), Theme.HexDim)}");
             UiKit.RowText(row, sub, TextStyle.Caption, 16, textW, Theme.TextDim, false, 20, -11);
 
             // Notes can run past the column, so the whole of them rides a tooltip.

@@ -103,8 +103,8 @@ namespace ValheimMMO.UI
                     // name.
                     _selected = index; _nameFor = -1; Refresh();
                 }, 6f);
-                UiKit.RowText(row, Theme.Tint(g.Ranks[i], i == 0 ? "#ffd47a" : "#ede3cf") + "  "
-                    + Theme.Tint(count + " " + (count == 1 ? "member" : "members"), "#ada18c"),
+                UiKit.RowText(row, Theme.Tint(g.Ranks[i], i == 0 ? Theme.HexGold : Theme.HexText) + "  "
+                    + Theme.Tint(count + " " + (count == 1 ? "member" : "members"), Theme.HexDim),
                     TextStyle.BodyBold, 14f, width - 330f, null, false, 24f);
 
                 if (i == 0) continue;

@@ -175,7 +175,7 @@ namespace ValheimMMO.UI
                 string[] states = { "waiting to be called to the line", "gathering at the start line", "counting down", "racing" };
                 RectTransform row = flow.Row(96f, false, null, 8f, Theme.Good);
                 RectTransform text = UiKit.Stretch("Text", row, 16f, 8f, 200f, 8f);
-                UiKit.Fill(text, Theme.Tint(mine.CourseName, "#ffd47a") + Theme.Tint("  " + states[Mathf.Clamp(mine.State, 0, 3)], "#7fccff"),
+                UiKit.Fill(text, Theme.Tint(mine.CourseName, Theme.HexGold) + Theme.Tint("  " + states[Mathf.Clamp(mine.State, 0, 3)], Theme.HexInfo),
                     TextStyle.BodyBold, Theme.Text, TextAnchor.UpperLeft);
                 string crew = string.Join(", ", mine.Racers.Select(delegate (SailRaceClient.RacerView r) { return r.Name; }).ToArray());
                 UiKit.Fill(text, StakeText(mine.Stake) + ", pot " + Economy.Format(mine.Pot) + ". Racers: " + crew,
@@ -200,7 +200,7 @@ namespace ValheimMMO.UI
 
             string travelBlocked = SailRaceClient.TravelProblem(p);
             if (travelBlocked != null)
-                flow.Text(Theme.Tint(travelBlocked, "#e65242"), TextStyle.Caption, null, TextAnchor.UpperLeft, 40f, 6f);
+                flow.Text(Theme.Tint(travelBlocked, Theme.HexBad), TextStyle.Caption, null, TextAnchor.UpperLeft, 40f, 6f);
 
             RectTransform stakeRow = flow.Row(52f, false, null, 8f);
             UiKit.Label(stakeRow, "Wager", TextStyle.Caption, Theme.TextDim, TextAnchor.MiddleLeft, new Vector2(0f, 0.5f), new Vector2(60f, 0f), new Vector2(90f, 20f));
@@ -219,8 +219,8 @@ namespace ValheimMMO.UI
                     SailRaceClient.CourseView c = SailRaceClient.Courses.FirstOrDefault(delegate (SailRaceClient.CourseView x) { return x.Id == lobby.Course; });
                     RectTransform row = flow.Row(64f, false, null, 6f);
                     RectTransform text = UiKit.Stretch("Text", row, 16f, 8f, 140f, 8f);
-                    UiKit.Fill(text, Theme.Tint((c != null ? c.Name : null) ?? lobby.Course, "#ffd47a")
-                        + Theme.Tint("  " + StakeText(lobby.Stake), lobby.Stake > 0L ? "#ff9e40" : "#7fccff"),
+                    UiKit.Fill(text, Theme.Tint((c != null ? c.Name : null) ?? lobby.Course, Theme.HexGold)
+                        + Theme.Tint("  " + StakeText(lobby.Stake), lobby.Stake > 0L ? Theme.HexWarn : Theme.HexInfo),
                         TextStyle.BodyBold, Theme.Text, TextAnchor.UpperLeft);
                     UiKit.Fill(text, string.Format("Opened by {0}: {1} racer{2}", lobby.Opener, lobby.Racers, lobby.Racers == 1 ? "" : "s"),
                         TextStyle.Caption, Theme.TextDim, TextAnchor.UpperLeft, 0f, 28f, 0f, 0f);
@@ -246,11 +246,11 @@ namespace ValheimMMO.UI
             {
                 RectTransform row = flow.Row(120f, false, null, 6f);
                 RectTransform text = UiKit.Stretch("Text", row, 16f, 8f, 200f, 8f);
-                UiKit.Fill(text, Theme.Tint(c.Name, "#ffd47a")
-                    + Theme.Tint(string.Format("  {0}, {1} buoys, {2:0.0} km", c.Zone, c.Buoys, c.Length / 1000f), "#7fccff"),
+                UiKit.Fill(text, Theme.Tint(c.Name, Theme.HexGold)
+                    + Theme.Tint(string.Format("  {0}, {1} buoys, {2:0.0} km", c.Zone, c.Buoys, c.Length / 1000f), Theme.HexInfo),
                     TextStyle.BodyBold, Theme.Text, TextAnchor.UpperLeft);
                 string record = !c.Ready
-                    ? Theme.Tint("Not sailable in this world: " + c.Problem, "#e65242")
+                    ? Theme.Tint("Not sailable in this world: " + c.Problem, Theme.HexBad)
                     : c.Best.Count == 0
                         ? "No times yet. Be the first."
                         : string.Join("\n", c.Best.Take(3).Select(delegate (SailRaceClient.BestView b, int i)
@@ -288,8 +288,8 @@ namespace ValheimMMO.UI
             RectTransform row = flow.Row(RowH, false, null, 8f, known ? Theme.Good : (Color?)null);
             RectTransform text = UiKit.Stretch("Text", row, 16f, 8f, 200f, 8f);
 
-            string rest = Theme.Tint(string.Format("  Level {0}, captain a {1}", t.Level, t.Ship), "#7fccff");
-            UiKit.Fill(text, Theme.Tint(t.Name, known ? "#ffd47a" : "#ede3cf") + rest,
+            string rest = Theme.Tint(string.Format("  Level {0}, captain a {1}", t.Level, t.Ship), Theme.HexInfo);
+            UiKit.Fill(text, Theme.Tint(t.Name, known ? Theme.HexGold : Theme.HexText) + rest,
                 TextStyle.BodyBold, Theme.Text, TextAnchor.UpperLeft);
             Text caption = UiKit.Fill(text, string.Format("Sailing can grow to {0}. The {1} is the ship for the {2} and beyond.",
                     t.SkillCap, t.Ship, t.ForZone),
@@ -298,7 +298,7 @@ namespace ValheimMMO.UI
 
             if (known)
             {
-                UiKit.RowText(row, Theme.Tint("Known", "#73d161"), TextStyle.BodyBold, 24f, 120f, null, true);
+                UiKit.RowText(row, Theme.Tint("Known", Theme.HexGood), TextStyle.BodyBold, 24f, 120f, null, true);
                 return;
             }
             // A null result means the tier may be learned. Otherwise, it is the reason shown in
@@ -316,7 +316,7 @@ namespace ValheimMMO.UI
                 }, false);
             }, blocked == null, ButtonKind.Primary);
             if (blocked != null)
-                caption.text = caption.text + "  " + Theme.Tint(blocked, "#e65242");
+                caption.text = caption.text + "  " + Theme.Tint(blocked, Theme.HexBad);
         }
     }
 }

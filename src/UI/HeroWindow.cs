@@ -118,7 +118,7 @@ namespace ValheimMMO.UI
             _tabsBuilt = key;
 
             string subtitle = $"Level {data.Level}{echo} " +
-                (cls != null ? $"{Theme.Tint(cls.Name, cls.ColorHex)}  {Theme.Tint(cls.Roles, "#ada18c")}" : "Adventurer");
+                (cls != null ? $"{Theme.Tint(cls.Name, cls.ColorHex)}  {Theme.Tint(cls.Roles, Theme.HexDim)}" : "Adventurer");
             _win.SetTitle(pvp, subtitle);
 
             var order = new List<Page>
@@ -279,10 +279,10 @@ namespace ValheimMMO.UI
                 UiKit.PlaceInRow(icon.Root, 6f, 40f, 40f, false);
                 UiKit.SetRarity(icon, Theme.Rarity(Loot.Rarity.Epic), 3);
                 string name = Theme.Tint(Localization.instance.Localize(item.m_shared.m_name), Loot.LootRoller.RarityColor(Loot.Rarity.Epic));
-                string need = (levelOk ? "" : Theme.Tint($"Level {e.MinLevel}  ", "#e65242"))
-                    + (e.Rank > 0 ? Theme.Tint(Honor.Title(e.Rank), rankOk ? "#ada18c" : "#e65242") : "");
-                UiKit.RowText(row, name + "  " + Theme.Tint($"iLvl {Loot.LootRoller.ItemLevel(item)}", "#ada18c") + "\n" + Theme.Tint(SlotLabel(e), "#807869") + "  " + need, TextStyle.Small, 58f, 440f);
-                UiKit.RowText(row, Theme.Tint($"{e.Price:N0} honor", heldOk ? "#e0a060" : "#e65242"), TextStyle.BodyBold, 128f, 140f, null, true);
+                string need = (levelOk ? "" : Theme.Tint($"Level {e.MinLevel}  ", Theme.HexBad))
+                    + (e.Rank > 0 ? Theme.Tint(Honor.Title(e.Rank), rankOk ? Theme.HexDim : Theme.HexBad) : "");
+                UiKit.RowText(row, name + "  " + Theme.Tint($"iLvl {Loot.LootRoller.ItemLevel(item)}", Theme.HexDim) + "\n" + Theme.Tint(SlotLabel(e), Theme.HexMuted) + "  " + need, TextStyle.Small, 58f, 440f);
+                UiKit.RowText(row, Theme.Tint($"{e.Price:N0} honor", heldOk ? "#e0a060" : Theme.HexBad), TextStyle.BodyBold, 128f, 140f, null, true);
                 var captured = e;
                 UiKit.RowButton(row, "Buy", 10f, 100f, () => Buy(player, captured), levelOk && rankOk && heldOk, ButtonKind.Secondary);
             }
@@ -296,7 +296,7 @@ namespace ValheimMMO.UI
             int nextAt = Honor.NextRankAt(rank);
             _win.FooterText(Theme.Tint($"{Honor.Mine:N0} honor", "#e0a060") + "   "
                 + Theme.Tint((title != null ? $"Rank {rank}: {title}" : "No PvP rank yet")
-                    + (nextAt > 0 ? $"  (next at {nextAt:N0} lifetime honor, you have {Honor.MineLifetime:N0})" : "  (the highest rank)"), "#ada18c"));
+                    + (nextAt > 0 ? $"  (next at {nextAt:N0} lifetime honor, you have {Honor.MineLifetime:N0})" : "  (the highest rank)"), Theme.HexDim));
         }
 
         private static string RankText(int rank) => rank > 0 ? $"{Honor.Title(rank)} (rank {rank})" : "no rank";

@@ -38,8 +38,8 @@ namespace ValheimMMO.UI
             if (Guild != _shownGuild || (!Guild && _shownFor != Party.PartyManager.PendingInviteFrom)) Show();
 
             string line = Guild
-                ? $"{Theme.Tint(Guilds.GuildClient.InviteFrom, "#ffd47a")} invites you to join the guild {Theme.Tint(Guilds.GuildClient.InviteGuild, "#ffd47a")}."
-                : $"{Theme.Tint(Party.PartyManager.PendingInviteName, "#ffd47a")} invites you to join their party.";
+                ? $"{Theme.Tint(Guilds.GuildClient.InviteFrom, Theme.HexGold)} invites you to join the guild {Theme.Tint(Guilds.GuildClient.InviteGuild, Theme.HexGold)}."
+                : $"{Theme.Tint(Party.PartyManager.PendingInviteName, Theme.HexGold)} invites you to join their party.";
             // Assigned only when it differs, since this runs every frame.
             if (_text.text != line) _text.text = line;
         }

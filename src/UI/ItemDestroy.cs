@@ -49,12 +49,12 @@ namespace ValheimMMO.UI
             // destroys at once.
             Action offer = locked ? (Action)(() => ConfirmDialog.Show(
                 "Locked item",
-                $"{Theme.Tint(itemName, "#ffd47a")} is locked.\nDestroy it anyway?",
+                $"{Theme.Tint(itemName, Theme.HexGold)} is locked.\nDestroy it anyway?",
                 "Destroy anyway", destroy, true,
                 "Cancel", null, null, null)) : destroy;
             ConfirmDialog.Show(
                 "Destroy item",
-                $"Destroy {Theme.Tint(itemName, "#ffd47a")}?\n" + (rare ? Theme.Tint("This is a Rare or better item. ", "#e65242") : "") + "It is gone for good.",
+                $"Destroy {Theme.Tint(itemName, Theme.HexGold)}?\n" + (rare ? Theme.Tint("This is a Rare or better item. ", Theme.HexBad) : "") + "It is gone for good.",
                 "Destroy", offer, true,
                 "Cancel", null, null, null);
         }

@@ -75,7 +75,7 @@ namespace ValheimMMO.UI
                 UiKit.Box("List", body, 0f, flow.Y, bodyWidth, Mathf.Max(120f, HeroWindow.ContentHeight - flow.Y)), out ScrollRect _);
             float rowWidth = bodyWidth - 22f;
             Flow rows = new Flow(list, 0f, 0f, 8f);
-            rows.Intro(Theme.Tint("Lore, Vegvisirs and jumping puzzles you find are written here.", "#ada18c"),
+            rows.Intro(Theme.Tint("Lore, Vegvisirs and jumping puzzles you find are written here.", Theme.HexDim),
                 "Read lore stones and Vegvisirs and finish jumping puzzles to fill a zone's page. Hover an entry to see where you found it. "
                 + "Finish a zone's whole set to earn its title.", 4f);
             int shown = 0;
@@ -83,7 +83,7 @@ namespace ValheimMMO.UI
             {
                 // An empty pick shows every zone.
                 if (pick.Length > 0 && zone.id != pick) continue;
-                rows.Text(Theme.Tint(zone.name, "#ffd47a") + "   " + Theme.Tint(zone.found + " found", "#ada18c"),
+                rows.Text(Theme.Tint(zone.name, Theme.HexGold) + "   " + Theme.Tint(zone.found + " found", Theme.HexDim),
                     TextStyle.BodyBold, Theme.Text, TextAnchor.MiddleLeft, 28f, 4f);
                 if (!string.IsNullOrEmpty(zone.title))
                     rows.Text(Theme.Tint(zone.title, "#e6c97a"), TextStyle.Caption, Theme.Text, TextAnchor.MiddleLeft, 22f, 4f);
@@ -95,7 +95,7 @@ namespace ValheimMMO.UI
                     // the row.
                     RectTransform line = UiKit.Row(list, rows.Y, RowH, false);
                     UiKit.Fill(UiKit.Box("Title", line, 14f, 4f, rowWidth - 40f, 22f), found.t ?? "", TextStyle.Body, Theme.Text, TextAnchor.MiddleLeft);
-                    UiKit.Fill(UiKit.Box("Kind", line, 14f, 24f, rowWidth - 40f, 18f), Theme.Tint(KindLabel(found.k), "#807869"),
+                    UiKit.Fill(UiKit.Box("Kind", line, 14f, 24f, rowWidth - 40f, 18f), Theme.Tint(KindLabel(found.k), Theme.HexMuted),
                         TextStyle.Caption, Theme.Text, TextAnchor.MiddleLeft);
                     // The entry title is the card's first line; coordinates are added only when p
                     // is set.

@@ -121,7 +121,7 @@ namespace ValheimMMO.UI
 
             var p = Player.m_localPlayer;
             _win.SetTitle("Mailbox", "Your purse: " + Theme.GoldText(Gold.Get(p)) +
-                "   " + Theme.Tint("Postage " + Economy.Format(MailServer.Postage) + " per mail", "#ada18c"));
+                "   " + Theme.Tint("Postage " + Economy.Format(MailServer.Postage) + " per mail", Theme.HexDim));
 
             int unread = MailClient.Unread;
             // Switching to the inbox tab also closes any open mail.
@@ -185,7 +185,7 @@ namespace ValheimMMO.UI
                 UiKit.RowText(row, m.Subject, m.Read ? TextStyle.Body : TextStyle.BodyBold, 16f, 440f,
                               m.Read ? Theme.TextDim : Theme.Text, false, 24f, 11f).supportRichText = false;
                 UiKit.RowText(row,
-                    Theme.Tint("From " + m.From + (m.Returned ? " (returned)" : ""), "#ada18c") + Summary(m),
+                    Theme.Tint("From " + m.From + (m.Returned ? " (returned)" : ""), Theme.HexDim) + Summary(m),
                     TextStyle.Caption, 16f, 460f, null, false, 20f, -12f);
                 // Time left is measured against the server's clock in the inbox state, not the
                 // local clock.
@@ -213,7 +213,7 @@ namespace ValheimMMO.UI
             var bits = new List<string>();
             if (m.Items.Count > 0) bits.Add(m.Items.Count == 1 ? "1 item" : m.Items.Count + " items");
             if (m.Gold > 0) bits.Add(TradeUi.Gold(m.Gold));
-            if (m.Cod > 0) bits.Add(Theme.Tint("COD " + Economy.Format(m.Cod), "#ff9e40"));
+            if (m.Cod > 0) bits.Add(Theme.Tint("COD " + Economy.Format(m.Cod), Theme.HexWarn));
             return bits.Count == 0 ? "" : "  ·  " + string.Join("  ·  ", bits.ToArray());
         }
 

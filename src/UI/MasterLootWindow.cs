@@ -147,7 +147,7 @@ namespace ValheimMMO.UI
 
             RectTransform row = flow.Row(CardH, false, null, 6f, tint);
             UiKit.OneLine(UiKit.Fill(UiKit.Box("Name", row, 12f, 6f, 240f, 24f),
-                PartyManager.DisplayName(member) + (reserved ? "  " + Theme.Tint("soft reserve", "#ffd47a") : ""), TextStyle.BodyBold, tint), 4);
+                PartyManager.DisplayName(member) + (reserved ? "  " + Theme.Tint("soft reserve", Theme.HexGold) : ""), TextStyle.BodyBold, tint), 4);
             RectTransform info = UiKit.Box("Info", row, 12f, 30f, 240f, 20f);
             string role = member.Role != PartyRole.None ? "  ·  " + PartyRoles.Name(member.Role) : "";
             string grp = PartyManager.IsRaid ? "  ·  group " + (member.Group + 1) : "";
@@ -156,17 +156,17 @@ namespace ValheimMMO.UI
             RectTransform status = UiKit.Box("Hints", row, 260f, 6f, width - 260f - 110f, 46f);
             // Scores within ±0.05 read as a sidegrade: 0.03 shows "sidegrade", 0.1 shows "upgrade
             // +0.1". Simulated members never show a score.
-            string usage = hint == null ? Theme.Tint("asking...", "#ada18c") : member.Simulated ? Theme.Tint("simulated", "#ada18c")
-                : hint.Score > 0.05f ? Theme.Tint("upgrade +" + hint.Score.ToString("0.0"), "#73d161")
-                    + (hint.WornLevel > 0 ? Theme.Tint("  (wears item level " + hint.WornLevel + ")", "#ada18c") : Theme.Tint("  (slot empty)", "#ada18c"))
-                : hint.Score < -0.05f ? Theme.Tint("no upgrade (" + hint.Score.ToString("0.0") + ")", "#ada18c") : Theme.Tint("sidegrade", "#ada18c");
+            string usage = hint == null ? Theme.Tint("asking...", Theme.HexDim) : member.Simulated ? Theme.Tint("simulated", Theme.HexDim)
+                : hint.Score > 0.05f ? Theme.Tint("upgrade +" + hint.Score.ToString("0.0"), Theme.HexGood)
+                    + (hint.WornLevel > 0 ? Theme.Tint("  (wears item level " + hint.WornLevel + ")", Theme.HexDim) : Theme.Tint("  (slot empty)", Theme.HexDim))
+                : hint.Score < -0.05f ? Theme.Tint("no upgrade (" + hint.Score.ToString("0.0") + ")", Theme.HexDim) : Theme.Tint("sidegrade", Theme.HexDim);
             // Only the first applicable line shows, in this order: refusal, armor hint, class
             // mismatch, then "any class".
             Text lines = UiKit.Fill(status,
-                (why != null ? Theme.Tint("can't take it: " + why, "#e65242")
-                    : armorWhy != null ? Theme.Tint(armorWhy, heavier ? "#ede3cf" : "#e65242")
-                    : hint != null && !hint.CanUse ? Theme.Tint("not for their class", "#ff9e40")
-                    : Theme.Tint("any class", "#ada18c"))
+                (why != null ? Theme.Tint("can't take it: " + why, Theme.HexBad)
+                    : armorWhy != null ? Theme.Tint(armorWhy, heavier ? Theme.HexText : Theme.HexBad)
+                    : hint != null && !hint.CanUse ? Theme.Tint("not for their class", Theme.HexWarn)
+                    : Theme.Tint("any class", Theme.HexDim))
                 + "\n" + usage, TextStyle.Small, Theme.Text);
             // The Tint markup renders only with rich text on.
             lines.supportRichText = true;
@@ -194,8 +194,8 @@ namespace ValheimMMO.UI
                 // Negative gaps are clamped to zero.
                 int mins = Mathf.Max(0, Mathf.RoundToInt((Time.time - g.At) / 60f));
                 UiKit.OneLine(UiKit.Fill(UiKit.Box("Line", line, 12f, 0f, w - 40f, 34f),
-                    Theme.Tint(g.Item, "#" + ColorUtility.ToHtmlStringRGB(Theme.Rarity(g.Rarity))) + "  " + Theme.Tint("->", "#ada18c") + "  " + g.To
-                    + "  " + Theme.Tint("(" + g.How + ", " + (mins == 0 ? "just now" : mins + " min ago") + ")", "#ada18c"),
+                    Theme.Tint(g.Item, "#" + ColorUtility.ToHtmlStringRGB(Theme.Rarity(g.Rarity))) + "  " + Theme.Tint("->", Theme.HexDim) + "  " + g.To
+                    + "  " + Theme.Tint("(" + g.How + ", " + (mins == 0 ? "just now" : mins + " min ago") + ")", Theme.HexDim),
                     TextStyle.Small, Theme.Text), 4);
             }
             UiKit.SetScrollHeight(list, f.Y + 4f);

@@ -253,9 +253,9 @@ namespace ValheimMMO.UI
             points -= pend;
             string left = total == 0
                 ? string.Format("Mastery points start at level {0}", 10)
-                : Theme.Tint(points.ToString(), "#ffd47a") + " point" + (points == 1 ? "" : "s") + " available"
+                : Theme.Tint(points.ToString(), Theme.HexGold) + " point" + (points == 1 ? "" : "s") + " available"
                   + (pend > 0 ? Theme.Tint(string.Format(" · {0} pending", pend), "#52ebcc") : "")
-                  + "  " + Theme.Tint(string.Format("·  {0} / {1} spent", MasteryTrees.Spent(p), total), "#ada18c");
+                  + "  " + Theme.Tint(string.Format("·  {0} / {1} spent", MasteryTrees.Spent(p), total), Theme.HexDim);
             Text label = UiKit.RowText(strip, left, TextStyle.BodyBold, 4f, 520f);
 
             // The info icon sits just after the label, only as far out as the text actually runs.
@@ -383,19 +383,19 @@ namespace ValheimMMO.UI
 
             RectTransform icon = UiKit.InRow("Icon", head, 8f, 26f, 26f);
             UiKit.Img(icon, Icons.Spec(ShownClass, branch), Color.white, false).preserveAspect = true;
-            Text name = UiKit.Fill(head, Theme.Caps(branch.Name) + "  " + Theme.Tint(string.Format("({0})", spent), "#ffd47a"),
+            Text name = UiKit.Fill(head, Theme.Caps(branch.Name) + "  " + Theme.Tint(string.Format("({0})", spent), Theme.HexGold),
                 TextStyle.Header, Theme.GoldBright, TextAnchor.MiddleCenter, 36f, 0f, 8f, 0f);
             name.fontSize = 18;
             UiKit.OneLine(name, 3);
 
             // The bought mastery per point is called out in the hover, it's the one thing a tree
             // node never says about the mastery underneath it.
-            ItemTooltip.AttachText(head.gameObject, () => Theme.Tint("<b>" + branch.Name + "</b>", "#ffd47a")
-                    + "  " + Theme.Tint(string.Format("{0} point{1} spent", spent, spent == 1 ? "" : "s"), "#ada18c")
+            ItemTooltip.AttachText(head.gameObject, () => Theme.Tint("<b>" + branch.Name + "</b>", Theme.HexGold)
+                    + "  " + Theme.Tint(string.Format("{0} point{1} spent", spent, spent == 1 ? "" : "s"), Theme.HexDim)
                     + "\n" + branch.Description
-                    + "\n" + Theme.Tint(MasteryTrees.RoleText(branch.Role), "#ada18c")
-                    + (SpecMastery.PerPoint(branch.Name) != null ? "\n" + Theme.Tint("Mastery, per point: " + SpecMastery.PerPoint(branch.Name), "#ffd47a") : "")
-                    + "\n" + Theme.Tint(string.Format("Each row down needs {0} more points spent in {1}.", 5, branch.Name), "#ada18c"));
+                    + "\n" + Theme.Tint(MasteryTrees.RoleText(branch.Role), Theme.HexDim)
+                    + (SpecMastery.PerPoint(branch.Name) != null ? "\n" + Theme.Tint("Mastery, per point: " + SpecMastery.PerPoint(branch.Name), Theme.HexGold) : "")
+                    + "\n" + Theme.Tint(string.Format("Each row down needs {0} more points spent in {1}.", 5, branch.Name), Theme.HexDim));
 
             #endregion
 
@@ -540,22 +540,22 @@ namespace ValheimMMO.UI
             bool can = MasteryTrees.CanLearnWith(eff, MasteryTrees.TotalFor(p), branch, node, out string why);
             bool maxed = ranks >= node.MaxRanks;
             StringBuilder sb = new StringBuilder();
-            sb.Append(Theme.Tint("<b>" + (node.IsCapstone ? "★ " : "") + node.Name + "</b>", "#ffd47a"))
+            sb.Append(Theme.Tint("<b>" + (node.IsCapstone ? "★ " : "") + node.Name + "</b>", Theme.HexGold))
               .Append("  ").Append(Theme.Tint(string.Format("Rank {0}/{1}", ranks, node.MaxRanks),
-                  ranks > 0 ? "#ffd47a" : "#ada18c"))
-              .Append("  ").Append(Theme.Tint(branch.Name, "#ada18c"));
+                  ranks > 0 ? Theme.HexGold : Theme.HexDim))
+              .Append("  ").Append(Theme.Tint(branch.Name, Theme.HexDim));
             sb.Append("\n").Append(node.Text);
             // At rank 0 neither line appears, so an unlearned node shows only its plain Text.
             string shownNow = ranks > 0 ? Scaled(node, ranks) : null;
             string shownNext = ranks > 0 && !maxed ? Scaled(node, ranks + 1) : null;
             if (shownNow != null)
             {
-                sb.Append("\n").Append(Theme.Tint("Now: ", "#ada18c")).Append(shownNow);
+                sb.Append("\n").Append(Theme.Tint("Now: ", Theme.HexDim)).Append(shownNow);
             }
 
             if (shownNext != null)
             {
-                sb.Append("\n").Append(Theme.Tint(string.Format("At rank {0}: ", ranks + 1), "#ada18c")).Append(shownNext);
+                sb.Append("\n").Append(Theme.Tint(string.Format("At rank {0}: ", ranks + 1), Theme.HexDim)).Append(shownNext);
             }
 
             // A row gate is tier × 5 points spent in this branch. Tier 0 has no gate, and tier 3
@@ -565,9 +565,9 @@ namespace ValheimMMO.UI
             {
                 int left = need - sp;
                 sb.Append("\n").Append(left <= 0
-                    ? Theme.Tint(string.Format("Needs {0} points in {1} (done)", need, branch.Name), "#73d161")
+                    ? Theme.Tint(string.Format("Needs {0} points in {1} (done)", need, branch.Name), Theme.HexGood)
                     : Theme.Tint(string.Format("Needs {0} more point{1} in {2} ({3}/{4})",
-                          left, left == 1 ? "" : "s", branch.Name, sp, need), "#e65242"));
+                          left, left == 1 ? "" : "s", branch.Name, sp, need), Theme.HexBad));
             }
 
             MasteryTrees.Node prereq = node.Requires != null ? branch.Nodes.FirstOrDefault(x => x.Id == node.Requires) : null;
@@ -575,7 +575,7 @@ namespace ValheimMMO.UI
             {
                 int pr = eff.TryGetValue(prereq.Id, out int q) ? q : 0;
                 sb.Append("\n").Append(Theme.Tint(string.Format("Needs {0} at max rank ({1}/{2})", prereq.Name, pr, prereq.MaxRanks),
-                    pr >= prereq.MaxRanks ? "#73d161" : "#e65242"));
+                    pr >= prereq.MaxRanks ? Theme.HexGood : Theme.HexBad));
             }
 
             if (pend > 0)
@@ -585,15 +585,15 @@ namespace ValheimMMO.UI
 
             if (can)
             {
-                sb.Append("\n").Append(Theme.Tint("Left-click to add a point · right-click to remove a pending one.", "#73d161"));
+                sb.Append("\n").Append(Theme.Tint("Left-click to add a point · right-click to remove a pending one.", Theme.HexGood));
             }
             else if (maxed)
             {
-                sb.Append("\n").Append(Theme.Tint("Maxed.", "#ffd47a"));
+                sb.Append("\n").Append(Theme.Tint("Maxed.", Theme.HexGold));
             }
             else if (why != null && !why.StartsWith("Needs"))
             {
-                sb.Append("\n").Append(Theme.Tint(why + ".", "#ff9e40"));
+                sb.Append("\n").Append(Theme.Tint(why + ".", Theme.HexWarn));
             }
 
             return sb.ToString();

@@ -85,9 +85,9 @@ namespace ValheimMMO.UI
                 UiKit.PlaceInRow(slot.Root, 6f, 40f, 40f);
                 UiKit.SetRarity(slot, Theme.Rarity(Loot.Rarity.Common));
                 string label = Localization.instance.Localize(item.m_shared.m_name);
-                UiKit.RowText(row, w.Count > 1 ? label + "  " + Theme.Tint("x" + w.Count, "#ada18c") : label,
+                UiKit.RowText(row, w.Count > 1 ? label + "  " + Theme.Tint("x" + w.Count, Theme.HexDim) : label,
                     TextStyle.Body, 58f, 440f);
-                UiKit.RowText(row, Theme.Tint(w.Price + " marks", can ? "#e8c070" : "#e65242"), TextStyle.BodyBold,
+                UiKit.RowText(row, Theme.Tint(w.Price + " marks", can ? "#e8c070" : Theme.HexBad), TextStyle.BodyBold,
                     128f, 140f, null, true);
                 string id = w.Id;
                 UiKit.RowButton(row, "Buy", 10f, 100f, () => Buy(id, w), can);
@@ -96,7 +96,7 @@ namespace ValheimMMO.UI
             // The daily earnings note appears only after state has arrived.
             string earned = Mentor.MentorClient.State != null
                 ? "   " + Mentor.MentorClient.State.EarnedToday + " of " + Mentor.MentorClient.State.DailyCap + " earned today" : "";
-            _win.FooterText(Theme.Tint(Mentor.MentorClient.Marks + " Mentor's Marks", "#e8c070") + Theme.Tint(earned, "#ada18c"));
+            _win.FooterText(Theme.Tint(Mentor.MentorClient.Marks + " Mentor's Marks", "#e8c070") + Theme.Tint(earned, Theme.HexDim));
         }
 
         private static void Buy(string id, Mentor.MentorRules.Wares w)

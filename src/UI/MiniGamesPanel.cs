@@ -269,8 +269,8 @@ namespace ValheimMMO.UI
                     // The text gets what is left of the row after the 16 padding, the buttons up
                     // to x, and an 8 margin.
                     float w = _win.ContentWidth - 16f - x - 8f;
-                    UiKit.RowText(line, Theme.Tint(Clean(m.Host), "#ffd47a") + " challenges you to " + Games.Get(m.Game).Name, TextStyle.BodyBold, 16f, w, null, false, 24f, 10f);
-                    UiKit.RowText(line, Theme.Tint(StakeLine(m), "#ada18c"), TextStyle.Caption, 16f, w, Theme.TextDim, false, 20f, -11f);
+                    UiKit.RowText(line, Theme.Tint(Clean(m.Host), Theme.HexGold) + " challenges you to " + Games.Get(m.Game).Name, TextStyle.BodyBold, 16f, w, null, false, 24f, 10f);
+                    UiKit.RowText(line, Theme.Tint(StakeLine(m), Theme.HexDim), TextStyle.Caption, 16f, w, Theme.TextDim, false, 20f, -11f);
                 }
                 flow.Space(4f);
             }
@@ -336,7 +336,7 @@ namespace ValheimMMO.UI
             // No opponent name opens a table anyone in the camp can join, with the chosen seat
             // count. A challenge names one player and always uses two seats.
             UiKit.PlaceInRow((RectTransform)UiKit.Button(setup, "Open a table", ButtonKind.Primary, () => Answer(MiniGameClient.Create(_game, CurrentStake(), null, _seats, _best)), true, false, 190f).transform, sx, 190f, 40f, false);
-            var tabHint = UiKit.RowText(setup, Theme.Tint("Anyone in the camp can sit down.", "#ada18c"), TextStyle.Caption, sx + 200f, _win.ContentWidth - sx - 200f,
+            var tabHint = UiKit.RowText(setup, Theme.Tint("Anyone in the camp can sit down.", Theme.HexDim), TextStyle.Caption, sx + 200f, _win.ContentWidth - sx - 200f,
                 null, false, 0f, 0f);
             tabHint.horizontalOverflow = HorizontalWrapMode.Wrap;
 
@@ -378,8 +378,8 @@ namespace ValheimMMO.UI
                 float x = 8f + UiKit.WidthOf(UiKit.RowButton(line, "Sit down", 8f, 110f, () => Answer(MiniGameClient.Join(m)), canAfford));
                 x += 8f;
                 float w = _win.ContentWidth - 16f - x - 8f;
-                UiKit.RowText(line, Theme.Tint(Clean(m.Host), "#ffd47a") + "  " + Games.Get(m.Game).Name, TextStyle.BodyBold, 16f, w, null, false, 24f, 10f);
-                UiKit.RowText(line, Theme.Tint($"{StakeLine(m)}  ·  {m.Seats.Count} of {m.Max} seated", "#ada18c"), TextStyle.Caption, 16f, w, Theme.TextDim, false, 20f, -11f);
+                UiKit.RowText(line, Theme.Tint(Clean(m.Host), Theme.HexGold) + "  " + Games.Get(m.Game).Name, TextStyle.BodyBold, 16f, w, null, false, 24f, 10f);
+                UiKit.RowText(line, Theme.Tint($"{StakeLine(m)}  ·  {m.Seats.Count} of {m.Max} seated", Theme.HexDim), TextStyle.Caption, 16f, w, Theme.TextDim, false, 20f, -11f);
             }
 
             // Set the content height after all rows are added, so the scroll range covers both
@@ -452,24 +452,24 @@ namespace ValheimMMO.UI
                 // One star per shield, and a negative count is treated as none. For example, 2
                 // shields gives "* *".
                 var shields = string.Concat(System.Linq.Enumerable.Repeat("* ", Mathf.Max(0, s.Shields[i]))).TrimEnd();
-                UiKit.RowText(row, (turn ? "> " : "") + Theme.Tint(Clean(z.Name), i == seat ? "#73d161" : "#ede3cf")
-                    + (z.Out ? Theme.Tint("  forfeited", "#e65242") : ""), TextStyle.BodyBold, 16f, 380f, null, false, 26f, 0f);
-                UiKit.RowText(row, Theme.Tint("shields", "#ada18c") + " " + Theme.Tint(shields.Length > 0 ? shields : "none", "#7fccff")
-                    + "   " + Theme.Tint(s.Score[i] + " / " + 50, "#ffd47a"), TextStyle.Body, 0f, 300f, null, true, 26f, 0f);
+                UiKit.RowText(row, (turn ? "> " : "") + Theme.Tint(Clean(z.Name), i == seat ? Theme.HexGood : Theme.HexText)
+                    + (z.Out ? Theme.Tint("  forfeited", Theme.HexBad) : ""), TextStyle.BodyBold, 16f, 380f, null, false, 26f, 0f);
+                UiKit.RowText(row, Theme.Tint("shields", Theme.HexDim) + " " + Theme.Tint(shields.Length > 0 ? shields : "none", Theme.HexInfo)
+                    + "   " + Theme.Tint(s.Score[i] + " / " + 50, Theme.HexGold), TextStyle.Body, 0f, 300f, null, true, 26f, 0f);
             }
             flow.Space(6f);
 
             // The last roll and what it did.
             string faces = s.Last.Length == 2 ? $"[ {s.Last[0]} ]   [ {s.Last[1]} ]" : "[ - ]   [ - ]";
-            flow.Text(Theme.Tint(faces, "#ffd47a"), TextStyle.Title, null, TextAnchor.MiddleCenter, 56f, 6f);
+            flow.Text(Theme.Tint(faces, Theme.HexGold), TextStyle.Title, null, TextAnchor.MiddleCenter, 56f, 6f);
             var evl = flow.Text(s.LastText, TextStyle.Body, Theme.Text, TextAnchor.MiddleCenter, 30f, 6f);
             evl.horizontalOverflow = HorizontalWrapMode.Wrap;
             // The two buttons, centred in the column.
             float L = (_win.ContentWidth - 380f - 16f) * 0.5f;
 
             // Pot this turn, and what banking it would make.
-            flow.Text("Pot this turn: " + Theme.Tint(s.Pot.ToString(), "#ffd47a") + "   ·   Score if banked: "
-                + Theme.Tint((seat >= 0 ? s.Score[Mathf.Clamp(s.Turn, 0, s.Score.Length - 1)] + s.Pot : 0).ToString(), "#ffd47a"),
+            flow.Text("Pot this turn: " + Theme.Tint(s.Pot.ToString(), Theme.HexGold) + "   ·   Score if banked: "
+                + Theme.Tint((seat >= 0 ? s.Score[Mathf.Clamp(s.Turn, 0, s.Score.Length - 1)] + s.Pot : 0).ToString(), Theme.HexGold),
                 TextStyle.Small, Theme.TextDim, TextAnchor.MiddleCenter, 26f, 6f);
             var turnRow = flow.Strip(46f, 8f);
             UiKit.PlaceInRow((RectTransform)UiKit.Button(turnRow, "Roll", ButtonKind.Primary, MiniGameClient.Roll, mine, false, 190f).transform, L, 190f, 40f, false);
@@ -502,11 +502,11 @@ namespace ValheimMMO.UI
             for (int i = 0; i < 2; i++)
             {
                 var row = flow.Row(40f, s.Turn == i && !m.Seats[i].Out, null, 6f, i == seat ? Theme.Good : (Color?)null);
-                UiKit.RowText(row, (s.Turn == i ? "> " : "") + Theme.Tint(marks[i], cols[i]) + "  " + Theme.Tint(Clean(m.Seats[i].Name), i == seat ? "#73d161" : "#ede3cf"),
+                UiKit.RowText(row, (s.Turn == i ? "> " : "") + Theme.Tint(marks[i], cols[i]) + "  " + Theme.Tint(Clean(m.Seats[i].Name), i == seat ? Theme.HexGood : Theme.HexText),
                     TextStyle.BodyBold, 16f, 420f, null, false, 26f, 0f);
                 if (s.Best >= 3)
                 {
-                    UiKit.RowText(row, Theme.Tint($"{s.Wins[i]} won", "#ffd47a"), TextStyle.Body, 0f, 150f, null, true, 26f, 0f);
+                    UiKit.RowText(row, Theme.Tint($"{s.Wins[i]} won", Theme.HexGold), TextStyle.Body, 0f, 150f, null, true, 26f, 0f);
                 }
             }
             flow.Space(6f);
@@ -578,13 +578,13 @@ namespace ValheimMMO.UI
             if (m.Axe != null)
             {
                 for (int i = 0; i < m.Seats.Count; i++)
-                    flow.Text($"{Clean(m.Seats[i].Name)}: {Theme.Tint(m.Axe.Total[i].ToString(), "#ffd47a")} points, {m.Axe.Bulls[i]} bulls", TextStyle.Small, Theme.TextDim,
+                    flow.Text($"{Clean(m.Seats[i].Name)}: {Theme.Tint(m.Axe.Total[i].ToString(), Theme.HexGold)} points, {m.Axe.Bulls[i]} bulls", TextStyle.Small, Theme.TextDim,
                         TextAnchor.MiddleLeft, 24f, 6f);
             }
             else if (m.Dice != null)
             {
                 for (int i = 0; i < m.Seats.Count; i++)
-                    flow.Text(Clean(m.Seats[i].Name) + ": " + Theme.Tint(m.Dice.Score[i].ToString(), "#ffd47a") + " points", TextStyle.Small, Theme.TextDim,
+                    flow.Text(Clean(m.Seats[i].Name) + ": " + Theme.Tint(m.Dice.Score[i].ToString(), Theme.HexGold) + " points", TextStyle.Small, Theme.TextDim,
                         TextAnchor.MiddleLeft, 24f, 6f);
             }
 
@@ -648,10 +648,10 @@ namespace ValheimMMO.UI
             var sb = new StringBuilder();
             for (int i = 0; i < m.Seats.Count; i++)
             {
-                string col = i == seat ? "#73d161" : "#ede3cf";
+                string col = i == seat ? Theme.HexGood : Theme.HexText;
                 string thrown = string.Join(" ", System.Linq.Enumerable.Where(axe.Throws, t => t.Seat == i).Select(t => t.Points.ToString()).ToArray());
                 sb.Append(axe.Turn == i && m.Phase == "playing" ? "> " : "   ").Append(Theme.Tint(Clean(m.Seats[i].Name), col))
-                  .Append("   ").Append(Theme.Tint(axe.Total[i].ToString(), "#ffd47a")).Append("   ").Append(Theme.Tint(thrown, "#ada18c")).Append('\n');
+                  .Append("   ").Append(Theme.Tint(axe.Total[i].ToString(), Theme.HexGold)).Append("   ").Append(Theme.Tint(thrown, Theme.HexDim)).Append('\n');
             }
             string status = m.Phase == "over" ? m.Result
                 : MiniGameClient.MyTurn

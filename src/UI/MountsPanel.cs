@@ -79,7 +79,7 @@ namespace ValheimMMO.UI
             flow.Header("Mounts", string.Format("{0} owned", total));
 
             if (!MountClient.Ready)
-                flow.Intro(Theme.Tint("Loading your mounts...", "#ada18c"));
+                flow.Intro(Theme.Tint("Loading your mounts...", Theme.HexDim));
             else if (total == 0)
                 flow.Intro("No mounts yet. Learn to ride from a riding trainer.",
                     "No mounts yet. Learn to ride from a riding trainer, then "

@@ -104,7 +104,7 @@ namespace ValheimMMO.UI
             NoticeList board = NoticeBoardClient.Board;
             _win.SetTitle("Notice Board", "Your purse: "
                 + Theme.GoldText(Currency.Gold.Get(p))
-                + "   " + Theme.Tint("Requests last " + NoticeBoardServer.Days + " days. Pay and goods arrive by mail.", "#ada18c"));
+                + "   " + Theme.Tint("Requests last " + NoticeBoardServer.Days + " days. Pay and goods arrive by mail.", Theme.HexDim));
             bool mineUp = board != null && board.Requests.Any(r => r.Mine);
             _win.SetTabs(new[] { "Requests", mineUp ? "My request (1)" : "My request" }, (int)_tab, i =>
             {
@@ -177,7 +177,7 @@ namespace ValheimMMO.UI
             UiKit.PlaceBox(UiKit.OneLine(UiKit.MakeText(c, item != null ? ItemCodec.DisplayName(item) : r.Name, TextStyle.BodyBold, Theme.Text, TextAnchor.MiddleLeft), 4).rectTransform, tx, 10f, tw, 26f);
             UiKit.PlaceBox(UiKit.MakeText(c, "Wanted: " + r.Amount, TextStyle.Small, Theme.Text, TextAnchor.MiddleLeft).rectTransform, tx, 36f, tw, 22f);
             UiKit.PlaceBox(UiKit.MakeText(c, TradeUi.Gold(r.Pay), TextStyle.Small, Theme.Text, TextAnchor.MiddleLeft).rectTransform, tx, 58f, tw, 22f);
-            string who = r.Mine ? Theme.Tint("You", "#73d161") : r.Poster;
+            string who = r.Mine ? Theme.Tint("You", Theme.HexGood) : r.Poster;
             UiKit.PlaceBox(UiKit.OneLine(UiKit.MakeText(c, who + "  ·  " + NoticeBoardClient.TimeLeft(r.SecondsLeft), TextStyle.Caption, Theme.TextDim, TextAnchor.MiddleLeft), 4).rectTransform, 12f, 82f, cw - 24f, 20f);
             NoticeView req = r;
             // Your own requests count as holding nothing and are never fillable.
@@ -283,7 +283,7 @@ namespace ValheimMMO.UI
                 int count = (int)Math.Max(0, TradeUi.Number(_amount));
                 cost.text = string.Format("Posting fee ({0}%): {1}\nYou pay now: {2}\n", NoticeBoardServer.FeePercent, TradeUi.Gold(fee), TradeUi.Gold(pay + fee))
                     + Theme.Tint("At least " + Currency.Economy.Format(NoticeBoardServer.MinPayPerUnit, false) + " for each piece"
-                    + (count > 0 ? " (" + Currency.Economy.Format(NoticeBoardServer.MinPayPerUnit * count, false) + " here)." : "."), "#ada18c");
+                    + (count > 0 ? " (" + Currency.Economy.Format(NoticeBoardServer.MinPayPerUnit * count, false) + " here)." : "."), Theme.HexDim);
             }
             // Fills the text once; the argument is ignored, so both listeners can call the same
             // method.

@@ -235,7 +235,7 @@ namespace ValheimMMO.UI
             s.RealmText = x.State == "travelling" ? "Travelling to " + x.RealmName : "On " + x.RealmName;
             // When the globe is hidden, the headset moves into its spot at the far right.
             SetVoice(s, x.Name, !online);
-            s.Health.Set(0f, x.Name + "  " + Theme.Tint(x.Where, "#ada18c"));
+            s.Health.Set(0f, x.Name + "  " + Theme.Tint(x.Where, Theme.HexDim));
             s.Group.alpha = 0.6f;
         }
 
@@ -270,7 +270,7 @@ namespace ValheimMMO.UI
             string name = PartyManager.DisplayName(m) + MentorClient.Tag(m.Name);
             string speaking = VoiceChat.SpeakingTag(m.Name);
             if (speaking != null)
-                name = name + "  " + Theme.Tint(char.ToUpperInvariant(speaking[0]) + speaking.Substring(1), "#73d161");
+                name = name + "  " + Theme.Tint(char.ToUpperInvariant(speaking[0]) + speaking.Substring(1), Theme.HexGood);
             // Showcase members draw their showcase fill at full opacity; other simulated members
             // show a full bar at 0.8.
             if (m.Simulated && PartyManager.Showcase)
@@ -285,9 +285,9 @@ namespace ValheimMMO.UI
             PartyManager.Status.TryGetValue(m.PeerId, out var st);
             // A missing or stale status blip reads as offline.
             if (st == null || !st.Fresh)
-                { s.Health.Set(0f, name + "  " + Theme.Tint("Offline", "#ada18c")); s.Group.alpha = 0.6f; return; }
+                { s.Health.Set(0f, name + "  " + Theme.Tint("Offline", Theme.HexDim)); s.Group.alpha = 0.6f; return; }
             if (st.Dead)
-                { s.Health.Set(0f, name + "  " + Theme.Tint("Dead", "#e65242")); s.Group.alpha = 0.6f; return; }
+                { s.Health.Set(0f, name + "  " + Theme.Tint("Dead", Theme.HexBad)); s.Group.alpha = 0.6f; return; }
 
             // Max(1) keeps a zero max health from dividing by zero.
             s.Health.Set(st.Health / Mathf.Max(1f, st.MaxHealth), name);

@@ -104,7 +104,7 @@ namespace ValheimMMO.UI
 
             _win.SetTitle(raid ? "Raid" : "Party",
                 string.Format("{0} / {1} members  ·  Loot: {2}",
-                    Math.Max(1, PartyManager.Members.Count), PartyManager.MaxSize, Theme.Tint(ModeName, "#ffd47a")));
+                    Math.Max(1, PartyManager.Members.Count), PartyManager.MaxSize, Theme.Tint(ModeName, Theme.HexGold)));
 
             var content = _win.NewContent();
             var flow = new Flow(content, 0f, 0f);
@@ -114,7 +114,7 @@ namespace ValheimMMO.UI
             {
                 var row = flow.Strip(44f, 8f);
                 UiKit.Inset(row);
-                UiKit.RowText(row, "Loot rules: " + Theme.Tint(ModeName, "#ffd47a"), TextStyle.Body, 14f, 320f);
+                UiKit.RowText(row, "Loot rules: " + Theme.Tint(ModeName, Theme.HexGold), TextStyle.Body, 14f, 320f);
                 // The width of the Change button sets where the convert button goes.
                 float bw = UiKit.WidthOf(UiKit.RowButton(row, "Change", 7f, 110f, () => {
                     // Cycles through the four modes and wraps around: mode 3 becomes (3 + 1) % 4 =
@@ -250,21 +250,21 @@ namespace ValheimMMO.UI
             bool isLeader = !m.Simulated && m.PeerId == PartyManager.LeaderPeer;
 
             string level = "";
-            if (PartyManager.Status.TryGetValue(m.PeerId, out var st)) level = "  " + Theme.Tint(st.Level.ToString(), "#ffd47a");
+            if (PartyManager.Status.TryGetValue(m.PeerId, out var st)) level = "  " + Theme.Tint(st.Level.ToString(), Theme.HexGold);
             // Your own level comes from local progression data and overrides any status entry.
-            if (PartyManager.Self(m)) level = "  " + Theme.Tint(ProgressionData.Get(p).Level.ToString(), "#ffd47a");
+            if (PartyManager.Self(m)) level = "  " + Theme.Tint(ProgressionData.Get(p).Level.ToString(), Theme.HexGold);
 
             var row = flow.Row(MemberRowH, PartyManager.Self(m), () => Say(WowHud.TargetTracker.TargetMember(m)),
                 accent: isLeader ? Theme.GoldBright : (Color?)null);
 
-            UiKit.RowText(row, "<color=" + (c?.ColorHex ?? "#ede3cf") + ">" + m.Name + "</color>" + level,
+            UiKit.RowText(row, "<color=" + (c?.ColorHex ?? Theme.HexText) + ">" + m.Name + "</color>" + level,
                 TextStyle.BodyBold, 16f, RaidListH, height: 24f, y: 10f);
-            var sub = Theme.Tint(c?.Name ?? "No class", "#ada18c")
+            var sub = Theme.Tint(c?.Name ?? "No class", Theme.HexDim)
                       + (m.Role != PartyRole.None ? "  ·  " + Theme.Tint(PartyRoles.Name(m.Role), PartyRoles.Color(m.Role)) : "")
-                      + (isLeader ? "  ·  " + Theme.Tint("Leader", "#ffd47a") : "")
-                      + (PartyManager.Self(m) ? "  ·  " + Theme.Tint("you", "#ada18c") : "");
+                      + (isLeader ? "  ·  " + Theme.Tint("Leader", Theme.HexGold) : "")
+                      + (PartyManager.Self(m) ? "  ·  " + Theme.Tint("you", Theme.HexDim) : "");
             if (Loot.SoftReserve.Reserves.TryGetValue(m.Key, out var sr) && sr.Count > 0)
-                sub += "  ·  " + Theme.Tint("SR: " + string.Join(", ", sr.ToArray()), "#ffd47a");
+                sub += "  ·  " + Theme.Tint("SR: " + string.Join(", ", sr.ToArray()), Theme.HexGold);
             UiKit.RowText(row, sub, TextStyle.Caption, 16f, RaidListH, height: 20f, y: -11f);
             UiKit.RowButton(row, "...", 8f, 56f, () => MemberMenu.Show(m), true, ButtonKind.Secondary);
         }

@@ -82,13 +82,13 @@ namespace ValheimMMO.UI {
             // Active may name a pet that isn't owned; it only shows as summoned once owned.
             var active = PetClient.Owns(PetClient.Active) ? PetCatalog.Get(PetClient.Active) : null;
             string how = "Tame a creature by feeding it from your hand: walk up to it calmly, unseen, and press Use with its food in your bags. Keep feeding it while it is calm and it joins your collection as a miniature pet (the creature itself is gone: no loot, no XP). Click a pet to summon it; only the pet that is out gives its small bonus.";
-            if (!PetClient.Ready) flow.Intro(Theme.Tint("Loading your pets...", "#ada18c"), gap: 6f);
+            if (!PetClient.Ready) flow.Intro(Theme.Tint("Loading your pets...", Theme.HexDim), gap: 6f);
             else flow.Intro("Tame creatures by hand-feeding them; click a pet to summon it.", full: how, gap: 6f);
 
             var bar = flow.Strip(40f, Gap);
             string label = active != null
-                ? $"Summoned: {Theme.Tint(PetCatalog.Name(active), "#ffd47a")}  {Theme.Tint(PetCatalog.BonusText(active), "#73d161")}"
-                : Theme.Tint("No pet summoned.", "#ada18c");
+                ? $"Summoned: {Theme.Tint(PetCatalog.Name(active), Theme.HexGold)}  {Theme.Tint(PetCatalog.BonusText(active), Theme.HexGood)}"
+                : Theme.Tint("No pet summoned.", Theme.HexDim);
             UiKit.RowText(bar, label, TextStyle.Body, 0f, width - 190f);
             // Summoning the empty id puts the current pet away.
             if (active != null) UiKit.RowButton(bar, "Dismiss", 0f, 170f, () => PetClient.Summon(""), kind: ButtonKind.Secondary);
@@ -153,8 +153,8 @@ namespace ValheimMMO.UI {
             else if (owned) UiKit.SetRarity(slot, Theme.Good, 1);
             else if (slot.Icon != null && Hidden(def)) slot.Icon.color = new Color(0f, 0f, 0f, 0.55f);
             else if (slot.Icon != null) slot.Icon.color = IsVeiled(def) ? new Color(0f, 0f, 0f, 0.55f) : new Color(0.55f, 0.55f, 0.55f, 0.32f);
-            if (active) slot.Key.text = Theme.Tint("out", "#ffd47a");
-            else if (IsVeiled(def)) slot.Key.text = Theme.Tint("?", "#ada18c");
+            if (active) slot.Key.text = Theme.Tint("out", Theme.HexGold);
+            else if (IsVeiled(def)) slot.Key.text = Theme.Tint("?", Theme.HexDim);
 
             string detail() => Tooltip(def);
             ItemTooltip.AttachText(slot.Root.gameObject, detail);
@@ -199,7 +199,7 @@ namespace ValheimMMO.UI {
                 string detail = PetCatalog.HintText(def);
                 // Once the boss has been seen, a boss pet names its boss.
                 if (def.Source == PetSource.Boss && BossSeen(def)) detail = "A rare reward from " + def.BossName + "'s quest";
-                return string.Join("\n", new[] { "<b>???</b>", Theme.Tint(detail, "#ada18c") });
+                return string.Join("\n", new[] { "<b>???</b>", Theme.Tint(detail, Theme.HexDim) });
             }
             if (IsVeiled(def)) {
                 string zone = PetCatalog.ZoneName(def.Tier);
@@ -207,21 +207,21 @@ namespace ValheimMMO.UI {
                 return string.Join("\n", new[] { "<b>???</b>",
                     Theme.Tint(revealed && Seen.TierOpen(Player.m_localPlayer, def.Tier)
                         ? "Lives in the " + zone + "."
-                        : "Lives in lands you haven't explored yet.", "#ada18c"),
-                    Theme.Tint("Not seen yet. Find it in the wild, then tame it.", "#807869"),
+                        : "Lives in lands you haven't explored yet.", Theme.HexDim),
+                    Theme.Tint("Not seen yet. Find it in the wild, then tame it.", Theme.HexMuted),
                 });
             }
             bool owned = PetClient.Owns(def.Id);
             string name = PetCatalog.Name(def);
             var list = new List<string> {
                 "<b>" + name + "</b>",
-                Theme.Tint((def.Special ? SpecialLabel(def) : PetCatalog.ZoneName(def.Tier)) + (def.Flying ? " · flies" : ""), "#ada18c"),
-                Theme.Tint(def.Source == PetSource.MiniMe ? PetCatalog.BonusText(def) : "While summoned: " + PetCatalog.BonusText(def), "#73d161"),
+                Theme.Tint((def.Special ? SpecialLabel(def) : PetCatalog.ZoneName(def.Tier)) + (def.Flying ? " · flies" : ""), Theme.HexDim),
+                Theme.Tint(def.Source == PetSource.MiniMe ? PetCatalog.BonusText(def) : "While summoned: " + PetCatalog.BonusText(def), Theme.HexGood),
             };
-            if (owned) list.Add(PetClient.Active == def.Id ? Theme.Tint("Summoned. Click to put it away.", "#ffd47a") : "Click to summon (or /pet " + name + ").");
-            else if (def.Earned) list.Add(Theme.Tint(PetCatalog.SourceText(def), "#ffd47a"));
+            if (owned) list.Add(PetClient.Active == def.Id ? Theme.Tint("Summoned. Click to put it away.", Theme.HexGold) : "Click to summon (or /pet " + name + ").");
+            else if (def.Earned) list.Add(Theme.Tint(PetCatalog.SourceText(def), Theme.HexGold));
             else {
-                list.Add(Theme.Tint("Not tamed yet.", "#807869"));
+                list.Add(Theme.Tint("Not tamed yet.", Theme.HexMuted));
                 // At most four foods are listed, in the order PetCatalog.Foods gives them.
                 list.Add("Eats: " + string.Join(", ", PetCatalog.Foods(def).Take(4).Select(PetCatalog.ItemName).ToArray()));
             }

@@ -290,8 +290,8 @@ namespace ValheimMMO.UI
                 Economy.Format(set.rewardGold),
                 QuestManager.RewardXp(set, Core.ProgressionData.Get(player).Level), RepSummary(set));
             flow.Note(paid
-                ? Theme.Tint("All three done today: bonus paid. New bounties after the reset.", "#73d161")
-                : Theme.Tint(string.Format("Do all three today ({0}/{1}) for a bonus: {2}", done, bounties.Count, worth), "#7fccff"), 44f);
+                ? Theme.Tint("All three done today: bonus paid. New bounties after the reset.", Theme.HexGood)
+                : Theme.Tint(string.Format("Do all three today ({0}/{1}) for a bonus: {2}", done, bounties.Count, worth), Theme.HexInfo), 44f);
         }
 
         /// <summary>The camp's group quests (779), one card each.</summary>
@@ -354,7 +354,7 @@ namespace ValheimMMO.UI
             // Available cards show the quest text, and ready cards show the completion text if
             // there is one. Active cards show only objectives.
             if (status == QuestStatus.Available) objText.Append(q.text).Append('\n');
-            else if (ready && !string.IsNullOrEmpty(q.completeText)) objText.Append(Theme.Tint(q.completeText, "#73d161")).Append('\n');
+            else if (ready && !string.IsNullOrEmpty(q.completeText)) objText.Append(Theme.Tint(q.completeText, Theme.HexGood)).Append('\n');
             for (int i = 0; i < q.objectives.Count; i++)
             {
                 ObjectiveDef o = q.objectives[i];
@@ -363,7 +363,7 @@ namespace ValheimMMO.UI
                 string tally = status == QuestStatus.Available ? string.Format("{0}", o.count)
                              : done ? string.Format("{0}/{0}", o.count)
                              : string.Format("{0}/{1}", QuestManager.Progress(player, q, i), o.count);
-                objText.Append(Theme.Tint("- " + o.label + " " + tally, "#ada18c")).Append("   ");
+                objText.Append(Theme.Tint("- " + o.label + " " + tally, Theme.HexDim)).Append("   ");
             }
             // only the quest's own NPC starts its legs or hands out a lost item again (789)
             int startable = status == QuestStatus.Active && q.npc == _npc.Def.id
@@ -397,19 +397,19 @@ namespace ValheimMMO.UI
 
             // ---- the status follows the title
             string tail = status == QuestStatus.Available ? "" : done
-                ? "  " + Theme.Tint(Weeklies.IsWeekly(q.id) ? "Done this week" : "Done today", "#73d161")
-                : ready ? "  " + Theme.Tint("Complete", "#73d161")
-                : "  " + Theme.Tint("In progress", "#ada18c");
+                ? "  " + Theme.Tint(Weeklies.IsWeekly(q.id) ? "Done this week" : "Done today", Theme.HexGood)
+                : ready ? "  " + Theme.Tint("Complete", Theme.HexGood)
+                : "  " + Theme.Tint("In progress", Theme.HexDim);
             EventDef evt = SeasonalEvents.EventOf(q.id);
             // 777: what kind of quest it is, from across the room
-            string kind = Bounties.IsBounty(q.id) ? "  " + Theme.Tint("Daily", "#7fccff")
-                        : Weeklies.IsWeekly(q.id) ? "  " + Theme.Tint("Weekly", "#7fccff")
-                        : evt != null ? "  " + Theme.Tint(evt.name, "#7fccff") : "";
+            string kind = Bounties.IsBounty(q.id) ? "  " + Theme.Tint("Daily", Theme.HexInfo)
+                        : Weeklies.IsWeekly(q.id) ? "  " + Theme.Tint("Weekly", Theme.HexInfo)
+                        : evt != null ? "  " + Theme.Tint(evt.name, Theme.HexInfo) : "";
             string lvHex = QuestManager.LevelHex(q, Core.ProgressionData.Get(player).Level);
 
             // The grid is textH - 16 tall, so a bottom inset of textH - 38 leaves the title a 22
             // px strip at the top, whatever the card height.
-            Text title = UiKit.Fill(grid, Theme.Tint(q.title, done ? "#ada18c" : lvHex) + kind + "  "
+            Text title = UiKit.Fill(grid, Theme.Tint(q.title, done ? Theme.HexDim : lvHex) + kind + "  "
                 + Theme.Tint(string.Format("Level {0}", QuestManager.QuestLevel(q)), lvHex) + tail, TextStyle.BodyBold, Theme.Text, TextAnchor.UpperLeft, 0f, 0f, 0f, textH - 16f - 22f);
             // 779: a long title shrinks to fit instead of wrapping
             title.resizeTextForBestFit = true;
@@ -426,7 +426,7 @@ namespace ValheimMMO.UI
             string rewardText = evt != null ? SeasonalEvents.RewardText(q)
                 : string.Format("Reward: {0} XP{1}{2}",
                     QuestManager.RewardXp(q, Core.ProgressionData.Get(player).Level), RewardSummary(q), RepSummary(q));
-            Text reward = UiKit.Fill(grid, Theme.Tint(rewardText, "#7fccff"),
+            Text reward = UiKit.Fill(grid, Theme.Tint(rewardText, Theme.HexInfo),
                 TextStyle.Caption, Theme.Text, TextAnchor.LowerLeft);
             // Anchored to the bottom edge and 18 px tall, so the reward line sits under the
             // objectives instead of filling the grid.
@@ -533,7 +533,7 @@ namespace ValheimMMO.UI
                 if (picked != null && int.TryParse(picked.Substring("gear:".Length), out int cn) && cn < pool.Count) chosen = pool[cn];
                 string gearLine = chosen != null
                     ? Theme.Tint(ItemCodec.DisplayName(chosen), LootRoller.RarityColor(LootRoller.GetRarity(chosen)))
-                    : Theme.Tint(ready ? "Choose one reward" : "Choose one on completion", "#ada18c");
+                    : Theme.Tint(ready ? "Choose one reward" : "Choose one on completion", Theme.HexDim);
                 RectTransform gearTxt = UiKit.Rect("Pick", cells, new Vector2(0f, 0.5f), new Vector2(x + 8f, 0f), new Vector2(560f - x - 8f, ChoiceSlot), new Vector2(0f, 0.5f));
                 UiKit.Fill(gearTxt, gearLine, TextStyle.Caption, Theme.Text, TextAnchor.MiddleLeft);
                 return;
@@ -560,8 +560,8 @@ namespace ValheimMMO.UI
             }
             QuestRewards.Def chosenDef = QuestRewards.Get(picked);
             string chosenLine = chosenDef != null
-                ? Theme.Tint(chosenDef.Name, LootRoller.RarityColor(chosenDef.Rarity)) + "  " + Theme.Tint(chosenDef.Branch, "#ada18c")
-                : Theme.Tint(ready ? "Choose one reward" : "Choose one on completion", "#ada18c");
+                ? Theme.Tint(chosenDef.Name, LootRoller.RarityColor(chosenDef.Rarity)) + "  " + Theme.Tint(chosenDef.Branch, Theme.HexDim)
+                : Theme.Tint(ready ? "Choose one reward" : "Choose one on completion", Theme.HexDim);
             RectTransform txt = UiKit.Rect("Pick", cells, new Vector2(0f, 0.5f), new Vector2(x + 8f, 0f), new Vector2(560f - x - 8f, ChoiceSlot), new Vector2(0f, 0.5f));
             UiKit.Fill(txt, chosenLine, TextStyle.Caption, Theme.Text, TextAnchor.MiddleLeft);
         }

@@ -200,13 +200,13 @@ public static class QuestTracker
             var q = Quests.QuestManager.Get(id);
             if (Sb.Length > 0) Sb.Append('\n');
             bool done = Quests.QuestManager.IsComplete(player, q);
-            Sb.Append("<color=").Append(done ? "#73d161" : "#ffd47a").Append("><b>").Append(q.title).Append("</b></color>");
-            if (Quests.Bounties.IsBounty(id)) Sb.Append("  <color=").Append("#7fccff").Append(">Daily</color>");
-            else if (Quests.Weeklies.IsWeekly(id)) Sb.Append("  <color=").Append("#7fccff").Append(">Weekly</color>");
+            Sb.Append("<color=").Append(done ? Theme.HexGood : Theme.HexGold).Append("><b>").Append(q.title).Append("</b></color>");
+            if (Quests.Bounties.IsBounty(id)) Sb.Append("  <color=").Append(Theme.HexInfo).Append(">Daily</color>");
+            else if (Quests.Weeklies.IsWeekly(id)) Sb.Append("  <color=").Append(Theme.HexInfo).Append(">Weekly</color>");
             else
             {
                 var ev = Events.SeasonalEvents.EventOf(id);
-                if (ev != null) Sb.Append("  <color=").Append("#7fccff").Append('>').Append(ev.name).Append("</color>");
+                if (ev != null) Sb.Append("  <color=").Append(Theme.HexInfo).Append('>').Append(ev.name).Append("</color>");
             }
             Sb.Append('\n');
             // A finished quest shows only the hand-in line, not its objectives.
@@ -217,7 +217,7 @@ public static class QuestTracker
                 var hand = Quests.QuestManager.HandInNpc(q);
                 // "Return to" when the hand-in NPC is the one who gave the quest, "Go to"
                 // otherwise.
-                Sb.Append("<color=").Append("#ede3cf").Append(">").Append(hand == q.npc ? "Return to " : "Go to ")
+                Sb.Append("<color=").Append(Theme.HexText).Append(">").Append(hand == q.npc ? "Return to " : "Go to ")
                   .Append(Quests.QuestManager.NpcName(hand)).Append(Near(player, Quests.QuestManager.NpcPosition(Quests.QuestManager.Npc(hand)))).Append("</color>\n");
                 continue;
             }
@@ -226,7 +226,7 @@ public static class QuestTracker
                 var obj = q.objectives[oi];
                 int prog = Quests.QuestManager.Progress(player, q, oi);
                 bool oDone = prog >= obj.count;
-                Sb.Append("<color=").Append(oDone ? "#ada18c" : "#ede3cf").Append('>').Append(obj.label);
+                Sb.Append("<color=").Append(oDone ? Theme.HexDim : Theme.HexText).Append('>').Append(obj.label);
                 // Talk objectives show no count, only a direction while unfinished.
                 if (obj.type != "talk") Sb.Append("  ")
                         .Append(prog)
@@ -244,12 +244,12 @@ public static class QuestTracker
                     else Sb.Append(Near(player, tgt));
                 }
                 Sb.Append("</color>\n");
-                if (runLine != null) Sb.Append("<color=").Append("#7fccff").Append(">  ").Append(runLine).Append("</color>\n");
+                if (runLine != null) Sb.Append("<color=").Append(Theme.HexInfo).Append(">  ").Append(runLine).Append("</color>\n");
                 if (!oDone)
                 {
                     // A run error replaces the usual hint for that objective.
                     string hint = runErr ?? Hint(obj);
-                    if (hint != null) Sb.Append("<color=").Append("#ada18c").Append("><i>").Append(hint).Append("</i></color>\n");
+                    if (hint != null) Sb.Append("<color=").Append(Theme.HexDim).Append("><i>").Append(hint).Append("</i></color>\n");
                 }
             }
         }
@@ -262,7 +262,7 @@ public static class QuestTracker
         {
             int more = actives.Count - quests.Count;
             Sb.Append("<color=")
-                .Append("#ada18c").Append(">+")
+                .Append(Theme.HexDim).Append(">+")
                 .Append(more).Append(more == 1 ? " more quest" : " more quests")
                 .Append(" · quest log (").Append(AdventureGuidePanel.KeyLabel).Append(")</color>\n");
         }

@@ -127,8 +127,8 @@ namespace ValheimMMO.UI
             if (name.Length > 12) name = name.Substring(0, 11) + ".";
             // Simulated members never get the leader tint. A leader who is also an assistant shows
             // only the leader tint.
-            if (p.PeerId == PartyManager.LeaderPeer && !p.Simulated) name = Theme.Tint(name, "#ffd47a");
-            else if (p.Assistant) name = Theme.Tint("+", "#cc9e54") + name;
+            if (p.PeerId == PartyManager.LeaderPeer && !p.Simulated) name = Theme.Tint(name, Theme.HexGold);
+            else if (p.Assistant) name = Theme.Tint("+", Theme.HexGoldDim) + name;
 
             if (PartyManager.Self(p))
             {
@@ -152,8 +152,8 @@ namespace ValheimMMO.UI
             PartyManager.Status.TryGetValue(p.PeerId, out MemberStatus s);
             // A missing or stale status is shown as offline before the dead check, so a stale dead
             // member reads "off".
-            if (s == null || !s.Fresh) { c.Bar.Set(0f, name + " " + Theme.Tint("off", "#ada18c")); c.Group.alpha = 0.45f; return; }
-            if (s.Dead) { c.Bar.Set(0f, name + " " + Theme.Tint("dead", "#e65242")); c.Group.alpha = 0.7f; return; }
+            if (s == null || !s.Fresh) { c.Bar.Set(0f, name + " " + Theme.Tint("off", Theme.HexDim)); c.Group.alpha = 0.45f; return; }
+            if (s.Dead) { c.Bar.Set(0f, name + " " + Theme.Tint("dead", Theme.HexBad)); c.Group.alpha = 0.7f; return; }
             c.Bar.Set(s.Health / Mathf.Max(1f, s.MaxHealth), name);
             // Members more than 40 units away are dimmed.
             c.Group.alpha = Vector3.Distance(me.transform.position, s.Position) > 40f ? 0.55f : 1f;

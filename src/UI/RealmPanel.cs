@@ -445,8 +445,8 @@ namespace ValheimMMO.UI
             if (r.Max <= 0) return "";
             string s = string.Format("{0}/{1} players", r.Players, r.Max);
             // The queue wins over "full": 50/50 with 3 waiting reads "50/50 players, 3 in line".
-            if (r.Queue > 0) s += ", " + Theme.Tint(string.Format("{0} in line", r.Queue), "#ff9e40");
-            else if (r.Players >= r.Max) s += ", " + Theme.Tint("full", "#ff9e40");
+            if (r.Queue > 0) s += ", " + Theme.Tint(string.Format("{0} in line", r.Queue), Theme.HexWarn);
+            else if (r.Players >= r.Max) s += ", " + Theme.Tint("full", Theme.HexWarn);
             return s;
         }
 
@@ -471,7 +471,7 @@ namespace ValheimMMO.UI
         {
             string text = FriendsLine(r);
             // An empty line stays empty, so no stray spaces are added to the status.
-            return text.Length > 0 ? "  " + Theme.Tint(text, "#73d161") : "";
+            return text.Length > 0 ? "  " + Theme.Tint(text, Theme.HexGood) : "";
         }
 
         private static string FriendNames(LobbyClient.Realm r)
@@ -491,15 +491,15 @@ namespace ValheimMMO.UI
             switch (r.Status)
             {
                 // A negative ping means it is not measured yet and is not shown.
-                case "online": return Theme.Tint("Online", "#73d161") + "  " + Population(r) + "  " + (r.Ping >= 0 ? r.Ping + " ms" : "") + Friends(r);
-                case "old version": return LobbyClient.Newer(r) ? Theme.Tint("Update ValheimMMO to " + r.Version + " to play here", "#ff9e40")
-                    : Theme.Tint("Runs ValheimMMO " + r.Version + " (you have 0.39.9)", "#ff9e40");
+                case "online": return Theme.Tint("Online", Theme.HexGood) + "  " + Population(r) + "  " + (r.Ping >= 0 ? r.Ping + " ms" : "") + Friends(r);
+                case "old version": return LobbyClient.Newer(r) ? Theme.Tint("Update ValheimMMO to " + r.Version + " to play here", Theme.HexWarn)
+                    : Theme.Tint("Runs ValheimMMO " + r.Version + " (you have 0.39.9)", Theme.HexWarn);
                 // Streamer mode hides the address.
-                case "offline": return Theme.Tint("Can't reach it", "#e65242") + "  " + (StreamerMode.On ? "" : r.Address);
-                case "maintenance": return Theme.Tint("Closed for maintenance", "#ff9e40") + (string.IsNullOrEmpty(r.Maintenance) ? "" : "  " + r.Maintenance);
+                case "offline": return Theme.Tint("Can't reach it", Theme.HexBad) + "  " + (StreamerMode.On ? "" : r.Address);
+                case "maintenance": return Theme.Tint("Closed for maintenance", Theme.HexWarn) + (string.IsNullOrEmpty(r.Maintenance) ? "" : "  " + r.Maintenance);
                 // The status is not known yet. ListedOnline false reads "Offline", true shows the
                 // population from the listing, and null shows the address.
-                default: return r.ListedOnline == false ? Theme.Tint("Offline", "#e65242") :
+                default: return r.ListedOnline == false ? Theme.Tint("Offline", Theme.HexBad) :
                     "Checking...  " + (r.ListedOnline == true ? Population(r) : (StreamerMode.On ? "" : r.Address));
             }
         }
@@ -586,8 +586,8 @@ namespace ValheimMMO.UI
                     else if ((bool?)c["legacy"] == true) LegacyBadge(row, 16f);
                     // Missing fields show level 1, "No class" in the default colour, and no
                     // last-played time.
-                    UiKit.RowText(row, "Level " + ((int?)c["level"] ?? 1) + "  " + Theme.Tint(def?.Name ?? "No class", def?.ColorHex ?? "#ede3cf")
-                        + "  " + Theme.Tint(LastPlayed((long?)c["lastPlayed"] ?? 0), "#807869"), TextStyle.Caption, 18f, SideWidth - 90f, Theme.TextDim, false, 20f, -12f);
+                    UiKit.RowText(row, "Level " + ((int?)c["level"] ?? 1) + "  " + Theme.Tint(def?.Name ?? "No class", def?.ColorHex ?? Theme.HexText)
+                        + "  " + Theme.Tint(LastPlayed((long?)c["lastPlayed"] ?? 0), Theme.HexMuted), TextStyle.Caption, 18f, SideWidth - 90f, Theme.TextDim, false, 20f, -12f);
                 }
                 else
                 {
@@ -760,11 +760,11 @@ namespace ValheimMMO.UI
 
         private static string CreatingOn(LobbyClient.Realm r)
         {
-            string text = "New character on " + Theme.Tint(r.DisplayName, "#ffd47a") + (r.IsTest ? Theme.Tint(" (test realm)", "#ff9e40") : "");
+            string text = "New character on " + Theme.Tint(r.DisplayName, Theme.HexGold) + (r.IsTest ? Theme.Tint(" (test realm)", Theme.HexWarn) : "");
             string pop = Population(r);
             if (pop.Length > 0) text += "  ·  " + pop;
             string people = FriendsLine(r);
-            if (people.Length > 0) text += "  ·  " + Theme.Tint(people, "#73d161");
+            if (people.Length > 0) text += "  ·  " + Theme.Tint(people, Theme.HexGood);
             return text;
         }
 

@@ -337,7 +337,7 @@ namespace ValheimMMO.UI
             UiKit.RowText(row, ItemCodec.DisplayName(item), TextStyle.Small,
                 x: 54f, width: 270f, height: 18f, y: 9f);
             string sub = (IsPartner(item)
-                          ? Theme.Tint(Social.TradeClient.View?.Partner + "'s, in the trade", "#7fccff")
+                          ? Theme.Tint(Social.TradeClient.View?.Partner + "'s, in the trade", Theme.HexInfo)
                           + "   "
                           : "") +
                 string.Format("Item level {0}", LootRoller.ItemLevel(item)) +
@@ -357,7 +357,7 @@ namespace ValheimMMO.UI
             $"+{v:0}{(StatSheet.IsPercent(s) ? "%" : "")} {StatSheet.Label(s)}";
 
         /// <summary>Red text for why a button is disabled.</summary>
-        private static string Reason(string why) => Theme.Tint(why, "#e65242");
+        private static string Reason(string why) => Theme.Tint(why, Theme.HexBad);
 
         private static void Detail(Flow d, Player p, ItemDrop.ItemData item)
         {
@@ -761,7 +761,7 @@ namespace ValheimMMO.UI
             UiKit.Place((RectTransform)undo.transform, new Vector2(0f, 0.5f), Vector2.zero,
                 undo.transform.GetComponent<RectTransform>().sizeDelta, new Vector2(0f, 0.5f));
             UiKit.Fill(UiKit.Stretch("Pending", go, 172f, 0f, 0f, 0f),
-                Theme.Tint(pending.Preview, "#73d161"), TextStyle.Small);
+                Theme.Tint(pending.Preview, Theme.HexGood), TextStyle.Small);
         }
 
         /// <summary>A partner's item is named and marked so it cannot pass for yours.</summary>
@@ -771,7 +771,7 @@ namespace ValheimMMO.UI
             d.Header(Localization.instance.Localize(item.m_shared.m_name),
                      string.Format("Item level {0}", LootRoller.ItemLevel(item)));
             d.Text($"<color={LootRoller.RarityColor(rarity)}>{rarity}</color>   " +
-                   Theme.Tint(Social.TradeClient.View?.Partner + "'s item, in the trade's Will not be traded slot", "#7fccff") +
+                   Theme.Tint(Social.TradeClient.View?.Partner + "'s item, in the trade's Will not be traded slot", Theme.HexInfo) +
                    (Binding.IsSoulbound(item) ? "   Soulbound" : ""),
                 TextStyle.Small, Theme.TextDim, TextAnchor.MiddleLeft, 22f, 6f);
             d.Text("You pay the materials from your bags when you both press Trade; the item never leaves its owner. Any change resets both Trade buttons.",

@@ -257,7 +257,7 @@ namespace ValheimMMO.UI
                 string why = cost > purse ? "Not enough money" : null;
                 ItemDrop.ItemData chosen = w;
                 Row(f, w,
-                    Theme.Tint(Currency.Economy.Format(cost), why == null ? "#ffd47a" : "#e65242"),
+                    Theme.Tint(Currency.Economy.Format(cost), why == null ? Theme.HexGold : Theme.HexBad),
                     why,
                     () =>
                     {
@@ -299,8 +299,8 @@ namespace ValheimMMO.UI
             string why = RepairKits.Why(p, item);
             string cost = RepairKits.CostText(p, item);
             string right = why == null
-                ? Theme.Tint(cost, "#ffd47a")
-                : Theme.Tint(why, "#e65242") + Theme.Tint("   (" + cost + ")", "#ada18c");
+                ? Theme.Tint(cost, Theme.HexGold)
+                : Theme.Tint(why, Theme.HexBad) + Theme.Tint("   (" + cost + ")", Theme.HexDim);
             ItemDrop.ItemData chosen = item;
             Row(flow, item, right, why, () =>
             {
@@ -335,8 +335,8 @@ namespace ValheimMMO.UI
             // Current durability as a percent.
             float left = 1f - Durability.Missing(item);
             int pct = Mathf.FloorToInt(left * 100f);
-            string colour = pct <= Durability.CriticalPercent ? "#e65242"
-                          : pct <= Durability.WarnPercent ? "#ff9e40" : "#ada18c";
+            string colour = pct <= Durability.CriticalPercent ? Theme.HexBad
+                          : pct <= Durability.WarnPercent ? Theme.HexWarn : Theme.HexDim;
 
             UiKit.RowText(row, Loot.ItemCodec.DisplayName(item), TextStyle.Small,
                 54f, 400f, null, false, 18f, 10f);

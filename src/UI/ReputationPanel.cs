@@ -88,7 +88,7 @@ namespace ValheimMMO.UI
             float width = bodyW - 22f;
             Flow f = new Flow(scroll, 0f, 0f, 8f);
             f.Intro(Theme.Tint("Help a camp's people and its outlaws' foes to raise your standing there.",
-                "#ada18c"),
+                Theme.HexDim),
                 "Quests for a camp's people and the deaths of the outlaws around it raise your standing "
                 + "there. Its quartermaster gives you a better price, Honored, Revered and Exalted bring "
                 + "a reward by mail, and Revered and Exalted open wares kept for those it trusts. Camps "
@@ -128,7 +128,7 @@ namespace ValheimMMO.UI
             {
                 lines.Add(Theme.Tint(string.Format("{0} ({1:N0}): ",
                     Reputation.Name(s), Reputation.Floor(s)) + Reputation.RewardText(f, s),
-                    (int)s <= (int)now ? Reputation.ColorOf(s) : "#ada18c"));
+                    (int)s <= (int)now ? Reputation.ColorOf(s) : Theme.HexDim));
             }
             foreach (KeyValuePair<Reputation.Faction, int> r in Reputation.RivalsOf(f.Id))
             {
@@ -162,11 +162,11 @@ namespace ValheimMMO.UI
             string against = string.Join(", ", Reputation.RivalsOf(f.Id)
                 .Select(r => r.Key.Name + " " + r.Value + "%").ToArray());
             string note = Reputation.Refuses(now)
-                ? Theme.Tint("   its people turn you away", "#e65242")
-                : (disc > 0 ? Theme.Tint(string.Format("   {0}% off at the quartermaster", disc), "#ada18c") : "");
+                ? Theme.Tint("   its people turn you away", Theme.HexBad)
+                : (disc > 0 ? Theme.Tint(string.Format("   {0}% off at the quartermaster", disc), Theme.HexDim) : "");
             if (against.Length > 0 && !unseen)
             {
-                note += Theme.Tint("   ·   rival: " + against, "#ada18c");
+                note += Theme.Tint("   ·   rival: " + against, Theme.HexDim);
             }
             UiKit.Fill(standing,
                 Theme.Tint(Reputation.Name(now), Reputation.ColorOf(now)) + note,
@@ -188,7 +188,7 @@ namespace ValheimMMO.UI
                 + (nextReward.Length > 0
                     ? (band != null ? "   ·   " : "") + Reputation.Name(now + 1) + ": " + nextReward : "");
             UiKit.Fill(UiKit.Box("Next", row, 46f, 52f, width - 56f, 36f),
-                Theme.Tint(nextLine, "#807869"),
+                Theme.Tint(nextLine, Theme.HexMuted),
                 TextStyle.Caption, Theme.Text, TextAnchor.UpperLeft);
             int intoBand, bandSize;
             Reputation.Progress(points, out intoBand, out bandSize);

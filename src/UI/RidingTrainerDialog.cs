@@ -141,8 +141,8 @@ namespace ValheimMMO.UI
             var text = UiKit.Stretch("Text", row, 16f, 8f, 200f, 8f);
             string meta = Theme.Tint(
                 $"  Level {t.Level}, mounts +{Mathf.RoundToInt(t.SpeedBonus * 100f)}% speed",
-                "#7fccff");
-            string name = Theme.Tint(t.Name, known ? "#ffd47a" : "#ede3cf") + meta;
+                Theme.HexInfo);
+            string name = Theme.Tint(t.Name, known ? Theme.HexGold : Theme.HexText) + meta;
             UiKit.Fill(text, name, TextStyle.BodyBold, color: Theme.Text, align: TextAnchor.UpperLeft,
                 bottom: 46f);
             var desc = UiKit.Fill(text,
@@ -155,12 +155,12 @@ namespace ValheimMMO.UI
             // Only Arnbjorn's rows get a Learn button.
             if (known)
             {
-                UiKit.RowText(row, Theme.Tint("Known", "#73d161"), TextStyle.BodyBold, 24f, 120f);
+                UiKit.RowText(row, Theme.Tint("Known", Theme.HexGood), TextStyle.BodyBold, 24f, 120f);
                 return;
             }
             if (!Teaches)
             {
-                UiKit.RowText(row, Theme.Tint("Taught at Fuling Front", "#7fccff"), TextStyle.Caption, 24f, 200f);
+                UiKit.RowText(row, Theme.Tint("Taught at Fuling Front", Theme.HexInfo), TextStyle.Caption, 24f, 200f);
                 return;
             }
             string why = MountClient.CanLearn(p, t);
@@ -181,7 +181,7 @@ namespace ValheimMMO.UI
                         });
                 }, why == null, ButtonKind.Primary);
             // The blocking reason is appended in red after the speed line.
-            if (why != null) desc.text = desc.text + "  " + Theme.Tint(why, "#e65242");
+            if (why != null) desc.text = desc.text + "  " + Theme.Tint(why, Theme.HexBad);
         }
 
         private static void MountRow(Flow flow, Player p, MountDef d)
@@ -196,8 +196,8 @@ namespace ValheimMMO.UI
             // The tier name turns red while the character's riding tier is below the one this
             // mount needs.
             string tier = Theme.Tint("  " + MountCatalog.Tier(d.MinTier).Name,
-                MountClient.Tier >= d.MinTier ? "#7fccff" : "#e65242");
-            string name = Theme.Tint(d.Name, owned ? "#ffd47a" : "#ede3cf") + tier;
+                MountClient.Tier >= d.MinTier ? Theme.HexInfo : Theme.HexBad);
+            string name = Theme.Tint(d.Name, owned ? Theme.HexGold : Theme.HexText) + tier;
             UiKit.Fill(text, name, TextStyle.BodyBold, color: Theme.Text, align: TextAnchor.UpperLeft,
                 bottom: 46f);
             UiKit.Fill(text, d.Description, TextStyle.Caption, color: Theme.TextDim,

@@ -294,7 +294,7 @@ namespace ValheimMMO.UI
             float pointsX = 260f;
             float pointsMax = Mathf.Max(200f, width * 0.32f);
             var pointRow = UiKit.OneLine(UiKit.Fill(UiKit.Box("Available", head, pointsX, 14f, pointsMax, 26f),
-                Theme.Tint(available.ToString(), available > 0 ? "#ffd47a" : "#ada18c") + " Saga point" + (available == 1 ? "" : "s") + " available" + Theme.Tint(" · " + spent + " / " + Saga.Cap + " spent (account)", "#ada18c")
+                Theme.Tint(available.ToString(), available > 0 ? Theme.HexGold : Theme.HexDim) + " Saga point" + (available == 1 ? "" : "s") + " available" + Theme.Tint(" · " + spent + " / " + Saga.Cap + " spent (account)", Theme.HexDim)
                     + (held > 0 ? Theme.Tint(" · " + held + " pending", "#52ebcc") : ""),
                 TextStyle.BodyBold, Theme.Text, TextAnchor.MiddleLeft), 4);
             pointRow.raycastTarget = false;
@@ -416,7 +416,7 @@ namespace ValheimMMO.UI
 
                 var header = UiKit.Box("Header", frame, x + 6f, 20f, b - 12f, BranchHeadH);
                 UiKit.Img(header, KitSprites.ButtonFace, Theme.TabIdle, true).raycastTarget = true;
-                var titled = UiKit.Fill(header, Theme.Caps(tree) + "  " + Theme.Tint("(" + treeSpent + ")", "#ffd47a"),
+                var titled = UiKit.Fill(header, Theme.Caps(tree) + "  " + Theme.Tint("(" + treeSpent + ")", Theme.HexGold),
                     TextStyle.Header, Theme.GoldBright, TextAnchor.MiddleCenter, 6f, 0f, 6f, 0f);
                 titled.fontSize = 18;
                 UiKit.OneLine(titled, 3);
@@ -506,7 +506,7 @@ namespace ValheimMMO.UI
             // Set after the state's rim on purpose: a pending point overrides whatever the state
             // chose.
             if (held > 0) UiKit.SetRarity(slot, TreeView.PendingColor, 3);
-            if (veiled) slot.Cooldown.text = Theme.Tint("?", "#ada18c");
+            if (veiled) slot.Cooldown.text = Theme.Tint("?", Theme.HexDim);
             if (state == PerkState.Available || held > 0)
             {
                 var pulse = slot.Root.gameObject.AddComponent<Pulse>();
@@ -559,12 +559,12 @@ namespace ValheimMMO.UI
             int state = Saga.Rank(p, k.Id) + held;
             int available = Available(p) - Pending.Total;
             if (Saga.Veiled(p, k))
-                return Theme.Tint("<b>???</b>", "#ffd47a") + "  " + Theme.Tint(k.Tree, "#ada18c")
-                    + "\n" + Theme.Tint("A perk of a land you have not reached yet.", "#ada18c");
+                return Theme.Tint("<b>???</b>", Theme.HexGold) + "  " + Theme.Tint(k.Tree, Theme.HexDim)
+                    + "\n" + Theme.Tint("A perk of a land you have not reached yet.", Theme.HexDim);
             var tip = new StringBuilder();
-            tip.Append(Theme.Tint("<b>" + k.Name + "</b>", "#ffd47a")).Append("  ")
-                .Append(Theme.Tint("Rank " + state + "/" + k.Max, state > 0 ? "#ffd47a" : "#ada18c")).Append("  ")
-                .Append(Theme.Tint(k.Tree, "#ada18c"));
+            tip.Append(Theme.Tint("<b>" + k.Name + "</b>", Theme.HexGold)).Append("  ")
+                .Append(Theme.Tint("Rank " + state + "/" + k.Max, state > 0 ? Theme.HexGold : Theme.HexDim)).Append("  ")
+                .Append(Theme.Tint(k.Tree, Theme.HexDim));
             tip.Append("\nPer rank: ").Append(k.Describe(1));
             if (state > 0) tip.Append("\nNow: ").Append(k.Describe(state));
             // The next-rank line is left out at Max.
@@ -580,7 +580,7 @@ namespace ValheimMMO.UI
                     ? "Needs " + k.NeedsPoints + " points in " + k.Tree + " (done)"
                     : "Needs " + missing + " more point" + (missing == 1 ? "" : "s") + " in " + k.Tree + " (" + spent + "/" + k.NeedsPoints + ")";
                 // Green once the row is open or the perk already has a rank, held ones included.
-                tip.Append("\n").Append(Theme.Tint(line, opened || state > 0 ? "#73d161" : "#e65242"));
+                tip.Append("\n").Append(Theme.Tint(line, opened || state > 0 ? Theme.HexGood : Theme.HexBad));
             }
             var dep = Saga.Requirement(k);
             if (dep != null)
@@ -588,21 +588,21 @@ namespace ValheimMMO.UI
                 bool met = Saga.RequirementMet(ranks, k);
                 // The required perk's name is hidden while that perk is veiled.
                 string line = "Needs " + (k.ReqRank > 1 ? k.ReqRank + " ranks" : "a rank") + " in " + (Saga.Veiled(p, dep) ? "???" : dep.Name);
-                tip.Append("\n").Append(Theme.Tint(met ? line + " (done)" : line, met || state > 0 ? "#73d161" : "#e65242"));
+                tip.Append("\n").Append(Theme.Tint(met ? line + " (done)" : line, met || state > 0 ? Theme.HexGood : Theme.HexBad));
             }
-            tip.Append("\n").Append(Theme.Tint("1 Saga point per rank, from your account's points. Applies to all your characters. Never changes anything in combat.", "#ada18c"));
+            tip.Append("\n").Append(Theme.Tint("1 Saga point per rank, from your account's points. Applies to all your characters. Never changes anything in combat.", Theme.HexDim));
             var state_ = StateOf(p, k, ranks, available);
             if (held > 0)
                 tip.Append("\n").Append(Theme.Tint("Pending: +" + held + " (right-click to remove)", "#52ebcc"));
             // Checked in this order: Maxed, then Available, then the unlock, then Locked. The cap
             // note shows only when the account has spent all Cap points. Otherwise the cause is
             // points still unearned.
-            string note = state_ == PerkState.Maxed ? Theme.Tint("Highest rank.", "#ffd47a")
-                : state_ == PerkState.Available ? Theme.Tint("Left-click to add a point · right-click to remove a pending one.", "#73d161")
-                : !Progress.Unlocked ? Theme.Tint("The Saga unlocks when one of your characters reaches level 20.", "#ff9e40")
-                : state_ == PerkState.Locked ? Theme.Tint("Locked.", "#ff9e40")
-                : Saga.Spent(p) >= Saga.Cap ? Theme.Tint(Saga.CapText(Saga.Cap), "#ff9e40")
-                : Theme.Tint("No Saga points left. Finish deeds to earn more.", "#ff9e40");
+            string note = state_ == PerkState.Maxed ? Theme.Tint("Highest rank.", Theme.HexGold)
+                : state_ == PerkState.Available ? Theme.Tint("Left-click to add a point · right-click to remove a pending one.", Theme.HexGood)
+                : !Progress.Unlocked ? Theme.Tint("The Saga unlocks when one of your characters reaches level 20.", Theme.HexWarn)
+                : state_ == PerkState.Locked ? Theme.Tint("Locked.", Theme.HexWarn)
+                : Saga.Spent(p) >= Saga.Cap ? Theme.Tint(Saga.CapText(Saga.Cap), Theme.HexWarn)
+                : Theme.Tint("No Saga points left. Finish deeds to earn more.", Theme.HexWarn);
             tip.Append("\n").Append(note);
             return tip.ToString();
         }
@@ -731,8 +731,8 @@ namespace ValheimMMO.UI
             UiKit.OneLine(UiKit.Fill(UiKit.Box("Desc", row, TextX, 34f, textW, 20f),
                 d.Description, TextStyle.Small, Theme.TextDim, TextAnchor.MiddleLeft), 4);
             UiKit.Fill(UiKit.Box("State", row, width - 14f - 160f, Mathf.Round((bodyH - EarnH) / 2f), 160f, EarnH),
-                done ? Theme.Tint("Unlocked", "#73d161")
-                     : Theme.Tint(System.Math.Min(Progress.Points, d.Points) + " / " + d.Points + " points", "#ada18c"),
+                done ? Theme.Tint("Unlocked", Theme.HexGood)
+                     : Theme.Tint(System.Math.Min(Progress.Points, d.Points) + " / " + d.Points + " points", Theme.HexDim),
                 TextStyle.SmallBold, Theme.Text, TextAnchor.MiddleRight);
 
             list.Space(bodyH + CardGap);

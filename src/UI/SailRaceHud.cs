@@ -69,7 +69,7 @@ public static class SailRaceHud
         int last = race.Points.Count - 1;
         float sec = race.Now;
 
-        string title = Theme.Tint(race.CourseName, "#ffd47a") +
+        string title = Theme.Tint(race.CourseName, Theme.HexGold) +
                        (race.Stake > 0 ? "   pot " + Economy.Format(race.Pot, false) : "");
         string big, line1, line2;
         switch (race.State)
@@ -101,7 +101,7 @@ public static class SailRaceHud
                 // Status 3 is finished and 4 is out; both stop the buoy line.
                 bool iAmDone = mine != null && (mine.Status == 3 || mine.Status == 4);
                 big = mine != null && mine.Status == 3 ? "Finished " + SailRaceClient.Clock(mine.Ms)
-                    : mine != null && mine.Status == 4 ? Theme.Tint("Out: " + mine.Out, "#e65242")
+                    : mine != null && mine.Status == 4 ? Theme.Tint("Out: " + mine.Out, Theme.HexBad)
                     : Clock(sec);
                 line1 = iAmDone ? "Waiting for the others"
                     : "Buoy " + Mathf.Min(next, last) + " / " + last + ", " +
@@ -111,7 +111,7 @@ public static class SailRaceHud
                 int place = 1 + race.Racers.Count(r => mine != null && r != mine && Ahead(r, mine));
                 line2 = "Position " + place + " / " + race.Racers.Count
                         + (mine != null && mine.Penalty > 0
-                            ? "   " + Theme.Tint($"+{mine.Penalty:0} s", "#ff9e40") : "");
+                            ? "   " + Theme.Tint($"+{mine.Penalty:0} s", Theme.HexWarn) : "");
                 break;
             }
         }

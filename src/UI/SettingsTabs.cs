@@ -358,7 +358,7 @@ namespace ValheimMMO.UI
                 float pct = wear.GetHealthPercentage();
                 // Below 30% shows red, below 60% orange, otherwise green. For example, 0.45 shows
                 // an orange "45%".
-                string tone = pct < 0.3f ? "#e65242" : pct < 0.6f ? "#ff9e40" : "#73d161";
+                string tone = pct < 0.3f ? Theme.HexBad : pct < 0.6f ? Theme.HexWarn : Theme.HexGood;
                 Lines.Add($"Hull|{Theme.Tint($"{Mathf.RoundToInt(pct * 100f)}%", tone)} of {Mathf.RoundToInt(wear.m_health)}");
             }
             var container = ship.GetComponentInChildren<Container>();

@@ -84,13 +84,13 @@ namespace ValheimMMO.UI
                     bool fittedRow = v == null ? ShipUpgrades.Has(zdo, def.Id) : ShipUpgrades.VariantOf(zdo, def.Id) == v;
                     var row = flow.Row(64f, false, null, 6f, fittedRow ? (Color?)Theme.Good : null);
                     var text = UiKit.Stretch("Text", row, 16f, 6f, 190f, 6f);
-                    UiKit.Fill(text, Theme.Tint(title, fittedRow ? "#ffd47a" : "#ede3cf"), TextStyle.BodyBold, Theme.Text, TextAnchor.UpperLeft, 0f, 0f, 0f, 30f);
-                    UiKit.Fill(text, def.Description + "  " + Theme.Tint(ShipUpgrades.Describe(def.Id, v, tier), "#7fccff"),
+                    UiKit.Fill(text, Theme.Tint(title, fittedRow ? Theme.HexGold : Theme.HexText), TextStyle.BodyBold, Theme.Text, TextAnchor.UpperLeft, 0f, 0f, 0f, 30f);
+                    UiKit.Fill(text, def.Description + "  " + Theme.Tint(ShipUpgrades.Describe(def.Id, v, tier), Theme.HexInfo),
                         TextStyle.Caption, Theme.TextDim, TextAnchor.UpperLeft, 0f, 24f, 0f, 0f);
 
                     if (fittedRow)
                     {
-                        UiKit.RowText(row, Theme.Tint("Fitted", "#73d161"), TextStyle.BodyBold, 24f, 120f, null, true);
+                        UiKit.RowText(row, Theme.Tint("Fitted", Theme.HexGood), TextStyle.BodyBold, 24f, 120f, null, true);
                         // A fitted row gets no Fit button.
                         continue;
                     }

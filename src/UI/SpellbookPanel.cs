@@ -145,9 +145,9 @@ namespace ValheimMMO.UI
             if (picked == CatGeneral) { General(body, w); return; }
 
             var flow = new Flow(body, 0, 0);
-            string icons = Theme.Tint("Weapons: ", "#ada18c") + Proficiency.WeaponList(cls)
-                           + Theme.Tint("     Armor: ", "#ada18c") + ArmorWeights.KindsText(cls, ArmorWeights.PlateLearned(p))
-                           + (train > 0 ? "     " + Theme.Tint(string.Format("{0} new rank{1} to train at {2}", train, train == 1 ? "" : "s", trainer), "#73d161") : "");
+            string icons = Theme.Tint("Weapons: ", Theme.HexDim) + Proficiency.WeaponList(cls)
+                           + Theme.Tint("     Armor: ", Theme.HexDim) + ArmorWeights.KindsText(cls, ArmorWeights.PlateLearned(p))
+                           + (train > 0 ? "     " + Theme.Tint(string.Format("{0} new rank{1} to train at {2}", train, train == 1 ? "" : "s", trainer), Theme.HexGood) : "");
             UiKit.OneLine(flow.Text(icons, TextStyle.Small, Theme.Text, TextAnchor.MiddleLeft, 24, Gap), 2);
 
             var shown = picked.Length == 0 ? cls.Abilities
@@ -216,7 +216,7 @@ namespace ValheimMMO.UI
             UiKit.SetRarity(slot, Theme.Gold, 1);
             float body = 92f;
             var txt = UiKit.Box("Text", back, body, 8f, w - body - 12f, 118f);
-            UiKit.Fill(txt, "Dual Wield  " + Theme.Tint("Passive", "#ada18c"), TextStyle.BodyBold, Theme.GoldBright, TextAnchor.UpperLeft, 0, 0, 0, 96);
+            UiKit.Fill(txt, "Dual Wield  " + Theme.Tint("Passive", Theme.HexDim), TextStyle.BodyBold, Theme.GoldBright, TextAnchor.UpperLeft, 0, 0, 0, 96);
             UiKit.Fill(txt, DualWield.PassiveText(cls), TextStyle.Caption, Theme.Text, TextAnchor.UpperLeft, 0, 24, 0, 0).verticalOverflow = VerticalWrapMode.Truncate;
         }
 
@@ -263,7 +263,7 @@ namespace ValheimMMO.UI
 
             // An unlearned ability reads "Rank 1/N", matching the rank-1 text shown below it.
             // Single-rank abilities show no rank.
-            string rankText = a.MaxRank > 1 ? "  " + Theme.Tint(string.Format("Rank {0}/{1}", Mathf.Max(rank, 1), a.MaxRank), "#ada18c") : "";
+            string rankText = a.MaxRank > 1 ? "  " + Theme.Tint(string.Format("Rank {0}/{1}", Mathf.Max(rank, 1), a.MaxRank), Theme.HexDim) : "";
             UiKit.Fill(txt, a.Name + rankText, TextStyle.BodyBold, known ? Theme.GoldBright : Theme.TextDim,
                 TextAnchor.UpperLeft, 0, 0, 0, 96);
             // A cost takes precedence over a gain, and neither is shown when both are zero.
@@ -278,10 +278,10 @@ namespace ValheimMMO.UI
             // Notes in order: unlearned but level reached, unlearned and too low, next rank
             // trainable now, and next rank's level. A maxed ability gets none.
             if (!known)
-                note = level >= a.UnlockLevel ? Theme.Tint("Train it at " + trainer, "#73d161")
-                    : Theme.Tint(string.Format("Level {0}  ·  {1}", a.UnlockLevel, trainer), "#e65242");
-            else if (canTrain) note = Theme.Tint(string.Format("Rank {0} available at {1}", rank + 1, trainer), "#73d161");
-            else if (rank < a.MaxRank) note = Theme.Tint(string.Format("Rank {0} at level {1}", rank + 1, a.RankLevels[rank]), "#807869");
+                note = level >= a.UnlockLevel ? Theme.Tint("Train it at " + trainer, Theme.HexGood)
+                    : Theme.Tint(string.Format("Level {0}  ·  {1}", a.UnlockLevel, trainer), Theme.HexBad);
+            else if (canTrain) note = Theme.Tint(string.Format("Rank {0} available at {1}", rank + 1, trainer), Theme.HexGood);
+            else if (rank < a.MaxRank) note = Theme.Tint(string.Format("Rank {0} at level {1}", rank + 1, a.RankLevels[rank]), Theme.HexMuted);
 
             // The description may shrink up to three points to fit, never below 11,
             // leaving room at the bottom for the training note when there is one.
@@ -328,7 +328,7 @@ namespace ValheimMMO.UI
         private static void General(RectTransform root, float width)
         {
             var flow = new Flow(root, 0, 0);
-            flow.Text(Theme.Tint("For every character, whatever the class", "#ada18c"),
+            flow.Text(Theme.Tint("For every character, whatever the class", Theme.HexDim),
                 TextStyle.Small, Theme.Text, TextAnchor.MiddleLeft, 24, Gap);
             float col = (width - Gap) / 2f;
             int i = 0;
@@ -406,11 +406,11 @@ namespace ValheimMMO.UI
                 UiKit.PlaceInRow(slot.Root, 16, IconSize, IconSize);
                 // The text column and the trailing button are sized so both fit the row.
                 var text = UiKit.Box("Text", row, 96f, Gap, HeroWindow.ContentWidth - 96f - 230f, 76f);
-                UiKit.Fill(text, Theme.Tint(c.Name, c.ColorHex) + "  " + Theme.Tint(c.Roles, "#7fccff"),
+                UiKit.Fill(text, Theme.Tint(c.Name, c.ColorHex) + "  " + Theme.Tint(c.Roles, Theme.HexInfo),
                     TextStyle.BodyBold, Theme.Text, TextAnchor.UpperLeft, 0, 0, 0, 0);
                 // Weapons come from Proficiency, so this line agrees with the weapon
                 // captions; armor lists every kind the class can wear.
-                UiKit.Fill(text, c.Description + "\n" + Theme.Tint("Weapons: " + Proficiency.WeaponList(c) + "   Armor: " + ArmorWeights.KindsText(c, null), "#ada18c"),
+                UiKit.Fill(text, c.Description + "\n" + Theme.Tint("Weapons: " + Proficiency.WeaponList(c) + "   Armor: " + ArmorWeights.KindsText(c, null), Theme.HexDim),
                     TextStyle.Caption, Theme.Text, TextAnchor.UpperLeft, 0, 24, 0, 0).verticalOverflow = VerticalWrapMode.Truncate;
                 UiKit.RowButton(row, "Become " + c.Name, 16f, 190f,
                     delegate { Spellbook.ChooseClass(p, cid); _built = null; }, true, ButtonKind.Primary);

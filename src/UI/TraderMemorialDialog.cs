@@ -92,8 +92,8 @@ namespace ValheimMMO.UI
 
             foreach (TraderView tv in fallen)
             {
-                flow.Header(tv.Name, Theme.Tint("slain by " + (tv.KillerLabel ?? "the wilds"), "#e65242"));
-                flow.Text(Theme.Tint(tv.Lore ?? "", "#ada18c"), TextStyle.Small, null, TextAnchor.UpperLeft, 34f, 6f);
+                flow.Header(tv.Name, Theme.Tint("slain by " + (tv.KillerLabel ?? "the wilds"), Theme.HexBad));
+                flow.Text(Theme.Tint(tv.Lore ?? "", Theme.HexDim), TextStyle.Small, null, TextAnchor.UpperLeft, 34f, 6f);
 
                 RectTransform kills = flow.Row(40f, false, null, 6f);
                 UiKit.RowText(kills, $"Avenge them: slay {tv.KillsNeed} of {tv.KillerLabel ?? "their killer"}'s kind, anywhere",
@@ -104,7 +104,7 @@ namespace ValheimMMO.UI
                 {
                     RectTransform line = flow.Row(44f, false, null, 6f);
                     int have = TraderClient.Have(player, o.Prefab);
-                    UiKit.RowText(line, "Offering: " + o.Label + "  " + Theme.Tint($"(you carry {have})", "#ada18c"),
+                    UiKit.RowText(line, "Offering: " + o.Label + "  " + Theme.Tint($"(you carry {have})", Theme.HexDim),
                         TextStyle.Body, 10f, 300f);
                     UiKit.RowText(line, Progress(o.Given, o.Need), TextStyle.BodyBold, 130f, 120f, null, true);
                     // The click handlers capture these locals, so each button acts on its own
@@ -144,6 +144,6 @@ namespace ValheimMMO.UI
         /// / 10" in orange.
         /// </summary>
         private static string Progress(int have, int need) =>
-            Theme.Tint($"{Mathf.Min(have, need)} / {need}", have >= need ? "#73d161" : "#ff9e40");
+            Theme.Tint($"{Mathf.Min(have, need)} / {need}", have >= need ? Theme.HexGood : Theme.HexWarn);
     }
 }

@@ -297,9 +297,9 @@ namespace ValheimMMO.UI
                 string ownerLine = row.Knows
                     ? "  " + Theme.Tint(ranked
                         ? $"{ProfessionRanks.Label(rank)}  Skill {Mathf.FloorToInt(row.Skill)} / {cap:0}"
-                        : $"Skill {Mathf.FloorToInt(row.Skill)} / {row.Cap}", "#7fccff")
+                        : $"Skill {Mathf.FloorToInt(row.Skill)} / {row.Cap}", Theme.HexInfo)
                     : "";
-                string name = Theme.Tint(row.Name, row.Knows ? "#ffd47a" : "#ede3cf") + ownerLine;
+                string name = Theme.Tint(row.Name, row.Knows ? Theme.HexGold : Theme.HexText) + ownerLine;
 
                 string cost = null;
                 Color costColour = Theme.TextMuted;
@@ -351,7 +351,7 @@ namespace ValheimMMO.UI
                 // Rows taught elsewhere show the place name in place of a button.
                 if (!row.Knows && row.Elsewhere != null)
                 {
-                    UiKit.RowText(card, Theme.Tint(row.Elsewhere, "#ada18c"), TextStyle.BodyBold, 16f, btnW, null, true);
+                    UiKit.RowText(card, Theme.Tint(row.Elsewhere, Theme.HexDim), TextStyle.BodyBold, 16f, btnW, null, true);
                     continue;
                 }
                 Row captured = row;
@@ -390,7 +390,7 @@ namespace ValheimMMO.UI
                 {
                     // Known rows without Unlearn show a label. Rows that have Unlearn show only
                     // that button once no rank is left to train.
-                    UiKit.RowText(card, Theme.Tint(ranked ? "Artisan" : (row.KnownLabel ?? "Known"), "#73d161"), TextStyle.BodyBold, 24f, 120f);
+                    UiKit.RowText(card, Theme.Tint(ranked ? "Artisan" : (row.KnownLabel ?? "Known"), Theme.HexGood), TextStyle.BodyBold, 24f, 120f);
                 }
             }
             // flow.Y is the total height of all rows added, which sets how far the list scrolls.

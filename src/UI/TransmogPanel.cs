@@ -223,10 +223,10 @@ namespace ValheimMMO.UI
                               changes.Count > 0 && !_applying);
 
             // Only one note shows: loading first, then unconfirmed looks, then missing gold.
-            var note = !Transmog.WardrobeReady ? Theme.Tint("Loading your collection...", "#ada18c")
+            var note = !Transmog.WardrobeReady ? Theme.Tint("Loading your collection...", Theme.HexDim)
                      : Transmog.Unconfirmed.Count > 0
-                         ? Theme.Tint(string.Format("{0} new looks are being confirmed by the realm", Transmog.Unconfirmed.Count), "#ada18c")
-                     : changes.Count > 0 && !canAfford ? Theme.Tint("You need " + Economy.Format(cost, false), "#e65242")
+                         ? Theme.Tint(string.Format("{0} new looks are being confirmed by the realm", Transmog.Unconfirmed.Count), Theme.HexDim)
+                     : changes.Count > 0 && !canAfford ? Theme.Tint("You need " + Economy.Format(cost, false), Theme.HexBad)
                      : "";
             _win.FooterText(Theme.GoldText(Gold.Get(p)) + (note.Length > 0 ? "   " + note : ""));
         }
@@ -268,9 +268,9 @@ namespace ValheimMMO.UI
                                 LootRoller.HasRarity(item) ? (int)LootRoller.GetRarity(item) : 0);
             if (look == "-" && slotView.Icon != null) slotView.Icon.color = new Color(1f, 1f, 1f, 0.3f);
 
-            var what = item == null ? Theme.Tint("Empty", "#807869")
+            var what = item == null ? Theme.Tint("Empty", Theme.HexMuted)
                      : eligible ? ItemCodec.DisplayName(item)
-                     : Theme.Tint(ItemCodec.DisplayName(item) + " (no transmog)", "#807869");
+                     : Theme.Tint(ItemCodec.DisplayName(item) + " (no transmog)", Theme.HexMuted);
             UiKit.RowText(row, Label(slot), TextStyle.Caption, 58f, 260f, Theme.TextDim, false, 16f, 17f);
             UiKit.RowText(row, what, TextStyle.Small, 58f, 260f, null, false, 18f, 0f);
 
@@ -281,7 +281,7 @@ namespace ValheimMMO.UI
             var previewed = TransmogVisuals.PreviewOf(item) != null
                             && TransmogVisuals.PreviewOf(item) != Transmog.AppearanceOf(item);
             var shows = look.Length == 0 ? "Own look" : Transmog.DisplayName(look);
-            UiKit.RowText(row, Theme.Tint((previewed ? "> " : "") + shows, previewed ? "#ffd47a" : "#ff80ff"),
+            UiKit.RowText(row, Theme.Tint((previewed ? "> " : "") + shows, previewed ? Theme.HexGold : "#ff80ff"),
                           TextStyle.Caption, 58f, 260f, null, false, 16f, -17f);
         }
 
@@ -378,7 +378,7 @@ namespace ValheimMMO.UI
             UiKit.RowText(row, name, selected ? TextStyle.Small : TextStyle.Small,
                           50f, 220f, selected ? Theme.GoldBright : (Color?)null, false, 0f, 0f);
             if (price != null)
-                UiKit.RowText(row, Theme.Tint(price, "#ffd47a"), TextStyle.SmallBold, 10f, 80f, null, true, 0f, 0f);
+                UiKit.RowText(row, Theme.Tint(price, Theme.HexGold), TextStyle.SmallBold, 10f, 80f, null, true, 0f, 0f);
         }
 
         // ------------------------------------------------------------------ helpers

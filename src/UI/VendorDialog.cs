@@ -74,7 +74,7 @@ namespace ValheimMMO.UI
             var p = Player.m_localPlayer;
             if (p == null) return;
             string role = string.IsNullOrEmpty(_npc.Def.title) ? "Vendor" : _npc.Def.title;
-            _win.SetTitle(_npc.Def.name, IsTrader ? role + "   " + Theme.Tint("Wandering trader", "#ada18c")
+            _win.SetTitle(_npc.Def.name, IsTrader ? role + "   " + Theme.Tint("Wandering trader", Theme.HexDim)
                                                   : role + "   " + ReputationClient.Badge(Camp));
 
             // Quests never becomes _tab; it hands off to QuestDialog. Any other tab starts at its
@@ -95,7 +95,7 @@ namespace ValheimMMO.UI
                 // A row above the footer buttons rather than inside the strip.
                 var vr = UiKit.TopRow("Services", content, _win.ContentHeight - 44f, 44f, 0f, 0f);
                 UiKit.Inset(vr);
-                UiKit.RowText(vr, "Mastery points can be reset here " + Theme.Tint(respec > 0 ? "(" + Economy.Format(respec) + ", more each time, falls back over a day)" : "(free at your level)", "#ada18c"), TextStyle.Small, 14f, 480f);
+                UiKit.RowText(vr, "Mastery points can be reset here " + Theme.Tint(respec > 0 ? "(" + Economy.Format(respec) + ", more each time, falls back over a day)" : "(free at your level)", Theme.HexDim), TextStyle.Small, 14f, 480f);
                 UiKit.RowButton(vr, "Reset mastery", 8f, 160f, () => ConfirmDialog.Show("Reset mastery", "Refund all mastery points for " + (respec > 0 ? Economy.Format(respec) : "nothing") + "?", "Reset",
                     () => { if (!Gold.TrySpend(p, respec)) { Toast.Show("Not enough money", Theme.Bad); return; } EconomyTelemetry.Count("respec", respec); MasteryTrees.Reset(p, respec > 0); Toast.Show("Mastery points refunded", Theme.Good); if (IsOpen) Rebuild(); }), true, ButtonKind.Primary);
             }
@@ -238,12 +238,12 @@ namespace ValheimMMO.UI
                 UiKit.PlaceInRow(slot.Root, 6f, 40f, 40f);
                 if (v.count > 1) slot.Count.text = v.count.ToString();
                 if (closed == null) UiKit.RowText(row2, label, TextStyle.Body, 58f, 360f);
-                else UiKit.RowText(row2, label + "\n<size=12>" + Theme.Tint(closed, "#ff9e40") + "</size>",
+                else UiKit.RowText(row2, label + "\n<size=12>" + Theme.Tint(closed, Theme.HexWarn) + "</size>",
                     TextStyle.Body, 58f, 360f, null, false, ItemRowH);
                 // The tag only shows when the reputation price is below list. The percentage is
                 // read from standing, not worked out from the two prices.
-                string discount = price < v.price ? Theme.Tint($" -{Reputation.DiscountPct(ReputationClient.StandingWith(Camp))}%", "#73d161") : "";
-                UiKit.RowText(row2, Theme.Tint(Economy.Format(price) ?? "", canAfford ? "#ffd47a" : "#e65242") + discount, TextStyle.BodyBold, 128f, 120f, null, true);
+                string discount = price < v.price ? Theme.Tint($" -{Reputation.DiscountPct(ReputationClient.StandingWith(Camp))}%", Theme.HexGood) : "";
+                UiKit.RowText(row2, Theme.Tint(Economy.Format(price) ?? "", canAfford ? Theme.HexGold : Theme.HexBad) + discount, TextStyle.BodyBold, 128f, 120f, null, true);
                 var item = v;
                 UiKit.RowButton(row2, "Buy", 10f, 100f, () => Buy(player, item), canAfford, ButtonKind.Secondary);
             }
@@ -260,10 +260,10 @@ namespace ValheimMMO.UI
                 int off = Npcs.Traders.TraderClient.DiscountPct(_npc.Def.id);
                 // The offer's own note, if it has one.
                 string note = VendorRotationClient.Get(_npc.Def.id)?.Offer?.Note;
-                return (note != null ? Theme.Tint(note, "#ada18c") : Theme.Tint("Until the next camp", "#ff9e40"))
-                     + (off > 0 ? Theme.Tint($"  your thanks: -{off}%", "#73d161") : "");
+                return (note != null ? Theme.Tint(note, Theme.HexDim) : Theme.Tint("Until the next camp", Theme.HexWarn))
+                     + (off > 0 ? Theme.Tint($"  your thanks: -{off}%", Theme.HexGood) : "");
             }
-            if (limited) return Theme.Tint("Limited offer", "#ff9e40") + "  ends in " + VendorRotationClient.Span(VendorRotationClient.SecondsLeft(_npc.Def.id));
+            if (limited) return Theme.Tint("Limited offer", Theme.HexWarn) + "  ends in " + VendorRotationClient.Span(VendorRotationClient.SecondsLeft(_npc.Def.id));
             long nextIn = VendorRotationClient.NextIn(_npc.Def.id);
             // Null when no next offer is scheduled.
             return nextIn > 0 ? "Next limited offer in about " + VendorRotationClient.Span(nextIn) : null;
@@ -279,17 +279,17 @@ namespace ValheimMMO.UI
             var slot = UiKit.Slot(row, 40f, UiKit.ItemIcon(li.Prefab));
             UiKit.PlaceInRow(slot.Root, 6f, 40f, 40f);
             if (li.Count > 1) slot.Count.text = li.Count.ToString();
-            string stock = sold ? Theme.Tint("sold out", "#e65242")
-                : Theme.Tint($"{li.Left} of {li.Qty} left", li.Left <= 1 ? "#ff9e40" : "#ada18c");
+            string stock = sold ? Theme.Tint("sold out", Theme.HexBad)
+                : Theme.Tint($"{li.Left} of {li.Qty} left", li.Left <= 1 ? Theme.HexWarn : Theme.HexDim);
             // A daily ware with no pending restock shows its restock interval instead.
             long restockIn = li.Daily ? VendorRotationClient.RestockIn(_npc.Def.id, li) : 0;
             string until = li.Daily
-                ? Theme.Tint(restockIn > 0 ? "restocks in " + VendorRotationClient.Span(restockIn) : "restocks every " + VendorRotationClient.Span(li.RestockEvery), "#ada18c")
-                : Theme.Tint(IsTrader ? "while it lasts" : "ends in " + VendorRotationClient.Span(VendorRotationClient.SecondsLeft(_npc.Def.id)), "#ada18c");
-            UiKit.RowText(row, Theme.Tint(li.Daily ? "TODAY " : "LIMITED ", "#ff9e40") + (li.Label ?? li.Prefab) + "\n<size=12>" + (closed ? Theme.Tint(ReputationClient.WareClosed(Camp, li.Prefab), "#ff9e40") : stock + "  -  " + until) + "</size>",
+                ? Theme.Tint(restockIn > 0 ? "restocks in " + VendorRotationClient.Span(restockIn) : "restocks every " + VendorRotationClient.Span(li.RestockEvery), Theme.HexDim)
+                : Theme.Tint(IsTrader ? "while it lasts" : "ends in " + VendorRotationClient.Span(VendorRotationClient.SecondsLeft(_npc.Def.id)), Theme.HexDim);
+            UiKit.RowText(row, Theme.Tint(li.Daily ? "TODAY " : "LIMITED ", Theme.HexWarn) + (li.Label ?? li.Prefab) + "\n<size=12>" + (closed ? Theme.Tint(ReputationClient.WareClosed(Camp, li.Prefab), Theme.HexWarn) : stock + "  -  " + until) + "</size>",
                 TextStyle.Body, 58f, 360f, null, false, ItemRowH);
-            string discount = price < li.Price ? Theme.Tint($" -{(IsTrader ? Npcs.Traders.TraderClient.DiscountPct(_npc.Def.id) : Reputation.DiscountPct(ReputationClient.StandingWith(Camp)))}%", "#73d161") : "";
-            UiKit.RowText(row, Theme.Tint(Economy.Format(price), canAfford && !sold ? "#ffd47a" : "#e65242") + discount, TextStyle.BodyBold, 128f, 120f, null, true);
+            string discount = price < li.Price ? Theme.Tint($" -{(IsTrader ? Npcs.Traders.TraderClient.DiscountPct(_npc.Def.id) : Reputation.DiscountPct(ReputationClient.StandingWith(Camp)))}%", Theme.HexGood) : "";
+            UiKit.RowText(row, Theme.Tint(Economy.Format(price), canAfford && !sold ? Theme.HexGold : Theme.HexBad) + discount, TextStyle.BodyBold, 128f, 120f, null, true);
             var item = li;
             // The price sent is the discounted price worked out when this row was built.
             UiKit.RowButton(row, sold ? "Sold out" : "Buy", 10f, 100f, () =>
@@ -329,7 +329,7 @@ namespace ValheimMMO.UI
                 UiKit.PlaceInRow(slot.Root, 6f, 40f, 40f);
                 UiKit.SetRarity(slot, Theme.Rarity(r), LootRoller.HasRarity(item) ? (int)r : 0);
                 UiKit.RowText(row, Theme.Tint(name + star, ItemQuality.NameColor(item)), TextStyle.Body, 58f, 360f);
-                UiKit.RowText(row, Theme.Tint(Economy.Format(VendorPrice(item)) ?? "", "#ffd47a"), TextStyle.BodyBold, 128f, 120f, null, true);
+                UiKit.RowText(row, Theme.Tint(Economy.Format(VendorPrice(item)) ?? "", Theme.HexGold), TextStyle.BodyBold, 128f, 120f, null, true);
                 // Selling a valuable is blocked while the market client is busy.
                 UiKit.RowButton(row, "Sell", 10f, 100f, () => Sell(player, item), !(ValuableMarket.IsValuable(item) && ValuableMarketClient.Busy), ButtonKind.Secondary);
             }
@@ -355,7 +355,7 @@ namespace ValheimMMO.UI
                 if (it.m_stack > 1) slot.Count.text = it.m_stack.ToString();
                 UiKit.SetRarity(slot, Theme.Rarity(r), LootRoller.HasRarity(it) ? (int)r : 0);
                 UiKit.RowText(row, Theme.Tint(name + star, ItemQuality.NameColor(it)), TextStyle.Body, 58f, 360f);
-                UiKit.RowText(row, Theme.Tint(Economy.Format(e.Price), canAfford ? "#ffd47a" : "#e65242"), TextStyle.BodyBold, 128f, 120f, null, true);
+                UiKit.RowText(row, Theme.Tint(Economy.Format(e.Price), canAfford ? Theme.HexGold : Theme.HexBad), TextStyle.BodyBold, 128f, 120f, null, true);
                 var entry = e;
                 UiKit.RowButton(row, "Buy back", 10f, 100f, () => { var err = BuybackClient.Buy(player, entry, entry.Price); if (err != null) Toast.Show(err, Theme.Bad); },
                     canAfford && BuybackClient.PendingId == 0, ButtonKind.Secondary);
