@@ -638,7 +638,7 @@ namespace ValheimMMO.Onboarding
         };
 
         static string Line(bool done, string text)
-            => done ? Theme.Tint("· " + text + " (done)", "#73d161") : "· " + text;
+            => done ? Theme.Tint("· " + text + " (done)", Theme.HexGood) : "· " + text;
 
         /// <summary>
         /// Lines are functions, so each card is built when shown and reflects current settings and
@@ -648,16 +648,16 @@ namespace ValheimMMO.Onboarding
         {
             new Topic { Id = "camp", Title = "Meet the camp", Group = GroupSteps, Lines = () => new List<string>
             {
-                "Sigrun, the Elder, waits by the great fire. Follow the " + Theme.Tint("gold marker", "#ffd47a") + " on your minimap.",
+                "Sigrun, the Elder, waits by the great fire. Follow the " + Theme.Tint("gold marker", Theme.HexGold) + " on your minimap.",
                 "She sends you to your class trainer (new abilities), Astrid the Quartermaster (a shop that also repairs) and Bjorn the Huntmaster (hunting work).",
-                Theme.Tint("<b>!</b>", "#ffd47a") + " over someone is a new quest, " + Theme.Tint("<b>?</b>", "#ffd47a") + " is one to hand in. Your quests are listed on the right of the screen.",
-                "The Adventure Guide (" + Theme.Tint("<b>" + AdventureGuidePanel.KeyLabel + "</b>", "#ffd47a") + ") shows what to do next, and its How it works tab keeps all of these cards.",
+                Theme.Tint("<b>!</b>", Theme.HexGold) + " over someone is a new quest, " + Theme.Tint("<b>?</b>", Theme.HexGold) + " is one to hand in. Your quests are listed on the right of the screen.",
+                "The Adventure Guide (" + Theme.Tint("<b>" + AdventureGuidePanel.KeyLabel + "</b>", Theme.HexGold) + ") shows what to do next, and its How it works tab keeps all of these cards.",
             } },
 
             new Topic { Id = "spells", Title = "Your abilities", Group = GroupSteps, Lines = () => new List<string>
             {
                 "Press " + Key(Plugin.SpellbookKey) + " to open your spellbook. Your abilities live on the action bar at the bottom: keys "
-                    + Theme.Tint("<b>" + WowHud.ActionBar.Bar1KeyText(0) + " to " + WowHud.ActionBar.Bar1KeyText(9) + "</b>", "#ffd47a") + ".",
+                    + Theme.Tint("<b>" + WowHud.ActionBar.Bar1KeyText(0) + " to " + WowHud.ActionBar.Bar1KeyText(9) + "</b>", Theme.HexGold) + ".",
                 "Drag an ability from the spellbook onto a slot to put it where you want it.",
                 Progression.Leveling.EvenRanks
                     ? "Your class trainer teaches new abilities and ranks at every even level, for gold: a little at first, more as you rise. A green notice tells you when something is ready."
@@ -686,7 +686,7 @@ namespace ValheimMMO.Onboarding
             {
                 string.Format("Gudrun, the Banker, keeps your bank: {0} free slots, with more to buy. Every camp has a banker, and your bank is the same in all of them.", 16),
                 "Solvi, the Postmaster, runs the mailbox. Send items or gold to any player, and collect what is sent to you. A letter costs " + Gold(Money(Social.MailServer.Postage)) + " postage.",
-                "The auction house is in " + Theme.Tint("Jarlsheim", "#ffd47a") + ", the capital, far from here. Players sell to each other there. You do not need it yet: its card appears when you first open it.",
+                "The auction house is in " + Theme.Tint("Jarlsheim", Theme.HexGold) + ", the capital, far from here. Players sell to each other there. You do not need it yet: its card appears when you first open it.",
             } },
 
             new Topic { Id = "prof", Title = "Professions", Group = GroupSteps, Lines = ProfessionLines },
@@ -712,14 +712,14 @@ namespace ValheimMMO.Onboarding
             {
                 string.Format("The realm is open to level {0}. You earn no more XP past it until the next zone opens.", OpenZones.LevelCap),
                 "Everything open is still worth doing: dungeons, quests, crafting, gold and reputation.",
-                "The Adventure Guide (" + Theme.Tint("<b>" + AdventureGuidePanel.KeyLabel + "</b>", "#ffd47a") + ") shows what is open and what comes next.",
+                "The Adventure Guide (" + Theme.Tint("<b>" + AdventureGuidePanel.KeyLabel + "</b>", Theme.HexGold) + ") shows what is open and what comes next.",
             } },
 
             new Topic { Id = "locked", Title = "A closed zone", Group = GroupLater, Lines = () => new List<string>
             {
                 "This zone is not open yet. You are turned back at its edge. Stay, and the server sends you back to a camp.",
                 "The sea is shared: ships can sail past. Only the land of a closed zone is shut.",
-                "The Adventure Guide (" + Theme.Tint("<b>" + AdventureGuidePanel.KeyLabel + "</b>", "#ffd47a") + ") shows which zones are open.",
+                "The Adventure Guide (" + Theme.Tint("<b>" + AdventureGuidePanel.KeyLabel + "</b>", Theme.HexGold) + ") shows which zones are open.",
             } },
 
             new Topic { Id = "party", Title = "Parties", Group = GroupLater, Lines = () => new List<string>
@@ -785,10 +785,10 @@ namespace ValheimMMO.Onboarding
         /// </summary>
         static string Key(ConfigEntry<KeyCode> e) => Key(e?.Value ?? KeyCode.None);
         static string Key(KeyCode k)
-            => k == KeyCode.None ? Theme.Tint("(no key set)", "#807869")
-                : Theme.Tint("<b>" + WowHud.ActionBar.KeyLabel(k) + "</b>", "#ffd47a");
+            => k == KeyCode.None ? Theme.Tint("(no key set)", Theme.HexMuted)
+                : Theme.Tint("<b>" + WowHud.ActionBar.KeyLabel(k) + "</b>", Theme.HexGold);
 
-        static string Gold(string s) => Theme.Tint("<b>" + s + "</b>", "#ffd47a");
+        static string Gold(string s) => Theme.Tint("<b>" + s + "</b>", Theme.HexGold);
 
         // A Valheim action and whatever it is bound to now.
         static string Vk(string token)
@@ -796,7 +796,7 @@ namespace ValheimMMO.Onboarding
             // Localize returns the token unchanged, or nothing, when there is no binding text. The
             // action name is then shown instead, so "$KEY_Use" becomes "Use".
             string bound = Localization.instance != null ? Localization.instance.Localize(token) : token;
-            return Theme.Tint("<b>" + (string.IsNullOrEmpty(bound) || bound == token ? token.Replace("$KEY_", "") : bound) + "</b>", "#ffd47a");
+            return Theme.Tint("<b>" + (string.IsNullOrEmpty(bound) || bound == token ? token.Replace("$KEY_", "") : bound) + "</b>", Theme.HexGold);
         }
 
         /// <summary>
@@ -834,7 +834,7 @@ namespace ValheimMMO.Onboarding
             {
                 "Your Hearthstone takes you home. It is bound to " + Gold(where) + " now.",
                 string.Format("Use it from your action bar ({0}) or type /hearth. It is a {1:0} second cast: moving, a hit or combat breaks it. After that it needs {2:0} minutes to cool down.",
-                    key.Length > 0 ? Theme.Tint("<b>" + key + "</b>", "#ffd47a") : "its slot",
+                    key.Length > 0 ? Theme.Tint("<b>" + key + "</b>", Theme.HexGold) : "its slot",
                     cast, cooldown),
                 "It does not work in dungeons, raids or battlegrounds, or on a ship or a mount.",
                 "To make another camp your home, talk to a quest giver there and choose " + Gold("Make this your home") + ".",

@@ -949,7 +949,7 @@ namespace ValheimMMO.Playtest
                 // The hint shown is that of the first open step.
                 if (!done && look == null) look = s.Look;
                 if (!done) open++;
-                b.Append("<color=").Append(done ? "#73d161" : "#ede3cf").Append('>').Append(done ? tick : dot).Append(' ')
+                b.Append("<color=").Append(done ? Theme.HexGood : Theme.HexText).Append('>').Append(done ? tick : dot).Append(' ')
                     .Append(i + 1).Append(". ").Append(s.Title).Append(ProgressText(s, stage.Number)).Append("</color>\n");
             }
             if (look != null) b.Append("<color=#ada18c><i>Look for: ").Append(look).Append("</i></color>");

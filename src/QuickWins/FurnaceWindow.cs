@@ -574,7 +574,7 @@ namespace ValheimMMO.QuickWins
             UiKit.RowText(row, ItemName(d), TextStyle.Small, RowH, textW,
                 on ? Theme.Text : Theme.TextMuted, false, 18f, 10f);
             UiKit.RowText(row, sub ?? "", TextStyle.Caption, RowH, textW, Theme.TextDim, false, 16f, -10f);
-            UiKit.RowText(row, "You carry " + Theme.Tint(carried.ToString(), carried > 0 ? "#ffd47a" : "#807869"),
+            UiKit.RowText(row, "You carry " + Theme.Tint(carried.ToString(), carried > 0 ? Theme.HexGold : Theme.HexMuted),
                 TextStyle.Small, 92f, 120f, Theme.TextDim, true, 20f, 0f);
 
             UiKit.RowButton(row, on ? "On" : "Off", 6f, 70f,

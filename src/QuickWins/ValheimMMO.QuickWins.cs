@@ -557,7 +557,7 @@ namespace ValheimMMO.QuickWins
             if (items.Count == 0) { Toast.Show("You have no junk to sell.", null, 3f); return; }
 
             string msg = "Sell " + items.Count + " plain item" + (items.Count == 1 ? "" : "s") +
-                         " for " + UI.Theme.Tint(Economy.Format(Value(items)), "#ffd47a") +
+                         " for " + UI.Theme.Tint(Economy.Format(Value(items)), UI.Theme.HexGold) +
                          "?\nYou can buy them back this session.";
             ConfirmDialog.Show("Sell junk", msg, "Sell", () =>
             {

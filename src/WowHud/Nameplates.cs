@@ -339,7 +339,7 @@ namespace ValheimMMO.WowHud
                 sb.Append("<color=").Append(nameColor).Append(">").Append(who).Append("</color>");
                 // The voice chat tag: who is talking right now.
                 var speaking = VoiceChat.SpeakingTag(who);
-                if (speaking != null) sb.Append(" <color=").Append("#73d161").Append(">[").Append(speaking).Append("]</color>");
+                if (speaking != null) sb.Append(" <color=").Append(Theme.HexGood).Append(">[").Append(speaking).Append("]</color>");
             }
             var tag = "";
             // Level 0 or below (unknown) shows no level tag.
@@ -509,7 +509,7 @@ namespace ValheimMMO.WowHud
                 if (friendly && cls != null) p.ClassName = cls.Name;
                 // Players get their full text here. The builder below only feeds ClassName for
                 // them and never their name line.
-                string pl = PlayerLines(other, friendly ? "#73d161" : "#ffffff", p.Level, friendly ? cls : null, guild);
+                string pl = PlayerLines(other, friendly ? Theme.HexGood : "#ffffff", p.Level, friendly ? cls : null, guild);
                 if (pl != p.NameLine) { p.NameLine = pl; p.Name.text = pl; }
             }
             else p.Level = MobLevels.EffectiveLevel(c);
@@ -522,7 +522,7 @@ namespace ValheimMMO.WowHud
             {
                 // A player's own name; a creature's localized name.
                 string n = c is Player pp ? pp.GetPlayerName() : Localization.instance.Localize(c.m_name);
-                string tint = p.Friendly ? "#73d161"
+                string tint = p.Friendly ? Theme.HexGood
                     : rank == MobRank.Champion ? "#ff7340"
                     : rank == MobRank.Elite ? "#e8c070"
                     : "#ffffff";
