@@ -128,7 +128,7 @@ namespace ValheimMMO.Automation
                     zdo.Set(ChestNames.KeyHash, (string)args["name"] ?? "");
                     result = new
                     {
-                        name = (string)ChestNames.NameOf(zdo),
+                        name = ChestNames.NameOf(zdo),
                         owner = zdo.GetOwner()
                     };
                     return true;
@@ -430,7 +430,7 @@ namespace ValheimMMO.Automation
                     var max = (int?)args["max"] ?? 16;
                     result = new
                     {
-                        curve = Enumerable.Range(0, max).Select(j => (float)SpawnerFatigue.Curve(j, free)).ToArray()
+                        curve = Enumerable.Range(0, max).Select(j => SpawnerFatigue.Curve(j, free)).ToArray()
                     };
                     return true;
 

@@ -159,7 +159,7 @@ namespace ValheimMMO.Automation
                     // "remove" wins over "add"; with neither given, zero clones are made.
                     int extra = (bool?)args["remove"] == true ? 0 : (int?)args["add"] ?? 0;
                     var usedRooms = new HashSet<string>((dungeon.trash.Select(p => p.room)
-                        .Concat(dungeon.bosses.Select(b => b.room))).Where(id => id != (string)null));
+                        .Concat(dungeon.bosses.Select(b => b.room))).Where(id => id != null));
                     var roomsAll = dungeon.layout?.rooms.Where(r => r.kind == "stand" && !usedRooms.Contains(r.id)).ToList() ?? new List<RoomDef>();
                     var final = dungeon.FinalBoss;
                     // Makes the fewest of "add" and the number of free stand rooms, and none at all

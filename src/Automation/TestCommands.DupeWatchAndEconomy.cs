@@ -82,7 +82,7 @@ namespace ValheimMMO.Automation
                 {
                     string name = (string)args["prefab"] ?? "Greydwarf";
                     // With no local player, the search measures from the world origin.
-                    Vector3 at = (Player)Me != null ? Me.transform.position : Vector3.zero;
+                    Vector3 at = Me != null ? Me.transform.position : Vector3.zero;
                     var n = Character.GetAllCharacters()
                         .Where(x => x != null && Utils.GetPrefabName(x.gameObject) == name)
                         .OrderBy(x => Vector3.Distance(x.transform.position, at))
@@ -100,7 +100,7 @@ namespace ValheimMMO.Automation
 
                 case "stamina_bar":
                 {
-                    var me = (Player)Me ?? throw new System.InvalidOperationException("no player");
+                    var me = Me ?? throw new System.InvalidOperationException("no player");
                     result = new { stamina = me.GetStamina(), max = me.GetMaxStamina(), text = UnitFrames.TestStaminaText };
                     return true;
                 }
@@ -406,7 +406,7 @@ namespace ValheimMMO.Automation
             Rank = (int)RankArg(args),
             Boss = (bool?)args["boss"] ?? false,
             Faction = (string)args["faction"] ?? "",
-            Position = (Player)Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero
+            Position = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero
         };
     }
 }

@@ -591,7 +591,7 @@ namespace ValheimMMO.Automation
                     result = new
                     {
                         locked = Building.PlacementLock.Locked,
-                        step = (float)Building.PlacementLock.Step,
+                        step = Building.PlacementLock.Step,
                         offset = new float[] { off.x, off.y, off.z },
                         position = ghost == null ? null
                             : new float[] { ghost.transform.position.x,

@@ -77,7 +77,7 @@ namespace ValheimMMO.Automation
                     result = ((JArray)args["pairs"]).Select(t =>
                     {
                         // Each pair is [skill, recipe skill] in that order.
-                        float skill = (float)(float)t[0], rec = (float)(float)t[1];
+                        float skill = (float)t[0], rec = (float)t[1];
                         SkillColor col = ProfessionData.ColorOf(skill, rec);
                         return new
                         {

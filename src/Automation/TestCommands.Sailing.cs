@@ -135,7 +135,7 @@ namespace ValheimMMO.Automation
 
                     // raw: RequestControl straight to the ship, skipping the client's own gates.
                     if ((bool?)args["raw"] ?? false)
-                        go.GetComponent<ZNetView>().InvokeRPC("RequestControl", (long)Me.GetPlayerID());
+                        go.GetComponent<ZNetView>().InvokeRPC("RequestControl", Me.GetPlayerID());
                     else
                         hook.Interact(Me, false, false);
 

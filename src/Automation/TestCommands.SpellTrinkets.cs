@@ -254,7 +254,7 @@ namespace ValheimMMO.Automation
                     {
                         type, id, draws, anyDrops = any, dropScale = NamedItems.DropScale, counts,
                         chance = NamedItems.All.Where(d => Specials.FindOnUse(d.OnUse ?? "")?.Spell != null)
-                            .ToDictionary(d => d.Id, d => (float)NamedItems.ChanceOf(d, type, id)),
+                            .ToDictionary(d => d.Id, d => NamedItems.ChanceOf(d, type, id)),
                     };
                     return true;
                 }
