@@ -147,12 +147,12 @@ public static partial class TestCommands
                     myGiven = v?.Quest == null ? null : v.Quest.Wanted.ToDictionary(w => w, w => CapitalProjectClient.GivenToMe(v, w)),
                     log = CapitalProjectClient.Log.Skip(Math.Max(0, CapitalProjectClient.Log.Count - 20)).ToArray(),
                     escrowOpen = EscrowClient.OpenCount,
-                    escrowMine = p == null || v?.Quest == null ? null : ((Humanoid)p).GetInventory().GetAllItems()
+                    escrowMine = p == null || v?.Quest == null ? null : p.GetInventory().GetAllItems()
                         .Where(i => v.Quest.Wanted.Contains(i.m_dropPrefab?.name)).Select(i => new
                         {
                             prefab = i.m_dropPrefab.name, stack = i.m_stack, maxStack = i.m_shared.m_maxStackSize,
                             gridX = i.m_gridPos.x, gridY = i.m_gridPos.y,
-                            cell = InventoryLayout.CellAt(((Humanoid)p).GetInventory(), i.m_gridPos.x, i.m_gridPos.y).ToString()
+                            cell = InventoryLayout.CellAt(p.GetInventory(), i.m_gridPos.x, i.m_gridPos.y).ToString()
                         }).ToArray(),
                     panel = CapitalProjectPanel.IsOpen,
                     // The keyed capital NPCs: where each stands, whether the world has it spawned, and its stock count.
@@ -185,7 +185,7 @@ public static partial class TestCommands
                 var prefab = (string)args["prefab"] ?? "Wood";
                 var count = (int?)args["count"] ?? 200;
                 var item = ItemCodec.NewItem(prefab, 1, 1) ?? throw new ArgumentException("no item '" + prefab + "'");
-                var inv = ((Humanoid)Me).GetInventory();
+                var inv = Me.GetInventory();
                 if (!inv.AddItem(item)) throw new InvalidOperationException("no room");
                 // If this exact instance is not in the inventory, for example because it was
                 // merged into another stack, fall back to the last stack of the same prefab. That
@@ -237,7 +237,7 @@ public static partial class TestCommands
                 var mine = CapitalProjectClient.TakeBuff(project);
                 // The buff is looked up by the project's hash. When it is absent, the multipliers
                 // read 1 and the additive values read 0, so they match no effect.
-                var se = ((Character)p).GetSEMan().GetStatusEffect(CapitalProjectClient.BuffHash(project)) as SE_Stats;
+                var se = p.GetSEMan().GetStatusEffect(CapitalProjectClient.BuffHash(project)) as SE_Stats;
                 result = new
                 {
                     statusLine = mine, has = se != null, name = se?.m_name,

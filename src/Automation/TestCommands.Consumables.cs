@@ -411,7 +411,7 @@ namespace ValheimMMO.Automation
             {
                 slots = Consumables.ActiveSlots().ToDictionary(kv => kv.Key, kv => (object)new
                 { kv.Value.Key.prefab, kv.Value.Key.name, kv.Value.Key.kind, left = Math.Round(kv.Value.Value, 1) }),
-                effects = ((Character)Me).GetSEMan().GetStatusEffects().Where(se => se.name.StartsWith("ValheimMMO_"))
+                effects = Me.GetSEMan().GetStatusEffects().Where(se => se.name.StartsWith("ValheimMMO_"))
                     .Select(se => new { id = se.name, name = se.m_name, tooltip = se.m_tooltip, icon = se.m_icon != null }).ToArray(),
                 potionCooldown = Math.Round(Buffs.Remaining("potioncd"), 1),
                 resistances = Consumables.Elements.ToDictionary(e => e, e => Consumables.ResistPct(e)),

@@ -308,7 +308,7 @@ namespace ValheimMMO.Automation
                         bars = DungeonSystemsClient.BarsShown.ToArray(),
                         afflictions = DungeonAfflictions.Known.Select(f => new { Key = f.Id, f.Name, f.Kind, secondsLeft = Math.Round(f.Left, 1) }).ToArray(),
                         slowed = Player.m_localPlayer != null
-                            && ((Character)Player.m_localPlayer).GetSEMan().GetStatusEffect("MMO_D5Slow".GetStableHashCode()) != null
+                            && Player.m_localPlayer.GetSEMan().GetStatusEffect("MMO_D5Slow".GetStableHashCode()) != null
                     };
                     return true;
                 default:

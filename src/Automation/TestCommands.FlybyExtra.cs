@@ -369,10 +369,10 @@ namespace ValheimMMO.Automation
             _recMaxReal = (float?)args["maxRealSeconds"] ?? Mathf.Max(120f, _recMaxFrames * 0.5f + 60f);
             _recFrames = _recSkipped = 0; _recError = null; _recReason = "";
             _recStartReal = Time.realtimeSinceStartup; _recSkipFrame = false;
-            if ((UnityEngine.Object)_recHost == (UnityEngine.Object)null)
+            if (_recHost == null)
             {
                 GameObject host = new GameObject("ValheimMMO_FlybyRecorder");
-                UnityEngine.Object.DontDestroyOnLoad((UnityEngine.Object)host);
+                UnityEngine.Object.DontDestroyOnLoad(host);
                 _recHost = host.AddComponent<FlyRecHost>();
             }
             _recording = true;

@@ -503,7 +503,7 @@ namespace ValheimMMO.Automation
             // With no local player, most fields below fall back to zero, false, null or an empty
             // list.
             var equipped = p == null ? new List<ItemDrop.ItemData>()
-                : ((Humanoid)p).GetInventory().GetAllItems().Where(i => i.m_equipped).ToList();
+                : p.GetInventory().GetAllItems().Where(i => i.m_equipped).ToList();
             var net = p == null ? null : p.GetComponent<ZNetView>();
 
             // The bag lists only equipped items, with rarity 0 when an item has none. slots covers
@@ -555,8 +555,8 @@ namespace ValheimMMO.Automation
                     .Concat(Enum.GetNames(typeof(GatherProfession)))
                     .ToDictionary(n => n, n => Crafting.Skill(p, n)),
                 kitMarker = (p != null && p.m_customData.TryGetValue("ValheimMMO.GmKit", out var km)) ? km : null,
-                bagRows = p == null ? 0 : InventoryLayout.ShapeOf(((Humanoid)p).GetInventory()).BagRows,
-                bagSlots = p == null ? 0 : InventoryLayout.BagSlots(((Humanoid)p).GetInventory()),
+                bagRows = p == null ? 0 : InventoryLayout.ShapeOf(p.GetInventory()).BagRows,
+                bagSlots = p == null ? 0 : InventoryLayout.BagSlots(p.GetInventory()),
                 kitted = p != null && p.m_customData.ContainsKey("ValheimMMO.GmKit"),
                 godNow = p != null && p.InGodMode(),
                 ghost = p != null && p.InGhostMode(),
@@ -609,12 +609,12 @@ namespace ValheimMMO.Automation
             if (what == "drop")
             {
                 // Takes the first unequipped item, or 5 new Wood when there is none.
-                var item = ((Humanoid)p).GetInventory().GetAllItems()
+                var item = p.GetInventory().GetAllItems()
                     .FirstOrDefault(i => !i.m_equipped)
                     ?? ItemCodec.NewItem("Wood", 5, 1) ?? throw new InvalidOperationException("no item");
-                if (!((Humanoid)p).GetInventory().GetAllItems().Contains(item))
-                    ((Humanoid)p).GetInventory().AddItem(item);
-                return new { refusedAction = ((Humanoid)p).DropItem(((Humanoid)p).GetInventory(), item, item.m_stack) };
+                if (!p.GetInventory().GetAllItems().Contains(item))
+                    p.GetInventory().AddItem(item);
+                return new { refusedAction = p.DropItem(p.GetInventory(), item, item.m_stack) };
             }
 
             // Any other value of "what" is an error rather than a no-op.

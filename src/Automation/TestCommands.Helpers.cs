@@ -99,7 +99,7 @@ namespace ValheimMMO.Automation
             var mm = Minimap.instance;
             return new
             {
-                mode = (UnityEngine.Object)mm != null ? mm.m_mode.ToString() : null,
+                mode = mm != null ? mm.m_mode.ToString() : null,
                 round = Map.RoundMinimap.State(),
                 big = Map.MapBig.State(),
                 interior = Map.InteriorMap.State(),
@@ -132,7 +132,7 @@ namespace ValheimMMO.Automation
                 force = Map.PvpNoMap.Force,
                 rule = Map.PvpNoMap.Rule?.Value,
                 refused = Map.PvpNoMap.Refused,
-                mode = (UnityEngine.Object)mm != null ? mm.m_mode.ToString() : null
+                mode = mm != null ? mm.m_mode.ToString() : null
             };
         }
 
@@ -170,7 +170,7 @@ namespace ValheimMMO.Automation
         {
             var pins = Map.MapFilter.Pins(Minimap.instance);
             if (pins == null) return new object[0];
-            Vector3 from = (UnityEngine.Object)Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
+            Vector3 from = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
             return pins.Where(p => Map.MapPins.IsUser(p) && !Map.MapPins.IsShared(p)
                     && (string.IsNullOrEmpty(search) || (p.m_name ?? "").IndexOf(search, StringComparison.OrdinalIgnoreCase) >= 0))
                 .Select(p => Map.MapPins.Describe(p, from)).ToArray();
@@ -196,8 +196,8 @@ namespace ValheimMMO.Automation
         /// <summary>Why a pickup of this drop counts toward a collect quest or not.</summary>
         private static string Why(GameObject go)
         {
-            var drop = (UnityEngine.Object)go != null ? go.GetComponent<ItemDrop>() : null;
-            if ((UnityEngine.Object)drop == null) return "not an item drop";
+            var drop = go != null ? go.GetComponent<ItemDrop>() : null;
+            if (drop == null) return "not an item drop";
             if (Quests.QuestDropGuard.IsPlayerDropped(drop)) return "thrown by the player: the pickup is discounted";
             return "a loose drop: the pickup counts";
         }
@@ -215,7 +215,7 @@ namespace ValheimMMO.Automation
         /// <summary>A character the scan lists: alive and not the scanning player.</summary>
         private static bool ScanIncludes(Player me, Character c)
         {
-            return (UnityEngine.Object)c != null && c != me && !c.IsDead();
+            return c != null && c != me && !c.IsDead();
         }
 
         /// <summary>One scanned character: distance, whether it is hostile to the player and
@@ -264,9 +264,9 @@ namespace ValheimMMO.Automation
             return new
             {
                 name = g.name,
-                parent = (UnityEngine.Object)g.transform.parent != null ? g.transform.parent.name : null,
+                parent = g.transform.parent != null ? g.transform.parent.name : null,
                 active = g.activeInHierarchy,
-                rendering = (UnityEngine.Object)r != null && r.enabled
+                rendering = r != null && r.enabled
             };
         }
 

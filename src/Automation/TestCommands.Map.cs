@@ -27,7 +27,7 @@ namespace ValheimMMO.Automation
                 // On a dedicated server there is no local player, but the server side
                 // still knows every pin - report that, so a dedicated-server scenario
                 // can assert the server pin store.
-                if ((UnityEngine.Object)Player.m_localPlayer == null && TestBridge.IsServer)
+                if (Player.m_localPlayer == null && TestBridge.IsServer)
                 {
                     result = new { ping = Map.MapPingServer.State(), overlay = Map.MapOverlayServer.State() };
                     return true;
@@ -43,13 +43,13 @@ namespace ValheimMMO.Automation
                 var b = (bool?)args["big"] == true ? Map.InteriorMap.Big : Map.InteriorMap.Small;
                 // Rendering needs a local player and being inside. Otherwise the texture keeps
                 // whatever was last drawn.
-                if ((bool?)args["render"] == true && (UnityEngine.Object)Player.m_localPlayer != null
+                if ((bool?)args["render"] == true && Player.m_localPlayer != null
                     && Map.InteriorMap.Inside)
                     Map.InteriorMap.Render(b, Player.m_localPlayer.transform.position);
                 string png = null;
                 // png stays null in the result when no path is given or the view has no texture
                 // yet.
-                if (args["png"] != null && (UnityEngine.Object)b.Tex != null)
+                if (args["png"] != null && b.Tex != null)
                 {   // encode the drawn texture - proof the blit ran, with real pixels
                     png = (string)args["png"];
                     System.IO.File.WriteAllBytes(png, b.Tex.EncodeToPNG());
@@ -119,7 +119,7 @@ namespace ValheimMMO.Automation
                 result = new
                 {
                     incamp = Map.RoundMinimap.InCamp, campid = Map.RoundMinimap.ZoomCampId,
-                    zoom = (UnityEngine.Object)Minimap.instance != null ? Minimap.instance.SmallZoom : -1f,
+                    zoom = Minimap.instance != null ? Minimap.instance.SmallZoom : -1f,
                     all = ValheimMMO.World.Camps.All.Select(c => new { id = c.Id, name = c.Name,
                         x = c.Position.x, z = c.Position.z, size = ValheimMMO.World.Camps.WardRadiusOf(c), campRadius = ValheimMMO.World.ResourceRefresh.CampRadius(c) }).ToList()
                 };
@@ -317,8 +317,8 @@ namespace ValheimMMO.Automation
             case "map_zone":                             // the title-band zone line (unit-testable)
                 // Zone text needs the local player and network to exist, so outside the world this
                 // throws rather than returning empty text.
-                if ((UnityEngine.Object)Player.m_localPlayer == null
-                    || (UnityEngine.Object)ZNet.instance == null)
+                if (Player.m_localPlayer == null
+                    || ZNet.instance == null)
                     throw new InvalidOperationException("not in the world (main menu or still loading)");
                 {
                     var p = new Vector3((float)args["x"], 0f, (float)args["z"]);

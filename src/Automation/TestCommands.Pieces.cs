@@ -68,7 +68,7 @@ namespace ValheimMMO.Automation
                         LootRoller.ApplyRarity(item, (Rarity)Enum.Parse(typeof(Rarity), (string)args["rarity"], true),
                             (int?)args["tier"] ?? def?.Tier ?? 0, role, null, true, true);
                     }
-                    var bags = ((Humanoid)Me).GetInventory();
+                    var bags = Me.GetInventory();
                     // Added is false when the bags are full; the rolled piece is still reported.
                     var added = bags.AddItem(item);
                     result = new
@@ -84,7 +84,7 @@ namespace ValheimMMO.Automation
                 {
                     var prefab = (string)args["prefab"];
                     // With duplicates in the bags, the first item with that drop prefab is used.
-                    var item = ((Humanoid)Me).GetInventory().GetAllItems()
+                    var item = Me.GetInventory().GetAllItems()
                         .FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab)
                         ?? throw new ArgumentException("not in the bags");
                     var def = ArmorPieces.Resolve(item) ?? throw new ArgumentException("not a piece");
@@ -120,7 +120,7 @@ namespace ValheimMMO.Automation
                 {
                     // Items LootRoller reports as equipped jewelry are skipped, so when the same
                     // prefab is both worn and carried, the carried one is compared.
-                    var item = ((Humanoid)Me).GetInventory().GetAllItems().FirstOrDefault(i =>
+                    var item = Me.GetInventory().GetAllItems().FirstOrDefault(i =>
                         i.m_dropPrefab != null && i.m_dropPrefab.name == (string)args["prefab"] && !LootRoller.IsJewelryEquipped(i))
                         ?? throw new ArgumentException("not in the bags");
                     result = new { tip = ItemComparison.Build(item), codArmor = item.GetArmor(),
@@ -191,9 +191,9 @@ namespace ValheimMMO.Automation
                     // Every piece slot emptied and every piece taken out of the bags.
                     foreach (var s in ArmorPieces.AllSlots)
                         CharacterMenu.Unequip(Me, ArmorPieces.GearSlotOf(s));
-                    var junk = ((Humanoid)Me).GetInventory().GetAllItems()
+                    var junk = Me.GetInventory().GetAllItems()
                         .Where(ArmorPieces.IsPiece).ToList();
-                    foreach (var it in junk) ((Humanoid)Me).GetInventory().RemoveItem(it);
+                    foreach (var it in junk) Me.GetInventory().RemoveItem(it);
                     // Stats are invalidated after the removals so they are recomputed without the
                     // cleared pieces.
                     StatCalculator.Invalidate();

@@ -418,6 +418,6 @@ public static partial class TestCommands
     {
         bonuses = Buffs.All.Where(kv => Buffs.IsActive(kv.Key)).ToDictionary(kvPair => kvPair.Key, kv => Math.Round(Buffs.Remaining(kv.Key), 1)),
         absorbLeft = Math.Round(Combat.AbsorbLeft, 1),
-        statuses = ((Character)Me).GetSEMan().GetStatusEffects().Select(se => se.name).ToArray(),
+        statuses = Me.GetSEMan().GetStatusEffects().Select(se => se.name).ToArray(),
     };
 }

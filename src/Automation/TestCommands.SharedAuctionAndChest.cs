@@ -258,7 +258,7 @@ namespace ValheimMMO.Automation
                     // stock player rides the shared chest.
                     var mirror = InventoryExt.SharedChestClient.Mirror
                                  ?? throw new System.InvalidOperationException("no shared chest open");
-                    var bags = ((Humanoid)Me).GetInventory();
+                    var bags = Me.GetInventory();
                     string prefab = (string)args["prefab"];
                     // Before-counts let the result report the net effect. "asked" is the number of
                     // blocks the game's own calls raised here.
@@ -280,8 +280,8 @@ namespace ValheimMMO.Automation
                         bags.MoveAll(mirror);                                 // MoveAll = pairwise + MoveItemToThis
 
                         // DropItem / UseItem against the mirror: the game's own RPCs, answered locally.
-                        ((Humanoid)Me).DropItem(mirror, mine, 1);
-                        ((Humanoid)Me).UseItem(mirror, mine, true);
+                        Me.DropItem(mirror, mine, 1);
+                        Me.UseItem(mirror, mine, true);
                         mirror.RemoveItem(mine);                              // the delete option
                     }
                     // Bag-side actions use the first bag item of the prefab. The clone adds a copy

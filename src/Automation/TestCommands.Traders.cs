@@ -239,7 +239,7 @@ namespace ValheimMMO.Automation
             if (string.IsNullOrEmpty(spec) || !spec.StartsWith("tag:"))
                 throw new ArgumentException("item: tag:<id>");
             // Substring(4) drops the "tag:" prefix. The first item carrying that tag is returned.
-            return ((Humanoid)Me).GetInventory().GetAllItems().FirstOrDefault(i =>
+            return Me.GetInventory().GetAllItems().FirstOrDefault(i =>
                        i.m_customData.TryGetValue(TestTag, out string t) && t == spec.Substring(4))
                    ?? throw new ArgumentException("'" + spec + "' is not in the inventory");
         }

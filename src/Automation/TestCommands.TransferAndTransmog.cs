@@ -386,7 +386,7 @@ namespace ValheimMMO.Automation
                     var gold = Gold.Get(p);
                     // The request is free only when free is explicitly true.
                     Transmog.Request(p, item, look, r => immediate = r, (bool?)args["free"] == true);
-                    result = new { slot = slot.ToString(), prefab = ((UnityEngine.Object)item.m_dropPrefab).name,
+                    result = new { slot = slot.ToString(), prefab = item.m_dropPrefab.name,
                         look, immediate, gold, after = Gold.Get(p), server = Transmog.ServerMode };
                     return true;
                 }
@@ -438,8 +438,8 @@ namespace ValheimMMO.Automation
                     string prefab = (string)args["prefab"];
                     var how = (string)args["how"] ?? "destroyed";
                     // Only unequipped items match, and the first match in the bags is used.
-                    var item = ((Humanoid)p).GetInventory().GetAllItems()
-                                   .FirstOrDefault(i => ((UnityEngine.Object)i.m_dropPrefab)?.name == prefab && !i.m_equipped)
+                    var item = p.GetInventory().GetAllItems()
+                                   .FirstOrDefault(i => i.m_dropPrefab?.name == prefab && !i.m_equipped)
                                ?? throw new ArgumentException("no unequipped " + prefab + " in the bags");
                     // Act on it exactly as the prompt would, through the same entry points.
                     string excuse = null;
@@ -457,15 +457,15 @@ namespace ValheimMMO.Automation
                             removed = excuse == null;
                             break;
                         case "dropped":
-                            ((Humanoid)p).DropItem(((Humanoid)p).GetInventory(), item, item.m_stack);
+                            p.DropItem(p.GetInventory(), item, item.m_stack);
                             // For a drop, removal is judged by whether the inventory still holds
                             // the item afterwards.
-                            removed = !((Humanoid)p).GetInventory().ContainsItem(item);
+                            removed = !p.GetInventory().ContainsItem(item);
                             break;
                         default: throw new ArgumentException("how must be sold, destroyed, salvaged or dropped");
                     }
                     // stillHeld is read separately, so it can disagree with removed.
-                    result = new { removed, excuse, how, stillHeld = ((Humanoid)p).GetInventory().ContainsItem(item) };
+                    result = new { removed, excuse, how, stillHeld = p.GetInventory().ContainsItem(item) };
                     return true;
                 }
 
@@ -612,7 +612,7 @@ namespace ValheimMMO.Automation
                     return new
                     {
                         slot = s.ToString(),
-                        prefab = it == null ? null : ((UnityEngine.Object)it.m_dropPrefab)?.name,
+                        prefab = it == null ? null : it.m_dropPrefab?.name,
                         equipped = it != null && it.m_equipped,
                         appearance = Transmog.AppearanceOf(it),
                         preview = TransmogVisuals.PreviewOf(it),

@@ -96,10 +96,10 @@ public static class UiAudit
             yield return new KeyValuePair<string, Transform>("messageLine", MessageHud.instance.m_messageText.transform);
 
         // Cast to Terminal to reach the base fields.
-        if (Chat.instance != null && ((Terminal)Chat.instance).m_output != null)
-            yield return new KeyValuePair<string, Transform>("chat", ((Terminal)Chat.instance).m_output.transform.parent);
-        if (Console.instance != null && ((Terminal)Console.instance).m_chatWindow != null)
-            yield return new KeyValuePair<string, Transform>("console", ((Terminal)Console.instance).m_chatWindow);
+        if (Chat.instance != null && Chat.instance.m_output != null)
+            yield return new KeyValuePair<string, Transform>("chat", Chat.instance.m_output.transform.parent);
+        if (Console.instance != null && Console.instance.m_chatWindow != null)
+            yield return new KeyValuePair<string, Transform>("console", Console.instance.m_chatWindow);
         if (ConnectPanel.instance != null)
             yield return new KeyValuePair<string, Transform>("f2", ConnectPanel.instance.m_connectRoot);
         if (Menu.instance != null && Menu.IsVisible())
@@ -420,8 +420,8 @@ public static class UiAudit
         return new { screen = new[] { Screen.width, Screen.height }, texts = Texts(), tree = TreeView.Audit(),
                      stacked, floating, overlaps, lifted = HudAvoid.Lifted.ToArray(),
                      nativeRects = named.Select(kv => new { rect = kv.Key, box = kv.Value.Ints }).ToArray(),
-                     consoleOpen = Console.instance != null && ((Terminal)Console.instance).m_chatWindow != null
-                                   && ((Terminal)Console.instance).m_chatWindow.GetComponent<Canvas>() != null,
+                     consoleOpen = Console.instance != null && Console.instance.m_chatWindow != null
+                                   && Console.instance.m_chatWindow.GetComponent<Canvas>() != null,
                      f2Open = ConnectPanel.instance != null && ConnectPanel.instance.m_connectRoot != null
                               && ConnectPanel.instance.m_connectRoot.GetComponent<Canvas>() != null };
     }
