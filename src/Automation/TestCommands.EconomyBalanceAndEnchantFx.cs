@@ -411,8 +411,7 @@ namespace ValheimMMO.Automation
                 }
                 case "enchantfx_preview":
                 {
-                    var op = Me;
-                    var vis = op.GetComponent<VisEquipment>();
+                    var vis = Me.GetComponent<VisEquipment>();
                     // As with enchanting, any clear value removes the override.
                     if (args["clear"] != null)
                         EnchantFx.SetOverride(vis, null);

@@ -340,8 +340,7 @@ namespace ValheimMMO.Automation
                 case "qui_bb_report":
                 {
                     // Report an item this client owns, with a caller-chosen price.
-                    var me = Me;
-                    var item = me.GetInventory().GetAllItems().FirstOrDefault(
+                    var item = Me.GetInventory().GetAllItems().FirstOrDefault(
                                     i => i.m_dropPrefab != null && i.m_dropPrefab.name == (string)args["prefab"])
                             ?? throw new ArgumentException("not in the bags");
                     QuickUi.BuybackClient.Report(new QuickUi.BuybackEntry {
@@ -354,8 +353,7 @@ namespace ValheimMMO.Automation
                 {
                     // Every key the bags hold of a prefab - lets a run pick a
                     // key that is NOT the first one in the list.
-                    var me = Me;
-                    result = me.GetInventory().GetAllItems()
+                    result = Me.GetInventory().GetAllItems()
                         .Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == (string)args["prefab"])
                         .Select(i => ValheimMMO.Bank.BankItem.From(i).KindKey())
                         .ToArray();

@@ -14,8 +14,7 @@ namespace ValheimMMO.Automation
         /// <summary>The raid half of the dev board: every raid this machine knows about.</summary>
         static object RaidState()
         {
-            var p = Me;
-            var pos = p.transform.position;
+            var pos = Me.transform.position;
             // Find's out values mean something only when it returns true, so "mine" is null
             // whenever the player stands outside every raid.
             var home = Raids.RaidDefs.Find(pos, out Raids.RaidDef hd, out int hc);
