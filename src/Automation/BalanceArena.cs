@@ -133,7 +133,7 @@ public static class BalanceArena
     /// item drops and ragdolls inside the arena within <paramref name="radius"/> of
     /// <paramref name="near"/>, the local player or the center. Returns the number removed.
     /// </summary>
-    public static int Clear(Func<Character, bool> keep = null, Vector3? near = null, float radius = 45f)
+    public static int Clear(Func<Character, bool> keep = null, Vector3? near = null, float radius = SweepRadius)
     {
         if (!Active || ZNetScene.instance == null) return 0;
         Vector3 at = near ?? (Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Center);

@@ -124,7 +124,7 @@ namespace ValheimMMO.Automation
             Gates.StoneArch(plan.palisade, out var stoneClear, out _, out _);
             // The opening height is the stone arch clearance for stone themes and a fixed 3.7 m
             // otherwise. StoneArch runs either way, but its result is used only for stone.
-            var apex = theme.Stone ? stoneClear : 3.7f;
+            var apex = theme.Stone ? stoneClear : Gates.MinClearHeight;
 
             foreach (var gate in b.Footprints.Where(f => f.Type == "gate"))
             {
@@ -335,7 +335,7 @@ namespace ValheimMMO.Automation
             var hr = new HitData
             {
                 m_point = target.GetCenterPoint(), m_dir = to.normalized, m_pushForce = 2f,
-                m_skill = Skills.SkillType.ElementalMagic, m_skillRaiseAmount = 0.0231f
+                m_skill = Skills.SkillType.ElementalMagic, m_skillRaiseAmount = Wands.HitMark
             };
             Combat.SetDamage(ref hr.m_damage, el.Kind, Wands.ShotBase(wand) * CalcMeanSkillFactor(p, Skills.SkillType.ElementalMagic));
             hr.SetAttacker(p);

@@ -202,8 +202,8 @@ namespace ValheimMMO.Automation
                     result = new
                     {
                         graph = FlightNetwork.Edges(),
-                        legBase = 25f,
-                        legRate = 0.22f,
+                        legBase = FlightNetwork.LegBase,
+                        legRate = FlightNetwork.LegPerMetre,
                         perches = Camps.All.Select(c => new { id = c.Id, name = c.Name, x = c.Position.x, z = c.Position.z }),
                         offered = FlightNodes.Offered.Select(n => new
                         {
@@ -306,7 +306,7 @@ namespace ValheimMMO.Automation
                     result = new
                     {
                         unlocked, tc = result0, known = MasteryTrees.Spec2Unlocked(Me),
-                        goldBefore, goldAfter = Currency.Gold.Get(Me), cost = 350000
+                        goldBefore, goldAfter = Currency.Gold.Get(Me), cost = MasteryTrees.Spec2Cost
                     };
                     return true;
                 }

@@ -89,7 +89,7 @@ namespace ValheimMMO.Automation
                 if ((bool?)args["flush"] == true && Map.MapPrefs.Zoom != null) Map.MapPrefs.Zoom.Value = me.SmallZoom;
                 if (args["campSet"] != null && Map.MapPrefs.CampZoom != null) Map.MapPrefs.CampZoom.Value = (float)args["campSet"];
                 result = new { before = beforeZoom, zoom = me.SmallZoom, min = me.m_minZoom,
-                    vanillaMin = Map.RoundMinimap.VanillaMinZoom, fitFloor = 0.0012f,
+                    vanillaMin = Map.RoundMinimap.VanillaMinZoom, fitFloor = Map.RoundMinimap.TownZoomFloor,
                     max = me.m_maxZoom, defaultZoom = Map.MapPrefs.Zoom != null ? Map.MapPrefs.Zoom.Value : -1f,
                     inCamp = Map.RoundMinimap.InCamp, campId = Map.RoundMinimap.ZoomCampId,
                     campZoom = Map.MapPrefs.CampZoom != null ? Map.MapPrefs.CampZoom.Value : -1f };

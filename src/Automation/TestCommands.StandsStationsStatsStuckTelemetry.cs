@@ -445,7 +445,7 @@ namespace ValheimMMO.Automation
                 case "errors_state":
                     result = new {
                         server = Server.ClientErrors.ServerState(),
-                        recent = Server.ClientErrors.List(300, null),
+                        recent = Server.ClientErrors.List(Server.ClientErrors.MaxEntries, null),
                     };
                     return true;
 

@@ -16,7 +16,7 @@ namespace ValheimMMO.Automation
     public static class TestPeace
     {
         public static bool On = true;
-        public static float Radius = 50f;
+        public static float Radius = DefaultRadius;
 
         // Anything we recognise as an intentional spawn, so the peace can never erase an
         // encounter, raid squad, guard, rider or dungeon camp.
