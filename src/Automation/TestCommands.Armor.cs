@@ -488,8 +488,8 @@ namespace ValheimMMO.Automation
                         {
                             // With no candidate for a slot, every field of that slot comes back
                             // null.
-                            var n7 = StarterKit.Piece(new[] { ArmorPieces.StarterDef(cls, s, LootRoller.MaxOpenTier) }.Where(d => d != null));
-                            var it = n7 == null ? null : StarterKit.MakeFor(n7, LootRoller.MaxOpenTier);
+                            var starterDef = StarterKit.Piece(new[] { ArmorPieces.StarterDef(cls, s, LootRoller.MaxOpenTier) }.Where(d => d != null));
+                            var it = starterDef == null ? null : StarterKit.MakeFor(starterDef, LootRoller.MaxOpenTier);
                             return (object)new
                             {
                                 prefab = it?.m_dropPrefab?.name, armor = it?.m_shared.m_armor.ToString(),

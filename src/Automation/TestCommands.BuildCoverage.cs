@@ -89,17 +89,17 @@ namespace ValheimMMO.Automation
           // Whether the body itself stands in heat, tested with a 1 m radius.
           var here = EffectArea.IsPointInsideArea(at,
             EffectArea.Type.Heat, 1f);
-          var status2 = me.GetSEMan();
+          var seman = me.GetSEMan();
           // Roof is read from the private m_underRoof field by reflection, so a rename of that
           // field in the game breaks this.
           result = new
           {
             camps,
             campfireReach = here != null,
-            campfire = status2.HaveStatusEffect(SEMan.s_statusEffectCampFire),
-            wet = status2.HaveStatusEffect(SEMan.s_statusEffectWet),
-            cold = status2.HaveStatusEffect(SEMan.s_statusEffectCold),
-            freezing = status2.HaveStatusEffect(SEMan.s_statusEffectFreezing),
+            campfire = seman.HaveStatusEffect(SEMan.s_statusEffectCampFire),
+            wet = seman.HaveStatusEffect(SEMan.s_statusEffectWet),
+            cold = seman.HaveStatusEffect(SEMan.s_statusEffectCold),
+            freezing = seman.HaveStatusEffect(SEMan.s_statusEffectFreezing),
             raining = EnvMan.IsWet(),
             weather = EnvMan.instance
               ? EnvMan.instance.GetCurrentEnvironment()?.m_name

@@ -159,11 +159,11 @@ public static partial class TestCommands
             case "finder_queue":
                 // The resolved mask is echoed in the result so the caller can see how names were
                 // read.
-                int qw = FinderRolesArg (args [ "roles"]);
+                int roleMask = FinderRolesArg (args [ "roles"]);
                 // Missing fields are sent as content "", size 0, tier 0 and no party.
                 Finder .FinderClient .Queue ((string )args [ "content"] ?? "",
-                    (int?)args [ "size"] ?? 0, (int?)args [ "tier"] ?? 0, qw, (bool?)args [ "party"] ?? false );
-                result = new { ok = true, roles = qw };
+                    (int?)args [ "size"] ?? 0, (int?)args [ "tier"] ?? 0, roleMask, (bool?)args [ "party"] ?? false );
+                result = new { ok = true, roles = roleMask };
                 return true;
             case "finder_leave":
                 Finder .FinderClient .Leave ();

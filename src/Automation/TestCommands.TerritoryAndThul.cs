@@ -407,8 +407,8 @@ public static partial class TestCommands
             case "thul_caster":
                 // Simulate a party member's channel locally.
                 var caster = (string)args["name"];
-                var kind2 = (string)args["class"];
-                ThulVerses.TestSetCaster(caster, kind2, (int?)args["level"] ?? 1);
+                var casterClass = (string)args["class"];
+                ThulVerses.TestSetCaster(caster, casterClass, (int?)args["level"] ?? 1);
                 result = new { ok = true };
                 return true;
             case "thul_reset":
