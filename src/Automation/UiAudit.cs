@@ -274,7 +274,7 @@ public static class UiAudit
                                     ? t.cachedTextGenerator.fontSizeUsedForBestFit : t.fontSize)
                                 * Mathf.Abs(t.rectTransform.lossyScale.y);
                 if (drawnPx < MinPixels && tinyText.Count < 30)
-                    tinyText.Add(new { at, text = show, drawnPx = Mathf.Round(drawnPx * MinPixels) / MinPixels });
+                    tinyText.Add(new { at, text = show, drawnPx = Mathf.Round(drawnPx * 10) / 10 });
 
                 // Catches a `$word_word` key the localizer left in place, e.g. "$menu_start".
                 if (raw.Count < 30 && Regex.IsMatch(t.text, @"\$[a-z]+_[a-z0-9_]+"))
