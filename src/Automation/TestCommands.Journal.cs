@@ -17,7 +17,7 @@ namespace ValheimMMO.Automation;
 [HarmonyPatch]
 public static partial class TestCommands
 {
-    // ---------- generator QA sample (017) ----------
+    // ---------- generator QA sample ----------
 
     /// <summary>Roll gear across tiers, rarities, roles (half with effects forced OFF, half ON) and
     /// count items that break the tier budget.</summary>
@@ -93,7 +93,7 @@ public static partial class TestCommands
             if (reason != null) { namedBad++; if (namedOver.Count < 4) namedOver.Add(def.Id + ": " + reason); }
         }
 
-        // OWNED gear only (017).
+        // OWNED gear only.
         var badLegacy = new List<string>();
         var over = 0;
         var skipped = 0;
@@ -103,8 +103,8 @@ public static partial class TestCommands
             var inv = Player.m_localPlayer.GetInventory();
             foreach (var it in inv.GetAllItems())
             {
-                if (StatCount.IsAverageGear(it.m_customData)) { skipped++; continue; }   // level-matched gear (028)
-                // Level-matched gear (028): reaffirm its marker so swaps keep skipping it.
+                if (StatCount.IsAverageGear(it.m_customData)) { skipped++; continue; }   // level-matched gear
+                // Level-matched gear: reaffirm its marker so swaps keep skipping it.
                 if (UnmarkedAverage(it)) { it.m_customData["ValheimMMO.AverageGear"] = "1"; skipped++; continue; }
                 // Owned items are checked against their legacy budget, not the current tier
                 // budget.
@@ -117,7 +117,7 @@ public static partial class TestCommands
             }
         }
 
-        // Forged-item checks (025).
+        // Forged-item checks.
         var forged = Forged();
 
         return new {
@@ -134,7 +134,7 @@ public static partial class TestCommands
             namedExamples = namedOver,
             legacyRollOverBudget = over,    // owned Player.m_localPlayer.GetInventory() items over budget right now
             legacyOverExamples = badLegacy,
-            avgGearSkipped = skipped,       // level-matched gear skipped (028)
+            avgGearSkipped = skipped,       // level-matched gear skipped
             forged,
         };
     }
@@ -194,7 +194,7 @@ public static partial class TestCommands
             ItemEffects.Put(wrongClass, new[] { "ie_cls_cleave_reach" });
             r["classEffectRolled"] = Reforge.BudgetProblem(wrongClass) != null;
 
-            // Affixes (019): an affix missing from the table.
+            // Affixes: an affix missing from the table.
             var wrongAffix = br.Clone();
             wrongAffix.m_customData["ValheimMMO.Affix"] = "af_no_such_affix";
             r["unknownAffix"] = Reforge.BudgetProblem(wrongAffix) != null;
@@ -231,7 +231,7 @@ public static partial class TestCommands
         return r;
     }
 
-    // ---------- quest journal (018) ----------
+    // ---------- quest journal ----------
 
     private static bool TryHandleJournal(string cmd, Newtonsoft.Json.Linq.JObject args, out object result)
     {

@@ -13,7 +13,7 @@ using ValheimMMO.World;
 
 namespace ValheimMMO.UI
 {
-    /// <summary>NPC window (776). The greeting is shown once at the top, and each quest
+    /// <summary>NPC window. The greeting is shown once at the top, and each quest
     /// is a card with Accept / Complete / Abandon and reward tiles. A reward choice is
     /// picked by clicking its tile. Daily bounties, weekly quests and the camp's group
     /// quests follow. The footer holds travel, repairs and any buttons that mods have
@@ -144,7 +144,7 @@ namespace ValheimMMO.UI
 
             RectTransform C = _win.NewContent();
 
-            // ---- greeting: once, at the top (776)
+            // ---- greeting: once, at the top
             RectTransform greet = UiKit.TopRow("Greeting", C, 0f, 72f);
             UiKit.Inset(greet);
             Text g = UiKit.Fill(greet, _npc.Def.greeting, TextStyle.Body, Theme.Text, TextAnchor.MiddleCenter, 16f, 6f, 16f, 6f);
@@ -256,7 +256,7 @@ namespace ValheimMMO.UI
             _win.FitFooter(Width);
         }
 
-        /// <summary>The daily board (775): a header, the tasks, and the line that says
+        /// <summary>The daily board: a header, the tasks, and the line that says
         /// what doing all of them today is worth.</summary>
         private static void AddBounties(Flow flow, Player player, List<QuestDef> bounties)
         {
@@ -294,7 +294,7 @@ namespace ValheimMMO.UI
                 : Theme.Tint(string.Format("Do all three today ({0}/{1}) for a bonus: {2}", done, bounties.Count, worth), Theme.HexInfo), 44f);
         }
 
-        /// <summary>The camp's group quests (779), one card each.</summary>
+        /// <summary>The camp's group quests, one card each.</summary>
         private static void AddGroup(Flow flow, string scope)
         {
             flow.Space(8f);
@@ -317,7 +317,7 @@ namespace ValheimMMO.UI
             flow.Note("Every member's kills, gathering, dungeon runs and bounties count. Track them in the quest log.");
         }
 
-        /// <summary>The weekly quests (775), laid out like the daily board.</summary>
+        /// <summary>The weekly quests, laid out like the daily board.</summary>
         private static void AddWeeklies(Flow flow, Player player, List<QuestDef> weeklies)
         {
             flow.Space(8f);
@@ -365,7 +365,7 @@ namespace ValheimMMO.UI
                              : string.Format("{0}/{1}", QuestManager.Progress(player, q, i), o.count);
                 objText.Append(Theme.Tint("- " + o.label + " " + tally, Theme.HexDim)).Append("   ");
             }
-            // only the quest's own NPC starts its legs or hands out a lost item again (789)
+            // only the quest's own NPC starts its legs or hands out a lost item again
             int startable = status == QuestStatus.Active && q.npc == _npc.Def.id
                 ? Quests.QuestRunClient.Startable(player, q) : -1;
             int missing = status == QuestStatus.Active && q.npc == _npc.Def.id
@@ -434,7 +434,7 @@ namespace ValheimMMO.UI
             reward.rectTransform.offsetMax = new Vector2(0f, 18f);
             UiKit.OneLine(reward, 3);
 
-            // the tiles: the item itself, so rewards are evaluated as items (776)
+            // the tiles: the item itself, so rewards are evaluated as items
             if (needsChoice) AddChoices(row, q, picked, ready);
 
             // A finished quest keeps its card but has no buttons.
@@ -443,7 +443,7 @@ namespace ValheimMMO.UI
             string action1 = status == QuestStatus.Available ? "Accept"
                            : ready ? "Complete"
                            : "Abandon";
-            // a ready quest with a choice does not turn in until you have chosen (779)
+            // a ready quest with a choice does not turn in until you have chosen
             bool canPress = !(ready && needsChoice) || picked != null;
             // Active quests get a secondary Abandon, while Accept and Complete are primary.
             Button b = UiKit.Button(row, action1, status == QuestStatus.Active ? ButtonKind.Secondary : ButtonKind.Primary, () =>
@@ -575,7 +575,7 @@ namespace ValheimMMO.UI
             return faction == null || value <= 0 ? "" : string.Format(", {0} reputation with {1}", value, faction.Name);
         }
 
-        /// <summary>The rest of a quest's reward, in words, for the quest card (777).</summary>
+        /// <summary>The rest of a quest's reward, in words, for the quest card.</summary>
         private static string RewardSummary(QuestDef q)
         {
             List<string> extra = new List<string>();
