@@ -438,8 +438,8 @@ namespace ValheimMMO.Server
                 return;
             }
             p.SetPlayerModel(Pending.Model);
-            if (!string.IsNullOrEmpty(Pending.Hair)) ((Humanoid)p).SetHair(Pending.Hair);
-            if (!string.IsNullOrEmpty(Pending.Beard)) ((Humanoid)p).SetBeard(Pending.Beard);
+            if (!string.IsNullOrEmpty(Pending.Hair)) p.SetHair(Pending.Hair);
+            if (!string.IsNullOrEmpty(Pending.Beard)) p.SetBeard(Pending.Beard);
             p.SetSkinColor(Pending.SkinColor);
             p.SetHairColor(Pending.HairColor);
             if (!string.IsNullOrEmpty(Pending.ClassId))
@@ -481,7 +481,7 @@ namespace ValheimMMO.Server
                 int amount = parts.Length > 1 && int.TryParse(parts[1], out int n) ? n : 1;
                 ItemDrop.ItemData item = Loot.ItemCodec.NewItem(parts[0], amount, 1);
                 // A failed item is logged and skipped, and the rest of the kit is still given.
-                if (item == null || !((Humanoid)p).GetInventory().AddItem(item))
+                if (item == null || !p.GetInventory().AddItem(item))
                 {
                     Plugin.Log.LogWarning("Starting kit: could not give " + entry);
                     continue;
@@ -490,7 +490,7 @@ namespace ValheimMMO.Server
                 // strings in their inventory and nothing on them looks broken, not generous.
                 if (item.IsEquipable())
                 {
-                    ((Humanoid)p).EquipItem(item, true);
+                    p.EquipItem(item, true);
                 }
             }
         }
@@ -540,7 +540,7 @@ namespace ValheimMMO.Server
             // rather than waiting for a file the client rewrites on its own schedule.
             Loot.LootWindow.StampWaiting(player);
             // A stray big stack must not earn a slot of its own on a save that's coming anyway.
-            InventoryExt.StackGuard.Split(((Humanoid)player).GetInventory());
+            InventoryExt.StackGuard.Split(player.GetInventory());
             // The profile's player data must be written from the live player before ProfileData is
             // read into the row below.
             profile.SavePlayerData(player);

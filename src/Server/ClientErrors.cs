@@ -529,7 +529,7 @@ namespace ValheimMMO.Server
         public static object List(int limit, string sort)
         {
             Load();
-            var ordered = sort == "recent" ? _entries.OrderByDescending(x => x.LastSeen) : (IOrderedEnumerable<Entry>)_entries.OrderByDescending(x => x.Count).ThenByDescending(x => x.LastSeen);
+            var ordered = sort == "recent" ? _entries.OrderByDescending(x => x.LastSeen) : _entries.OrderByDescending(x => x.Count).ThenByDescending(x => x.LastSeen);
             // The limit is clamped to 1..MaxEntries.
             return new { Collecting, Count = _entries.Count, Total = _entries.Sum(x => x.Count), Rejected,
                 Entries = ordered.Take(Mathf.Clamp(limit, 1, MaxEntries)).Select(x => new { x.Id, x.Type, x.Message, x.Stack, x.FirstSeen, x.LastSeen, x.Count, x.Reporters, x.Versions, x.Scene, x.Game, x.Os, x.Unity, x.ServerCount, OwnFrame = OwnFrame(x.Stack) }).ToArray() };

@@ -144,7 +144,7 @@ namespace ValheimMMO.Server
                 priority = zdo != null && PriorityContent.Is(zdo),
                 throttled = s?.Throttled == true,
                 frozen = s?.Frozen == true,
-                owner = (long?)zdo?.GetOwner() ?? 0,
+                owner = zdo?.GetOwner() ?? 0,
                 position = zdo != null ? new { x = zdo.GetPosition().x, y = zdo.GetPosition().y, z = zdo.GetPosition().z } : null,
                 ours = zdo != null && zdo.GetOwner() == ZDOMan.GetSessionID()
             };

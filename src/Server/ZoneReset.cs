@@ -1815,7 +1815,7 @@ namespace ValheimMMO.Server
                         for (int x = x0; x < x0 + size && !any; x++)
                         {
                             uint si = ZoneSystem.SectorToIndex(x, y).Sector;
-                            List<ZDO> zs = (long) si < sectors.Length ? sectors[si] : null;
+                            List<ZDO> zs = si < sectors.Length ? sectors[si] : null;
                             if (zs == null)
                             {
                                 continue;
@@ -1936,7 +1936,7 @@ namespace ValheimMMO.Server
                     continue;
                 }
                 uint si = ZoneSystem.SectorToIndex(z).Sector;
-                List<ZDO> list = (long) si < sectors.Length ? sectors[si] : null;
+                List<ZDO> list = si < sectors.Length ? sectors[si] : null;
                 Doomed.Clear();
                 bool keep = false;
                 // The zone is checked again object by object, because the world can change after
@@ -2148,7 +2148,7 @@ namespace ValheimMMO.Server
         {
             List<ZDO>[] sectors = SectorLists(ZDOMan.instance);
             uint si = ZoneSystem.SectorToIndex(zone).Sector;
-            List<ZDO> list = (long) si < sectors.Length ? sectors[si] : null;
+            List<ZDO> list = si < sectors.Length ? sectors[si] : null;
             return list == null ? 0 : list.Count(z => z != null && z.GetSector() == zone);
         }
 
