@@ -396,7 +396,7 @@ namespace ValheimMMO.Server
             _nextTick = Time.time + 1f;
 
             double real = Time.realtimeSinceStartupAsDouble;
-            if (_lastTickReal > 0d && AcMove.Hitched(real, _lastTickReal)) _hitchUntil = real + 4d;
+            if (_lastTickReal > 0d && AcMove.Hitched(real, _lastTickReal)) _hitchUntil = real + AcMove.HitchAfter;
             _lastTickReal = real;
 
             List<ZNetPeer> peers = ZNet.instance.GetPeers().Where(p => p.IsReady()).ToList();
@@ -950,13 +950,13 @@ namespace ValheimMMO.Server
         public static void BindDetect(ConfigFile config)
         {
             AntiCheatIncidents.Bind(config);
-            DamageHitFactor = ServerConfig.Bind<float>(config, "AntiCheat", "DamageHitFactor", 100f, "One hit may be at most the level's reference weapon (x1.6 for rarity, quality and gems) times this. Covers stats, crits, buffs, mastery and ability coefficients with room to spare; 5x over it counts as beyond any tolerance");
-            DamageDpsFactor = ServerConfig.Bind<float>(config, "AntiCheat", "DamageDpsFactor", 6f, "Damage per second on one target, sustained over DamageWindow, at most the reference weapon (x1.6) times this, plus one opening burst (the balance matrix's best is about 2x the reference weapon a second, all targets together)");
-            DamageWindow = ServerConfig.Bind<float>(config, "AntiCheat", "DamageWindow", 20f, "Seconds the damage on one target is summed over");
-            MeleeReach = ServerConfig.Bind<float>(config, "AntiCheat", "MeleeReach", 20f, "Farthest (m) a melee hit may land from where the server sees the attacker (+20 after a lunge, leap, rush or blink)");
-            FlyHeight = ServerConfig.Bind<float>(config, "AntiCheat", "FlyHeight", 12f, "Height (m) above the ground, a build or the water under a player that counts as hovering");
-            FlySeconds = ServerConfig.Bind<float>(config, "AntiCheat", "FlySeconds", 12f, "Seconds in a row hovering without coming down before it is an incident");
-            AbilityTolerance = ServerConfig.Bind<float>(config, "AntiCheat", "AbilityTolerance", 0.5f, "Extra share of uses allowed over the fastest an ability's cooldown and the global cooldown allow (0.5: 50% more)");
+            DamageHitFactor = ServerConfig.Bind<float>(config, "AntiCheat", "DamageHitFactor", AcDamage.DefaultHitFactor, "One hit may be at most the level's reference weapon (x1.6 for rarity, quality and gems) times this. Covers stats, crits, buffs, mastery and ability coefficients with room to spare; 5x over it counts as beyond any tolerance");
+            DamageDpsFactor = ServerConfig.Bind<float>(config, "AntiCheat", "DamageDpsFactor", AcDamage.DefaultDpsFactor, "Damage per second on one target, sustained over DamageWindow, at most the reference weapon (x1.6) times this, plus one opening burst (the balance matrix's best is about 2x the reference weapon a second, all targets together)");
+            DamageWindow = ServerConfig.Bind<float>(config, "AntiCheat", "DamageWindow", AcDamage.DefaultWindow, "Seconds the damage on one target is summed over");
+            MeleeReach = ServerConfig.Bind<float>(config, "AntiCheat", "MeleeReach", AcDamage.DefaultMeleeReach, "Farthest (m) a melee hit may land from where the server sees the attacker (+20 after a lunge, leap, rush or blink)");
+            FlyHeight = ServerConfig.Bind<float>(config, "AntiCheat", "FlyHeight", AcHover.DefaultHeight, "Height (m) above the ground, a build or the water under a player that counts as hovering");
+            FlySeconds = ServerConfig.Bind<float>(config, "AntiCheat", "FlySeconds", AcHover.DefaultSeconds, "Seconds in a row hovering without coming down before it is an incident");
+            AbilityTolerance = ServerConfig.Bind<float>(config, "AntiCheat", "AbilityTolerance", AcAbilityPace.DefaultTolerance, "Extra share of uses allowed over the fastest an ability's cooldown and the global cooldown allow (0.5: 50% more)");
             AbilityExempt = ServerConfig.Bind<string>(config, "AntiCheat", "AbilityExempt", "Cleave,Deathblow,Thunderclap,Second Wind,Dash", "Abilities never judged by their cooldown (talents, set bonuses or uniques reset or cheapen them)");
             AbilityDouble = ServerConfig.Bind<string>(config, "AntiCheat", "AbilityDouble", "Bloodrage", "Abilities whose one use sends two release messages (a second swing)");
             FarmHours = ServerConfig.Bind<float>(config, "AntiCheat", "FarmHours", 4f, "Hours of kills without a 15-minute break before a farming pattern is judged");
@@ -968,17 +968,17 @@ namespace ValheimMMO.Server
         {
             return new
             {
-                damageHitFactor = DamageHitFactor?.Value ?? 100f,
-                damageDpsFactor = DamageDpsFactor?.Value ?? 6f,
-                damageWindow = DamageWindow?.Value ?? 20f,
+                damageHitFactor = DamageHitFactor?.Value ?? AcDamage.DefaultHitFactor,
+                damageDpsFactor = DamageDpsFactor?.Value ?? AcDamage.DefaultDpsFactor,
+                damageWindow = DamageWindow?.Value ?? AcDamage.DefaultWindow,
                 referenceBonus = 1.6f,
                 burstHits = 3,
                 absurdFactor = 5f,
-                meleeReach = MeleeReach?.Value ?? 20f,
+                meleeReach = MeleeReach?.Value ?? AcDamage.DefaultMeleeReach,
                 backstabMax = BackstabMax,
-                flyHeight = FlyHeight?.Value ?? 12f,
-                flySeconds = FlySeconds?.Value ?? 12f,
-                abilityTolerance = AbilityTolerance?.Value ?? 0.5f,
+                flyHeight = FlyHeight?.Value ?? AcHover.DefaultHeight,
+                flySeconds = FlySeconds?.Value ?? AcHover.DefaultSeconds,
+                abilityTolerance = AbilityTolerance?.Value ?? AcAbilityPace.DefaultTolerance,
                 abilityExempt = AbilityExempt?.Value,
                 abilityDouble = AbilityDouble?.Value,
                 farmHours = FarmHours != null ? FarmHours.Value : 4d,
@@ -1145,7 +1145,7 @@ namespace ValheimMMO.Server
             int level = LevelOfPeer(peer.m_uid);
             float tierWeapon = TierWeapon(level);
             float damage = CombatTotal(hit);
-            float ceiling = AcDamage.HitCeiling(level, DamageHitFactor?.Value ?? 100f, tierWeapon);
+            float ceiling = AcDamage.HitCeiling(level, DamageHitFactor?.Value ?? AcDamage.DefaultHitFactor, tierWeapon);
             bool serverRuns = victim.GetOwner() == ZDOMan.GetSessionID();
             string victimName = ZNetScene.instance?.GetPrefab(victim.GetPrefab())?.name ?? "?";
             Vector3 at = victim.GetPosition();
@@ -1189,11 +1189,11 @@ namespace ValheimMMO.Server
                 float distance = Vector3.Distance(body.GetPosition(), at);
                 if (LastPos.TryGetValue(peer.m_uid, out Vector3 last)) distance = Mathf.Min(distance, Vector3.Distance(last, at));
                 bool lunged = LastMoveAbility.TryGetValue(peer.m_uid, out float movedAt) && Time.time - movedAt < 3f || JumpExpected(peer.m_uid);
-                if (AcDamage.OutOfReach(distance, true, lunged, MeleeReach?.Value ?? 20f, BodyRadius(victim)))
+                if (AcDamage.OutOfReach(distance, true, lunged, MeleeReach?.Value ?? AcDamage.DefaultMeleeReach, BodyRadius(victim)))
                 {
                     AntiCheatIncidents.Record("damage", AcSeverity.Medium, peer.m_uid,
                         string.Format("melee hit ({0}) on {1} from {2:0} m away", hit.m_skill, victimName, distance),
-                        Nums("distance", distance, "reach", MeleeReach?.Value ?? 20f), at, false);
+                        Nums("distance", distance, "reach", MeleeReach?.Value ?? AcDamage.DefaultMeleeReach), at, false);
                     if (enforce)
                     {
                         HitsDropped++;
@@ -1204,9 +1204,9 @@ namespace ValheimMMO.Server
 
             if (!Meters.TryGetValue(peer.m_uid, out var meters)) Meters[peer.m_uid] = meters = new Dictionary<ZDOID, AcDpsMeter>();
             if (!meters.TryGetValue(victim.m_uid, out var meter)) meters[victim.m_uid] = meter = new AcDpsMeter();
-            float window = Mathf.Clamp(DamageWindow?.Value ?? 20f, 5f, 120f);
+            float window = Mathf.Clamp(DamageWindow?.Value ?? AcDamage.DefaultWindow, 5f, 120f);
             double dealt = meter.Add(Time.time, Mathf.Min(damage, ceiling), window);
-            float allowed = AcDamage.WindowCeiling(level, window, DamageDpsFactor?.Value ?? 6f, DamageHitFactor?.Value ?? 100f, tierWeapon);
+            float allowed = AcDamage.WindowCeiling(level, window, DamageDpsFactor?.Value ?? AcDamage.DefaultDpsFactor, DamageHitFactor?.Value ?? AcDamage.DefaultHitFactor, tierWeapon);
             if (dealt > allowed)
             {
                 AntiCheatIncidents.Record("damage", AcSeverity.High, peer.m_uid,
@@ -1290,7 +1290,7 @@ namespace ValheimMMO.Server
             bool exempt = Listed(AbilityExempt, name);
             int releases = Listed(AbilityDouble, name) ? 2 : 1;
             int charges = ability.HasteCharges ? 4 : 2;
-            string problem = pace.Note(name, Time.time, exempt ? 0f : ability.Cooldown, AbilityRunner.OnGlobalCooldown(ability), charges, AbilityTolerance?.Value ?? 0.5f, 0.3f, releases);
+            string problem = pace.Note(name, Time.time, exempt ? 0f : ability.Cooldown, AbilityRunner.OnGlobalCooldown(ability), charges, AbilityTolerance?.Value ?? AcAbilityPace.DefaultTolerance, AcAbilityPace.DefaultMinCooldownFactor, releases);
             if (problem != null)
                 AntiCheatIncidents.Record("abilities", AcSeverity.Medium, peer.m_uid, problem, Nums("cooldown", ability.Cooldown), null, false);
             if (ClassRegistry.Get(classId)?.Resource == ResourceType.Energy && !exempt)
@@ -1320,7 +1320,7 @@ namespace ValheimMMO.Server
             float ground = float.NaN;
             if (!exempt && ZoneSystem.instance.GetSolidHeight(pos, out float solid, 1))
                 ground = Mathf.Max(solid, ZoneSystem.instance.m_waterLevel);
-            if (!hover.Step(elapsed, pos.y, ground, exempt, FlyHeight?.Value ?? 12f, FlySeconds?.Value ?? 12f)) return;
+            if (!hover.Step(elapsed, pos.y, ground, exempt, FlyHeight?.Value ?? AcHover.DefaultHeight, FlySeconds?.Value ?? AcHover.DefaultSeconds)) return;
             if (BuildBelow(pos))
             {
                 hover.Seconds = 0f;
@@ -1493,7 +1493,7 @@ namespace ValheimMMO.Server
         {
             if (Bosses.Count == 0 || !AntiCheatIncidents.On("damage")) return;
             long server = ZDOMan.GetSessionID();
-            float window = Mathf.Clamp(DamageWindow?.Value ?? 20f, 5f, 120f);
+            float window = Mathf.Clamp(DamageWindow?.Value ?? AcDamage.DefaultWindow, 5f, 120f);
             foreach (ZDOID id in Bosses.ToList())
             {
                 ZDO zdo = ZDOMan.instance.GetZDO(id);
@@ -1517,7 +1517,7 @@ namespace ValheimMMO.Server
                     ZDO body = peer.m_characterID.IsNone() ? null : ZDOMan.instance.GetZDO(peer.m_characterID);
                     if (body == null || Vector3.Distance(body.GetPosition(), at) > 100f) continue;
                     int level = LevelOfPeer(peer.m_uid);
-                    allowed += AcDamage.WindowCeiling(level, window, DamageDpsFactor?.Value ?? 6f, DamageHitFactor?.Value ?? 100f, TierWeapon(level));
+                    allowed += AcDamage.WindowCeiling(level, window, DamageDpsFactor?.Value ?? AcDamage.DefaultDpsFactor, DamageHitFactor?.Value ?? AcDamage.DefaultHitFactor, TierWeapon(level));
                 }
                 if (allowed <= 0f || lost <= allowed * 2f) continue;
                 BossHpReports++;
