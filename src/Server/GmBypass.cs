@@ -47,7 +47,7 @@ namespace ValheimMMO.Server
             if (peer == 0 || !Enabled || ZNet.instance == null || !ZNet.instance.IsServer() || !CharacterServer.IsGmPeer(peer)) return false;
             float now = Time.realtimeSinceStartup;
             KeyValuePair<float, bool> seen;
-            if (!fresh && AdminNow.TryGetValue(peer, out seen) && now - seen.Key < 2f) return seen.Value;
+            if (!fresh && AdminNow.TryGetValue(peer, out seen) && now - seen.Key < AdminCacheSeconds) return seen.Value;
             bool answer = RealmRules.IsAdmin(CharacterServer.AccountOf(peer));
             // Past 64 peers the cache is emptied wholesale rather than evicted. The next lookups
             // then go live.

@@ -67,7 +67,7 @@ namespace ValheimMMO.Server
 
         public static void Bind(ConfigFile config)
         {
-            Port = config.Bind("Server", "LobbyPort", 2459, new ConfigDescription(
+            Port = config.Bind("Server", "LobbyPort", LobbyProtocol.DefaultPort, new ConfigDescription(
                 "TCP port of the character lobby (the main menu lists, creates and deletes characters here before joining). 0 = off. Open it in the firewall",
                 new AcceptableValueRange<int>(0, 65535)));
             LoginQueue.Bind(config);
@@ -313,7 +313,7 @@ namespace ValheimMMO.Server
             var refusal = RealmAccess.Refuse(session.Account);
             if (refusal != null) { Sessions.Remove(token); Finish(job, Error(refusal)); return; }
             // Each accepted request extends the session by another 1200 seconds from now.
-            session.Expires = Time.time + 1200f;
+            session.Expires = Time.time + SessionSeconds;
 
             // The consent check and the accept are the only things the lobby
             // answers to an account that hasn't agreed yet.
@@ -472,7 +472,7 @@ namespace ValheimMMO.Server
             var bytes = new byte[32];
             using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(bytes);
             var token = LobbyProtocol.ToHex(bytes, bytes.Length);
-            var session = new LobbySession { Account = account, Expires = Time.time + 1200f };
+            var session = new LobbySession { Account = account, Expires = Time.time + SessionSeconds };
             // The session exists before the consent check answers. Until that check sets
             // ConsentOk, the token only reaches consent, accept and the prompt-only list.
             Sessions[token] = session;

@@ -657,7 +657,7 @@ namespace ValheimMMO.Server.Transfer
             // The package's own time must fall between 14 days (1,209,600 s) before the claim and
             // one hour after it. With Created = 2,000,000, a package time below 790,400 or above
             // 2,003,600 is refused.
-            if (package != null && problem == null && (e.Created - package.Time > 14 * 86400L || package.Time - e.Created > 3600L)) problem = "the package is too old";
+            if (package != null && problem == null && (e.Created - package.Time > TransferPackage.MaxAgeDays * 86400L || package.Time - e.Created > 3600L)) problem = "the package is too old";
             if (package == null || problem != null)
             {
                 RefuseIn(e, "This realm couldn't read the character (" + problem + ").");
