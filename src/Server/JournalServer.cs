@@ -182,7 +182,7 @@ namespace ValheimMMO.Server
             return true;
         }
 
-        public static bool SetComplete(JournalRecord r, Zone zone)
+        public static bool IsSetComplete(JournalRecord r, Zone zone)
         {
             string biome = zone.Biome.ToString();
             // Everything that is not a puzzle counts toward lore, Vegvisirs included. The
@@ -199,7 +199,7 @@ namespace ValheimMMO.Server
             // SummaryJson looks titles up by the same "wanderer:" plus biome form.
             string title = "wanderer:" + zone.Biome.ToString();
             // A title is granted once; later finds in a completed zone add nothing.
-            if (r.Titles.Contains(title) || !SetComplete(r, zone)) return;
+            if (r.Titles.Contains(title) || !IsSetComplete(r, zone)) return;
             r.Titles.Add(title);
             Note(name + " earned " + title);
             ServerPlayers.Send(name, MsgRpc, "Journal complete: " + TitleText(zone.Biome.ToString()));

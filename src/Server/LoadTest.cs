@@ -32,8 +32,8 @@ public static class LoadTest
         ServerSimulation.VirtualPlayers.Clear();
         foreach (ZNetPeer p in NetPeers) ZDOMan.instance?.RemovePeer(p);
         // Read before clearing so the report holds the removed count. NetBytes is not reset here.
-        int n2 = NetPeers.Count; NetPeers.Clear();
-        return new { cleared = true, creatures = n, netPeers = n2 };
+        int peerCount = NetPeers.Count; NetPeers.Clear();
+        return new { cleared = true, creatures = n, netPeers = peerCount };
     }
 
     /// The null-socket ZNetPeers registered with the server's ZDOMan.

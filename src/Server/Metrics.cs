@@ -232,7 +232,7 @@ namespace ValheimMMO.Server {
         }
         // Looked up by character name, else player name. The empty-string fallback avoids a null
         // key, which Dictionary rejects with an exception.
-        if (_guildOf.TryGetValue(ch ?? peer.m_playerName ?? "", out var guild2)) row.guild = guild2;
+        if (_guildOf.TryGetValue(ch ?? peer.m_playerName ?? "", out var guildName)) row.guild = guildName;
         Vector3 pos = peer.m_refPos;
         // The position of the character's ZDO is preferred. m_refPos is used when the peer has no
         // character or its ZDO is not found.

@@ -349,17 +349,17 @@ namespace ValheimMMO.Server
             {
                 // One day of lookback so a festival running now is in the
                 // answer.
-                var now2 = DateTime.UtcNow;
+                var utcNow = DateTime.UtcNow;
                 // A festival must still be running (End after now). The earliest start wins, so
                 // one already running comes before an upcoming one.
-                var f = GameCalendar.Collect(now2.AddDays(-1), now2.AddDays(120), now2)
-                    .Where(delegate (CalendarEntry e) { return e.Category == "festival" && e.End > now2; })
+                var f = GameCalendar.Collect(utcNow.AddDays(-1), utcNow.AddDays(120), utcNow)
+                    .Where(delegate (CalendarEntry e) { return e.Category == "festival" && e.End > utcNow; })
                     .OrderBy(delegate (CalendarEntry e) { return e.Start; }).FirstOrDefault();
                 if (f != null)
                     festival = new
                     {
                         title = f.Title,
-                        active = f.Start <= now2,
+                        active = f.Start <= utcNow,
                         starts = new DateTimeOffset(DateTime.SpecifyKind(f.Start, DateTimeKind.Utc)).ToUnixTimeSeconds(),
                         ends = new DateTimeOffset(DateTime.SpecifyKind(f.End, DateTimeKind.Utc)).ToUnixTimeSeconds()
                     };

@@ -372,11 +372,11 @@ namespace ValheimMMO.Server {
                 int count = pkg.ReadUShort();
                 for (int i = 0; i < count; i++) {
                     var item = new ItemDrop.ItemData();
-                    int sh32 = ItemDrop.ItemData.Load(
+                    int prefabHash = ItemDrop.ItemData.Load(
                         pkg, item, (global::Version.Item)invVersion);
                     // Single items need no cap check, and without ObjectDB no cap is known.
                     if (item.m_stack <= 1 || ObjectDB.instance == null) { continue; }
-                    var prefab = ObjectDB.instance.GetItemPrefab(sh32);
+                    var prefab = ObjectDB.instance.GetItemPrefab(prefabHash);
                     var drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
                     int cap = drop != null ? drop.m_itemData.m_shared.m_maxStackSize : 0;
                     // A cap below 1 means no prefab or no ItemDrop was found, so the item is
