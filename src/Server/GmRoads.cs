@@ -48,8 +48,7 @@ namespace ValheimMMO.Server
                 args =>
                 {
                     // Skip(1) drops the command name itself.
-                    string[] a = args.Args.Skip(1).ToArray();
-                    return Command(a);
+                    return Command(args.Args.Skip(1).ToArray());
                 });
         }
 
