@@ -971,9 +971,9 @@ namespace ValheimMMO.Server
                 damageHitFactor = DamageHitFactor?.Value ?? AcDamage.DefaultHitFactor,
                 damageDpsFactor = DamageDpsFactor?.Value ?? AcDamage.DefaultDpsFactor,
                 damageWindow = DamageWindow?.Value ?? AcDamage.DefaultWindow,
-                referenceBonus = 1.6f,
+                referenceBonus = AcDamage.RarityHeadroom,
                 burstHits = 3,
-                absurdFactor = 5f,
+                absurdFactor = AcDamage.AbsurdFactor,
                 meleeReach = MeleeReach?.Value ?? AcDamage.DefaultMeleeReach,
                 backstabMax = BackstabMax,
                 flyHeight = FlyHeight?.Value ?? AcHover.DefaultHeight,
@@ -981,8 +981,8 @@ namespace ValheimMMO.Server
                 abilityTolerance = AbilityTolerance?.Value ?? AcAbilityPace.DefaultTolerance,
                 abilityExempt = AbilityExempt?.Value,
                 abilityDouble = AbilityDouble?.Value,
-                farmHours = FarmHours != null ? FarmHours.Value : 4d,
-                farmRegularity = FarmCv != null ? FarmCv.Value : 0.2,
+                farmHours = FarmHours != null ? FarmHours.Value : AcFarm.DefaultHours,
+                farmRegularity = FarmCv != null ? FarmCv.Value : AcFarm.DefaultCv,
                 learnFromAdminsOnly = LearnFromAdminsOnly?.Value ?? true,
                 moveLimit = MoveLimit,
                 footSpeedLimit = FootSpeedLimit,
@@ -1573,8 +1573,8 @@ namespace ValheimMMO.Server
             }
             if (now - kills.Judged < 300d && !force) return null;
             kills.Judged = now;
-            double hours = FarmHours != null ? FarmHours.Value : 4d;
-            double regularity = FarmCv != null ? FarmCv.Value : 0.2;
+            double hours = FarmHours != null ? FarmHours.Value : AcFarm.DefaultHours;
+            double regularity = FarmCv != null ? FarmCv.Value : AcFarm.DefaultCv;
             string pattern = AcFarm.Judge(kills.T, kills.P, now, hours, regularity);
             if (pattern == null || now - kills.Reported < 7200d) return pattern;
             kills.Reported = now;
