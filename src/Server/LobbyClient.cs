@@ -685,7 +685,7 @@ namespace ValheimMMO.Server {
           var stream = client.GetStream();
           LobbyProtocol.Write(stream, request);
           // A null read becomes EndOfStreamException and is reported as "didn't answer properly".
-          return LobbyProtocol.Read(stream, 524288) ?? throw new EndOfStreamException();
+          return LobbyProtocol.Read(stream, LobbyProtocol.MaxMessage) ?? throw new EndOfStreamException();
         }
       } catch (Exception e) {
         // Only a bare SocketException reads as unreachable. Read or write timeouts reach here as
