@@ -181,7 +181,7 @@ namespace ValheimMMO.Server
                     e.G = claimed.Gold; e.R = claimed.RareItems; e.E = claimed.EpicItems;
                 }
                 if (claimed != null && before != null)
-                    e.It = DupeWatch.Top(DupeWatch.Diff(before, claimed), 16);
+                    e.It = DupeWatch.Top(DupeWatch.Diff(before, claimed), DupeWatch.MaxItemsInLine);
                 Append(path, e);
             }
             catch (Exception ex)
@@ -231,7 +231,7 @@ namespace ValheimMMO.Server
         static void Append(string path, Entry e)
         {
             // Every line written keeps at most the 16 largest item changes.
-            e.It = DupeWatch.Top(e.It, 16);
+            e.It = DupeWatch.Top(e.It, DupeWatch.MaxItemsInLine);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.AppendAllText(path, JsonConvert.SerializeObject(e, LineSettings) + "\n", Utf8);
         }
