@@ -687,9 +687,9 @@ namespace ValheimMMO.Classes
                     }
                     // Only a parameter the animator has, with the matching type, is accepted.
                     // Emote rows return earlier and are never checked against the animator.
-                    if (!string.IsNullOrEmpty(name) && pars.TryGetValue(name, out AnimatorControllerParameterType at2)
-                        && (type != Type.Bool || at2 == AnimatorControllerParameterType.Bool)
-                        && (type != Type.Trigger || at2 == AnimatorControllerParameterType.Trigger))
+                    if (!string.IsNullOrEmpty(name) && pars.TryGetValue(name, out AnimatorControllerParameterType paramType)
+                        && (type != Type.Bool || paramType == AnimatorControllerParameterType.Bool)
+                        && (type != Type.Trigger || paramType == AnimatorControllerParameterType.Trigger))
                         return new Resolved { Type = type, Name = name, From = s };
                 }
                 // Missing.Add is true only the first time, so each unresolved spec is logged once

@@ -628,11 +628,11 @@ namespace ValheimMMO.Classes
             // then follows the parent.
             if (parent != null) go.transform.SetParent(parent, true);
 
-            var td2 = go.GetComponent<TimedDestruction>();
+            var timer = go.GetComponent<TimedDestruction>();
             // Lifetime is our own life if given, else the prefab's TimedDestruction timeout plus
             // 0.5 s (2 s becomes 2.5 s), else 5 s.
             float end = Time.time + (life > 0f ? life
-                : td2 != null ? td2.m_timeout + 0.5f : 5f);
+                : timer != null ? timer.m_timeout + 0.5f : 5f);
             // Once Until passes, Tick fades the copy and drops it from Lives, so a fading copy no
             // longer counts against Cap.
             Lives.Add(new Live { Go = go, Until = end, Mine = m.Mine });

@@ -154,9 +154,9 @@ namespace ValheimMMO.Stats
                 float factor = 1f;
                 bool spell = hit.m_skill == Skills.SkillType.ElementalMagic;
                 float critChance = spell ? StatCalculator.SpellCritChance(stats) : StatCalculator.CritChance(stats);
-                bool? crit2 = null;
+                bool? tableCrit = null;
                 // The attack table runs only against non-players outside the arena. In that case
-                // crit2 carries the table's crit result, and when it stays null the crit is rolled
+                // tableCrit carries the table's crit result, and when it stays null the crit is rolled
                 // below.
                 if (!__instance.IsPlayer() && !Battlegrounds.BgClient.InArena && CombatTable.Enabled)
                 {
@@ -181,7 +181,7 @@ namespace ValheimMMO.Stats
                     // A glancing blow scales the factor rather than addMult, so crit bonuses do
                     // not change the glancing penalty.
                     if (o == AttackOutcome.Glancing) factor *= glancing;
-                    crit2 = o == AttackOutcome.Crit;
+                    tableCrit = o == AttackOutcome.Crit;
                     factor *= StatCalculator.LevelGapDamage(level, World.MobLevels.EffectiveLevel(__instance));
                 }
                 else if (!__instance.IsPlayer() && !Battlegrounds.BgClient.InArena)
@@ -245,8 +245,8 @@ namespace ValheimMMO.Stats
                 bool pet = hit.m_skill == Skills.SkillType.Bows || hit.m_skill == Skills.SkillType.Crossbows;
                 addMult += Combat.ConsumeEmpowers(__instance, hit, IsMelee(hit.m_skill), pet);
                 bool crit = false;
-                // A table result wins. The chance roll is used only when crit2 is null.
-                if (crit2 ?? (capture ? DamageCapture.Chance("crit:" + DamageCapture.Source, critChance)
+                // A table result wins. The chance roll is used only when tableCrit is null.
+                if (tableCrit ?? (capture ? DamageCapture.Chance("crit:" + DamageCapture.Source, critChance)
                     : UnityEngine.Random.value * 100f < critChance))
                 {
                     bool deadeye = cls != null && cls.Resource == ResourceType.Energy
