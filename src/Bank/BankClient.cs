@@ -1550,8 +1550,8 @@ namespace ValheimMMO.Bank
             {
                 _scrollbar.numberOfSteps = _scrollRange + 1;
                 _scrollbar.size = (float)(shown - 1) / (shown - 1 + _scrollRange);
-                float want2 = (float)_scroll / _scrollRange;
-                if (Mathf.Abs(_scrollbar.value - want2) > 0.001f) _scrollbar.value = want2;
+                float scrollValue = (float)_scroll / _scrollRange;
+                if (Mathf.Abs(_scrollbar.value - scrollValue) > 0.001f) _scrollbar.value = scrollValue;
             }
             finally { _settingBar = false; }
         }

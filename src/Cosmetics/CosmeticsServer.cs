@@ -280,13 +280,13 @@ namespace ValheimMMO.Cosmetics
                 return;
             }
             // One cosmetic per slot: wearing one takes the other off.
-            var kept2 = CosmeticCatalog.Split(WornOf(character)).Where(x => CosmeticCatalog.Get(x)?.Slot != def.Slot).ToList();
+            var keptIds = CosmeticCatalog.Split(WornOf(character)).Where(x => CosmeticCatalog.Get(x)?.Slot != def.Slot).ToList();
             if (on)
             {
-                kept2.Add(def.Id);
+                keptIds.Add(def.Id);
             }
             // Filtering again also removes pieces the character is no longer entitled to.
-            string csv = Allowed(account, CosmeticCatalog.Clean(kept2), character);
+            string csv = Allowed(account, CosmeticCatalog.Clean(keptIds), character);
             SetWorn(character, csv);
             SendMine(sender, account, character, "");
             Broadcast(character, csv);

@@ -230,13 +230,13 @@ public static class QuickStack
             // A chest is only a target if it already holds something the bags carry.
             if (!c.GetInventory().GetAllItems().Any(i => names.Contains(i.m_shared.m_name)))
                 continue;
-            string why2 = Refuse(c, view, p);
+            string refusal = Refuse(c, view, p);
             // Other refusals stay in Targets so the report can count them as skipped.
-            if (why2 == NotAChest) continue;
+            if (refusal == NotAChest) continue;
             Targets.Add(new Target
             {
                 Chest = c, View = view, Zdo = view.GetZDO().m_uid.ToString(),
-                Distance = d, Status = why2 // null = will ask
+                Distance = d, Status = refusal // null = will ask
             });
         }
         // Nearest first: Finish fills the opened chests in this order.

@@ -468,9 +468,9 @@ namespace ValheimMMO.Loot
                 if (found.Count == 0) { undiscovered = pick; return null; }
                 pick = found[UnityEngine.Random.Range(0, found.Count)];
             }
-            var data2 = MakeGear(pick, tier, rarity, role);
-            if (data2 != null) data2.m_customData["ValheimMMO.WorldDrop"] = "?";
-            return data2;
+            var gear = MakeGear(pick, tier, rarity, role);
+            if (gear != null) gear.m_customData["ValheimMMO.WorldDrop"] = "?";
+            return gear;
         }
 
         public static ItemDrop.ItemData MakeGear(string name, int tier, Rarity rarity, ItemRole role,
