@@ -403,8 +403,7 @@ namespace ValheimMMO.Classes
             // Out of combat, each point of Spirit adds 1.5% on top of the multiplier. Example:
             // Intellect 50 gives (3 + 1.5) = 4.5/s base. With Spirit 20 and a multiplier of 1.5,
             // that is 4.5 * 1.5 * 1.3 ≈ 8.8/s, before the saga and dungeon factors.
-            float rate = baseRegen * (OutOfCombat ? OutOfCombatRegen * (1f + spirit * SpiritManaRegenPct / BaseMax) * Progression.Saga.ManaRegenFactor(player) * Dungeons.DungeonRegen.For(player, true) : InCombatRegen);
-            return rate;
+            return baseRegen * (OutOfCombat ? OutOfCombatRegen * (1f + spirit * SpiritManaRegenPct / BaseMax) * Progression.Saga.ManaRegenFactor(player) * Dungeons.DungeonRegen.For(player, true) : InCombatRegen);
         }
 
         // the share of normal regeneration that comes back within the five seconds after a Mana spend

@@ -148,8 +148,7 @@ namespace ValheimMMO.Loot
             if (m == null || original == null) return null;
             Texture2D tex = TextureFile(set, m.Texture);
             if (tex == null) return original;
-            var mat = new Material(original) { name = "MMO_" + key, mainTexture = tex };
-            return mat;
+            return new Material(original) { name = "MMO_" + key, mainTexture = tex };
         }
 
         private static Material MaterialFor(GameObject prefab, string set, string key)
