@@ -338,14 +338,14 @@ namespace ValheimMMO.Classes
         {
             // The Hit model, or a caller that passes no damage (the default -1), always gets the
             // flat 5 Rage.
-            if (!DamageRage || damage <= 0f) return 5f;
+            if (!DamageRage || damage <= 0f) return RagePerHit;
             int level = Player.m_localPlayer != null ? Progression.LevelSync.CombatLevel(Player.m_localPlayer) : 1;
             float expected = ExpectedHit(level);
             if (_hitAverage <= 0f) _hitAverage = expected;
             // the damage dealt against the usual hit, between 30% and 250% of RagePerHit
             float ratio = Mathf.Clamp(damage / Mathf.Max(1f, _hitAverage), RageHitMinRatio, RageHitMaxRatio);
             _hitAverage = Mathf.Lerp(_hitAverage, Mathf.Clamp(damage, expected * ManaRegenWhileCasting, expected * 4f), 0.1f);
-            return 5f * ratio;
+            return RagePerHit * ratio;
         }
 
         public static float ExpectedHit(int level)

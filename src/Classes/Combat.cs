@@ -581,7 +581,7 @@ namespace ValheimMMO.Classes
 
             long tick = ZNet.instance.GetTime().Ticks;
             if (tick < view.GetZDO().GetLong(HexFreeKey, 0)) return;
-            const float baseSeconds = 2f;
+            const float baseSeconds = HexSlowSeconds;
             float seconds = baseSeconds * (hit.GetAttacker() == Player.m_localPlayer ? SpecMastery.SlowDuration(Player.m_localPlayer) : 1f);
             var effect = ScriptableObject.CreateInstance<SE_HexSlow>();
             effect.name = SE_HexSlow.Name;
@@ -589,7 +589,7 @@ namespace ValheimMMO.Classes
             sem.AddStatusEffect(effect, false, 0, 0f, -1);
             // The lockout is stored on the ZDO so every peer sees it. There are 10,000,000 ticks
             // per second, so a 2 second slow locks further slows out for 6 seconds from now.
-            view.GetZDO().Set(HexFreeKey, tick + (long)((seconds + 4f) * 10000000));
+            view.GetZDO().Set(HexFreeKey, tick + (long)((seconds + HexSlowLockout) * 10000000));
         }
 
         /// <summary>A heal reads the same stat sheet as damage, so it is recomputed by the

@@ -138,7 +138,7 @@ namespace ValheimMMO.Classes {
             if (!IsShareable(id)) refusal = "not a buff others can get";
             else if (float.IsNaN(strength) || strength <= 0f || strength > MaxStrength || float.IsNaN(seconds)) refusal = "not a real strength or length";
             else if (caster == null || !caster.IsReady() || host == null && (recipient == null || !recipient.IsReady())) refusal = "a player is not online";
-            else if (Vector3.Distance(caster.GetRefPos(), host != null ? host.transform.position : recipient.GetRefPos()) > Range + 15f) refusal = "too far apart";
+            else if (Vector3.Distance(caster.GetRefPos(), host != null ? host.transform.position : recipient.GetRefPos()) > Range + RangeSlack) refusal = "too far apart";
             else if (!Allow(sender)) refusal = "too many at once";
             // A buff on yourself is always allowed; otherwise a duel on either side blocks it.
             else if (sender != target && (Duels.InDuel(caster.m_playerName) || Duels.InDuel(recipientName))) refusal = "in a duel";

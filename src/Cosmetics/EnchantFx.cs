@@ -167,7 +167,7 @@ namespace ValheimMMO.Cosmetics {
       level = share >= StrongShare ? 2 : 1;
 
       // Named and legendary weapons glow the brightest.
-      if (Legendaries.IsLegendary(item!) || NamedItems.IsNamed(item!)) level = 3;
+      if (Legendaries.IsLegendary(item!) || NamedItems.IsNamed(item!)) level = MaxLevel;
 
       // Runs after the legendary check, so a legendary caster still shows level 1.
       if (IsCaster(item)) level = 1; // cosmetic only, never stronger than its element
