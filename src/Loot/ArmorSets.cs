@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Configuration;
 using HarmonyLib;
-using ItemDataLib = ItemDrop.ItemData;
+using ItemData = ItemDrop.ItemData;
 using ItemType = ItemDrop.ItemData.ItemType;
 using Jotunn.Configs;
 using Jotunn.Entities;
@@ -198,7 +198,7 @@ namespace ValheimMMO.Loot
                 // A missing base skips the whole piece: no item, no tier and no recipe.
                 if (bdrop == null) { Plugin.Log.LogWarning("Armor sets: base prefab " + d.Base + " not found for " + d.Prefab); continue; }
                 CustomItem ci = new CustomItem(d.Prefab, d.Base);
-                ItemDataLib.SharedData sh = ci.ItemDrop.m_itemData.m_shared;
+                ItemData.SharedData sh = ci.ItemDrop.m_itemData.m_shared;
                 // The base armour is read from the vanilla prefab itself, so the per-level ratio
                 // below uses the base's value and not the one overwritten on the clone. For
                 // example, base 14 with 2 per level and a new armour of 21 gives 3 per level.
@@ -265,7 +265,7 @@ namespace ValheimMMO.Loot
 
         // Repaints the worn model itself, pixel by pixel (SetPalettes): the vanilla atlas's own
         // colours stay visible, shifted onto a palette. The icons are remapped the same way.
-        private static void RecolorPalette(GameObject prefab, ItemDataLib.SharedData sh, SetPalettes.Pal pal)
+        private static void RecolorPalette(GameObject prefab, ItemData.SharedData sh, SetPalettes.Pal pal)
         {
             // A material shared by several renderers is copied once, and every renderer then gets
             // that same copy.
@@ -302,7 +302,7 @@ namespace ValheimMMO.Loot
             }
         }
 
-        private static void Recolor(GameObject prefab, ItemDataLib.SharedData sh, Color tint, bool ringMail, bool steel = false)
+        private static void Recolor(GameObject prefab, ItemData.SharedData sh, Color tint, bool ringMail, bool steel = false)
         {
             var cache = new Dictionary<Material, Material>();
             Material Tinted(Material m)

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using ValheimMMO.Classes;
-using DropType = ItemDrop.ItemData.ItemType;
+using ItemType = ItemDrop.ItemData.ItemType;
 
 namespace ValheimMMO.Loot
 {
@@ -22,7 +22,7 @@ namespace ValheimMMO.Loot
         /// <summary>
         /// Short aliases keep each row of the Defs table on one line.
         /// </summary>
-        const DropType Helm = DropType.Helmet, Chest = DropType.Chest, Legs = DropType.Legs;
+        const ItemType Helm = ItemType.Helmet, Chest = ItemType.Chest, Legs = ItemType.Legs;
 
         /// <summary>
         /// One recipe entry: an item prefab name and how many of it are needed.
@@ -33,7 +33,7 @@ namespace ValheimMMO.Loot
         /// Every Hall piece goes through here, so all of them are Mail weight and carry the Hall
         /// role; slot, tier, station and cost vary per piece.
         /// </summary>
-        private static ArmorSets.Def P(string id, string slot, DropType type, string name,
+        private static ArmorSets.Def P(string id, string slot, ItemType type, string name,
             string text, string baseName, string tint, int tier, string station, string prof,
             int skill, bool gated, params KeyValuePair<string, int>[] cost)
         {
