@@ -65,7 +65,7 @@ namespace ValheimMMO.Loot
             var def = Get(id);
             if (def == null || def.Colour == null) { return null; }
             Color c;
-            return ColorUtility.TryParseHtmlString(def.Colour, out c) ? (Color?)c : null;
+            return ColorUtility.TryParseHtmlString(def.Colour, out c) ? c : null;
         }
 
         // Cached per texture and dye, so each dyed copy is built only once.

@@ -221,7 +221,7 @@ public static class Discovery
         }
         // A single piece repeats its line as the toast. Several pieces get one summary toast.
         Toast.Show(added.Count == 1
-            ? (string)LastAnnounce
+            ? LastAnnounce
             : $"Discovered {added.Count} items: they can now drop in the world.", Theme.Good, 4);
     }
 

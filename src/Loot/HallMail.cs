@@ -55,7 +55,7 @@ namespace ValheimMMO.Loot
             // it does not know.
             ArmorSets.Def d = prefab == null ? null : ArmorSets.Get(prefab);
             // ItemRole.None becomes null, so callers never see None as a forced role.
-            return d == null || d.Role == ItemRole.None ? null : (ItemRole?)d.Role;
+            return d == null || d.Role == ItemRole.None ? null : d.Role;
         }
 
         /// <summary>True for a Hall-set mail piece.</summary>

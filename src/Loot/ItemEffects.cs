@@ -107,7 +107,7 @@ namespace ValheimMMO.Loot
                 {
                     // The kind decides which action list applies. Trigger and chance are checked
                     // for procs only.
-                    if (!(d.Kind == "proc" ? ProcActions : d.Kind == "equip" ? EquipActions : (string[])UseActions).Contains(d.Action))
+                    if (!(d.Kind == "proc" ? ProcActions : d.Kind == "equip" ? EquipActions : UseActions).Contains(d.Action))
                         yield return $"{d.Id}: action {d.Action} on a {d.Kind}";
                     if (d.Kind == "proc" && !Triggers.Contains(d.Trigger)) yield return $"{d.Id}: trigger {d.Trigger}";
                     if (d.Kind == "proc" && (d.Chance <= 0f || d.Chance > 1f)) yield return $"{d.Id}: chance {d.Chance}";

@@ -583,7 +583,7 @@ namespace ValheimMMO.Loot
             if (CasterOffhands.Is(item)) return 0.30f;
             if (CasterWeapons.IsStaff(item)) return 1.4f;
             if (CasterWeapons.IsCastingStaff(item) && CasterWeapons.IsCasterWeapon(
-                (item.m_dropPrefab as GameObject)?.name)) return 1.3f;
+                item.m_dropPrefab?.name)) return 1.3f;
             if (Jewelry.KindOf(item) == JewelryKind.Belt) return 0.55f * Belts.StatBudgetFactor;
             if (ArmorPieces.IsPiece(item)) return ArmorPieces.StatShare(item);
             if (Jewelry.IsJewelry(item)) return 0.55f;
@@ -644,7 +644,7 @@ namespace ValheimMMO.Loot
             if (newStats && !item.IsWeapon() && !CasterWeapons.IsCasterGear(item) && !Quivers.IsQuiver(item))
                 role = ValheimMMO.Classes.ArmorWeights.FitRole(item, role);
             // A forced Hall role overrides the fitted role on non-weapons.
-            if (HallMail.ForcedRole((item.m_dropPrefab as GameObject)?.name) is ItemRole hr && !item.IsWeapon())
+            if (HallMail.ForcedRole(item.m_dropPrefab?.name) is ItemRole hr && !item.IsWeapon())
                 role = hr;
             item.m_customData["ValheimMMO.Role"] = role.ToString();
             // Spell gear with an extra caster roll gets one more line.
@@ -866,7 +866,7 @@ namespace ValheimMMO.Loot
         public static Stats.StatType? ElementStat(ItemDrop.ItemData item)
         {
             if (item == null) return null;
-            var name = (item.m_dropPrefab as GameObject)?.name;
+            var name = item.m_dropPrefab?.name;
             // Priority: the wand element, then a spellbound definition, then fixed staff names.
             if (Wands.IsWand(item)) return SchoolOf(Wands.ElementOf(item));
             var sb = name == null ? null : CasterWeapons.Get(name);

@@ -41,7 +41,7 @@ namespace ValheimMMO.Loot
             string html = q != null && !string.IsNullOrEmpty(q.Tint) ? q.Tint : null;
             // Null when no quest def owns the prefab, its tint is empty, or the HTML colour fails
             // to parse.
-            return html != null && ColorUtility.TryParseHtmlString(html, out var c) ? c : (Color?)null;
+            return html != null && ColorUtility.TryParseHtmlString(html, out var c) ? c : null;
         }
 
         public static Color WeightColor(Classes.ArmorWeight w)

@@ -168,7 +168,7 @@ namespace ValheimMMO.Loot
         public static ItemDrop.ItemData Worn(Player p)
         {
             if (p == null) return null;
-            var inv = ((Humanoid)p).GetInventory();
+            var inv = p.GetInventory();
             if (inv == null) return null;
             // The worn quiver is the first quiver item whose slot marker equals Slot.
             return inv.GetAllItems().FirstOrDefault(i => i.m_customData.TryGetValue("ValheimMMO.JewelrySlot", out var s) && s == Slot && IsQuiver(i));
@@ -251,9 +251,9 @@ namespace ValheimMMO.Loot
             // The current ammo stack is kept while it is still this prefab and still in the bags,
             // so nocking does not hop between stacks. Otherwise the smallest non-empty stack is
             // taken, so small stacks are used up first.
-            if (cur != null && cur.m_dropPrefab != null && cur.m_dropPrefab.name == prefab && ((Humanoid)p).GetInventory().ContainsItem(cur)) return cur;
+            if (cur != null && cur.m_dropPrefab != null && cur.m_dropPrefab.name == prefab && p.GetInventory().ContainsItem(cur)) return cur;
             ItemDrop.ItemData best = null;
-            foreach (var i in ((Humanoid)p).GetInventory().GetAllItems())
+            foreach (var i in p.GetInventory().GetAllItems())
                 if (i.m_dropPrefab != null && i.m_dropPrefab.name == prefab && i.m_stack > 0)
                     if (best == null || i.m_stack < best.m_stack) best = i;
             return best;

@@ -498,7 +498,7 @@ namespace ValheimMMO.Loot
                 StatType main = ItemRoles.MainStat(role, StatFocus.Damage);
                 if (LootRoller.GetItemStat(item, main) > 0f) return main;
             }
-            return LootRoller.GetItemStat(item, StatType.Stamina) > 0f ? StatType.Stamina : (StatType?)null;
+            return LootRoller.GetItemStat(item, StatType.Stamina) > 0f ? StatType.Stamina : null;
         }
 
         /// <summary>A stat's points: what its current value carries, kept as points rather

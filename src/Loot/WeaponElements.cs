@@ -193,7 +193,7 @@ namespace ValheimMMO.Loot
         {
             // User input is lowercased before lookup; null or an unknown name gives null.
             int i = name == null ? -1 : Array.IndexOf(Names, name.ToLowerInvariant());
-            return i >= 0 ? (WandElement?)(WandElement)i : null;
+            return i >= 0 ? (WandElement)i : null;
         }
 
         /// <summary>Adds the bonus to the item's damage.</summary>
