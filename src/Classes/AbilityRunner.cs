@@ -853,7 +853,7 @@ namespace ValheimMMO.Classes
         {
             if (ability == null || ability.Range <= 0f || p == null) return false;
             Character target = ability.RangeOnAllies ? TargetTracker.Friend(p) : TargetTracker.Selected;
-            if (target == null || target == (Character)p || target.IsDead()) return false;
+            if (target == null || target == p || target.IsDead()) return false;
             if (!ability.RangeOnAllies && !Combat.Hostile(p, target)) return false;
             // The mask is built on first use and cached. 0 means it has not been built yet.
             if (_sightMask == 0)
@@ -876,7 +876,7 @@ namespace ValheimMMO.Classes
             Character target = ability.RangeOnAllies ? TargetTracker.Friend(p) : TargetTracker.Selected;
             // With no valid target this gate passes, and the target requirement is left to
             // NeedsEnemy.
-            if (target == null || target == (Character)p || target.IsDead()) return false;
+            if (target == null || target == p || target.IsDead()) return false;
             if (!ability.RangeOnAllies && !Combat.Hostile(p, target)) return false;
             // The target's radius extends the range, so large creatures can be reached from their
             // edge. For example, range 30 and radius 2 allow 32m centre to centre.

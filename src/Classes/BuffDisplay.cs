@@ -128,7 +128,7 @@ namespace ValheimMMO.Classes
             if (parts.Length < 2) return 0f;
             if (!float.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float left)) return 0f;
             if (!long.TryParse(parts[1], out long until)) return 0f;
-            return ((double)until - ZNet.instance.GetTimeSeconds()) > 0 ? left : 0f;
+            return (until - ZNet.instance.GetTimeSeconds()) > 0 ? left : 0f;
         }
 
         /// <summary>
@@ -179,7 +179,7 @@ namespace ValheimMMO.Classes
                 if (!All.TryGetValue(fields[0], out Info info)) continue;
                 if (!long.TryParse(fields[1], out long until)) continue;
                 if (!float.TryParse(fields[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float strength)) continue;
-                float left = (float)((double)until - clock);
+                float left = (float)(until - clock);
                 // Entries past their deadline stay in the ZDO until the owner next publishes, so
                 // they are dropped here.
                 if (left <= 0f) continue;

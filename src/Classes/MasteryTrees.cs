@@ -805,7 +805,7 @@ namespace ValheimMMO.Classes
 
         /// <summary>Healing bonus fraction from healer spec points.</summary>
         public static float SpecHealing(Player p) =>
-            (float)SpecPoints(p, SpecRole.Healer) * HealingPerHealerPoint / 100f;
+            SpecPoints(p, SpecRole.Healer) * HealingPerHealerPoint / 100f;
 
         /// <summary>Per-point text for the info panel's spec lines.</summary>
         public static string RoleText(SpecRole role) => role switch

@@ -125,7 +125,7 @@ namespace ValheimMMO.Classes
             if (frac <= 0f || amount <= 0f) return;
             // For example, 200 maximum health caps the shield at 20. A 100 heal at 40 points (frac
             // 0.2) also gives 20.
-            float cap = ((Character)p).GetMaxHealth() * SeerShieldMaxHealth / 100f;
+            float cap = p.GetMaxHealth() * SeerShieldMaxHealth / 100f;
             float shield = Mathf.Min(amount * frac, cap);
             if (shield <= Combat.AbsorbLeft) return; // a bigger shield already stands in the way
             Combat.AddAbsorb(shield, SeerShieldSeconds);

@@ -109,7 +109,7 @@ namespace ValheimMMO.Classes
             bool changed = false;
             // Without a class, every tracked skill is seeded; with one, the class's counted
             // weapons are. Unarmed is always included, and existing entries are never touched.
-            foreach (Skills.SkillType s in (def == null ? (IEnumerable<Skills.SkillType>)Types : def.Weapons.Where(Counts)).Concat(new[] { Skills.SkillType.Unarmed }))
+            foreach (Skills.SkillType s in (def == null ? Types : def.Weapons.Where(Counts)).Concat(new[] { Skills.SkillType.Unarmed }))
             {
                 // An unseeded skill read as the old level's cap, so saving that value keeps it
                 // there instead of letting it jump to the new cap.

@@ -130,7 +130,7 @@ namespace ValheimMMO.Stats
 
             // Only the local player's hits on other characters are resolved here. Everything else
             // takes the game's normal path.
-            if (hit.GetAttacker() == (Character)local && __instance != (Character)local)
+            if (hit.GetAttacker() == local && __instance != local)
             {
                 // The PvP factor is applied before the raw-mode check, so raw hits are scaled by
                 // it too.
@@ -304,7 +304,7 @@ namespace ValheimMMO.Stats
             var local = Player.m_localPlayer;
             // This only handles hits on the local player from someone else. Self-inflicted hits
             // are left to the game.
-            if (local == null || hit == null || __instance != (Character)local || hit.GetAttacker() == (Character)local) return true;
+            if (local == null || hit == null || __instance != local || hit.GetAttacker() == local) return true;
 
             // PvP class protection applies independently of raw mode.
             if (hit.GetAttacker() is Player attacker && !Combat.CanPvP(local, attacker)) return false;
