@@ -744,7 +744,7 @@ namespace ValheimMMO.Bank
             switch (BankBags.CellAt(_sockets, _bagSlots, x, y))
             {
                 case BankCell.SocketLocked: return "Buy that bag slot first";
-                case BankCell.SocketOpen: return Fits(item, x, y) ? (string)null : "Only bags go in a bag slot";
+                case BankCell.SocketOpen: return Fits(item, x, y) ? null : "Only bags go in a bag slot";
                 case BankCell.Closed: return "That slot is closed";
                 default: return null;
             }
@@ -1266,12 +1266,12 @@ namespace ValheimMMO.Bank
             if (_buySocketButton == null)
             {
                 _buySocketButton = CloneButton(gui, panel, BuyMark, "Buy bag slot",
-                    (UnityEngine.Events.UnityAction)(() =>
+                    () =>
                     {
                         if (_view == null || !Bags1 || _view.Sockets >= _view.MaxSockets) return;
                         if (Time.unscaledTime < _confirmUntil) { _confirmUntil = 0f; BuySocket(_view.Sockets); return; }
                         _confirmUntil = Time.unscaledTime + 4f;
-                    }));
+                    });
                 if (_buySocketButton != null) Extras.Add(_buySocketButton);
             }
             if (_buySocketButton != null)

@@ -62,7 +62,7 @@ namespace ValheimMMO.Bank
 
         public static bool Active => ZNet.instance != null && ZNet.instance.IsServer() && _banks != null;
         // Every bank on the server (while Active).
-        public static IEnumerable<BankAccount> All => _banks == null ? Enumerable.Empty<BankAccount>() : (IEnumerable<BankAccount>)_banks.Values;
+        public static IEnumerable<BankAccount> All => _banks == null ? Enumerable.Empty<BankAccount>() : _banks.Values;
         // What a row costs.
         public static long PriceOfRow(int row) => row >= 0 && row < RowPrice.Length ? RowPrice[row] : 0;
 

@@ -450,9 +450,9 @@ namespace ValheimMMO.Currency
                 samples.Add(new Sample
                 {
                     Name = c.Name, Level = last.Lv, Wallet = last.G,
-                    Earned = days.Sum(e => (long)Math.Max(0, e.Dg)),
-                    Spent = days.Sum(e => (long)Math.Max(0, -e.Dg)),
-                    Seconds = days.Sum(e => (long)e.S),
+                    Earned = days.Sum(e => Math.Max(0, e.Dg)),
+                    Spent = days.Sum(e => Math.Max(0, -e.Dg)),
+                    Seconds = days.Sum(e => e.S),
                 });
             }
             return samples;
@@ -472,7 +472,7 @@ namespace ValheimMMO.Currency
             // and steps coin toward 1.0.
             if (!Data.Frozen || x.Held) // frozen: read and report, never move
             {
-                newly = Next(sugg, baseLevers, x.Inflation, x.Active, x.Active > 0 ? x.WalletRatio : (double?)null);
+                newly = Next(sugg, baseLevers, x.Inflation, x.Active, x.Active > 0 ? x.WalletRatio : null);
                 Data.Repair = newly.Repair;
                 Data.Cut = newly.Cut;
                 Data.Drop = newly.Drop;
@@ -488,7 +488,7 @@ namespace ValheimMMO.Currency
             var day = new Day
             {
                 DayText = today, Active = x.Active,
-                Inflation = x.Inflation.HasValue ? (double?)Math.Round(x.Inflation.Value, 3) : null,
+                Inflation = x.Inflation.HasValue ? Math.Round(x.Inflation.Value, 3) : null,
                 Wallet = Math.Round(x.WalletRatio, 3), Sink = Math.Round(x.SinkRatio, 3), Score = Math.Round(x.Score, 3),
                 Suggested = newly.Repair, Cut = newly.Cut,
                 Applied = applied.Repair, AppliedCut = applied.Cut,

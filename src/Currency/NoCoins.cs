@@ -267,7 +267,7 @@ namespace ValheimMMO.Currency
         {
             if (Player.m_localPlayer == null) return true;
             // The purse is a long; the shop's int readout is held at int.MaxValue.
-            __result = (int)Math.Min((long)int.MaxValue, Gold.Get(Player.m_localPlayer));
+            __result = (int)Math.Min(int.MaxValue, Gold.Get(Player.m_localPlayer));
             return false;
         }
 

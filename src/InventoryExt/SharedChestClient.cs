@@ -263,7 +263,7 @@ namespace ValheimMMO.InventoryExt
                 // Keep at least the chest's own height, and grow it to
                 // cover every item the server sent.
                 int least = Mathf.Max(_open.m_height,
-                    _mirror.GetAllItems().Select(i => (int)i.m_gridPos.y + 1).DefaultIfEmpty(0).Max());
+                    _mirror.GetAllItems().Select(i => i.m_gridPos.y + 1).DefaultIfEmpty(0).Max());
                 if (least != _mirror.GetHeight()) _mirror.SetHeight(least);
             }
             finally { _applying = false; }

@@ -247,7 +247,7 @@ namespace ValheimMMO.Pets
             float? old = TestChance;
             // Without force, TestChance is null, so the normal chances apply rather than the saved
             // value.
-            TestChance = force ? 1f : (float?)null;
+            TestChance = force ? 1f : null;
             try
             {
                 object before = PetServer.AdminInfo(character);

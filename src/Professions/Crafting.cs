@@ -306,7 +306,7 @@ namespace ValheimMMO.Professions {
         public static SkillColor? ColorOfRecipe(Player p, Recipe recipe) {
             string prof = RecipeProfession(recipe, out float unlockSkill);
             // Null for a profession the player does not know, so those recipes get no color.
-            return prof != null && Knows(p, prof) ? ProfessionData.ColorOf(Skill(p, prof), unlockSkill) : (SkillColor?)null;
+            return prof != null && Knows(p, prof) ? ProfessionData.ColorOf(Skill(p, prof), unlockSkill) : null;
         }
 
         /// <summary>Profession that owns a crafted item's recipe (null if none).</summary>

@@ -58,7 +58,7 @@ namespace ValheimMMO.Professions
 
         /// <summary>The tool that covers salvaging or reforging an item; the hammer when no other fits.</summary>
         public static Tool ForSalvageOrReforge(ItemDrop.ItemData item) =>
-            OfProfession((item == null ? default(CraftProfession) : (CraftProfession)Reforge.ProfessionOf(item)).ToString()) ?? Hammer;
+            OfProfession((item == null ? default(CraftProfession) : Reforge.ProfessionOf(item)).ToString()) ?? Hammer;
 
         // ---------------------------------------------------------------- gating
 

@@ -418,7 +418,7 @@ namespace ValheimMMO.Progression
             Achievements.Reach(p, "beta:cappedclasses", classes.Count);
 
             // Played in the beta, counted in days: once per UTC day, however often the scan runs.
-            long today = (long)(DateTime.UtcNow.Date.Ticks / TimeSpan.TicksPerDay);
+            long today = DateTime.UtcNow.Date.Ticks / TimeSpan.TicksPerDay;
             if (Achievements.Counter(p, "beta:lastday") != today)
             {
                 Achievements.Reach(p, "beta:lastday", today);

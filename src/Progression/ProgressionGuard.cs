@@ -487,7 +487,7 @@ namespace ValheimMMO.Progression
                 string name = Localization.instance.Localize(it.m_shared.m_name);
                 WeaponSets.Remove(p, it);
                 it.m_customData.Remove("ValheimMMO.JewelrySlot");   // takes jewelry out of its slot
-                if (it.m_equipped) ((Humanoid)p).UnequipItem(it, false);
+                if (it.m_equipped) p.UnequipItem(it, false);
                 // Stats are invalidated after each removal so the next read sees the lighter
                 // loadout.
                 Stats.StatCalculator.Invalidate();
