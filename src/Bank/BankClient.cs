@@ -65,7 +65,7 @@ namespace ValheimMMO.Bank
         /// <summary>
         /// Layout 1 is the one with bag slots. The rows bar is shown for layout 0 only.
         /// </summary>
-        static bool Bags1 { get { return _view != null && _view.Layout == 1; } }
+        static bool Bags1 { get { return _view != null && _view.Layout == (int)BankLayout.Bags; } }
 
         public static BankView View { get { return _view; } }
 
@@ -79,7 +79,7 @@ namespace ValheimMMO.Bank
         // --- reopening -----------------------------------------------------------------------
         // The window keeps its height between openings, so the layout it was last built with has to
         // count as well as the contents.
-        static int WindowHeight(BankView v) { return v.Layout != 1 ? Mathf.Clamp(v.Rows, 1, 8) : 21; }
+        static int WindowHeight(BankView v) { return v.Layout != (int)BankLayout.Bags ? Mathf.Clamp(v.Rows, 1, 8) : 21; }
         static string _windowKey = "";
         /// <summary>
         /// The layout, socket count and bag slot counts joined into one key, such as "1:2:"
@@ -1583,7 +1583,7 @@ namespace ValheimMMO.Bank
         static void UpdateBar()
         {
             // The rows bar belongs to layout 0 only, and only while the window is open.
-            if (!IsOpen || _view == null || _view.Layout != 0)
+            if (!IsOpen || _view == null || _view.Layout != (int)BankLayout.Flat)
             {
                 if (_bar != null && _bar.gameObject.activeSelf) _bar.gameObject.SetActive(false);
                 return;

@@ -146,7 +146,7 @@ namespace ValheimMMO.Bank
             BankAccount a;
             // A missing bank is made here on first lookup and isn't saved until something calls
             // Save. Seq starts from the clock, kept below 100000000 so it fits an int.
-            if (!_banks.TryGetValue(name, out a)) _banks[name] = a = new BankAccount { Name = name, Updated = Now, Layout = Social.FeatureSwitches.BankBags ? 1 : 0, Seq = (int)(Now % 100000000L) };
+            if (!_banks.TryGetValue(name, out a)) _banks[name] = a = new BankAccount { Name = name, Updated = Now, Layout = Social.FeatureSwitches.BankBags ? (int)BankLayout.Bags : (int)BankLayout.Flat, Seq = (int)(Now % 100000000L) };
             return a;
         }
 
@@ -175,13 +175,13 @@ namespace ValheimMMO.Bank
             MaxRows = MaxRows,
             Width = Width,
             Seq = a.Seq,
-            NextRowPrice = a.Layout == 0 && a.Rows < MaxRows ? PriceOfRow(a.Rows + 1) : 0,
+            NextRowPrice = a.Layout == (int)BankLayout.Flat && a.Rows < MaxRows ? PriceOfRow(a.Rows + 1) : 0,
             Layout = a.Layout,
             Sockets = a.Sockets,
             MaxSockets = 6,
             Copper = a.Copper,
             SocketPrices = SocketPrices,
-            NextSocketPrice = a.Layout == 1 ? BankBags.NextPrice(SocketPrices, a.Sockets) : 0,
+            NextSocketPrice = a.Layout == (int)BankLayout.Bags ? BankBags.NextPrice(SocketPrices, a.Sockets) : 0,
             Items = a.Items.OrderBy(i => i.Y).ThenBy(i => i.X).ToList(),
         };
 
@@ -206,7 +206,7 @@ namespace ValheimMMO.Bank
             // Rows is clamped to 3..8, any Layout but 1 becomes 0, and Sockets is clamped to 0..6;
             // the items are kept as they came. Any bank already under this name is replaced.
             bank.Rows = Math.Max(StartRows, Math.Min(MaxRows, bank.Rows));
-            bank.Layout = bank.Layout == 1 ? 1 : 0;
+            bank.Layout = bank.Layout == (int)BankLayout.Bags ? (int)BankLayout.Bags : (int)BankLayout.Flat;
             bank.Sockets = Math.Max(0, Math.Min(6, bank.Sockets));
             bank.Updated = Now;
             bank.Seq++;
@@ -285,7 +285,7 @@ namespace ValheimMMO.Bank
             if (_banks == null || string.IsNullOrEmpty(name)) return false;
             // The bank is replaced outright, rows clamped to 3..8, and the given list becomes the
             // bank's items.
-            _banks[name] = new BankAccount { Name = name, Updated = Now, Layout = 0, Seq = (int)(Now % 100000000L), Rows = Math.Max(StartRows, Math.Min(MaxRows, rows)), Items = items };
+            _banks[name] = new BankAccount { Name = name, Updated = Now, Layout = (int)BankLayout.Flat, Seq = (int)(Now % 100000000L), Rows = Math.Max(StartRows, Math.Min(MaxRows, rows)), Items = items };
             Save();
             return true;
         }
@@ -318,7 +318,7 @@ namespace ValheimMMO.Bank
                 // Items cycle Wood, Stone, Flint with stacks 1 to 20.
                 items.Add(new BankItem { Prefab = k % 3 == 0 ? "Wood" : k % 3 == 1 ? "Stone" : "Flint", Stack = 1 + k % 20, Quality = 1, X = x, Y = y });
             }
-            _banks[name] = new BankAccount { Name = name, Updated = Now, Layout = 1, Sockets = sockets, Items = items, Seq = (int)(Now % 100000000L) };
+            _banks[name] = new BankAccount { Name = name, Updated = Now, Layout = (int)BankLayout.Bags, Sockets = sockets, Items = items, Seq = (int)(Now % 100000000L) };
             Save();
             return true;
         }
@@ -447,7 +447,7 @@ namespace ValheimMMO.Bank
                 case "buyrow":
                 {
                     var req = JsonConvert.DeserializeObject<BankRowRequest>(arg) ?? new BankRowRequest();
-                    if (a.Layout != 0) return new BankResult { Op = op, Id = req.Id, Ok = false, Message = "Your bank has bag slots, not rows." };
+                    if (a.Layout != (int)BankLayout.Flat) return new BankResult { Op = op, Id = req.Id, Ok = false, Message = "Your bank has bag slots, not rows." };
                     if (a.Rows >= MaxRows) return new BankResult { Op = op, Id = req.Id, Ok = false, Message = "Your bank has all its rows." };
                     long price = PriceOfRow(a.Rows + 1);
                     // The request must carry the row count and price the client saw. With 4 rows
@@ -520,7 +520,7 @@ namespace ValheimMMO.Bank
                 case "buysocket":
                 {
                     var req = JsonConvert.DeserializeObject<BankSocketRequest>(arg) ?? new BankSocketRequest();
-                    if (a.Layout != 1) return new BankResult { Op = op, Id = req.Id, Ok = false, Message = "Your bank has rows, not bag slots." };
+                    if (a.Layout != (int)BankLayout.Bags) return new BankResult { Op = op, Id = req.Id, Ok = false, Message = "Your bank has rows, not bag slots." };
                     if (a.Sockets >= 6) return new BankResult { Op = op, Id = req.Id, Ok = false, Message = "Your bank has all its bag slots." };
                     long price = BankBags.NextPrice(SocketPrices, a.Sockets);
                     // The request must carry the bag slot count and price the client saw, as for
@@ -633,7 +633,7 @@ namespace ValheimMMO.Bank
         {
             // Runs before each request, so a refused or waiting migration is tried again on the
             // next one.
-            if (a == null || a.Layout == 1 || !Social.FeatureSwitches.BankBags) return false;
+            if (a == null || a.Layout == (int)BankLayout.Bags || !Social.FeatureSwitches.BankBags) return false;
             // not while anything of this character's is waiting
             if (WaitingFor(a.Name).Count > 0 || RowWaiting.Contains(a.Name)) return false;
             BankBags.MigrationPlan plan = PlanFor(a);
@@ -655,7 +655,7 @@ namespace ValheimMMO.Bank
 
         public static BankBags.MigrationPlan PlanFor(BankAccount a)
         {
-            if (a == null || a.Layout == 1) return null;
+            if (a == null || a.Layout == (int)BankLayout.Bags) return null;
             var bag = ObjectDB.instance != null ? Loot.ItemCodec.NewItem("MMO_Bag08", 1, 1) : null;
             if (bag == null) return new BankBags.MigrationPlan { Rows = a.Rows, Error = "the item database isn't ready (no MMO_Bag08)" };
             BankItem cell = BankItem.From(bag); cell.X = cell.Y = 0;
