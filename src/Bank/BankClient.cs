@@ -65,7 +65,7 @@ namespace ValheimMMO.Bank
         /// <summary>
         /// Layout 1 is the one with bag slots. The rows bar is shown for layout 0 only.
         /// </summary>
-        static bool Bags1 { get { return _view != null && _view.Layout == (int)BankLayout.Bags; } }
+        static bool BagsLayout { get { return _view != null && _view.Layout == (int)BankLayout.Bags; } }
 
         public static BankView View { get { return _view; } }
 
@@ -482,7 +482,7 @@ namespace ValheimMMO.Bank
             if (_loading || !_open || _view == null) return;
             // Runs before the snapshot, so items moved off closed cells are recorded at their new
             // cells in the same batch.
-            if (Bags1) ReturnMisplaced();
+            if (BagsLayout) ReturnMisplaced();
             var now = Snapshot();
             var batch = Diff(_confirmed, now);
             // _confirmed takes the local state before the server answers. A refusal is undone
@@ -759,7 +759,7 @@ namespace ValheimMMO.Bank
         // Taking a bag out of its slot. The server checks the same thing again.
         static string WhyNotTake(ItemDrop.ItemData item, Inventory to, Vector2i pos)
         {
-            if (item == null || !Bags1 || item.m_gridPos.y != 2 || item.m_gridPos.x >= 6) return null;
+            if (item == null || !BagsLayout || item.m_gridPos.y != 2 || item.m_gridPos.x >= 6) return null;
             // Dropping back on the bag's own cell is a put-back, not a take-out.
             if (to == _inventory && pos == item.m_gridPos) return null;
             return BagHolds(item.m_gridPos.x) ? "Empty that bag before you take it out" : null;
@@ -804,7 +804,7 @@ namespace ValheimMMO.Bank
         public static void BuySocket(int socket)
         {
             var player = Player.m_localPlayer;
-            if (player == null || _view == null || !Bags1) return;
+            if (player == null || _view == null || !BagsLayout) return;
             if (_view.Sockets >= _view.MaxSockets) { player.Message(MessageHud.MessageType.Center, "Your bank has all its bag slots."); return; }
             if (socket != _view.Sockets) { player.Message(MessageHud.MessageType.Center, "Buy the bag slots in order."); return; }
             var price = _view.NextSocketPrice;
@@ -821,7 +821,7 @@ namespace ValheimMMO.Bank
         [HarmonyPrefix]
         static bool Inventory_FindEmptySlot(Inventory __instance, ref Vector2i __result)
         {
-            if (!Bags1 || __instance != _inventory) return true;
+            if (!BagsLayout || __instance != _inventory) return true;
             int x, y;
             bool found = BankBags.FindFree(_inventory.GetAllItems().Select(BankItem.From).ToList(), _sockets, _bagSlots, out x, out y);
             __result = found ? new Vector2i(x, y) : new Vector2i(-1, -1);
@@ -853,21 +853,21 @@ namespace ValheimMMO.Bank
         [HarmonyPostfix]
         static void Inventory_HaveEmptySlot(Inventory __instance, ref bool __result)
         {
-            if (Bags1 && __instance == _inventory) __result = FreeCells() > 0;
+            if (BagsLayout && __instance == _inventory) __result = FreeCells() > 0;
         }
 
         [HarmonyPatch(typeof(Inventory), nameof(Inventory.GetEmptySlots))]
         [HarmonyPostfix]
         static void Inventory_GetEmptySlots(Inventory __instance, ref int __result)
         {
-            if (Bags1 && __instance == _inventory) __result = FreeCells();
+            if (BagsLayout && __instance == _inventory) __result = FreeCells();
         }
 
         [HarmonyPatch(typeof(Inventory), nameof(Inventory.CanAddItem), new[] { typeof(ItemDrop.ItemData), typeof(int) })]
         [HarmonyPostfix]
         static void Inventory_CanAddItem(Inventory __instance, ItemDrop.ItemData item, int stack, ref bool __result)
         {
-            if (!Bags1 || __instance != _inventory) return;
+            if (!BagsLayout || __instance != _inventory) return;
             if (stack <= 0) stack = item.m_stack;
             // A stack of zero or less means the whole item. Room is the space left on partial
             // stacks plus a full stack per free cell. For example 30 free on stacks, 2 free cells
@@ -880,7 +880,7 @@ namespace ValheimMMO.Bank
         static bool Inventory_AddItemAt(Inventory __instance, ItemDrop.ItemData item, int x, int y, bool skipValidPositionCheck, ref bool __result)
         {
             // A caller that skips the position check is let through unchanged.
-            if (skipValidPositionCheck || !Bags1 || __instance != _inventory) return true;
+            if (skipValidPositionCheck || !BagsLayout || __instance != _inventory) return true;
             if (Fits(item, x, y)) return true;
             __result = false;
             return false;
@@ -890,7 +890,7 @@ namespace ValheimMMO.Bank
         [HarmonyPrefix]
         static bool Inventory_AddItemPos(Inventory __instance, ItemDrop.ItemData item, Vector2i pos, ref bool __result)
         {
-            if (!Bags1 || __instance != _inventory) return true;
+            if (!BagsLayout || __instance != _inventory) return true;
             if (Fits(item, pos.x, pos.y)) return true;
             __result = false;
             return false;
@@ -904,7 +904,7 @@ namespace ValheimMMO.Bank
         [HarmonyPrefix, HarmonyPriority(Priority.First + 1)]
         static bool InventoryGrid_DropItem_Bank(InventoryGrid __instance, Inventory fromInventory, ItemDrop.ItemData item, int amount, Vector2i pos, ref bool __result)
         {
-            if (!Bags1 || item == null || !_open) return true;
+            if (!BagsLayout || item == null || !_open) return true;
             var toInv = __instance.GetInventory();
             string why = null;
             if (toInv == _inventory)
@@ -933,7 +933,7 @@ namespace ValheimMMO.Bank
         /// </summary>
         internal static string WhyNotLeave(Inventory from, ItemDrop.ItemData item)
         {
-            if (!Bags1 || from != _inventory) return null;
+            if (!BagsLayout || from != _inventory) return null;
             return WhyNotTake(item, null, new Vector2i(-1, -1));
         }
 
@@ -943,7 +943,7 @@ namespace ValheimMMO.Bank
             if (Player.m_localPlayer != null) Player.m_localPlayer.Message(MessageHud.MessageType.Center, text);
         }
 
-        internal static bool Bags1Open { get { return Bags1 && _open; } }
+        internal static bool Bags1Open { get { return BagsLayout && _open; } }
         internal static void TakeAllExceptHeldBags(Inventory into, Inventory from)
         {
             // One bracket around the whole loop, so every move in it shares one
@@ -965,7 +965,7 @@ namespace ValheimMMO.Bank
 
         internal static bool IsBank(Inventory inv) { return inv != null && inv == _inventory; }
 
-        public static bool OwnsWindow { get { return _open && Bags1; } }
+        public static bool OwnsWindow { get { return _open && BagsLayout; } }
 
         /// <summary>
         /// Only the first call records a piece, so later calls never save geometry that has already
@@ -1046,7 +1046,7 @@ namespace ValheimMMO.Bank
         [HarmonyPostfix]
         static void InventoryGrid_UpdateGui_Bank(InventoryGrid __instance, List<InventoryElement> ___m_elements, Inventory ___m_inventory)
         {
-            if (!Bags1) return;
+            if (!BagsLayout) return;
             if (___m_inventory != _inventory || ___m_elements == null || ___m_elements.Count == 0) return;
             var gui = InventoryGui.instance;
             var panel = gui.m_container;
@@ -1268,7 +1268,7 @@ namespace ValheimMMO.Bank
                 _buySocketButton = CloneButton(gui, panel, BuyMark, "Buy bag slot",
                     () =>
                     {
-                        if (_view == null || !Bags1 || _view.Sockets >= _view.MaxSockets) return;
+                        if (_view == null || !BagsLayout || _view.Sockets >= _view.MaxSockets) return;
                         if (Time.unscaledTime < _confirmUntil) { _confirmUntil = 0f; BuySocket(_view.Sockets); return; }
                         _confirmUntil = Time.unscaledTime + 4f;
                     });
@@ -1363,7 +1363,7 @@ namespace ValheimMMO.Bank
         // over the open cells. Bags in their slots stay where they are.
         static void SortBank()
         {
-            if (!IsOpen || !Bags1 || _view == null) return;
+            if (!IsOpen || !BagsLayout || _view == null) return;
             // Items in bag slots (row 2, x below 6) are not sorted and keep their cells.
             var loose = _inventory.GetAllItems().Where(i => i.m_gridPos.y != 2 || !(i.m_gridPos.x < 6)).ToList();
             var merged = new List<ItemDrop.ItemData>();
@@ -1673,7 +1673,7 @@ namespace ValheimMMO.Bank
                 nextPrice = _view?.NextRowPrice, layout = _view?.Layout, copper = _view?.Copper,
                 sockets = _view?.Sockets, nextSocketPrice = _view?.NextSocketPrice,
                 socketPrices = _view?.SocketPrices, bagSlots = _view != null ? BankBags.BagSlots(_view.Items) : null,
-                visibleRows = _view != null && Bags1 ? BankBags.VisibleRows(BankBags.BagSlots(_view.Items)) : (int?)null,
+                visibleRows = _view != null && BagsLayout ? BankBags.VisibleRows(BankBags.BagSlots(_view.Items)) : (int?)null,
                 seq = _view?.Seq,
                 pending = Pending.Count + PendingRows.Count,
                 confirmed = (_view?.Items ?? new List<BankItem>()).Select(Describe).ToArray(),
@@ -1696,9 +1696,9 @@ namespace ValheimMMO.Bank
         public static string TestDrop(ItemDrop.ItemData item, Inventory from, int x, int y, int amount)
         {
             if (!IsOpen) return "the bank window is not open";
-            string why = Bags1 ? WhyNot(item, x, y) ?? (from == _inventory ? WhyNotTake(item, _inventory, new Vector2i(x, y)) : null) : null;
+            string why = BagsLayout ? WhyNot(item, x, y) ?? (from == _inventory ? WhyNotTake(item, _inventory, new Vector2i(x, y)) : null) : null;
             if (why != null) return why;
-            if (from == _inventory) why = Bags1 ? WhyNotTake(item, _inventory, new Vector2i(x, y)) : null;
+            if (from == _inventory) why = BagsLayout ? WhyNotTake(item, _inventory, new Vector2i(x, y)) : null;
             if (why != null) return why;
             return _inventory.MoveItemToThis(from, item, amount, x, y) ? null : "the window refused the move";
         }
