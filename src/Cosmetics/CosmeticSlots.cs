@@ -197,17 +197,17 @@ namespace ValheimMMO.Cosmetics
             // Runs at most once every 2 seconds of game time.
             _next = Time.time + 2f;
             // Drop the slot marker from shirts and tabards that no longer count as cosmetic in that slot.
-            foreach (ItemDrop.ItemData item2 in Enumerable.ToList(me.GetInventory().GetAllItems()))
+            foreach (ItemDrop.ItemData item in Enumerable.ToList(me.GetInventory().GetAllItems()))
             {
                 string slot;
-                if (item2.m_customData.TryGetValue("ValheimMMO.JewelrySlot", out slot) && (slot == "Shirt" || slot == "Tabard"))
+                if (item.m_customData.TryGetValue("ValheimMMO.JewelrySlot", out slot) && (slot == "Shirt" || slot == "Tabard"))
                 {
-                    GearSlot? s = CosmeticSlots.SlotOf(item2);
+                    GearSlot? s = CosmeticSlots.SlotOf(item);
                     // With the slots off SlotOf is null, so every Shirt or Tabard marker is
                     // dropped; a marker naming the wrong slot goes too.
                     if (((s != null) ? s.GetValueOrDefault().ToString() : null) != slot)
                     {
-                        item2.m_customData.Remove("ValheimMMO.JewelrySlot");
+                        item.m_customData.Remove("ValheimMMO.JewelrySlot");
                     }
                 }
             }
