@@ -9,7 +9,7 @@ namespace ValheimMMO.Automation
     {
         // The prefab's ItemDrop, or a plain null when the prefab is missing or destroyed (Unity's
         // fake null never reaches a pattern match).
-        private static ItemDrop Unity(GameObject prefab)
+        private static ItemDrop ItemDropOf(GameObject prefab)
         {
             ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
             return drop != null ? drop : null;

@@ -15,7 +15,7 @@ namespace ValheimMMO.Automation
         /// Runs the crafting-service checks and returns the total, the failed count and every
         /// check. Any exception becomes one failed check instead of ending the run.
         /// </summary>
-        private static object Logic()
+        private static object TradeServiceLogic()
         {
             var checks = new List<object>();
             // The gem flag is global, so its prior value is saved here and restored in the finally

@@ -37,7 +37,7 @@ namespace ValheimMMO.Automation
                             prefab = d.Prefab, slot = d.Slot.ToString(), tier = d.Tier, weight = d.Weight,
                             hasMat = db.GetItemPrefab(d.Prefab + "_mat_mmo") != null,
                             bench = Bench(d), ingredients = Ingredients(d),
-                            budget = Unity(db.GetItemPrefab(d.Prefab)) is ItemDrop drop
+                            budget = ItemDropOf(db.GetItemPrefab(d.Prefab)) is ItemDrop drop
                                 ? LootRoller.Budget(World.Zones.ItemLevelForTier(d.Tier), drop.m_itemData)
                                 : new float?()
                         }).ToArray(),

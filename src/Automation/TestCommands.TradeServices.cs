@@ -208,7 +208,7 @@ namespace ValheimMMO.Automation {
                     return true;
 
                 case "tsvc_logic":
-                    result = Logic();
+                    result = TradeServiceLogic();
                     return true;
             }
             // Returning false means the command is not a trade-service one, and result stays null.
