@@ -9,7 +9,7 @@ namespace ValheimMMO.Automation
     public static partial class TestCommands
     {
         // The helpers some commands call by a short name, with their arguments passed in: each hands
-        // them to the TestCommands.102 method that does the work, through that method's scope.
+        // them to the TestCommands.FieldsAndScopedHelpers method that does the work, through that method's scope.
 
         /// <summary>One hand's damage report for dw_damage (HandReport with the caller's sheet).</summary>
         private static object Factor(string hand, ItemDrop.ItemData w, float factor, ValheimMMO.Stats.StatSheet s)
@@ -91,7 +91,7 @@ namespace ValheimMMO.Automation
             return Utils.DistanceXZ(a, b);
         }
 
-        // ---- map verbs (TestCommands.54) ----
+        // ---- map verbs (TestCommands.Map) ----
 
         /// <summary>The client's map snapshot: minimap_state and map_click return it.</summary>
         private static object MapStateInfo()
@@ -99,7 +99,7 @@ namespace ValheimMMO.Automation
             var mm = Minimap.instance;
             return new
             {
-                mode = (UnityEngine.Object)mm != null ? mm.m_mode.ToString() : null,
+                mode = mm != null ? mm.m_mode.ToString() : null,
                 round = Map.RoundMinimap.State(),
                 big = Map.MapBig.State(),
                 interior = Map.InteriorMap.State(),
@@ -132,7 +132,7 @@ namespace ValheimMMO.Automation
                 force = Map.PvpNoMap.Force,
                 rule = Map.PvpNoMap.Rule?.Value,
                 refused = Map.PvpNoMap.Refused,
-                mode = (UnityEngine.Object)mm != null ? mm.m_mode.ToString() : null
+                mode = mm != null ? mm.m_mode.ToString() : null
             };
         }
 
@@ -170,13 +170,13 @@ namespace ValheimMMO.Automation
         {
             var pins = Map.MapFilter.Pins(Minimap.instance);
             if (pins == null) return new object[0];
-            Vector3 from = (UnityEngine.Object)Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
+            Vector3 from = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
             return pins.Where(p => Map.MapPins.IsUser(p) && !Map.MapPins.IsShared(p)
                     && (string.IsNullOrEmpty(search) || (p.m_name ?? "").IndexOf(search, StringComparison.OrdinalIgnoreCase) >= 0))
                 .Select(p => Map.MapPins.Describe(p, from)).ToArray();
         }
 
-        // ---- movement and pickup probes (TestCommands.39) ----
+        // ---- movement and pickup probes (TestCommands.FreightFriendsGameplayFixes) ----
 
         /// <summary>The player's level in one skill.</summary>
         private static float SkillLevel(Player p, Skills.SkillType skill)
@@ -196,13 +196,13 @@ namespace ValheimMMO.Automation
         /// <summary>Why a pickup of this drop counts toward a collect quest or not.</summary>
         private static string Why(GameObject go)
         {
-            var drop = (UnityEngine.Object)go != null ? go.GetComponent<ItemDrop>() : null;
-            if ((UnityEngine.Object)drop == null) return "not an item drop";
+            var drop = go != null ? go.GetComponent<ItemDrop>() : null;
+            if (drop == null) return "not an item drop";
             if (Quests.QuestDropGuard.IsPlayerDropped(drop)) return "thrown by the player: the pickup is discounted";
             return "a loose drop: the pickup counts";
         }
 
-        // ---- quest geography (TestCommands.74) ----
+        // ---- quest geography (TestCommands.QuestTypes) ----
 
         /// <summary>A world point rounded to a decimetre.</summary>
         private static double[] Pt(Vector3 v)
@@ -210,12 +210,12 @@ namespace ValheimMMO.Automation
             return new[] { Math.Round(v.x, 1), Math.Round(v.y, 1), Math.Round(v.z, 1) };
         }
 
-        // ---- targeting scan (TestCommands.23) ----
+        // ---- targeting scan (TestCommands.ControlsAndCosmetics) ----
 
         /// <summary>A character the scan lists: alive and not the scanning player.</summary>
         private static bool ScanIncludes(Player me, Character c)
         {
-            return (UnityEngine.Object)c != null && c != me && !c.IsDead();
+            return c != null && c != me && !c.IsDead();
         }
 
         /// <summary>One scanned character: distance, whether it is hostile to the player and
@@ -234,7 +234,7 @@ namespace ValheimMMO.Automation
             };
         }
 
-        // ---- ghost transport and identity probe (TestCommands.41, .47) ----
+        // ---- ghost transport and identity probe (TestCommands.GhostBuildAndGm, .IconCheckAndIdentity) ----
 
         /// <summary>The body of a raw ghost request after its op: the ghost's zdo id, then the
         /// escrow the client opened for it (read by confirm; the other ops read the id only).</summary>
@@ -255,7 +255,7 @@ namespace ValheimMMO.Automation
                 + " -> " + (why ?? "proved"));
         }
 
-        // ---- model rig and retired staves (TestCommands.66, .89) ----
+        // ---- model rig and retired staves (TestCommands.PlayerEventsTradeAndPlaytest, .SpellTrinkets) ----
 
         /// <summary>One rigid part of a worn model: where it hangs and whether it shows.</summary>
         private static object RigidRow(GameObject g)
@@ -264,9 +264,9 @@ namespace ValheimMMO.Automation
             return new
             {
                 name = g.name,
-                parent = (UnityEngine.Object)g.transform.parent != null ? g.transform.parent.name : null,
+                parent = g.transform.parent != null ? g.transform.parent.name : null,
                 active = g.activeInHierarchy,
-                rendering = (UnityEngine.Object)r != null && r.enabled
+                rendering = r != null && r.enabled
             };
         }
 

@@ -338,14 +338,14 @@ namespace ValheimMMO.Classes
         {
             // The Hit model, or a caller that passes no damage (the default -1), always gets the
             // flat 5 Rage.
-            if (!DamageRage || damage <= 0f) return 5f;
+            if (!DamageRage || damage <= 0f) return RagePerHit;
             int level = Player.m_localPlayer != null ? Progression.LevelSync.CombatLevel(Player.m_localPlayer) : 1;
             float expected = ExpectedHit(level);
             if (_hitAverage <= 0f) _hitAverage = expected;
             // the damage dealt against the usual hit, between 30% and 250% of RagePerHit
             float ratio = Mathf.Clamp(damage / Mathf.Max(1f, _hitAverage), RageHitMinRatio, RageHitMaxRatio);
             _hitAverage = Mathf.Lerp(_hitAverage, Mathf.Clamp(damage, expected * ManaRegenWhileCasting, expected * 4f), 0.1f);
-            return 5f * ratio;
+            return RagePerHit * ratio;
         }
 
         public static float ExpectedHit(int level)
@@ -403,8 +403,7 @@ namespace ValheimMMO.Classes
             // Out of combat, each point of Spirit adds 1.5% on top of the multiplier. Example:
             // Intellect 50 gives (3 + 1.5) = 4.5/s base. With Spirit 20 and a multiplier of 1.5,
             // that is 4.5 * 1.5 * 1.3 ≈ 8.8/s, before the saga and dungeon factors.
-            float rate = baseRegen * (OutOfCombat ? OutOfCombatRegen * (1f + spirit * SpiritManaRegenPct / BaseMax) * Progression.Saga.ManaRegenFactor(player) * Dungeons.DungeonRegen.For(player, true) : InCombatRegen);
-            return rate;
+            return baseRegen * (OutOfCombat ? OutOfCombatRegen * (1f + spirit * SpiritManaRegenPct / BaseMax) * Progression.Saga.ManaRegenFactor(player) * Dungeons.DungeonRegen.For(player, true) : InCombatRegen);
         }
 
         // the share of normal regeneration that comes back within the five seconds after a Mana spend

@@ -644,8 +644,8 @@ namespace ValheimMMO.Playtest
             // An empty string means nothing is worn. The report prints "none" for wand and
             // off-hand.
             snap.Weapon = w != null ? Localization.instance.Localize(w.m_shared.m_name) : "";
-            ItemDrop.ItemData wand2 = Wands.Worn(p);
-            snap.Wand = wand2 != null ? Localization.instance.Localize(wand2.m_shared.m_name) : "";
+            ItemDrop.ItemData wand = Wands.Worn(p);
+            snap.Wand = wand != null ? Localization.instance.Localize(wand.m_shared.m_name) : "";
             ItemDrop.ItemData off = ((Humanoid)p).GetInventory().GetAllItems().FirstOrDefault(i => i.m_equipped && CasterOffhands.Is(i));
             snap.Offhand = off != null ? Localization.instance.Localize(off.m_shared.m_name) : "";
             if (gear?["missing"] is JArray m && m.Count > 0)
@@ -949,7 +949,7 @@ namespace ValheimMMO.Playtest
                 // The hint shown is that of the first open step.
                 if (!done && look == null) look = s.Look;
                 if (!done) open++;
-                b.Append("<color=").Append(done ? "#73d161" : "#ede3cf").Append('>').Append(done ? tick : dot).Append(' ')
+                b.Append("<color=").Append(done ? Theme.HexGood : Theme.HexText).Append('>').Append(done ? tick : dot).Append(' ')
                     .Append(i + 1).Append(". ").Append(s.Title).Append(ProgressText(s, stage.Number)).Append("</color>\n");
             }
             if (look != null) b.Append("<color=#ada18c><i>Look for: ").Append(look).Append("</i></color>");

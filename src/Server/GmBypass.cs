@@ -7,7 +7,7 @@ using ValheimMMO.Core;
 namespace ValheimMMO.Server
 {
     // GM bypass: a GM character on an admin account skips the world's own
-    // access rules (DESIGN.md 63). This class grants private chests and
+    // access rules. This class grants private chests and
     // no-build placement itself and answers the question for the other rule
     // checks. Every bypass the server grants is written to the GM audit,
     // rate-limited per character.
@@ -47,7 +47,7 @@ namespace ValheimMMO.Server
             if (peer == 0 || !Enabled || ZNet.instance == null || !ZNet.instance.IsServer() || !CharacterServer.IsGmPeer(peer)) return false;
             float now = Time.realtimeSinceStartup;
             KeyValuePair<float, bool> seen;
-            if (!fresh && AdminNow.TryGetValue(peer, out seen) && now - seen.Key < 2f) return seen.Value;
+            if (!fresh && AdminNow.TryGetValue(peer, out seen) && now - seen.Key < AdminCacheSeconds) return seen.Value;
             bool answer = RealmRules.IsAdmin(CharacterServer.AccountOf(peer));
             // Past 64 peers the cache is emptied wholesale rather than evicted. The next lookups
             // then go live.

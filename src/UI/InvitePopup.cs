@@ -4,7 +4,7 @@ namespace ValheimMMO.UI
 {
     /// <summary>
     /// The prompt for a party invitation. It used to be a line of chat you had to
-    /// go and type /party Accept for (issue #13); chat is a fine place for
+    /// go and type /party Accept for; chat is a fine place for
     /// announcements but not for a decision that times out.
     /// </summary>
     public static class InvitePopup
@@ -38,8 +38,8 @@ namespace ValheimMMO.UI
             if (Guild != _shownGuild || (!Guild && _shownFor != Party.PartyManager.PendingInviteFrom)) Show();
 
             string line = Guild
-                ? $"{Theme.Tint(Guilds.GuildClient.InviteFrom, "#ffd47a")} invites you to join the guild {Theme.Tint(Guilds.GuildClient.InviteGuild, "#ffd47a")}."
-                : $"{Theme.Tint(Party.PartyManager.PendingInviteName, "#ffd47a")} invites you to join their party.";
+                ? $"{Theme.Tint(Guilds.GuildClient.InviteFrom, Theme.HexGold)} invites you to join the guild {Theme.Tint(Guilds.GuildClient.InviteGuild, Theme.HexGold)}."
+                : $"{Theme.Tint(Party.PartyManager.PendingInviteName, Theme.HexGold)} invites you to join their party.";
             // Assigned only when it differs, since this runs every frame.
             if (_text.text != line) _text.text = line;
         }

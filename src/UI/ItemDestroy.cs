@@ -6,7 +6,7 @@ namespace ValheimMMO.UI
 {
     /// <summary>
     /// Permanently delete the item on the cursor (the "Destroy" button). The
-    /// confirmation is ConfirmDialog (issue #63): it names the item and amount, and
+    /// confirmation is ConfirmDialog: it names the item and amount, and
     /// asks a second time for a locked item.
     /// </summary>
     public static class ItemDestroy
@@ -22,7 +22,7 @@ namespace ValheimMMO.UI
             ItemDrop.ItemData dragged = InventoryDrag.Current;
             // Nothing happens without a local player, and no message is shown.
             if (p == null) return;
-            // Pick up a stack and press Destroy - the amount held says how many (issue #16).
+            // Pick up a stack and press Destroy - the amount held says how many.
             if (dragged == null)
             {
                 p.Message(MessageHud.MessageType.Center, "Pick up an item in your bags, then press Destroy.");
@@ -49,12 +49,12 @@ namespace ValheimMMO.UI
             // destroys at once.
             Action offer = locked ? (Action)(() => ConfirmDialog.Show(
                 "Locked item",
-                $"{Theme.Tint(itemName, "#ffd47a")} is locked.\nDestroy it anyway?",
+                $"{Theme.Tint(itemName, Theme.HexGold)} is locked.\nDestroy it anyway?",
                 "Destroy anyway", destroy, true,
                 "Cancel", null, null, null)) : destroy;
             ConfirmDialog.Show(
                 "Destroy item",
-                $"Destroy {Theme.Tint(itemName, "#ffd47a")}?\n" + (rare ? Theme.Tint("This is a Rare or better item. ", "#e65242") : "") + "It is gone for good.",
+                $"Destroy {Theme.Tint(itemName, Theme.HexGold)}?\n" + (rare ? Theme.Tint("This is a Rare or better item. ", Theme.HexBad) : "") + "It is gone for good.",
                 "Destroy", offer, true,
                 "Cancel", null, null, null);
         }

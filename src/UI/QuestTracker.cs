@@ -9,7 +9,7 @@ using UnityEngine.UI;
 using ValheimMMO.WowHud;
 
 namespace ValheimMMO.UI;
-// Ticket #124: a tracker under the minimap showing the quests you chose to watch, with
+// A tracker under the minimap showing the quests you chose to watch, with
 // per-objective progress and a direction to each unfinished objective ("ahead-left · 180 m").
 // Up to TrackedQuests quests at once. Tracked ids live in player custom data; with none
 // tracked, completed quests come first, then the newest taken.
@@ -38,7 +38,7 @@ public static class QuestTracker
     /// </summary>
     public static bool TrackReputationQuests { get => _trackRep?.Value ?? false; set { if (_trackRep != null) _trackRep.Value = value; } }
 
-    // Ticket #40: the tracker text read at 17px and was hard to see against the world.
+    // The tracker text read at 17px and was hard to see against the world.
     public static int TextSize => Mathf.Clamp(_textSize?.Value ?? 19, 14, 26);
 
     public static void Bind(ConfigFile config)
@@ -187,9 +187,9 @@ public static class QuestTracker
             .Where(id => Quests.QuestManager.Get(id) != null).ToList();
         // Filtered against actives too, so a tracked id whose definition is gone is never looked
         // up.
-        var show4 = Tracked(player).Where(actives.Contains).Take(MaxShown).ToList();
+        var tracked = Tracked(player).Where(actives.Contains).Take(MaxShown).ToList();
         // Nothing tracked: completed quests first, then the newest taken.
-        var quests = show4.Count > 0 ? show4 : actives
+        var quests = tracked.Count > 0 ? tracked : actives
             .Select((id, i) => new { id, i })
             .OrderByDescending(x => Quests.QuestManager.IsComplete(player, Quests.QuestManager.Get(x.id)))
             .ThenByDescending(x => x.i)
@@ -200,24 +200,24 @@ public static class QuestTracker
             var q = Quests.QuestManager.Get(id);
             if (Sb.Length > 0) Sb.Append('\n');
             bool done = Quests.QuestManager.IsComplete(player, q);
-            Sb.Append("<color=").Append(done ? "#73d161" : "#ffd47a").Append("><b>").Append(q.title).Append("</b></color>");
-            if (Quests.Bounties.IsBounty(id)) Sb.Append("  <color=").Append("#7fccff").Append(">Daily</color>");
-            else if (Quests.Weeklies.IsWeekly(id)) Sb.Append("  <color=").Append("#7fccff").Append(">Weekly</color>");
+            Sb.Append("<color=").Append(done ? Theme.HexGood : Theme.HexGold).Append("><b>").Append(q.title).Append("</b></color>");
+            if (Quests.Bounties.IsBounty(id)) Sb.Append("  <color=").Append(Theme.HexInfo).Append(">Daily</color>");
+            else if (Quests.Weeklies.IsWeekly(id)) Sb.Append("  <color=").Append(Theme.HexInfo).Append(">Weekly</color>");
             else
             {
                 var ev = Events.SeasonalEvents.EventOf(id);
-                if (ev != null) Sb.Append("  <color=").Append("#7fccff").Append('>').Append(ev.name).Append("</color>");
+                if (ev != null) Sb.Append("  <color=").Append(Theme.HexInfo).Append('>').Append(ev.name).Append("</color>");
             }
             Sb.Append('\n');
             // A finished quest shows only the hand-in line, not its objectives.
             if (done)
             {
                 // Hand-in beats the objective list: one line pointing at the NPC, with the
-                // distance so the player knows how far before they arrive (ticket #91)
+                // distance so the player knows how far before they arrive
                 var hand = Quests.QuestManager.HandInNpc(q);
                 // "Return to" when the hand-in NPC is the one who gave the quest, "Go to"
                 // otherwise.
-                Sb.Append("<color=").Append("#ede3cf").Append(">").Append(hand == q.npc ? "Return to " : "Go to ")
+                Sb.Append("<color=").Append(Theme.HexText).Append(">").Append(hand == q.npc ? "Return to " : "Go to ")
                   .Append(Quests.QuestManager.NpcName(hand)).Append(Near(player, Quests.QuestManager.NpcPosition(Quests.QuestManager.Npc(hand)))).Append("</color>\n");
                 continue;
             }
@@ -226,14 +226,14 @@ public static class QuestTracker
                 var obj = q.objectives[oi];
                 int prog = Quests.QuestManager.Progress(player, q, oi);
                 bool oDone = prog >= obj.count;
-                Sb.Append("<color=").Append(oDone ? "#ada18c" : "#ede3cf").Append('>').Append(obj.label);
+                Sb.Append("<color=").Append(oDone ? Theme.HexDim : Theme.HexText).Append('>').Append(obj.label);
                 // Talk objectives show no count, only a direction while unfinished.
                 if (obj.type != "talk") Sb.Append("  ")
                         .Append(prog)
                         .Append('/').Append(obj.count);
                 if (!oDone && obj.type == "talk") Sb.Append(Near(player, Quests.QuestManager.NpcPosition(Quests.QuestManager.TalkTarget(player, obj.target))));
                 if (!oDone && obj.type == "interact") Sb.Append(Near(player, Quests.QuestAreas.Target(player, q, oi)));
-                // Ticket #129: a live run gets its own status line under the objective.
+                // A live run gets its own status line under the objective.
                 string runLine = null, runErr = null;
                 if (!oDone && Quests.QuestRunClient.Handles(obj))
                 {
@@ -244,16 +244,16 @@ public static class QuestTracker
                     else Sb.Append(Near(player, tgt));
                 }
                 Sb.Append("</color>\n");
-                if (runLine != null) Sb.Append("<color=").Append("#7fccff").Append(">  ").Append(runLine).Append("</color>\n");
+                if (runLine != null) Sb.Append("<color=").Append(Theme.HexInfo).Append(">  ").Append(runLine).Append("</color>\n");
                 if (!oDone)
                 {
                     // A run error replaces the usual hint for that objective.
                     string hint = runErr ?? Hint(obj);
-                    if (hint != null) Sb.Append("<color=").Append("#ada18c").Append("><i>").Append(hint).Append("</i></color>\n");
+                    if (hint != null) Sb.Append("<color=").Append(Theme.HexDim).Append("><i>").Append(hint).Append("</i></color>\n");
                 }
             }
         }
-        // Ticket #92: group quest progress, shown once below the player's own quests.
+        // Group quest progress, shown once below the player's own quests.
         string groupText = Quests.GroupQuestClient.TrackerText();
         // The blank separator is added only when quest text precedes it.
         if (groupText.Length > 0) { Sb.Append(Sb.Length > 0 ? "\n" : ""); Sb.Append(groupText); Sb.Append('\n'); }
@@ -262,7 +262,7 @@ public static class QuestTracker
         {
             int more = actives.Count - quests.Count;
             Sb.Append("<color=")
-                .Append("#ada18c").Append(">+")
+                .Append(Theme.HexDim).Append(">+")
                 .Append(more).Append(more == 1 ? " more quest" : " more quests")
                 .Append(" · quest log (").Append(AdventureGuidePanel.KeyLabel).Append(")</color>\n");
         }

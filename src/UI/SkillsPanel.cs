@@ -32,7 +32,7 @@ namespace ValheimMMO.UI
             // Clearing on close means reopening always rebuilds.
             if (!IsOpen) { _built = null; return; }
             Player player = Player.m_localPlayer;
-            if ((Object)player == null) return;
+            if (player == null) return;
             HeroWindow.Place();
             string signature = Signature(player);
             // The page is rebuilt only when the signature differs from the one it was last built
@@ -93,7 +93,7 @@ namespace ValheimMMO.UI
         private static List<Skills.Skill> List(Player p)
         {
             return p.GetSkills().GetSkillList()
-                .Where(s => s.m_info != null && s.m_info.m_skill != Skills.SkillType.None && (int)s.m_info.m_skill != 999)
+                .Where(s => s.m_info != null && s.m_info.m_skill != Skills.SkillType.None && s.m_info.m_skill != Skills.SkillType.All)
                 .ToList();
         }
 
