@@ -41,6 +41,27 @@ namespace Tests
         }
 
         [Fact]
+        public void BobsCoinDropIsCreditedForHisKillButNotForANoteAlone()
+        {
+            long Credit() => (long)_world.Send("worldevent_credit", new { name = "Bob" })["gold"];
+            long before = Credit();
+            // Bob's game tells the world of a Greydwarf's coin drop, but killed nothing.
+            _bob.Send("coins_pay", new { copper = 40, prefab = "Greydwarf" });
+            Assert.False(GameHost.Until(() => Credit() > before, 5_000), "credited " + (Credit() - before));
+            // A boar Bob's game runs and he kills, with a sure coin drop: that one is credited.
+            _world.Send("coins_admin", new { cmd = "coins_set", args = new { prefab = "Boar", coinDropChance = 1f } });
+            try
+            {
+                Assert.True(GameHost.Until(() => (float)_bob.Send("coins_lookup", new { prefab = "Boar" })["chance"] == 1f), GameHost.LastSeen);
+                string boar = (string)_bob.Send("spawn", new { prefab = "Boar" })["zdo"];
+                _bob.Send("affix_set", new { zdo = boar, affixes = new string[0] });
+                Assert.True(GameHost.Until(() => (bool)_bob.Send("lv_kill", new { zdo = boar })["dead"]), GameHost.LastSeen);
+                Assert.True(GameHost.Until(() => Credit() > before, 10_000), _world.Log);
+            }
+            finally { _world.Send("coins_admin", new { cmd = "coins_set", args = new { prefab = "Boar", reset = true } }); }
+        }
+
+        [Fact]
         public void AMailWithMoneyAndAnItemIsTakenByItsReceiver()
         {
             _world.Send("give", new { prefab = "Resin", count = 7 });

@@ -221,7 +221,7 @@ namespace ValheimMMO.Currency
             {
                 // a quit to menu and back is a new server; what was read from the last one
                 // must not ride into the next one.
-                if (ZNet.instance == null) { Synced.Clear(); Pending.Clear(); _registeredOn = null; }
+                if (ZNet.instance == null) { Synced.Clear(); Pending.Clear(); Noted.Clear(); _registeredOn = null; }
                 return;
             }
             if (_registeredOn != ZRoutedRpc.instance)
@@ -231,7 +231,7 @@ namespace ValheimMMO.Currency
                 {
                     if (!ZNet.instance.IsServer()) ApplyPayload(json); // client-only
                 });
-                _registeredOn.Register<long, string>(NoteRpc, RPC_Note);
+                _registeredOn.Register<long, string, ZDOID>(NoteRpc, RPC_Note);
                 _registeredOn.Register<ZPackage>(DropRpc, RPC_Drop);
                 _registeredOn.Register<ZPackage>(DropReqRpc, RPC_DropReq);
             }
@@ -310,7 +310,7 @@ namespace ValheimMMO.Currency
             if (copper <= 0) return;
             copper = Math.Max(1, (long)Math.Round(copper * EconomyGovernor.EffectiveDropMult));
             __result.RemoveAt(pile);
-            if (killer == 0 || killer == ZNet.GetUID()) { Pay(copper, prefab); return; }
+            if (killer == 0 || killer == ZNet.GetUID()) { Pay(copper, prefab, false, znv.GetZDO().m_uid); return; }
             if (ZNet.instance != null && ZNet.instance.IsServer())
             {
                 ServerDrop(ZNet.GetUID(), killer, copper, prefab, znv.GetZDO().GetPosition());
@@ -415,8 +415,8 @@ namespace ValheimMMO.Currency
         private static readonly Dictionary<long, Queue<float>> DropTimes = new Dictionary<long, Queue<float>>();
 
         /// <summary>[client] Add the coins to the local player's wallet and, unless the server
-        /// already booked them, report them to the server.</summary>
-        public static void Pay(long copper, string prefab, bool booked = false)
+        /// already booked them, report them to the server with the creature they came from.</summary>
+        public static void Pay(long copper, string prefab, bool booked = false, ZDOID creature = default)
         {
             var p = Player.m_localPlayer;
             if (p == null || copper <= 0) return;
@@ -425,7 +425,7 @@ namespace ValheimMMO.Currency
             EconomyTelemetry.Count("coinDrop", copper, null);
             if (booked) return;
             if (ZNet.instance != null && !ZNet.instance.IsServer() && ZRoutedRpc.instance != null)
-                ZRoutedRpc.instance.InvokeRoutedRPC(ZNet.instance.GetServerPeer()?.m_uid ?? 0, NoteRpc, copper, prefab);
+                ZRoutedRpc.instance.InvokeRoutedRPC(ZNet.instance.GetServerPeer()?.m_uid ?? 0, NoteRpc, copper, prefab, creature);
             else
                 NoteGold(ZNet.GetUID(), copper, prefab);
         }
@@ -449,10 +449,21 @@ namespace ValheimMMO.Currency
             return e.Copper <= 0 ? 50000 : (long)Math.Ceiling(e.Copper * (double)EconomyGovernor.MaxDropMult);
         }
 
-        private static void RPC_Note(long sender, long copper, string prefab)
+        /// <summary>Creatures a note was taken for: one note per creature.</summary>
+        private static readonly HashSet<ZDOID> Noted = new HashSet<ZDOID>();
+
+        /// <summary>
+        /// [server] A note counts only for a creature of that kind that the sender's game runs, once,
+        /// and only when the server sees it dead.
+        /// </summary>
+        private static void RPC_Note(long sender, long copper, string prefab, ZDOID creature)
         {
             if (ZNet.instance == null || !ZNet.instance.IsServer()) return;
-            NoteGold(sender, copper, prefab);
+            var zdo = creature.IsNone() ? null : ZDOMan.instance?.GetZDO(creature);
+            if (zdo == null || zdo.GetOwner() != sender || zdo.GetPrefab() != (prefab ?? "").GetStableHashCode()) return;
+            if (Noted.Count > 5000) Noted.Clear();
+            if (!Noted.Add(creature)) return;
+            ValheimMMO.Server.KillVerify.WhenDead(creature, "coin drop from " + prefab, () => NoteGold(sender, copper, prefab));
         }
 
         /// <summary>
