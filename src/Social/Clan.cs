@@ -493,7 +493,7 @@ namespace ValheimMMO.Social
                             long uid = pkg.ReadLong();
                             int gold = pkg.ReadInt();
                             Info info = Get(id);
-                            if (info == null || !info.Has(uid) || gold <= 0) { Reply(sender, false, "Deposito recusado; ouro devolvido.", id, gold); break; }
+                            if (info == null || !info.Has(uid) || gold <= 0 || gold > int.MaxValue - info.Bank) { Reply(sender, false, "Deposito recusado; ouro devolvido.", id, gold); break; }
                             info.Bank += gold;
                             Write(info);
                             Reply(sender, true, string.Format("+{0} moedas no cofre do cla ({1}).", gold, info.Bank), id);
