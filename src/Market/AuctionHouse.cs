@@ -54,12 +54,30 @@ namespace ValheimMMO.Market
         }
 
         /// <summary>
-        /// Identidade dona do mercado: o UserID do player local, via
-        /// <c>Player.GetZDOID().UserID</c>. NUNCA derivado de nome/apelido.
+        /// Identidade dona do mercado: o player ID do player local, via
+        /// <c>Player.GetPlayerID()</c> (o mesmo a cada sessão). NUNCA derivado de nome/apelido.
         /// 0 = sem player (server headless).
         /// </summary>
         public static long MyUid =>
-            Player.m_localPlayer != null ? Player.m_localPlayer.GetZDOID().UserID : 0L;
+            Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
+
+        /// <summary>Player ID do personagem da sessão (ZDO do personagem); a própria sessão se não achar.</summary>
+        private static long PlayerIdOf(long session)
+        {
+            foreach (ZNet.PlayerInfo pi in ZNet.instance.GetPlayerList())
+                if (pi.m_characterID.UserID == session)
+                    return ZDOMan.instance.GetZDO(pi.m_characterID)?.GetLong(ZDOVars.s_playerID, 0L) ?? session;
+            return session;
+        }
+
+        /// <summary>Sessão (para routed RPC) do player ID; o próprio id se não achar.</summary>
+        private static long SessionOf(long playerId)
+        {
+            foreach (ZNet.PlayerInfo pi in ZNet.instance.GetPlayerList())
+                if (ZDOMan.instance.GetZDO(pi.m_characterID)?.GetLong(ZDOVars.s_playerID, 0L) == playerId)
+                    return pi.m_characterID.UserID;
+            return playerId;
+        }
 
         /// <summary>Dia atual (EnvMan) para o vencimento por tempo absoluto.</summary>
         public static int Today() =>
@@ -444,7 +462,7 @@ namespace ValheimMMO.Market
             zdo.Set(ZdoNext, id + 1);
             list.Add(new Listing
             {
-                Id = id, Seller = uid, SellerName = Listing.Esc(name),
+                Id = id, Seller = PlayerIdOf(uid), SellerName = Listing.Esc(name),
                 ItemB64 = b64, ItemName = Listing.Esc(Localization.instance.Localize(item.m_shared.m_name)),
                 Prefab = item.m_dropPrefab.name, Stack = item.m_stack,
                 Quality = item.m_quality, Price = Mathf.Max(1, price),
@@ -488,12 +506,13 @@ namespace ValheimMMO.Market
             if (!Owner(c)) return;
             ZDO zdo = c.m_nview.GetZDO();
             List<Listing> list = ReadListings(zdo);
-            Listing l = list.Find(x => x.Id == id && x.Seller == uid);
+            long pid = PlayerIdOf(uid);
+            Listing l = list.Find(x => x.Id == id && x.Seller == pid);
             if (l == null) return;
             list.Remove(l);
             WriteListings(zdo, list);
             Dictionary<long, Mail> mail = ReadMail(zdo);
-            MailOf(mail, uid).Items.Add(l.ItemB64);
+            MailOf(mail, pid).Items.Add(l.ItemB64);
             WriteMail(zdo, mail);
             Plugin.Log.LogInfo($"[Mercado] anuncio #{id} cancelado; item na caixa postal de {l.SellerName}.");
         }
@@ -504,8 +523,9 @@ namespace ValheimMMO.Market
             if (!Owner(c)) return;
             ZDO zdo = c.m_nview.GetZDO();
             Dictionary<long, Mail> mail = ReadMail(zdo);
-            if (!mail.TryGetValue(uid, out Mail m) || (m.Gold <= 0 && m.Items.Count == 0)) return;
-            mail.Remove(uid); // zera antes (claim não duplica).
+            long pid = PlayerIdOf(uid);
+            if (!mail.TryGetValue(pid, out Mail m) || (m.Gold <= 0 && m.Items.Count == 0)) return;
+            mail.Remove(pid); // zera antes (claim não duplica).
             WriteMail(zdo, mail);
             Deliver(uid, m.Gold, m.Items, $"Caixa postal: {m.Gold} moedas e {m.Items.Count} item(ns).");
             Plugin.Log.LogInfo($"[Mercado] caixa postal entregue a {uid}: {m.Gold} moedas, {m.Items.Count} itens.");
@@ -527,7 +547,7 @@ namespace ValheimMMO.Market
             zdo.Set(ZdoNext, id + 1);
             orders.Add(new Order
             {
-                Id = id, Buyer = uid, BuyerName = Listing.Esc(name), Prefab = prefab,
+                Id = id, Buyer = PlayerIdOf(uid), BuyerName = Listing.Esc(name), Prefab = prefab,
                 ItemName = Listing.Esc(Localization.instance.Localize(sh.m_name)), Stack = Mathf.Max(1, stack),
                 Price = Mathf.Max(1, price), Day = Today()
             });
@@ -575,7 +595,7 @@ namespace ValheimMMO.Market
             WriteMail(zdo, mail);
             int take = Math.Max(0, o.Price - Tax(o.Price));
             Deliver(seller, take, null, $"Encomenda atendida: {o.ItemName} x{o.Stack}. Voce recebeu {take} moedas.");
-            ZRoutedRpc.instance?.InvokeRoutedRPC(o.Buyer, RoutedMsg,
+            ZRoutedRpc.instance?.InvokeRoutedRPC(SessionOf(o.Buyer), RoutedMsg,
                 $"Sua encomenda ({o.ItemName} x{o.Stack}) foi atendida por {sellerName}: retire na Casa de Leiloes.");
             Plugin.Log.LogInfo($"[Mercado] encomenda #{id} atendida por {sellerName}: {o.Prefab} x{o.Stack}; recebe {take}; itens na caixa postal de {o.BuyerName}.");
         }
@@ -586,12 +606,13 @@ namespace ValheimMMO.Market
             if (!Owner(c)) return;
             ZDO zdo = c.m_nview.GetZDO();
             List<Order> orders = ReadOrders(zdo);
-            Order o = orders.Find(x => x.Id == id && x.Buyer == uid);
+            long pid = PlayerIdOf(uid);
+            Order o = orders.Find(x => x.Id == id && x.Buyer == pid);
             if (o == null) return;
             orders.Remove(o);
             WriteOrders(zdo, orders);
             Dictionary<long, Mail> mail = ReadMail(zdo);
-            MailOf(mail, uid).Gold += o.Price;
+            MailOf(mail, pid).Gold += o.Price;
             WriteMail(zdo, mail);
             Plugin.Log.LogInfo($"[Mercado] encomenda #{id} cancelada; {o.Price} moedas na caixa postal de {o.BuyerName}.");
         }
