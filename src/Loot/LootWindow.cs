@@ -144,9 +144,11 @@ public static class LootWindow
     public static void Tick()
     {
         if (Entries.Count == 0) return;
-        // With no player or scene there is nowhere to drop, so the table is emptied without
-        // dropping or reporting anything.
-        if (Player.m_localPlayer == null || ZNetScene.instance == null) { Entries.Clear(); Version++; return; }
+        // With no scene (logout, another world) there is nowhere to drop, so the table is emptied
+        // without dropping or reporting anything.
+        if (ZNetScene.instance == null) { Entries.Clear(); Version++; return; }
+        // With no player (dead, before the respawn) the table is kept and runs out once one is back.
+        if (Player.m_localPlayer == null) return;
         // The copy is needed because Drop removes from Entries.
         foreach (var e in Entries.ToArray())
             if (Time.time >= e.ExpiresAt) Drop(e);
