@@ -406,5 +406,18 @@ namespace Tests
             Assert.Equal("", (string)attune["item"]);
             Assert.Null((string)attune["refusal"]);
         }
+
+        [Fact]
+        public void RaidSystemsInfoReportsTheServersMinRaidSizeAndIdleMinutes()
+        {
+            JToken was = _game.Send("raid_admin");
+            _game.Send("raid_admin", new { op = "min_size", size = 7 });
+            _game.Send("raid_admin", new { op = "idle", minutes = 9 });
+            JToken info = _game.Send("raid_systems_info");
+            _game.Send("raid_admin", new { op = "min_size", size = (int)was["minRaidSize"] });
+            _game.Send("raid_admin", new { op = "idle", minutes = (int)was["idleMinutes"] });
+            Assert.Equal(7, (int)info["minRaidSize"]);
+            Assert.Equal(9, (int)info["idleMinutes"]);
+        }
     }
 }

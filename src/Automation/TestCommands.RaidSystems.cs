@@ -379,8 +379,8 @@ namespace ValheimMMO.Automation
                 rooms = r.rooms.Count,
                 bosses = r.bosses.Count,
             }).ToArray();
-            int minutes = 30;
-            int rollovers = 6;
+            int minRaidSize = Raids.RaidServer.MinRaidSize;
+            int idleMinutes = Raids.RaidServer.IdleMinutes;
             string mode = Raids.RaidServer.InstanceLockouts ? "instance" : "boss";
             bool attunementOn = Raids.RaidServer.AttunementOn;
             string reset = Raids.RaidServer.ResetDayOfWeek.ToString();
@@ -407,8 +407,8 @@ namespace ValheimMMO.Automation
             {
                 defaults = defs,
                 hidden,
-                minRaidSize = minutes,
-                idleMinutes = rollovers,
+                minRaidSize,
+                idleMinutes,
                 lockoutMode = mode,
                 attunementOn,
                 resetDayOfWeek = reset,

@@ -46,6 +46,10 @@ namespace ValheimMMO.Raids
 
         public static bool AttunementOn => _attunement != null && _attunement.Value;
 
+        /// <summary>The MinRaidSize and IdleMinutes settings as they stand (0 when unbound), as Describe reports them.</summary>
+        public static int MinRaidSize => _minRaidSize?.Value ?? 0;
+        public static int IdleMinutes => _idleMinutes?.Value ?? 0;
+
         public static void TestSetAttunement(bool on)
         {
             if (_attunement != null) _attunement.Value = on;
