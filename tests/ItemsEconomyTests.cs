@@ -138,6 +138,21 @@ namespace Tests
         }
 
         [Fact]
+        public void ACraftThatFindsTheBagsFullKeepsItsMaterials()
+        {
+            Purse(1000);
+            Assert.True((bool)_game.Send("learn_profession", new { name = "Cooking" })["knows"]);
+            // Two crafts' worth, so the materials' stacks free no slot when one craft's share is taken.
+            _game.Send("consumable_mats", new { prefab = "MMO_FeastMeadows", times = 2 });
+            int meat = Count("CookedMeat");
+            while ((bool)_game.Send("give", new { prefab = "SwordIron" })["added"]) { }
+            JToken craft = _game.Send("consumable_craft", new { prefab = "MMO_FeastMeadows", ignoreStation = true });
+            _game.Send("remove_items", new { prefab = "SwordIron" });
+            Assert.Equal("could not add the item", (string)craft["failure"]);
+            Assert.Equal(meat, Count("CookedMeat"));
+        }
+
+        [Fact]
         public void TheFishingContestRanksACatchAndPaysTheWinner()
         {
             Purse(600);

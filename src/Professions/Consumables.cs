@@ -912,10 +912,10 @@ namespace ValheimMMO.Professions
         {
             string why = CraftProblem(p, d, ignoreStation);
             if (why != null) return why;
-            foreach (KeyValuePair<string, int> r in d.Requirements)
-                p.GetInventory().RemoveItem(ObjectDB.instance.GetItemPrefab(r.Key).GetComponent<ItemDrop>().m_itemData.m_shared.m_name, r.Value);
             ItemDrop.ItemData made = Loot.ItemCodec.NewItem(d.prefab, Mathf.Max(1, d.amount), 1);
             if (made == null) return "could not add the item";
+            foreach (KeyValuePair<string, int> r in d.Requirements)
+                p.GetInventory().RemoveItem(ObjectDB.instance.GetItemPrefab(r.Key).GetComponent<ItemDrop>().m_itemData.m_shared.m_name, r.Value);
             // A specialization's own piece binds to its maker, like the specialization's own gear
             if (d.bind == "pickup")
             {
@@ -923,8 +923,13 @@ namespace ValheimMMO.Professions
                     Loot.Binding.Set(made, Loot.BindType.Pickup);
                 Loot.Binding.Bind(made, p);
             }
-            if (!p.GetInventory().AddItem(made))   // refused: inventory full
+            // Refused (inventory full, even with the materials taken): nothing of it is added and the materials go back.
+            if (!p.GetInventory().CanAddItem(made) || !p.GetInventory().AddItem(made))
+            {
+                foreach (KeyValuePair<string, int> r in d.Requirements)
+                    p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(r.Key), r.Value);
                 return "could not add the item";
+            }
             // Skill gain is measured against the recipe's required skill.
             ProfessionSkill.SkillUp(p, d.ProfessionName, d.skill);
             return null;
