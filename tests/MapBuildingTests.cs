@@ -100,6 +100,16 @@ namespace Tests
         }
 
         [Fact]
+        public void AFlightToAGuildHallIsRefusedWhereTheRidersGuildHasNone()
+        {
+            JToken starter = _game.Send("flight_net", new { known = "all" })["perches"].Single(p => (string)p["id"] == "starter");
+            GoTo((float)starter["x"] + 4, (float)starter["z"]);
+            // The player is in no guild, so no hall of the server's table is his.
+            JToken check = _game.Send("flightnode_check", new { name = "Player", ids = new[] { "starter" }, hall = new[] { 1000f, 1000f } });
+            Assert.Equal("no hall of the rider's guild there", (string)check["verdict"]);
+        }
+
+        [Fact]
         public void TheFirstSpawnIntroIsSkippedByThePlugIn()
         {
             Assert.True(GameHost.Until(() => _game.Log.Split('\n').Any(l => l.TrimEnd().EndsWith("] Skipped the first-spawn intro"))),

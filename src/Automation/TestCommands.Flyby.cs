@@ -76,9 +76,11 @@ namespace ValheimMMO.Automation
 
                     var ids = (args["ids"] as JArray)?.Select(t => (string)t).ToList()
                               ?? throw new ArgumentException("ids");
-                    // pace defaults to 1. The price and length come from the network alone,
-                    // whatever the verdict.
-                    var verdict = FlightServer.Check(online.Peer, ids, null, (float?)args["pace"] ?? 1f,
+                    // pace defaults to 1, hall is an optional [x, z] pair (y 0). The price and
+                    // length come from the network alone, whatever the verdict.
+                    Vector3? hallAt = (args["hall"] as JArray) is { } ha
+                        ? (Vector3?)new Vector3((float)ha[0], 0, (float)ha[1]) : null;
+                    var verdict = FlightServer.Check(online.Peer, ids, hallAt, (float?)args["pace"] ?? 1f,
                         out var path, out var seconds);
                     var price = FlightNetwork.PriceOf(ids, out var length);
                     result = new

@@ -475,6 +475,13 @@ namespace ValheimMMO.World
                     return refused;
                 }
             }
+            // The hall is the rider's guild's, where the server's own table of halls has it.
+            string guild = ValheimMMO.Guilds.GuildServer.GuildOf(ValheimMMO.Guilds.GuildServer.NameOf(sender))?.Name;
+            if (hall.HasValue && !ValheimMMO.Guilds.GuildHallServer.Halls.Any(h => h.Guild == guild
+                && Utils.DistanceXZ(h.Position, hall.Value) < h.Radius))
+            {
+                return "no hall of the rider's guild there";
+            }
             // The path: every stop in turn, then the hall when there is one.
             path.AddRange(ids.Select(id => FlightNetwork.StopOf(id).Position));
             if (hall.HasValue)
