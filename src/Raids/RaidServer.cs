@@ -268,14 +268,14 @@ namespace ValheimMMO.Raids
             return c?.ClassId ?? "";
         }
 
-        /// <summary>The player and the roster the liaison sent; with server-side characters only those in the same registered party.</summary>
+        /// <summary>The player and the roster the liaison sent; from anyone but the server's own player only those in the same registered party.</summary>
         private static List<string> ConfirmedGroup(long uid, string name, Claim claim)
         {
             var list = new List<string> { name };
             foreach (string n in claim.Roster)
             {
                 if (string.Equals(n, name, StringComparison.OrdinalIgnoreCase) || list.Contains(n, StringComparer.OrdinalIgnoreCase)) continue;
-                if (ServerCharacters(uid) && !Territory.PartyRegistry.SameParty(name, n)) continue;
+                if (uid != ZNet.GetUID() && !Territory.PartyRegistry.SameParty(name, n)) continue;
                 list.Add(n);
             }
             return list;
