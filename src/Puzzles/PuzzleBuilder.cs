@@ -244,7 +244,8 @@ namespace ValheimMMO.Puzzles
                     continue;
                 }
                 expected++;
-                int children = root.transform.childCount;
+                // The piece is already parented as the last child, so its index is one less.
+                int children = root.transform.childCount - 1;
 
                 // Poles under the piece where it stands above the ground.
                 expected += Support(p, e, root.transform);
