@@ -92,6 +92,39 @@ namespace Tests
             Assert.True(Until(() => !Players(Astrid).Contains("Bjorn")), string.Join(", ", Players(Astrid)));
         }
 
+        /// <summary>The serials of the legendaries a realm's ledger binds to a character.</summary>
+        private static string[] LegendariesOf(GameHost realm, string owner) =>
+            ((Ask(realm, "legendary_state")?["drops"] as JArray) ?? new JArray()).Where(d => (string)d["Owner"] == owner).Select(d => (string)d["Serial"]).ToArray();
+
+        [Fact]
+        public void ALegendaryBjornOwnsIsNoLongerHisOnAsgardOnceHeWentHome()
+        {
+            // Bjorn finds one at home and takes it, which binds it to him on b; the item itself stays home.
+            // After another test's trip Bjorn may still be entering the world.
+            Assert.True(Until(() => Ask(Bjorn, "legendary_kill", new { force = true, id = "skarnbrand" }) != null), Bjorn.Log);
+            string serial = null;
+            Assert.True(Until(() => { Bjorn.Send("loot_take"); return (serial = LegendariesOf(_r.B, "Bjorn").FirstOrDefault()) != null; }), Ask(_r.B, "legendary_state") + "\n" + _r.Logs);
+            Bjorn.Send("legendary_remove");
+            PartyAcrossRealms();
+            // Another test's trip may have just brought him home, which holds the next one back a while.
+            _r.B.Send("visit_budget", new { name = "Bjorn", reset = true });
+            try
+            {
+                Bjorn.Console("/xtravel");
+                Assert.True(GameHost.Until(() => LegendariesOf(_r.A, "Bjorn").Contains(serial), 300_000), Ask(_r.A, "legendary_state") + "\n" + _r.Logs);
+            }
+            finally
+            {
+                GameHost.Until(() => Ask(Bjorn, "status")?["self"]?.Type == JTokenType.Object, 300_000);
+                Bjorn.Request("console", new { command = "/gohome" });
+                Assert.True(GameHost.Until(() => Players(Bjorn) is { Length: > 0 } p && !p.Contains("Astrid") && (bool?)Ask(Bjorn, "visit_client")?["visiting"] == false, 300_000),
+                    "Bjorn did not come home: " + Ask(Bjorn, "visit_client") + "\n" + _r.Logs);
+            }
+            // Asgard forgets it when his visit ends; b still binds it to him.
+            Assert.True(Until(() => !LegendariesOf(_r.A, "Bjorn").Contains(serial)), Ask(_r.A, "legendary_state") + "\n" + Ask(_r.A, "visit_state"));
+            Assert.Contains(serial, LegendariesOf(_r.B, "Bjorn"));
+        }
+
         [Fact]
         public void AWhisperAndAMailCrossBetweenRealms()
         {

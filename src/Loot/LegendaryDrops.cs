@@ -126,6 +126,16 @@ public static class LegendaryDrops
         return added;
     }
 
+    /// <summary>Removes the drops owned by <paramref name="owner"/>, which went with them to
+    /// another realm; returns how many were removed.</summary>
+    public static int TransferForget(string owner)
+    {
+        if (_ledger == null || owner == null) return 0;
+        int removed = _ledger.Drops.RemoveAll(d => string.Equals(d.Owner, owner, StringComparison.OrdinalIgnoreCase));
+        if (removed > 0) SaveLedger();
+        return removed;
+    }
+
     /// <summary>Who a serial is bound to, null when unknown or unowned.</summary>
     public static string OwnerOf(string serial)
     {

@@ -126,6 +126,7 @@ namespace ValheimMMO.Server.Visit {
       BgServer.SetDeserter(name, 0f);
       // Luck is written only if there is some to clear.
       if (LegendaryDrops.LuckOf(name) > 0f) LegendaryDrops.SetLuck(name, 0f);
+      LegendaryDrops.TransferForget(name);                                                     // The legendaries Export carried are no longer bound here.
       VisitCarry.Forget(name);
       Social.ChatServer.Forget(name);
     }
