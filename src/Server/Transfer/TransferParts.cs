@@ -148,17 +148,18 @@ namespace ValheimMMO.Server.Transfer
                 LegendaryDrops.TransferImport(drops.Select(t => t.ToObject<LegendaryDrops.Drop>()).ToList(), name);
         }
 
-        // Clears the bank, rested state, discovery and honor kept under the character's name.
-        // Does not remove the pets and mounts.
+        // Clears the bank, rested state, discovery, honor and legendary ownership kept under the
+        // character's name. Does not remove the pets and mounts.
         public static void Forget(string name)
         {
             BankServer.Reset(name);
-            // Reputation, sailing and legendary drops are also left as they are.
+            // Reputation and sailing are also left as they are.
             RestedServer.TransferImport(name, null);
             DiscoveryServer.TransferImport(name, 0, null);
             var store = PvpServer.Data;
             // Saved only when a record existed.
             if (store != null && store.Chars.Remove(name)) PvpServer.Save();
+            LegendaryDrops.TransferForget(name);
         }
 
         // --- the character's file, off disk -------------------------------------------
