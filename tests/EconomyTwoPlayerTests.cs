@@ -55,8 +55,10 @@ namespace Tests
                 Assert.True(GameHost.Until(() => (float)_bob.Send("coins_lookup", new { prefab = "Boar" })["chance"] == 1f), GameHost.LastSeen);
                 string boar = (string)_bob.Send("spawn", new { prefab = "Boar" })["zdo"];
                 _bob.Send("affix_set", new { zdo = boar, affixes = new string[0] });
+                // A boar that dies before the world has heard of it is nobody's kill there.
+                Assert.True(GameHost.Until(() => (bool)_world.Send("zdo_exists", new { zdo = boar })["exists"]), GameHost.LastSeen);
                 Assert.True(GameHost.Until(() => (bool)_bob.Send("lv_kill", new { zdo = boar })["dead"]), GameHost.LastSeen);
-                Assert.True(GameHost.Until(() => Credit() > before, 10_000), _world.Log);
+                Assert.True(GameHost.Until(() => Credit() > before), _world.Log);
             }
             finally { _world.Send("coins_admin", new { cmd = "coins_set", args = new { prefab = "Boar", reset = true } }); }
         }
