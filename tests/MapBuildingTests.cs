@@ -104,9 +104,11 @@ namespace Tests
         {
             JToken starter = _game.Send("flight_net", new { known = "all" })["perches"].Single(p => (string)p["id"] == "starter");
             GoTo((float)starter["x"] + 4, (float)starter["z"]);
-            // The player is in no guild, so no hall of the server's table is his.
-            JToken check = _game.Send("flightnode_check", new { name = "Player", ids = new[] { "starter" }, hall = new[] { 1000f, 1000f } });
-            Assert.Equal("no hall of the rider's guild there", (string)check["verdict"]);
+            // The player is in no guild, so no hall of the server's table is his. Until the world has his new
+            // position the check still sees him take off far from the stop.
+            JToken check = null;
+            Assert.True(GameHost.Until(() => (string)(check = _game.Send("flightnode_check", new { name = "Player", ids = new[] { "starter" }, hall = new[] { 1000f, 1000f } }))["verdict"]
+                == "no hall of the rider's guild there"), "verdict: " + check?["verdict"]);
         }
 
         [Fact]
