@@ -168,7 +168,7 @@ namespace Tests
             Bjorn.Send("terrain_op", new { piece = "path_v2", x = site[0] + 5, z = site[1] + 5 });
             Assert.True(GameHost.Until(() => (long)(status = server.Send("ward_terrain_status"))["guard"]["judged"] > judged
                 && (long)status["guard"]["merged"] > merged), "ward_terrain_status: " + status + "\n" + Logs);
-            Assert.Contains("Ward terrain: put back protected ground from Bjorn at ", server.Log);
+            Assert.True(GameHost.Until(() => server.Log.Contains("Ward terrain: put back protected ground from Bjorn at ")), server.Log);
 
             // The bridge's forge digs into the compiler there as a peer's copy would: it changes its cells and the guard
             // judges the copy.
